@@ -1,0 +1,25 @@
+using Lab.Desktop.Domain.Components.Communication.Primitives;
+
+namespace Opc.Ua.Edge.Translator.ProtocolDrivers;
+
+/// <summary>A serial port, behind the seam that lets a test supply one.</summary>
+internal interface IScpiSerialPort : IDisposable
+{
+    /// <summary>Reads up to <paramref name="buffer"/> bytes, waiting at most <paramref name="wait"/> for a byte when none are in hand.</summary>
+    int Read(Span<byte> buffer, TimeSpan wait);
+
+    /// <summary>
+    /// Writes every byte or throws IOException.
+    /// </summary>
+    void Write(ReadOnlySpan<byte> bytes);
+}
+
+/// <summary>Opens the port, so the serial channel is tested without the OS's ports.</summary>
+internal interface IScpiSerialPortFactory
+{
+    /// <summary>
+    /// Throws IOException when the port cannot be opened, ArgumentOutOfRangeException for an
+    /// unsupported line format.
+    /// </summary>
+    IScpiSerialPort Open(string portName, int baudRate, SerialLineFormat format);
+}

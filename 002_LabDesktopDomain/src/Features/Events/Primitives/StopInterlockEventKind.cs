@@ -1,0 +1,13 @@
+namespace Lab.Desktop.Domain.Features.Events.Primitives;
+
+/// <summary>
+/// Stages of a stop interlock recorded as events.
+/// </summary>
+public enum StopInterlockEventKind
+{
+    Tripped,
+
+    SourceSafe,
+
+    Rearmed
+}

@@ -1,0 +1,13 @@
+namespace Lab.Desktop.Domain.Features.Process.Definitions;
+
+/// <summary>
+/// Sanitize + reference derivation for channel names, shared by the index-time expected-set
+/// computation (<see cref="MappingIndex.Compute"/>/<see cref="MappingIndexManifest"/>) and
+/// anything needing to locate a channel's reference/marker by its authored name (e.g. a
+/// migration backfilling column references to a channel).
+/// </summary>
+public static partial class ChannelIdentifiers
+{
+    /// <summary>The expression-alphabet name for a channel <em>name</em> (always <c>Channels.</c> — no per-command override).</summary>
+    public static string Reference(string name) => "Channels." + Sanitize(name);
+}

@@ -1,0 +1,12 @@
+namespace Lab.Desktop.Domain.Features.Update.Primitives;
+
+/// <summary>
+/// Downloaded means staged and ready to apply.
+/// </summary>
+public enum UpdateAvailability
+{
+    Unknown,
+    UpToDate,
+    Available,
+    Downloaded,
+}

@@ -1,0 +1,13 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Lab.Desktop.Database.Migrations;
+
+[DbContext(typeof(ConfigDbContext))]
+[Migration("20261011061719_AddDevicePlcAmsNetId")]
+public partial class AddDevicePlcAmsNetId : Migration
+{
+}

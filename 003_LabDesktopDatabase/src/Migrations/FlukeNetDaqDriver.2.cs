@@ -1,0 +1,10 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Lab.Desktop.Database.Migrations
+{
+    public partial class FlukeNetDaqDriver : Migration
+    {
+    }
+}

@@ -1,0 +1,16 @@
+using Lab.Desktop.Database.Config;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Lab.Desktop.Database.Migrations
+{
+    public partial class KnownDrivers : Migration
+    {
+        public KnownDrivers()
+        {
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using Lab.Desktop.Database;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Lab.Desktop.Database.Migrations
+{
+    [DbContext(typeof(ConfigDbContext))]
+    [Migration("20260928180904_MatterNetworks")]
+    public partial class MatterNetworks : Migration { }
+}

@@ -1,0 +1,7 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace Lab.Desktop.Database.Migrations;
+
+public partial class MqttSilenceTimeout : Migration
+{
+}

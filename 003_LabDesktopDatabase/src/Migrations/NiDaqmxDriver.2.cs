@@ -1,0 +1,16 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+
+namespace Lab.Desktop.Database.Migrations
+{
+    [DbContext(typeof(ConfigDbContext))]
+    [Migration("20261002102120_NiDaqmxDriver")]
+    public partial class NiDaqmxDriver : Migration
+    {
+        /// <summary>
+        /// EF Core creates migrations through reflection, so keep this public parameterless
+        /// constructor.
+        /// </summary>
+        public NiDaqmxDriver() { }
+    }
+}

@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Lab.Desktop.Database.Migrations
+{
+    /// <inheritdoc />
+    public partial class OmronDriver : Migration
+    {
+    }
+}

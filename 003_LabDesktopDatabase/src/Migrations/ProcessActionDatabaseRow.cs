@@ -1,0 +1,13 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Lab.Desktop.Database.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(Lab.Desktop.Database.DataModel.ConfigDbContext))]
+    [Migration("20261008001813_ProcessActionDatabaseRow")]
+    public partial class ProcessActionDatabaseRow : Migration
+    {}
+}

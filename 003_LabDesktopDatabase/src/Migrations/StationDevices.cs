@@ -1,0 +1,9 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace Lab.Desktop.Database.Migrations {
+    /// <inheritdoc />
+    public partial class StationDevices : Migration {
+    }
+}

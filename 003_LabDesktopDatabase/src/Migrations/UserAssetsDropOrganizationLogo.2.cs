@@ -1,0 +1,5 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace Lab.Desktop.Database.Migrations;
+
+public partial class UserAssetsDropOrganizationLogo : Migration {}

@@ -1,0 +1,205 @@
+using Lab.Desktop.Domain.Components.Communication.Abstractions;
+using Lab.Desktop.Domain.Components.Communication.Entities;
+using Lab.Desktop.Application.Diagnostics;
+using Lab.Desktop.Application.EdgeRuntime.Drivers;
+using Lab.Desktop.Application.Workers;
+using Lab.Desktop.Domain.Components.Communication.Pairing;
+using Lab.Desktop.Domain.Components.Communication.Primitives;
+using Lab.Desktop.Domain.Features.Configuration.Abstractions;
+using Serilog;
+
+namespace Lab.Desktop.Application.Services.Communication;
+
+/// <summary>
+/// Pairs a device through the Matter driver of the running connector, translating requests,
+/// progress and failures between the domain types and the driver port's own types.
+/// </summary>
+public sealed class MatterPairingService (ConnectorWorker worker, IStationMutationBoundary stationMutations) : IMatterPairingService
+{
+    private readonly ConnectorWorker worker = worker;
+    private readonly IStationMutationBoundary stationMutations = stationMutations;
+
+    /// <summary>
+    /// Throws MatterPairingException with Unexpected when no Matter-capable driver is mounted, and
+    /// a translated MatterPairingException when the driver reports a typed failure; other
+    /// exceptions pass through unchanged.
+    /// </summary>
+    public async Task<MatterPairingResult> PairAsync (
+        MatterPairingRequest request,
+        IProgress<MatterPairingProgress>? progress,
+        CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull (request);
+        string scheme = Driver.For (DriverKind.Matter).Scheme;
+        (Opc.Ua.Edge.Translator.Interfaces.IProtocolDriver, DriverOrigin)? found = worker.FindProtocolDriver (scheme);
+        // A mounted driver under the Matter scheme that does not implement the pairing port is
+        // treated the same as no driver at all.
+        if (found?.Item1 is not Opc.Ua.Edge.Translator.Interfaces.IMatterPairingDriver driver) {
+            throw new MatterPairingException (MatterPairingFailure.Unexpected, null, null);
+        }
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingRequest translated = new (request.SetupPayload, ToTranslatorNetwork (request.Network));
+        // The reporter is created before the call so the catch block can still read the last stage
+        // the driver announced before it failed.
+        StageReportingProgress reporter = new (progress);
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingResult result;
+        try {
+            // The driver call runs inside the station mutation boundary, so pairing is subject to
+            // whatever ordering that boundary applies to other station changes.
+            result = await stationMutations.RunStationMutationAsync (
+                () => driver.PairAsync (translated, reporter, cancellationToken),
+                cancellationToken).ConfigureAwait (false);
+        } catch (Opc.Ua.Edge.Translator.Interfaces.MatterPairingException failure) {
+            // Logging happens here, before translation, because only the driver's exception
+            // carries the stage context alongside the original cause.
+            LogPairingFailure (failure, reporter.LastStage);
+            // The driver's exception is kept as the inner exception of the domain one, so callers
+            // can still reach its cause.
+            throw ToDomainException (failure);
+        }
+        return new MatterPairingResult (result.NodeId);
+    }
+
+    /// <summary>Logs a failed commissioning attempt with the last stage it reached.</summary>
+    /// <param name="failure">The driver's typed outcome.</param>
+    /// <param name="stage">The last stage the commissioning announced, when it did.</param>
+    internal static void LogPairingFailure (Opc.Ua.Edge.Translator.Interfaces.MatterPairingException failure, Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage? stage)
+    {
+        ArgumentNullException.ThrowIfNull (failure);
+        ILogger log = AppLog.For (LogSource.Matter, "Matter").ForContext ("Operation", "Commissioning");
+        // Logs the inner exception when there is one, so the driver's wrapper does not hide the
+        // actual cause; otherwise the failure itself is logged.
+        Exception? cause = failure.InnerException ?? failure;
+        // A failure before any progress report is logged as the Validating stage. A commissioned
+        // node id, when present, is printed as 16 hex digits, for example 1 becomes
+        // 0000000000000001.
+        log.Warning (
+            cause,
+            "Matter pairing failed ({Failure}) at the {Stage:l} stage{NodeId:l}.",
+            failure.Failure,
+            stage?.ToString () ?? "Validating",
+            failure.CommissionedNodeId is { } node
+                ? $"; the device is node {node:X16} in the Fabric"
+                : "; nothing was kept");
+    }
+
+    /// <summary>
+    /// Absent Wi-Fi passwords and Thread datasets are passed on as empty strings rather than null,
+    /// leaving the driver to judge whether empty is acceptable.
+    /// </summary>
+    internal static Opc.Ua.Edge.Translator.Interfaces.MatterPairingNetwork ToTranslatorNetwork (MatterNetwork network)
+    {
+        ArgumentNullException.ThrowIfNull (network);
+        return network.Kind switch {
+            MatterNetworkKind.WiFi => Opc.Ua.Edge.Translator.Interfaces.MatterPairingNetwork.WiFi (network.Name, network.WiFiPassword ?? string.Empty),
+            MatterNetworkKind.Thread => Opc.Ua.Edge.Translator.Interfaces.MatterPairingNetwork.Thread (network.ThreadOperationalDataset ?? string.Empty),
+            _ => throw new ArgumentOutOfRangeException (nameof (network), network.Kind, null),
+        };
+    }
+
+    /// <summary>
+    /// These maps are one-to-one by name; adding a member to either enum needs a matching arm here,
+    /// or the new value throws instead of being translated.
+    /// </summary>
+    internal static Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage ToTranslatorStage (MatterPairingStage stage) => stage switch {
+        MatterPairingStage.Validating => Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.Validating,
+        MatterPairingStage.SearchingBluetooth => Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.SearchingBluetooth,
+        MatterPairingStage.Pairing => Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.Pairing,
+        MatterPairingStage.ConfiguringNetwork => Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.ConfiguringNetwork,
+        MatterPairingStage.WaitingForNetwork => Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.WaitingForNetwork,
+        MatterPairingStage.SavingFabric => Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.SavingFabric,
+        MatterPairingStage.Completed => Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.Completed,
+        _ => throw new ArgumentOutOfRangeException (nameof (stage), stage, null),
+    };
+
+    internal static Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure ToTranslatorFailure (MatterPairingFailure failure) => failure switch {
+        MatterPairingFailure.InvalidSetupCode => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.InvalidSetupCode,
+        MatterPairingFailure.InvalidThreadDataset => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.InvalidThreadDataset,
+        MatterPairingFailure.InvalidWiFiCredentials => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.InvalidWiFiCredentials,
+        MatterPairingFailure.BluetoothUnavailable => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.BluetoothUnavailable,
+        MatterPairingFailure.BluetoothPermissionDenied => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.BluetoothPermissionDenied,
+        MatterPairingFailure.BluetoothDisabled => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.BluetoothDisabled,
+        MatterPairingFailure.DeviceNotFound => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.DeviceNotFound,
+        MatterPairingFailure.SetupCodeRejected => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.SetupCodeRejected,
+        MatterPairingFailure.DeviceNeedsWiFi => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.DeviceNeedsWiFi,
+        MatterPairingFailure.DeviceNeedsThread => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.DeviceNeedsThread,
+        MatterPairingFailure.DeviceUsesEthernet => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.DeviceUsesEthernet,
+        MatterPairingFailure.DeviceNetworkNotReported => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.DeviceNetworkNotReported,
+        MatterPairingFailure.WiFiNetworkNotFound => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.WiFiNetworkNotFound,
+        MatterPairingFailure.WiFiAuthenticationFailed => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.WiFiAuthenticationFailed,
+        MatterPairingFailure.NetworkJoinFailed => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.NetworkJoinFailed,
+        MatterPairingFailure.OperationalSessionFailed => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.OperationalSessionFailed,
+        MatterPairingFailure.FabricPersistenceFailed => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.FabricPersistenceFailed,
+        MatterPairingFailure.CommissioningBusy => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.CommissioningBusy,
+        MatterPairingFailure.Unexpected => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.Unexpected,
+        _ => throw new ArgumentOutOfRangeException (nameof (failure), failure, null),
+    };
+
+    internal static MatterPairingStage ToDomainStage (Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage stage) => stage switch {
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.Validating => MatterPairingStage.Validating,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.SearchingBluetooth => MatterPairingStage.SearchingBluetooth,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.Pairing => MatterPairingStage.Pairing,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.ConfiguringNetwork => MatterPairingStage.ConfiguringNetwork,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.WaitingForNetwork => MatterPairingStage.WaitingForNetwork,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.SavingFabric => MatterPairingStage.SavingFabric,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.Completed => MatterPairingStage.Completed,
+        _ => throw new ArgumentOutOfRangeException (nameof (stage), stage, null),
+    };
+
+    internal static MatterPairingFailure ToDomainFailure (Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure failure) => failure switch {
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.InvalidSetupCode => MatterPairingFailure.InvalidSetupCode,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.InvalidThreadDataset => MatterPairingFailure.InvalidThreadDataset,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.InvalidWiFiCredentials => MatterPairingFailure.InvalidWiFiCredentials,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.BluetoothUnavailable => MatterPairingFailure.BluetoothUnavailable,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.BluetoothPermissionDenied => MatterPairingFailure.BluetoothPermissionDenied,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.BluetoothDisabled => MatterPairingFailure.BluetoothDisabled,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.DeviceNotFound => MatterPairingFailure.DeviceNotFound,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.SetupCodeRejected => MatterPairingFailure.SetupCodeRejected,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.DeviceNeedsWiFi => MatterPairingFailure.DeviceNeedsWiFi,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.DeviceNeedsThread => MatterPairingFailure.DeviceNeedsThread,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.DeviceUsesEthernet => MatterPairingFailure.DeviceUsesEthernet,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.DeviceNetworkNotReported => MatterPairingFailure.DeviceNetworkNotReported,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.WiFiNetworkNotFound => MatterPairingFailure.WiFiNetworkNotFound,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.WiFiAuthenticationFailed => MatterPairingFailure.WiFiAuthenticationFailed,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.NetworkJoinFailed => MatterPairingFailure.NetworkJoinFailed,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.OperationalSessionFailed => MatterPairingFailure.OperationalSessionFailed,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.FabricPersistenceFailed => MatterPairingFailure.FabricPersistenceFailed,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.CommissioningBusy => MatterPairingFailure.CommissioningBusy,
+        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.Unexpected => MatterPairingFailure.Unexpected,
+        _ => throw new ArgumentOutOfRangeException (nameof (failure), failure, null),
+    };
+
+    /// <summary>
+    /// Throws ArgumentOutOfRangeException for a stage with no domain counterpart, which would
+    /// surface from the driver's Report call.
+    /// </summary>
+    internal static MatterPairingProgress ToDomainProgress (Opc.Ua.Edge.Translator.Interfaces.MatterPairingProgress progress) =>
+        new (ToDomainStage (progress.Stage), progress.CanCancel);
+
+    internal static MatterPairingException ToDomainException (Opc.Ua.Edge.Translator.Interfaces.MatterPairingException failure)
+    {
+        return new MatterPairingException (ToDomainFailure (failure.Failure), failure.CommissionedNodeId, failure);
+    }
+
+    /// <summary>Remembers the last stage the driver announced, without widening the driver port's own progress type.</summary>
+    private sealed class StageReportingProgress (IProgress<MatterPairingProgress>? target) : IProgress<Opc.Ua.Edge.Translator.Interfaces.MatterPairingProgress>
+    {
+        /// <summary>
+        /// Minus one means no stage reported yet. An int is stored because Volatile works on int,
+        /// and the driver may report from a different thread than the one that reads LastStage.
+        /// </summary>
+        private int lastStage = -1;
+
+        internal Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage? LastStage =>
+            Volatile.Read (ref lastStage) is var value and >= 0
+                ? (Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage)value
+                : null;
+
+        public void Report (Opc.Ua.Edge.Translator.Interfaces.MatterPairingProgress value)
+        {
+            // The stage is recorded before forwarding, so a failure in the caller's progress
+            // handler still leaves the stage available for the failure log.
+            Volatile.Write (ref lastStage, (int)value.Stage);
+            target?.Report (ToDomainProgress (value));
+        }
+    }
+}

@@ -1,0 +1,40 @@
+using Admission;
+using Lab.Desktop.Domain.Components.Communication.Configuration;
+using Lab.Desktop.Domain.Components.Communication.Entities;
+using Lab.Desktop.Domain.Components.Communication.Primitives;
+
+namespace Lab.Desktop.Application.Services.ThingDescriptions;
+
+/// <summary>
+/// Builds the WoT thing description of a communication device, per driver.
+/// </summary>
+public static class ThingDescriptionFactory
+{
+    /// <summary>
+    /// Builds the thing description of the specified device.
+    /// </summary>
+    /// <param name="device">The device.</param>
+    /// <returns>The thing description document.</returns>
+    public static ThingDescriptionDocument Create(Device device)
+    {
+        // Checked here because every builder below reads the device's tags and identity without
+        // its own null check.
+        ArgumentNullException.ThrowIfNull(device);
+
+        // Modbus TCP and serial share one builder. Any driver kind without its own arm, including
+        // values added later, falls through to the generic builder instead of throwing.
+        return device.DriverKind switch
+        {
+            DriverKind.OpcUa => OpcUaThingBuilder.BuildOpcUaDocument(device),
+            DriverKind.ModbusTcp or DriverKind.ModbusSerial =>
+                ModbusThingBuilder.BuildModbusThingDescription(device),
+            DriverKind.SiemensS7 => S7ThingBuilder.BuildS7ThingDescription(device),
+            DriverKind.OmronFins => EipVariantThingBuilder.BuildEipVariantThingDescription(device),
+            DriverKind.EthernetIp => LoRaThingBuilder.BuildLoRaThingDescription(device),
+            DriverKind.Http => ChargePointThingBuilder.BuildChargePointThingDescription(device),
+            DriverKind.WebSocket => EipThingBuilder.BuildEipThingDescription(device),
+            DriverKind.MicrosoftOpcUaServer => EipThingBuilder2.BuildEipDocument(device),
+            _ => GenericThingBuilder.BuildGenericThingDescription(device)
+        };
+    }
+}

@@ -1,0 +1,118 @@
+using Lab.Desktop.Application.EdgeRuntime.PublicEquipment;
+using Lab.Desktop.Domain.Components.Communication.Entities;
+using Lab.Desktop.Domain.Features.Configuration;
+using Lab.Desktop.Domain.Features.Logic.Abstractions;
+using Lab.Desktop.Domain.Features.Logic.Definitions;
+using Lab.Desktop.Domain.Features.Logic.Primitives;
+using Lab.Desktop.Domain.Repository;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace LogicRuntime;
+
+internal sealed partial class LogicRuntimeHost :
+	ILogicRuntime,
+	ILogicLifecycle,
+	ILogicDefinitionChanges,
+	ILogicFolderRegistry,
+	ILogicVariableRegistry,
+	ILogicWriteFunnel,
+	ILogicActionRegistry,
+	ILogicTriggerRegistry,
+	ILogicAlarmRegistry,
+	IRuntimeLogicLifecycle,
+	IProcessLogicWriteSink,
+	Reporting.ILogicWriter,
+	IPublicEquipmentHandler,
+	IPublicEquipmentPort
+{
+	private async Task FireTriggerAsync(TriggerDefinition trigger, ActionDefinition action)
+	{
+		try { await RunActionAsync(action, trigger.Name, default); }
+		catch (StationReadOnlyException) { }
+		finally { lock (syncRoot) alarmIds.Remove(trigger.Id); }
+	}
+
+	private async Task FlushAfterDelayAsync(TimeSpan delay, CancellationToken ct)
+	{
+		// Cancelling the delay skips the flush entirely and logs neither failure nor recovery.
+		try { await Task.Delay(delay, ct); }
+		catch (OperationCanceledException) { return; }
+
+		// Recovery is logged only when the shutdown completes without throwing.
+		try { await ShutdownAsync(CancellationToken.None); }
+		catch (Exception ex) { LogRetentionFailure(ex); return; }
+
+		LogRetentionRecovery();
+	}
+
+	private async Task RunLockedLoopAsync(CancellationToken ct)
+	{
+		// reloadGate is held for the whole loop and released even when the loop faults or is
+		// cancelled.
+		await reloadGate.WaitAsync(ct);
+		try { await RunLoopAsync(ct); }
+		finally { reloadGate.Release(); }
+	}
+
+	private async Task PersistRetainedVariablesAsync(CancellationToken ct)
+	{
+		List<VariableDefinition> retained;
+		List<RetainedVariableValue> values;
+		// The snapshot is taken and the pending set cleared under the lock, so the repository call
+		// runs without holding it.
+		lock (syncRoot)
+		{
+			flushDueTime = null;
+			if (retentiveVariables.Count == 0) return;
+			retained = [.. retentiveVariables.Values];
+			values = retained.Select(v => new RetainedVariableValue(
+				v.Id, v.Name, (VariableScope)v.Scope, (VariableOwnerKind)v.OwnerKind, v.OwnerId, v.InitialValue)).ToList();
+			retentiveVariables.Clear();
+		}
+
+		try
+		{
+			await using var scope = scopeFactory.CreateAsyncScope();
+			var repository = scope.ServiceProvider.GetRequiredService<IVariableRepository>();
+			await repository.UpsertRetainedAsync(values, ct);
+		}
+		catch { lock (syncRoot) foreach (var variable in retained) retentiveVariables.TryAdd(variable.Id, variable); throw; }
+	}
+
+	public async Task<LogicCommandOutcome> ExecuteCommandAsync(string equipment, string command, IReadOnlyList<object> inputs, string? logicName, CancellationToken ct)
+	{
+		ArgumentNullException.ThrowIfNull(inputs);
+		LogicCommandOutcome outcome;
+		try { outcome = await stationMutation.RunStationMutationAsync(() => ExecuteDeviceCommandAsync(equipment, command, inputs, ct), ct).ConfigureAwait(false); }
+		catch (StationReadOnlyException ex) { outcome = new LogicCommandOutcome(LogicCommandStatus.Rejected, null, ex.Message); }
+		LogCommandOutcome(equipment, command, logicName, outcome);
+		return outcome;
+	}
+
+	private async Task ObserveWriteAsync(Task<LogicWriteOutcome> write, string logicName, Tag tag)
+	{
+		LogicWriteOutcome outcome;
+		try { outcome = await write.ConfigureAwait(false); }
+		catch (Exception ex) { outcome = new LogicWriteOutcome(LogicWriteStatus.Failed, ex.Message, null); }
+		ReportWriteOutcome(logicName, tag.Device?.AssetName ?? tag.Device?.Name, tag.Alias ?? tag.Name, outcome);
+	}
+
+	async Task<PublicCommandResult> IPublicEquipmentHandler.ExecuteAsync(PublicCommandRequest request, CancellationToken ct)
+	{
+		LogicCommandOutcome outcome;
+		try { outcome = await stationMutation.RunStationMutationAsync(() => ExecutePublicCommandAsync(request, ct), ct).ConfigureAwait(false); }
+		catch (StationReadOnlyException ex) { return new PublicCommandResult(PublicCommandStatus.AccessDenied, null, ex.Message); }
+		// The command was issued even though the caller cancelled, so the outcome is logged
+		// separately rather than dropped.
+		if (outcome.Issued && ct.IsCancellationRequested) LogLateCommandOutcome(request, outcome);
+		return new PublicCommandResult(ToPublicCommandStatus(outcome.Status), outcome.Answer, outcome.Cause);
+	}
+
+	async Task<PublicTagWriteResult> IPublicEquipmentPort.WriteTagAsync(PublicTagWriteRequest request, CancellationToken ct)
+	{
+		LogicWriteResult result;
+		try { result = await stationMutation.RunStationMutationAsync(() => WritePublicTagAsync(request, ct), ct).ConfigureAwait(false); }
+		catch (StationReadOnlyException ex) { return RefuseTagWrite(request, null, PublicTagWriteStatus.AccessDenied, ex.Message); }
+		return ToPublicTagWriteResult(request, result);
+	}
+}

@@ -1,0 +1,109 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Admission;
+using Lab.Desktop.Application.Services.Process;
+using Lab.Desktop.Domain.Features.Process;
+using Lab.Desktop.Domain.Features.Process.Abstractions;
+using Lab.Desktop.Domain.Features.Process.Definitions;
+using Lab.Desktop.Domain.Features.Process.History;
+using Lab.Desktop.Domain.Features.Process.Primitives;
+using Lab.Desktop.Domain.Features.Process.Sessions;
+using Lab.Desktop.Domain.Repository;
+
+namespace ProcessRuntime
+{
+    internal sealed partial class ProcessService : IProcessService, IRuntimeProcessLifecycle, IOccurrenceEpisodeReader, IOccurrenceWatcher, IAsyncDisposable
+    {
+        /// <summary>
+        /// Loops until a snapshot finds no running counters, so tasks started while an earlier
+        /// batch was being awaited are waited for as well.
+        /// </summary>
+        private async Task RunPumpAsync()
+        {
+            while (true)
+            {
+                Task[] pending;
+                // The snapshot is taken under snapshotLock, but the await happens outside it, so
+                // run tasks can still register while this method waits.
+                lock (snapshotLock)
+                {
+                    pending = runCounters.Values
+                        .Where(DelegateCache.Instance.IsRunning)
+                        .Select(DelegateCache.Instance.GetDrainedTask)
+                        .ToArray();
+                }
+
+                if (pending.Length == 0)
+                {
+                    return;
+                }
+
+                // If any drained task faults, WhenAll rethrows and the pump stops without taking
+                // another snapshot.
+                await Task.WhenAll(pending).ConfigureAwait(false);
+            }
+        }
+
+        public async Task<string> ExportReportAsync(DaqSession session, Guid? reportTemplateId, CancellationToken cancellationToken)
+        {
+            // Export is refused while the session still has a live acquisition store or is flagged
+            // active.
+            if (acquisitionStores.ContainsKey(session.Id) || session.IsActive)
+            {
+                throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.SessionInProgress));
+            }
+
+            // An explicit template id wins; otherwise the procedure's template is resolved, which
+            // may yield none.
+            Guid? templateId = reportTemplateId ?? await ResolveTemplateIdAsync(session.ProcedureId, cancellationToken);
+
+            ReportTemplate loaded = templateId.HasValue
+                ? await LoadReportTemplateAsync(templateId.GetValueOrDefault(), cancellationToken)
+                : null;
+
+            // Falls back to the default template both when no id is found and when loading the id
+            // returns null.
+            ReportTemplate template = loaded ?? ReportTemplate.Default;
+            return await reportService.A(session, template, null, null, cancellationToken);
+        }
+
+        public async Task<IReadOnlyList<DaqAcquisition>> GetAcquisitionsAsync(DaqSession session, CancellationToken cancellationToken)
+        {
+            // A session with a live store is read through it; the live store is not disposed here.
+            if (acquisitionStores.TryGetValue(session.Id, out IDaqAcquisitionStore liveStore))
+            {
+                return await liveStore.GetAcquisitionsAsync(cancellationToken);
+            }
+
+            // Otherwise the session's database file is opened just for this read and disposed when
+            // the method returns.
+            await using IDaqAcquisitionStore store = await daqStoreFactory.OpenAsync(session.DatabaseFileName, cancellationToken);
+            return await store.GetAcquisitionsAsync(cancellationToken);
+        }
+
+        public async Task<IReadOnlyList<RunAnnotation>> GetAnnotationsAsync(DaqSession session, CancellationToken cancellationToken)
+        {
+            if (acquisitionStores.TryGetValue(session.Id, out IDaqAcquisitionStore liveStore))
+            {
+                return await liveStore.GetAnnotationsAsync(cancellationToken);
+            }
+
+            await using IDaqAcquisitionStore store = await daqStoreFactory.OpenAsync(session.DatabaseFileName, cancellationToken);
+            return await store.GetAnnotationsAsync(cancellationToken);
+        }
+
+        public async Task<IReadOnlyList<RunComment>> GetCommentsAsync(DaqSession session, CancellationToken cancellationToken)
+        {
+            if (acquisitionStores.TryGetValue(session.Id, out IDaqAcquisitionStore liveStore))
+            {
+                return await liveStore.GetCommentsAsync(cancellationToken);
+            }
+
+            await using IDaqAcquisitionStore store = await daqStoreFactory.OpenAsync(session.DatabaseFileName, cancellationToken);
+            return await store.GetCommentsAsync(cancellationToken);
+        }
+    }
+}

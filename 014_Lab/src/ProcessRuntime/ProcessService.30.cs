@@ -1,0 +1,77 @@
+using Admission;
+using Lab.Desktop.Application.Services.Process;
+using Lab.Desktop.Domain.Features.Process.Abstractions;
+using Lab.Desktop.Domain.Features.Process.Definitions;
+using Lab.Desktop.Domain.Features.Process.History;
+using Lab.Desktop.Domain.Features.Process.Sessions;
+using Lab.Desktop.Domain.Repository;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace ProcessRuntime;
+
+internal sealed partial class ProcessService : IProcessService, IRuntimeProcessLifecycle, IOccurrenceEpisodeReader, IOccurrenceWatcher, IAsyncDisposable
+{
+    public async Task<ProcessModel?> LoadModelAsync(Guid id, CancellationToken token)
+    {
+        // Each load gets its own scope, so the repository lives only for this call and is disposed
+        // with the scope.
+        await using var scope = scopeFactory.CreateAsyncScope();
+        var store = scope.ServiceProvider
+            .GetRequiredService<IProcessModelRepository>();
+        return await ProcessModel.LoadAsync(id, store, token);
+    }
+
+    public async Task<IReadOnlyList<ProcessModel>> LoadModelsAsync(CancellationToken token)
+    {
+        await using var scope = scopeFactory.CreateAsyncScope();
+        var store = scope.ServiceProvider
+            .GetRequiredService<IProcessModelRepository>();
+        return await ProcessModel.LoadAllAsync(store, token);
+    }
+
+    public async Task<DaqHistory?> QueryHistoryAsync(
+        DaqSession session, CancellationToken token)
+    {
+        // A run with a retained store is read through that store instead of reopening its database
+        // file.
+        if (acquisitionStores.TryGetValue(session.Id, out var retained))
+        {
+            var history = await retained.GetHistoryAsync(token);
+            if (history is not null)
+                return history;
+            // When the retained store has no history yet, one is built from the active run; with
+            // no active run the result is null.
+            return activeRuns.TryGetValue(session.Id, out var run)
+                ? BuildHistory(session, run, default, null)
+                : null;
+        }
+
+        // The store opened here belongs to this call and is disposed on return.
+        await using var store = await daqStoreFactory.OpenAsync(
+            session.DatabaseFileName, token);
+        return await store.GetHistoryAsync(token);
+    }
+
+    public async Task<IReadOnlyList<RunDatabaseRow>> QueryRunDatabaseAsync(
+        DaqSession session, CancellationToken token)
+    {
+        ArgumentNullException.ThrowIfNull(session);
+        // Always opens the database file, even when a retained store exists for the session.
+        await using var store = await daqStoreFactory
+            .OpenAsync(session.DatabaseFileName, token)
+            .ConfigureAwait(false);
+        return await store.GetDatabaseRowsAsync(token).ConfigureAwait(false);
+    }
+
+    public async Task<IReadOnlyList<RunCriterionResult>> QueryRunCriteriaAsync(
+        DaqSession session, CancellationToken token)
+    {
+        // A retained store is used as is; unlike history, no fallback applies.
+        if (acquisitionStores.TryGetValue(session.Id, out var retained))
+            return await retained.GetCriterionResultsAsync(token);
+
+        await using var store = await daqStoreFactory.OpenAsync(
+            session.DatabaseFileName, token);
+        return await store.GetCriterionResultsAsync(token);
+    }
+}

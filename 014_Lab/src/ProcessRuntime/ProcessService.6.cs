@@ -1,0 +1,503 @@
+using Admission;
+using Lab.Desktop.Application.Services.Process;
+using Lab.Desktop.Domain.Features.Process.Definitions;
+using Lab.Desktop.Domain.Features.Process.History;
+using Lab.Desktop.Domain.Features.Process.Sessions;
+using Lab.Desktop.Domain.Features.Process.Abstractions;
+using Lab.Desktop.Domain.Features.Process.Primitives;
+using Lab.Desktop.Domain.Features.Process.Productivity;
+using Lab.Desktop.Domain.Repository;
+
+namespace ProcessRuntime;
+
+internal sealed partial class ProcessService : IProcessService, IRuntimeProcessLifecycle, IOccurrenceEpisodeReader, IOccurrenceWatcher, IAsyncDisposable
+{
+    /// <summary>
+    /// Queues a completed run for saving under its unit. Records that are not completed or have no
+    /// completion time are dropped here. A repeat record for the same session and occurrence
+    /// overwrites the earlier one, so the last version queued is what gets saved.
+    /// </summary>
+    private void Enqueue(RunProductivityRecord record)
+    {
+        if (!record.IsCompleted || record.CompletedAt is null)
+        {
+            return;
+        }
+
+        var identity = new RunKey(record.SessionId, record.OccurrenceKey);
+        var requiresWorker = false;
+        ProductivityContext unitQueue;
+        lock (snapshotLock)
+        {
+            // A session that has already been removed must not have runs queued again. Without
+            // this check, a late record could be saved after the session's runs were cleared.
+            if (removedSessions.Contains(record.SessionId))
+            {
+                return;
+            }
+
+            // The record is also kept in productivityRecords until a save succeeds, so the
+            // shutdown pump can retry it even if the unit worker fails to persist it.
+            productivityRecords[identity] = record;
+            if (!runCounters.TryGetValue(record.UnitId, out unitQueue))
+            {
+                unitQueue = new ProductivityContext();
+                runCounters[record.UnitId] = unitQueue;
+            }
+            unitQueue.Queued[identity] = record;
+            // Only one drain worker runs per unit. The first record into an idle queue creates a
+            // fresh drain signal and starts the worker outside the lock.
+            if (!unitQueue.Running)
+            {
+                unitQueue.Running = true;
+                unitQueue.Drained = CreateDrainSignal();
+                requiresWorker = true;
+            }
+        }
+
+        if (requiresWorker)
+        {
+            // The queue instance is passed along with the unit. If a later Enqueue replaces the
+            // dictionary entry, this worker keeps draining the queue it was started for.
+            _ = Task.Run(() => DrainUnitAsync(record.UnitId, unitQueue));
+        }
+    }
+
+    /// <summary>
+    /// Saves one queued record at a time, so a unit never has two saves of its own in flight.
+    /// </summary>
+    private async Task DrainUnitAsync(Guid unitId, ProductivityContext queue)
+    {
+        while (true)
+        {
+            RunProductivityRecord? record;
+            lock (snapshotLock)
+            {
+                // Running is cleared and the signal completed under the same lock that Enqueue
+                // takes. A record that arrives afterwards therefore starts a new worker rather
+                // than being stranded.
+                if (queue.Queued.Count == 0)
+                {
+                    queue.Running = false;
+                    queue.Drained.TrySetResult(true);
+                    // The entry is removed only if it is still this queue, so a queue created by a
+                    // later Enqueue is never removed.
+                    if (runCounters.TryGetValue(unitId, out var current) &&
+                        ReferenceEquals(current, queue))
+                    {
+                        runCounters.Remove(unitId);
+                    }
+
+                    return;
+                }
+
+                var nextIdentity = queue.Queued.Keys.First();
+                record = queue.Queued[nextIdentity];
+                queue.Queued.Remove(nextIdentity);
+            }
+
+            var persisted = await SaveUnitRecordsAsync(record.UnitId, new[] { record });
+            lock (snapshotLock)
+            {
+                if (persisted)
+                {
+                    if (snapshotCache.TryGetValue(record.UnitId, out var entry))
+                    {
+                        // On success the cached rows are stale, so the entry is marked for reload.
+                        // The timer refresh skips entries marked this way.
+                        snapshotCache[record.UnitId] = entry with { RequiresReload = true };
+                    }
+
+                    // A failed save leaves the record in productivityRecords for RunPumpAsync to
+                    // retry. The record is not put back on the unit queue.
+                    productivityRecords.Remove(
+                        new RunKey(record.SessionId, record.OccurrenceKey));
+                }
+            }
+
+            if (persisted)
+            {
+                NotifyProductivityChanged(record.UnitId);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Completes once the unit's current drain worker finishes, or at once if no worker is running.
+    /// </summary>
+    private Task GetUnitDrainTask(Guid unitId)
+    {
+        lock (snapshotLock)
+        {
+            return runCounters.TryGetValue(unitId, out var queue) && queue.Running
+                ? queue.Drained.Task
+                : Task.CompletedTask;
+        }
+    }
+
+    /// <summary>
+    /// Retries every pending record until none remain. After each pass it waits for the unit
+    /// workers touched in that pass, since they may remove or re-add records.
+    /// </summary>
+    private async Task RunPumpAsync()
+    {
+        while (true)
+        {
+            KeyValuePair<RunKey, RunProductivityRecord>[] pending;
+            lock (snapshotLock)
+            {
+                pending = productivityRecords.ToArray();
+            }
+
+            // This loop exits only when every pending record has been saved or removed. A record
+            // that keeps failing to save keeps the loop going.
+            if (pending.Length == 0)
+            {
+                return;
+            }
+
+            foreach (var entry in pending)
+            {
+                if (await SaveUnitRecordsAsync(entry.Value.UnitId, new[] { entry.Value }))
+                {
+                    lock (snapshotLock)
+                    {
+                        productivityRecords.Remove(entry.Key);
+                    }
+                }
+            }
+
+            var unitsWithPendingWork = pending.Select(entry => entry.Value.UnitId).Distinct();
+            await Task.WhenAll(unitsWithPendingWork.Select(GetUnitDrainTask));
+        }
+    }
+
+    private void RemoveSessionRuns(Guid sessionId)
+    {
+        lock (snapshotLock)
+        {
+            // The session is marked as removed before its entries are purged, so Enqueue rejects
+            // any further runs from that session.
+            removedSessions.Add(sessionId);
+            foreach (var key in productivityRecords.Keys.Where(key => key.SessionId == sessionId).ToArray())
+            {
+                productivityRecords.Remove(key);
+            }
+
+            foreach (var queue in runCounters.Values)
+            {
+                foreach (var key in queue.Queued.Keys.Where(key => key.SessionId == sessionId).ToArray())
+                {
+                    queue.Queued.Remove(key);
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Continuations run asynchronously, so awaiters are not resumed inline while the drain worker
+    /// still holds the lock.
+    /// </summary>
+    private static TaskCompletionSource<bool> CreateDrainSignal() =>
+        new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    private async Task<bool> SaveUnitRecordsAsync(
+        Guid unitId,
+        IReadOnlyList<RunProductivityRecord> records)
+    {
+        // An empty list counts as saved.
+        if (records.Count == 0)
+        {
+            return true;
+        }
+
+        var saved = true;
+        var sessions = records.Select(record => record.SessionId).Distinct();
+        foreach (var sessionId in sessions)
+        {
+            var session = _sessions.GetSession(sessionId);
+            // A record whose session is no longer known is skipped yet still counts as saved, so
+            // it is dropped instead of retried forever.
+            if (session is null)
+            {
+                continue;
+            }
+
+            var ownedRecords = records.Where(record => record.SessionId == sessionId).ToArray();
+            if (ownedRecords.Length == 0)
+            {
+                continue;
+            }
+
+            // The result is true only if every session's save succeeds.
+            saved &= await _sessionLifecycle.RetainCompletedObservationSummaryAsync(
+                session,
+                ownedRecords,
+                CancellationToken.None);
+        }
+
+        return saved;
+    }
+
+    private void StartPump()
+    {
+        lock (snapshotLock)
+        {
+            // Only one projection loop runs per service. Calling this again while it runs has no
+            // effect.
+            if (pumpTask is not null)
+            {
+                return;
+            }
+
+            var lifetime = new CancellationTokenSource();
+            pumpCts = lifetime;
+            pumpTask = Task.Run(() => WaitForPumpAsync(lifetime.Token));
+        }
+    }
+
+    /// <summary>
+    /// The loop is detached under the lock and then cancelled and awaited outside it. A final
+    /// RunPumpAsync then flushes records that have not yet been saved.
+    /// </summary>
+    private async Task ShutdownAsync()
+    {
+        CancellationTokenSource? lifetime;
+        Task? task;
+        lock (snapshotLock)
+        {
+            lifetime = pumpCts;
+            task = pumpTask;
+            pumpCts = null;
+            pumpTask = null;
+        }
+
+        if (lifetime is not null)
+        {
+            await lifetime.CancelAsync();
+        }
+
+        if (task is not null)
+        {
+            try
+            {
+                await task;
+            }
+            catch (OperationCanceledException)
+            {
+                // The projection loop owns its cancellation lifetime.
+            }
+        }
+
+        lifetime?.Dispose();
+        await RunPumpAsync();
+    }
+
+    private async Task WaitForPumpAsync(CancellationToken cancellationToken)
+    {
+        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(15));
+        // Every 15 seconds the cached units are listed under the lock and refreshed outside it.
+        while (await timer.WaitForNextTickAsync(cancellationToken))
+        {
+            Guid[] unitIds;
+            lock (snapshotLock)
+            {
+                unitIds = snapshotCache.Keys.ToArray();
+            }
+
+            for (var index = 0; index < unitIds.Length; index++)
+            {
+                RefreshUnitCache(unitIds[index], DateTimeOffset.UtcNow);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Rebuilds a unit's cache only when it is due to expire and is not waiting for a reload. The
+    /// rows already cached are reused, and no storage is read.
+    /// </summary>
+    private void RefreshUnitCache(Guid unitId, DateTimeOffset now)
+    {
+        var definition = FindModelForUnit(unitId);
+        if (definition is null)
+        {
+            // A unit with no model loses its productivity data.
+            RemoveProductivity(unitId);
+            return;
+        }
+
+        var shouldPublish = false;
+        lock (snapshotLock)
+        {
+            if (snapshotCache.TryGetValue(unitId, out var cacheEntry) &&
+                !cacheEntry.RequiresReload &&
+                cacheEntry.NextExpirationAt <= now)
+            {
+                snapshotCache[unitId] = BuildUnitCacheEntry(
+                    definition.Value.Item1,
+                    definition.Value.Item2,
+                    cacheEntry.Rows,
+                    now);
+                shouldPublish = true;
+            }
+        }
+
+        if (shouldPublish)
+        {
+            NotifyProductivityChanged(unitId);
+        }
+    }
+
+    private UnitCacheEntry BuildUnitCacheEntry(
+        ProcessModel definition,
+        Unit unit,
+        IReadOnlyList<ProductivityProjectionRow> rows,
+        DateTimeOffset builtAt)
+    {
+        // Today covers the local day start up to builtAt. Rolling covers builtAt minus the window
+        // up to builtAt.
+        var dayStart = StartOfLocalDay(builtAt);
+        var window = GetProductivityWindow(definition, unit);
+        var windowStart = SubtractWindow(builtAt, window);
+
+        var today = BuildPeriodSnapshot(definition, unit, rows, ProductivityPeriod.Today, dayStart, builtAt);
+        var rolling = BuildPeriodSnapshot(definition, unit, rows, ProductivityPeriod.Rolling, windowStart, builtAt);
+        var nextExpiration = StartOfNextLocalDay(builtAt);
+        // The entry expires at the earlier of local midnight and the moment the oldest in-window
+        // row leaves the window. For example, with a 24h window, a row at 09:00 built at 15:00
+        // expires the entry at 09:00 the next day.
+        var nextRowExpiration = rows
+            .Where(row => row.OccurredAt.HasValue)
+            .Select(row => AddWindowClamped(row.OccurredAt!.Value, window))
+            .Where(expiration => expiration > builtAt)
+            .DefaultIfEmpty(DateTimeOffset.MaxValue)
+            .Min();
+        if (nextRowExpiration < nextExpiration)
+        {
+            nextExpiration = nextRowExpiration;
+        }
+
+        return new UnitCacheEntry(
+            rows,
+            today,
+            rolling,
+            nextExpiration,
+            false);
+    }
+
+    private static UnitProductivitySnapshot BuildPeriodSnapshot(
+        ProcessModel definition,
+        Unit unit,
+        IReadOnlyList<ProductivityProjectionRow> rows,
+        ProductivityPeriod period,
+        DateTimeOffset windowStart,
+        DateTimeOffset generatedAt)
+    {
+        // Rows with no OccurredAt fail both comparisons and are left out.
+        var scopedRows = rows
+            .Where(row => row.OccurredAt >= windowStart && row.OccurredAt <= generatedAt)
+            .ToList();
+        var procedureRows = scopedRows
+            .GroupBy(row => (row.ProcedureId, row.ProcedureName))
+            .ToDictionary(group => group.Key, group => group.ToList());
+
+        // Procedures from the model with no rows still appear, with empty figures. The None
+        // procedure, matched by id or by name, is excluded. Keys are matched on the pair of id and
+        // name, so a procedure renamed in the rows shows up twice.
+        var procedures = procedureRows.Keys
+            .Concat(definition.Procedures
+                .Where(procedure =>
+                    procedure.Id != ProcedureIds.None &&
+                    !string.Equals(procedure.Name, ProcedureNames.None, StringComparison.OrdinalIgnoreCase))
+                .Select(procedure => (procedure.Id, procedure.Name)))
+            .Distinct()
+            .ToArray()
+            .Select(key =>
+            {
+                procedureRows.TryGetValue(key, out var procedure);
+                return new ProcedureProductivitySnapshot(
+                    key.Item1,
+                    key.Item2,
+                    definition.FindProcedure(key.Item1)?.Code ?? string.Empty,
+                    windowStart,
+                    generatedAt,
+                    ArchiveUnitsAsync(procedure ?? []));
+            })
+            .OrderBy(snapshot => snapshot.ProcedureName, StringComparer.OrdinalIgnoreCase)
+            .ThenBy(snapshot => snapshot.ProcedureCode, StringComparer.OrdinalIgnoreCase)
+            .ToList();
+
+        var quantities = BuildQuantitySnapshots(
+            definition,
+            unit,
+            scopedRows,
+            procedures);
+        return new UnitProductivitySnapshot(
+            unit.Id,
+            period,
+            windowStart,
+            generatedAt,
+            true,
+            ArchiveUnitsAsync(scopedRows),
+            quantities,
+            procedures);
+    }
+
+    private static IReadOnlyList<ProductivityQuantitySnapshot> BuildQuantitySnapshots(
+        ProcessModel definition,
+        Unit unit,
+        IReadOnlyList<ProductivityProjectionRow> rows,
+        IReadOnlyList<ProcedureProductivitySnapshot> procedures)
+    {
+        var indicators = definition.QuantityIndicatorsFor(unit);
+        // With no indicators, each procedure's own quantity is reported instead.
+        if (indicators.Count == 0)
+        {
+            return procedures.Select(procedure => procedure.Quantity)
+                .OrderBy(quantity => quantity.Name, StringComparer.OrdinalIgnoreCase)
+                .ThenBy(quantity => quantity.OutputUnit, StringComparer.OrdinalIgnoreCase)
+                .ToList();
+        }
+
+        var quantities = new List<ProductivityQuantitySnapshot>();
+        foreach (var indicator in indicators)
+        {
+            var sources = indicator.Sources.Select(source => source.ProcedureId).ToHashSet();
+            var rowsByOutput = rows
+                .Where(row => sources.Contains(row.ProcedureId))
+                .GroupBy(row => row.OutputUnit, StringComparer.Ordinal)
+                .ToDictionary(group => group.Key, group => group.ToList(), StringComparer.Ordinal);
+            // Every output label that a source procedure declares is listed, even with zero rows,
+            // together with any output found in the rows.
+            foreach (var output in rowsByOutput.Keys.Concat(sources
+                         .Select(definition.FindProcedure)
+                         .Where(procedure => procedure is not null)
+                         .Select(procedure => procedure!.OutputLabel))
+                     .Distinct(StringComparer.Ordinal)
+                     .Order(StringComparer.Ordinal))
+            {
+                rowsByOutput.TryGetValue(output, out var outputRows);
+                outputRows ??= [];
+                var latest = outputRows.OrderBy(row => row.OccurredAt).LastOrDefault();
+                var sourceLabel = sources.Select(definition.FindProcedure)
+                    .Select(procedure => procedure?.OutputLabel)
+                    .FirstOrDefault(label => string.Equals(label?.Trim(), output, StringComparison.OrdinalIgnoreCase));
+                // The declared label is preferred when it matches without regard to case and
+                // surrounding spaces. Otherwise the latest row's trimmed unit is used, or else the
+                // raw key.
+                var resolvedOutput = string.IsNullOrWhiteSpace(sourceLabel)
+                    ? latest?.OutputUnit.Trim() ?? output
+                    : sourceLabel.Trim();
+                quantities.Add(new ProductivityQuantitySnapshot(
+                    indicator.Id,
+                    ProductivityAddressKey.Output(indicator.Id, resolvedOutput),
+                    indicator.Name,
+                    resolvedOutput,
+                    outputRows.Sum(row => row.QuantityDelta),
+                    CompleteSessions(outputRows)));
+            }
+        }
+
+        return quantities;
+    }
+}

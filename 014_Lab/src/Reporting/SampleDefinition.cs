@@ -1,0 +1,48 @@
+using Lab.Desktop.Application.Services.Keyboard;
+using Lab.Desktop.Application.Services.MQTT;
+using Lab.Desktop.Domain.Base.Communications;
+using Lab.Desktop.Domain.Components.Communication.Definitions;
+using Lab.Desktop.Domain.Components.Communication.Entities;
+using Lab.Desktop.Domain.Features.Action.Base;
+using Lab.Desktop.Domain.Features.Action.Debug;
+using Lab.Desktop.Domain.Features.Alarms.Definitions;
+using Lab.Desktop.Domain.Features.Dashboard.Definitions;
+using Lab.Desktop.Domain.Features.Dashboard.Widgets.Action;
+using Lab.Desktop.Domain.Features.Dashboard.Widgets.DeviceList;
+using Lab.Desktop.Domain.Features.Dashboard.Widgets.Led;
+using Lab.Desktop.Domain.Features.Dashboard.Widgets.Line;
+using Lab.Desktop.Domain.Features.Dashboard.Widgets.ModuleImage;
+using Lab.Desktop.Domain.Features.Dashboard.Widgets.Switch;
+using Lab.Desktop.Domain.Features.Process.Base;
+using Lab.Desktop.Domain.Features.Process.Definitions;
+using Lab.Desktop.Domain.Features.Trigger.Base.Definitions;
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Reporting;
+
+/// <summary>
+/// Describes one numbered sample: the devices it brings plus delegates that build its logic,
+/// tutorial, dashboards and process model. The delegates are only stored here and run by whoever
+/// consumes the definition.
+/// </summary>
+internal sealed class SampleDefinition
+{
+    public required int Number { get; init; }
+    public required string Name { get; init; }
+    public required string LogicFolder { get; init; }
+    /// <summary>
+    /// Defaults to an empty list, so a sample without devices never yields null here.
+    /// </summary>
+    public IReadOnlyList<Device> Devices { get; init; } = [];
+    /// <summary>
+    /// Takes a Guid and a cancellation token. Like the other delegates below it is not required, so
+    /// it may be null when the initializer omits it, and callers must check before invoking.
+    /// </summary>
+    public Func<Guid, CancellationToken, Task> Logic { get; init; }
+    public Func<CancellationToken, Task> Tutorial { get; init; }
+    public Func<SampleDashboards, IReadOnlyList<DashboardDefinition>> Screens { get; init; }
+    public Func<CancellationToken, Task<ProcessModel>> Model { get; init; }
+}

@@ -1,0 +1,39 @@
+namespace Lab.Desktop.Web.Components.Users;
+
+using Lab.Desktop.Application.Shell;
+using Lab.Desktop.Domain.Features.LocalUsers;
+using Lab.Desktop.Domain.Features.LocalUsers.Primitives;
+using Microsoft.Extensions.Localization;
+/// <summary>
+/// The display order of the station roles — the one order every page agrees on, so a row never
+/// moves between a page and its own confirmation dialogs.
+/// </summary>
+public static class RoleOrder
+{
+    /// <summary>
+    /// The roles ordered for display: the built-in pair first, then the station's own roles; each
+    /// group alphabetical for the signed-in language.
+    /// </summary>
+    public static IReadOnlyList<LocalRole> Of(IEnumerable<LocalRole> roles, IStringLocalizer text)
+    {
+        // Comparison follows the UI culture and ignores case, so the same roles sort the same way
+        // wherever this runs under one language.
+        StringComparer compare = StringComparer.Create(System.Globalization.CultureInfo.CurrentUICulture, ignoreCase: true);
+
+        List<LocalRole> ordered = [];
+        // Rank splits the built-in pair from the rest; names order only within a rank, so Employee
+        // stays second whatever its localized name.
+        ordered.AddRange(roles
+            .OrderBy(Rank)
+            .ThenBy(r => FactoryRoleText.NameOf(r, text), compare));
+        return ordered;
+    }
+
+    // 0 Administrator, 1 Employee, 2 every customized role in name order.
+    private static int Rank(LocalRole role) => role.Kind switch
+    {
+        LocalRoleKind.BuiltInAdministrator => 0,
+        LocalRoleKind.BuiltInEmployee => 1,
+        _ => 2,
+    };
+}

@@ -1,0 +1,12 @@
+global using System.Net.Http;
+global using System.Net.Http.Json;
+global using System.Text.Json;
+global using Microsoft.AspNetCore.Authorization;
+global using Microsoft.AspNetCore.Components.Authorization;
+global using Microsoft.AspNetCore.Components.Forms;
+global using Microsoft.AspNetCore.Components.Routing;
+global using Microsoft.AspNetCore.Components.Web;
+global using Microsoft.AspNetCore.Components.Web.Virtualization;
+global using Microsoft.JSInterop;
+global using static Microsoft.AspNetCore.Components.Web.RenderMode;
+global using Lab.Desktop.Web.Components.Layout;
