@@ -1,4 +1,4 @@
 namespace Lab.Desktop.Web.Resources;
 
-/// <summary>Marker class for the web UI's ShellStrings resource (ShellStrings.resx beside it).</summary>
+/// <summary>Marker class of the web UI's ShellStrings resource (ShellStrings.resx beside it).</summary>
 public sealed class ShellStrings { }
