@@ -533,10 +533,4 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
     /// Outside an action run, writes are attributed to the generic "Logic action" name.
     /// </summary>
     private string RunningAction => lastSource ?? "Logic action";
-
-    private async Task ObserveWriteAsync(Task<LogicWriteOutcome> outcome, string action, Tag tag)
-    {
-        var completed = await outcome.ConfigureAwait(continueOnCapturedContext: false);
-        ReportWriteOutcome(action, ResolvedTargetKey(tag), TagAddressing.Fullname(tag.Device.Name, tag.Name), completed);
-    }
 }

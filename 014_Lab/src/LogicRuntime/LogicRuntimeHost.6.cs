@@ -74,22 +74,6 @@ internal sealed partial class LogicRuntimeHost
         return outcome;
     }
 
-    /// <summary>Runs the queued work items one after another until the channel completes.</summary>
-    private static async Task RunActionLoop(ChannelReader<Func<ValueTask>> reader)
-    {
-        await foreach (var work in reader.ReadAllAsync())
-        {
-            try
-            {
-                await work();
-            }
-            catch
-            {
-                // A failing work item must not end the loop.
-            }
-        }
-    }
-
     /// <summary>
     /// Issues a device command on the work queue and waits for its answer; the caller's cancellation ends the
     /// wait only while the command has not been issued yet.

@@ -25,12 +25,6 @@ internal sealed partial class LogicRuntimeHost :
 	IPublicEquipmentHandler,
 	IPublicEquipmentPort
 {
-	private async Task FireTriggerAsync(TriggerDefinition trigger, ActionDefinition action)
-	{
-		try { await RunActionAsync(action, trigger.Name, default); }
-		catch (StationReadOnlyException) { }
-		finally { lock (syncRoot) alarmIds.Remove(trigger.Id); }
-	}
 
 	private async Task FlushAfterDelayAsync(TimeSpan delay, CancellationToken ct)
 	{

@@ -35,104 +35,15 @@ internal sealed partial class ProcessService : IProcessService,
         => configurationGate.RunStationMutationAsync(
             () => DeleteCommentCoreAsync(session, commentId, cancellationToken), cancellationToken);
 
-    private async Task DeleteCommentCoreAsync(DaqSession session, Guid commentId, CancellationToken cancellationToken)
-    {
-        EnsureMutableIdleSession(session, nameof(session));
-        // An empty id is refused before the repository is called.
-        if (commentId == Guid.Empty)
-            throw new ArgumentException("Comment identifier is required.", nameof(commentId));
-
-        await repository.DeleteOperatorCommentAsync(session.Id, commentId, cancellationToken)
-            .ConfigureAwait(false);
-        StateChanged?.Invoke(this, new ProcessStateChangedEventArgs(
-            ProcessStateChangeKind.OperatorCommentDeleted,
-            SpecId: session.ModelId,
-            SessionId: session.Id));
-    }
-
-    public async Task<IReadOnlyList<RunAnnotation>> GetAnnotationsAsync(
-        DaqSession session,
-        CancellationToken cancellationToken = default)
-    {
-        if (session is null)
-            throw new ArgumentNullException(nameof(session));
-        return await repository.ListRunAnnotationsAsync(session.Id, cancellationToken)
-            .ConfigureAwait(false);
-    }
-
     public Task<RunAnnotation> AddAnnotationAsync(DaqSession session, DateTimeOffset at,
         string text, CancellationToken cancellationToken = default)
         => configurationGate.RunStationMutationAsync(
             () => AddAnnotationCoreAsync(session, at, text, cancellationToken), cancellationToken);
 
-    private async Task<RunAnnotation> AddAnnotationCoreAsync(
-        DaqSession session, DateTimeOffset at, string text,
-        CancellationToken cancellationToken)
-    {
-        EnsureMutableIdleSession(session, nameof(session));
-        // Only a zero offset is accepted. A time such as 12:00+02:00 is refused rather than
-        // converted, so the stored instant is always one that was given in UTC.
-        if (at.Offset != TimeSpan.Zero)
-            throw new ArgumentException(
-                "Annotation time must use an explicit UTC offset.", nameof(at));
-        var annotation = new RunAnnotation
-        {
-            OccurredAt = at.ToUniversalTime(),
-            Text = text?.Trim() ?? throw new ArgumentNullException(nameof(text))
-        };
-        await repository.AddRunAnnotationAsync(session.Id, annotation, cancellationToken)
-            .ConfigureAwait(false);
-        StateChanged?.Invoke(this, new ProcessStateChangedEventArgs(
-            ProcessStateChangeKind.RunAnnotationAdded,
-            SpecId: session.ModelId,
-            SessionId: session.Id));
-        return annotation;
-    }
-
     public Task DeleteAnnotationAsync(DaqSession session, Guid annotationId,
         CancellationToken cancellationToken = default)
         => configurationGate.RunStationMutationAsync(
             () => DeleteAnnotationCoreAsync(session, annotationId, cancellationToken), cancellationToken);
-
-    private async Task DeleteAnnotationCoreAsync(DaqSession session, Guid annotationId,
-        CancellationToken cancellationToken)
-    {
-        EnsureMutableIdleSession(session, nameof(session));
-        if (annotationId == Guid.Empty)
-            throw new ArgumentException("Annotation identifier is required.",
-                nameof(annotationId));
-        await repository.DeleteRunAnnotationAsync(session.Id, annotationId, cancellationToken)
-            .ConfigureAwait(false);
-        StateChanged?.Invoke(this, new ProcessStateChangedEventArgs(
-            ProcessStateChangeKind.RunAnnotationDeleted,
-            SpecId: session.ModelId,
-            SessionId: session.Id));
-    }
-
-    public async Task<string> GenerateReportAsync(DaqSession session, Guid? templateId = null,
-        CancellationToken cancellationToken = default)
-    {
-        if (session is null)
-            throw new ArgumentNullException(nameof(session));
-        // Reports are produced only for a session that passes the same mutable-idle check as
-        // comment and annotation edits.
-        EnsureMutableIdleSession(session, nameof(session));
-        if (session.EvaluationId is null)
-            throw new InvalidOperationException(localizer["Sessions_EvalNotConfigured"]);
-        var evaluation = await repository.GetEvaluationAsync(session.EvaluationId.Value,
-            cancellationToken).ConfigureAwait(false);
-        // An evaluation belonging to another model is treated as not found, just like a missing
-        // one.
-        if (evaluation is null || evaluation.ModelId != session.ModelId)
-            throw new KeyNotFoundException("Evaluation not found.");
-        // An explicit template overrides the evaluation's default. When neither is set, the
-        // request is refused.
-        var resolvedTemplateId = templateId ?? evaluation.ReportTemplateId;
-        if (resolvedTemplateId is null)
-            throw new InvalidOperationException(localizer["Sessions_ReportNoTemplate"]);
-        return await reportService.GenerateAndStoreAsync(session.Id,
-            evaluation.Id, resolvedTemplateId.Value, cancellationToken).ConfigureAwait(false);
-    }
 
     public Task<IReadOnlyList<RunReportArtifact>> GetReportArtifactsAsync(DaqSession session,
         CancellationToken cancellationToken = default)
@@ -152,15 +63,6 @@ internal sealed partial class ProcessService : IProcessService,
             () => reportService.PrintRunReportAsync(session, artifactId, printerQueueName, cancellationToken),
             cancellationToken);
 
-    private async Task<Guid?> ResolveTemplateIdAsync(Guid evaluationId, CancellationToken ct)
-        => (await repository.GetEvaluationAsync(evaluationId, ct).ConfigureAwait(false))?.ReportTemplateId;
-
-    private async Task<ReportTemplate?> LoadReportTemplateAsync(Guid templateId,
-        CancellationToken ct)
-    {
-        return await repository.GetReportTemplateAsync(templateId, ct).ConfigureAwait(false);
-    }
-
     public Task ResumeRunningAsync(CancellationToken cancellationToken = default)
         => configurationGate.RunStationMutationAsync(
             () => ResumeRunningCoreAsync(cancellationToken), cancellationToken);
@@ -171,85 +73,6 @@ internal sealed partial class ProcessService : IProcessService,
     /// </summary>
     Task IRuntimeProcessLifecycle.ResumeRunningAsync(CancellationToken ct)
         => ResumeRunningCoreAsync(ct);
-
-    /// <summary>
-    /// Each session is opened, marked started and refreshed before it is added to the live map. A
-    /// failure inside that step closes or quarantines only that session, and the loop moves on. A
-    /// failure outside it, such as an unknown unit, recipe or model, or a thrown close, undoes
-    /// every session already published in this call.
-    /// </summary>
-    private async Task ResumeSessionsCoreAsync(
-        IReadOnlyList<DaqSession> toResume, CancellationToken ct)
-    {
-        var opened = new List<DaqSession>();
-        try
-        {
-            foreach (var session in toResume)
-            {
-                // Sessions listed as running are taken to carry a unit id, a start time and a
-                // datalog occurrence index. The null-forgiving operators here and below throw if
-                // one is missing.
-                var unit = await unitService.GetAsync(session.UnitId!.Value, ct).ConfigureAwait(false)
-                    ?? throw new InvalidOperationException(
-                        $"Cannot resume '{session.Id}' - its unit '{session.UnitId}' is unknown.");
-                var recipe = session.RecipeId is { } id
-                    ? await repository.GetRecipeAsync(id, ct).ConfigureAwait(false)
-                    : null;
-                // A session without a recipe resumes with no recipe. A session whose recipe id no
-                // longer resolves stops the whole resume.
-                if (session.RecipeId is not null && recipe is null)
-                    throw new InvalidOperationException(
-                        $"Cannot resume '{session.Id}' - its recipe is unknown.");
-                var model = processModels.FirstOrDefault(m => m.Id == session.ModelId)
-                    ?? throw new InvalidOperationException(
-                        $"Cannot resume '{session.Id}' - its application is unknown.");
-                try
-                {
-                    await store.OpenRunRecordAsync(session, model.Name, DateTimeOffset.UtcNow, ct).ConfigureAwait(false);
-                    await repository.MarkStartedAsync(session.Id, session.StartedAt!.Value, ct).ConfigureAwait(false);
-                    await store.RefreshSessionAsync(session, ct).ConfigureAwait(false);
-
-                    sessions[session.Id] = session;
-                    opened.Add(session);
-
-                    // The occurrence index is logged one-based. An index of 0 is shown as
-                    // occurrence 1.
-                    await logs.InfoAsync(
-                        $"Resumed '{model.Name}' on '{unit.Name}' from occurrence {session.DatalogOccurrenceIndex!.Value + 1}.",
-                        sessionId: session.Id.ToString(),
-                        ct: ct).ConfigureAwait(false);
-                }
-                catch (Exception exception)
-                {
-                    await CloseRecoveredSessionOrQuarantineAsync(session, exception, ct).ConfigureAwait(false);
-                }
-            }
-        }
-        catch
-        {
-            // Rollback runs newest first and uses CancellationToken.None. This lets the stop
-            // record be written even when the resume was cancelled. The original exception is then
-            // rethrown.
-            for (int index = opened.Count - 1; index >= 0; index--)
-            {
-                var session = opened[index];
-                await ReleaseRuntimeAsync(session.Id).ConfigureAwait(false);
-                sessions.TryRemove(session.Id, out _);
-                await repository.MarkStoppedAsync(session.Id,
-                    $"Resume '{session.Id}' failed before publication.",
-                    session.LastDatalogOccurrenceIndex,
-                    DateTimeOffset.UtcNow,
-                    CancellationToken.None).ConfigureAwait(false);
-            }
-            throw;
-        }
-    }
-
-    private async Task ResumeRunningCoreAsync(CancellationToken ct)
-    {
-        var toResume = await repository.ListRunningSessionsAsync(ct).ConfigureAwait(false);
-        await ResumeSessionsCoreAsync([.. toResume], ct).ConfigureAwait(false);
-    }
 
     // A channel's live transport handle: a tag key resolved in the station's
     // tag catalog, or a logic-variable key resolved in the logic runtime's
@@ -399,50 +222,6 @@ internal sealed partial class ProcessService : IProcessService,
             () => SnapshotCoreAsync(unitId, datalogId, evaluationId, actor, cancellationToken),
             cancellationToken);
 
-    private async Task<DaqSession> SnapshotCoreAsync(
-        Guid unitId, Guid datalogId, Guid? evaluationId, RunActor? actor, CancellationToken ct)
-    {
-        var (model, unit) = await LoadModelAndUnitAsync(unitId, ct).ConfigureAwait(false);
-        var datalog = (await repository.ListDatalogsAsync(model.Id, ct).ConfigureAwait(false))
-            .FirstOrDefault(d => d.Id == datalogId)
-            ?? throw new KeyNotFoundException($"Datalog '{datalogId}' not found in this model.");
-
-        EvaluationDefinition? evaluation = null;
-        if (evaluationId is not null)
-        {
-            evaluation = await repository.GetEvaluationAsync(evaluationId.Value, ct).ConfigureAwait(false)
-                ?? throw new KeyNotFoundException($"Evaluation '{evaluationId}' not found.");
-            if (evaluation.ModelId != model.Id)
-                throw new InvalidOperationException(localizer["Sessions_EvalNotInModel"]);
-            // The compiled evaluation is loaded only so that a failure to compile or load surfaces
-            // before a procedure or run record is created. The result is discarded.
-            await repository.GetCompiledEvaluationAsync(evaluation.Id, ct).ConfigureAwait(false);
-        }
-
-        var procedure = await repository.CreateProcedureAsync(BuildSnapshotProcedure(model, datalog, evaluation), ct)
-            .ConfigureAwait(false);
-        var session = new DaqSession
-        {
-            ModelId = model.Id,
-            ModelName = model.Name,
-            ProcedureId = procedure.Id,
-            UnitId = unitId,
-            DatalogId = datalogId,
-            DatalogName = datalog.Name,
-            EvaluationId = evaluationId,
-            ServerAddress = server.CurrentAddress,
-            Actor = actor ?? RunActor.Unknown
-        };
-        // The run record is opened before the session is marked started. The session is published
-        // to the live map only after the refresh, so readers never see a half-opened session.
-        await store.OpenRunRecordAsync(session, model.Name, DateTimeOffset.UtcNow, ct).ConfigureAwait(false);
-        await repository.MarkStartedAsync(session.Id, session.StartedAt!.Value, ct).ConfigureAwait(false);
-        await store.RefreshSessionAsync(session, ct).ConfigureAwait(false);
-
-        sessions[session.Id] = session;
-        return session;
-    }
-
     /// <summary>
     /// Without an evaluation, a plain snapshot is named after the datalog. With one, it is named
     /// after the evaluation. Both use snapshot mode.
@@ -472,26 +251,6 @@ internal sealed partial class ProcessService : IProcessService,
         => configurationGate.RunStationMutationAsync(
             () => ApplyRecipeCoreAsync(unitId, recipeId, cancellationToken),
             cancellationToken);
-
-    private async Task ApplyRecipeCoreAsync(
-        Guid unitId, Guid recipeId, CancellationToken cancellationToken)
-    {
-        // The most recently enumerated running session on the unit is chosen. When the unit has no
-        // running session, the call is refused.
-        var session = sessions.Values.LastOrDefault(candidate =>
-                candidate.UnitId == unitId
-                && candidate.State == DaqSessionState.Running)
-            ?? throw new InvalidOperationException(localizer["Sessions_NotRunning"]);
-        var recipe = await repository.GetRecipeAsync(recipeId, cancellationToken).ConfigureAwait(false)
-            ?? throw new KeyNotFoundException($"Recipe '{recipeId}' not found.");
-        await repository.ApplyRecipeWithSetpointAsync(
-            session.ProcedureId, recipeId, DateTimeOffset.UtcNow,
-            cancellationToken).ConfigureAwait(false);
-        await store.RefreshSessionAsync(session, cancellationToken)
-            .ConfigureAwait(false);
-        StateChanged?.Invoke(this, new ProcessStateChangedEventArgs(
-            ProcessStateChangeKind.RecipeReapplied, SpecId: session.ModelId));
-    }
 
     private async Task<(ProcessModel Model, Unit Unit)> LoadModelAndUnitAsync(
         Guid unitId, CancellationToken cancellationToken)

@@ -10,32 +10,6 @@ using Lab.Desktop.Domain.Features.Process.Primitives;
 namespace ProcessRuntime;
 internal sealed partial class ProcessService : IProcessService, IRuntimeProcessLifecycle, IOccurrenceEpisodeReader, IOccurrenceWatcher, IAsyncDisposable
 {
-    private readonly partial struct AutomationContext : IEquatable<AutomationContext>
-    {
-        /// <summary>
-        /// Compares all four backing fields with the default comparer for each type, so two
-        /// contexts are equal only when the model, unit, automation and runtime are all equal.
-        /// </summary>
-        public bool Equals(AutomationContext other)
-        {
-            return EqualityComparer<ProcessModel>.Default.Equals(model, other.model)
-                && EqualityComparer<Unit>.Default.Equals(unit, other.unit)
-                && EqualityComparer<UnitAutomation>.Default.Equals(automation, other.automation)
-                && EqualityComparer<AutomationRuntime>.Default.Equals(runtime, other.runtime);
-        }
-
-        /// <summary>
-        /// Reads through the properties rather than the fields, so the four out values match what
-        /// the public members return.
-        /// </summary>
-        public void Deconstruct(out ProcessModel processModel, out Unit processUnit, out UnitAutomation unitAutomation, out AutomationRuntime automationRuntime)
-        {
-            processModel = Model;
-            processUnit = Unit;
-            unitAutomation = Automation;
-            automationRuntime = Runtime;
-        }
-    }
 
     /// <summary>
     /// Code and Procedure are nullable because a selection can fail; Reason then carries why, and

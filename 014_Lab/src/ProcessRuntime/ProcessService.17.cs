@@ -153,7 +153,7 @@ internal sealed partial class ProcessService :
     /// One trip that is waiting to be handled, with flags for whether to persist the latch and
     /// whether to publish the trip.
     /// </summary>
-    private readonly record struct PendingTripRecord(
+    private readonly partial record struct PendingTripRecord(
         ProcessModel Model,
         Unit Unit,
         StopInterlockStatus? Status,

@@ -208,7 +208,7 @@ namespace ProcessRuntime
             return await store.UpsertProductivityRecordAsync(record, cancellationToken);
         }
 
-        private async Task ResumeRunningCoreAsync(CancellationToken cancellationToken)
+        private async Task ContinueMonitoringCore(CancellationToken cancellationToken)
         {
             await sessionGate.WaitAsync(cancellationToken);
             try
@@ -224,7 +224,7 @@ namespace ProcessRuntime
             }
         }
 
-        private async Task ClearStopInterlocksAsync(CancellationToken cancellationToken)
+        private async Task ContinueStopInterlockMonitoringCoreAsync(CancellationToken cancellationToken)
         {
             var ids = new List<Guid>();
             try

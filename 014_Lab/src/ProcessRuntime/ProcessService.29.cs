@@ -17,37 +17,8 @@ namespace ProcessRuntime
 {
     internal sealed partial class ProcessService : IProcessService, IRuntimeProcessLifecycle, IOccurrenceEpisodeReader, IOccurrenceWatcher, IAsyncDisposable
     {
-        /// <summary>
-        /// Loops until a snapshot finds no running counters, so tasks started while an earlier
-        /// batch was being awaited are waited for as well.
-        /// </summary>
-        private async Task RunPumpAsync()
-        {
-            while (true)
-            {
-                Task[] pending;
-                // The snapshot is taken under snapshotLock, but the await happens outside it, so
-                // run tasks can still register while this method waits.
-                lock (snapshotLock)
-                {
-                    pending = runCounters.Values
-                        .Where(DelegateCache.Instance.IsRunning)
-                        .Select(DelegateCache.Instance.GetDrainedTask)
-                        .ToArray();
-                }
 
-                if (pending.Length == 0)
-                {
-                    return;
-                }
-
-                // If any drained task faults, WhenAll rethrows and the pump stops without taking
-                // another snapshot.
-                await Task.WhenAll(pending).ConfigureAwait(false);
-            }
-        }
-
-        public async Task<string> ExportReportAsync(DaqSession session, Guid? reportTemplateId, CancellationToken cancellationToken)
+        public async Task<string> GenerateReportAsync(DaqSession session, Guid? reportTemplateId, CancellationToken cancellationToken)
         {
             // Export is refused while the session still has a live acquisition store or is flagged
             // active.

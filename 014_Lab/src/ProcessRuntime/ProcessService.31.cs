@@ -34,7 +34,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     /// Holds sessionGate for the whole pause so no session work interleaves; the gate is always
     /// released, even if the monitor run throws.
     /// </summary>
-    private async Task PauseMonitoringAsync(CancellationToken cancellationToken)
+    private async Task PauseMonitoringCore(CancellationToken cancellationToken)
     {
         await sessionGate.WaitAsync(cancellationToken);
         try
@@ -67,7 +67,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         }
     }
 
-    private async Task PollStopInterlockAsync(CancellationToken cancellationToken)
+    private async Task PauseStopInterlockMonitoringCoreAsync(CancellationToken cancellationToken)
     {
         var changedUnits = new List<Guid>();
         // Gate order is stopGate, then gate, then syncRoot; taking them in another order elsewhere

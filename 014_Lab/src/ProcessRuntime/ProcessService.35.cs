@@ -82,7 +82,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     /// Resolves the report template of the first report-carrying command of a procedure, or
     /// <see langword="null"/> when the procedure has none or is not found.
     /// </summary>
-    private async Task<Guid?> LoadReportTemplateAsync(Guid procedureId, CancellationToken cancellationToken)
+    private async Task<Guid?> ResolveTemplateIdAsync(Guid procedureId, CancellationToken cancellationToken)
     {
         await using AsyncServiceScope scope = scopeFactory.CreateAsyncScope();
         IReadOnlyList<ProcessModel> models = await scope.ServiceProvider.GetRequiredService<IProcessModelRepository>().GetAllAsync(cancellationToken);

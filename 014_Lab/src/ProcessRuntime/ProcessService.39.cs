@@ -211,30 +211,6 @@ namespace ProcessRuntime {
             }
         }
 
-        private async Task RunPumpAsync()
-        {
-            CancellationTokenSource cancellation;
-            Task task;
-            // Swapping the fields to null under snapshotLock means a second caller sees null and
-            // returns, so the source is cancelled and disposed only once.
-            lock (snapshotLock)
-            {
-                cancellation = pumpCts;
-                task = pumpTask;
-                pumpCts = null;
-                pumpTask = null;
-            }
-            if (cancellation == null) return;
-
-            await cancellation.CancelAsync();
-            if (task != null)
-            {
-                try { await task.ConfigureAwait(false); }
-                catch (OperationCanceledException) { }
-            }
-            cancellation.Dispose();
-        }
-
         private async Task RunMonitorAsync2()
         {
             if (cancellationSource == null) return;

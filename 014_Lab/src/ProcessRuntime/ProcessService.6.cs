@@ -64,65 +64,6 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     }
 
     /// <summary>
-    /// Saves one queued record at a time, so a unit never has two saves of its own in flight.
-    /// </summary>
-    private async Task DrainUnitAsync(Guid unitId, ProductivityContext queue)
-    {
-        while (true)
-        {
-            RunProductivityRecord? record;
-            lock (snapshotLock)
-            {
-                // Running is cleared and the signal completed under the same lock that Enqueue
-                // takes. A record that arrives afterwards therefore starts a new worker rather
-                // than being stranded.
-                if (queue.Queued.Count == 0)
-                {
-                    queue.Running = false;
-                    queue.Drained.TrySetResult(true);
-                    // The entry is removed only if it is still this queue, so a queue created by a
-                    // later Enqueue is never removed.
-                    if (runCounters.TryGetValue(unitId, out var current) &&
-                        ReferenceEquals(current, queue))
-                    {
-                        runCounters.Remove(unitId);
-                    }
-
-                    return;
-                }
-
-                var nextIdentity = queue.Queued.Keys.First();
-                record = queue.Queued[nextIdentity];
-                queue.Queued.Remove(nextIdentity);
-            }
-
-            var persisted = await SaveUnitRecordsAsync(record.UnitId, new[] { record });
-            lock (snapshotLock)
-            {
-                if (persisted)
-                {
-                    if (snapshotCache.TryGetValue(record.UnitId, out var entry))
-                    {
-                        // On success the cached rows are stale, so the entry is marked for reload.
-                        // The timer refresh skips entries marked this way.
-                        snapshotCache[record.UnitId] = entry with { RequiresReload = true };
-                    }
-
-                    // A failed save leaves the record in productivityRecords for RunPumpAsync to
-                    // retry. The record is not put back on the unit queue.
-                    productivityRecords.Remove(
-                        new RunKey(record.SessionId, record.OccurrenceKey));
-                }
-            }
-
-            if (persisted)
-            {
-                NotifyProductivityChanged(record.UnitId);
-            }
-        }
-    }
-
-    /// <summary>
     /// Completes once the unit's current drain worker finishes, or at once if no worker is running.
     /// </summary>
     private Task GetUnitDrainTask(Guid unitId)
@@ -200,44 +141,6 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     /// </summary>
     private static TaskCompletionSource<bool> CreateDrainSignal() =>
         new(TaskCreationOptions.RunContinuationsAsynchronously);
-
-    private async Task<bool> SaveUnitRecordsAsync(
-        Guid unitId,
-        IReadOnlyList<RunProductivityRecord> records)
-    {
-        // An empty list counts as saved.
-        if (records.Count == 0)
-        {
-            return true;
-        }
-
-        var saved = true;
-        var sessions = records.Select(record => record.SessionId).Distinct();
-        foreach (var sessionId in sessions)
-        {
-            var session = _sessions.GetSession(sessionId);
-            // A record whose session is no longer known is skipped yet still counts as saved, so
-            // it is dropped instead of retried forever.
-            if (session is null)
-            {
-                continue;
-            }
-
-            var ownedRecords = records.Where(record => record.SessionId == sessionId).ToArray();
-            if (ownedRecords.Length == 0)
-            {
-                continue;
-            }
-
-            // The result is true only if every session's save succeeds.
-            saved &= await _sessionLifecycle.RetainCompletedObservationSummaryAsync(
-                session,
-                ownedRecords,
-                CancellationToken.None);
-        }
-
-        return saved;
-    }
 
     private void StartPump()
     {

@@ -303,67 +303,6 @@ internal sealed partial class ProcessService : IProcessService,
         }
     }
 
-    private async Task WriteReturnAsync(AutomationContext unit,
-        UnitAutomationReturnKind kind, Guid tagId, string tagName,
-        object value, ReturnWriteState reconciliation,
-        Task<LogicWriteOutcome> writeTask, CancellationToken stop)
-    {
-        LogicWriteOutcome outcome;
-        try
-        {
-            outcome = await writeTask.ConfigureAwait(false);
-        }
-        catch (OperationCanceledException) when (stop.IsCancellationRequested)
-        {
-            reconciliation.Pending = false;
-            return;
-        }
-        catch (OperationCanceledException)
-        {
-            MarkReturnFailed(reconciliation, tagId,
-                DescribeWriteOutcome(new LogicWriteOutcome(
-                    LogicWriteStatus.Cancelled, "Automation_ReturnWriteFailed"), localizer),
-                timeProvider.GetUtcNow(), localizer, tagName);
-            LogWriteFailure(unit.Unit, kind, reconciliation.Error ?? "");
-            reconciliation.Pending = false;
-            return;
-        }
-        catch (Exception exception)
-        {
-            MarkReturnFailed(reconciliation, tagId, exception.Message,
-                timeProvider.GetUtcNow(), localizer, tagName);
-            LogWriteFailure(unit.Unit, kind, exception.Message);
-            reconciliation.Pending = false;
-            return;
-        }
-        if (outcome.Succeeded)
-        {
-            reconciliation.TagId = tagId;
-            reconciliation.TagName = tagName;
-            reconciliation.LastValue = value;
-            reconciliation.Healthy = true;
-            reconciliation.Error = null;
-            reconciliation.NextAttemptAt = null;
-            // Recovery is reported only if the failure tracker had an open failure for this unit
-            // and return kind.
-            LogWriteRecovered(unit.Unit, kind);
-        }
-        else if (outcome.Status is not (
-            LogicWriteStatus.Cancelled or
-            LogicWriteStatus.LeadershipLost or
-            LogicWriteStatus.SuspendedForProcessStop))
-        {
-            MarkReturnFailed(reconciliation, tagId,
-                DescribeWriteOutcome(outcome, localizer),
-                timeProvider.GetUtcNow(), localizer, tagName);
-            LogWriteFailure(unit.Unit, kind, reconciliation.Error ?? "");
-        }
-
-        // Reached on success and on any non-throwing outcome, so Pending never stays set after the
-        // write task ends.
-        reconciliation.Pending = false;
-    }
-
 
     /// <summary>
     /// Records a failed attempt and schedules the next one. Example: a failure observed at

@@ -5,7 +5,6 @@ using ModelContextProtocol.Server;
 
 namespace Lab.Desktop.Application.Mcp;
 
-[McpServerToolType]
 public sealed partial class ConnectorConfigTools
 {
     /// <summary>

@@ -246,49 +246,4 @@ namespace Lab.Desktop.Application.Presentation.Connector;
             RaiseTreeChanged(before);
             return moved;
         }
-
-        /// <summary>
-        ///     Reads one transform stage of a tag back from the stored device and shows
-        ///     it on the tag's node again. Only the first two stages are taken back.
-        /// </summary>
-        private async Task ReloadStageAsync(ChannelNode requestedTag, NumericTransformStage stage)
-        {
-            ArgumentNullException.ThrowIfNull(requestedTag);
-            // Any stage other than Scale or Limit is ignored and leaves the node unchanged.
-            if (stage is not (NumericTransformStage.Scale or NumericTransformStage.Limit))
-            {
-                return;
-            }
-
-            Guid deviceId;
-            lock (_treeGate)
-            {
-                var (owner, drawn) = FindTagById(requestedTag.Id);
-                // If the tag is not in the tree, nothing is loaded from the store.
-                if (owner is null || drawn is null)
-                {
-                    return;
-                }
-                deviceId = owner.Id;
-            }
-
-            Device? stored = await LoadDeviceFromStoreAsync(deviceId).ConfigureAwait(false);
-            Tag? storedTag = stored?.Tags.FirstOrDefault(tag => tag.Id == requestedTag.Id);
-            if (storedTag is null)
-            {
-                return;
-            }
-
-            lock (_treeGate)
-            {
-                // The stored value goes to whichever node now holds the tag id, which may not be
-                // the node that was passed in.
-                var (_, current) = FindTagById(requestedTag.Id);
-                if (current is not null)
-                {
-                    WriteStage(current, stage, ReadStage(storedTag, stage));
-                }
-            }
-            Raise();
-        }
     }

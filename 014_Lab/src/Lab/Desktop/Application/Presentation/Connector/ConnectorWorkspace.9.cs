@@ -223,14 +223,4 @@ public sealed partial class ConnectorWorkspace
         await RefreshDeclaredFoldersAsync(driver);
         return created;
     }
-
-    private async Task<bool> IsTagStoredAsync(DeviceNode device, ChannelNode tag)
-    {
-        ArgumentNullException.ThrowIfNull(device);
-        ArgumentNullException.ThrowIfNull(tag);
-        Device? stored = await LoadDeviceFromStoreAsync(device.Id);
-        // This reads from the store, not the tree. A device missing from the store counts as not
-        // stored.
-        return stored is not null && stored.Tags.Any(candidate => candidate.Id == tag.Id);
-    }
 }

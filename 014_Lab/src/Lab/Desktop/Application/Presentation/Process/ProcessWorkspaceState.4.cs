@@ -128,58 +128,6 @@ public sealed partial class ProcessWorkspaceState : ObservableState, IDisposable
             : PathsOf(category).Count(path => ProcessFolderPath.IsWithin(path, folderPath));
 
     /// <summary>
-    /// Books an empty folder so its path exists before anything is filed there.
-    /// </summary>
-    public async Task<bool> DeclareFolderAsync(ProcessNodeKind category, string folderPath, IStationMutationBoundary connection = null)
-    {
-        try
-        {
-            connection?.ThrowIfMutationBlocked();
-            // The folder is declared under the area that matches the category. Models, reports and
-            // labels each keep their own list.
-            await _declaredFolders.DeclareAsync(AreaOf(category), null, folderPath);
-            // The declared lists are re-read before the rebuild, so the tree draws the new folder.
-            await RefreshDeclaredFoldersAsync();
-            RebuildFor(category);
-            Raise();
-            return true;
-        }
-        catch (Exception exception) when (exception is EngineeringLockedException or StationReadOnlyException)
-        {
-            // Reload so a retry sees the station's current state.
-            await LoadAsync();
-            await _reportTemplates.GetTemplatesAsync();
-            await _labelTemplates.GetTemplatesAsync();
-            Report(StationLockRefusalText.Of(exception, _vocabulary) ?? exception.Message, true);
-            return false;
-        }
-    }
-
-    /// <summary>
-    /// Renames a folder by re-filing whatever lives at or below it under the new name.
-    /// </summary>
-    public async Task<bool> RenameFolderAsync(ProcessNodeKind category, string folderPath, string newName, IStationMutationBoundary connection = null)
-    {
-        var name = newName is null ? null : new ProcessFolderName(newName);
-        // A null name, or one that normalizes to nothing, is refused without touching any
-        // document.
-        if (name?.Normalized is not { } normalized) return false;
-        // Renaming to the current leaf name succeeds at once and saves nothing.
-        if (normalized.Equals(ProcessFolderPath.LeafOf(folderPath), StringComparison.Ordinal)) return true;
-
-        var parent = ProcessFolderPath.ParentOf(folderPath);
-        return await ReFileAsync(category, folderPath, ProcessFolderPath.Combine(parent, normalized), connection);
-    }
-
-    public async Task<bool> RemoveFolderAsync(ProcessNodeKind category, string folderPath, IStationMutationBoundary connection = null)
-    {
-        // A path that does not normalize is refused. Otherwise the documents are moved out with a
-        // null destination.
-        if (ProcessFolderPath.Normalize(folderPath) is null) return false;
-        return await ReFileAsync(category, folderPath, null, connection);
-    }
-
-    /// <summary>
     /// The live folder node for a path within the given category, or null when none is drawn.
     /// </summary>
     public ProcessNode? FindFolderNode(ProcessNodeKind category, string? path)

@@ -71,10 +71,6 @@ public sealed partial class OpcUaClientTrustService : IOpcUaClientTrustService, 
         DateTimeOffset LastSeenUtc,
         int AttemptCount);
 
-    private sealed record CertificateValidationContext(
-        ApplicationConfiguration Configuration,
-        CertificateValidator Validator);
-
     /// <summary>
     /// The validator reference is copied under the lock and reset outside it, so the validator call
     /// never runs while stateLock is held.
@@ -168,12 +164,6 @@ public sealed partial class OpcUaClientTrustService : IOpcUaClientTrustService, 
                 state,
                 "Unknown client trust state.")
         };
-
-    private IEnumerable<string> AllStorePaths { get {
-        yield return rejectedStorePath;
-        yield return pendingDirectory;
-        yield return blockedDirectory;
-    } }
 
     /// <summary>
     /// Without a mutation boundary the operation runs directly and the cancellation token is not
