@@ -22,22 +22,6 @@ namespace ProcessRuntime;
 
 internal sealed partial class ProcessService : IProcessService, IRuntimeProcessLifecycle, IOccurrenceEpisodeReader, IOccurrenceWatcher, IAsyncDisposable
 {
-    private readonly ICommunicationService communicationService;
-    private readonly ILogicRuntime logicRuntime;
-    private long cycleLimit;
-    private readonly ConfigurationMutationGate configurationGate;
-    private readonly ConcurrentDictionary<Guid, IDaqAcquisitionStore> acquisitionStores = new();
-    private readonly ConcurrentDictionary<Guid, ProcedureContext2> activeRuns = new();
-    private readonly ConcurrentDictionary<Guid, DaqSession> sessions = new();
-    private readonly ConcurrentDictionary<Guid, RunEvaluationEvidence> evaluationEvidence = new();
-    private readonly Dictionary<(Guid OccurrenceId, Guid UnitId), OccurrenceJudge> actionGates = [];
-    private readonly HashSet<(Guid OccurrenceId, Guid UnitId)> activeKeys2 = [];
-    private readonly Dictionary<(Guid OccurrenceId, Guid UnitId), OccurrenceObservationReason> observationReasons = [];
-    private readonly Dictionary<Guid, long> nextCounterValues = [];
-    private readonly ConcurrentDictionary<Guid, FrozenRunMetadata> frozenMetadata = new();
-    private readonly object syncRoot = new();
-    private readonly Dictionary<Guid, InterlockState> cachedSettings = [];
-    private readonly ConcurrentDictionary<Guid, byte> flaggedUnits = new();
 
     private void CollectLatchedUnits(ISet<Guid> unitIds)
     {

@@ -6,7 +6,7 @@ namespace Lab.Desktop.Application.Services.Demo;
 
 public sealed partial class SampleContent
 {
-    private async Task SeedModelAsync(Guid defId, CancellationToken ct)
+    private partial async Task SeedModelAsync(Guid defId, CancellationToken ct)
     {
         await SaveConstantVariableAsync(
           BottlingLine2Tags.UnitIdFor(301), "Co2Floor", defId, ApplicationDataType.Real, "3.2", "bar",
@@ -104,7 +104,7 @@ public sealed partial class SampleContent
           AlarmPriority.Medium, "Line 2 is rejecting more of the fill than the shift runs it at.", true, 0, ct);
     }
 
-    private async Task SeedSupportAsync(CancellationToken ct)
+    private partial async Task SeedTutorialAsync(CancellationToken ct)
     {
         // Writing 1 sets the jam to full strength, which drives the Co2Header, RejectShare,
         // LineRate and FillerRunning formulas at once.
@@ -122,16 +122,16 @@ public sealed partial class SampleContent
     /// Each step may lean on what the step before it created, so keep this order. The sections
     /// built first are handed on to the later steps.
     /// </summary>
-    public async Task SeedAllAsync(CancellationToken ct)
+    private async Task RunPlantAsync(CancellationToken ct)
     {
         AlarmRule sections = await BuildModelAsync(ct);
         await ApplySeedPlanAsync(sections, ct);
         await SeedRuntimeAsync(sections, ct);
         await SeedFollowUpAsync(ct);
-        await RunChargeYardAsync(ct);
+        await CreateLineActionsAsync(ct);
     }
 
-    private async Task<AlarmRule> BuildModelAsync(CancellationToken ct)
+    private partial async Task<AlarmRule> BuildModelAsync(CancellationToken ct)
     {
         Guid loopId = await CreateSectionAsync(LogicSection.Variables, "Loop", null, ct);
         Guid lineId = await CreateSectionAsync(LogicSection.Variables, "Line", null, ct);

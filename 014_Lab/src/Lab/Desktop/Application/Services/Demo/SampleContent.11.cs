@@ -14,7 +14,7 @@ public sealed partial class SampleContent
     /// <summary>
     /// The operator setpoints for the loop, the bottling line's commands and the furnace.
     /// </summary>
-    private async Task ApplySeedPlanAsync(AlarmRule plan, CancellationToken token)
+    private partial async Task ApplySeedPlanAsync(AlarmRule plan, CancellationToken token)
     {
         // The ids 201 to 210 are used as given, while the nursery ids go through
         // PointIds.ResolveItemId.
@@ -90,7 +90,7 @@ public sealed partial class SampleContent
     /// <summary>
     /// The seedling bench's demo action: the sun on the roof and the vent motor running.
     /// </summary>
-    private async Task SeedTutorialAsync(CancellationToken token)
+    private async Task EvaluateSeedlingFormulaAsync(CancellationToken token)
     {
         // Both points are written in one script. Irradiance 760 is above the 400 threshold, yet
         // VentOpen stays false while the motor runs, so the heat alarm can fire during that
@@ -104,7 +104,7 @@ public sealed partial class SampleContent
     /// <summary>
     /// Every device of every sample.
     /// </summary>
-    private async Task SeedSupportAsync(CancellationToken token)
+    private partial async Task SeedSupportAsync(CancellationToken token)
     {
         // Every sample's devices are seeded here regardless of whether it has logic or a tutorial.
         foreach (var sample in this.GetSampleYards())
@@ -119,7 +119,7 @@ public sealed partial class SampleContent
     /// <summary>
     /// Each sample's logic in a section of its own, then its tutorial.
     /// </summary>
-    private async Task SeedFollowUpAsync(CancellationToken token)
+    private partial async Task SeedFollowUpAsync(CancellationToken token)
     {
         foreach (var sample in this.GetSampleYards())
         {

@@ -13,7 +13,7 @@ public sealed partial class SampleContent
     /// Process models are applied one at a time in enumeration order, and each factory is awaited
     /// before its model is applied.
     /// </summary>
-    private async Task SeedAllAsync(System.Threading.CancellationToken token)
+    private partial async Task SeedAllAsync(System.Threading.CancellationToken token)
     {
         foreach (global::Reporting.SampleDefinition definition in GetSampleYards())
         {
@@ -66,7 +66,7 @@ public sealed partial class SampleContent
     /// This resets the crosshead before writing the demand, so every demonstration pull starts from
     /// home.
     /// </summary>
-    private async System.Threading.Tasks.Task SeedFollowUpAsync(System.Threading.CancellationToken token)
+    private async System.Threading.Tasks.Task RunTensileTutorial(System.Threading.CancellationToken token)
         => await CreateActionAsync(ElementIds.RigPrimaryId, "Run a demonstration pull", "Tensile",
             "Variables.Tensile.Crosshead = 0; Connector.Simulated.Tensile.TensileRig.PullDemand.Write(true);",
             "Returns the crosshead home and demands one pull for twenty-six seconds: the coupon yields, necks and takes the cell past its rating on the way. The demand lets go on its own, and the Unit's automation records the whole of it as a run.",
@@ -77,7 +77,7 @@ public sealed partial class SampleContent
     /// succeeded. A failed removal is logged and the loop moves on, so one bad item never stops the
     /// rest. An empty stored list returns 0.
     /// </summary>
-    private static async Task<int> RemoveWithdrawnAsync
+    internal static async Task<int> WithdrawLayerAsync
         <TItem>
         (
         System.Collections.Generic.IReadOnlyList<TItem> stored, 
@@ -117,7 +117,7 @@ public sealed partial class SampleContent
         return total;
     }
 
-    private async System.Threading.Tasks.Task<SampleContentStated> BuildModelAsync(System.Threading.CancellationToken token)
+    public async System.Threading.Tasks.Task<SampleContentStated> StateStationContentAsync(System.Threading.CancellationToken token = default)
     {
         // The id lists are cleared before seeding so the returned state reflects only this run,
         // not ids left over from an earlier build.

@@ -20,7 +20,7 @@ public sealed partial class SampleContent
     /// Removes only the items whose ids the caller declared, layer by layer, and returns the summed
     /// count from each layer; an empty id set removes nothing from that layer.
     /// </summary>
-    public async Task<int> WithdrawAsync(SampleContentStated declared, IReadOnlyCollection<Guid> screenIds, CancellationToken cancellationToken)
+    public async Task<int> WithdrawUndeclaredAsync(SampleContentStated declared, IReadOnlyCollection<Guid> screenIds, CancellationToken cancellationToken)
     {
         // Both arguments are checked before any deletion starts, so a null never leaves the
         // content half withdrawn.

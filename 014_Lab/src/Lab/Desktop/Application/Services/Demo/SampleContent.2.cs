@@ -187,33 +187,6 @@ public sealed partial class SampleContent
         return device;
     }
 
-    [AsyncStateMachine(typeof(SampleContent.SaveStubStateMachine))]
-    private Task RunCompressedAirLogic(Guid id, CancellationToken cancellationToken)
-    {
-        SampleContent.SaveStubStateMachine stateMachine = new();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Id = id;
-        stateMachine.CancelToken = cancellationToken;
-        // State -1 marks the state machine as not started before the builder runs it to its first
-        // await.
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<SampleContent.SaveStubStateMachine>(ref stateMachine);
-        return stateMachine.Builder.Task;
-    }
-
-    [AsyncStateMachine(typeof(SampleContent.DropLeadStateMachine))]
-    private Task RunCompressedAirTutorial(CancellationToken cancellationToken)
-    {
-        SampleContent.DropLeadStateMachine stateMachine = new();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.CancelToken = cancellationToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<SampleContent.DropLeadStateMachine>(ref stateMachine);
-        return stateMachine.Builder.Task;
-    }
-
     internal SampleDefinition CreateTensileSimulation()
     {
         // Only this sample and the bottling one supply a process model. The compressed air and
@@ -243,19 +216,6 @@ public sealed partial class SampleContent
         return device;
     }
 
-    [AsyncStateMachine(typeof(SampleContent.TensileVariableSeeder))]
-    private Task RunTensileLogic(Guid deviceId, CancellationToken cancellationToken)
-    {
-        SampleContent.TensileVariableSeeder stateMachine = new();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.DeviceId = deviceId;
-        stateMachine.CancelToken = cancellationToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<SampleContent.TensileVariableSeeder>(ref stateMachine);
-        return stateMachine.Builder.Task;
-    }
-
     /// <summary>Returns the load curve expression over the crosshead travel: a steep rise, a yield plateau, work hardening and the drop after necking.</summary>
     private static string BuildTensileLoadFormula()
     {
@@ -270,18 +230,6 @@ public sealed partial class SampleContent
             + $": ({crosshead} < 3.4 ? 32 + ({crosshead} - 1.6) * 1.7 "
             + $": ({crosshead} < 7.2 ? 35.06 + ({crosshead} - 3.4) * 6 "
             + $": Math.max(0, 57.86 - ({crosshead} - 7.2) * 14)))";
-    }
-
-    [AsyncStateMachine(typeof(SampleContent.RunDemonstrationPull))]
-    private Task RunTensileTutorial(CancellationToken cancellationToken)
-    {
-        SampleContent.RunDemonstrationPull stateMachine = new();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.CancelToken = cancellationToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<SampleContent.RunDemonstrationPull>(ref stateMachine);
-        return stateMachine.Builder.Task;
     }
 
     /// <summary>Builds the tensile pull process model: four channels bound to the rig, the pull datalog, the acceptance criteria, the serial metadata, the timed demonstration pull and the bench automation that starts it from the pull demand tag.</summary>
@@ -427,19 +375,6 @@ public sealed partial class SampleContent
         // Water used today starts at 0 and is polled every 2 minutes.
         device.Tags.Add(SampleContent.WithPollingInterval(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(108), "WaterToday", OpcUaDataType.Int64, SimulatedSignalKind.DefaultVariable, "L", "/WaterToday?default=0", TagAccessType.Read), 120000));
         return device;
-    }
-
-    [AsyncStateMachine(typeof(SampleContent.NurseryTagsStateMachine))]
-    private Task RunSeedlingLogic(Guid scopeId, CancellationToken cancellationToken)
-    {
-        SampleContent.NurseryTagsStateMachine stateMachine = new();
-        stateMachine.Builder = AsyncTaskMethodBuilder.Create();
-        stateMachine.Owner = this;
-        stateMachine.Scope = scopeId;
-        stateMachine.Token = cancellationToken;
-        stateMachine.State = -1;
-        stateMachine.Builder.Start<SampleContent.NurseryTagsStateMachine>(ref stateMachine);
-        return stateMachine.Builder.Task;
     }
 
     private static string BuildIrradianceFormula(string variablePath)

@@ -176,7 +176,7 @@ public sealed partial class SampleContent {
     }
 
     /// <summary>An existing folder of this section, parent and name, else a new one; either way its Id is recorded.</summary>
-    private async Task<Guid> CreateSectionAsync(LogicSection section, string folderName, Guid? parentId, CancellationToken cancellationToken)
+    private partial async Task<Guid> CreateSectionAsync(LogicSection section, string folderName, Guid? parentId, CancellationToken cancellationToken)
     {
         // The requested name is reduced to its addressing segment once, so every registry folder
         // is compared on the same form.

@@ -26,7 +26,7 @@ public sealed partial class SampleContent
             await DashboardService.SaveConnectionNetworksAsync(screen, networks, [], ct);
     }
 
-    private async Task<ActionDefinition> CreateActionAsync(
+    private partial async Task<ActionDefinition> CreateActionAsync(
         Guid id, string name, string? folderPath, string script, string? description, CancellationToken ct)
     {
         // Another action with the same name but a different id is removed first, so names stay
@@ -53,7 +53,7 @@ public sealed partial class SampleContent
         return action;
     }
 
-    private async Task SaveAlarmAsync(
+    private partial async Task SaveAlarmAsync(
         int code, string name, string? folderPath, string condition, AlarmPriority priority,
         string message, bool requiresAck, int onDelayMs, CancellationToken ct)
     {
@@ -74,7 +74,7 @@ public sealed partial class SampleContent
         await AlarmService.SaveAlarmAsync(alarm, ct);
     }
 
-    private async Task SeedDeviceAsync(Device device, CancellationToken ct)
+    private partial async Task SeedDeviceAsync(Device device, CancellationToken ct)
     {
         // The scope is disposed before the save, so the repository it provides serves only this
         // lookup.
@@ -99,7 +99,7 @@ public sealed partial class SampleContent
         await ProcessService.SaveModelAsync(model, ct);
     }
 
-    private async Task SaveRecipeStepAsync(
+    private partial async Task SaveRecipeStepAsync(
         int code, string name, string? folderPath, int intervalMs, Guid actionId, bool enabled,
         string? description, CancellationToken ct)
     {

@@ -123,7 +123,7 @@ public sealed partial class SampleContent
     /// <summary>
     /// Creates the operator action that trips the room's base-load machine.
     /// </summary>
-    private async Task CreateDropLeadActionAsync(CancellationToken CancelToken)
+    private async Task RunCompressedAirTutorial(CancellationToken CancelToken)
     {
         // The script only writes 1; the description says the point releases itself after
         // thirty-five seconds, so nothing here writes it back to 0.

@@ -8,7 +8,7 @@ public sealed partial class SampleContent
     /// Ids 221 to 236 are fixed and consecutive; each variable is bound to its group by the
     /// AlarmRule member passed alongside it.
     /// </summary>
-    private async Task SeedRuntimeAsync(AlarmRule group, CancellationToken cancellation)
+    private partial async Task SeedRuntimeAsync(AlarmRule group, CancellationToken cancellation)
     {
         await this.SaveExpressionVariableAsync(221, "Deviation", group.Loop, ApplicationDataType.Number, "Connector.Simulated.DemoController.ProcessValue.ValueToReal() - Variables.Loop.Setpoint.ValueToReal()", "°C", "Process value minus setpoint.", cancellation);
         await this.SaveExpressionVariableAsync(222, "HighFlow", group.Loop, ApplicationDataType.Boolean, "Connector.Simulated.DemoController.Flow.ValueToReal() > 60", null, "True while the flow exceeds 60 L/min.", cancellation);

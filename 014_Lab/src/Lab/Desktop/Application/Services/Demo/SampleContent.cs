@@ -62,17 +62,6 @@ public sealed partial class SampleContent
     }
 
     /// <summary>
-    /// Pushes a fixed plant state to two simulated tags and reports the same values back, so the
-    /// returned record matches what was written as long as both writes succeed.
-    /// </summary>
-    public async Task<SampleContentStated> StateStationContentAsync(CancellationToken cancellationToken = default)
-    {
-        await ConnectorService.WriteTagByNameAsync("BottlingLine2.TankLevel", 31.8, cancellationToken);
-        await ConnectorService.WriteTagByNameAsync("BottlingLine2.CheckWeight", 352.6, cancellationToken);
-        return new SampleContentStated(31.8, 352.6);
-    }
-
-    /// <summary>
     /// Role-based dashboards come first, then the sample's own dashboards built from the same
     /// SampleDashboards instance.
     /// </summary>
