@@ -92,7 +92,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     /// at any point, the live session answers instead, so the result never mixes live state with
     /// journal data.
     /// </summary>
-    private async Task<IReadOnlyList<OccurrenceEpisode>> GetOccurrenceEpisodesAsync(
+    public async Task<IReadOnlyList<OccurrenceEpisode>> GetUnitOccurrenceEpisodesAsync(
         Guid observationId, DateTimeOffset verifiedSince, int pageSize, CancellationToken cancellationToken)
     {
         var session = FindActiveSession(observationId);

@@ -167,4 +167,10 @@ public sealed partial class ProcessWorkspaceState : ObservableState, IDisposable
 	/// <summary>Clones a model definition without remapping dashboard identities.</summary>
 	public static ProcessModel CloneModelDefinition(ProcessModel source) => CloneModelDefinition(source, null);
 
+	/// <summary>
+	/// The runtime's evaluation failures for an occurrence, one per unit it failed on; none when
+	/// the process service does not report them.
+	/// </summary>
+	public IReadOnlyList<Lab.Desktop.Application.Services.Process.OccurrenceEvaluationDiagnostic> OccurrenceDiagnostics(Guid occurrenceId)
+		=> _occurrenceDiagnostics?.GetDiagnostics(occurrenceId) ?? [];
 }
