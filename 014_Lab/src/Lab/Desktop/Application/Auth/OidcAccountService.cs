@@ -109,6 +109,9 @@ public sealed class OidcAccountService : IAccountService, IDisposable
 
     public string? LastError { get; private set; }
 
+    /// <summary>An account session always has the account behind it.</summary>
+    public bool IsLocalSession => false;
+
     public event EventHandler? Changed;
 
     /// <summary>
