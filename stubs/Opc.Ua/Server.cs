@@ -411,7 +411,7 @@ namespace Opc.Ua.Server
         private readonly IServerInternal _server;
         private readonly List<INodeManager> _managers;
         private readonly Dictionary<NodeId, NodeState> _core = [];
-        private readonly Lock _coreLock = new();
+        private readonly object _coreLock = new();
 
         public MasterNodeManager(IServerInternal server, ApplicationConfiguration configuration, string? dynamicNamespaceUri,
             params INodeManager[] additionalManagers)
