@@ -1,6 +1,5 @@
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
-using Lab.Desktop.Domain.StateConstraint;
 
 namespace Lab.Desktop.Domain.Components.Communication.Configuration;
 

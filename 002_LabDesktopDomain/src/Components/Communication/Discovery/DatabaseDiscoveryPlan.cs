@@ -65,7 +65,7 @@ public sealed record DatabaseDiscoveryPlan : DeviceDiscoveryOptions
 			throw Refused(ConnectorRefusalReason.DatabaseDiscoveryDeviceMissing);
 		}
 		// A device still awaiting an address is refused before its endpoint is checked.
-		if (DatabaseEndpoint.AwaitsAddress(device) || DatabaseEndpoint.Check(device) is not DatabaseEndpointIssue.None)
+		if (DatabaseEndpoint.AwaitsAddress(device) || DatabaseEndpoint.Check(device) is not DatabaseDeviceFault.None)
 		{
 			throw Refused(ConnectorRefusalReason.DatabaseDiscoveryDeviceIncomplete, device.Name);
 		}

@@ -53,6 +53,28 @@ public enum LogicWriteStatus
     /// The write was sent and the wait closed without the source acknowledging.
     /// </summary>
     TimedOut,
+
+    // The values below are those of the enum's other copy (LogicWriteStatus.cs, kept out of the
+    // build as a repeat), which the logic runtime reports.
+    UnknownTag,
+
+    NotWritable,
+
+    TypeMismatch,
+
+    SourceProtected,
+
+    CommunicationUnavailable,
+
+    RuntimeUnavailable,
+
+    Cancelled,
+
+    DeviceRefused,
+
+    NoResponse,
+
+    Superseded,
 }
 
 /// <summary>

@@ -1,0 +1,70 @@
+using System.Diagnostics.CodeAnalysis;
+
+namespace Lab.Desktop.Domain.Features.Dashboard.Definitions;
+
+/// <summary>
+/// One dashboard: its catalog place (folder, order, icon), its grid, who may see it, and the
+/// components and connection networks drawn on it. A dashboard bound to a process model
+/// (<see cref="ModelId"/>) is that model's screen.
+/// </summary>
+public sealed class DashboardDefinition
+{
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public required string Name { get; set; }
+    public string? Description { get; set; }
+    public string? Icon { get; set; }
+    public string? FolderPath { get; set; }
+    public int Order { get; set; }
+    public Guid? ModelId { get; set; }
+    public int Columns { get; set; }
+    public int Rows { get; set; }
+    public bool IsStartup { get; set; }
+    public bool ShowOnHome { get; set; }
+    public bool ShowStatusBarInFullScreen { get; set; }
+
+    /// <summary>The roles that see the dashboard; empty means every role.</summary>
+    public ICollection<Guid> VisibleRoleIds { get; set; } = new List<Guid>();
+
+    /// <summary>
+    /// False for a dashboard that exists only in memory (not yet stored); not a column.
+    /// </summary>
+    public bool IsMaterialized { get; set; } = true;
+
+    /// <summary>True when the dashboard is a process model's screen; not a column.</summary>
+    public bool IsModelScreen => ModelId is not null;
+
+    public ICollection<DashboardComponent> Components { get; set; } = new List<DashboardComponent>();
+    public ICollection<DashboardConnectionNetwork> ConnectionNetworks { get; set; } = new List<DashboardConnectionNetwork>();
+
+    public DashboardDefinition()
+    {
+    }
+
+    /// <summary>
+    /// A copy of the source's own fields under a fresh Id; components and networks are not copied.
+    /// </summary>
+    [SetsRequiredMembers]
+    public DashboardDefinition(DashboardDefinition source)
+    {
+        CopyStateFrom(source);
+    }
+
+    /// <summary>Takes every scalar field of the source; Id and the child collections stay.</summary>
+    public void CopyStateFrom(DashboardDefinition source)
+    {
+        ArgumentNullException.ThrowIfNull(source);
+        Name = source.Name;
+        Description = source.Description;
+        Icon = source.Icon;
+        FolderPath = source.FolderPath;
+        Order = source.Order;
+        ModelId = source.ModelId;
+        Columns = source.Columns;
+        Rows = source.Rows;
+        IsStartup = source.IsStartup;
+        ShowOnHome = source.ShowOnHome;
+        ShowStatusBarInFullScreen = source.ShowStatusBarInFullScreen;
+        VisibleRoleIds = source.VisibleRoleIds.ToList();
+        IsMaterialized = source.IsMaterialized;
+    }
+}
