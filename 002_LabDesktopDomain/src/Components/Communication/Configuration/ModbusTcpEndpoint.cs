@@ -1,3 +1,4 @@
+using Lab.Desktop.Domain.Components.Communication.Definitions;
 using System.Globalization;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;

@@ -148,7 +148,7 @@ public sealed class MqttTagAddress
             if (!MqttTopic.IsWellFormed(command)) return MqttTagFault.CommandTopicInvalid;
             if (MqttTopic.HasWildcard(command)) return MqttTagFault.CommandTopicHasWildcard;
         }
-        else if (access != TagAccessType.Read)
+        else if (access != TagAccessType.ReadOnly)
             return MqttTagFault.CommandTopicRequired;
 
         return MqttWritePayload.Check(payloadTemplate);

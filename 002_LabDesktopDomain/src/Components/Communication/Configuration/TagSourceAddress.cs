@@ -57,10 +57,10 @@ public static class TagSourceAddress
     /// rest.</summary>
     public static ModbusRegisterEntity DefaultModbusEntity(OpcUaDataType type, TagAccessType access) =>
         type == OpcUaDataType.Boolean
-            ? access == TagAccessType.Read
+            ? access == TagAccessType.ReadOnly
                 ? ModbusRegisterEntity.DiscreteInput
                 : ModbusRegisterEntity.Coil
-            : access == TagAccessType.Read
+            : access == TagAccessType.ReadOnly
                 ? ModbusRegisterEntity.InputRegister
                 : ModbusRegisterEntity.HoldingRegister;
 

@@ -67,7 +67,7 @@ public sealed record FileDiscoveryPlan : DeviceDiscoveryOptions
             throw Refused(ConnectorRefusalReason.FileDiscoveryFolderRequired);
         }
 
-        if (FileEndpoint.CheckFolder(options.Folder) != ConnectorRefusalReason.None)
+        if (FileEndpoint.CheckFolder(options.Folder) != FileDeviceFault.None)
         {
             // The trimmed folder text goes into the refusal message, so surrounding whitespace
             // does not show up in the reason the user sees.
@@ -117,7 +117,7 @@ public sealed record FileDiscoveryPlan : DeviceDiscoveryOptions
         // naming the device. A device with an unset folder or name is therefore never passed to
         // FileEndpoint.For.
         if (FileEndpoint.Awaits(device.FileFolder, device.FileName)
-            || FileEndpoint.Check(device) != ConnectorRefusalReason.None)
+            || FileEndpoint.Check(device) != FileDeviceFault.None)
         {
             throw Refused(ConnectorRefusalReason.FileDiscoveryDeviceIncomplete, device.Name);
         }

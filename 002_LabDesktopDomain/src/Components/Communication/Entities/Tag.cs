@@ -29,24 +29,27 @@ public sealed class Tag
     public ReadFailureAction ReadFailureAction { get; set; }
 
     public ModbusRegisterEntity ModbusEntity { get; set; }
-    public int ModbusRegister { get; set; }
+    public int? ModbusRegister { get; set; }
+
+    /// <summary>The explicit count of registers or bytes on the wire; null derives it from the type.</summary>
+    public int? WireQuantity { get; set; }
     public int Length { get; set; }
 
-    public S7TargetArea S7Target { get; set; }
+    public S7TargetArea? S7Target { get; set; }
     public S7StringType S7TextType { get; set; }
-    public int S7DbNumber { get; set; }
-    public int S7StartByte { get; set; }
+    public int? S7DbNumber { get; set; }
+    public int? S7StartByte { get; set; }
 
-    public string? BacnetObjectType { get; set; }
-    public uint BacnetInstance { get; set; }
-    public string? EipPath { get; set; }
+    public BacnetObjectKind? BacnetObjectType { get; set; }
+    public uint? BacnetInstance { get; set; }
+    public int? EipPath { get; set; }
     public int? OcppConnector { get; set; }
     public string? JsonPointer { get; set; }
     public string? GatewayKey { get; set; }
 
     public int? MatterEndpoint { get; set; }
     public uint? MatterCluster { get; set; }
-    public uint? MatterAttribute { get; set; }
+    public int? MatterAttribute { get; set; }
 
     public int? LoRaChannel { get; set; }
     public int? LoRaLppType { get; set; }
