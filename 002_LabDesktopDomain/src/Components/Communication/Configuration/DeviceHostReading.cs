@@ -12,7 +12,7 @@ namespace Lab.Desktop.Domain.Components.Communication.Configuration;
 public readonly record struct DeviceHostReading : IEquatable<DeviceHostReading>
 {
     /// <summary>Creates a reading.</summary>
-    public DeviceHostReading(string Host, bool? UsePlainHttp, int? Port, string ResourcePath, DeviceHostRefusal Refusal)
+    public DeviceHostReading(string Host, bool? UsePlainHttp = null, int? Port = null, string? ResourcePath = null, DeviceHostRefusal Refusal = DeviceHostRefusal.None)
     {
         // The constructor stores each part as given and checks none of them, so the pairing rule
         // (Refusal None with a host, otherwise no host) rests with whoever builds the reading.

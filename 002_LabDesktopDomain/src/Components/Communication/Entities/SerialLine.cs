@@ -86,12 +86,11 @@ public sealed class SerialLine
             : SerialLineFormat.All;
 
     /// <summary>
-    /// Whether a driver runs on a serial line at all — Modbus RTU and the
-    /// three Omron host links.
+    /// Whether a driver runs on a serial line at all — Modbus RTU and Omron
+    /// (over its host link).
     /// </summary>
     public static bool Serves(DriverKind driver) =>
-        driver == DriverKind.ModbusRtu || driver is DriverKind.OmronHostLinkSerial
-            or DriverKind.OmronHostLinkUdp or DriverKind.OmronHostLinkTcp;
+        driver is DriverKind.ModbusRtu or DriverKind.Omron;
 
     /// <summary>
     /// A null port becomes empty, and surrounding whitespace is trimmed.
