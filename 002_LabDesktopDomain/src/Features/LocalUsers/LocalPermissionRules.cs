@@ -101,7 +101,7 @@ public static class LocalPermissionRules
     /// <summary>Not signed in: everything except the station secrets and user management.</summary>
     public static LocalPermission AnonymousMask { get; } =
         All
-        & ~LocalPermission.SettingsSecrets
+        & ~LocalPermission.SettingsChange
         & ~LocalPermission.UsersManage;
 
     /// <summary>

@@ -48,7 +48,7 @@ public static class DeviceHostAddress
 
     /// <summary>Reads the host, letting a remembered port lead over the one the host carried and joining the paths. A
     /// refused host is kept as typed, with the remembered port and path.</summary>
-    public static DeviceHostReading Resolve(DriverKind kind, string? host, int port, string? resourcePath)
+    public static DeviceHostReading Resolve(DriverKind kind, string? host, int port = 0, string? resourcePath = null)
     {
         DeviceHostReading form = Read(kind, host);
         if (form.IsRefused) return new(host?.Trim() ?? string.Empty, null, port > 0 ? port : null, resourcePath, form.Refusal);

@@ -58,7 +58,7 @@ public static partial class FileTextDetection
             FileFieldSeparator.Semicolon => ';',
             FileFieldSeparator.Comma => ',',
             FileFieldSeparator.Tab => '\t',
-            _ => format == FileContentFormat.DelimitedValues ? SeparatorOf(lines) : ',',
+            _ => format == FileContentFormat.Delimited ? SeparatorOf(lines) : ',',
         };
 
         // JSON always uses a point, so it is never scanned for decimal commas.
@@ -66,7 +66,7 @@ public static partial class FileTextDetection
         {
             FileDecimalSeparator.Point => false,
             FileDecimalSeparator.Comma => true,
-            _ => format == FileContentFormat.DelimitedValues
+            _ => format == FileContentFormat.Delimited
                 ? CommaInFields(lines, field, headerRow)
                 : format == FileContentFormat.Json ? false : CommaInText(text),
         };

@@ -12,7 +12,7 @@ public static class GenericChecksumAlgorithm
     /// characters.
     /// </summary>
     public static int Width(GenericChecksumKind kind, GenericChecksumFormat format) =>
-        kind == GenericChecksumKind.None ? 0 : (IsSixteenBit(kind) ? 2 : 1) * (format == GenericChecksumFormat.HexadecimalAscii ? 2 : 1);
+        kind == GenericChecksumKind.None ? 0 : (IsSixteenBit(kind) ? 2 : 1) * (format == GenericChecksumFormat.HexText ? 2 : 1);
 
     /// <summary>Computes the checksum over the covered bytes.</summary>
     public static int Compute(GenericChecksumKind kind, ReadOnlySpan<byte> covered) => kind switch
@@ -34,7 +34,7 @@ public static class GenericChecksumAlgorithm
         // "3F" alone fails. None also fails here, though Matches accepts None before reading.
         if (written.Length != Width(kind, format) || kind == GenericChecksumKind.None) return false;
 
-        if (format == GenericChecksumFormat.HexadecimalAscii)
+        if (format == GenericChecksumFormat.HexText)
         {
             Span<char> characters = stackalloc char[written.Length];
             for (var index = 0; index < written.Length; index++) characters[index] = (char)written[index];
@@ -66,7 +66,7 @@ public static class GenericChecksumAlgorithm
         // None writes nothing, matching its width of 0.
         if (kind == GenericChecksumKind.None) return [];
         var value = Compute(kind, covered);
-        if (format == GenericChecksumFormat.HexadecimalAscii)
+        if (format == GenericChecksumFormat.HexText)
         {
             // Zero-padding to X4 or X2 makes the text length equal Width. For example, 0x0A is
             // written as "0A", not "A".

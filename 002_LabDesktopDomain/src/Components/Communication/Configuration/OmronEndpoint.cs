@@ -171,13 +171,13 @@ public sealed class OmronEndpoint
         : node is < 0 or > MaxNode ? OmronDeviceFault.NodeOutOfRange
         : unit is < 0 or > MaxUnit ? OmronDeviceFault.UnitOutOfRange
         : sourceNode is < 0 or > MaxNode ? OmronDeviceFault.SourceNodeOutOfRange
-        : responseTimeoutMs is < MinimumResponseTimeoutMs or > MaximumResponseTimeoutMs ? OmronDeviceFault.TimeoutOutOfRange
+        : responseTimeoutMs is < MinimumResponseTimeoutMs or > MaximumResponseTimeoutMs ? OmronDeviceFault.ResponseTimeoutOutOfRange
         : OmronDeviceFault.None;
 
     /// <summary>Checks a Host Link destination and response window.</summary>
     public static OmronDeviceFault CheckHostLink(int hostLinkUnit, int responseTimeoutMs) =>
         hostLinkUnit is < 0 or > MaxHostLinkUnit ? OmronDeviceFault.HostLinkUnitOutOfRange
-        : responseTimeoutMs is < MinimumResponseTimeoutMs or > MaximumResponseTimeoutMs ? OmronDeviceFault.TimeoutOutOfRange
+        : responseTimeoutMs is < MinimumResponseTimeoutMs or > MaximumResponseTimeoutMs ? OmronDeviceFault.ResponseTimeoutOutOfRange
         : OmronDeviceFault.None;
 
     /// <summary>Builds the persisted address of a device on the given host or serial line.</summary>

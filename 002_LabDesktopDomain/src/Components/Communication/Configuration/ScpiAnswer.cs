@@ -103,7 +103,7 @@ public static class ScpiAnswer
                     return false;
             }
         }
-        return GenericValueText.TryRead(text, type, saturate: false, out value, out reason);
+        return GenericValueText.TryRead(text, type, decimalComma: false, out value, out reason);
     }
 
     /// <summary>

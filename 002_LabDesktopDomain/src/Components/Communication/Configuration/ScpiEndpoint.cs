@@ -311,13 +311,13 @@ public sealed class ScpiEndpoint
             case ScpiTransport.SerialLine:
                 text.Append(SerialToken).Append('/')
                     .Append(LineId.ToString("N", CultureInfo.InvariantCulture)).Append('/')
-                    .Append(ScpiText.ToAddressPart(SerialPort, structural: true)).Append('/')
+                    .Append(ScpiText.ToAddressPart(SerialPort, inPath: true)).Append('/')
                     .Append(BaudRate.ToString(CultureInfo.InvariantCulture)).Append('/')
                     .Append(SerialFormat.Code);
                 break;
             // Any transport other than TCP and serial is written as VISA.
             default:
-                text.Append(VisaToken).Append('/').Append(ScpiText.ToAddressPart(VisaResource, structural: true));
+                text.Append(VisaToken).Append('/').Append(ScpiText.ToAddressPart(VisaResource, inPath: true));
                 break;
         }
         // Terminator, timeout and check are always written, even at their defaults, so an address
@@ -326,7 +326,7 @@ public sealed class ScpiEndpoint
             .Append("&timeout=").Append(TimeoutMs.ToString(CultureInfo.InvariantCulture))
             .Append("&check=").Append(WriteCheckToken(WriteCheck));
         if (SetupCommands.Count > 0)
-            text.Append("&setup=").Append(string.Join("%0A", SetupCommands.Select(command => ScpiText.ToAddressPart(command, structural: false))));
+            text.Append("&setup=").Append(string.Join("%0A", SetupCommands.Select(command => ScpiText.ToAddressPart(command, inPath: false))));
         return text.ToString();
     }
 

@@ -117,7 +117,7 @@ public static class SnmpObjectCatalogue
         Column("hrStorageIndex", HostResourcesMib, "1.3.6.1.2.1.25.2.3.1.1", SnmpSyntax.Integer32), Column("hrStorageType", HostResourcesMib, "1.3.6.1.2.1.25.2.3.1.2", SnmpSyntax.ObjectIdentifier), Column("hrStorageDescr", HostResourcesMib, "1.3.6.1.2.1.25.2.3.1.3", SnmpSyntax.DisplayString), Column("hrStorageAllocationUnits", HostResourcesMib, "1.3.6.1.2.1.25.2.3.1.4", SnmpSyntax.Integer32), Column("hrStorageSize", HostResourcesMib, "1.3.6.1.2.1.25.2.3.1.5", SnmpSyntax.Integer32), Column("hrStorageUsed", HostResourcesMib, "1.3.6.1.2.1.25.2.3.1.6", SnmpSyntax.Integer32), Column("hrStorageAllocationFailures", HostResourcesMib, "1.3.6.1.2.1.25.2.3.1.7", SnmpSyntax.Counter32),
         Column("hrProcessorFrwID", HostResourcesMib, "1.3.6.1.2.1.25.3.3.1.1", SnmpSyntax.ObjectIdentifier), Column("hrProcessorLoad", HostResourcesMib, "1.3.6.1.2.1.25.3.3.1.2", SnmpSyntax.Integer32)
     };
-    private static SnmpObjectDefinition Node(string name, string mib, string oid) => new(name, mib, oid, SnmpObjectKind.Node, null);
+    private static SnmpObjectDefinition Node(string name, string mib, string oid) => new(name, mib, oid, SnmpObjectKind.Node, null, false);
     /// <summary>
     /// The writable flag defaults to false. Only entries that pass true are marked settable.
     /// </summary>

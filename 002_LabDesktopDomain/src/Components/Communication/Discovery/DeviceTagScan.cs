@@ -60,8 +60,9 @@ public static class DeviceTagScan
         DeviceDiscoveryOptions options = device.DriverKind switch
         {
             DriverKind.Snmp => new SnmpDiscoveryOptions(
+                Host: null,
                 DeviceId: device.Id,
-                VendorBranch: SnmpVendorBranchOf(device),
+                ExtraSubtree: SnmpVendorBranchOf(device),
                 Subtrees: SnmpSubtrees.System | SnmpSubtrees.Interfaces
                     | SnmpSubtrees.Ups | SnmpSubtrees.Sensors),
             DriverKind.File => new FileDiscoveryOptions(DeviceId: device.Id),

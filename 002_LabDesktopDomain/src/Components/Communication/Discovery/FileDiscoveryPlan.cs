@@ -75,7 +75,7 @@ public sealed record FileDiscoveryPlan : DeviceDiscoveryOptions
         }
 
         // 再按文件模式校验文件名。
-        if (FileNamePattern.Check(options.Name, options.Mode) != ConnectorRefusalReason.None)
+        if (FileNamePattern.Check(options.Name, options.Mode) != FileDeviceFault.None)
         {
             // A null name is reported as an empty string, so the format arguments never contain
             // null.

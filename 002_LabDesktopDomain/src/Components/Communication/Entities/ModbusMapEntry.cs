@@ -121,6 +121,9 @@ public sealed partial class ModbusMapEntry
             return null;
         }
     }
+
+    /// <summary>Whether the address serves a source at all.</summary>
+    public bool HasSource => SourceKind is not null;
  
     /// <summary>
     /// Whether the chosen register type takes <see cref="MostSignificantByte"/> at all.

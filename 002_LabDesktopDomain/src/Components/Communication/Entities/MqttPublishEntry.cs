@@ -54,6 +54,9 @@ public sealed partial class MqttPublishEntry
     /// <summary>The source's id — whichever kind it is (null while none).</summary>
     public Guid? SourceId => SourceTagId ?? SourceVariableId ?? SourceAlarmId;
 
+    /// <summary>Whether the entry publishes a source at all.</summary>
+    public bool HasSource => Kind is not null;
+
     /// <summary>
     /// Whether the source's kind takes writes — tags and variables do, an alarm is read-only.
     /// </summary>

@@ -48,6 +48,9 @@ public sealed partial class OpcUaServedEntry
     /// <summary>The source's id, whichever kind it is, or null.</summary>
     public Guid? SourceId => SourceTagId ?? SourceVariableId ?? SourceAlarmId ?? SourceCommandId;
 
+    /// <summary>Whether the entry serves a source at all.</summary>
+    public bool HasSource => Kind is not null;
+
     /// <summary>
     /// Whether a remote write into this entry actuates its source. The same fact <see cref="CheckStorable"/>
     /// gates, so a stored entry and a served write can never disagree about it.

@@ -51,7 +51,7 @@ public sealed class StationBroker
     public int Port { get; set; } = DefaultPort;
 
     /// <summary>
-    /// The admission mode: <see cref="StationBrokerAuthMode.None"/>
+    /// The admission mode: <see cref="StationBrokerAuthMode.Anonymous"/>
     /// or <see cref="StationBrokerAuthMode.UsernamePassword"/>.
     /// </summary>
     public StationBrokerAuthMode AuthMode { get; set; }
@@ -65,13 +65,13 @@ public sealed class StationBroker
     public string? Password { get; set; }
 
     /// <summary>Whether the offered credentials admit their holder: always
-    /// true in <see cref="StationBrokerAuthMode.None"/>; in username/password
+    /// true in <see cref="StationBrokerAuthMode.Anonymous"/>; in username/password
     /// mode both values must match the configured credentials exactly — and
     /// never when either is unconfigured (an unusable configuration admits
     /// no one). Comparison is ordinal over the UTF-8 bytes.</summary>
     public bool Admits(string? username, string? password)
     {
-        if (AuthMode == StationBrokerAuthMode.None)
+        if (AuthMode == StationBrokerAuthMode.Anonymous)
             return true;
 
         // If either credential is unconfigured, everyone is refused, whatever they offer.
@@ -141,8 +141,8 @@ public sealed class StationBroker
         // When the mode was not just switched, a missing username takes priority; the password is
         // asked for only when the username is present.
         return StationBrokerRefusal.For(usernameConfigured
-            ? StationBrokerRefusalReason.PasswordRequiredAfterPortChange
-            : StationBrokerRefusalReason.UsernameRequiredAfterPortChange);
+            ? StationBrokerRefusalReason.PasswordRequired
+            : StationBrokerRefusalReason.UsernameRequired);
     }
 
     /// <summary>Blank credentials become null (not configured); the

@@ -72,7 +72,7 @@ public sealed class Tag
     public bool? GenericDecimalComma { get; set; }
     public string? GenericWriteTemplate { get; set; }
 
-    public string? ScpiField { get; set; }
+    public int? ScpiField { get; set; }
     public string? ScpiWriteCommand { get; set; }
 
     public DaqmxMeasurement? DaqmxMeasurement { get; set; }

@@ -35,6 +35,14 @@ public enum DiscoveryStepKind
     /// The walk stopped at its limit before reading all of the tree.
     /// </summary>
     SnmpWalkLimited,
+    /// <summary>
+    /// The agent refused bulk reads, so the walk could not list all of the tree.
+    /// </summary>
+    SnmpBulkNotSupported,
+    /// <summary>
+    /// A table was cut short before all of its rows were read.
+    /// </summary>
+    SnmpTableTruncated,
     DatabaseReading,
     DatabaseScanLimited,
     FileScanLimited

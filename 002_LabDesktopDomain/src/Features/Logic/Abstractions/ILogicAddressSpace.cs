@@ -56,7 +56,7 @@ namespace Lab.Desktop.Domain.Features.Logic.Abstractions
                         points.Add(node);
                         taken++;
                     }
-                    else if (node.Kind == LogicNodeKind.Organizational && node.Address is { } child)
+                    else if (node.Kind == LogicNodeKind.Folder && node.Address is { } child)
                     {
                         // The child gets only what is left, and what it took is counted against
                         // this level, so one root's total never exceeds its share; with a share of
@@ -95,7 +95,7 @@ namespace Lab.Desktop.Domain.Features.Logic.Abstractions
                     continue;
                 }
 
-                if (root.Kind != LogicNodeKind.Organizational)
+                if (root.Kind != LogicNodeKind.Folder)
                 {
                     continue;
                 }

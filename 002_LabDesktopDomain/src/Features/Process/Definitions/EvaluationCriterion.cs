@@ -118,7 +118,7 @@ public sealed class EvaluationCriterion
     /// Dictionary sheet all read the same.</summary>
     public string DescribeLimits() => this.LimitKind switch
     {
-        CriterionLimitKind.Range => $"{this.Min?.ToString(CultureInfo.InvariantCulture) ?? "-∞"} .. {this.Max?.ToString(CultureInfo.InvariantCulture) ?? "+∞"}",
+        CriterionLimitKind.FixedBand => $"{this.Min?.ToString(CultureInfo.InvariantCulture) ?? "-∞"} .. {this.Max?.ToString(CultureInfo.InvariantCulture) ?? "+∞"}",
         _ => $"ref ± {this.Tolerance.ToString(CultureInfo.InvariantCulture)}",
     };
 }

@@ -196,8 +196,8 @@ public static class LabelTemplateText
         }
 
         return ProcedureRefusal.For(carriageReturns > pairs
-            ? ProcedureRefusalReason.LabelStrayCarriageReturn
-            : ProcedureRefusalReason.LabelHalfCrLf);
+            ? ProcedureRefusalReason.LabelTextBareCarriageReturn
+            : ProcedureRefusalReason.LabelTextLineEndingsMixed);
     }
 
     /// <summary>
@@ -242,7 +242,7 @@ public static class LabelTemplateText
     private static ProcedureRefusal DescribeControlCharacter(string text, int index)
     {
         return ProcedureRefusal.For(
-            ProcedureRefusalReason.LabelControlCharacter,
+            ProcedureRefusalReason.LabelTextControlCharacter,
             LineOf(text, index),
             "U+" + ((int)text[index]).ToString("X4", CultureInfo.InvariantCulture));
     }

@@ -372,14 +372,14 @@ public sealed class ProcessModel
     public string? ReportCompletionPrinterQueue { get; set; }
 
     /// <summary>
-    /// Any trigger other than ProcessStart maps to the completion queue. Kinds other than Label and
+    /// Any trigger other than Start maps to the completion queue. Kinds other than Label and
     /// Report have no queue and return null.
     /// </summary>
     public string? PrinterQueueFor(ProcessActionKind kind, ProcessActionTrigger trigger) => (kind, trigger) switch
     {
-        (ProcessActionKind.Label, ProcessActionTrigger.ProcessStart) => LabelStartPrinterQueue,
+        (ProcessActionKind.Label, ProcessActionTrigger.Start) => LabelStartPrinterQueue,
         (ProcessActionKind.Label, _) => LabelCompletionPrinterQueue,
-        (ProcessActionKind.Report, ProcessActionTrigger.ProcessStart) => ReportStartPrinterQueue,
+        (ProcessActionKind.Report, ProcessActionTrigger.Start) => ReportStartPrinterQueue,
         (ProcessActionKind.Report, _) => ReportCompletionPrinterQueue,
         _ => null
     };
@@ -388,9 +388,9 @@ public sealed class ProcessModel
     {
         switch ((kind, trigger))
         {
-            case (ProcessActionKind.Label, ProcessActionTrigger.ProcessStart): LabelStartPrinterQueue = queue; break;
+            case (ProcessActionKind.Label, ProcessActionTrigger.Start): LabelStartPrinterQueue = queue; break;
             case (ProcessActionKind.Label, _): LabelCompletionPrinterQueue = queue; break;
-            case (ProcessActionKind.Report, ProcessActionTrigger.ProcessStart): ReportStartPrinterQueue = queue; break;
+            case (ProcessActionKind.Report, ProcessActionTrigger.Start): ReportStartPrinterQueue = queue; break;
             case (ProcessActionKind.Report, _): ReportCompletionPrinterQueue = queue; break;
             // Unlike the getter, the setter throws for kinds that have no printer slot instead of
             // ignoring them.
@@ -542,16 +542,16 @@ public sealed class ProcessModel
         ProductivityTimeUnit windowUnit, int windowLength)
     {
         var reason = ownedByUnit
-            ? ProcedureRefusalReason.UnitProductivityWindowUnitUnsupported
-            : ProcedureRefusalReason.ModelProductivityWindowUnitUnsupported;
+            ? ProcedureRefusalReason.UnitProductivityPeriodUnitUnsupported
+            : ProcedureRefusalReason.ModelProductivityPeriodUnitUnsupported;
         // An undefined enum value, for example one cast from a stored integer, is refused before
         // the span is computed.
         if (!Enum.IsDefined(windowUnit))
             return ProcedureRefusal.For(reason, owner);
 
         reason = ownedByUnit
-            ? ProcedureRefusalReason.UnitProductivityWindowLengthNotPositive
-            : ProcedureRefusalReason.ModelProductivityWindowLengthNotPositive;
+            ? ProcedureRefusalReason.UnitProductivityPeriodNotPositive
+            : ProcedureRefusalReason.ModelProductivityPeriodNotPositive;
         if (windowLength <= 0)
             return ProcedureRefusal.For(reason, owner);
 
@@ -561,8 +561,8 @@ public sealed class ProcessModel
             : TimeSpan.MaxValue.TotalHours;
         if (windowLength > maxLength)
             return ProcedureRefusal.For(ownedByUnit
-                ? ProcedureRefusalReason.UnitProductivityWindowTooLong
-                : ProcedureRefusalReason.ModelProductivityWindowTooLong, owner);
+                ? ProcedureRefusalReason.UnitProductivityPeriodTooLong
+                : ProcedureRefusalReason.ModelProductivityPeriodTooLong, owner);
 
         return null;
     }
@@ -572,22 +572,22 @@ public sealed class ProcessModel
     {
         if (indicators.FirstOrDefault(indicator => string.IsNullOrWhiteSpace(indicator.Name)) is not null)
             return ProcedureRefusal.For(ownedByUnit
-                ? ProcedureRefusalReason.UnitQuantityDefinitionMissing
-                : ProcedureRefusalReason.ModelQuantityDefinitionMissing, owner);
+                ? ProcedureRefusalReason.UnitQuantityWithoutName
+                : ProcedureRefusalReason.ModelQuantityWithoutName, owner);
 
         // Names are compared after trimming and ignoring case, so "Parts" and " parts " count as
         // the same name. This runs after the blank check, so Name is never null here.
         if (indicators.GroupBy(indicator => indicator.Name.Trim(), StringComparer.OrdinalIgnoreCase)
                 .FirstOrDefault(group => group.Count() > 1) is { } repeated)
             return ProcedureRefusal.For(ownedByUnit
-                ? ProcedureRefusalReason.UnitQuantityDefinitionRepeated
-                : ProcedureRefusalReason.ModelQuantityDefinitionRepeated, owner, repeated.Key);
+                ? ProcedureRefusalReason.UnitQuantityNameRepeated
+                : ProcedureRefusalReason.ModelQuantityNameRepeated, owner, repeated.Key);
 
         foreach (var indicator in indicators)
         {
             var noSources = ownedByUnit
-                ? ProcedureRefusalReason.UnitQuantityHasNoSteps
-                : ProcedureRefusalReason.ModelQuantityHasNoSteps;
+                ? ProcedureRefusalReason.UnitQuantityWithoutSource
+                : ProcedureRefusalReason.ModelQuantityWithoutSource;
             if (indicator.Sources.Count == 0)
                 return ProcedureRefusal.For(noSources, indicator.Name, owner);
 
@@ -653,7 +653,7 @@ public sealed class ProcessModel
             procedure.ProductiveOutputQuantity <= 0)
             return ProcedureRefusal.For(ProcedureRefusalReason.ProductiveOutputQuantityNotPositive,
                 procedure.Name);
-        if (procedure.ProductiveOutputMode is ProductiveOutputMode.PerProcedureEvent
+        if (procedure.ProductiveOutputMode is ProductiveOutputMode.PerCompletedRun
                 or ProductiveOutputMode.PerCompletedCycle &&
             procedure.ProductiveOutputQuantity != 1)
             // Only one whole output may be attributed to each event,

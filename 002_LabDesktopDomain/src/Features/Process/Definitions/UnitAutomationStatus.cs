@@ -15,9 +15,9 @@ public sealed class UnitAutomationStatus
     public string? SelectedProcedureName { get; init; }
     public ProcessRunCommand? LastCommand { get; init; }
     /// <summary>
-    /// Defaults to None so a status built without a command never reads as a result.
+    /// Defaults to Idle so a status built without a command never reads as a result.
     /// </summary>
-    public UnitAutomationCommandResult CommandResult { get; init; } = UnitAutomationCommandResult.None;
+    public UnitAutomationCommandResult CommandResult { get; init; } = UnitAutomationCommandResult.Idle;
     public DateTimeOffset? LastCommandAt { get; init; }
     public string? LastDiagnostic { get; init; }
     public string ReadyReason { get; init; } = string.Empty;
@@ -26,7 +26,7 @@ public sealed class UnitAutomationStatus
     public IReadOnlyList<UnitAutomationReturnStatus> Returns { get; init; } = [];
 
     /// <summary>
-    /// Every other property keeps its default: flags false, ids and codes null, CommandResult None,
+    /// Every other property keeps its default: flags false, ids and codes null, CommandResult Idle,
     /// empty ReadyReason and empty lists.
     /// </summary>
     public static UnitAutomationStatus Disabled(Guid unitId)

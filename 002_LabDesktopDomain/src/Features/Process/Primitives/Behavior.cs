@@ -6,10 +6,10 @@ namespace Lab.Desktop.Domain.Features.Process.Primitives;
 public static class ChannelRoleExtensions
 {
     public static bool IsReadable(this ChannelRole role) =>
-        role is ChannelRole.Read or ChannelRole.ReadWrite;
+        role is ChannelRole.ReadOnly or ChannelRole.ReadWrite;
 
     public static bool IsWritable(this ChannelRole role) =>
-        role is ChannelRole.Write or ChannelRole.ReadWrite;
+        role is ChannelRole.WriteOnly or ChannelRole.ReadWrite;
 }
 
 public static class ApplicationDataTypeCompatibility

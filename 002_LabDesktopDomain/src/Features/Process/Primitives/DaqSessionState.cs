@@ -1,13 +1,18 @@
 namespace Lab.Desktop.Domain.Features.Process.Primitives;
 
 /// <summary>
-/// Session lifecycle. Running/Held/Saving are the non-terminal states; the
+/// Session lifecycle. Created/Running/Held/Saving are the non-terminal states; the
 /// three verdict-bearing terminals are written exactly once.
 /// </summary>
 public enum DaqSessionState
 {
     /// <summary>
-    /// Running, Held and Saving are the only non-terminal states; a session in Saving already
+    /// A new session not yet running; it counts as active alongside Running.
+    /// </summary>
+    Created,
+
+    /// <summary>
+    /// Created, Running, Held and Saving are the only non-terminal states; a session in Saving already
     /// carries its final verdict, so recovery must not re-decide it.
     /// </summary>
     Running,

@@ -43,7 +43,7 @@ public sealed class DaqAcquisition
   /// placeholder can never be mistaken for a reading.
   /// </summary>
   public object? ValueAt(int index) =>
-      this.QualityAt(index) is DaqValueQuality.Ok && index >= 0 && index < Values.Count
+      this.QualityAt(index) is DaqValueQuality.Good && index >= 0 && index < Values.Count
           ? Values[index]
           : null;
 }
