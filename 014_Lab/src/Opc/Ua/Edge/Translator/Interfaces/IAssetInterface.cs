@@ -4,12 +4,12 @@ namespace Opc.Ua.Edge.Translator.Interfaces;
 
 #region Asset Reading Class
 
-public readonly record struct AssetReading(object? Value, DateTime? SourceTimestamp);
+public readonly record struct AssetReading(object? Value, DateTime? SourceTimestamp = null);
 
 /// <summary>
-/// StillWaiting and ConnectionLost are separate flags; ConnectionLost is false unless given.
+/// StillWaiting and ConnectionLost are separate flags; each is false unless given.
 /// </summary>
-public sealed record AssetReadRefusal(string Cause, bool StillWaiting, bool ConnectionLost = false);
+public sealed record AssetReadRefusal(string Cause, bool StillWaiting = false, bool ConnectionLost = false);
 
 #endregion
 
