@@ -1,4 +1,3 @@
-using Lab.Desktop.Database.Security;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;

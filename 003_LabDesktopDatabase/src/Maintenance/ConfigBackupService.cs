@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Lab.Desktop.Database.Station;
 using Lab.Desktop.Domain.Repository;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
@@ -8,7 +7,6 @@ using Lab.Desktop.Domain.Features.Configuration;
 using Lab.Desktop.Domain.Features.Configuration.Abstractions;
 using Lab.Desktop.Domain.Features.Configuration.Definitions;
 using Lab.Desktop.Domain.Features.Configuration.Primitives;
-using Lab.Desktop.Domain.Features.Configuration.ValueTypes;
 
 namespace Lab.Desktop.Database.Maintenance;
 
@@ -76,7 +74,7 @@ public sealed class ConfigBackupService : IBackupService
     {
         if (!File.Exists(_paths.ConfigDatabasePath))
         {
-            throw Refused(ConfigBackupRefusalReason.NoDatabaseToBackUp);
+            throw Refused(ConfigBackupRefusalReason.ConfigurationDatabaseMissing);
         }
 
         Directory.CreateDirectory(BackupsDirectory);
@@ -142,7 +140,7 @@ public sealed class ConfigBackupService : IBackupService
 
         if (!File.Exists(_paths.ConfigDatabasePath))
         {
-            throw Refused(ConfigBackupRefusalReason.NoDatabaseToBackUp);
+            throw Refused(ConfigBackupRefusalReason.ConfigurationDatabaseMissing);
         }
 
         Directory.CreateDirectory(BackupsDirectory);
@@ -234,7 +232,7 @@ public sealed class ConfigBackupService : IBackupService
         var backupPath = Path.Combine(BackupsDirectory, fileName);
         if (!File.Exists(backupPath))
         {
-            throw Missing(ConfigBackupRefusalReason.BackupFileMissing, fileName);
+            throw Missing(ConfigBackupRefusalReason.BackupNotFound, fileName);
         }
 
         // A portable export cannot be put back as it stands: it has to be opened as a copy first
@@ -242,7 +240,7 @@ public sealed class ConfigBackupService : IBackupService
         // here is what lets the caller offer the password rather than only a refusal it cannot act on.
         if (ConfigExportFile.IsExport(fileName))
         {
-            throw Refused(ConfigBackupRefusalReason.IsAPortableExport, fileName);
+            throw Refused(ConfigBackupRefusalReason.ExportIsNotScheduled, fileName);
         }
 
         // A file that is not this application's database (missing the migration history, or
@@ -283,12 +281,12 @@ public sealed class ConfigBackupService : IBackupService
         var exportPath = Path.Combine(BackupsDirectory, fileName);
         if (!File.Exists(exportPath))
         {
-            throw Missing(ConfigBackupRefusalReason.ExportFileMissing, fileName);
+            throw Missing(ConfigBackupRefusalReason.ExportNotFound, fileName);
         }
 
         if (!ConfigExportFile.IsExport(fileName))
         {
-            throw Refused(ConfigBackupRefusalReason.NotAPortableExport, fileName);
+            throw Refused(ConfigBackupRefusalReason.BackupIsNotAnExport, fileName);
         }
 
         if (string.IsNullOrEmpty(password))
@@ -379,7 +377,7 @@ public sealed class ConfigBackupService : IBackupService
             .GetResumableAsync(cancellationToken);
         if (resumable.Count > 0)
         {
-            throw Refused(ConfigBackupRefusalReason.AnUnattendedProcessIsRecording);
+            throw Refused(ConfigBackupRefusalReason.RecordingActive);
         }
     }
 
@@ -442,7 +440,7 @@ public sealed class ConfigBackupService : IBackupService
         // would only find that the file is missing.
         if (GetPendingRestore()?.BackupFileName.Equals(fileName, StringComparison.OrdinalIgnoreCase) == true)
         {
-            throw Refused(ConfigBackupRefusalReason.CancelBeforeRemoving, fileName);
+            throw Refused(ConfigBackupRefusalReason.ScheduledForRestore, fileName);
         }
 
         var path = Path.Combine(BackupsDirectory, fileName);
@@ -554,7 +552,7 @@ public sealed class ConfigBackupService : IBackupService
                 return RefusedAtBoot(
                     paths,
                     pending.BackupFileName,
-                    ConfigBackupRefusal.For(ConfigBackupRefusalReason.BackupFileMissing, pending.BackupFileName),
+                    ConfigBackupRefusal.For(ConfigBackupRefusalReason.BackupNotFound, pending.BackupFileName),
                     "The backup file '" + pending.BackupFileName + "' no longer exists.");
             }
 
@@ -804,7 +802,7 @@ public sealed class ConfigBackupService : IBackupService
         // newer build.
         if (!applied.All(known.Contains))
         {
-            return ConfigBackupRefusal.For(ConfigBackupRefusalReason.BuiltByANewerVersion, fileName);
+            return ConfigBackupRefusal.For(ConfigBackupRefusalReason.BackupFromAnotherVersion, fileName);
         }
 
         return null;

@@ -69,26 +69,26 @@ internal static partial class ConfigExportFile
     {
         var fileName = Path.GetFileName(exportPath);
         var manifest = ReadManifest(exportPath)
-            ?? throw Refused(ConfigBackupRefusalReason.ExportUnreadable, fileName);
+            ?? throw Refused(ConfigBackupRefusalReason.NotAConfigurationExport, fileName);
         // Only the one format version is accepted; any other value is refused before the password
         // is tried.
         if (manifest.Version != FormatVersion)
-            throw Refused(ConfigBackupRefusalReason.ExportFormatUnsupported, fileName);
+            throw Refused(ConfigBackupRefusalReason.ExportFromAnotherVersion, fileName);
 
         byte[] key;
         // A malformed salt or an out-of-range iteration count in the manifest surfaces here and is
         // reported as an invalid manifest, not a wrong password.
         try { key = PortableSecretCipher.DeriveKey(password, Convert.FromBase64String(manifest.Salt), manifest.Iterations); }
         catch (Exception ex) when (ex is FormatException or ArgumentOutOfRangeException)
-        { throw Refused(ConfigBackupRefusalReason.ExportManifestInvalid, fileName); }
+        { throw Refused(ConfigBackupRefusalReason.ExportDamaged, fileName); }
         // The password is checked against the verifier first, so a wrong password refuses the
         // import before any file is touched.
         if (!PortableSecretCipher.VerifierOpens(key, manifest.Verifier))
-            throw Refused(ConfigBackupRefusalReason.ExportWrongPassword);
+            throw Refused(ConfigBackupRefusalReason.ExportPasswordWrong);
 
         using (var archive = ZipFile.OpenRead(exportPath))
         {
-            (archive.GetEntry(DatabaseEntry) ?? throw Refused(ConfigBackupRefusalReason.ExportMissingDatabase, fileName))
+            (archive.GetEntry(DatabaseEntry) ?? throw Refused(ConfigBackupRefusalReason.ExportCarriesNoConfiguration, fileName))
                 .ExtractToFile(destinationDatabasePath, overwrite: true);
 
             var fullRoot = Path.GetFullPath(destinationAssetsRoot);
@@ -103,7 +103,7 @@ internal static partial class ConfigExportFile
                 // "assets/../x" resolves outside it and refuses the whole import. The separator
                 // suffix stops a sibling folder sharing the root's name from passing.
                 if (!target.StartsWith(fullRoot + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
-                    throw Refused(ConfigBackupRefusalReason.ExportPathRefused, fileName);
+                    throw Refused(ConfigBackupRefusalReason.ExportEntryOutside, fileName);
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
                 entry.ExtractToFile(target, overwrite: true);
             }
@@ -113,7 +113,24 @@ internal static partial class ConfigExportFile
         // to open aborts the import.
         RewriteSecrets(destinationDatabasePath,
             sealedText => ProtectedSecret.Protect(PortableSecretCipher.Open(key, sealedText)
-                ?? throw Refused(ConfigBackupRefusalReason.ExportSecretUnreadable, fileName)));
+                ?? throw Refused(ConfigBackupRefusalReason.ExportCredentialUnreadable, fileName)));
+    }
+
+    // The manifest alone, without opening the database; null when the file is no readable export.
+    public static PortableExportManifest? ReadManifest(string exportPath)
+    {
+        try
+        {
+            using var archive = ZipFile.OpenRead(exportPath);
+            var entry = archive.GetEntry(ManifestEntry);
+            if (entry is null) return null;
+            using var stream = entry.Open();
+            return System.Text.Json.JsonSerializer.Deserialize<PortableExportManifest>(stream, JsonOptions);
+        }
+        catch (Exception ex) when (ex is IOException or InvalidDataException or JsonException or UnauthorizedAccessException)
+        {
+            return null;
+        }
     }
 
     private static ConfigBackupException Refused(ConfigBackupRefusalReason reason, params object[] arguments) =>

@@ -9,8 +9,6 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 
 namespace Lab.Desktop.Database.Migrations
 {
-    [DbContext(typeof(ConfigDbContext))]
-    [Migration("20260928213013_MatterPointsNameTheirCluster")]
     public partial class MatterPointsNameTheirCluster : Migration
     {
     }

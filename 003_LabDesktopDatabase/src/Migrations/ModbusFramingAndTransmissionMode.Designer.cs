@@ -7,8 +7,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Lab.Desktop.Database.Migrations
 {
-    [DbContext(typeof(ConfigDbContext))]
-    [Migration("20261002044656_ModbusFramingAndTransmissionMode")]
     public partial class ModbusFramingAndTransmissionMode
         : Migration
     {

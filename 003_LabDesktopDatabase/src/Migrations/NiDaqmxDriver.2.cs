@@ -3,8 +3,6 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 
 namespace Lab.Desktop.Database.Migrations
 {
-    [DbContext(typeof(ConfigDbContext))]
-    [Migration("20261002102120_NiDaqmxDriver")]
     public partial class NiDaqmxDriver : Migration
     {
         /// <summary>

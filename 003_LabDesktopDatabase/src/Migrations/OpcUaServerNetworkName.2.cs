@@ -3,8 +3,6 @@ namespace Lab.Desktop.Database.Migrations;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
-[DbContext(typeof(Lab.Desktop.Database.ConfigDbContext))]
-[Migration("20260909234500_OpcUaServerNetworkName")]
 public partial class OpcUaServerNetworkName : Migration
 {
     /// <summary>

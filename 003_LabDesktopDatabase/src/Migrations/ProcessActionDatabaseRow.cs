@@ -6,7 +6,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Lab.Desktop.Database.Migrations
 {
     /// <inheritdoc />
-    [DbContext(typeof(Lab.Desktop.Database.DataModel.ConfigDbContext))]
+    [DbContext(typeof(ConfigDbContext))]
     [Migration("20261008001813_ProcessActionDatabaseRow")]
     public partial class ProcessActionDatabaseRow : Migration
     {}

@@ -1,4 +1,3 @@
-using Lab.Desktop.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
@@ -7,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Lab.Desktop.Database.Migrations
 {
-    [DbContext(typeof(ConfigDbContext))]
-    [Migration("20261007202608_RolesRemoteAccessPage")]
     public partial class RolesRemoteAccessPage : Migration
     {
     }

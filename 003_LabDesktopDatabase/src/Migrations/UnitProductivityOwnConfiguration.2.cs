@@ -5,8 +5,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Lab.Desktop.Database.Migrations;
 
-[DbContext(typeof(ConfigDbContext))]
-[Migration("20260923120000_UnitProductivityOwnConfiguration")]
 public partial class UnitProductivityOwnConfiguration : Migration
 {
     /// <summary>
