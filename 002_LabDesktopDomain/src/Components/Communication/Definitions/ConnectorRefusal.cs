@@ -42,26 +42,26 @@ public sealed record ConnectorRefusal(
 
     private static string Sentence(ConnectorRefusalReason reason) => reason switch
     {
-        ConnectorRefusalReason.SerialLineHoldsOneDevice =>
+        ConnectorRefusalReason.SerialLineHoldsOneDevice or ConnectorRefusalReason.SerialLineHasDevice =>
             "Serial line '{0}' contains 1 Device. Confirm cascade deletion explicitly to remove the line, its Devices and their Tags.",
-        ConnectorRefusalReason.SerialLineHoldsDevices =>
+        ConnectorRefusalReason.SerialLineHoldsDevices or ConnectorRefusalReason.SerialLineHasDevices =>
             "Serial line '{0}' contains {1} Devices. Confirm cascade deletion explicitly to remove the line, its Devices and their Tags.",
-        ConnectorRefusalReason.SerialLineMissing =>
+        ConnectorRefusalReason.SerialLineMissing or ConnectorRefusalReason.SerialLineNotFound =>
             "Serial line '{0}' does not exist. Select an existing line and retry.",
-        ConnectorRefusalReason.SerialLineGone =>
+        ConnectorRefusalReason.SerialLineGone or ConnectorRefusalReason.SerialLineReferenceNotFound =>
             "Serial line '{0}' no longer exists. Reload and retry.",
-        ConnectorRefusalReason.DeviceNeedsSerialLine =>
+        ConnectorRefusalReason.DeviceNeedsSerialLine or ConnectorRefusalReason.DeviceMissingSerialLine =>
             "Device '{0}' must reference an existing serial line.",
 
-        ConnectorRefusalReason.TransactionIntervalOutOfRange =>
+        ConnectorRefusalReason.TransactionIntervalOutOfRange or ConnectorRefusalReason.MinimumTransactionIntervalOutOfRange =>
             "Minimum transaction interval must be between {0} and {1} ms.",
         ConnectorRefusalReason.UnitIdOutOfRange =>
             "Unit id must be between {0} and {1}.",
-        ConnectorRefusalReason.BaudRateNotPositive =>
+        ConnectorRefusalReason.BaudRateNotPositive or ConnectorRefusalReason.InvalidBaudRate =>
             "Baud rate must be greater than zero.",
         ConnectorRefusalReason.ResponseTimeoutOutOfRange =>
             "Response timeout must be between {0} and {1} ms.",
-        ConnectorRefusalReason.SerialLineLockedWhileEnabled =>
+        ConnectorRefusalReason.SerialLineLockedWhileEnabled or ConnectorRefusalReason.RunningInterfaceCannotBeChanged =>
             "Disable serial line '{0}' and save it before changing its port, baud rate, serial format, transmission mode or response timeout.",
         ConnectorRefusalReason.SerialPortTakenByLine =>
             "Serial port {0} already belongs to line '{1}'. Select another port.",
@@ -80,9 +80,9 @@ public sealed record ConnectorRefusal(
             "The live Connector has another pending configuration change; retry the Modbus RTU timing edit after that change finishes.",
         ConnectorRefusalReason.SerialLineNotInDriver =>
             "The live Modbus RTU driver did not recognize serial line {0}; retry the edit.",
-        ConnectorRefusalReason.SerialPortRequired =>
+        ConnectorRefusalReason.SerialPortRequired or ConnectorRefusalReason.DnpGatewayPortRequired =>
             "A serial port is required.",
-        ConnectorRefusalReason.SerialPortNameNotRepresentable =>
+        ConnectorRefusalReason.SerialPortNameNotRepresentable or ConnectorRefusalReason.DnpGatewayPortInvalid =>
             "The serial port name contains characters that cannot be represented in a device endpoint.",
         ConnectorRefusalReason.RtuModeNeedsEightDataBits =>
             "Serial format {0} has 7 data bits, which an RTU frame cannot carry. Choose a format with 8 data bits, or set the transmission mode to ASCII.",
@@ -94,7 +94,7 @@ public sealed record ConnectorRefusal(
             "End unit id must be between {0} and {1}.",
         ConnectorRefusalReason.UnitIdRangeNotAscending =>
             "The unit-id range must be ascending.",
-        ConnectorRefusalReason.PortOutOfRange =>
+        ConnectorRefusalReason.PortOutOfRange or ConnectorRefusalReason.PortNotInRange =>
             "Port must be between {0} and {1}.",
         ConnectorRefusalReason.ScanTooManyProbes =>
             "This scan would send {0} probes; reduce the network or unit-id range to {1} or fewer.",
@@ -116,19 +116,19 @@ public sealed record ConnectorRefusal(
             "Unit-id range '{0}' must be ascending.",
         ConnectorRefusalReason.InvalidUnitId =>
             "'{0}' is not a valid unit id (0-255).",
-        ConnectorRefusalReason.CertificateFileEmpty =>
+        ConnectorRefusalReason.CertificateFileEmpty or ConnectorRefusalReason.OpcUaClientCertificateMissing =>
             "The certificate file is empty.",
-        ConnectorRefusalReason.ClientCertificateGone =>
+        ConnectorRefusalReason.ClientCertificateGone or ConnectorRefusalReason.OpcUaClientCertificateNotFound =>
             "The OPC UA client certificate no longer exists.",
         ConnectorRefusalReason.EquipmentCertificateGone =>
             "The OPC UA equipment certificate no longer exists.",
         ConnectorRefusalReason.ServerConfigurationUnreadable =>
             "The stored server configuration could not be read, so saving is disabled to protect it. Check the journal and restart the application.",
-        ConnectorRefusalReason.SerialPortBusyWithDiscovery =>
+        ConnectorRefusalReason.SerialPortBusyWithDiscovery or ConnectorRefusalReason.PortBusyForDiscovery =>
             "Serial port {0} is being used by device discovery. Wait for discovery to finish or cancel it, then retry.",
-        ConnectorRefusalReason.SerialPortBusyWithConfiguration =>
+        ConnectorRefusalReason.SerialPortBusyWithConfiguration or ConnectorRefusalReason.PortBusyForConfiguration =>
             "Serial port {0} is being used by a device configuration change. Wait for the change to finish, then retry.",
-        ConnectorRefusalReason.SerialPortBusyWithAnotherOperation =>
+        ConnectorRefusalReason.SerialPortBusyWithAnotherOperation or ConnectorRefusalReason.PortBusyForOtherOperation =>
             "Serial port {0} is being used by another operation. Wait for it to finish, then retry.",
         ConnectorRefusalReason.RuntimeAssetRemovalUnconfirmed =>
             "The runtime did not confirm removal of asset {0}; its external resources could still be in use.",
@@ -140,13 +140,13 @@ public sealed record ConnectorRefusal(
             "Serial line '{0}' was deleted while discovery was starting. Reload and retry.",
         ConnectorRefusalReason.DiscoveryLinePortChanged =>
             "Serial line '{0}' changed ports while discovery was starting. Reload and retry.",
-        ConnectorRefusalReason.DiscoveryLineActive =>
+        ConnectorRefusalReason.DiscoveryLineActive or ConnectorRefusalReason.SerialLineIsBusy =>
             "Serial line '{0}' ({1}) is active through device '{2}'. Disable the line before discovery; the app will not interrupt or re-enable it automatically.",
         ConnectorRefusalReason.OpcUaPortOutOfRange =>
             "The OPC UA port must be between {0} and {1}.",
-        ConnectorRefusalReason.OpcUaPortInUse =>
+        ConnectorRefusalReason.OpcUaPortInUse or ConnectorRefusalReason.PortInUse or ConnectorRefusalReason.ServerPortInUse =>
             "Port {0} is already in use by another application on this computer, so the OPC UA server stayed stopped. Choose another listen port and start the server again.",
-        ConnectorRefusalReason.OpcUaPortRefused =>
+        ConnectorRefusalReason.OpcUaPortRefused or ConnectorRefusalReason.ServerPortNotAllowed =>
             "Windows did not let this application open port {0}, so the OPC UA server stayed stopped. The port usually sits in a range the system reserves for Hyper-V, WSL or Docker. Choose another listen port and start the server again.",
         ConnectorRefusalReason.MqttBrokerIdRequired =>
             "A stable MQTT broker id is required.",
@@ -160,27 +160,27 @@ public sealed record ConnectorRefusal(
             "The client id must be 1 to {0} characters, with no control characters.",
         ConnectorRefusalReason.MqttClientIdTaken =>
             "Client id '{0}' already belongs to broker '{1}'. Two sessions with one client id push each other off the broker: choose another.",
-        ConnectorRefusalReason.MqttBrokerHoldsOneDevice =>
+        ConnectorRefusalReason.MqttBrokerHoldsOneDevice or ConnectorRefusalReason.MqttBrokerHasDevice =>
             "Broker '{0}' contains 1 Device. Confirm cascade deletion explicitly to remove the broker, its Device and its Tags.",
-        ConnectorRefusalReason.MqttBrokerHoldsDevices =>
+        ConnectorRefusalReason.MqttBrokerHoldsDevices or ConnectorRefusalReason.MqttBrokerHasDevices =>
             "Broker '{0}' contains {1} Devices. Confirm cascade deletion explicitly to remove the broker, its Devices and their Tags.",
-        ConnectorRefusalReason.MqttBrokerMissing =>
+        ConnectorRefusalReason.MqttBrokerMissing or ConnectorRefusalReason.MqttBrokerNotFound =>
             "MQTT broker '{0}' does not exist. Select an existing broker and retry.",
-        ConnectorRefusalReason.MqttBrokerGone =>
+        ConnectorRefusalReason.MqttBrokerGone or ConnectorRefusalReason.MqttBrokerReferenceNotFound =>
             "MQTT broker '{0}' no longer exists. Reload and retry.",
         ConnectorRefusalReason.MqttPublishPrefixInvalid =>
             "The topic prefix cannot hold + or #, start with $ or hold a character no topic may hold.",
-        ConnectorRefusalReason.MqttBrokerIsThisStation =>
+        ConnectorRefusalReason.MqttBrokerIsThisStation or ConnectorRefusalReason.MqttBrokerStationEnabled or ConnectorRefusalReason.ThisStationStillOn =>
             "Broker '{0}' is how this station reads its own MQTT broker, so it stays while that broker is on. Turn the MQTT broker off under Servers first.",
-        ConnectorRefusalReason.DeviceNeedsMqttBroker =>
+        ConnectorRefusalReason.DeviceNeedsMqttBroker or ConnectorRefusalReason.DeviceMissingMqttBroker =>
             "MQTT device '{0}' must reference an existing broker.",
         ConnectorRefusalReason.SparkplugGroupRequired =>
             "A Sparkplug B device needs its group id.",
         ConnectorRefusalReason.SparkplugEdgeNodeRequired =>
             "A Sparkplug B device needs its edge node id.",
-        ConnectorRefusalReason.SparkplugIdInvalid =>
+        ConnectorRefusalReason.SparkplugIdInvalid or ConnectorRefusalReason.InvalidSparkplugIdentity or ConnectorRefusalReason.SparkplugGroupIdInvalid =>
             "'{0}' cannot be a Sparkplug B id: it may not contain '/', '+' or '#'.",
-        ConnectorRefusalReason.SparkplugDeviceTaken =>
+        ConnectorRefusalReason.SparkplugDeviceTaken or ConnectorRefusalReason.SparkplugIdentityClaimed =>
             "Sparkplug B device {0} on broker '{1}' already belongs to device '{2}'.",
         ConnectorRefusalReason.MqttDiscoveryBrokerMismatch =>
             "The selected MQTT broker does not match the discovery scope.",
@@ -194,7 +194,7 @@ public sealed record ConnectorRefusal(
             "Device '{0}' has a setting its driver cannot use. Open it and correct the field its panel marks.",
         ConnectorRefusalReason.GenericTagInvalid =>
             "Tag '{0}' has a setting its driver cannot use. Open it and correct the field its panel marks.",
-        ConnectorRefusalReason.SerialLineOfAnotherDriver =>
+        ConnectorRefusalReason.SerialLineOfAnotherDriver or ConnectorRefusalReason.DeviceDriverIncompatibleWithLine =>
             "Serial line '{0}' belongs to the {1} driver, not to {2}. Select a line of the device's driver.",
         ConnectorRefusalReason.ScpiDeviceInvalid =>
             "Instrument '{0}' has a setting the SCPI driver cannot use. Open it and correct the field its panel marks.",
@@ -217,7 +217,7 @@ public sealed record ConnectorRefusal(
             "Type the community the agent answers to, at most 255 bytes.",
         ConnectorRefusalReason.SnmpDiscoveryV3NeedsDevice =>
             "An SNMPv3 agent is scanned through its device, which holds its user and passwords. Add the device, then pick it as the agent to scan.",
-        ConnectorRefusalReason.SnmpDiscoveryDeviceMissing =>
+        ConnectorRefusalReason.SnmpDiscoveryDeviceMissing or ConnectorRefusalReason.DiscoveryTargetMissing =>
             "The SNMP device picked to scan no longer exists. Pick another agent to scan.",
         ConnectorRefusalReason.SnmpDiscoveryDeviceIncomplete =>
             "Device '{0}' still lacks its host or a credential its agent needs. Complete its SNMP card first.",
@@ -239,7 +239,7 @@ public sealed record ConnectorRefusal(
             "'{0}' is not a folder this station can read. Write a full path, for example C:\\Test or \\\\server\\tests.",
         ConnectorRefusalReason.FileDiscoveryNameInvalid =>
             "'{0}' is not the name of a file inside the folder.",
-        ConnectorRefusalReason.FileDiscoveryDeviceMissing =>
+        ConnectorRefusalReason.FileDiscoveryDeviceMissing or ConnectorRefusalReason.DiscoveryTargetUnavailable =>
             "The device picked to scan no longer exists. Pick another file to scan.",
         ConnectorRefusalReason.FileDiscoveryDeviceIncomplete =>
             "Device '{0}' has no folder or no file yet, or has a setting its driver cannot use. Complete its Folder and file card first.",
@@ -247,7 +247,7 @@ public sealed record ConnectorRefusal(
             "Device '{0}' has a database setting its driver cannot use. Open it and correct the field its panel marks.",
         ConnectorRefusalReason.DatabaseTagInvalid =>
             "Tag '{0}' does not say where its value is in the database, or has a query or a write command its driver refuses. Open it and correct the field the tag panel marks.",
-        ConnectorRefusalReason.DatabaseDiscoveryDeviceMissing =>
+        ConnectorRefusalReason.DatabaseDiscoveryDeviceMissing or ConnectorRefusalReason.ConnectionProfileMustMatchDriver =>
             "The device picked to scan no longer exists. Pick another device to scan.",
         ConnectorRefusalReason.DatabaseDiscoveryDeviceIncomplete =>
             "Device '{0}' does not say yet where its database is, or has a setting its driver cannot use. Complete its Database card first.",
@@ -259,6 +259,12 @@ public sealed record ConnectorRefusal(
             "Tag '{0}' has a setting the Fluke NetDAQ driver cannot use. Open it and correct the field the tag panel marks.",
         ConnectorRefusalReason.NetDaqBaseChannelTaken =>
             "Base channel {0} already belongs to Fluke NetDAQ device '{1}'. Choose another base channel number.",
+        ConnectorRefusalReason.NameAlreadyRegistered =>
+            "A broker named '{1}' already exists. Choose another name.",
+        ConnectorRefusalReason.ServerNotLoaded =>
+            "The server configuration has not been read yet. Wait a moment, then retry.",
+        ConnectorRefusalReason.DiscoveryDeviceHostMissing =>
+            "The device picked to scan no longer exists or has no host yet. Pick another device to scan, or complete its host first.",
         _ => throw new ArgumentOutOfRangeException(nameof(reason), reason, null)
     };
 }

@@ -6,7 +6,6 @@ namespace Lab.Desktop.Domain.Components.Communication.Primitives;
 /// </summary>
 public enum ConnectorRefusalReason
 {
-    None,
     SerialLineHoldsOneDevice,
     SerialLineHoldsDevices,
     SerialLineMissing,
@@ -151,5 +150,4 @@ public enum ConnectorRefusalReason
     SparkplugGroupIdInvalid,
     SparkplugIdentityClaimed,
     ThisStationStillOn,
-    UnitIdBelongsToSerialLine,
 }

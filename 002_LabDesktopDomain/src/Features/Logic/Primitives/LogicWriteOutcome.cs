@@ -75,6 +75,22 @@ public enum LogicWriteStatus
     NoResponse,
 
     Superseded,
+
+    /// <summary>
+    /// The value cannot be written as it is: not finite, outside the point type's range, or not
+    /// convertible to it.
+    /// </summary>
+    InvalidValue,
+
+    /// <summary>
+    /// The tag is not mapped to a live point yet, so nothing could be sent.
+    /// </summary>
+    NotMaterialized,
+
+    /// <summary>
+    /// The write did not go through, for a reason no other status names.
+    /// </summary>
+    Failed,
 }
 
 /// <summary>
