@@ -23,6 +23,33 @@ public sealed class Tag
     /// <summary>A tag interval of zero or less falls back to the device interval.</summary>
     public int PollingIntervalMs { get; set; }
 
+    /// <summary>The scaling stage: engineering = raw × factor + offset, when enabled.</summary>
+    public bool ScaleEnabled { get; set; }
+    public double ScaleFactor { get; set; } = 1.0;
+    public double ScaleOffset { get; set; }
+
+    /// <summary>The calibration stage, after scaling: calibrated = scaled × factor + offset, when enabled.</summary>
+    public bool CalibrationEnabled { get; set; }
+    public double CalibrationFactor { get; set; } = 1.0;
+    public double CalibrationOffset { get; set; }
+
+    /// <summary>The limit stage: a value outside [<see cref="MinValue"/>, <see cref="MaxValue"/>] meets <see cref="LimitAction"/>.</summary>
+    public bool LimitsEnabled { get; set; }
+    public double MinValue { get; set; }
+    public double MaxValue { get; set; } = 100.0;
+
+    /// <summary>The rounding stage: the value rounded to <see cref="Decimals"/> places, when enabled.</summary>
+    public bool DecimalsEnabled { get; set; }
+    public int Decimals { get; set; }
+
+    public double NaNReplacement { get; set; }
+    public double ReadFailureReplacement { get; set; }
+
+    /// <summary>A Boolean tag whose value reads inverted.</summary>
+    public bool InvertBool { get; set; }
+    public int? SubstringStart { get; set; }
+    public int? SubstringLength { get; set; }
+
     public SimulatedSignalKind SignalKind { get; set; }
     public LimitAction LimitAction { get; set; }
     public NaNAction NaNAction { get; set; }
@@ -39,6 +66,10 @@ public sealed class Tag
     public S7StringType S7TextType { get; set; }
     public int? S7DbNumber { get; set; }
     public int? S7StartByte { get; set; }
+    public int? S7BitPosition { get; set; }
+    public int? S7MaxLength { get; set; }
+    public bool? MostSignificantByte { get; set; }
+    public bool? MostSignificantWord { get; set; }
 
     public BacnetObjectKind? BacnetObjectType { get; set; }
     public uint? BacnetInstance { get; set; }
@@ -53,6 +84,8 @@ public sealed class Tag
 
     public int? LoRaChannel { get; set; }
     public int? LoRaLppType { get; set; }
+    public string? LoRaBitMask { get; set; }
+    public double? LoRaMultiplier { get; set; }
 
     public string? MqttValuePath { get; set; }
     public string? MqttCommandTopic { get; set; }
@@ -108,14 +141,130 @@ public sealed class Tag
     public string? DatabaseCommand { get; set; }
 
     /// <summary>The latest reading, kept in memory only.</summary>
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
     public TagReading Reading { get; private set; } = TagReading.Empty;
 
     public object? Value => Reading.Raw;
     public bool Good => Reading.Good;
 
     /// <summary>Takes the next reading the driver delivered.</summary>
-    public void Record(object? raw, bool good, DateTimeOffset? source, DateTimeOffset? application) =>
+    public void ApplyReading(object? raw, bool good, DateTimeOffset? source, DateTimeOffset? application) =>
         Reading = Reading.Next(raw, good, source, application);
+
+    /// <summary>Whether the latest reading was good: the tag's source is answering.</summary>
+    public bool IsCommunicating() => Reading.Good;
+
+    /// <summary>The latest reading after scaling; null when it is not a number.</summary>
+    public double? ValueScaled => Snapshot().ValueScaled;
+
+    /// <summary>The latest reading after scaling and calibration; null when it is not a number.</summary>
+    public double? ValueCalibrated => Snapshot().ValueCalibrated;
+
+    /// <summary>
+    /// The type of the value the tag presents: Double for a numeric tag whose scaling or
+    /// calibration is on (the stages work in doubles), else the point's own type.
+    /// </summary>
+    public OpcUaDataType EngineeringType =>
+        (ScaleEnabled || CalibrationEnabled) && IsNumeric(OpcUaType) ? OpcUaDataType.Double : OpcUaType;
+
+    /// <summary>The limits a written value is held within; false when the tag keeps none.</summary>
+    public bool TryGetWriteLimits(out double min, out double max)
+    {
+        min = MinValue;
+        max = MaxValue;
+        return LimitsEnabled && IsNumeric(OpcUaType) && min <= max;
+    }
+
+    /// <summary>
+    /// The raw value that presents as <paramref name="engineering"/>: calibration, then scaling
+    /// undone, and a Boolean inverted back. A factor of zero cannot be undone and gives NaN.
+    /// </summary>
+    public object? ReverseToRaw(object? engineering)
+    {
+        if (engineering is bool flag)
+            return InvertBool ? !flag : flag;
+        if (!(ScaleEnabled || CalibrationEnabled) || !IsNumeric(OpcUaType) || ValueConversion.ToReal(engineering) is not { } value)
+            return engineering;
+        if (CalibrationEnabled)
+            value = CalibrationFactor == 0 ? double.NaN : (value - CalibrationOffset) / CalibrationFactor;
+        if (ScaleEnabled)
+            value = ScaleFactor == 0 ? double.NaN : (value - ScaleOffset) / ScaleFactor;
+        return value;
+    }
+
+    /// <summary>A raw value in the point's own type, or null when it does not fit it.</summary>
+    public object? CoerceForWrite(object raw) => ValueConversion.CoerceToOpcUaTypeForWrite(raw, OpcUaType);
+
+    /// <summary>
+    /// The latest reading taken through the tag's chain — raw, scaled, calibrated, limited,
+    /// rounded — with the read-failure and NaN substitutions applied.
+    /// </summary>
+    public TagSnapshot Snapshot()
+    {
+        var reading = Reading;
+        var substitution = ValueSubstitution.None;
+        object? raw = reading.Raw;
+        if (!reading.Good)
+        {
+            switch (ReadFailureAction)
+            {
+                case ReadFailureAction.HoldLastGood when reading.LastGoodRaw is not null:
+                    raw = reading.LastGoodRaw;
+                    substitution = ValueSubstitution.LastGoodHeld;
+                    break;
+                case ReadFailureAction.Replace:
+                    raw = ReadFailureReplacement;
+                    substitution = ValueSubstitution.ReadFailureReplaced;
+                    break;
+                default:
+                    return TagSnapshot.Empty with { ValueObject = reading.Raw, ValueRaw = reading.Raw, Reading = reading };
+            }
+        }
+
+        if (raw is bool flag && InvertBool)
+            raw = !flag;
+        if (!IsNumeric(OpcUaType) || ValueConversion.ToReal(raw) is not { } number)
+            return Project(reading.Raw, raw, null, null, null, null, raw, true, substitution, reading);
+
+        if (double.IsNaN(number) && NaNAction == NaNAction.Replace)
+        {
+            number = NaNReplacement;
+            substitution = ValueSubstitution.NaNReplaced;
+        }
+
+        var scaled = ScaleEnabled ? number * ScaleFactor + ScaleOffset : number;
+        var calibrated = CalibrationEnabled ? scaled * CalibrationFactor + CalibrationOffset : scaled;
+        double? limited = calibrated;
+        var good = true;
+        if (LimitsEnabled && (calibrated < MinValue || calibrated > MaxValue))
+        {
+            var clamped = Math.Clamp(calibrated, Math.Min(MinValue, MaxValue), Math.Max(MinValue, MaxValue));
+            limited = LimitAction switch
+            {
+                LimitAction.Clamp or LimitAction.ErrorAndClamp => clamped,
+                LimitAction.NaN => double.NaN,
+                _ => null,
+            };
+            good = LimitAction is LimitAction.Clamp or LimitAction.NaN;
+        }
+
+        double? rounded = limited is { } l && DecimalsEnabled && double.IsFinite(l)
+            ? Math.Round(l, Math.Clamp(Decimals, 0, 15), MidpointRounding.AwayFromZero)
+            : limited;
+        object? value = rounded is not { } presented ? null
+            : ScaleEnabled || CalibrationEnabled || DecimalsEnabled || substitution != ValueSubstitution.None || presented != number ? presented
+            : raw;
+        return Project(reading.Raw, raw, scaled, calibrated, limited, rounded, value, good, substitution, reading);
+    }
+
+    private static TagSnapshot Project(object? valueObject, object? valueRaw, double? scaled, double? calibrated,
+        double? limited, double? rounded, object? value, bool good, ValueSubstitution substitution, TagReading reading) =>
+        new(valueObject, valueRaw, scaled, calibrated, limited, rounded, value, good && value is not null, reading.Good,
+            false, substitution, reading.SourceTimestamp, reading.ApplicationTimestamp, reading);
+
+    private static bool IsNumeric(OpcUaDataType type) => type is OpcUaDataType.SByte or OpcUaDataType.Byte
+        or OpcUaDataType.Int16 or OpcUaDataType.UInt16 or OpcUaDataType.Int32 or OpcUaDataType.UInt32
+        or OpcUaDataType.Int64 or OpcUaDataType.UInt64 or OpcUaDataType.Float or OpcUaDataType.Double;
 
     /// <summary>
     /// Carries the readings of the tag this one replaces, when it is the same point (same Id);
