@@ -50,12 +50,12 @@ public sealed class Tag
     public int? SubstringStart { get; set; }
     public int? SubstringLength { get; set; }
 
-    public SimulatedSignalKind SignalKind { get; set; }
+    public SimulatedSignalKind? SignalKind { get; set; }
     public LimitAction LimitAction { get; set; }
     public NaNAction NaNAction { get; set; }
     public ReadFailureAction ReadFailureAction { get; set; }
 
-    public ModbusRegisterEntity ModbusEntity { get; set; }
+    public ModbusRegisterEntity? ModbusEntity { get; set; }
     public int? ModbusRegister { get; set; }
 
     /// <summary>The explicit count of registers or bytes on the wire; null derives it from the type.</summary>
@@ -63,7 +63,7 @@ public sealed class Tag
     public int Length { get; set; }
 
     public S7TargetArea? S7Target { get; set; }
-    public S7StringType S7TextType { get; set; }
+    public S7StringType? S7TextType { get; set; }
     public int? S7DbNumber { get; set; }
     public int? S7StartByte { get; set; }
     public int? S7BitPosition { get; set; }
