@@ -30,7 +30,7 @@ public static class DeviceHostAddress
         string authority = path < 0 ? text : text[..path].Trim();
         string route = path < 0 ? string.Empty : text[path..].Trim().Trim('/');
         (string address, int? port) = SplitPort(authority);
-        DeviceHostReading reading = new(address, secure, port, route.Length is 0 ? null : route);
+        DeviceHostReading reading = new(address, !secure, port, route.Length is 0 ? null : route);
         if (schemed && IsUnbracketedIpv6(authority)) return reading with { Refusal = DeviceHostRefusal.UnbracketedIpv6 };
         if (reading.ResourcePath is not null && !driver.Has(DriverField.ResourcePath)) return reading with { Refusal = DeviceHostRefusal.PathNotKept };
         if (reading.Port is { } written)
