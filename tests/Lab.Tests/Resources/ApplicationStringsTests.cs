@@ -1,0 +1,84 @@
+using System.Resources;
+using System.Text.RegularExpressions;
+using Lab.Desktop.Application.Resources;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Localization;
+using ShellStrings = Lab.Desktop.Launcher.Resources.ShellStrings;
+
+namespace Lab.Tests.Resources;
+
+/// <summary>The English texts of the application core's and the launcher's marker classes.</summary>
+public sealed class ApplicationStringsTests
+{
+    private static readonly Type[] Markers =
+    [
+        typeof(AccountStrings), typeof(ConnectorStrings), typeof(DashboardStrings), typeof(LogicStrings),
+        typeof(ModbusServerStrings), typeof(OpcUaServerStrings), typeof(ProcessStrings), typeof(RemoteAccessStrings),
+        typeof(ServedSourceStrings), typeof(SettingsStrings), typeof(SharedStrings), typeof(StationBrokerStrings),
+        typeof(ValidationStrings), typeof(ShellStrings),
+    ];
+
+    [Fact]
+    public void Every_marker_resolves_its_keys_through_the_registered_localizer()
+    {
+        // Registered as the program does: AddLocalization without a resources path.
+        using var services = new ServiceCollection().AddLogging().AddLocalization().BuildServiceProvider();
+        foreach (var marker in Markers)
+        {
+            var text = (IStringLocalizer)services.GetRequiredService(typeof(IStringLocalizer<>).MakeGenericType(marker));
+            var all = text.GetAllStrings(includeParentCultures: true).ToList();
+            Assert.NotEmpty(all);
+            var first = text[all[0].Name];
+            Assert.False(first.ResourceNotFound, marker.Name);
+            Assert.NotEqual(first.Name, first.Value);
+        }
+
+        var settings = services.GetRequiredService<IStringLocalizer<SettingsStrings>>();
+        Assert.Contains("red", settings["AssetRefusal_ColorFormat", "red"].Value);
+        Assert.True(services.GetRequiredService<IStringLocalizer<SharedStrings>>()["NoSuchKey_Anywhere"].ResourceNotFound);
+    }
+
+    [Fact]
+    public void Every_key_the_code_reads_through_these_markers_has_an_entry()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "Lab.sln"))) root = Path.GetDirectoryName(root)!;
+        var known = Markers.ToDictionary(m => m.FullName!, m => new ResourceManager(m));
+        var files = Directory.EnumerateFiles(root, "*.*", SearchOption.AllDirectories)
+            .Where(f => (f.EndsWith(".cs") || f.EndsWith(".razor")) && !Regex.IsMatch(f, @"[\\/](bin|obj|tests|stubs)[\\/]"))
+            .GroupBy(f => Path.Combine(Path.GetDirectoryName(f)!, Path.GetFileName(f).Split('.')[0]));
+        var missing = new List<string>();
+        foreach (var group in files)
+        {
+            var texts = group.Select(File.ReadAllText).ToList();
+            var names = new Dictionary<string, string>();
+            foreach (var text in texts)
+            {
+                var aliases = Regex.Matches(text, @"using\s+(\w+)\s*=\s*([\w\.]+)\s*;")
+                    .ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
+                var app = text.Contains("using Lab.Desktop.Application.Resources;") && !text.Contains("using Lab.Desktop.Web.Resources;");
+                var launcher = text.Contains("using Lab.Desktop.Launcher.Resources;") && !text.Contains("using Lab.Desktop.Web.Resources;");
+                foreach (Match m in Regex.Matches(text, @"IStringLocalizer<([\w\.]+)>\??\s+(\w+)"))
+                {
+                    var type = m.Groups[1].Value;
+                    var head = type.Split('.')[0];
+                    if (aliases.TryGetValue(head, out var full)) type = full + type[head.Length..];
+                    else if (!type.Contains('.') && app) type = "Lab.Desktop.Application.Resources." + type;
+                    else if (type == "ShellStrings" && launcher) type = typeof(ShellStrings).FullName!;
+                    if (known.ContainsKey(type)) names[m.Groups[2].Value] = type;
+                }
+            }
+
+            foreach (var (name, type) in names)
+            foreach (var text in texts)
+            foreach (Match m in Regex.Matches(text, @"(?<![\w\.])" + name + @"\s*(?:\[|\.GetString\()\s*(?:""(\w+)""|nameof\((?:[\w\.]+\.)?(\w+)\))"))
+            {
+                var key = m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
+                if (known[type].GetString(key, System.Globalization.CultureInfo.InvariantCulture) is null)
+                    missing.Add($"{type.Split('.')[^1]}: {key}");
+            }
+        }
+
+        Assert.Empty(missing.Distinct());
+    }
+}
