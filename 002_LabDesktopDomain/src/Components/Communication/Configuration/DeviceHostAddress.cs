@@ -30,7 +30,7 @@ public static class DeviceHostAddress
         string authority = path < 0 ? text : text[..path].Trim();
         string route = path < 0 ? string.Empty : text[path..].Trim().Trim('/');
         (string address, int? port) = SplitPort(authority);
-        DeviceHostReading reading = new(address, secure, port, route.Length is 0 ? null : route);
+        DeviceHostReading reading = new(address, !secure, port, route.Length is 0 ? null : route);
         if (schemed && IsUnbracketedIpv6(authority)) return reading with { Refusal = DeviceHostRefusal.UnbracketedIpv6 };
         if (reading.ResourcePath is not null && !driver.Has(DriverField.ResourcePath)) return reading with { Refusal = DeviceHostRefusal.PathNotKept };
         if (reading.Port is { } written)
@@ -48,7 +48,7 @@ public static class DeviceHostAddress
 
     /// <summary>Reads the host, letting a remembered port lead over the one the host carried and joining the paths. A
     /// refused host is kept as typed, with the remembered port and path.</summary>
-    public static DeviceHostReading Resolve(DriverKind kind, string? host, int port, string? resourcePath)
+    public static DeviceHostReading Resolve(DriverKind kind, string? host, int port = 0, string? resourcePath = null)
     {
         DeviceHostReading form = Read(kind, host);
         if (form.IsRefused) return new(host?.Trim() ?? string.Empty, null, port > 0 ? port : null, resourcePath, form.Refusal);

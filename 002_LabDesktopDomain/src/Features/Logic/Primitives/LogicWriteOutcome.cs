@@ -53,6 +53,44 @@ public enum LogicWriteStatus
     /// The write was sent and the wait closed without the source acknowledging.
     /// </summary>
     TimedOut,
+
+    // The values below are those of the enum's other copy (LogicWriteStatus.cs, kept out of the
+    // build as a repeat), which the logic runtime reports.
+    UnknownTag,
+
+    NotWritable,
+
+    TypeMismatch,
+
+    SourceProtected,
+
+    CommunicationUnavailable,
+
+    RuntimeUnavailable,
+
+    Cancelled,
+
+    DeviceRefused,
+
+    NoResponse,
+
+    Superseded,
+
+    /// <summary>
+    /// The value cannot be written as it is: not finite, outside the point type's range, or not
+    /// convertible to it.
+    /// </summary>
+    InvalidValue,
+
+    /// <summary>
+    /// The tag is not mapped to a live point yet, so nothing could be sent.
+    /// </summary>
+    NotMaterialized,
+
+    /// <summary>
+    /// The write did not go through, for a reason no other status names.
+    /// </summary>
+    Failed,
 }
 
 /// <summary>
