@@ -2,8 +2,6 @@ using Admission;
 using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Application.Services.Configuration;
 using Lab.Desktop.Application.Services.Process;
-using Lab.Desktop.Domain.Common.Extensions;
-using Lab.Desktop.Domain.Common.Results;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Features.Process;
 using Lab.Desktop.Domain.Features.Process.Abstractions;

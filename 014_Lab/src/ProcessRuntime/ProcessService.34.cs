@@ -4,12 +4,8 @@ using Lab.Desktop.Application.Services.Process;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Process.Abstractions;
 using Lab.Desktop.Domain.Features.Process.History;
-using Lab.Desktop.Domain.Features.Process.Occurrences;
-using Lab.Desktop.Domain.Features.Process.Procedures;
 using Lab.Desktop.Domain.Features.Process.Primitives;
-using Lab.Desktop.Domain.Features.Process.Procedures.Sequencer;
 using Lab.Desktop.Domain.Features.Process.Sessions;
-using Lab.Desktop.Domain.Features.Process.Triggers;
 using Lab.Desktop.Domain.Repository;
 using Microsoft.Extensions.DependencyInjection;
 

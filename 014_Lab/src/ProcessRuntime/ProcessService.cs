@@ -8,7 +8,6 @@ using Lab.Desktop.Application.Diagnostics;
 using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Application.Services.Process;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
-using Lab.Desktop.Domain.Common.Abstractions;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
@@ -16,8 +15,6 @@ using Lab.Desktop.Domain.Features.Logic.Primitives;
 using Lab.Desktop.Domain.Features.Process.Abstractions;
 using Lab.Desktop.Domain.Features.Process.Definitions;
 using Lab.Desktop.Domain.Features.Process.Primitives;
-using Lab.Desktop.Domain.Foundation.Abstractions;
-using Lab.Desktop.Domain.Foundation.Primitives;
 
 namespace ProcessRuntime;
 

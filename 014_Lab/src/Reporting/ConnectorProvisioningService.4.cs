@@ -7,7 +7,6 @@ using Lab.Desktop.Domain.Components.Communication.Definitions;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Repository;
-using Lab.Desktop.Services.Runtime;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Reporting;

@@ -1,12 +1,10 @@
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
-using Lab.Desktop.Application.Presentation.Dashboard.Render;
 using Lab.Desktop.Application.Services.Logic;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
 using Lab.Desktop.Domain.Features.Logic.Primitives;
-using Lab.Desktop.Domain.Features.Presentation.Primitives;
 using Lab.Desktop.Domain.Features.Process.Abstractions;
 using Lab.Desktop.Domain.Features.Process.Definitions;
 using Lab.Desktop.Domain.Features.Process.Primitives;

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using App.Mqtt;
-using Lab.Desktop.Application.Configuration;
 using Lab.Desktop.Application.Diagnostics;
 using Lab.Desktop.Application.Services.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Lab.Desktop.Application.Diagnostics;
 using Lab.Desktop.Domain.Components.Communication.Entities;
-using Lab.Desktop.Domain.Components.Communication.Hosting;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Settings;
 using Lab.Desktop.Domain.Repository;

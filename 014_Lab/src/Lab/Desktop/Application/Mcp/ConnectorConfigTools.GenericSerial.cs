@@ -2,13 +2,9 @@ namespace Lab.Desktop.Application.Mcp;
 
 using System.ComponentModel;
 using System.Text.Json;
-using Lab.Desktop.Application.Extensions;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Entities;
-using Lab.Desktop.Domain.Components.Communication.Interface;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
-using Lab.Desktop.Domain.Components.Communication.Specifications;
-using Lab.Desktop.Domain.Components.Common.Primitives;
 using ModelContextProtocol.Server;
 
 /// <summary>

@@ -3,7 +3,6 @@ using ModelContextProtocol.Server;
 using Lab.Desktop.Application;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Components.Communication.Entities;
-using Lab.Desktop.Domain.Components.Support.Primitives;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
 using Lab.Desktop.Domain.Repository;
 using Microsoft.Extensions.DependencyInjection;

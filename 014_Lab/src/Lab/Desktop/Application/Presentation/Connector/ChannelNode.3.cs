@@ -1,14 +1,11 @@
 using System.Globalization;
 using Microsoft.Extensions.Localization;
-using Lab.Desktop.Application.Components.Logic;
-using Lab.Desktop.Application.Localization;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Definitions;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
-using Lab.Desktop.Domain.Features.Localization.Services;
 using Lab.Desktop.Domain.Features.Logic.Primitives;
 
 namespace Lab.Desktop.Application.Presentation.Connector;

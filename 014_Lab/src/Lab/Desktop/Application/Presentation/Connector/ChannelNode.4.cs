@@ -1,4 +1,3 @@
-using Lab.Desktop.Application.Presentation.Localization;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;

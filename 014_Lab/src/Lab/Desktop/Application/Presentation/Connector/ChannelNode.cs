@@ -1,5 +1,3 @@
-using Lab.Desktop.Application.Presentation.Generic;
-using Lab.Desktop.Application.Presentation.Simulation;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Entities;

@@ -1,11 +1,8 @@
 using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Application.Shell;
-using Lab.Desktop.Application.Support;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
-using Lab.Desktop.Domain.Components.Communication.Defaults;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
-using Lab.Desktop.Domain.Components.Communication.ValueObjects;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Localization;
 

@@ -11,7 +11,6 @@ using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Microsoft.Extensions.Localization;
-using Lab.Desktop.Domain.Components.Communication.Constants;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Opc.Ua.Edge.Translator.Models;
 

@@ -1,6 +1,5 @@
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Entities;
-using Lab.Desktop.Domain.Components.Communication.ValueObjects;
 
 namespace Lab.Desktop.Application.Presentation.Connector;
 public static class DatabaseDevicePoints

@@ -1,6 +1,5 @@
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
-using Lab.Desktop.Domain.Components.Communication.ValueObjects;
 using Microsoft.Extensions.Localization;
 
 namespace Lab.Desktop.Application.Presentation.Connector;

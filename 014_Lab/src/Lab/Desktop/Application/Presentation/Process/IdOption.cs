@@ -1,5 +1,3 @@
-using Lab.Desktop.Application.Shared;
-using Lab.Desktop.Domain.Features.Testing.Primitives;
 
 namespace Lab.Desktop.Application.Presentation.Process;
 

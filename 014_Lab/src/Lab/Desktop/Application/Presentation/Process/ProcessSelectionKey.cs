@@ -1,8 +1,4 @@
-using Lab.Desktop.Application.Presentation.Testing;
-using Lab.Desktop.Application.Presentation.Workspace;
 using Lab.Desktop.Domain.Features.Process.Primitives;
-using Lab.Desktop.Domain.Features.Projects.Assets;
-using Lab.Desktop.Domain.Features.Testing.Results;
 
 namespace Lab.Desktop.Application.Presentation.Process;
 

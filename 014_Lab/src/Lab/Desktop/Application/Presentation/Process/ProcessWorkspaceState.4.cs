@@ -5,10 +5,8 @@ using Lab.Desktop.Domain.Features.Configuration.Abstractions;
 using Lab.Desktop.Domain.Features.Configuration.Primitives;
 using Lab.Desktop.Domain.Features.Dashboard.Abstractions;
 using Lab.Desktop.Domain.Features.Dashboard.Definitions;
-using Lab.Desktop.Domain.Features.Engineering.Primitives;
 using Lab.Desktop.Domain.Features.Process.Abstractions;
 using Lab.Desktop.Domain.Features.Process.Definitions;
-using Lab.Desktop.Domain.Features.Process.Evaluation;
 using Lab.Desktop.Domain.Features.Process.Primitives;
 using Microsoft.Extensions.Localization;
 

@@ -3,7 +3,6 @@ using Lab.Desktop.Domain.Features.Configuration.Abstractions;
 using Lab.Desktop.Domain.Features.Process;
 using Lab.Desktop.Domain.Features.Process.Definitions;
 using Lab.Desktop.Domain.Features.Process.Primitives;
-using Lab.Desktop.Domain.Features.Process.Relay;
 using Microsoft.Extensions.Localization;
 using System.Collections;
 using Lab.Desktop.Application.Resources;

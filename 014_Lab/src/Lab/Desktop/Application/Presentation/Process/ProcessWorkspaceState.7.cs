@@ -1,18 +1,13 @@
 using System.Linq;
 using Lab.Desktop.Application.Models.Charting;
-using Lab.Desktop.Application.Services.Processes;
 using Lab.Desktop.Application.Services.Settings;
-using Lab.Desktop.Application.Services.Tagbook;
 using Lab.Desktop.Application.Services.Validation;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Features.Configuration;
 using Lab.Desktop.Domain.Features.Configuration.Abstractions;
-using Lab.Desktop.Domain.Features.Diagnostics;
 using Lab.Desktop.Domain.Features.Process.Definitions;
 using Lab.Desktop.Domain.Features.Process.Primitives;
-using Lab.Desktop.Application.Presentation.Common;
 using Lab.Desktop.Application.Presentation.Process;
-using Lab.Desktop.Application.Runtime.Process.Events;
 using Lab.Desktop.Application.Shell;
 
 namespace Lab.Desktop.Application.Presentation.Process;

@@ -1,4 +1,3 @@
-using Lab.Desktop.Application.Features.Plugins.Modules.Hosting;
 using System.Globalization;
 
 namespace Lab.Desktop.Application.Services.Dashboard;

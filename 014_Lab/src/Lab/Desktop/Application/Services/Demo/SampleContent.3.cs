@@ -1,16 +1,12 @@
 using System.Text;
-using Lab.Desktop.Application.Services.Communication.Mapping;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
-using Lab.Desktop.Domain.Components.IndustrialProtocols.Primitives;
 using Lab.Desktop.Domain.Features.Dashboard.Definitions;
 using Lab.Desktop.Domain.Features.Dashboard.Primitives;
 using Lab.Desktop.Domain.Features.Logic.Definitions;
 using Lab.Desktop.Domain.Features.Process.Definitions;
 using Lab.Desktop.Domain.Features.Process.Primitives;
-using Lab.Desktop.Domain.Features.Raw.Definitions;
-using Lab.Desktop.Domain.Features.Variables.Definitions;
 using Reporting;
 
 namespace Lab.Desktop.Application.Services.Demo;

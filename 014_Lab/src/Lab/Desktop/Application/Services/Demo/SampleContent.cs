@@ -13,7 +13,6 @@ using Lab.Desktop.Domain.Features.Logic.Primitives;
 using Lab.Desktop.Domain.Features.Process.Abstractions;
 using Lab.Desktop.Domain.Features.Process.Definitions;
 using Lab.Desktop.Domain.Features.Process.Primitives;
-using Lab.Desktop.Domain.Features.Process.Rules;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Lab.Desktop.Application.Services.Demo;

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Lab.Desktop.Domain.Features.Dashboard.SymbolBinding;
 
 namespace Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
 

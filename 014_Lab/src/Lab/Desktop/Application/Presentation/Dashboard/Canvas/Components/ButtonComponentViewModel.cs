@@ -3,7 +3,6 @@ namespace Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
 using System.Globalization;
 using Lab.Desktop.Application.Presentation.Logic;
 using Lab.Desktop.Application.Presentation.Process;
-using Lab.Desktop.Application.Presentation.Shared;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Entities;
@@ -740,12 +739,12 @@ public sealed class ButtonComponentViewModel : CommandComponentViewModel
         }
     }
 
-    protected override (DisplaySizeMode Mode, int FontSizePoints) SizeDeclaration
+    protected override (DisplaySizeMode Mode, int FontSize) SizeDeclaration
     {
         get => (_properties.SizeMode, _properties.FontSizePoints);
         set
         {
-            _properties = _properties with { SizeMode = value.Mode, FontSizePoints = value.FontSizePoints };
+            _properties = _properties with { SizeMode = value.Mode, FontSizePoints = value.FontSize };
             PersistProperties(ComponentCatalog.Serialize(_properties));
         }
     }

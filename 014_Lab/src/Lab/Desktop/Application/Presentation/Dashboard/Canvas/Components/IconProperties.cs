@@ -1,4 +1,3 @@
-using Lab.Desktop.Domain.Features.Common.Abstractions;
 using Lab.Desktop.Domain.Features.Dashboard.Definitions;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
 

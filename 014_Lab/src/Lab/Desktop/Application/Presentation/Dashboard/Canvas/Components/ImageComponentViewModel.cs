@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
-using Lab.Desktop.Domain.Features.Common.Abstractions;
 using Lab.Desktop.Domain.Features.Dashboard.Definitions;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
 using Lab.Desktop.Domain.Features.Logic.Primitives;

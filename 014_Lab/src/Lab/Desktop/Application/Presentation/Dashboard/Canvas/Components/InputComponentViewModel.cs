@@ -5,7 +5,6 @@ using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Dashboard.Definitions;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
-using Lab.Desktop.Domain.Features.Logic.Abstractions.Repositories;
 using Lab.Desktop.Domain.Features.Logic.Definitions;
 using Lab.Desktop.Domain.Features.Logic.Primitives;
 using Lab.Desktop.Domain.Features.Process.Abstractions;
@@ -513,14 +512,14 @@ public sealed class InputComponentViewModel : CommandComponentViewModel
         ? value.ToString("0.###############", System.Globalization.CultureInfo.InvariantCulture)
         : string.Empty;
 
-    protected override (DisplaySizeMode Mode, int Points) SizeDeclaration
+    protected override (DisplaySizeMode Mode, int FontSize) SizeDeclaration
     {
         get => (_properties.SizeMode, _properties.FontSizePoints);
         set
         {
             // This setter persists the change but raises no property change and does not rebuild
             // the entry, because size has no effect on how the value is taken.
-            _properties = _properties with { SizeMode = value.Mode, FontSizePoints = value.Points };
+            _properties = _properties with { SizeMode = value.Mode, FontSizePoints = value.FontSize };
             PersistProperties(ComponentCatalog.Serialize(_properties));
         }
     }

@@ -1,8 +1,6 @@
 using Lab.Desktop.Application.Presentation.Logic;
-using Lab.Desktop.Application.Presentation.Workspace;
 using Lab.Desktop.Application.Services.Dashboard;
 using Lab.Desktop.Application.Shell;
-using Lab.Desktop.Application.Shell.Buttons;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Dashboard.Definitions;
 using Lab.Desktop.Domain.Features.Dashboard.Primitives;

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Lab.Desktop.Application.Models.Charting;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas;
-using Lab.Desktop.Application.Presentation.Logic.Canvas;
 using Lab.Desktop.Application.Presentation.Process;
 using Lab.Desktop.Application.Services.Dashboard;
 using Lab.Desktop.Application.Shell;

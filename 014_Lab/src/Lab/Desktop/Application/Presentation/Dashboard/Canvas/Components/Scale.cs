@@ -1,7 +1,6 @@
 using System.ComponentModel;
 using System.Globalization;
 using System.Runtime.CompilerServices;
-using Lab.Desktop.Application.Presentation.Style.Theming;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
 using Lab.Desktop.Domain.Features.Logic.Primitives;

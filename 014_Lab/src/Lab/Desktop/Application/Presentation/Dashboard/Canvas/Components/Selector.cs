@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Threading.Tasks;
-using Lab.Desktop.Application.Presentation.Dashboard.Definitions;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Dashboard.Definitions;
@@ -283,14 +282,14 @@ public sealed class SelectorComponentViewModel : CommandComponentViewModel
         PersistProperties(ComponentCatalog.Serialize(_properties));
     }
 
-    protected override (DisplaySizeMode SizeMode, int FontSizePoints) SizeDeclaration
+    protected override (DisplaySizeMode Mode, int FontSize) SizeDeclaration
     {
         // The size declaration travels with the other properties and is persisted whenever it is
         // set.
         get => (_properties.SizeMode, _properties.FontSizePoints);
         set
         {
-            _properties = _properties with { SizeMode = value.SizeMode, FontSizePoints = value.FontSizePoints };
+            _properties = _properties with { SizeMode = value.Mode, FontSizePoints = value.FontSize };
             PersistProperties(ComponentCatalog.Serialize(_properties));
         }
     }

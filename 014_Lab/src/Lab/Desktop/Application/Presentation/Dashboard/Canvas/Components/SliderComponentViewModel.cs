@@ -425,12 +425,12 @@ public sealed class SliderComponentViewModel : CommandComponentViewModel
     private static bool TryReadStep(string? text, out double step) =>
         TryReadBound(text, out step) && step > 0;
 
-    protected override (DisplaySizeMode SizeMode, int FontSizePoints) SizeDeclaration
+    protected override (DisplaySizeMode Mode, int FontSize) SizeDeclaration
     {
         get => (_properties.SizeMode, _properties.FontSizePoints);
         set
         {
-            _properties = _properties with { SizeMode = value.SizeMode, FontSizePoints = value.FontSizePoints };
+            _properties = _properties with { SizeMode = value.Mode, FontSizePoints = value.FontSize };
             PersistProperties(ComponentCatalog.Serialize(_properties));
         }
     }

@@ -4,7 +4,6 @@ using Lab.Desktop.Domain.Features.Dashboard;
 using Lab.Desktop.Domain.Features.Dashboard.Definitions;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
 using Lab.Desktop.Domain.Features.Logic.Primitives;
-using Lab.Desktop.Domain.Features.Logic.Values;
 
 namespace Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
 

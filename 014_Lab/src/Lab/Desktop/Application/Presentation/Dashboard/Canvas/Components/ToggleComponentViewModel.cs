@@ -225,13 +225,13 @@ public sealed class ToggleComponentViewModel : CommandComponentViewModel
             _ => false,
         };
 
-    protected override (DisplaySizeMode Mode, int Points) SizeDeclaration
+    protected override (DisplaySizeMode Mode, int FontSize) SizeDeclaration
     {
         get => (_properties.SizeMode, _properties.FontSizePoints);
         set
         {
             // Saved without raising property changes.
-            _properties = _properties with { SizeMode = value.Mode, FontSizePoints = value.Points };
+            _properties = _properties with { SizeMode = value.Mode, FontSizePoints = value.FontSize };
             PersistProperties(ComponentCatalog.Serialize(_properties));
         }
     }

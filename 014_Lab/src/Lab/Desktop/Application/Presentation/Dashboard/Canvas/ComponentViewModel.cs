@@ -1,0 +1,178 @@
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using Lab.Desktop.Application.Resources;
+using Lab.Desktop.Domain.Features.Dashboard.Definitions;
+using Lab.Desktop.Domain.Features.Logic.Abstractions;
+using Lab.Desktop.Domain.Features.Settings.Abstractions;
+using Microsoft.Extensions.Localization;
+
+namespace Lab.Desktop.Application.Presentation.Dashboard.Canvas;
+
+/// <summary>
+/// The live view model of one placed dashboard component: the persisted
+/// <see cref="DashboardComponent"/> it presents, the <see cref="ComponentDescriptor"/> of its kind,
+/// its place on the grid, its selection and reading quality, and the change notifications its
+/// surface binds to. Each kind derives from it and reads its addresses in <see cref="UpdateLive"/>.
+/// </summary>
+public abstract class ComponentViewModel : INotifyPropertyChanged
+{
+    private bool _isSelected;
+    private bool _hasBadReading;
+    private IStringLocalizer<DashboardStrings>? _words;
+
+    protected ComponentViewModel(DashboardComponent component, ComponentDescriptor descriptor)
+    {
+        Component = component ?? throw new ArgumentNullException(nameof(component));
+        Descriptor = descriptor ?? throw new ArgumentNullException(nameof(descriptor));
+    }
+
+    /// <inheritdoc/>
+    public event PropertyChangedEventHandler? PropertyChanged;
+
+    /// <summary>The persisted component this view model presents.</summary>
+    public DashboardComponent Component { get; }
+
+    /// <summary>The descriptor of the component's kind.</summary>
+    public ComponentDescriptor Descriptor { get; }
+
+    /// <summary>The station-wide words (shared strings); set by the catalog after construction.</summary>
+    public IStringLocalizer<SharedStrings>? Vocabulary { get; set; }
+
+    /// <summary>The dashboard words; set by the catalog after construction.</summary>
+    public IStringLocalizer<DashboardStrings>? Words
+    {
+        get => _words;
+        set
+        {
+            if (ReferenceEquals(_words, value))
+            {
+                return;
+            }
+
+            _words = value;
+            WordsArrived();
+        }
+    }
+
+    /// <summary>The station's number and date conventions; set by the hosting page.</summary>
+    public ILocalizationService? Localization { get; set; }
+
+    /// <summary>The component's footprint on the grid.</summary>
+    public CellRect Bounds => new(Component.X, Component.Y, Component.W, Component.H);
+
+    /// <summary>Moves or resizes the component to <paramref name="bounds"/>.</summary>
+    public void ApplyBounds(CellRect bounds)
+    {
+        if (bounds == Bounds)
+        {
+            return;
+        }
+
+        Component.X = bounds.X;
+        Component.Y = bounds.Y;
+        Component.W = bounds.W;
+        Component.H = bounds.H;
+        OnPropertyChanged(nameof(Bounds));
+    }
+
+    /// <summary>The zoom of the component's content inside its cell.</summary>
+    public double ContentScale
+    {
+        get => Component.ContentScale;
+        set
+        {
+            if (Component.ContentScale.Equals(value))
+            {
+                return;
+            }
+
+            Component.ContentScale = value;
+            OnPropertyChanged(nameof(ContentScale));
+            OnContentScaleChanged();
+        }
+    }
+
+    /// <summary>Called after <see cref="ContentScale"/> changes.</summary>
+    protected virtual void OnContentScaleChanged()
+    {
+    }
+
+    /// <summary>
+    /// Called when the words arrive or change after construction: text a kind composed before
+    /// is composed again in the new words.
+    /// </summary>
+    protected virtual void WordsArrived()
+    {
+    }
+
+    /// <summary>Whether the component is selected in the editor.</summary>
+    public bool IsSelected
+    {
+        get => _isSelected;
+        set => SetField(ref _isSelected, value);
+    }
+
+    /// <summary>Whether the component shows a bad reading of a bound address.</summary>
+    public bool HasBadReading => _hasBadReading;
+
+    /// <summary>Reads the component's addresses for the refresh pass at <paramref name="now"/>.</summary>
+    public virtual void UpdateLive(ILogicAddressSpace addressSpace, DateTimeOffset now)
+    {
+    }
+
+    /// <summary>Records whether the last reading of a bound address was bad.</summary>
+    protected void ReportBadReading(bool bound)
+    {
+        if (_hasBadReading == bound)
+        {
+            return;
+        }
+
+        _hasBadReading = bound;
+        OnPropertyChanged(nameof(HasBadReading));
+    }
+
+    /// <summary>Whether an address is set, as opposed to left empty.</summary>
+    protected internal static bool IsBound(string? address) => !string.IsNullOrWhiteSpace(address);
+
+    /// <summary>Stores the component's kind-specific properties blob.</summary>
+    protected void PersistProperties(string propertiesJson)
+    {
+        if (string.Equals(Component.PropertiesJson, propertiesJson, StringComparison.Ordinal))
+        {
+            return;
+        }
+
+        Component.PropertiesJson = propertiesJson;
+        OnPropertyChanged(nameof(Component));
+    }
+
+    /// <summary>The dashboard words for <paramref name="key"/>, or the key where there are none.</summary>
+    protected string Say(string key, params object?[] arguments)
+    {
+        if (Words is null)
+        {
+            return key;
+        }
+
+        var text = Words[key, arguments!];
+        return text.ResourceNotFound ? key : text.Value;
+    }
+
+    /// <summary>Raises <see cref="PropertyChanged"/> for <paramref name="propertyName"/>.</summary>
+    protected void OnPropertyChanged([CallerMemberName] string? propertyName = null) =>
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+
+    /// <summary>Sets <paramref name="field"/> and raises the change; <c>false</c> where the value is the same.</summary>
+    protected bool SetField<T>(ref T field, T value, [CallerMemberName] string? propertyName = null)
+    {
+        if (EqualityComparer<T>.Default.Equals(field, value))
+        {
+            return false;
+        }
+
+        field = value;
+        OnPropertyChanged(propertyName);
+        return true;
+    }
+}
