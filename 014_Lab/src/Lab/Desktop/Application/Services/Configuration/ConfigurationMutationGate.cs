@@ -147,6 +147,19 @@ public sealed partial class ConfigurationMutationGate : IEngineeringLockService,
         CancellationToken cancellationToken = default) =>
         RunGatedOperationAsync(read, cancellationToken);
 
+    public async Task<T> RunReadAsync<T>(
+        Func<Task<T>> read,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(read);
+        T result = default!;
+        await RunGatedOperationAsync(
+                async () => result = await read().ConfigureAwait(false),
+                cancellationToken)
+            .ConfigureAwait(false);
+        return result;
+    }
+
     public Task RunAsync(
         Func<Task> mutation,
         CancellationToken cancellationToken = default)
@@ -155,6 +168,17 @@ public sealed partial class ConfigurationMutationGate : IEngineeringLockService,
 
         return RunStationMutationAsync(
             () => RunAdvancingCoreAsync(mutation, cancellationToken),
+            cancellationToken);
+    }
+
+    public Task<T> RunAsync<T>(
+        Func<Task<T>> mutation,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(mutation);
+
+        return RunStationMutationAsync<T>(
+            () => RunAdvancingCoreAsync<T>(mutation, cancellationToken),
             cancellationToken);
     }
 
@@ -442,6 +466,41 @@ public sealed partial class ConfigurationMutationGate : IEngineeringLockService,
     private static async Task InvokeMutationAsync(Func<Task> mutation)
     {
         await mutation().ConfigureAwait(false);
+    }
+
+    private static async Task<T> InvokeMutationAsync<T>(Func<Task<T>> mutation)
+    {
+        return await mutation().ConfigureAwait(false);
+    }
+
+    private async Task<T> RunStationMutationCoreAsync<T>(
+        Func<Task<T>> mutation,
+        bool bypassReadOnlyBoundary,
+        CancellationToken cancellationToken)
+    {
+        T result = default!;
+        await RunStationMutationCoreAsync(
+                async () => result = await mutation().ConfigureAwait(false),
+                bypassReadOnlyBoundary,
+                cancellationToken)
+            .ConfigureAwait(false);
+        return result;
+    }
+
+    private async Task<T> RunCoreAsync<T>(
+        Func<Task<T>> mutation,
+        CancellationToken cancellationToken,
+        long? expectedGeneration,
+        bool advanceAfterCompletion)
+    {
+        T result = default!;
+        await RunCoreAsync(
+                async () => result = await mutation().ConfigureAwait(false),
+                cancellationToken,
+                expectedGeneration,
+                advanceAfterCompletion)
+            .ConfigureAwait(false);
+        return result;
     }
 
     private async Task RunStationMutationCoreAsync(

@@ -35,6 +35,12 @@ public abstract class ComponentViewModel : INotifyPropertyChanged
     /// <summary>The descriptor of the component's kind.</summary>
     public ComponentDescriptor Descriptor { get; }
 
+    /// <summary>The authored name of the component's kind.</summary>
+    public string DisplayName => Descriptor.DisplayName;
+
+    /// <summary>The glyph of the component's kind.</summary>
+    public string IconGlyph => Descriptor.IconGlyph;
+
     /// <summary>The station-wide words (shared strings); set by the catalog after construction.</summary>
     public IStringLocalizer<SharedStrings>? Vocabulary { get; set; }
 
