@@ -12,10 +12,10 @@ public sealed class RunDatabaseRowAttemptConfiguration : IEntityTypeConfiguratio
     public void Configure(EntityTypeBuilder<RunDatabaseRowAttempt> builder)
     {
         builder.HasKey(attempt => attempt.Id);
-        // Stored by name; rows inserted without a status get Pending from the database default.
+        // Stored by name; rows inserted without a status get Sending from the database default.
         builder.Property(attempt => attempt.Status)
             .HasConversion<string>()
-            .HasDefaultValue(DatabaseRowAttemptStatus.Pending);
+            .HasDefaultValue(DatabaseRowAttemptStatus.Sending);
 
         builder.Property(attempt => attempt.StartedAt).HasConversion<long>(new DateTimeOffsetToBinaryConverter());
         // Binary conversion applies to the stored value; an unset completion stays null if the

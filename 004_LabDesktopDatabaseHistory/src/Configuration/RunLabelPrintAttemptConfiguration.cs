@@ -12,10 +12,10 @@ public sealed class RunLabelPrintAttemptConfiguration : IEntityTypeConfiguration
     {
         builder.HasKey(attempt => attempt.Id);
         builder.Property(attempt => attempt.PrinterQueueName).IsRequired();
-        // Stored by name; inserts without a status get Pending from the database default.
+        // Stored by name; inserts without a status get Sending from the database default.
         builder.Property(attempt => attempt.Status)
             .HasConversion<string>()
-            .HasDefaultValue(LabelPrintAttemptStatus.Pending);
+            .HasDefaultValue(LabelPrintAttemptStatus.Sending);
 
         builder.Property(attempt => attempt.StartedAt).HasConversion<long>(new DateTimeOffsetToBinaryConverter());
         // Completion time uses the same binary form as start time so the two compare directly.

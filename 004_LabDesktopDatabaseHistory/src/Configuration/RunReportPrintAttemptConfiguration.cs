@@ -15,8 +15,8 @@ public sealed class RunReportPrintAttemptConfiguration : IEntityTypeConfiguratio
     {
         builder.HasKey(attempt => attempt.Id);
         builder.Property(attempt => attempt.PrinterQueueName).IsRequired();
-        // Attempts saved without a status default to InProgress, stored as its name text.
-        builder.Property(attempt => attempt.Status).HasConversion<string>().HasDefaultValue(LabelPrintAttemptStatus.InProgress);
+        // Attempts saved without a status default to Sending, stored as its name text.
+        builder.Property(attempt => attempt.Status).HasConversion<string>().HasDefaultValue(LabelPrintAttemptStatus.Sending);
         builder.Property(attempt => attempt.StartedAt).HasConversion<long>(new DateTimeOffsetToBinaryConverter());
         // The converter is given without a provider type here, unlike StartedAt, but stores the
         // same binary long form.

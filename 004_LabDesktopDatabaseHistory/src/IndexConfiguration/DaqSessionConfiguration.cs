@@ -39,6 +39,8 @@ public sealed class DaqSessionConfiguration : IEntityTypeConfiguration<DaqSessio
         builder.HasIndex(s => s.State);
         // Partial index over only the sessions whose MetadataSearchText is still unset,
         // so finding the sessions that still need indexing never scans the whole table.
+        // Null until the run's metadata is read into the index; the filtered index finds those runs.
+        builder.Property(s => s.MetadataSearchText).IsRequired(false);
         builder.HasIndex(s => s.MetadataSearchText).HasFilter("\"MetadataSearchText\" IS NULL");
         builder.Property(s => s.ImportedAt).HasConversion(new DateTimeOffsetToBinaryConverter());
 

@@ -319,7 +319,7 @@ WHERE "Sequence" <= (SELECT MAX("Sequence") FROM "StopInterlockEvents") - {limit
         // Stop interlocks filter by unit, but a Scope or ObservationId filter means no match, so
         // the result is empty.
         if ((query.Kind is not null
-             && query.Kind != Domain.Features.Events.Primitives.EventJournalKind.StopInterlock)
+             && query.Kind != Domain.Features.Events.Primitives.EventJournalKind.Interlock)
             || query.Scope is not null
             || query.ObservationId is not null
             || query.Limit <= 0)
