@@ -12,8 +12,8 @@ public sealed class DatabaseColumnMappingConfiguration : IEntityTypeConfiguratio
         builder.HasKey(mapping => mapping.Id);
         builder.Property(mapping => mapping.Column).IsRequired();
         // The enum is stored as its name text, so renaming a member breaks existing rows; rows
-        // inserted without a value get DatalogField.
-        builder.Property(mapping => mapping.SourceKind).HasConversion<string>().HasDefaultValue(DatabaseColumnSourceKind.DatalogField);
+        // inserted without a value get None.
+        builder.Property(mapping => mapping.SourceKind).HasConversion<string>().HasDefaultValue(DatabaseColumnSourceKind.None);
         // A column may be mapped only once per command; a duplicate pair fails on save.
         builder.HasIndex(mapping => new { mapping.CommandId, mapping.Column }).IsUnique();
     }

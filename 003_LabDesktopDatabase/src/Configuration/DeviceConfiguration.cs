@@ -131,11 +131,11 @@ public sealed class DeviceConfiguration : IEntityTypeConfiguration<Device>
             .HasConversion<string>()
             .IsRequired();
         builder.Property(device => device.Framing)
-            .HasDefaultValue(ModbusTcpFraming.MbapTcp)
+            .HasDefaultValue(ModbusTcpFraming.Mbap)
             .HasConversion<string>()
             .IsRequired();
         builder.Property(device => device.MqttMode)
-            .HasDefaultValue(MqttDeviceMode.Raw)
+            .HasDefaultValue(MqttDeviceMode.Plain)
             .HasConversion<string>()
             .IsRequired();
         builder.Property(device => device.GenericTransport)
@@ -143,11 +143,11 @@ public sealed class DeviceConfiguration : IEntityTypeConfiguration<Device>
             .HasConversion<string>()
             .IsRequired();
         builder.Property(device => device.GenericNotation)
-            .HasDefaultValue(GenericNotation.Decimal)
+            .HasDefaultValue(GenericNotation.Text)
             .HasConversion<string>()
             .IsRequired();
         builder.Property(device => device.GenericMessageEnd)
-            .HasDefaultValue(GenericMessageEnd.Cr)
+            .HasDefaultValue(GenericMessageEnd.Terminator)
             .HasConversion<string>()
             .IsRequired();
         builder.Property(device => device.GenericChecksum)
@@ -155,19 +155,19 @@ public sealed class DeviceConfiguration : IEntityTypeConfiguration<Device>
             .HasConversion<string>()
             .IsRequired();
         builder.Property(device => device.GenericChecksumFormat)
-            .HasDefaultValue(GenericChecksumFormat.TwoByteSum)
+            .HasDefaultValue(GenericChecksumFormat.HexText)
             .HasConversion<string>()
             .IsRequired();
         builder.Property(device => device.GenericChecksumPlacement)
-            .HasDefaultValue(GenericChecksumPlacement.Before)
+            .HasDefaultValue(GenericChecksumPlacement.BeforeEnd)
             .HasConversion<string>()
             .IsRequired();
         builder.Property(device => device.S7Access)
-            .HasDefaultValue(S7Access.Symbols)
+            .HasDefaultValue(S7Access.ByAddress)
             .HasConversion<string>()
             .IsRequired();
         builder.Property(device => device.OmronProtocol)
-            .HasDefaultValue(OmronProtocol.HostLink)
+            .HasDefaultValue(OmronProtocol.Fins)
             .HasConversion<string>()
             .IsRequired();
         builder.Property(device => device.FinsTransport)
@@ -175,7 +175,7 @@ public sealed class DeviceConfiguration : IEntityTypeConfiguration<Device>
             .HasConversion<string>()
             .IsRequired();
         builder.Property(device => device.ScpiTransport)
-            .HasDefaultValue(ScpiTransport.Lxi)
+            .HasDefaultValue(ScpiTransport.Tcp)
             .HasConversion<string>()
             .IsRequired();
         builder.Property(device => device.ScpiTerminator)
@@ -212,15 +212,15 @@ public sealed class DeviceConfiguration : IEntityTypeConfiguration<Device>
             .HasDefaultValue(2000)
             .HasSentinel(2000);
         builder.Property(device => device.NetDaqScanSpeed)
-            .HasDefaultValue(NetDaqScanSpeed.Regular)
+            .HasDefaultValue(NetDaqScanSpeed.Slow)
             .HasConversion<string>()
             .IsRequired();
         builder.Property(device => device.FileDeviceMode)
-            .HasDefaultValue(FileDeviceMode.PollingRead)
+            .HasDefaultValue(FileDeviceMode.SingleFile)
             .HasConversion<string>()
             .IsRequired();
         builder.Property(device => device.FileFormat)
-            .HasDefaultValue(FileContentFormat.Csv)
+            .HasDefaultValue(FileContentFormat.Delimited)
             .HasConversion<string>()
             .IsRequired();
         builder.Property(device => device.FileEncoding)
@@ -232,11 +232,11 @@ public sealed class DeviceConfiguration : IEntityTypeConfiguration<Device>
             .HasConversion<string>()
             .IsRequired();
         builder.Property(device => device.FileDecimal)
-            .HasDefaultValue(FileDecimalSeparator.Dot)
+            .HasDefaultValue(FileDecimalSeparator.Automatic)
             .HasConversion<string>()
             .IsRequired();
         builder.Property(device => device.FileLineEnd)
-            .HasDefaultValue(FileLineEnd.Auto)
+            .HasDefaultValue(FileLineEnd.Automatic)
             .HasConversion<string>()
             .IsRequired();
         // The sentinel is 1 rather than the int default of 0. This lets an explicit 0, which the
@@ -250,7 +250,7 @@ public sealed class DeviceConfiguration : IEntityTypeConfiguration<Device>
             .HasConversion<string>()
             .IsRequired();
         builder.Property(device => device.DatabaseEncryption)
-            .HasDefaultValue(DatabaseEncryption.Optional)
+            .HasDefaultValue(DatabaseEncryption.Verified)
             .HasConversion<string>()
             .IsRequired();
 

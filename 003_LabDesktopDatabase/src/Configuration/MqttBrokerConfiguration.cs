@@ -57,7 +57,7 @@ public sealed class MqttBrokerConfiguration : IEntityTypeConfiguration<MqttBroke
 
         builder.Property(broker => broker.PublishFormat)
             .HasConversion<string>()
-            .HasDefaultValue(Domain.Components.Communication.Primitives.MqttPublishFormat.FullDescriptor)
+            .HasDefaultValue(Domain.Components.Communication.Primitives.MqttPublishFormat.Json)
             .IsRequired();
 
         // Removing a broker removes its devices.

@@ -15,7 +15,7 @@ public sealed class ProcedureConfiguration : IEntityTypeConfiguration<Procedure>
         builder.Property(a => a.Mode).HasConversion<string>();
         // Stored as text, so renaming an enum member breaks existing rows; rows inserted without a
         // value get Ok.
-        builder.Property(a => a.ProductiveOutputMode).HasConversion<string>().HasDefaultValue(ProductiveOutputMode.Ok);
+        builder.Property(a => a.ProductiveOutputMode).HasConversion<string>().HasDefaultValue(ProductiveOutputMode.Disabled);
         // The sentinel is 1.0, so a value of 1.0 counts as unset and is left to the column
         // default, which is also 1.0; 0.0 is written as given.
         builder.Property(a => a.ProductiveOutputQuantity).HasDefaultValue(1.0).HasSentinel(1.0);

@@ -11,19 +11,19 @@ public sealed class ProcessActionCommandConfiguration : IEntityTypeConfiguration
     {
         builder.HasKey(command => command.Id);
         // Field access lets EF set Kind through its backing field, bypassing any property setter
-        // logic; stored as text with Print as the default.
+        // logic; stored as text with Label as the default.
         builder.Property(command => command.Kind)
             .HasConversion<string>()
-            .HasDefaultValue(ProcessActionKind.Print)
+            .HasDefaultValue(ProcessActionKind.Label)
             .UsePropertyAccessMode(PropertyAccessMode.Field);
         builder.Property(command => command.Trigger)
             .HasConversion<string>()
-            .HasDefaultValue(ProcessActionTrigger.Manual);
+            .HasDefaultValue(ProcessActionTrigger.Start);
         // Stored as an integer, unlike the other enums. The sentinel -1 means a real zero value is
-        // still written, while -1 falls back to the OkOnly default.
+        // still written, while -1 falls back to the Ok default.
         builder.Property(command => command.VerdictFilter)
             .HasConversion<int>()
-            .HasDefaultValue(RunVerdictFilter.OkOnly)
+            .HasDefaultValue(RunVerdictFilter.Ok)
             .HasSentinel((RunVerdictFilter)(-1));
         // Speeds lookups of an action's commands in Order; it is not unique, so duplicate Order
         // values are allowed.

@@ -31,7 +31,7 @@ public sealed class UnitConfiguration : IEntityTypeConfiguration<Unit> {
 		// Sentinel 24 makes EF treat 24 as unset and let the database fill in 24, so a value of 0
 		// is written as given instead of being replaced.
 		builder.Property(b => b.ProductivityWindowLength).HasDefaultValue(24).HasSentinel(24);
-		builder.Property(b => b.ProductivityWindowUnit).HasConversion<string>().HasDefaultValue(ProductivityTimeUnit.Hours);
+		builder.Property(b => b.ProductivityWindowUnit).HasConversion<string>().HasDefaultValue(ProductivityTimeUnit.Hour);
 		// ProductivityWindow is computed and has no column of its own.
 		builder.Ignore(b => b.ProductivityWindow);
 		builder.Ignore(b => b.OwnStopInterlockSource);

@@ -665,7 +665,7 @@ internal sealed class ProcessModelRepository : IProcessModelRepository
             if (string.IsNullOrWhiteSpace(action.Name))
             {
                 throw new ProcessConfigurationException(
-                    ProcedureRefusal.For(ProcedureRefusalReason.ProcessActionNameRequired));
+                    ProcedureRefusal.For(ProcedureRefusalReason.ActionNameMissing));
             }
 
             action.Id = action.Id == Guid.Empty ? Guid.NewGuid() : action.Id;
@@ -973,13 +973,13 @@ internal sealed class ProcessModelRepository : IProcessModelRepository
         if (!automation.HasUnambiguousSelector)
         {
             throw new ProcessConfigurationException(ProcedureRefusal.For(
-                ProcedureRefusalReason.UnitAutomationConfigurationInvalid, unit.Name));
+                ProcedureRefusalReason.AutomationSelectorSourceInvalid, unit.Name));
         }
 
         if (!Enum.IsDefined(automation.SelectionMode))
         {
             throw new ProcessConfigurationException(ProcedureRefusal.For(
-                ProcedureRefusalReason.UnitAutomationSelectionModeRequired, unit.Name));
+                ProcedureRefusalReason.AutomationSelectionModeUnsupported, unit.Name));
         }
 
         var commandRoutes = new HashSet<ProcessRunCommand>();
@@ -993,7 +993,7 @@ internal sealed class ProcessModelRepository : IProcessModelRepository
             if (!Enum.IsDefined(source.Command) || !commandRoutes.Add(source.Command))
             {
                 throw new ProcessConfigurationException(ProcedureRefusal.For(
-                    ProcedureRefusalReason.UnitAutomationCommandRouteInvalid, unit.Name));
+                    ProcedureRefusalReason.AutomationCommandSourceRepeated, unit.Name));
             }
 
             // A command source must bind to exactly one of a tag or a variable; having neither is
@@ -1001,7 +1001,7 @@ internal sealed class ProcessModelRepository : IProcessModelRepository
             if (!source.HasUnambiguousSource || (!source.BindsToTag && !source.BindsToVariable))
             {
                 throw new ProcessConfigurationException(ProcedureRefusal.For(
-                    ProcedureRefusalReason.UnitAutomationCommandRouteAmbiguous,
+                    ProcedureRefusalReason.AutomationCommandSourceInvalid,
                     source.Command, unit.Name));
             }
         }
@@ -1018,7 +1018,7 @@ internal sealed class ProcessModelRepository : IProcessModelRepository
             if (selection.ProcedureId == Guid.Empty || !selectedCodes.Add(selection.Code))
             {
                 throw new ProcessConfigurationException(ProcedureRefusal.For(
-                    ProcedureRefusalReason.UnitAutomationProcedureChoiceInvalid, unit.Name));
+                    ProcedureRefusalReason.AutomationSelectorCodeInvalid, unit.Name));
             }
         }
 
@@ -1034,7 +1034,7 @@ internal sealed class ProcessModelRepository : IProcessModelRepository
                 !mappedPairs.Add((mapping.ProcedureId, mapping.MetadataFieldId)))
             {
                 throw new ProcessConfigurationException(ProcedureRefusal.For(
-                    ProcedureRefusalReason.UnitAutomationMappingInvalid, unit.Name));
+                    ProcedureRefusalReason.AutomationMetadataMappingRepeated, unit.Name));
             }
 
             switch (mapping.SourceKind)
@@ -1058,15 +1058,14 @@ internal sealed class ProcessModelRepository : IProcessModelRepository
                     mapping.TagId = null;
                     mapping.FixedValue = null;
                     break;
-                case UnitAutomationMetadataSourceKind.DateTime:
-                case UnitAutomationMetadataSourceKind.CurrentProcedure:
+                case UnitAutomationMetadataSourceKind.Automatic:
                     mapping.TagId = null;
                     mapping.VariableId = null;
                     mapping.FixedValue = null;
                     break;
                 default:
                     throw new ProcessConfigurationException(ProcedureRefusal.For(
-                        ProcedureRefusalReason.UnitAutomationMappingSourceInvalid, unit.Name));
+                        ProcedureRefusalReason.AutomationMetadataSourceIncomplete, unit.Name));
             }
         }
 
@@ -1081,7 +1080,7 @@ internal sealed class ProcessModelRepository : IProcessModelRepository
                 !returnKinds.Add(mapping.Kind))
             {
                 throw new ProcessConfigurationException(ProcedureRefusal.For(
-                    ProcedureRefusalReason.UnitAutomationReturnMappingInvalid, unit.Name));
+                    ProcedureRefusalReason.AutomationReturnInvalid, unit.Name));
             }
         }
     }
@@ -1096,7 +1095,7 @@ internal sealed class ProcessModelRepository : IProcessModelRepository
         if (!source.IsWellFormed)
         {
             throw new ProcessConfigurationException(
-                ProcedureRefusal.For(ProcedureRefusalReason.StopInterlockSourceInvalid, update.Name));
+                ProcedureRefusal.For(ProcedureRefusalReason.UnitInterlockSourceInvalid, update.Name));
         }
 
         if (source.BindsToTag)
@@ -1123,7 +1122,7 @@ internal sealed class ProcessModelRepository : IProcessModelRepository
         if (!source.IsWellFormed)
         {
             throw new ProcessConfigurationException(
-                ProcedureRefusal.For(ProcedureRefusalReason.StopInterlockSourceInvalid, unit.Name));
+                ProcedureRefusal.For(ProcedureRefusalReason.UnitInterlockSourceInvalid, unit.Name));
         }
 
         if (source.BindsToTag)
@@ -1150,7 +1149,7 @@ internal sealed class ProcessModelRepository : IProcessModelRepository
         if (!source.IsWellFormed)
         {
             throw new ProcessConfigurationException(
-                ProcedureRefusal.For(ProcedureRefusalReason.DefaultStopInterlockSourceInvalid, model.Name));
+                ProcedureRefusal.For(ProcedureRefusalReason.ModelDefaultInterlockSourceInvalid, model.Name));
         }
 
         if (source.BindsToTag)

@@ -49,8 +49,8 @@ internal sealed class SequentialMetadataCounterRepository : ISequentialMetadataC
             .ToHashSet();
         var fields = await _context.MetadataFields
             .AsNoTracking()
-            .Where(field => field.ConfigModelId == modelId
-                && field.Kind == MetadataFieldKind.SequentialCounter)
+            .Where(field => field.ModelId == modelId
+                && field.Kind == MetadataFieldKind.Sequential)
             .ToListAsync(cancellationToken);
         var fieldIds = fields.Select(field => field.Id).ToArray();
         var scopes = fields.ToDictionary(field => field.Id, field => field.CounterScope);
@@ -82,21 +82,21 @@ internal sealed class SequentialMetadataCounterRepository : ISequentialMetadataC
         {
             switch (field.CounterScope)
             {
-                case MetadataCounterScope.PerModel:
+                case MetadataCounterScope.Model:
                     Add(field, null, null);
                     break;
-                case MetadataCounterScope.PerUnit:
+                case MetadataCounterScope.Unit:
                     foreach (var unitId in unitIds)
                         Add(field, unitId, null);
                     break;
-                case MetadataCounterScope.PerProcedure:
+                case MetadataCounterScope.Procedure:
                     foreach (var procedureId in procedureIds)
                         Add(field, null, procedureId);
                     break;
                 // This creates one state for each procedure-and-unit pair. For example, 3
                 // procedures and 4 units give 12 states per field, and a model with no units gets
                 // none.
-                case MetadataCounterScope.PerProcedurePerUnit:
+                case MetadataCounterScope.ProcedureUnit:
                     foreach (var procedureId in procedureIds)
                     foreach (var unitId in unitIds)
                         Add(field, unitId, procedureId);
@@ -148,17 +148,17 @@ internal sealed class SequentialMetadataCounterRepository : ISequentialMetadataC
             .FirstOrDefaultAsync(candidate => candidate.Id == stateId,
                 cancellationToken)
             ?? throw new ProcessConfigurationException(ProcedureRefusal.For(
-                ProcedureRefusalReason.SequentialCounterUnavailable));
+                ProcedureRefusalReason.MetadataCounterStateMissing));
         var field = await _context.MetadataFields
             .AsNoTracking()
             .FirstOrDefaultAsync(candidate => candidate.Id == state.MetadataFieldId,
                 cancellationToken)
             ?? throw new ProcessConfigurationException(ProcedureRefusal.For(
-                ProcedureRefusalReason.SequentialCounterScopeUnavailable));
-        if (field.Kind != MetadataFieldKind.SequentialCounter)
+                ProcedureRefusalReason.MetadataFieldMissing));
+        if (field.Kind != MetadataFieldKind.Sequential)
         {
             throw new ProcessConfigurationException(ProcedureRefusal.For(
-                ProcedureRefusalReason.MetadataFieldKindMismatch,
+                ProcedureRefusalReason.MetadataFieldNoLongerSequential,
                 field.Name));
         }
         // The range is 0 through MaximumCounterValue, the same bounds AdvanceStateAsync requires.
@@ -184,7 +184,7 @@ internal sealed class SequentialMetadataCounterRepository : ISequentialMetadataC
         if (updated != 1)
         {
             throw new ProcessConfigurationException(ProcedureRefusal.For(
-                ProcedureRefusalReason.SequentialCounterUnavailable));
+                ProcedureRefusalReason.MetadataCounterStateMissing));
         }
     }
 
@@ -282,28 +282,28 @@ internal sealed class SequentialMetadataCounterRepository : ISequentialMetadataC
         foreach (var reservation in reservations)
         {
             if (!fields.TryGetValue(reservation.Request.MetadataFieldId, out var field)
-                || field.Kind != MetadataFieldKind.SequentialCounter)
+                || field.Kind != MetadataFieldKind.Sequential)
             {
                 throw new ProcessConfigurationException(ProcedureRefusal.For(
-                    ProcedureRefusalReason.SequentialCounterUnavailable));
+                    ProcedureRefusalReason.MetadataFieldMissing));
             }
             if (field.MaximumCounterValue != reservation.Request.MaximumValue
-                || field.ConfigModelId != reservation.Request.ConfigModelId)
+                || field.ModelId != reservation.Request.ConfigModelId)
             {
                 throw new ProcessConfigurationException(ProcedureRefusal.For(
-                    ProcedureRefusalReason.SequentialCounterUnavailable));
+                    ProcedureRefusalReason.MetadataFieldMissing));
             }
             // A unit or procedure parsed from the scope key must exist and belong to the field's
             // model. A missing row and a foreign one are refused the same way.
             if ((reservation.UnitId is { } unitId
                     && (!unitProcedures.TryGetValue(unitId, out var unitModelId)
-                        || unitModelId != field.ConfigModelId))
+                        || unitModelId != field.ModelId))
                 || (reservation.ProcedureId is { } procedureId
                     && (!procedureModels.TryGetValue(procedureId, out var procedureModelId)
-                        || procedureModelId != field.ConfigModelId)))
+                        || procedureModelId != field.ModelId)))
             {
                 throw new ProcessConfigurationException(ProcedureRefusal.For(
-                    ProcedureRefusalReason.SequentialCounterUnavailable));
+                    ProcedureRefusalReason.SequentialCounterScopeUnresolved, field.Name));
             }
             // The key must be exactly the one the field itself builds for this unit and procedure.
             // This refuses a well-formed key whose scope kind does not match the field's
@@ -312,7 +312,7 @@ internal sealed class SequentialMetadataCounterRepository : ISequentialMetadataC
                     reservation.ProcedureId ?? Guid.Empty) != reservation.Request.ScopeKey)
             {
                 throw new ProcessConfigurationException(ProcedureRefusal.For(
-                    ProcedureRefusalReason.SequentialCounterScopeUnavailable));
+                    ProcedureRefusalReason.SequentialCounterScopeUnresolved, field.Name));
             }
         }
     }
@@ -387,22 +387,22 @@ internal sealed class SequentialMetadataCounterRepository : ISequentialMetadataC
         IReadOnlySet<Guid> procedureIds) =>
         scope switch
         {
-            MetadataCounterScope.PerModel =>
+            MetadataCounterScope.Model =>
                 state.UnitId is null && state.ProcedureId is null
                 && string.Equals(state.ScopeKey, "model", StringComparison.Ordinal),
-            MetadataCounterScope.PerUnit =>
+            MetadataCounterScope.Unit =>
                 state.UnitId is { } stateUnitId
                 && unitIds.Contains(stateUnitId)
                 && state.ProcedureId is null
                 && string.Equals(state.ScopeKey, $"unit:{stateUnitId:N}",
                     StringComparison.Ordinal),
-            MetadataCounterScope.PerProcedure =>
+            MetadataCounterScope.Procedure =>
                 state.UnitId is null
                 && state.ProcedureId is { } stateProcedureId
                 && procedureIds.Contains(stateProcedureId)
                 && string.Equals(state.ScopeKey, $"procedure:{stateProcedureId:N}",
                     StringComparison.Ordinal),
-            MetadataCounterScope.PerProcedurePerUnit =>
+            MetadataCounterScope.ProcedureUnit =>
                 state.UnitId is { } stateUnitId
                 && unitIds.Contains(stateUnitId)
                 && state.ProcedureId is { } stateProcedureId
