@@ -640,7 +640,7 @@ internal sealed class CriterionEvaluator
             _channel.Writer.TryComplete();
         }
 
-        AppLog.For(LogSource.RunProcess).Error(ex, "Evaluation pipeline failed; unresolved criteria will be indeterminate");
+        AppLog.For(LogSource.Process).Error(ex, "Evaluation pipeline failed; unresolved criteria will be indeterminate");
 
         try
         {
@@ -666,7 +666,7 @@ internal sealed class CriterionEvaluator
         }
         catch (Exception historyEx)
         {
-            AppLog.For(LogSource.RunProcess).Warning(historyEx, "Evaluation pipeline could not reconcile authoritative results after failure");
+            AppLog.For(LogSource.Process).Warning(historyEx, "Evaluation pipeline could not reconcile authoritative results after failure");
         }
 
         string message = "Evaluation pipeline failed: " + ex.Message;
@@ -678,7 +678,7 @@ internal sealed class CriterionEvaluator
             }
             catch (Exception criterionEx)
             {
-                AppLog.For(LogSource.RunProcess).Error(criterionEx, "Evaluation pipeline could not persist an indeterminate result for criterion {Criterion}", state.Criterion.Id);
+                AppLog.For(LogSource.Process).Error(criterionEx, "Evaluation pipeline could not persist an indeterminate result for criterion {Criterion}", state.Criterion.Id);
                 // If the Indeterminate result cannot be stored, it is still booked in memory, at
                 // most once per key, so the verdict reflects it.
                 state.Closed = true;

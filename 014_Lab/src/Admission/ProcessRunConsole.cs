@@ -454,7 +454,7 @@ internal sealed class ProcessRunConsole : IProcessRunConsole
         // exceptions, so this mainly covers failures outside that catch.
         _ = Task.Run(DrainAsync)
             .ContinueWith(
-                t => AppLog.For(LogSource.Station).Error(
+                t => AppLog.For(LogSource.App).Error(
                     t.Exception!,
                     "The staged writes could not be drained; they stay queued."),
                 CancellationToken.None,
@@ -488,7 +488,7 @@ internal sealed class ProcessRunConsole : IProcessRunConsole
             // clears the flag.
             if (Interlocked.Exchange(ref _drainFaulted, 0) == 1)
             {
-                AppLog.For(LogSource.Station).Information(
+                AppLog.For(LogSource.App).Information(
                     "The staged writes waiting for the station were applied.");
             }
         }
@@ -500,7 +500,7 @@ internal sealed class ProcessRunConsole : IProcessRunConsole
             // failures do not flood the log.
             if (Interlocked.Exchange(ref _drainFaulted, 1) == 0)
             {
-                AppLog.For(LogSource.Station).Warning(
+                AppLog.For(LogSource.App).Warning(
                     ex,
                     "A staged write could not be applied yet; it stays queued until the station takes mutations again.");
             }
@@ -717,7 +717,7 @@ internal sealed class ProcessRunConsole : IProcessRunConsole
         }
         catch (Exception ex)
         {
-            AppLog.For(LogSource.Station).Warning(
+            AppLog.For(LogSource.App).Warning(
                 "Procedure command ({Source}): {Command} on '{Unit}' refused. {Reason}",
                 source,
                 command,
@@ -727,7 +727,7 @@ internal sealed class ProcessRunConsole : IProcessRunConsole
             throw;
         }
 
-        AppLog.For(LogSource.Station).Information(
+        AppLog.For(LogSource.App).Information(
             "Procedure command ({Source}): {Command} on '{Unit}'",
             source,
             command,
@@ -806,7 +806,7 @@ internal sealed class ProcessRunConsole : IProcessRunConsole
                 actor,
                 cancellationToken);
 
-            AppLog.For(LogSource.Station).Information(
+            AppLog.For(LogSource.App).Information(
                 "Run comment ({Source}) on '{Unit}': '{Comment}'",
                 source,
                 Label(unitId),
@@ -814,7 +814,7 @@ internal sealed class ProcessRunConsole : IProcessRunConsole
         }
         catch (Exception ex)
         {
-            AppLog.For(LogSource.Station).Warning(
+            AppLog.For(LogSource.App).Warning(
                 "Run comment refused ({Source}) on '{Unit}'. {Reason}",
                 source,
                 Label(unitId),
@@ -990,7 +990,7 @@ internal sealed class ProcessRunConsole : IProcessRunConsole
                         Label(unitId),
                         RefusalText(batchFault) ?? batchFaultMessage));
 
-                AppLog.For(LogSource.Station).Warning(
+                AppLog.For(LogSource.App).Warning(
                     "Batch {Command} ({Source}) skipped '{Unit}'. {Reason}",
                     command,
                     source,
@@ -1000,7 +1000,7 @@ internal sealed class ProcessRunConsole : IProcessRunConsole
 #pragma warning restore CA1031 // Each unit batch command gathers every refusal for one bulk result.
         }
 
-        AppLog.For(LogSource.Station).Information(
+        AppLog.For(LogSource.App).Information(
             "Batch {Command} ({Source}): {Dispatched} of {Total} units",
             command,
             source,

@@ -259,7 +259,7 @@ internal sealed class StationBrandingService : IStationBrandingService
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            AppLog.For(LogSource.Settings).Information(
+            AppLog.For(LogSource.App).Information(
                 "A replaced branding picture ({File}) could not be removed: {Reason}",
                 fileName, ex.Message);
         }

@@ -226,7 +226,7 @@ internal sealed class RuntimeLifecycleGate : ILicenseRenewal
         }
         catch (Exception exception)
         {
-            AppLog.For(LogSource.Runtime).Error(exception, "Runtime gate: stopping/starting {Label} failed.", label);
+            AppLog.For(LogSource.App).Error(exception, "Runtime gate: stopping/starting {Label} failed.", label);
             // A null collection means the step's failure is logged only.
             failures?.Add(exception);
         }
@@ -256,7 +256,7 @@ internal sealed class RuntimeLifecycleGate : ILicenseRenewal
         catch (Exception exception)
         {
             cancellation.Dispose();
-            AppLog.For(LogSource.Runtime).Error(exception, "Runtime gate: stopping {Label} failed.", label);
+            AppLog.For(LogSource.App).Error(exception, "Runtime gate: stopping {Label} failed.", label);
             failures.Add(exception);
             return;
         }
@@ -272,7 +272,7 @@ internal sealed class RuntimeLifecycleGate : ILicenseRenewal
 
         // Give the stop one short chance to unwind cooperatively before the gate
         // gives up on it.
-        AppLog.For(LogSource.Runtime).Warning(
+        AppLog.For(LogSource.App).Warning(
             "Runtime gate: stopping {Label} did not finish within {Deadline}; asking it to cancel.",
             label,
             deadline);
@@ -289,7 +289,7 @@ internal sealed class RuntimeLifecycleGate : ILicenseRenewal
             // later as an unobserved task exception. The fault itself is already covered by the
             // deadline error logged below.
             GC.KeepAlive(work.Exception);
-            AppLog.For(LogSource.Runtime).Error(
+            AppLog.For(LogSource.App).Error(
                 "Runtime gate: stopping {Label} was cancelled at its deadline of {Deadline}. " +
                 "The runtime is neither running nor stopped, and nothing below it was stopped.",
                 label,
@@ -324,7 +324,7 @@ internal sealed class RuntimeLifecycleGate : ILicenseRenewal
         }
         catch (Exception exception)
         {
-            AppLog.For(LogSource.Runtime).Error(exception, "Runtime gate: stopping {Label} failed.", label);
+            AppLog.For(LogSource.App).Error(exception, "Runtime gate: stopping {Label} failed.", label);
             failures.Add(exception);
         }
     }
@@ -349,7 +349,7 @@ internal sealed class RuntimeLifecycleGate : ILicenseRenewal
             lateStops.Add(lateStop);
         }
 
-        AppLog.For(LogSource.Runtime).Error(
+        AppLog.For(LogSource.App).Error(
             "Runtime gate: stopping {Label} is still running past its deadline of {Deadline}. " +
             "The runtime is neither running nor stopped, nothing below it was stopped, and it will not be started again in this process.",
             label,
@@ -373,17 +373,17 @@ internal sealed class RuntimeLifecycleGate : ILicenseRenewal
                 var elapsed = stopwatch.Elapsed;
                 if (task.IsFaulted)
                 {
-                    AppLog.For(LogSource.Runtime).Error(task.Exception, "Runtime gate: stopping {Label} failed {Elapsed} after it began, past its deadline.", label, elapsed);
+                    AppLog.For(LogSource.App).Error(task.Exception, "Runtime gate: stopping {Label} failed {Elapsed} after it began, past its deadline.", label, elapsed);
                     return;
                 }
 
                 if (task.IsCanceled)
                 {
-                    AppLog.For(LogSource.Runtime).Warning("Runtime gate: stopping {Label} ended by cancellation {Elapsed} after it began.", label, elapsed);
+                    AppLog.For(LogSource.App).Warning("Runtime gate: stopping {Label} ended by cancellation {Elapsed} after it began.", label, elapsed);
                     return;
                 }
 
-                AppLog.For(LogSource.Runtime).Warning(
+                AppLog.For(LogSource.App).Warning(
                     "Runtime gate: stopping {Label} finished {Elapsed} after it began, past its deadline. The runtime still has to be started by closing and reopening the application.",
                     label,
                     elapsed);

@@ -22,7 +22,7 @@ namespace App.Mqtt
         /// </summary>
         public BrokerLog(System.TimeProvider time = null) => failureTracker = new RepeatedFailureTracker(time);
 
-        private static Serilog.ILogger Log => AppLog.For(LogSource.Zusatzprogramme, ComponentName);
+        private static Serilog.ILogger Log => AppLog.For(LogSource.App, ComponentName);
 
         public void ReportListening(int port) =>
             Log.Information("MQTT broker listening on TCP port {Port}.", port);
@@ -105,7 +105,7 @@ namespace App.Mqtt
             {
                 switch (transition.Kind)
                 {
-                    case RecoveryOutcome.Faulted:
+                    case RecoveryOutcome.Started:
                         Log.Warning("MQTT broker refused {Operation:l} from {Client}: {Cause:l}. Repeated equal refusals will be summarized.", operation, clientAddress, transition.Cause);
                         break;
                     case RecoveryOutcome.Summary:

@@ -355,7 +355,7 @@ internal sealed class MqttPublicationService : IMqttPublicationService, IDisposa
         }
         catch( Exception ex )
         {
-            AppLog.For( LogSource.Station, LogOperationName )
+            AppLog.For( LogSource.App, LogOperationName )
                   .Warning( ex, "MQTT publication: the lists could not be read again after a broker was deleted." );
         }
     }
@@ -453,7 +453,7 @@ internal sealed class MqttPublicationService : IMqttPublicationService, IDisposa
             ? $"{row.Kind} {id:D}"
             : "no source";
 
-        AppLog.For( LogSource.Station, LogOperationName ).ForContext( "Operation", "Configure" ).Information(
+        AppLog.For( LogSource.App, LogOperationName ).ForContext( "Operation", "Configure" ).Information(
             "MQTT publication to {Broker:l}: row {Source:l} on topic '{Topic:l}' {What:l}, {Access:l}", brokerName, source, row.Topic, what,
             row.Writable ? "read and write on '" + row.WriteTopic + "'" : "read only" );
     }

@@ -2,6 +2,8 @@ using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Components.Communication.Definitions;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 
+using Lab.Desktop.Application.Services.Communication;
+
 namespace App.Mqtt;
 
 /// <summary>Coordinates exclusive serial-port ownership across connector lifecycle, discovery, and editing.</summary>

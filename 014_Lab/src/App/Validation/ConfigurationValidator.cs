@@ -733,7 +733,7 @@ internal sealed class ConfigurationValidator(
             Changed?.Invoke(this, EventArgs.Empty);
         }
         catch (OperationCanceledException) { return; }
-        catch (Exception exception) { AppLog.For(LogSource.Admin).Warning(exception, "Configuration validation re-scan failed"); }
+        catch (Exception exception) { AppLog.For(LogSource.App).Warning(exception, "Configuration validation re-scan failed"); }
     }
 
     private enum ValueKind

@@ -212,7 +212,7 @@ internal sealed class LicenseRuntimeLimiter : IRuntimeLimiter, IDisposable
         foreach (RepeatedFailureNotice report in reports)
             switch (report.Kind)
             {
-                case RecoveryOutcome.First:
+                case RecoveryOutcome.Started:
                     AppLog.For(LogSource.Licensing).Error(
                         "Runtime limiter: the runtime could not be stopped ({Cause}). Retrying in {RetryIn}.",
                         report.Cause, retryIn);

@@ -667,14 +667,14 @@ internal static class LogRedactor
 
     private static string FormatSourceLabel(LogSource source) => source switch
     {
-        LogSource.Host => "Desktop host",
-        LogSource.Opc => "OPC UA server",
+        LogSource.App => "Desktop host",
+        LogSource.Server => "OPC UA server",
         LogSource.Connector => "Connector",
         LogSource.Logic => "Logic runtime",
         LogSource.Process => "Process runtime",
-        LogSource.UiBridge => "Dashboard",
-        LogSource.Mcp => "Agent access",
-        LogSource.License => "Licensing",
+        LogSource.Dashboard => "Dashboard",
+        LogSource.Agent => "Agent access",
+        LogSource.Licensing => "Licensing",
         _ => "Desktop host",
     };
 

@@ -13,7 +13,7 @@ internal sealed class ModbusServerDiagnostics
     /// </summary>
     public ModbusServerDiagnostics(TimeProvider? time = null) => failures = new RepeatedFailureTracker(time);
 
-    private static ILogger Log => Lab.Desktop.Application.Diagnostics.AppLog.For(Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.Modbus, "Modbus server");
+    private static ILogger Log => Lab.Desktop.Application.Diagnostics.AppLog.For(Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.Server, "Modbus server");
 
     public void LogListening(int l) => Log.Information("Modbus server listening on TCP port {Port}.", l);
 
@@ -47,7 +47,7 @@ internal sealed class ModbusServerDiagnostics
         {
             switch (item.Kind)
             {
-                case RecoveryOutcome.Burst:
+                case RecoveryOutcome.Started:
                     Log.Warning("Modbus server refused {Operation:l} from {Client}: {Cause:l}. Repeated equal refusals will be summarized.", n, l, item.Cause);
                     break;
                 case RecoveryOutcome.Summary:

@@ -152,7 +152,7 @@ internal static class TrustedKeys
         }
         catch (Exception exception) when (exception is ArgumentException or CryptographicException or FormatException)
         {
-            AppLog.For(LogSource.Ui).Error(exception, "The {Which} license signing key compiled into this build could not be read; no license it signs is accepted.", which);
+            AppLog.For(LogSource.App).Error(exception, "The {Which} license signing key compiled into this build could not be read; no license it signs is accepted.", which);
         }
     }
 }

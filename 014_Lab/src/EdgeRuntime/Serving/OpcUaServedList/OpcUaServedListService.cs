@@ -410,7 +410,7 @@ internal sealed class OpcUaServedListService : IOpcUaServedListService, IOpcUaSe
             ? $"{entry.Kind} {id:D}"
             : "no source");
 
-        var log = AppLog.For(LogSource.Communication, "OPC UA server").ForContext("Operation", "Configure");
+        var log = AppLog.For(LogSource.Connector, "OPC UA server").ForContext("Operation", "Configure");
         log.Information("OPC UA server list: {Source:l} {What:l}, {Access:l}",
             where,
             what,

@@ -128,7 +128,7 @@ public sealed class DesktopLogRuntime : IDisposable, IAsyncDisposable
 
         // Written through the new global logger, after the try block, so it is only logged once
         // start has succeeded.
-        AppLog.For(LogSource.Application, "Desktop logging").Information("Desktop diagnostic logging started in {LogDirectory}.", _paths.LogsDirectory);
+        AppLog.For(LogSource.App, "Desktop logging").Information("Desktop diagnostic logging started in {LogDirectory}.", _paths.LogsDirectory);
     }
 
     /// <summary>Completes queued file writes, flushes Serilog, and removes process-wide emitters.</summary>
@@ -144,7 +144,7 @@ public sealed class DesktopLogRuntime : IDisposable, IAsyncDisposable
                 // Capture is stopped before the flush so that its last events still reach the
                 // pipeline.
                 await _diagnostics.StopCaptureAsync(cancellationToken).ConfigureAwait(false);
-                AppLog.For(LogSource.Application, "Desktop logging").Information("Desktop diagnostic logging is stopping after application teardown.");
+                AppLog.For(LogSource.App, "Desktop logging").Information("Desktop diagnostic logging is stopping after application teardown.");
                 _diagnostics.CaptureChanged -= OnCaptureChanged;
                 AppDomain.CurrentDomain.UnhandledException -= OnUnhandledException;
                 TaskScheduler.UnobservedTaskException -= OnUnobservedTaskException;
@@ -198,7 +198,7 @@ public sealed class DesktopLogRuntime : IDisposable, IAsyncDisposable
 
     private static void OnUnhandledException(object sender, UnhandledExceptionEventArgs e)
     {
-        AppLog.For(LogSource.Application, "Process").Error(e.ExceptionObject as Exception, "Unhandled process exception; terminating={IsTerminating}.", e.IsTerminating);
+        AppLog.For(LogSource.App, "Process").Error(e.ExceptionObject as Exception, "Unhandled process exception; terminating={IsTerminating}.", e.IsTerminating);
     }
 
     private static void OnUnobservedTaskException(object? sender, UnobservedTaskExceptionEventArgs e)
@@ -208,11 +208,11 @@ public sealed class DesktopLogRuntime : IDisposable, IAsyncDisposable
         if (UnobservedFaultNoise.IsOpcUaShutdownRace(e.Exception))
         {
             e.SetObserved();
-            AppLog.For(LogSource.OpcUa, "OPC UA request queue")
+            AppLog.For(LogSource.Server, "OPC UA request queue")
                 .Debug(e.Exception, "Ignored the known OPC UA request-queue shutdown race.");
             return;
         }
 
-        AppLog.For(LogSource.Application, "Task scheduler").Error(e.Exception, "An unobserved task exception reached the process scheduler.");
+        AppLog.For(LogSource.App, "Task scheduler").Error(e.Exception, "An unobserved task exception reached the process scheduler.");
     }
 }

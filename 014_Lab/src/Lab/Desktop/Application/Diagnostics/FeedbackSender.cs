@@ -108,7 +108,7 @@ public sealed class FeedbackSender : IFeedbackService
         }
         catch (Exception ex)
         {
-            AppLog.For(LogSource.Operator).Warning(ex, "A report could not be sent to Fentatia.");
+            AppLog.For(LogSource.App).Warning(ex, "A report could not be sent to Fentatia.");
 
             // A null message here means the failure was not a reachability problem. The outcome
             // still reports the report as undelivered.

@@ -342,7 +342,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
             // An exception is logged and swallowed because it would otherwise escape on a timer
             // thread. No new timer is created here, so the state stays as it was until an account
             // change triggers Refresh.
-            AppLog.For(LogSource.Ui).Error(exception, "The station license could not be checked again; the state it had stands until the next change.");
+            AppLog.For(LogSource.App).Error(exception, "The station license could not be checked again; the state it had stands until the next change.");
         }
     }
 

@@ -296,7 +296,7 @@ public sealed class OpcUaServerStartNotice
         }
 
         // Logged only once the server is confirmed running on the new port.
-        AppLog.For(LogSource.Operator).Information(
+        AppLog.For(LogSource.App).Information(
             "The OPC UA server moved to port {Port} from the boot notice and started.", port);
 
         // Final: the success notice replaces the warning and is not kept as the one to replace.

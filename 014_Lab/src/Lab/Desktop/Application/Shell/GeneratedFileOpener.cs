@@ -19,7 +19,7 @@ public sealed class GeneratedFileOpener : IGeneratedFileOpener
         {
             // Any failure, such as no associated app or a missing file, is logged and reported as
             // false instead of thrown.
-            Diagnostics.AppLog.For(Domain.Components.Communication.Primitives.LogSource.Ui)
+            Diagnostics.AppLog.For(Domain.Components.Communication.Primitives.LogSource.App)
                 .Error(exception, "Could not open generated file {FilePath}.", filePath);
             return Task.FromResult(false);
         }

@@ -95,7 +95,7 @@ public sealed class StationTheme
             // Saving the theme is best effort: the in-memory theme the screen shows must not
             // be undone by a failed write, but the next launch would then open on the one
             // before it, so the log explains why.
-            AppLog.For(Domain.Components.Communication.Primitives.LogSource.Application)
+            AppLog.For(Domain.Components.Communication.Primitives.LogSource.App)
                 .Warning(cause, "The station theme {Theme} is on screen but was not written to the configuration database, so the next start opens on the theme before it.", theme);
         }
     }

@@ -37,7 +37,7 @@ public sealed class SystemNotificationBridge
         }
         catch (Exception cause)
         {
-            AppLog.For(LogSource.Application).Warning(cause, "System notification delivery failed for {Title}; the in-window surface remains active", title);
+            AppLog.For(LogSource.App).Warning(cause, "System notification delivery failed for {Title}; the in-window surface remains active", title);
         }
     }
 }

@@ -34,7 +34,7 @@ internal sealed class DriverBridgeSession : IAsyncDisposable
     // The shutdown ASKED the helper to stop; any other end of the connection was unexpected.
     private int _closedByStation;
     private static readonly TimeSpan CloseGrace = TimeSpan.FromSeconds(5);
-    private static ILogger Journal => AppLog.For(LogSource.Io);
+    private static ILogger Journal => AppLog.For(LogSource.Connector);
 
     private DriverBridgeSession(NamedPipeServerStream pipe, IDriverBridgeProcess process, string driver)
     {

@@ -204,7 +204,7 @@ public sealed class EquipmentTlsGate : IDisposable
         {
             // Any failure while judging refuses the connection rather than letting an unjudged
             // certificate through.
-            AppLog.For(LogSource.Shell, "TLS equipment trust").Warning(exception,
+            AppLog.For(LogSource.App, "TLS equipment trust").Warning(exception,
                 "The certificate the {Driver} equipment at {Endpoint} presented could not be "
                 + "judged, so the connection was refused.",
                 Driver.For(driver).DisplayName, endpoint);

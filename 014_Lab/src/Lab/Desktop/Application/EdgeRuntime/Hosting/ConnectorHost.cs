@@ -66,7 +66,7 @@ public sealed class ConnectorHost
     /// <summary>How this station presents itself on a secure connection. Assign before starting.</summary>
     public TlsEquipmentTrustService? TlsTrust { get; set; }
 
-    private static ILogger HostLog => AppLog.For(LogSource.OpcUa, "OPC UA host");
+    private static ILogger HostLog => AppLog.For(LogSource.Server, "OPC UA host");
 
     //The destination of everything written while the in-process server is alive.
     private ConsoleTelemetry? _telemetry;
@@ -518,7 +518,7 @@ public sealed class ConnectorHost
         }
         catch (Exception cleanupException)
         {
-            AppLog.For(LogSource.OpcUa).Error(
+            AppLog.For(LogSource.Server).Error(
                 cleanupException,
                 "Error while disconnecting assets before OPC UA shutdown.");
             throw;
@@ -532,7 +532,7 @@ public sealed class ConnectorHost
         }
         catch (Exception cleanupException)
         {
-            AppLog.For(LogSource.OpcUa).Error(
+            AppLog.For(LogSource.Server).Error(
                 cleanupException,
                 "Error while stopping protocol drivers.");
             throw;
@@ -547,7 +547,7 @@ public sealed class ConnectorHost
         }
         catch (Exception cleanupException)
         {
-            AppLog.For(LogSource.OpcUa).Error(
+            AppLog.For(LogSource.Server).Error(
                 cleanupException,
                 "Error while stopping the OPC UA application.");
             throw;

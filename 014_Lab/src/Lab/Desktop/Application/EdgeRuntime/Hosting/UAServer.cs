@@ -29,7 +29,7 @@ namespace Lab.Desktop.Application.EdgeRuntime.Hosting
         /// A logger is fetched on each access rather than cached, and it picks up whatever
         /// LogContext properties are active at emit time.
         /// </summary>
-        private static ILogger ServerLog => AppLog.For(LogSource.OpcUaServer, "OPC UA server");
+        private static ILogger ServerLog => AppLog.For(LogSource.Server, "OPC UA server");
 
         public UAServer(ConnectorRuntime runtime,
             ConsoleTelemetry telemetry,

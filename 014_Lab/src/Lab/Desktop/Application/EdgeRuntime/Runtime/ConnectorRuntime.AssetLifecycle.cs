@@ -122,7 +122,7 @@ public sealed partial class ConnectorRuntime
             {
                 if (requiresDisconnect)
                 {
-                    AppLog.For(LogSource.Drivers, specification.Component)
+                    AppLog.For(LogSource.Connector, specification.Component)
                         .ForContext("Device", thingDescription.Name)
                         .ForContext("Operation", "Connect")
                         .Information(
@@ -165,7 +165,7 @@ public sealed partial class ConnectorRuntime
             scope = new ReadScope(
                 new ILogEventEnricher[]
                 {
-                    new PropertyEnricher("Area", LogSource.Drivers.ToString()),
+                    new PropertyEnricher("Area", LogSource.Connector.ToString()),
                     new PropertyEnricher("Component", specification.Component),
                     new PropertyEnricher("Device", assetId),
                     new PropertyEnricher("Tag", tagName),
@@ -228,7 +228,7 @@ public sealed partial class ConnectorRuntime
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
         {
-            AppLog.For(LogSource.Drivers).Debug(
+            AppLog.For(LogSource.Connector).Debug(
                 "The second look at the TCP port of device {Device} was not taken: {Error}",
                 thingDescription.Name,
                 exception.Message);
@@ -266,7 +266,7 @@ public sealed partial class ConnectorRuntime
             // It is never exposed as a live connection: only assets installed into
             // _assets are.
             _retainedCandidates[candidate] = assetId;
-            AppLog.For(LogSource.Runtime).Warning(
+            AppLog.For(LogSource.Connector).Warning(
                 "Could not disconnect an unpublished candidate for asset {AssetId}; the instance is held " +
                 "for a teardown retry and is not offered as a live connection. {Error}",
                 assetId,

@@ -194,7 +194,7 @@ public sealed partial class ConnectorRuntime
                     {
                         MarkStillWaiting(tag.Name);
                         using var wait = LogContext.Push(readScope.Marks);
-                        AppLog.For(LogSource.Drivers, specification.Component).Debug(
+                        AppLog.For(LogSource.Connector, specification.Component).Debug(
                             "{TagName} has no reading yet: {WaitingCause}",
                             tag.Name, missAccount.Cause);
                         continue;
@@ -429,7 +429,7 @@ public sealed partial class ConnectorRuntime
         // After removal the specification is gone, so the error text is suppressed rather than
         // logged unredacted.
         _assetConnectionSpecifications.TryGetValue(assetId, out var specification);
-        AppLog.For(LogSource.Drivers, specification?.Component ?? "Connector")
+        AppLog.For(LogSource.Connector, specification?.Component ?? "Connector")
             .ForContext("Device", assetId)
             .ForContext("Operation", "Poll")
             .Error(

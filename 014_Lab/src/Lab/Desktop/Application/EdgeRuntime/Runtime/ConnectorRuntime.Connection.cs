@@ -39,7 +39,7 @@ public sealed partial class ConnectorRuntime
         {
             if (!_drivers.TryGetByUri(thingDescription.Base, out var driver))
             {
-                AppLog.For(LogSource.Drivers, "Driver catalog").ForContext("Device", thingDescription.Name)
+                AppLog.For(LogSource.Connector, "Driver catalog").ForContext("Device", thingDescription.Name)
                     .ForContext("Operation", "Connect")
                     .Error("No driver is installed for the {AddressScheme} address scheme.", Scheme(thingDescription.Base));
                 return;
@@ -59,7 +59,7 @@ public sealed partial class ConnectorRuntime
             {
                 try
                 {
-                    using (LogContext.PushProperty("Area", LogSource.Drivers.ToString()))
+                    using (LogContext.PushProperty("Area", LogSource.Connector.ToString()))
                     using (LogContext.PushProperty("Component", specification.Component))
                     using (LogContext.PushProperty("Device", thingDescription.Name))
                     using (LogContext.PushProperty("Operation", "Connect"))

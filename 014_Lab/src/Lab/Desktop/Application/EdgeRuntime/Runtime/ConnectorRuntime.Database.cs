@@ -166,7 +166,7 @@ public sealed partial class ConnectorRuntime
 
     private static IDisposable TableScope(string assetName, AssetConnectionSpecification? specification) =>
         new CompositeScope(
-            LogContext.PushProperty("Area", LogSource.Drivers.ToString()),
+            LogContext.PushProperty("Area", LogSource.Connector.ToString()),
             LogContext.PushProperty("Component", specification?.Component ?? RuntimeComponent),
             LogContext.PushProperty("Device", assetName),
             LogContext.PushProperty("Operation", TablesOperation));

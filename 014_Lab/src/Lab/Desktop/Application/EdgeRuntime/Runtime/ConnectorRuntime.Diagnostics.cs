@@ -117,7 +117,7 @@ public sealed partial class ConnectorRuntime
 
     private static ILogger OperationLog(RepeatedFailureOperation failureOperation)
     {
-        var log = AppLog.For(LogSource.Drivers, failureOperation.Component)
+        var log = AppLog.For(LogSource.Connector, failureOperation.Component)
             .ForContext("Operation", failureOperation.Operation)
             .ForContext("DiagnosticDetail", false);
 
@@ -158,7 +158,7 @@ public sealed partial class ConnectorRuntime
     }
 
     private static ILogger RuntimeLog(AssetConnectionSpecification? specification) =>
-        AppLog.For(LogSource.Runtime, specification?.Component ?? RuntimeComponent);
+        AppLog.For(LogSource.Connector, specification?.Component ?? RuntimeComponent);
 
     /// <summary>
     /// Without a specification the text is never logged as it stands, since credentials could not

@@ -231,7 +231,7 @@ public sealed partial class ConnectorRuntime
         IList<object?>? outputs;
         try
         {
-            using (LogContext.PushProperty("Area", LogSource.Drivers.ToString()))
+            using (LogContext.PushProperty("Area", LogSource.Connector.ToString()))
             using (LogContext.PushProperty("Component", specification?.Component ?? RuntimeComponent))
             using (LogContext.PushProperty("Device", assetName))
             using (LogContext.PushProperty("Operation", "Execute action"))
@@ -358,7 +358,7 @@ public sealed partial class ConnectorRuntime
             bool outcome;
             string? driverExplanation;
             WriteRefusal? coded;
-            using (LogContext.PushProperty("Area", LogSource.Drivers.ToString()))
+            using (LogContext.PushProperty("Area", LogSource.Connector.ToString()))
             using (LogContext.PushProperty("Component", operation.Component))
             using (LogContext.PushProperty("Device", assetId))
             using (LogContext.PushProperty("Tag", assetTag.Name))

@@ -103,7 +103,7 @@ public sealed partial class ConnectorRuntime
             if (connected)
             {
                 _repeatedFailures.Recover(failureOperation);
-                AppLog.For(LogSource.Drivers, specification.Component)
+                AppLog.For(LogSource.Connector, specification.Component)
                     .ForContext("Device", assetId)
                     .ForContext("Operation", "Reconnect")
                     .Information("Asset {AssetId} was disconnected and connected again on request.", assetId);
@@ -183,7 +183,7 @@ public sealed partial class ConnectorRuntime
 
             _assetConnectionSpecifications.TryGetValue(assetId, out specification);
 
-            using var area = LogContext.PushProperty("Area", LogSource.Drivers.ToString());
+            using var area = LogContext.PushProperty("Area", LogSource.Connector.ToString());
             using var component = LogContext.PushProperty("Component", specification?.Component ?? asset.GetType().Name);
             using var device = LogContext.PushProperty("Device", assetId);
             using var operation = LogContext.PushProperty("Operation", "Disconnect");
@@ -194,7 +194,7 @@ public sealed partial class ConnectorRuntime
             }
             catch (Exception exception)
             {
-                AppLog.For(LogSource.Drivers, specification?.Component ?? asset.GetType().Name)
+                AppLog.For(LogSource.Connector, specification?.Component ?? asset.GetType().Name)
                     .Warning(
                         "Could not disconnect failed asset {AssetId}; reconnect is deferred: {Error}",
                         assetId,
@@ -210,7 +210,7 @@ public sealed partial class ConnectorRuntime
             return;
         }
 
-        AppLog.For(LogSource.Drivers, specification.Component)
+        AppLog.For(LogSource.Connector, specification.Component)
             .ForContext("Device", assetId)
             .ForContext("Operation", "Reconnect")
             .Information("Asset {AssetId} disconnected; reconnecting from its Thing Description.", assetId);

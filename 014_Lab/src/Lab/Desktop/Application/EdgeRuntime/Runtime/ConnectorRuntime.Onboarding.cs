@@ -280,7 +280,7 @@ public sealed partial class ConnectorRuntime
                 : "Device onboarding";
         }
 
-        return AppLog.For(LogSource.Drivers, component)
+        return AppLog.For(LogSource.Connector, component)
             .ForContext("AssetName", assetName)
             .ForContext("Operation", "Import Thing Description");
     }
@@ -348,7 +348,7 @@ public sealed partial class ConnectorRuntime
             var component = specification?.Component ?? asset.GetType().Name;
             using (LogContext.PushProperty(
                 "Area",
-                LogSource.Drivers.ToString()))
+                LogSource.Connector.ToString()))
             using (LogContext.PushProperty("Component", component))
             using (LogContext.PushProperty("Device", assetName))
             using (LogContext.PushProperty("Operation", "Disconnect"))
@@ -361,7 +361,7 @@ public sealed partial class ConnectorRuntime
                 catch (Exception exception)
                 {
                     released = false;
-                    AppLog.For(LogSource.Drivers, component)
+                    AppLog.For(LogSource.Connector, component)
                         .ForContext("Device", assetName)
                         .ForContext("Operation", "Disconnect")
                         .Warning(
@@ -379,7 +379,7 @@ public sealed partial class ConnectorRuntime
         {
             using (LogContext.PushProperty(
                 "Area",
-                LogSource.Drivers.ToString()))
+                LogSource.Connector.ToString()))
             using (LogContext.PushProperty("Component", specification.Component))
             using (LogContext.PushProperty("Device", assetName))
             using (LogContext.PushProperty("Operation", "Release configuration"))
@@ -390,7 +390,7 @@ public sealed partial class ConnectorRuntime
                 }
                 catch (Exception exception)
                 {
-                    AppLog.For(LogSource.Drivers, specification.Component)
+                    AppLog.For(LogSource.Connector, specification.Component)
                         .ForContext("Device", assetName)
                         .ForContext("Operation", "Release configuration")
                         .Warning(
@@ -438,7 +438,7 @@ public sealed partial class ConnectorRuntime
             }
             catch (Exception exception)
             {
-                AppLog.For(LogSource.Runtime)
+                AppLog.For(LogSource.Connector)
                     .ForContext("Device", entry.Device.Name)
                     .Warning(
                         "A server could not withdraw device {Device:l}. {Error}",
@@ -476,7 +476,7 @@ public sealed partial class ConnectorRuntime
         {
             using var configurationArea = LogContext.PushProperty(
                 "Area",
-                LogSource.Drivers.ToString());
+                LogSource.Connector.ToString());
             using var supersededComponent = LogContext.PushProperty("Component", superseded.Component);
             using var configurationDevice = LogContext.PushProperty("Device", thingDescription.Name);
             using var configurationOperation = LogContext.PushProperty(
@@ -491,7 +491,7 @@ public sealed partial class ConnectorRuntime
             }
             catch (Exception exception)
             {
-                AppLog.For(LogSource.Drivers, superseded.Component)
+                AppLog.For(LogSource.Connector, superseded.Component)
                     .Warning(
                         "Could not release superseded asset configuration policy: {AssetId}. {Error}",
                         thingDescription.Name,

@@ -37,7 +37,7 @@ public sealed partial class ConnectorRuntime
             }
             catch (Exception exception)
             {
-                AppLog.For(LogSource.Runtime).Warning(
+                AppLog.For(LogSource.Connector).Warning(
                     exception,
                     "An asset poll-beat observer failed; notifying the remaining observers");
             }

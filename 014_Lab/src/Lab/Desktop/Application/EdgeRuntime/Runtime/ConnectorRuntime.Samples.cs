@@ -446,7 +446,7 @@ public sealed partial class ConnectorRuntime
             }
             catch (Exception exception)
             {
-                AppLog.For(LogSource.Runtime).Warning(
+                AppLog.For(LogSource.Connector).Warning(
                     exception,
                     "A server could not publish the sample of tag {TagName}.",
                     tag.Name);

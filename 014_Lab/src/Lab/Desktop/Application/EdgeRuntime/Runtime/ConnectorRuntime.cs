@@ -149,7 +149,7 @@ public sealed partial class ConnectorRuntime : IDisposable
                 }
                 catch (Exception exception)
                 {
-                    AppLog.For(LogSource.Runtime).ForContext("Device", assetId).Warning(
+                    AppLog.For(LogSource.Connector).ForContext("Device", assetId).Warning(
                         "A server could not publish device {Device:l}; the device keeps reading and is " +
                         "left out of that server. {Error}",
                         assetId, RedactForDevice(assetId, exception.ToString()));
@@ -195,7 +195,7 @@ public sealed partial class ConnectorRuntime : IDisposable
                 }
                 catch (Exception exception)
                 {
-                    AppLog.For(LogSource.Runtime).ForContext("Device", assetId).Warning(
+                    AppLog.For(LogSource.Connector).ForContext("Device", assetId).Warning(
                         "A server could not build device {Device:l} again; the device keeps reading. {Error}",
                         assetId, RedactForDevice(assetId, exception.ToString()));
                 }
@@ -268,7 +268,7 @@ public sealed partial class ConnectorRuntime : IDisposable
                     specificationsByAssetId.TryGetValue(assetId, out var lifecycleSpecification);
                     using var area = LogContext.PushProperty(
                         "Area",
-                        LogSource.Drivers.ToString());
+                        LogSource.Connector.ToString());
                     using var component = LogContext.PushProperty(
                         "Component",
                         lifecycleSpecification?.Component ?? asset.GetType().Name);
@@ -304,7 +304,7 @@ public sealed partial class ConnectorRuntime : IDisposable
 
             using var area = LogContext.PushProperty(
                 "Area",
-                LogSource.Drivers.ToString());
+                LogSource.Connector.ToString());
             using var component = LogContext.PushProperty(
                 "Component",
                 specification.Component);
@@ -688,7 +688,7 @@ public sealed partial class ConnectorRuntime : IDisposable
                 catch (Exception exception)
                 {
                     delivery.Abandon(exception.GetType().Name + ": " + exception.Message);
-                    AppLog.For(LogSource.Drivers, "Equipment delivery")
+                    AppLog.For(LogSource.Connector, "Equipment delivery")
                         .ForContext("Device", _assetId)
                         .ForContext("Operation", "Deliver")
                         .Error(exception, "The delivery worker for {Device:l} failed outside the driver call.", _assetId);

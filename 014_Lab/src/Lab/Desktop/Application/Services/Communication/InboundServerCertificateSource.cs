@@ -82,7 +82,7 @@ public sealed class InboundServerCertificateSource : IDisposable
 
     /// <summary>The logger of this source.</summary>
     private static Serilog.ILogger Log =>
-        AppLog.For(Domain.Components.Communication.Primitives.LogSource.Communication, "Inbound server certificate");
+        AppLog.For(Domain.Components.Communication.Primitives.LogSource.Connector, "Inbound server certificate");
 
     /// <summary>
     /// The station's own serving certificate — issued from <see cref="root"/> with the

@@ -62,10 +62,10 @@ public sealed class MatterPairingService (ConnectorWorker worker, IStationMutati
     /// <summary>Logs a failed commissioning attempt with the last stage it reached.</summary>
     /// <param name="failure">The driver's typed outcome.</param>
     /// <param name="stage">The last stage the commissioning announced, when it did.</param>
-    internal static void LogPairingFailure (Opc.Ua.Edge.Translator.Interfaces.MatterPairingException failure, Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage? stage)
+    internal static void LogPairingFailure (Opc.Ua.Edge.Translator.Interfaces.MatterPairingException failure, MatterPairingStage? stage)
     {
         ArgumentNullException.ThrowIfNull (failure);
-        ILogger log = AppLog.For (LogSource.Matter, "Matter").ForContext ("Operation", "Commissioning");
+        ILogger log = AppLog.For (LogSource.Connector, "Matter").ForContext ("Operation", "Commissioning");
         // Logs the inner exception when there is one, so the driver's wrapper does not hide the
         // actual cause; otherwise the failure itself is logged.
         Exception? cause = failure.InnerException ?? failure;
@@ -100,71 +100,71 @@ public sealed class MatterPairingService (ConnectorWorker worker, IStationMutati
     /// These maps are one-to-one by name; adding a member to either enum needs a matching arm here,
     /// or the new value throws instead of being translated.
     /// </summary>
-    internal static Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage ToTranslatorStage (MatterPairingStage stage) => stage switch {
-        MatterPairingStage.Validating => Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.Validating,
-        MatterPairingStage.SearchingBluetooth => Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.SearchingBluetooth,
-        MatterPairingStage.Pairing => Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.Pairing,
-        MatterPairingStage.ConfiguringNetwork => Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.ConfiguringNetwork,
-        MatterPairingStage.WaitingForNetwork => Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.WaitingForNetwork,
-        MatterPairingStage.SavingFabric => Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.SavingFabric,
-        MatterPairingStage.Completed => Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.Completed,
+    internal static MatterPairingStage ToTranslatorStage (MatterPairingStage stage) => stage switch {
+        MatterPairingStage.Validating => MatterPairingStage.Validating,
+        MatterPairingStage.SearchingBluetooth => MatterPairingStage.SearchingBluetooth,
+        MatterPairingStage.Pairing => MatterPairingStage.Pairing,
+        MatterPairingStage.ConfiguringNetwork => MatterPairingStage.ConfiguringNetwork,
+        MatterPairingStage.WaitingForNetwork => MatterPairingStage.WaitingForNetwork,
+        MatterPairingStage.SavingFabric => MatterPairingStage.SavingFabric,
+        MatterPairingStage.Completed => MatterPairingStage.Completed,
         _ => throw new ArgumentOutOfRangeException (nameof (stage), stage, null),
     };
 
-    internal static Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure ToTranslatorFailure (MatterPairingFailure failure) => failure switch {
-        MatterPairingFailure.InvalidSetupCode => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.InvalidSetupCode,
-        MatterPairingFailure.InvalidThreadDataset => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.InvalidThreadDataset,
-        MatterPairingFailure.InvalidWiFiCredentials => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.InvalidWiFiCredentials,
-        MatterPairingFailure.BluetoothUnavailable => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.BluetoothUnavailable,
-        MatterPairingFailure.BluetoothPermissionDenied => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.BluetoothPermissionDenied,
-        MatterPairingFailure.BluetoothDisabled => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.BluetoothDisabled,
-        MatterPairingFailure.DeviceNotFound => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.DeviceNotFound,
-        MatterPairingFailure.SetupCodeRejected => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.SetupCodeRejected,
-        MatterPairingFailure.DeviceNeedsWiFi => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.DeviceNeedsWiFi,
-        MatterPairingFailure.DeviceNeedsThread => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.DeviceNeedsThread,
-        MatterPairingFailure.DeviceUsesEthernet => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.DeviceUsesEthernet,
-        MatterPairingFailure.DeviceNetworkNotReported => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.DeviceNetworkNotReported,
-        MatterPairingFailure.WiFiNetworkNotFound => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.WiFiNetworkNotFound,
-        MatterPairingFailure.WiFiAuthenticationFailed => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.WiFiAuthenticationFailed,
-        MatterPairingFailure.NetworkJoinFailed => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.NetworkJoinFailed,
-        MatterPairingFailure.OperationalSessionFailed => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.OperationalSessionFailed,
-        MatterPairingFailure.FabricPersistenceFailed => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.FabricPersistenceFailed,
-        MatterPairingFailure.CommissioningBusy => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.CommissioningBusy,
-        MatterPairingFailure.Unexpected => Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.Unexpected,
+    internal static MatterPairingFailure ToTranslatorFailure (MatterPairingFailure failure) => failure switch {
+        MatterPairingFailure.InvalidSetupCode => MatterPairingFailure.InvalidSetupCode,
+        MatterPairingFailure.InvalidThreadDataset => MatterPairingFailure.InvalidThreadDataset,
+        MatterPairingFailure.InvalidWiFiCredentials => MatterPairingFailure.InvalidWiFiCredentials,
+        MatterPairingFailure.BluetoothUnavailable => MatterPairingFailure.BluetoothUnavailable,
+        MatterPairingFailure.BluetoothPermissionDenied => MatterPairingFailure.BluetoothPermissionDenied,
+        MatterPairingFailure.BluetoothDisabled => MatterPairingFailure.BluetoothDisabled,
+        MatterPairingFailure.DeviceNotFound => MatterPairingFailure.DeviceNotFound,
+        MatterPairingFailure.SetupCodeRejected => MatterPairingFailure.SetupCodeRejected,
+        MatterPairingFailure.DeviceNeedsWiFi => MatterPairingFailure.DeviceNeedsWiFi,
+        MatterPairingFailure.DeviceNeedsThread => MatterPairingFailure.DeviceNeedsThread,
+        MatterPairingFailure.DeviceUsesEthernet => MatterPairingFailure.DeviceUsesEthernet,
+        MatterPairingFailure.DeviceNetworkNotReported => MatterPairingFailure.DeviceNetworkNotReported,
+        MatterPairingFailure.WiFiNetworkNotFound => MatterPairingFailure.WiFiNetworkNotFound,
+        MatterPairingFailure.WiFiAuthenticationFailed => MatterPairingFailure.WiFiAuthenticationFailed,
+        MatterPairingFailure.NetworkJoinFailed => MatterPairingFailure.NetworkJoinFailed,
+        MatterPairingFailure.OperationalSessionFailed => MatterPairingFailure.OperationalSessionFailed,
+        MatterPairingFailure.FabricPersistenceFailed => MatterPairingFailure.FabricPersistenceFailed,
+        MatterPairingFailure.CommissioningBusy => MatterPairingFailure.CommissioningBusy,
+        MatterPairingFailure.Unexpected => MatterPairingFailure.Unexpected,
         _ => throw new ArgumentOutOfRangeException (nameof (failure), failure, null),
     };
 
-    internal static MatterPairingStage ToDomainStage (Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage stage) => stage switch {
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.Validating => MatterPairingStage.Validating,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.SearchingBluetooth => MatterPairingStage.SearchingBluetooth,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.Pairing => MatterPairingStage.Pairing,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.ConfiguringNetwork => MatterPairingStage.ConfiguringNetwork,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.WaitingForNetwork => MatterPairingStage.WaitingForNetwork,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.SavingFabric => MatterPairingStage.SavingFabric,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage.Completed => MatterPairingStage.Completed,
+    internal static MatterPairingStage ToDomainStage (MatterPairingStage stage) => stage switch {
+        MatterPairingStage.Validating => MatterPairingStage.Validating,
+        MatterPairingStage.SearchingBluetooth => MatterPairingStage.SearchingBluetooth,
+        MatterPairingStage.Pairing => MatterPairingStage.Pairing,
+        MatterPairingStage.ConfiguringNetwork => MatterPairingStage.ConfiguringNetwork,
+        MatterPairingStage.WaitingForNetwork => MatterPairingStage.WaitingForNetwork,
+        MatterPairingStage.SavingFabric => MatterPairingStage.SavingFabric,
+        MatterPairingStage.Completed => MatterPairingStage.Completed,
         _ => throw new ArgumentOutOfRangeException (nameof (stage), stage, null),
     };
 
-    internal static MatterPairingFailure ToDomainFailure (Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure failure) => failure switch {
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.InvalidSetupCode => MatterPairingFailure.InvalidSetupCode,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.InvalidThreadDataset => MatterPairingFailure.InvalidThreadDataset,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.InvalidWiFiCredentials => MatterPairingFailure.InvalidWiFiCredentials,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.BluetoothUnavailable => MatterPairingFailure.BluetoothUnavailable,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.BluetoothPermissionDenied => MatterPairingFailure.BluetoothPermissionDenied,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.BluetoothDisabled => MatterPairingFailure.BluetoothDisabled,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.DeviceNotFound => MatterPairingFailure.DeviceNotFound,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.SetupCodeRejected => MatterPairingFailure.SetupCodeRejected,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.DeviceNeedsWiFi => MatterPairingFailure.DeviceNeedsWiFi,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.DeviceNeedsThread => MatterPairingFailure.DeviceNeedsThread,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.DeviceUsesEthernet => MatterPairingFailure.DeviceUsesEthernet,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.DeviceNetworkNotReported => MatterPairingFailure.DeviceNetworkNotReported,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.WiFiNetworkNotFound => MatterPairingFailure.WiFiNetworkNotFound,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.WiFiAuthenticationFailed => MatterPairingFailure.WiFiAuthenticationFailed,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.NetworkJoinFailed => MatterPairingFailure.NetworkJoinFailed,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.OperationalSessionFailed => MatterPairingFailure.OperationalSessionFailed,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.FabricPersistenceFailed => MatterPairingFailure.FabricPersistenceFailed,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.CommissioningBusy => MatterPairingFailure.CommissioningBusy,
-        Opc.Ua.Edge.Translator.Interfaces.MatterPairingFailure.Unexpected => MatterPairingFailure.Unexpected,
+    internal static MatterPairingFailure ToDomainFailure (MatterPairingFailure failure) => failure switch {
+        MatterPairingFailure.InvalidSetupCode => MatterPairingFailure.InvalidSetupCode,
+        MatterPairingFailure.InvalidThreadDataset => MatterPairingFailure.InvalidThreadDataset,
+        MatterPairingFailure.InvalidWiFiCredentials => MatterPairingFailure.InvalidWiFiCredentials,
+        MatterPairingFailure.BluetoothUnavailable => MatterPairingFailure.BluetoothUnavailable,
+        MatterPairingFailure.BluetoothPermissionDenied => MatterPairingFailure.BluetoothPermissionDenied,
+        MatterPairingFailure.BluetoothDisabled => MatterPairingFailure.BluetoothDisabled,
+        MatterPairingFailure.DeviceNotFound => MatterPairingFailure.DeviceNotFound,
+        MatterPairingFailure.SetupCodeRejected => MatterPairingFailure.SetupCodeRejected,
+        MatterPairingFailure.DeviceNeedsWiFi => MatterPairingFailure.DeviceNeedsWiFi,
+        MatterPairingFailure.DeviceNeedsThread => MatterPairingFailure.DeviceNeedsThread,
+        MatterPairingFailure.DeviceUsesEthernet => MatterPairingFailure.DeviceUsesEthernet,
+        MatterPairingFailure.DeviceNetworkNotReported => MatterPairingFailure.DeviceNetworkNotReported,
+        MatterPairingFailure.WiFiNetworkNotFound => MatterPairingFailure.WiFiNetworkNotFound,
+        MatterPairingFailure.WiFiAuthenticationFailed => MatterPairingFailure.WiFiAuthenticationFailed,
+        MatterPairingFailure.NetworkJoinFailed => MatterPairingFailure.NetworkJoinFailed,
+        MatterPairingFailure.OperationalSessionFailed => MatterPairingFailure.OperationalSessionFailed,
+        MatterPairingFailure.FabricPersistenceFailed => MatterPairingFailure.FabricPersistenceFailed,
+        MatterPairingFailure.CommissioningBusy => MatterPairingFailure.CommissioningBusy,
+        MatterPairingFailure.Unexpected => MatterPairingFailure.Unexpected,
         _ => throw new ArgumentOutOfRangeException (nameof (failure), failure, null),
     };
 
@@ -189,9 +189,9 @@ public sealed class MatterPairingService (ConnectorWorker worker, IStationMutati
         /// </summary>
         private int lastStage = -1;
 
-        internal Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage? LastStage =>
+        internal MatterPairingStage? LastStage =>
             Volatile.Read (ref lastStage) is var value and >= 0
-                ? (Opc.Ua.Edge.Translator.Interfaces.MatterPairingStage)value
+                ? (MatterPairingStage)value
                 : null;
 
         public void Report (Opc.Ua.Edge.Translator.Interfaces.MatterPairingProgress value)

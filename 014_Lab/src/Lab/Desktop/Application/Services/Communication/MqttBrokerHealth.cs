@@ -1,8 +1,5 @@
-using Lab.Desktop.Domain.Components.Communication.Connections;
 using Lab.Desktop.Application.Presentation.Connector;
 using Lab.Desktop.Domain.Components.Communication.Entities;
-using Lab.Desktop.Domain.Components.Communication.Sessions;
-using Lab.Desktop.Domain.Components.Communication.Telemetry;
 
 
 namespace Lab.Desktop.Application.Services.Communication;

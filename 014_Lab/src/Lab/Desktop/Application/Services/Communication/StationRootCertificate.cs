@@ -198,7 +198,7 @@ public static class StationRootCertificate
         return ProtectedData.Protect(bytes, ProtectionEntropy, DataProtectionScope.CurrentUser);
     }
 
-    private static Serilog.ILogger Log => AppLog.For(LogSource.Instance, "Station root certificate");
+    private static Serilog.ILogger Log => AppLog.For(LogSource.App, "Station root certificate");
 
     private static X509Certificate2? Load(string workingDirectory)
     {

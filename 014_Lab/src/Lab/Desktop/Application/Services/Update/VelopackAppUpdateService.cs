@@ -132,7 +132,7 @@ public sealed class VelopackAppUpdateService: IAppUpdateService {
         try {
             manager = _sessionFactory(url, channel);
         } catch (Exception exception) {
-            AppLog.For(LogSource.AppUpdate).Warning(exception, "Update: could not initialize the update manager for feed {Feed}.", url);
+            AppLog.For(LogSource.App).Warning(exception, "Update: could not initialize the update manager for feed {Feed}.", url);
             return;
         }
 
@@ -195,7 +195,7 @@ public sealed class VelopackAppUpdateService: IAppUpdateService {
 
             if (!_startupSettings.Settings.AutomaticUpdates) {
                 SetAvailability(UpdateAvailability.Offered, version: version, notes: body, mandatory: mandatory);
-                AppLog.For(LogSource.AppUpdate).Information("Update {Version} (channel {Channel}) is available; automatic updates are off, so it waits for the operator.", version, channel);
+                AppLog.For(LogSource.App).Information("Update {Version} (channel {Channel}) is available; automatic updates are off, so it waits for the operator.", version, channel);
                 return;
             }
 
@@ -203,7 +203,7 @@ public sealed class VelopackAppUpdateService: IAppUpdateService {
             // nothing is downloaded until the operator confirms.
             if (LeavesLicense(version)) {
                 SetAvailability(UpdateAvailability.Offered, version: version, notes: body, mandatory: mandatory);
-                AppLog.For(LogSource.AppUpdate).Information("Update {Version} (channel {Channel}) is available; the perpetual license of this station does not cover it, so it waits for the operator.", version, channel);
+                AppLog.For(LogSource.App).Information("Update {Version} (channel {Channel}) is available; the perpetual license of this station does not cover it, so it waits for the operator.", version, channel);
                 return;
             }
 
@@ -212,11 +212,11 @@ public sealed class VelopackAppUpdateService: IAppUpdateService {
             SetAvailability(UpdateAvailability.Offered, version: version, notes: body, mandatory: mandatory);
             await manager.DownloadAsync2(cancellationToken).ConfigureAwait(false);
             SetAvailability(UpdateAvailability.Ready, version: version, notes: body, mandatory: mandatory);
-            AppLog.For(LogSource.AppUpdate).Information("Update {Version} (channel {Channel}) downloaded; it will be applied on the next restart.", version, channel);
+            AppLog.For(LogSource.App).Information("Update {Version} (channel {Channel}) downloaded; it will be applied on the next restart.", version, channel);
         } catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) {
             // Shutdown.
         } catch (Exception exception) {
-            AppLog.For(LogSource.AppUpdate).Warning(exception, "Update: check/download failed.");
+            AppLog.For(LogSource.App).Warning(exception, "Update: check/download failed.");
             Fail(exception.Message);
         } finally {
             _operation.Release();
@@ -234,17 +234,17 @@ public sealed class VelopackAppUpdateService: IAppUpdateService {
                 // The license is checked again here because the operator may not have confirmed
                 // yet, or the license may have changed since the check.
                 if (LeavesLicense(LatestVersion)) {
-                    AppLog.For(LogSource.AppUpdate).Information("Update {Version} is not downloaded: the perpetual license of this station does not cover it and the operator has not confirmed leaving it.", LatestVersion);
+                    AppLog.For(LogSource.App).Information("Update {Version} is not downloaded: the perpetual license of this station does not cover it and the operator has not confirmed leaving it.", LatestVersion);
                 } else {
                     await _manager.DownloadAsync2(cancellationToken).ConfigureAwait(false);
                     SetAvailability(UpdateAvailability.Ready, version: LatestVersion, notes: LatestNotesMarkdown, mandatory: LatestIsMandatory);
-                    AppLog.For(LogSource.AppUpdate).Information("Update {Version} downloaded on demand; it will be applied on the next restart.", LatestVersion);
+                    AppLog.For(LogSource.App).Information("Update {Version} downloaded on demand; it will be applied on the next restart.", LatestVersion);
                 }
             }
         } catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) {
             // Shutdown.
         } catch (Exception exception) {
-            AppLog.For(LogSource.AppUpdate).Warning(exception, "Update: manual download failed.");
+            AppLog.For(LogSource.App).Warning(exception, "Update: manual download failed.");
             Fail(exception.Message);
         } finally {
             _operation.Release();
@@ -259,7 +259,7 @@ public sealed class VelopackAppUpdateService: IAppUpdateService {
 
         // Only the last confirmed version is remembered; a new confirmation replaces it.
         _left = version.Trim();
-        AppLog.For(LogSource.AppUpdate).Information("Update {Version}: the operator confirmed leaving the perpetual license of this station for it.", _left);
+        AppLog.For(LogSource.App).Information("Update {Version}: the operator confirmed leaving the perpetual license of this station for it.", _left);
         Changed?.Invoke(this, EventArgs.Empty);
     }
 
@@ -271,7 +271,7 @@ public sealed class VelopackAppUpdateService: IAppUpdateService {
         }
 
         if (LeavesLicense(LatestVersion)) {
-            AppLog.For(LogSource.AppUpdate).Information("Update {Version} is downloaded but not staged: the perpetual license of this station does not cover it, so it waits for the operator.", LatestVersion);
+            AppLog.For(LogSource.App).Information("Update {Version} is downloaded but not staged: the perpetual license of this station does not cover it, so it waits for the operator.", LatestVersion);
             // The lock is only tried, never waited for, so exit is never blocked; when a check or
             // review holds it, the cleanup is skipped and the package remains for the next check
             // to remove.
@@ -279,7 +279,7 @@ public sealed class VelopackAppUpdateService: IAppUpdateService {
                 try {
                     CleanWhatTheLicenseForbids(_manager);
                 } catch (Exception exception) {
-                    AppLog.For(LogSource.AppUpdate).Warning(exception, "Update: removing the package the perpetual license does not cover failed at the exit.");
+                    AppLog.For(LogSource.App).Warning(exception, "Update: removing the package the perpetual license does not cover failed at the exit.");
                 } finally {
                     _operation.Release();
                 }
@@ -292,10 +292,10 @@ public sealed class VelopackAppUpdateService: IAppUpdateService {
             // Applies the release resolved by the last check after the process exits, restarting
             // it when asked.
             _manager.SetAutoUpdate(restart);
-            AppLog.For(LogSource.AppUpdate).Information("Update {Version} staged to apply on exit.", LatestVersion);
+            AppLog.For(LogSource.App).Information("Update {Version} staged to apply on exit.", LatestVersion);
             return true;
         } catch (Exception exception) {
-            AppLog.For(LogSource.AppUpdate).Warning(exception, "Update: staging the exit update failed.");
+            AppLog.For(LogSource.App).Warning(exception, "Update: staging the exit update failed.");
             Fail(exception.Message);
             return false;
         }
@@ -333,11 +333,11 @@ public sealed class VelopackAppUpdateService: IAppUpdateService {
             try {
                 session.ScheduleRestart();
             } catch (Exception exception) {
-                AppLog.For(LogSource.AppUpdate).Warning(exception, "Update {Version}: its package could not be removed from disk, although the perpetual license of this station does not cover it.", version);
+                AppLog.For(LogSource.App).Warning(exception, "Update {Version}: its package could not be removed from disk, although the perpetual license of this station does not cover it.", version);
                 break;
             }
 
-            AppLog.For(LogSource.AppUpdate).Information("Update {Version}: its package was removed from disk, because the perpetual license of this station does not cover it and the operator has not confirmed leaving it; the release is offered again.", version);
+            AppLog.For(LogSource.App).Information("Update {Version}: its package was removed from disk, because the perpetual license of this station does not cover it and the operator has not confirmed leaving it; the release is offered again.", version);
         } while (!string.Equals(session.PendingRestartVersion, version, StringComparison.OrdinalIgnoreCase));
 
         // A download announced the Ready state while the package on disk was removed above: the warning
@@ -370,7 +370,7 @@ public sealed class VelopackAppUpdateService: IAppUpdateService {
         try {
             CleanWhatTheLicenseForbids(session);
         } catch (Exception exception) {
-            AppLog.For(LogSource.AppUpdate).Warning(exception, "Update: reviewing the packages on disk after a license change failed.");
+            AppLog.For(LogSource.App).Warning(exception, "Update: reviewing the packages on disk after a license change failed.");
         } finally {
             _operation.Release();
         }
@@ -410,7 +410,7 @@ public sealed class VelopackAppUpdateService: IAppUpdateService {
         try {
             return _sessionFactory(url, channel).IsInstalled;
         } catch (Exception exception) {
-            AppLog.For(LogSource.AppUpdate).Warning(exception, "Update: could not initialize the update manager for feed {Feed}.", url);
+            AppLog.For(LogSource.App).Warning(exception, "Update: could not initialize the update manager for feed {Feed}.", url);
             return false;
         }
     }

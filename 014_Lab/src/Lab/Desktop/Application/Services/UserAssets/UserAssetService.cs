@@ -114,7 +114,7 @@ public sealed class UserAssetService : IUserAssetService
 		if (!string.Equals(unreadableSymbols.GetValueOrDefault(asset.Id), stored, StringComparison.Ordinal))
 		{
 			unreadableSymbols[asset.Id] = stored;
-			AppLog.For(LogSource.Domain).Warning(
+			AppLog.For(LogSource.App).Warning(
 				"Symbol asset '{Name}' ({AssetId}): the stored definition could not be read, so it draws empty. {Reason}",
 				asset.Name, asset.Id, reason);
 		}

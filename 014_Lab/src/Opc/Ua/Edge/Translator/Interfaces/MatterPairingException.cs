@@ -1,3 +1,4 @@
+using Lab.Desktop.Domain.Components.Communication.Primitives;
 using System;
 
 namespace Opc.Ua.Edge.Translator.Interfaces

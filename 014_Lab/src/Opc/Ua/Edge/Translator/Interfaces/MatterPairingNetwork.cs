@@ -1,3 +1,4 @@
+using Lab.Desktop.Domain.Components.Communication.Primitives;
 using System;
 
 namespace Opc.Ua.Edge.Translator.Interfaces
@@ -13,7 +14,7 @@ namespace Opc.Ua.Edge.Translator.Interfaces
         /// dataset, and the others are null.
         /// </summary>
         private MatterPairingNetwork(
-            MatterPairingNetworkKind kind,
+            MatterNetworkKind kind,
             string? wiFiSsid,
             string? wiFiPassword,
             string? threadOperationalDataset)
@@ -27,7 +28,7 @@ namespace Opc.Ua.Edge.Translator.Interfaces
         /// <summary>
         /// Gets the selected network kind.
         /// </summary>
-        public MatterPairingNetworkKind Kind { get; }
+        public MatterNetworkKind Kind { get; }
 
         /// <summary>
         /// Gets the Wi-Fi network name, when the selected network is Wi-Fi.
@@ -57,7 +58,7 @@ namespace Opc.Ua.Edge.Translator.Interfaces
             ArgumentNullException.ThrowIfNull(ssid);
             ArgumentNullException.ThrowIfNull(password);
 
-            return new MatterPairingNetwork(MatterPairingNetworkKind.WiFi, ssid, password, null);
+            return new MatterPairingNetwork(MatterNetworkKind.WiFi, ssid, password, null);
         }
 
         /// <summary>
@@ -71,7 +72,7 @@ namespace Opc.Ua.Edge.Translator.Interfaces
             ArgumentNullException.ThrowIfNull(operationalDataset);
 
             return new MatterPairingNetwork(
-                MatterPairingNetworkKind.Thread,
+                MatterNetworkKind.Thread,
                 null,
                 null,
                 operationalDataset);

@@ -1,3 +1,4 @@
+using Lab.Desktop.Domain.Components.Communication.Primitives;
 namespace Opc.Ua.Edge.Translator.Interfaces
 {
     /// <summary>

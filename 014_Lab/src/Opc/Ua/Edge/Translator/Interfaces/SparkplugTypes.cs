@@ -40,3 +40,34 @@ public sealed record SparkplugInboundCommand(string Topic, string DeviceId, bool
 /// <param name="Quality">The contributing item's normalized quality.</param>
 /// <param name="Timestamp">The contributing item's SourceTimestamp.</param>
 public sealed record SparkplugOutboundMetric(string Name, OpcUaDataType Type, object? Value, SparkplugMetricQuality Quality, DateTimeOffset Timestamp);
+
+/// <summary>
+/// The health state of one process-wide shared transport (a serial line or a shared connection),
+/// as the driver that owns it reports it.
+/// </summary>
+public enum SharedTransportHealthState
+{
+    Unknown,
+    Connecting,
+    Online,
+    Faulted,
+
+    // The drivers name the same three live states in their own words; each word is the state it
+    // names, so every reader that tells the states apart reads them alike.
+    Opening = Connecting,
+    Connected = Online,
+    Ready = Online,
+    Healthy = Online,
+    Degraded = Faulted,
+    Failed = Faulted
+}
+
+/// <summary>
+/// A Sparkplug metric's normalized sample quality.
+/// </summary>
+public enum SparkplugMetricQuality
+{
+    Good,
+    Uncertain,
+    Bad
+}
