@@ -5,7 +5,6 @@ using Jint;
 using Jint.Native;
 using Jint.Native.Function;
 using Lab.Desktop.Application.Services.Process;
-using Lab.Desktop.Domain.Models;
 
 #nullable enable
 

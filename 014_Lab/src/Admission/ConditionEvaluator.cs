@@ -323,14 +323,14 @@ internal static class ConditionEvaluator {
     private static object GetDefaultValue(Lab.Desktop.Domain.Features.Process.Primitives.ApplicationDataType dataType)
         => dataType switch
         {
-            Lab.Desktop.Domain.Features.Process.Primitives.ApplicationDataType.Boolean => false,
-            Lab.Desktop.Domain.Features.Process.Primitives.ApplicationDataType.Int32 => 0L,
-            Lab.Desktop.Domain.Features.Process.Primitives.ApplicationDataType.Double => 0D,
+            Lab.Desktop.Domain.Features.Process.Primitives.ApplicationDataType.Bool => false,
+            Lab.Desktop.Domain.Features.Process.Primitives.ApplicationDataType.Integer => 0L,
+            Lab.Desktop.Domain.Features.Process.Primitives.ApplicationDataType.Real => 0D,
             Lab.Desktop.Domain.Features.Process.Primitives.ApplicationDataType.String => string.Empty,
-            Lab.Desktop.Domain.Features.Process.Primitives.ApplicationDataType.DateTimeOffset => global::System.DateTime.UnixEpoch,
-            Lab.Desktop.Domain.Features.Process.Primitives.ApplicationDataType.Array_string
-                or Lab.Desktop.Domain.Features.Process.Primitives.ApplicationDataType.Array_double
-                or Lab.Desktop.Domain.Features.Process.Primitives.ApplicationDataType.Array_int32 => string.Empty,
+            Lab.Desktop.Domain.Features.Process.Primitives.ApplicationDataType.DateTime => global::System.DateTime.UnixEpoch,
+            Lab.Desktop.Domain.Features.Process.Primitives.ApplicationDataType.Image
+                or Lab.Desktop.Domain.Features.Process.Primitives.ApplicationDataType.Icon
+                or Lab.Desktop.Domain.Features.Process.Primitives.ApplicationDataType.Color => string.Empty,
             _ => 0d
         };
 

@@ -10,7 +10,7 @@ internal sealed class OccurrenceJudge
     internal readonly record struct ChannelReference(
         Guid ChannelId,
         string Identifier,
-        ApplicationDataType DataType = ApplicationDataType.Double);
+        ApplicationDataType DataType = ApplicationDataType.Real);
 
     private OccurrenceDefinition definition;
     private IReadOnlyList<ChannelReference> knownChannels;

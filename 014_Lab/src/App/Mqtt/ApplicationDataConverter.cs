@@ -17,11 +17,11 @@ internal static class ApplicationDataConverter
     /// </summary>
     public static object? ConvertTagValue(TagSnapshot snapshot, ApplicationDataType dataType) => dataType switch
     {
-        ApplicationDataType.BOOL => snapshot.ValueToBool(),
-        ApplicationDataType.INT => snapshot.ValueToInteger(),
-        ApplicationDataType.REAL => snapshot.ValueToReal(),
-        ApplicationDataType.STRING => snapshot.ValueToString(),
-        ApplicationDataType.DATE_TIME => snapshot.ValueToDateTime(),
+        ApplicationDataType.Bool => snapshot.ValueToBool(),
+        ApplicationDataType.Integer => snapshot.ValueToInteger(),
+        ApplicationDataType.Real => snapshot.ValueToReal(),
+        ApplicationDataType.String => snapshot.ValueToString(),
+        ApplicationDataType.DateTime => snapshot.ValueToDateTime(),
         _ => snapshot.Value
     };
 
@@ -31,11 +31,11 @@ internal static class ApplicationDataConverter
     /// </summary>
     public static object? ConvertVariableValue(VariableSnapshot snapshot, ApplicationDataType dataType) => dataType switch
     {
-        ApplicationDataType.BOOL => snapshot.ValueToBool(),
-        ApplicationDataType.INT => snapshot.ValueToInteger(),
-        ApplicationDataType.REAL => snapshot.ValueToReal(),
-        ApplicationDataType.STRING => snapshot.ValueToString(),
-        ApplicationDataType.DATE_TIME => snapshot.ValueToDateTime(),
+        ApplicationDataType.Bool => snapshot.ValueToBool(),
+        ApplicationDataType.Integer => snapshot.ValueToInteger(),
+        ApplicationDataType.Real => snapshot.ValueToReal(),
+        ApplicationDataType.String => snapshot.ValueToString(),
+        ApplicationDataType.DateTime => snapshot.ValueToDateTime(),
         _ => snapshot.Value
     };
 }

@@ -1,7 +1,6 @@
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
-using Lab.Desktop.Domain.Features.Connections.Parameters;
 
 
 using Opc.Ua.Edge.Translator.Interfaces;

@@ -36,14 +36,14 @@ internal sealed class InstrumentInformationAdapter : IInstrumentInformationServi
     /// Returns the identity of the named asset as its driver reports it; a blank
     /// name or a driver without instrument information yields <c>null</c>.
     /// </summary>
-    public string IdentityOf(string assetName)
+    public string? IdentityOf(string assetName)
     {
         // A blank name never reaches the driver.
         return string.IsNullOrWhiteSpace(assetName) ? null
             : Provider()?.IdentityOf(assetName);
     }
 
-    private IInstrumentInformationProvider Provider()
+    private IInstrumentInformationProvider? Provider()
     {
         // Item1 of the found driver pair is cast with "as", so a driver lacking instrument
         // information yields null instead of throwing.

@@ -428,7 +428,7 @@ internal sealed class SparkplugNodeSession
 
         // A disconnect sets no retry delay and logs nothing, so publishing resumes as soon as the
         // lease reconnects. Other failures hold publishing back until time plus _retryDelay.
-        if (receipt.Status != MqttPublishReceiptStatus.Disconnected)
+        if (receipt.Status != MqttPublishReceiptStatus.SkippedDisconnected)
         {
             _nextAttemptAt = time + _retryDelay;
 

@@ -283,8 +283,8 @@ internal sealed class ConfigurationValidator(
                         issues.Add(UnitWarning(model, unit, text["Field_Variable"],
                             text["Detail_InterlockVariableRemoved"]));
                     }
-                    else if (bound.OutputType is not (ApplicationDataType.Boolean or ApplicationDataType.Integer
-                             or ApplicationDataType.Numeric or ApplicationDataType.Text))
+                    else if (bound.OutputType is not (ApplicationDataType.Bool or ApplicationDataType.Integer
+                             or ApplicationDataType.Real or ApplicationDataType.String))
                     {
                         issues.Add(UnitWarning(model, unit, text["Field_Variable"],
                             text["Detail_VariableNotBooleanConvertible",
@@ -560,12 +560,12 @@ internal sealed class ConfigurationValidator(
     /// </summary>
     private static bool IsExpected(ValueKind expected, ApplicationDataType? found) => expected switch
     {
-        ValueKind.Boolean => found == ApplicationDataType.Boolean,
+        ValueKind.Boolean => found == ApplicationDataType.Bool,
         ValueKind.Integer => found == ApplicationDataType.Integer,
-        ValueKind.Numeric => found is ApplicationDataType.Integer or ApplicationDataType.Numeric,
+        ValueKind.Numeric => found is ApplicationDataType.Integer or ApplicationDataType.Real,
         ValueKind.Metadata => found is
-            ApplicationDataType.Boolean or ApplicationDataType.Integer or ApplicationDataType.Numeric or
-            ApplicationDataType.Text or ApplicationDataType.DateTime,
+            ApplicationDataType.Bool or ApplicationDataType.Integer or ApplicationDataType.Real or
+            ApplicationDataType.String or ApplicationDataType.DateTime,
         _ => false,
     };
 
@@ -574,12 +574,12 @@ internal sealed class ConfigurationValidator(
     /// </summary>
     private static ApplicationDataType? ToApplicationType(OpcUaDataType type) => type switch
     {
-        OpcUaDataType.Boolean => ApplicationDataType.Boolean,
+        OpcUaDataType.Boolean => ApplicationDataType.Bool,
         OpcUaDataType.SByte or OpcUaDataType.Byte or OpcUaDataType.Int16 or OpcUaDataType.UInt16 or
         OpcUaDataType.Int32 or OpcUaDataType.UInt32 or OpcUaDataType.Int64 or OpcUaDataType.UInt64 =>
             ApplicationDataType.Integer,
-        OpcUaDataType.Float or OpcUaDataType.Double => ApplicationDataType.Numeric,
-        OpcUaDataType.String or OpcUaDataType.Guid => ApplicationDataType.Text,
+        OpcUaDataType.Float or OpcUaDataType.Double => ApplicationDataType.Real,
+        OpcUaDataType.String or OpcUaDataType.Guid => ApplicationDataType.String,
         OpcUaDataType.DateTime => ApplicationDataType.DateTime,
         _ => null,
     };

@@ -490,7 +490,7 @@ internal sealed class ModbusServerService : IModbusServerService, IRuntimeModbus
 
         // This depends on the order of ApplicationDataType: every type declared after Double
         // counts as too large for a place that is not a structure.
-        if (!isStructure && variableDefinition.OutputType > ApplicationDataType.Double)
+        if (!isStructure && variableDefinition.OutputType > ApplicationDataType.Real)
         {
             return Refusal(ModbusServerRefusalReason.PlaceTooSmallForAWholeTag);
         }

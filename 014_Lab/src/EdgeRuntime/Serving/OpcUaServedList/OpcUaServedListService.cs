@@ -360,9 +360,9 @@ internal sealed class OpcUaServedListService : IOpcUaServedListService, IOpcUaSe
     /// <summary>The committed value's data type, or <see langword="null"/> when it has none an object can carry.</summary>
     public static OpcUaDataType? ToOpcUaDataType(ApplicationDataType type) => type switch
     {
-        ApplicationDataType.Boolean => OpcUaDataType.Boolean,
+        ApplicationDataType.Bool => OpcUaDataType.Boolean,
         ApplicationDataType.Integer => OpcUaDataType.Int64,
-        ApplicationDataType.Float => OpcUaDataType.Double,
+        ApplicationDataType.Real => OpcUaDataType.Double,
         ApplicationDataType.DateTime => OpcUaDataType.DateTime,
         ApplicationDataType.String => OpcUaDataType.String,
         _ => null,

@@ -11,7 +11,7 @@ public sealed class DaqColumn
 {
     public Tag? Tag { get; init; }
     public VariableDefinition? Variable { get; init; }
-    public ApplicationDataType DataType { get; init; } = ApplicationDataType.REAL;
+    public ApplicationDataType DataType { get; init; } = ApplicationDataType.Real;
     public bool IsBound => Tag is not null || Variable is not null;
     /// <summary>
     /// Shared instance; its DataType is REAL and IsBound is false.

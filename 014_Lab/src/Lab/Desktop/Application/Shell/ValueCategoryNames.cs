@@ -35,8 +35,8 @@ public static class ValueCategoryNames
     public static string Recorded(ApplicationDataType? type) => type switch
     {
         ApplicationDataType.Bool => "boolean",
-        ApplicationDataType.Int => "integer",
-        ApplicationDataType.Decimal => "decimal",
+        ApplicationDataType.Integer => "integer",
+        ApplicationDataType.Real => "decimal",
         ApplicationDataType.String => "text",
         ApplicationDataType.DateTime => "date and time",
         ApplicationDataType.Image => "image",
@@ -53,8 +53,8 @@ public static class ValueCategoryNames
     private static string Key(ApplicationDataType? type) => type switch
     {
         ApplicationDataType.Bool => "Category_Bool",
-        ApplicationDataType.Int => "Category_Integer",
-        ApplicationDataType.Decimal => "Category_Real",
+        ApplicationDataType.Integer => "Category_Integer",
+        ApplicationDataType.Real => "Category_Real",
         ApplicationDataType.String => "Category_String",
         ApplicationDataType.DateTime => "Category_DateTime",
         ApplicationDataType.Image => "Category_Image",

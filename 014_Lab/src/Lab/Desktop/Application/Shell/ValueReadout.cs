@@ -4,7 +4,6 @@ using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Logic.Primitives;
-using Lab.Desktop.Domain.Features.Projects;
 using Lab.Desktop.Domain.Features.Settings.Abstractions;
 using Components = Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
 

@@ -147,6 +147,21 @@ public sealed partial class ConfigurationMutationGate : IEngineeringLockService,
         CancellationToken cancellationToken = default) =>
         RunGatedOperationAsync(read, cancellationToken);
 
+    public async Task<T> RunReadAsync<T>(
+        Func<Task<T>> read,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(read);
+
+        // The read runs under the same gate as the untyped read; its result is carried out of it.
+        T result = default!;
+        await RunGatedOperationAsync(
+                async () => result = await read().ConfigureAwait(false),
+                cancellationToken)
+            .ConfigureAwait(false);
+        return result;
+    }
+
     public Task RunAsync(
         Func<Task> mutation,
         CancellationToken cancellationToken = default)

@@ -18,7 +18,12 @@ namespace Opc.Ua.Edge.Translator.Interfaces
         /// <summary>
         /// The broker refused the publish, typically an ACL denial, and the bytes did not go.
         /// </summary>
-        Refused
+        Refused,
+
+        /// <summary>
+        /// The session was not connected, so nothing was sent.
+        /// </summary>
+        SkippedDisconnected
     }
 
     /// <summary>
