@@ -1,6 +1,7 @@
 namespace Lab.Desktop.Application.Services.UserAssets;
 
 /// <summary>Why an SVG upload was refused.</summary>
+/// <summary>Why a vector graphic source was refused (see <see cref="SvgRefusalException"/>).</summary>
 public enum SvgRefusal
 {
     Empty,
@@ -13,4 +14,11 @@ public enum SvgRefusal
     TooManyAttributes,
     DuplicateId,
     PolicyViolated,
+    InlineEntities,
+    UnterminatedDoctype,
+    MissingRoot,
+    TooManyElements,
+    TooManyAttributes,
+    DuplicateId,
+    PolicyViolated
 }
