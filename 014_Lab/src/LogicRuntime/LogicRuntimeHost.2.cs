@@ -40,7 +40,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
         // Access is checked before the type so that a read-only Tag is reported as ReadOnly even
         // when the value type is also wrong.
         if (tag.AccessType == TagAccessType.ReadOnly)
-            return new(LogicWriteStatus.ReadOnly, "the Tag is configured read-only",
+            return new(LogicWriteStatus.NotWritable, "the Tag is configured read-only",
                 tag, null, null, null, null);
 
         Type type = LabOpcUaClrType.ClrType(tag.OpcUaType);
@@ -56,7 +56,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
         // A Tag with no gateway key cannot be routed, so it is reported the same way as an
         // unavailable host.
         if (!communicationService.IsAvailable || string.IsNullOrWhiteSpace(tag.GatewayKey))
-            return new(LogicWriteStatus.TransportUnavailable, "the communication host is unavailable",
+            return new(LogicWriteStatus.CommunicationUnavailable, "the communication host is unavailable",
                 tag, null, null, null, null);
         try
         {
@@ -67,12 +67,12 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
             // Completed here means only that the value was handed to the delivery path. The actual
             // equipment result arrives through the returned task and is mapped by
             // MapEquipmentWriteResult.
-            return new(LogicWriteStatus.Completed, null, tag, null, null,
+            return new(LogicWriteStatus.Written, null, tag, null, null,
                 runtimeCommunicationWrite.DeliverRuntimeValueAsync(request), null);
         }
         catch (Exception exception)
         {
-            return new(LogicWriteStatus.TransportUnavailable, "the device path failed",
+            return new(LogicWriteStatus.CommunicationUnavailable, "the device path failed",
                 tag, exception, null, null, null);
         }
     }
@@ -82,26 +82,26 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
         switch (result.Status)
         {
             case EquipmentWriteStatus.Delivered:
-                return new(LogicWriteStatus.Completed, null, tag, null, null, null, null);
-            case EquipmentWriteStatus.Protected:
-                return new(LogicWriteStatus.AccessDenied, "source is protected by " + result.Reason, tag, null,
+                return new(LogicWriteStatus.Written, null, tag, null, null, null, null);
+            case EquipmentWriteStatus.SourceProtected:
+                return new(LogicWriteStatus.NotWritable, "source is protected by " + result.Reason, tag, null,
                     localizer["Write_DeviceSourceProtected", result.Reason ?? string.Empty], null, null);
             case EquipmentWriteStatus.Refused:
-                return new(LogicWriteStatus.DeviceRefusal, result.Reason ?? "the equipment refused the write",
+                return new(LogicWriteStatus.DeviceRefused, result.Reason ?? "the equipment refused the write",
                     tag, null, null, null, result.CodedRefusal);
-            case EquipmentWriteStatus.TimedOut:
-                return new(LogicWriteStatus.DeviceTimeout, result.Reason ?? "the equipment did not answer in time",
+            case EquipmentWriteStatus.NoResponse:
+                return new(LogicWriteStatus.NoResponse, result.Reason ?? "the equipment did not answer in time",
                     tag, null, null, null, null);
             case EquipmentWriteStatus.Superseded:
                 return new(LogicWriteStatus.Superseded, "a newer value for the same point left instead", tag, null,
                     localizer["Write_Superseded",
                         tag is null ? string.Empty : tag.Alias ?? tag.Name], null, null);
-            case EquipmentWriteStatus.UnknownPoint:
+            case EquipmentWriteStatus.UnknownTag:
                 return new(LogicWriteStatus.UnknownTag, "the materialized Tag no longer exists",
                     tag, null, null, null, null);
             // Any status not listed here, including future ones, maps to TransportUnavailable.
             default:
-                return new(LogicWriteStatus.TransportUnavailable, result.Reason ?? "the communication host is unavailable",
+                return new(LogicWriteStatus.CommunicationUnavailable, result.Reason ?? "the communication host is unavailable",
                     tag, null, null, null, null);
         }
     }
@@ -174,7 +174,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
         return status switch
         {
             LogicCommandStatus.Issued => PublicCommandStatus.Issued,
-            LogicCommandStatus.ServiceUnavailable => PublicCommandStatus.ServiceUnavailable,
+            LogicCommandStatus.RuntimeUnavailable => PublicCommandStatus.ServiceUnavailable,
             LogicCommandStatus.Cancelled => PublicCommandStatus.Cancelled,
             LogicCommandStatus.Failed => PublicCommandStatus.Failed,
             _ => PublicCommandStatus.Refused,
@@ -189,7 +189,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
         PublicCommandRequest request, LogicCommandOutcome outcome)
     {
         ILogger diagnostics = AppLog
-            .For(LabLogSource.OpcUaPlaneService, "OPC UA command bridge")
+            .For(LabLogSource.Server, "OPC UA command bridge")
             .ForContext("Operation", "Command", false);
         const string detailName = "Device";
         string? deviceName = SanitizeForLog(request.DeviceName);
@@ -268,7 +268,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
     private static ILogger CreateVariableWriteLogger(PublicVariableWriteRequest request)
     {
         ILogger diagnostics = AppLog
-            .For(LabLogSource.OpcUaPlaneService, "OPC UA write bridge")
+            .For(LabLogSource.Server, "OPC UA write bridge")
             .ForContext("Operation", "Write", false);
         // If the address is blank, the variable's Guid in "D" format identifies the write instead.
         string variableName = SanitizeForLog(request.VariableAddress)
@@ -332,15 +332,15 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
     {
         return status switch
         {
-            LogicWriteStatus.Completed => PublicTagWriteStatus.Success,
+            LogicWriteStatus.Written => PublicTagWriteStatus.Success,
             LogicWriteStatus.UnknownTag => PublicTagWriteStatus.UnknownTag,
-            LogicWriteStatus.ReadOnly => PublicTagWriteStatus.NotWritable,
+            LogicWriteStatus.NotWritable => PublicTagWriteStatus.NotWritable,
             LogicWriteStatus.TypeMismatch => PublicTagWriteStatus.TypeMismatch,
-            LogicWriteStatus.AccessDenied => PublicTagWriteStatus.AccessDenied,
+            LogicWriteStatus.NotWritable => PublicTagWriteStatus.AccessDenied,
             LogicWriteStatus.Cancelled => PublicTagWriteStatus.Cancelled,
-            LogicWriteStatus.ServiceUnavailable =>
+            LogicWriteStatus.RuntimeUnavailable =>
                 PublicTagWriteStatus.ServiceUnavailable,
-            LogicWriteStatus.DeviceRefusal => PublicTagWriteStatus.DeviceRefused,
+            LogicWriteStatus.DeviceRefused => PublicTagWriteStatus.DeviceRefused,
             _ => PublicTagWriteStatus.CommunicationUnavailable,
         };
     }
@@ -353,7 +353,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
         PublicTagWriteRequest request, Tag? tag = null)
     {
         ILogger diagnostics = AppLog
-            .For(LabLogSource.OpcUaPlaneService, "OPC UA write bridge")
+            .For(LabLogSource.Server, "OPC UA write bridge")
             .ForContext("Operation", "Write", false);
         const string detailName = "Device";
         string? deviceName = SanitizeForLog(
@@ -394,7 +394,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
             try { await command(); }
             catch (Exception exception) when (exception is not OperationCanceledException)
             {
-                AppLog.For(LabLogSource.LogicEngine, "Logic actions").Warning("A logic action failed: {Cause}", exception.Message);
+                AppLog.For(LabLogSource.Logic, "Logic actions").Warning("A logic action failed: {Cause}", exception.Message);
             }
         }
     }
@@ -497,14 +497,14 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
         failingPoints.Add(pointId);
         var burstOperation = "Evaluate · " + pointName;
         string cause = LogRedactor.RedactText(exception.Message, 512);
-        var diagnostics = AppLog.For(LabLogSource.LogicEngine, "Logic sweep")
+        var diagnostics = AppLog.For(LabLogSource.Logic, "Logic sweep")
             .ForContext("Operation", burstOperation);
         // The journal decides what is emitted. The first failure is logged in full, later equal
         // failures are only counted, and a periodic summary reports the count.
         foreach (var record in failureJournal.Observe(new RepeatedFailureOperation(
             "Logic sweep", null, null, burstOperation), cause))
         {
-            if (record.Kind == RecoveryOutcome.First)
+            if (record.Kind == RecoveryOutcome.Started)
             {
                 diagnostics.Warning(
                     "Logic sweep could not evaluate {Point:l}: {Cause:l}. The point reads as a gap; repeated equal failures will be summarized.",
@@ -530,7 +530,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
             "Logic sweep", null, null, burstOperation));
         if (record is not null)
         {
-            AppLog.For(LabLogSource.LogicEngine, "Logic sweep")
+            AppLog.For(LabLogSource.Logic, "Logic sweep")
                 .ForContext("Operation", burstOperation)
                 .Information(
                     "Logic sweep recovered {Point:l} after {FailureCount} failed evaluation(s) over {DurationSeconds:F1}s. Last cause: {Cause:l}",
@@ -595,7 +595,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
             try { subscriber(this, notification); }
             catch (Exception exception)
             {
-                AppLog.For(LabLogSource.LogicEngine, "Alarm evaluator")
+                AppLog.For(LabLogSource.Logic, "Alarm evaluator")
                     .ForContext("Operation", "Alarm transition")
                     .Warning(
                         "An alarm transition subscriber failed for {Alarm:l} ({From} → {To}): {Cause:l}",
@@ -615,7 +615,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
         // transitions to the logic engine.
         var diagnostics = AppLog.For(isAcknowledgement
                 ? LabLogSourceClassifier.ClassifyWriteSource(acknowledgementSource)
-                : LabLogSource.LogicEngine, "Alarm evaluator")
+                : LabLogSource.Logic, "Alarm evaluator")
             .ForContext("Operation", "Alarm transition")
             .ForContext("DiagnosticDetail", true);
         if (isAcknowledgement)
@@ -625,8 +625,8 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
                 alarm.Name, acknowledgementSource,
                 transition.From, transition.To);
         }
-        else if (transition.To is AlarmState.Active or
-            AlarmState.UnacknowledgedActive)
+        else if (transition.To is AlarmState.ActiveUnacked or
+            AlarmState.ActiveUnacked)
         {
             diagnostics.Debug("Alarm {Alarm:l} ({Priority}): ACTIVE{Message:l}",
                 alarm.Name, alarm.Priority,

@@ -71,7 +71,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
             // Each subscriber is isolated: one throwing handler is logged and the remaining
             // handlers still run.
             try { handler(this, EventArgs.Empty); }
-            catch (Exception ex) { AppLog.For(LogSource.System, "Logic registry").ForContext("Operation", "Configuration changed").Warning("A configuration-changed subscriber failed: {Cause:l}", ex.Message); }
+            catch (Exception ex) { AppLog.For(LogSource.App, "Logic registry").ForContext("Operation", "Configuration changed").Warning("A configuration-changed subscriber failed: {Cause:l}", ex.Message); }
         }
     }
 
@@ -185,13 +185,13 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
         return null;
     }
 
-    public Task<LogicWriteOutcome> WriteMemoryAsync(VariableDefinition variable, object? value, string source = "Operator", Guid? owner = null, LogicWriteKind kind = LogicWriteKind.Synchronous, CancellationToken cancellationToken = default)
+    public Task<LogicWriteOutcome> WriteMemoryAsync(VariableDefinition variable, object? value, string source = "Operator", Guid? owner = null, LogicWriteKind kind = LogicWriteKind.Ordinary, CancellationToken cancellationToken = default)
         => WriteMemoryCore(variable, value, source, owner, kind);
 
     Task<LogicWriteOutcome> IProcessLogicWriteSink.WriteMemoryAsync(VariableDefinition variable, object? value, string source, Guid processRunId, LogicWriteKind kind, CancellationToken cancellationToken)
         => WriteMemoryCore(variable, value, source, processRunId, kind);
 
-    private Task<LogicWriteOutcome> WriteMemoryCore(VariableDefinition variable, object? value, string source, Guid? owner, LogicWriteKind kind = LogicWriteKind.Synchronous)
+    private Task<LogicWriteOutcome> WriteMemoryCore(VariableDefinition variable, object? value, string source, Guid? owner, LogicWriteKind kind = LogicWriteKind.Ordinary)
     {
         var completion = new TaskCompletionSource<LogicWriteOutcome>(TaskCreationOptions.RunContinuationsAsynchronously);
         // When the work queue accepts the write, it runs on the queue and the caller awaits the
@@ -201,13 +201,13 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
         return completion.Task;
     }
 
-    public Task<LogicWriteOutcome> WriteTagAsync(Tag tag, object? engineering, string source = "Operator", Guid? owner = null, LogicWriteKind kind = LogicWriteKind.Synchronous, CancellationToken cancellationToken = default)
+    public Task<LogicWriteOutcome> WriteTagAsync(Tag tag, object? engineering, string source = "Operator", Guid? owner = null, LogicWriteKind kind = LogicWriteKind.Ordinary, CancellationToken cancellationToken = default)
         => WriteTagCore(tag, engineering, source, owner, kind);
 
     Task<LogicWriteOutcome> IProcessLogicWriteSink.WriteTagAsync(Tag tag, object? engineering, string source, Guid processRunId, LogicWriteKind kind, CancellationToken cancellationToken)
         => WriteTagCore(tag, engineering, source, processRunId, kind);
 
-    private Task<LogicWriteOutcome> WriteTagCore(Tag tag, object? engineering, string source, Guid? owner, LogicWriteKind kind = LogicWriteKind.Synchronous)
+    private Task<LogicWriteOutcome> WriteTagCore(Tag tag, object? engineering, string source, Guid? owner, LogicWriteKind kind = LogicWriteKind.Ordinary)
     {
         var completion = new TaskCompletionSource<Task<LogicWriteOutcome>>(TaskCreationOptions.RunContinuationsAsynchronously);
         // The queued work yields the inner write task, so the outer completion holds a Task of a
@@ -232,7 +232,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
                 cached.CopyStateFrom(draft);
                 if (kindChanged)
                 {
-                    if (cached.Kind == VariableKind.Started)
+                    if (cached.Kind == VariableKind.Memory)
                     {
                         // A variable that is now Started begins from its parsed initial value, and
                         // a retentive one is recorded so the next flush persists that value.
@@ -246,7 +246,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
             {
                 // A new Started variable is seeded with its initial value before it becomes
                 // visible in the cache.
-                if (draft.Kind == VariableKind.Started) draft.Write(draft.ParseInitialValue(), DateTimeOffset.Now);
+                if (draft.Kind == VariableKind.Memory) draft.Write(draft.ParseInitialValue(), DateTimeOffset.Now);
                 variables.Add(draft);
                 variablesByKey[draft.Key] = draft;
             }
@@ -396,7 +396,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
         DateTimeOffset now = DateTimeOffset.Now;
         foreach (var trigger in LiveTriggers)
         {
-            if (!trigger.Enabled || trigger.Kind != TriggerKind.Cyclic) continue;
+            if (!trigger.Enabled || trigger.Kind != TriggerKind.Interval) continue;
             // The period is never shorter than 100 ms; an interval of 0 or less fires every 100
             // ms.
             var period = TimeSpan.FromMilliseconds(Math.Max(100, trigger.IntervalMs));
@@ -480,7 +480,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
         action.RecordRun(start, result.Duration, result.Error, trigger, result.FailedWrites);
         var source = "Run action · " + action.Name;
         var key = new RepeatedFailureOperation("Logic action runner", null, null, source);
-        var log = AppLog.For(LogSource.System, "Logic action runner").ForContext("Operation", source);
+        var log = AppLog.For(LogSource.App, "Logic action runner").ForContext("Operation", source);
         if (result.Success)
         {
             // A success after earlier failures logs one recovery summary; otherwise only a
@@ -499,11 +499,11 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
     {
         var source = "Run action · " + action.Name;
         var key = new RepeatedFailureOperation("Logic action runner", null, null, source);
-        var log = AppLog.For(LogSource.System, "Logic action runner").ForContext("Operation", source);
+        var log = AppLog.For(LogSource.App, "Logic action runner").ForContext("Operation", source);
         // Repeats are summarized.
         foreach (var line in failureTracker.Observe(key, cause))
         {
-            if (line.Kind == RecoveryOutcome.First)
+            if (line.Kind == RecoveryOutcome.Started)
                 log.Warning("Logic action {Action:l} ({Trigger:l}) failed: {Cause:l} Repeated equal failures will be summarized.", action.Name, trigger, line.CauseSentence);
             else if (line.Kind == RecoveryOutcome.Summary)
                 log.Warning("Logic action {Action:l} is still failing: {SuppressedCount} equal failure(s) suppressed over {DurationSeconds:F1}s ({TotalFailures} total). Cause: {Cause:l}",
@@ -515,14 +515,14 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
     {
         // Writes from an action run inline rather than through the queue, because the action is
         // already running on a queue worker.
-        var outcome = WriteVariable(variable, value, "Action", null, LogicWriteKind.Synchronous);
+        var outcome = WriteVariable(variable, value, "Action", null, LogicWriteKind.Ordinary);
         ReportWriteOutcome(RunningAction, null, GetVariableAddress(variable), outcome);
         return outcome;
     }
 
     Task<LogicWriteOutcome> ILogicWriter.WriteAsync(Tag tag, object? engineering)
     {
-        var outcome = WriteTag(tag, engineering, "Action", null, LogicWriteKind.Synchronous);
+        var outcome = WriteTag(tag, engineering, "Action", null, LogicWriteKind.Ordinary);
         // The returned task is not awaited here; the outcome is reported when the tag write
         // finishes, without holding up the action.
         ObserveWriteAsync(outcome, RunningAction, tag);

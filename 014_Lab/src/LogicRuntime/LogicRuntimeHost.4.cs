@@ -36,7 +36,7 @@ internal sealed partial class LogicRuntimeHost
         // The scope is keyed by action, device and tag together, so failures on different tags are
         // summarized apart.
         var operation = CreateFailureScope(action, device, tag);
-        var logger = AppLog.For(LogSource.General, "Logic action runner")
+        var logger = AppLog.For(LogSource.App, "Logic action runner")
             .ForContext("Device", device)
             .ForContext("Tag", tag)
             .ForContext("Operation", operation.Operation);
@@ -85,7 +85,7 @@ internal sealed partial class LogicRuntimeHost
             return;
         }
 
-        AppLog.For(LogSource.General, "Logic action runner")
+        AppLog.For(LogSource.App, "Logic action runner")
             .ForContext("Device", device)
             .ForContext("Tag", tag)
             .ForContext("Operation", operation.Operation)
@@ -180,20 +180,20 @@ internal sealed partial class LogicRuntimeHost
         // listed here maps to the generic Failed.
         switch (result.Status)
         {
-            case EquipmentWriteStatus.Written:
+            case EquipmentWriteStatus.Delivered:
                 return LogicWriteOutcome.Success;
             case EquipmentWriteStatus.Refused:
                 return new LogicWriteOutcome(LogicWriteStatus.Refused, result.Reason, result.CodedRefusal);
-            case EquipmentWriteStatus.Rejected:
-                return new LogicWriteOutcome(LogicWriteStatus.Rejected, result.Reason, null);
+            case EquipmentWriteStatus.Refused:
+                return new LogicWriteOutcome(LogicWriteStatus.DeviceRefused, result.Reason, null);
             case EquipmentWriteStatus.Superseded:
                 return new LogicWriteOutcome(LogicWriteStatus.Superseded, localizer["Write_Superseded", name], null);
-            case EquipmentWriteStatus.DeviceDisconnected:
+            case EquipmentWriteStatus.Disconnected:
                 return new LogicWriteOutcome(LogicWriteStatus.Failed, localizer["Write_DeviceDisconnected", name], null);
-            case EquipmentWriteStatus.NotMaterialized:
+            case EquipmentWriteStatus.HostUnavailable:
                 return new LogicWriteOutcome(LogicWriteStatus.NotMaterialized, localizer["Write_NotMaterialized", name], null);
-            case EquipmentWriteStatus.Protected:
-                return new LogicWriteOutcome(LogicWriteStatus.Protected, localizer["Write_ProtectedBy", name, result.Reason ?? string.Empty], null);
+            case EquipmentWriteStatus.SourceProtected:
+                return new LogicWriteOutcome(LogicWriteStatus.SourceProtected, localizer["Write_ProtectedBy", name, result.Reason ?? string.Empty], null);
             default:
                 return new LogicWriteOutcome(LogicWriteStatus.Failed, localizer["Write_Failed", name], null);
         }
@@ -244,7 +244,7 @@ internal sealed partial class LogicRuntimeHost
             return;
         }
 
-        if (kind == LogicWriteKind.RecipeStep)
+        if (kind == LogicWriteKind.RampStep)
         {
             logger.ForContext("DiagnosticDetail", true).Debug(
                 "Recipe ramp step ({Source:l}): Connector.{Tag:l} {Old} → {New}",
@@ -305,7 +305,7 @@ internal sealed partial class LogicRuntimeHost
         sourceLocks.TryExecuteWrite(variable, runId, () => WriteVariableNow(variable, value), out var protectedBy);
         if (protectedBy is not null)
         {
-            return new LogicWriteOutcome(LogicWriteStatus.Protected, localizer["Write_ProtectedBy", GetVariableAddress(variable), protectedBy], null);
+            return new LogicWriteOutcome(LogicWriteStatus.SourceProtected, localizer["Write_ProtectedBy", GetVariableAddress(variable), protectedBy], null);
         }
 
         // A retentive variable is scheduled for persisting only after the write has actually
@@ -329,7 +329,7 @@ internal sealed partial class LogicRuntimeHost
                 "Logic action write ({Source:l}): {Variable:l} {Old} → {New}",
                 source, GetVariableAddress(variable), oldValue ?? "—", variable.Value ?? "—");
         }
-        else if (kind == LogicWriteKind.RecipeStep)
+        else if (kind == LogicWriteKind.RampStep)
         {
             logger.ForContext("DiagnosticDetail", true).Debug(
                 "Recipe ramp step ({Source:l}): {Variable:l} {Old} → {New}",
@@ -417,7 +417,7 @@ internal sealed partial class LogicRuntimeHost
         var cause = LogRedactor.RedactText(ex.Message, 512);
         // Every retention failure shares one static scope, so failures from all flushes are
         // summarized together.
-        var logger = AppLog.For(LogSource.General, "Logic retention").ForContext("Operation", retentionScope.Operation);
+        var logger = AppLog.For(LogSource.App, "Logic retention").ForContext("Operation", retentionScope.Operation);
 
         foreach (var notice in folderDebounce.Observe(retentionScope, cause))
         {
@@ -441,7 +441,7 @@ internal sealed partial class LogicRuntimeHost
         var notice = folderDebounce.Recover(retentionScope);
         if (notice is not null)
         {
-            AppLog.For(LogSource.General, "Logic retention")
+            AppLog.For(LogSource.App, "Logic retention")
                 .ForContext("Operation", retentionScope.Operation)
                 .Information(
                     "Retained variable values persisted again after {FailureCount} failed flush(es) over {DurationSeconds:F1}s. Last cause: {Cause:l}",

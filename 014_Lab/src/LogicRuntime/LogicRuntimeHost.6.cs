@@ -15,7 +15,7 @@ internal sealed partial class LogicRuntimeHost
     /// Hands the two loop passes to the queues and waits until both have run. The returned handle completes the
     /// stop signal when it is disposed. If the wait fails, the stop signal is completed at once.
     /// </summary>
-    public async Task<IAsyncDisposable> EnterLiveReadDrainAsync(CancellationToken stoppingToken)
+    public async Task<IAsyncDisposable> AcquireConfigurationMutationLeaseAsync(CancellationToken stoppingToken = default)
     {
         // The stop signal must exist before either pass is enqueued, because a pass can run as
         // soon as it is queued and the handle wraps this same signal.
@@ -93,7 +93,7 @@ internal sealed partial class LogicRuntimeHost
 
         var slot = new CompletionGate<CommandTicket>(
             new CommandTicket(new LogicCommandOutcome(LogicCommandStatus.Cancelled, null, null), null),
-            new CommandTicket(new LogicCommandOutcome(LogicCommandStatus.Unavailable, null, null), null));
+            new CommandTicket(new LogicCommandOutcome(LogicCommandStatus.RuntimeUnavailable, null, null), null));
         // Cancellation can only win while the gate is unclaimed; once the queued action claims it,
         // the caller waits for the real answer.
         using var registration = token.Register(Callbacks.Instance.CancelFirstGate, slot);
@@ -122,7 +122,7 @@ internal sealed partial class LogicRuntimeHost
                 // Only the exception type name enters the cause, so the returned message stays
                 // short.
                 slot.Complete(new CommandTicket(
-                    new LogicCommandOutcome(LogicCommandStatus.Error, null, "the command failed unexpectedly (" + exception.GetType().Name + ")"),
+                    new LogicCommandOutcome(LogicCommandStatus.Failed, null, "the command failed unexpectedly (" + exception.GetType().Name + ")"),
                     null));
             }
         }))
@@ -139,7 +139,7 @@ internal sealed partial class LogicRuntimeHost
         {
             var result = await ticket.Delivery.ConfigureAwait(false);
             return result.Issued
-                ? new LogicCommandOutcome(LogicCommandStatus.Succeeded, result.Answer, null)
+                ? new LogicCommandOutcome(LogicCommandStatus.Issued, result.Answer, null)
                 : new LogicCommandOutcome(LogicCommandStatus.Failed, null, result.Cause);
         }
 
@@ -158,12 +158,27 @@ internal sealed partial class LogicRuntimeHost
 
         // The gate's default unavailable outcome without execution means the queue refused the
         // item, which is reported as a failure.
-        if (outcome.Status == LogicCommandStatus.Unavailable && !slot.WasExecuted)
+        if (outcome.Status == LogicCommandStatus.RuntimeUnavailable && !slot.WasExecuted)
         {
             return FailedOutcome("the Logic queue is unavailable");
         }
 
         return outcome;
+    }
+
+    /// <summary>
+    /// Writes a device value (the value as the equipment holds it, before any scaling) to the tag with
+    /// the given key, through the work queue, and logs the write with its source.
+    /// </summary>
+    public async Task<LogicWriteOutcome> WriteTagDeviceValueAsync(
+        string tagKey,
+        object? deviceValue,
+        string source = "Operator",
+        CancellationToken cancellationToken = default)
+    {
+        var result = await WriteTagCoreAsync(tagKey, deviceValue, force: false, cancellationToken).ConfigureAwait(false);
+        LogTagWrite(tagKey, deviceValue, source, result);
+        return new LogicWriteOutcome(result.Status, result.Reason ?? result.Refusal, result.CodedRefusal);
     }
 
     /// <summary>
@@ -174,12 +189,12 @@ internal sealed partial class LogicRuntimeHost
     {
         if (Volatile.Read(ref pendingCount) == 0)
         {
-            return new LogicWriteResult(LogicWriteStatus.Unavailable, "the Logic runtime is not accepting writes", null, null, null, null, null);
+            return new LogicWriteResult(LogicWriteStatus.RuntimeUnavailable, "the Logic runtime is not accepting writes", null, null, null, null, null);
         }
 
         var slot = new CompletionGate<LogicWriteResult>(
             new LogicWriteResult(LogicWriteStatus.Cancelled, null, null, null, null, null, null),
-            new LogicWriteResult(LogicWriteStatus.Unavailable, null, null, null, null, null, null));
+            new LogicWriteResult(LogicWriteStatus.RuntimeUnavailable, null, null, null, null, null, null));
         // Same rule as for commands: cancellation ends the wait only until the queued write claims
         // the gate.
         using var registration = token.Register(Callbacks.Instance.CancelSecondGate, slot);
@@ -195,7 +210,7 @@ internal sealed partial class LogicRuntimeHost
             // and execution.
             if (Volatile.Read(ref pendingCount) == 0)
             {
-                slot.Complete(new LogicWriteResult(LogicWriteStatus.Unavailable, "the Logic runtime is stopping", null, null, null, null, null));
+                slot.Complete(new LogicWriteResult(LogicWriteStatus.RuntimeUnavailable, "the Logic runtime is stopping", null, null, null, null, null));
                 return;
             }
 
@@ -205,7 +220,7 @@ internal sealed partial class LogicRuntimeHost
             }
             catch (Exception exception)
             {
-                slot.Complete(new LogicWriteResult(LogicWriteStatus.Error, "the write failed unexpectedly", null, exception, null, null, null));
+                slot.Complete(new LogicWriteResult(LogicWriteStatus.Failed, "the write failed unexpectedly", null, exception, null, null, null));
             }
         }))
         {
@@ -220,9 +235,9 @@ internal sealed partial class LogicRuntimeHost
             return ticket with { Reason = "the request ended before the write began" };
         }
 
-        if (ticket.Status == LogicWriteStatus.Unavailable && !slot.WasExecuted)
+        if (ticket.Status == LogicWriteStatus.RuntimeUnavailable && !slot.WasExecuted)
         {
-            return new LogicWriteResult(LogicWriteStatus.Unavailable, "the Logic queue is unavailable", null, null, null, null, null);
+            return new LogicWriteResult(LogicWriteStatus.RuntimeUnavailable, "the Logic queue is unavailable", null, null, null, null, null);
         }
 
         // No delivery means the write finished or failed without reaching the equipment, so its

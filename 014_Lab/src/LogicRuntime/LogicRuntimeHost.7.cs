@@ -78,7 +78,7 @@ internal sealed partial class LogicRuntimeHost :
 		ArgumentNullException.ThrowIfNull(inputs);
 		LogicCommandOutcome outcome;
 		try { outcome = await stationMutation.RunStationMutationAsync(() => ExecuteDeviceCommandAsync(equipment, command, inputs, ct), ct).ConfigureAwait(false); }
-		catch (StationReadOnlyException ex) { outcome = new LogicCommandOutcome(LogicCommandStatus.Rejected, null, ex.Message); }
+		catch (StationReadOnlyException ex) { outcome = new LogicCommandOutcome(LogicCommandStatus.Refused, null, ex.Message); }
 		LogCommandOutcome(equipment, command, logicName, outcome);
 		return outcome;
 	}
@@ -89,24 +89,5 @@ internal sealed partial class LogicRuntimeHost :
 		try { outcome = await write.ConfigureAwait(false); }
 		catch (Exception ex) { outcome = new LogicWriteOutcome(LogicWriteStatus.Failed, ex.Message, null); }
 		ReportWriteOutcome(logicName, tag.Device?.AssetName ?? tag.Device?.Name, tag.Alias ?? tag.Name, outcome);
-	}
-
-	async Task<PublicCommandResult> IPublicEquipmentHandler.ExecuteAsync(PublicCommandRequest request, CancellationToken ct)
-	{
-		LogicCommandOutcome outcome;
-		try { outcome = await stationMutation.RunStationMutationAsync(() => ExecutePublicCommandAsync(request, ct), ct).ConfigureAwait(false); }
-		catch (StationReadOnlyException ex) { return new PublicCommandResult(PublicCommandStatus.AccessDenied, null, ex.Message); }
-		// The command was issued even though the caller cancelled, so the outcome is logged
-		// separately rather than dropped.
-		if (outcome.Issued && ct.IsCancellationRequested) LogLateCommandOutcome(request, outcome);
-		return new PublicCommandResult(ToPublicCommandStatus(outcome.Status), outcome.Answer, outcome.Cause);
-	}
-
-	async Task<PublicTagWriteResult> IPublicEquipmentPort.WriteTagAsync(PublicTagWriteRequest request, CancellationToken ct)
-	{
-		LogicWriteResult result;
-		try { result = await stationMutation.RunStationMutationAsync(() => WritePublicTagAsync(request, ct), ct).ConfigureAwait(false); }
-		catch (StationReadOnlyException ex) { return RefuseTagWrite(request, null, PublicTagWriteStatus.AccessDenied, ex.Message); }
-		return ToPublicTagWriteResult(request, result);
 	}
 }

@@ -440,14 +440,14 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
         // When the host is unavailable, no runtime command is started and the ticket carries a
         // RunningOffline outcome with a null task.
         if (!communicationService.IsAvailable)
-            return new CommandTicket(new LogicCommandOutcome(LogicCommandStatus.RunningOffline, null, "the communication host is unavailable"), null);
+            return new CommandTicket(new LogicCommandOutcome(LogicCommandStatus.CommunicationUnavailable, null, "the communication host is unavailable"), null);
 
         // Accepted means only that the command was handed to the communication write path. Its
         // result arrives later through the returned task.
-        return new CommandTicket(new LogicCommandOutcome(LogicCommandStatus.Accepted, null, null), runtimeCommunicationWrite.IssueRuntimeCommandAsync(deviceName, commandName, inputs));
+        return new CommandTicket(new LogicCommandOutcome(LogicCommandStatus.Issued, null, null), runtimeCommunicationWrite.IssueRuntimeCommandAsync(deviceName, commandName, inputs));
     }
 
-    private static LogicCommandOutcome FailedOutcome(string reason) => new(LogicCommandStatus.Rejected, null, reason);
+    private static LogicCommandOutcome FailedOutcome(string reason) => new(LogicCommandStatus.Refused, null, reason);
 
     private static void LogTagWrite(string tagKey, object? deviceValue, string source, LogicWriteResult outcome)
     {
@@ -458,7 +458,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
             .ForContext("Device", tag?.Device?.AssetName ?? tag?.Device?.Name ?? ExtractGatewayName(tagKey), false)
             .ForContext("Tag", tag is not null ? tag.Alias ?? tag.Name : tagKey, false)
             .ForContext("Operation", "Write", false);
-        if (outcome.Status == LogicWriteStatus.Applied)
+        if (outcome.Status == LogicWriteStatus.Written)
         {
             log.Information("Logic write ({Source:l}): Connector.{Tag:l} ← {New} (device value)",
                 source,

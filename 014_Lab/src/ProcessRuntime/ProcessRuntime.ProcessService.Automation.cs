@@ -169,7 +169,7 @@ internal sealed partial class ProcessService
     command switch
     {
       ProcessRunCommand.Start => session is { IsRunning: true },
-      ProcessRunCommand.Pause => session is { State: DaqSessionState.Paused },
+      ProcessRunCommand.Pause => session is { State: DaqSessionState.Held },
       ProcessRunCommand.Resume => session is { IsActive: true },
       ProcessRunCommand.Stop => session is { IsActive: true },
       _ => false
@@ -272,7 +272,7 @@ internal sealed partial class ProcessService
   private ProcedureSelection ResolveProcedureSelection(ProcessModel processModel, UnitAutomation automation)
   {
     // === OBSERVE: FIXED PROCEDURE MODE ===
-    if (automation.SelectionMode == UnitAutomationSelectionMode.FixedProcedure)
+    if (automation.SelectionMode == UnitAutomationSelectionMode.Fixed)
     {
       // A fixed mode with no procedure id set is treated the same as a procedure id that is not
       // found.

@@ -131,7 +131,7 @@ internal sealed partial class ProcessService : IProcessService,
                     // acquired for this session when it is thrown.
                     if (holder is not null)
                         throw new ProcessConfigurationException(ProcedureRefusal.For(
-                            ProcedureRefusalReason.ChannelLockedByOtherRun,
+                            ProcedureRefusalReason.ChannelSourceInUseByRun,
                             new object[] { channel!.Name, holder }));
                 }
             }
@@ -231,7 +231,7 @@ internal sealed partial class ProcessService : IProcessService,
         Name = evaluation is null
             ? $"Snapshot · {datalog.Name}"
             : $"Evaluate · {evaluation.Name}",
-        Mode = ProcessMode.Snapshot,
+        Mode = ProcessMode.Instant,
         DatalogId = datalog.Id,
         EvaluationId = evaluation?.Id
     };
@@ -240,7 +240,7 @@ internal sealed partial class ProcessService : IProcessService,
     {
         ModelId = model.Id,
         Name = recipe.Name,
-        Mode = ProcessMode.Snapshot,
+        Mode = ProcessMode.Instant,
         RecipeId = recipe.Id
     };
 
@@ -293,7 +293,7 @@ internal sealed partial class ProcessService : IProcessService,
             if (interlockStatuses.TryGetValue(unitId, out var status))
                 return status.Reason;
             if (cachedSettings.TryGetValue(unitId, out var state)
-                && state.Status.State == StopInterlockState.Clear)
+                && state.Status.State == StopInterlockState.Normal)
                 return null;
             return cachedSettings.GetValueOrDefault(unitId)?.Status.Reason
                 ?? localizer["Interlock_WaitingFirstReading"].Value;

@@ -53,7 +53,7 @@ namespace ProcessRuntime
                             state.Signature = signature;
                             state.HasSeenGood = false;
                             StopInterlockStatus status = BuildInterlockStatus(model, unit, InterlockInputs.ForSource(null),
-                                state.Latched ? StopInterlockState.Tripped : StopInterlockState.Unknown);
+                                state.Latched ? StopInterlockState.Tripped : StopInterlockState.Unavailable);
                             // The status is only queued for commit here. It is written through
                             // ApplyStatuses after the lock is released, so the tripping path can
                             // run first.
@@ -71,7 +71,7 @@ namespace ProcessRuntime
                         additions.Add((unit.Id, new InterlockState
                         {
                             Signature = signature,
-                            Status = BuildInterlockStatus(model, unit, InterlockInputs.ForSource(null), StopInterlockState.Unknown)
+                            Status = BuildInterlockStatus(model, unit, InterlockInputs.ForSource(null), StopInterlockState.Unavailable)
                         }));
                         changed.Add(unit.Id);
                     }
@@ -156,7 +156,7 @@ namespace ProcessRuntime
                 // boolean reading on the non-tripping side; a bad or non-boolean reading keeps it
                 // tripped.
                 return inputs.QualityGood && inputs.Value is bool latchedValue && latchedValue != source.TripWhenTrue
-                    ? StopInterlockState.RearmReady
+                    ? StopInterlockState.AwaitingReset
                     : StopInterlockState.Tripped;
             }
 
@@ -164,13 +164,13 @@ namespace ProcessRuntime
             {
                 // Before the first good reading, a bad or missing value reads as Unknown. After
                 // it, the same reading is treated as a trip.
-                return state.HasSeenGood ? StopInterlockState.Tripped : StopInterlockState.Unknown;
+                return state.HasSeenGood ? StopInterlockState.Tripped : StopInterlockState.Unavailable;
             }
 
             // Evaluation changes state: the first good boolean arms the loss-of-reading trip for
             // this unit.
             state.HasSeenGood = true;
-            return value == source.TripWhenTrue ? StopInterlockState.Tripped : StopInterlockState.Clear;
+            return value == source.TripWhenTrue ? StopInterlockState.Tripped : StopInterlockState.Normal;
         }
 
         private InterlockInputs ReadSource(StopInterlockSource source)

@@ -171,7 +171,7 @@ namespace ProcessRuntime
 
         private void RecordInterlockSafe(ProcessModel model, Unit unit, StopInterlockStatus status)
         {
-            var interlockEvent = CreateStopInterlockEvent(StopInterlockEventKind.ReturnedSafe, model, unit, status, null, status.Reason, NextJournalTimestamp(unit.Id));
+            var interlockEvent = CreateStopInterlockEvent(StopInterlockEventKind.SourceSafe, model, unit, status, null, status.Reason, NextJournalTimestamp(unit.Id));
             eventJournal.RecordStopInterlock(interlockEvent);
             AppLog.For(LogSource.Process).Information(
                 "Interlock source returned safe: Model={Model} Unit={Unit} SourceKey={SourceKey} Source={Source} QualityGood={QualityGood} Value={Value} At={At}",
@@ -450,7 +450,7 @@ namespace ProcessRuntime
                     throw BuildUnitBusyError(busyUnitId);
                 var leasedUnitId = ids.FirstOrDefault(addressLeasedUnits.Contains);
                 if (leasedUnitId != Guid.Empty)
-                    throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.UnitAddressRenameInProgress, DescribeUnit(leasedUnitId)));
+                    throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.UnitAddressMutationInProgress, DescribeUnit(leasedUnitId)));
                 // Every id is checked against the existing address leases before any is added, so
                 // a refused request leaves addressLeasedUnits unchanged.
                 foreach (var unitId in ids)
@@ -497,7 +497,7 @@ namespace ProcessRuntime
         {
             using var scope = stateLock.EnterScope();
             if (isStopping)
-                throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.RuntimeStopping));
+                throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.RuntimeStoppingRunStart));
             if (isPaused)
                 throw new InvalidOperationException(RuntimeStoppedReason);
             var token = new RunPreparationToken(Guid.NewGuid());

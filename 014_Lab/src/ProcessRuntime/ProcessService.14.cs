@@ -37,7 +37,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         /// Only Int counts as integer, while Int and Real both count as numeric, so a Real variable
         /// is numeric but not integer.
         /// </summary>
-        public static CommandSourceItem FromVariable(VariableDefinition contract, object? value, bool QualityGood) => new(contract.Name, value, QualityGood, contract.OutputType == ApplicationDataType.Boolean, contract.OutputType == ApplicationDataType.Int, contract.OutputType is ApplicationDataType.Int or ApplicationDataType.Real);
+        public static CommandSourceItem FromVariable(VariableDefinition contract, object? value, bool QualityGood) => new(contract.Name, value, QualityGood, contract.OutputType == ApplicationDataType.Bool, contract.OutputType == ApplicationDataType.Integer, contract.OutputType is ApplicationDataType.Integer or ApplicationDataType.Real);
         /// <summary>
         /// Placeholder item for a name with no value: quality is bad and no data kind is declared.
         /// </summary>

@@ -517,7 +517,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         {
             // Both conditions are required. An enabled definition with any armed mode other than
             // WhileModelRuns is excluded.
-            return ct.Enabled && ct.ArmedMode == OccurrenceArmedMode.WhileModelRuns;
+            return ct.Enabled && ct.ArmedMode == OccurrenceArmedMode.Always;
         }
 
         internal bool IsArmedEnabledCheck(OccurrenceDefinition ct)
@@ -526,7 +526,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             // without ArmedMode being checked.
             if (ct.Enabled)
             {
-                return ct.ArmedMode == OccurrenceArmedMode.WhileModelRuns;
+                return ct.ArmedMode == OccurrenceArmedMode.Always;
             }
 
             return false;

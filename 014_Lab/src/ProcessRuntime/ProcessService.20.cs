@@ -58,13 +58,13 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         internal bool IsConfirmedActive(OccurrenceObservationSnapshot snapshot) =>
             snapshot.HasConfirmedCondition && snapshot.IsActive;
 
-        internal bool IsProcessEvent(OccurrenceEvent occurrence) => occurrence.EventKind == OccurrenceEventKind.Raised;
+        internal bool IsProcessEvent(OccurrenceEvent occurrence) => occurrence.EventKind == OccurrenceEventKind.Activated;
 
         internal DateTimeOffset GetOccurrenceTime(OccurrenceEvent occurrence) => occurrence.At;
 
         internal DateTimeOffset GetOccurrenceAt(OccurrenceEvent occurrence) => occurrence.At;
 
-        internal bool IsScopeGlobal(OccurrenceEvent occurrence) => occurrence.Scope == OccurrenceEventScope.Global;
+        internal bool IsScopeGlobal(OccurrenceEvent occurrence) => occurrence.Scope == OccurrenceEventScope.OutsideRun;
 
         /// <summary>
         /// Only completed records with a cycle index count. GetCycleIndex relies on this filter,
@@ -79,7 +79,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         /// records with any other outcome are left out.
         /// </summary>
         internal bool IsSuccessfulCycle(RunProductivityRecord record) =>
-            record.IsCompleted && record.CycleIndex.HasValue && record.Outcome == ProductivityOutcome.Good;
+            record.IsCompleted && record.CycleIndex.HasValue && record.Outcome == ProductivityOutcome.Ok;
 
         internal int GetCycleIndexValue(RunProductivityRecord record) => record.CycleIndex.Value;
 
@@ -198,7 +198,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         /// ones added to the enum later, is counted.
         /// </summary>
         internal bool IsCountedOutcome(ProductivityProjectionRow row) =>
-            row.Outcome is not (ProductivityOutcome.Aborted or ProductivityOutcome.Interrupted);
+            row.Outcome is not (ProductivityOutcome.Aborted or ProductivityOutcome.Aborted);
 
         internal TimeSpan? GetDuration(ProductivityProjectionRow row) => row.Duration;
 
@@ -279,7 +279,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         /// imported sessions are excluded.
         /// </summary>
         internal bool IsStoppedNotImported(DaqSession session) =>
-            session.State == DaqSessionState.Stopped && !session.IsImported;
+            session.State == DaqSessionState.Completed && !session.IsImported;
 
         internal bool CanResume(DaqSession session) => session.IsResumable;
 

@@ -233,7 +233,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         }
 
         internal Task FailRunAsync()
-            => Owner.HandleRunFailureAsync(Session.Id, RunFailureCause.RecipeEngineFault);
+            => Owner.HandleRunFailureAsync(Session.Id, RunFailureCause.RecipeEngine);
 
         internal Task ScheduleTeardownAsync()
         {
@@ -308,7 +308,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         }
 
         internal Task FailRunAsync()
-            => Owner.HandleRunFailureAsync(Session.Id, RunFailureCause.WindowEngineFault);
+            => Owner.HandleRunFailureAsync(Session.Id, RunFailureCause.CycleTiming);
     }
 
     private sealed class OccurrenceRecorder
@@ -351,7 +351,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 
             // A start both notifies the system and posts the definition update, then returns. A
             // start therefore never also produces a signal notification.
-            if (occurrence.Kind == OccurrenceEventKind.Started)
+            if (occurrence.Kind == OccurrenceEventKind.Activated)
             {
                 Owner.NotifySystemOfOccurrence(occurrence, RunContext.Unit.Name);
                 Owner.PostOccurrenceUpdate(definition, RunContext.Unit.Name);
@@ -359,7 +359,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             }
 
             // Any other kinds, apart from start and signal raised or cleared, are journaled only.
-            if (occurrence.Kind is OccurrenceEventKind.SignalRaised or OccurrenceEventKind.SignalCleared)
+            if (occurrence.Kind is OccurrenceEventKind.Activated or OccurrenceEventKind.Cleared)
                 Owner.PostOccurrenceEvent(definition, RunContext.Unit.Name, occurrence.Kind, occurrence.Message);
         }
 
@@ -380,7 +380,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                 Severity = Definition.Severity switch
                 {
                     OccurrenceSeverity.Warning => NotificationSeverity.Warning,
-                    OccurrenceSeverity.Error => NotificationSeverity.Error,
+                    OccurrenceSeverity.Critical => NotificationSeverity.Error,
                     _ => NotificationSeverity.Info,
                 },
                 Title = Owner.localizer["Occurrence_NotificationTitle", UnitName2],
@@ -404,7 +404,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         {
             Owner.notificationService.Show(new Notification
             {
-                Severity = Kind2 == OccurrenceEventKind.SignalRaised
+                Severity = Kind2 == OccurrenceEventKind.Activated
                     ? NotificationSeverity.Warning
                     : NotificationSeverity.Info,
                 Title = Owner.localizer["Occurrence_SignalNotificationTitle", SignalName],

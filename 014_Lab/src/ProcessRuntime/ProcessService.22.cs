@@ -77,7 +77,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                     try
                     {
                         MarkSessionCompleted(token.Value, sessionId);
-                        await FailRunAsync(sessionId, RunFailureCause.RecoveryFailed);
+                        await FailRunAsync(sessionId, RunFailureCause.Resume);
                     }
                     catch (Exception cleanupEx)
                     {
@@ -126,16 +126,16 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // The session is saved before any runner starts.
         await PersistSessionAsync(session, context, store, ct);
 
-        if (context.Procedure.Mode == ProcessMode.Manual)
+        if (context.Procedure.Mode == ProcessMode.Instant)
         {
             // Manual runs get no runner and no acquisition start here.
             ApplyUnitStateAsync(sessionId, false);
             return;
         }
 
-        if (context.Procedure.Mode == ProcessMode.Automatic)
+        if (context.Procedure.Mode == ProcessMode.Controlled)
         {
-            if (recipe != null && recipe.Kind == RecipeKind.Segmented)
+            if (recipe != null && recipe.Kind == RecipeKind.Temporal)
             {
                 RecipeExecutor executor = CreateUnitRunner(session, context, recipe, store);
                 // The runner is registered before it starts.
@@ -160,7 +160,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     private async Task<RunAnnotation> AddAnnotationCoreAsync(DaqSession session, DateTimeOffset at, string text, CancellationToken ct)
     {
         if (string.IsNullOrWhiteSpace(text))
-            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.AddedDataPointTextMissing));
+            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.AnnotationNeedsText));
         RunAnnotation annotation = new() { Text = text.Trim(), At = at };
         if (acquisitionStores.TryGetValue(session.Id, out IDaqAcquisitionStore? liveStore))
         {
@@ -179,7 +179,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     private async Task<RunComment> AddCommentCoreAsync(DaqSession session, string text, RunActor author, CancellationToken ct)
     {
         if (string.IsNullOrWhiteSpace(text))
-            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.RunCommentTextMissing));
+            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.CommentNeedsText));
         bool live = acquisitionStores.TryGetValue(session.Id, out IDaqAcquisitionStore? liveStore);
         // A comment counts as post-run exactly when no live store exists for the session.
         RunComment comment = new() { Text = text.Trim(), At = DateTimeOffset.UtcNow, IsPostRun = !live, Author = author };

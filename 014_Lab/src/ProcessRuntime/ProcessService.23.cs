@@ -34,7 +34,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 		List<(ProcedureContext2 Context, MetadataField Field)> list = new List<(ProcedureContext2, MetadataField)>();
 		foreach (MetadataField orderedMetadataField in procedure.Procedure.OrderedMetadataFields)
 		{
-			if (orderedMetadataField.Kind == MetadataFieldKind.SequentialNumber && (requested == null || requested.Contains<Guid>(orderedMetadataField.Id)))
+			if (orderedMetadataField.Kind == MetadataFieldKind.Sequential && (requested == null || requested.Contains<Guid>(orderedMetadataField.Id)))
 			{
 				list.Add((procedure, orderedMetadataField));
 			}
@@ -107,7 +107,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 		}
 		catch (Exception ex)
 		{
-			var x = AppLog.For(LogSource.PROCESS);
+			var x = AppLog.For(LogSource.Process);
 			x.Warning(ex, "Finalization failed for run {Run}; ending the run anyway.", runName);
 		}
 	}
@@ -166,10 +166,10 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 			{
 				this.ThrowIfUnitBlocked(unitId);
 				(ProcessModel model, Unit unit) = await this.LoadModelAndUnitAsync(unitId, ct);
-				Recipe recipe = model.FindRecipe(recipeId) ?? throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.RecipeNotFound));
-				if (recipe.Kind != RecipeKind.Standalone)
+				Recipe recipe = model.FindRecipe(recipeId) ?? throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.RecipeNotOnModel));
+				if (recipe.Kind != RecipeKind.Instant)
 				{
-					throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.RecipeNotStandalone));
+					throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.StandaloneNeedsInstantRecipe));
 				}
 				ProcedureContext2 procedure = new ProcedureContext2(model, BuildRecipeProcedure(model, recipe), unit, null);
 				Guid runId = Guid.NewGuid();
@@ -257,7 +257,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 			string? e6;
 			if ((e6 = runRecipeWrite.Error) != null)
 			{
-				AppLog.For(LogSource.PROCESS).Warning("Setpoint {Channel} from {Source} was not applied and the run file could not record it: {Reason}", runRecipeWrite.ChannelName, source, e6);
+				AppLog.For(LogSource.Process).Warning("Setpoint {Channel} from {Source} was not applied and the run file could not record it: {Reason}", runRecipeWrite.ChannelName, source, e6);
 			}
 		}
 		pending?.Throw();

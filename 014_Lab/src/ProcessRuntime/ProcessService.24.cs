@@ -31,18 +31,18 @@ namespace ProcessRuntime
 
             ProcessChannel channel = context.Model.FindChannel(setpoint.ChannelId)
                 ?? throw new ProcessConfigurationException(
-                    ProcedureRefusal.For(ProcedureRefusalReason.SetpointChannelNotFound));
+                    ProcedureRefusal.For(ProcedureRefusalReason.RecipeSetpointChannelMissing));
 
             if (!channel.Role.IsWritable())
             {
                 throw new ProcessConfigurationException(
-                    ProcedureRefusal.For(ProcedureRefusalReason.SetpointChannelNotWritable, channel.Name));
+                    ProcedureRefusal.For(ProcedureRefusalReason.ChannelNotWritable, channel.Name));
             }
 
             if (!setpoint.TryParseValue(channel.DataType, out object value))
             {
                 throw new ProcessConfigurationException(
-                    ProcedureRefusal.For(ProcedureRefusalReason.SetpointValueInvalid, setpoint.Value, channel.DataType));
+                    ProcedureRefusal.For(ProcedureRefusalReason.SetpointValueDoesNotFitCategory, setpoint.Value, channel.DataType));
             }
 
             ChannelBinding binding = context.Model.ResolveBinding(channel, context.Unit);
@@ -51,7 +51,7 @@ namespace ProcessRuntime
             if (binding is null || !binding.IsBound)
             {
                 throw new ProcessConfigurationException(
-                    ProcedureRefusal.For(ProcedureRefusalReason.SetpointChannelUnbound, channel.Name, context.Unit.Name));
+                    ProcedureRefusal.For(ProcedureRefusalReason.ChannelNotBoundOnUnit, channel.Name, context.Unit.Name));
             }
 
             LogicWriteOutcome outcome = await WriteChannelValue(
@@ -62,7 +62,7 @@ namespace ProcessRuntime
                 requestId,
                 cancellationToken,
                 false,
-                LogicWriteKind.Direct);
+                LogicWriteKind.Ordinary);
 
             // A failed write is raised as an exception so the caller cannot treat it as applied.
             if (IsWriteFailure(outcome, out string error))
@@ -111,7 +111,7 @@ namespace ProcessRuntime
         {
             // Productivity is closed per cycle only in PerCycle mode; other modes return without
             // touching the evaluator or the session.
-            if (context.Procedure.ProductiveOutputMode != ProductiveOutputMode.PerCycle)
+            if (context.Procedure.ProductiveOutputMode != ProductiveOutputMode.PerCompletedCycle)
                 return;
 
             RunVerdict verdict = RunVerdict.None;

@@ -21,7 +21,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     private async Task DeleteSessionCoreAsync(DaqSession session, CancellationToken cancellationToken)
     {
         if (acquisitionStores.ContainsKey(session.Id) || session.IsActive || HasActiveRenameLease(session.Id))
-            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.RunInUse));
+            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.SessionDeleteRunHoldsLocks));
 
         lock (metadataSync)
         {

@@ -80,7 +80,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                     if (releaseRun)
                     {
                         if (session is not null
-                            && session.State is DaqSessionState.Completed or DaqSessionState.Stopped or DaqSessionState.Failed)
+                            && session.State is DaqSessionState.Completed or DaqSessionState.Completed or DaqSessionState.Failed)
                         {
                             // The last run is captured only for sessions that reached a terminal
                             // state; any other state is released without a record.
@@ -290,15 +290,15 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                         {
                             try
                             {
-                                labelConfiguration = await labelService.FreezeConfigurationAsync(run.Model, run.Procedure, run.Unit, ProcessActionTrigger.RunCompleted, CancellationToken.None).ConfigureAwait(false);
+                                labelConfiguration = await labelService.FreezeConfigurationAsync(run.Model, run.Procedure, run.Unit, ProcessActionTrigger.Completion, CancellationToken.None).ConfigureAwait(false);
                             }
                             catch (Exception ex)
                             {
                                 AppLog.For(LogSource.Process).Warning(ex, "Completion label configuration could not be frozen for run {Run}", session.Name);
                             }
 
-                            completionActions = BuildTriggerContext(run.Model, run.Procedure, run.Unit, ProcessActionTrigger.RunCompleted);
-                            databaseRows = BuildActionPlan(run.Model, run.Procedure, run.Unit, ProcessActionTrigger.RunCompleted);
+                            completionActions = BuildTriggerContext(run.Model, run.Procedure, run.Unit, ProcessActionTrigger.Completion);
+                            databaseRows = BuildActionPlan(run.Model, run.Procedure, run.Unit, ProcessActionTrigger.Completion);
                         }
 
                         // The nested finally blocks guarantee that run state is released,
@@ -359,7 +359,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // Built after all cleanup, so run state is already released when follow-up report tasks
         // are planned.
         var startActions = session is not null && run is not null
-            ? BuildStartActions(run.Model, run.Procedure, run.Unit, ProcessActionTrigger.RunCompleted)
+            ? BuildStartActions(run.Model, run.Procedure, run.Unit, ProcessActionTrigger.Completion)
             : null;
         // The slot is sealed, so its Failed disposition matches the sealed outcome used above.
         if (slot.Disposition != RunOutcome.Failed && session is not null && startActions?.Actions is { Count: > 0 })

@@ -49,7 +49,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             Quantity = GetProductiveQuantity(context.Procedure),
             OutputUnit = context.Procedure.ProductiveOutputUnit.Trim(),
             ReferenceOutputRatePerHour = context.Procedure.ReferenceOutputRatePerHour,
-            Outcome = ProductivityOutcome.Pending
+            Outcome = ProductivityOutcome.Unclassified
         };
         // The store's returned instance is passed on, not the local object.
         return await store.UpsertProductivityRecordAsync(created, cancellationToken);
@@ -82,7 +82,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                 Latched = latched,
                 LatchPersisted = latched,
                 TrippedAt = latch?.TrippedAt,
-                Status = BuildInterlockStatus(model, unit, InterlockInputs.ForSource(null), latched ? StopInterlockState.Latched : StopInterlockState.Clear)
+                Status = BuildInterlockStatus(model, unit, InterlockInputs.ForSource(null), latched ? StopInterlockState.Tripped : StopInterlockState.Normal)
             }));
         }
 

@@ -28,7 +28,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         {
             // The verdict filter is checked only for the RunCompleted trigger. Under any other
             // trigger, every action with a template is dispatched whatever the verdict.
-            if (plan.Trigger == ProcessActionTrigger.RunCompleted && !MatchesVerdictFilter(action.VerdictFilter, verdict))
+            if (plan.Trigger == ProcessActionTrigger.Completion && !MatchesVerdictFilter(action.VerdictFilter, verdict))
             {
                 continue;
             }

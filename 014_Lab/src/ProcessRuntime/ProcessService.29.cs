@@ -24,7 +24,7 @@ namespace ProcessRuntime
             // active.
             if (acquisitionStores.ContainsKey(session.Id) || session.IsActive)
             {
-                throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.SessionInProgress));
+                throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.SessionDeleteRunActive));
             }
 
             // An explicit template id wins; otherwise the procedure's template is resolved, which

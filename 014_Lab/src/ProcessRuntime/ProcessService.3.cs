@@ -53,7 +53,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             // field's layout slots exactly, in the same order.
             var counter = currentCounters.FirstOrDefault(c => c.Scope == field.CounterScope && c.Slots.SequenceEqual(field.LayoutSlots));
             if (counter is not null) throw new ProcessConfigurationException(ProcedureRefusal.For(
-                ProcedureRefusalReason.MetadataFieldRequiresCounterReset, field.Name, counter.NextValue));
+                ProcedureRefusalReason.SequentialCounterDigitsBelowNextValue, field.Name, counter.NextValue));
         }
     }
 
@@ -69,18 +69,18 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // model.
         if (persisted.StopInterlockEnabled && !candidate.StopInterlockEnabled)
             throw new ProcessConfigurationException(ProcedureRefusal.For(
-                ProcedureRefusalReason.StopInterlockSourceContinuity));
+                ProcedureRefusalReason.InterlockSourceBecameUnavailable));
         foreach (var oldUnit in oldUnits.Values)
         {
             var newUnit = candidate.FindUnit(oldUnit.Id)
                 ?? throw new ProcessConfigurationException(ProcedureRefusal.For(
-                    ProcedureRefusalReason.StopInterlockUnitRemoved, oldUnit.Name));
+                    ProcedureRefusalReason.ProtectedUnitRemovalRefused, oldUnit.Name));
             // Each matched unit must still exist and must keep an interlock source that observes
             // the same thing.
             if (!persisted.StopInterlockSourceFor(oldUnit)
                 .SameObservation(candidate.StopInterlockSourceFor(newUnit)))
                 throw new ProcessConfigurationException(ProcedureRefusal.For(
-                    ProcedureRefusalReason.StopInterlockSourceChanged, oldUnit.Name));
+                    ProcedureRefusalReason.InterlockConfigurationChanged, oldUnit.Name));
         }
     }
 
@@ -134,7 +134,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                 if (includedSequentialFieldIds is not null && !includedSequentialFieldIds.Contains(field.Id))
                 {
                     if (field.Required) throw new ProcessConfigurationException(ProcedureRefusal
-                        .For(ProcedureRefusalReason.MetadataRequired, field.Name));
+                        .For(ProcedureRefusalReason.MetadataFieldRequired, field.Name));
                     continue;
                 }
                 // The formatted result is thrown away and the field is not added to the list. With
@@ -153,13 +153,13 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             value = string.IsNullOrWhiteSpace(value) ? null : value.Trim();
             if (field.Required && value is null)
                 throw new ProcessConfigurationException(
-                    ProcedureRefusal.For(ProcedureRefusalReason.MetadataRequired, field.Name));
-            if (value is not null && field.Kind == MetadataFieldKind.Number)
+                    ProcedureRefusal.For(ProcedureRefusalReason.MetadataFieldRequired, field.Name));
+            if (value is not null && field.Kind == MetadataFieldKind.Numeric)
             {
                 // A metadata number takes the decimal separator the installation uses.
                 if (!StationDecimal.TryNormalize(value, decimalRule, out var normalized))
                     throw new ProcessConfigurationException(
-                        ProcedureRefusal.For(ProcedureRefusalReason.MetadataNotANumber, field.Name));
+                        ProcedureRefusal.For(ProcedureRefusalReason.MetadataFieldMustBeNumeric, field.Name));
                 // The stored number is the normalized text, not what the operator typed.
                 value = normalized;
             }
@@ -274,8 +274,8 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             {
                 // A ConfigurationChanged reason is kept at run end and is not replaced by
                 // RunBoundary.
-                if (observationReasons.GetValueOrDefault(key) != OccurrenceObservationReason.ConfigurationChanged)
-                    observationReasons[key] = OccurrenceObservationReason.RunBoundary;
+                if (observationReasons.GetValueOrDefault(key) != OccurrenceObservationReason.DefinitionChanged)
+                    observationReasons[key] = OccurrenceObservationReason.RunStarted;
             }
             ClearUnitOccurrenceErrors(unitId);
         }
@@ -304,7 +304,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             {
                 var key = (occurrence.Id, unitId);
                 activeKeys2.Add(key);
-                observationReasons[key] = OccurrenceObservationReason.RunBoundary;
+                observationReasons[key] = OccurrenceObservationReason.RunStarted;
             }
         }
     }

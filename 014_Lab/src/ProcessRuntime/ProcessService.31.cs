@@ -91,7 +91,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                             state.HasSeenGood = false;
                             var status = state.Latched
                                 ? BuildInterlockStatus(model, unit, InterlockInputs.ForSource(state.Status.SourceName), StopInterlockState.Tripped)
-                                : BuildInterlockStatus(model, unit, InterlockInputs.ForSource(state.Status.SourceName), StopInterlockState.Ready);
+                                : BuildInterlockStatus(model, unit, InterlockInputs.ForSource(state.Status.SourceName), StopInterlockState.Normal);
                             // Only units whose rebuilt status differs are applied and republished,
                             // so unchanged interlocks raise nothing.
                             if (status != state.Status)

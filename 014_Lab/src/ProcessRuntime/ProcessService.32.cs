@@ -235,14 +235,14 @@ namespace ProcessRuntime
                             state.LatchPersisted = false;
                             state.PendingTripEvent = true;
                         }
-                        else if (boundaryChanged && before == StopInterlockState.Verifying)
+                        else if (boundaryChanged && before == StopInterlockState.AwaitingReset)
                         {
                             state.PendingTripEvent = true;
                         }
                     }
                     var signature = BuildInterlockStatus(model, unit, reading, next);
                     if (boundaryChanged && before == StopInterlockState.Tripped &&
-                        next == StopInterlockState.Verifying)
+                        next == StopInterlockState.AwaitingReset)
                     {
                         // Leaving Tripped for Verifying queues the safe event together with the
                         // status at that moment; it is published later, outside the lock.
@@ -286,7 +286,7 @@ namespace ProcessRuntime
                     }
                     catch (Exception ex)
                     {
-                        AppLog.For(LogSource.ServerProcess).Error(
+                        AppLog.For(LogSource.Server).Error(
                             ex, "Stop-interlock latch for Unit {Unit} could not be persisted; execution remains blocked",
                             evaluation.Unit.Name);
                     }

@@ -133,7 +133,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             else if ((outcome is RunOutcome.Stopped or RunOutcome.StopInterlock) &&
                      evaluationEvidence.TryGetValue(context.Unit.Id, out var evidence))
             {
-                evaluationEvidence[context.Unit.Id] = evidence with { Verdict = RunVerdict.Aborted };
+                evaluationEvidence[context.Unit.Id] = evidence with { Verdict = RunVerdict.Indeterminate };
             }
         }
 
@@ -144,7 +144,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         var state = ToSessionState(outcome);
         var terminationReason = outcome == RunOutcome.StopInterlock
             ? RunTerminationReason.StopInterlock
-            : RunTerminationReason.Completed;
+            : RunTerminationReason.None;
         var cause = outcome == RunOutcome.Failed ? failureCause : null;
         // The session is persisted only when one of its terminal fields would change, which avoids
         // a redundant write when finalization repeats.
@@ -187,7 +187,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             // FinishedAt is captured before Fail so that an existing finish time survives whatever
             // Fail assigns; only a null original falls back to the value Fail left.
             var finishedAt = failedRun.FinishedAt;
-            failedRun.Verdict = RunVerdict.Failed;
+            failedRun.Verdict = RunVerdict.Nok;
             failedRun.Fail(RunFailureCause.Unexpected);
             failedRun.FinishedAt = finishedAt ?? failedRun.FinishedAt;
             await StopSessionAsync(failedRun, ct);

@@ -39,7 +39,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             lock (stateLock)
             {
                 if (isStopping)
-                    throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.ServiceStopping));
+                    throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.RuntimeStoppingRunStart));
                 // One busy unit refuses the whole batch, and nothing is reserved before every unit
                 // has passed.
                 List<Guid> rejected = order.Where(IsUnitTracked).ToList();

@@ -34,7 +34,7 @@ internal sealed partial class ProcessService
             await ResumeSessionsCoreAsync(allSessions, cancellationToken);
 
             // Only runs whose requested state is Paused are treated as interrupted and resumed.
-            List<DaqSession> interruptedRuns = allSessions.Where(static run => run.RequestedState == DaqSessionState.Paused)
+            List<DaqSession> interruptedRuns = allSessions.Where(static run => run.RequestedState == DaqSessionState.Held)
                 .ToList();
 
             List<DaqSession> legacyRunsWithoutOwnerIdentity = [];
@@ -65,7 +65,7 @@ internal sealed partial class ProcessService
                 {
                     duplicate.Fail(RunFailureCause.MissingOwnerIdentity);
                     await StopSessionAsync(duplicate, cancellationToken);
-                    AppLog.For(LogSource.ProcessRun).Error(
+                    AppLog.For(LogSource.Process).Error(
                         "Legacy run {Run} was failed during resume because unit {UnitId} is already owned by older run {OwnerRun}",
                         duplicate.Id, group.Key, ordered[0].Id);
                 }
@@ -179,7 +179,7 @@ internal sealed partial class ProcessService
                             }
 
                             ActiveRecorder? recorder = await ObserveOccurrenceAsync(
-                                run, context, store, OccurrenceObservationReason.Resume, cancellationToken);
+                                run, context, store, OccurrenceObservationReason.RunResumed, cancellationToken);
                             if (recorder is not null)
                                 recorders[run.Id] = recorder;
 
@@ -248,11 +248,11 @@ internal sealed partial class ProcessService
                             {
                                 // Cleanup errors are only logged, so the original resume error is
                                 // still logged and handled below.
-                                AppLog.For(LogSource.ProcessRun).Warning(
+                                AppLog.For(LogSource.Process).Warning(
                                     cleanupException, "Run {Run} could not clean up after resume failed", run.Id);
                             }
 
-                            AppLog.For(LogSource.ProcessRun)
+                            AppLog.For(LogSource.Process)
                                 .Error(exception, "Run {Run} failed while resuming and was not started", run.Id);
                             // Other errors, and cancellations not caused by this token, are logged
                             // and the loop moves on to the next run. Only a cancellation requested
@@ -280,7 +280,7 @@ internal sealed partial class ProcessService
                         bool interlockHeld =
                             sessions.TryGetValue(runId, out DaqSession? run) &&
                             run.UnitId is Guid unitId &&
-                            GetStopInterlockStatus(unitId).State is StopInterlockState.Held or StopInterlockState.Clearing;
+                            GetStopInterlockStatus(unitId).State is StopInterlockState.Tripped or StopInterlockState.AwaitingReset;
                         if (interlockHeld)
                             await StopUnitAsync(runId);
                         else
@@ -307,7 +307,7 @@ internal sealed partial class ProcessService
                             {
                                 await ReleaseUnitCoreAsync(runId, preparation, cancellationToken);
                             }
-                            else if (interlock.State == StopInterlockState.Clear)
+                            else if (interlock.State == StopInterlockState.Normal)
                             {
                                 flaggedUnits.TryAdd(runId, 0);
                             }
@@ -326,13 +326,13 @@ internal sealed partial class ProcessService
                             }
                             catch (Exception cleanupException)
                             {
-                                AppLog.For(LogSource.ProcessRun).Warning(
+                                AppLog.For(LogSource.Process).Warning(
                                     cleanupException,
                                     "Run {Run} could not clean up after deferred resume activation failed",
                                     runId);
                             }
 
-                            AppLog.For(LogSource.ProcessRun).Error(
+                            AppLog.For(LogSource.Process).Error(
                                 exception, "Run {Run} failed while activating after stop-interlock recovery", runId);
                             if (exception is OperationCanceledException && cancellationToken.IsCancellationRequested)
                                 throw;
@@ -367,7 +367,7 @@ internal sealed partial class ProcessService
                         }
                         catch (Exception exception)
                         {
-                            AppLog.For(LogSource.ProcessRun).Warning(
+                            AppLog.For(LogSource.Process).Warning(
                                 exception, "Run {Run} could not roll back cleanly after resume failed", runId);
                         }
                     }

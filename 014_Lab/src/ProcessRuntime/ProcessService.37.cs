@@ -74,7 +74,7 @@ namespace ProcessRuntime
             {
                 RowId = rowId,
                 StartedAt = timeProvider.GetUtcNow(),
-                Status = DatabaseRowAttemptStatus.Pending,
+                Status = DatabaseRowAttemptStatus.Sending,
             };
             // The Pending attempt is stored before the insert runs. A crash during the insert then
             // leaves a Pending row that shows an attempt was started.
@@ -97,7 +97,7 @@ namespace ProcessRuntime
                 answer = DatabaseRowAnswer.Refused(ex.Message);
             }
 
-            attempt.Status = answer.Written ? DatabaseRowAttemptStatus.Written : DatabaseRowAttemptStatus.Failed;
+            attempt.Status = answer.Written ? DatabaseRowAttemptStatus.Written : DatabaseRowAttemptStatus.Refused;
             // The error is cleared on success so no refusal text stays on a written row.
             attempt.Error = answer.Written ? null : answer.Refusal;
             attempt.CompletedAt = timeProvider.GetUtcNow();
@@ -116,17 +116,17 @@ namespace ProcessRuntime
             // value out of range. Each failure throws before the repository is touched.
             var counterState = metadataCounterStates.Values.FirstOrDefault(state => state.Id == counterId)
                 ?? throw new ProcessConfigurationException(
-                    ProcedureRefusal.For(ProcedureRefusalReason.MetadataCounterNotFound));
+                    ProcedureRefusal.For(ProcedureRefusalReason.MetadataCounterStateMissing));
             var field = processModels
                 .SelectMany(model => model.MetadataFields)
                 .FirstOrDefault(candidate => candidate.Id == counterState.FieldId)
                 ?? throw new ProcessConfigurationException(
-                    ProcedureRefusal.For(ProcedureRefusalReason.MetadataFieldNotFound));
+                    ProcedureRefusal.For(ProcedureRefusalReason.MetadataFieldMissing));
 
             if (field.Kind != MetadataFieldKind.Sequential)
             {
                 throw new ProcessConfigurationException(
-                    ProcedureRefusal.For(ProcedureRefusalReason.MetadataFieldNotSequential, field.Name));
+                    ProcedureRefusal.For(ProcedureRefusalReason.MetadataFieldNoLongerSequential, field.Name));
             }
 
             // Both bounds are inclusive. With a MaximumCounterValue of 999, values 0 through 999
@@ -135,7 +135,7 @@ namespace ProcessRuntime
             {
                 throw new ProcessConfigurationException(
                     ProcedureRefusal.For(
-                        ProcedureRefusalReason.MetadataCounterValueOutOfRange,
+                        ProcedureRefusalReason.MetadataCounterNextValueOutOfRange,
                         field.Name,
                         field.MaximumCounterValue));
             }
@@ -187,7 +187,7 @@ namespace ProcessRuntime
                 var outcome = await writeTask.ConfigureAwait(false);
                 // A Skipped write counts as success and leaves no error. Only other statuses that
                 // did not write are failures.
-                if (!outcome.Written && outcome.Status != LogicWriteStatus.Skipped)
+                if (!outcome.Written && outcome.Status != LogicWriteStatus.Cancelled)
                 {
                     error = DescribeWriteOutcome(outcome, localizer);
                     detail = outcome.Reason ?? outcome.Status.ToString();

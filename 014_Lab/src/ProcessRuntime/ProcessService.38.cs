@@ -53,7 +53,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                 (ProcessModel model, Unit selectedUnit) = await this.LoadModelAndUnitAsync(unitId, ct);
                 Datalog datalog = model.FindDatalog(datalogId)
                     ?? throw new ProcessConfigurationException(ProcedureRefusal.For(
-                        ProcedureRefusalReason.DatalogMissing));
+                        ProcedureRefusalReason.DatalogNotOnModel));
                 EvaluationDefinition? evaluation = null;
                 // A null evaluationId means no evaluation; a non-null id must resolve, otherwise
                 // the snapshot is refused.
@@ -61,7 +61,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                     && (evaluation = model.FindEvaluation(id)) is null)
                 {
                     throw new ProcessConfigurationException(ProcedureRefusal.For(
-                        ProcedureRefusalReason.EvaluationNotFound));
+                        ProcedureRefusalReason.EvaluationNotOnModel));
                 }
 
                 ProcedureContext2 context = new(
@@ -116,7 +116,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                     }
 
                     ActiveRecorder? recorder = await this.ObserveOccurrenceAsync(
-                        container, context, databaseHandle.Store, OccurrenceObservationReason.Startup, ct);
+                        container, context, databaseHandle.Store, OccurrenceObservationReason.WatcherStarted, ct);
                     if (recorder is not null)
                         this.recorders[container.Id] = recorder;
 
@@ -204,7 +204,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     private async Task QueueStartActions(ProcedureContext2 context, DaqSession session)
     {
         ProcessActionPlan actions = BuildStartActions(
-            context.Model, context.Procedure, context.Unit, ProcessActionTrigger.RunStarted);
+            context.Model, context.Procedure, context.Unit, ProcessActionTrigger.Start);
         // No store means the run has already been ended or torn down, so start actions are skipped
         // instead of dispatched against a missing store.
         if (actions.Actions.Count == 0

@@ -61,7 +61,7 @@ namespace ProcessRuntime {
                 try { await Task.WhenAll(detached.Select(run => run.Completion)).ConfigureAwait(false); }
                 catch (Exception error)
                 {
-                    global::Lab.Desktop.Application.Diagnostics.AppLog.For(global::Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.Core)
+                    global::Lab.Desktop.Application.Diagnostics.AppLog.For(global::Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.App)
                         .Warning(error, "One or more run finalizers failed while Process was stopping");
                 }
             }
@@ -94,7 +94,7 @@ namespace ProcessRuntime {
                 try { await StopAcquisitionAsync(runId).ConfigureAwait(false); }
                 catch (Exception error)
                 {
-                    global::Lab.Desktop.Application.Diagnostics.AppLog.For(global::Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.Core)
+                    global::Lab.Desktop.Application.Diagnostics.AppLog.For(global::Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.App)
                         .Error(error, "Run {Run} could not close its acquisition pipeline while Process was stopping", runId);
                 }
             }
@@ -107,7 +107,7 @@ namespace ProcessRuntime {
                 try { await evaluator.SuspendAsync(CancellationToken.None).ConfigureAwait(false); }
                 catch (Exception error)
                 {
-                    global::Lab.Desktop.Application.Diagnostics.AppLog.For(global::Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.Core)
+                    global::Lab.Desktop.Application.Diagnostics.AppLog.For(global::Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.App)
                         .Error(error, "Run {Run} could not suspend its evaluation while Process was stopping", runId);
                 }
             }
@@ -118,7 +118,7 @@ namespace ProcessRuntime {
                 try { await store.DisposeAsync().ConfigureAwait(false); }
                 catch (Exception error)
                 {
-                    global::Lab.Desktop.Application.Diagnostics.AppLog.For(global::Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.Core)
+                    global::Lab.Desktop.Application.Diagnostics.AppLog.For(global::Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.App)
                         .Error(error, "Run {Run} could not close its run file while Process was stopping", runId);
                 }
             }

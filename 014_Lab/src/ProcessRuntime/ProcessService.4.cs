@@ -196,7 +196,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // than Written falls through to the warning.
         if (attempt.Status == DatabaseRowAttemptStatus.Written && replay)
         {
-            AppLog.For(LogSource.Station).Information(
+            AppLog.For(LogSource.App).Information(
                 "The row of action {Group} for run {Run} was sent again by hand and written to {Table} through {Device}",
                 group, run, table, device);
             return;
@@ -204,13 +204,13 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 
         if (attempt.Status == DatabaseRowAttemptStatus.Written)
         {
-            AppLog.For(LogSource.Station).Information(
+            AppLog.For(LogSource.App).Information(
                 "Action {Group} wrote the row of run {Run} to {Table} through {Device}",
                 group, run, table, device);
             return;
         }
 
-        AppLog.For(LogSource.Station).Warning(
+        AppLog.For(LogSource.App).Warning(
             "The row of action {Group} for run {Run} was not written to {Table} through {Device}: {Reason}. It stays recorded in the run and can be sent again from Histories",
             group, run, table, device, attempt.Error);
     }
@@ -273,7 +273,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         }
         catch (Exception ex)
         {
-            AppLog.For(LogSource.Station).Warning(
+            AppLog.For(LogSource.App).Warning(
                 ex,
                 "Run {Run} ended but the unit's last-run record could not be replaced",
                 session.Id);
@@ -301,7 +301,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             }
             catch (Exception ex)
             {
-                AppLog.For(LogSource.Station).Warning(
+                AppLog.For(LogSource.App).Warning(
                     ex,
                     "Last-run observer failed for run {Run}; notifying the remaining observers",
                     snapshot.RunId);

@@ -107,7 +107,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // Whitespace-only comments are refused; stored comments are always trimmed.
         if (string.IsNullOrWhiteSpace(comment))
         {
-            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.CommentRequired));
+            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.CommentNeedsText));
         }
 
         // An open acquisition store for the session is reused; otherwise the database file is
@@ -139,9 +139,9 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         ValidateStopInterlock(
             model.DefaultStopInterlockSource,
             model.Name,
-            ProcedureRefusalReason.ModelStopInterlockInvalid,
-            ProcedureRefusalReason.ModelStopInterlockTagMissing,
-            ProcedureRefusalReason.ModelStopInterlockVariableMissing,
+            ProcedureRefusalReason.ModelDefaultInterlockSourceInvalid,
+            ProcedureRefusalReason.ModelDefaultInterlockSourceInvalid,
+            ProcedureRefusalReason.ModelDefaultInterlockSourceInvalid,
             ref context);
 
         foreach (var unit in model.Units)
@@ -154,9 +154,9 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                 ValidateStopInterlock(
                     source,
                     unit.Name,
-                    ProcedureRefusalReason.UnitStopInterlockInvalid,
-                    ProcedureRefusalReason.UnitStopInterlockTagMissing,
-                    ProcedureRefusalReason.UnitStopInterlockVariableMissing,
+                    ProcedureRefusalReason.UnitInterlockSourceInvalid,
+                    ProcedureRefusalReason.UnitInterlockSourceInvalid,
+                    ProcedureRefusalReason.UnitInterlockSourceInvalid,
                     ref context);
             }
         }

@@ -102,7 +102,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // notifications.
         if (!aliasIds.TryAdd(monitorName, notification.Id)) return;
 
-        AppLog.For(LogSource.Processes).Error(exception, "{Monitor} could not complete a pass; it will retry", monitorName);
+        AppLog.For(LogSource.Process).Error(exception, "{Monitor} could not complete a pass; it will retry", monitorName);
         notifications.Show(notification);
     }
 
@@ -112,7 +112,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // silent.
         if (!aliasIds.TryRemove(monitorName, out var notificationId)) return;
 
-        AppLog.For(LogSource.Processes).Information("{Monitor} completed a pass again", monitorName);
+        AppLog.For(LogSource.Process).Information("{Monitor} completed a pass again", monitorName);
         notifications.Dismiss(notificationId);
     }
 
@@ -189,7 +189,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 
     private static void LogOccurrenceError(EvaluationFailure failure)
     {
-        AppLog.For(LogSource.Processes).Error(
+        AppLog.For(LogSource.Process).Error(
             "Occurrence '{Occurrence}' could not be evaluated on '{Unit}': {Error}",
             failure.OccurrenceName, failure.UnitName, failure.Error.ToString());
     }
@@ -219,7 +219,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             try { handler(this, EventArgs.Empty); }
             catch (Exception exception)
             {
-                AppLog.For(LogSource.Processes).Warning(exception,
+                AppLog.For(LogSource.Process).Warning(exception,
                     "An occurrence-watcher sweep observer failed; notifying the remaining observers");
             }
         }

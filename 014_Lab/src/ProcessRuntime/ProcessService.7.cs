@@ -37,7 +37,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // Interrupted and Crash runs are left out of the cycle-time median so cut-short runs do
         // not pull it down; Invalid and Unknown runs still count.
         var durations = values
-            .Where(x => x.Outcome is not ProductivityOutcome.Interrupted and not ProductivityOutcome.Crash)
+            .Where(x => x.Outcome is not ProductivityOutcome.Aborted and not ProductivityOutcome.Failed)
             .Select(x => (TimeSpan?)x.ProductiveOperation)
             .Where(x => x.HasValue)
             .Select(x => x!.Value)
@@ -55,12 +55,12 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     {
         var ok = Count(ProductivityOutcome.Ok);
         var nok = Count(ProductivityOutcome.Nok);
-        var invalid = Count(ProductivityOutcome.Invalid);
-        var unknown = Count(ProductivityOutcome.Unknown);
+        var invalid = Count(ProductivityOutcome.Indeterminate);
+        var unknown = Count(ProductivityOutcome.Unclassified);
         // The first total covers only Ok, Nok, Invalid and Unknown; Interrupted and Crash are
         // counted separately and are not part of it.
         return new ProductivityOutcomeCounts(ok + nok + invalid + unknown, ok, nok, invalid, unknown,
-            Count(ProductivityOutcome.Interrupted), Count(ProductivityOutcome.Crash));
+            Count(ProductivityOutcome.Aborted), Count(ProductivityOutcome.Failed));
         long Count(ProductivityOutcome outcome) => rows.LongCount(row => row.Outcome == outcome);
     }
     private static double? CompleteSessions(IEnumerable<ProductivityProjectionRow> rows)
@@ -83,8 +83,8 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     private void SetUnavailableProductivity(Guid unitId)
     {
         var observedAt = timeProvider.GetUtcNow();
-        var day = UnitProductivitySnapshot.Unavailable(unitId, ProductivityPeriod.Day);
-        var last24 = UnitProductivitySnapshot.Unavailable(unitId, ProductivityPeriod.Last24Hours);
+        var day = UnitProductivitySnapshot.Unavailable(unitId, ProductivityPeriod.Today);
+        var last24 = UnitProductivitySnapshot.Unavailable(unitId, ProductivityPeriod.Rolling);
         // Caches empty snapshots whose From and To are both the current instant, marked
         // unavailable, with an entry that expires five seconds later.
         lock (snapshotLock)
@@ -165,7 +165,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     /// Only Quantity mode uses the configured quantity; every other mode counts as one unit.
     /// </summary>
     private static double GetProductiveQuantity(Procedure procedure) =>
-        procedure.ProductiveOutputMode == ProductiveOutputMode.Quantity
+        procedure.ProductiveOutputMode == ProductiveOutputMode.FixedQuantityPerCompletion
             ? procedure.ProductiveOutputQuantity
             : 1;
     /// <summary>
@@ -174,8 +174,8 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     /// </summary>
     private static ProductivityOutcome MapRunOutcome(RunOutcome endKind, RunVerdict verdict) => endKind switch
     {
-        RunOutcome.Interrupted or RunOutcome.Shutdown => ProductivityOutcome.Interrupted,
-        RunOutcome.Failed => ProductivityOutcome.Crash,
+        RunOutcome.Interrupted or RunOutcome.Shutdown => ProductivityOutcome.Aborted,
+        RunOutcome.Failed => ProductivityOutcome.Failed,
         _ => MapVerdictToOutcome(verdict),
     };
     /// <summary>
@@ -185,8 +185,8 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     {
         RunVerdict.Ok => ProductivityOutcome.Ok,
         RunVerdict.Nok => ProductivityOutcome.Nok,
-        RunVerdict.Invalid => ProductivityOutcome.Invalid,
-        _ => ProductivityOutcome.Unknown,
+        RunVerdict.Indeterminate => ProductivityOutcome.Indeterminate,
+        _ => ProductivityOutcome.Unclassified,
     };
     private RecipeExecutor CreateUnitRunner(
         DaqSession? session, ProcedureContext2 context, Recipe recipe,
@@ -233,7 +233,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     {
         // Only Warning and SafetyStop severities raise a system notification; every other severity
         // returns here.
-        if (occurrenceEvent.Severity is not (OccurrenceSeverity.Warning or OccurrenceSeverity.SafetyStop))
+        if (occurrenceEvent.Severity is not (OccurrenceSeverity.Warning or OccurrenceSeverity.Critical))
             return;
         notificationBridge.Request(
             localizer["Occurrence_SystemNotificationTitle", occurrenceEvent.Severity, modelName],
@@ -282,7 +282,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         var resolver = new LabelResolver { Labels = labels };
         // Only Invalidated and Validated transitions build a text from the affected channels;
         // every other kind keeps the definition's message.
-        if (transition.Kind is not (OccurrenceEventKind.Invalidated or OccurrenceEventKind.Validated))
+        if (transition.Kind is not (OccurrenceEventKind.Unavailable or OccurrenceEventKind.Restored))
             return transition.DefinitionMessage;
         // Identifiers are resolved to labels and duplicates are removed with ordinal comparison,
         // keeping first-seen order.
@@ -291,7 +291,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             .Distinct(StringComparer.Ordinal)
             .ToList();
         var subject = names.Count > 0 ? string.Join(", ", names) : "referenced channels";
-        return transition.Kind == OccurrenceEventKind.Invalidated
+        return transition.Kind == OccurrenceEventKind.Unavailable
             ? "Signal unavailable: " + subject + "."
             : "Signal restored: " + subject + ".";
     }
@@ -299,7 +299,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     {
         switch (kind)
         {
-            case OccurrenceEventKind.Observed:
+            case OccurrenceEventKind.Activated:
                 // For an activation the definition's message is logged, or its condition when the
                 // message is null; the message argument is not used here.
                 AppLog.For(LogSource.Process).Write(SeverityLogMapper.ToLogEventLevel(occurrence.Severity),
@@ -310,12 +310,12 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                 AppLog.For(LogSource.Process).Information(
                     "Occurrence '{Occurrence}' cleared on '{Unit}' (no run).", occurrence.Name, unitName);
                 break;
-            case OccurrenceEventKind.Invalidated:
+            case OccurrenceEventKind.Unavailable:
                 AppLog.For(LogSource.Process).Write(SeverityLogMapper.ToLogEventLevel(occurrence.Severity),
                     "Occurrence '{Occurrence}' lost signal on '{Unit}' (no run): {Message}",
                     occurrence.Name, unitName, message);
                 break;
-            case OccurrenceEventKind.Validated:
+            case OccurrenceEventKind.Restored:
                 AppLog.For(LogSource.Process).Information(
                     "Occurrence '{Occurrence}' signal restored on '{Unit}' (no run): {Message}",
                     occurrence.Name, unitName, message);

@@ -147,7 +147,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                     var reason = observationReasons.Remove(key, out var pendingReason)
                         ? pendingReason
                         : addedKeys.Contains(key)
-                            ? OccurrenceObservationReason.DefinitionAdded
+                            ? OccurrenceObservationReason.DefinitionChanged
                             : OccurrenceObservationReason.DefinitionChanged;
                     actionGates[key] = new OccurrenceJudge(definition, channels, reason);
                 }
@@ -210,7 +210,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         if (binding.BindsToTag)
         {
             var tag = communicationService.ResolveTagByKey(binding.TagKey)
-                ?? throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.TagNotFound, binding.TagKey));
+                ?? throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.RecipeTagMissing, binding.TagKey));
             // The read-only bypass sink is used only when the caller allows it and the
             // configuration is actually read-only; every other write goes through the logic
             // funnel.
@@ -220,7 +220,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         }
 
         var variable = ((ILogicVariableRegistry)logicRuntime).ResolveVariableByKey(binding.VariableKey)
-            ?? throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.VariableNotFound, binding.VariableKey ?? string.Empty));
+            ?? throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.RecipeVariableMissing, binding.VariableKey ?? string.Empty));
         if (!allowWhileReadOnly || !configurationGate.IsReadOnly)
             return ((ILogicWriteFunnel)logicRuntime).WriteMemoryAsync(variable, value, label, runId, kind, cancellationToken);
         return logicWriteSink.WriteMemoryAsync(variable, value, label, runId, kind, cancellationToken);
@@ -231,7 +231,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         reason = outcome.Reason ?? outcome.Status.ToString();
         // A deferred write is not treated as a failure even though nothing was written yet; Reason
         // falls back to the status name when absent.
-        return !outcome.Written && outcome.Status != LogicWriteStatus.Deferred;
+        return !outcome.Written && outcome.Status != LogicWriteStatus.Superseded;
     }
 
     private Task<LogicWriteOutcome> WriteChannelValueForUnit(
@@ -341,7 +341,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             unitId,
             metadata,
             automaticMetadataFieldIds: null,
-            ProcessRunOrigin.OperatorStarted,
+            ProcessRunOrigin.Manual,
             actor ?? RunActor.Station,
             cancellationToken);
     }
@@ -359,7 +359,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             unitId,
             metadata,
             automaticMetadataFieldIds,
-            ProcessRunOrigin.ScheduledPresenceStarted,
+            ProcessRunOrigin.Automation,
             RunActor.Automation,
             cancellationToken);
     }

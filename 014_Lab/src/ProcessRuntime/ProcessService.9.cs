@@ -122,7 +122,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     {
         return outcome switch
         {
-            RunOutcome.Aborted or RunOutcome.StopInterlock => RunVerdict.Aborted,
+            RunOutcome.Aborted or RunOutcome.StopInterlock => RunVerdict.Indeterminate,
             RunOutcome.Failed => RunVerdict.None,
             _ => verdict,
         };
@@ -148,7 +148,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         }
         catch (Exception ex)
         {
-            AppLog.For(LogSource.FileIo).Warning(ex, "Start Logic actions could not be queued for run {Run}; run execution continues", session.Name);
+            AppLog.For(LogSource.App).Warning(ex, "Start Logic actions could not be queued for run {Run}; run execution continues", session.Name);
         }
 
         try
@@ -157,7 +157,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         }
         catch (Exception ex)
         {
-            AppLog.For(LogSource.FileIo).Warning(ex, "Start database rows could not be queued for run {Run}; run execution continues", session.Name);
+            AppLog.For(LogSource.App).Warning(ex, "Start database rows could not be queued for run {Run}; run execution continues", session.Name);
         }
 
         // With no completion source registered for the session, there is nothing to await, and
@@ -208,9 +208,9 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     {
         RunVerdictFilter flag = verdict switch
         {
-            RunVerdict.Pass => RunVerdictFilter.Pass,
-            RunVerdict.Aborted => RunVerdictFilter.Aborted,
-            RunVerdict.Fail => RunVerdictFilter.Fail,
+            RunVerdict.Ok => RunVerdictFilter.Ok,
+            RunVerdict.Indeterminate => RunVerdictFilter.Indeterminate,
+            RunVerdict.Nok => RunVerdictFilter.Nok,
             _ => RunVerdictFilter.NoVerdict,
         };
         // The verdict passes only if all of its flag bits are set in the filter. An empty filter

@@ -37,7 +37,7 @@ internal sealed partial class ProcessService : IProcessService,
         if (isStopping)
         {
             throw new ProcessConfigurationException(ProcedureRefusal.For(
-                ProcedureRefusalReason.ProcessManagerDisposing));
+                ProcedureRefusalReason.RuntimeStoppingRunStart));
         }
         if (!renameLeases.TryGetValue(target.UnitId, out var current)
             || current.OwnerId != target.OwnerId)
@@ -303,7 +303,7 @@ internal sealed partial class ProcessService : IProcessService,
                 return;
             }
             if (tag.OpcUaType is OpcUaDataType.Double or
-                OpcUaDataType.Duration or OpcUaDataType.UtcTime)
+                OpcUaDataType.Double or OpcUaDataType.DateTime)
             {
                 throw new ProcessConfigurationException(
                     ProcedureRefusal.For(tagReason, name));
@@ -315,9 +315,9 @@ internal sealed partial class ProcessService : IProcessService,
             {
                 return;
             }
-            if (variable.OutputType is ApplicationDataType.Int64
-                or ApplicationDataType.Double or ApplicationDataType.Duration
-                or ApplicationDataType.UtcTime)
+            if (variable.OutputType is ApplicationDataType.Integer
+                or ApplicationDataType.Real or ApplicationDataType.Real
+                or ApplicationDataType.DateTime)
             {
                 throw new ProcessConfigurationException(
                     ProcedureRefusal.For(variableReason, name));
@@ -381,7 +381,7 @@ internal sealed partial class ProcessService : IProcessService,
             return true;
         }
         return session.State is not (DaqSessionState.Created
-            or DaqSessionState.Starting or DaqSessionState.Running);
+            or DaqSessionState.Created or DaqSessionState.Running);
     }
 
     /// <summary>

@@ -36,7 +36,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         }
         catch (Exception ex)
         {
-            AppLog.For(LogSource.System).Error(ex, "Ending run {Run} did not complete", sessionId);
+            AppLog.For(LogSource.App).Error(ex, "Ending run {Run} did not complete", sessionId);
         }
     }
 
@@ -48,7 +48,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         }
         catch (Exception ex)
         {
-            AppLog.For(LogSource.System).Error(ex, "Failed teardown for faulted recipe run {Run} did not complete",
+            AppLog.For(LogSource.App).Error(ex, "Failed teardown for faulted recipe run {Run} did not complete",
                 sessionId);
         }
     }
@@ -61,7 +61,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         }
         catch (Exception ex)
         {
-            AppLog.For(LogSource.System).Warning(ex, "Interlocked run {Run} could not finish cleanup cleanly",
+            AppLog.For(LogSource.App).Warning(ex, "Interlocked run {Run} could not finish cleanup cleanly",
                 sessionId);
         }
     }

@@ -21,7 +21,7 @@ internal sealed partial class ProcessService
     {
         if (isStopping)
         {
-            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.ProcessServiceStopping));
+            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.RuntimeStoppingRunStart));
         }
 
         var location = FindUnitLocation(unitId);
@@ -35,12 +35,12 @@ internal sealed partial class ProcessService
         var reading = ReadSource(source);
         if (!reading.QualityGood || reading.Value is not bool value)
         {
-            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.StopInterlockSourceUnavailable));
+            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.InterlockSourceUnavailableForRearm));
         }
         // A good boolean equal to TripWhenTrue means the source still demands a stop.
         if (value == source.TripWhenTrue)
         {
-            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.StopInterlockSourceTripped));
+            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.InterlockSourceActiveForRearm));
         }
 
         lock (syncRoot)
@@ -49,17 +49,17 @@ internal sealed partial class ProcessService
             // refused with its own reason.
             if (!cachedSettings.TryGetValue(unitId, out var state) || !state.Latched)
             {
-                throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.StopInterlockNotLatched));
+                throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.UnitHasNoLatchedInterlock));
             }
-            if (state.Status.State != StopInterlockState.AwaitingRearm)
+            if (state.Status.State != StopInterlockState.AwaitingReset)
             {
-                throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.StopInterlockNotReadyToRearm));
+                throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.InterlockNotAwaitingReset));
             }
         }
 
         if (IsUnitBusy(unitId))
         {
-            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.UnitBusy));
+            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.ModelDeleteUnitBusy));
         }
 
         // The source is read again after the latch and busy checks so a trip or quality loss in
@@ -67,11 +67,11 @@ internal sealed partial class ProcessService
         reading = ReadSource(source);
         if (!reading.QualityGood || reading.Value is not bool recheckedValue)
         {
-            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.StopInterlockSourceLostBeforeRearm));
+            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.InterlockSourceBecameUnavailable));
         }
         if (recheckedValue == source.TripWhenTrue)
         {
-            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.StopInterlockSourceTrippedBeforeRearm));
+            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.InterlockSourceBecameActive));
         }
 
         // The persisted latch is deleted before the cached state is cleared, so if the delete
@@ -90,7 +90,7 @@ internal sealed partial class ProcessService
             // rather than reusing the earlier reference.
             if (!cachedSettings.TryGetValue(unitId, out var state))
             {
-                throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.StopInterlockStateMissing));
+                throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.UnitHasNoEnabledInterlock));
             }
             // A safe status recorded while the latch was held is taken and cleared under the lock,
             // then recorded outside it, ahead of the re-arm record.
@@ -99,7 +99,7 @@ internal sealed partial class ProcessService
             state.Latched = false;
             state.LatchPersisted = false;
             state.HasSeenGood = true;
-            status = BuildInterlockStatus(model, unit, reading, StopInterlockState.Armed);
+            status = BuildInterlockStatus(model, unit, reading, StopInterlockState.Normal);
             state.Status = status;
         }
 

@@ -53,7 +53,7 @@ internal sealed partial class ProcessService : IProcessService,
             if (field.Kind == MetadataFieldKind.AlarmEpisode)
                 {
                 if (mapping?.SourceKind ==
-                    UnitAutomationMetadataSourceKind.AutomaticOccurrence)
+                    UnitAutomationMetadataSourceKind.Automatic)
                     {
                     automaticIds.Add(field.Id);
                     statuses.Add(new UnitAutomationMetadataStatus(
@@ -79,7 +79,7 @@ internal sealed partial class ProcessService : IProcessService,
                 continue;
                 }
             if (mapping is null || mapping.SourceKind ==
-                UnitAutomationMetadataSourceKind.NotConfigured)
+                UnitAutomationMetadataSourceKind.None)
             {
                 var required = field.Required;
                 var statusProblem = required
@@ -96,12 +96,12 @@ internal sealed partial class ProcessService : IProcessService,
             bool quality;
             switch (mapping.SourceKind)
             {
-                case UnitAutomationMetadataSourceKind.FixedValue:
+                case UnitAutomationMetadataSourceKind.Fixed:
                     source = localizer["Automation_MetadataFixedValue"];
                     raw = mapping.FixedValue?.Trim();
                     quality = true;
                     break;
-                case UnitAutomationMetadataSourceKind.Point:
+                case UnitAutomationMetadataSourceKind.Tag:
                 case UnitAutomationMetadataSourceKind.Variable:
                     var current = ResolveSource(
                         mapping.TagId, mapping.VariableId);
@@ -123,7 +123,7 @@ internal sealed partial class ProcessService : IProcessService,
             // Number fields must parse with the invariant culture, for example "3.5" but not
             // "3,5". Other kinds accept any non-empty text.
             var compatible = raw is not null &&
-                (field.Kind != MetadataFieldKind.Number ||
+                (field.Kind != MetadataFieldKind.Numeric ||
                  double.TryParse(raw, NumberStyles.Float,
                      CultureInfo.InvariantCulture, out _));
             var valid = quality && compatible;
@@ -150,7 +150,7 @@ internal sealed partial class ProcessService : IProcessService,
     private static string? FormatMetadataValue(
         MetadataField field, CommandSourceItem value)
     {
-        if (field.Kind == MetadataFieldKind.Number)
+        if (field.Kind == MetadataFieldKind.Numeric)
         {
             // A point or variable that does not declare a numeric type gives null, which later
             // reports the field as incompatible.
@@ -236,7 +236,7 @@ internal sealed partial class ProcessService : IProcessService,
             {
                 UnitAutomationReturnKind.Ready => status.Ready,
                 UnitAutomationReturnKind.Active => status.Active,
-                UnitAutomationReturnKind.Procedure when
+                UnitAutomationReturnKind.SelectedCode when
                     status.SelectorQualityGood => status.SelectedCode,
                 UnitAutomationReturnKind.CommandResult =>
                     (int)status.CommandResult,
@@ -325,7 +325,7 @@ internal sealed partial class ProcessService : IProcessService,
     internal static string DescribeWriteOutcome(LogicWriteOutcome outcome,
         IStringLocalizer strings) => outcome.Status switch
         {
-            LogicWriteStatus.Rejected => strings["Automation_ReturnDeviceRefused"],
+            LogicWriteStatus.DeviceRefused => strings["Automation_ReturnDeviceRefused"],
             LogicWriteStatus.Indeterminate => strings["Automation_ReturnNoResponse"],
             _ => outcome.Reason ?? strings["Automation_ReturnWriteFailed"]
         };
@@ -338,14 +338,14 @@ internal sealed partial class ProcessService : IProcessService,
         UnitAutomationReturnKind kind, Tag? tag, IStringLocalizer text) =>
         tag is null
             ? text["Automation_ReturnTagRemoved"]
-            : !tag.Enabled || tag.AccessType == TagAccessType.Read
+            : !tag.Enabled || tag.AccessType == TagAccessType.ReadOnly
                 ? text["Automation_ReturnTagNotWritable"]
                 : kind switch
                 {
                     UnitAutomationReturnKind.Ready or UnitAutomationReturnKind.Active
                         when tag.OpcUaType != OpcUaDataType.Boolean =>
                         text["Automation_ReturnNeedsBoolean"],
-                    UnitAutomationReturnKind.Procedure or
+                    UnitAutomationReturnKind.SelectedCode or
                     UnitAutomationReturnKind.CommandResult when
                         !IsIntegerType(tag.OpcUaType) =>
                         text["Automation_ReturnNeedsInteger"],
@@ -362,14 +362,14 @@ internal sealed partial class ProcessService : IProcessService,
         UnitAutomationReturnKind kind, string problem)
     {
         var identity = CreateFailureOperation(unit, kind);
-        var log = AppLog.For(LogSource.UnitAutomation, "Unit automation")
+        var log = AppLog.For(LogSource.Process, "Unit automation")
             .ForContext("Operation", identity.Operation);
         // The tracker decides per unit and return kind whether this failure is logged in full,
         // summarized or suppressed. The cause is redacted and capped at 512 characters first.
         foreach (var notification in failureTracker.Observe(
             identity, LogRedactor.RedactText(problem, 512)))
         {
-            if (notification.Kind == RecoveryOutcome.Failure)
+            if (notification.Kind == RecoveryOutcome.Started)
             {
                 log.Warning(
                     "Automation return {Return} for Unit {Unit} could not be written: {Cause:l}. It is retried every second and repeated equal failures will be summarized.",
@@ -391,7 +391,7 @@ internal sealed partial class ProcessService : IProcessService,
         var identity = CreateFailureOperation(unit, kind);
         if (failureTracker.Recover(identity) is not { } resolved)
             return;
-        AppLog.For(LogSource.UnitAutomation, "Unit automation")
+        AppLog.For(LogSource.Process, "Unit automation")
             .ForContext("Operation", identity.Operation)
             .Information(
                 "Automation return {Return} for Unit {Unit} was written again after {FailureCount} failed attempt(s) over {DurationSeconds:F1}s. Last cause: {Cause:l}",
@@ -414,7 +414,7 @@ internal sealed partial class ProcessService : IProcessService,
                 {
                     UnitAutomationReturnKind.Ready => "",
                     UnitAutomationReturnKind.Active => "",
-                    UnitAutomationReturnKind.Procedure
+                    UnitAutomationReturnKind.SelectedCode
                         when runtime.SelectorQualityGood =>
                             runtime.SelectedCode?.ToString(
                                 CultureInfo.InvariantCulture),
@@ -440,9 +440,9 @@ internal sealed partial class ProcessService : IProcessService,
     /// </summary>
     private static bool IsReturnAllowed(
         UnitAutomation automation, UnitAutomationReturnKind kind) =>
-        kind != UnitAutomationReturnKind.Procedure ||
+        kind != UnitAutomationReturnKind.SelectedCode ||
         automation.SelectionMode ==
-            UnitAutomationSelectionMode.DeviceSelectsProcedure;
+            UnitAutomationSelectionMode.NumericSelector;
 
     private static bool IsIntegerType(OpcUaDataType type) => type is
         OpcUaDataType.SByte or OpcUaDataType.Byte or OpcUaDataType.Int16 or

@@ -181,7 +181,7 @@ internal sealed class RecipeExecutor : ISeatHolder
             }
             catch (Exception ex)
             {
-                AppLog.For(LogSource.Recipe).Warning(ex, "A recipe setpoint of run profile '{Recipe}' could not be recorded as executed", this.recipe.Name);
+                AppLog.For(LogSource.Process).Warning(ex, "A recipe setpoint of run profile '{Recipe}' could not be recorded as executed", this.recipe.Name);
             }
         }
         // Disposed last because the run task and the background records may still use the token
@@ -278,7 +278,7 @@ internal sealed class RecipeExecutor : ISeatHolder
         List<PlannedWrite> plannedWrites = new List<PlannedWrite>();
         // A QuotedDelay segment plans no writes, even if it lists targets, and only waits out its
         // duration.
-        if (segment.Kind != SegmentKind.QuotedDelay)
+        if (segment.Kind != SegmentKind.Soak)
         {
             foreach (RecipeSegmentTarget item in segment.Targets)
             {
@@ -323,16 +323,16 @@ internal sealed class RecipeExecutor : ISeatHolder
         List<PlannedWrite> ready = plannedWrites.Where((PlannedWrite w) => w.Error == null).ToList();
         switch (segment.Kind)
         {
-            case SegmentKind.ConstantRate:
+            case SegmentKind.Ramp:
                 {
-                    List<WriteTicket> tickets = this.IssueWrites(ready.Select((PlannedWrite w) => (w, w.Value, (RampState?)null, LogicWriteKind.Command)), token);
+                    List<WriteTicket> tickets = this.IssueWrites(ready.Select((PlannedWrite w) => (w, w.Value, (RampState?)null, LogicWriteKind.Ordinary)), token);
                     if (await this.AwaitReceiptsAsync(segment, tickets, failureAction, failedTargets, token) == SegmentOutcome.Abort)
                     {
                         return SegmentOutcome.Abort;
                     }
                     return await this.WaitElapsedAsync(segment.Duration, token);
                 }
-            case SegmentKind.LinearRamp:
+            case SegmentKind.Ramp:
                 return await this.RampSegmentAsync(segment, ready, failureAction, failedTargets, token);
             default:
                 return await this.WaitElapsedAsync(segment.Duration, token);
@@ -383,7 +383,7 @@ internal sealed class RecipeExecutor : ISeatHolder
                 return SegmentOutcome.Abort;
             }
         }
-        if (segment.TimeCounting == SegmentTimeCounting.AfterWritesConfirmed)
+        if (segment.TimeCounting == SegmentTimeCounting.WaitUntilDelivered)
         {
             return await this.SettleReceiptsAsync(tickets, failureAction, failedTargets, token);
         }
@@ -454,7 +454,7 @@ internal sealed class RecipeExecutor : ISeatHolder
         }
         catch (Exception ex)
         {
-            AppLog.For(LogSource.Recipe).Warning(ex, "Recipe '{Recipe}' could not record setpoint '{Channel}' as executed", this.recipe.Name, planned.Channel.Name);
+            AppLog.For(LogSource.Process).Warning(ex, "Recipe '{Recipe}' could not record setpoint '{Channel}' as executed", this.recipe.Name, planned.Channel.Name);
         }
     }
 
@@ -668,7 +668,7 @@ internal sealed class RecipeExecutor : ISeatHolder
             double? target = ValueConversion.ToReal(planned.Value);
             if (!target.HasValue)
             {
-                List<WriteTicket> tickets = this.IssueWrites(new SingleItemList<(PlannedWrite, object?, RampState?, LogicWriteKind)>((planned, planned.Value, null, LogicWriteKind.Command)), token);
+                List<WriteTicket> tickets = this.IssueWrites(new SingleItemList<(PlannedWrite, object?, RampState?, LogicWriteKind)>((planned, planned.Value, null, LogicWriteKind.Ordinary)), token);
                 if (await this.AwaitReceiptsAsync(segment, tickets, failureAction, failedTargets, token) == SegmentOutcome.Abort)
                 {
                     return SegmentOutcome.Abort;
@@ -765,7 +765,7 @@ internal sealed class RecipeExecutor : ISeatHolder
             double fraction = ((span > TimeSpan.Zero) ? ((elapsed - ramp.AnchorElapsed) / span) : 1.0);
             // The first step of each ramp and the final step are sent as BackgroundDemand, and the
             // steps in between as Realtime.
-            pending.Add((ramp.Planned, Interpolate(ramp.Planned, ramp.From, ramp.To, fraction), ramp, (isFinal || !ramp.Started) ? LogicWriteKind.BackgroundDemand : LogicWriteKind.Realtime));
+            pending.Add((ramp.Planned, Interpolate(ramp.Planned, ramp.From, ramp.To, fraction), ramp, (isFinal || !ramp.Started) ? LogicWriteKind.Ordinary : LogicWriteKind.Ordinary));
         }
         if (pending.Count == 0)
         {
@@ -822,7 +822,7 @@ internal sealed class RecipeExecutor : ISeatHolder
         // The fraction is clamped so the value never goes past From or To. Int channels round half
         // away from zero, so 2.5 becomes 3 and -2.5 becomes -3.
         double num = from + (to - from) * Math.Clamp(fraction, 0.0, 1.0);
-        if (planned.Channel.DataType != ApplicationDataType.Int)
+        if (planned.Channel.DataType != ApplicationDataType.Integer)
         {
             return num;
         }
@@ -833,7 +833,7 @@ internal sealed class RecipeExecutor : ISeatHolder
     {
         switch (failureAction)
         {
-            case RecipeFailureAction.Skip:
+            case RecipeFailureAction.Continue:
                 return SegmentOutcome.Completed;
             case RecipeFailureAction.Abort:
                 return SegmentOutcome.Abort;

@@ -162,7 +162,7 @@ internal sealed partial class ActionScriptRunner
                 {
                     if (written.Root == LogicRoot.Process)
                         ParserError(_text["Script_ProcessReadOnly"], ref state);
-                    else if (written.Root != LogicRoot.Devices || written.Segments.Count is < 3 or > 5)
+                    else if (written.Root != LogicRoot.Connector || written.Segments.Count is < 3 or > 5)
                         ParserError(_text["Script_WriteIsTheTagWrite", verb], ref state);
                 }
 

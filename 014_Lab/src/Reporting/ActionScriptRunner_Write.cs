@@ -120,14 +120,14 @@ internal sealed partial class ActionScriptRunner
 
     private static string Refusal(ActionContext scope, string name, LogicWriteOutcome outcome) => outcome.Status switch
     {
-        LogicWriteStatus.Rejected => scope.Text["Write_DeviceRefused", name].Value,
+        LogicWriteStatus.DeviceRefused => scope.Text["Write_DeviceRefused", name].Value,
         LogicWriteStatus.NoResponse => scope.Text["Write_NoResponse", name].Value,
         _ => outcome.Reason ?? scope.Text["Write_Failed", name].Value
     };
 
     /// <summary>The device's own reason for a refused or unanswered write, otherwise null.</summary>
     private static string? RefusalCause(LogicWriteOutcome outcome) =>
-        outcome.Status is LogicWriteStatus.Rejected or LogicWriteStatus.NoResponse ? outcome.Reason : null;
+        outcome.Status is LogicWriteStatus.DeviceRefused or LogicWriteStatus.NoResponse ? outcome.Reason : null;
 
     /// <summary>
     /// The outcome of a write that has settled; a faulted write becomes a communication failure.
@@ -140,7 +140,7 @@ internal sealed partial class ActionScriptRunner
         }
         catch (Exception)
         {
-            return new LogicWriteOutcome(LogicWriteStatus.Faulted, scope.Text["Write_CommunicationFailed", name].Value, null);
+            return new LogicWriteOutcome(LogicWriteStatus.Failed, scope.Text["Write_CommunicationFailed", name].Value, null);
         }
     }
 }

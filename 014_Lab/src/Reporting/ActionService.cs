@@ -30,7 +30,7 @@ internal sealed class ActionService(
             // Uniqueness is checked against the runtime's in-memory folders and actions, scoped to
             // the draft's folder; the draft's own id is passed so re-saving it is not counted as a
             // duplicate.
-            ValidationRules.EnsureUniqueLogicName(draft.Id, draft.Name, Lab.Desktop.Domain.Features.Logic.Primitives.LogicSection.Action, draft.FolderId,
+            ValidationRules.EnsureUniqueLogicName(draft.Id, draft.Name, Lab.Desktop.Domain.Features.Logic.Primitives.LogicSection.Actions, draft.FolderId,
                 runtime.Folders, runtime.Actions.Select(a => (a.Id, a.Name, a.FolderId)), "Action");
             await repository.SaveAsync(draft, cancellationToken).ConfigureAwait(false);
         }

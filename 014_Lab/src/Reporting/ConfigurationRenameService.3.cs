@@ -171,7 +171,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
         var userAsset = assets.FirstOrDefault(
             (UserAsset item) => item.IdAggregate == guid)
                         ?? throw ValidationRules
-                            .CreateException(ConfigurationNameRefusalReason.UserAssetNotFound,
+                            .CreateException(ConfigurationNameRefusalReason.TargetGone,
                                 kind.ToString(),
                                 Array.Empty<object>());
         
@@ -179,7 +179,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
         // keeps the address prefix built from the kind correct.
         if (userAsset.Kind != kind)
         {
-            throw ValidationRules.CreateException(ConfigurationNameRefusalReason.UserAssetKindMismatch,
+            throw ValidationRules.CreateException(ConfigurationNameRefusalReason.AssetKindMismatch,
                     kind.ToString(),
                     userAsset.Kind)
                 ;

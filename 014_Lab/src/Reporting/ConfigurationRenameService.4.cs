@@ -17,7 +17,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
     {
         // Metadata fields are only normalized, while every other kind must pass full name
         // validation before any entity is looked up.
-        var name = kind == ConfigurationRenameKind.MetadataField
+        var name = kind == ConfigurationRenameKind.ProcessMetadata
             ? ValidationRules.NormalizeConfigurationName(requestedName, kind.ToString())
             : ValidationRules.ValidateConfigurationName(requestedName, kind.ToString());
 
@@ -31,11 +31,11 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
             ConfigurationRenameKind.Task => await BuildUserAssetOperationAsync(UserAssetKind.Task, entityId, name, cancellationToken),
             ConfigurationRenameKind.Report => await BuildUserAssetOperationAsync(UserAssetKind.Report, entityId, name, cancellationToken),
             ConfigurationRenameKind.ProcessModel => await BuildUnitOperationAsync(entityId, name, cancellationToken),
-            ConfigurationRenameKind.Unit => await BuildChannelOperationAsync(entityId, name, cancellationToken),
-            ConfigurationRenameKind.Channel => await BuildProcessUnitOperationAsync(entityId, name, cancellationToken),
-            ConfigurationRenameKind.Evaluation => await BuildLocalOperationAsync(entityId, name, cancellationToken),
-            ConfigurationRenameKind.Criterion => await BuildTagOperationAsync(entityId, name, cancellationToken),
-            ConfigurationRenameKind.MetadataField => await BuildMetadataOperationAsync(entityId, name, cancellationToken),
+            ConfigurationRenameKind.ProcessUnit => await BuildChannelOperationAsync(entityId, name, cancellationToken),
+            ConfigurationRenameKind.ProcessChannel => await BuildProcessUnitOperationAsync(entityId, name, cancellationToken),
+            ConfigurationRenameKind.ProcessEvaluation => await BuildLocalOperationAsync(entityId, name, cancellationToken),
+            ConfigurationRenameKind.ProcessCriterion => await BuildTagOperationAsync(entityId, name, cancellationToken),
+            ConfigurationRenameKind.ProcessMetadata => await BuildMetadataOperationAsync(entityId, name, cancellationToken),
             _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, null)
         };
     }

@@ -180,7 +180,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
 
         var models = await processService.GetModelsAsync(cancellationToken);
         context.Model = models.FirstOrDefault(context.ModelHasCriterion)
-                        ?? throw CreateNotFoundException(ConfigurationRenameKind.EvaluationCriterion);
+                        ?? throw CreateNotFoundException(ConfigurationRenameKind.ProcessCriterion);
         var evaluation = context.Model.Evaluations.First(context.DefinitionHasAltCriterion);
         context.Criterion = evaluation.Criteria.First(context.MatchesCriterionIdThird);
         context.TargetModel = await LoadProcessModelAsync(context.Model.Id, cancellationToken);

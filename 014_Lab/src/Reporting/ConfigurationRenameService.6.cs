@@ -32,7 +32,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
         // Throws the not-found exception when no model contains the evaluation, so a stale id
         // fails before any validation or loading.
         context.Model = models.FirstOrDefault(context.HasEvaluation)
-            ?? throw CreateNotFoundException(ConfigurationRenameKind.Evaluation);
+            ?? throw CreateNotFoundException(ConfigurationRenameKind.ProcessEvaluation);
         context.Evaluation = context.Model.FindEvaluation(context.EvaluationId);
         // The model is loaded separately from the list used for lookup; the save delegates work on
         // this loaded copy.
@@ -83,7 +83,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
 
         IReadOnlyList<ProcessModel> models = await this.processService.GetModelsAsync(cancellationToken);
         context.Model = models.FirstOrDefault(context.HasMetadataField)
-            ?? throw CreateNotFoundException(ConfigurationRenameKind.MetadataField);
+            ?? throw CreateNotFoundException(ConfigurationRenameKind.ProcessMetadata);
         context.Field = context.Model.FindMetadataField(context.FieldId);
         context.TargetModel = await this.LoadProcessModelAsync(context.Model.Id, cancellationToken);
 
@@ -209,7 +209,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
 
         IReadOnlyList<ProcessModel> models = await this.processService.GetModelsAsync(cancellationToken);
         context.Model = models.FirstOrDefault(context.ContainsUnit)
-            ?? throw CreateNotFoundException(ConfigurationRenameKind.Unit);
+            ?? throw CreateNotFoundException(ConfigurationRenameKind.ProcessUnit);
         context.Unit = context.Model.FindUnit(context.UnitId);
         context.ModelToSave = await this.LoadProcessModelAsync(context.Model.Id, cancellationToken);
 

@@ -106,10 +106,10 @@ internal sealed partial class ConfigurationRenameService(
     /// </summary>
     private static string GetAssetFolderName(UserAssetKind kind) => kind switch
     {
-        UserAssetKind.Images => "Images",
-        UserAssetKind.Icons => "Icons",
-        UserAssetKind.Colors => "Colors",
-        _ => throw ValidationRules.CreateException(ConfigurationNameRefusalReason.UnsupportedTreeEntry, kind.ToString())
+        UserAssetKind.Image => "Images",
+        UserAssetKind.Icon => "Icons",
+        UserAssetKind.Color => "Colors",
+        _ => throw ValidationRules.CreateException(ConfigurationNameRefusalReason.FolderSectionMismatch, kind.ToString())
     };
 
     /// <summary>
@@ -126,7 +126,7 @@ internal sealed partial class ConfigurationRenameService(
     }
 
     private static ConfigurationNameException CreateNotFoundException(ConfigurationRenameKind kind) =>
-        ValidationRules.CreateException(ConfigurationNameRefusalReason.NotFound, kind.ToString());
+        ValidationRules.CreateException(ConfigurationNameRefusalReason.TargetGone, kind.ToString());
 
     /// <summary>
     /// Pairs old and new addresses by position; extra entries in the longer list are dropped. Pairs
@@ -158,7 +158,7 @@ internal sealed partial class ConfigurationRenameService(
     }
 
     private Task<IReadOnlyList<string>> ListDeviceFolderPathsAsync(Device device) =>
-        declaredFolders.ListAsync(DeclaredFolderArea.Device, device.DriverKind.ToString(), default);
+        declaredFolders.ListAsync(DeclaredFolderArea.ConnectorDevices, device.DriverKind.ToString(), default);
 
     /// <summary>
     /// Each metadata field has two tag keys, one under LastRun and one under Procedure, and both

@@ -388,19 +388,19 @@ internal sealed partial class DeviceDiscoveryService : IDeviceDiscoveryService
     if (driver is null)
     {
       // Before the Connector has loaded its drivers.
-      return DiscoverySupport.Unsupported;
+      return DiscoverySupport.None;
     }
     // A driver of user origin is refused even when its kind supports discovery.
     if (driver.Value.Item2 is DriverOrigin.User)
     {
       // The driver serving this kind is not one this version installed, so its scan is not offered.
       ReportDiscoveryLimit(driverKind);
-      return DiscoverySupport.Unsupported;
+      return DiscoverySupport.None;
     }
 
     return Driver.For(driverKind).SupportsDiscovery
       ? DiscoverySupport.Supported
-      : DiscoverySupport.Unsupported;
+      : DiscoverySupport.None;
   }
 
   // Warns once per driver kind that its device scan is not offered.
@@ -434,7 +434,7 @@ internal sealed partial class DeviceDiscoveryService : IDeviceDiscoveryService
     var tags = new List<Tag>(properties.Count);
     // Only Matter points need the set of repeated endpoint and cluster pairs; other kinds get an
     // empty set.
-    var repeatedMatterValues = driverKind == DriverKind.MatterCluster
+    var repeatedMatterValues = driverKind == DriverKind.Matter
       ? MatterValueNames.CollectRepeatedPoints(properties.Values)
       : (IReadOnlySet<(int Endpoint, int Cluster)>)new HashSet<(int, int)>();
     foreach (var (name, property) in properties)

@@ -54,8 +54,8 @@ internal sealed partial class DeviceDiscoveryService
     if (opcUaDataType is null || !Driver.For(driverKind).SupportedOpcUaTypes.Contains(opcUaDataType.Value))
     {
       refusal = opcUaDataType is { } unsupported
-        ? new DiscoveryRefusal(DiscoveryRefusalReason.DataTypeNotSupported, unsupported, 1)
-        : new DiscoveryRefusal(DiscoveryRefusalReason.TypeNotUnderstood, null, 1);
+        ? new DiscoveryRefusal(DiscoveryRefusalReason.UnsupportedType, unsupported, 1)
+        : new DiscoveryRefusal(DiscoveryRefusalReason.UnknownType, null, 1);
       return null;
     }
 
@@ -113,7 +113,7 @@ internal sealed partial class DeviceDiscoveryService
       address = mqtt.Subject;
       mqttValuePath = mqtt.ValuePath.IsWholePayload ? null : mqtt.ValuePath.ToString();
     }
-    else if (driverKind is DriverKind.EtherNetIp && SplitTrailingNumber(href, '?') is { } eipReference)
+    else if (driverKind is DriverKind.Rockwell && SplitTrailingNumber(href, '?') is { } eipReference)
     {
       address = eipReference.Value;
       eipPath = eipReference.Number;
@@ -125,7 +125,7 @@ internal sealed partial class DeviceDiscoveryService
       address = name;
       ocppConnector = ocppReference.Number;
     }
-    else if (driverKind is DriverKind.Bacnet)
+    else if (driverKind is DriverKind.BacNet)
     {
       var parts = href.Split(',', StringSplitOptions.TrimEntries);
       // A BACnet reference must be exactly "type,instance" with a known object type; otherwise the
@@ -140,7 +140,7 @@ internal sealed partial class DeviceDiscoveryService
         bacnetInstance = instance;
       }
     }
-    else if (driverKind is DriverKind.Daqmx)
+    else if (driverKind is DriverKind.NiDaqmx)
     {
       daqmxChannel = DaqmxChannelAddress.TryParse(href);
       if (daqmxChannel is null)
@@ -149,7 +149,7 @@ internal sealed partial class DeviceDiscoveryService
       }
       address = daqmxChannel.Channel;
     }
-    else if (driverKind is DriverKind.MatterCluster)
+    else if (driverKind is DriverKind.Matter)
     {
       if (!MatterValueNames.TryParseAddress(href, out var parsedEndpoint, out var parsedCluster, out var parsedAttribute))
       {
@@ -196,7 +196,7 @@ internal sealed partial class DeviceDiscoveryService
       DiscoveredPath = string.Equals(title, name, StringComparison.Ordinal) ? null : name,
       Address = address,
       OpcUaType = opcUaDataType.Value,
-      AccessType = property.ReadOnly ? TagAccessType.Read : TagAccessType.ReadWrite,
+      AccessType = property.ReadOnly ? TagAccessType.ReadOnly : TagAccessType.ReadAndWrite,
       SignalKind = signalKindValue,
       PollingIntervalMs = (int)Math.Clamp(pollingTime, 0L, int.MaxValue),
       EipPath = eipPath,

@@ -87,7 +87,7 @@ internal sealed partial class ConnectorProvisioningService : IConnectorProvision
         }
 
         // The driver kind's enum name is used as the folder key under the drivers area.
-        return await folders.ListAsync(DeclaredFolderArea.Drivers, driverKind.ToString(), ct).ConfigureAwait(false);
+        return await folders.ListAsync(DeclaredFolderArea.ConnectorDevices, driverKind.ToString(), ct).ConfigureAwait(false);
     }
 
     private async Task DeleteDeviceInternalAsync(Guid deviceId, CancellationToken ct, Action onDeleted)
@@ -153,7 +153,7 @@ internal sealed partial class ConnectorProvisioningService : IConnectorProvision
             // Called after the scope is disposed, so the delete has completed before the event
             // flag is set.
             onDeleted();
-            AppLog.For(LogSource.Communication, "Provisioning").Information("Matter {Kind} network {Name} removed; the devices paired into it are unchanged.", network.Kind, network.Name);
+            AppLog.For(LogSource.Connector, "Provisioning").Information("Matter {Kind} network {Name} removed; the devices paired into it are unchanged.", network.Kind, network.Name);
         }
         finally
         {

@@ -51,7 +51,7 @@ internal sealed partial class ConnectorProvisioningService : IConnectorProvision
 
     private async Task<MqttBroker> ResolveMqttBrokerAsync(Device device, CancellationToken ct)
     {
-        if (device.DriverKind != DriverKind.MqttCollector)
+        if (device.DriverKind != DriverKind.Mqtt)
         {
             device.MqttBrokerId = null;
             device.MqttBroker = null;
@@ -94,7 +94,7 @@ internal sealed partial class ConnectorProvisioningService : IConnectorProvision
 
     private static async Task<MqttBroker> FindMqttBrokerAsync(IConfigRepository configRepository, Device device, CancellationToken ct)
     {
-        if (device.DriverKind != DriverKind.MqttCollector)
+        if (device.DriverKind != DriverKind.Mqtt)
         {
             device.MqttBrokerId = null;
             device.MqttBroker = null;

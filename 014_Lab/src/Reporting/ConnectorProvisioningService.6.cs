@@ -53,7 +53,7 @@ sealed partial class ConnectorProvisioningService : IConnectorProvisioningServic
                 if (values.Name.Length > 0 && networks.Any(item => item.Id != values.Id && item.Name == values.Name))
                 {
                     throw new MatterNetworkRefusalException(
-                        MatterNetworkRefusal.For(MatterNetworkRefusalReason.NameAlreadyRegistered));
+                        MatterNetworkRefusal.For(MatterNetworkRefusalReason.NameTaken));
                 }
 
                 added = existing is null;
@@ -71,7 +71,7 @@ sealed partial class ConnectorProvisioningService : IConnectorProvisioningServic
 
             if (added)
             {
-                AppLog.For(LogSource.Gui, "Provisioning").Information(
+                AppLog.For(LogSource.App, "Provisioning").Information(
                     "Matter {Kind} network {Name} registered for pairing.",
                     values.Kind,
                     values.Name);

@@ -60,7 +60,7 @@ internal sealed partial class ConnectorProvisioningService : IConnectorProvision
                     // any write, so a rejected device leaves the store untouched.
                     ValidationRules.ValidateDevice(device, devices, portNames);
 
-                    if (device.DriverKind == DriverKind.Opc)
+                    if (device.DriverKind == DriverKind.OpcUa)
                     {
                         var _ = device.BaseUri;
                     }
@@ -72,12 +72,12 @@ internal sealed partial class ConnectorProvisioningService : IConnectorProvision
                     {
                         ValidateGenericTags(device);
                     }
-                    if (device.DriverKind == DriverKind.OpcUA)
+                    if (device.DriverKind == DriverKind.OpcUa)
                     {
                         ValidateScpiDevice(device);
                         ValidateScpiTags(device);
                     }
-                    if (device.DriverKind == DriverKind.MQTT)
+                    if (device.DriverKind == DriverKind.Mqtt)
                     {
                         ValidateDaqmxDevice(device);
                     }

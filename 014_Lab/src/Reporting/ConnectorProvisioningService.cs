@@ -121,7 +121,7 @@ namespace Reporting
                 ? null : device.SparkplugDeviceId.Trim();
 
             // Not publishing Sparkplug makes the claim inert.
-            if (device.MqttMode is not MqttDeviceMode.Sparkplug)
+            if (device.MqttMode is not MqttDeviceMode.SparkplugB)
             {
                 device.SparkplugGroupId = device.SparkplugEdgeNodeId = device.SparkplugDeviceId = null;
                 return;
@@ -166,7 +166,7 @@ namespace Reporting
         private static void ValidateMqttSilenceTimeout(Device device)
         {
             // Only an MQTT device in Connector mode keeps a silence timeout.
-            if (device.DriverKind != DriverKind.Mqtt || device.MqttMode != MqttDeviceMode.Connector)
+            if (device.DriverKind != DriverKind.Mqtt || device.MqttMode != MqttDeviceMode.Plain)
             {
                 device.MqttSilenceTimeoutSeconds = 0;
                 return;

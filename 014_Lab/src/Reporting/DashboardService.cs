@@ -185,7 +185,7 @@ internal sealed class DashboardService(
         var presentIds = target.Components.Select(component => component.Id).ToHashSet();
         var attachedIds = stored.ConnectionNetworks
             .SelectMany(network => network.Nodes)
-            .Where(node => node.Kind == DashboardConnectionNodeKind.Attachment)
+            .Where(node => node.Kind == DashboardConnectionNodeKind.ConnectionPoint)
             .Select(node => node.ComponentId)
             .OfType<Guid>()
             .ToHashSet();
@@ -431,7 +431,7 @@ internal sealed class DashboardService(
         {
             bool detached = false;
             foreach (DashboardConnectionNode node in network.Nodes.Where(node =>
-                         node.Kind == DashboardConnectionNodeKind.Attachment && node.ComponentId == componentId))
+                         node.Kind == DashboardConnectionNodeKind.ConnectionPoint && node.ComponentId == componentId))
             {
                 // Turn the terminal into an open end in the same row, so the
                 // branch stays in the network without its component.
@@ -559,7 +559,7 @@ internal sealed class DashboardService(
             if (!restorable) continue;
             // The node keeps its own identity and position and only takes back its attachment
             // fields, so the segments that end at it stay valid.
-            existing!.Kind = DashboardConnectionNodeKind.Attachment;
+            existing!.Kind = DashboardConnectionNodeKind.ConnectionPoint;
             existing.ComponentId = componentId;
             existing.AnchorId = terminal.AnchorId;
             existing.Name = terminal.Name;
@@ -793,7 +793,7 @@ internal sealed class DashboardService(
                 DashboardRefusalReason.NodeTypeNotTheNetworkType, node.Id, network.ConnectionTypeKey));
         }
 
-        if (node.Kind == DashboardConnectionNodeKind.Attachment)
+        if (node.Kind == DashboardConnectionNodeKind.ConnectionPoint)
         {
             if (node.ComponentId is not Guid terminalComponentId || string.IsNullOrWhiteSpace(node.AnchorId) ||
                 node.AnchorId.Length > 128)
@@ -809,7 +809,7 @@ internal sealed class DashboardService(
                 throw new DashboardConfigurationException(DashboardRefusal.For(
                     DashboardRefusalReason.TerminalNotOnASymbol, node.Id));
             }
-            if (node.Direction == DashboardConnectionDirection.Unknown)
+            if (node.Direction == DashboardConnectionDirection.Unspecified)
             {
                 throw new DashboardConfigurationException(DashboardRefusal.For(
                     DashboardRefusalReason.TerminalWithoutDirection, node.Id));
@@ -827,7 +827,7 @@ internal sealed class DashboardService(
                 DashboardRefusalReason.NonTerminalNamesAnAnchor));
         }
         else if (node.Kind == DashboardConnectionNodeKind.ConnectionPoint &&
-                 node.Direction == DashboardConnectionDirection.Unknown)
+                 node.Direction == DashboardConnectionDirection.Unspecified)
         {
             throw new DashboardConfigurationException(DashboardRefusal.For(
                 DashboardRefusalReason.ConnectionPointWithoutDirection, node.Id));
@@ -887,7 +887,7 @@ internal sealed class DashboardService(
                 case DashboardConnectionNodeKind.Junction when degree < 3:
                     throw new DashboardConfigurationException(DashboardRefusal.For(
                         DashboardRefusalReason.JunctionJoinsTooFewSegments, nodeId));
-                case DashboardConnectionNodeKind.Attachment when degree != 1:
+                case DashboardConnectionNodeKind.ConnectionPoint when degree != 1:
                     throw new DashboardConfigurationException(DashboardRefusal.For(
                         DashboardRefusalReason.TerminalDoesNotEndOneSegment, nodeId));
                 case DashboardConnectionNodeKind.OpenEnd when degree != 1:

@@ -52,7 +52,7 @@ internal sealed class DeclaredFolderService(
         // Normalize returns null only for an empty path, which declaring refuses; a path that
         // cannot be normalized is already refused inside Normalize.
         var normalized = Normalize(area, path)
-            ?? throw ValidationRules.CreateException(ConfigurationNameRefusalReason.Empty, Kind);
+            ?? throw ValidationRules.CreateException(ConfigurationNameRefusalReason.NameRequired, Kind);
 
         var normalizedScope = ScopeOrNull(scope);
 
@@ -235,8 +235,8 @@ internal sealed class DeclaredFolderService(
     /// </summary>
     private static ILogger Log(DeclaredFolderArea area) => AppLog.For(area switch
     {
-        DeclaredFolderArea.EquipmentLabelSource => LogSource.Configuration,
-        DeclaredFolderArea.IsoStore            => LogSource.Iso,
-        _                                      => LogSource.Preservation
+        DeclaredFolderArea.ProcessLabels => LogSource.App,
+        DeclaredFolderArea.IsoStore            => LogSource.App,
+        _                                      => LogSource.App
     });
 }

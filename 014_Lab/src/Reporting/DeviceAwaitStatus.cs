@@ -20,8 +20,8 @@ internal static class DeviceAwaitStatus
       return device.DriverKind switch
       {
          DriverKind.Mqtt => IsBareHostMissing(device.MqttBroker?.Host),
-         DriverKind.Daqmx => DaqmxEndpoint.AwaitsDevice(device.DaqmxDeviceName),
-         DriverKind.NetDaq => IsHostMissing(device.DriverKind, device.Host)
+         DriverKind.NiDaqmx => DaqmxEndpoint.AwaitsDevice(device.DaqmxDeviceName),
+         DriverKind.FlukeNetDaq => IsHostMissing(device.DriverKind, device.Host)
             || NetDaqEndpoint.AwaitsBaseChannel(device.NetDaqBaseChannel),
          DriverKind.File => FileEndpoint.Awaits(device.FileFolder, device.FileName),
          DriverKind.Database => DatabaseEndpoint.AwaitsAddress(device),
@@ -50,9 +50,9 @@ internal static class DeviceAwaitStatus
       FinsTransport finsTransport = FinsTransport.Udp)
    {
       // Serial and other non-network transports need no host, so they are never waiting on one.
-      if ((kind == DriverKind.Generic && transport != GenericTransport.Tcp)
+      if ((kind == DriverKind.GenericSerialTcp && transport != GenericTransport.TcpClient)
          || (kind == DriverKind.Scpi && scpiTransport != ScpiTransport.Tcp)
-         || (kind == DriverKind.Fins && finsTransport == FinsTransport.Serial))
+         || (kind == DriverKind.Omron && finsTransport == FinsTransport.HostLink))
       {
          return false;
       }
@@ -80,16 +80,16 @@ internal static class DeviceAwaitStatus
       DatabaseKind databaseKind,
       string host,
       string folder,
-      FileDeviceMode fileMode = FileDeviceMode.Reader,
-      LoRaWanRole loRaWanRole = LoRaWanRole.Node,
+      FileDeviceMode fileMode = FileDeviceMode.SingleFile,
+      LoRaWanRole loRaWanRole = LoRaWanRole.Sensor,
       bool awaitsNetDaqBaseChannel = false)
    {
       return kind switch
       {
-         DriverKind.Daqmx => "Device_AwaitingDaqmxDevice",
-         DriverKind.NetDaq when awaitsNetDaqBaseChannel && !IsHostMissing(kind, host) => "Device_AwaitingNetDaqBaseChannel",
-         DriverKind.LoRaWan => loRaWanRole == LoRaWanRole.Gateway ? "Device_AwaitingStationEui" : "Device_AwaitingDevEui",
-         DriverKind.File => FileEndpoint.AwaitsFolder(folder) ? "Device_AwaitingFileFolder" : fileMode == FileDeviceMode.Writer ? "Device_AwaitingFilePattern" : "Device_AwaitingFileName",
+         DriverKind.NiDaqmx => "Device_AwaitingDaqmxDevice",
+         DriverKind.FlukeNetDaq when awaitsNetDaqBaseChannel && !IsHostMissing(kind, host) => "Device_AwaitingNetDaqBaseChannel",
+         DriverKind.LoRaWan => loRaWanRole == LoRaWanRole.Concentrator ? "Device_AwaitingStationEui" : "Device_AwaitingDevEui",
+         DriverKind.File => FileEndpoint.AwaitsFolder(folder) ? "Device_AwaitingFileFolder" : fileMode == FileDeviceMode.SingleFile ? "Device_AwaitingFilePattern" : "Device_AwaitingFileName",
          DriverKind.Database => databaseKind switch
          {
             DatabaseKind.Sqlite => "Device_AwaitingDatabaseFile",

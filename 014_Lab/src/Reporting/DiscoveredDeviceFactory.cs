@@ -20,17 +20,17 @@ internal static class DiscoveredDeviceFactory
         // address. A null, empty or whitespace endpoint has already been rejected.
         var value = endpoint.Trim();
         var driver = Driver.For(kind);
-        if (kind == DriverKind.SiemensS7)
+        if (kind == DriverKind.Siemens)
         {
             return FromSiemens(value, suggestedName);
         }
 
-        if (kind == DriverKind.BeckhoffAds)
+        if (kind == DriverKind.Beckhoff)
         {
             return FromAds(value, suggestedName);
         }
 
-        if (kind == DriverKind.AllenBradleyEip)
+        if (kind == DriverKind.Rockwell)
         {
             return FromLogixText(kind, value, suggestedName);
         }
@@ -48,44 +48,44 @@ internal static class DiscoveredDeviceFactory
             };
         }
 
-        if (kind == DriverKind.SnmpGet)
+        if (kind == DriverKind.Snmp)
         {
             var snmp = SnmpEndpoint.Parse(value)
                        ?? throw new FormatException($"Endpoint '{value}' is not an SNMP address this station reads.");
-            var snmpDevice = new Device { Name = Name(suggestedName, snmp.Host), DriverKind = DriverKind.SnmpGet, Enabled = true };
+            var snmpDevice = new Device { Name = Name(suggestedName, snmp.Host), DriverKind = DriverKind.Snmp, Enabled = true };
             snmp.ApplyTo(snmpDevice);
             return snmpDevice;
         }
 
-        if (kind == DriverKind.FileSource)
+        if (kind == DriverKind.File)
         {
             var file = FileEndpoint.Parse(value)
                        ?? throw new FormatException($"Endpoint '{value}' is not a file device address this station reads.");
             var fileDevice = new Device
             {
                 Name = Name(suggestedName, System.IO.Path.GetFileNameWithoutExtension(file.Name)),
-                DriverKind = DriverKind.FileSource,
+                DriverKind = DriverKind.File,
                 Enabled = true
             };
             file.ApplyTo(fileDevice);
             return fileDevice;
         }
 
-        if (kind == DriverKind.DatabaseSource)
+        if (kind == DriverKind.Database)
         {
             var database = DatabaseEndpoint.Parse(value)
                            ?? throw new FormatException($"Endpoint '{value}' is not a database device address this station reads.");
             var databaseDevice = new Device
             {
                 Name = Name(suggestedName, "Database"),
-                DriverKind = DriverKind.DatabaseSource,
+                DriverKind = DriverKind.Database,
                 Enabled = true
             };
             database.ApplyTo(databaseDevice);
             return databaseDevice;
         }
 
-        if (kind == DriverKind.ScpiInstrument)
+        if (kind == DriverKind.Scpi)
         {
             return FromScpi(value, suggestedName);
         }
@@ -112,7 +112,7 @@ internal static class DiscoveredDeviceFactory
         var segments = Segments(uri);
         switch (kind)
         {
-            case DriverKind.OpcUaClient:
+            case DriverKind.OpcUa:
                 // This keeps everything after "://", including any path and query, exactly as
                 // written and not unescaped.
                 device.ResourcePath = Authority(value);
@@ -139,13 +139,13 @@ internal static class DiscoveredDeviceFactory
                 Exactly(segments, 1);
                 device.ServerId = Segment(segments, 0, "server id");
                 break;
-            case DriverKind.BacnetIp:
+            case DriverKind.BacNet:
                 TcpOnly(uri);
                 Exactly(segments, 1);
                 device.DeviceId = Int(segments, 0, "device id", 0);
                 device.ResourcePath = BacnetRoute.FromQuery(uri.Query);
                 break;
-            case DriverKind.MatterCommissioned:
+            case DriverKind.Matter:
                 var matter = MatterCommissionedEndpoint.Parse(value);
                 device.Identifier = matter.Identifier;
                 device.ServerId = matter.ServerId;
@@ -160,7 +160,7 @@ internal static class DiscoveredDeviceFactory
                 device.ServerId = segments[0];
                 device.ResourcePath = LoRaWanEndpoint.ResourcePath(LoRaWanEndpoint.ParseRole(segments[1]));
                 break;
-            case DriverKind.RockwellLogix:
+            case DriverKind.Rockwell:
             {
                 TcpOnly(uri);
                 Exactly(segments, 0);
@@ -171,7 +171,7 @@ internal static class DiscoveredDeviceFactory
                     ?? throw new FormatException($"Endpoint '{value}' names a Rockwell controller family this station does not know.");
                 break;
             }
-            case DriverKind.PiWebApi:
+            case DriverKind.AvevaPi:
                 // The query is read only for the plain-HTTP flag, and the stored path leaves it
                 // out.
                 device.UsePlainHttp = PiWebApiEndpoint.RequestsPlainHttp(uri.Query);
@@ -185,7 +185,7 @@ internal static class DiscoveredDeviceFactory
                 device.SparkplugEdgeNodeId = mqtt.EdgeNodeId;
                 device.SparkplugDeviceId = mqtt.DeviceId;
                 break;
-            case DriverKind.OmronFinsTcp:
+            case DriverKind.Omron:
                 TcpOnly(uri);
                 Exactly(segments, 0);
                 var omron = OmronEndpoint.Parse(value)
@@ -227,14 +227,14 @@ internal static class DiscoveredDeviceFactory
             return new Device
             {
                 Name = Name(suggestedName, attached.DialedHost),
-                DriverKind = DriverKind.SiemensS7,
+                DriverKind = DriverKind.Siemens,
                 S7Access = S7Access.SupportManager,
                 Host = attached.Host,
                 Enabled = true
             };
         }
 
-        var value = Remove(endpoint, Driver.For(DriverKind.SiemensS7).Scheme);
+        var value = Remove(endpoint, Driver.For(DriverKind.Siemens).Scheme);
         RequireAuthority(value, endpoint);
         string host;
         string[] pieces;
@@ -279,8 +279,8 @@ internal static class DiscoveredDeviceFactory
         return new Device
         {
             Name = Name(suggestedName, host.Trim('[', ']')),
-            DriverKind = DriverKind.SiemensS7,
-            S7Access = S7Access.Raw,
+            DriverKind = DriverKind.Siemens,
+            S7Access = S7Access.ByAddress,
             Host = host,
             Rack = rack,
             Slot = slot,
@@ -290,7 +290,7 @@ internal static class DiscoveredDeviceFactory
 
     static Device FromAds(string endpoint, string? suggestedName)
     {
-        var value = Remove(endpoint, Driver.For(DriverKind.BeckhoffAds).Scheme);
+        var value = Remove(endpoint, Driver.For(DriverKind.Beckhoff).Scheme);
         RequireAuthority(value, endpoint);
         // The form must be exactly netid:host:port. An AMS net id or host that contains a colon
         // changes the piece count and is rejected. The port must be 1 to 65535.
@@ -303,7 +303,7 @@ internal static class DiscoveredDeviceFactory
         return new Device
         {
             Name = Name(suggestedName, pieces[1]),
-            DriverKind = DriverKind.BeckhoffAds,
+            DriverKind = DriverKind.Beckhoff,
             AmsNetId = pieces[0],
             Host = pieces[1],
             Port = Int(pieces[2], "port", 1, 65_535),
@@ -424,8 +424,8 @@ internal static class DiscoveredDeviceFactory
         var instrument = ScpiEndpoint.Parse(endpoint);
         var device = new Device
         {
-            Name = Name(suggestedName, instrument.Transport is ScpiTransport.TmcUsb ? instrument.VisaResource : instrument.Host),
-            DriverKind = DriverKind.ScpiInstrument,
+            Name = Name(suggestedName, instrument.Transport is ScpiTransport.Visa ? instrument.VisaResource : instrument.Host),
+            DriverKind = DriverKind.Scpi,
             Enabled = true
         };
         instrument.ApplyTo(device);

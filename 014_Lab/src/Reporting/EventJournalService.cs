@@ -124,7 +124,7 @@ internal sealed class EventJournalService : IEventJournalService, IAsyncDisposab
             return [.. (await repository.QueryAlarmsAsync(normalized, cancellationToken)).Cast<IEventJournalEntry>()];
         if (normalized.Kind == EventJournalKind.Occurrence)
             return [.. (await repository.QueryOccurrencesAsync(normalized, cancellationToken)).Cast<IEventJournalEntry>()];
-        if (normalized.Kind == EventJournalKind.StopInterlock)
+        if (normalized.Kind == EventJournalKind.Interlock)
             return [.. (await repository.QueryStopInterlocksAsync(normalized, cancellationToken)).Cast<IEventJournalEntry>()];
 
         // Each kind is read from offset 0 with limit Offset+Limit so the merged page is correct:
@@ -193,7 +193,7 @@ internal sealed class EventJournalService : IEventJournalService, IAsyncDisposab
     private void Enqueue(QueueItem item)
     {
         if (!queue.Writer.TryWrite(item))
-            AppLog.For(LogSource.Program).Error("Operational event {EventId} could not be queued because the journal is stopping", item.EventId);
+            AppLog.For(LogSource.App).Error("Operational event {EventId} could not be queued because the journal is stopping", item.EventId);
     }
 
     private async Task RunAsync()
@@ -210,7 +210,7 @@ internal sealed class EventJournalService : IEventJournalService, IAsyncDisposab
             // Changed is raised only after an event is stored. A subscriber that throws is logged
             // and does not stop the worker loop.
             if (await PersistAsync(item).ConfigureAwait(false))
-                try { changed?.Invoke(this, EventArgs.Empty); } catch (Exception exception) { AppLog.For(LogSource.Program).Warning(exception, "An operational-event journal subscriber failed"); }
+                try { changed?.Invoke(this, EventArgs.Empty); } catch (Exception exception) { AppLog.For(LogSource.App).Warning(exception, "An operational-event journal subscriber failed"); }
         }
     }
 
@@ -265,13 +265,13 @@ internal sealed class EventJournalService : IEventJournalService, IAsyncDisposab
             }
             if (++attempt >= PersistenceAttempts)
             {
-                AppLog.For(LogSource.Program).Error(failure, "Operational event {EventId} could not be persisted after {AttemptCount} attempts; later events will continue", item.EventId, attempt);
+                AppLog.For(LogSource.App).Error(failure, "Operational event {EventId} could not be persisted after {AttemptCount} attempts; later events will continue", item.EventId, attempt);
                 return false;
             }
             // Only the first failure is logged as a warning, so one bad event does not flood the
             // log; the final give-up is logged as an error.
             if (attempt == 1)
-                AppLog.For(LogSource.Program).Warning(failure, "Persisting operational event {EventId} failed (attempt {Attempt}); the ordered journal queue will retry", item.EventId, attempt);
+                AppLog.For(LogSource.App).Warning(failure, "Persisting operational event {EventId} failed (attempt {Attempt}); the ordered journal queue will retry", item.EventId, attempt);
             // Backoff grows by 100 ms per attempt and is capped at 5000 ms. Across the nine waits
             // before giving up, that adds up to 100+200+...+900 = 4500 ms.
             await Task.Delay(TimeSpan.FromMilliseconds(Math.Min(5000, 100 * attempt))).ConfigureAwait(false);

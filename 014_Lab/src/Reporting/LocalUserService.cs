@@ -80,8 +80,8 @@ internal sealed class LocalUserService : ILocalUserService
 
     private Guid ValidateAssignableRole(Guid roleId)
     {
-        var role = this.FindRole(roleId) ?? throw Refusal(LocalUserRefusalReason.RoleUnknown);
-        if (role.Kind == LocalRoleKind.Master) throw Refusal(LocalUserRefusalReason.MasterAdminNotExchangeable);
+        var role = this.FindRole(roleId) ?? throw Refusal(LocalUserRefusalReason.RoleNotOnStation);
+        if (role.Kind == LocalRoleKind.Master) throw Refusal(LocalUserRefusalReason.MasterCannotBeDeleted);
         return roleId;
     }
 
@@ -97,7 +97,7 @@ internal sealed class LocalUserService : ILocalUserService
     private async Task ApplyUserCredentialAsync(Guid userId, string? pin, CancellationToken cancellationToken)
     {
         // Setting or clearing a PIN for an unknown user throws, unlike a delete.
-        var user = this.users.FirstOrDefault(existing => existing.Id == userId) ?? throw Refusal(LocalUserRefusalReason.UserUnknown);
+        var user = this.users.FirstOrDefault(existing => existing.Id == userId) ?? throw Refusal(LocalUserRefusalReason.UserNotFound);
         var copy = user.CreateDetachedCopy();
         if (pin is null)
         {
@@ -136,7 +136,7 @@ internal sealed class LocalUserService : ILocalUserService
         // stripped before normalizing, so a custom role can never grant it.
         var normalizedPermissions = kind == LocalRoleKind.Admin
             ? LocalPermissionRules.AdminMask
-            : LocalPermissionRules.Normalize(permissions & ~LocalPermission.Admin);
+            : LocalPermissionRules.Normalize(permissions & ~LocalPermission.UsersManage);
         // Roles whose kind is not renamable keep their stored name. Otherwise a blank name falls
         // back to the stored name, then to "Role". A null description keeps the stored one, while
         // an empty one clears it.
@@ -159,10 +159,10 @@ internal sealed class LocalUserService : ILocalUserService
         var role = this.roles.FirstOrDefault(existing => existing.Id == roleId);
         // An unknown role id is ignored in the same way.
         if (role is null) return;
-        if (!LocalPermissionRules.IsDeletable(role.Kind)) throw Refusal(LocalUserRefusalReason.RoleBuiltinNotDeletable);
+        if (!LocalPermissionRules.IsDeletable(role.Kind)) throw Refusal(LocalUserRefusalReason.BuiltInRoleCannotBeDeleted);
         // A role that is still assigned to any user cannot be deleted, so no user is left pointing
         // at a missing role.
-        if (this.users.Any(user => user.RoleId == roleId)) throw Refusal(LocalUserRefusalReason.RoleInUse);
+        if (this.users.Any(user => user.RoleId == roleId)) throw Refusal(LocalUserRefusalReason.RoleAssignedToUsers);
         await this.PersistCoreAsync(repository => repository.DeleteRoleAsync(roleId, cancellationToken), cancellationToken);
     }
 
@@ -198,7 +198,7 @@ internal sealed class LocalUserService : ILocalUserService
 
     private async Task<string> SetPinAndIssueAsync(string pin, CancellationToken cancellationToken)
     {
-        var master = this.FindMaster() ?? throw Refusal(LocalUserRefusalReason.MasterMissing);
+        var master = this.FindMaster() ?? throw Refusal(LocalUserRefusalReason.NoMasterAdministrator);
         // Every PIN change for the master also rotates the recovery key, so any earlier key stops
         // working. The plain key is returned only once, from this call.
         var rotatedKey = SecretHasher.GenerateRecoveryKey();

@@ -283,7 +283,7 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
 	{
 		// These metrics are fractional values or rates, so they are typed Double; every other
 		// metric name is treated as an Integer count.
-		ApplicationDataType result = ((name is "ProductivityPercent" or "YieldPercent" or "TypicalElapsedSeconds" or "Quantity" or "RatePerHour") ? ApplicationDataType.Double : ApplicationDataType.Integer);
+		ApplicationDataType result = ((name is "ProductivityPercent" or "YieldPercent" or "TypicalElapsedSeconds" or "Quantity" or "RatePerHour") ? ApplicationDataType.Real : ApplicationDataType.Integer);
 		return result;
 	}
 

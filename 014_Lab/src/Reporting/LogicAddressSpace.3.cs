@@ -177,7 +177,7 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
         if (procedureId is not { } id || model.FindProcedure(id) is not { } procedure) return null;
         var metadataField = procedure.OrderedMetadataFields.FirstOrDefault(candidate => string.Equals(candidate.Name, point, StringComparison.Ordinal));
         if (metadataField == null) return null;
-        if (metadataField.Kind == MetadataFieldKind.ScopedNumeric)
+        if (metadataField.Kind == MetadataFieldKind.Numeric)
         {
             var unit = model.FindUnit(unitId);
             // The scope key is computed once when the point is resolved, so a unit removed from
@@ -300,9 +300,9 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
         0 => [CreateNode("Images", address.Append("Images")), CreateNode("Colors", address.Append("Colors")), CreateNode("Icons", address.Append("Icons"))],
         1 => address.Segments[0] switch
         {
-            "Images" => BuildNodes(address, GetAssetsOfKind(UserAssetKind.Image).Select(asset => asset.Name), ApplicationDataType.ImageAsset),
-            "Colors" => BuildNodes(address, MergeAssetNames(ColorNames, UserAssetKind.Color), ApplicationDataType.ColorAsset),
-            "Icons" => BuildNodes(address, MergeAssetNames(IconNames, UserAssetKind.Icon), ApplicationDataType.IconAsset),
+            "Images" => BuildNodes(address, GetAssetsOfKind(UserAssetKind.Image).Select(asset => asset.Name), ApplicationDataType.Image),
+            "Colors" => BuildNodes(address, MergeAssetNames(ColorNames, UserAssetKind.Color), ApplicationDataType.Color),
+            "Icons" => BuildNodes(address, MergeAssetNames(IconNames, UserAssetKind.Icon), ApplicationDataType.Icon),
             _ => [],
         },
         _ => [],

@@ -53,7 +53,7 @@ namespace Reporting
                 string.Equals(found.Name, key, StringComparison.Ordinal));
             // The read delegate captures the asset, so each read returns the value as it was when
             // resolved, not a later registration.
-            return asset == null ? null : CreatePointHandle(() => asset.Value, ApplicationDataType.Base64);
+            return asset == null ? null : CreatePointHandle(() => asset.Value, ApplicationDataType.String);
         }
 
         private static LogicPointHandle CreatePointHandle(Func<object?> read, ApplicationDataType picture)
@@ -71,7 +71,7 @@ namespace Reporting
         /// </summary>
         private LogicPointHandle? ResolveIconPoint(string segment)
         {
-            var asset = this.GetAssetsOfKind(UserAssetKind.FluentIcon).FirstOrDefault(found =>
+            var asset = this.GetAssetsOfKind(UserAssetKind.Icon).FirstOrDefault(found =>
                 string.Equals(found.Name, segment, StringComparison.Ordinal));
             // A registration whose value is null falls through to the bundled glyph, just as a
             // missing registration does.
@@ -85,7 +85,7 @@ namespace Reporting
                     // built-in one.
                     var sanitized = SvgSanitizer.SanitizeOrEmpty(markup);
                     if (sanitized.Length != 0)
-                        return CreatePointHandle(() => sanitized, ApplicationDataType.Svg);
+                        return CreatePointHandle(() => sanitized, ApplicationDataType.Image);
                     return null;
                 }
             }
@@ -93,7 +93,7 @@ namespace Reporting
             // Bundled glyphs are matched by address segment, so the segment passed in must already
             // be in segment form.
             var resource = FluentIconCatalog.FindBySegment(segment);
-            return resource == null ? null : CreatePointHandle(() => resource.Svg, ApplicationDataType.Svg);
+            return resource == null ? null : CreatePointHandle(() => resource.Svg, ApplicationDataType.Image);
         }
 
         private LogicPointHandle? ResolveColorPoint(string segment)
@@ -339,13 +339,13 @@ namespace Reporting
                 {
                     var metadataNode = new LogicBrowseNode(
                         "Metadata",
-                        LogicNodeKind.Node,
+                        LogicNodeKind.Folder,
                         path.Append("Metadata"),
                         path.Append("Metadata").ToExpressionText(),
                         GetMetadataFields(model).Count > 0);
                     var evaluationsNode = new LogicBrowseNode(
                         "Evaluations",
-                        LogicNodeKind.Node,
+                        LogicNodeKind.Folder,
                         path.Append("Evaluations"),
                         path.Append("Evaluations").ToExpressionText(),
                         GetEvaluations(model).Count > 0);
@@ -359,7 +359,7 @@ namespace Reporting
                     var evaluations = new List<LogicBrowseNode>();
                     evaluations.AddRange(GetEvaluations(model).Select(evaluation => new LogicBrowseNode(
                         evaluation.Name,
-                        LogicNodeKind.Node,
+                        LogicNodeKind.Folder,
                         path.Append(evaluation.Name),
                         path.Append(evaluation.Name).ToExpressionText(),
                         true)));
@@ -375,7 +375,7 @@ namespace Reporting
                     var criteria = new List<LogicBrowseNode>();
                     criteria.AddRange(GetCriteria(model, evaluationByName).Select(criterion => new LogicBrowseNode(
                         criterion.Name,
-                        LogicNodeKind.Node,
+                        LogicNodeKind.Folder,
                         path.Append(criterion.Name),
                         path.Append(criterion.Name).ToExpressionText(),
                         true)));
@@ -396,7 +396,7 @@ namespace Reporting
         {
             return new LogicBrowseNode(
                 "Metadata",
-                LogicNodeKind.Node,
+                LogicNodeKind.Folder,
                 path.Append("Metadata"),
                 path.Append("Metadata").ToExpressionText(),
                 model != null && GetMetadataFields(model).Count > 0);
@@ -407,7 +407,7 @@ namespace Reporting
             var children = new List<LogicBrowseNode>();
             children.AddRange(GetMetadataFields(model).Select(metadataField => new LogicBrowseNode(
                 metadataField.Name,
-                LogicNodeKind.Node,
+                LogicNodeKind.Folder,
                 path.Append(metadataField.Name),
                 path.Append(metadataField.Name).ToExpressionText(),
                 true)));
@@ -418,7 +418,7 @@ namespace Reporting
         {
             return new LogicBrowseNode(
                 name,
-                LogicNodeKind.Node,
+                LogicNodeKind.Folder,
                 address,
                 address.ToExpressionText(),
                 hasChildren);

@@ -55,11 +55,11 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
     /// <summary>The runtime-state children under <c>Server</c>, in browse order.</summary>
     private static readonly (string Name, ApplicationDataType Type)[] RunningPointDefinitions =
     [
-        ("Started", ApplicationDataType.DateTime), ("Uptime", ApplicationDataType.Number), ("Source", ApplicationDataType.Text),
-        ("Version", ApplicationDataType.Text), ("Scans", ApplicationDataType.Number), ("ScanRate", ApplicationDataType.Number),
-        ("OverloadedScans", ApplicationDataType.Number), ("ClockMinutes", ApplicationDataType.Number),
-        ("ClockSeconds", ApplicationDataType.Number), ("ClockMilliseconds", ApplicationDataType.Number),
-        ("State", ApplicationDataType.Text), ("Connections", ApplicationDataType.Number),
+        ("Started", ApplicationDataType.DateTime), ("Uptime", ApplicationDataType.Real), ("Source", ApplicationDataType.String),
+        ("Version", ApplicationDataType.String), ("Scans", ApplicationDataType.Real), ("ScanRate", ApplicationDataType.Real),
+        ("OverloadedScans", ApplicationDataType.Real), ("ClockMinutes", ApplicationDataType.Real),
+        ("ClockSeconds", ApplicationDataType.Real), ("ClockMilliseconds", ApplicationDataType.Real),
+        ("State", ApplicationDataType.String), ("Connections", ApplicationDataType.Real),
     ];
 
     private static readonly (string Name, ApplicationDataType Type)[] StatusPointDefinitions;
@@ -227,22 +227,22 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
 
     // The folder nodes, all openable, keyed by one address form.
     private static LogicBrowseNode CreateNode(string name, LogicAddress address) =>
-        new(name, LogicNodeKind.Tag, address, address.ToExpressionText(), true, null, false);
+        new(name, LogicNodeKind.Point, address, address.ToExpressionText(), true, null, false);
 
     // The communication library's standard data type as the one behind a point binds to.
     private static ApplicationDataType ToApplicationDataType(OpcUaDataType type) => WotTypeMap.WotType(type) switch
     {
-        "boolean" => ApplicationDataType.Boolean,
+        "boolean" => ApplicationDataType.Bool,
         "integer" => ApplicationDataType.Integer,
-        "number" => ApplicationDataType.Number,
-        _ => type == OpcUaDataType.DateTime ? ApplicationDataType.DateTime : ApplicationDataType.Text,
+        "number" => ApplicationDataType.Real,
+        _ => type == OpcUaDataType.DateTime ? ApplicationDataType.DateTime : ApplicationDataType.String,
     };
 
     private static LogicBrowseNode[] BuildRootNodes(LogicRoot root, (string Name, ApplicationDataType Type)[] points) =>
         [.. points.Select(point =>
         {
             var address = new LogicAddress(root, [point.Name]);
-            return new LogicBrowseNode(point.Name, LogicNodeKind.Tag, address, address.ToExpressionText(), false, point.Type, false);
+            return new LogicBrowseNode(point.Name, LogicNodeKind.Point, address, address.ToExpressionText(), false, point.Type, false);
         })];
 
     // Connector //////////////////////////////////////////////////////////////////////////////
@@ -303,7 +303,7 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
             if (path.Count < depth || !PrefixMatches(path, address.Segments)) continue;
             // A device whose folder path ends at this depth appears as a device node, openable
             // only if it has tags.
-            if (path.Count == depth) { var child = address.Append(TagAddressing.Segment(candidate.Name)); deviceNodes.Add((candidate.Name, new LogicBrowseNode(candidate.Name, LogicNodeKind.Tag, child, child.ToExpressionText(), candidate.Tags.Count > 0, null, true))); continue; }
+            if (path.Count == depth) { var child = address.Append(TagAddressing.Segment(candidate.Name)); deviceNodes.Add((candidate.Name, new LogicBrowseNode(candidate.Name, LogicNodeKind.Point, child, child.ToExpressionText(), candidate.Tags.Count > 0, null, true))); continue; }
             var nested = path[depth];
             // The first device to reach a sub-folder sets its display name; later devices with the
             // same segment are ignored.
@@ -312,7 +312,7 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
 
         var points = new List<LogicBrowseNode>();
         // Sub-folders come first, sorted ignoring case, then the devices, sorted ordinally.
-        foreach (var child in children.Values.OrderBy(name => name, StringComparer.OrdinalIgnoreCase)) { var folderAddress = address.Append(TagAddressing.Segment(child)); points.Add(new LogicBrowseNode(child, LogicNodeKind.Tag, folderAddress, folderAddress.ToExpressionText(), true, null, false)); }
+        foreach (var child in children.Values.OrderBy(name => name, StringComparer.OrdinalIgnoreCase)) { var folderAddress = address.Append(TagAddressing.Segment(child)); points.Add(new LogicBrowseNode(child, LogicNodeKind.Point, folderAddress, folderAddress.ToExpressionText(), true, null, false)); }
         points.AddRange(deviceNodes.OrderBy(item => item.name, StringComparer.Ordinal).Select(item => item.point));
         return points;
     }
@@ -357,5 +357,5 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
         BrowseFolderTree<VariableDefinition>(address, LogicSection.Variables, ValueSubPointNames, logicRuntime.Variables, variable => variable.Name, variable => variable.FolderId, variable => variable.DataType);
 
     private IReadOnlyList<LogicBrowseNode> BrowseAlarms(LogicAddress address) =>
-        BrowseFolderTree<AlarmDefinition>(address, LogicSection.Alarms, AlarmPointNames, logicRuntime.Alarms, alarm => alarm.Name, alarm => alarm.FolderId, alarm => ApplicationDataType.Boolean);
+        BrowseFolderTree<AlarmDefinition>(address, LogicSection.Alarms, AlarmPointNames, logicRuntime.Alarms, alarm => alarm.Name, alarm => alarm.FolderId, alarm => ApplicationDataType.Bool);
 }

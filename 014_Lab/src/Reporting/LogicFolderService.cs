@@ -461,7 +461,7 @@ internal sealed class LogicFolderService : ILogicFolderService
 
             if (names.TryGetValue(segment, out string? existing))
             {
-                throw new ConfigurationNameException(ConfigurationNameRefusal.For(ConfigurationNameRefusalReason.Conflict, "Folder", replica.Name, existing, segment));
+                throw new ConfigurationNameException(ConfigurationNameRefusal.For(ConfigurationNameRefusalReason.SegmentTaken, "Folder", replica.Name, existing, segment));
             }
 
             names[segment] = replica.Name;

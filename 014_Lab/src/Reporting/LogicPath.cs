@@ -32,13 +32,13 @@ internal sealed class LogicPath : System.IEquatable<LogicPath>
     public System.Collections.Generic.IReadOnlyList<string> Segments { get; }
 
     /// <summary>Gets a value indicating whether <see cref="Root"/> is a folder-addressed root.</summary>
-    public bool IsFoldered => Root is Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Tags or Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Jobs or Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Scripts;
+    public bool IsFoldered => Root is Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Connector or Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Jobs or Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Scripts;
 
     /// <summary>Gets the minimum complete-address depth for <see cref="Root"/>.</summary>
     public int MinimumLength =>
         Root switch
         {
-            Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Tags => 3,
+            Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Connector => 3,
             Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Subscriptions => 2,
             Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Logic when Segments.Count > 2
                 && string.Equals(
@@ -93,7 +93,7 @@ internal sealed class LogicPath : System.IEquatable<LogicPath>
     private int MaximumLength =>
         Root switch
         {
-            Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Tags =>
+            Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Connector =>
                 System.Math.Min(Segments.Count, 5),
             _ when IsFoldered => System.Math.Min(Segments.Count, 4),
             _ => MinimumLength

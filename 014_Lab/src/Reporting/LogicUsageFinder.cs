@@ -44,9 +44,9 @@ internal sealed class LogicUsageFinder(
                 {
                     // A process command counts only when it invokes a logic action and names this
                     // action. Other command kinds may carry a stale LogicActionId and are ignored.
-                    foreach (var command in action.OrderedCommands.Where(command => command.Kind == ProcessActionKind.InvokeLogicAction && command.LogicActionId == actionId))
+                    foreach (var command in action.OrderedCommands.Where(command => command.Kind == ProcessActionKind.LogicAction && command.LogicActionId == actionId))
                     {
-                        usages.Add(new LogicUsage(LogicUsageKind.ProcessAction, model.Name, $"{action.Name} · {ActionCommandDiagnostics.TriggerLabel(command.Trigger, processText)}", model.Id, command.Id));
+                        usages.Add(new LogicUsage(LogicUsageKind.ProcessCommand, model.Name, $"{action.Name} · {ActionCommandDiagnostics.TriggerLabel(command.Trigger, processText)}", model.Id, command.Id));
                     }
                 }
             }
@@ -83,7 +83,7 @@ internal sealed class LogicUsageFinder(
                     }
 
                     usages.Add(new LogicUsage(
-                        LogicUsageKind.DashboardButton,
+                        LogicUsageKind.Button,
                         dashboard.Name,
                         string.IsNullOrWhiteSpace(properties.Label) ? component.Kind : properties.Label,
                         dashboard.Id,
@@ -172,7 +172,7 @@ internal sealed class LogicUsageFinder(
                 .OrderBy(static item => item.Area)
                 .ThenBy(static item => item.Register)
                 .Select(entry => new LogicUsage(
-                    LogicUsageKind.ModbusMapping,
+                    LogicUsageKind.ModbusServer,
                     string.Empty,
                     entry.Place,
                     ModbusServer.SingletonId,
@@ -183,9 +183,9 @@ internal sealed class LogicUsageFinder(
         {
             var entries = await opcRepository.GetAllAsync(cancellationToken);
             usages.AddRange(entries.Where(opcMatches).Select(entry => new LogicUsage(
-                LogicUsageKind.OpcUaServedEntry,
+                LogicUsageKind.OpcUaServer,
                 string.Empty,
-                ConnectorOptionNames.For(entry.Writable ? TagAccessType.ReadWrite : TagAccessType.Read, text),
+                ConnectorOptionNames.For(entry.Writable ? TagAccessType.ReadAndWrite : TagAccessType.ReadOnly, text),
                 entry.Id,
                 entry.Id)));
         }
@@ -239,7 +239,7 @@ internal sealed class LogicUsageFinder(
     private static LogicUsageKind KindOf(LogicBindingKind kind) => kind switch
     {
         LogicBindingKind.Variable => LogicUsageKind.Variable,
-        LogicBindingKind.Action => LogicUsageKind.LogicAction,
+        LogicBindingKind.Action => LogicUsageKind.Action,
         LogicBindingKind.Alarm => LogicUsageKind.Alarm,
         LogicBindingKind.Dashboard => LogicUsageKind.Dashboard,
         _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, null),

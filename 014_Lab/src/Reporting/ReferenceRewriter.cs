@@ -101,7 +101,7 @@ internal sealed class ReferenceRewriter
             cancellationToken.ThrowIfCancellationRequested();
             // Only scalar variables carry an address expression that gets rewritten. Other kinds
             // are never counted.
-            if (variable.Kind != VariableKind.Scalar ||
+            if (variable.Kind != VariableKind.Memory ||
                 !map.TryReplace(variable.Expression, out var expression))
             {
                 continue;

@@ -78,14 +78,14 @@ internal sealed partial class ReportComposer
             // The logo is drawn only for its placement value. Each placement that shows it relies
             // on LogoBytes being set, since the null-forgiving operator passes it through
             // unchecked.
-            if (LogoPlacement == ReportLogoPlacement.BrandTileLeft)
+            if (LogoPlacement == ReportLogoPlacement.TopLeft)
             {
                 row.AutoItem().Height(36).PaddingRight(12).AlignMiddle().Image(LogoBytes!).FitHeight();
             }
 
             row.RelativeItem().Text(ReportTitle).FontSize(16f).SemiBold();
             row.AutoItem().AlignBottom().Text(ComposeVerdict);
-            if (LogoPlacement == ReportLogoPlacement.BrandTileRight)
+            if (LogoPlacement == ReportLogoPlacement.TopRight)
             {
                 row.AutoItem().Height(36).PaddingLeft(12).AlignMiddle().Image(LogoBytes!).FitHeight();
             }
@@ -118,7 +118,7 @@ internal sealed partial class ReportComposer
                         }
 
                         break;
-                    case ReportSectionKind.Graph:
+                    case ReportSectionKind.Chart:
                         var image = Figure.Bytes;
                         if (image is not null)
                         {
@@ -176,7 +176,7 @@ internal sealed partial class ReportComposer
                         }
 
                         break;
-                    case ReportSectionKind.OperatorComments:
+                    case ReportSectionKind.Comments:
                         // The operator annotations in their own list; empty when there are none.
                         if (Comments.Count > 0)
                         {
@@ -217,7 +217,7 @@ internal sealed partial class ReportComposer
         {
             // The footer holds the two small logo placements, icon on the left and logo on the
             // right; header placements never reach this row.
-            if (LogoPlacement == ReportLogoPlacement.FooterIcon)
+            if (LogoPlacement == ReportLogoPlacement.BottomRight)
             {
                 row.AutoItem().Height(18).PaddingRight(8).AlignMiddle().Image(LogoBytes!).FitHeight();
             }
@@ -231,7 +231,7 @@ internal sealed partial class ReportComposer
             // Page numbers come from the shared formatter, so every report numbers its pages the
             // same way.
             row.AutoItem().AlignMiddle().Text(ReportFormatting.Instance.ComposePageNumberFooter);
-            if (LogoPlacement == ReportLogoPlacement.FooterLogo)
+            if (LogoPlacement == ReportLogoPlacement.BottomLeft)
             {
                 row.AutoItem().Height(18).PaddingLeft(8).AlignMiddle().Image(LogoBytes!).FitHeight();
             }

@@ -90,7 +90,7 @@ internal sealed partial class ReportComposer
 
         if (png is null)
         {
-            AppLog.For(LogSource.Reports).Warning("The report datalog chart was not drawn on this station. The report says the chart is missing.");
+            AppLog.For(LogSource.Process).Warning("The report datalog chart was not drawn on this station. The report says the chart is missing.");
             return RunChartImage.Missing(processTextLocalizer);
         }
 
@@ -101,7 +101,7 @@ internal sealed partial class ReportComposer
             return RunChartImage.FromBytes(png);
         }
 
-        AppLog.For(LogSource.Reports).Warning("The report datalog chart holds bytes that are not a picture the page can draw. The report says the chart is missing.");
+        AppLog.For(LogSource.Process).Warning("The report datalog chart holds bytes that are not a picture the page can draw. The report says the chart is missing.");
         return RunChartImage.Missing(processTextLocalizer);
     }
 

@@ -169,7 +169,7 @@ internal sealed partial class ReportComposer
         if (data.History is null)
         {
             throw new ProcessConfigurationException(ProcedureRefusal.For(
-                ProcedureRefusalReason.RunHistoryMissing));
+                ProcedureRefusalReason.RunFileHasNoHistory));
         }
 
         // Episodes are only built when the occurrences section is enabled; otherwise an empty list
@@ -205,7 +205,7 @@ internal sealed partial class ReportComposer
             processTextLocalizer);
         // Acquisitions and annotations go through the same framing as the chart axes, so the plot
         // shows only what the template's window covers.
-        RunChartImage chart = data.Sections.Contains(ReportSectionKind.AcquiredData)
+        RunChartImage chart = data.Sections.Contains(ReportSectionKind.Chart)
             ? await BuildHistorySummaryAsync(
                 data.History,
                 framing.FilterAcquisitions(data.Acquisitions),

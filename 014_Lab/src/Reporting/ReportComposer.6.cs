@@ -84,7 +84,7 @@ internal sealed partial class ReportComposer
             return bytes;
         }
 
-        AppLog.For(LogSource.Reporting).Warning("The report logo {Path} holds bytes that are not a picture the page can draw. The report was composed without it.", logoPath);
+        AppLog.For(LogSource.Process).Warning("The report logo {Path} holds bytes that are not a picture the page can draw. The report was composed without it.", logoPath);
         return null;
     }
 
@@ -98,7 +98,7 @@ internal sealed partial class ReportComposer
             ArtifactId = artifact.Id,
             PrinterQueueName = queueName,
             StartedAt = DateTimeOffset.UtcNow,
-            Status = LabelPrintAttemptStatus.Pending
+            Status = LabelPrintAttemptStatus.Sending
         };
         await store.BeginReportPrintAttemptAsync(artifact.Id, attempt, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         // The completion is recorded with CancellationToken.None so that a cancellation after the
@@ -165,18 +165,18 @@ internal sealed partial class ReportComposer
             // A missing queue still leaves a failed attempt on record, so the run's history shows
             // that printing was expected but could not happen.
             await SendToPrinterAsync(store, artifact, "(not configured)", "No printer queue is configured for this action on the Unit.", cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-            AppLog.For(LogSource.Reporting).Warning("Automatic report printing is enabled for run {Run} but the emitting action has no printer queue on the Unit.", session.Name);
+            AppLog.For(LogSource.Process).Warning("Automatic report printing is enabled for run {Run} but the emitting action has no printer queue on the Unit.", session.Name);
             return;
         }
 
         RunReportPrintAttempt attempt = await PrintAttemptAsync(store, artifact, queue, reportPath, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-        if (attempt.Status == LabelPrintAttemptStatus.Succeeded)
+        if (attempt.Status == LabelPrintAttemptStatus.SentToQueue)
         {
-            AppLog.For(LogSource.Reporting).Information("Report for run {Run} was sent to queue {Queue}", session.Name, queue);
+            AppLog.For(LogSource.Process).Information("Report for run {Run} was sent to queue {Queue}", session.Name, queue);
         }
         else
         {
-            AppLog.For(LogSource.Reporting).Warning("Report for run {Run} failed on queue {Queue}: {Reason}", session.Name, queue, attempt.Error);
+            AppLog.For(LogSource.Process).Warning("Report for run {Run} failed on queue {Queue}: {Reason}", session.Name, queue, attempt.Error);
         }
     }
 
@@ -193,7 +193,7 @@ internal sealed partial class ReportComposer
         // A recorded file name that does not resolve under the reports directory is refused before
         // anything is rendered or written.
         string publishedPath = PublishedReportFile.PathOrNull(reportsDirectory, artifact.ReportFileName)
-            ?? throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.ReportFileNameInvalid));
+            ?? throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.ExportFileNameUnavailable));
         Document document = (await BuildReportDocumentAsync(session, template, null, null, cancellationToken)).Item1;
         // The directory may not exist yet when an archived report is rendered again, and the
         // scratch file needs it.

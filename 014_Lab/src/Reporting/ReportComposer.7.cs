@@ -21,7 +21,7 @@ internal sealed partial class ReportComposer
         ArgumentNullException.ThrowIfNull(session);
         if (string.IsNullOrWhiteSpace(printerQueue))
         {
-            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.PrinterQueueMissing));
+            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.PrinterQueueNotChosen));
         }
 
         // The store is disposed after the print attempt finishes, because PrintAttemptAsync writes
@@ -31,7 +31,7 @@ internal sealed partial class ReportComposer
         RunReportArtifact artifact = await store.GetReportArtifactAsync(artifactId, cancellationToken).ConfigureAwait(false);
         if (artifact == null)
         {
-            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.RunReportMissing));
+            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.ReportArtifactMissing));
         }
 
         string reportsDirectory = paths.ReportsDirectory;
@@ -54,7 +54,7 @@ internal sealed partial class ReportComposer
             string publishedPath = PublishedReportFile.PathOrNull(reportsDirectory, artifact.ReportFileName);
             if (publishedPath == null || !File.Exists(publishedPath))
             {
-                throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.ReportReprintArtifactMissing));
+                throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.ReportArtifactMissing));
             }
 
             pdfPath = publishedPath;
@@ -89,7 +89,7 @@ internal sealed partial class ReportComposer
             ArtifactId = artifact.Id,
             PrinterQueueName = printerQueueName,
             StartedAt = DateTimeOffset.UtcNow,
-            Status = LabelPrintAttemptStatus.Pending
+            Status = LabelPrintAttemptStatus.Sending
         };
         // The Pending attempt is stored before dispatch so a crash during printing leaves a trace
         // of the attempt.
@@ -120,13 +120,13 @@ internal sealed partial class ReportComposer
             {
                 // Only the stored status is lost here; the print error itself is not rethrown, and
                 // the returned attempt carries it.
-                throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.ReportReprintStatusLost), innerException);
+                throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.ReportSendNotRecorded), innerException);
             }
 
             return attempt;
         }
 
-        attempt.Status = LabelPrintAttemptStatus.Printed;
+        attempt.Status = LabelPrintAttemptStatus.SentToQueue;
         attempt.CompletedAt = DateTimeOffset.UtcNow;
         try
         {
@@ -136,7 +136,7 @@ internal sealed partial class ReportComposer
         {
             // The printer already accepted the job here, so this refusal differs from the
             // failed-print path and a retry may print a duplicate.
-            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.ReportReprintFailedAfterDispatch), innerException);
+            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.ReportPrintFailureNotRecorded), innerException);
         }
 
         return attempt;
@@ -158,7 +158,7 @@ internal sealed partial class ReportComposer
             // unobserved task exception; the drawing itself keeps running and is never awaited
             // again.
             drawing.ContinueWith(static (Task<byte[]> task) => task.Exception, CancellationToken.None, TaskContinuationOptions.NotOnRanToCompletion | TaskContinuationOptions.NotOnCanceled | TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
-            AppLog.For(LogSource.Report).Warning("The report datalog chart was not drawn within {Deadline}; the station's drawing surface did not answer. The report says the chart is missing.", deadline);
+            AppLog.For(LogSource.Process).Warning("The report datalog chart was not drawn within {Deadline}; the station's drawing surface did not answer. The report says the chart is missing.", deadline);
             return null;
         }
     }

@@ -140,7 +140,7 @@ internal sealed partial class ReportComposer
         var header = new HeaderCellsComposer();
         header.Owner = this;
         header.Writes = writes;
-        ComposeSectionTitle(column, ReportSectionNames.For(ReportSectionKind.RecipeWrites, processTextLocalizer));
+        ComposeSectionTitle(column, ReportSectionNames.For(ReportSectionKind.Recipe, processTextLocalizer));
         header.StatusFormatter = new RecipeTargetResolver(channels);
         header.ChannelFormatter = new ChannelAliasResolver(channels);
         // The decimal separator follows the station's localization, so criterion values format
@@ -167,7 +167,7 @@ internal sealed partial class ReportComposer
             var rows = new PlannedRowsComposer();
             rows.finalization = finalization;
             // Stage and duration columns show only for staged recipes.
-            rows.showStageAndDuration = rows.finalization.plannedRun.Kind == RecipeKind.Staged;
+            rows.showStageAndDuration = rows.finalization.plannedRun.Kind == RecipeKind.Temporal;
             column.Item().Table(rows.ComposeTable);
         }
 
@@ -273,7 +273,7 @@ internal sealed partial class ReportComposer
     {
         ArgumentNullException.ThrowIfNull(text);
         // Only an interlock termination gets a text. Every other reason shows a dash.
-        if (reason != RunTerminationReason.Interlock)
+        if (reason != RunTerminationReason.StopInterlock)
         {
             return "—";
         }
@@ -310,8 +310,8 @@ internal sealed partial class ReportComposer
         // Criterion outcomes reuse the verdict keys, so a pass reads the same as an OK run.
         var key = result.Outcome switch
         {
-            CriterionOutcome.Pass => "Verdict_Ok",
-            CriterionOutcome.Fail => "Verdict_Nok",
+            CriterionOutcome.Ok => "Verdict_Ok",
+            CriterionOutcome.Nok => "Verdict_Nok",
             _ => "Verdict_Indeterminate",
         };
         return text[key];
@@ -337,8 +337,8 @@ internal sealed partial class ReportComposer
         // fall back to grey.
         Color color = outcome switch
         {
-            CriterionOutcome.Pass => Colors.Green.Darken2,
-            CriterionOutcome.Fail => Colors.Red.Darken2,
+            CriterionOutcome.Ok => Colors.Green.Darken2,
+            CriterionOutcome.Nok => Colors.Red.Darken2,
             CriterionOutcome.Indeterminate => Colors.Orange.Darken2,
             _ => Colors.Grey.Darken1,
         };

@@ -168,7 +168,7 @@ internal sealed class ReportTemplateService : IReportTemplateService
         DaqSessionPage recent = await repository.QueryAsync(
             new DaqSessionQuery
             {
-                States = [DaqSessionState.Terminated, DaqSessionState.Canceled],
+                States = [DaqSessionState.Aborted, DaqSessionState.Aborted],
                 Limit = 1,
             },
             cancellationToken);
@@ -207,7 +207,7 @@ internal sealed class ReportTemplateService : IReportTemplateService
         // Fails instead of printing with no data when there is no finished or cancelled run yet.
         DaqSession session = await GetSampleRunAsync(cancellationToken)
             ?? throw new ProcessConfigurationException(ProcedureRefusal.For(
-                ProcedureRefusalReason.SampleRunMissing));
+                ProcedureRefusalReason.NoFinishedRunForSample));
         await reports.ExportReportAsync(session, template, printerQueueName, cancellationToken);
     }
 }

@@ -687,7 +687,7 @@ namespace Reporting
             // The free end is found by its node kind rather than by position. First() throws if
             // the new connection has no external endpoint node.
             var others = network.Nodes.First(
-                node => node.Kind == DashboardConnectionNodeKind.ExternalEndpoint);
+                node => node.Kind == DashboardConnectionNodeKind.OpenEnd);
             // Removing the free point returns a set of upserts, and only the first one is kept as
             // the resulting network. The loose end relies on that removal leaving a single
             // network, with the run still typed from the pump's terminal.

@@ -83,7 +83,7 @@ internal sealed partial class ScriptExpressionEvaluator : IExpressionEvaluator
             }
             // Configuration variables are never readable by a script, even when the chain
             // resolves.
-            if (handle.Target is VariableDefinition { Kind: VariableKind.Configuration })
+            if (handle.Target is VariableDefinition { Kind: VariableKind.Memory })
             {
                 return m_text["Expression_ChainRefused", address.ToExpressionText()];
             }
@@ -175,7 +175,7 @@ internal sealed partial class ScriptExpressionEvaluator : IExpressionEvaluator
         }
 
         // A condition cannot read alarms.
-        if (parsed.Chains.Any(chain => chain.Root == LogicRoot.Alarm))
+        if (parsed.Chains.Any(chain => chain.Root == LogicRoot.Alarms))
         {
             return m_text["Condition_NoAlarms"];
         }
@@ -226,7 +226,7 @@ internal sealed partial class ScriptExpressionEvaluator : IExpressionEvaluator
         ParsedExpression parsed = Parsed(condition);
         if (parsed.Error != null
             || parsed.Program == null
-            || parsed.Chains.Any(chain => chain.Root == LogicRoot.Alarm))
+            || parsed.Chains.Any(chain => chain.Root == LogicRoot.Alarms))
         {
             return ExpressionEvaluation.Gap();
         }

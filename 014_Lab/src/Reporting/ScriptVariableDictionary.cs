@@ -72,14 +72,14 @@ internal sealed class ScriptVariableDictionary : IDictionary<string, object?>
             VariableDefinition variable = ResolveVariable(PathWith(name)) ?? throw UnknownName(name);
             if (variable.Kind is not VariableKind.Expression)
             {
-                throw new InvalidOperationException(_t["Script_ExpressionVariable", $"{LogicRoot.Variable}.{PathText(name)}"].Value);
+                throw new InvalidOperationException(_t["Script_ExpressionVariable", $"{LogicRoot.Variables}.{PathText(name)}"].Value);
             }
 
             LogicWriteOutcome outcome = _scope.Sink.Write(variable, value);
             // A refused write does not throw; it is recorded against the script so later
             // statements still run.
             if (!outcome.Written)
-                _scope.AddFailure($"{LogicRoot.Variable}.{PathText(name)}", outcome.Reason ?? _t["Write_Failed", PathText(name)].Value);
+                _scope.AddFailure($"{LogicRoot.Variables}.{PathText(name)}", outcome.Reason ?? _t["Write_Failed", PathText(name)].Value);
         }
     }
 

@@ -34,7 +34,7 @@ internal sealed class TriggerService(
                     ITriggerRepository repository = scope.ServiceProvider.GetRequiredService<ITriggerRepository>();
                     // Uniqueness is checked against the runtime's in-memory folders and triggers,
                     // not the repository, so it reflects what the runtime currently knows.
-                    ValidationRules.EnsureUniqueLogicName(draft.Id, draft.Name, LogicSection.Trigger, draft.FolderId,
+                    ValidationRules.EnsureUniqueLogicName(draft.Id, draft.Name, LogicSection.Triggers, draft.FolderId,
                         runtime.Folders, runtime.Triggers.Select(trigger => (trigger.Id, trigger.Name, trigger.FolderId)),
                         "Trigger");
                     await repository.SaveAsync(draft, cancellationToken);

@@ -25,7 +25,7 @@ internal static class ValidationRules {
 
     // The refusal text for a name or identifier that exceeds the ceiling.
     public static string FormatLengthRefusal(string subject, int length) {
-        return CreateRefusal(ConfigurationNameRefusalReason.ExceedsNamedAssetNameMaxLength, subject, length, 128).ToString();
+        return CreateRefusal(ConfigurationNameRefusalReason.NameTooLong, subject, length, 128).ToString();
     }
 
     // The trimmed, required, bounded name: the outcome is the canonical value.
@@ -34,9 +34,9 @@ internal static class ValidationRules {
         // length check runs on the trimmed text, so surrounding spaces never count toward the 128.
         var trimmed = name?.Trim();
         if (string.IsNullOrWhiteSpace(trimmed))
-            throw CreateException(ConfigurationNameRefusalReason.Missing, subject);
+            throw CreateException(ConfigurationNameRefusalReason.TargetGone, subject);
         if (trimmed.Length > 128)
-            throw CreateException(ConfigurationNameRefusalReason.ExceedsNamedAssetNameMaxLength, subject, trimmed.Length, 128);
+            throw CreateException(ConfigurationNameRefusalReason.NameTooLong, subject, trimmed.Length, 128);
         return trimmed;
     }
 
@@ -47,7 +47,7 @@ internal static class ValidationRules {
         // result, even when the name is blank.
         var trimmed = name?.Trim() ?? string.Empty;
         if (trimmed.Length > 128)
-            throw CreateException(ConfigurationNameRefusalReason.ExceedsNamedAssetNameMaxLength, subject, trimmed.Length, 128);
+            throw CreateException(ConfigurationNameRefusalReason.NameTooLong, subject, trimmed.Length, 128);
         return trimmed;
     }
 
@@ -71,9 +71,9 @@ internal static class ValidationRules {
         // A null device name skips this length check. AssetName is dereferenced below, so it is
         // assumed to be non-null.
         if (device.Name is { Length: > 128 } name)
-            throw CreateException(ConfigurationNameRefusalReason.ExceedsNamedAssetNameMaxLength, "Device", name.Length, 128);
+            throw CreateException(ConfigurationNameRefusalReason.NameTooLong, "Device", name.Length, 128);
         if (device.AssetName.Length > 128)
-            throw CreateException(ConfigurationNameRefusalReason.DeviceAssetExceedsMaxLength, "Device",
+            throw CreateException(ConfigurationNameRefusalReason.TechnicalIdentityTooLong, "Device",
                           device.Name, device.AssetName, 128);
         // The device itself is excluded by Id, so re-validating an unchanged device passes. The
         // match uses either the asset name or the folded display name, and is scoped to the same
@@ -83,19 +83,19 @@ internal static class ValidationRules {
                 && existing.DriverKind == device.DriverKind
                 && (string.Equals(existing.AssetName, device.AssetName, StringComparison.OrdinalIgnoreCase) || NamesCollide(existing.Name, device.Name)));
         if (collision is not null)
-            throw CreateException(ConfigurationNameRefusalReason.DuplicateAssetInDriver, "Device",
+            throw CreateException(ConfigurationNameRefusalReason.DriverAddressSpaceCollision, "Device",
                           device.Name, collision.Name, device.DriverKind);
         var duplicateTag = device.Tags.GroupBy(static tag => tag.Name, StringComparer.OrdinalIgnoreCase)
             .FirstOrDefault(static set => set.Skip(1).Any());
         if (duplicateTag is not null)
-            throw CreateException(ConfigurationNameRefusalReason.DuplicateTagNameInAcquisition, "Tag",
+            throw CreateException(ConfigurationNameRefusalReason.TagNameTakenOnDevice, "Tag",
                           duplicateTag.Key, device.Name);
         // Two tag names that differ as text can fold to the same address segment. This second pass
         // catches those after the exact-name pass above has cleared them.
         var duplicateAddress = device.Tags.GroupBy(static tag => TagAddressing.Segment(tag.Name), StringComparer.OrdinalIgnoreCase)
             .FirstOrDefault(static set => set.Skip(1).Any());
         if (duplicateAddress is not null)
-            throw CreateException(ConfigurationNameRefusalReason.DuplicateTagAddressTransform, "Tag",
+            throw CreateException(ConfigurationNameRefusalReason.TagSegmentRepeatedOnDevice, "Tag",
                           device.Name, duplicateAddress.Key);
 
         ValidateDeviceFolders(device, others, declaredFolders);
@@ -131,7 +131,7 @@ internal static class ValidationRules {
                 // operator typed it. The index is safe because the folded list was built from the
                 // same Segments call.
                 var folderChild = DeviceFolderPath.Segments(folder)[thisSegments.Count];
-                throw CreateException(ConfigurationNameRefusalReason.DeviceIdSegmentCollision, "Device", device.Name, thisDeviceSegment, folderChild);
+                throw CreateException(ConfigurationNameRefusalReason.SegmentTakenByDeviceAtLevel, "Device", device.Name, thisDeviceSegment, folderChild);
             }
         }
 
@@ -150,7 +150,7 @@ internal static class ValidationRules {
                     && string.Equals(TagAddressing.Segment(existing.Name), candidate, StringComparison.OrdinalIgnoreCase);
             });
             if (blocker is not null)
-                throw CreateException(ConfigurationNameRefusalReason.FolderSegmentCollision, "Folder",
+                throw CreateException(ConfigurationNameRefusalReason.SegmentTakenByFolder, "Folder",
                     rawSegments[index], candidate, blocker.Name);
         }
     }
@@ -177,13 +177,13 @@ internal static class ValidationRules {
 
     public static void ValidateVariableName(VariableDefinition definition, IReadOnlyList<VariableDefinition> others,
         IReadOnlyList<LogicFolder> folders)
-        => EnsureUniqueLogicName(definition.Id, definition.Name, LogicSection.Variable,
+        => EnsureUniqueLogicName(definition.Id, definition.Name, LogicSection.Variables,
             definition.FolderId, folders, others.Select(static entry => (entry.Id, entry.Name, entry.FolderId)),
             "Variable");
 
     public static void ValidateAlarmName(AlarmDefinition definition, IReadOnlyList<AlarmDefinition> others,
         IReadOnlyList<LogicFolder> folders)
-        => EnsureUniqueLogicName(definition.Id, definition.Name, LogicSection.Alarm, definition.FolderId, folders,
+        => EnsureUniqueLogicName(definition.Id, definition.Name, LogicSection.Alarms, definition.FolderId, folders,
             others.Select(static entry => (entry.Id, entry.Name, entry.FolderId)), "Alarm");
 
     public static void EnsureUniqueLogicName(Guid id, string name, LogicSection section, Guid? folderId,
@@ -192,8 +192,8 @@ internal static class ValidationRules {
         var refusal = FindLogicNameConflict(id, name, section, folderId, folders, definitions);
         if (refusal is { } r)
             throw CreateException(r.IsFolder
-                ? ConfigurationNameRefusalReason.WithinLevelDuplicateNameIncludingFolder
-                : ConfigurationNameRefusalReason.WithinLevelDuplicateNameIncludingDefinition,
+                ? ConfigurationNameRefusalReason.SegmentTakenByFolder
+                : ConfigurationNameRefusalReason.SegmentTaken,
                 subject, name, r.Segment, r.Name);
     }
 
@@ -231,11 +231,11 @@ internal static class ValidationRules {
         // This self-parent check comes before the parent lookup, so a folder naming itself as
         // parent gets its own reason and not a missing-parent or cycle refusal.
         if (folder.ParentId is { } parentId && parentId == folder.Id)
-            throw CreateException(ConfigurationNameRefusalReason.FolderContainsItself, "Folder");
+            throw CreateException(ConfigurationNameRefusalReason.FolderInsideItself, "Folder");
         if (folder.ParentId is { } pid)
         {
             var parent = folders.FirstOrDefault(entry => entry.Id == pid)
-                ?? throw CreateException(ConfigurationNameRefusalReason.FolderParentMissingFromSequence, "Folder");
+                ?? throw CreateException(ConfigurationNameRefusalReason.DestinationFolderGone, "Folder");
             if (parent.Section != folder.Section)
                 throw CreateException(ConfigurationNameRefusalReason.FolderSectionMismatch, "Folder", folder.Section, parent.Section);
         }
@@ -246,14 +246,14 @@ internal static class ValidationRules {
         // stops it being counted twice. With a new parent at depth 2 and a subtree of height 2, 2
         // + 2 - 1 = 3 is allowed, while height 3 gives 4 and is refused.
         if (prospectiveDepth + subtreeHeight - 1 > 3)
-            throw CreateException(ConfigurationNameRefusalReason.FolderExceedsMaxDepth, "Folder", 3, folder.Name);
+            throw CreateException(ConfigurationNameRefusalReason.FolderTooDeep, "Folder", 3, folder.Name);
 
         // This walks up from the prospective parent. If the folder shows up among its own
         // ancestors, moving it there would close a loop. The check runs after the depth check, so
         // a move that is both too deep and cyclic reports the depth refusal.
         if (folder.ParentId is { } ancestorId
             && LogicFolderPath.Chain(folders, ancestorId).Any(ancestor => ancestor.Id == folder.Id))
-            throw CreateException(ConfigurationNameRefusalReason.DependencyCycleInFolderTreeSection, "Folder");
+            throw CreateException(ConfigurationNameRefusalReason.FolderInsideOwnSubfolder, "Folder");
 
         EnsureUniqueLogicName(folder.Id, folder.Name, folder.Section, folder.ParentId, folders, definitions, "Folder");
     }
@@ -279,7 +279,7 @@ internal static class ValidationRules {
         // Names that differ as text can sanitise to the same identifier. Comparing the sanitised
         // forms keeps the embedded identifiers distinct.
         if (process.Channels.FirstOrDefault(channel => channel.Id != channelId && string.Equals(ChannelIdentifiers.Sanitize(channel.Name), candidate, StringComparison.OrdinalIgnoreCase)) is { } existing)
-            throw CreateException(ConfigurationNameRefusalReason.ProcessChannelNameCollidesWhenSanitised, "Process channel", name, candidate, existing.Name);
+            throw CreateException(ConfigurationNameRefusalReason.ChannelReferenceTaken, "Process channel", name, candidate, existing.Name);
     }
 
     public static void ValidateReportLayoutName(Guid id, string name, IEnumerable<(Guid Id, string Name)> templates)
@@ -288,14 +288,14 @@ internal static class ValidationRules {
         // The stored names are trimmed too, so trailing spaces can't hide a clash. The comparison
         // is on the whole trimmed name, not on the folded segment.
         if (HasTrimmedNameClash(id, candidate, templates))
-            throw CreateException(ConfigurationNameRefusalReason.GlobalReportLayoutCollision, "Report layout", candidate);
+            throw CreateException(ConfigurationNameRefusalReason.ReportLayoutNameTaken, "Report layout", candidate);
     }
 
     public static void ValidateLabelTemplateName(Guid id, string name, IEnumerable<(Guid Id, string Name)> templates)
     {
         var candidate = name.Trim();
         if (HasTrimmedNameClash(id, candidate, templates))
-            throw CreateException(ConfigurationNameRefusalReason.GlobalLabelTemplateCollision, "label template", candidate);
+            throw CreateException(ConfigurationNameRefusalReason.LabelTemplateNameTaken, "label template", candidate);
     }
 
     // Metadata field names may not take the reserved name and are unique by
@@ -314,7 +314,7 @@ internal static class ValidationRules {
         var candidate = name.Trim();
         var candidateKey = TagAddressing.Segment(candidate);
         if (process.Evaluations.FirstOrDefault(entry => entry.Id != evaluationId && string.Equals(ProcessTagAddresses.DefinitionKey(entry), candidateKey, StringComparison.OrdinalIgnoreCase)) is { } existing)
-            throw CreateException(ConfigurationNameRefusalReason.WithinLevelDuplicateNameIncludingDefinition, "Evaluation", candidate, candidateKey, existing.Name);
+            throw CreateException(ConfigurationNameRefusalReason.SegmentTaken, "Evaluation", candidate, candidateKey, existing.Name);
     }
 
     // A criterion's effective name is its own name, or its channel's name when
@@ -337,7 +337,7 @@ internal static class ValidationRules {
             && (!string.IsNullOrWhiteSpace(name) || !string.IsNullOrWhiteSpace(entry.Name))
             && string.Equals(ProcessTagAddresses.CriterionKey(process, entry), key, StringComparison.OrdinalIgnoreCase));
         if (clash is not null)
-            throw CreateException(ConfigurationNameRefusalReason.WithinLevelDuplicateNameIncludingDefinition, "Criterion",
+            throw CreateException(ConfigurationNameRefusalReason.SegmentTaken, "Criterion",
                 effectiveName, key, ProcessTagAddresses.CriterionName(process, clash));
     }
 
@@ -491,7 +491,7 @@ internal static class ValidationRules {
                 var (existing, changed) = !HasChangedSegment(after[first], recordedNameKeys) || HasChangedSegment(after[second], recordedNameKeys)
                     ? (after[first], after[second])
                     : (after[second], after[first]);
-                throw CreateException(ConfigurationNameRefusalReason.WithinLevelDuplicateNameIncludingDefinition, subject,
+                throw CreateException(ConfigurationNameRefusalReason.SegmentTaken, subject,
                     changed.Name, changed.NameKey,
                     existing.Name);
             }
@@ -506,7 +506,7 @@ internal static class ValidationRules {
             && string.Equals(TagAddressing.Segment(sibling.Name), segment, StringComparison.OrdinalIgnoreCase));
         // As in FindLogicNameConflict, a default tuple means no sibling matched.
         if (clash.Id != default || clash.Name is not null)
-            throw CreateException(ConfigurationNameRefusalReason.SiblingSegmentCollision, subject, segment, clash.Name);
+            throw CreateException(ConfigurationNameRefusalReason.SegmentTakenByFolderBeside, subject, segment, clash.Name);
     }
 
     private static void EnsureUniqueSiblingSegment(Guid id, string name, IEnumerable<(Guid Id, string Name)> siblings, string subject)
@@ -516,7 +516,7 @@ internal static class ValidationRules {
             sibling.Id != id
             && string.Equals(TagAddressing.Segment(sibling.Name), segment, StringComparison.OrdinalIgnoreCase));
         if (clash.Id != default || clash.Name is not null)
-            throw CreateException(ConfigurationNameRefusalReason.WithinLevelDuplicateNameIncludingDefinition, subject, name, segment, clash.Name);
+            throw CreateException(ConfigurationNameRefusalReason.SegmentTaken, subject, name, segment, clash.Name);
     }
 
     private static bool HasTrimmedNameClash(
@@ -530,7 +530,7 @@ internal static class ValidationRules {
     private static void EnsureNotReserved(string name, string reserved, string subject)
     {
         if (string.Equals(TagAddressing.Segment(name), reserved, StringComparison.OrdinalIgnoreCase))
-            throw CreateException(ConfigurationNameRefusalReason.ReservedName, subject, name, reserved);
+            throw CreateException(ConfigurationNameRefusalReason.SegmentReserved, subject, name, reserved);
     }
 
     // Whether an entry's key differs from what is stored for it (or it is new).

@@ -154,7 +154,7 @@ public sealed class OidcAccountService : IAccountService, IDisposable
             _retainedLicense = tokens.StationLicense ?? RetainedStationLicense();
             // The saved snapshot is shown as Degraded before any network call, so profile and
             // subscription are visible while renewal runs.
-            SetState(AccountState.Degraded, tokens.Profile, tokens.Subscription, null);
+            SetState(AccountState.SignedInOffline, tokens.Profile, tokens.Subscription, null);
             var outcome = await RefreshAccessTokenAsync(tokens, cancellationToken);
             switch (outcome)
             {
@@ -167,7 +167,7 @@ public sealed class OidcAccountService : IAccountService, IDisposable
                     tokens.Profile = profile ?? tokens.Profile;
                     tokens.Subscription = subscription ?? tokens.Subscription;
                     Save(tokens);
-                    SetState(AccountState.Connected, tokens.Profile, tokens.Subscription, null);
+                    SetState(AccountState.SignedIn, tokens.Profile, tokens.Subscription, null);
                     break;
                 }
                 case RefreshOutcome.Rejected:
@@ -181,7 +181,7 @@ public sealed class OidcAccountService : IAccountService, IDisposable
         }
         catch (Exception failure)
         {
-            SetState(AccountState.Degraded, Profile, Subscription, DescribeFailure(failure, "The account session could not be restored."));
+            SetState(AccountState.SignedInOffline, Profile, Subscription, DescribeFailure(failure, "The account session could not be restored."));
         }
         finally
         {
@@ -215,7 +215,7 @@ public sealed class OidcAccountService : IAccountService, IDisposable
                     // Report skips blank text.
                     if (idleReason is not null)
                     {
-                        AppLog.For(LogSource.Background).Warning("The account sign-in did not complete: {Error} {Description}", result.Error, result.ErrorDescription);
+                        AppLog.For(LogSource.App).Warning("The account sign-in did not complete: {Error} {Description}", result.Error, result.ErrorDescription);
                     }
                     SetState(AccountState.SignedOut, null, null, idleReason);
                     Report(idleReason, critical: true);
@@ -265,7 +265,7 @@ public sealed class OidcAccountService : IAccountService, IDisposable
                     _loaded.SavedAtUtc = DateTimeOffset.UtcNow;
                     Save(_loaded);
                 }
-                SetState(AccountState.Connected, profile, subscription, refreshIssue);
+                SetState(AccountState.SignedIn, profile, subscription, refreshIssue);
                 Report(GreetingFor(profile), critical: false);
                 return true;
             }
@@ -290,7 +290,7 @@ public sealed class OidcAccountService : IAccountService, IDisposable
             }
             catch (Exception failure)
             {
-                AppLog.For(LogSource.Background).Warning(failure, "The account sign-in failed.");
+                AppLog.For(LogSource.App).Warning(failure, "The account sign-in failed.");
                 var message = SignInErrorMessage(failure, _text);
                 SetState(AccountState.SignedOut, null, null, message);
                 Report(message, critical: true);
@@ -347,7 +347,7 @@ public sealed class OidcAccountService : IAccountService, IDisposable
         catch (Exception failure)
         {
             // Signing out regardless is what the user asked for; disk trouble must not veto it.
-            AppLog.For(LogSource.Background).Warning(
+            AppLog.For(LogSource.App).Warning(
                 failure,
                 "The stored account session could not be dropped; the station signs out anyway.");
         }
@@ -424,7 +424,7 @@ public sealed class OidcAccountService : IAccountService, IDisposable
         }
         catch (Exception failure)
         {
-            AppLog.For(LogSource.Background).Warning(failure, "The account server could not be told that this station's session ended; the station signs out anyway.");
+            AppLog.For(LogSource.App).Warning(failure, "The account server could not be told that this station's session ended; the station signs out anyway.");
         }
     }
 
@@ -481,7 +481,7 @@ public sealed class OidcAccountService : IAccountService, IDisposable
         try
         {
             // Signed out or mid-sign-in: there is no session to refresh, so nothing happens.
-            if (State != AccountState.Connected && State != AccountState.Degraded)
+            if (State != AccountState.SignedIn && State != AccountState.SignedInOffline)
             {
                 return;
             }
@@ -517,7 +517,7 @@ public sealed class OidcAccountService : IAccountService, IDisposable
                 Save(_loaded);
             }
             // A successful read promotes a Degraded session to Connected.
-            SetState(AccountState.Connected, Profile, refreshed, null);
+            SetState(AccountState.SignedIn, Profile, refreshed, null);
         }
         catch (OperationCanceledException)
         {
@@ -539,7 +539,7 @@ public sealed class OidcAccountService : IAccountService, IDisposable
         get
         {
             var state = State;
-            if (state != AccountState.Connected && state != AccountState.Degraded)
+            if (state != AccountState.SignedIn && state != AccountState.SignedInOffline)
             {
                 return false;
             }
@@ -559,7 +559,7 @@ public sealed class OidcAccountService : IAccountService, IDisposable
         try
         {
             var state = State;
-            if (state != AccountState.Connected && state != AccountState.Degraded)
+            if (state != AccountState.SignedIn && state != AccountState.SignedInOffline)
             {
                 return null;
             }
@@ -612,7 +612,7 @@ public sealed class OidcAccountService : IAccountService, IDisposable
         }
         catch (Exception failure) when (failure is not OperationCanceledException)
         {
-            AppLog.For(LogSource.Background).Warning(failure, "The account session could not be renewed.");
+            AppLog.For(LogSource.App).Warning(failure, "The account session could not be renewed.");
             LastError = IsTransportFailure(failure)
                 ? _text["Session_ServerUnreachable"].Value
                 : _text["Session_NotRenewed"].Value;
@@ -627,7 +627,7 @@ public sealed class OidcAccountService : IAccountService, IDisposable
             {
                 return RefreshOutcome.Rejected;
             }
-            AppLog.For(LogSource.Background).Warning("The account session could not be renewed: {Error} {Description}", result.Error, result.ErrorDescription);
+            AppLog.For(LogSource.App).Warning("The account session could not be renewed: {Error} {Description}", result.Error, result.ErrorDescription);
             LastError = _text["Session_NotRenewed"].Value;
             NotifyChanged();
             return RefreshOutcome.Transient;
@@ -1009,7 +1009,7 @@ public sealed class OidcAccountService : IAccountService, IDisposable
 
     private string DescribeFailure(Exception failure, string message)
     {
-        AppLog.For(LogSource.Background).Warning(failure, message);
+        AppLog.For(LogSource.App).Warning(failure, message);
         return SessionErrorMessage(failure, _text);
     }
 
@@ -1025,7 +1025,7 @@ public sealed class OidcAccountService : IAccountService, IDisposable
         }
         // A pending save error resurfaces whenever the new state carries no error of its own.
         LastError = error ?? _saveError;
-        if ((state == AccountState.Connected || state == AccountState.Degraded) && _refreshTimer is null)
+        if ((state == AccountState.SignedIn || state == AccountState.SignedInOffline) && _refreshTimer is null)
         {
             // Created once and never stopped before Dispose. It keeps firing after sign-out, where
             // RefreshSubscriptionAsync returns without doing anything.

@@ -44,7 +44,7 @@ public sealed class BackupRestoreTools
             var pending = await _backups.ScheduleRestoreAsync(fileName, cancellationToken);
             // Logged at Warning because the scheduled swap replaces the whole configuration at the
             // next start.
-            AppLog.For(LogSource.Mcp).Warning(
+            AppLog.For(LogSource.Agent).Warning(
                 "MCP backup_restore: restore of backup {File} scheduled for the next start",
                 pending.BackupFileName);
             return new

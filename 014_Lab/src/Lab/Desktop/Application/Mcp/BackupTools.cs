@@ -38,7 +38,7 @@ public sealed class BackupTools
             // A null note is passed through unchanged; the service decides how to store its
             // absence.
             var backup = await _backups.CreateAsync(note, cancellationToken);
-            AppLog.For(LogSource.Mcp).Information("MCP backup_create: backup {File} created", backup.FileName);
+            AppLog.For(LogSource.Agent).Information("MCP backup_create: backup {File} created", backup.FileName);
             return new { created = true, backup = Project(backup) };
         }
         catch (Exception ex)

@@ -69,44 +69,44 @@ public sealed partial class ConnectorConfigTools
 
         return fault switch
         {
-            DaqmxTagFault.AddressEmpty => Error(
+            DaqmxTagFault.ChannelRequired => Error(
                 "An NiDaqmx tag needs its physical channel.",
                 "Pass address as the channel, e.g. ai0, port0/line3, ao0 or ctr0 (or written whole, e.g. Dev1/ai0)."),
-            DaqmxTagFault.AddressNotAnalogInput => Error(
+            DaqmxTagFault.AnalogInputChannelRequired => Error(
                 $"'{tag.Address}' is not an analog input channel, which a {measurement} tag reads.",
                 "Pass an analog input channel such as ai0, or the daqmxMeasurement of the channel."),
-            DaqmxTagFault.AddressNotAnalogOutput => Error(
+            DaqmxTagFault.AnalogOutputChannelRequired => Error(
                 $"'{tag.Address}' is not an analog output channel, which a VoltageOutput tag drives.",
                 "Pass an analog output channel such as ao0."),
-            DaqmxTagFault.AddressNotDigital => Error(
+            DaqmxTagFault.DigitalLineChannelRequired => Error(
                 $"'{tag.Address}' is not a digital line, which a {measurement} tag reads or drives.",
                 "Pass a line as port and line, e.g. port0/line3."),
-            DaqmxTagFault.AddressNotCounter => Error(
+            DaqmxTagFault.CounterChannelRequired => Error(
                 $"'{tag.Address}' is not a counter, which an EdgeCount tag reads.",
                 "Pass a counter such as ctr0, or _ctr0 on a cDAQ chassis (the chassis is the device, e.g. cDAQ1)."),
-            DaqmxTagFault.CounterNotTimed => Error(
+            DaqmxTagFault.CounterTerminalRequired => Error(
                 $"'{tag.Address}' is a counter of a cDAQ chassis, which has no input terminal of its own; NI-DAQmx refuses to start it without one.",
                 "Pass daqmxCounterTerminal, the terminal its pulses arrive on, e.g. /cDAQ1Mod2/PFI0 (a digital line of a module) or PFI0 (the chassis's own)."),
-            DaqmxTagFault.TerminalInvalid => Error(
+            DaqmxTagFault.CounterTerminalInvalid => Error(
                 $"'{tag.DaqmxCounterTerminal}' is not a terminal name NI-DAQmx reads.",
                 "Pass the terminal as NI-DAQmx names it, e.g. /Dev1/PFI8, with no space or comma; '' for the counter's own input."),
             DaqmxTagFault.RangeInvalid => Error(
                 string.Create(CultureInfo.InvariantCulture,
                     $"The range {tag.DaqmxMinimum} to {tag.DaqmxMaximum} is not a range."),
                 "Pass daqmxMinimum below daqmxMaximum, both finite numbers in the measurement's unit (V, mA or °C)."),
-            DaqmxTagFault.ShuntInvalid => Error(
+            DaqmxTagFault.ShuntResistanceInvalid => Error(
                 "An External shunt needs its resistance above 0 ohms.",
                 "Pass daqmxShuntOhms, e.g. 249, or daqmxShunt Default."),
-            DaqmxTagFault.CjcInvalid => Error(
+            DaqmxTagFault.CjcTemperatureInvalid => Error(
                 "A ConstantValue cold junction needs a temperature in °C above absolute zero.",
                 "Pass daqmxCjcTemperature, e.g. 25, or daqmxCjcSource BuiltIn."),
-            DaqmxTagFault.InitialCountInvalid => Error(
+            DaqmxTagFault.InitialCountOutOfRange => Error(
                 $"daqmxInitialCount {tag.DaqmxInitialCount} is outside what a 32-bit counter holds.",
                 $"Pass 0 to {uint.MaxValue}."),
-            DaqmxTagFault.TypeUnsupported => Error(
+            DaqmxTagFault.TypeNotOfMeasurement => Error(
                 $"A {measurement} tag cannot be read as {tag.OpcUaType}.",
                 $"Pass opcUaType as one of: {string.Join(", ", DaqmxMeasurements.ValueTypesOf(measurement))}, or omit it."),
-            DaqmxTagFault.AccessUnsupported => Error(
+            DaqmxTagFault.AccessNotOfMeasurement => Error(
                 $"A {measurement} tag cannot be {tag.AccessType}.",
                 $"Pass accessType as one of: {string.Join(", ", DaqmxMeasurements.AccessTypesOf(measurement))}, or omit it."),
             _ => Error(
@@ -213,7 +213,7 @@ public sealed partial class ConnectorConfigTools
                         $"FINS memory address: the area letters, the word in decimal and, for one bit, a dot and the bit 00-15. " +
                         $"CIO0-{OmronFinsAddress.LastWordOf(OmronMemoryArea.Cio)} (CIO100, CIO100.05; a bare number is CIO: 100.05), " +
                         $"W0-{OmronFinsAddress.LastWordOf(OmronMemoryArea.Work)} (W0, W0.01), H0-{OmronFinsAddress.LastWordOf(OmronMemoryArea.Holding)}, " +
-                        $"A0-{OmronFinsAddress.LastWordOf(OmronMemoryArea.Auxiliary)}, D0-{OmronFinsAddress.LastWordOf(OmronMemoryArea.Dm)} " +
+                        $"A0-{OmronFinsAddress.LastWordOf(OmronMemoryArea.Auxiliary)}, D0-{OmronFinsAddress.LastWordOf(OmronMemoryArea.DataMemory)} " +
                         $"(DM100 reads as D100), " +
                         $"and E<bank>_<word> for the extended data memory, the bank in hexadecimal 0-18 (E0_100, EA_0, E10_5). " +
                         $"A bit address is a Boolean. A word is an Int16 or a UInt16 (one word), an Int32, a UInt32 or a Float (two words, the low word at the address, as Omron keeps a double word), or a String (two characters " +

@@ -40,7 +40,7 @@ public sealed partial class ConnectorConfigTools
         {
             return Error(
                 "An Omron tag carries no offset.",
-                protocol == OmronProtocol.EipNetworkSymbol
+                protocol == OmronProtocol.NjNx
                     ? "Omit eipPath: name the member or the element itself, e.g. Motor.Speed or Temps[3]."
                     : "Omit eipPath: the memory address names its word and bit itself, e.g. D100 or W0.01.");
         }
@@ -84,7 +84,7 @@ public sealed partial class ConnectorConfigTools
             if (wireQuantity > limit)
             {
                 return Error(
-                    target.FinsTransport == FinsTransport.UdpHostLink
+                    target.FinsTransport == FinsTransport.Udp
                         ? $"wireQuantity {wireQuantity} is longer than a Host Link frame carries."
                         : $"wireQuantity {wireQuantity} is longer than a FINS read carries.",
                     $"Pass 1-{limit} characters, two to a word.");
@@ -97,7 +97,7 @@ public sealed partial class ConnectorConfigTools
     /// <summary>The refusal for an address the tag's protocol does not read, naming what is wrong with it.</summary>
     private static object? OmronAddressRefusal(string address, OmronProtocol protocol)
     {
-        if (protocol == OmronProtocol.EipNetworkSymbol)
+        if (protocol == OmronProtocol.NjNx)
         {
             return Error(
                 "'" + address + "' is not a variable name.",
@@ -140,12 +140,12 @@ public sealed partial class ConnectorConfigTools
 
         // Both fins fields are cast to object, so the two branches build the same anonymous type
         // and the conditional compiles.
-        return device.OmronProtocol == OmronProtocol.EipNetworkSymbol
+        return device.OmronProtocol == OmronProtocol.NjNx
             ? new { protocol = "NjNx", fins = (object?)null }
             : new
             {
                 protocol = "Fins",
-                fins = device.FinsTransport == FinsTransport.UdpHostLink
+                fins = device.FinsTransport == FinsTransport.Udp
                     ? (object)new
                     {
                         // Host Link reports its server unit from UnitId and carries no network,
@@ -160,7 +160,7 @@ public sealed partial class ConnectorConfigTools
                         network = device.FinsNetwork,
                         node = device.FinsNode,
                         unit = device.FinsUnit,
-                        sourceNode = device.FinsTransport == FinsTransport.TcpSingleConnection ? 0 : device.FinsSourceNode,
+                        sourceNode = device.FinsTransport == FinsTransport.Tcp ? 0 : device.FinsSourceNode,
                         responseTimeoutMs = device.FinsResponseTimeoutMs,
                     },
             };

@@ -357,7 +357,7 @@ public sealed partial class ConnectorConfigTools
         typing = new object[]
         {
             new { types = "Integer32 (enumerations, TruthValue)", defaultOpcUaType = OpcUaDataType.Int32.ToString(), opcUaTypes = SnmpValueTypes.For(SnmpSyntax.Integer32).Select(type => type.ToString()).ToArray() },
-            new { types = "Counter32, Gauge32, TimeTicks (hundredths of a second)", defaultOpcUaType = OpcUaDataType.UInt32.ToString(), opcUaTypes = SnmpValueTypes.For(SnmpSyntax.Unsigned32).Select(type => type.ToString()).ToArray() },
+            new { types = "Counter32, Gauge32, TimeTicks (hundredths of a second)", defaultOpcUaType = OpcUaDataType.UInt32.ToString(), opcUaTypes = SnmpValueTypes.For(SnmpSyntax.Gauge32).Select(type => type.ToString()).ToArray() },
             new { types = "Counter64", defaultOpcUaType = OpcUaDataType.UInt64.ToString(), opcUaTypes = SnmpValueTypes.For(SnmpSyntax.Counter64).Select(type => type.ToString()).ToArray() },
             new { types = "DisplayString, OCTET STRING (bytes read as hexadecimal, 00:1A:2B), IpAddress, OBJECT IDENTIFIER", defaultOpcUaType = OpcUaDataType.String.ToString(), opcUaTypes = new[] { OpcUaDataType.String.ToString() } },
             new { types = "an object the built-in table does not name", defaultOpcUaType = OpcUaDataType.Float.ToString(), opcUaTypes = SnmpValueTypes.Offered.OrderBy(type => type).Select(type => type.ToString()).ToArray() },

@@ -151,13 +151,13 @@ public sealed partial class ConnectorConfigTools
             SnmpDeviceFault.RetriesOutOfRange => Error(
                 $"snmpRetries {retries} is outside 0-5.",
                 "Pass 0 through 5; default 1."),
-            SnmpDeviceFault.PasswordTooShort => Error(
+            SnmpDeviceFault.AuthPasswordTooShort => Error(
                 "The SNMPv3 authentication password (password) is shorter than 8 characters.",
                 "Pass the password the agent holds for this user; RFC 3414 asks for at least 8 characters, and agents refuse shorter ones."),
             SnmpDeviceFault.PrivacyPasswordTooShort => Error(
                 "snmpPrivacyPassword is shorter than 8 characters.",
                 "Pass the privacy password the agent holds for this user; RFC 3414 asks for at least 8 characters."),
-            SnmpDeviceFault.StringTooLong => Error(
+            SnmpDeviceFault.CredentialTooLong => Error(
                 "The SNMPv3 user name is longer than 32 characters, or the community longer than 255 bytes.",
                 "Pass the user or the community exactly as the agent is configured with it."),
             _ => null
@@ -238,17 +238,17 @@ public sealed partial class ConnectorConfigTools
         SnmpOidFault.UnknownName => Error(
             $"'{address}' starts with a name the driver does not know.",
             "Use a name from driver_capabilities snmp.builtInNames, or write the OID in numbers: a vendor's MIB is not read."),
-        SnmpOidFault.MissingInstance => Error(
+        SnmpOidFault.ColumnNeedsIndex => Error(
             $"'{address}' is a table column without the index of its row.",
             "Add the row's index after the name, e.g. ifInOctets.2 for interface 2 or upsInputVoltage.1 for input line 1."),
         SnmpOidFault.ScalarInstance => Error(
             $"'{address}' gives a single value an instance other than 0.",
             "A single value has one instance, .0 (sysUpTime.0), which may be left off."),
-        SnmpOidFault.NotALeaf => Error(
+        SnmpOidFault.BranchNamesNoValue => Error(
             $"'{address}' names a branch of the tree, not a value.",
             "Write the numbers of the object under it, e.g. enterprises.318.1.1.1.2.2.1.0."),
-        SnmpOidFault.EmptySegment
-            or SnmpOidFault.SegmentTooLarge or SnmpOidFault.BadArcs => Error(
+        SnmpOidFault.Malformed
+            or SnmpOidFault.ArcOutOfRange or SnmpOidFault.InvalidStart => Error(
                 $"'{address}' is not an OID SNMP can carry.",
                 "An OID starts with 0, 1 or 2 and a second number below 40, and has 2 to 128 numbers of " +
                 "at most 4294967295, e.g. 1.3.6.1.4.1.318.1.1.1.2.2.1.0."),

@@ -691,7 +691,7 @@ public sealed partial class ConnectorConfigTools
 
 		// AdsTwincat leaves plcAmsNetId out of the check. amsNetId is still passed there and also
 		// to the create call.
-		if (kind == DriverKind.AdsTwincat)
+		if (kind == DriverKind.Beckhoff)
 		{
 			if (ModifyingBusAccess(host, port, rack, slot, s7Access, controllerFamily, amsNetId, null, deviceId, matterNodeId, identifier, username, password, bearerToken, framing,
 				serialLineId, unitId, mqttBrokerId, mqttMode, sparkplugGroupId, sparkplugEdgeNodeId, sparkplugDeviceId,
@@ -804,7 +804,7 @@ public sealed partial class ConnectorConfigTools
 				resourcePath, username, password, bearerToken, cancellationToken).ConfigureAwait(false);
 		}
 
-		if (kind == DriverKind.OcppEvcs)
+		if (kind == DriverKind.Ocpp)
 		{
 			if (ModifyingBusAccess(host, port, rack, slot, s7Access, controllerFamily, amsNetId, plcAmsNetId, deviceId, matterNodeId,
 				identifier, username, password, bearerToken, framing,
@@ -909,7 +909,7 @@ public sealed partial class ConnectorConfigTools
 
 		// Only the asset name is logged; no field of the device's connection is written to the
 		// log.
-		AppLog.For(LogSource.Mcp).Information("MCP device_delete: device {Asset} deleted", match.AssetName);
+		AppLog.For(LogSource.Agent).Information("MCP device_delete: device {Asset} deleted", match.AssetName);
 		return new
 		{
 			deleted = true,

@@ -59,7 +59,7 @@ public sealed partial class ConnectorConfigTools
                 "Retry, or check the Events page for details.");
         }
 
-        AppLog.For(LogSource.Chat).Information(
+        AppLog.For(LogSource.Agent).Information(
             "MCP tag_delete: tag {Tag} on device {Asset} deleted", tag.Name, target.AssetName);
         return new { ok = true, device = target.Name, asset = target.AssetName, tag = tag.Name };
     }
@@ -260,7 +260,7 @@ public sealed partial class ConnectorConfigTools
                 automaticInterFrameSilenceMs = modbusSerialLine.AutomaticInterFrameSilence.TotalMilliseconds,
                 effectiveInterFrameSilenceMs = modbusSerialLine.EffectiveInterFrameSilence.TotalMilliseconds
             }
-            : (device.DriverKind is DriverKind.Generic or DriverKind.Omron
+            : (device.DriverKind is DriverKind.GenericSerialTcp or DriverKind.Omron
                 && device.UsesSerialLine && device.SerialLine is { } serialLine
                     ? new
                     {
@@ -279,23 +279,23 @@ public sealed partial class ConnectorConfigTools
         snmp = SnmpSummary(device),
         file = FileSummary(device, fileStatus),
         database = DatabaseSummary(device),
-        usePlainHttp = device.DriverKind is DriverKind.Rest or DriverKind.WebApi ? device.UsePlainHttp : (bool?)null,
+        usePlainHttp = device.DriverKind is DriverKind.Http or DriverKind.Http ? device.UsePlainHttp : (bool?)null,
         allowUnsecuredSession = device.DriverKind == DriverKind.OpcUa ? device.AllowUnsecuredSession : (bool?)null,
-        controllerFamily = device.DriverKind == DriverKind.AllenBradley ? device.ControllerFamily.ToString() : null,
-        s7Access = device.DriverKind == DriverKind.S7 ? device.S7Access.ToString() : null,
-        broker = device.DriverKind == DriverKind.SparkplugB && device.MqttBroker is { } broker
+        controllerFamily = device.DriverKind == DriverKind.Rockwell ? device.ControllerFamily.ToString() : null,
+        s7Access = device.DriverKind == DriverKind.Siemens ? device.S7Access.ToString() : null,
+        broker = device.DriverKind == DriverKind.Mqtt && device.MqttBroker is { } broker
             ? new { id = broker.Id, name = broker.Name, broker.Enabled }
             : null,
-        mqttMode = device.DriverKind == DriverKind.SparkplugB ? device.MqttMode.ToString() : null,
+        mqttMode = device.DriverKind == DriverKind.Mqtt ? device.MqttMode.ToString() : null,
         mqttSilenceTimeoutSeconds =
-            device.DriverKind == DriverKind.SparkplugB && device.MqttMode == MqttDriverMode.NeverSilent
+            device.DriverKind == DriverKind.Mqtt && device.MqttMode == MqttDriverMode.NeverSilent
                 ? device.MqttSilenceTimeoutSeconds
                 : (int?)null,
-        spbGroupId = device.DriverKind == DriverKind.SparkplugB ? device.SparkplugGroupId : null,
-        spbEdgeNodeId = device.DriverKind == DriverKind.SparkplugB ? device.SparkplugEdgeNodeId : null,
-        spbDeviceId = device.DriverKind == DriverKind.SparkplugB ? device.SparkplugDeviceId : null,
-        baseUri = device.DriverKind == DriverKind.SparkplugB && DeviceAwaitStatus.IsBareHostMissing(device.MqttBroker?.Host) ? null
-            : (device.DriverKind == DriverKind.Generic && DeviceAwaitStatus.IsAwaitingConfiguration(device)
+        spbGroupId = device.DriverKind == DriverKind.Mqtt ? device.SparkplugGroupId : null,
+        spbEdgeNodeId = device.DriverKind == DriverKind.Mqtt ? device.SparkplugEdgeNodeId : null,
+        spbDeviceId = device.DriverKind == DriverKind.Mqtt ? device.SparkplugDeviceId : null,
+        baseUri = device.DriverKind == DriverKind.Mqtt && DeviceAwaitStatus.IsBareHostMissing(device.MqttBroker?.Host) ? null
+            : (device.DriverKind == DriverKind.GenericSerialTcp && DeviceAwaitStatus.IsAwaitingConfiguration(device)
                && GenericEndpoint.Check(device, false) != GenericDeviceFault.None ? null
             : (device.DriverKind == DriverKind.OpcPlc && DeviceAwaitStatus.IsAwaitingConfiguration(device) ? null
             : (device.DriverKind == DriverKind.LoRaWan && DeviceAwaitStatus.IsAwaitingConfiguration(device) ? null
@@ -355,10 +355,10 @@ public sealed partial class ConnectorConfigTools
     /// </summary>
     private static object[] FramingCapabilities() => new[]
         {
-            ModbusTcpFraming.Tcp, ModbusTcpFraming.Rtu
+            ModbusTcpFraming.Mbap, ModbusTcpFraming.Rtu
         }.Select(value => (object)new
         {
-            framing = value.ToString(), isDefault = value == ModbusTcpFraming.Tcp,
+            framing = value.ToString(), isDefault = value == ModbusTcpFraming.Mbap,
             behavior = value == ModbusTcpFraming.Rtu
                 ? "The RTU frame (unit id, PDU, CRC) sent raw over the socket, no MBAP header: a serial-to-Ethernet "
                   + "converter in transparent mode passes it to its serial bus as it is. One request at a time per "

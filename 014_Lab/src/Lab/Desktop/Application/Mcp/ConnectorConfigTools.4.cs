@@ -48,7 +48,7 @@ public sealed partial class ConnectorConfigTools
         // MQTT, VISA, DAQmx and SNMP have free-text addresses but are left out of this check, so
         // those tags may be saved without one.
         var free = driver.HasFreeTextAddress
-            && driver.Kind is not (DriverKind.Mqtt or DriverKind.Visa or DriverKind.Daqmx or DriverKind.Snmp);
+            && driver.Kind is not (DriverKind.Mqtt or DriverKind.Scpi or DriverKind.NiDaqmx or DriverKind.Snmp);
         // An existing tag with a null address keeps the address it has, so leaving the argument
         // out on an update is not refused. An empty or whitespace address is refused even on an
         // update.
@@ -59,7 +59,7 @@ public sealed partial class ConnectorConfigTools
         // An EtherNet/IP hint depends on the controller family. Data file families get an N7:0
         // style example, Omron gets a variable name, and every other family gets the driver's
         // generic hint.
-        var hint = driver.Kind != DriverKind.EthernetIp
+        var hint = driver.Kind != DriverKind.Rockwell
             ? driver.AddressHint
             : RockwellControllerFamilies.UsesDataFileAddress(target.ControllerFamily)
                 ? "a data file address, e.g. N7:0, F8:1, B3:0/2 or T4:0.ACC (driver_capabilities controllerFamilies)"
@@ -74,9 +74,9 @@ public sealed partial class ConnectorConfigTools
     /// <summary>The refusal a typed tag's address is given when it is not an address its driver can read — or null when it is one.</summary>
     private static object? AddressShapeRefusal(DriverKind kind, string address) => kind switch
     {
-        DriverKind.Ads => Error($"'{address}' is not an ADS symbol path.", "An ADS address is the symbol path alone, for example MAIN.fValue, and carries no '?', '&' or '='; the read length follows opcUaType, or wireQuantity."),
-        DriverKind.Mms => Error($"'{address}' is not an MMS path.", "An MMS path, for example LD0/MMXU1.TotW.mag.f with an optional [FC] suffix, carries no '?', '&' or '='; the read length follows opcUaType, or wireQuantity."),
-        DriverKind.Melsec => Error($"'{address}' is not a MELSEC device address.", "Write a device code and its number, for example D100, M50 or XFF: X, Y, B, W, SB, SW, DX and DY are numbered in hexadecimal, every other code in decimal."),
+        DriverKind.Beckhoff => Error($"'{address}' is not an ADS symbol path.", "An ADS address is the symbol path alone, for example MAIN.fValue, and carries no '?', '&' or '='; the read length follows opcUaType, or wireQuantity."),
+        DriverKind.Iec61850 => Error($"'{address}' is not an MMS path.", "An MMS path, for example LD0/MMXU1.TotW.mag.f with an optional [FC] suffix, carries no '?', '&' or '='; the read length follows opcUaType, or wireQuantity."),
+        DriverKind.Mitsubishi => Error($"'{address}' is not a MELSEC device address.", "Write a device code and its number, for example D100, M50 or XFF: X, Y, B, W, SB, SW, DX and DY are numbered in hexadecimal, every other code in decimal."),
         DriverKind.Snmp => SnmpAddressRefusal(address, SnmpOid.Check(address)),
         _ => Error($"'{address}' is not an address {Driver.For(kind).DisplayName} can read.", "Call driver_capabilities for this driver's addressLabel and addressHint."),
     };
@@ -122,15 +122,15 @@ public sealed partial class ConnectorConfigTools
             DeviceHostRefusal.ForeignScheme
                 => Error($"host '{host}' is written for another protocol than {driver.DisplayName}.",
                     $"Pass the host alone, or an address that starts with '{DeviceHostAddress.PreferredScheme(kind)}://'."),
-            DeviceHostRefusal.Path
+            DeviceHostRefusal.PathNotKept
                 => Error($"host '{host}' carries a path, and {driver.DisplayName} devices keep none.",
                     driver.Has(DriverField.Port) ? "Pass the host alone, with at most ':port' after it." : "Pass the host alone."),
-            DeviceHostRefusal.FixedPort
+            DeviceHostRefusal.PortNotKept
                 => Error($"host '{host}' names port {reading.Port}, and {driver.DisplayName} devices carry no port field.",
                     driver.DefaultPort > 0 ? $"Pass the host alone: this driver always talks to port {driver.DefaultPort}." : "Pass the host alone: this driver's address carries no port."),
-            DeviceHostRefusal.AmbiguousAddress
+            DeviceHostRefusal.NotAName
                 => Error($"host '{host}' holds an IPv6 address without brackets, so its port cannot be told apart from it.", "Put the address in brackets, e.g. '[fe80::1]:4840', or pass it alone without a scheme."),
-            DeviceHostRefusal.NotAHost
+            DeviceHostRefusal.NotAName
                 => Error($"host '{host}' is neither an IP address nor a name a name service can look up.",
                     "No part between two dots may be empty, longer than 63 characters, or start or end with a hyphen; pass e.g. 'plc-01.plant.local' or an IP address."),
             _ => null,
@@ -158,11 +158,11 @@ public sealed partial class ConnectorConfigTools
         {
             fields.Add("port");
         }
-        if (driver.Kind == DriverKind.ModbusSerial)
+        if (driver.Kind == DriverKind.ModbusRtu)
         {
             fields.Add("serialLineId");
         }
-        if (driver.Kind == DriverKind.Gpib)
+        if (driver.Kind == DriverKind.Scpi)
         {
             fields.AddRange(new[] { "transport", "serialLineId", "notation", "messageEnd", "startMarker", "terminator", "messageLength", "silenceGapMs", "responseTimeoutMs", "checksum", "checksumFormat", "checksumPlacement", "checksumSkipFirst", "checksumSkipLast", "silenceTimeoutSeconds" });
         }
@@ -174,7 +174,7 @@ public sealed partial class ConnectorConfigTools
         {
             fields.Add("unitId");
         }
-        if (driver.Kind == DriverKind.Modbus)
+        if (driver.Kind == DriverKind.ModbusTcp)
         {
             fields.AddRange(new[] { "minimumTransactionIntervalMs", "framing" });
         }
@@ -182,11 +182,11 @@ public sealed partial class ConnectorConfigTools
         {
             fields.AddRange(new[] { "rack", "slot" });
         }
-        if (driver.Kind == DriverKind.S7)
+        if (driver.Kind == DriverKind.Siemens)
         {
             fields.AddRange(new[] { "s7Access", "username", "password" });
         }
-        if (driver.Kind == DriverKind.EthernetIp)
+        if (driver.Kind == DriverKind.Rockwell)
         {
             fields.Add("controllerFamily");
         }
@@ -194,15 +194,15 @@ public sealed partial class ConnectorConfigTools
         {
             fields.AddRange(new[] { "omronProtocol", "finsTransport", "finsNetwork", "finsNode", "finsUnit", "finsSourceNode", "finsResponseTimeoutMs" });
         }
-        if (driver.Kind == DriverKind.Daqmx)
+        if (driver.Kind == DriverKind.NiDaqmx)
         {
             fields.Add("daqmxDevice");
         }
-        if (driver.Kind == DriverKind.NetDaqImax)
+        if (driver.Kind == DriverKind.FlukeNetDaq)
         {
             fields.AddRange(new[] { "netDaqBaseChannel", "netDaqScanSpeed" });
         }
-        if (driver.Kind == DriverKind.FileTransfer)
+        if (driver.Kind == DriverKind.File)
         {
             fields.AddRange(new[] { "fileFolder", "fileName", "fileMode", "fileFormat", "fileEncoding", "fileSeparator", "fileDecimal", "fileHeaderRow", "fileWrites", "fileHeaderText", "fileLineEnd" });
         }
@@ -217,7 +217,7 @@ public sealed partial class ConnectorConfigTools
         {
             fields.AddRange(new[] { "snmpVersion", "snmpCommunity", "username", "password", "snmpSecurityLevel", "snmpAuthProtocol", "snmpPrivacyProtocol", "snmpPrivacyPassword", "responseTimeoutMs", "snmpRetries" });
         }
-        if (driver.Kind == DriverKind.Visa)
+        if (driver.Kind == DriverKind.Scpi)
         {
             fields.AddRange(new[] { "transport", "serialLineId", "visaResource", "terminator", "responseTimeoutMs", "writeCheck", "setupCommands" });
         }
@@ -243,7 +243,7 @@ public sealed partial class ConnectorConfigTools
         {
             fields.Add("loRaWanSilenceTimeoutSeconds");
         }
-        if (driver.Kind is DriverKind.Tag123 or DriverKind.AgentHttp)
+        if (driver.Kind is DriverKind.Tag123 or DriverKind.Http)
         {
             fields.Add("usePlainHttp");
         }
@@ -294,7 +294,7 @@ public sealed partial class ConnectorConfigTools
         // commissioned" rather than failing. A false result therefore does not prove the node is
         // free.
         if (_discovery is null
-            || _discovery.GetDiscoverySupport(DriverKind.Matter) == DiscoverySupport.Unavailable)
+            || _discovery.GetDiscoverySupport(DriverKind.Matter) == DiscoverySupport.None)
         {
             return false;
         }
@@ -331,42 +331,42 @@ public sealed partial class ConnectorConfigTools
     /// <summary>The exact <c>config</c> field names a typed tag of the driver takes.</summary>
     private static string[] TypedTagFieldNames(DriverKind kind) => kind switch
     {
-        DriverKind.Modbus or DriverKind.ModbusSerial
+        DriverKind.ModbusTcp or DriverKind.ModbusRtu
         => new[] { "modbusEntity", "modbusRegister", "wireQuantity", "mostSignificantByte", "mostSignificantWord" },
-        DriverKind.S7
+        DriverKind.Siemens
         => new[] { "s7Target", "s7DbNumber", "s7StartByte", "s7BitPosition", "s7MaxLength", "s7TextType" },
-        DriverKind.EthernetIp
+        DriverKind.Rockwell
         => new[] { "eipPath" },
-        DriverKind.Bacnet
+        DriverKind.BacNet
         => new[] { "bacnetObjectType", "bacnetInstance" },
-        DriverKind.OcppCentral
+        DriverKind.Ocpp
         => new[] { "ocppConnector" },
         DriverKind.Matter
         => new[] { "matterEndpoint", "matterCluster", "matterAttribute" },
         DriverKind.LoRaWan
         => new[] { "loRaChannel", "loRaLppType", "wireQuantity", "mostSignificantByte" },
-        DriverKind.SparkplugB
+        DriverKind.Mqtt
         => new[] { "jsonPointer" },
         DriverKind.Mqtt
         => new[] { "mqttValuePath", "mqttCommandTopic", "mqttPayloadTemplate" },
-        DriverKind.Ads or DriverKind.Melsec or DriverKind.Mms
+        DriverKind.Beckhoff or DriverKind.Mitsubishi or DriverKind.Iec61850
         => new[] { "wireQuantity" },
         DriverKind.Omron
         => new[] { "wireQuantity" },
         DriverKind.NativeFunction
         => new[] { "signalKind" },
-        DriverKind.Visa
+        DriverKind.Scpi
         => new[] { "valueField", "writeTemplate" },
-        DriverKind.Daqmx
+        DriverKind.NiDaqmx
         => new[]
         {
             "daqmxMeasurement", "daqmxMinimum", "daqmxMaximum", "daqmxTerminal", "daqmxThermocouple",
             "daqmxCjcSource", "daqmxCjcTemperature", "daqmxShunt", "daqmxShuntOhms", "daqmxEdge",
             "daqmxCountDirection", "daqmxInitialCount", "daqmxCounterTerminal"
         },
-        DriverKind.Gpib
+        DriverKind.Scpi
         => new[] { "tagMode", "request", "messageFilter", "messageFilterText", "valueExtraction", "valueStart", "valueLength", "valueSeparator", "valueField", "valuePattern", "decimalComma", "writeTemplate", "writeAcknowledgement" },
-        DriverKind.FileTransfer
+        DriverKind.File
         => new[] { "fileSource", "fileRow", "fileRowNumber", "fileKeyColumn", "fileMatchText", "fileWriteMode", "fileLineTemplate", "valueExtraction", "valueStart", "valueLength", "valueSeparator", "valueField", "valuePattern" },
         DriverKind.Database
         => new[] { "databaseSource", "databaseTable", "databaseRow", "databaseKeyColumn", "databaseKeyValue", "databaseDateColumn", "databaseQuery", "databaseWriteMode", "databaseCommand" },

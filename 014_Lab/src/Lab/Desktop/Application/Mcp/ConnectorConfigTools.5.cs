@@ -157,23 +157,23 @@ public sealed partial class ConnectorConfigTools
     /// <summary>The reply for one DatabaseDeviceFault.</summary>
     private static object DatabaseDeviceFaultError(DatabaseKind kind, string? host, string? instance, string? name, string? file, DatabaseDeviceFault fault) => fault switch
     {
-        DatabaseDeviceFault.BadHost => Error($"host '{host}' is not a host name or an IP address.",
+        DatabaseDeviceFault.ServerInvalid => Error($"host '{host}' is not a host name or an IP address.",
             kind == DatabaseKind.SqlServer
                 ? "Pass the server's name or address alone, e.g. mes-sql or 10.0.0.5; 'mes-sql\\SQLEXPRESS' and 'mes-sql,1433' are read apart; no scheme, no path."
                 : "Pass the server's name or address alone, e.g. db-01 or 10.0.0.5, optionally with :port; no scheme, no path."),
-        DatabaseDeviceFault.BadInstance => Error($"databaseInstance '{instance}' is not a SQL Server instance name.",
+        DatabaseDeviceFault.InstanceInvalid => Error($"databaseInstance '{instance}' is not a SQL Server instance name.",
             $"Pass up to {16} letters, digits, '_' or '$', e.g. SQLEXPRESS, or '' for the default instance."),
-        DatabaseDeviceFault.BadPort => Error("port is out of range.",
+        DatabaseDeviceFault.PortOutOfRange => Error("port is out of range.",
             $"Pass a port from 1 through 65535, or 0 for the database's own ({Configuration.DatabaseEndpoint.DefaultPort(kind)})."),
-        DatabaseDeviceFault.BadName => Error($"databaseName '{name}' holds a control character or is longer than {128} characters.",
+        DatabaseDeviceFault.DatabaseNameInvalid => Error($"databaseName '{name}' holds a control character or is longer than {128} characters.",
             "Pass the database's name as the server lists it."),
-        DatabaseDeviceFault.BadFile => Error($"databaseFile '{file}' is not a full path.",
+        DatabaseDeviceFault.FileInvalid => Error($"databaseFile '{file}' is not a full path.",
             "Pass a drive, a folder and the file, e.g. C:\\Data\\recipes.db, or \\\\server\\data\\recipes.db."),
-        DatabaseDeviceFault.BadFileName => Error($"databaseFile '{file}' does not name a file this station can open.",
+        DatabaseDeviceFault.FileNotAbsolute => Error($"databaseFile '{file}' does not name a file this station can open.",
             "Pass the full path of the file itself, not a folder; no '*', '?', '|', '<', '>', quotes or device path (\\\\?\\)."),
-        DatabaseDeviceFault.BadOdbc => Error("databaseOdbc is not a data source name.",
+        DatabaseDeviceFault.OdbcSourceInvalid => Error("databaseOdbc is not a data source name.",
             "Pass the name the data source has in Windows' ODBC Data Sources (64-bit), e.g. Production, or a connection text of key=value pairs."),
-        DatabaseDeviceFault.BadOdbcConnection => Error("databaseOdbc is not a connection text of key=value pairs separated by semicolons.",
+        DatabaseDeviceFault.OdbcTextUnreadable => Error("databaseOdbc is not a connection text of key=value pairs separated by semicolons.",
             "e.g. Driver={Microsoft Access Driver (*.mdb, *.accdb)};Dbq=C:\\Data\\plant.accdb; a value holding ';' goes in braces."),
         _ => Error($"databaseOdbc carries a password (PWD= or Password=), and the connection text is shown and journaled.",
             "Remove it from databaseOdbc and pass it as password: it is added to the connection and protected at rest."),
@@ -258,7 +258,7 @@ public sealed partial class ConnectorConfigTools
         }
         if (created && !accessGiven)
         {
-            target.AccessType = TagAccessType.Read;
+            target.AccessType = TagAccessType.ReadOnly;
         }
         // Only when the call names no write mode: a kept mode the source cannot hold, e.g. Cell
         // after switching to Query, falls back to the source's natural mode. A mode given
@@ -290,49 +290,49 @@ public sealed partial class ConnectorConfigTools
     /// <summary>The reply for one DatabaseTagFault.</summary>
     private static object DatabaseTagFaultError(Tag tag, DatabaseTagFault fault) => fault switch
     {
-        DatabaseTagFault.BadOpcUaType => Error($"A Database tag is not read as {tag.OpcUaType}.",
+        DatabaseTagFault.TypeNotOffered => Error($"A Database tag is not read as {tag.OpcUaType}.",
             "Pass opcUaType as one of: " + string.Join(", ", Configuration.DatabaseTagAddress.SupportedTypes.Order()) + "."),
-        DatabaseTagFault.NoTable => Error("A tag reading by fields needs its table.",
+        DatabaseTagFault.TableRequired => Error("A tag reading by fields needs its table.",
             "Pass databaseTable, e.g. ProductionOrders or dbo.ProductionOrders, or databaseSource=Query with databaseQuery."),
-        DatabaseTagFault.BadTable => Error($"databaseTable '{tag.DatabaseTable}' is not a table name.",
+        DatabaseTagFault.TableInvalid => Error($"databaseTable '{tag.DatabaseTable}' is not a table name.",
             "Pass a name or schema.name; put a name with spaces or capitals in quotes or brackets, e.g. dbo.[Order Lines]."),
-        DatabaseTagFault.NoAddress => Error("A tag reading by fields needs the column of its value.",
+        DatabaseTagFault.ColumnRequired => Error("A tag reading by fields needs the column of its value.",
             "Pass address as the column, e.g. Quantity."),
-        DatabaseTagFault.BadAddress => Error($"address '{tag.Address}' is not one column name.",
+        DatabaseTagFault.ColumnInvalid => Error($"address '{tag.Address}' is not one column name.",
             "Pass the column alone, in quotes or brackets when it holds spaces, e.g. [Target qty]."),
-        DatabaseTagFault.NoKeyColumn => Error("databaseRow is Key and no databaseKeyColumn names the column the row is picked by.",
+        DatabaseTagFault.KeyColumnRequired => Error("databaseRow is Key and no databaseKeyColumn names the column the row is picked by.",
             "Pass databaseKeyColumn and databaseKeyValue, e.g. OrderNo and 4711, or databaseRow=Newest with databaseDateColumn."),
-        DatabaseTagFault.BadKeyColumn => Error($"databaseKeyColumn '{tag.DatabaseKeyColumn}' is not one column name.",
+        DatabaseTagFault.KeyColumnInvalid => Error($"databaseKeyColumn '{tag.DatabaseKeyColumn}' is not one column name.",
             "Pass the column alone, in quotes or brackets when it holds spaces."),
-        DatabaseTagFault.NoKeyValue => Error("databaseRow is Key and databaseKeyValue is empty.",
+        DatabaseTagFault.KeyValueRequired => Error("databaseRow is Key and databaseKeyValue is empty.",
             "Pass databaseKeyValue, the value the key column holds in the row to read, e.g. 4711."),
-        DatabaseTagFault.NoDateColumn => Error("databaseRow is Newest and no databaseDateColumn names the column whose highest value is the newest row.",
+        DatabaseTagFault.DateColumnRequired => Error("databaseRow is Newest and no databaseDateColumn names the column whose highest value is the newest row.",
             "Pass databaseDateColumn, a date and time column or a number that only grows, e.g. updated_at."),
-        DatabaseTagFault.BadDateColumn => Error($"databaseDateColumn '{tag.DatabaseDateColumn}' is not one column name.",
+        DatabaseTagFault.DateColumnInvalid => Error($"databaseDateColumn '{tag.DatabaseDateColumn}' is not one column name.",
             "Pass the column alone, in quotes or brackets when it holds spaces."),
-        DatabaseTagFault.NoQuery => Error("databaseSource is Query and databaseQuery is empty.",
+        DatabaseTagFault.QueryRequired => Error("databaseSource is Query and databaseQuery is empty.",
             "Pass databaseQuery, one SELECT whose first column of the first row is the value."),
-        DatabaseTagFault.QueryNotReadOnly => Error("databaseQuery does not start with SELECT or WITH.",
+        DatabaseTagFault.QueryNotSelect => Error("databaseQuery does not start with SELECT or WITH.",
             "Pass a query that only reads; to write, use accessType ReadAndWrite or WriteOnly with databaseWriteMode=Command and databaseCommand."),
-        DatabaseTagFault.QueryWrites => Error("databaseQuery would change the database (INSERT, UPDATE, DELETE, MERGE, SELECT INTO, FOR UPDATE, EXEC, CALL, DDL).",
+        DatabaseTagFault.QueryChangesData => Error("databaseQuery would change the database (INSERT, UPDATE, DELETE, MERGE, SELECT INTO, FOR UPDATE, EXEC, CALL, DDL).",
             "Pass a SELECT that only reads."),
-        DatabaseTagFault.QueryStacked => Error("databaseQuery holds more than one statement.",
+        DatabaseTagFault.QueryManyStatements => Error("databaseQuery holds more than one statement.",
             "Pass one SELECT; a trailing ';' is fine."),
-        DatabaseTagFault.QueryOpenEnded => Error("databaseQuery has a quote, a bracket or a comment that is not closed.",
+        DatabaseTagFault.QueryUnclosed => Error("databaseQuery has a quote, a bracket or a comment that is not closed.",
             "Close it, or remove it."),
-        DatabaseTagFault.QueryValue => Error("databaseQuery names a value the station does not offer.",
+        DatabaseTagFault.QueryUnknownValue => Error("databaseQuery names a value the station does not offer.",
             "A query takes @now (the station's date and time) only; write any other value into the text, or read it with another tag."),
-        DatabaseTagFault.NoWriteCommand => Error("databaseWriteMode is Command and databaseCommand is empty.",
+        DatabaseTagFault.CommandRequired => Error("databaseWriteMode is Command and databaseCommand is empty.",
             "Pass databaseCommand, e.g. INSERT INTO results (result, recorded_at) VALUES (@value, @now)."),
-        DatabaseTagFault.CommandChanges => Error("databaseCommand is not an UPDATE, an INSERT or a procedure call.",
+        DatabaseTagFault.CommandNotWrite => Error("databaseCommand is not an UPDATE, an INSERT or a procedure call.",
             "Start it with UPDATE, INSERT, EXEC or CALL (or ODBC's {call ...})."),
-        DatabaseTagFault.CommandStacked => Error("databaseCommand holds more than one statement.",
+        DatabaseTagFault.CommandManyStatements => Error("databaseCommand holds more than one statement.",
             "Pass one statement; for several changes, call a procedure."),
-        DatabaseTagFault.CommandOpenEnded => Error("databaseCommand has a quote, a bracket or a comment that is not closed.",
+        DatabaseTagFault.CommandUnclosed => Error("databaseCommand has a quote, a bracket or a comment that is not closed.",
             "Close it, or remove it."),
-        DatabaseTagFault.CommandWithoutValue => Error("databaseCommand does not hold @value, so the value written would never reach the database.",
+        DatabaseTagFault.CommandNeedsValue => Error("databaseCommand does not hold @value, so the value written would never reach the database.",
             "Put @value where the value goes; it is always a parameter, never pasted into the text."),
-        DatabaseTagFault.CommandMissingValue => Error("databaseCommand names a value the station does not offer.",
+        DatabaseTagFault.CommandNeedsValue => Error("databaseCommand names a value the station does not offer.",
             "A command takes @value (the value written) and @now (the station's date and time) only."),
         DatabaseTagFault.UpdateWithoutWhere => Error("databaseCommand is an UPDATE without WHERE, which would change every row of the table.",
             "Add the WHERE that names the row, or use databaseWriteMode=Cell to change the cell the tag reads."),
@@ -380,7 +380,7 @@ public sealed partial class ConnectorConfigTools
         var byFields = source == DatabaseTagSource.Fields;
         // Write mode and command are shown only for tags that can write; a read-only tag reports
         // neither.
-        var writes = tag.AccessType != TagAccessType.Read;
+        var writes = tag.AccessType != TagAccessType.ReadOnly;
         var writeMode = tag.DatabaseWriteMode ?? Configuration.DatabaseTagAddress.NaturalWriteModeFor(source);
         return new
         {
@@ -424,7 +424,7 @@ public sealed partial class ConnectorConfigTools
                 catch (Exception exception) when (exception is not OperationCanceledException)
                 {
                     // Read-only browsing; a store that cannot be read does not end the overview.
-                    AppLog.For(LogSource.Communication).Warning(exception, "MCP driver_capabilities: the drivers added to the station could not be read");
+                    AppLog.For(LogSource.Connector).Warning(exception, "MCP driver_capabilities: the drivers added to the station could not be read");
                 }
             }
 

@@ -40,13 +40,13 @@ public sealed partial class ConnectorConfigTools
             }
 
             await StationDriver.AddAsync(kind, repository, cancellationToken).ConfigureAwait(false);
-            AppLog.For(LogSource.Boot)
+            AppLog.For(LogSource.App)
                 .Information("MCP: driver {Driver} added to the station", Driver.For(kind).DisplayName);
         }
         catch (Exception exception)
         {
             // Best effort: the failure is only logged.
-            AppLog.For(LogSource.Boot)
+            AppLog.For(LogSource.App)
                 .Warning(exception, "MCP: driver {Driver} could not be recorded as added to the station",
                     Driver.For(kind).DisplayName);
         }
@@ -398,22 +398,22 @@ public sealed partial class ConnectorConfigTools
     /// <summary>The shared refusal for a device's file endpoint shape, worded for the caller.</summary>
     private static object? FileDeviceFaultError(string? folder, string? name, FileDeviceFault fault) => fault switch
     {
-        FileDeviceFault.FolderNotFullPath => Error(
+        FileDeviceFault.FolderNotAbsolute => Error(
             $"fileFolder '{folder}' is not a full path.",
             @"Pass a drive and a folder, e.g. C:\TestMachine\Logs, or a share and a folder under it, e.g. \\lab-pc\results."),
         FileDeviceFault.FolderInvalid => Error(
             $"fileFolder '{folder}' is not a folder this station can read.",
             @"Pass a drive and a folder, or \\server\share\folder; no '*', '?', '|', '<', '>' or quotes, and no device path (\\?\)."),
-        FileDeviceFault.NameMissing => Error(
+        FileDeviceFault.NameRequired => Error(
             "The device names no file.",
             "Pass fileName: a file name such as last.csv or Log_{yyyy-MM-dd}.csv, or, with fileMode=Inbox, a pattern such as Test_*.csv."),
-        FileDeviceFault.NameIsPath => Error(
+        FileDeviceFault.NameNotRelative => Error(
             $"fileName '{name}' is a full path.",
             "Pass the name inside fileFolder only, e.g. last.csv or results\\last.csv; the folder goes in fileFolder."),
-        FileDeviceFault.NameEscapes => Error(
+        FileDeviceFault.NameEscapesFolder => Error(
             $"fileName '{name}' climbs out of the folder with '..'.",
             "Pass a name inside fileFolder; the driver never leaves its folder."),
-        FileDeviceFault.NameInvalid => Error(
+        FileDeviceFault.NameInvalidCharacter => Error(
             $"fileName '{name}' holds a character no file name holds, or a part ending with a dot or a space.",
             "Remove ':', '|', '<', '>', quotes and control characters; a date part must not write ':' (use {HH-mm}, not {HH:mm})."),
         FileDeviceFault.NameReserved => Error(
@@ -422,16 +422,16 @@ public sealed partial class ConnectorConfigTools
         FileDeviceFault.NameHasWildcard => Error(
             $"fileName '{name}' holds '*' or '?', which only an inbox's pattern takes.",
             "Pass one file's name, or fileMode=Inbox to read every file matching the pattern."),
-        FileDeviceFault.NameHasFolder => Error(
+        FileDeviceFault.InboxNameHasFolder => Error(
             $"fileName '{name}' names a subfolder, and an inbox is the folder itself.",
             "Put the subfolder in fileFolder and pass only the pattern, e.g. *.csv."),
-        FileDeviceFault.NameDateInvalid => Error(
+        FileDeviceFault.NamePatternInvalid => Error(
             $"fileName '{name}' has a date part that is not closed or not a .NET date format.",
             "Write date parts between braces, e.g. Log_{yyyy-MM-dd}.csv; '{{' and '}}' are braces of the name."),
-        FileDeviceFault.HeaderRowInvalid => Error(
+        FileDeviceFault.HeaderRowOutOfRange => Error(
             "fileHeaderRow is out of range.",
             "Pass 0 (no header row) or the line holding the column names, 1 to 1000; default 1."),
-        FileDeviceFault.WritesWithInbox => Error(
+        FileDeviceFault.WritesInInbox => Error(
             "An inbox is only read; fileWrites=true is refused for it.",
             "Pass fileWrites=false, or fileMode=SingleFile to write to one file."),
         _ => Error(

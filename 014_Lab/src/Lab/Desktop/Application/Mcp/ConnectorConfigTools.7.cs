@@ -23,9 +23,9 @@ public sealed partial class ConnectorConfigTools
         string? encoding = device.FileEncoding.ToString();
         // Separator and header row mean something only for CSV, so they are null for other formats
         // rather than showing values that are ignored.
-        string? separator = device.FileFormat == FileContentFormat.Csv ? device.FileSeparator.ToString() : null;
+        string? separator = device.FileFormat == FileContentFormat.Delimited ? device.FileSeparator.ToString() : null;
         string? decimalSeparator = device.FileDecimal.ToString();
-        int? headerRow = device.FileFormat == FileContentFormat.Csv ? device.FileHeaderRow : null;
+        int? headerRow = device.FileFormat == FileContentFormat.Delimited ? device.FileHeaderRow : null;
         bool? writes = device.FileWrites;
         // Header text and line end are used only when the device writes, and are null otherwise.
         string? headerText = device.FileWrites ? device.FileHeaderText : null;
@@ -71,14 +71,14 @@ public sealed partial class ConnectorConfigTools
         // Only a Value source has a row or extraction to describe; WholeFile, Name and Status read
         // the file as a whole or a fact of it.
         bool generic = source == FileTagSource.Value;
-        bool freeText = generic && device.FileFormat == FileContentFormat.FreeText;
+        bool freeText = generic && device.FileFormat == FileContentFormat.Text;
         // A Status tag reads a fact of the file that nothing writes, so it never shows write
         // settings even when its access is not read-only.
-        bool writes = tag.AccessType != TagAccessType.ReadOnly && source != FileTagSource.Status;
+        bool writes = tag.AccessType != TagAccessType.ReadOnly && source != FileTagSource.Exists;
         return new
         {
             source = source.ToString(),
-            row = generic && device.FileFormat is FileContentFormat.Csv or FileContentFormat.FreeText ? row.ToString() : null,
+            row = generic && device.FileFormat is FileContentFormat.Delimited or FileContentFormat.Text ? row.ToString() : null,
             fileRowNumber = row == FileRowSelector.Number ? tag.FileRowNumber : null,
             fileKeyColumn = row == FileRowSelector.Matching ? tag.FileKeyColumn : null,
             fileMatchText = row == FileRowSelector.Matching ? tag.FileMatchText : null,
@@ -102,15 +102,15 @@ public sealed partial class ConnectorConfigTools
         // message.
         return fault switch
         {
-            FileTagFault.ColumnAsNumber => Error(
+            FileTagFault.ColumnNumberOutOfRange => Error(
                 "A value of a CSV file needs its column.",
                 owner.FileHeaderRow > 0
                     ? "Pass address as the column's name in the header row, e.g. Force, or its number counted from 1."
                     : "Pass address as the column's number counted from 1: the device's file has no header row (fileHeaderRow 0)."),
-            FileTagFault.ColumnNotANumber => Error($"Column '{tag.Address}' is not a column number.", "Columns count from 1."),
-            FileTagFault.ColumnNeedsAHeader => Error($"Column '{tag.Address}' is a name, and the device's file has no header row (fileHeaderRow 0).",
+            FileTagFault.ColumnNumberOutOfRange => Error($"Column '{tag.Address}' is not a column number.", "Columns count from 1."),
+            FileTagFault.ColumnNameNeedsHeader => Error($"Column '{tag.Address}' is a name, and the device's file has no header row (fileHeaderRow 0).",
                 "Pass the column's number counted from 1, or set fileHeaderRow on the device to the line holding the names."),
-            FileTagFault.RowNumberRequired => Error(
+            FileTagFault.RowNumberOutOfRange => Error(
                 "fileRow is Number and fileRowNumber is missing or below 1.",
                 "Pass fileRowNumber counted from 1: data rows after the header (CSV), or lines (free text)."),
             FileTagFault.KeyColumnRequired => Error(
@@ -118,40 +118,40 @@ public sealed partial class ConnectorConfigTools
                 "Pass fileKeyColumn by name or number, with fileMatchText, e.g. fileKeyColumn=Sample fileMatchText=0412."),
             FileTagFault.MatchTextRequired => Error(
                 "fileRow is Matching and fileMatchText is empty.",
-                owner.FileFormat == FileContentFormat.Csv ? "Pass fileMatchText, the value the key column holds in the row to read." : "Pass fileMatchText, a text the line to read contains."),
+                owner.FileFormat == FileContentFormat.Delimited ? "Pass fileMatchText, the value the key column holds in the row to read." : "Pass fileMatchText, a text the line to read contains."),
             FileTagFault.PathRequired => Error(
                 $"A value of a {owner.FileFormat} file needs its path.",
                 owner.FileFormat == FileContentFormat.Json
                     ? "Pass address as a JSON path, e.g. result.force or items[0].value. For the whole file, pass fileSource=WholeFile."
                     : "Pass address as an XML path from the root, e.g. Result/Force or Result/@unit. For the whole file, pass fileSource=WholeFile."),
-            FileTagFault.InvalidJsonPath => Error($"'{tag.Address}' is not a JSON path.", "Members separated by dots and positions in brackets from 0, e.g. result.items[0].value; ['flow.rate'] for a name holding a dot."),
-            FileTagFault.InvalidXmlPath => Error($"'{tag.Address}' is not an XML path.", "Elements from the root separated by '/', a position [n] from 1 where an element repeats, and an attribute last, e.g. Result/Items/Item[2]/@unit."),
-            FileTagFault.SourceTypeMismatch => Error($"A {tag.FileSource.GetValueOrDefault()} tag cannot be read as {tag.OpcUaType}.",
+            FileTagFault.JsonPathInvalid => Error($"'{tag.Address}' is not a JSON path.", "Members separated by dots and positions in brackets from 0, e.g. result.items[0].value; ['flow.rate'] for a name holding a dot."),
+            FileTagFault.XmlPathInvalid => Error($"'{tag.Address}' is not an XML path.", "Elements from the root separated by '/', a position [n] from 1 where an element repeats, and an attribute last, e.g. Result/Items/Item[2]/@unit."),
+            FileTagFault.TypeNotForSource => Error($"A {tag.FileSource.GetValueOrDefault()} tag cannot be read as {tag.OpcUaType}.",
                 $"Pass opcUaType as one of: {string.Join(", ", TypeNames(tag.FileSource.GetValueOrDefault()))}, or omit it."),
-            FileTagFault.ReadOnlyDevice => Error(
+            FileTagFault.WritesNotAllowed => Error(
                 owner.FileDeviceMode == FileDeviceMode.Inbox ? $"'{owner.Name}' is an inbox, which is only read." : $"'{owner.Name}' does not allow writing.",
                 owner.FileDeviceMode == FileDeviceMode.Inbox ? "Pass accessType=ReadOnly." : "Pass accessType=ReadOnly, or turn writing on with device_upsert fileWrites=true first."),
             FileTagFault.SourceNotWritable => Error($"A {tag.FileSource} tag reads a fact of the file, which nothing writes.",
                 "Pass accessType=ReadOnly; to write, use fileSource Value (appended lines, the whole file) or Name (another file)."),
-            FileTagFault.LineTemplateSyntax => Error($"fileLineTemplate '{tag.FileLineTemplate}' has a part that is not {{value}}, {{value:FORMAT}}, {{datetime}} or {{datetime:FORMAT}}, or a brace not closed.",
+            FileTagFault.TemplateInvalid => Error($"fileLineTemplate '{tag.FileLineTemplate}' has a part that is not {{value}}, {{value:FORMAT}}, {{datetime}} or {{datetime:FORMAT}}, or a brace not closed.",
                 "e.g. '{datetime};{value}' or '{datetime:dd/MM/yyyy HH:mm};{value:0.00}'; '{{' and '}}' are braces of the line."),
-            FileTagFault.LineTemplateNeedsValue => Error($"fileLineTemplate '{tag.FileLineTemplate}' does not hold {{value}}, so the value written would never reach the file.",
+            FileTagFault.TemplateNeedsValue => Error($"fileLineTemplate '{tag.FileLineTemplate}' does not hold {{value}}, so the value written would never reach the file.",
                 "Add {value} where it goes, or make the tag Boolean: written true, a template without {value} appends its line."),
-            FileTagFault.LineTemplateHasLineBreak => Error("fileLineTemplate holds a line break; a write appends exactly one line.",
+            FileTagFault.TemplateHasLineBreak => Error("fileLineTemplate holds a line break; a write appends exactly one line.",
                 "Pass one line, e.g. '{datetime};{value}'."),
-            FileTagFault.PositionRequired => Error(
+            FileTagFault.StartOutOfRange => Error(
                 "valueExtraction is FixedPosition and valueStart is missing or below 1.", "Pass valueStart, the first character of the value counted from 1."),
-            FileTagFault.LengthRequired => Error(
+            FileTagFault.LengthOutOfRange => Error(
                 "valueExtraction is FixedPosition and valueLength is missing or below 1.", "Pass valueLength, how many characters the value takes."),
             FileTagFault.SeparatorRequired => Error(
                 "valueExtraction is Separator and no valueSeparator is given.", "Pass valueSeparator, the text between fields of the line, e.g. ';' or '\\t' for a tab."),
-            FileTagFault.SeparatorNotText => Error(
+            FileTagFault.SeparatorUnreadable => Error(
                 $"valueSeparator '{tag.GenericSeparator}' is not text a line holds.", "Pass printable characters, with \\t for a tab and \\xNN for any other single byte."),
-            FileTagFault.FieldRequired => Error(
+            FileTagFault.FieldOutOfRange => Error(
                 "valueExtraction is Separator and valueField is missing or below 1.", "Pass valueField, which field of the line is the value, counted from 1."),
             FileTagFault.PatternRequired => Error(
                 "valueExtraction is RegularExpression and no valuePattern is given.", "Pass valuePattern, a .NET regular expression with exactly one capture group around the value, e.g. 'Force: ([-0-9.,]+)'."),
-            FileTagFault.PatternNotParseable => Error($"valuePattern '{tag.GenericPattern}' is not a .NET regular expression.", "Correct it; it is run with a 250 ms timeout."),
+            FileTagFault.PatternInvalid => Error($"valuePattern '{tag.GenericPattern}' is not a .NET regular expression.", "Correct it; it is run with a 250 ms timeout."),
             _ => Error($"valuePattern '{tag.GenericPattern}' does not have exactly one capture group.",
                 "Put one pair of parentheses around the value and make every other group non-capturing with (?:...)."),
         };
@@ -187,7 +187,7 @@ public sealed partial class ConnectorConfigTools
                 ranges = NetDaqTagAddress.RangesOf(function).Select(NetDaqTagAddress.RangeToken).ToArray(),
                 defaultRange = NetDaqTagAddress.HasRange(function) ? NetDaqTagAddress.RangeToken(NetDaqTagAddress.DefaultRangeOf(function)) : null,
                 defaultWiring = NetDaqTagAddress.HasWiring(function)
-                    ? (NetDaqTagAddress.DefaultWiringOf(function) == NetDaqWiring.Four ? "4 by default" : "2 by default")
+                    ? (NetDaqTagAddress.DefaultWiringOf(function) == NetDaqWiring.FourWire ? "4 by default" : "2 by default")
                     : null,
             })
             .ToArray(),

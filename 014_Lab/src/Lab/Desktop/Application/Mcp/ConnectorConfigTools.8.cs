@@ -16,17 +16,17 @@ public sealed partial class ConnectorConfigTools
     private static object NetDaqTagRefusal(Domain.Components.Communication.Entities.Tag tag, Domain.Components.Communication.Primitives.NetDaqTagFault fault, NetDaqTagAddress? point) =>
         fault switch
         {
-            Domain.Components.Communication.Primitives.NetDaqTagFault.NotNetDaq => Error($"Tag '{tag.Name}' names no Fluke NetDAQ point.", "Pass address as ch=<channel>&fn=<function>…, dio=<line>, relay=<relay> or totalizer; see driver_capabilities flukeNetDaq."),
-            Domain.Components.Communication.Primitives.NetDaqTagFault.BadAddress => Error($"'{tag.Address}' is not a Fluke NetDAQ point, or names a range, a thermocouple or a part its function does not take.", "Pass e.g. ch=3&fn=tc&tc=T&otc=on, ch=5&fn=vdc&range=3v, dio=0, relay=2 or totalizer; see driver_capabilities flukeNetDaq.functions."),
+            Domain.Components.Communication.Primitives.NetDaqTagFault.AddressInvalid => Error($"Tag '{tag.Name}' names no Fluke NetDAQ point.", "Pass address as ch=<channel>&fn=<function>…, dio=<line>, relay=<relay> or totalizer; see driver_capabilities flukeNetDaq."),
+            Domain.Components.Communication.Primitives.NetDaqTagFault.AddressInvalid => Error($"'{tag.Address}' is not a Fluke NetDAQ point, or names a range, a thermocouple or a part its function does not take.", "Pass e.g. ch=3&fn=tc&tc=T&otc=on, ch=5&fn=vdc&range=3v, dio=0, relay=2 or totalizer; see driver_capabilities flukeNetDaq.functions."),
             Domain.Components.Communication.Primitives.NetDaqTagFault.ChannelOutOfRange => Error($"Channel {point?.Channel} is neither a NetDAQ channel (1-20) nor a 2680 Series one (101-620: the module 1-6, then the channel 01-20).", "Pass the channel as the instrument's panel numbers it."),
             Domain.Components.Communication.Primitives.NetDaqTagFault.LineOutOfRange => Error($"Digital line {point?.Line} is outside 0-19.", "A NetDAQ has lines 0-7; the DIO module of a 2680 Series has 0-19."),
             Domain.Components.Communication.Primitives.NetDaqTagFault.RelayOutOfRange => Error($"Relay {point?.Line} is outside 0-7.", "The DIO module of a 2680 Series has relays 0-7."),
-            Domain.Components.Communication.Primitives.NetDaqTagFault.FourWireOutOfRange => Error($"Channel {point?.Channel} cannot be four-wire: its sense pair, channel n + 10, would be past the last channel.", "A four-wire channel is 1-10 on its instrument or module; pass wires=2 or another channel."),
-            Domain.Components.Communication.Primitives.NetDaqTagFault.BadRtdR0 => Error("An RTD's r0 must be 10-1010 ohms.", "Pass r0, e.g. 100 for a Pt100."),
-            Domain.Components.Communication.Primitives.NetDaqTagFault.BadShunt => Error("A current channel's shunt must be 10-250 ohms.", "Pass shunt, e.g. 250."),
-            Domain.Components.Communication.Primitives.NetDaqTagFault.BadSteinhart => Error($"Each Steinhart-Hart coefficient must be above 0 and at most {0.1}.", "Pass a, b and c as the thermistor's data sheet gives them."),
-            Domain.Components.Communication.Primitives.NetDaqTagFault.BadValueType => Error($"A {point?.Kind} tag cannot be read as {tag.OpcUaType}.", $"Pass opcUaType as one of: {string.Join(", ", NetDaqTagAddress.ValueTypesOf(point?.Kind ?? Domain.Components.Communication.Primitives.NetDaqPointKind.Channel))}, or omit it."),
-            _ => Error($"A {point?.Kind} tag cannot be {tag.AccessType}.", $"Pass accessType as one of: {string.Join(", ", NetDaqTagAddress.AccessTypesOf(point?.Kind ?? Domain.Components.Communication.Primitives.NetDaqPointKind.Channel))}, or omit it.")
+            Domain.Components.Communication.Primitives.NetDaqTagFault.FourWireChannelOutOfRange => Error($"Channel {point?.Channel} cannot be four-wire: its sense pair, channel n + 10, would be past the last channel.", "A four-wire channel is 1-10 on its instrument or module; pass wires=2 or another channel."),
+            Domain.Components.Communication.Primitives.NetDaqTagFault.R0OutOfRange => Error("An RTD's r0 must be 10-1010 ohms.", "Pass r0, e.g. 100 for a Pt100."),
+            Domain.Components.Communication.Primitives.NetDaqTagFault.ShuntOutOfRange => Error("A current channel's shunt must be 10-250 ohms.", "Pass shunt, e.g. 250."),
+            Domain.Components.Communication.Primitives.NetDaqTagFault.CoefficientOutOfRange => Error($"Each Steinhart-Hart coefficient must be above 0 and at most {0.1}.", "Pass a, b and c as the thermistor's data sheet gives them."),
+            Domain.Components.Communication.Primitives.NetDaqTagFault.TypeNotOfPoint => Error($"A {point?.Kind} tag cannot be read as {tag.OpcUaType}.", $"Pass opcUaType as one of: {string.Join(", ", NetDaqTagAddress.ValueTypesOf(point?.Kind ?? Domain.Components.Communication.Primitives.NetDaqPointKind.Analog))}, or omit it."),
+            _ => Error($"A {point?.Kind} tag cannot be {tag.AccessType}.", $"Pass accessType as one of: {string.Join(", ", NetDaqTagAddress.AccessTypesOf(point?.Kind ?? Domain.Components.Communication.Primitives.NetDaqPointKind.Analog))}, or omit it.")
         };
 
     /// <summary>
@@ -48,10 +48,10 @@ public sealed partial class ConnectorConfigTools
                 // apply to the point's kind are null: channel and function only for a channel,
                 // line for a digital line or relay, and range only when the function takes one.
                 kind = point!.Kind.ToString(),
-                channel = point.Kind == Domain.Components.Communication.Primitives.NetDaqPointKind.Channel ? point.Channel : (int?)null,
+                channel = point.Kind == Domain.Components.Communication.Primitives.NetDaqPointKind.Analog ? point.Channel : (int?)null,
                 line = point.Kind == Domain.Components.Communication.Primitives.NetDaqPointKind.DigitalLine || point.Kind == Domain.Components.Communication.Primitives.NetDaqPointKind.Relay ? point.Line : (int?)null,
-                function = point.Kind == Domain.Components.Communication.Primitives.NetDaqPointKind.Channel ? point.Function.ToString() : null,
-                range = point.Kind == Domain.Components.Communication.Primitives.NetDaqPointKind.Channel && NetDaqTagAddress.HasRange(point.Function) ? NetDaqTagAddress.RangeToken(point.Range) : null
+                function = point.Kind == Domain.Components.Communication.Primitives.NetDaqPointKind.Analog ? point.Function.ToString() : null,
+                range = point.Kind == Domain.Components.Communication.Primitives.NetDaqPointKind.Analog && NetDaqTagAddress.HasRange(point.Function) ? NetDaqTagAddress.RangeToken(point.Range) : null
             };
     }
 
@@ -309,17 +309,17 @@ public sealed partial class ConnectorConfigTools
     /// <summary>Names a GenericSerialTcp device's own refusal.</summary>
     private static object GenericDeviceFaultError(Domain.Components.Communication.Entities.Device device, Domain.Components.Communication.Primitives.GenericDeviceFault fault) => fault switch
     {
-        Domain.Components.Communication.Primitives.GenericDeviceFault.PortOutOfRange => Error(device.GenericTransport == Domain.Components.Communication.Primitives.GenericTransport.UdpListen ? "A UdpListen device needs the local port to listen on." : "A TcpClient device needs the equipment's port.", "Pass port from 1 through 65535."),
-        Domain.Components.Communication.Primitives.GenericDeviceFault.BadStartMarker => Error($"startMarker '{device.GenericStartMarker}' is not bytes in notation {device.GenericNotation}.", NotationHint(device.GenericNotation)),
-        Domain.Components.Communication.Primitives.GenericDeviceFault.TerminatorMissing => Error("messageEnd is Terminator and no terminator is given.", "Pass the bytes the messages end with, e.g. terminator='\\r\\n', or another messageEnd."),
-        Domain.Components.Communication.Primitives.GenericDeviceFault.BadTerminator => Error($"terminator '{device.GenericTerminator}' is not bytes in notation {device.GenericNotation}.", NotationHint(device.GenericNotation)),
-        Domain.Components.Communication.Primitives.GenericDeviceFault.BadMessageLength => Error("messageEnd is FixedLength and messageLength is out of range.", "Pass messageLength from 1 through 1024 bytes, the start marker and the checksum included."),
-        Domain.Components.Communication.Primitives.GenericDeviceFault.BadSilenceGap => Error("silenceGapMs is out of range.", "Pass silenceGapMs from 5 through 10000."),
-        Domain.Components.Communication.Primitives.GenericDeviceFault.BadResponseTimeout => Error("responseTimeoutMs is out of range.", "Pass responseTimeoutMs from 50 through 60000."),
-        Domain.Components.Communication.Primitives.GenericDeviceFault.BadChecksumSkip => Error("checksumSkipFirst or checksumSkipLast is out of range.", "Pass each from 0 through 255."),
-        Domain.Components.Communication.Primitives.GenericDeviceFault.AfterEndNeedsTerminator => Error("checksumPlacement is AfterEnd, and a message that does not end with a terminator has nothing for the checksum to follow.", "Pass checksumPlacement=BeforeEnd, or messageEnd=Terminator."),
-        Domain.Components.Communication.Primitives.GenericDeviceFault.MessageTooShort => Error("A message of messageLength bytes cannot hold the checksum and the bytes it leaves out.", "Raise messageLength, or lower checksumSkipFirst/checksumSkipLast."),
-        Domain.Components.Communication.Primitives.GenericDeviceFault.BadSilenceTimeout => Error("silenceTimeoutSeconds is out of range.", "Pass silenceTimeoutSeconds from 0 (never) through 86400."),
+        Domain.Components.Communication.Primitives.GenericDeviceFault.PortRequired => Error(device.GenericTransport == Domain.Components.Communication.Primitives.GenericTransport.UdpListen ? "A UdpListen device needs the local port to listen on." : "A TcpClient device needs the equipment's port.", "Pass port from 1 through 65535."),
+        Domain.Components.Communication.Primitives.GenericDeviceFault.StartMarkerUnreadable => Error($"startMarker '{device.GenericStartMarker}' is not bytes in notation {device.GenericNotation}.", NotationHint(device.GenericNotation)),
+        Domain.Components.Communication.Primitives.GenericDeviceFault.TerminatorRequired => Error("messageEnd is Terminator and no terminator is given.", "Pass the bytes the messages end with, e.g. terminator='\\r\\n', or another messageEnd."),
+        Domain.Components.Communication.Primitives.GenericDeviceFault.TerminatorUnreadable => Error($"terminator '{device.GenericTerminator}' is not bytes in notation {device.GenericNotation}.", NotationHint(device.GenericNotation)),
+        Domain.Components.Communication.Primitives.GenericDeviceFault.MessageLengthOutOfRange => Error("messageEnd is FixedLength and messageLength is out of range.", "Pass messageLength from 1 through 1024 bytes, the start marker and the checksum included."),
+        Domain.Components.Communication.Primitives.GenericDeviceFault.SilenceGapOutOfRange => Error("silenceGapMs is out of range.", "Pass silenceGapMs from 5 through 10000."),
+        Domain.Components.Communication.Primitives.GenericDeviceFault.ResponseTimeoutOutOfRange => Error("responseTimeoutMs is out of range.", "Pass responseTimeoutMs from 50 through 60000."),
+        Domain.Components.Communication.Primitives.GenericDeviceFault.ChecksumSkipOutOfRange => Error("checksumSkipFirst or checksumSkipLast is out of range.", "Pass each from 0 through 255."),
+        Domain.Components.Communication.Primitives.GenericDeviceFault.ChecksumAfterEndNeedsTerminator => Error("checksumPlacement is AfterEnd, and a message that does not end with a terminator has nothing for the checksum to follow.", "Pass checksumPlacement=BeforeEnd, or messageEnd=Terminator."),
+        Domain.Components.Communication.Primitives.GenericDeviceFault.ChecksumLongerThanMessage => Error("A message of messageLength bytes cannot hold the checksum and the bytes it leaves out.", "Raise messageLength, or lower checksumSkipFirst/checksumSkipLast."),
+        Domain.Components.Communication.Primitives.GenericDeviceFault.SilenceTimeoutOutOfRange => Error("silenceTimeoutSeconds is out of range.", "Pass silenceTimeoutSeconds from 0 (never) through 86400."),
         _ => Error($"The device cannot be saved: {fault}.", "Call driver_capabilities for the GenericSerialTcp fields.")
     };
 }

@@ -114,11 +114,11 @@ public sealed partial class ConnectorConfigTools
         // last arm, which prints the enum name.
         return fault switch
         {
-            GenericTagFault.NoRequest =>
+            GenericTagFault.RequestRequired =>
                 Error("tagMode is RequestResponse and no request is given.",
                       "Pass request, the bytes the station sends, e.g. request='01RD\\r', or tagMode=Listen."),
 
-            GenericTagFault.RequestNotOnTheLine =>
+            GenericTagFault.RequestUnreadable =>
                 Error($"request '{tag.GenericRequest}' is not bytes in the device's notation {owner.GenericNotation}.",
                       NotationHint(owner.GenericNotation)),
 
@@ -126,75 +126,75 @@ public sealed partial class ConnectorConfigTools
                 Error("The device listens on UDP and sends nothing, so a tag cannot send a request.",
                       "Pass tagMode=Listen."),
 
-            GenericTagFault.FilterWithoutText =>
+            GenericTagFault.FilterTextRequired =>
                 Error($"messageFilter is {tag.GenericFilter} and no messageFilterText is given.",
                       "Pass the bytes the messages start with (StartsWith) or the regular expression they match (Matches), or messageFilter=Any."),
 
-            GenericTagFault.FilterNotOnTheLine =>
+            GenericTagFault.FilterTextUnreadable =>
                 Error($"messageFilterText '{tag.GenericFilterText}' is not bytes in the device's notation {owner.GenericNotation}.",
                       NotationHint(owner.GenericNotation)),
 
-            GenericTagFault.FilterPatternBroken =>
+            GenericTagFault.FilterPatternInvalid =>
                 Error($"messageFilterText '{tag.GenericFilterText}' is not a .NET regular expression.",
                       "Correct the expression; it is matched against the message as text."),
 
-            GenericTagFault.FixedPositionNoStart =>
+            GenericTagFault.StartOutOfRange =>
                 Error("valueExtraction is FixedPosition and valueStart is missing or below 1.",
                       "Pass valueStart, the first character of the value counted from 1."),
 
-            GenericTagFault.FixedPositionNoLength =>
+            GenericTagFault.LengthOutOfRange =>
                 Error("valueExtraction is FixedPosition and valueLength is missing or below 1.",
                       "Pass valueLength, how many characters the value takes."),
 
-            GenericTagFault.FixedPositionOutsideTheMessage =>
+            GenericTagFault.PositionOutsideMessage =>
                 Error("valueStart and valueLength reach past the end of a message of the device's fixed length.",
                       $"A message offers {GenericEndpoint.FixedMessageCharactersOf(owner.GenericMessageLength, owner.GenericChecksum, owner.GenericChecksumFormat, owner.GenericChecksumSkipLast)} characters once the checksum is set aside."),
 
-            GenericTagFault.SeparatorWithoutSeparator =>
+            GenericTagFault.SeparatorRequired =>
                 Error("valueExtraction is Separator and no valueSeparator is given.",
                       "Pass valueSeparator, e.g. ',' or ';', and valueField."),
 
-            GenericTagFault.SeparatorNotOnTheLine =>
+            GenericTagFault.SeparatorUnreadable =>
                 Error($"valueSeparator '{tag.GenericSeparator}' is not bytes in the device's notation {owner.GenericNotation}.",
                       NotationHint(owner.GenericNotation)),
 
-            GenericTagFault.SeparatorWithoutField =>
+            GenericTagFault.FieldOutOfRange =>
                 Error("valueExtraction is Separator and valueField is missing or below 1.",
                       "Pass valueField, which field is the value, counted from 1."),
 
-            GenericTagFault.PatternWithoutPattern =>
+            GenericTagFault.PatternRequired =>
                 Error("valueExtraction is RegularExpression and no valuePattern is given.",
                       "Pass valuePattern with exactly one capture group, e.g. ([-+]?\\d+\\.\\d+)."),
 
-            GenericTagFault.PatternBroken =>
+            GenericTagFault.PatternInvalid =>
                 Error($"valuePattern '{tag.GenericPattern}' is not a .NET regular expression.",
                       "Correct the expression."),
 
-            GenericTagFault.PatternWithoutOneGroup =>
+            GenericTagFault.PatternNeedsOneGroup =>
                 Error($"valuePattern '{tag.GenericPattern}' does not have exactly one capture group.",
                       "Keep one group in parentheses around the value and write any other grouping as (?:...)."),
 
-            GenericTagFault.WritableWithoutTemplate =>
+            GenericTagFault.WriteTemplateRequired =>
                 Error("The tag is written (accessType WriteOnly or ReadAndWrite) and no writeTemplate is given.",
                       "Pass writeTemplate with {value} where the value goes, e.g. 'SP {value}\\r', or accessType=ReadOnly."),
 
-            GenericTagFault.TemplateNotOnTheLine =>
+            GenericTagFault.WriteTemplateUnreadable =>
                 Error($"writeTemplate '{tag.GenericWriteTemplate}' is not bytes in the device's notation {owner.GenericNotation} around {{value}}.",
                       NotationHint(owner.GenericNotation)),
 
-            GenericTagFault.TemplateWithoutValue =>
+            GenericTagFault.WriteTemplateNeedsValue =>
                 Error($"writeTemplate '{tag.GenericWriteTemplate}' does not hold {{value}}, so the written value would never be sent.",
                       "Put {value}, or {value:FORMAT} with a .NET number format, where the value goes. Only a Boolean tag may send a fixed command without {value}."),
 
-            GenericTagFault.TemplateFormatBroken =>
+            GenericTagFault.WriteFormatInvalid =>
                 Error($"writeTemplate '{tag.GenericWriteTemplate}' has a format that does not format a number.",
                       "Use a .NET numeric format such as 0.00, 000.0 or F1 after 'value:'."),
 
-            GenericTagFault.UdpWritable =>
+            GenericTagFault.WriteOverUdp =>
                 Error("The device listens on UDP and sends nothing, so its tags are read only.",
                       "Pass accessType=ReadOnly."),
 
-            GenericTagFault.AcknowledgementNotOnTheLine =>
+            GenericTagFault.AcknowledgementUnreadable =>
                 Error($"writeAcknowledgement '{tag.GenericAcknowledgement}' is not bytes in the device's notation {owner.GenericNotation}.",
                       NotationHint(owner.GenericNotation)),
 

@@ -297,7 +297,7 @@ public sealed partial class ConnectorConfigTools
         // does not find it, the in-memory target is used instead.
         var fresh = refreshed.FirstOrDefault(broker => broker.Id == target.Id) ?? target;
 
-        AppLog.For(LogSource.Communication).Information(
+        AppLog.For(LogSource.Connector).Information(
             "MCP mqtt_broker_upsert: MQTT broker {Broker} {Outcome:l}",
             fresh.Name, created ? "created" : "updated");
 
@@ -377,7 +377,7 @@ public sealed partial class ConnectorConfigTools
                 "Reload mqtt_broker_list and retry after checking the current children and Logs feed.");
         }
 
-        AppLog.For(LogSource.Communication).Information(
+        AppLog.For(LogSource.Connector).Information(
             "MCP mqtt_broker_delete: MQTT broker {Broker} deleted with {DeviceCount} device(s)",
             broker.Name, deviceCount);
 

@@ -68,7 +68,7 @@ public sealed partial class ConnectorConfigTools
                 "Retry, or check the Events page for details.");
         }
 
-        AppLog.For(LogSource.Mcp).Information(
+        AppLog.For(LogSource.Agent).Information(
             "MCP serial_line_delete: serial line {Line} deleted with {Devices} device(s)",
             line.Name,
             cascadeDevices ? onLine : 0);

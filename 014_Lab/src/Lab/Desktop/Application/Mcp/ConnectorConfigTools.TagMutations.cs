@@ -367,7 +367,7 @@ public sealed partial class ConnectorConfigTools
         var existing = editable.Tags.FirstOrDefault(t => string.Equals(t.Name, tagName, StringComparison.OrdinalIgnoreCase));
         // A radio concentrator carries no tags of its own.
         if (existing is null && editable.DriverKind == DriverKind.LoRaWan &&
-            LoRaWanEndpoint.ParseRole(editable.ResourcePath) == LoRaWanRole.Network)
+            LoRaWanEndpoint.ParseRole(editable.ResourcePath) == LoRaWanRole.Concentrator)
             return Error($"Device '{editable.Name}' is registered as a radio concentrator, which carries no tags of its own.",
                 "Register it as a sensor first (device_upsert with resourcePath 'device'), or add the tag to a sensor.");
         var driverInfo = editable.DriverInfo;
@@ -499,7 +499,7 @@ public sealed partial class ConnectorConfigTools
                 "A wire read length is 1-65535, or 0 to clear the override.");
         // The rule covers both the TCP and RTU Modbus kinds. A String is the only type that may
         // carry a length; 0 still passes because it clears the override.
-        if (wireQuantity is > 0 && driverInfo.Kind is DriverKind.Modbus or DriverKind.ModbusRtu && newOpcUaType != OpcUaDataType.String)
+        if (wireQuantity is > 0 && driverInfo.Kind is DriverKind.ModbusTcp or DriverKind.ModbusRtu && newOpcUaType != OpcUaDataType.String)
             return Error($"{driverInfo.DisplayName} fixes the read length of a {newOpcUaType} tag.",
                 "The protocol takes one register for a Boolean, an Int16 or a UInt16 and two for an Int32 or a Float; " +
                 "omit wireQuantity, or pass 0 to clear one already stored.");
@@ -652,7 +652,7 @@ public sealed partial class ConnectorConfigTools
             tag.ReadFailureAction = ReadFailureAction.ShowError;
         if (readFailureReplacement is not null) tag.ReadFailureReplacement = readFailureReplacement.Value;
 
-        var netDaq = editable.DriverKind == DriverKind.NetDaq;
+        var netDaq = editable.DriverKind == DriverKind.FlukeNetDaq;
         var scpi = editable.DriverKind == DriverKind.Scpi;
 
         // SCPI shares the valueExtraction/valueStart/valueLength/valueSeparator/valuePattern
@@ -726,7 +726,7 @@ public sealed partial class ConnectorConfigTools
         }
 
         // The outcome is formatted literally, without quotes, by the :l specifier.
-        AppLog.For(LogSource.Translators).Information(
+        AppLog.For(LogSource.Connector).Information(
             "MCP tag_upsert: tag {Tag} on device {Asset} {Outcome:l} ({Type}, {Access})",
             tag.Name, editable.AssetName, created ? "created" : "updated", tag.OpcUaType, tag.AccessType);
 

@@ -266,7 +266,7 @@ public sealed class ConnectorTools
         {
             // The warning is logged with the exception, so the cause stays on record even though
             // the browse answers normally.
-            Diagnostics.AppLog.For(Domain.Components.Communication.Primitives.LogSource.MCP)
+            Diagnostics.AppLog.For(Domain.Components.Communication.Primitives.LogSource.Agent)
                 .Warning(ex, "MCP connector_browse: the drivers added to the station could not be read");
             // An empty set means a driver with nothing configured under it is not listed for this
             // call.
@@ -308,13 +308,13 @@ public sealed class ConnectorTools
         var pollingIntervalMs = device.PollingIntervalMs;
         // The floor between the station's requests to a Modbus device; null on
         // any other driver, which has none.
-        int? minimumTransactionIntervalMs = device.DriverKind == DriverKind.Modbus ? device.MinimumTransactionIntervalMs : null;
+        int? minimumTransactionIntervalMs = device.DriverKind == DriverKind.ModbusTcp ? device.MinimumTransactionIntervalMs : null;
         // How a Modbus device's frames delimit on a byte stream; null on any other driver.
-        string? framing = device.DriverKind == DriverKind.Modbus ? device.Framing.ToString() : null;
+        string? framing = device.DriverKind == DriverKind.ModbusTcp ? device.Framing.ToString() : null;
         // The unit identifier of a driver that uses one, and of an OMRON device on a serial line.
         byte? unitId = device.DriverInfo.UsesUnitId || (device.DriverKind == DriverKind.Omron && device.UsesSerialLine) ? device.UnitId : null;
         // The transport a Generic, SCPI or OMRON FINS device runs over; null on every other driver.
-        var genericFraming = device.DriverKind == DriverKind.Generic
+        var genericFraming = device.DriverKind == DriverKind.GenericSerialTcp
             ? device.GenericTransport.ToString() : device.DriverKind == DriverKind.Scpi
             ? device.ScpiTransport.ToString() : device.DriverKind == DriverKind.Omron ? device.FinsTransport.ToString() : null;
         // The serial line the device rides on, null when it uses none.
@@ -335,8 +335,8 @@ public sealed class ConnectorTools
             && device.OmronProtocol == OmronProtocol.Fins
             ? device.FinsTransport.ToString() : null;
         // The NI-DAQmx device name; null on every other driver.
-        var daqmxDeviceName = device.DriverKind == DriverKind.Daqmx ? device.DaqmxDeviceName : null;
-        var netDaqBaseChannel = device.DriverKind == DriverKind.NetDaq ? device.NetDaqBaseChannel : null;
+        var daqmxDeviceName = device.DriverKind == DriverKind.NiDaqmx ? device.DaqmxDeviceName : null;
+        var netDaqBaseChannel = device.DriverKind == DriverKind.FlukeNetDaq ? device.NetDaqBaseChannel : null;
         return new
         {
             deviceName = deviceName,
@@ -380,7 +380,7 @@ public sealed class ConnectorTools
             // A NetDAQ device's base channel number; null on every other driver.
             netDaqBaseChannel = netDaqBaseChannel,
             // A NetDAQ device's scan speed; null on every other driver.
-            daqScanSpeed = device.DriverKind == DriverKind.NetDaq ? device.NetDaqScanSpeed.ToString() : null,
+            daqScanSpeed = device.DriverKind == DriverKind.FlukeNetDaq ? device.NetDaqScanSpeed.ToString() : null,
             // The folder, file name, mode and format a file device reads; null on every
             // other driver.
             fileFolder = device.DriverKind == DriverKind.File ? device.FileFolder : null,

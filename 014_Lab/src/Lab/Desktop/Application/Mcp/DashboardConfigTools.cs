@@ -805,7 +805,7 @@ public sealed class DashboardConfigTools
         // appended placeholder.
         if (model is null)
         {
-            AppLog.For(LogSource.McpServer).Information(template, values);
+            AppLog.For(LogSource.Agent).Information(template, values);
             return;
         }
         // For two values ["Led", "Panel"] this builds ["Led", "Panel", model] for a
@@ -813,7 +813,7 @@ public sealed class DashboardConfigTools
         var modelled = new object[values.Length + 1];
         Array.Copy(values, modelled, values.Length);
         modelled[values.Length] = model;
-        AppLog.For(LogSource.McpServer).Information(template + " (model {Model})", modelled);
+        AppLog.For(LogSource.Agent).Information(template + " (model {Model})", modelled);
     }
 
     /// <summary>Resolves one endpoint of a new connection: the component's own bounds, the terminal's

@@ -54,7 +54,7 @@ internal static class FileDiscoveryArguments
             }
             // Folder and name stay null since the device supplies them; mode and format are
             // placeholders the device's own settings are expected to replace.
-            options = new FileDiscoveryOptions(device.Id, null, null, FileDeviceMode.SingleFile, FileContentFormat.CommaSeparated);
+            options = new FileDiscoveryOptions(device.Id, null, null, FileDeviceMode.SingleFile, FileContentFormat.Delimited);
             return null;
         }
 
@@ -94,7 +94,7 @@ internal static class FileDiscoveryArguments
         }
 
         // Stored values are trimmed, though the checks above ran on the untrimmed text.
-        options = new FileDiscoveryOptions(null, fileFolder.Trim(), fileName.Trim(), mode, parsedFormat ?? FileContentFormat.CommaSeparated);
+        options = new FileDiscoveryOptions(null, fileFolder.Trim(), fileName.Trim(), mode, parsedFormat ?? FileContentFormat.Delimited);
         return null;
     }
 }

@@ -130,7 +130,7 @@ public sealed class LogicConfigTools
         }
 
         await _variables.SaveVariableAsync(draft, cancellationToken).ConfigureAwait(false);
-        AppLog.For(LogSource.Mcp).Information("MCP variable_upsert: variable {Variable} {Outcome:l} ({Kind}, {OutputType})",
+        AppLog.For(LogSource.Agent).Information("MCP variable_upsert: variable {Variable} {Outcome:l} ({Kind}, {OutputType})",
             draft.Name, created ? "created" : "updated", draft.Kind, draft.OutputType);
         // The runtime's stored copy is preferred for the summary so the reply shows what was
         // persisted, falling back to the draft.
@@ -170,7 +170,7 @@ public sealed class LogicConfigTools
         if (variable is null)
             return Error($"No variable matches '{name}'.", "Browse 'Variables' with logic_browse to list them.");
         await _variables.DeleteVariableAsync(variable.Id, cancellationToken).ConfigureAwait(false);
-        AppLog.For(LogSource.Mcp).Information("MCP variable_delete: variable {Variable} deleted", variable.Name);
+        AppLog.For(LogSource.Agent).Information("MCP variable_delete: variable {Variable} deleted", variable.Name);
         return new { deleted = true, variable = variable.Name };
     }
 
@@ -231,7 +231,7 @@ public sealed class LogicConfigTools
         }
 
         await _actions.SaveActionAsync(draft, cancellationToken).ConfigureAwait(false);
-        AppLog.For(LogSource.Mcp).Information("MCP action_upsert: action {Action} {Outcome:l}",
+        AppLog.For(LogSource.Agent).Information("MCP action_upsert: action {Action} {Outcome:l}",
             draft.Name, created ? "created" : "updated");
         return new
         {
@@ -259,7 +259,7 @@ public sealed class LogicConfigTools
             return Error($"No action matches '{name}'.",
                 ExistingNamesHint("action", _runtime.Actions.Select(item => item.Name)));
         await _actions.DeleteActionAsync(action.Id, cancellationToken).ConfigureAwait(false);
-        AppLog.For(LogSource.Mcp).Information("MCP action_delete: action {Action} deleted", action.Name);
+        AppLog.For(LogSource.Agent).Information("MCP action_delete: action {Action} deleted", action.Name);
         return new { deleted = true, action = action.Name };
     }
 
@@ -337,7 +337,7 @@ public sealed class LogicConfigTools
         }
 
         await _triggers.SaveTriggerAsync(draft, cancellationToken).ConfigureAwait(false);
-        AppLog.For(LogSource.Mcp).Information("MCP trigger_upsert: trigger {Trigger} {Outcome:l} ({IntervalMs} ms)",
+        AppLog.For(LogSource.Agent).Information("MCP trigger_upsert: trigger {Trigger} {Outcome:l} ({IntervalMs} ms)",
             draft.Name, created ? "created" : "updated", draft.IntervalMs);
         // Looked up after the save to tell the caller when the trigger will idle: no action bound,
         // or the bound action disabled. The hint is null when neither applies.
@@ -372,7 +372,7 @@ public sealed class LogicConfigTools
             return Error($"No trigger matches '{name}'.",
                 ExistingNamesHint("trigger", _runtime.Triggers.Select(item => item.Name)));
         await _triggers.DeleteTriggerAsync(trigger.Id, cancellationToken).ConfigureAwait(false);
-        AppLog.For(LogSource.Mcp).Information("MCP trigger_delete: trigger {Trigger} deleted", trigger.Name);
+        AppLog.For(LogSource.Agent).Information("MCP trigger_delete: trigger {Trigger} deleted", trigger.Name);
         return new { deleted = true, trigger = trigger.Name };
     }
 
@@ -451,7 +451,7 @@ public sealed class LogicConfigTools
         }
 
         await _alarms.SaveAlarmAsync(draft, cancellationToken).ConfigureAwait(false);
-        AppLog.For(LogSource.Mcp).Information("MCP alarm_upsert: alarm {Alarm} {Outcome:l} ({Priority})",
+        AppLog.For(LogSource.Agent).Information("MCP alarm_upsert: alarm {Alarm} {Outcome:l} ({Priority})",
             draft.Name, created ? "created" : "updated", draft.Priority);
         var stored = _runtime.Alarms.FirstOrDefault(item => item.Id == draft.Id) ?? draft;
         return new
@@ -491,7 +491,7 @@ public sealed class LogicConfigTools
         if (alarm is null)
             return Error($"No alarm matches '{name}'.", "Browse 'Alarms' with logic_browse to list them.");
         await _alarms.DeleteAlarmAsync(alarm.Id, cancellationToken).ConfigureAwait(false);
-        AppLog.For(LogSource.Mcp).Information("MCP alarm_delete: alarm {Alarm} deleted", alarm.Name);
+        AppLog.For(LogSource.Agent).Information("MCP alarm_delete: alarm {Alarm} deleted", alarm.Name);
         return new { deleted = true, alarm = alarm.Name };
     }
 
@@ -558,7 +558,7 @@ public sealed class LogicConfigTools
 
                 var created = await _folders.CreateFolderAsync(targetSection, segments[^1], requestedParent,
                     cancellationToken: cancellationToken).ConfigureAwait(false);
-                AppLog.For(LogSource.Mcp).Information("MCP logic_folder_upsert: {Section} folder {Folder} created",
+                AppLog.For(LogSource.Agent).Information("MCP logic_folder_upsert: {Section} folder {Folder} created",
                     targetSection, created.Name);
                 return new
                 {
@@ -576,7 +576,7 @@ public sealed class LogicConfigTools
             if (parentSpecified && existing.ParentId != requestedParent)
                 rewrote += await _folders.MoveFolderAsync(existing.Id, requestedParent, cancellationToken)
                     .ConfigureAwait(false);
-            AppLog.For(LogSource.Mcp).Information(
+            AppLog.For(LogSource.Agent).Information(
                 "MCP logic_folder_upsert: {Section} folder {Folder} updated ({Rewritten} reference(s) rewritten)",
                 targetSection, existing.Name, rewrote);
             return new
@@ -618,7 +618,7 @@ public sealed class LogicConfigTools
         try
         {
             var rewrote = await _folders.DeleteFolderAsync(folder.Id, cancellationToken).ConfigureAwait(false);
-            AppLog.For(LogSource.Mcp).Information(
+            AppLog.For(LogSource.Agent).Information(
                 "MCP logic_folder_delete: {Section} folder {Folder} deleted ({Rewritten} reference(s) rewritten)",
                 targetSection, folder.Name, rewrote);
             return new { deleted = true, folder = folder.Name, rewrittenAddresses = rewrote };

@@ -168,7 +168,7 @@ public sealed class LogicOperateTools
         {
             return Error(
                 $"Writing '{tag.Alias ?? tag.Name}' failed: {outcome.Reason ?? outcome.Status.ToString()}",
-                outcome.Status == LogicWriteStatus.DeviceRejected
+                outcome.Status == LogicWriteStatus.DeviceRefused
                     ? "The equipment answered and refused the value for the reason given: correct the "
                       + "value, or the tag's address or length (tag_upsert)."
                     : "Check the value is convertible to the tag's type and the server is running (server_status).");
@@ -320,9 +320,9 @@ public sealed class LogicOperateTools
     /// <summary>An example value for the parse-failure hint, per output type.</summary>
     private static string ExampleFor(ApplicationDataType type) => type switch
     {
-        ApplicationDataType.Boolean => "'true' or 'false'",
-        ApplicationDataType.Number => "'42'",
-        ApplicationDataType.Float => "'42.5'",
+        ApplicationDataType.Bool => "'true' or 'false'",
+        ApplicationDataType.Real => "'42'",
+        ApplicationDataType.Real => "'42.5'",
         ApplicationDataType.DateTime => "'2026-06-10T12:00:00Z'",
         _ => "any text"
     };

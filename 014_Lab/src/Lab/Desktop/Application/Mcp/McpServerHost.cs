@@ -445,7 +445,7 @@ public sealed class McpServerHost
         // Assigned only after a successful start, so IsRunning is never true for a host that
         // failed.
         _app = app;
-        AppLog.For(LogSource.Mcp).Information("MCP server listening on {Endpoint}", Endpoint);
+        AppLog.For(LogSource.Agent).Information("MCP server listening on {Endpoint}", Endpoint);
     }
 
     /// <summary>
@@ -485,6 +485,6 @@ public sealed class McpServerHost
         {
             await app.DisposeAsync();
         }
-        AppLog.For(LogSource.Mcp).Information("MCP server stopped");
+        AppLog.For(LogSource.Agent).Information("MCP server stopped");
     }
 }

@@ -52,7 +52,7 @@ internal static class SnmpDiscoveryArguments
 
 		// The subtrees to walk, by their standard names. No argument walks everything; an empty list disables
 		// them, which leaves snmpSubtree to walk instead; an unknown name refuses rather than being dropped.
-		var subtrees = SnmpSubtrees.All;
+		var subtrees = SnmpSubtrees.System;
 		// When the text fails to parse, subtrees has been overwritten by the out argument, but the
 		// method returns at once, so the partial value is never used.
 		if (snmpSubtrees != null && !TryParseSubtrees(snmpSubtrees, out subtrees))
@@ -230,7 +230,7 @@ public sealed class StationBrokerConfigTools
 
 		// Read after the changes so the log line records the settings that are now in force.
 		var configuration = _broker.Configuration;
-		AppLog.For(LogSource.Host).Information(
+		AppLog.For(LogSource.App).Information(
 			"MCP station_broker_configure: MQTT broker {State:l} on port {Port}, {Authentication:l}",
 			configuration.Enabled ? "on" : "off", configuration.Port, configuration.AuthMode.ToString());
 
@@ -246,9 +246,9 @@ public sealed class StationBrokerConfigTools
 			exception.Message,
 			refusal.Reason switch
 			{
-				StationBrokerRefusalReason.InvalidPort => "Pass a port from 1 to 65535.",
-				StationBrokerRefusalReason.MissingSignIn => "Pass username and password in the same call as authentication=UsernamePassword.",
-				StationBrokerRefusalReason.EmptyUsername or StationBrokerRefusalReason.EmptyPassword => "Switch to authentication=Anonymous first, or pass a new value instead of an empty one.",
+				StationBrokerRefusalReason.PortOutOfRange => "Pass a port from 1 to 65535.",
+				StationBrokerRefusalReason.CredentialsRequired => "Pass username and password in the same call as authentication=UsernamePassword.",
+				StationBrokerRefusalReason.UsernameRequired or StationBrokerRefusalReason.PasswordRequired => "Switch to authentication=Anonymous first, or pass a new value instead of an empty one.",
 				StationBrokerRefusalReason.UsernameTooLong or StationBrokerRefusalReason.PasswordTooLong => "Pass a shorter value.",
 				_ => "Pick another port.",
 			}),
@@ -467,7 +467,7 @@ public sealed class StationDeviceConfigTools
 			return McpToolSupport.Error(refusal.Message, "Change the arguments and call the tool again.");
 		}
 
-		AppLog.For(LogSource.Host).Information("MCP remote_access_device_update: device {Device} updated", saved.Name);
+		AppLog.For(LogSource.App).Information("MCP remote_access_device_update: device {Device} updated", saved.Name);
 
 		// The sign-in users and the screens let the reply name a fixed user and say when one no longer exists.
 		var users = _users?.Users ?? [];

@@ -338,7 +338,7 @@ public sealed partial class ConnectorConfigTools
         // If the re-read does not find the id, the unsaved target is reported instead.
         var saved = lines.FirstOrDefault(line => line.Id == target.Id) ?? target;
 
-        var log = AppLog.For(LogSource.Mcp);
+        var log = AppLog.For(LogSource.Agent);
         log.Information(
             "MCP serial_line_upsert: {Driver} serial line {Line} {Outcome:l}",
             Driver.For(saved.DriverKind).DisplayName,

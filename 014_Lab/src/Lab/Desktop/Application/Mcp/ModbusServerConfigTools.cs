@@ -84,7 +84,7 @@ public sealed class ModbusServerConfigTools
         // Configuration is read after both calls, so the log shows the state the server actually
         // holds, including an argument that was omitted.
         var configuration = _server.Configuration;
-        AppLog.For(LogSource.Communication).Information(
+        AppLog.For(LogSource.Connector).Information(
             "MCP modbus_server_configure: Modbus server {State:l} on port {Port}",
             configuration.Enabled ? "on" : "off", configuration.Port);
         return ModbusServerMcp.Summary(_server, _communication, _logic);
@@ -269,7 +269,7 @@ public sealed class ModbusServerConfigTools
             return refusal;
         }
 
-        AppLog.For(LogSource.Communication).Information(
+        AppLog.For(LogSource.Connector).Information(
             "MCP modbus_map_upsert: Modbus server row {Place} {Outcome:l}, {Access:l}",
             saved.Place, created ? "created" : "updated", saved.Writable ? "read and write" : "read only");
 
@@ -319,7 +319,7 @@ public sealed class ModbusServerConfigTools
             return refusal;
         }
 
-        AppLog.For(LogSource.Communication).Information("MCP modbus_map_delete: Modbus server row {Place} deleted", existing.Place);
+        AppLog.For(LogSource.Connector).Information("MCP modbus_map_delete: Modbus server row {Place} deleted", existing.Place);
         return new { deleted = true, id = rowId, place = existing.Place };
     }
 
@@ -364,9 +364,9 @@ public sealed class ModbusServerConfigTools
         {
             var hint = refusal.Refusal.Reason switch
             {
-                >= ModbusServerRefusalReason.PortInUse and <= ModbusServerRefusalReason.PortNotAvailable => "Pick another port.",
-                ModbusServerRefusalReason.RowNotFound => "Call modbus_server_status for the rows that exist.",
-                ModbusServerRefusalReason.Overlapping => "Move the row to a free register (modbus_server_status lists what each row takes).",
+                >= ModbusServerRefusalReason.PortInUse and <= ModbusServerRefusalReason.PortInUse => "Pick another port.",
+                ModbusServerRefusalReason.RowGone => "Call modbus_server_status for the rows that exist.",
+                ModbusServerRefusalReason.Overlap => "Move the row to a free register (modbus_server_status lists what each row takes).",
                 _ => $"Correct the row. {ModbusServerMcp.Vocabulary()}.",
             };
             return Error(refusal.Message, hint);

@@ -181,7 +181,7 @@ public sealed class MqttPublishConfigTools
 
         // The log records the topic as stored, which may be the suggested one rather than anything
         // the agent passed.
-        AppLog.For(LogSource.McpTools).Information(
+        AppLog.For(LogSource.Agent).Information(
             "MCP mqtt_publish_upsert: MQTT publication row on topic {Topic} {Outcome:l}, {Access:l}",
             stored.Topic, created ? "created" : "updated", stored.Writable ? "read and write" : "read only");
         // The broker is read after the save, so the answer shows its current format; without a
@@ -230,7 +230,7 @@ public sealed class MqttPublishConfigTools
             return envelope;
         }
 
-        AppLog.For(LogSource.McpTools).Information(
+        AppLog.For(LogSource.Agent).Information(
             "MCP mqtt_publish_delete: MQTT publication row on topic {Topic} deleted", existing.Topic);
         // The answer echoes the parsed Guid, so it is in canonical form whatever casing the agent
         // passed.
@@ -257,13 +257,13 @@ public sealed class MqttPublishConfigTools
             // The range slice drops the prefix by length, so 'variables.Folder.X' resolves the
             // path 'Folder.X'.
             var variable = _logic.ResolveVariableByPath(text["Variables.".Length..]);
-            return variable is null ? null : (ServedSourceKind.LogicVariable, variable.Id);
+            return variable is null ? null : (ServedSourceKind.Variable, variable.Id);
         }
 
         if (text.StartsWith("Alarms.", StringComparison.OrdinalIgnoreCase))
         {
             var alarm = _logic.ResolveAlarmByPath(text["Alarms.".Length..]);
-            return alarm is null ? null : (ServedSourceKind.LogicAlarm, alarm.Id);
+            return alarm is null ? null : (ServedSourceKind.Alarm, alarm.Id);
         }
 
         // With or without the 'Connector.' prefix the remainder is resolved as an alias, e.g.
@@ -273,7 +273,7 @@ public sealed class MqttPublishConfigTools
             ? text["Connector.".Length..]
             : text;
         var tag = _communication.ResolveTagByAlias(address);
-        return tag is null ? null : (ServedSourceKind.DeviceTag, tag.Id);
+        return tag is null ? null : (ServedSourceKind.Tag, tag.Id);
     }
 
     /// <summary>The agent's answer for a refusal of the publication store; null when the exception is none of those.</summary>

@@ -127,7 +127,7 @@ internal static class MqttPublishMcp
                 }
                 : null,
             topic = entry.Topic,
-            published = entry.Kind == Domain.Components.Communication.Primitives.ServedSourceKind.LogicAlarm
+            published = entry.Kind == Domain.Components.Communication.Primitives.ServedSourceKind.Alarm
                 ? "alarm" : "value",
             access = entry.Writable ? "ReadAndWrite" : "ReadOnly",
             // The row's own service topic; nothing for a read only row, a row without a topic, or a row on a
@@ -141,7 +141,7 @@ internal static class MqttPublishMcp
                     // any other row.
                     device = placed.Value.Item1,
                     name = placed.Value.Item2,
-                    alarmMembers = entry.Kind == Domain.Components.Communication.Primitives.ServedSourceKind.LogicAlarm
+                    alarmMembers = entry.Kind == Domain.Components.Communication.Primitives.ServedSourceKind.Alarm
                         ? Domain.Components.Communication.Configuration.SparkplugPublishName.AlarmMembers
                             .Select(member => Domain.Components.Communication.Configuration.SparkplugPublishName
                                 .AlarmMember(placed.Value.Item2, member))

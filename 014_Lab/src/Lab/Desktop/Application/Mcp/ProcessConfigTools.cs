@@ -116,13 +116,13 @@ public sealed class ProcessConfigTools
 
         if (found.Icon is { } iconName)
         {
-            AppLog.For(LogSource.Mcp).Information(
+            AppLog.For(LogSource.Agent).Information(
                 "MCP process_view_configure: panel {Panel} updated (model {Model}, icon {Icon}, showOnHome {ShowOnHome})",
                 found.Name, target.Name, iconName, found.ShowOnHome);
         }
         else
         {
-            AppLog.For(LogSource.Mcp).Information(
+            AppLog.For(LogSource.Agent).Information(
                 "MCP process_view_configure: panel {Panel} updated (model {Model}, no icon, showOnHome {ShowOnHome})",
                 found.Name, target.Name, found.ShowOnHome);
         }

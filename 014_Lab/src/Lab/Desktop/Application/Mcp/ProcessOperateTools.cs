@@ -79,7 +79,7 @@ public sealed class ProcessOperateTools
             var session = await procedures
                 .StartRunAsync(foundProcedure.Id, foundUnit.Id, metadata, RunActor.Agent, cancellationToken)
                 .ConfigureAwait(false);
-            AppLog.For(LogSource.Mcp).Information(
+            AppLog.For(LogSource.Agent).Information(
                 "MCP process_start: procedure {Procedure} started on unit {Unit} as run {Run}",
                 foundProcedure.Name, foundUnit.Name, session.Id);
             return new
@@ -147,7 +147,7 @@ public sealed class ProcessOperateTools
         try
         {
             var path = await procedures.GenerateReportAsync(session, templateId, cancellationToken).ConfigureAwait(false);
-            AppLog.For(LogSource.Mcp).Information("MCP process_report: report of run {Run} written", session.Id);
+            AppLog.For(LogSource.Agent).Information("MCP process_report: report of run {Run} written", session.Id);
             return new { runId = session.Id, path };
         }
         catch (Exception failure) when (failure is not OperationCanceledException)

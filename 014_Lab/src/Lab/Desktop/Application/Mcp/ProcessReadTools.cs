@@ -354,7 +354,7 @@ public sealed class ProcessReadTools
                 unit = history.UnitName,
                 procedure = history.ProcedureName,
                 verdict = history.Verdict.ToString(),
-                terminationReason = history.TerminationReason == RunTerminationReason.Unknown
+                terminationReason = history.TerminationReason == RunTerminationReason.None
                     ? null
                     : history.TerminationReason.ToString(),
                 startedBy = history.StartedBy.Display,
@@ -708,8 +708,8 @@ public sealed class ProcessReadTools
                         ? model.AliasSets.FirstOrDefault(s => s.Id == aliasSetId)?.Name
                         : null,
                     abortOnNok = a.AbortOnNokSeverity?.ToString(),
-                    cycleDurationMs = a.Mode == ProcessMode.Cyclic ? a.DurationMs : 0,
-                    cycleCount = a.Mode == ProcessMode.Cyclic ? a.EffectiveCycleCount : 1,
+                    cycleDurationMs = a.Mode == ProcessMode.Temporal ? a.DurationMs : 0,
+                    cycleCount = a.Mode == ProcessMode.Temporal ? a.EffectiveCycleCount : 1,
                     datalog = a.DatalogId is { } datalogId ? model.FindDatalog(datalogId)?.Name : null,
                     metadataFields = a.OrderedMetadataFields
                         .Select(f => new { name = f.Name, kind = f.Kind.ToString(), required = f.Required })
@@ -770,7 +770,7 @@ public sealed class ProcessReadTools
             name = session.Name,
             state = session.State.ToString(),
             verdict = session.Verdict.ToString(),
-            terminationReason = session.TerminationReason == RunTerminationReason.Unknown
+            terminationReason = session.TerminationReason == RunTerminationReason.None
                 ? null
                 : session.TerminationReason.ToString(),
             failureCause = session.FailureCause?.ToString(),

@@ -50,7 +50,7 @@ public sealed class ReportTools {
     /// <c>message</c> — says the report waits for the person.
     /// An error object is returned instead for an unknown kind or an empty or over-long summary. A refusal object
     /// (<c>error</c>, <c>hint</c> and <c>reason</c>) is returned when the role signed in at the station lacks
-    /// <see cref="LocalPermission.ReportsToFentatia"/>, when the station has no window of its own, when its session
+    /// <see cref="LocalPermission.ReportsSend"/>, when the station has no window of its own, when its session
     /// cannot send, or when the form is open, busy, or holds a report the person is writing.</returns>
     /// <example><code>report_draft { "kind": "DriverRequest", "summary": "Need a driver for a Heidolph stirrer-hotplate", "details": "Make/model: Heidolph MR Hei-Tec. Protocol: serial RS232 9600 8N1 over a USB-serial adapter. Interface: one rotation-speed setpoint, starts and stops stirring, reports the actual speed." }</code></example>
     [McpServerTool(Name = "report_draft", Destructive = false, Idempotent = false, OpenWorld = false),
@@ -89,7 +89,7 @@ public sealed class ReportTools {
             return FormInUse();
         }
 
-        AppLog.For(LogSource.Api)
+        AppLog.For(LogSource.Agent)
             .Information("MCP report_draft: {Kind:l} {Summary} opened at the station for the person to read and send",
                 ReportFormState.KindWords(wanted), line);
         return new {
@@ -108,7 +108,7 @@ public sealed class ReportTools {
     private object? Refusal() {
         // With no station-user session, the permission counts as not held, so the report is
         // refused.
-        if (!StationReportAccess.IsOffered(_station?.Can(LocalPermission.ReportsToFentatia) ?? false, false)) {
+        if (!StationReportAccess.IsOffered(_station?.Can(LocalPermission.ReportsSend) ?? false, false)) {
             return Refused("not_permitted", "The role signed in at the station does not send reports to Fentatia.",
                 "An administrator can turn on Send reports to Fentatia for that role on the Users page. Until then, tell the person what you would have reported.");
         }

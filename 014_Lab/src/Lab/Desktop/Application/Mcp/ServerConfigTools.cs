@@ -83,7 +83,7 @@ public sealed class ServerConfigTools(
 
         // Logged only on success, with the turned-on setting rather than whether the server
         // actually runs, so a start that left the server down still logs "on".
-        Diagnostics.AppLog.For(Domain.Components.Communication.Primitives.LogSource.McpServer)
+        Diagnostics.AppLog.For(Domain.Components.Communication.Primitives.LogSource.Agent)
             .Information("MCP {Tool:l}: the OPC UA server is {State:l}", tool,
                 configuration.Enabled ? "on" : "off");
 

@@ -111,7 +111,7 @@ public sealed class ServerListTools(
             return refusal;
         }
 
-        AppLog.For(LogSource.McpServer).Information(
+        AppLog.For(LogSource.Agent).Information(
             "MCP server_list_upsert: OPC UA server row {Source:l} {Outcome:l}, {Access:l}",
             source?.Trim() ?? saved.Id.ToString("D"), created ? "created" : "updated",
             saved.Writable ? "read and write" : "read only");
@@ -148,7 +148,7 @@ public sealed class ServerListTools(
             return refusal;
         }
 
-        AppLog.For(LogSource.McpServer)
+        AppLog.For(LogSource.Agent)
             .Information("MCP server_list_delete: OPC UA server row {Row} deleted", existing.Id);
         return new { deleted = true, id = rowId };
     }
@@ -212,8 +212,8 @@ public sealed class ServerListTools(
     {
         OpcUaServedRefusalException refusal => Error(refusal.Message, refusal.Refusal.Reason switch
         {
-            OpcUaServedRefusalReason.AlreadyListed => "Call server_status for the row that serves it, and edit that one.",
-            OpcUaServedRefusalReason.SourceMissing => "Call server_status for the rows that exist.",
+            OpcUaServedRefusalReason.Duplicate => "Call server_status for the row that serves it, and edit that one.",
+            OpcUaServedRefusalReason.RowGone => "Call server_status for the rows that exist.",
             _ => "Keep the row ReadOnly, or pick a tag with write access or a memory variable.",
         }),
         EngineeringLockedException locked => Error(locked.Message, "Finish every active Unit run, then retry the configuration change."),

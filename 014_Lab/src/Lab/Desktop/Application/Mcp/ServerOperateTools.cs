@@ -83,7 +83,7 @@ public sealed class ServerOperateTools
                 "Call driver_capabilities for the driver kinds this installation carries.");
         }
 
-        if (discovery.GetDiscoverySupport(kind) == DiscoverySupport.Unavailable)
+        if (discovery.GetDiscoverySupport(kind) == DiscoverySupport.None)
         {
             return McpToolSupport.Error(
                 $"The {kind} driver cannot discover on this station.",
@@ -123,7 +123,7 @@ public sealed class ServerOperateTools
                 "Check the target and that the equipment answers, then retry.");
         }
 
-        AppLog.For(LogSource.Mcp).Information(
+        AppLog.For(LogSource.Agent).Information(
             "MCP device_discover: {Driver} discovery found {Count} candidate(s)", kind, candidates.Count);
         return new
         {

@@ -144,7 +144,7 @@ public sealed class SettingsTools
             _theme.Apply(theme1);
         }
 
-        AppLog.For(LogSource.Presentation)
+        AppLog.For(LogSource.App)
             .Information("MCP localization_set: settings applied");
         // The settings are read back after the update, so the result reports the values that were
         // stored rather than the values that were requested.
@@ -219,7 +219,7 @@ public sealed class SettingsTools
         {
             var asset = await _assets.ImportImageAsync(requested, name, cancellationToken)
                 .ConfigureAwait(false);
-            AppLog.For(LogSource.Presentation)
+            AppLog.For(LogSource.App)
                 .Information("MCP asset_import: image {Image} imported ({File})", asset.Name,
                     asset.FileName);
             return new
@@ -352,7 +352,7 @@ public sealed class SettingsTools
             var asset = await _assets.UpsertValueAssetAsync(
                     UserAssetKind.Symbol, uniqueName, json, null, cancellationToken)
                 .ConfigureAwait(false);
-            AppLog.For(LogSource.Presentation)
+            AppLog.For(LogSource.App)
                 .Information("MCP symbol_import: symbol {Symbol} imported ({Id})", asset.Name, asset.Id);
             return new
             {

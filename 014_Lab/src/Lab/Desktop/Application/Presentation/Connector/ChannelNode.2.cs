@@ -23,13 +23,13 @@ public sealed partial class ChannelNode
     #region Bindings
 
     /// <summary>True unless <see cref="AccessType"/> forbids it.</summary>
-    public bool CanWrite => AccessType is TagAccessType.ReadWrite or TagAccessType.WriteOnly;
+    public bool CanWrite => AccessType is TagAccessType.ReadAndWrite or TagAccessType.WriteOnly;
 
     /// <summary>The value box swaps for a Yes/No choice on Boolean tags.</summary>
     public bool ShowWriteBool => CanWrite && OpcUaType == OpcUaDataType.Boolean;
 
     /// <summary>The value box swaps for a date and time choice on DateTime tags.</summary>
-    public bool ShowWriteDate => CanWrite && OpcUaType == OpcUaDataType.Date;
+    public bool ShowWriteDate => CanWrite && OpcUaType == OpcUaDataType.DateTime;
 
     /// <summary>Plain text box for every other writable tag.</summary>
     public bool ShowWriteText => CanWrite && !ShowWriteBool && !ShowWriteDate;
@@ -56,13 +56,13 @@ public sealed partial class ChannelNode
     public bool Enabled { get; set; }
 
     /// <summary>OPC UA data type, chosen from the dropdown.</summary>
-    public OpcUaDataType OpcUaType { get; set; } = OpcUaDataType.Single;
+    public OpcUaDataType OpcUaType { get; set; } = OpcUaDataType.Float;
 
     /// <summary>Which simulated waveform a Simulation tag produces.</summary>
     public SimulatedSignalKind SignalKind { get; set; } = SimulatedSignalKind.Ramp;
 
     /// <summary>Whether client systems may write this tag back to the device.</summary>
-    public TagAccessType AccessType { get; set; } = TagAccessType.Read;
+    public TagAccessType AccessType { get; set; } = TagAccessType.ReadOnly;
 
     /// <summary>Polling interval.</summary>
     public int PollingIntervalMs { get; set; } = 100;
@@ -92,13 +92,13 @@ public sealed partial class ChannelNode
     /// <summary>What to deliver when the device reports a floating point NaN.</summary>
     public NaNAction NaNAction { get; set; } = NaNAction.LastGoodValue;
 
-    /// <summary>Value delivered under NaNAction.Substitute.</summary>
+    /// <summary>Value delivered under NaNAction.Replace.</summary>
     public double NaNReplacement { get; set; }
 
     /// <summary>What the tag presents after a read the driver cannot get.</summary>
-    public ReadFailureAction ReadFailureAction { get; set; } = ReadFailureAction.Leave;
+    public ReadFailureAction ReadFailureAction { get; set; } = ReadFailureAction.HoldLastGood;
 
-    /// <summary>Value delivered under ReadFailureAction.Substitute.</summary>
+    /// <summary>Value delivered under ReadFailureAction.Replace.</summary>
     public double ReadFailureReplacement { get; set; }
     /// <summary>
     /// Turns range checking on; the min and max below are otherwise ignored.
@@ -193,7 +193,7 @@ public sealed partial class ChannelNode
     public int? S7MaxLength { get; set; }
 
     /// <summary>Character type of the S7 string: STRING or WSTRING.</summary>
-    public S7StringType S7TextType { get; set; } = S7StringType.Character;
+    public S7StringType S7TextType { get; set; } = S7StringType.String;
 
     /// <summary>Whether a LoRaWAN tag decodes a Cayenne LPP object.</summary>
     public bool LoRaUseLpp { get; set; }
@@ -564,7 +564,7 @@ public sealed partial class ChannelNode
                 return OmronAddressRequirement(text);
             case DriverKind.Snmp:
                 return SnmpAddressRequirement(text);
-            case DriverKind.S7:
+            case DriverKind.Siemens:
                 return text["Tag_AddressShapeS7Variable"];
             default:
                 return text["Tag_AddressShapeUnreadable"];
@@ -727,9 +727,9 @@ public sealed partial class ChannelNode
         ArgumentNullException.ThrowIfNull(text);
         return Readouts().Substitution switch
         {
-            ValueSubstitution.NaN => text["Tag_SubstitutionNaN"].Value,
-            ValueSubstitution.LastGoodValue => text["Tag_SubstitutionLastGood"].Value,
-            ValueSubstitution.ReadFailure => text["Tag_SubstitutionReadFailure"].Value,
+            ValueSubstitution.NaNReplaced => text["Tag_SubstitutionNaN"].Value,
+            ValueSubstitution.LastGoodHeld => text["Tag_SubstitutionLastGood"].Value,
+            ValueSubstitution.ReadFailureReplaced => text["Tag_SubstitutionReadFailure"].Value,
             _ => null
         };
     }

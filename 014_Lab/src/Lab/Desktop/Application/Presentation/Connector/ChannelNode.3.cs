@@ -131,22 +131,22 @@ public sealed partial class ChannelNode
         return outcome.Status switch
         {
             LogicWriteStatus.Written => text["Tag_WriteWritten"],
-            LogicWriteStatus.ChannelMissing => string.IsNullOrWhiteSpace(outcome.Reason)
+            LogicWriteStatus.UnknownTag => string.IsNullOrWhiteSpace(outcome.Reason)
                 ? text["Tag_WriteRefusedInUse"]
                 : text["Tag_WriteRefusedReason", outcome.Reason],
-            LogicWriteStatus.Invalid when !string.IsNullOrWhiteSpace(outcome.Reason) => outcome.Reason,
-            LogicWriteStatus.ReadOnly => text["Tag_WriteRefusedReadOnly"],
-            LogicWriteStatus.NotRunning => text["Tag_WriteRefusedNotRunning"],
-            LogicWriteStatus.InvalidType => text["Tag_WriteRefusedType"],
+            LogicWriteStatus.InvalidValue when !string.IsNullOrWhiteSpace(outcome.Reason) => outcome.Reason,
+            LogicWriteStatus.NotWritable => text["Tag_WriteRefusedReadOnly"],
+            LogicWriteStatus.RuntimeUnavailable => text["Tag_WriteRefusedNotRunning"],
+            LogicWriteStatus.TypeMismatch => text["Tag_WriteRefusedType"],
             // The device's own reason is shown as it stands only in an English
             // interface; otherwise a coded refusal is worded in the UI language.
-            LogicWriteStatus.ValueRejected => SpeaksEnglish() && !string.IsNullOrWhiteSpace(outcome.Reason)
+            LogicWriteStatus.TypeMismatch => SpeaksEnglish() && !string.IsNullOrWhiteSpace(outcome.Reason)
                 ? text["Tag_WriteRefusedByDeviceReason", outcome.Reason.Trim().TrimEnd('.')]
                 : outcome.CodedRefusal is { } refusal
                   && WriteRefusalReasonText.For(refusal, text) is { Length: > 0 } refusalText
                     ? text["Tag_WriteRefusedByDeviceReason", refusalText]
                     : text["Tag_WriteRefusedByDevice"],
-            LogicWriteStatus.ChannelStopped => text["Tag_WriteRefusedStopped"],
+            LogicWriteStatus.RuntimeUnavailable => text["Tag_WriteRefusedStopped"],
             LogicWriteStatus.Cancelled => text["Tag_WriteCancelled"],
             LogicWriteStatus.NoResponse => text["Tag_WriteNoResponse"],
             _ => text["Tag_WriteFailed"]
@@ -198,7 +198,7 @@ public sealed partial class ChannelNode
         // type.
         if (!IsNumeric)
         {
-            NaNAction = NaNAction.Off;
+            NaNAction = NaNAction.PassThrough;
         }
 
         // Assigning the normalized read-failure action clears a Replace that the new type can no
@@ -448,7 +448,7 @@ public sealed partial class ChannelNode
         CalibrationFactor = CalibrationFactor,
         CalibrationOffset = CalibrationOffset,
         // Only numeric channels carry a NaN action.
-        NaNAction = IsNumeric ? NaNAction : NaNAction.Off,
+        NaNAction = IsNumeric ? NaNAction : NaNAction.PassThrough,
         NaNReplacement = NaNReplacement,
         ReadFailureAction = NormalizedReadFailureAction,
         ReadFailureReplacement = ReadFailureReplacement,
@@ -476,7 +476,7 @@ public sealed partial class ChannelNode
         S7BitPosition = IsS7 ? Math.Clamp(S7BitPosition, 0, 7) : null,
         S7MaxLength = IsS7 ? S7MaxLength : null,
         // Only the non-default text type is stored.
-        S7TextType = IsS7 && S7TextType == S7StringType.Wide ? S7StringType.Wide : null,
+        S7TextType = IsS7 && S7TextType == S7StringType.WString ? S7StringType.WString : null,
         LoRaChannel = IsLoRa ? Math.Max(0, LoRaChannel) : null,
         LoRaLppType = IsLoRa && LoRaUseLpp ? Math.Max(0, LoRaLppType) : null,
         LoRaBitMask = IsLoRa && !string.IsNullOrWhiteSpace(LoRaBitMask) ? LoRaBitMask.Trim() : null,

@@ -121,7 +121,7 @@ public sealed partial class ChannelNode
 
     public DatabaseTagSource DatabaseSource { get; set; }
     public string? DatabaseTable { get; set; }
-    public DatabaseRowSelector DatabaseRow { get; set; } = DatabaseRowSelector.LastByKey;
+    public DatabaseRowSelector DatabaseRow { get; set; } = DatabaseRowSelector.Key;
     public string? DatabaseKeyColumn { get; set; }
     public string? DatabaseKeyValue { get; set; }
     public string? DatabaseDateColumn { get; set; }
@@ -150,19 +150,19 @@ public sealed partial class ChannelNode
     /// command, which reads nothing.
     /// </summary>
     public bool ShowDatabaseSource =>
-        IsDatabase && (AccessType != TagAccessType.Write
-                       || DatabaseWriteMode != DatabaseWriteMode.CustomCommand);
+        IsDatabase && (AccessType != TagAccessType.WriteOnly
+                       || DatabaseWriteMode != DatabaseWriteMode.Command);
 
     /// <summary>The table and row inputs, as the address rules need them.</summary>
     public bool ShowDatabaseFields =>
         IsDatabase && DatabaseTagAddress.NeedsFields(AccessType, DatabaseSource, DatabaseWriteMode);
 
-    public bool ShowDatabaseKey => ShowDatabaseFields && DatabaseRow == DatabaseRowSelector.LastByKey;
-    public bool ShowDatabaseDateColumn => ShowDatabaseFields && DatabaseRow == DatabaseRowSelector.LastByDate;
+    public bool ShowDatabaseKey => ShowDatabaseFields && DatabaseRow == DatabaseRowSelector.Key;
+    public bool ShowDatabaseDateColumn => ShowDatabaseFields && DatabaseRow == DatabaseRowSelector.Newest;
     public bool ShowDatabaseQuery => IsDatabase && DatabaseTagAddress.NeedsQuery(AccessType, DatabaseSource);
-    public bool ShowDatabaseWriteMode => IsDatabase && AccessType != TagAccessType.Read;
+    public bool ShowDatabaseWriteMode => IsDatabase && AccessType != TagAccessType.ReadOnly;
     public bool ShowDatabaseCommand =>
-        ShowDatabaseWriteMode && DatabaseWriteMode == DatabaseWriteMode.CustomCommand;
+        ShowDatabaseWriteMode && DatabaseWriteMode == DatabaseWriteMode.Command;
 
     /// <summary>
     /// Resets a write mode the selected source doesn't offer to that source's
@@ -216,7 +216,7 @@ public sealed partial class ChannelNode
     public FileTagSource FileSource { get; set; }
 
     /// <summary>How the value's row is found in a delimited file.</summary>
-    public FileRowSelector FileRow { get; set; } = FileRowSelector.LastRow;
+    public FileRowSelector FileRow { get; set; } = FileRowSelector.Last;
 
     /// <summary>The 1-based line for the FixedLine mode.</summary>
     public int? FileRowNumber { get; set; } = DefaultFileRowNumber;
@@ -228,14 +228,14 @@ public sealed partial class ChannelNode
     public string? FileMatchText { get; set; }
 
     /// <summary>How the value is written into its file.</summary>
-    public FileWriteMode FileWriteMode { get; set; } = FileWriteMode.UpdateCell;
+    public FileWriteMode FileWriteMode { get; set; } = FileWriteMode.ReplaceFile;
 
     /// <summary>Raw mode: the line template carrying {value}/{timestamp}.</summary>
     public string? FileLineTemplate { get; set; }
 
     /// <summary>The value-locating inputs: a tag on the device's file that reads.</summary>
     public bool ShowFileValueFields =>
-        IsFile && FileSource == FileTagSource.Device && AccessType != TagAccessType.Write;
+        IsFile && FileSource == FileTagSource.WholeFile && AccessType != TagAccessType.WriteOnly;
 
     /// <summary>
     /// The column input is shown for Delimited only; DelimitedStream locates values through the
@@ -256,28 +256,28 @@ public sealed partial class ChannelNode
     }
 
     /// <summary>The row pickers serve the line-based formats — structured files locate by path.</summary>
-    public bool ShowFileRow => ShowFileValueFields && FileDevice.Format is FileContentFormat.Delimited or FileContentFormat.DelimitedStream;
+    public bool ShowFileRow => ShowFileValueFields && FileDevice.Format is FileContentFormat.Delimited or FileContentFormat.Delimited;
 
-    public bool ShowFileRowNumber => ShowFileRow && FileRow == FileRowSelector.FixedLine;
+    public bool ShowFileRowNumber => ShowFileRow && FileRow == FileRowSelector.Number;
     // The key column names a header column, which only a delimited file has.
-    public bool ShowFileKeyColumn => ShowFileRow && FileRow == FileRowSelector.LastByKey
+    public bool ShowFileKeyColumn => ShowFileRow && FileRow == FileRowSelector.Last
         && FileDevice.Format == FileContentFormat.Delimited;
-    public bool ShowFileMatchText => ShowFileRow && FileRow == FileRowSelector.LastByKey;
+    public bool ShowFileMatchText => ShowFileRow && FileRow == FileRowSelector.Last;
 
     // The text extraction picker is text-stream-only — the same formats the Text
     // port reads lines from.
-    public bool ShowFileExtraction => ShowFileValueFields && FileDevice.Format == FileContentFormat.DelimitedStream;
+    public bool ShowFileExtraction => ShowFileValueFields && FileDevice.Format == FileContentFormat.Delimited;
     public bool ShowFilePosition => ShowFileExtraction && GenericExtraction == GenericExtraction.FixedPosition;
-    public bool ShowFileSeparatorField => ShowFileExtraction && GenericExtraction == GenericExtraction.SplitBySeparator;
-    public bool ShowFilePattern => ShowFileExtraction && GenericExtraction == GenericExtraction.RegexCapture;
+    public bool ShowFileSeparatorField => ShowFileExtraction && GenericExtraction == GenericExtraction.Separator;
+    public bool ShowFilePattern => ShowFileExtraction && GenericExtraction == GenericExtraction.RegularExpression;
 
     public bool ShowFileWriteMode =>
-        IsFile && AccessType != TagAccessType.Read
-               && FileSource is FileTagSource.Device or FileTagSource.Own;
+        IsFile && AccessType != TagAccessType.ReadOnly
+               && FileSource is FileTagSource.WholeFile or FileTagSource.Value;
 
     /// <summary>Only Raw has a free template: the other modes derive their lines from the file's format.</summary>
     public bool ShowFileLineTemplate =>
-        ShowFileWriteMode && FileWriteMode == FileWriteMode.LineTemplate;
+        ShowFileWriteMode && FileWriteMode == FileWriteMode.AppendLine;
 
     /// <summary>What the address means in the active mode: the path, or the column the operator reads in their own file.</summary>
     public string FileAddressLabel(IStringLocalizer text)
@@ -346,7 +346,7 @@ public sealed partial class ChannelNode
         _settledFileSource = FileSource;
         // Falls back to Read, which the reset assumes every source offers.
         if (!FileTagAddress.AccessesFor(FileSource, FileDevice.TagsMayWrite).Contains(AccessType))
-            AccessType = TagAccessType.Read;
+            AccessType = TagAccessType.ReadOnly;
         // Keep the current type only when the new source offers it and it is either that source's
         // natural type or not the previous source's natural type. In that case the operator picked
         // it, so it stays. A type that was only the old source's natural default moves to the new
@@ -382,10 +382,10 @@ public sealed partial class ChannelNode
         FileTagFault.None => string.Empty,
         // The shared extraction reasons read through the Generic catalogue: the text
         // port reports the same defects through the same entry.
-        FileTagFault.ExtractionNotFound or FileTagFault.ExtractionPatternInvalid
-            or FileTagFault.ExtractionNameInvalid or FileTagFault.ExtractionRegexInvalid
-            or FileTagFault.ExtractionNotNumeric or FileTagFault.ExtractionOutOfRange
-            or FileTagFault.ExtractionNotApplicable or FileTagFault.ConversionNotDefined =>
+        FileTagFault.PatternRequired or FileTagFault.PatternInvalid
+            or FileTagFault.PatternNeedsOneGroup or FileTagFault.PatternInvalid
+            or FileTagFault.TypeNotForSource or FileTagFault.FieldOutOfRange
+            or FileTagFault.TypeNotForSource or FileTagFault.TypeNotForSource =>
             text[$"GenericTagFault_{FileFault}"],
         FileTagFault.TypeNotForSource => text["FileTagFault_TypeNotForSource",
             string.Join(", ", FileTagAddress.TypesFor(FileSource))],
@@ -394,9 +394,9 @@ public sealed partial class ChannelNode
     #endregion
     private void LoadDatabase(Tag tag)
     {
-        DatabaseSource = tag.DatabaseSource ?? DatabaseTagSource.Table;
+        DatabaseSource = tag.DatabaseSource ?? DatabaseTagSource.Fields;
         DatabaseTable = tag.DatabaseTable;
-        DatabaseRow = tag.DatabaseRow ?? DatabaseRowSelector.LastByKey;
+        DatabaseRow = tag.DatabaseRow ?? DatabaseRowSelector.Key;
         DatabaseKeyColumn = tag.DatabaseKeyColumn;
         DatabaseKeyValue = tag.DatabaseKeyValue;
         DatabaseDateColumn = tag.DatabaseDateColumn;
@@ -411,27 +411,27 @@ public sealed partial class ChannelNode
     {
         if (!IsDatabase)
             return tag;
-        var writes = AccessType != TagAccessType.Read;
-        var read = DatabaseSource == DatabaseTagSource.Table;
+        var writes = AccessType != TagAccessType.ReadOnly;
+        var read = DatabaseSource == DatabaseTagSource.Fields;
         tag.DatabaseSource = DatabaseSource;
         // A query source keeps no address, so a stale table address is not saved with it.
         tag.Address = read ? Address?.Trim() ?? string.Empty : string.Empty;
         tag.DatabaseTable = read && !string.IsNullOrWhiteSpace(DatabaseTable) ? DatabaseTable.Trim() : null;
         // Only LastByDate is stored. Null reads back as LastByKey on load, matching that default.
-        tag.DatabaseRow = read && DatabaseRow == DatabaseRowSelector.LastByDate
-            ? DatabaseRowSelector.LastByDate
+        tag.DatabaseRow = read && DatabaseRow == DatabaseRowSelector.Newest
+            ? DatabaseRowSelector.Newest
             : null;
-        tag.DatabaseKeyColumn = read && DatabaseRow == DatabaseRowSelector.LastByKey &&
+        tag.DatabaseKeyColumn = read && DatabaseRow == DatabaseRowSelector.Key &&
                                 !string.IsNullOrWhiteSpace(DatabaseKeyColumn)
             ? DatabaseKeyColumn.Trim()
             : null;
         // Unlike the other inputs, the key value is neither trimmed nor dropped when it is
         // whitespace: blanks can be part of the value matched.
-        tag.DatabaseKeyValue = read && DatabaseRow == DatabaseRowSelector.LastByKey &&
+        tag.DatabaseKeyValue = read && DatabaseRow == DatabaseRowSelector.Key &&
                                !string.IsNullOrEmpty(DatabaseKeyValue)
             ? DatabaseKeyValue
             : null;
-        tag.DatabaseDateColumn = read && DatabaseRow == DatabaseRowSelector.LastByDate &&
+        tag.DatabaseDateColumn = read && DatabaseRow == DatabaseRowSelector.Newest &&
                                  !string.IsNullOrWhiteSpace(DatabaseDateColumn)
             ? DatabaseDateColumn.Trim()
             : null;
@@ -443,7 +443,7 @@ public sealed partial class ChannelNode
         tag.DatabaseWriteMode = writes ? DatabaseWriteMode : null;
         // The command is saved only when the tag writes with a custom command, so switching mode
         // clears it.
-        tag.DatabaseCommand = writes && DatabaseWriteMode == DatabaseWriteMode.CustomCommand &&
+        tag.DatabaseCommand = writes && DatabaseWriteMode == DatabaseWriteMode.Command &&
                               !string.IsNullOrWhiteSpace(DatabaseCommand)
             ? DatabaseCommand.Trim()
             : null;
@@ -455,17 +455,17 @@ public sealed partial class ChannelNode
         if (device is not null)
             _loadedFileContext = new FileTagContext(device.FileFormat,
                 device.FileDeviceMode, device.FileWrites, device.FileHeaderRow);
-        FileSource = tag.FileSource ?? FileTagSource.Device;
+        FileSource = tag.FileSource ?? FileTagSource.WholeFile;
         // A loaded source counts as settled, so the first settle keeps the saved choices.
         _settledFileSource = FileSource;
-        FileRow = tag.FileRow ?? FileRowSelector.LastRow;
+        FileRow = tag.FileRow ?? FileRowSelector.Last;
         // Taken as is, so a missing row number replaces the initial default with null.
         FileRowNumber = tag.FileRowNumber;
         FileKeyColumn = tag.FileKeyColumn;
         FileMatchText = tag.FileMatchText;
         // The load default here is LineTemplate, not the property's initial UpdateCell, so a tag
         // saved without a mode reloads as a template tag.
-        FileWriteMode = tag.FileWriteMode ?? FileWriteMode.LineTemplate;
+        FileWriteMode = tag.FileWriteMode ?? FileWriteMode.AppendLine;
         FileLineTemplate = tag.FileLineTemplate;
     }
 }

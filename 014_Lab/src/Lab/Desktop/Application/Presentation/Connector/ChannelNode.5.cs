@@ -18,21 +18,21 @@ public sealed partial class ChannelNode
         tag.FileSource        = FileSource;
         // A file row chosen by key leaves the row selector unset on the tag; every other selector
         // is stored as chosen.
-        tag.FileRow           = FileRow is FileRowSelector.ByKey ? null : FileRow;
+        tag.FileRow           = FileRow is FileRowSelector.Matching ? null : FileRow;
         // The row number is kept only for the by-row-number selector, so a number left over from
         // an earlier choice is not saved.
-        tag.FileRowNumber     = FileRow is FileRowSelector.ByRowNumber ? FileRowNumber : null;
+        tag.FileRowNumber     = FileRow is FileRowSelector.Number ? FileRowNumber : null;
         // The key column is saved trimmed and only for the match-text selector; a blank or
         // whitespace-only column is stored as null.
-        tag.FileKeyColumn     = FileRow is FileRowSelector.ByMatchText && !string.IsNullOrWhiteSpace(FileKeyColumn) ? FileKeyColumn.Trim() : null;
+        tag.FileKeyColumn     = FileRow is FileRowSelector.Matching && !string.IsNullOrWhiteSpace(FileKeyColumn) ? FileKeyColumn.Trim() : null;
         // The match text is not trimmed, so leading or trailing spaces stay part of what is
         // matched; an empty text is stored as null.
-        tag.FileMatchText     = FileRow is FileRowSelector.ByMatchText && !string.IsNullOrEmpty(FileMatchText) ? FileMatchText : null;
+        tag.FileMatchText     = FileRow is FileRowSelector.Matching && !string.IsNullOrEmpty(FileMatchText) ? FileMatchText : null;
         // A read-only tag carries no write mode, whatever the node held before the access changed.
         tag.FileWriteMode     = AccessType is TagAccessType.ReadOnly ? null : FileWriteMode;
         // The line template survives only when the tag can write, the mode is the line template
         // and the template is non-empty.
-        tag.FileLineTemplate  = AccessType is not TagAccessType.ReadOnly && FileWriteMode is FileWriteMode.LineTemplate && !string.IsNullOrEmpty(FileLineTemplate) ? FileLineTemplate : null;
+        tag.FileLineTemplate  = AccessType is not TagAccessType.ReadOnly && FileWriteMode is FileWriteMode.AppendLine && !string.IsNullOrEmpty(FileLineTemplate) ? FileLineTemplate : null;
         tag.GenericExtraction = GenericExtraction;
         tag.GenericStart      = GenericStart;
         tag.GenericLength     = GenericLength;
@@ -49,17 +49,17 @@ public sealed partial class ChannelNode
     public bool IsFlukeNetDaq => _driver.Kind is DriverKind.FlukeNetDaq;
 
     /// <summary>
-    /// Which point of the NetDAQ the node drives: <see cref="NetDaqPointKind.Channel"/> a measurement channel, <see cref="NetDaqPointKind.AlarmLine"/> or <see cref="NetDaqPointKind.DigitalLine"/> a line, or another point kind.
+    /// Which point of the NetDAQ the node drives: <see cref="NetDaqPointKind.Analog"/> a measurement channel, <see cref="NetDaqPointKind.DigitalLine"/> or <see cref="NetDaqPointKind.DigitalLine"/> a line, or another point kind.
     /// </summary>
     public NetDaqPointKind NetDaqPoint { get; set; }
 
     /// <summary>
-    /// The channel number as printed on the NetDAQ. Used at <see cref="NetDaqPointKind.Channel"/>.
+    /// The channel number as printed on the NetDAQ. Used at <see cref="NetDaqPointKind.Analog"/>.
     /// </summary>
     public int NetDaqChannel { get; set; } = 1;
 
     /// <summary>
-    /// The line number, used at <see cref="NetDaqPointKind.AlarmLine"/> and <see cref="NetDaqPointKind.DigitalLine"/>.
+    /// The line number, used at <see cref="NetDaqPointKind.DigitalLine"/> and <see cref="NetDaqPointKind.DigitalLine"/>.
     /// </summary>
     public int NetDaqLine { get; set; } = 1;
 
@@ -74,7 +74,7 @@ public sealed partial class ChannelNode
     public NetDaqRange NetDaqRange { get; set; }
 
     /// <summary>
-    /// The thermocouple type, used at <see cref="NetDaqFunction.Temperature"/>.
+    /// The thermocouple type, used at <see cref="NetDaqFunction.Thermocouple"/>.
     /// </summary>
     public NetDaqThermocouple NetDaqThermocouple { get; set; }
 
@@ -129,18 +129,18 @@ public sealed partial class ChannelNode
     public IReadOnlyList<NetDaqRange> NetDaqRangeChoices => NetDaqTagAddress.RangesOf(NetDaqFunction);
 
     /// <summary>
-    /// Whether the channel and its measurement settings are editable — only at <see cref="NetDaqPointKind.Channel"/>.
+    /// Whether the channel and its measurement settings are editable — only at <see cref="NetDaqPointKind.Analog"/>.
     /// </summary>
-    public bool ShowNetDaqChannel => IsFlukeNetDaq && NetDaqPoint is NetDaqPointKind.Channel;
+    public bool ShowNetDaqChannel => IsFlukeNetDaq && NetDaqPoint is NetDaqPointKind.Analog;
 
     /// <summary>Whether the point is a line and the line's number is editable.</summary>
-    public bool ShowNetDaqLine => IsFlukeNetDaq && NetDaqPoint is NetDaqPointKind.AlarmLine or NetDaqPointKind.DigitalLine;
+    public bool ShowNetDaqLine => IsFlukeNetDaq && NetDaqPoint is NetDaqPointKind.DigitalLine or NetDaqPointKind.DigitalLine;
 
     /// <summary>Whether a measurement channel names a range.</summary>
     public bool ShowNetDaqRange => ShowNetDaqChannel && NetDaqTagAddress.HasRange(NetDaqFunction);
 
     /// <summary>Whether the node measures a temperature and so needs the thermocouple.</summary>
-    public bool ShowNetDaqThermocouple => ShowNetDaqChannel && NetDaqFunction is NetDaqFunction.Temperature;
+    public bool ShowNetDaqThermocouple => ShowNetDaqChannel && NetDaqFunction is NetDaqFunction.Thermocouple;
 
     /// <summary>Whether the node measures a resistance and so needs the wiring.</summary>
     public bool ShowNetDaqWiring => ShowNetDaqChannel && NetDaqTagAddress.HasWiring(NetDaqFunction);
@@ -227,13 +227,13 @@ public sealed partial class ChannelNode
         NetDaqWiring = NetDaqTagAddress.DefaultWiringOf(NetDaqFunction);
     }
 
-    /// <summary>What the channel's fields do not yet agree on — <see cref="NetDaqTagFault.Ok"/> off the NetDAQ or when the address checks out.</summary>
-    private NetDaqTagFault NetDaqFault => IsFlukeNetDaq ? NetDaqAddress.Check(OpcUaType, AccessType) : NetDaqTagFault.Ok;
+    /// <summary>What the channel's fields do not yet agree on — <see cref="NetDaqTagFault.None"/> off the NetDAQ or when the address checks out.</summary>
+    private NetDaqTagFault NetDaqFault => IsFlukeNetDaq ? NetDaqAddress.Check(OpcUaType, AccessType) : NetDaqTagFault.None;
 
     /// <summary>What the fault says, localized.</summary>
     private string NetDaqFaultText(IStringLocalizer text) => NetDaqFault switch
     {
-        NetDaqTagFault.Ok                          => string.Empty,
+        NetDaqTagFault.None                          => string.Empty,
         NetDaqTagFault.ChannelOutOfRange           => text["NetDaqTagFault_ChannelOutOfRange"],
         NetDaqTagFault.LineOutOfRange              => text["NetDaqTagFault_LineOutOfRange", 19],
         NetDaqTagFault.RelayOutOfRange             => text["NetDaqTagFault_RelayOutOfRange", 7],
@@ -278,7 +278,7 @@ public sealed partial class ChannelNode
     {
         // An address that fails to parse leaves every field at its default or last value rather
         // than half-loading it.
-        if (!IsFlukeNetDaq || NetDaqTagAddress.TryParse(tag.Address, out var address) != NetDaqTagFault.Ok)
+        if (!IsFlukeNetDaq || NetDaqTagAddress.TryParse(tag.Address, out var address) != NetDaqTagFault.None)
         {
             return;
         }
@@ -314,18 +314,18 @@ public sealed partial class ChannelNode
     /// <summary>The filters a tag's reply is confirmed with, in the page's order.</summary>
     public static IReadOnlyList<GenericMessageFilter> GenericFilters { get; } =
     [
-        GenericMessageFilter.None,
-        GenericMessageFilter.BeginsWith,
-        GenericMessageFilter.Contains,
+        GenericMessageFilter.Any,
+        GenericMessageFilter.StartsWith,
+        GenericMessageFilter.Matches,
     ];
 
     /// <summary>The extractions a value is taken out of the reply with, in the page's order.</summary>
     public static IReadOnlyList<GenericExtraction> GenericExtractions { get; } =
     [
-        GenericExtraction.Whole,
-        GenericExtraction.Separated,
-        GenericExtraction.Delimited,
-        GenericExtraction.Pattern,
+        GenericExtraction.WholeMessage,
+        GenericExtraction.Separator,
+        GenericExtraction.Separator,
+        GenericExtraction.RegularExpression,
     ];
 
     /// <summary>Whether the node is being edited under the generic serial-TCP driver.</summary>
@@ -337,13 +337,13 @@ public sealed partial class ChannelNode
     /// <summary>The device context — read off <see cref="GenericContext"/>, or else what <see cref="LoadGeneric"/> was last given.</summary>
     private GenericTagContext GenericDevice => GenericContext?.Invoke() ?? _loadedGenericContext;
 
-    /// <summary>Which kind of exchange the tag is — <see cref="GenericTagMode.Read"/> pulls a field out of an answer, <see cref="GenericTagMode.Unsolicited"/> waits for a message the device sends on its own.</summary>
+    /// <summary>Which kind of exchange the tag is — <see cref="GenericTagMode.RequestResponse"/> pulls a field out of an answer, <see cref="GenericTagMode.Listen"/> waits for a message the device sends on its own.</summary>
     public GenericTagMode GenericMode { get; set; }
 
     /// <summary>The request a read sends to the device, in the device's notation.</summary>
     public string? GenericRequest { get; set; }
 
-    /// <summary>Which filter the tag's reply must pass before it is used — <see cref="GenericMessageFilter.None"/> uses it whatever it is.</summary>
+    /// <summary>Which filter the tag's reply must pass before it is used — <see cref="GenericMessageFilter.Any"/> uses it whatever it is.</summary>
     public GenericMessageFilter GenericFilter { get; set; }
 
     /// <summary>The text the filter checks the reply against.</summary>
@@ -378,29 +378,29 @@ public sealed partial class ChannelNode
 
     /// <summary>Whether the device only sends on its own and is listened to rather than asked.</summary>
     public bool GenericListensOnly => IsGenericSerialTcp
-        && GenericDevice.Transport is GenericTransport.ResponseOnSerial;
+        && GenericDevice.Transport is GenericTransport.SerialLine;
 
-    /// <summary>The modes a tag's exchange is chosen from: on a device that is only listened to there is nothing to ask, so only <see cref="GenericTagMode.Unsolicited"/> is offered.</summary>
+    /// <summary>The modes a tag's exchange is chosen from: on a device that is only listened to there is nothing to ask, so only <see cref="GenericTagMode.Listen"/> is offered.</summary>
     public IReadOnlyList<GenericTagMode> GenericModes
-        => GenericListensOnly ? [GenericTagMode.Unsolicited] : [GenericTagMode.Read, GenericTagMode.Unsolicited];
+        => GenericListensOnly ? [GenericTagMode.Listen] : [GenericTagMode.RequestResponse, GenericTagMode.Listen];
 
     /// <summary>Whether the tag reads at all, so the page asks for the read fields.</summary>
     public bool ShowGenericReadFields => IsGenericSerialTcp && AccessType is not TagAccessType.WriteOnly;
 
     /// <summary>Whether the tag asks the device for an answer, so the page asks what it sends.</summary>
-    public bool ShowGenericRequest => ShowGenericReadFields && GenericMode is GenericTagMode.Read;
+    public bool ShowGenericRequest => ShowGenericReadFields && GenericMode is GenericTagMode.RequestResponse;
 
     /// <summary>Whether the filter takes a text — only where a filter is chosen.</summary>
-    public bool ShowGenericFilterText => ShowGenericReadFields && GenericFilter is not GenericMessageFilter.None;
+    public bool ShowGenericFilterText => ShowGenericReadFields && GenericFilter is not GenericMessageFilter.Any;
 
     /// <summary>Whether the value has a position — only at the delimited extraction.</summary>
-    public bool ShowGenericPosition => ShowGenericReadFields && GenericExtraction is GenericExtraction.Delimited;
+    public bool ShowGenericPosition => ShowGenericReadFields && GenericExtraction is GenericExtraction.Separator;
 
     /// <summary>Whether the node reads a separator — only at the separator extraction.</summary>
-    public bool ShowGenericSeparator => ShowGenericReadFields && GenericExtraction is GenericExtraction.Separated;
+    public bool ShowGenericSeparator => ShowGenericReadFields && GenericExtraction is GenericExtraction.Separator;
 
     /// <summary>Whether the node reads a pattern — only at the pattern extraction.</summary>
-    public bool ShowGenericPattern => ShowGenericReadFields && GenericExtraction is GenericExtraction.Pattern;
+    public bool ShowGenericPattern => ShowGenericReadFields && GenericExtraction is GenericExtraction.RegularExpression;
 
     /// <summary>Whether the page asks whether the instrument writes its decimals with a comma — only on a serial-TCP driver and only at a floating-point type.</summary>
     public bool ShowGenericDecimalComma => IsGenericSerialTcp && OpcUaType is OpcUaDataType.Double or OpcUaDataType.Float;
@@ -408,14 +408,14 @@ public sealed partial class ChannelNode
     /// <summary>Whether the tag is written at all — off for a read-only tag and for a device that is only listened to.</summary>
     public bool ShowGenericWrite => IsGenericSerialTcp && AccessType is not TagAccessType.ReadOnly && !GenericListensOnly;
 
-    /// <summary>What the request, the filter, the extraction and the write do not yet agree on — <see cref="GenericTagFault.Ok"/> when everything checks out.</summary>
+    /// <summary>What the request, the filter, the extraction and the write do not yet agree on — <see cref="GenericTagFault.None"/> when everything checks out.</summary>
     private GenericTagFault GenericFault
     {
         get
         {
             if (!IsGenericSerialTcp)
             {
-                return GenericTagFault.Ok;
+                return GenericTagFault.None;
             }
 
             var device = GenericDevice;
@@ -432,7 +432,7 @@ public sealed partial class ChannelNode
     /// </summary>
     private string GenericFaultText(IStringLocalizer text) => GenericFault switch
     {
-        GenericTagFault.Ok                            => string.Empty,
+        GenericTagFault.None                            => string.Empty,
         GenericTagFault.PositionOutsideMessage        => text["GenericTagFault_PositionOutsideMessage", GenericDevice.FixedMessageCharacters ?? 0],
         var fault                                     => text[$"GenericTagFault_{fault}"],
     };
@@ -449,10 +449,10 @@ public sealed partial class ChannelNode
         // The filter text is converted only for the contains filter, since only that filter's text
         // is treated as bytes here; a begins-with text is left as typed.
         return GenericBytes.TryConvert(GenericRequest, from, to, out _)
-            && (GenericFilter is not GenericMessageFilter.Contains || GenericBytes.TryConvert(GenericFilterText, from, to, out _))
+            && (GenericFilter is not GenericMessageFilter.Matches || GenericBytes.TryConvert(GenericFilterText, from, to, out _))
             && GenericBytes.TryConvert(GenericSeparator, from, to, out _)
             && GenericBytes.TryConvert(GenericAcknowledgement, from, to, out _)
-            && (string.IsNullOrEmpty(GenericWriteTemplate) || Lab.Desktop.Domain.Components.Communication.Configuration.GenericWriteTemplate.TryParse(GenericWriteTemplate, from, out _) is GenericTagFault.Ok);
+            && (string.IsNullOrEmpty(GenericWriteTemplate) || Lab.Desktop.Domain.Components.Communication.Configuration.GenericWriteTemplate.TryParse(GenericWriteTemplate, from, out _) is GenericTagFault.None);
     }
 
     /// <summary>
@@ -468,7 +468,7 @@ public sealed partial class ChannelNode
         // Fields that cannot be converted fall back through ConvertOrDefault, which is why callers
         // check CanConvertGenericNotation first.
         GenericRequest = ConvertGenericBytes(GenericRequest);
-        if (GenericFilter is GenericMessageFilter.Contains)
+        if (GenericFilter is GenericMessageFilter.Matches)
         {
             GenericFilterText = ConvertGenericBytes(GenericFilterText);
         }
@@ -477,7 +477,7 @@ public sealed partial class ChannelNode
         GenericAcknowledgement = ConvertGenericBytes(GenericAcknowledgement);
         // A template that does not parse in the old notation is left untouched rather than
         // cleared.
-        if (!string.IsNullOrEmpty(GenericWriteTemplate) && Lab.Desktop.Domain.Components.Communication.Configuration.GenericWriteTemplate.TryParse(GenericWriteTemplate, from, out var template) is GenericTagFault.Ok)
+        if (!string.IsNullOrEmpty(GenericWriteTemplate) && Lab.Desktop.Domain.Components.Communication.Configuration.GenericWriteTemplate.TryParse(GenericWriteTemplate, from, out var template) is GenericTagFault.None)
         {
             GenericWriteTemplate = template.ToTyped(to);
         }
@@ -502,11 +502,11 @@ public sealed partial class ChannelNode
 
         // A tag that never stored these fields loads as a read of the whole reply with no filter
         // and no decimal comma.
-        GenericMode = tag.GenericMode ?? GenericTagMode.Read;
+        GenericMode = tag.GenericMode ?? GenericTagMode.RequestResponse;
         GenericRequest = tag.GenericRequest;
-        GenericFilter = tag.GenericFilter ?? GenericMessageFilter.None;
+        GenericFilter = tag.GenericFilter ?? GenericMessageFilter.Any;
         GenericFilterText = tag.GenericFilterText;
-        GenericExtraction = tag.GenericExtraction ?? GenericExtraction.Whole;
+        GenericExtraction = tag.GenericExtraction ?? GenericExtraction.WholeMessage;
         GenericStart = tag.GenericStart;
         GenericLength = tag.GenericLength;
         GenericSeparator = tag.GenericSeparator;

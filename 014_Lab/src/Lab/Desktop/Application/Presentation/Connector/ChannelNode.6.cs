@@ -90,7 +90,7 @@ public sealed partial class ChannelNode
     /// specified temperature.
     /// </summary>
     public bool ShowDaqmxCjcTemperature =>
-        ShowDaqmxThermocouple && DaqmxCjcSource == DaqmxCjcSource.SpecifiedTemperature;
+        ShowDaqmxThermocouple && DaqmxCjcSource == DaqmxCjcSource.ConstantValue;
 
     public bool ShowDaqmxShunt => IsNiDaqmx && DaqmxMeasurement == DaqmxMeasurement.Current;
 
@@ -372,7 +372,7 @@ public sealed partial class ChannelNode
 
     public bool IsOmron => _driver.Kind == DriverKind.Omron;
     public bool IsOmronFins => IsOmron && OmronProtocol == OmronProtocol.Fins;
-    public bool IsOmronNjNx => IsOmron && OmronProtocol == OmronProtocol.NjNxEip;
+    public bool IsOmronNjNx => IsOmron && OmronProtocol == OmronProtocol.NjNx;
     public bool ShowOmronStringLength => IsOmronFins && OpcUaType == OpcUaDataType.String;
 
     private IReadOnlyList<OpcUaDataType> OmronOpcUaTypes

@@ -164,10 +164,10 @@ public sealed partial class ChannelNode
     public S7Access S7Access => S7AccessContext?.Invoke() ?? _loadedS7Access;
 
     /// <summary>By-name reading of a Siemens link.</summary>
-    public bool IsS7ByName => IsS7 && S7Access == S7Access.SymbolicName;
+    public bool IsS7ByName => IsS7 && S7Access == S7Access.ByName;
 
     /// <summary>By-address reading of a Siemens link.</summary>
-    public bool IsS7ByAddress => IsS7 && S7Access == S7Access.Addressing;
+    public bool IsS7ByAddress => IsS7 && S7Access == S7Access.ByAddress;
 
     /// <summary>Whether the current address alone would pass the address check as a read.</summary>
     private bool HasReadableS7Variable => S7VariableName.IsAccepted(Address);
@@ -263,9 +263,9 @@ public sealed partial class ChannelNode
     {
         SnmpOidFault.UnknownName => text["Tag_SnmpUnknownName"],
         SnmpOidFault.ColumnNeedsIndex => text["Tag_SnmpColumnNeedsIndex"],
-        SnmpOidFault.ScalarNeedsInstance => text["Tag_SnmpScalarInstance"],
-        SnmpOidFault.BranchBindsNoValue => text["Tag_SnmpBranchNamesNoValue"],
-        SnmpOidFault.TooLong or SnmpOidFault.SubIdentifierTooLarge or SnmpOidFault.InstanceTooLong =>
+        SnmpOidFault.ScalarInstance => text["Tag_SnmpScalarInstance"],
+        SnmpOidFault.BranchNamesNoValue => text["Tag_SnmpBranchNamesNoValue"],
+        SnmpOidFault.TooLong or SnmpOidFault.ArcOutOfRange or SnmpOidFault.TooLong =>
             text["Tag_SnmpOidRange", 128],
         _ => text["Tag_AddressShapeSnmp"]
     };

@@ -141,7 +141,7 @@ public sealed partial class ChannelNode
     /// As with the family, the page's live MQTT mode wins over the loaded mode.
     /// </summary>
     public MqttDeviceMode MqttMode => MqttModeContext?.Invoke() ?? _loadedMqttMode;
-    public bool IsSparkplugTag => IsMqtt && MqttMode == MqttDeviceMode.Sparkplug;
+    public bool IsSparkplugTag => IsMqtt && MqttMode == MqttDeviceMode.SparkplugB;
     public bool ShowMqttTopicFields => IsMqtt && !IsSparkplugTag;
 
     public string? MqttValuePath { get; set; }
@@ -160,16 +160,16 @@ public sealed partial class ChannelNode
     /// </summary>
     private string MqttFaultText(IStringLocalizer text) => MqttFault switch
     {
-        MqttTagFault.EmptyAddress or MqttTagFault.MissingCommandTopic
+        MqttTagFault.TopicRequired or MqttTagFault.CommandTopicRequired
             => text["Tag_AddressRequired", AddressLabel(text)],
-        MqttTagFault.MultiLevelWildcardTopic => text["Tag_MqttTopicWildcard"],
-        MqttTagFault.MalformedTopic => text["Tag_MqttTopicInvalid", MaxMatterEndpoint],
-        MqttTagFault.MalformedValuePath => text["Tag_MqttValuePathMalformed"],
-        MqttTagFault.MissingCommandTemplate => text["Tag_MqttCommandTopicRequired"],
-        MqttTagFault.MultiLevelWildcardCommandTopic => text["Tag_MqttCommandTopicWildcard"],
-        MqttTagFault.MalformedCommandTopic => text["Tag_MqttCommandTopicInvalid", MaxMatterEndpoint],
-        MqttTagFault.MissingValuePlaceholder => text["Tag_MqttPayloadPlaceholder", "{value}"],
-        MqttTagFault.TemplateNotJson => text["Tag_MqttPayloadNotJson", "{value}"],
+        MqttTagFault.TopicHasWildcard => text["Tag_MqttTopicWildcard"],
+        MqttTagFault.TopicInvalid => text["Tag_MqttTopicInvalid", MaxMatterEndpoint],
+        MqttTagFault.ValuePathMalformed => text["Tag_MqttValuePathMalformed"],
+        MqttTagFault.PayloadTemplatePlaceholder => text["Tag_MqttCommandTopicRequired"],
+        MqttTagFault.CommandTopicHasWildcard => text["Tag_MqttCommandTopicWildcard"],
+        MqttTagFault.CommandTopicInvalid => text["Tag_MqttCommandTopicInvalid", MaxMatterEndpoint],
+        MqttTagFault.PayloadTemplatePlaceholder => text["Tag_MqttPayloadPlaceholder", "{value}"],
+        MqttTagFault.PayloadTemplateNotJson => text["Tag_MqttPayloadNotJson", "{value}"],
         _ => string.Empty,
     };
 
@@ -207,8 +207,8 @@ public sealed partial class ChannelNode
             // A refused point keeps read and whatever it already has, so nothing it holds is dropped.
             return !_driver.SupportsTagWrites || GenericListensOnly ? ReadOnlyAccess
                 : WriteRefusal is null ? EveryAccess
-                : AccessType == TagAccessType.Read ? ReadOnlyAccess
-                : [TagAccessType.Read, AccessType];
+                : AccessType == TagAccessType.ReadOnly ? ReadOnlyAccess
+                : [TagAccessType.ReadOnly, AccessType];
         }
     }
 
@@ -234,13 +234,13 @@ public sealed partial class ChannelNode
         // Any other refusal value, or none, gives null, so a caller shows no reason.
         return WriteRefusal switch
         {
-            PointWriteRefusal.NamesNoValue
+            PointWriteRefusal.NoValueNamed
                 => text[IsMatter ? "Tag_ReadOnly_NoValueNamed_Matter" : "Tag_ReadOnly_NoValueNamed"].Value,
-            PointWriteRefusal.UnreadableList
+            PointWriteRefusal.UnknownValue
                 => text["Tag_ReadOnly_UnknownValue"].Value,
             PointWriteRefusal.ReportedOnly
                 => text["Tag_ReadOnly_ReportedOnly"].Value,
-            PointWriteRefusal.ReadOnly
+            PointWriteRefusal.ReportedOnly
                 => text["Tag_ReadOnly_NotWritableFromHmi"].Value,
             _ => null,
         };
@@ -255,8 +255,8 @@ public sealed partial class ChannelNode
         // Nothing changes when the point is already read-only or the registry gives no refusal;
         // otherwise any writing access drops to Read, and the caller learns it through the return
         // value.
-        if (AccessType == TagAccessType.Read || WriteRefusal is null) return false;
-        AccessType = TagAccessType.Read;
+        if (AccessType == TagAccessType.ReadOnly || WriteRefusal is null) return false;
+        AccessType = TagAccessType.ReadOnly;
         return true;
     }
 
@@ -268,8 +268,8 @@ public sealed partial class ChannelNode
 
     // Replacing a failed read is offered only for a type that can carry a replacement value.
     public IReadOnlyList<ReadFailureAction> ReadFailureActions => SupportsReadFailureReplacement
-        ? [ReadFailureAction.Propagate, ReadFailureAction.Hold, ReadFailureAction.Replace]
-        : [ReadFailureAction.Propagate, ReadFailureAction.Hold];
+        ? [ReadFailureAction.ShowError, ReadFailureAction.HoldLastGood, ReadFailureAction.Replace]
+        : [ReadFailureAction.ShowError, ReadFailureAction.HoldLastGood];
 
     /// <summary>
     /// Whether a failed read may be replaced by a typed value for this point's type.
@@ -288,7 +288,7 @@ public sealed partial class ChannelNode
         ArgumentNullException.ThrowIfNull(text);
         return action switch
         {
-            ReadFailureAction.Hold => text["Tag_ReadFailureHold"],
+            ReadFailureAction.HoldLastGood => text["Tag_ReadFailureHold"],
             ReadFailureAction.Replace => text["Tag_ReadFailureReplace"],
             _ => text["Tag_ReadFailureShow"],
         };
@@ -407,10 +407,10 @@ public sealed partial class ChannelNode
         : IsS7ByName ? text["AddressLabel_VariableName"].Value
         : ConnectorAddressLabel.For(_driver.Kind, ControllerFamily, text);
     public bool IsModbus => _driver.Kind is DriverKind.ModbusTcp or DriverKind.ModbusRtu;
-    public bool IsS7 => _driver.Kind == DriverKind.SiemensS7;
-    public bool IsEip => _driver.Kind == DriverKind.EthernetIp;
-    public bool IsBacnet => _driver.Kind == DriverKind.Bacnet;
-    public bool IsLoRa => _driver.Kind == DriverKind.Lora;
+    public bool IsS7 => _driver.Kind == DriverKind.Siemens;
+    public bool IsEip => _driver.Kind == DriverKind.Rockwell;
+    public bool IsBacnet => _driver.Kind == DriverKind.BacNet;
+    public bool IsLoRa => _driver.Kind == DriverKind.LoRaWan;
     public bool IsRedfish => _driver.Kind == DriverKind.Redfish;
     public bool IsOcpp => _driver.Kind == DriverKind.Ocpp;
     public bool IsMatter => _driver.Kind == DriverKind.Matter;
@@ -419,7 +419,7 @@ public sealed partial class ChannelNode
     // The wire's size of what the point asks for: offered for Modbus strings, Omron string
     // lengths, and the drivers that read a counted block.
     public bool ShowWireQuantity => (IsModbus && OpcUaType == OpcUaDataType.String) || ShowOmronStringLength
-        || _driver.Kind is DriverKind.Fanuc or DriverKind.Omron or DriverKind.Lora;
+        || _driver.Kind is DriverKind.Fanuc or DriverKind.Omron or DriverKind.LoRaWan;
 
     /// <summary>What the wire calls its items — registers on Modbus, characters on Omron, bytes elsewhere.</summary>
     public string WireQuantityLabel(IStringLocalizer text)
@@ -524,14 +524,14 @@ public sealed partial class ChannelNode
     /// <summary>
     /// Only static, dynamic and pattern signals start from a default value.
     /// </summary>
-    public bool ShowDefaultValue => IsSimulated && SignalKind is SimulatedSignalKind.Static or SimulatedSignalKind.Dynamic or SimulatedSignalKind.Pattern;
+    public bool ShowDefaultValue => IsSimulated && SignalKind is SimulatedSignalKind.SetpointHold or SimulatedSignalKind.RandomWalk or SimulatedSignalKind.Pattern;
     public bool ShowDefaultBool => ShowDefaultValue && OpcUaType == OpcUaDataType.Boolean;
     public bool ShowDefaultDate => ShowDefaultValue && OpcUaType == OpcUaDataType.DateTime;
     /// <summary>
     /// Boolean and date defaults have their own editors, so text takes every other type.
     /// </summary>
     public bool ShowDefaultText => ShowDefaultValue && !ShowDefaultBool && !ShowDefaultDate;
-    public bool ShowEnumValues => IsSimulated && SignalKind == SimulatedSignalKind.Enumeration;
+    public bool ShowEnumValues => IsSimulated && SignalKind == SimulatedSignalKind.EnumString;
 
     // ── Value-representation checklist ────────────────────────────────
     public bool IsBooleanConversion => OpcUaType == OpcUaDataType.Boolean;

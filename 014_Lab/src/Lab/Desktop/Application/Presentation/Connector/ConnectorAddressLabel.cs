@@ -28,7 +28,7 @@ public static class ConnectorAddressLabel
 		ArgumentNullException.ThrowIfNull(text);
 
 		// The family is consulted only for the Rockwell kind; any other kind ignores it.
-		if (kind == DriverKind.RockwellEipCip && RockwellControllerFamilies.UsesDataFileAddress(family))
+		if (kind == DriverKind.Rockwell && RockwellControllerFamilies.UsesDataFileAddress(family))
 			return text["AddressLabel_DataFileAddress"];
 
 		return For(kind, text);
@@ -42,7 +42,7 @@ public static class ConnectorAddressLabel
 		ArgumentNullException.ThrowIfNull(text);
 
 		// Every mode other than Metric uses the topic caption.
-		return text[mode == MqttDeviceMode.Metric ? "AddressLabel_Metric" : "AddressLabel_Topic"];
+		return text[mode == MqttDeviceMode.Plain ? "AddressLabel_Metric" : "AddressLabel_Topic"];
 	}
 
 	/// <summary>
@@ -51,19 +51,19 @@ public static class ConnectorAddressLabel
 	/// </summary>
 	private static string Key(DriverKind kind) => kind switch
 	{
-		DriverKind.OpcUaClient => "AddressLabel_NodeId",
-		DriverKind.S7AbcomCpClient => "AddressLabel_Symbol",
-		DriverKind.ModbusTcpClient => "AddressLabel_DeviceAddress",
+		DriverKind.OpcUa => "AddressLabel_NodeId",
+		DriverKind.Siemens => "AddressLabel_Symbol",
+		DriverKind.ModbusTcp => "AddressLabel_DeviceAddress",
 		DriverKind.IecIso104Client => "AddressLabel_MmsPath",
-		DriverKind.RockwellEipCip => "AddressLabel_ControllerTag",
-		DriverKind.OpcProClient => "AddressLabel_ResourcePath",
+		DriverKind.Rockwell => "AddressLabel_ControllerTag",
+		DriverKind.OpcDa => "AddressLabel_ResourcePath",
 		DriverKind.FictiveIoMpBotClient => "AddressLabel_PiPath",
 		DriverKind.ConsoleText => "AddressLabel_Path",
-		DriverKind.OpcTcpClient => "AddressLabel_ItemId",
-		DriverKind.MqttClient => "AddressLabel_Topic",
-		DriverKind.PostgreSql => "AddressLabel_Query",
+		DriverKind.OpcUa => "AddressLabel_ItemId",
+		DriverKind.Mqtt => "AddressLabel_Topic",
+		DriverKind.Database => "AddressLabel_Query",
 		DriverKind.SerialRelayBoard => "AddressLabel_PhysicalChannel",
-		DriverKind.SnmpPollingClient => "AddressLabel_Oid",
+		DriverKind.Snmp => "AddressLabel_Oid",
 		_ => "AddressLabel_Address"
 	};
 }

@@ -39,7 +39,7 @@ public static class ConnectorDriverText
         ArgumentNullException.ThrowIfNull(text);
         // Only the Rockwell Data Highway driver varies its hint by controller family; every other
         // kind ignores the family.
-        if (kind != DriverKind.RockwellDataHighway)
+        if (kind != DriverKind.Rockwell)
             return AddressHint(kind, text);
 
         // Data-file families are checked before Micro800, and any other family falls back to the

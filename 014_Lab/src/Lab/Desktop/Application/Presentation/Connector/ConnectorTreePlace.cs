@@ -89,7 +89,7 @@ public sealed class ConnectorTreePlace
 
     /// <summary>The chain of an MQTT broker: the broker, then the MQTT client driver.</summary>
     internal static IReadOnlyList<ConnectorTreePlace> OfBrokerChain(Guid brokerId) =>
-        [OfBroker(brokerId), OfDriver(DriverKind.MqttClient)];
+        [OfBroker(brokerId), OfDriver(DriverKind.Mqtt)];
 
     /// <summary>The chain of a device folder: the folder at <paramref name="path"/>, each of its ancestor folders, then its driver.</summary>
     internal static IReadOnlyList<ConnectorTreePlace> OfFolderChain(DriverKind kind, string path)
@@ -149,7 +149,7 @@ public sealed class ConnectorTreePlace
     private static ConnectorTreePlace OfLine(DriverKind kind, Guid lineId) => new(SelectionContextType.SerialLine, kind, lineId);
 
     /// <summary>A broker place under the MQTT client driver.</summary>
-    private static ConnectorTreePlace OfBroker(Guid brokerId) => new(SelectionContextType.MqttBroker, DriverKind.MqttClient, brokerId);
+    private static ConnectorTreePlace OfBroker(Guid brokerId) => new(SelectionContextType.MqttBroker, DriverKind.Mqtt, brokerId);
 
     /// <summary>
     /// Adds a device's place to <paramref name="chain"/>, then its serial line when it
@@ -169,7 +169,7 @@ public sealed class ConnectorTreePlace
                 chain.Add(OfLine(device.Kind, lineId));
             }
         }
-        else if (device.Kind == DriverKind.MqttClient)
+        else if (device.Kind == DriverKind.Mqtt)
         {
             if (device.MqttBrokerId is { } brokerId)
             {

@@ -418,7 +418,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
         ArgumentNullException.ThrowIfNull(copy);
         ArgumentNullException.ThrowIfNull(onBroker);
 
-        if (copy.DriverKind is not DriverKind.Mqtt || copy.MqttMode is not MqttDeviceMode.Sparkplug)
+        if (copy.DriverKind is not DriverKind.Mqtt || copy.MqttMode is not MqttDeviceMode.SparkplugB)
             return;
 
         // A non-blank device id means the identity is device-scoped, so only that id is

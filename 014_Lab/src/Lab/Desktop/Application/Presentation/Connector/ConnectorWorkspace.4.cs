@@ -540,8 +540,8 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
     /// </summary>
     internal static InboundEquipmentServer? ServerOf(DeviceNode device) => device.Kind switch
     {
-        DriverKind.IsoOnTcpServer => InboundEquipmentServer.IsoOnTcp,
-        DriverKind.LoRaWanServer when device.IsLoRaConcentrator => InboundEquipmentServer.LoRaWan,
+        DriverKind.Siemens => InboundEquipmentServer.IsoOnTcp,
+        DriverKind.LoRaWan when device.IsLoRaConcentrator => InboundEquipmentServer.LoRaWan,
         _ => null
     };
 

@@ -32,7 +32,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
         // The SSID is used only if it passes the Wi-Fi name check and no network of this kind
         // already has it. Otherwise the name starts empty, so several new networks may all start
         // blank.
-        return AddMatterNetworkAsync(driver, MatterNetworkKind.Wifi, existing =>
+        return AddMatterNetworkAsync(driver, MatterNetworkKind.WiFi, existing =>
             ssid is not null && MatterNetwork.CheckWiFiName(ssid) is null && !existing.Contains(ssid) ? ssid : string.Empty);
     }
 

@@ -245,7 +245,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
 
     internal static bool ConcernsADevice(Lab.Desktop.Domain.Components.Communication.Entities.Log entry)
         => entry.Severity >= LogSeverity.Warning
-           && entry.Origin == LogSource.Host
+           && entry.Origin == LogSource.App
            && entry.AssetName is { Length: > 0 };
 
     private bool AssociateWithNode(Lab.Desktop.Domain.Components.Communication.Entities.Log entry)
@@ -521,7 +521,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
         if (_pollFaultJournaled)
             return;
         _pollFaultJournaled = true;
-        AppLog.For(LogSource.Host, "Connector page").Warning(ex, "A live poll of the Connector tree failed; the poll keeps running.");
+        AppLog.For(LogSource.App, "Connector page").Warning(ex, "A live poll of the Connector tree failed; the poll keeps running.");
     }
 
     private void PollOnce()

@@ -131,7 +131,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
         ArgumentNullException.ThrowIfNull(driver);
         // A camera driver whose devices are all non-VISA needs nothing; a driver with no devices
         // needs nothing either.
-        if (driver.Kind == DriverKind.Camera && !driver.Devices.Any(NeedsPrerequisite))
+        if (driver.Kind == DriverKind.Scpi && !driver.Devices.Any(NeedsPrerequisite))
             return null;
 
         return MissingPrerequisite(driver.Kind);
@@ -153,7 +153,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
 
     /// <summary>Whether a device needs its driver's prerequisite: every device but a camera, and a camera only over VISA.</summary>
     private static bool NeedsPrerequisite(DeviceNode device)
-        => device.Kind != DriverKind.Camera || device.IsScpiVisa;
+        => device.Kind != DriverKind.Scpi || device.IsScpiVisa;
 
     /// <summary>Whether a tag of a device is already written on the service.</summary>
     public async Task<bool> IsTagStoredAsync(DeviceNode device, ChannelNode tag)

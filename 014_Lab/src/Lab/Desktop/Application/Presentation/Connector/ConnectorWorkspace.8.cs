@@ -23,7 +23,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
         ArgumentNullException.ThrowIfNull(requestedTag);
         // Only the scaling and corrective stages can be edited here. Any other stage returns false
         // without reporting anything.
-        if (stage is not (NumericTransformStage.Scaling or NumericTransformStage.Corrective))
+        if (stage is not (NumericTransformStage.Scale or NumericTransformStage.Calibration))
         {
             return false;
         }
@@ -175,18 +175,18 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
     /// back to calibration for any stage other than scaling.
     /// </summary>
     private static (bool Enabled, double Factor, double Offset) ReadStage(ChannelNode tag, NumericTransformStage stage)
-        => stage == NumericTransformStage.Scaling
+        => stage == NumericTransformStage.Scale
             ? (tag.ScaleEnabled, tag.ScaleFactor, tag.ScaleOffset)
             : (tag.CalibrationEnabled, tag.CalibrationFactor, tag.CalibrationOffset);
 
     private static (bool Enabled, double Factor, double Offset) ReadStage(Tag tag, NumericTransformStage stage)
-        => stage == NumericTransformStage.Scaling
+        => stage == NumericTransformStage.Scale
             ? (tag.ScaleEnabled, tag.ScaleFactor, tag.ScaleOffset)
             : (tag.CalibrationEnabled, tag.CalibrationFactor, tag.CalibrationOffset);
 
     private static void WriteStage(ChannelNode tag, NumericTransformStage stage, (bool Enabled, double Factor, double Offset) value)
     {
-        if (stage == NumericTransformStage.Scaling)
+        if (stage == NumericTransformStage.Scale)
         {
             tag.ScaleEnabled = value.Enabled;
             tag.ScaleFactor = value.Factor;
@@ -202,7 +202,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
 
     private static void WriteStage(Tag tag, NumericTransformStage stage, (bool Enabled, double Factor, double Offset) value)
     {
-        if (stage == NumericTransformStage.Scaling)
+        if (stage == NumericTransformStage.Scale)
         {
             tag.ScaleEnabled = value.Enabled;
             tag.ScaleFactor = value.Factor;
@@ -409,8 +409,8 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
         // only a disabled baseline of 1 and 0.
         var (enabled, factor, offset) = correction.Stage switch
         {
-            NumericTransformStage.Scaling => (tag.ScaleEnabled, tag.ScaleFactor, tag.ScaleOffset),
-            NumericTransformStage.Corrective => (tag.CalibrationEnabled, tag.CalibrationFactor, tag.CalibrationOffset),
+            NumericTransformStage.Scale => (tag.ScaleEnabled, tag.ScaleFactor, tag.ScaleOffset),
+            NumericTransformStage.Calibration => (tag.CalibrationEnabled, tag.CalibrationFactor, tag.CalibrationOffset),
             _ => (false, double.NaN, double.NaN),
         };
         return MatchesBaseline(enabled, factor, offset, correction);
@@ -420,8 +420,8 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
     {
         var (enabled, factor, offset) = correction.Stage switch
         {
-            NumericTransformStage.Scaling => (tag.ScaleEnabled, tag.ScaleFactor, tag.ScaleOffset),
-            NumericTransformStage.Corrective => (tag.CalibrationEnabled, tag.CalibrationFactor, tag.CalibrationOffset),
+            NumericTransformStage.Scale => (tag.ScaleEnabled, tag.ScaleFactor, tag.ScaleOffset),
+            NumericTransformStage.Calibration => (tag.CalibrationEnabled, tag.CalibrationFactor, tag.CalibrationOffset),
             _ => (false, double.NaN, double.NaN),
         };
         return MatchesBaseline(enabled, factor, offset, correction);
@@ -468,14 +468,14 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
     {
         switch (correction.Stage)
         {
-            case NumericTransformStage.Scaling:
+            case NumericTransformStage.Scale:
                 // Applying a two-point result always enables the stage, even when the baseline was
                 // disabled.
                 tag.ScaleEnabled = true;
                 tag.ScaleFactor = correction.CandidateFactor;
                 tag.ScaleOffset = correction.CandidateOffset;
                 break;
-            case NumericTransformStage.Corrective:
+            case NumericTransformStage.Calibration:
                 tag.CalibrationEnabled = true;
                 tag.CalibrationFactor = correction.CandidateFactor;
                 tag.CalibrationOffset = correction.CandidateOffset;
@@ -491,12 +491,12 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
     {
         switch (correction.Stage)
         {
-            case NumericTransformStage.Scaling:
+            case NumericTransformStage.Scale:
                 tag.ScaleEnabled = true;
                 tag.ScaleFactor = correction.CandidateFactor;
                 tag.ScaleOffset = correction.CandidateOffset;
                 break;
-            case NumericTransformStage.Corrective:
+            case NumericTransformStage.Calibration:
                 tag.CalibrationEnabled = true;
                 tag.CalibrationFactor = correction.CandidateFactor;
                 tag.CalibrationOffset = correction.CandidateOffset;

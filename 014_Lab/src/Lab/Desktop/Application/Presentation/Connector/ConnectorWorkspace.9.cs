@@ -76,13 +76,13 @@ public sealed partial class ConnectorWorkspace
             {
                 if (serialLine is not null && driver.IsGenericSerialTcp)
                 {
-                    device.GenericTransport = GenericTransport.Serial;
+                    device.GenericTransport = GenericTransport.SerialLine;
                     device.SerialLineId = serialLine.Id;
                     device.SerialLine = serialLine.ToDomain();
                 }
                 else if (serialLine is not null && driver.IsScpi)
                 {
-                    device.ScpiTransport = ScpiTransport.Serial;
+                    device.ScpiTransport = ScpiTransport.SerialLine;
                     device.SerialLineId = serialLine.Id;
                     device.SerialLine = serialLine.ToDomain();
                 }
@@ -101,7 +101,7 @@ public sealed partial class ConnectorWorkspace
                         _feed.Report(_text["Device_LineFull", serialLine.Name], true);
                         return null;
                     }
-                    device.FinsTransport = FinsTransport.Serial;
+                    device.FinsTransport = FinsTransport.HostLink;
                     device.UnitId = (byte)freeUnit.Value;
                     device.SerialLineId = serialLine.Id;
                     device.SerialLine = serialLine.ToDomain();
@@ -210,7 +210,7 @@ public sealed partial class ConnectorWorkspace
         string? created;
         try
         {
-            created = await _folderRegister.DeclareAsync(DeclaredFolderArea.Connector, ScopeOf(driver), normalized, default);
+            created = await _folderRegister.DeclareAsync(DeclaredFolderArea.ConnectorDevices, ScopeOf(driver), normalized, default);
         }
         catch (Exception ex)
         {

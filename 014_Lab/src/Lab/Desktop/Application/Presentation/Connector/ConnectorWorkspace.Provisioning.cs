@@ -81,9 +81,9 @@ public sealed partial class ConnectorWorkspace
 
         return outcome.Status switch
         {
-            LogicCommandStatus.Completed => DeviceCommandResult.Answered(outcome.Answer),
-            LogicCommandStatus.NotAvailable => DeviceCommandResult.Failed(text["Runtime_NotRunningNoCommand"]),
-            LogicCommandStatus.Stopped => DeviceCommandResult.Failed(text["Command_RefusedStopped"]),
+            LogicCommandStatus.Issued => DeviceCommandResult.Answered(outcome.Answer),
+            LogicCommandStatus.RuntimeUnavailable => DeviceCommandResult.Failed(text["Runtime_NotRunningNoCommand"]),
+            LogicCommandStatus.RuntimeUnavailable => DeviceCommandResult.Failed(text["Command_RefusedStopped"]),
             LogicCommandStatus.Cancelled => DeviceCommandResult.Failed(text["Command_Cancelled"]),
             _ => DeviceCommandResult.Failed(string.IsNullOrWhiteSpace(outcome.Cause)
                 ? text["Command_NotCarriedOut"]

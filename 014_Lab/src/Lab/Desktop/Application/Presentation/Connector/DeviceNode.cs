@@ -49,7 +49,7 @@ public sealed class DeviceNode
 
     public IReadOnlyList<TagAccessType> AccessTypes { get; } = Enum.GetValues<TagAccessType>();
 
-    public IReadOnlyList<LoRaWanRole> LoRaRoles { get; } = [LoRaWanRole.Endpoint, LoRaWanRole.Concentrator];
+    public IReadOnlyList<LoRaWanRole> LoRaRoles { get; } = [LoRaWanRole.Sensor, LoRaWanRole.Concentrator];
 
     /// <summary>The lowest port a socket can use.</summary>
     public const int MinPort = 1;
@@ -261,7 +261,7 @@ public sealed class DeviceNode
 
     public DriverKind Kind { get; }
 
-    public bool IsSimulated => Kind == DriverKind.Simulator;
+    public bool IsSimulated => Kind == DriverKind.Simulated;
 
     public bool IsMatter => Kind == DriverKind.Matter;
 
@@ -320,7 +320,7 @@ public sealed class DeviceNode
     public bool ShowMqttBroker => Kind == DriverKind.Mqtt;
 
     /// <summary>Whether the device speaks Sparkplug B.</summary>
-    public bool IsSparkplug => ShowMqttBroker && MqttMode == MqttDeviceMode.Sparkplug;
+    public bool IsSparkplug => ShowMqttBroker && MqttMode == MqttDeviceMode.SparkplugB;
 
     public bool ShowMqttSilenceTimeout => ShowMqttBroker && !IsSparkplug;
 
@@ -355,10 +355,10 @@ public sealed class DeviceNode
     }
 
     /// <summary>Whether the connector takes the controller's rack and slot.</summary>
-    public bool ShowRackSlot => Driver.Has(DriverField.RackSlot) && (Kind != DriverKind.RockwellControlLogix || RockwellControllerFamilies.RoutesThroughBackplane(ControllerFamily)) && !IsS7ByName;
+    public bool ShowRackSlot => Driver.Has(DriverField.RackSlot) && (Kind != DriverKind.Rockwell || RockwellControllerFamilies.RoutesThroughBackplane(ControllerFamily)) && !IsS7ByName;
 
     /// <summary>Whether the rack is drawn at all, as against the slot alone.</summary>
-    public bool ShowRack => ShowRackSlot && Kind != DriverKind.RockwellControlLogix;
+    public bool ShowRack => ShowRackSlot && Kind != DriverKind.Rockwell;
 
     /// <summary>What the backplane fields are titled, which depends on whether one of them is the rack.</summary>
     public string RackSlotLabel(IStringLocalizer text)
@@ -387,15 +387,15 @@ public sealed class DeviceNode
 
     public bool ShowBearerToken => Driver.Has(DriverField.BearerToken);
 
-    public bool ShowTransport => Kind is DriverKind.ScriptedHttp or DriverKind.GenericHttp;
+    public bool ShowTransport => Kind is DriverKind.Http or DriverKind.Http;
 
     /// <summary>The controller generations the connector can read.</summary>
     public IReadOnlyList<RockwellControllerFamily> ControllerFamilies => RockwellControllerFamilies.All;
 
-    public bool ShowControllerFamily => Kind == DriverKind.RockwellControlLogix;
+    public bool ShowControllerFamily => Kind == DriverKind.Rockwell;
 
     /// <summary>Whether the open device is the generic HTTP driver, whose transport copy differs from the other's.</summary>
-    private bool IsGenericWebDriver => Kind == DriverKind.GenericHttp;
+    private bool IsGenericWebDriver => Kind == DriverKind.Http;
 
     /// <summary>One controller generation's name in the current culture.</summary>
     public static string ControllerFamilyName(RockwellControllerFamily family, IStringLocalizer text) =>
@@ -411,7 +411,7 @@ public sealed class DeviceNode
     }
 
     /// <summary>Whether the editor asks what to do about a session that cannot be encrypted.</summary>
-    public bool ShowSessionSecurity => Kind == DriverKind.OpcUaClient;
+    public bool ShowSessionSecurity => Kind == DriverKind.OpcUa;
 
     /// <summary>Whether the open device is a LoRaWAN device.</summary>
     public bool ShowLoRaRole => Kind == DriverKind.LoRaWan;
@@ -651,10 +651,10 @@ public sealed class DeviceNode
         ArgumentNullException.ThrowIfNull(text);
         return HostRefusal switch
         {
-            DeviceHostRefusal.OtherProtocol => text["Device_HostOtherProtocol", _refusedHost, Driver.DisplayName, DeviceHostAddress.PreferredScheme(Kind)],
-            DeviceHostRefusal.ResourcePath => text["Device_HostPathNotKept", _refusedHost, Driver.DisplayName],
-            DeviceHostRefusal.EmbeddedPort => text["Device_HostPortNotKept", _refusedHost, Driver.DisplayName, _refusedPort?.ToString(CultureInfo.InvariantCulture) ?? string.Empty],
-            DeviceHostRefusal.Ipv6ColonsWithoutBrackets => text["Device_HostIpv6Brackets", _refusedHost],
+            DeviceHostRefusal.ForeignScheme => text["Device_HostOtherProtocol", _refusedHost, Driver.DisplayName, DeviceHostAddress.PreferredScheme(Kind)],
+            DeviceHostRefusal.PathNotKept => text["Device_HostPathNotKept", _refusedHost, Driver.DisplayName],
+            DeviceHostRefusal.PortNotKept => text["Device_HostPortNotKept", _refusedHost, Driver.DisplayName, _refusedPort?.ToString(CultureInfo.InvariantCulture) ?? string.Empty],
+            DeviceHostRefusal.UnbracketedIpv6 => text["Device_HostIpv6Brackets", _refusedHost],
             DeviceHostRefusal.NotAName => text["Device_HostNotAName", _refusedHost],
             _ => null
         };
@@ -678,7 +678,7 @@ public sealed class DeviceNode
         }
 
         // A generic HTTP device reads its stored host as a service address.
-        if (Kind == DriverKind.GenericHttp)
+        if (Kind == DriverKind.Http)
         {
             var service = HttpServiceEndpoint.Resolve(host, Port, ResourcePath);
             _host = service.Host.Length == 0 ? null : service.Host;
@@ -856,7 +856,7 @@ public sealed class DeviceNode
     public static string MqttScopeOf(Device device, IStringLocalizer text)
     {
         ArgumentNullException.ThrowIfNull(device);
-        return MqttScopeOf(device.MqttMode == MqttDeviceMode.Sparkplug,
+        return MqttScopeOf(device.MqttMode == MqttDeviceMode.SparkplugB,
             device.SparkplugGroupId, device.SparkplugEdgeNodeId, device.SparkplugDeviceId, text);
     }
 
@@ -1236,14 +1236,14 @@ public sealed class DeviceNode
             Address = IsFlukeNetDaq ? NetDaqTagAddress.Default.ToString() : string.Empty,
             DeviceId = Id,
             OpcUaType = IsNiDaqmx ? DaqmxMeasurements.DefaultTypeOf(DaqmxMeasurement.AnalogInput)
-                : IsFlukeNetDaq ? NetDaqTagAddress.DefaultTypeOf(NetDaqPointKind.DigitizedTemperature)
+                : IsFlukeNetDaq ? NetDaqTagAddress.DefaultTypeOf(NetDaqPointKind.Analog)
                 : IsFile ? FileTagAddress.NaturalTypeFor(FileTagSource.Value)
                 : IsDatabase ? OpcUaDataType.String
                 : OpcUaTypes.Contains(OpcUaDataType.Boolean) ? OpcUaDataType.Boolean : OpcUaTypes[0],
             AccessType = TagAccessType.ReadOnly,
             FileSource = IsFile ? FileTagSource.Value : null,
-            DatabaseSource = IsDatabase ? DatabaseTagSource.Value : null,
-            GenericMode = IsGenericUdp ? GenericTagMode.Receive : null
+            DatabaseSource = IsDatabase ? DatabaseTagSource.Fields : null,
+            GenericMode = IsGenericUdp ? GenericTagMode.Listen : null
         };
         // The new channel sees a draft of the device without tags, the same form the context
         // delegates give it.
@@ -1503,19 +1503,19 @@ public sealed class DeviceNode
     public bool ShowDatabaseServer => IsDatabase && Domain.Components.Communication.Configuration.DatabaseEndpoint.IsServer(DatabaseKind);
 
     /// <summary>Microsoft SQL Server's own settings.</summary>
-    public bool ShowDatabaseSqlServer => IsDatabase && DatabaseKind == DatabaseKind.MicrosoftSqlServer;
+    public bool ShowDatabaseSqlServer => IsDatabase && DatabaseKind == DatabaseKind.SqlServer;
 
     /// <summary>The user and password fields, shown when the kind signs in with a user.</summary>
     public bool ShowDatabaseCredentials => IsDatabase && Domain.Components.Communication.Configuration.DatabaseEndpoint.SignsInWithUser(DatabaseKind, DatabaseWindowsSignIn);
 
     /// <summary>The sign-in choice, shown for every kind but a Microsoft Access file.</summary>
-    public bool ShowDatabaseSignIn => IsDatabase && DatabaseKind != DatabaseKind.MicrosoftAccess;
+    public bool ShowDatabaseSignIn => IsDatabase && DatabaseKind != DatabaseKind.Odbc;
 
     /// <summary>The database file's path, shown for a kind that collects from a file.</summary>
-    public bool ShowDatabaseFile => IsDatabase && DatabaseKind == DatabaseKind.MicrosoftAccess;
+    public bool ShowDatabaseFile => IsDatabase && DatabaseKind == DatabaseKind.Odbc;
 
     /// <summary>The connection string box, shown for the generic ODBC kind.</summary>
-    public bool ShowDatabaseOdbc => IsDatabase && DatabaseKind == DatabaseKind.GenericOdbc;
+    public bool ShowDatabaseOdbc => IsDatabase && DatabaseKind == DatabaseKind.Odbc;
 
     /// <summary>The port hint: the kind's default port, or empty where there is none or a Microsoft SQL Server instance decides the port.</summary>
     public string DatabasePortHint
@@ -1524,7 +1524,7 @@ public sealed class DeviceNode
         {
             // A Microsoft SQL Server named instance leaves the port to the instance, so no default
             // port is suggested.
-            if (DatabaseKind == DatabaseKind.MicrosoftSqlServer && !string.IsNullOrWhiteSpace(DatabaseInstance))
+            if (DatabaseKind == DatabaseKind.SqlServer && !string.IsNullOrWhiteSpace(DatabaseInstance))
                 return string.Empty;
 
             var port = Domain.Components.Communication.Configuration.DatabaseEndpoint.DefaultPort(DatabaseKind);
@@ -1739,13 +1739,13 @@ public sealed class DeviceNode
     public bool ShowFileColumns => IsFile && FileFormat == FileContentFormat.Delimited;
 
     /// <summary>Whether writing is a choice for the form, which is only of a single file.</summary>
-    public bool ShowFileWritesSwitch => IsFile && FileDeviceMode == FileDeviceMode.Single;
+    public bool ShowFileWritesSwitch => IsFile && FileDeviceMode == FileDeviceMode.SingleFile;
 
     /// <summary>Whether the file is to be written and so has a form to give itself.</summary>
     public bool ShowFileWriteSettings => ShowFileWritesSwitch && FileWrites;
 
     /// <summary>Whether the written file may lead with a line of its own, which only the delimited and flat JSON formats offer.</summary>
-    public bool ShowFileHeaderText => ShowFileWriteSettings && FileFormat is FileContentFormat.Delimited or FileContentFormat.FlatJson;
+    public bool ShowFileHeaderText => ShowFileWriteSettings && FileFormat is FileContentFormat.Delimited or FileContentFormat.Json;
 
     /// <summary>The facts the form's addresses are checked against, built fresh each call so they follow the form.</summary>
     public FileTagContext FileTagContext => new(FileFormat, FileDeviceMode, FileWrites, FileHeaderRow);
@@ -1776,9 +1776,9 @@ public sealed class DeviceNode
 
     /// <summary>Which file a single file's dated name resolves to at the moment given, or <see langword="null"/> when the name is not dated or not accepted.</summary>
     public string? FileNameAt(DateTime localNow) => IsFile
-        && FileDeviceMode == FileDeviceMode.Single
+        && FileDeviceMode == FileDeviceMode.SingleFile
         && FileNamePattern.IsDated(FileName)
-        && FileNamePattern.Check(FileName, FileDeviceMode.Single) == FileDeviceFault.None
+        && FileNamePattern.Check(FileName, FileDeviceMode.SingleFile) == FileDeviceFault.None
         && FileNamePattern.TryResolve(FileName, localNow, out var fileName)
             ? fileName
             : null;
@@ -1963,10 +1963,10 @@ public sealed class DeviceNode
     public int GenericSilenceTimeoutSeconds { get; set; }
 
     /// <summary>Whether the message is carried over a serial port.</summary>
-    public bool IsGenericSerial => IsGenericSerialTcp && GenericTransport == GenericTransport.SerialPort;
+    public bool IsGenericSerial => IsGenericSerialTcp && GenericTransport == GenericTransport.SerialLine;
 
     /// <summary>Whether the message is carried over UDP, which needs a local port and who may send to it rather than who to send to.</summary>
-    public bool IsGenericUdp => IsGenericSerialTcp && GenericTransport == GenericTransport.Udp;
+    public bool IsGenericUdp => IsGenericSerialTcp && GenericTransport == GenericTransport.UdpListen;
 
     /// <summary>Whether the network transport choice is shown.</summary>
     public bool ShowGenericTransport => IsGenericSerialTcp && !IsGenericSerial;
@@ -1981,7 +1981,7 @@ public sealed class DeviceNode
 
     /// <summary>Which placements the editor may offer: every one for a terminated message, and only the first otherwise.</summary>
     public IReadOnlyList<GenericChecksumPlacement> GenericChecksumPlacementChoices => GenericMessageEnd != GenericMessageEnd.Terminator
-        ? [GenericChecksumPlacement.AtEnd]
+        ? [GenericChecksumPlacement.AfterEnd]
         : GenericChecksumPlacements;
 
     /// <summary>What the open draft reads frames with, for the channels to check their addresses against.</summary>
@@ -2312,7 +2312,7 @@ public sealed class DeviceNode
     /// <summary>The check applied to a written command.</summary>
     public ScpiWriteCheck ScpiWriteCheck { get; set; }
 
-    public bool IsScpiSerial => IsScpi && ScpiTransport == ScpiTransport.SerialPort;
+    public bool IsScpiSerial => IsScpi && ScpiTransport == ScpiTransport.SerialLine;
 
     public bool IsScpiVisa => IsScpi && ScpiTransport == ScpiTransport.Visa;
 

@@ -18,7 +18,7 @@ public static class DiscoveredTagTree
 		ArgumentNullException.ThrowIfNull(tags);
 		// Only S7 devices accessed by name have symbol paths; every other device gets null and is
 		// shown flat.
-		if (source.DriverKind != DriverKind.S7 || source.S7Access != S7Access.ByName)
+		if (source.DriverKind != DriverKind.Siemens || source.S7Access != S7Access.ByName)
 		{
 			return null;
 		}

@@ -119,7 +119,7 @@ public sealed class DriverGroupNode
     }
 
     /// <summary>Whether the page offers a discover button for this driver.</summary>
-    public bool ShowDiscover => DiscoverySupport == DiscoverySupport.FindsDeviceBySubnet;
+    public bool ShowDiscover => DiscoverySupport == DiscoverySupport.Supported;
 
     /// <summary>
     /// The help line on the button that asks the driver what it sees.

@@ -19,8 +19,8 @@ public readonly record struct FileTagContext(
     /// <summary>
     /// Whether tags may be written — the catalog writes and the device is in client mode.
     /// </summary>
-    public bool TagsMayWrite => Writes && Mode == Lab.Desktop.Domain.Components.Communication.Primitives.FileDeviceMode.Client;
+    public bool TagsMayWrite => Writes && Mode == Lab.Desktop.Domain.Components.Communication.Primitives.FileDeviceMode.SingleFile;
 
     /// <summary>The context before any catalog has been read: XLSX, client mode, no writes, header row 1.</summary>
-    public static FileTagContext Default { get; } = new(FileContentFormat.Xlsx, FileDeviceMode.Client, false, 1);
+    public static FileTagContext Default { get; } = new(FileContentFormat.Delimited, FileDeviceMode.SingleFile, false, 1);
 }

@@ -38,7 +38,7 @@ namespace Lab.Desktop.Application.Presentation.Connector
         public bool MostSignificantWord { get; set; }
         /// <summary>
         /// The point's access as the form offers it: <see cref="TagAccessType.ReadOnly"/> or
-        /// <see cref="TagAccessType.ReadWrite"/>.
+        /// <see cref="TagAccessType.ReadAndWrite"/>.
         /// </summary>
         public TagAccessType Access { get; set;}
 
@@ -176,7 +176,7 @@ namespace Lab.Desktop.Application.Presentation.Connector
             MostSignificantWord = entry.MostSignificantWord;
             // The entry keeps only a flag, so any access shown comes back as ReadOnly or
             // ReadWrite.
-            Access = entry.Writable ? TagAccessType.ReadWrite : TagAccessType.ReadOnly;
+            Access = entry.Writable ? TagAccessType.ReadAndWrite : TagAccessType.ReadOnly;
             SourceTagId = entry.SourceTagId;
             SourceVariableId = entry.SourceVariableId;
             SourceAlarmId = entry.SourceAlarmId;
@@ -211,12 +211,12 @@ namespace Lab.Desktop.Application.Presentation.Connector
         /// What the Access combo offers.
         /// </summary>
         public static IReadOnlyList<TagAccessType> Accesses { get; } =
-            [TagAccessType.ReadOnly, TagAccessType.ReadWrite];
+            [TagAccessType.ReadOnly, TagAccessType.ReadAndWrite];
 
         /// <summary>
         /// What the alarm value combo offers.
         /// </summary>
         public static IReadOnlyList<ServedAlarmValue> AlarmValues { get; } =
-            [ServedAlarmValue.Tripped, ServedAlarmValue.Active, ServedAlarmValue.NotCleared];
+            [ServedAlarmValue.Active, ServedAlarmValue.Active, ServedAlarmValue.State];
     }
 }

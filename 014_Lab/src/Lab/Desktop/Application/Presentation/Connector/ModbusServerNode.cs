@@ -39,7 +39,7 @@ namespace Lab.Desktop.Application.Presentation.Connector
         {
             ModbusServerStatus.Listening => ConnectionHealth.Online,
             ModbusServerStatus.Failed or ModbusServerStatus.Starting => ConnectionHealth.Offline,
-            ModbusServerStatus.Disabled => ConnectionHealth.Disabled,
+            ModbusServerStatus.Off => ConnectionHealth.Disabled,
             _ => ConnectionHealth.Unknown,
         };
 
@@ -49,7 +49,7 @@ namespace Lab.Desktop.Application.Presentation.Connector
         /// <summary>Static so a caller without a node asks the same derivation.</summary>
         public static ConnectorTreeFilter FilterOf(ModbusServerStatus status) => status switch
         {
-            ModbusServerStatus.Disabled => ConnectorTreeFilter.Off,
+            ModbusServerStatus.Off => ConnectorTreeFilter.Off,
             ModbusServerStatus.Failed or ModbusServerStatus.Starting => ConnectorTreeFilter.Issues,
             _ => ConnectorTreeFilter.Ok,
         };

@@ -129,7 +129,7 @@ public sealed class ModbusServerWorkspace : ObservableState, IDisposable
     public async Task<ModbusMapRow?> AddRowAsync()
     {
         // The first free holding register with room for a row of the new type.
-        var register = _server.Configuration.FirstFreeRegister(ModbusRegisterEntity.Holding, new ModbusMapEntry { DataType = NewRowType }.Registers);
+        var register = _server.Configuration.FirstFreeRegister(ModbusRegisterEntity.HoldingRegister, new ModbusMapEntry { DataType = NewRowType }.Registers);
         // No run of free holding registers is long enough for the new type, so nothing is added.
         if (register is not { } free)
         {
@@ -138,7 +138,7 @@ public sealed class ModbusServerWorkspace : ObservableState, IDisposable
 
         var entry = await _server.AddEntryAsync(new()
         {
-            Area = ModbusRegisterEntity.Holding,
+            Area = ModbusRegisterEntity.HoldingRegister,
             Register = free,
             DataType = NewRowType,
         }).ConfigureAwait(false);

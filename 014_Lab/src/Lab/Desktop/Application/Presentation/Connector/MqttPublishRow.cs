@@ -13,8 +13,8 @@ public sealed class MqttPublishRow : IAutosavedRow<MqttPublishEntry>
     /// <summary>The access choices a row offers.</summary>
     public static IReadOnlyList<TagAccessType> Accesses { get; } =
     [
-        TagAccessType.None,
-        TagAccessType.Read | TagAccessType.Write
+        TagAccessType.ReadOnly,
+        TagAccessType.ReadAndWrite
     ];
 
     /// <summary>
@@ -54,14 +54,14 @@ public sealed class MqttPublishRow : IAutosavedRow<MqttPublishEntry>
     bool IAutosavedRow<MqttPublishEntry>.Refused => Refusal is not null;
 
     /// <summary>Whether the row writes.</summary>
-    public bool Writable => Access != TagAccessType.None;
+    public bool Writable => Access != TagAccessType.ReadOnly;
 
     /// <summary>
-    /// Whether the picked kind offers <see cref="TagAccessType.Write"/> at all. A device tag
+    /// Whether the picked kind offers <see cref="TagAccessType.WriteOnly"/> at all. A device tag
     /// alone does — a variable or an alarm is read-only here.
     /// </summary>
     public bool KindTakesWrites
-        => SourceKind is ServedSourceKind.DeviceTag or ServedSourceKind.DeviceTags;
+        => SourceKind is ServedSourceKind.Tag or ServedSourceKind.Tag;
 
     /// <summary>
     /// Where a client writes what this row serves back. Empty while the publish topic is.
@@ -97,7 +97,7 @@ public sealed class MqttPublishRow : IAutosavedRow<MqttPublishEntry>
         // Picking a variable or an alarm drops Access to None, so a row never saves as writable on
         // a kind that takes no writes.
         if (!KindTakesWrites)
-            Access = TagAccessType.None;
+            Access = TagAccessType.ReadOnly;
 
         // A topic the user typed is kept; an empty one or one that still equals the old suggestion
         // is cleared so a fresh one can be suggested.
@@ -113,7 +113,7 @@ public sealed class MqttPublishRow : IAutosavedRow<MqttPublishEntry>
         SourceId = entry.SourceId;
         Topic = entry.Topic;
         // The entry stores one flag, so any access other than None comes back as Read | Write.
-        Access = entry.Writable ? TagAccessType.Read | TagAccessType.Write : TagAccessType.None;
+        Access = entry.Writable ? TagAccessType.ReadAndWrite : TagAccessType.ReadOnly;
         // A successful load clears the refusal kept from an earlier save.
         Refusal = null;
     }

@@ -12,8 +12,8 @@ public sealed class OpcUaServedRow : IAutosavedRow<OpcUaServedEntry>
     /// <summary>The access choices a row offers.</summary>
     public static IReadOnlyList<TagAccessType> Accesses { get; } =
     [
-        TagAccessType.None,
-        TagAccessType.Read | TagAccessType.Write
+        TagAccessType.ReadOnly,
+        TagAccessType.ReadAndWrite
     ];
 
     /// <summary>
@@ -45,11 +45,11 @@ public sealed class OpcUaServedRow : IAutosavedRow<OpcUaServedEntry>
     bool IAutosavedRow<OpcUaServedEntry>.Refused => Refusal is not null;
 
     /// <summary>Whether the row writes.</summary>
-    public bool Writable => Access != TagAccessType.None;
+    public bool Writable => Access != TagAccessType.ReadOnly;
 
-    /// <summary>Whether the picked kind offers <see cref="TagAccessType.Write"/> at all — a device tag alone does.</summary>
+    /// <summary>Whether the picked kind offers <see cref="TagAccessType.WriteOnly"/> at all — a device tag alone does.</summary>
     public bool KindTakesWrites
-        => SourceKind is ServedSourceKind.DeviceTag or ServedSourceKind.DeviceTags;
+        => SourceKind is ServedSourceKind.Tag or ServedSourceKind.Tag;
 
     /// <summary>
     /// The picked source as the browser names it. Picking a kind that takes no writes
@@ -65,7 +65,7 @@ public sealed class OpcUaServedRow : IAutosavedRow<OpcUaServedEntry>
             // Setting a source that takes no writes, such as a variable or an alarm, drops Access
             // to None, so the row never saves as writable on it.
             if (!KindTakesWrites)
-                Access = TagAccessType.None;
+                Access = TagAccessType.ReadOnly;
         }
     }
 
@@ -76,7 +76,7 @@ public sealed class OpcUaServedRow : IAutosavedRow<OpcUaServedEntry>
         SourceKind = entry.Kind;
         SourceId = entry.SourceId;
         // The entry stores one flag, so any access other than None comes back as Read | Write.
-        Access = entry.Writable ? TagAccessType.Read | TagAccessType.Write : TagAccessType.None;
+        Access = entry.Writable ? TagAccessType.ReadAndWrite : TagAccessType.ReadOnly;
         // A successful load clears the refusal kept from an earlier save.
         Refusal = null;
     }

@@ -157,7 +157,7 @@ public sealed class OpcUaServerWorkspace : ObservableState, IDisposable
             {
                 // Checked first, so a disabled setting reads Disabled even when a listener is
                 // still open or a start failed.
-                return OpcUaServerStatus.Disabled;
+                return OpcUaServerStatus.Off;
             }
 
             // A listener that is open while its runtime is absent is the middle case, and it keeps the
@@ -166,7 +166,7 @@ public sealed class OpcUaServerWorkspace : ObservableState, IDisposable
             {
                 // For example enabled, listener open and runtime attached gives Running; the same
                 // without a runtime gives Configured.
-                return runtimeAvailable ? OpcUaServerStatus.Running : OpcUaServerStatus.Configured;
+                return runtimeAvailable ? OpcUaServerStatus.Listening : OpcUaServerStatus.Starting;
             }
 
             // From here on the listener is not open.
@@ -176,12 +176,12 @@ public sealed class OpcUaServerWorkspace : ObservableState, IDisposable
                 // handoff, so it stays Configured rather than claiming Unavailable. The latter is for a
                 // service that never had a runtime at all, which is the state that genuinely needs the
                 // operator's help.
-                return runtimeStarted ? OpcUaServerStatus.Configured : OpcUaServerStatus.Unavailable;
+                return runtimeStarted ? OpcUaServerStatus.Starting : OpcUaServerStatus.RuntimeStopped;
             }
 
             // A start that threw is a real answer either way (a denied endpoint, a port in use) and must
             // not be labelled "waiting" while the runtime retries underneath.
-            return startFailed ? OpcUaServerStatus.Failed : OpcUaServerStatus.Configured;
+            return startFailed ? OpcUaServerStatus.Failed : OpcUaServerStatus.Starting;
         }
 
     /// <summary>

@@ -48,10 +48,10 @@ public sealed class SerialLineNode
     public DriverKind DriverKind { get; }
 
     /// <summary>Whether MODBUS owns the line's protocol settings.</summary>
-    public bool IsModbus => DriverKind == DriverKind.Modbus;
+    public bool IsModbus => DriverKind == DriverKind.ModbusTcp;
 
     /// <summary>Whether Omron FINS owns the line's protocol settings.</summary>
-    public bool IsOmron => DriverKind == DriverKind.OmronFins;
+    public bool IsOmron => DriverKind == DriverKind.Omron;
 
     /// <summary>
     /// Whether the driver addresses slaves with a unit number, so the screen asks for one.

@@ -67,11 +67,11 @@ public sealed class ServedSourceCatalog
                 // offer. A stored reference to one of them is still resolved through StoredChoice.
                 IOrderedEnumerable<ServedSourceChoice> tags = devices.Where(device => device.Enabled)
                     .SelectMany(device => device.Tags.Where(tag => tag.Enabled)
-                        .Select(tag => ServedSourceChoice.Tag(tag.Id, TagName(device, tag), tag.AccessType != TagAccessType.Read && device.DriverInfo.SupportsTagWrites, _text)))
+                        .Select(tag => ServedSourceChoice.Tag(tag.Id, TagName(device, tag), tag.AccessType != TagAccessType.ReadOnly && device.DriverInfo.SupportsTagWrites, _text)))
                     .OrderBy(choice => choice.Name, StringComparer.OrdinalIgnoreCase);
                 var feeding = variables.Where(HoldsValue)
                     .Select(variable => ServedSourceChoice.Variable(variable.Id, LogicFolderPath.DisplayName(folders, variable.FolderId, variable.Name),
-                        variable.Kind == VariableKind.Writable, _text))
+                        variable.Kind == VariableKind.Memory, _text))
                     .OrderBy(choice => choice.Name, StringComparer.OrdinalIgnoreCase);
                 var alarmChoices = alarms.Select(alarm => ServedSourceChoice.Alarm(alarm.Id,
                         LogicFolderPath.DisplayName(folders, alarm.FolderId, alarm.Name), _text))
@@ -123,8 +123,8 @@ public sealed class ServedSourceCatalog
         // Only boolean values and 16- or 32-bit integer values count as holding a value. Every
         // other output type is never offered as a source.
         return variable.OutputType is
-            ApplicationDataType.Boolean or ApplicationDataType.Int16 or ApplicationDataType.UInt16
-            or ApplicationDataType.Int32 or ApplicationDataType.UInt32;
+            ApplicationDataType.Bool or ApplicationDataType.Integer or ApplicationDataType.Integer
+            or ApplicationDataType.Integer or ApplicationDataType.Integer;
     }
 
     /// <summary>
@@ -150,7 +150,7 @@ public sealed class ServedSourceCatalog
                 var variable = _variables.Variables.FirstOrDefault(variable => variable.Id == id);
                 if (variable is not null)
                     return ServedSourceChoice.Variable(variable.Id, LogicFolderPath.DisplayName(folders, variable.FolderId, variable.Name),
-                        variable.Kind == VariableKind.Writable, _text);
+                        variable.Kind == VariableKind.Memory, _text);
                 break;
             case ServedSourceKind.Alarm:
                 // With no alarm registry, alarm is null, so an alarm is reported as missing rather

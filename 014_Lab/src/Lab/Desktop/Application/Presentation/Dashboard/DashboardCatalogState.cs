@@ -268,7 +268,7 @@ public sealed class DashboardCatalogState : ObservableState
         }
         catch (Exception ex)
         {
-            AppLog.For(LogSource.Desktop, "Catalog").Error(
+            AppLog.For(LogSource.App, "Catalog").Error(
                 ex, "The dashboards list could not be re-read after a change elsewhere.");
             _feed.Report(_text["Catalog_ReloadFailed"], muted: true);
         }

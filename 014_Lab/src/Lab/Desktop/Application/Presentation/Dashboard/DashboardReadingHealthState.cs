@@ -126,7 +126,7 @@ public sealed class DashboardReadingHealthState : ObservableState
                     if (!_sweepFaultJournaled)
                     {
                         _sweepFaultJournaled = true;
-                        AppLog.For(Domain.Components.Communication.Primitives.LogSource.Diagnostics,
+                        AppLog.For(Domain.Components.Communication.Primitives.LogSource.App,
                             "Reading health").Warning(ex, "A reading-health sweep failed; the sweep keeps running.");
                     }
                 }

@@ -340,7 +340,7 @@ public sealed class ReportFormState : ObservableState
                 if (draftedByAgent)
                 {
                     this.ForgetAgentDraft();
-                    AppLog.For(Domain.Components.Communication.Primitives.LogSource.Application, "Report form")
+                    AppLog.For(Domain.Components.Communication.Primitives.LogSource.App, "Report form")
                         .Information("A {Kind:l} drafted by the agent was sent to Fentatia: {Summary}", KindWords(sentKind), report.Summary);
                 }
             }
@@ -362,7 +362,7 @@ public sealed class ReportFormState : ObservableState
     {
         FeedbackKind.Suggestion => "suggestion",
         FeedbackKind.DriverRequest => "driver request",
-        FeedbackKind.CrashReport => "crash report",
+        FeedbackKind.Crash => "crash report",
         _ => "bug report",
     };
 
@@ -390,7 +390,7 @@ public sealed class ReportFormState : ObservableState
         }
         catch (Exception ex)
         {
-            AppLog.For(Domain.Components.Communication.Primitives.LogSource.Application, "Report form")
+            AppLog.For(Domain.Components.Communication.Primitives.LogSource.App, "Report form")
                 .Warning(ex, "The screen capture for a report failed.");
             return (null, ReportCaptureProblem.NotTaken);
         }
@@ -400,7 +400,7 @@ public sealed class ReportFormState : ObservableState
         // logged with a fallback.
         if (path is null)
         {
-            AppLog.For(Domain.Components.Communication.Primitives.LogSource.Application, "Report form")
+            AppLog.For(Domain.Components.Communication.Primitives.LogSource.App, "Report form")
                 .Warning("The screen capture for a report failed: {Reason}", shot.Error ?? "no picture");
             return (null, ReportCaptureProblem.NotTaken);
         }
@@ -412,7 +412,7 @@ public sealed class ReportFormState : ObservableState
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            AppLog.For(Domain.Components.Communication.Primitives.LogSource.Application, "Report form")
+            AppLog.For(Domain.Components.Communication.Primitives.LogSource.App, "Report form")
                 .Warning(ex, "The screen capture for a report could not be read.");
             return (null, ReportCaptureProblem.NotTaken);
         }

@@ -29,25 +29,25 @@ public sealed record LogicEditedElsewhereNotice(
         ArgumentNullException.ThrowIfNull(text);
         return root switch
         {
-            LogicRoot.Connectors => new(
+            LogicRoot.Connector => new(
                 text["Notice_Connector"],
                 text["Notice_OpenConnector"],
                 "/connector",
                 NodeGlyphs.Connector,
-                LocalPermission.ManageConnectors),
-            LogicRoot.Processes => new(
+                LocalPermission.ConnectorConfigure),
+            LogicRoot.Process => new(
                 text["Notice_Process"],
                 text["Notice_OpenProcess"],
                 "/process",
                 NodeGlyphs.Process,
-                LocalPermission.ManageProcesses),
+                LocalPermission.ProcessManage),
             //   сервер правят на странице коннекторов, под тем же правом
-            LogicRoot.ServerOpcUa => new(
+            LogicRoot.Server => new(
                 text["Notice_Server"],
                 text["Notice_OpenConnector"],
                 "/connector?server=opcua",
                 NodeGlyphs.Connector,
-                LocalPermission.ManageConnectors),
+                LocalPermission.ConnectorConfigure),
             //   системные точки нигде не правятся: ни ссылки, ни значка
             LogicRoot.System => new(text["Notice_System"], OpenLabel: null, Route: null, Glyph: null, OpenPermission: null),
             _ => null,
@@ -56,5 +56,5 @@ public sealed record LogicEditedElsewhereNotice(
 
     /// Корни, которые страница показывает, но не правит.
     public static bool IsShownOnly(LogicRoot? root) =>
-        root is LogicRoot.System or LogicRoot.ServerOpcUa or LogicRoot.Connectors or LogicRoot.Processes;
+        root is LogicRoot.System or LogicRoot.Server or LogicRoot.Connector or LogicRoot.Process;
 }

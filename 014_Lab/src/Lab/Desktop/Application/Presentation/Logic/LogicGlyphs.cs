@@ -35,8 +35,8 @@ internal static class LogicGlyphs
     /// Значок значения по его типу.
     internal static string ForValueType(ApplicationDataType? type) => type switch
     {
-        ApplicationDataType.Boolean                      => NodeGlyphs.BooleanValue,
-        ApplicationDataType.Int32 or ApplicationDataType.Double => NodeGlyphs.NumericValue,
+        ApplicationDataType.Bool                      => NodeGlyphs.BooleanValue,
+        ApplicationDataType.Integer or ApplicationDataType.Real => NodeGlyphs.NumericValue,
         ApplicationDataType.String                       => NodeGlyphs.TextValue,
         ApplicationDataType.DateTime                     => NodeGlyphs.DateTimeValue,
         ApplicationDataType.Image                        => NodeGlyphs.Images,

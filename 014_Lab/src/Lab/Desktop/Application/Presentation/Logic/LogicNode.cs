@@ -131,7 +131,7 @@ public sealed class LogicNode
 
         // A variable with children shows a disclosure only when members are included, because its
         // only children are members that would otherwise be skipped.
-        if (node.HasChildren && (includeMembers || node.Kind is not LogicNodeKind.Variable))
+        if (node.HasChildren && (includeMembers || node.Kind is not LogicNodeKind.Point))
         {
             // Leaves never collapse and are never read. Only a node with children shows a
             // disclosure before its real children are known, read when it opens.
@@ -139,8 +139,8 @@ public sealed class LogicNode
         }
 
         // A variable under the saved-variables root is backed by its saved card.
-        if (node.Kind is LogicNodeKind.Variable
-            && node.Address?.Root is LogicRoot.SavedVariables)
+        if (node.Kind is LogicNodeKind.Point
+            && node.Address?.Root is LogicRoot.Variables)
         {
             // The address space must be present here, since Resolve is called without a null
             // check; a target that is not a variable card leaves Variable null.
@@ -149,8 +149,8 @@ public sealed class LogicNode
             return;
         }
 
-        if (node.Kind is LogicNodeKind.Variable
-            && node.Address?.Root is LogicRoot.SavedAlarms)
+        if (node.Kind is LogicNodeKind.Point
+            && node.Address?.Root is LogicRoot.Alarms)
         {
             // An alarm card is looked up the same way; a node that resolves to anything else keeps
             // Alarm null and falls back to its address glyph.
@@ -302,10 +302,10 @@ public sealed class LogicNode
         // so Processes/model/unit/folder has three segments and takes its glyph from the third.
         switch (address.Root)
         {
-            case LogicRoot.SystemData when address.Segments.Count is 0:
+            case LogicRoot.System when address.Segments.Count is 0:
                 return NodeGlyphs.SystemRoot;
 
-            case LogicRoot.SystemData when address.Segments.Count is 1:
+            case LogicRoot.System when address.Segments.Count is 1:
                 return LogicGlyphs.ForSystemPoint(address.Segments[0]);
 
             case LogicRoot.Server when address.Segments.Count is 0:
@@ -314,50 +314,50 @@ public sealed class LogicNode
             case LogicRoot.Server when address.Segments.Count is 1:
                 return LogicGlyphs.ForServerPoint(address.Segments[0]);
 
-            case LogicRoot.Connectors when address.Segments.Count is 0:
+            case LogicRoot.Connector when address.Segments.Count is 0:
                 return NodeGlyphs.Connector;
 
-            case LogicRoot.Connectors when address.Segments.Count is 1:
+            case LogicRoot.Connector when address.Segments.Count is 1:
                 return NodeGlyphs.Driver;
 
             // Two or more segments below Connectors covers devices, their folders and their points
             // at any depth.
-            case LogicRoot.Connectors when address.Segments.Count >= 2:
+            case LogicRoot.Connector when address.Segments.Count >= 2:
             {
                 return _isDevice
                     ? NodeGlyphs.Device
-                    : Kind is LogicNodeKind.Variable
+                    : Kind is LogicNodeKind.Point
                         ? LogicGlyphs.ForValueType(_valueType)
                         : NodeGlyphs.Folder;
             }
 
-            case LogicRoot.SavedVariables when address.Segments.Count is 0:
+            case LogicRoot.Variables when address.Segments.Count is 0:
                 return NodeGlyphs.Variables;
 
-            case LogicRoot.SavedAlarms when address.Segments.Count is 0:
+            case LogicRoot.Alarms when address.Segments.Count is 0:
                 return NodeGlyphs.Alarm;
 
-            case LogicRoot.Processes when address.Segments.Count is 0:
+            case LogicRoot.Process when address.Segments.Count is 0:
                 return NodeGlyphs.Process;
 
-            case LogicRoot.SavedAssets when address.Segments.Count is 0:
+            case LogicRoot.Assets when address.Segments.Count is 0:
                 return NodeGlyphs.Assets;
 
-            case LogicRoot.SavedAssets when address.Segments.Count is 1:
+            case LogicRoot.Assets when address.Segments.Count is 1:
                 return LogicGlyphs.ForAssetFolder(address.Segments[0]);
 
-            case LogicRoot.Processes when address.Segments.Count is 1:
+            case LogicRoot.Process when address.Segments.Count is 1:
                 return NodeGlyphs.Model;
 
-            case LogicRoot.Processes when address.Segments.Count is 2:
+            case LogicRoot.Process when address.Segments.Count is 2:
                 return NodeGlyphs.Unit;
 
-            case LogicRoot.Processes when address.Segments.Count is 3:
+            case LogicRoot.Process when address.Segments.Count is 3:
                 return LogicGlyphs.ForProcessFolder(address.Segments[2]);
 
             // From four segments down, only folders get a process glyph; points fall through to
             // the final return and show none.
-            case LogicRoot.Processes when address.Segments.Count >= 4 && Kind is LogicNodeKind.Folder:
+            case LogicRoot.Process when address.Segments.Count >= 4 && Kind is LogicNodeKind.Folder:
                 return LogicGlyphs.ForProcessDeepFolder(address.Segments);
         }
 

@@ -375,7 +375,7 @@ public sealed class LogicWorkspaceState : ObservableState, IDisposable
 			null,
 			_runtime.Actions,
 			action => action.FolderId,
-			action => new LogicNode(action.Name, LogicNodeKind.Item, action, null)));
+			action => new LogicNode(action.Name, LogicNodeKind.Member, action, null)));
 
 	private void RebuildTriggersBranch()
 		=> RebuildSyntheticBranch(_triggersRoot, () => BuildSectionChildren(
@@ -383,7 +383,7 @@ public sealed class LogicWorkspaceState : ObservableState, IDisposable
 			null,
 			_runtime.Triggers,
 			trigger => trigger.FolderId,
-			trigger => new LogicNode(trigger.Name, LogicNodeKind.Item, trigger)));
+			trigger => new LogicNode(trigger.Name, LogicNodeKind.Member, trigger)));
 
 
 	private static void RebuildSyntheticBranch(LogicNode? branch, Func<List<LogicNode>> build)
@@ -503,7 +503,7 @@ public sealed class LogicWorkspaceState : ObservableState, IDisposable
 		}
 		catch (Exception ex)
 		{
-			AppLog.For(Domain.Components.Communication.Primitives.LogSource.LogicEngine, "Logic page")
+			AppLog.For(Domain.Components.Communication.Primitives.LogSource.Logic, "Logic page")
 				.Error(ex, "A definition change committed elsewhere could not be applied to the open tree.");
 		}
 	}

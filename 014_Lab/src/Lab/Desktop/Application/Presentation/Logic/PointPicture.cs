@@ -83,7 +83,7 @@ public sealed class PointPicture
     {
         // Only these three kinds are pictures; every other kind gets null, and callers fall back
         // to the plain value.
-        if (output is not (ApplicationDataType.TableLine or ApplicationDataType.PictureColor or ApplicationDataType.PictureSvg))
+        if (output is not (ApplicationDataType.String or ApplicationDataType.Color or ApplicationDataType.Image))
         {
             return null;
         }
@@ -97,7 +97,7 @@ public sealed class PointPicture
 
         return output switch
         {
-            ApplicationDataType.PictureSvg => assetPath is null
+            ApplicationDataType.Image => assetPath is null
                 ? new PointPicture(output, null, Category(output, vocabulary))
                 :
                     // An id the picture table no longer holds is a point with no picture right now,
@@ -107,7 +107,7 @@ public sealed class PointPicture
                         ? new PointPicture(output, path, Category(output, vocabulary))
                         : new PointPicture(output, null, "—", isGap: true),
 
-            ApplicationDataType.TableLine => new PointPicture(output, text, Category(output, vocabulary)),
+            ApplicationDataType.String => new PointPicture(output, text, Category(output, vocabulary)),
 
             // A colour is drawn only when it cannot break the style it is written into.
             _ => new PointPicture(output, IsBareColor(text) ? text : null, text),

@@ -24,7 +24,7 @@ public sealed class PointRow
         this.Name = action.Name;
         // An action row borrows the point kind, but UpdateLiveValue returns on the action branch
         // before the kind is ever checked.
-        this.Kind = LogicNodeKind.ReadPoint;
+        this.Kind = LogicNodeKind.Point;
         this.ExpressionText = string.Empty;
         this.Action = action;
     }
@@ -41,7 +41,7 @@ public sealed class PointRow
         this.Name = trigger.Name;
         // A trigger row also borrows the point kind; the trigger branch in UpdateLiveValue returns
         // before the kind matters.
-        this.Kind = LogicNodeKind.ReadPoint;
+        this.Kind = LogicNodeKind.Point;
         this.ExpressionText = string.Empty;
         this.Trigger = trigger;
     }
@@ -58,7 +58,7 @@ public sealed class PointRow
         this.Name = folder.Name;
         // A folder row takes the field kind, so UpdateLiveValue returns early without resolving
         // anything and leaves the value empty.
-        this.Kind = LogicNodeKind.ReadField;
+        this.Kind = LogicNodeKind.Member;
         this.ExpressionText = string.Empty;
         this.Folder = folder;
     }
@@ -190,7 +190,7 @@ public sealed class PointRow
 
         // Only a point with an address is read; a field or an expression keeps whatever it last
         // showed.
-        if (this.Kind != LogicNodeKind.ReadPoint || this.Address is null)
+        if (this.Kind != LogicNodeKind.Point || this.Address is null)
         {
             return;
         }

@@ -25,11 +25,11 @@ public sealed record AutomationSourceChoice(
     public static AutomationSourceChoice None(IStringLocalizer vocabulary) =>
         new(string.Empty, UnsetNames.None(vocabulary), null, null, null, false, false);
 
-    public bool IsBoolean => DataType == ApplicationDataType.Boolean;
+    public bool IsBoolean => DataType == ApplicationDataType.Bool;
 
     public bool IsInteger => DataType == ApplicationDataType.Integer;
 
-    public bool IsNumeric => DataType is ApplicationDataType.Integer or ApplicationDataType.Float;
+    public bool IsNumeric => DataType is ApplicationDataType.Integer or ApplicationDataType.Real;
 
     public static AutomationSourceChoice Tag(Guid id, string name, OpcUaDataType type, bool canRead, bool canWrite, IStringLocalizer text)
     {
@@ -69,11 +69,11 @@ public sealed record AutomationSourceChoice(
     /// </summary>
     private static ApplicationDataType? ToApplicationType(OpcUaDataType type) => type switch
     {
-        OpcUaDataType.Boolean => ApplicationDataType.Boolean,
+        OpcUaDataType.Boolean => ApplicationDataType.Bool,
         OpcUaDataType.SByte or OpcUaDataType.Byte or OpcUaDataType.Int16 or OpcUaDataType.UInt16
             or OpcUaDataType.Int32 or OpcUaDataType.UInt32 or OpcUaDataType.Int64 or OpcUaDataType.UInt64 => ApplicationDataType.Integer,
-        OpcUaDataType.Float or OpcUaDataType.Double => ApplicationDataType.Float,
-        OpcUaDataType.String or OpcUaDataType.Guid => ApplicationDataType.Text,
+        OpcUaDataType.Float or OpcUaDataType.Double => ApplicationDataType.Real,
+        OpcUaDataType.String or OpcUaDataType.Guid => ApplicationDataType.String,
         OpcUaDataType.DateTime => ApplicationDataType.DateTime,
         _ => null
     };

@@ -247,8 +247,8 @@ public sealed class BindingRow
     private static bool Accepts(ApplicationDataType channelType, ApplicationDataType outputType) =>
         channelType switch
         {
-            ApplicationDataType.Text => true,
-            ApplicationDataType.Float => outputType is ApplicationDataType.Integer or ApplicationDataType.Float,
+            ApplicationDataType.String => true,
+            ApplicationDataType.Real => outputType is ApplicationDataType.Integer or ApplicationDataType.Real,
             _ => channelType == outputType
         };
 

@@ -79,7 +79,7 @@ public static class ChannelChoices
         // An Id that is not found counts as not numeric, so the option is refused rather than left
         // selectable.
         return channel is not null
-               && channel.DataType is ApplicationDataType.Double or ApplicationDataType.Float or ApplicationDataType.Integer;
+               && channel.DataType is ApplicationDataType.Real or ApplicationDataType.Real or ApplicationDataType.Integer;
     }
 
     /// <summary>

@@ -122,12 +122,12 @@ public sealed record CriterionResultShape
 
         // A zero or negative end means no closing bound, so only a positive end at or before the
         // start empties the window.
-        if (criterion.Anchor == EvaluationAnchorKind.RunWindow
+        if (criterion.Anchor == EvaluationAnchorKind.TimeWindow
             && criterion.WindowEndMs > 0
             && criterion.WindowEndMs <= criterion.WindowStartMs)
             return text["Criterion_SetupEmptyWindow"];
 
-        if (criterion.Anchor == EvaluationAnchorKind.ProcedureSegment)
+        if (criterion.Anchor == EvaluationAnchorKind.Segment)
         {
             // A segment anchor needs every procedure to reach the segment, so one unsuitable
             // procedure blocks the check.
@@ -156,7 +156,7 @@ public sealed record CriterionResultShape
         {
             // A procedure with no recipe is looked up with an empty id and reads the same as a
             // non-temporal one.
-            if (procedure.Mode != ProcessMode.Normal
+            if (procedure.Mode != ProcessMode.Temporal
                 || model.FindRecipe(procedure.RecipeId ?? Guid.Empty) is not { Kind: RecipeKind.Temporal } recipe)
                 return text["Criterion_SetupNoTemporalRecipe", procedure.Name];
             var count = recipe.OrderedSegments.Count;

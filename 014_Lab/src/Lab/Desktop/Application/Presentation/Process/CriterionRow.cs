@@ -65,8 +65,8 @@ public sealed class CriterionRow
     public CriterionSeverity Severity { get => Entity.Severity; set => Entity.Severity = value; }
 
     /// <summary>True exactly while the start moment comes from a recipe segment's
-    /// start (<see cref="EvaluationAnchorKind.SegmentStart"/>).</summary>
-    public bool IsSegmentAnchor => Anchor == EvaluationAnchorKind.SegmentStart;
+    /// start (<see cref="EvaluationAnchorKind.Segment"/>).</summary>
+    public bool IsSegmentAnchor => Anchor == EvaluationAnchorKind.Segment;
 
     /// <summary>
     /// True exactly while the start moment comes from the operator-declared time window
@@ -77,9 +77,9 @@ public sealed class CriterionRow
 
     /// <summary>True exactly while the criterion's limits are fixed values, so the limit
     /// kind drives which of the two limit editors the page binds.</summary>
-    public bool IsFixedBand => LimitKind == CriterionLimitKind.Fixed;
+    public bool IsFixedBand => LimitKind == CriterionLimitKind.FixedBand;
 
     /// <summary>The relative limit kind, the reference-value sibling of
     /// <see cref="IsFixedBand"/>.</summary>
-    public bool IsRelative => LimitKind == CriterionLimitKind.Relative;
+    public bool IsRelative => LimitKind == CriterionLimitKind.RelativeToSetpoint;
 }

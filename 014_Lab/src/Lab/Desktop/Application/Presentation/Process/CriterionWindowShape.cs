@@ -68,7 +68,7 @@ public sealed record CriterionWindowShape
 
         switch (criterion.Anchor)
         {
-            case EvaluationAnchorKind.RunWindow:
+            case EvaluationAnchorKind.TimeWindow:
             {
                 // Negative starts clamp to zero; 2500 ms becomes 2.5 s.
                 var start = Math.Max(0, criterion.WindowStartMs) / 1000d;
@@ -95,7 +95,7 @@ public sealed record CriterionWindowShape
                 };
             }
 
-            case EvaluationAnchorKind.ProcedureSegment:
+            case EvaluationAnchorKind.Segment:
             {
                 // Negative delays clamp to zero and so fall to the whole-step picture.
                 var stabilization = Math.Max(0, criterion.StabilizationMs) / 1000d;

@@ -109,7 +109,7 @@ public static class EvaluationBandBuilder
         {
             // One limit is enough: a criterion with only Max gives a band open below, with MinY
             // null.
-            case CriterionLimitKind.Fixed when criterion.Min is not null || criterion.Max is not null:
+            case CriterionLimitKind.FixedBand when criterion.Min is not null || criterion.Max is not null:
                 return new()
                 {
                     MinY = criterion.Min,
@@ -119,7 +119,7 @@ public static class EvaluationBandBuilder
             // A relative criterion draws its tolerance band between
             // reference − tolerance and reference + tolerance as soon as the
             // reference value is established and finite; until then it is skipped.
-            case CriterionLimitKind.Relative when criterion.ReferenceChannelId is { } referenceChannelId:
+            case CriterionLimitKind.RelativeToSetpoint when criterion.ReferenceChannelId is { } referenceChannelId:
                 double? reference = referenceValue?.Invoke(referenceChannelId);
                 // NaN or infinite references are skipped as well as null, so a band never gets
                 // non-finite edges; reference 10 with tolerance 0.5 gives 9.5 to 10.5.

@@ -39,7 +39,7 @@ public static class ModelScreenAddressSuggestions
                 continue;
             // Only an outright incompatible fit is dropped; partial fits stay offered because
             // suggesting is advisory.
-            if (LogicValueCompatibility.Fit(accepted, channel.DataType) == LogicValueFit.Incompatible)
+            if (LogicValueCompatibility.Fit(accepted, channel.DataType) == LogicValueFit.None)
                 continue;
 
             suggestions.Add(new AddressSuggestion(

@@ -31,12 +31,12 @@ public static class ProcedureActionSelection
         var parts = new List<string>(4);
         // Clauses keep a fixed order: labels and reports, logic, database, first for start and
         // then for completion; a trigger with none of a kind adds no clause.
-        AppendTriggerPart(parts, commands, ProcessActionTrigger.StartOfProcedure, StartKeys, text);
-        AppendLogicPart(parts, commands, ProcessActionTrigger.StartOfProcedure, text);
-        AppendDatabasePart(parts, commands, ProcessActionTrigger.StartOfProcedure, text);
-        AppendTriggerPart(parts, commands, ProcessActionTrigger.CompletionOfProcedure, CompletionKeys, text);
-        AppendLogicPart(parts, commands, ProcessActionTrigger.CompletionOfProcedure, text);
-        AppendDatabasePart(parts, commands, ProcessActionTrigger.CompletionOfProcedure, text);
+        AppendTriggerPart(parts, commands, ProcessActionTrigger.Start, StartKeys, text);
+        AppendLogicPart(parts, commands, ProcessActionTrigger.Start, text);
+        AppendDatabasePart(parts, commands, ProcessActionTrigger.Start, text);
+        AppendTriggerPart(parts, commands, ProcessActionTrigger.Completion, CompletionKeys, text);
+        AppendLogicPart(parts, commands, ProcessActionTrigger.Completion, text);
+        AppendDatabasePart(parts, commands, ProcessActionTrigger.Completion, text);
 
         // With commands present but no clause added, the result is an empty string rather than the
         // no-commands text.
@@ -50,7 +50,7 @@ public static class ProcedureActionSelection
         ProcessActionTrigger trigger,
         IStringLocalizer text)
     {
-        var writes = commands.Count(command => command.Trigger == trigger && command.Kind == ProcessActionKind.Database);
+        var writes = commands.Count(command => command.Trigger == trigger && command.Kind == ProcessActionKind.DatabaseRow);
 
         if (writes == 0)
         {
@@ -59,7 +59,7 @@ public static class ProcedureActionSelection
 
         // The tuple picks singular or plural wording and start or completion; any trigger other
         // than StartOfProcedure is worded as completion.
-        var key = (trigger == ProcessActionTrigger.StartOfProcedure, writes == 1) switch
+        var key = (trigger == ProcessActionTrigger.Start, writes == 1) switch
         {
             (true, true) => "ActionSelection_DatabaseOneAtStart",
             (true, false) => "ActionSelection_DatabaseManyAtStart",
@@ -76,14 +76,14 @@ public static class ProcedureActionSelection
         ProcessActionTrigger trigger,
         IStringLocalizer text)
     {
-        var runs = commands.Count(command => command.Trigger == trigger && command.Kind == ProcessActionKind.Logic);
+        var runs = commands.Count(command => command.Trigger == trigger && command.Kind == ProcessActionKind.LogicAction);
 
         if (runs == 0)
         {
             return;
         }
 
-        var key = (trigger == ProcessActionTrigger.StartOfProcedure, runs == 1) switch
+        var key = (trigger == ProcessActionTrigger.Start, runs == 1) switch
         {
             (true, true) => "ActionSelection_LogicOneAtStart",
             (true, false) => "ActionSelection_LogicManyAtStart",
@@ -102,7 +102,7 @@ public static class ProcedureActionSelection
         IStringLocalizer text)
     {
         var labels = commands.Count(command => command.Trigger == trigger && command.Kind == ProcessActionKind.Label);
-        var reports = commands.Count(command => command.Trigger == trigger && command.Kind == ProcessActionKind.Document);
+        var reports = commands.Count(command => command.Trigger == trigger && command.Kind == ProcessActionKind.Report);
 
         if (labels == 0 && reports == 0)
         {
@@ -167,7 +167,7 @@ public static class ProcedureActionSelection
         var criterionIds = criteria.Select(criterion => criterion.Id).ToHashSet();
         // Only by-sample procedures time more than one cycle; every other mode counts as a single
         // cycle, so any cycle index of 1 or more is out of range.
-        var cycles = procedure.Mode == ProcessMode.BySample ? procedure.EffectiveCycleCount : 1;
+        var cycles = procedure.Mode == ProcessMode.Instant ? procedure.EffectiveCycleCount : 1;
 
         var diagnostics = new List<string>();
         // Deduplication is by the localised remark text, so two commands pointing at the same
@@ -176,12 +176,12 @@ public static class ProcedureActionSelection
 
         foreach (var command in action.OrderedCommands)
         {
-            if (command.Kind == ProcessActionKind.Document)
+            if (command.Kind == ProcessActionKind.Report)
             {
                 continue;
             }
 
-            if (command.Kind == ProcessActionKind.Logic)
+            if (command.Kind == ProcessActionKind.LogicAction)
             {
                 // A lookup left null skips this check, so IsReady, which passes neither lookup,
                 // never reports missing logic actions or database devices.
@@ -191,7 +191,7 @@ public static class ProcedureActionSelection
                     diagnostics.Add(text["ActionRemark_LogicActionGone"]);
                 }
             }
-            else if (command.Kind == ProcessActionKind.Database)
+            else if (command.Kind == ProcessActionKind.DatabaseRow)
             {
                 if (databaseDevice is not null && command.DatabaseDeviceId is { } deviceId && databaseDevice(deviceId) is null
                     && emitted.Add(text["ActionRemark_DatabaseDeviceGone"]))
@@ -276,7 +276,7 @@ public static class ProcedureActionSelection
         Procedure procedure,
         IStringLocalizer text)
     {
-        if (column.SourceKind == DatabaseColumnSourceKind.MetadataField)
+        if (column.SourceKind == DatabaseColumnSourceKind.Metadata)
         {
             return column.SourceId is { } fieldId && prompted.Contains(fieldId)
                 ? null

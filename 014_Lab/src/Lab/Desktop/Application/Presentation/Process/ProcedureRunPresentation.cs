@@ -19,13 +19,13 @@ public static class ProcedureRunPresentation
         // cycle reads as one window.
         return procedure.Mode switch
         {
-            Domain.Features.Process.Primitives.ProcessMode.TimeSeries when procedure.DurationMs <= 0 =>
+            Domain.Features.Process.Primitives.ProcessMode.Temporal when procedure.DurationMs <= 0 =>
                 text["Procedure_WindowSetDuration"],
-            Domain.Features.Process.Primitives.ProcessMode.TimeSeries when procedure.EffectiveCycleCount > 1 =>
+            Domain.Features.Process.Primitives.ProcessMode.Temporal when procedure.EffectiveCycleCount > 1 =>
                 text["Procedure_WindowCycles", procedure.EffectiveCycleCount, DurationText(procedure.DurationMs, text, localization), DurationText((long)procedure.DurationMs * procedure.EffectiveCycleCount, text, localization)],
-            Domain.Features.Process.Primitives.ProcessMode.TimeSeries =>
+            Domain.Features.Process.Primitives.ProcessMode.Temporal =>
                 text["Procedure_WindowOnce", DurationText(procedure.DurationMs, text, localization)],
-            Domain.Features.Process.Primitives.ProcessMode.ParameterControlled =>
+            Domain.Features.Process.Primitives.ProcessMode.Controlled =>
                 text["Procedure_WindowControlled"],
             _ => text["Procedure_WindowInstant"],
         };
@@ -45,7 +45,7 @@ public static class ProcedureRunPresentation
         // Finalization setpoints are counted in both recipe kinds and feed the "closing" part of
         // every key below.
         var closing = recipe.FinalizationSetpoints.Count;
-        if (recipe.Kind == Domain.Features.Process.Primitives.RecipeKind.Steps)
+        if (recipe.Kind == Domain.Features.Process.Primitives.RecipeKind.Temporal)
         {
             var profileSegments = recipe.OrderedSegments.Count;
             // The profile total adds up every segment's duration; for example, segments of 60000
@@ -96,7 +96,7 @@ public static class ProcedureRunPresentation
         var interval = DurationText(datalog.IntervalMs, text, localization);
         // A sample count is only meaningful for a time-series window of known length; every other
         // mode reports channels and interval only.
-        if (procedure.Mode != Domain.Features.Process.Primitives.ProcessMode.TimeSeries || procedure.DurationMs <= 0)
+        if (procedure.Mode != Domain.Features.Process.Primitives.ProcessMode.Temporal || procedure.DurationMs <= 0)
         {
             return text[channels == 1 ? "Procedure_DatalogOne" : "Procedure_DatalogMany", channels, interval];
         }
@@ -226,9 +226,9 @@ public static class ProcedureRunPresentation
         var unit = procedure.ProductiveOutputUnit ?? string.Empty;
         return procedure.ProductiveOutputMode switch
         {
-            Domain.Features.Process.Primitives.ProductiveOutputMode.EachRun => text["Procedure_OutputPerRunConsequence", unit],
-            Domain.Features.Process.Primitives.ProductiveOutputMode.EachCycle => text["Procedure_OutputPerCycleConsequence", unit],
-            Domain.Features.Process.Primitives.ProductiveOutputMode.Fixed => text["Procedure_OutputFixedConsequence", Quantity(procedure.ProductiveOutputQuantity, localization), unit],
+            Domain.Features.Process.Primitives.ProductiveOutputMode.PerCompletedRun => text["Procedure_OutputPerRunConsequence", unit],
+            Domain.Features.Process.Primitives.ProductiveOutputMode.PerCompletedCycle => text["Procedure_OutputPerCycleConsequence", unit],
+            Domain.Features.Process.Primitives.ProductiveOutputMode.FixedQuantityPerCompletion => text["Procedure_OutputFixedConsequence", Quantity(procedure.ProductiveOutputQuantity, localization), unit],
             _ => text["Procedure_OutputNone"],
         };
     }
@@ -243,9 +243,9 @@ public static class ProcedureRunPresentation
         var unit = procedure.ProductiveOutputUnit ?? string.Empty;
         return procedure.ProductiveOutputMode switch
         {
-            Domain.Features.Process.Primitives.ProductiveOutputMode.EachRun => text["Procedure_OutputPerRunSummary", unit],
-            Domain.Features.Process.Primitives.ProductiveOutputMode.EachCycle => text["Procedure_OutputPerCycleSummary", unit],
-            Domain.Features.Process.Primitives.ProductiveOutputMode.Fixed => text["Procedure_OutputFixedSummary", Quantity(procedure.ProductiveOutputQuantity, localization), unit],
+            Domain.Features.Process.Primitives.ProductiveOutputMode.PerCompletedRun => text["Procedure_OutputPerRunSummary", unit],
+            Domain.Features.Process.Primitives.ProductiveOutputMode.PerCompletedCycle => text["Procedure_OutputPerCycleSummary", unit],
+            Domain.Features.Process.Primitives.ProductiveOutputMode.FixedQuantityPerCompletion => text["Procedure_OutputFixedSummary", Quantity(procedure.ProductiveOutputQuantity, localization), unit],
             _ => text["Procedure_OutputNoneSummary"],
         };
     }

@@ -22,9 +22,9 @@ public static class ProcessOptionNames
         // An unknown role is named read-only, the same as Input.
         return (string)text[role switch
         {
-            ChannelRole.Input => "Option_RoleReadOnly",
-            ChannelRole.Output => "Option_RoleWriteOnly",
-            ChannelRole.InputOutput => "Option_RoleReadWrite",
+            ChannelRole.ReadOnly => "Option_RoleReadOnly",
+            ChannelRole.WriteOnly => "Option_RoleWriteOnly",
+            ChannelRole.ReadWrite => "Option_RoleReadWrite",
             _ => "Option_RoleReadOnly"
         }];
     }
@@ -36,7 +36,7 @@ public static class ProcessOptionNames
         // An unknown anchor falls back to the whole-run name.
         return (string)text[anchor switch
         {
-            EvaluationAnchorKind.WholeRun => "Option_AnchorWholeRun",
+            EvaluationAnchorKind.Run => "Option_AnchorWholeRun",
             EvaluationAnchorKind.TimeWindow => "Option_AnchorTimeWindow",
             EvaluationAnchorKind.Segment => "Option_AnchorSegment",
             _ => "Option_AnchorWholeRun"
@@ -48,7 +48,7 @@ public static class ProcessOptionNames
         ArgumentNullException.ThrowIfNull(text);
 
         // Anything other than OnePoint is named as whole-window.
-        return (string)text[mode == CriterionMode.OnePoint ? "Option_CriterionOnePoint" : "Option_CriterionWholeWindow"];
+        return (string)text[mode == CriterionMode.Point ? "Option_CriterionOnePoint" : "Option_CriterionWholeWindow"];
     }
 
     public static string For(CriterionSeverity severity, IStringLocalizer text)
@@ -84,7 +84,7 @@ public static class ProcessOptionNames
         ArgumentNullException.ThrowIfNull(text);
 
         // Anything other than Send is named as wait.
-        return (string)text[counting == SegmentTimeCounting.Send ? "Option_TimeCountingSend" : "Option_TimeCountingWait"];
+        return (string)text[counting == SegmentTimeCounting.SendAndGoOn ? "Option_TimeCountingSend" : "Option_TimeCountingWait"];
     }
 
     public static string For(RecipeKind kind, IStringLocalizer text)
@@ -146,8 +146,8 @@ public static class ProcessOptionNames
         // An unknown return kind is named as a command result.
         return (string)text[kind switch
         {
-            UnitAutomationReturnKind.ReadyStatus => "Option_ReturnReady",
-            UnitAutomationReturnKind.ActiveStatus => "Option_ReturnActive",
+            UnitAutomationReturnKind.Ready => "Option_ReturnReady",
+            UnitAutomationReturnKind.Active => "Option_ReturnActive",
             UnitAutomationReturnKind.SelectedCode => "Option_ReturnSelectedCode",
             UnitAutomationReturnKind.CommandResult => "Option_ReturnCommandResult",
             _ => "Option_ReturnCommandResult"
@@ -183,7 +183,7 @@ public static class ProcessOptionNames
         ArgumentNullException.ThrowIfNull(text);
 
         // Anything other than AroundSetpoint is named as a fixed band.
-        return (string)text[kind == CriterionLimitKind.AroundSetpoint ? "Option_LimitAroundSetpoint" : "Option_LimitFixedBand"];
+        return (string)text[kind == CriterionLimitKind.RelativeToSetpoint ? "Option_LimitAroundSetpoint" : "Option_LimitFixedBand"];
     }
 
     public static string For(LabelValueFormat format, IStringLocalizer text)
@@ -193,7 +193,7 @@ public static class ProcessOptionNames
         // An unknown format is named as-recorded, the same as AsRecorded.
         return (string)text[format switch
         {
-            LabelValueFormat.AsRecorded => "Option_FormatAsRecorded",
+            LabelValueFormat.Default => "Option_FormatAsRecorded",
             LabelValueFormat.LocalDate => "Option_FormatLocalDate",
             LabelValueFormat.LocalTime => "Option_FormatLocalTime",
             LabelValueFormat.LocalDateTime => "Option_FormatLocalDateTime",

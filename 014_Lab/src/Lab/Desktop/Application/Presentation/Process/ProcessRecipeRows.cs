@@ -42,7 +42,7 @@ public sealed class SegmentRow
     /// <summary>The override choices, inherit first; the inherited value is
     /// whatever the recipe sets.</summary>
     public static IReadOnlyList<RecipeFailureAction?> OverrideOptions { get; } =
-        [null, RecipeFailureAction.Continue, RecipeFailureAction.Soft, RecipeFailureAction.Hard];
+        [null, RecipeFailureAction.Continue, RecipeFailureAction.Hold, RecipeFailureAction.Abort];
 
     public RecipeFailureAction? FailureActionOverride
     {

@@ -505,7 +505,7 @@ public sealed class ProcessUnitBindingState : ObservableState, IDisposable
                     if (!_monitorFaultJournaled)
                     {
                         _monitorFaultJournaled = true;
-                        AppLog.For(LogSource.Ui, "Unit bindings").Warning(
+                        AppLog.For(LogSource.App, "Unit bindings").Warning(
                             ex,
                             "A live read of the unit bindings failed; the monitor keeps running.");
                     }

@@ -74,7 +74,7 @@ public sealed class ProcessViewCardSample : IChartSource, IDisposable
 
     public bool UnitBusy => true;
 
-    public DaqSessionState? RunState => DaqSessionState.Observing;
+    public DaqSessionState? RunState => DaqSessionState.Running;
 
     public CommentTimelineComponentViewModel Comments { get; }
 
@@ -228,7 +228,7 @@ public sealed class ProcessViewCardSample : IChartSource, IDisposable
         {
             return new UnitProductivitySnapshot(
                 unitId,
-                ProductivityPeriod.LastShift,
+                ProductivityPeriod.Rolling,
                 until.AddHours(-8),
                 until,
                 true,
@@ -276,7 +276,7 @@ public sealed class ProcessViewCardSample : IChartSource, IDisposable
 
         return new UnitProductivitySnapshot(
             unitId,
-            ProductivityPeriod.LastShift,
+            ProductivityPeriod.Rolling,
             until.AddHours(-8),
             until,
             true,

@@ -116,7 +116,7 @@ public sealed partial class ProcessWorkspaceState : ObservableState, IDisposable
         // The session is looked up again after the running check and can already be gone, so null
         // also yields false.
         var session = _procedures.FindActiveSession(unitId);
-        return session is not null && session.State == DaqSessionState.Holding;
+        return session is not null && session.State == DaqSessionState.Held;
     }
 
     /// <summary>Reads the models, their screens and the declared folders, then
@@ -361,7 +361,7 @@ public sealed partial class ProcessWorkspaceState : ObservableState, IDisposable
                         CommandId = command.Id,
                         SourceId = column.SourceKind switch
                         {
-                            DatabaseColumnSourceKind.MetadataField => Remap(column.SourceId, fields),
+                            DatabaseColumnSourceKind.Metadata => Remap(column.SourceId, fields),
                             var kind when DatabaseRowValueResolver.IsCriterionSource(kind)
                                 => Remap(column.SourceId, criteria),
                             _ => null,

@@ -56,7 +56,7 @@ public sealed partial class ProcessWorkspaceState : ObservableState, IDisposable
                     $"{device.DriverInfo.DisplayName} · {device.Name} · {tag.Name}",
                     _text)))
             .OrderBy(choice => choice.Name, StringComparer.OrdinalIgnoreCase);
-        var variables = _logic.Variables.Where(variable => variable.OutputType is ApplicationDataType.Boolean)
+        var variables = _logic.Variables.Where(variable => variable.OutputType is ApplicationDataType.Bool)
             .Select(variable => StopInterlockSourceChoice.Variable(variable.Id, VariableName(folders, variable), _text))
             .OrderBy(choice => choice.Name, StringComparer.OrdinalIgnoreCase);
         var all = new List<StopInterlockSourceChoice> { StopInterlockSourceChoice.None(_vocabulary) };
@@ -75,7 +75,7 @@ public sealed partial class ProcessWorkspaceState : ObservableState, IDisposable
                 .Select(tag => AutomationSourceChoice.Tag(tag.Id,
                     $"{device.DriverInfo.DisplayName} · {device.Name} · {tag.Name}", _vocabulary)))
             .OrderBy(choice => choice.Name, StringComparer.OrdinalIgnoreCase);
-        var variables = _logic.Variables.Where(variable => variable.OutputType is ApplicationDataType.Boolean)
+        var variables = _logic.Variables.Where(variable => variable.OutputType is ApplicationDataType.Bool)
             .Select(variable => AutomationSourceChoice.Variable(variable.Id, VariableName(folders, variable), _vocabulary))
             .OrderBy(choice => choice.Name, StringComparer.OrdinalIgnoreCase);
         var all = new List<AutomationSourceChoice> { AutomationSourceChoice.None(_vocabulary) };

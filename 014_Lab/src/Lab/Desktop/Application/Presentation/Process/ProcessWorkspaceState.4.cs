@@ -256,16 +256,16 @@ public sealed partial class ProcessWorkspaceState : ObservableState, IDisposable
 
     static DeclaredFolderArea AreaOf(ProcessNodeKind category) =>
         category is ProcessNodeKind.ReportsFolder
-            ? DeclaredFolderArea.Reports
-            : category is ProcessNodeKind.LabelsFolder ? DeclaredFolderArea.Labels : DeclaredFolderArea.Models;
+            ? DeclaredFolderArea.ProcessReports
+            : category is ProcessNodeKind.LabelsFolder ? DeclaredFolderArea.ProcessLabels : DeclaredFolderArea.ProcessModels;
 
     async Task RefreshDeclaredFoldersAsync()
     {
         // All three areas are listed before the lock is taken. The three fields are then swapped
         // together, so readers never see a mix of old and new lists.
-        var models = await _declaredFolders.ListAsync(DeclaredFolderArea.Models, null);
-        var reports = await _declaredFolders.ListAsync(DeclaredFolderArea.Reports, null);
-        var labels = await _declaredFolders.ListAsync(DeclaredFolderArea.Labels, null);
+        var models = await _declaredFolders.ListAsync(DeclaredFolderArea.ProcessModels, null);
+        var reports = await _declaredFolders.ListAsync(DeclaredFolderArea.ProcessReports, null);
+        var labels = await _declaredFolders.ListAsync(DeclaredFolderArea.ProcessLabels, null);
         lock (_treeGate)
         {
             _declaredModelFolders = models;

@@ -399,7 +399,7 @@ public sealed partial class ProcessWorkspaceState : ObservableState, IDisposable
                 ActionId = action.Id,
                 Order = action.Commands.Count,
                 Kind = ProcessActionKind.WriteAssignments,
-                Trigger = ProcessActionTrigger.Result
+                Trigger = ProcessActionTrigger.Completion
             };
             action.Commands.Add(command);
         }

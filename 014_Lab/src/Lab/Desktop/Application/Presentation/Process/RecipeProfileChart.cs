@@ -111,7 +111,7 @@ public sealed class RecipeProfileChart : IChartSource
             var end = t + Math.Max(0, segment.DurationMs) / 1000.0;
 
             // A jump marker never sets a value; the channel keeps holding its last one across it.
-            var target = segment.Kind == SegmentKind.JumpMarker
+            var target = segment.Kind == SegmentKind.Step
                 ? null
                 : segment.Targets.FirstOrDefault(x => x.ChannelId == channelId);
             // Values are parsed with the invariant culture, so stored literals use '.' whatever
@@ -166,5 +166,5 @@ public sealed class RecipeProfileChart : IChartSource
 
     private static bool IsNumeric(ApplicationDataType type) => type is
         ApplicationDataType.Integer or
-        ApplicationDataType.Decimal;
+        ApplicationDataType.Real;
 }

@@ -41,5 +41,5 @@ public static class RecipeValueEntry
     }
 
     private static bool IsDecimal(Lab.Desktop.Domain.Features.Process.Definitions.ProcessModel model, Guid channelId) =>
-        model.FindChannel(channelId) is { DataType: ApplicationDataType.Decimal };
+        model.FindChannel(channelId) is { DataType: ApplicationDataType.Real };
 }

@@ -34,12 +34,12 @@ public sealed record ReportChartFrame
     {
         // Zero or negative minutes are raised to one, so a frame always spans at least a minute.
         var length = Math.Max(1, minutes);
-        if (window == ReportChartWindow.All)
+        if (window == ReportChartWindow.WholeRun)
         {
             return new ReportChartFrame { Minutes = length };
         }
 
-        var opening = window == ReportChartWindow.Opening;
+        var opening = window == ReportChartWindow.FirstMinutes;
         var recorded = TimeSpan.FromMinutes(length);
         var from = opening ? recordedFrom : recordedTo - recorded;
         var to = opening ? recordedFrom + recorded : recordedTo;

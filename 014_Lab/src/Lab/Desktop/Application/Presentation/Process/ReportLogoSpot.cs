@@ -10,10 +10,10 @@ public sealed record ReportLogoSpot(bool InFooter, bool Leading)
     /// </summary>
     public static ReportLogoSpot? Of(ReportLogoPlacement placement) => placement switch
     {
-        ReportLogoPlacement.TopLeading => new(InFooter: false, Leading: true),
-        ReportLogoPlacement.TopTrailing => new(InFooter: false, Leading: false),
-        ReportLogoPlacement.FooterLeading => new(InFooter: true, Leading: true),
-        ReportLogoPlacement.FooterTrailing => new(InFooter: true, Leading: false),
+        ReportLogoPlacement.TopLeft => new(InFooter: false, Leading: true),
+        ReportLogoPlacement.TopRight => new(InFooter: false, Leading: false),
+        ReportLogoPlacement.BottomLeft => new(InFooter: true, Leading: true),
+        ReportLogoPlacement.BottomRight => new(InFooter: true, Leading: false),
         _ => null,
     };
 }

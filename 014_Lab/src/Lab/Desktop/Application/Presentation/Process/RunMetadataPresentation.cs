@@ -32,7 +32,7 @@ public static class RunMetadataPresentation
 		ArgumentNullException.ThrowIfNull(field);
 		// A blank value shows as a dash whatever the field kind, before any number handling.
 		if (string.IsNullOrWhiteSpace(field.Value)) return "—";
-		if (field.Kind != MetadataFieldKind.Number) return field.Value;
+		if (field.Kind != MetadataFieldKind.Numeric) return field.Value;
 		var separator = StationDecimal.Of(localization);
 		// A literal TypedNumber rejects still shows, verbatim, with only its separator handled by
 		// Show.
@@ -49,7 +49,7 @@ public static class RunMetadataPresentation
 	public static bool ReadsAsNumber(RunMetadataValue field)
 	{
 		ArgumentNullException.ThrowIfNull(field);
-		return field.Kind == MetadataFieldKind.Number
+		return field.Kind == MetadataFieldKind.Numeric
 			&& double.TryParse(field.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out var value)
 			&& double.IsFinite(value);
 	}

@@ -64,8 +64,8 @@ public static class RunReportArtifactPresentation
         ArgumentNullException.ThrowIfNull(text);
         return text[status switch
         {
-            LabelPrintAttemptStatus.InProgress => "Artifact_PrintSending",
-            LabelPrintAttemptStatus.Sent => "Artifact_PrintSentToQueue",
+            LabelPrintAttemptStatus.Sending => "Artifact_PrintSending",
+            LabelPrintAttemptStatus.SentToQueue => "Artifact_PrintSentToQueue",
             LabelPrintAttemptStatus.Failed => "Artifact_PrintFailed",
             _ => "Artifact_PrintUnknown"
         }];
@@ -76,8 +76,8 @@ public static class RunReportArtifactPresentation
     /// </summary>
     public static string AttemptStatusClass(LabelPrintAttemptStatus status) => status switch
     {
-        LabelPrintAttemptStatus.InProgress => "uncertain",
-        LabelPrintAttemptStatus.Sent => "sent",
+        LabelPrintAttemptStatus.Sending => "uncertain",
+        LabelPrintAttemptStatus.SentToQueue => "sent",
         LabelPrintAttemptStatus.Failed => "failed",
         _ => "neutral"
     };

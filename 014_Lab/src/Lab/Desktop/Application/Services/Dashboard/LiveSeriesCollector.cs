@@ -226,7 +226,7 @@ public sealed class LiveSeriesCollector : ILiveSeriesSource
 
             if (first)
             {
-                Diagnostics.AppLog.For(LogSource.General, "Live series").Warning(
+                Diagnostics.AppLog.For(LogSource.App, "Live series").Warning(
                     exception,
                     "Reading '{Address}' for the live-series collector failed; the series takes a gap.",
                     address.ToExpressionText());

@@ -51,15 +51,15 @@ public sealed partial class DemoSeeder
     /// </summary>
     private static readonly (int offset, ServedSourceKind kind, string name, bool ok)[] ServedSourceRows =
     {
-        (701, ServedSourceKind.ModbusRegister, "101", false),
-        (702, ServedSourceKind.ModbusRegister, "105", false),
-        (703, ServedSourceKind.ModbusRegister, "109", true),
-        (704, ServedSourceKind.ModbusRegister, "110", false),
-        (705, ServedSourceKind.ModbusRegister, "121", false),
-        (706, ServedSourceKind.ModbusRegister, "125", false),
-        (711, ServedSourceKind.LogicExpression, "Loop.Setpoint", true),
-        (712, ServedSourceKind.LogicExpression, "Loop.Deviation", false),
-        (713, ServedSourceKind.LogicExpression, "Line.ShiftCount", false),
+        (701, ServedSourceKind.Tag, "101", false),
+        (702, ServedSourceKind.Tag, "105", false),
+        (703, ServedSourceKind.Tag, "109", true),
+        (704, ServedSourceKind.Tag, "110", false),
+        (705, ServedSourceKind.Tag, "121", false),
+        (706, ServedSourceKind.Tag, "125", false),
+        (711, ServedSourceKind.Variable, "Loop.Setpoint", true),
+        (712, ServedSourceKind.Variable, "Loop.Deviation", false),
+        (713, ServedSourceKind.Variable, "Line.ShiftCount", false),
         (721, ServedSourceKind.Alarm, "Air header pressure low", false),
         (722, ServedSourceKind.Alarm, "Filler CO2 pressure low", false),
     };

@@ -28,7 +28,7 @@ public sealed partial class DemoSeeder
             // case from the timer running out.
             if (!await chartImageRenderer.WaitUntilReadyAsync(cancel.Token))
             {
-                AppLog.For(LogSource.Host).Information(
+                AppLog.For(LogSource.App).Information(
                     "Demo sample: this host has no drawing surface, so the report of run {Run} keeps the line saying its chart is missing",
                     sample.Session.Name);
                 return;
@@ -39,7 +39,7 @@ public sealed partial class DemoSeeder
             var report = reports.FirstOrDefault(matcher.SourceMatchesLayout);
             if (report is null)
             {
-                AppLog.For(LogSource.Host).Warning(
+                AppLog.For(LogSource.App).Warning(
                     "Demo sample: run {Run} registered no report drawn with {Layout}, so there is none to draw again",
                     sample.Session.Name, sample.Layout.Name);
                 return;
@@ -49,19 +49,19 @@ public sealed partial class DemoSeeder
             await using var scope = serviceScopeFactory.CreateAsyncScope();
             await scope.ServiceProvider.GetRequiredService<ReportComposer>().RenderReportAsync(
                 sample.Session, report, sample.Layout, default);
-            AppLog.For(LogSource.Host).Information(
+            AppLog.For(LogSource.App).Information(
                 "Demo sample: the report of run {Run} was drawn again now that the station's drawing surface is up",
                 sample.Session.Name);
         }
         catch (OperationCanceledException) when (cancel.IsCancellationRequested)
         {
-            AppLog.For(LogSource.Host).Warning(
+            AppLog.For(LogSource.App).Warning(
                 "Demo sample: the station's drawing surface did not come up within {Minutes} min, so the report of run {Run} keeps the line saying its chart is missing",
                 DefaultWait.TotalMinutes, sample.Session.Name);
         }
         catch (Exception ex)
         {
-            AppLog.For(LogSource.Host).Warning(ex,
+            AppLog.For(LogSource.App).Warning(ex,
                 "Demo sample: the report of run {Run} could not be drawn again",
                 sample.Session.Name);
         }
@@ -114,7 +114,7 @@ public sealed partial class DemoSeeder
         }
         catch (Exception ex)
         {
-            AppLog.For(LogSource.Host).Warning(ex,
+            AppLog.For(LogSource.App).Warning(ex,
                 "A seeded demo run could not record on unit {Unit}", unitId);
         }
     }

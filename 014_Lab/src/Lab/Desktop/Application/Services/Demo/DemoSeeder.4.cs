@@ -78,7 +78,7 @@ public sealed partial class DemoSeeder
             "unit Home filing");
 
         // The total adds every layer, so zero means the profile already matched its declaration.
-        AppLog.For(LogSource.Application).Information(
+        AppLog.For(LogSource.App).Information(
             "Demo profile returned to factory state: {Withdrawn} rows withdrawn",
             withdrawn);
     }

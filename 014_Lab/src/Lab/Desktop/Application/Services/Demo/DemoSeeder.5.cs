@@ -60,9 +60,9 @@ public sealed partial class DemoSeeder
         {
             // OperateDashboards is always masked out first, so a non-published seed strips it even
             // if ViewerMask grants it; only the published mode adds it back.
-            var permissions = LocalPermissionRules.ViewerMask & ~LocalPermission.OperateDashboards;
+            var permissions = LocalPermissionRules.ViewerMask & ~LocalPermission.DashboardOperate;
             if (mode == DemoSeedMode.Published)
-                permissions |= LocalPermission.OperateDashboards;
+                permissions |= LocalPermission.DashboardOperate;
             await localUserService.SaveRoleAsync(anonymous.Id, anonymous.Name, permissions, null, cancellationToken);
         }
 
@@ -117,7 +117,7 @@ public sealed partial class DemoSeeder
             // can be lower than the number of sample rows.
             if (ResolveServedSourceId(kind, source) is not { } sourceId)
             {
-                AppLog.For(LogSource.General).Warning("Demo OPC UA list: {Kind} {Source} is not in the sample, so its row is not stated", kind, source);
+                AppLog.For(LogSource.App).Warning("Demo OPC UA list: {Kind} {Source} is not in the sample, so its row is not stated", kind, source);
                 continue;
             }
 
@@ -130,6 +130,6 @@ public sealed partial class DemoSeeder
             stated++;
         }
 
-        AppLog.For(LogSource.General).Information("Demo OPC UA list stated: {Stated} rows, {Withdrawn} withdrawn", stated, withdrawn);
+        AppLog.For(LogSource.App).Information("Demo OPC UA list stated: {Stated} rows, {Withdrawn} withdrawn", stated, withdrawn);
     }
 }

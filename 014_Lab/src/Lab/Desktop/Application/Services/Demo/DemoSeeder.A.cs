@@ -23,8 +23,8 @@ public sealed partial class DemoSeeder
 		{
 			Id = FirstFixedId,
 			Name = "Procedure setpoint",
-			Kind = VariableKind.Constant,
-			OutputType = ApplicationDataType.Float,
+			Kind = VariableKind.Memory,
+			OutputType = ApplicationDataType.Real,
 			InitialValue = "60",
 			EngineeringUnit = "°C",
 		};
@@ -33,7 +33,7 @@ public sealed partial class DemoSeeder
 			Id = SecondFixedId,
 			Name = "Procedure temperature",
 			Kind = VariableKind.Expression,
-			OutputType = ApplicationDataType.Float,
+			OutputType = ApplicationDataType.Real,
 			Expression = "Connector.Simulated.DemoController.ProcessValue.ValueToReal()",
 			EngineeringUnit = "°C",
 		};
@@ -59,7 +59,7 @@ public sealed partial class DemoSeeder
 			ModelId = model.Id,
 			Number = 1,
 			Name = "Setpoint",
-			Role = ChannelRole.Setpoint,
+			Role = ChannelRole.WriteOnly,
 			EngineeringUnit = "°C",
 			Order = 0,
 		};
@@ -114,9 +114,9 @@ public sealed partial class DemoSeeder
 			EvaluationId = evaluation.Id,
 			Name = "Temperature envelope",
 			ChannelId = temperature.Id,
-			Anchor = EvaluationAnchorKind.Point,
-			Mode = CriterionMode.Absolute,
-			LimitKind = CriterionLimitKind.PlusMinus,
+			Anchor = EvaluationAnchorKind.TimeWindow,
+			Mode = CriterionMode.Point,
+			LimitKind = CriterionLimitKind.FixedBand,
 			Min = 5,
 			Max = 45,
 			Severity = CriterionSeverity.Critical,
@@ -131,13 +131,13 @@ public sealed partial class DemoSeeder
 			Name = "Temperature signal observed",
 			Message = "The procedure received a valid positive temperature sample.",
 			Condition = "Channels.Temperature > 0",
-			Severity = OccurrenceSeverity.Information,
+			Severity = OccurrenceSeverity.Info,
 			ArmedMode = OccurrenceArmedMode.Always,
 		};
 		model.Occurrences.Add(timingOccurrence);
 
 		var serialField = new MetadataField { Id = RowIdFor(651), ModelId = model.Id, Name = "Serial", Required = true, Order = 0 };
-		var batchField = new MetadataField { Id = RowIdFor(652), ModelId = model.Id, Name = "Batch", Kind = MetadataFieldKind.Integer, Required = true, Order = 1 };
+		var batchField = new MetadataField { Id = RowIdFor(652), ModelId = model.Id, Name = "Batch", Kind = MetadataFieldKind.Numeric, Required = true, Order = 1 };
 		model.MetadataFields.Add(serialField);
 		model.MetadataFields.Add(batchField);
 
@@ -199,7 +199,7 @@ public sealed partial class DemoSeeder
 			ModelId = model.Id,
 			Name = "Soak test",
 			Code = "SOAK",
-			Mode = ProcessMode.TimeMultiChannel,
+			Mode = ProcessMode.Temporal,
 			RecipeId = recipe.Id,
 			DatalogId = datalog.Id,
 			EvaluationId = evaluation.Id,
@@ -216,7 +216,7 @@ public sealed partial class DemoSeeder
 			Id = RowIdFor(673),
 			ActionId = identificationAction.Id,
 			Order = 0,
-			Trigger = ProcessActionTrigger.OnRunStart,
+			Trigger = ProcessActionTrigger.Start,
 			LabelTemplateId = identificationLabel.Id,
 		};
 		// The label mapping Ids are drawn from the 662–668 row-id range. The confirmation command
@@ -229,7 +229,7 @@ public sealed partial class DemoSeeder
 			Id = RowIdFor(674),
 			ActionId = reportAction.Id,
 			Order = 0,
-			Trigger = ProcessActionTrigger.OnRunFinish,
+			Trigger = ProcessActionTrigger.Completion,
 			LabelTemplateId = confirmationLabel.Id,
 			VerdictFilter = RunVerdictFilter.All,
 		};
@@ -253,7 +253,7 @@ public sealed partial class DemoSeeder
 			ActionId = reportAction.Id,
 			Order = 1,
 			Kind = ProcessActionKind.Report,
-			Trigger = ProcessActionTrigger.OnRunFinish,
+			Trigger = ProcessActionTrigger.Completion,
 			ReportTemplateId = report.Id,
 			AutoPrint = true,
 		});
@@ -292,7 +292,7 @@ public sealed partial class DemoSeeder
 			// deadline. Only a timeout leads to the warning, and the run still starts afterwards.
 			if (logicRuntime.ResolveVariableByKey(temperatureVariable.Id.ToString())?.State() != true)
 			{
-				AppLog.For(LogSource.System).Warning("Demo sample run starting without a good temperature reading; the recording may come out empty");
+				AppLog.For(LogSource.App).Warning("Demo sample run starting without a good temperature reading; the recording may come out empty");
 			}
 
 			// The metadata dictionary is keyed by field Name with ordinal comparison. Both fields
@@ -333,7 +333,7 @@ public sealed partial class DemoSeeder
 			var samples = await processService.GetAcquisitionsAsync(run, cancellationToken);
 			if (samples.Count == 0)
 			{
-				AppLog.For(LogSource.System).Warning("Demo sample run recorded zero samples");
+				AppLog.For(LogSource.App).Warning("Demo sample run recorded zero samples");
 			}
 			await processService.AddCommentAsync(run, "Sample retained for the reference shelf.", null, cancellationToken);
 			if (samples.Count > 0)
@@ -355,7 +355,7 @@ public sealed partial class DemoSeeder
 		}
 		catch (Exception exception)
 		{
-			AppLog.For(LogSource.System).Warning(exception, "Demo sample run could not record");
+			AppLog.For(LogSource.App).Warning(exception, "Demo sample run could not record");
 		}
 
 		return (BuildActionSets(model, dashboard.Id), artifacts);

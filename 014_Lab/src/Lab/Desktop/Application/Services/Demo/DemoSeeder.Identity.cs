@@ -28,7 +28,7 @@ public sealed partial class DemoSeeder
         var administrator = await localUserService.EnsureMasterAdminAsync("Station administrator", cancellationToken);
         await localUserService.SaveUserAsync(administrator.Id, "Station administrator", FactoryRoles.AdminRoleId, cancellationToken);
         await localUserService.SealMasterAsync(cancellationToken);
-        AppLog.For(LogSource.Application).Information(
+        AppLog.For(LogSource.App).Information(
             "Published demo: {Withdrawn} local identities withdrawn and the administrator sealed, so every visitor is the walk-up identity",
             withdrawn);
     }

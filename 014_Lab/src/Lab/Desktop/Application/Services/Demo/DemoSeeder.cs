@@ -235,7 +235,7 @@ public sealed partial class DemoSeeder
             Id = RowIdFor(612),
             ModelId = model.Id,
             Name = "Ramp and soak at 60 °C",
-            Kind = RecipeKind.Profile,
+            Kind = RecipeKind.Temporal,
             Notes = "Settle at ambient, climb 3.5 °C per minute to the test temperature, hold it for half an hour, then return.",
         };
         // Segment durations are in milliseconds: 60000 is 1 minute, 600000 is 10 minutes and

@@ -18,18 +18,18 @@ public sealed partial class SampleContent
     {
         // The ids 201 to 210 are used as given, while the nursery ids go through
         // PointIds.ResolveItemId.
-        await this.SaveConstantVariableAsync(201, "Setpoint", plan.Loop, ApplicationDataType.Double, "50", "°C",
+        await this.SaveConstantVariableAsync(201, "Setpoint", plan.Loop, ApplicationDataType.Real, "50", "°C",
             "Operator target for the process value.", token);
         // The seeded value 1 selects auto under the encoding stated in the description.
-        await this.SaveConstantVariableAsync(202, "LineMode", plan.LineCommands, ApplicationDataType.Int, "1", null, "The line's operating mode: 0 manual, 1 auto, 2 remote.", token);
-        await this.SaveConstantVariableAsync(203, "FillTarget", plan.LineCommands, ApplicationDataType.Double, "320", "bottles/min", "The rate the line is asked for.", token);
-        await this.SaveConstantVariableAsync(204, "TrimOffset", plan.LineCommands, ApplicationDataType.Double, "0", "%", "The correction the operator nudges onto the fill.", token);
+        await this.SaveConstantVariableAsync(202, "LineMode", plan.LineCommands, ApplicationDataType.Integer, "1", null, "The line's operating mode: 0 manual, 1 auto, 2 remote.", token);
+        await this.SaveConstantVariableAsync(203, "FillTarget", plan.LineCommands, ApplicationDataType.Real, "320", "bottles/min", "The rate the line is asked for.", token);
+        await this.SaveConstantVariableAsync(204, "TrimOffset", plan.LineCommands, ApplicationDataType.Real, "0", "%", "The correction the operator nudges onto the fill.", token);
         await this.SaveConstantVariableAsync(205, "ConveyorEnable", plan.LineCommands, ApplicationDataType.Bool, "false", null, "Whether the conveyor is released to run.", token);
         await this.SaveConstantVariableAsync(206, "BatchCode", plan.LineCommands, ApplicationDataType.String, "B-2026-014", null, "The batch the shift is filling.", token);
-        await this.SaveConstantVariableAsync(207, "FurnaceSetpoint", plan.Furnace, ApplicationDataType.Double, "210", "°C", "The furnace's soak temperature.", token);
-        await this.SaveConstantVariableAsync(208, "HoldMinutes", plan.Furnace, ApplicationDataType.Int, "45", "min", "How long the soak is held.", token);
+        await this.SaveConstantVariableAsync(207, "FurnaceSetpoint", plan.Furnace, ApplicationDataType.Real, "210", "°C", "The furnace's soak temperature.", token);
+        await this.SaveConstantVariableAsync(208, "HoldMinutes", plan.Furnace, ApplicationDataType.Integer, "45", "min", "How long the soak is held.", token);
         await this.SaveConstantVariableAsync(209, "LampTest", plan.LineCommands, ApplicationDataType.Bool, "false", null, "A flag with two sides and nothing behind it: what a key writes.", token);
-        await this.SaveConstantVariableAsync(210, "ShiftCount", plan.Line, ApplicationDataType.Int, "0", null, "Bottles counted since the station started.", token);
+        await this.SaveConstantVariableAsync(210, "ShiftCount", plan.Line, ApplicationDataType.Integer, "0", null, "Bottles counted since the station started.", token);
     }
 
     /// <summary>
@@ -45,21 +45,21 @@ public sealed partial class SampleContent
 
         // The expressions below address these by path as Variables.Nursery.<Name>, so renaming
         // SubstrateFloor, CanopyCeiling or WateringWindow here breaks them.
-        await this.SaveConstantVariableAsync(PointIds.ResolveItemId(301), "SubstrateFloor", id, ApplicationDataType.Double, "26", "%", "The moisture a tray must not fall under before the seedlings check.", token);
-        await this.SaveConstantVariableAsync(PointIds.ResolveItemId(302), "CanopyCeiling", id, ApplicationDataType.Double, "26", "°C", "The canopy temperature this bench is grown under.", token);
+        await this.SaveConstantVariableAsync(PointIds.ResolveItemId(301), "SubstrateFloor", id, ApplicationDataType.Real, "26", "%", "The moisture a tray must not fall under before the seedlings check.", token);
+        await this.SaveConstantVariableAsync(PointIds.ResolveItemId(302), "CanopyCeiling", id, ApplicationDataType.Real, "26", "°C", "The canopy temperature this bench is grown under.", token);
         await this.SaveConstantVariableAsync(PointIds.ResolveItemId(303), "WateringWindow", id, ApplicationDataType.Bool, "true", null, "Whether the drip line is released to water at all: the grower's own window.", token);
 
         // The shaded air probe plus the solar gain: 0.0145 °C per unit of irradiance above 120.
-        await this.SaveExpressionVariableAsync(PointIds.ResolveItemId(311), "CanopyTemperature", id, ApplicationDataType.Double, string.Concat(ToRealExpression($"{Bench}.AirProbe"), " + (", ToRealExpression($"{Bench}.Irradiance"), " - 120) * 0.0145"), "°C", "What the seedlings sit in: the shaded probe plus the solar gain through the glass.", token);
+        await this.SaveExpressionVariableAsync(PointIds.ResolveItemId(311), "CanopyTemperature", id, ApplicationDataType.Real, string.Concat(ToRealExpression($"{Bench}.AirProbe"), " + (", ToRealExpression($"{Bench}.Irradiance"), " - 120) * 0.0145"), "°C", "What the seedlings sit in: the shaded probe plus the solar gain through the glass.", token);
         await this.SaveExpressionVariableAsync(PointIds.ResolveItemId(312), "VentOpen", id, ApplicationDataType.Bool, $"!{ToBoolExpression($"{Bench}.VentMotorRunning")} && {ToRealExpression($"{Bench}.Irradiance")} > 400", null, "True once the roof vent has finished travelling and there is sun to vent.", token);
 
         // Each row uses the same irradiance-corrected formula and differs only in its probe point.
-        await this.SaveExpressionVariableAsync(PointIds.ResolveItemId(313), "Row1Moisture", id, ApplicationDataType.Double, BuildIrradianceFormula($"{Bench}.Row1Probe"), "%", "Row 1's substrate moisture, with the afternoon's evaporation taken off.", token);
-        await this.SaveExpressionVariableAsync(PointIds.ResolveItemId(314), "Row2Moisture", id, ApplicationDataType.Double, BuildIrradianceFormula($"{Bench}.Row2Probe"), "%", "Row 2's substrate moisture: the row that runs closest to the floor.", token);
-        await this.SaveExpressionVariableAsync(PointIds.ResolveItemId(315), "Row3Moisture", id, ApplicationDataType.Double, BuildIrradianceFormula($"{Bench}.Row3Probe"), "%", "Row 3's substrate moisture.", token);
+        await this.SaveExpressionVariableAsync(PointIds.ResolveItemId(313), "Row1Moisture", id, ApplicationDataType.Real, BuildIrradianceFormula($"{Bench}.Row1Probe"), "%", "Row 1's substrate moisture, with the afternoon's evaporation taken off.", token);
+        await this.SaveExpressionVariableAsync(PointIds.ResolveItemId(314), "Row2Moisture", id, ApplicationDataType.Real, BuildIrradianceFormula($"{Bench}.Row2Probe"), "%", "Row 2's substrate moisture: the row that runs closest to the floor.", token);
+        await this.SaveExpressionVariableAsync(PointIds.ResolveItemId(315), "Row3Moisture", id, ApplicationDataType.Real, BuildIrradianceFormula($"{Bench}.Row3Probe"), "%", "Row 3's substrate moisture.", token);
         // DriestRow and the two consumers below each build their own copy of the seedling formula
         // rather than reading this variable.
-        await this.SaveExpressionVariableAsync(PointIds.ResolveItemId(316), "DriestRow", id, ApplicationDataType.Double, BuildSeedlingFormula(), "%", "The worst of the three rows: the one the drip line and the alarm answer to.", token);
+        await this.SaveExpressionVariableAsync(PointIds.ResolveItemId(316), "DriestRow", id, ApplicationDataType.Real, BuildSeedlingFormula(), "%", "The worst of the three rows: the one the drip line and the alarm answer to.", token);
 
         // Driest row five points above its floor.
         await this.SaveExpressionVariableAsync(PointIds.ResolveItemId(317), "BenchWatering", id, ApplicationDataType.Bool, $"{ToBoolExpression($"{Variables}.WateringWindow")} && ({BuildSeedlingFormula()}) < {ToRealExpression($"{Variables}.SubstrateFloor")} + 5", null, "True while the drip line is open on bench 3.", token);
@@ -69,7 +69,7 @@ public sealed partial class SampleContent
         // below 26, so watering always starts first.
         await this.SaveAlarmAsync(PointIds.ResolveItemId(471), "Substrate dry", "Nursery",
             string.Concat("(", BuildSeedlingFormula(), ") < ", ToRealExpression($"{Variables}.SubstrateFloor")),
-            AlarmPriority.Warning,
+            AlarmPriority.Medium,
             "A row of trays has dried past the floor: the seedlings in it will check.",
             false, 2000, token);
 
@@ -82,7 +82,7 @@ public sealed partial class SampleContent
             $"{ToRealExpression($"{Bench}.AirProbe")} + ({ToRealExpression($"{Bench}.Irradiance")} - 120) * 0.0145 " +
             $"> {ToRealExpression($"{Variables}.CanopyCeiling")} " +
             $"&& ({ToBoolExpression($"{Bench}.VentMotorRunning")} || {ToRealExpression($"{Bench}.Irradiance")} <= 400)",
-            AlarmPriority.Alarm,
+            AlarmPriority.High,
             "The canopy is over its ceiling and the roof is still shut: the trays are cooking.",
             true, 0, token);
     }

@@ -59,7 +59,7 @@ public sealed partial class SampleContent
         await SaveRecipeStepAsync(ElementIds.ResolveItemId(451), "Tensile pull rate", "Tensile", 1000, advance.Id, true, "Advances the crosshead once a second: the bench's pull rate.", token);
         // The condition re-evaluates the load formula against the CellRating constant instead of
         // reading PullLoad, so it trips when the load goes strictly above 50 kN.
-        await SaveAlarmAsync(ElementIds.ResolveItemId(471), "Load cell overload", "Tensile", $"({BuildTensileLoadFormula()}) > {ToRealExpression("Variables.Tensile.CellRating")}", Lab.Desktop.Domain.Features.Logic.Primitives.AlarmPriority.Conformity, "The pull has taken the load cell past its rating: the coupon is at its ultimate.", true, 0, token);
+        await SaveAlarmAsync(ElementIds.ResolveItemId(471), "Load cell overload", "Tensile", $"({BuildTensileLoadFormula()}) > {ToRealExpression("Variables.Tensile.CellRating")}", Lab.Desktop.Domain.Features.Logic.Primitives.AlarmPriority.Low, "The pull has taken the load cell past its rating: the coupon is at its ultimate.", true, 0, token);
     }
 
     /// <summary>
@@ -110,7 +110,7 @@ public sealed partial class SampleContent
             }
             catch (Exception ex)
             {
-                AppLog.For(LogSource.General).Warning<string, string>(ex, "Withdrawn {Subject} '{Name}' could not be removed", subject, name);
+                AppLog.For(LogSource.App).Warning<string, string>(ex, "Withdrawn {Subject} '{Name}' could not be removed", subject, name);
             }
         }
 

@@ -28,13 +28,13 @@ public sealed partial class SampleContent
             Revision = "C"
         };
 
-        ProcessChannel channel = CreateChannel(1, 511, 1, "Line rate", "bottles/min", modelId, "#2F81F7", "Rate", ChannelRole.Declared, ApplicationDataType.Double);
-        ProcessChannel channel1 = CreateChannel(1, 512, 2, "Reject share", "%", modelId, "#F85149", "Share", ChannelRole.Declared, ApplicationDataType.Double);
-        ProcessChannel channel2 = CreateChannel(1, 513, 3, "Net weight", "g", modelId, "#F0883E", "Weight", ChannelRole.Declared, ApplicationDataType.Double);
-        ProcessChannel channel3 = CreateChannel(1, 514, 4, "Packed bottles", "bottles", modelId, "#3FB950", "Lot", ChannelRole.Declared, ApplicationDataType.Integer);
+        ProcessChannel channel = CreateChannel(1, 511, 1, "Line rate", "bottles/min", modelId, "#2F81F7", "Rate", ChannelRole.ReadOnly, ApplicationDataType.Real);
+        ProcessChannel channel1 = CreateChannel(1, 512, 2, "Reject share", "%", modelId, "#F85149", "Share", ChannelRole.ReadOnly, ApplicationDataType.Real);
+        ProcessChannel channel2 = CreateChannel(1, 513, 3, "Net weight", "g", modelId, "#F0883E", "Weight", ChannelRole.ReadOnly, ApplicationDataType.Real);
+        ProcessChannel channel3 = CreateChannel(1, 514, 4, "Packed bottles", "bottles", modelId, "#3FB950", "Lot", ChannelRole.ReadOnly, ApplicationDataType.Integer);
         // The lot target is the only setpoint channel. The recipe writes 9600 to it, and it
         // matches ProductiveOutputQuantity on the procedure.
-        ProcessChannel channel4 = CreateChannel(1, 515, 5, "Lot target", "bottles", modelId, "#484F58", "Lot", ChannelRole.Setpoint, ApplicationDataType.Integer);
+        ProcessChannel channel4 = CreateChannel(1, 515, 5, "Lot target", "bottles", modelId, "#484F58", "Lot", ChannelRole.WriteOnly, ApplicationDataType.Integer);
         ProcessChannel processChannel = channel;
         model.Channels.Add(processChannel);
         ProcessChannel processChannel1 = channel1;
@@ -103,10 +103,10 @@ public sealed partial class SampleContent
             Name = "Lot acceptance"
         };
         // Upper mode with no lower bound: the reject share only warns above 5 %.
-        evaluationDefinition.Criteria.Add(CreateCriterion(1, 542, evaluationDefinition, "Reject share under the shift limit", channel1.Id, 0, null, 5, CriterionMode.Upper, CriterionSeverity.Warning, EvaluationAnchorKind.None, 0, 0));
+        evaluationDefinition.Criteria.Add(CreateCriterion(1, 542, evaluationDefinition, "Reject share under the shift limit", channel1.Id, 0, null, 5, CriterionMode.Upper, CriterionSeverity.Minor, EvaluationAnchorKind.None, 0, 0));
         // This criterion carries a lower bound of 345 but uses Upper mode, unlike the tensile load
         // criterion, which uses Band for its two bounds.
-        evaluationDefinition.Criteria.Add(CreateCriterion(1, 543, evaluationDefinition, "Net weight inside the 350 ml band", channel2.Id, 1, 345, 354, CriterionMode.Upper, CriterionSeverity.Failure, EvaluationAnchorKind.None, 0, 0));
+        evaluationDefinition.Criteria.Add(CreateCriterion(1, 543, evaluationDefinition, "Net weight inside the 350 ml band", channel2.Id, 1, 345, 354, CriterionMode.Upper, CriterionSeverity.Critical, EvaluationAnchorKind.None, 0, 0));
         model.Evaluations.Add(evaluationDefinition);
         MetadataField metadataField = new()
         {
@@ -123,11 +123,11 @@ public sealed partial class SampleContent
             ModelId = modelId,
             Name = "Fill a lot",
             Code = "LOT",
-            Mode = ProcessMode.Manual,
+            Mode = ProcessMode.Instant,
             RecipeId = recipe.Id,
             DatalogId = item1.Id,
             EvaluationId = evaluationDefinition.Id,
-            ProductiveOutputMode = ProductiveOutputMode.DeclaredTarget,
+            ProductiveOutputMode = ProductiveOutputMode.FixedQuantityPerCompletion,
             ProductiveOutputQuantity = 9600d,
             ProductiveOutputUnit = "bottles",
             ReferenceOutputRate = 19800
@@ -139,7 +139,7 @@ public sealed partial class SampleContent
             MetadataFieldId = metadataField.Id
         });
         model.Procedures.Add(procedure);
-        model.Views.Add(CreateProcessView(1, 506, modelId, SampleContent.BottlingLine2Tags.LotViewId, new ProcessViewCardKind[] { ProcessViewCardKind.Header, ProcessViewCardKind.ProcedureChoice, ProcessViewCardKind.CurrentRun, ProcessViewCardKind.DataGraph, ProcessViewCardKind.LastCycle }));
+        model.Views.Add(CreateProcessView(1, 506, modelId, SampleContent.BottlingLine2Tags.LotViewId, new ProcessViewCardKind[] { ProcessViewCardKind.Header, ProcessViewCardKind.Staging, ProcessViewCardKind.RunState, ProcessViewCardKind.ChannelChart, ProcessViewCardKind.LastCycle }));
         // No awaits are needed, so the finished model is wrapped in a completed task.
         return Task.FromResult<ProcessModel>(model);
     }
@@ -165,25 +165,25 @@ public sealed partial class SampleContent
     {
         // The device id comes from item 1, and tag ids from items 101 and up in the same id space.
         Device device = SampleContent.CreateDevice("CompressedAir", SampleContent.CompressedAirTags.ResolveItemId(1), 1000, "Air");
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(101), "HeaderPressure", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "bar", "/HeaderPressure?min=6.8&max=7.4&period=150&phase=0", TagAccessType.Read));
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(102), "DewPoint", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "°C", "/DewPoint?min=-30&max=-18&period=260&phase=0", TagAccessType.Read));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(101), "HeaderPressure", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "bar", "/HeaderPressure?min=6.8&max=7.4&period=150&phase=0", TagAccessType.ReadOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(102), "DewPoint", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "°C", "/DewPoint?min=-30&max=-18&period=260&phase=0", TagAccessType.ReadOnly));
         // WithLimits clamps the range to 0..80, although the simulated square wave swings from -50
         // to 80. The negative half of the period therefore reads as an idle unit at 0 %.
-        device.Tags.Add(SampleContent.WithLimits(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(103), "Unit1Load", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "%", "/Unit1Load?min=-50&max=80&period=200&phase=0", TagAccessType.Read), 0d, 80d));
+        device.Tags.Add(SampleContent.WithLimits(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(103), "Unit1Load", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "%", "/Unit1Load?min=-50&max=80&period=200&phase=0", TagAccessType.ReadOnly), 0d, 80d));
         // Unit 2 has no limits and stays between 84 and 100 %, the heavily loaded unit.
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(104), "Unit2Load", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "%", "/Unit2Load?min=84&max=100&period=200&phase=120", TagAccessType.Read));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(104), "Unit2Load", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "%", "/Unit2Load?min=84&max=100&period=200&phase=120", TagAccessType.ReadOnly));
         // Same as unit 1: the range is clamped to 0..75 and the phase is offset by 240, so the
         // three units take turns.
-        device.Tags.Add(SampleContent.WithLimits(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(105), "Unit3Load", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "%", "/Unit3Load?min=-50&max=75&period=200&phase=240", TagAccessType.Read), 0d, 75d));
+        device.Tags.Add(SampleContent.WithLimits(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(105), "Unit3Load", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "%", "/Unit3Load?min=-50&max=75&period=200&phase=240", TagAccessType.ReadOnly), 0d, 75d));
         // Run hours are constant defaults polled only every 34 s. Units 2 and 3 poll at 26 s and
         // 30 s, so their refreshes do not line up.
-        device.Tags.Add(SampleContent.WithPollingInterval(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(106), "Unit1Hours", OpcUaDataType.Int64, SimulatedSignalKind.DefaultVariable, "h", "/Unit1Hours?default=21205", TagAccessType.Read), 34000));
-        device.Tags.Add(SampleContent.WithPollingInterval(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(107), "Unit2Hours", OpcUaDataType.Int64, SimulatedSignalKind.DefaultVariable, "h", "/Unit2Hours?default=21480", TagAccessType.Read), 26000));
-        device.Tags.Add(SampleContent.WithPollingInterval(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(108), "Unit3Hours", OpcUaDataType.Int64, SimulatedSignalKind.DefaultVariable, "h", "/Unit3Hours?default=21360", TagAccessType.Read), 30000));
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(109), "RoomTemperature", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "°C", "/RoomTemperature?min=27&max=39&period=220&phase=0", TagAccessType.Read));
+        device.Tags.Add(SampleContent.WithPollingInterval(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(106), "Unit1Hours", OpcUaDataType.Int64, SimulatedSignalKind.DefaultVariable, "h", "/Unit1Hours?default=21205", TagAccessType.ReadOnly), 34000));
+        device.Tags.Add(SampleContent.WithPollingInterval(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(107), "Unit2Hours", OpcUaDataType.Int64, SimulatedSignalKind.DefaultVariable, "h", "/Unit2Hours?default=21480", TagAccessType.ReadOnly), 26000));
+        device.Tags.Add(SampleContent.WithPollingInterval(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(108), "Unit3Hours", OpcUaDataType.Int64, SimulatedSignalKind.DefaultVariable, "h", "/Unit3Hours?default=21360", TagAccessType.ReadOnly), 30000));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(109), "RoomTemperature", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "°C", "/RoomTemperature?min=27&max=39&period=220&phase=0", TagAccessType.ReadOnly));
         // A write step that holds for 35 from a baseline of 0. The tutorial drives it to trip the
         // lead compressor.
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(110), "LeadTrip", OpcUaDataType.Double, SimulatedSignalKind.ConditionTestStep, string.Empty, "/LeadTrip?baseline=0&hold=35", TagAccessType.Write));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(110), "LeadTrip", OpcUaDataType.Double, SimulatedSignalKind.ConditionTestStep, string.Empty, "/LeadTrip?baseline=0&hold=35", TagAccessType.WriteOnly));
         return device;
     }
 
@@ -210,9 +210,9 @@ public sealed partial class SampleContent
         // This rig polls at 250 ms, faster than the 1000 ms of the other two devices.
         Device device = SampleContent.CreateDevice("TensileRig", SampleContent.ElementIds.ResolveItemId(1), 250, "Tensile");
         // The Boolean pull demand step is the command source that starts the automated pull.
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.ElementIds.ResolveItemId(101), "PullDemand", OpcUaDataType.Boolean, SimulatedSignalKind.ConditionTestStep, string.Empty, "/PullDemand?baseline=false&hold=26", TagAccessType.Write));
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.ElementIds.ResolveItemId(102), "GripPressure", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "bar", "/GripPressure?min=9.4&max=10.6&period=37", TagAccessType.Read));
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.ElementIds.ResolveItemId(103), "FrameTemperature", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "°C", "/FrameTemperature?min=21.5&max=23.5&period=190", TagAccessType.Read));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.ElementIds.ResolveItemId(101), "PullDemand", OpcUaDataType.Boolean, SimulatedSignalKind.ConditionTestStep, string.Empty, "/PullDemand?baseline=false&hold=26", TagAccessType.WriteOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.ElementIds.ResolveItemId(102), "GripPressure", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "bar", "/GripPressure?min=9.4&max=10.6&period=37", TagAccessType.ReadOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.ElementIds.ResolveItemId(103), "FrameTemperature", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "°C", "/FrameTemperature?min=21.5&max=23.5&period=190", TagAccessType.ReadOnly));
         return device;
     }
 
@@ -243,10 +243,10 @@ public sealed partial class SampleContent
             Revision = "A"
         };
 
-        ProcessChannel channel = CreateChannel(7, 511, 1, "Load", "kN", modelId, "#2F81F7", "Force", ChannelRole.Declared, ApplicationDataType.Double);
-        ProcessChannel channel1 = CreateChannel(7, 512, 2, "Extension", "mm", modelId, "#F0883E", "Machine", ChannelRole.Declared, ApplicationDataType.Double);
-        ProcessChannel channel2 = CreateChannel(7, 513, 3, "Stress", "MPa", modelId, "#8957E5", "Stress", ChannelRole.Declared, ApplicationDataType.Double);
-        ProcessChannel channel3 = CreateChannel(7, 514, 4, "Grip pressure", "bar", modelId, "#39C5CF", "Machine", ChannelRole.Declared, ApplicationDataType.Double);
+        ProcessChannel channel = CreateChannel(7, 511, 1, "Load", "kN", modelId, "#2F81F7", "Force", ChannelRole.ReadOnly, ApplicationDataType.Real);
+        ProcessChannel channel1 = CreateChannel(7, 512, 2, "Extension", "mm", modelId, "#F0883E", "Machine", ChannelRole.ReadOnly, ApplicationDataType.Real);
+        ProcessChannel channel2 = CreateChannel(7, 513, 3, "Stress", "MPa", modelId, "#8957E5", "Stress", ChannelRole.ReadOnly, ApplicationDataType.Real);
+        ProcessChannel channel3 = CreateChannel(7, 514, 4, "Grip pressure", "bar", modelId, "#39C5CF", "Machine", ChannelRole.ReadOnly, ApplicationDataType.Real);
         ProcessChannel processChannel = channel;
         model.Channels.Add(processChannel);
         ProcessChannel processChannel1 = channel1;
@@ -292,10 +292,10 @@ public sealed partial class SampleContent
         // Band mode checks both bounds, so the final load must sit between 25 and 45 kN. The end
         // of the load curve falls to 0 once the crosshead passes about 11.3 mm (57.86 / 14 + 7.2),
         // so a pull that runs too long ends outside the band.
-        evaluationDefinition.Criteria.Add(CreateCriterion(7, 542, evaluationDefinition, "Load at the end of the pull", processChannel.Id, 0, 25, 45, CriterionMode.Band, CriterionSeverity.Warning, EvaluationAnchorKind.None, 0, 0));
+        evaluationDefinition.Criteria.Add(CreateCriterion(7, 542, evaluationDefinition, "Load at the end of the pull", processChannel.Id, 0, 25, 45, CriterionMode.Window, CriterionSeverity.Minor, EvaluationAnchorKind.None, 0, 0));
         // The failure limit of 8.5 mm lies on the falling branch of the load curve, past the 7.2
         // mm peak.
-        evaluationDefinition.Criteria.Add(CreateCriterion(7, 543, evaluationDefinition, "Extensometer inside its travel", processChannel1.Id, 1, null, 8.5, CriterionMode.Upper, CriterionSeverity.Failure, EvaluationAnchorKind.None, 0, 0));
+        evaluationDefinition.Criteria.Add(CreateCriterion(7, 543, evaluationDefinition, "Extensometer inside its travel", processChannel1.Id, 1, null, 8.5, CriterionMode.Upper, CriterionSeverity.Critical, EvaluationAnchorKind.None, 0, 0));
         model.Evaluations.Add(evaluationDefinition);
         MetadataField metadataField = new()
         {
@@ -313,12 +313,12 @@ public sealed partial class SampleContent
             ModelId = modelId,
             Name = "Demonstration pull",
             Code = "PULL",
-            Mode = ProcessMode.Timed,
+            Mode = ProcessMode.Temporal,
             DurationMs = 25000,
             CycleCount = 1,
             DatalogId = item1.Id,
             EvaluationId = evaluationDefinition.Id,
-            ProductiveOutputMode = ProductiveOutputMode.RunCount,
+            ProductiveOutputMode = ProductiveOutputMode.PerCompletedRun,
             ProductiveOutputUnit = "coupons",
             ReferenceOutputRate = new double?(60)
         };
@@ -329,7 +329,7 @@ public sealed partial class SampleContent
             MetadataFieldId = metadataField.Id
         });
         model.Procedures.Add(procedure);
-        model.Views.Add(CreateProcessView(7, 506, modelId, SampleContent.ElementIds.RigTertiaryId, new ProcessViewCardKind[] { ProcessViewCardKind.Header, ProcessViewCardKind.ProcedureChoice, ProcessViewCardKind.CurrentRun, ProcessViewCardKind.DataGraph, ProcessViewCardKind.StatusChart, ProcessViewCardKind.LastCycle }));
+        model.Views.Add(CreateProcessView(7, 506, modelId, SampleContent.ElementIds.RigTertiaryId, new ProcessViewCardKind[] { ProcessViewCardKind.Header, ProcessViewCardKind.Staging, ProcessViewCardKind.RunState, ProcessViewCardKind.ChannelChart, ProcessViewCardKind.ChannelChart, ProcessViewCardKind.LastCycle }));
         // The automation is taken from the unit, not built fresh. It is fixed to the demonstration
         // pull, and a Start command comes from the tag named by TensileItemId.
         UnitAutomation unitAutomation = item.EnsureAutomation();
@@ -365,15 +365,15 @@ public sealed partial class SampleContent
     private static Device BuildSeedlingDevice()
     {
         Device device = SampleContent.CreateDevice("SeedlingBench", SampleContent.PointIds.ResolveItemId(1), 1000, "Nursery");
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(101), "Irradiance", OpcUaDataType.Double, SimulatedSignalKind.ConditionTestStep, "W/m²", "/Irradiance?baseline=120&hold=48", TagAccessType.Write));
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(102), "VentMotorRunning", OpcUaDataType.Boolean, SimulatedSignalKind.ConditionTestStep, string.Empty, "/VentMotorRunning?baseline=false&hold=12", TagAccessType.Write));
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(103), "AirProbe", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "°C", "/AirProbe?min=19.4&max=21.8&period=210", TagAccessType.Read));
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(104), "AirHumidity", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "%RH", "/AirHumidity?min=58&max=74&period=160", TagAccessType.Read));
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(105), "Row1Probe", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "%", "/Row1Probe?min=34&max=42&period=300&phase=0", TagAccessType.Read));
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(106), "Row2Probe", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "%", "/Row2Probe?min=30&max=38&period=300&phase=140", TagAccessType.Read));
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(107), "Row3Probe", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "%", "/Row3Probe?min=39&max=47&period=300&phase=250", TagAccessType.Read));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(101), "Irradiance", OpcUaDataType.Double, SimulatedSignalKind.ConditionTestStep, "W/m²", "/Irradiance?baseline=120&hold=48", TagAccessType.WriteOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(102), "VentMotorRunning", OpcUaDataType.Boolean, SimulatedSignalKind.ConditionTestStep, string.Empty, "/VentMotorRunning?baseline=false&hold=12", TagAccessType.WriteOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(103), "AirProbe", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "°C", "/AirProbe?min=19.4&max=21.8&period=210", TagAccessType.ReadOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(104), "AirHumidity", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "%RH", "/AirHumidity?min=58&max=74&period=160", TagAccessType.ReadOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(105), "Row1Probe", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "%", "/Row1Probe?min=34&max=42&period=300&phase=0", TagAccessType.ReadOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(106), "Row2Probe", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "%", "/Row2Probe?min=30&max=38&period=300&phase=140", TagAccessType.ReadOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(107), "Row3Probe", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "%", "/Row3Probe?min=39&max=47&period=300&phase=250", TagAccessType.ReadOnly));
         // Water used today starts at 0 and is polled every 2 minutes.
-        device.Tags.Add(SampleContent.WithPollingInterval(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(108), "WaterToday", OpcUaDataType.Int64, SimulatedSignalKind.DefaultVariable, "L", "/WaterToday?default=0", TagAccessType.Read), 120000));
+        device.Tags.Add(SampleContent.WithPollingInterval(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(108), "WaterToday", OpcUaDataType.Int64, SimulatedSignalKind.DefaultVariable, "L", "/WaterToday?default=0", TagAccessType.ReadOnly), 120000));
         return device;
     }
 

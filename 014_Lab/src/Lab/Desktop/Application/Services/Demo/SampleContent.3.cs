@@ -39,13 +39,13 @@ public sealed partial class SampleContent
     private static Device CreateChargeYardDevice()
     {
         var device = CreateDevice("ChargeYard", ChargeYardTags.ResolveItemId(1), 1000, "ChargeYard");
-        device.Tags.Add(CreateTag(ChargeYardTags.ResolveItemId(101), "Bay1Plugged", OpcUaDataType.Boolean, SimulatedSignalKind.Constant, string.Empty, "/Bay1Plugged?default=true", TagAccessType.ReadWrite));
-        device.Tags.Add(CreateTag(ChargeYardTags.ResolveItemId(102), "Bay2Plugged", OpcUaDataType.Boolean, SimulatedSignalKind.Step, string.Empty, "/Bay2Plugged?baseline=false&hold=50", TagAccessType.ReadWrite));
-        device.Tags.Add(CreateTag(ChargeYardTags.ResolveItemId(103), "Bay3Plugged", OpcUaDataType.Boolean, SimulatedSignalKind.Step, string.Empty, "/Bay3Plugged?baseline=false&hold=50", TagAccessType.ReadWrite));
-        device.Tags.Add(CreateTag(ChargeYardTags.ResolveItemId(104), "Bay4Plugged", OpcUaDataType.Boolean, SimulatedSignalKind.Constant, string.Empty, "/Bay4Plugged?default=true", TagAccessType.ReadWrite));
+        device.Tags.Add(CreateTag(ChargeYardTags.ResolveItemId(101), "Bay1Plugged", OpcUaDataType.Boolean, SimulatedSignalKind.SetpointHold, string.Empty, "/Bay1Plugged?default=true", TagAccessType.ReadAndWrite));
+        device.Tags.Add(CreateTag(ChargeYardTags.ResolveItemId(102), "Bay2Plugged", OpcUaDataType.Boolean, SimulatedSignalKind.SetpointHold, string.Empty, "/Bay2Plugged?baseline=false&hold=50", TagAccessType.ReadAndWrite));
+        device.Tags.Add(CreateTag(ChargeYardTags.ResolveItemId(103), "Bay3Plugged", OpcUaDataType.Boolean, SimulatedSignalKind.SetpointHold, string.Empty, "/Bay3Plugged?baseline=false&hold=50", TagAccessType.ReadAndWrite));
+        device.Tags.Add(CreateTag(ChargeYardTags.ResolveItemId(104), "Bay4Plugged", OpcUaDataType.Boolean, SimulatedSignalKind.SetpointHold, string.Empty, "/Bay4Plugged?default=true", TagAccessType.ReadAndWrite));
         // FaultedBay steps away from its baseline of 0 to mark one bay faulted. The power and
         // state expressions read it as a bay number from 1 to 4.
-        device.Tags.Add(CreateTag(ChargeYardTags.ResolveItemId(105), "FaultedBay", OpcUaDataType.Int32, SimulatedSignalKind.Step, string.Empty, "/FaultedBay?baseline=0&hold=22", TagAccessType.ReadWrite));
+        device.Tags.Add(CreateTag(ChargeYardTags.ResolveItemId(105), "FaultedBay", OpcUaDataType.Int32, SimulatedSignalKind.SetpointHold, string.Empty, "/FaultedBay?baseline=0&hold=22", TagAccessType.ReadAndWrite));
         device.Tags.Add(CreateTag(ChargeYardTags.ResolveItemId(106), "SupplyVoltage", OpcUaDataType.Float, SimulatedSignalKind.Sine, "V", "/SupplyVoltage?min=396&max=407&period=85", TagAccessType.ReadOnly));
         // The meters are counters polled at different intervals (180 s, 900 s, 900 s, 240 s), so
         // the session-meter readings for each bay refresh at different rates.
@@ -111,10 +111,10 @@ public sealed partial class SampleContent
     {
         var model = new ProcessModel { Id = ChargeYardTags.ChargeYardBayOneId, Name = "Charging session 22 kW", Revision = "A" };
 
-        var power = CreateChannel(10, 511, 1, "Delivered power", "kW", model.Id, "#2F81F7", "Power", ChannelRole.Measurement, ApplicationDataType.Real);
-        var energy = CreateChannel(10, 512, 2, "Session meter", "kWh", model.Id, "#3FB950", "Energy", ChannelRole.Measurement, ApplicationDataType.Integer);
-        var state = CreateChannel(10, 513, 3, "Bay state", null, model.Id, "#F0883E", "State", ChannelRole.Measurement, ApplicationDataType.Integer);
-        var allocation = CreateChannel(10, 514, 4, "Allocation", "kW", model.Id, "#484F58", "Power", ChannelRole.Setpoint, ApplicationDataType.Real);
+        var power = CreateChannel(10, 511, 1, "Delivered power", "kW", model.Id, "#2F81F7", "Power", ChannelRole.ReadOnly, ApplicationDataType.Real);
+        var energy = CreateChannel(10, 512, 2, "Session meter", "kWh", model.Id, "#3FB950", "Energy", ChannelRole.ReadOnly, ApplicationDataType.Integer);
+        var state = CreateChannel(10, 513, 3, "Bay state", null, model.Id, "#F0883E", "State", ChannelRole.ReadOnly, ApplicationDataType.Integer);
+        var allocation = CreateChannel(10, 514, 4, "Allocation", "kW", model.Id, "#484F58", "Power", ChannelRole.WriteOnly, ApplicationDataType.Real);
         model.Channels.Add(power);
         model.Channels.Add(energy);
         model.Channels.Add(state);
@@ -166,17 +166,17 @@ public sealed partial class SampleContent
         var sessionEvaluation = new EvaluationDefinition { Id = SimulatedTags.TagGuid(10, 541), ModelId = model.Id, Name = "Session acceptance" };
         // The delivery check is a warning-level range of 5 to 24 kW over the whole run. It allows
         // a little margin over the 22 kW rating.
-        sessionEvaluation.Criteria.Add(CreateCriterion(10, 542, sessionEvaluation, "Socket delivering inside its rating", power.Id, 0, 5, 24, CriterionMode.Range, CriterionSeverity.Warning, EvaluationAnchorKind.WholeRun, 0, 0));
+        sessionEvaluation.Criteria.Add(CreateCriterion(10, 542, sessionEvaluation, "Socket delivering inside its rating", power.Id, 0, 5, 24, CriterionMode.Window, CriterionSeverity.Minor, EvaluationAnchorKind.Run, 0, 0));
         // The fault check is a failing range with an upper bound of 1, so any run where the bay
         // state reaches 2 fails.
-        sessionEvaluation.Criteria.Add(CreateCriterion(10, 543, sessionEvaluation, "Bay free of faults", state.Id, 1, null, 1, CriterionMode.Range, CriterionSeverity.Fail, EvaluationAnchorKind.WholeRun, 0, 0));
+        sessionEvaluation.Criteria.Add(CreateCriterion(10, 543, sessionEvaluation, "Bay free of faults", state.Id, 1, null, 1, CriterionMode.Window, CriterionSeverity.Critical, EvaluationAnchorKind.Run, 0, 0));
         model.Evaluations.Add(sessionEvaluation);
 
         var topUpEvaluation = new EvaluationDefinition { Id = SimulatedTags.TagGuid(10, 544), ModelId = model.Id, Name = "Top-up acceptance" };
         // The top-up check covers 540000 to 600000 ms from the start, which is the final minute of
         // the 600000 ms timed procedure. Changing DurationMs would move this window out of
         // alignment.
-        topUpEvaluation.Criteria.Add(CreateCriterion(10, 545, topUpEvaluation, "Still delivering over the last minute", power.Id, 0, 5, null, CriterionMode.Range, CriterionSeverity.Warning, EvaluationAnchorKind.FromStart, 540000, 600000));
+        topUpEvaluation.Criteria.Add(CreateCriterion(10, 545, topUpEvaluation, "Still delivering over the last minute", power.Id, 0, 5, null, CriterionMode.Window, CriterionSeverity.Minor, EvaluationAnchorKind.Run, 540000, 600000));
         model.Evaluations.Add(topUpEvaluation);
 
         var driverCard = new MetadataField { Id = SimulatedTags.TagGuid(10, 527), ModelId = model.Id, Name = "Driver card", Required = true, Order = 0 };
@@ -188,10 +188,10 @@ public sealed partial class SampleContent
             ModelId = model.Id,
             Name = "Charge a car",
             Code = "CHG",
-            Mode = ProcessMode.Manual,
+            Mode = ProcessMode.Instant,
             DatalogId = datalog.Id,
             EvaluationId = sessionEvaluation.Id,
-            ProductiveOutputMode = ProductiveOutputMode.PerCycle,
+            ProductiveOutputMode = ProductiveOutputMode.PerCompletedCycle,
             ProductiveOutputUnit = "sessions",
             ReferenceOutputRate = 2,
         };
@@ -204,18 +204,18 @@ public sealed partial class SampleContent
             ModelId = model.Id,
             Name = "Ten minute top-up",
             Code = "TOP",
-            Mode = ProcessMode.Timed,
+            Mode = ProcessMode.Temporal,
             DurationMs = 600000,
             CycleCount = 1,
             DatalogId = datalog.Id,
             EvaluationId = topUpEvaluation.Id,
-            ProductiveOutputMode = ProductiveOutputMode.PerCycle,
+            ProductiveOutputMode = ProductiveOutputMode.PerCompletedCycle,
             ProductiveOutputUnit = "sessions",
             ReferenceOutputRate = 6,
         });
 
         model.Views.Add(CreateProcessView(10, 506, model.Id, ChargeYardTags.ChargeYardAltId,
-            [ProcessViewCardKind.Summary, ProcessViewCardKind.Trend, ProcessViewCardKind.Channels, ProcessViewCardKind.Evaluation, ProcessViewCardKind.Datalog]));
+            [ProcessViewCardKind.Summary, ProcessViewCardKind.ChannelChart, ProcessViewCardKind.Channels, ProcessViewCardKind.Evaluation, ProcessViewCardKind.Datalog]));
 
         return Task.FromResult(model);
     }

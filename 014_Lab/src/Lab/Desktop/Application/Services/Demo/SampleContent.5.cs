@@ -41,7 +41,7 @@ public sealed partial class SampleContent
         {
             Id = id,
             Name = name,
-            FolderId = await CreateSectionAsync(LogicSection.Action, folderPath, null, ct),
+            FolderId = await CreateSectionAsync(LogicSection.Actions, folderPath, null, ct),
             Enabled = true,
             Script = script,
             Description = description
@@ -61,7 +61,7 @@ public sealed partial class SampleContent
         {
             Id = ResolveAlarmId(code, name),
             Name = name,
-            FolderId = await CreateSectionAsync(LogicSection.Alarm, folderPath, null, ct),
+            FolderId = await CreateSectionAsync(LogicSection.Alarms, folderPath, null, ct),
             Enabled = true,
             Condition = condition,
             Priority = priority,
@@ -109,9 +109,9 @@ public sealed partial class SampleContent
         {
             Id = ResolveTriggerId(code, name),
             Name = name,
-            FolderId = await CreateSectionAsync(LogicSection.Trigger, folderPath, null, ct),
+            FolderId = await CreateSectionAsync(LogicSection.Triggers, folderPath, null, ct),
             Enabled = enabled,
-            Kind = TriggerKind.Timer,
+            Kind = TriggerKind.Interval,
             IntervalMs = intervalMs,
             ActionId = actionId,
             Description = description

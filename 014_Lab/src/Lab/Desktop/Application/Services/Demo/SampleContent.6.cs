@@ -13,13 +13,13 @@ public sealed partial class SampleContent
     /// </summary>
     private async Task RunCompressedAirLogic(Guid Id, CancellationToken CancelToken)
     {
-        await SaveConstantVariableAsync(CompressedAirTags.ResolveItemId(301), "HeaderTarget", Id, ApplicationDataType.Double,
+        await SaveConstantVariableAsync(CompressedAirTags.ResolveItemId(301), "HeaderTarget", Id, ApplicationDataType.Real,
             "7", "bar", "The pressure the plant's tools are supplied at.", CancelToken);
-        await SaveConstantVariableAsync(CompressedAirTags.ResolveItemId(302), "HeaderFloor", Id, ApplicationDataType.Double,
+        await SaveConstantVariableAsync(CompressedAirTags.ResolveItemId(302), "HeaderFloor", Id, ApplicationDataType.Real,
             "6.5", "bar", "Below this the plant's air tools stall.", CancelToken);
-        await SaveConstantVariableAsync(CompressedAirTags.ResolveItemId(303), "DewPointCeiling", Id, ApplicationDataType.Double,
+        await SaveConstantVariableAsync(CompressedAirTags.ResolveItemId(303), "DewPointCeiling", Id, ApplicationDataType.Real,
             "-10", "°C", "Above this the header is carrying enough water to reach the tools.", CancelToken);
-        await SaveConstantVariableAsync(CompressedAirTags.ResolveItemId(304), "RoomCeiling", Id, ApplicationDataType.Double,
+        await SaveConstantVariableAsync(CompressedAirTags.ResolveItemId(304), "RoomCeiling", Id, ApplicationDataType.Real,
             "40", "°C", "The room air above which the machines start derating themselves.", CancelToken);
 
         // The load C-2 actually takes: nothing while his trip holds him off line.
@@ -39,31 +39,31 @@ public sealed partial class SampleContent
         // With the trip held and C-1 and C-3 both at 50 %, the header drops by 1.2 + 100 / 200 *
         // 0.9 = 1.65 bar below the simulated HeaderPressure. With no trip the value passes through
         // unchanged.
-        await SaveExpressionVariableAsync(CompressedAirTags.ResolveItemId(311), "HeaderAtPlant", Id, ApplicationDataType.Double,
+        await SaveExpressionVariableAsync(CompressedAirTags.ResolveItemId(311), "HeaderAtPlant", Id, ApplicationDataType.Real,
             Label, "bar", "The pressure the plant's tools are actually seeing.", CancelToken);
         // Label is wrapped in parentheses here because it ends in a subtraction chain, so
         // appending "- HeaderFloor" without them would still read correctly but any later operator
         // would bind to the last term only.
-        await SaveExpressionVariableAsync(CompressedAirTags.ResolveItemId(312), "HeaderMargin", Id, ApplicationDataType.Double,
+        await SaveExpressionVariableAsync(CompressedAirTags.ResolveItemId(312), "HeaderMargin", Id, ApplicationDataType.Real,
             "(" + Label + ") - " + ToRealExpression("Variables.Air.HeaderFloor"), "bar",
             "How much pressure is left before the plant's air tools stall.", CancelToken);
         // At 40 °C room air during a trip, the dew point reads 26 + (40 - 33) * 0.35 = 28.45 °C
         // above the simulated one. Below 33 °C the room term pulls it down instead.
-        await SaveExpressionVariableAsync(CompressedAirTags.ResolveItemId(313), "DewPointAtPlant", Id, ApplicationDataType.Double,
+        await SaveExpressionVariableAsync(CompressedAirTags.ResolveItemId(313), "DewPointAtPlant", Id, ApplicationDataType.Real,
             Summary, "°C", "The dew point of the air leaving the dryer.", CancelToken);
-        await SaveExpressionVariableAsync(CompressedAirTags.ResolveItemId(314), "Compressor2Duty", Id, ApplicationDataType.Double,
+        await SaveExpressionVariableAsync(CompressedAirTags.ResolveItemId(314), "Compressor2Duty", Id, ApplicationDataType.Real,
             Name, "%", "What the base machine is loaded to: nothing while it is off line.", CancelToken);
         // Key is a Math.min call, so it is parenthesised wherever it meets a comparison or sum.
         // With LeadTrip at 1 and Unit3Load at 40, C-3 shows min(100, 40 + 55) = 95 %.
-        await SaveExpressionVariableAsync(CompressedAirTags.ResolveItemId(315), "Compressor3Duty", Id, ApplicationDataType.Double,
+        await SaveExpressionVariableAsync(CompressedAirTags.ResolveItemId(315), "Compressor3Duty", Id, ApplicationDataType.Real,
             Key, "%", "What the standby machine is loaded to, with what it picks up in it.", CancelToken);
-        await SaveExpressionVariableAsync(CompressedAirTags.ResolveItemId(316), "Compressor1Loaded", Id, ApplicationDataType.Boolean,
+        await SaveExpressionVariableAsync(CompressedAirTags.ResolveItemId(316), "Compressor1Loaded", Id, ApplicationDataType.Bool,
             ToRealExpression("Connector.Simulated.Air.CompressedAir.Unit1Load") + " > 5", null, "True while C-1 is loaded.", CancelToken);
         // This uses the trip-adjusted load in Name, not raw Unit2Load, so C-2 reads unloaded while
         // tripped even if the simulated load is high.
-        await SaveExpressionVariableAsync(CompressedAirTags.ResolveItemId(317), "Compressor2Loaded", Id, ApplicationDataType.Boolean,
+        await SaveExpressionVariableAsync(CompressedAirTags.ResolveItemId(317), "Compressor2Loaded", Id, ApplicationDataType.Bool,
             Name + " > 5", null, "True while C-2 is loaded.", CancelToken);
-        await SaveExpressionVariableAsync(CompressedAirTags.ResolveItemId(318), "Compressor3Loaded", Id, ApplicationDataType.Boolean,
+        await SaveExpressionVariableAsync(CompressedAirTags.ResolveItemId(318), "Compressor3Loaded", Id, ApplicationDataType.Bool,
             "(" + Key + ") > 5", null, "True while C-3 is loaded.", CancelToken);
         // Ties go to the earlier machine: C-1 wins when equal to either other, and C-2 wins over
         // C-3 when they are equal.
@@ -73,11 +73,11 @@ public sealed partial class SampleContent
             null, "Which machine is carrying the header at this moment.", CancelToken);
         // Averages C-1's raw load with the trip-adjusted C-2 and C-3, so a trip shifts up to 55
         // points from C-2 to C-3 rather than adding load.
-        await SaveExpressionVariableAsync(CompressedAirTags.ResolveItemId(320), "PlantLoad", Id, ApplicationDataType.Double,
+        await SaveExpressionVariableAsync(CompressedAirTags.ResolveItemId(320), "PlantLoad", Id, ApplicationDataType.Real,
             $"({ToRealExpression("Connector.Simulated.Air.CompressedAir.Unit1Load")} + {Name} + ({Key})) / 3",
             "%", "What the room as a whole is loaded to.", CancelToken);
         // Math.max and Math.min take all three hours, so equal running hours give a gap of zero.
-        await SaveExpressionVariableAsync(CompressedAirTags.ResolveItemId(321), "HoursGap", Id, ApplicationDataType.Double,
+        await SaveExpressionVariableAsync(CompressedAirTags.ResolveItemId(321), "HoursGap", Id, ApplicationDataType.Real,
             $"Math.max({ToRealExpression("Connector.Simulated.Air.CompressedAir.Unit1Hours")}, {ToRealExpression("Connector.Simulated.Air.CompressedAir.Unit2Hours")}, {ToRealExpression("Connector.Simulated.Air.CompressedAir.Unit3Hours")}) - " +
             $"Math.min({ToRealExpression("Connector.Simulated.Air.CompressedAir.Unit1Hours")}, {ToRealExpression("Connector.Simulated.Air.CompressedAir.Unit2Hours")}, {ToRealExpression("Connector.Simulated.Air.CompressedAir.Unit3Hours")})",
             "h", "How unevenly the running hours have been shared out between the three machines.", CancelToken);

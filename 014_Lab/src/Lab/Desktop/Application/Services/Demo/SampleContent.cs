@@ -102,7 +102,7 @@ public sealed partial class SampleContent
             Id = SimulatedTags.ScenarioGuid(number),
             Name = name,
             FolderPath = folder,
-            DriverKind = DriverKind.Simulator,
+            DriverKind = DriverKind.Simulated,
             Enabled = true,
             PollingIntervalMs = pollingIntervalMs
         };
@@ -207,7 +207,7 @@ public sealed partial class SampleContent
             Id = ResolveVariableId(number, name),
             Name = name,
             FolderId = folderId,
-            Kind = VariableKind.Constant,
+            Kind = VariableKind.Memory,
             OutputType = dataType,
             InitialValue = initialValue,
             EngineeringUnit = unit,
@@ -245,7 +245,7 @@ public sealed partial class SampleContent
         AlarmPriority priority, string message, bool requiresAck, int onDelayMs, CancellationToken cancellationToken);
 
     private static ProcessChannel CreateChannel(int scenario, int slot, int number, string name, string engineeringUnit,
-        Guid modelId, string colorHex, string chartGroup, ChannelRole role = ChannelRole.Measurement,
+        Guid modelId, string colorHex, string chartGroup, ChannelRole role = ChannelRole.ReadOnly,
         ApplicationDataType dataType = ApplicationDataType.Real) =>
         new ProcessChannel
         {
@@ -290,7 +290,7 @@ public sealed partial class SampleContent
     private static int ComputeSlotId(int unit, int offset) => 550 + 10 * unit + offset;
 
     private static string BuildGatewayKey(string device, string tag) =>
-        TagAddressing.GatewayKey($"{DriverKind.Simulator}.{device}", tag);
+        TagAddressing.GatewayKey($"{DriverKind.Simulated}.{device}", tag);
 
     private static void AddDatalogChannel(Datalog datalog, int scenario, int slot, Guid channelId, int order)
     {
@@ -304,8 +304,8 @@ public sealed partial class SampleContent
     }
 
     private static EvaluationCriterion CreateCriterion(int scenario, int slot, EvaluationDefinition evaluation, string name,
-        Guid channelId, int order, double? min = null, double? max = null, CriterionMode mode = CriterionMode.Always,
-        CriterionSeverity severity = CriterionSeverity.Fail, EvaluationAnchorKind anchor = EvaluationAnchorKind.Start,
+        Guid channelId, int order, double? min = null, double? max = null, CriterionMode mode = CriterionMode.Window,
+        CriterionSeverity severity = CriterionSeverity.Critical, EvaluationAnchorKind anchor = EvaluationAnchorKind.Run,
         int windowStartMs = 0, int windowEndMs = 0) =>
         new EvaluationCriterion
         {
@@ -317,7 +317,7 @@ public sealed partial class SampleContent
             WindowStartMs = windowStartMs,
             WindowEndMs = windowEndMs,
             Mode = mode,
-            LimitKind = CriterionLimitKind.Absolute,
+            LimitKind = CriterionLimitKind.FixedBand,
             Min = min,
             Max = max,
             Severity = severity,
@@ -395,12 +395,12 @@ public sealed partial class SampleContent
         device.Tags.Add(CreateTag(BottlingLine2Tags.UnitIdFor(103), "FillerSpeed", OpcUaDataType.Float, SimulatedSignalKind.Sine, "bottles/min", "/FillerSpeed?min=250&max=345&period=170&phase=20"));
         // The counter is polled every 2400 ms instead of the device's 500 ms.
         device.Tags.Add(WithPollingInterval(CreateTag(BottlingLine2Tags.UnitIdFor(104), "CaseCount", OpcUaDataType.Int32, SimulatedSignalKind.Counter, "cases", "/CaseCount?default=0"), 2400));
-        device.Tags.Add(CreateTag(BottlingLine2Tags.UnitIdFor(105), "LotCode", OpcUaDataType.String, SimulatedSignalKind.Constant, string.Empty, "/LotCode?default=L2-350-0731"));
+        device.Tags.Add(CreateTag(BottlingLine2Tags.UnitIdFor(105), "LotCode", OpcUaDataType.String, SimulatedSignalKind.SetpointHold, string.Empty, "/LotCode?default=L2-350-0731"));
         device.Tags.Add(CreateTag(BottlingLine2Tags.UnitIdFor(106), "CheckWeight", OpcUaDataType.Float, SimulatedSignalKind.Sine, "g", "/CheckWeight?min=346&max=353&period=95&phase=0"));
-        device.Tags.Add(CreateTag(BottlingLine2Tags.UnitIdFor(107), "FillerReleased", OpcUaDataType.Boolean, SimulatedSignalKind.Constant, string.Empty, "/FillerReleased?default=true"));
+        device.Tags.Add(CreateTag(BottlingLine2Tags.UnitIdFor(107), "FillerReleased", OpcUaDataType.Boolean, SimulatedSignalKind.SetpointHold, string.Empty, "/FillerReleased?default=true"));
         // The only writable tag on the device, so it is the one signal that can be pulsed from
         // outside.
-        device.Tags.Add(CreateTag(BottlingLine2Tags.UnitIdFor(108), "HeadJam", OpcUaDataType.Float, SimulatedSignalKind.Pulse, "heads", "/HeadJam?baseline=0&hold=30", TagAccessType.ReadWrite));
+        device.Tags.Add(CreateTag(BottlingLine2Tags.UnitIdFor(108), "HeadJam", OpcUaDataType.Float, SimulatedSignalKind.Pulse, "heads", "/HeadJam?baseline=0&hold=30", TagAccessType.ReadAndWrite));
         return device;
     }
 

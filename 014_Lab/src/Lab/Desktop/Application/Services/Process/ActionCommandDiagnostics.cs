@@ -108,7 +108,7 @@ public static class ActionCommandDiagnostics
         List<string> remarks = [];
         // A completion command with the Any filter gets a hint asking for a verdict; the command
         // itself is still kept and checked below.
-        if (command.Trigger == ProcessActionTrigger.Completion && command.VerdictFilter == RunVerdictFilter.Any)
+        if (command.Trigger == ProcessActionTrigger.Completion && command.VerdictFilter == RunVerdictFilter.All)
         {
             remarks.Add(text["ActionRemark_PickVerdict"]);
         }
@@ -266,14 +266,14 @@ public static class ActionCommandDiagnostics
         IReadOnlyList<DatabaseColumnMapping> columns = command.OrderedDatabaseColumns;
         // All() is true for an empty column list, so a table with no columns also gets the
         // no-column remark.
-        if (columns.All(column => column.SourceKind == DatabaseColumnSourceKind.NotMapped))
+        if (columns.All(column => column.SourceKind == DatabaseColumnSourceKind.None))
         {
             remarks.Add(text["ActionRemark_DatabaseNoColumn"]);
         }
 
         foreach (DatabaseColumnMapping column in columns)
         {
-            if (column.SourceKind == DatabaseColumnSourceKind.NotMapped)
+            if (column.SourceKind == DatabaseColumnSourceKind.None)
             {
                 if (column.Required)
                 {
@@ -308,7 +308,7 @@ public static class ActionCommandDiagnostics
         ArgumentNullException.ThrowIfNull(model);
         ArgumentNullException.ThrowIfNull(column);
         ArgumentNullException.ThrowIfNull(text);
-        if (column.SourceKind == DatabaseColumnSourceKind.NotMapped)
+        if (column.SourceKind == DatabaseColumnSourceKind.None)
         {
             return null;
         }
@@ -320,7 +320,7 @@ public static class ActionCommandDiagnostics
             return text["ActionRemark_DatabaseColumnNotAtStart", column.Column];
         }
 
-        if (column.SourceKind == DatabaseColumnSourceKind.ModelMetadata
+        if (column.SourceKind == DatabaseColumnSourceKind.Metadata
             && (column.SourceId is not { } metadataId
                 || model.MetadataFields.All(field => field.Id != metadataId)))
         {
@@ -453,7 +453,7 @@ public static class ActionCommandDiagnostics
             if (mapping.SourceKind == LabelFieldSourceKind.Metadata && mapping.SourceId is { } metadataId)
             {
                 MetadataField? field = model.MetadataFields.FirstOrDefault(field => field.Id == metadataId);
-                return field is { Kind: MetadataFieldKind.Number };
+                return field is { Kind: MetadataFieldKind.Numeric };
             }
 
             return false;

@@ -73,7 +73,7 @@ public static class DatabaseRowValueResolver
         {
             DatabaseColumnSourceKind.FixedText => fixedText ?? string.Empty,
             DatabaseColumnSourceKind.Metadata => sourceId is { } metadataFieldId ? run.Metadata.Find(metadataFieldId, fieldName)?.Value : null,
-            DatabaseColumnSourceKind.RunIdentifier => run.RunId.ToString("D"),
+            DatabaseColumnSourceKind.RunId => run.RunId.ToString("D"),
             DatabaseColumnSourceKind.Procedure => run.Procedure,
             DatabaseColumnSourceKind.UnitName => string.IsNullOrWhiteSpace(unitName) ? null : unitName,
             DatabaseColumnSourceKind.UnitCode => string.IsNullOrWhiteSpace(unitCode) ? null : unitCode,
@@ -81,9 +81,9 @@ public static class DatabaseRowValueResolver
             DatabaseColumnSourceKind.Verdict => run.Verdict.ToString(),
             DatabaseColumnSourceKind.StartedAt => Local(run.StartedAt, stationZone),
             DatabaseColumnSourceKind.FinishedAt => run.FinishedAt is { } finishedAt ? Local(finishedAt, stationZone) : null,
-            DatabaseColumnSourceKind.ElapsedSeconds => run.Elapsed?.TotalSeconds,
+            DatabaseColumnSourceKind.Elapsed => run.Elapsed?.TotalSeconds,
             DatabaseColumnSourceKind.CycleCount => (long)run.CycleCount,
-            DatabaseColumnSourceKind.FailedCycleCount => (long)run.FailedCycles,
+            DatabaseColumnSourceKind.FailedCycles => (long)run.FailedCycles,
             _ => null,
         };
     }
@@ -117,8 +117,8 @@ public static class DatabaseRowValueResolver
             DatabaseColumnSourceKind.CriterionOutcome => criterion.Outcome.ToString(),
             DatabaseColumnSourceKind.CriterionPassed => criterion.Passed,
             DatabaseColumnSourceKind.CriterionValue => criterion.Value,
-            DatabaseColumnSourceKind.CriterionMinimum => criterion.MinValue,
-            DatabaseColumnSourceKind.CriterionMaximum => criterion.MaxValue,
+            DatabaseColumnSourceKind.CriterionMinValue => criterion.MinValue,
+            DatabaseColumnSourceKind.CriterionMaxValue => criterion.MaxValue,
             DatabaseColumnSourceKind.CriterionLimits => criterion.Limits,
             DatabaseColumnSourceKind.CriterionWorstExcursion => criterion.WorstExcursion,
             DatabaseColumnSourceKind.CriterionFailedCycles => (long)criterion.FailedCycles,

@@ -200,7 +200,7 @@ public static class OccurrenceEpisodeBuilder
         {
             switch (evidence.Kind)
             {
-                case OccurrenceEventKind.Activation:
+                case OccurrenceEventKind.Activated:
                     // A second activation before any clearing means a clearing was lost. The
                     // earlier tracker stays in the list without a clearing.
                     if (current is not null)
@@ -213,7 +213,7 @@ public static class OccurrenceEpisodeBuilder
                     episodes.Add(current);
                     break;
 
-                case OccurrenceEventKind.Clearing:
+                case OccurrenceEventKind.Cleared:
                     if (current is null)
                     {
                         wasInterrupted = true;
@@ -236,13 +236,13 @@ public static class OccurrenceEpisodeBuilder
                     current = null;
                     break;
 
-                case OccurrenceEventKind.ConnectionLost:
+                case OccurrenceEventKind.Unavailable:
                     // Signal loss outside an open activation has no episode to charge and is
                     // ignored.
                     current?.MarkSignalLoss(evidence.At);
                     break;
 
-                case OccurrenceEventKind.ConnectionRestored:
+                case OccurrenceEventKind.Restored:
                     // A restore stamped before the outage began cannot be measured and flags the
                     // observation.
                     if (current?.TryEndOutage(evidence.At) == false)

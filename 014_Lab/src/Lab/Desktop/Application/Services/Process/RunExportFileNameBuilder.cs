@@ -29,7 +29,7 @@ public static class RunExportFileNameBuilder
         var datePattern = dateFormat switch
         {
             DateFormat.MonthDayYear => "MM-dd-yyyy",
-            DateFormat.Iso => "yyyy-MM-dd",
+            DateFormat.YearMonthDay => "yyyy-MM-dd",
             _ => "dd-MM-yyyy"
         };
         // The time pattern uses "-" instead of ":", which is not allowed in Windows file names.

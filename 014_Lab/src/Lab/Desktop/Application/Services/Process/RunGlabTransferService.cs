@@ -46,7 +46,7 @@ public sealed class RunGlabTransferService
         if (!IsTerminal(session))
         {
             throw new ProcessConfigurationException(ProcedureRefusal.For(
-                ProcedureRefusalReason.ReportRunIsNotTerminal));
+                ProcedureRefusalReason.ReportWhileRunActive));
         }
 
         DaqHistory? history;
@@ -146,7 +146,7 @@ public sealed class RunGlabTransferService
     /// <summary>
     /// Export is only allowed for Canceled, Completed or Failed runs.
     /// </summary>
-    private static bool IsTerminal(DaqSession session) => session.State is DaqSessionState.Canceled or DaqSessionState.Completed or DaqSessionState.Failed;
+    private static bool IsTerminal(DaqSession session) => session.State is DaqSessionState.Aborted or DaqSessionState.Completed or DaqSessionState.Failed;
 
     private static DaqSession CreateImportedSession(DaqHistory? history, string databaseFileName, string? receivedFileName, DateTimeOffset importedAt)
     {
@@ -161,7 +161,7 @@ public sealed class RunGlabTransferService
                 DatabaseFileName = databaseFileName,
                 StartedBy = history.StartedBy,
                 Origin = history.Origin,
-                State = history.TerminationReason == RunTerminationReason.Preempted ? DaqSessionState.Canceled : NormalizeTerminalState(history.TerminalState),
+                State = history.TerminationReason == RunTerminationReason.Preempted ? DaqSessionState.Aborted : NormalizeTerminalState(history.TerminalState),
                 Verdict = history.Verdict,
                 TerminationReason = history.TerminationReason,
                 StartedAt = history.StartedAt,
@@ -183,7 +183,7 @@ public sealed class RunGlabTransferService
             Name = GetFallbackName(receivedFileName),
             DatabaseFileName = databaseFileName,
             State = DaqSessionState.Failed,
-            Verdict = RunVerdict.Fail,
+            Verdict = RunVerdict.Nok,
             StartedAt = importedAt,
             FinishedAt = importedAt,
             LastUpdatedAt = importedAt,
@@ -197,7 +197,7 @@ public sealed class RunGlabTransferService
     /// Any non-terminal state coming from a file is treated as Completed, so an imported run is
     /// never shown as still running.
     /// </summary>
-    private static DaqSessionState NormalizeTerminalState(DaqSessionState c) => c is DaqSessionState.Canceled or DaqSessionState.Completed or DaqSessionState.Failed ? c : DaqSessionState.Completed;
+    private static DaqSessionState NormalizeTerminalState(DaqSessionState c) => c is DaqSessionState.Aborted or DaqSessionState.Completed or DaqSessionState.Failed ? c : DaqSessionState.Completed;
 
     private static string BuildImportedFileName(string? c, DaqHistory? history)
     {

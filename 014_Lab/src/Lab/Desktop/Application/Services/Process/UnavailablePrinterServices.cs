@@ -29,7 +29,7 @@ public sealed class UnavailablePdfPrinterService : IPdfPrinterService
         // not the configuration refusal.
         cancellationToken.ThrowIfCancellationRequested();
         throw new ProcessConfigurationException(
-            ProcedureRefusal.For(ProcedureRefusalReason.NoPrinterQueueConfigured));
+            ProcedureRefusal.For(ProcedureRefusalReason.PrinterQueueNotChosen));
     }
 }
 
@@ -49,6 +49,6 @@ public sealed class UnavailableRawPrinterService : IRawPrinterService
         // refusal.
         cancellationToken.ThrowIfCancellationRequested();
         throw new ProcessConfigurationException(
-            ProcedureRefusal.For(ProcedureRefusalReason.NoRawPrinterQueueConfigured));
+            ProcedureRefusal.For(ProcedureRefusalReason.RawPrinterUnavailable));
     }
 }

@@ -1,16 +1,16 @@
 namespace Lab.Desktop.Application.Services.UserAssets;
 
-/// <summary>Why an SVG upload was refused.</summary>
+/// <summary>Why a vector graphic source was refused (see <see cref="SvgRefusalException"/>).</summary>
 public enum SvgRefusal
 {
     Empty,
     TooLarge,
     NotWellFormed,
-    MissingRoot,
     InlineEntities,
     UnterminatedDoctype,
+    MissingRoot,
     TooManyElements,
     TooManyAttributes,
     DuplicateId,
-    PolicyViolated,
+    PolicyViolated
 }

@@ -65,7 +65,7 @@ public static class SystemImageSeeder
             }
             catch (Exception exception) when (exception is not OperationCanceledException)
             {
-                AppLog.For(LogSource.Lifecycle)
+                AppLog.For(LogSource.App)
                     .Warning(exception, "Could not state the product image '{Name}'.", image.Name);
             }
         }

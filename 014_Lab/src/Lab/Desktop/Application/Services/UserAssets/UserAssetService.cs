@@ -84,7 +84,7 @@ public sealed class UserAssetService : IUserAssetService
 			// never the stored text. Every read sanitizes again.
 			asset.Value = asset.Kind switch
 			{
-				UserAssetKind.Svg => SvgSanitizer.SanitizeOrEmpty(asset.Value),
+				UserAssetKind.Symbol => SvgSanitizer.SanitizeOrEmpty(asset.Value),
 				UserAssetKind.Symbol => ReadableSymbol(asset),
 				_ => asset.Value,
 			};
@@ -114,7 +114,7 @@ public sealed class UserAssetService : IUserAssetService
 		if (!string.Equals(unreadableSymbols.GetValueOrDefault(asset.Id), stored, StringComparison.Ordinal))
 		{
 			unreadableSymbols[asset.Id] = stored;
-			AppLog.For(LogSource.Domain).Warning(
+			AppLog.For(LogSource.App).Warning(
 				"Symbol asset '{Name}' ({AssetId}): the stored definition could not be read, so it draws empty. {Reason}",
 				asset.Name, asset.Id, reason);
 		}
@@ -216,7 +216,7 @@ public sealed class UserAssetService : IUserAssetService
 		if (kind == UserAssetKind.Image)
 			throw new ArgumentException("Use ImportImageAsync for image assets.", nameof(kind));
 		if (string.IsNullOrWhiteSpace(name))
-			throw ValidationRules.CreateException(ConfigurationNameRefusalReason.NameMissing, kind.ToString());
+			throw ValidationRules.CreateException(ConfigurationNameRefusalReason.NameRequired, kind.ToString());
 		if (string.IsNullOrWhiteSpace(value))
 			throw new ArgumentException(settings["AssetRefusal_ValueRequired"], nameof(value));
 
@@ -235,7 +235,7 @@ public sealed class UserAssetService : IUserAssetService
 			UserAsset? existing = id is { } wanted ? await repository.GetAsync(wanted, cancellationToken).ConfigureAwait(false) : null;
 			// An edit of an asset that is gone refuses rather than recreating it under a new id.
 			if (id is not null && existing is null)
-				throw ValidationRules.CreateException(ConfigurationNameRefusalReason.AssetNoLongerExists, kind.ToString());
+				throw ValidationRules.CreateException(ConfigurationNameRefusalReason.TargetGone, kind.ToString());
 
 			if (existing is null)
 			{
@@ -244,12 +244,12 @@ public sealed class UserAssetService : IUserAssetService
 			else
 			{
 				if (existing.Kind != kind)
-					throw ValidationRules.CreateException(ConfigurationNameRefusalReason.AssetTypeChanged, kind.ToString(), existing.Kind);
+					throw ValidationRules.CreateException(ConfigurationNameRefusalReason.AssetKindMismatch, kind.ToString(), existing.Kind);
 
 				// For SVG and colour assets the trimmed name must match the stored name exactly,
 				// including case, so renaming them goes through another path. Symbols may be
 				// renamed here.
-				if ((kind is UserAssetKind.Svg or UserAssetKind.Color) && !string.Equals(existing.Name, localId, StringComparison.Ordinal))
+				if ((kind is UserAssetKind.Symbol or UserAssetKind.Color) && !string.Equals(existing.Name, localId, StringComparison.Ordinal))
 					throw ValidationRules.CreateException(ConfigurationNameRefusalReason.RenameRequiresUpsert, kind.ToString());
 
 				existing.Name = localId;
@@ -259,7 +259,7 @@ public sealed class UserAssetService : IUserAssetService
 			// Kinds not listed are stored trimmed.
 			existing.Value = kind switch
 			{
-				UserAssetKind.Svg => SvgSanitizer.SanitizeOrThrow(storedValue),
+				UserAssetKind.Symbol => SvgSanitizer.SanitizeOrThrow(storedValue),
 				UserAssetKind.Symbol => SymbolAssetDefinition.SanitizeSerializedForStorage(storedValue),
 				UserAssetKind.Color => storedValue,
 				_ => storedValue.Trim(),

@@ -1,10 +1,9 @@
 namespace Lab.Desktop.Application.Services.Validation;
 
-/// <summary>What a validation issue is about, and so where its repair opens.</summary>
+/// <summary>What kind of saved object a <see cref="ValidationIssue"/> is about.</summary>
 public enum ValidationIssueKind
 {
     Component,
-    MisroutedComponent,
     Binding,
     Command,
     Procedure,
@@ -13,15 +12,16 @@ public enum ValidationIssueKind
     ExpressionVariable,
     Action,
     Alarm,
+    MisroutedComponent
 }
 
-/// <summary>The section of the process editor a process issue is repaired in.</summary>
+/// <summary>The process editor screen a process issue is repaired on; None when it is not a process issue.</summary>
 public enum ProcessRepairScreen
 {
-    None = 0,
+    None,
     Channels,
     Automation,
     Action,
     Procedure,
-    Occurrence,
+    Occurrence
 }

@@ -54,7 +54,7 @@ public readonly record struct AddressReading(
 
 		var picture = PointPicture.Read(handle, null, vocabulary);
 		var read = presents switch {
-			ApplicationDataType.Colour => Colour(handle.ReadValue(), paintsOnCanvas, text),
+			ApplicationDataType.Color => Colour(handle.ReadValue(), paintsOnCanvas, text),
 			ApplicationDataType.Icon => Icon(handle.ReadValue(), text),
 			ApplicationDataType.Image => Image(handle.ReadValue(), assetPath, text),
 			_ => Scalar(PointPicture.Reading(handle, vocabulary), localization, text),

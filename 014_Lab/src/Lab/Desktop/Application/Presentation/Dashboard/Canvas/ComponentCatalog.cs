@@ -485,7 +485,7 @@ public sealed class ComponentCatalog
         {
             // Logged as a warning with the component's Id and Kind, so the one broken cell can be
             // traced while the rest of the dashboard still loads.
-            AppLog.For(Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.Desktop, "Catalog")
+            AppLog.For(Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.App, "Catalog")
                 .Warning(ex,
                     "Component {ComponentId} of kind {Kind} could not be built; its cell shows the unavailable placeholder",
                     component.Id, component.Kind);

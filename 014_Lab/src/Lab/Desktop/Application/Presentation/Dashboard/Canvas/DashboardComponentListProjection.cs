@@ -200,7 +200,7 @@ public sealed class DashboardComponentRemoval
         {
             foreach (var node in network.Nodes)
             {
-                if (node.Kind == DashboardConnectionNodeKind.ComponentTerminal
+                if (node.Kind == DashboardConnectionNodeKind.Terminal
                     && node.ComponentId is { } endpointId
                     && targets.Contains(endpointId))
                 {

@@ -67,7 +67,7 @@ public static class DashboardConnectionNetworkGraph
             Kind = DashboardConnectionNodeKind.ConnectionPoint,
             X = pointX,
             Y = pointY,
-            Role = DashboardConnectionRole.Undefined,
+            Role = DashboardConnectionRole.Bidirectional,
             Direction = DashboardConnectionDirection.Bidirectional,
             ConnectionTypeKeySnapshot = terminalType
         };
@@ -96,7 +96,7 @@ public static class DashboardConnectionNetworkGraph
                 Kind = DashboardConnectionNodeKind.ConnectionPoint,
                 X = x,
                 Y = y,
-                Role = DashboardConnectionRole.Undefined,
+                Role = DashboardConnectionRole.Bidirectional,
                 Direction = DashboardConnectionDirection.Bidirectional
             }
         ];
@@ -169,7 +169,7 @@ public static class DashboardConnectionNetworkGraph
         var hasExistingLink = endpoint.Kind switch
         {
             DashboardConnectionNodeKind.ConnectionPoint => Degree(network, nodeId) > 0,
-            DashboardConnectionNodeKind.FreeEnd => true,
+            DashboardConnectionNodeKind.OpenEnd => true,
             _ => false
         };
         if (endpoint.Kind == DashboardConnectionNodeKind.Junction && network.ConnectionTypeKey is null)
@@ -307,9 +307,9 @@ public static class DashboardConnectionNetworkGraph
 
         // A wired point is kept as an unnamed free end so that its segments still have an
         // endpoint. It keeps its direction, and it takes the network type only if it had none.
-        node.Kind = DashboardConnectionNodeKind.FreeEnd;
+        node.Kind = DashboardConnectionNodeKind.OpenEnd;
         node.Name = null;
-        node.Role = DashboardConnectionRole.Undefined;
+        node.Role = DashboardConnectionRole.Bidirectional;
         node.Direction = NormalizeDirection(node.Direction);
         node.ConnectionTypeKeySnapshot ??= network.ConnectionTypeKey;
         return new DashboardConnectionNetworkMutation([network], []);
@@ -403,11 +403,11 @@ public static class DashboardConnectionNetworkGraph
                 node.ComponentId == componentId &&
                 (node.AnchorId is null || !retained.Contains(node.AnchorId))))
             {
-                node.Kind = DashboardConnectionNodeKind.FreeEnd;
+                node.Kind = DashboardConnectionNodeKind.OpenEnd;
                 node.ComponentId = null;
                 node.AnchorId = null;
                 node.Name = null;
-                node.Role = DashboardConnectionRole.Undefined;
+                node.Role = DashboardConnectionRole.Bidirectional;
                 node.Direction = NormalizeDirection(node.Direction);
                 node.ConnectionTypeKeySnapshot ??= network.ConnectionTypeKey;
             }
@@ -579,7 +579,7 @@ public static class DashboardConnectionNetworkGraph
     private static void ResolveNetworkType(DashboardConnectionNetwork network)
     {
         var resolved = network.Nodes
-            .Where(node => node.Kind is DashboardConnectionNodeKind.Terminal or DashboardConnectionNodeKind.ConnectionPoint or DashboardConnectionNodeKind.FreeEnd)
+            .Where(node => node.Kind is DashboardConnectionNodeKind.Terminal or DashboardConnectionNodeKind.ConnectionPoint or DashboardConnectionNodeKind.OpenEnd)
             .Select(node => ConnectionTypeCatalog.Find(node.ConnectionTypeKeySnapshot)?.Key)
             .ToList();
         network.ConnectionTypeKey = resolved.Count > 0 && resolved.All(type => type is not null) &&
@@ -614,8 +614,8 @@ public static class DashboardConnectionNetworkGraph
             }
             else if (incidentSegments.Count == 1)
             {
-                junction.Kind = DashboardConnectionNodeKind.FreeEnd;
-                junction.Role = DashboardConnectionRole.Undefined;
+                junction.Kind = DashboardConnectionNodeKind.OpenEnd;
+                junction.Role = DashboardConnectionRole.Bidirectional;
                 junction.Direction = DashboardConnectionDirection.Bidirectional;
                 // This takes the network type as it stands before any re-resolution. A null
                 // network type leaves the new free end untyped.

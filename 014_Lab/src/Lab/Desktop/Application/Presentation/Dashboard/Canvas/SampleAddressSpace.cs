@@ -80,8 +80,8 @@ public sealed class SampleAddressSpace : ILogicAddressSpace
 
         return Category(text) switch
         {
-            ApplicationDataType.Boolean => (seed & 3) != 0,
-            ApplicationDataType.Int32 => (int)Math.Round(Number(seed)),
+            ApplicationDataType.Bool => (seed & 3) != 0,
+            ApplicationDataType.Integer => (int)Math.Round(Number(seed)),
             ApplicationDataType.String => Words[seed % Words.Length],
             ApplicationDataType.DateTime => _reference.AddMinutes(-(seed % 180)),
             ApplicationDataType.Unknown or ApplicationDataType.Undefined or ApplicationDataType.Null

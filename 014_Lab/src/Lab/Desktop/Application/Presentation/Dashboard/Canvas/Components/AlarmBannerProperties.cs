@@ -17,7 +17,7 @@ public sealed record AlarmBannerProperties
     public AlarmBannerPresentation Presentation { get; init; }
 
     /// <summary>The least severe priority that is still shown and counted.</summary>
-    public AlarmPriority MinimumPriority { get; init; } = AlarmPriority.Informational;
+    public AlarmPriority MinimumPriority { get; init; } = AlarmPriority.Low;
 
     /// <summary>How many rows may be listed.</summary>
     public int MaxRows { get; init; } = DefaultMaxRows;

@@ -615,8 +615,8 @@ public sealed class ButtonComponentViewModel : CommandComponentViewModel
     private static bool HoldsNumber(object target) => target switch
     {
         Tag tag => OpcUaClrType.IsNumeric(tag.OpcUaType),
-        VariableDefinition variable => variable.OutputType is ApplicationDataType.Int32
-            or ApplicationDataType.Float,
+        VariableDefinition variable => variable.OutputType is ApplicationDataType.Integer
+            or ApplicationDataType.Real,
         _ => false,
     };
 

@@ -41,8 +41,8 @@ public sealed class IconComponentViewModel : ComponentViewModel
         this.RefilterIcons();
     }
 
-    /// <summary>Variables bindable to the glyph — <see cref="ApplicationDataType.Text" />.</summary>
-    public IReadOnlyList<VariableBindChoice> IconVariables => VariableBindChoice.For(this._logic, ApplicationDataType.Text, this.Vocabulary);
+    /// <summary>Variables bindable to the glyph — <see cref="ApplicationDataType.String" />.</summary>
+    public IReadOnlyList<VariableBindChoice> IconVariables => VariableBindChoice.For(this._logic, ApplicationDataType.String, this.Vocabulary);
 
     /// <summary>Variables bindable to the colour — <see cref="ApplicationDataType.Color" />.</summary>
     public IReadOnlyList<VariableBindChoice> ColorVariables => VariableBindChoice.For(this._logic, ApplicationDataType.Color, this.Vocabulary);

@@ -104,7 +104,7 @@ internal readonly partial record struct InputEntry(
     /// Names what the operator may type, so refusing is answering — and the band is named in the separator the
     /// ACCEPTING station reads, never in the configuring station's (C031).
     /// </summary>
-    internal string Accepts(IStringLocalizer text, DecimalSeparatorStyle separator = DecimalSeparatorStyle.Invariant)
+    internal string Accepts(IStringLocalizer text, DecimalSeparatorStyle separator = DecimalSeparatorStyle.Point)
         => Kind switch
         {
             InputEntryKind.Flag => Say(text, "Entry_AcceptsFlag"),
@@ -147,9 +147,9 @@ internal readonly partial record struct InputEntry(
 
     private static InputEntryKind KindOf(ApplicationDataType category) => category switch
     {
-        ApplicationDataType.Boolean => InputEntryKind.Flag,
+        ApplicationDataType.Bool => InputEntryKind.Flag,
         ApplicationDataType.Integer => InputEntryKind.WholeNumber,
-        ApplicationDataType.Decimal => InputEntryKind.DecimalNumber,
+        ApplicationDataType.Real => InputEntryKind.DecimalNumber,
         _ => InputEntryKind.Text,
     };
 
@@ -168,19 +168,19 @@ internal readonly partial record struct InputEntry(
     {
         // Boolean is tested first and integer before decimal: every integer type also reads as a
         // decimal, so a reversed order would never return Integer.
-        if (ApplicationDataTypeCompatibility.IsCompatible(ApplicationDataType.Boolean, type))
+        if (ApplicationDataTypeCompatibility.IsCompatible(ApplicationDataType.Bool, type))
         {
-            return ApplicationDataType.Boolean;
+            return ApplicationDataType.Bool;
         }
         if (ApplicationDataTypeCompatibility.IsCompatible(ApplicationDataType.Integer, type))
         {
             return ApplicationDataType.Integer;
         }
-        if (ApplicationDataTypeCompatibility.IsCompatible(ApplicationDataType.Decimal, type))
+        if (ApplicationDataTypeCompatibility.IsCompatible(ApplicationDataType.Real, type))
         {
-            return ApplicationDataType.Decimal;
+            return ApplicationDataType.Real;
         }
-        return ApplicationDataType.Text;
+        return ApplicationDataType.String;
     }
 
     /// <summary>A non-finite sense of a limit is no limit at all — there is nothing to check against it.</summary>

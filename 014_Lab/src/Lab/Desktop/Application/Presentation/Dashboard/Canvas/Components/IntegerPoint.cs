@@ -26,7 +26,7 @@ internal static class IntegerPoint
 
     /// <summary>Why <paramref name="value"/> is refused at an integer point, else nothing.</summary>
     internal static string? Refusal(object? target, double value, IStringLocalizer? text,
-        DecimalSeparatorStyle separator = DecimalSeparatorStyle.Invariant)
+        DecimalSeparatorStyle separator = DecimalSeparatorStyle.Point)
     {
         // Anything that is not an integer point, NaN or infinity, or already whole passes with no
         // refusal; only a finite fraction written to an integer target is refused.

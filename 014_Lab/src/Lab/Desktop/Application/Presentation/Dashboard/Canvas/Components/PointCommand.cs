@@ -13,7 +13,7 @@ namespace Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
 /// </summary>
 internal static class PointCommand
 {
-    internal static async Task<string?> WriteAsync(ILogicRuntime runtime, object? target, double value, IStringLocalizer text, IStringLocalizer? vocabulary = null, DecimalSeparatorStyle separator = DecimalSeparatorStyle.Period)
+    internal static async Task<string?> WriteAsync(ILogicRuntime runtime, object? target, double value, IStringLocalizer text, IStringLocalizer? vocabulary = null, DecimalSeparatorStyle separator = DecimalSeparatorStyle.Point)
     {
         ArgumentNullException.ThrowIfNull(runtime);
         if (target is VariableDefinition variable)
@@ -107,7 +107,7 @@ internal static class PointCommand
     internal static string? RefusalText(LogicWriteOutcome outcome, IStringLocalizer text) => outcome.Status switch
     {
         LogicWriteStatus.DeviceRefused => Say(text, "Command_DeviceRefused"),
-        LogicWriteStatus.DeviceUnanswered => Say(text, "Command_DeviceNoAnswer"),
+        LogicWriteStatus.NoResponse => Say(text, "Command_DeviceNoAnswer"),
         _ => outcome.Reason ?? Say(text, "Command_PointNotWritable"),
     };
 
@@ -121,7 +121,7 @@ internal static class PointCommand
     /// Writes up to 15 decimals with no trailing zeros. For example, 2.5 gives "2.5" and 3.0 gives
     /// "3".
     /// </summary>
-    internal static string Write(double value, DecimalSeparatorStyle separator = DecimalSeparatorStyle.Period) =>
+    internal static string Write(double value, DecimalSeparatorStyle separator = DecimalSeparatorStyle.Point) =>
         StationDecimal.Write(value, "0.###############", separator);
 
     /// <summary>

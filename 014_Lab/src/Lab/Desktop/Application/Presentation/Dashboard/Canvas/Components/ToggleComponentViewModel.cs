@@ -220,7 +220,7 @@ public sealed class ToggleComponentViewModel : CommandComponentViewModel
     internal static bool IsWritable(object? target) =>
         target switch
         {
-            VariableDefinition variable => variable.Kind == VariableKind.ReadWrite,
+            VariableDefinition variable => variable.Kind == VariableKind.Memory,
             Tag tag => tag.AccessType is not TagAccessType.ReadOnly,
             _ => false,
         };

@@ -41,7 +41,7 @@ public sealed record VariableBindChoice(string Address, string Name)
             choices.AddRange(runtime.Variables
                 .Where(variable => variable.OutputType == outputType)
                 .Select(variable => new VariableBindChoice(
-                    LogicFolderPath.Address(folders, LogicRoot.LogicVariables, variable.FolderId, variable.Name),
+                    LogicFolderPath.Address(folders, LogicRoot.Variables, variable.FolderId, variable.Name),
                     LogicFolderPath.DisplayName(folders, variable.FolderId, variable.Name)))
                 .OrderBy(choice => choice.Name, StringComparer.OrdinalIgnoreCase));
         }

@@ -40,7 +40,7 @@ public static class SymbolLibraryProjection
         }
         catch (Exception exception) when (exception is not OperationCanceledException)
         {
-            Diagnostics.AppLog.For(Domain.Components.Communication.Primitives.LogSource.Engine)
+            Diagnostics.AppLog.For(Domain.Components.Communication.Primitives.LogSource.Logic)
                 .Warning(
                     exception,
                     "Symbol library: the operator's own symbols could not be read; only the system pack is listed");
