@@ -55,6 +55,9 @@ public sealed class MqttBrokerConfiguration : IEntityTypeConfiguration<MqttBroke
         builder.Property(broker => broker.Password)
             .HasConversion(ProtectedSecret.Converter);
 
+        // Brokers stored before Sparkplug publishing carry no group id.
+        builder.Property(broker => broker.SparkplugGroupId).IsRequired(false);
+
         builder.Property(broker => broker.PublishFormat)
             .HasConversion<string>()
             .HasDefaultValue(Domain.Components.Communication.Primitives.MqttPublishFormat.Json)

@@ -44,5 +44,7 @@ public sealed class TagConfiguration : IEntityTypeConfiguration<Tag> {
 		builder.Property(c => c.DatabaseSource).HasConversion<string>();
 		builder.Property(c => c.DatabaseRow).HasConversion<string>();
 		builder.Property(c => c.DatabaseWriteMode).HasConversion<string>();
+		// The live reading is runtime state of the connector, never stored.
+		builder.Ignore(c => c.Reading);
 	}
 }

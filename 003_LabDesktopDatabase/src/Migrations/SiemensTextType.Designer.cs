@@ -15,5 +15,22 @@ namespace Lab.Desktop.Database.Migrations
         public SiemensTextType()
         {
         }
+
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<string>(
+                name: "S7TextType",
+                table: "Tags",
+                type: "TEXT",
+                nullable: false,
+                defaultValue: "");
+        }
+
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "S7TextType",
+                table: "Tags");
+        }
     }
 }
