@@ -46,10 +46,12 @@ public sealed class DaqSessionConfiguration : IEntityTypeConfiguration<DaqSessio
 
         // These members are computed from stored fields and have no column.
         builder.Ignore(s => s.StartedBy);
+        // The index keeps the run's position, not the failed flag of the cycle in progress.
+        builder.Ignore(s => s.CurrentCycleFailed);
         builder.Ignore(s => s.IsRunning);
         builder.Ignore(s => s.IsResumable);
         builder.Ignore(s => s.Duration);
         builder.Ignore(s => s.IsCyclic);
-        builder.Ignore(s => s.IsImported);
+        builder.Ignore("IsImported");
     }
 }

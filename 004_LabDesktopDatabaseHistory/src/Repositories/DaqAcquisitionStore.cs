@@ -452,7 +452,7 @@ internal sealed class DaqAcquisitionStore(DaqDbContext context)
                 ?? throw new ProcessConfigurationException(
                     ProcedureRefusal.For(
                         ProcedureRefusalReason
-                            .ExternalCommandCommentNotFound));
+                            .CommentMissing));
             comment.Text = text;
             comment.EditedAt = DateTimeOffset.UtcNow;
             await _context.SaveChangesAsync(cancellationToken);

@@ -41,7 +41,7 @@ internal sealed class DaqAcquisitionStoreFactory(IAppPaths paths) : IDaqAcquisit
         var path = Path.Combine(paths.AcquisitionsDirectory, databaseFileName);
         if (!File.Exists(path))
             throw new ProcessConfigurationException(
-                ProcedureRefusal.For(ProcedureRefusalReason.RunDatabaseNotFound));
+                ProcedureRefusal.For(ProcedureRefusalReason.RunFileMissing));
 
         return new DaqAcquisitionStore(await OpenContextAsync(databaseFileName, cancellationToken));
     }

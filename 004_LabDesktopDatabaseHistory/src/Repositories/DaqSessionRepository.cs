@@ -40,11 +40,11 @@ internal sealed class DaqSessionRepository(HistoryIndexDbContext context) : IDaq
                      .FirstOrDefaultAsync(s => s.Id == id, cancellationToken);
 
     /// <summary>
-    /// Only Pending and Running sessions are returned, newest start first.
+    /// Only Created and Running sessions are returned, newest start first.
     /// </summary>
     public async Task<IReadOnlyList<DaqSession>> GetResumableAsync(CancellationToken cancellationToken = default) =>
         await context.Sessions.AsNoTracking()
-                     .Where(s => s.State == DaqSessionState.Pending || s.State == DaqSessionState.Running)
+                     .Where(s => s.State == DaqSessionState.Created || s.State == DaqSessionState.Running)
                      .OrderByDescending(s => s.StartedAt)
                      .ToListAsync(cancellationToken);
 
