@@ -1,6 +1,5 @@
 using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Application.Shell;
-using Lab.Desktop.Application.Uploads;
 using Lab.Desktop.Domain.Features.Configuration;
 using Lab.Desktop.Domain.Features.Configuration.Abstractions;
 using Lab.Desktop.Domain.Features.Settings.Abstractions;
@@ -9,7 +8,6 @@ using Lab.Desktop.Web.Components.Shared.Inputs;
 using Lab.Desktop.Web.Components.Shared.Surfaces;
 using Lab.Desktop.Web.Hosting;
 using Lab.Desktop.Web.Resources;
-using Lab.Desktop.Web.Uploads;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;

@@ -1,6 +1,5 @@
 using System.Net;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas;
-using Lab.Desktop.Web.Components.Modals;
 using Lab.Desktop.Web.Components.Runtime;
 using Lab.Desktop.Web.Components.Users;
 using Lab.Desktop.Web.Resources;

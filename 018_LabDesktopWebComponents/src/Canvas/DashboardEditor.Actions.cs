@@ -8,7 +8,6 @@ using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Symbols;
-using Lab.Desktop.Domain.Features.Dashboard.Structure;
 
 namespace Lab.Desktop.Web.Components.Canvas;
 

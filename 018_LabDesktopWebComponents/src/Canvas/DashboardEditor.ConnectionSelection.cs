@@ -5,7 +5,6 @@ using Lab.Desktop.Domain.Features.Dashboard.Definitions;
 using Lab.Desktop.Domain.Features.Dashboard.Primitives;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Symbols;
 using Lab.Desktop.Application.Shell;
-using Lab.Desktop.Web.Shared;
 using Lab.Desktop.Web.Resources;
 using Microsoft.AspNetCore.Components;
 

@@ -1,9 +1,7 @@
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
-using Lab.Desktop.Application.Presentation.Dashboard.Io;
 using Lab.Desktop.Domain.Features.Dashboard.Definitions;
 using Lab.Desktop.Domain.Features.Dashboard.Primitives;
-using Lab.Desktop.Web.Services.Designer;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 

@@ -1,10 +1,7 @@
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
-using Lab.Desktop.Application.Presentation.Dashboard.Canvas.History;
-using Lab.Desktop.Application.Presentation.Dashboard.Models;
 using Lab.Desktop.Domain.Features.Logic.Primitives;
 using Lab.Desktop.Web.Components.Runtime;
-using Lab.Desktop.Web.Components.Widgets.Table;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Localization;
 using System;

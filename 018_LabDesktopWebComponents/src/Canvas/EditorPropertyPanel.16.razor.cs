@@ -1,13 +1,9 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Localization;
-using Lab.Desktop.Application.Contracts;
 using Lab.Desktop.Application.Models.Charting;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
 using Lab.Desktop.Application.Presentation.Process;
-using Lab.Desktop.Domain.Features.Process.IO;
-using Lab.Desktop.Domain.Features.Processes;
-using Lab.Desktop.Web.Components.Canvas.Components.Charting;
 using Lab.Desktop.Web.Components.Shared.Inputs;
 
 namespace Lab.Desktop.Web.Components.Canvas;

@@ -1,9 +1,5 @@
 using Lab.Desktop.Application.Models;
 using Lab.Desktop.Application.Models.Charting;
-using Lab.Desktop.Application.Models.Graphics;
-using Lab.Desktop.Application.Models.Graphics.Components;
-using Lab.Desktop.Application.Models.Graphics.Components.Numeric;
-using Lab.Desktop.Application.Models.Graphics.Components.PlainText;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;

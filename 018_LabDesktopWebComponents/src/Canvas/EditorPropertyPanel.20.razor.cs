@@ -1,6 +1,5 @@
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
-using Lab.Desktop.Web.Components.Dashboard.Canvas;
 using Lab.Desktop.Web.Components.Runtime;
 using Lab.Desktop.Web.Components.Shared.Inputs;
 using Lab.Desktop.Web.Resources;

@@ -1,19 +1,11 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
-using Lab.Desktop.Application.Ports;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
 using Lab.Desktop.Domain.Features.Logic.Primitives;
 using Lab.Desktop.Application.Models.Charting;
-using Lab.Desktop.Web.Components.Canvas.Scripting;
-using Lab.Desktop.Web.Components.Canvas.Widgets;
-using Lab.Desktop.Web.Components.Canvas.Widgets.ModalMount;
 using Color = Lab.Desktop.Domain.Graphics.Color;
-using Lab.Desktop.Domain.Demo;
-using Lab.Desktop.Domain.Features.Availability.States;
 using Lab.Desktop.Web.Components.Shared;
 using Lab.Desktop.Web.Components.Shared.Inputs;
-using Lab.Desktop.Web.Components.Shared.Sections;
-using Localization;
 
 namespace Lab.Desktop.Web.Components.Canvas;
 

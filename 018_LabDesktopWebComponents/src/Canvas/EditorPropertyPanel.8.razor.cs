@@ -1,12 +1,9 @@
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
 using Lab.Desktop.Application.Presentation.Logic;
-using Lab.Desktop.Application.Process.Variables;
 using Lab.Desktop.Domain.Features.Process.Primitives;
-using Lab.Desktop.Web.Components.Canvas.Fields;
 using Lab.Desktop.Web.Components.Shared.Inputs;
 using Lab.Desktop.Web.Resources;
-using Lab.Desktop.Web.Resources.Components;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.CompilerServices;
 using Microsoft.AspNetCore.Components.Rendering;

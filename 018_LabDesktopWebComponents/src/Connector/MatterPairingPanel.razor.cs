@@ -1,5 +1,4 @@
 using System;
-using Lab.Desktop.Application.Connector;
 using Lab.Desktop.Application.Presentation.Connector;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Web.Components.Pages;

@@ -1,15 +1,11 @@
 using Lab.Desktop.Application.Presentation.Connector;
-using Lab.Desktop.Application.Presentation.Identity;
 using Lab.Desktop.Application.Resources;
-using Lab.Desktop.Domain.Administration.Identity;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Web.Components.Pages;
 using Lab.Desktop.Web.Components.Shared;
 using Lab.Desktop.Web.Components.Shared.DataDisplay;
 using Lab.Desktop.Web.Components.Shared.Inputs;
-using Lab.Desktop.Web.Components.Shared.Overlays;
-using Lab.Desktop.Web.Components.Shared.Primitives;
 using Lab.Desktop.Web.Resources;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

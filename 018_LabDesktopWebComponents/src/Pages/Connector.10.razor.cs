@@ -1,6 +1,5 @@
 using Lab.Desktop.Application.Presentation.Connector;
 using Lab.Desktop.Application.Resources;
-using Lab.Desktop.Application.Services.Runtime;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;

@@ -1,7 +1,6 @@
 using Lab.Desktop.Application.Presentation.Connector;
 using Lab.Desktop.Application.Services.Communication;
 using Lab.Desktop.Application.Shell;
-using Lab.Desktop.Domain.Base;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
@@ -10,9 +9,7 @@ using Lab.Desktop.Web.Components.Layout;
 using Lab.Desktop.Web.Components.Shared;
 using Lab.Desktop.Web.Components.Shared.DataDisplay;
 using Lab.Desktop.Web.Components.Shared.Navigation;
-using Lab.Desktop.Web.Components.Shared.Overlays;
 using Lab.Desktop.Web.Resources;
-using Lab.Desktop.Web.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;

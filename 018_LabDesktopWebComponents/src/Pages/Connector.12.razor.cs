@@ -1,16 +1,10 @@
 using Lab.Desktop.Application.Presentation;
 using Lab.Desktop.Application.Presentation.Connector;
 using Lab.Desktop.Application.Shell;
-using Lab.Desktop.Application.Ports.Storage;
-using Lab.Desktop.Application.Storage;
 using Lab.Desktop.Domain.Components.Communication.Discovery;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Components.Communication.Entities;
-using Lab.Desktop.Domain.Components.Communication.ValueObjects;
 using Lab.Desktop.Web.Components.Shared;
-using Lab.Desktop.Web.Presentation;
-using Lab.Desktop.Web.Presentation.Authorization;
-using Lab.Desktop.Application.Hardware;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

@@ -13,7 +13,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Localization;
 using Microsoft.JSInterop;
 using Lab.Desktop.Web.Components.Shared;
-using Lab.Desktop.Web.Components.Shared.DataDisplay.StateDot;
 
 namespace Lab.Desktop.Web.Components.Pages;
 

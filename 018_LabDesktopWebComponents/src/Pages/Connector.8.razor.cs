@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Components;
 using Lab.Desktop.Application.Diagnostics;
-using Lab.Desktop.Application.Localization;
 using Lab.Desktop.Application.Presentation.Connector;
 using Lab.Desktop.Domain.Components.Communication;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;

@@ -18,7 +18,6 @@ using Lab.Desktop.Web.Components.Layout;
 using Lab.Desktop.Web.Components.Logs;
 using Lab.Desktop.Web.Components.Users;
 using Lab.Desktop.Web.Components.Shared.DataDisplay;
-using Lab.Desktop.Web.Components.Shared.Display;
 using Lab.Desktop.Web.Components.Shared.Inputs;
 using Lab.Desktop.Web.Hosting;
 using Lab.Desktop.Web.Resources;

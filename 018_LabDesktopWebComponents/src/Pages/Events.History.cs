@@ -7,7 +7,6 @@ using Lab.Desktop.Domain.Features.Events.Primitives;
 using Lab.Desktop.Domain.Features.Process.Primitives;
 using Lab.Desktop.Domain.Features.Settings.Abstractions;
 using Lab.Desktop.Web.Components.Shared;
-using Lab.Desktop.Web.Models;
 using Lab.Desktop.Web.Resources;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;

@@ -8,7 +8,6 @@ using Lab.Desktop.Web.Components.Layout;
 using Lab.Desktop.Web.Components.Shared;
 using Lab.Desktop.Web.Components.Shared.Feedback;
 using Lab.Desktop.Web.Resources;
-using Lab.Desktop.Web.Uploads;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;

@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Localization;
 using Microsoft.JSInterop;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
-using Lab.Desktop.Domain.Components.Communication.Points;
 using Lab.Desktop.Domain.Features.Logic.Definitions;
 using Lab.Desktop.Domain.Features.Logic.Primitives;
 using Lab.Desktop.Application.Presentation.Logic;

@@ -1,12 +1,10 @@
 using System.Threading.Tasks;
 using Lab.Desktop.Application.Presentation.Process;
 using Lab.Desktop.Application.Services.Process;
-using Lab.Desktop.Domain.Abstractions.Primitives;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Features.Configuration.Abstractions;
 using Lab.Desktop.Domain.Features.LocalUsers.Primitives;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
-using Lab.Desktop.Domain.Features.Logic.Services.Parsing;
 using Lab.Desktop.Domain.Features.Process.Abstractions;
 using Lab.Desktop.Domain.Features.Process.Definitions;
 using Lab.Desktop.Domain.Features.Process.Primitives;

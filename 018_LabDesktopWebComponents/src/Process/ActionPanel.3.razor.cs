@@ -1,9 +1,7 @@
 using Lab.Desktop.Application.Presentation.Process;
 using Lab.Desktop.Application.Resources;
-using Lab.Desktop.Application.Seeding.Process;
 using Lab.Desktop.Application.Services.Process;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
-using Lab.Desktop.Domain.Components.Communication.Contracts;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Configuration.Abstractions;
@@ -13,7 +11,6 @@ using Lab.Desktop.Domain.Features.Logic.Primitives;
 using Lab.Desktop.Domain.Features.Process.Abstractions;
 using Lab.Desktop.Domain.Features.Process.Definitions;
 using Lab.Desktop.Domain.Features.Process.Primitives;
-using Lab.Desktop.Domain.Features.Shared.Validation;
 using Lab.Desktop.Web.Components.Shared.Feedback;
 using Lab.Desktop.Web.Resources;
 using Microsoft.AspNetCore.Components;

@@ -1,8 +1,3 @@
-using Lab.Desktop.Application.Common.ReportPrint;
-using Lab.Desktop.Application.Features.Process.ConnectionExplorer;
-using Lab.Desktop.Application.Features.Process.ProcessActionEditing;
-using Lab.Desktop.Application.Features.Process.ProcessDefinitionStorage;
-using Lab.Desktop.Application.Features.Process.ProcessRunExecution;
 using Lab.Desktop.Domain.Features.Process.Definitions;
 using Lab.Desktop.Domain.Features.Process.Primitives;
 using Lab.Desktop.Web.Components.Shared.DataDisplay;

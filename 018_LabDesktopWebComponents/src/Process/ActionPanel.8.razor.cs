@@ -1,9 +1,4 @@
-using Lab.Desktop.Application.Process;
-using Lab.Desktop.Application.Services.Process.ActionCommandDiagnostics;
-using Lab.Desktop.Application.Services.Process.HangingChecker;
 using Lab.Desktop.Application.Presentation.Process;
-using Lab.Desktop.Domain.Core.Display;
-using Lab.Desktop.Domain.Features.Device.Printing;
 using Lab.Desktop.Domain.Features.Process.Definitions;
 using Lab.Desktop.Domain.Features.Process.Primitives;
 using Lab.Desktop.Web.Components.Shared.DataDisplay;

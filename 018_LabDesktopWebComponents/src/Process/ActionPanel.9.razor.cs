@@ -1,9 +1,5 @@
-using Lab.Desktop.Application.Features.Process.Templates;
-using Lab.Desktop.Domain.Features.Process.Analysis;
 using Lab.Desktop.Domain.Features.Process.Definitions;
-using Lab.Desktop.Domain.Features.Process.Mutations;
 using Lab.Desktop.Domain.Features.Process.Primitives;
-using Lab.Desktop.Web.Components.Process.Dialogs;
 using Lab.Desktop.Web.Components.Shared.Inputs;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;

@@ -3,7 +3,6 @@ using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Configuration.Abstractions;
-using Lab.Desktop.Domain.Features.Process.Catalogue;
 using Lab.Desktop.Domain.Features.Process.Definitions;
 using Lab.Desktop.Domain.Features.Process.Primitives;
 using Lab.Desktop.Application.Presentation.Process;

@@ -1,14 +1,11 @@
 using Lab.Desktop.Application;
-using Lab.Desktop.Application.Presentation.ExternalViewer;
 using Lab.Desktop.Application.Presentation.Process;
 using Lab.Desktop.Application.Services.Process;
-using Lab.Desktop.Application.Services.Users;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Process.History;
 using Lab.Desktop.Domain.Features.Process.Primitives;
 using Lab.Desktop.Domain.Features.Process.Sessions;
-using Lab.Desktop.Web.Localization;
 using Microsoft.AspNetCore.Components;
 
 namespace Lab.Desktop.Web.Components.Process;

@@ -1,9 +1,7 @@
-using Lab.Desktop.Application.Contracts.Process;
 using Lab.Desktop.Application.Presentation.Process;
 
 using Lab.Desktop.Application.Services.Process;
 
-using Lab.Desktop.Application.Services.Chart;
 using Lab.Desktop.Domain.Features.Process.Sessions;
 using Microsoft.AspNetCore.Components;
 using System.Threading;

@@ -12,7 +12,6 @@ using Lab.Desktop.Web.Components.Shared.Feedback;
 using Lab.Desktop.Web.Components.Shared.Inputs;
 using Lab.Desktop.Web.Components.Shared.Navigation;
 using Lab.Desktop.Web.Components.Shared.Surfaces;
-using Lab.Desktop.Web.Extensions;
 using Lab.Desktop.Web.Resources;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

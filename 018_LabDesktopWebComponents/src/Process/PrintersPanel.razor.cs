@@ -6,7 +6,6 @@ using Lab.Desktop.Domain.Features.Process.Abstractions;
 using Lab.Desktop.Domain.Features.Process.Definitions;
 using Lab.Desktop.Domain.Features.Process.Primitives;
 using Lab.Desktop.Web.Components.Pages;
-using Lab.Desktop.Web.Components.Process.Steps;
 using Lab.Desktop.Web.Components.Shared.DataDisplay;
 using Lab.Desktop.Web.Components.Shared.Feedback;
 using Lab.Desktop.Web.Components.Shared.Inputs;

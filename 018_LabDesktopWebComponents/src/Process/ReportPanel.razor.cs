@@ -18,7 +18,6 @@ using Lab.Desktop.Web.Components.Shared.Surfaces;
 using Lab.Desktop.Web.Components.Users;
 using Lab.Desktop.Web.Hosting;
 using Lab.Desktop.Web.Resources;
-using Lab.Desktop.Web.Shared;
 
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

@@ -1,6 +1,5 @@
 using Lab.Desktop.Domain.Features.Process.Primitives;
 using Lab.Desktop.Application.Presentation.Process;
-using Lab.Desktop.Web.Components.Shared.DataDisplay.StateDot;
 using Lab.Desktop.Web.Resources;
 
 using Microsoft.AspNetCore.Components;

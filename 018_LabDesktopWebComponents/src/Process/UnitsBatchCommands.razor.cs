@@ -6,7 +6,6 @@ using Lab.Desktop.Application.Presentation.Process;
 using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Web.Components.Shared.Navigation;
 using Lab.Desktop.Application.Shell;
-using Lab.Desktop.Domain.Features.Listeners.Abstractions;
 using Lab.Desktop.Web.Components.Users;
 using Lab.Desktop.Web.Resources;
 using Microsoft.AspNetCore.Components;

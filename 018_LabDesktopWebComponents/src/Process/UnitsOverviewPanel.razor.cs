@@ -1,6 +1,5 @@
 using Lab.Desktop.Application.Presentation.Process;
 using Lab.Desktop.Domain.Features.Process.Abstractions;
-using Lab.Desktop.Domain.Features.Process.Services;
 using Lab.Desktop.Domain.Features.Process.Definitions;
 using Lab.Desktop.Domain.Features.Process.Primitives;
 using Lab.Desktop.Web.Components.Shared.DataDisplay;

@@ -1,4 +1,3 @@
-using Lab.Desktop.Application.Models.Lists;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
 using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Web.Components.Runtime;

@@ -1,7 +1,6 @@
 using Lab.Desktop.Application.Presentation.RemoteAccess;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
-using Lab.Desktop.Domain.Components.Communication.Data;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Settings.Abstractions;
 using Lab.Desktop.Web.Components.Connector;

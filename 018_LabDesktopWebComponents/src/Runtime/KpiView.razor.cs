@@ -2,7 +2,6 @@ using Lab.Desktop.Application.Models.Charting;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
-using Lab.Desktop.Domain.Features.Process.Values;
 using Lab.Desktop.Domain.Features.Settings.Abstractions;
 using Lab.Desktop.Web.Charting;
 using Lab.Desktop.Web.Components.Shared.DataDisplay;

@@ -1,5 +1,4 @@
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
-using Lab.Desktop.Web.Components.Runtime.Primitives;
 
 namespace Lab.Desktop.Web.Components.Runtime;
 

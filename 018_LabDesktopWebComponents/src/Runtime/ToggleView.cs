@@ -1,5 +1,4 @@
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
-using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Text;
 using Lab.Desktop.Web.Components.Shared.Feedback;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

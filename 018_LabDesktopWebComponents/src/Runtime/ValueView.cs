@@ -1,6 +1,5 @@
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
-using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Text;
 using Lab.Desktop.Web.Components.Shared.DataDisplay;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Extensions.Localization;
 using Lab.Desktop.Web.Resources;
-using Lab.Desktop.Web.Tools.Text;
 using System;
 using System.Collections.Generic;
 using Icon = Lab.Desktop.Web.Components.Shared.DataDisplay.Icon;

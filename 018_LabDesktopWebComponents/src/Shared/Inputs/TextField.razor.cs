@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 
-using Lab.Desktop.Application.Presentation.Streaming.Services;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 

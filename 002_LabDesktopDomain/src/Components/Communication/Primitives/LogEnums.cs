@@ -25,5 +25,7 @@ public enum LogSource
     Process,
     Dashboard,
     Agent,
-    Licensing
+    Licensing,
+    /// <summary>The embedded web host and the pages it serves.</summary>
+    Web
 }
