@@ -743,7 +743,7 @@ public class Account : ObservingComponent
         builder.OpenElement(31, "div");
         builder.AddAttribute(32, "class", "ui-inline");
         builder.OpenComponent<StateDot>(33);
-        builder.AddComponentParameter(34, "State", IsOffline ? StateDot.DotState.Warning : StateDot.DotState.Ok);
+        builder.AddComponentParameter(34, "State", IsOffline ? StateDot.DotState.Caution : StateDot.DotState.Success);
         builder.AddComponentParameter(35, "Size", 9);
         builder.CloseComponent();
         RenderText(builder, 36, "span", "field-description", null, StatusText);

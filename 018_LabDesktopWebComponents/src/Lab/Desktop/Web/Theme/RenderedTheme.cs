@@ -4,6 +4,7 @@ using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Settings.Abstractions;
 using Lab.Desktop.Domain.Features.Settings.Primitives;
 using Microsoft.JSInterop;
+using Lab.Desktop.Web.Hosting;
 
 namespace Lab.Desktop.Web.Theme;
 
