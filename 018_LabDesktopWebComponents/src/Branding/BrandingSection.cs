@@ -1,4 +1,3 @@
-using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Features.Configuration;
 using Lab.Desktop.Domain.Features.Configuration.Abstractions;

@@ -112,7 +112,7 @@ public partial class EditorPropertyPanel
             __builder.AddComponentParameter(851, "ValueSelector", (object)(EditorPropertyPanel.cdj.tux ?? (EditorPropertyPanel.cdj.tux = new Func<AccentSource, AccentSource>(EditorPropertyPanel.cdj.tti.uaw))));
             __builder.AddComponentParameter(852, "AriaLabel", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>((string)ugf.L["Prop_Accent"]));
             __builder.AddComponentParameter(853, "Value", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<AccentSource>(ufm.Accent));
-            __builder.AddComponentParameter(854, "ValueChanged", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<AccentSource>>(EventCallback.Factory.Create<AccentSource>((object)ugf, ujd ??= SetAccent)));
+            __builder.AddComponentParameter(854, "ValueChanged", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<AccentSource>>(EventCallback.Factory.Create<AccentSource>((object)ugf, ujd ??= SetProgressAccent)));
             __builder.CloseComponent();
             __builder.CloseElement();
 
@@ -141,7 +141,7 @@ public partial class EditorPropertyPanel
                 // one shows up in the other on the next render.
                 __builder.AddAttribute(865, "value", ufm.AccentColorLight);
                 __builder.AddAttribute(866, "aria-label", (string)ugf.L["Prop_AccentColorLightTheme"]);
-                __builder.AddAttribute(867, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(ugf, uje ??= SetAccentLightFromSwatch));
+                __builder.AddAttribute(867, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(ugf, uje ??= SetProgressAccentLightFromSwatch));
                 __builder.CloseElement();
                 __builder.AddMarkupContent(868, "\r\n                        ");
                 __builder.OpenElement(869, "input");
@@ -152,7 +152,7 @@ public partial class EditorPropertyPanel
                 __builder.AddAttribute(872, "spellcheck", "false");
                 __builder.AddAttribute(873, "value", ufm.AccentColorLight);
                 __builder.AddAttribute(874, "aria-label", (string)ugf.L["Prop_AccentColorHexLightTheme"]);
-                __builder.AddAttribute(875, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(ugf, ujf ??= SetAccentLightFromHex));
+                __builder.AddAttribute(875, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(ugf, ujf ??= SetProgressAccentLightFromHex));
                 __builder.CloseElement();
                 __builder.CloseElement();
                 __builder.AddMarkupContent(876, "\r\n                    ");
@@ -167,7 +167,7 @@ public partial class EditorPropertyPanel
                 __builder.AddAttribute(884, "class", "edit-color-swatch");
                 __builder.AddAttribute(885, "value", ufm.AccentColorDark);
                 __builder.AddAttribute(886, "aria-label", (string)ugf.L["Prop_AccentColorDarkTheme"]);
-                __builder.AddAttribute(887, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(ugf, ujg ??= SetAccentDarkFromSwatch));
+                __builder.AddAttribute(887, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(ugf, ujg ??= SetProgressAccentDarkFromSwatch));
                 __builder.CloseElement();
                 __builder.AddMarkupContent(888, "\r\n                        ");
                 __builder.OpenElement(889, "input");
@@ -176,7 +176,7 @@ public partial class EditorPropertyPanel
                 __builder.AddAttribute(892, "spellcheck", "false");
                 __builder.AddAttribute(893, "value", ufm.AccentColorDark);
                 __builder.AddAttribute(894, "aria-label", (string)ugf.L["Prop_AccentColorHexDarkTheme"]);
-                __builder.AddAttribute(895, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(ugf, ujh ??= SetAccentDarkFromHex));
+                __builder.AddAttribute(895, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(ugf, ujh ??= SetProgressAccentDarkFromHex));
                 __builder.CloseElement();
                 __builder.CloseElement();
                 __builder.CloseElement();
@@ -190,7 +190,7 @@ public partial class EditorPropertyPanel
                 __builder.OpenComponent<ComboBox<AddressSuggestion, string>>(900);
                 // Suggestions are filtered to colour-typed points and limited to
                 // MaxAddressSuggestions. Because the box is editable, an address that is not in
-                // the list can still be typed and is passed through SetAccentAddress unchanged.
+                // the list can still be typed and is passed through SetProgressAccentAddress unchanged.
                 __builder.AddComponentParameter(901, "Items", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<IReadOnlyList<AddressSuggestion>>(ugf.Suggest(ApplicationDataType.Color)));
                 __builder.AddComponentParameter(902, "Editable", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<bool>(true));
                 __builder.AddComponentParameter(903, "DisplaySelector", (object)(EditorPropertyPanel.cdj.tuy ?? (EditorPropertyPanel.cdj.tuy = new Func<AddressSuggestion, string>(EditorPropertyPanel.cdj.tti.uax))));
@@ -200,7 +200,7 @@ public partial class EditorPropertyPanel
                 __builder.AddComponentParameter(907, "MaxOptions", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(MaxAddressSuggestions));
                 __builder.AddComponentParameter(908, "AriaLabel", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>((string)ugf.L["Prop_ColorPoint"]));
                 __builder.AddComponentParameter(909, "Value", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(ufm.AccentAddress));
-                __builder.AddComponentParameter(910, "ValueChanged", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<string>>(EventCallback.Factory.Create<string>((object)ugf, uji ??= SetAccentAddress)));
+                __builder.AddComponentParameter(910, "ValueChanged", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<string>>(EventCallback.Factory.Create<string>((object)ugf, uji ??= SetProgressAccentAddress)));
                 __builder.CloseComponent();
                 __builder.CloseElement();
                 __builder.AddMarkupContent(911, "\r\n                ");
@@ -242,12 +242,12 @@ public partial class EditorPropertyPanel
             ufm.Reverse = e.Value is bool isChecked && isChecked;
         }
 
-        internal void SetAccent(AccentSource source)
+        internal void SetProgressAccent(AccentSource source)
         {
             ufm.Accent = source;
         }
 
-        internal void SetAccentLightFromSwatch(ChangeEventArgs e)
+        internal void SetProgressAccentLightFromSwatch(ChangeEventArgs e)
         {
             // The swatch and the hex box for the light theme both call SetProgressAccent with
             // false. The two inputs share one stored value and differ only in how the engineer
@@ -255,24 +255,24 @@ public partial class EditorPropertyPanel
             ugf.SetProgressAccent(ufm, EditorPropertyPanel.S(e), false);
         }
 
-        internal void SetAccentLightFromHex(ChangeEventArgs e)
+        internal void SetProgressAccentLightFromHex(ChangeEventArgs e)
         {
             ugf.SetProgressAccent(ufm, EditorPropertyPanel.S(e), false);
         }
 
-        internal void SetAccentDarkFromSwatch(ChangeEventArgs e)
+        internal void SetProgressAccentDarkFromSwatch(ChangeEventArgs e)
         {
             // The dark theme uses the same call with true. The swatch and hex variants stay
             // separate handlers so each input keeps its own cached callback.
             ugf.SetProgressAccent(ufm, EditorPropertyPanel.S(e), true);
         }
 
-        internal void SetAccentDarkFromHex(ChangeEventArgs e)
+        internal void SetProgressAccentDarkFromHex(ChangeEventArgs e)
         {
             ugf.SetProgressAccent(ufm, EditorPropertyPanel.S(e), true);
         }
 
-        internal void SetAccentAddress(string address)
+        internal void SetProgressAccentAddress(string address)
         {
             ufm.AccentAddress = address;
         }

@@ -15,9 +15,6 @@ namespace Lab.Desktop.Web.Components.Canvas;
 /// </summary>
 public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDisposable
 {
-    /// <summary>As primeiras N sugestões mostradas até o operador filtrar.</summary>
-    private const int MaxAddressSuggestions = 50;
-
     private object? _loadedEditorFor;
     /// <summary>
     /// Start from the empty catalog so the three suggestion lists are never null before a catalog

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Lab.Desktop.Application.Presentation.Connector;
-using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Components.Communication.Primitives;

@@ -1,5 +1,4 @@
 using Lab.Desktop.Application.Presentation.Connector;
-using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Web.Components.Pages;

@@ -1,6 +1,5 @@
 using Lab.Desktop.Application.Presentation;
 using Lab.Desktop.Application.Presentation.Connector;
-using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Web.Components.Shared.DataDisplay;
 using Lab.Desktop.Web.Components.Shared.Inputs;

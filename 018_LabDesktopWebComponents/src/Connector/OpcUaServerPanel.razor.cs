@@ -1,5 +1,4 @@
 using Lab.Desktop.Application.Presentation.Connector;
-using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Components.Communication.Primitives;

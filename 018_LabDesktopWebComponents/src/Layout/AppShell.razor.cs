@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Lab.Desktop.Application.Diagnostics;
 using Lab.Desktop.Application.Notifications;
 using Lab.Desktop.Application.Presentation.Connector;
-using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Application.Services.Communication;
 using Lab.Desktop.Application.Services.Validation;
 using Lab.Desktop.Application.Shell;

@@ -1,4 +1,3 @@
-using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Features.Logic.Definitions;
 using Lab.Desktop.Domain.Features.Logic.Primitives;

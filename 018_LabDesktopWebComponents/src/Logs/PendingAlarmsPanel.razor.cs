@@ -1,6 +1,5 @@
 using Lab.Desktop.Web.Components.Shared.DataDisplay;
 using Lab.Desktop.Web.Components.Shared.Surfaces;
-using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Domain.Features.Configuration;
 using Lab.Desktop.Domain.Features.Configuration.Abstractions;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;

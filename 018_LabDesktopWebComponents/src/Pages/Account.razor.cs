@@ -1,6 +1,5 @@
 using System.Globalization;
 using Lab.Desktop.Application.Auth;
-using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Features.Account;
 using Lab.Desktop.Domain.Features.Account.Abstractions;

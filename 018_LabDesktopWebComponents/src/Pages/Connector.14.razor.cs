@@ -14,9 +14,6 @@ namespace Lab.Desktop.Web.Components.Pages;
 /// <c>Connector</c> view of the host: interaction state and user commands of the
 /// communication drivers. The workspace state is reached via <see cref="State"/>.
 /// </summary>
-[Route("/connector")]
-[Layout(typeof(AppShell))]
-[Authorize(Policy = "ConnectorView")]
 public partial class Connector : ObservingComponent
 {
 #region Discovery
@@ -193,10 +190,10 @@ public partial class Connector : ObservingComponent
     /// </summary>
     /// <param name="busyMessage">The report that stays until the command ends (the verb).</param>
     /// <param name="command">The audited station mutation.</param>
-    /// <param name="onSuccess">What a success additionally reports.</param>
+    /// <param name="onSuccess">What a success additionally reports, if anything.</param>
     /// <returns>Whether the command worked through.</returns>
     private async Task<bool> RunOpcUaCommandAsync(string busyMessage,
-        Func<Task> command, Action onSuccess)
+        Func<Task> command, Action? onSuccess = null)
     {
         // Busy is raised before the first await so a second click, which checks busy in the
         // caller, is turned away while the command runs.

@@ -1,3 +1,4 @@
+using static Lab.Desktop.Web.Components.Shared.DataDisplay.StateDot;
 using System.Text.Json;
 using Lab.Desktop.Application.Services.Communication;
 using Lab.Desktop.Application.Presentation.Connector;

@@ -308,39 +308,6 @@ public partial class Connector : ObservingComponent
             OpcUaWorkspace.Endpoint, remaining].Value, isError: false);
     }
 
-    /// <summary>
-    /// Returns false when another command is in flight or when the command throws, and true only
-    /// after the command and onSuccess both ran. The busy flag always clears and the page redraws,
-    /// even on failure.
-    /// </summary>
-    public async Task<bool> RunOpcUaCommandAsync(
-        string busyMessage,
-        Func<Task> command,
-        Action? onSuccess = null)
-    {
-        if (_opcUaBusy)
-            return false;
-
-        _opcUaBusy = true;
-        Report(busyMessage, isError: false);
-        try
-        {
-            await command();
-            onSuccess?.Invoke();
-            return true;
-        }
-        catch (Exception ex)
-        {
-            Report(OpcUaText["Server_Error", ex.Message], isError: true);
-            return false;
-        }
-        finally
-        {
-            _opcUaBusy = false;
-            StateHasChanged();
-        }
-    }
-
     public void ReportOpcUaStart(string success)
     {
         // A start that completes without error can still leave the server down. Failed shows the

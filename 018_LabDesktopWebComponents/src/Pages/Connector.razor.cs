@@ -21,9 +21,6 @@ namespace Lab.Desktop.Web.Components.Pages;
 /// Page: communication connector (Modbus serial lines, MQTT brokers, OPC UA, SNMP, Matter networks and file devices).
 /// Tree with folders and per-driver grouping; the inspector shows devices with their tags.
 /// </summary>
-[Authorize(Policy = "ConnectorView")]
-[Microsoft.AspNetCore.Components.Layout(typeof(Layout.AppShell))]
-[Route("/connector")]
 public partial class Connector : ObservingComponent
 {
     private bool _isRunningCommand;

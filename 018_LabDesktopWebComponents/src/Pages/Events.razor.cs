@@ -25,9 +25,6 @@ namespace Lab.Desktop.Web.Components.Pages;
 /// Monitoring console: live diagnostic logs plus archived alarm, occurrence,
 /// and interlock-stop history.
 /// </summary>
-[Authorize(Policy = "EventsView")]
-[Route("/events")]
-[Layout(typeof(AppShell))]
 public partial class Events : ComponentBase, IAsyncDisposable
 {
     internal const string ViewQueryKey = "view";

@@ -21,8 +21,6 @@ namespace Lab.Desktop.Web.Components.Pages;
 /// keeps the long <c>@code</c> block out of the markup file (project
 /// convention for page components).
 /// </remarks>
-[Authorize(Policy = "LogicView")]
-[Layout(typeof(AppShell))]
 public partial class Logic
 {
 }

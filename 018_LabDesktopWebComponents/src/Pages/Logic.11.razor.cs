@@ -18,9 +18,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Localization;
 
-[Route("/logic")]
-[Layout(typeof(AppShell))]
-[Authorize(Policy = "LogicView")]
 public partial class Logic : ObservingComponent
 {
     /// <summary>

@@ -16,9 +16,6 @@ namespace Lab.Desktop.Web.Components.Pages;
 
 // The logic editor at /logic: variables, actions, triggers and alarms, organised
 // into folders. Layout lives in Logic.razor beside this file.
-[Authorize(Policy = "LogicView")]
-[Layout(typeof(AppShell))]
-[Route("/logic")]
 public partial class Logic : ObservingComponent
 {
     // RETENTIVE is a STORed field, so it gets the change guard a store demands;

@@ -20,7 +20,6 @@ using Lab.Desktop.Web.Resources;
 namespace Lab.Desktop.Web.Components.Pages;
 
 [Authorize(Policy = "LogicView")]
-[Route("/logic")]
 [Layout(typeof(AppShell))]
 public partial class Logic : ObservingComponent
 {

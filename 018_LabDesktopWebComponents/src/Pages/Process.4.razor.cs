@@ -147,19 +147,6 @@ public partial class Process : ObservingComponent, IAsyncDisposable
     /// <summary>Ends a folder rename without saving.</summary>
     private void CancelFolderRename() => _renamingFolder = null;
 
-    /// <summary>Commits a folder node's rename under its new name.</summary>
-    private async Task CommitFolderRenameAsync((ProcessNode Node, string Name) rename)
-    {
-        var (node, name) = rename;
-        // A node filed under no category is not renamed.
-        switch (FilingOf(node))
-        {
-            case (var category, _):
-                await Workspace.RenameFolderAsync(category, node, name, StationMutations);
-                break;
-        }
-    }
-
     /// <summary>
     /// Removes a folder and everything it holds after confirmation, then lands on its nearest remaining parent.
     /// </summary>

@@ -19,10 +19,6 @@ namespace Lab.Desktop.Web.Components.Pages;
 /// Process is the workspace for operating the plant, reached from both the process and
 /// the histories routes.
 /// </summary>
-[Authorize(Policy = "ProcessWorkspace")]
-[Route("/process")]
-[Route("/histories")]
-[Layout(typeof(AppShell))]
 public partial class Process : ObservingComponent, IAsyncDisposable
 {
     private readonly TreeRevealRequest _treeReveal = new();

@@ -31,11 +31,10 @@ public partial class UnitAutomationPanel : ComponentBase
          UnitAutomationCommandResult.NonZeroUnitErrorCode,
          UnitAutomationCommandResult.UnitError, UnitAutomationCommandResult.Error];
 
-    private static readonly string RemoveGlyph =
-        Icon.Regular(Icons.Trash) + "<path x1=\"5\" y1=\"5\" x2=\"19\" y2=\"19\" />";
+    // The icon font's remove and add glyphs, as every other list of the station uses them.
+    private static readonly string RemoveGlyph = char.ConvertFromUtf32(0xE667);
 
-    private static readonly string AddGlyph =
-        Icon.Regular(Icons.Plus);
+    private static readonly string AddGlyph = char.ConvertFromUtf32(0xE00D);
 
     [Inject] private IProcessService Processes { get; set; } = default!;
     [Inject] private WebCommandGate Gate { get; set; } = default!;

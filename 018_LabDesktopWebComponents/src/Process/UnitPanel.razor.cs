@@ -1,3 +1,4 @@
+using static Lab.Desktop.Web.Components.Shared.DataDisplay.StateDot;
 using Lab.Desktop.Domain.Features.Process.Primitives;
 using Lab.Desktop.Application.Presentation.Process;
 using Lab.Desktop.Web.Resources;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Lab.Desktop.Application.Diagnostics;
 using Lab.Desktop.Application.Presentation;
 using Lab.Desktop.Application.Presentation.Dashboard;
-using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Configuration;

@@ -1,6 +1,5 @@
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
 using Lab.Desktop.Application.Presentation.Process;
-using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Web.Components.Shared.Feedback;
 using Lab.Desktop.Web.Components.Shared.Inputs;
 using Lab.Desktop.Web.Resources;

@@ -1,4 +1,3 @@
-using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Features.LocalUsers;
 using Lab.Desktop.Domain.Features.LocalUsers.Abstractions;
