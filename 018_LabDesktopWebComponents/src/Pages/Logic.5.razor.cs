@@ -3,11 +3,9 @@ using Lab.Desktop.Domain.Features.Logic.Abstractions;
 using Lab.Desktop.Domain.Features.Logic.Definitions;
 using Lab.Desktop.Domain.Features.Logic.Primitives;
 using Lab.Desktop.Domain.Features.Configuration;
-using Lab.Desktop.Domain.Features.Logging;
 using Lab.Desktop.Domain.Features.Process.Primitives;
 using Lab.Desktop.Web.Components.Layout;
 using Lab.Desktop.Web.Components.Shared;
-using Lab.Desktop.Web.Services;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
@@ -18,9 +16,6 @@ namespace Lab.Desktop.Web.Components.Pages;
 
 // The logic editor at /logic: variables, actions, triggers and alarms, organised
 // into folders. Layout lives in Logic.razor beside this file.
-[Authorize(Policy = "LogicView")]
-[Layout(typeof(AppShell))]
-[Route("/logic")]
 public partial class Logic : ObservingComponent
 {
     // RETENTIVE is a STORed field, so it gets the change guard a store demands;

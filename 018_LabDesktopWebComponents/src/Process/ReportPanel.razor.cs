@@ -1,5 +1,4 @@
 using Lab.Desktop.Application.Presentation.Process;
-using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Features.Configuration;
 using Lab.Desktop.Domain.Features.Configuration.Abstractions;
@@ -18,7 +17,6 @@ using Lab.Desktop.Web.Components.Shared.Surfaces;
 using Lab.Desktop.Web.Components.Users;
 using Lab.Desktop.Web.Hosting;
 using Lab.Desktop.Web.Resources;
-using Lab.Desktop.Web.Shared;
 
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
