@@ -6,27 +6,24 @@
     function fit(text) {
         var width = parseFloat(text.getAttribute('data-fentatia-fit-width'));
         if (!(width > 0) || !text.getComputedTextLength) return;
-        if (text.__fentatiaOriginal === undefined) {
-            text.__fentatiaOriginal = text.textContent;
+        // Already fitted, and nobody has written a new value since.
+        if (text.__fentatiaShown !== undefined && text.textContent === text.__fentatiaShown) return;
+        if (text.__fentatiaSize === undefined) {
             text.__fentatiaSize = parseFloat(text.getAttribute('font-size')) || parseFloat(getComputedStyle(text).fontSize) || 12;
         }
         var min = parseFloat(text.getAttribute('data-fentatia-fit-min-font-size')) || 6;
-        var original = text.__fentatiaOriginal;
-        if (text.textContent !== original && text.textContent !== text.getAttribute('data-fentatia-fit-fallback')) {
-            // The server wrote a new value: measure from the full size again.
-            text.__fentatiaOriginal = original = text.textContent;
-        }
-        if (text.textContent !== original) text.textContent = original;
         var size = text.__fentatiaSize;
         text.setAttribute('font-size', size);
-        var length;
-        try { length = text.getComputedTextLength(); } catch (e) { return; }
-        if (length > width) {
-            size = Math.max(min, size * width / length);
-            text.setAttribute('font-size', size.toFixed(2));
-            var fallback = text.getAttribute('data-fentatia-fit-fallback');
-            if (text.getComputedTextLength() > width + 0.5 && fallback) text.textContent = fallback;
-        }
+        try {
+            var length = text.getComputedTextLength();
+            if (length > width) {
+                size = Math.max(min, size * width / length);
+                text.setAttribute('font-size', size.toFixed(2));
+                var fallback = text.getAttribute('data-fentatia-fit-fallback');
+                if (fallback && text.getComputedTextLength() > width + 0.5) text.textContent = fallback;
+            }
+        } catch (e) { /* not rendered yet */ }
+        text.__fentatiaShown = text.textContent;
     }
     var pending = false;
     function run() {
