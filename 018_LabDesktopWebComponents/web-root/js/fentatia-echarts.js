@@ -85,7 +85,10 @@
         var strip = state.navStrip;
         if (!strip) return [];
         var chart = state.chart, width = chart.getWidth(), height = chart.getHeight();
-        var left = 40, right = 40, w = Math.max(1, width - left - right);
+        // The strip runs under the plot: the first grid's side insets, where they are in pixels.
+        var grid = (chart.getOption().grid || [])[0] || {};
+        var left = typeof grid.left === 'number' ? grid.left : 40, right = typeof grid.right === 'number' ? grid.right : 40;
+        var w = Math.max(1, width - left - right);
         var top = height - strip.bottom - strip.height;
         var children = [];
         Object.keys(state.navLines).forEach(function (id) {
