@@ -28,6 +28,8 @@
                 list.style.top = Math.max(4, a.top - r.height - 2) + 'px';
             }
             if (r.right > window.innerWidth - 4) list.style.left = Math.max(4, window.innerWidth - 4 - r.width) + 'px';
+            // The list is rendered hidden until it stands under its field.
+            list.style.visibility = 'visible';
             window.fentatiaComboBox.scrollActive(listId);
         },
         scrollActive: function (listId) {
