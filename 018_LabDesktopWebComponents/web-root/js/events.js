@@ -26,6 +26,8 @@
         },
         // The console in a window of its own; false when the browser blocked it.
         openWindow: function (url) {
+            // In the station window the host opens its own Events window.
+            if (window.fentatiaPostHost && window.fentatiaPostHost('open-events-window', url)) return true;
             var w = window.open(url, 'fentatia-events', 'popup,width=1100,height=720');
             return !!w;
         }

@@ -131,6 +131,48 @@
         }
     };
 
+    // Inside the station window the page tells the host where it is (surface-route), that it is
+    // alive (surface-heartbeat every 30 s, with the gap it measured itself) and its pixel ratio.
+    function route() {
+        var params = new URLSearchParams(location.search);
+        ['fentatiaHost', 'fentatiaOsTheme', 'fentatiaHostKey'].forEach(function (k) { params.delete(k); });
+        var query = params.toString();
+        return location.pathname.replace(/^\/+/, '') + (query ? '?' + query : '');
+    }
+    var reported = null;
+    function reportRoute() {
+        var now = route();
+        if (now !== reported && postHost('surface-route', now)) reported = now;
+    }
+    ['pushState', 'replaceState'].forEach(function (name) {
+        var original = history[name];
+        history[name] = function () {
+            var result = original.apply(this, arguments);
+            setTimeout(reportRoute, 0);
+            return result;
+        };
+    });
+    window.addEventListener('popstate', reportRoute);
+    var lastBeat = Date.now();
+    setInterval(function () {
+        var now = Date.now();
+        postHost('surface-heartbeat', String(now - lastBeat));
+        lastBeat = now;
+    }, 30000);
+    function reportRatio() {
+        postHost('zoom-dpr', String(window.devicePixelRatio || 1));
+        if (window.matchMedia) {
+            window.matchMedia('(resolution: ' + (window.devicePixelRatio || 1) + 'dppx)')
+                .addEventListener('change', reportRatio, { once: true });
+        }
+    }
+    window.addEventListener('load', function () {
+        if (!host()) return;
+        reportRoute();
+        postHost('surface-heartbeat', '0');
+        reportRatio();
+    });
+
     // An enhanced page load merges the served document, data-theme included: resolve it again.
     document.addEventListener('DOMContentLoaded', function () {
         if (window.Blazor && window.Blazor.addEventListener) {
