@@ -115,8 +115,10 @@
         if (any) state.chart.setOption(patch, { lazyUpdate: false });
     }
 
-    function take(state, hints) {
-        if (hints.__stack) state.stack = hints.__stack;
+    // A whole option (one that carries its grid) says whether the plots are stacked; a series-only
+    // patch leaves the layout as it was.
+    function take(state, hints, option) {
+        if (option.grid !== undefined) state.stack = hints.__stack || null;
     }
 
     window.fentatiaChart = {
@@ -128,7 +130,7 @@
             var chart = window.echarts.init(el, null, { renderer: 'canvas' });
             var state = { chart: chart, el: el, stack: null, navKey: null, navLines: {}, navStrip: null };
             el.__fentatiaChart = state;
-            take(state, parts.hints);
+            take(state, parts.hints, parts.option);
             applyNavigator(state, parts.hints.__navigator);
             chart.setOption(parts.option, { notMerge: true });
             layout(state);
@@ -144,7 +146,7 @@
             var state = stateOf(el);
             if (!state) return false;
             var parts = split(json);
-            take(state, parts.hints);
+            take(state, parts.hints, parts.option);
             if (!applyNavigator(state, parts.hints.__navigator)) {
                 state.chart.setOption(parts.option, { notMerge: !!rebuild });
                 return false;
