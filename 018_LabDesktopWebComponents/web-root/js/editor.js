@@ -141,10 +141,34 @@
     function toGrid(s, clientX, clientY) {
         return { x: (clientX - s.rect.left) / s.cw, y: (clientY - s.rect.top) / s.ch };
     }
+    // A terminal under the point, also where a connection's stroke lies over it.
+    var terminalSelector = '[data-fentatia-terminal-center], [data-fentatia-anchor-id][data-fentatia-component-id]';
+    function terminalElementAt(clientX, clientY) {
+        var stack = document.elementsFromPoint(clientX, clientY);
+        for (var i = 0; i < stack.length; i++) {
+            var t = stack[i].closest && stack[i].closest(terminalSelector);
+            if (t) return t;
+        }
+        return null;
+    }
     function terminalAt(clientX, clientY) {
-        var hit = document.elementFromPoint(clientX, clientY);
-        var t = hit && hit.closest('[data-fentatia-anchor-id][data-fentatia-component-id]');
+        var t = terminalElementAt(clientX, clientY);
         return t ? { component: t.getAttribute('data-fentatia-component-id'), anchor: t.getAttribute('data-fentatia-anchor-id') } : null;
+    }
+
+    // The route with one more waypoint where a selected segment was dragged: the point goes between
+    // the two route points whose leg passes nearest to where the drag began.
+    function rerouted(seg, from, to) {
+        var list = points(seg), best = 0, bestDistance = Infinity;
+        for (var i = 0; i + 1 < list.length; i++) {
+            var a = list[i], b = list[i + 1], dx = b[0] - a[0], dy = b[1] - a[1];
+            var t = dx || dy ? Math.max(0, Math.min(1, ((from.x - a[0]) * dx + (from.y - a[1]) * dy) / (dx * dx + dy * dy))) : 0;
+            var ex = a[0] + t * dx - from.x, ey = a[1] + t * dy - from.y, distance = ex * ex + ey * ey;
+            if (distance < bestDistance) { bestDistance = distance; best = i; }
+        }
+        var waypoints = list.slice(1, -1).map(function (p) { return { x: p[0], y: p[1] }; });
+        waypoints.splice(best, 0, { x: to.x, y: to.y });
+        return waypoints;
     }
 
     function draw(layer, grid) {
@@ -174,42 +198,52 @@
         var onDown = function (e) {
             if (e.button !== 0) return;
             var s = size(grid), at = toGrid(s, e.clientX, e.clientY);
-            var terminal = e.target.closest('[data-fentatia-terminal-center], [data-fentatia-anchor-id][data-fentatia-component-id]');
             var handle = e.target.closest('[data-fentatia-branch-handle]');
+            var terminal = e.target.closest(terminalSelector) || (handle ? null : terminalElementAt(e.clientX, e.clientY));
             var node = e.target.closest('[data-connection-node-id]');
             var seg = e.target.closest('[data-segment-id]');
             if (terminal) drag = { kind: 'terminal', component: terminal.getAttribute('data-fentatia-component-id'), anchor: terminal.getAttribute('data-fentatia-anchor-id'), from: at };
             else if (handle) drag = { kind: 'branch', segment: handle.getAttribute('data-segment-id'), from: { x: +handle.getAttribute('cx') / s.cw, y: +handle.getAttribute('cy') / s.ch } };
             else if (node) drag = { kind: 'node', node: node.getAttribute('data-connection-node-id'), el: node, from: at };
+            else if (seg && seg.classList.contains('is-selected') && e.target.closest('.dashboard-connection-hit')) drag = { kind: 'route', seg: seg, from: at };
             else if (seg) { e.stopPropagation(); call('SelectSegment', seg.getAttribute('data-segment-id')); return; }
             else return;
             e.stopPropagation();
             e.preventDefault();
             drag.moved = false;
-            layer.setPointerCapture(e.pointerId);
+            grid.setPointerCapture(e.pointerId);
         };
         var onMove = function (e) {
             if (!drag) return;
+            e.stopPropagation();
             var s = size(grid), at = toGrid(s, e.clientX, e.clientY);
             drag.moved = drag.moved || Math.abs(at.x - drag.from.x) * s.cw + Math.abs(at.y - drag.from.y) * s.ch > 4;
             if (!drag.moved) return;
             if (drag.kind === 'node') drag.el.setAttribute('transform', 'translate(' + (at.x * s.cw) + ' ' + (at.y * s.ch) + ')');
+            else if (drag.kind === 'route' && preview) {
+                var route = rerouted(drag.seg, drag.from, at).map(function (p) { return [p.x, p.y]; });
+                var ends = points(drag.seg);
+                preview.setAttribute('d', pathOf([ends[0]].concat(route, [ends[ends.length - 1]]), s));
+            }
             else if (preview) preview.setAttribute('d', pathOf([[drag.from.x, drag.from.y], [at.x, at.y]], s));
         };
         var onUp = function (e) {
             if (!drag) return;
+            e.stopPropagation();
             var d = drag;
             drag = null;
-            try { layer.releasePointerCapture(e.pointerId); } catch (x) { /* released */ }
+            try { grid.releasePointerCapture(e.pointerId); } catch (x) { /* released */ }
             if (preview) preview.removeAttribute('d');
             var s = size(grid), at = toGrid(s, e.clientX, e.clientY);
             if (!d.moved) {
                 if (d.kind === 'node') call('SelectNode', d.node);
                 return;
             }
-            layer.style.pointerEvents = 'none';
+            if (d.kind === 'route') {
+                call('CommitManualRoute', { segmentId: d.seg.getAttribute('data-segment-id'), waypoints: rerouted(d.seg, d.from, at) });
+                return;
+            }
             var target = terminalAt(e.clientX, e.clientY);
-            layer.style.pointerEvents = '';
             if (d.kind === 'node') {
                 if (target) call('CommitNodeReconnect', { nodeId: d.node, targetComponentId: target.component, targetAnchorId: target.anchor, targetX: at.x, targetY: at.y });
                 else call('CommitNodeMove', { nodeId: d.node, x: at.x, y: at.y });
@@ -229,9 +263,10 @@
             }
         };
         var parts = [['pointerdown', onDown], ['pointermove', onMove], ['pointerup', onUp], ['pointercancel', onUp]];
-        // Terminals sit in the components below the layer: presses on them are taken on the grid.
-        parts.forEach(function (p) { (p[0] === 'pointerdown' ? grid : layer).addEventListener(p[0], p[1], p[0] === 'pointerdown'); });
-        return function () { parts.forEach(function (p) { (p[0] === 'pointerdown' ? grid : layer).removeEventListener(p[0], p[1], p[0] === 'pointerdown'); }); };
+        // Terminals sit in the components below the layer, so the gestures are taken on the grid,
+        // ahead of the component moves (capture).
+        parts.forEach(function (p) { grid.addEventListener(p[0], p[1], true); });
+        return function () { parts.forEach(function (p) { grid.removeEventListener(p[0], p[1], true); }); };
     }
 
     window.fentatiaConnections = {
