@@ -184,6 +184,24 @@
                 handle.setAttribute('cy', ((a[1] + b[1]) / 2 * s.ch).toFixed(1));
             }
         });
+        // A terminal's path inside its symbol, given in the symbol's own units: carried through the
+        // artwork's transform onto the grid.
+        layer.querySelectorAll('[data-fentatia-internal-path]').forEach(function (path) {
+            var id = path.getAttribute('data-component-id');
+            var cell = grid.querySelector('[data-id="' + id + '"]');
+            var art = cell && cell.querySelector('svg[viewBox]');
+            var ctm = art && art.getScreenCTM();
+            if (!ctm) { path.removeAttribute('d'); return; }
+            var list = [];
+            try { list = JSON.parse(path.getAttribute('data-internal-points') || '[]'); } catch (e) { list = []; }
+            var pt = art.createSVGPoint();
+            var d = list.map(function (p, i) {
+                pt.x = +p.x; pt.y = +p.y;
+                var at = pt.matrixTransform(ctm);
+                return (i ? 'L ' : 'M ') + (at.x - s.rect.left).toFixed(1) + ' ' + (at.y - s.rect.top).toFixed(1);
+            }).join(' ');
+            if (d) path.setAttribute('d', d); else path.removeAttribute('d');
+        });
         layer.querySelectorAll('[data-connection-node-id][data-node-x]').forEach(function (node) {
             node.setAttribute('transform', 'translate(' + (+node.getAttribute('data-node-x') * s.cw).toFixed(1) + ' ' +
                 (+node.getAttribute('data-node-y') * s.ch).toFixed(1) + ')');
