@@ -227,7 +227,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                     }
                     return CoerceNumeric(NextCount(tag.Name, args), type);
 
-                case SimulatedSignalKind.Toggle:
+                case SimulatedSignalKind.ToggleBool:
                     if (!Accepts(tag, kind, type, OpcUaDataType.Boolean))
                     {
                         return null;
@@ -235,7 +235,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                     // True in even seconds and false in odd ones.
                     return (long)elapsedSeconds % 2 == 0;
 
-                case SimulatedSignalKind.EnumTick:
+                case SimulatedSignalKind.EnumString:
                     if (!Accepts(tag, kind, type, OpcUaDataType.String))
                     {
                         return null;
@@ -249,7 +249,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                     }
                     return nowUtc;
 
-                case SimulatedSignalKind.Identifier:
+                case SimulatedSignalKind.RandomGuid:
                     if (!Accepts(tag, kind, type, OpcUaDataType.Guid))
                     {
                         return null;
@@ -389,7 +389,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                 refusal = _refusedPoints.RefuseWrite(tag, kindRefusal);
                 // An unknown signal is reported as a bad address; a known but non-writable one is
                 // reported as read only.
-                coded = WriteRefusal.For(WriteRefusalReason.InvalidAddress);
+                coded = WriteRefusal.For(WriteRefusalReason.AddressNotWritable);
                 return false;
             }
 
@@ -412,7 +412,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             {
                 refusal = _refusedPoints.RefuseWrite(tag,
                     $"the {kind} signal is read only, and only a SetpointHold or a Pulse point takes a write.");
-                coded = WriteRefusal.For(WriteRefusalReason.ReadOnly);
+                coded = WriteRefusal.For(WriteRefusalReason.ReadOnlyPoint);
                 return false;
             }
 

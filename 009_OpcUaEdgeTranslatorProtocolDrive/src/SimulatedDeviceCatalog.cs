@@ -80,49 +80,49 @@ internal static class SimulatedDeviceCatalog
     [
         new SimModel("universal-controller", "Universal Controller", "UC-01", new[]
         {
-            new SimChannel("ProcessValue", SimulatedSignalKind.Sine, OpcUaDataType.Float, pollingMs: 1000),
-            new SimChannel("SetPoint", SimulatedSignalKind.MovingAverage, OpcUaDataType.Float, writable: true, @default: 50f),
+            new SimChannel("ProcessValue", SimulatedSignalKind.Sine, OpcUaDataType.Float, PollingMs: 1000),
+            new SimChannel("SetPoint", SimulatedSignalKind.SetpointHold, OpcUaDataType.Float, Writable: true, Default: 50f),
             new SimChannel("Output", SimulatedSignalKind.Ramp, OpcUaDataType.Float),
-            new SimChannel("RunStatus", SimulatedSignalKind.Enum, OpcUaDataType.String, @default: "Stop", values: new[] { "Run", "Stop", "Pause", "Fault" }),
+            new SimChannel("RunStatus", SimulatedSignalKind.EnumString, OpcUaDataType.String, Default: "Stop", Values: new[] { "Run", "Stop", "Pause", "Fault" }),
         }),
         new SimModel("power-meter", "Electrical Power Meter", "PM-01", new[]
         {
-            new SimChannel("Voltage", SimulatedSignalKind.Noise, OpcUaDataType.Float, @default: 230f, pollingMs: 250),
-            new SimChannel("Current", SimulatedSignalKind.Noise, OpcUaDataType.Float, @default: 10f, pollingMs: 250),
-            new SimChannel("ActivePower", SimulatedSignalKind.Noise, OpcUaDataType.Float, @default: 2300f, pollingMs: 250),
+            new SimChannel("Voltage", SimulatedSignalKind.RandomWalk, OpcUaDataType.Float, Default: 230f, PollingMs: 250),
+            new SimChannel("Current", SimulatedSignalKind.RandomWalk, OpcUaDataType.Float, Default: 10f, PollingMs: 250),
+            new SimChannel("ActivePower", SimulatedSignalKind.RandomWalk, OpcUaDataType.Float, Default: 2300f, PollingMs: 250),
             new SimChannel("PowerFactor", SimulatedSignalKind.Sine, OpcUaDataType.Float),
-            new SimChannel("Frequency", SimulatedSignalKind.Noise, OpcUaDataType.Float, @default: 60f, pollingMs: 250),
+            new SimChannel("Frequency", SimulatedSignalKind.RandomWalk, OpcUaDataType.Float, Default: 60f, PollingMs: 250),
         }),
         new SimModel("counter", "Production Counter", "CNT-01", new[]
         {
-            new SimChannel("Count", SimulatedSignalKind.Counter, OpcUaDataType.Int32, @default: 0),
-            new SimChannel("Rate", SimulatedSignalKind.Noise, OpcUaDataType.Float, @default: 100f),
-            new SimChannel("Running", SimulatedSignalKind.Boolean, OpcUaDataType.Boolean),
+            new SimChannel("Count", SimulatedSignalKind.Counter, OpcUaDataType.Int32, Default: 0),
+            new SimChannel("Rate", SimulatedSignalKind.RandomWalk, OpcUaDataType.Float, Default: 100f),
+            new SimChannel("Running", SimulatedSignalKind.ToggleBool, OpcUaDataType.Boolean),
         }),
         new SimModel("status-panel", "Status Panel", "STS-01", new[]
         {
-            new SimChannel("State", SimulatedSignalKind.Enum, OpcUaDataType.String, @default: "Run", values: new[] { "Run", "Stop", "Pause", "Fault" }),
-            new SimChannel("Alarm", SimulatedSignalKind.Boolean, OpcUaDataType.Boolean),
-            new SimChannel("Uptime", SimulatedSignalKind.Counter, OpcUaDataType.Int64, @default: 0L),
+            new SimChannel("State", SimulatedSignalKind.EnumString, OpcUaDataType.String, Default: "Run", Values: new[] { "Run", "Stop", "Pause", "Fault" }),
+            new SimChannel("Alarm", SimulatedSignalKind.ToggleBool, OpcUaDataType.Boolean),
+            new SimChannel("Uptime", SimulatedSignalKind.Counter, OpcUaDataType.Int64, Default: 0L),
         }),
         // Exposes one channel for each OPC UA built-in data type in the catalog.
         new SimModel("type-showcase", "Type Showcase", "SHOW-01", new[]
         {
-            new SimChannel("Bool", SimulatedSignalKind.Boolean, OpcUaDataType.Boolean),
+            new SimChannel("Bool", SimulatedSignalKind.ToggleBool, OpcUaDataType.Boolean),
             new SimChannel("SByte", SimulatedSignalKind.Sine, OpcUaDataType.SByte),
             new SimChannel("Byte", SimulatedSignalKind.Ramp, OpcUaDataType.Byte),
             new SimChannel("Int16", SimulatedSignalKind.Sine, OpcUaDataType.Int16),
-            new SimChannel("UInt16", SimulatedSignalKind.Counter, OpcUaDataType.UInt16, @default: 0),
+            new SimChannel("UInt16", SimulatedSignalKind.Counter, OpcUaDataType.UInt16, Default: 0),
             new SimChannel("Int32", SimulatedSignalKind.Sine, OpcUaDataType.Int32),
-            new SimChannel("UInt32", SimulatedSignalKind.Counter, OpcUaDataType.UInt32, @default: 0),
-            new SimChannel("Int64", SimulatedSignalKind.Counter, OpcUaDataType.Int64, @default: 0L),
-            new SimChannel("UInt64", SimulatedSignalKind.Counter, OpcUaDataType.UInt64, @default: 0L),
+            new SimChannel("UInt32", SimulatedSignalKind.Counter, OpcUaDataType.UInt32, Default: 0),
+            new SimChannel("Int64", SimulatedSignalKind.Counter, OpcUaDataType.Int64, Default: 0L),
+            new SimChannel("UInt64", SimulatedSignalKind.Counter, OpcUaDataType.UInt64, Default: 0L),
             new SimChannel("Float", SimulatedSignalKind.Sine, OpcUaDataType.Float),
             new SimChannel("Double", SimulatedSignalKind.Sine, OpcUaDataType.Double),
-            new SimChannel("String", SimulatedSignalKind.Enum, OpcUaDataType.String, @default: "Alpha", values: new[] { "Alpha", "Bravo", "Charlie" }),
-            new SimChannel("DateTime", SimulatedSignalKind.DateTime, OpcUaDataType.DateTime),
-            new SimChannel("Guid", SimulatedSignalKind.Guid, OpcUaDataType.Guid),
-            new SimChannel("ByteString", SimulatedSignalKind.ByteString, OpcUaDataType.ByteString),
+            new SimChannel("String", SimulatedSignalKind.EnumString, OpcUaDataType.String, Default: "Alpha", Values: new[] { "Alpha", "Bravo", "Charlie" }),
+            new SimChannel("DateTime", SimulatedSignalKind.Clock, OpcUaDataType.DateTime),
+            new SimChannel("Guid", SimulatedSignalKind.RandomGuid, OpcUaDataType.Guid),
+            new SimChannel("ByteString", SimulatedSignalKind.RandomBytes, OpcUaDataType.ByteString),
         }),
     ];
 }
