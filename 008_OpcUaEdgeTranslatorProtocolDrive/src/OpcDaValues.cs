@@ -141,7 +141,7 @@ internal static class OpcDaValues
         if (target is null)
         {
             refusal = $"a tag of type {tagType} names no value an OPC DA item holds.";
-            coded = WriteRefusal.For(WriteRefusalReason.ValueForm);
+            coded = WriteRefusal.For(WriteRefusalReason.ValueNotAccepted);
             return false;
         }
 
@@ -154,7 +154,7 @@ internal static class OpcDaValues
             refusal = $"{Text(value)} is outside the range of the item's {target} type " +
                 $"({minimum.ToString(Invariant)} to {maximum.ToString(Invariant)}).";
             coded = WriteRefusal.For(
-                WriteRefusalReason.BeyondItemBounds,
+                WriteRefusalReason.ValueOutOfRange,
                 (decimal)minimum,
                 (decimal)maximum);
             return false;
@@ -175,7 +175,7 @@ internal static class OpcDaValues
         if (brought is null)
         {
             refusal = $"{Text(value)} cannot be written as the item's {target} type.";
-            coded = WriteRefusal.For(WriteRefusalReason.ValueForm);
+            coded = WriteRefusal.For(WriteRefusalReason.ValueNotAccepted);
             return false;
         }
 
@@ -208,14 +208,14 @@ internal static class OpcDaValues
     {
         return error switch
         {
-            0xC0040004 => ("OPC_E_BADTYPE", "the server cannot hold the value in the item's type", WriteRefusalReason.ValueForm),
-            0x80020005 => ("DISP_E_TYPEMISMATCH", "the value is not of a type the item takes", WriteRefusalReason.ValueForm),
-            0x8002000A => ("DISP_E_OVERFLOW", "the value does not fit the item's type", WriteRefusalReason.ValueForm),
-            0xC0040006 => ("OPC_E_BADRIGHTS", "the item takes no write", WriteRefusalReason.NotPermitted),
-            0x80070005 => ("E_ACCESSDENIED", "the server does not let this station write", WriteRefusalReason.Declined),
-            0xC0040007 => ("OPC_E_UNKNOWNITEMID", "the server holds no item of that id", WriteRefusalReason.NoSuchTag),
-            0xC004000B => ("OPC_E_RANGE", "the value is outside the item's range", WriteRefusalReason.ValueForm),
-            0xC0040008 => ("OPC_E_INVALIDITEMID", "the item id is not valid on the server", WriteRefusalReason.NoSuchTag),
+            0xC0040004 => ("OPC_E_BADTYPE", "the server cannot hold the value in the item's type", WriteRefusalReason.ValueNotAccepted),
+            0x80020005 => ("DISP_E_TYPEMISMATCH", "the value is not of a type the item takes", WriteRefusalReason.ValueNotAccepted),
+            0x8002000A => ("DISP_E_OVERFLOW", "the value does not fit the item's type", WriteRefusalReason.ValueNotAccepted),
+            0xC0040006 => ("OPC_E_BADRIGHTS", "the item takes no write", WriteRefusalReason.AddressNotWritable),
+            0x80070005 => ("E_ACCESSDENIED", "the server does not let this station write", WriteRefusalReason.AccessRefused),
+            0xC0040007 => ("OPC_E_UNKNOWNITEMID", "the server holds no item of that id", WriteRefusalReason.TargetMissing),
+            0xC004000B => ("OPC_E_RANGE", "the value is outside the item's range", WriteRefusalReason.ValueNotAccepted),
+            0xC0040008 => ("OPC_E_INVALIDITEMID", "the item id is not valid on the server", WriteRefusalReason.TargetMissing),
             _ => null,
         };
     }
