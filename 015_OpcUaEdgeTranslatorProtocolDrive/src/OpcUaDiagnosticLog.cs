@@ -15,7 +15,7 @@ internal static class OpcUaDiagnosticLog
     public static ILogger For(string device, string operation, bool detail = false)
     {
         // Operation is always attached, so every entry can be read against the step that failed.
-        var logger = AppLog.For(LogSource.Application, "OPC UA client")
+        var logger = AppLog.For(LogSource.Connector, "OPC UA client")
             .ForContext("Operation", operation);
         // A blank device adds no Device property at all, rather than an empty one.
         if (!string.IsNullOrWhiteSpace(device))

@@ -215,7 +215,7 @@ internal sealed partial class SdkOpcUaBrowseClient : IOpcUaBrowseClient, IAsyncD
         // declared with an open rank can still hold an array.
         if (DeclaresList(valueRank) || HoldsList(values[3]))
         {
-            CountRefusal(DiscoveryRefusalReason.ArrayNodeId);
+            CountRefusal(DiscoveryRefusalReason.ListOfValues);
             return null;
         }
 
