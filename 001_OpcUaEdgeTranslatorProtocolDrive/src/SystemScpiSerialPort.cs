@@ -1,4 +1,5 @@
 using System.IO.Ports;
+using Lab.Desktop.Domain.Components.Communication.Primitives;
 
 namespace Opc.Ua.Edge.Translator.ProtocolDrivers;
 
