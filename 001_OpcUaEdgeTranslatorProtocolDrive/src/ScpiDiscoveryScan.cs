@@ -51,7 +51,7 @@ internal sealed class ScpiDiscoveryScan (IVisaLibraryProvider visa, Func<string,
                 // instruments rather than after the whole list.
                 cancellationToken.ThrowIfCancellationRequested();
                 var resource = enumerator.Current;
-                progress?.Report (new DiscoveryProgress (found, null, null, null, new DiscoveryStep (DiscoveryStepKind.ProbingName, resource, null, null, null)));
+                progress?.Report (new DiscoveryProgress (found, null, null, null, new DiscoveryStep (DiscoveryStepKind.ScpiIdentifying, resource, null, null, null)));
                 // A resource that cannot be identified is skipped, and the count reported stays at
                 // the number actually found.
                 var identity = await Task.Run (() => IdentifyOverVisaAsync (library, resource, cancellationToken), cancellationToken).ConfigureAwait (false);
@@ -74,8 +74,8 @@ internal sealed class ScpiDiscoveryScan (IVisaLibraryProvider visa, Func<string,
         }
         else
         {
-            AppLog.For (LogSource.Discovery).Information ("The SCPI scan did not ask VISA for instruments: {Reason}", unavailable);
-            progress?.Report (new DiscoveryProgress (found, null, null, null, new DiscoveryStep (DiscoveryStepKind.ScanUnavailable, null, null, null, null)));
+            AppLog.For (LogSource.Connector).Information ("The SCPI scan did not ask VISA for instruments: {Reason}", unavailable);
+            progress?.Report (new DiscoveryProgress (found, null, null, null, new DiscoveryStep (DiscoveryStepKind.ScpiVisaAbsent, null, null, null, null)));
         }
 
         // Cancellation is checked again before the network probe, which runs even when VISA was
@@ -93,7 +93,7 @@ internal sealed class ScpiDiscoveryScan (IVisaLibraryProvider visa, Func<string,
         // failing the scan.
         if (host.Refusal != DeviceHostRefusal.None || host.Host.Length == 0)
         {
-            AppLog.For (LogSource.Discovery).Information ("The SCPI scan did not probe {Target}: it is not a host and port", target);
+            AppLog.For (LogSource.Connector).Information ("The SCPI scan did not probe {Target}: it is not a host and port", target);
             yield break;
         }
 
@@ -101,7 +101,7 @@ internal sealed class ScpiDiscoveryScan (IVisaLibraryProvider visa, Func<string,
         // progress step below still shows the host as it was written.
         var probeHost = host.Host.Trim ('[', ']');
         var port = host.Port is > 0 ? host.Port.Value : 5025;
-        progress?.Report (new DiscoveryProgress (found, null, null, null, new DiscoveryStep (DiscoveryStepKind.ProbingName, $"{host.Host}:{port}", null, null, null)));
+        progress?.Report (new DiscoveryProgress (found, null, null, null, new DiscoveryStep (DiscoveryStepKind.ScpiIdentifying, $"{host.Host}:{port}", null, null, null)));
         var answered = await IdentifyOverTcpAsync (probeHost, port, cancellationToken).ConfigureAwait (false);
 
         if (answered is null)
@@ -185,12 +185,12 @@ internal sealed class ScpiDiscoveryScan (IVisaLibraryProvider visa, Func<string,
     {
         try
         {
-            using var channel = ScpiVisaChannel.Open (visa, resource, ScpiTerminator.None, (int) ProbeTimeout.TotalMilliseconds);
+            using var channel = ScpiVisaChannel.Open (visa, resource, ScpiTerminator.Lf, (int) ProbeTimeout.TotalMilliseconds);
             return await IdentifyAsync (channel, cancellationToken).ConfigureAwait (false);
         }
         catch (Exception error) when (error is IOException or TimeoutException)
         {
-            AppLog.For (LogSource.Discovery).Information ("The SCPI scan could not identify {Resource}: {Reason}", resource, error.Message);
+            AppLog.For (LogSource.Connector).Information ("The SCPI scan could not identify {Resource}: {Reason}", resource, error.Message);
             return null;
         }
     }
@@ -207,7 +207,7 @@ internal sealed class ScpiDiscoveryScan (IVisaLibraryProvider visa, Func<string,
         }
         catch (Exception error) when (error is IOException or TimeoutException)
         {
-            AppLog.For (LogSource.Discovery).Information ("The SCPI scan could not identify {Host}:{Port}: {Reason}", host, port, error.Message);
+            AppLog.For (LogSource.Connector).Information ("The SCPI scan could not identify {Host}:{Port}: {Reason}", host, port, error.Message);
             return null;
         }
     }

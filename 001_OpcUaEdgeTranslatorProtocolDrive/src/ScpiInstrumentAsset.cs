@@ -281,7 +281,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             {
                 return AssetWriteAnswer.Refused(
                     $"The {DriverName} driver cannot write the address '{tag.Address}': {exception.Message}",
-                    Coded(WriteRefusalReason.WriteNotSupported));
+                    Coded(WriteRefusalReason.AddressNotWritable));
             }
 
             if (address.WriteCommand is null)
@@ -290,14 +290,14 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                 // nothing.
                 return AssetWriteAnswer.Refused(
                     $"This tag has no write command, so nothing is sent.",
-                    Coded(WriteRefusalReason.WriteNotSupported));
+                    Coded(WriteRefusalReason.AddressNotWritable));
             }
 
             if (!TryTypeOf(tag.Type, out var dataType))
             {
                 return AssetWriteAnswer.Refused(
                     $"The {DriverName} driver does not write a value of type {tag.Type}.",
-                    Coded(WriteRefusalReason.WrongValueForm));
+                    Coded(WriteRefusalReason.ValueNotAccepted));
             }
 
             // The command is parsed once per write: rendering, the value's type check and the
@@ -307,7 +307,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             {
                 return AssetWriteAnswer.Refused(
                     $"The write command '{address.WriteCommand}' cannot be sent: {faulty}.",
-                    Coded(WriteRefusalReason.WriteNotSupported));
+                    Coded(WriteRefusalReason.AddressNotWritable));
             }
 
             // This applies only to a command that takes no value and is sent with false. Writing
@@ -325,7 +325,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             // refused without taking the turn.
             if (!command.TryRender(value, dataType, out var text, out var why))
             {
-                return AssetWriteAnswer.Refused(why, Coded(WriteRefusalReason.WrongValueForm));
+                return AssetWriteAnswer.Refused(why, Coded(WriteRefusalReason.ValueNotAccepted));
             }
 
             var channel = _channel;
@@ -333,7 +333,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             {
                 return AssetWriteAnswer.Refused(
                     $"The instrument is not connected.",
-                    Coded(WriteRefusalReason.ProtocolError));
+                    Coded(WriteRefusalReason.NotConnected));
             }
 
             // One turn around the whole exchange: a read's question could otherwise slip between
@@ -349,7 +349,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             // Whatever is left on the link is not this write's answer.
             channel.Discard();
 
-            if (Endpoint.WriteCheck == ScpiWriteCheck.Operation)
+            if (Endpoint.WriteCheck == ScpiWriteCheck.None)
             {
                 // Sent unchecked: the endpoint asks for no read-back at all.
                 await channel.SendAsync(text, cancellationToken).ConfigureAwait(false);
@@ -361,7 +361,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             await channel.SendAsync(ClearStatus, cancellationToken).ConfigureAwait(false);
             await channel.SendAsync(text, cancellationToken).ConfigureAwait(false);
 
-            if (Endpoint.WriteCheck == ScpiWriteCheck.ErrorQueueAndCheckQuery)
+            if (Endpoint.WriteCheck == ScpiWriteCheck.CompletionAndErrorQueue)
             {
                 // *OPC? makes the instrument answer only once the command has completed. Its
                 // content is not checked; only its arrival within the timeout counts.
@@ -683,7 +683,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
         {
             // Only the latest cause is kept per tag name. Two tags that share a name share an
             // entry.
-            _refusals[tag.Name] = new AssetReadRefusal(cause, busy: false, expected: false);
+            _refusals[tag.Name] = new AssetReadRefusal(cause, StillWaiting: false, ConnectionLost: false);
             return null;
         }
 
@@ -691,7 +691,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
         /// The instrument's events, attributed to the instrument as well as the driver, so that the
         /// diagnostics view a user filters to one instrument can tell its entries from another's.
         /// </summary>
-        private ILogger Journal() => AppLog.For(LogSource.Driver, DriverName).ForContext("Device", _assetName);
+        private ILogger Journal() => AppLog.For(LogSource.Connector, DriverName).ForContext("Device", _assetName);
 
         /// <summary>
         /// Maps a tag's type name onto the data type its value is read and written as; false for a
@@ -704,8 +704,8 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             dataType = type switch
             {
                 "Boolean" => OpcUaDataType.Boolean,
-                "Integer" => OpcUaDataType.Int,
-                "Long" => OpcUaDataType.Long,
+                "Integer" => OpcUaDataType.Int32,
+                "Long" => OpcUaDataType.Int64,
                 "Float" => OpcUaDataType.Float,
                 "Double" => OpcUaDataType.Double,
                 "String" => OpcUaDataType.String,
