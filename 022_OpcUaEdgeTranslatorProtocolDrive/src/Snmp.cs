@@ -93,7 +93,7 @@ internal static class SnmpValueCodec
                 if (Whole(value) is { } number && number is >= int.MinValue and <= int.MaxValue)
                     return new Integer32((int)number);
                 coded = Lab.Desktop.Domain.Components.Communication.Definitions.WriteRefusal.For(
-                    Lab.Desktop.Domain.Components.Communication.Primitives.WriteRefusalReason.OutOfRange,
+                    Lab.Desktop.Domain.Components.Communication.Primitives.WriteRefusalReason.ValueOutOfRange,
                     int.MinValue,
                     int.MaxValue);
                 refusal = Unfit(value, "Integer32", "a whole number from -2147483648 to 2147483647");
@@ -113,7 +113,7 @@ internal static class SnmpValueCodec
                     };
                 }
                 coded = Lab.Desktop.Domain.Components.Communication.Definitions.WriteRefusal.For(
-                    Lab.Desktop.Domain.Components.Communication.Primitives.WriteRefusalReason.OutOfRange,
+                    Lab.Desktop.Domain.Components.Communication.Primitives.WriteRefusalReason.ValueOutOfRange,
                     0,
                     uint.MaxValue);
                 refusal = Unfit(value, syntax.ToString(), "a whole number from 0 to 4294967295");
@@ -126,7 +126,7 @@ internal static class SnmpValueCodec
                 if (Unsigned(value) is { } big)
                     return new Counter64(big);
                 coded = Lab.Desktop.Domain.Components.Communication.Definitions.WriteRefusal.For(
-                    Lab.Desktop.Domain.Components.Communication.Primitives.WriteRefusalReason.OutOfRange,
+                    Lab.Desktop.Domain.Components.Communication.Primitives.WriteRefusalReason.ValueOutOfRange,
                     0,
                     ulong.MaxValue);
                 refusal = Unfit(value, "Counter64", "a whole number from 0 to 18446744073709551615");
@@ -140,16 +140,16 @@ internal static class SnmpValueCodec
                     && address.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork)
                     return new IP(address.GetAddressBytes());
                 coded = Lab.Desktop.Domain.Components.Communication.Definitions.WriteRefusal.For(
-                    Lab.Desktop.Domain.Components.Communication.Primitives.WriteRefusalReason.InvalidFormat);
+                    Lab.Desktop.Domain.Components.Communication.Primitives.WriteRefusalReason.ValueNotAccepted);
                 refusal = Unfit(value, "IpAddress", "an IPv4 address such as 192.168.0.10");
                 return null;
 
             // An object identifier.
-            case SnmpSyntax.Oid:
+            case SnmpSyntax.ObjectIdentifier:
                 if (SnmpOid.TryParseSubtree(Invariant(value), out var oid))
                     return new ObjectIdentifier([.. oid.Arcs]);
                 coded = Lab.Desktop.Domain.Components.Communication.Definitions.WriteRefusal.For(
-                    Lab.Desktop.Domain.Components.Communication.Primitives.WriteRefusalReason.InvalidFormat);
+                    Lab.Desktop.Domain.Components.Communication.Primitives.WriteRefusalReason.ValueNotAccepted);
                 refusal = Unfit(value, "OBJECT IDENTIFIER", "an OID such as 1.3.6.1.2.1.33.1.7.7.1");
                 return null;
 
@@ -179,7 +179,7 @@ internal static class SnmpValueCodec
         Counter64 => SnmpSyntax.Counter64,
         OctetString => SnmpSyntax.OctetString,
         IP => SnmpSyntax.IpAddress,
-        ObjectIdentifier => SnmpSyntax.Oid,
+        ObjectIdentifier => SnmpSyntax.ObjectIdentifier,
         _ => null
     };
 

@@ -94,7 +94,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             {
                 _turn.Release();
             }
-            AppLog.For(LogSource.EdgeAssets).Information(
+            AppLog.For(LogSource.Connector).Information(
                 "Connected to the SNMP agent at {Agent} over {Version}",
                 endpoint.Authority, SnmpEndpoint.Label(endpoint.Version));
         }
@@ -108,7 +108,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             return Task.CompletedTask;
         }
 
-        public async ValueTask<OpcUa.AssetReading?> ReadAsync(OpcUaModels.AssetTag tag, CancellationToken cancellationToken)
+        public async ValueTask<OpcUa.AssetReading> ReadAsync(OpcUaModels.AssetTag tag, CancellationToken cancellationToken)
         {
             ArgumentNullException.ThrowIfNull(tag);
             SnmpPoint point = PointOf(tag);
@@ -118,7 +118,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             if (refusal is not null)
             {
                 _refused.RefuseRead(tag, refusal);
-                return null;
+                return new OpcUa.AssetReading(null);
             }
 
             SnmpAnswer answer;
@@ -139,7 +139,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             {
                 // A data-less answer without its own cause is reported as noSuchObject.
                 _refused.RefuseRead(tag, answer.Refusal ?? "the agent answered noSuchObject: it implements no object at this OID.");
-                return null;
+                return new OpcUa.AssetReading(null);
             }
             // The decode is checked against the tag's type and the declared syntax. A value that
             // does not fit is refused rather than returned.
@@ -147,7 +147,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             if (decodeRefusal is not null)
             {
                 _refused.RefuseRead(tag, decodeRefusal);
-                return null;
+                return new OpcUa.AssetReading(null);
             }
             return new OpcUa.AssetReading(value);
         }
@@ -163,8 +163,8 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             string? refusal = point.Refusal;
             if (refusal is not null)
             {
-                // Every write to a point with an unusable address is refused as EndpointMalformed.
-                return OpcUa.AssetWriteAnswer.Refused(_refused.RefuseWrite(tag, refusal), WriteRefusal.For(WriteRefusalReason.EndpointMalformed));
+                // Every write to a point with an unusable address is refused as an address that cannot be written.
+                return OpcUa.AssetWriteAnswer.Refused(_refused.RefuseWrite(tag, refusal), WriteRefusal.For(WriteRefusalReason.AddressNotWritable));
             }
 
             await _turn.WaitAsync(cancellationToken).ConfigureAwait(false);
@@ -213,7 +213,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
         }
 
         // An SNMP agent answers no method calls: this adapter describes no methods at all.
-        public Task<OpcUa.AssetActionAnswer> ExecuteActionAsync(MethodState method, IList<object?> inputArgs, CancellationToken cancellationToken)
+        public Task<OpcUa.AssetActionAnswer> ExecuteActionAsync(MethodState method, IList<object> inputArgs, CancellationToken cancellationToken)
             => Task.FromResult(new OpcUa.AssetActionAnswer(string.Empty, new List<object?>()));
 
         /// <summary>
@@ -410,7 +410,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             {
                 SnmpCredentialGap.Community => "The {0} agent at {1} has no community yet: enter it in the device's SNMP card.",
                 SnmpCredentialGap.UserName => "The {0} agent at {1} has no user yet: enter it in the device's SNMP card.",
-                SnmpCredentialGap.AuthenticationPassword => "The {0} agent at {1} has no authentication password yet: enter it in the device's SNMP card.",
+                SnmpCredentialGap.AuthPassword => "The {0} agent at {1} has no authentication password yet: enter it in the device's SNMP card.",
                 _ => "The {0} agent at {1} has no privacy password yet: enter it in the device's SNMP card.",
             };
             return string.Format(culture, message, SnmpEndpoint.Label(endpoint.Version), endpoint.Authority);
