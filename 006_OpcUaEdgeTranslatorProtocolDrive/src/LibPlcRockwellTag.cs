@@ -133,6 +133,10 @@ internal sealed class LibPlcRockwellTag : IRockwellTag
 
     public ulong GetUInt64(int offset) => _tag.GetUInt64(offset);
 
+    public string GetString(int offset) => _tag.GetString(offset);
+
+    public int GetStringTotalLength(int offset) => _tag.GetStringTotalLength(offset);
+
     /// <summary>
     /// Float getters are checked because the sentinel is also a legal value. Status is queried only
     /// when the value equals the sentinel. Integer getters pass through unchecked.

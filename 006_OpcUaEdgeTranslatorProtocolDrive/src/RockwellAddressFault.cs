@@ -75,10 +75,10 @@ internal static class RockwellAddressFault
     /// </summary>
     public static WriteRefusal? WriteCode(LibPlcTagException failure) => failure.Message switch
     {
-        "ErrorNotFound" or "ErrorOutOfBounds" or "ErrorRemoteErr" => WriteRefusal.For(WriteRefusalReason.AddressNotFound),
-        "ErrorNotAllowed" => WriteRefusal.For(WriteRefusalReason.TagClosedToExternalAccess),
-        "ErrorBadParam" or "ErrorUnsupported" => WriteRefusal.For(WriteRefusalReason.CannotBeWritten),
-        "ErrorTooSmall" or "ErrorTooLarge" => WriteRefusal.For(WriteRefusalReason.ValueIsWrongSize),
+        "ErrorNotFound" or "ErrorOutOfBounds" or "ErrorRemoteErr" => WriteRefusal.For(WriteRefusalReason.TargetMissing),
+        "ErrorNotAllowed" => WriteRefusal.For(WriteRefusalReason.AccessRefused),
+        "ErrorBadParam" or "ErrorUnsupported" => WriteRefusal.For(WriteRefusalReason.AddressNotWritable),
+        "ErrorTooSmall" or "ErrorTooLarge" => WriteRefusal.For(WriteRefusalReason.ValueNotAccepted),
         _ => null,
     };
 }

@@ -78,11 +78,11 @@ internal static class RockwellControllerIdentity
             }
         }
 
-        return RockwellControllerFamily.Logix;
+        return RockwellControllerFamily.ControlLogix;
     }
 
     /// <summary>
-    /// Which family of controller an identity datagram names, or <see cref="RockwellControllerFamily.Logix" /> when it
+    /// Which family of controller an identity datagram names, or <see cref="RockwellControllerFamily.ControlLogix" /> when it
     /// names none of the prefixed ones.
     /// </summary>
     /// <param name="datagram">The identity datagram.</param>

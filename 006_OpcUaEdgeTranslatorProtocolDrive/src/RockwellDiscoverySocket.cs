@@ -2,9 +2,6 @@ using System.Net;
 
 namespace Opc.Ua.Edge.Translator.ProtocolDrivers;
 
-// UDP payload as seen through the discovery seam.
-internal readonly record struct RockwellDiscoveryResponse(IPAddress SourceAddress, ReadOnlyMemory<byte> Payload);
-
 // The narrow datagram capability the scans need: a directed broadcast goes out, and the
 // responses that follow come back as source-addressed payloads.
 internal interface IRockwellDiscoverySocket : IAsyncDisposable

@@ -15,12 +15,12 @@ internal readonly record struct RockwellRoute(
     internal bool IsOmron => OmronPath is not null;
 
     internal static RockwellRoute Logix(string gateway, int slot) =>
-        new(gateway, slot, RockwellControllerFamily.Logix);
+        new(gateway, slot, RockwellControllerFamily.ControlLogix);
 
     /// <summary>
     /// An Omron route keeps slot 0 and the Logix family; only the path tells it apart, which is why
     /// IsOmron tests the path and not the family.
     /// </summary>
     internal static RockwellRoute Omron(string gateway, string path) =>
-        new(gateway, 0, RockwellControllerFamily.Logix, path);
+        new(gateway, 0, RockwellControllerFamily.ControlLogix, path);
 }

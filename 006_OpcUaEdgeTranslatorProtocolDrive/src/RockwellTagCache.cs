@@ -107,7 +107,7 @@ internal sealed class RockwellTagCache
             {
                 tag = _tagFactory(route, name);
                 _open[name] = tag;
-                AppLog.For(LogSource.ProtocolDriver).Debug(
+                AppLog.For(LogSource.Connector).Debug(
                     "Opened the controller tag {ControllerTag} on {Endpoint}; it stays open until the device disconnects",
                     name, route.Gateway);
             }
@@ -148,7 +148,7 @@ internal sealed class RockwellTagCache
             {
                 _open.Remove(name);
                 closeNow = true;
-                AppLog.For(LogSource.ProtocolDriver).Debug(
+                AppLog.For(LogSource.Connector).Debug(
                     "Released the controller tag {ControllerTag} after a failed operation; the next reading opens it again", name);
             }
         }
@@ -183,7 +183,7 @@ internal sealed class RockwellTagCache
         }
         catch (Exception ex)
         {
-            AppLog.For(LogSource.ProtocolDriver).Warning(ex, "Closing a Rockwell controller tag failed: {Reason:l}", DriverFailureReason.Of(ex));
+            AppLog.For(LogSource.Connector).Warning(ex, "Closing a Rockwell controller tag failed: {Reason:l}", DriverFailureReason.Of(ex));
         }
     }
 }

@@ -311,7 +311,7 @@ internal sealed class RockwellWriteTargetResolver
         {
             // An entry that runs past the buffer the controller reported was never a whole
             // entry, so the walk stops there.
-            var nameLength = Math.Min(listing.GetUInt16(at + 20), ListingNameLimit);
+            var nameLength = Math.Min((int)listing.GetUInt16(at + 20), ListingNameLimit);
             if (at + ListingEntryHeader + nameLength > size)
             {
                 break;
