@@ -1,0 +1,83 @@
+using System.Net;
+using System.Net.Sockets;
+using Lab.Desktop.Domain.Components.Communication.Configuration;
+using Lab.Desktop.Domain.Components.Communication.Primitives;
+using Lextm.SharpSnmpLib;
+using Opc.Ua.Edge.Translator.Interfaces;
+using Opc.Ua.Edge.Translator.Models;
+using Opc.Ua.Edge.Translator.ProtocolDrivers;
+using SnmpAgent;
+
+namespace Lab.Tests.Drivers;
+
+public class SnmpDriverTests
+{
+    private const string SysUpTime = "1.3.6.1.2.1.1.3.0";
+    private const string SysName = "1.3.6.1.2.1.1.5.0";
+
+    private static string Endpoint(int port, int timeoutMs = 1000) => SnmpEndpoint.Build("127.0.0.1", port,
+        SnmpVersion.V2c, SnmpSecurityLevel.NoAuthNoPriv, SnmpAuthProtocol.Sha1, SnmpPrivacyProtocol.Aes128, timeoutMs, 0);
+
+    private static readonly AssetCredentials Community = new(string.Empty, "public", string.Empty);
+
+    private static async Task<(SnmpProtocolDriver Driver, ThingDescription Td, IAsyncAsset Asset)> ConnectAsync(int port)
+    {
+        var driver = new SnmpProtocolDriver();
+        var td = driver.BrowseAndGenerateTD("ups", Endpoint(port))!;
+        var asset = await driver.CreateAndConnectAssetAsync(td, Community, CancellationToken.None);
+        return (driver, td, asset);
+    }
+
+    private static AssetTag Tag(SnmpProtocolDriver driver, ThingDescription td, string href, string type) =>
+        driver.CreateTag(td, $"{{\"href\":\"{href}\",\"type\":\"{type}\",\"pollingTime\":1000}}", "ups", 0, href, "ns=2;s=x", string.Empty);
+
+    [Fact]
+    public async Task AgentObjectsAreReadAndWritten()
+    {
+        await using var agent = new SnmpAgentStandIn("public", new Dictionary<string, ISnmpData>
+        {
+            [SysUpTime] = new TimeTicks(4200),
+            [SysName] = new OctetString("ups-1"),
+        }, writable: [SysName]);
+        var (driver, td, asset) = await ConnectAsync(agent.Port);
+
+        Assert.True(asset.IsConnected);
+        Assert.Equal(4200u, (await asset.ReadAsync(Tag(driver, td, "sysUpTime.0", "UInt32"), CancellationToken.None)).Value);
+        var name = Tag(driver, td, SysName, "String");
+        Assert.Equal("ups-1", (await asset.ReadAsync(name, CancellationToken.None)).Value);
+
+        Assert.True((await asset.WriteAsync(name, "ups-2", CancellationToken.None)).Accepted);
+        Assert.Equal("ups-2", agent.ValueAt(SysName)?.ToString());
+    }
+
+    [Fact]
+    public async Task BadAddressesAndRefusedWritesAreExplained()
+    {
+        await using var agent = new SnmpAgentStandIn("public", new Dictionary<string, ISnmpData>
+        {
+            [SysUpTime] = new TimeTicks(1),
+        });
+        var (driver, td, asset) = await ConnectAsync(agent.Port);
+
+        var bad = Tag(driver, td, "not-an-oid", "Int32");
+        Assert.Null((await asset.ReadAsync(bad, CancellationToken.None)).Value);
+        Assert.NotNull(((IAssetReadDiagnostics)asset).ExplainMissingValue(bad));
+        Assert.Equal(WriteRefusalReason.AddressNotWritable, (await asset.WriteAsync(bad, 1, CancellationToken.None)).CodedRefusal?.Reason);
+
+        var missing = Tag(driver, td, "1.3.6.1.2.1.1.4.0", "String");
+        Assert.Null((await asset.ReadAsync(missing, CancellationToken.None)).Value);
+        var readOnly = await asset.WriteAsync(Tag(driver, td, SysUpTime, "UInt32"), 5, CancellationToken.None);
+        Assert.False(readOnly.Accepted);
+        Assert.Equal(WriteRefusalReason.EquipmentCode, readOnly.CodedRefusal?.Reason);
+    }
+
+    [Fact]
+    public async Task SilentAgentIsNotConnected()
+    {
+        using var quiet = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var driver = new SnmpProtocolDriver();
+        var td = driver.BrowseAndGenerateTD("ups", Endpoint(((IPEndPoint)quiet.Client.LocalEndPoint!).Port, 200))!;
+
+        await Assert.ThrowsAsync<TimeoutException>(() => driver.CreateAndConnectAssetAsync(td, Community, CancellationToken.None));
+    }
+}
