@@ -210,19 +210,19 @@ public class ModbusRTUAsset : IAsyncAsset, ISelfRecoveringAsset, IAssetReadDiagn
     private static Exception RefusedAddress(OpcUaModels.AssetTag tag, string refusal) =>
         ThrownWriteRefusal.Carrying(
             new ArgumentException($"The Modbus tag '{tag.Name}' has address '{tag.Address}', which this driver cannot write: {refusal}"),
-            WriteRefusal.For(WriteRefusalReason.InvalidValue));
+            WriteRefusal.For(WriteRefusalReason.AddressNotWritable));
 
     private static Exception UnsupportedEntity(string? entity) =>
         ThrownWriteRefusal.Carrying(
             new ArgumentException(
                 $"Unsupported Modbus entity '{entity ?? "(null)"}'. " +
                 "Expected one of: HoldingRegister, InputRegister, Coil, DiscreteInput."),
-            WriteRefusal.For(WriteRefusalReason.InvalidValue));
+            WriteRefusal.For(WriteRefusalReason.AddressNotWritable));
 
     private static Exception ReadOnlyEntity(string? entity) =>
         ThrownWriteRefusal.Carrying(
             new InvalidOperationException($"Modbus entity '{entity ?? "(null)"}' is read-only and cannot be written."),
-            WriteRefusal.For(WriteRefusalReason.NotSupportedByProtocol));
+            WriteRefusal.For(WriteRefusalReason.ReadOnlyPoint));
 
     private ModbusRtuLineLease GetLease()
     {
