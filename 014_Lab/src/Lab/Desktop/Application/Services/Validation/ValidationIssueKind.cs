@@ -4,11 +4,6 @@ namespace Lab.Desktop.Application.Services.Validation;
 public enum ValidationIssueKind
 {
     Component,
-    MisroutedComponent,
-/// <summary>What kind of saved object a <see cref="ValidationIssue"/> is about.</summary>
-public enum ValidationIssueKind
-{
-    Component,
     Binding,
     Command,
     Procedure,
@@ -23,18 +18,10 @@ public enum ValidationIssueKind
 /// <summary>The process editor screen a process issue is repaired on; None when it is not a process issue.</summary>
 public enum ProcessRepairScreen
 {
-    None = 0,
-    MisroutedComponent
-}
-
-/// <summary>The process editor screen a process issue is repaired on; None when it is not a process issue.</summary>
-public enum ProcessRepairScreen
-{
     None,
     Channels,
     Automation,
     Action,
     Procedure,
-    Occurrence,
     Occurrence
 }
