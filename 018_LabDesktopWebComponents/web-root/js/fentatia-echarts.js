@@ -107,18 +107,53 @@
         return [{ id: '__navigator', type: 'group', silent: true, children: children, $action: 'replace' }];
     }
 
+    // Marker labels that would overlap share the strip above the plot in rows (at most hint.rows),
+    // each pushed up by the rows below it.
+    function placeMarkers(state) {
+        var hint = state.markers, chart = state.chart;
+        if (!hint || !hint.edges || !hint.edges.length) return;
+        var host = (chart.getOption().series || []).filter(function (s) { return s.id === hint.series; })[0];
+        var data = host && host.markLine && host.markLine.data;
+        if (!data) return;
+        var ends = [], changed = false;
+        var placed = data.map(function (item, i) {
+            if (i >= hint.edges.length || item.xAxis === undefined) return item;
+            var label = item.label || {};
+            var px = chart.convertToPixel({ xAxisIndex: 0 }, item.xAxis);
+            var text = String(label.formatter || '');
+            var width = Math.min(hint.width, text.length * 6.6);
+            var edge = hint.edges[i];
+            var from = edge === 'left' ? px : edge === 'right' ? px - width : px - width / 2;
+            var row = 0;
+            while (row < hint.rows - 1 && ends[row] !== undefined && ends[row] + hint.gap > from) row++;
+            ends[row] = from + width;
+            var distance = hint.pad + row * hint.row;
+            if (label.distance === distance) return item;
+            changed = true;
+            var copy = {}; Object.keys(item).forEach(function (k) { copy[k] = item[k]; });
+            copy.label = {}; Object.keys(label).forEach(function (k) { copy.label[k] = label[k]; });
+            copy.label.distance = distance;
+            return copy;
+        });
+        if (changed) chart.setOption({ series: [{ id: hint.series, markLine: { data: placed } }] });
+    }
+
     function layout(state) {
         var patch = {}, any = false;
         var grids = stackGrids(state);
         if (grids) { patch.grid = grids; any = true; }
         if (state.navStrip) { patch.graphic = navigatorGraphic(state); any = true; }
         if (any) state.chart.setOption(patch, { lazyUpdate: false });
+        placeMarkers(state);
     }
 
     // A whole option (one that carries its grid) says whether the plots are stacked; a series-only
     // patch leaves the layout as it was.
     function take(state, hints, option) {
-        if (option.grid !== undefined) state.stack = hints.__stack || null;
+        if (option.grid !== undefined) {
+            state.stack = hints.__stack || null;
+            state.markers = hints.__markers || null;
+        }
     }
 
     window.fentatiaChart = {
@@ -134,6 +169,7 @@
             applyNavigator(state, parts.hints.__navigator);
             chart.setOption(parts.option, { notMerge: true });
             layout(state);
+            chart.on('datazoom', function () { placeMarkers(state); });
             if (window.ResizeObserver) {
                 state.observer = new ResizeObserver(function () { chart.resize(); layout(state); });
                 state.observer.observe(el);
