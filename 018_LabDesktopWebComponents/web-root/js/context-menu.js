@@ -4,7 +4,6 @@
     var margin = 4;
     var focusBack = {};
     var keyWatch = {};
-    var scrollWatch = {};
 
     function clamp(menu) {
         if (!menu) return;
@@ -49,9 +48,13 @@
             menu.style.visibility = 'visible';
         },
         clampToViewport: function (menu) { clamp(menu); },
+        // The menu closes when what it was opened over scrolls away; the watcher is the popup
+        // watcher under the same token, so fentatiaPopupDismiss.close(token) removes it.
         watchFromPoint: function (token, menu, x, y, ref) {
-            window.fentatiaContextMenu.unwatchPoint(token);
-            var under = document.elementFromPoint(x, y);
+            // What lies under the menu and its scrim at the point it was opened.
+            var under = document.elementsFromPoint(x, y).filter(function (el) {
+                return !(menu && menu.contains(el)) && !el.classList.contains('ui-ctx-scrim');
+            })[0] || null;
             var start = under ? under.getBoundingClientRect() : null;
             var onScroll = function (e) {
                 if (menu && e.target instanceof Node && menu.contains(e.target)) return;
@@ -60,14 +63,9 @@
                     var now = under.getBoundingClientRect();
                     moved = Math.abs(now.top - start.top) > 1 || Math.abs(now.left - start.left) > 1;
                 }
-                if (moved) { window.fentatiaContextMenu.unwatchPoint(token); ref.invokeMethodAsync('OnDismiss'); }
+                if (moved) { window.fentatiaPopupDismiss.close(token); ref.invokeMethodAsync('OnDismiss'); }
             };
-            window.addEventListener('scroll', onScroll, true);
-            scrollWatch[token] = onScroll;
-        },
-        unwatchPoint: function (token) {
-            if (scrollWatch[token]) window.removeEventListener('scroll', scrollWatch[token], true);
-            delete scrollWatch[token];
+            window.fentatiaPopupDismiss.register(token, [[window, 'scroll', onScroll, true]]);
         },
         // Takes the keyboard: arrows move, Enter/Space choose, Escape closes. True when focus moved in.
         keyboard: function (token, menu, ref) {
@@ -102,7 +100,6 @@
         restoreFocus: function (token) {
             if (keyWatch[token]) document.removeEventListener('keydown', keyWatch[token], true);
             delete keyWatch[token];
-            window.fentatiaContextMenu.unwatchPoint(token);
             var back = focusBack[token];
             delete focusBack[token];
             if (back && back.isConnected && back.focus) back.focus({ preventScroll: true });

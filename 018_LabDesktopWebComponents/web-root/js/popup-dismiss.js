@@ -44,6 +44,8 @@
             var onKey = function (e) { if (e.key === 'Escape') dismiss(); };
             add(token, [[document, 'pointerdown', onDown, true], [document, 'keydown', onKey, false]]);
         },
+        // For the other popup scripts: listeners [target, event, handler, capture] that close(token) removes.
+        register: function (token, parts) { add(token, parts); },
         close: function (token) {
             var parts = watchers[token];
             if (!parts) return;
