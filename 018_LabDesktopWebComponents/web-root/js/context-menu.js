@@ -95,7 +95,10 @@
             keyWatch[token] = onKey;
             var first = items(menu)[0];
             (first || menu).focus({ preventScroll: true });
-            return menu.contains(document.activeElement);
+            var taken = menu.contains(document.activeElement);
+            // Not taken: restoreFocus will not come, so nothing is left listening.
+            if (!taken) { document.removeEventListener('keydown', onKey, true); delete keyWatch[token]; delete focusBack[token]; }
+            return taken;
         },
         restoreFocus: function (token) {
             if (keyWatch[token]) document.removeEventListener('keydown', keyWatch[token], true);
