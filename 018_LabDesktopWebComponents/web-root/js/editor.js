@@ -26,6 +26,8 @@
         attach: function (gridId, ref, columns, rows) {
             var grid = gridEl(gridId);
             if (!grid) return;
+            // Editors that left the page are forgotten.
+            Object.keys(grids).forEach(function (id) { if (!grids[id].grid.isConnected) window.fentatiaEditor.detach(id); });
             window.fentatiaEditor.detach(gridId);
             var drag = null;
             var onDown = function (e) {
