@@ -1,9 +1,10 @@
 namespace Lab.Desktop.Application.Services.Validation;
 
-/// <summary>What kind of saved object a <see cref="ValidationIssue"/> is about.</summary>
+/// <summary>What a validation issue is about, and so where its repair opens.</summary>
 public enum ValidationIssueKind
 {
     Component,
+    MisroutedComponent,
     Binding,
     Command,
     Procedure,
@@ -12,16 +13,15 @@ public enum ValidationIssueKind
     ExpressionVariable,
     Action,
     Alarm,
-    MisroutedComponent
 }
 
-/// <summary>The process editor screen a process issue is repaired on; None when it is not a process issue.</summary>
+/// <summary>The section of the process editor a process issue is repaired in.</summary>
 public enum ProcessRepairScreen
 {
-    None,
+    None = 0,
     Channels,
     Automation,
     Action,
     Procedure,
-    Occurrence
+    Occurrence,
 }
