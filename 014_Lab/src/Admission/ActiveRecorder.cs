@@ -285,7 +285,7 @@ namespace Admission
                 values[identifier] = value;
                 // A Bad or null value is still placed in values but is also marked unavailable.
                 // Channels that are not logged are absent from both collections.
-                if (row.QualityAt(column) == DaqValueQuality.Bad || value is null)
+                if (row.QualityAt(column) == DaqValueQuality.Unavailable || value is null)
                 {
                     unavailable.Add(identifier);
                 }
@@ -372,7 +372,7 @@ namespace Admission
 
         private string BuildMessage(OccurrenceJudge.OccurrenceTransition transition)
         {
-            if (transition.Kind is OccurrenceEventKind.SignalLost or OccurrenceEventKind.SignalRestored)
+            if (transition.Kind is OccurrenceEventKind.Unavailable or OccurrenceEventKind.Restored)
             {
                 var names = transition.AffectedIdentifiers
                     .Select(DisplayName)
@@ -380,7 +380,7 @@ namespace Admission
                     .ToList();
                 // If no affected identifier is known, a generic phrase keeps the message readable.
                 var affected = names.Count > 0 ? string.Join(", ", names) : "referenced channels";
-                return transition.Kind == OccurrenceEventKind.SignalLost
+                return transition.Kind == OccurrenceEventKind.Unavailable
                     ? $"Signal unavailable: {affected}."
                     : $"Signal restored: {affected}.";
             }
@@ -399,17 +399,17 @@ namespace Admission
             var log = AppLog.For(LogSource.Process);
             switch (runEvent.Kind)
             {
-                case OccurrenceEventKind.Active:
+                case OccurrenceEventKind.Activated:
                     // A null message falls back to the condition text.
                     log.Write(SeverityLogMapper.ToLogEventLevel(runEvent.Severity), "Occurrence '{Occurrence}' activated on '{Unit}': {Message}", runEvent.OccurrenceName, unitName, runEvent.Message ?? runEvent.Condition);
                     break;
-                case OccurrenceEventKind.Clear:
+                case OccurrenceEventKind.Cleared:
                     log.Information("Occurrence '{Occurrence}' cleared on '{Unit}'.", runEvent.OccurrenceName, unitName);
                     break;
-                case OccurrenceEventKind.SignalLost:
+                case OccurrenceEventKind.Unavailable:
                     log.Write(SeverityLogMapper.ToLogEventLevel(runEvent.Severity), "Occurrence '{Occurrence}' lost signal on '{Unit}': {Message}", runEvent.OccurrenceName, unitName, runEvent.Message);
                     break;
-                case OccurrenceEventKind.SignalRestored:
+                case OccurrenceEventKind.Restored:
                     log.Information("Occurrence '{Occurrence}' signal restored on '{Unit}': {Message}", runEvent.OccurrenceName, unitName, runEvent.Message);
                     break;
             }

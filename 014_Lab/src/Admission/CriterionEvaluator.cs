@@ -211,7 +211,7 @@ internal sealed class CriterionEvaluator
     private readonly HashSet<int> _countedFailedCycles = [];
     private readonly List<RunCriterionResult> _pending = [];
     private int _rowsProcessed, _samplesOut, _samplesUnavailable, _samplesInvalid;
-    private RunEvaluationEvidence _evidence = new(RunVerdict.Pending, 0, 0, 0, 0);
+    private RunEvaluationEvidence _evidence = new(RunVerdict.None, 0, 0, 0, 0);
 
     private readonly Lock _completionGate = new();
     private readonly Channel<PipelineItem> _channel;
@@ -219,7 +219,7 @@ internal sealed class CriterionEvaluator
     private bool _accepting = true;
     private StopMode _completionKind = StopMode.None;
     private Exception? _pipelineFailure;
-    private RunVerdict _result = RunVerdict.Pending;
+    private RunVerdict _result = RunVerdict.None;
     private CycleTracker _clock;
     /// <summary>
     /// A struct copy that only producers advance, under _completionGate. _clock is advanced only by
@@ -295,12 +295,12 @@ internal sealed class CriterionEvaluator
             {
                 state.SetupError = "Criterion limits are incomplete or invalid.";
             }
-            else if (criterion.LimitKind == CriterionLimitKind.MeasuredTolerance
+            else if (criterion.LimitKind == CriterionLimitKind.RelativeToSetpoint
                 && reference is null)
             {
                 state.SetupError = "Reference channel no longer exists.";
             }
-            else if (criterion.LimitKind == CriterionLimitKind.MeasuredTolerance
+            else if (criterion.LimitKind == CriterionLimitKind.RelativeToSetpoint
                 && state.ReferenceColumnIndex < 0)
             {
                 state.SetupError = "Reference channel is not recorded by this procedure's datalog.";
@@ -755,7 +755,7 @@ internal sealed class CriterionEvaluator
         var criterion = state.Criterion;
 
         double? value = ReadValue(state.ColumnIndex, state.ChannelName);
-        double? reference = criterion.LimitKind == CriterionLimitKind.MeasuredTolerance
+        double? reference = criterion.LimitKind == CriterionLimitKind.RelativeToSetpoint
             ? ReadValue(state.ReferenceColumnIndex, state.ReferenceChannelName)
             : null;
 
@@ -770,7 +770,7 @@ internal sealed class CriterionEvaluator
         }
 
         if (invalid || value is null
-            || criterion.LimitKind == CriterionLimitKind.MeasuredTolerance && reference is null)
+            || criterion.LimitKind == CriterionLimitKind.RelativeToSetpoint && reference is null)
         {
             state.SamplesInvalid++;
             state.LastClassification = SampleClassification.Invalid;
@@ -781,7 +781,7 @@ internal sealed class CriterionEvaluator
 
         double? low;
         double? high;
-        if (criterion.LimitKind == CriterionLimitKind.Fixed)
+        if (criterion.LimitKind == CriterionLimitKind.FixedBand)
         {
             low = criterion.Min;
             high = criterion.Max;
@@ -953,7 +953,7 @@ internal sealed class CriterionEvaluator
         }
         return outcomes.Count > 0
                && outcomes.All(o => o == CriterionOutcome.Ok)
-            ? RunVerdict.Pass : RunVerdict.Pending;
+            ? RunVerdict.Ok : RunVerdict.None;
     }
 
     private RunVerdict ComputeVerdict()
@@ -969,7 +969,7 @@ internal sealed class CriterionEvaluator
         }
         return _outcomes.Count > 0
                && _outcomes.All(o => o == CriterionOutcome.Ok)
-            ? RunVerdict.Pass : RunVerdict.Pending;
+            ? RunVerdict.Ok : RunVerdict.None;
     }
 
     /// <summary>Counts each failed cycle at most once.</summary>
@@ -1195,7 +1195,7 @@ internal sealed class CriterionEvaluator
 
         // Tolerance is checked only for MeasuredTolerance. It must be finite and not negative, and
         // zero means an exact match.
-        return criterion.LimitKind != CriterionLimitKind.MeasuredTolerance
+        return criterion.LimitKind != CriterionLimitKind.RelativeToSetpoint
                || (double.IsFinite(criterion.Tolerance) && criterion.Tolerance >= 0);
     }
 

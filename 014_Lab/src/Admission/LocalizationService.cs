@@ -126,8 +126,8 @@ internal sealed class LocalizationService(IServiceScopeFactory scopeFactory) : I
     /// </summary>
     private static string DateFormatPattern(DateFormat format) => format switch
     {
-        DateFormat.Mdy => "MM/dd/yyyy",
-        DateFormat.Iso => "yyyy-MM-dd",
+        DateFormat.MonthDayYear => "MM/dd/yyyy",
+        DateFormat.YearMonthDay => "yyyy-MM-dd",
         _ => "dd/MM/yyyy"
     };
 
@@ -144,7 +144,7 @@ internal sealed class LocalizationService(IServiceScopeFactory scopeFactory) : I
     /// "1.234,50"; every other style prints "1,234.50".
     /// </summary>
     private static NumberFormatInfo FormatFor(DecimalSeparatorStyle style) =>
-        style == DecimalSeparatorStyle.DotThousands ? CommaDecimalFormat : DotDecimalFormat;
+        style == DecimalSeparatorStyle.Comma ? CommaDecimalFormat : DotDecimalFormat;
 
     private static NumberFormatInfo CreateCulture(string decimalSeparator, string groupSeparator)
     {

@@ -253,7 +253,7 @@ internal sealed class OccurrenceJudge
                 }
 
                 transitions.Add(CreateTransition(
-                    OccurrenceEventKind.ConditionUnavailable,
+                    OccurrenceEventKind.Unavailable,
                     missingRawIdentifiers,
                     before,
                     transitions.Count));
@@ -283,7 +283,7 @@ internal sealed class OccurrenceJudge
             activeUnavailableIdentifiers.Clear();
             CommitCondition();
             transitions.Add(CreateTransition(
-                OccurrenceEventKind.ConditionAvailable,
+                OccurrenceEventKind.Restored,
                 recoveredIdentifiers,
                 before,
                 transitions.Count));
@@ -385,7 +385,7 @@ internal sealed class OccurrenceJudge
         // Before was captured before CommitCondition ran, so it can still hold a pending target
         // and start time. Clearing them again after the restore means a pending on/off delay does
         // not resume across an outage that was rolled back.
-        if (transition.Kind == OccurrenceEventKind.ConditionUnavailable)
+        if (transition.Kind == OccurrenceEventKind.Unavailable)
         {
             CommitCondition();
         }

@@ -354,7 +354,7 @@ internal sealed class ProcessRunConsole : IProcessRunConsole
     /// Serializes a staging write behind the write semaphore inside a staging scope, applies queued
     /// writes first, and publishes the snapshot when it ends.
     /// </summary>
-    private async Task<T> RunStagingMutationAsync<T>(
+    public async Task<T> RunStagingMutationAsync<T>(
         Func<Task<T>> body,
         CancellationToken cancellationToken)
     {

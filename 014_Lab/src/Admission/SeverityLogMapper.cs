@@ -13,7 +13,7 @@ internal static class SeverityLogMapper
     public static LogEventLevel ToLogEventLevel(OccurrenceSeverity severity) => severity switch
     {
         OccurrenceSeverity.Warning => LogEventLevel.Warning,
-        OccurrenceSeverity.Error => LogEventLevel.Error,
+        OccurrenceSeverity.Critical => LogEventLevel.Error,
         _ => LogEventLevel.Information
     };
 }

@@ -111,7 +111,7 @@ internal sealed class StationDeviceService : IStationDeviceService
     public async Task<StationDevice> SaveAsync(StationDevice draft, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(draft);
-        var current = Find(draft.Id) ?? throw new StationDeviceException(StationDeviceRefusalReason.NotFound);
+        var current = Find(draft.Id) ?? throw new StationDeviceException(StationDeviceRefusalReason.DeviceNotFound);
         var saved = draft.CreateDetachedCopy();
         // the station decides what name is saved; a rejected one falls back to the current name
         saved.Name = StationDeviceRules.NormalizeName(draft.Name, current.Name);
@@ -120,9 +120,9 @@ internal sealed class StationDeviceService : IStationDeviceService
         saved.CreatedAt = current.CreatedAt;
         // A locked device must name a start screen.
         if (saved.Locked && saved.StartScreenId is not { } startScreenId)
-            throw new StationDeviceException(StationDeviceRefusalReason.StartScreenRequired);
+            throw new StationDeviceException(StationDeviceRefusalReason.LockNeedsStartScreen);
         if (saved.IdleMinutes is { } idleMinutes && !StationDeviceRules.IsIdleMinutes(idleMinutes))
-            throw new StationDeviceException(StationDeviceRefusalReason.IdleMinutesInvalid);
+            throw new StationDeviceException(StationDeviceRefusalReason.IdleMinutesOutOfRange);
         // Eligibility is checked only when the fixed user changes, so keeping the same fixed user
         // passes even if that user is no longer eligible.
         if (saved.FixedUserId is { } fixedUserId && fixedUserId != current.FixedUserId)
@@ -131,7 +131,7 @@ internal sealed class StationDeviceService : IStationDeviceService
             // in the meantime fails here
             var user = _users.Users.FirstOrDefault(user => user.Id == fixedUserId);
             if (!StationDeviceAccess.IsEligibleFixedUser(user, _users.FindRole))
-                throw new StationDeviceException(StationDeviceRefusalReason.FixedUserInvalid);
+                throw new StationDeviceException(StationDeviceRefusalReason.FixedUserNotEligible);
         }
         await StoreAsync(repository => repository.SaveAsync(saved, cancellationToken), cancellationToken);
         return Find(saved.Id) ?? saved;

@@ -236,7 +236,7 @@ internal sealed class ConnectionHealthMonitor : IConnectionHealthService, IHealt
             return SummariseLoRaWanServer(device, now);
         }
 
-        if (device.DriverKind == DriverKind.OpcUaTcp)
+        if (device.DriverKind == DriverKind.OpcUa)
         {
             // An OPC UA TCP device with no enabled tags still goes through the link check, with
             // Unknown passed as its tag rating.
@@ -275,7 +275,7 @@ internal sealed class ConnectionHealthMonitor : IConnectionHealthService, IHealt
 
             // Send-only tags never receive, so they neither prove nor disprove that the device is
             // replying.
-            if (tag.AccessType == TagAccessType.Send)
+            if (tag.AccessType == TagAccessType.WriteOnly)
                 continue;
 
             standing++;

@@ -57,7 +57,7 @@ internal sealed class ModbusServedPointAdapter : IModbusGateway
             {
                 // A tag the connector cannot resolve but a device still configures is reported
                 // Unavailable; one no device lists is Unresolved.
-                return ModbusServedReading.Missing(IsConfiguredTag(tagId) ? ModbusServedGap.Unavailable : ModbusServedGap.Unresolved);
+                return ModbusServedReading.Missing(IsConfiguredTag(tagId) ? ModbusServedGap.NoGoodValue : ModbusServedGap.NoSource);
             }
 
             // The tag is refreshed before the snapshot so each client read serves the current
@@ -66,7 +66,7 @@ internal sealed class ModbusServedPointAdapter : IModbusGateway
             TagSnapshot snapshot = tag.Snapshot();
             if (!snapshot.Good || snapshot.Value is null)
             {
-                return ModbusServedReading.Missing(ModbusServedGap.Unavailable);
+                return ModbusServedReading.Missing(ModbusServedGap.NoGoodValue);
             }
 
             live = snapshot.Value;
@@ -76,13 +76,13 @@ internal sealed class ModbusServedPointAdapter : IModbusGateway
             VariableDefinition? variable = ResolveVariable(variableId);
             if (variable is null)
             {
-                return ModbusServedReading.Missing(ModbusServedGap.Unresolved);
+                return ModbusServedReading.Missing(ModbusServedGap.NoSource);
             }
 
             VariableSnapshot snapshot = variable.Snapshot();
             if (!snapshot.Good || snapshot.Value is null)
             {
-                return ModbusServedReading.Missing(ModbusServedGap.Unavailable);
+                return ModbusServedReading.Missing(ModbusServedGap.NoGoodValue);
             }
 
             live = snapshot.Value;
@@ -92,7 +92,7 @@ internal sealed class ModbusServedPointAdapter : IModbusGateway
             AlarmDefinition? alarm = _alarms.ResolveAlarmById(alarmId);
             if (alarm is null)
             {
-                return ModbusServedReading.Missing(ModbusServedGap.Unresolved);
+                return ModbusServedReading.Missing(ModbusServedGap.NoSource);
             }
 
             // Any alarm value other than Acked or State, including an unset one, serves whether
@@ -114,7 +114,7 @@ internal sealed class ModbusServedPointAdapter : IModbusGateway
         object? coerced = ValueConversion.CoerceToOpcUaType(live, point.Type);
         if (coerced is null)
         {
-            return ModbusServedReading.Missing(ModbusServedGap.Unconvertible);
+            return ModbusServedReading.Missing(ModbusServedGap.NotRepresentable);
         }
 
         return ModbusServedReading.Of(coerced);
@@ -130,26 +130,26 @@ internal sealed class ModbusServedPointAdapter : IModbusGateway
             {
                 Tag? tag = _communication.ResolveTagById(tagId);
                 return tag is null
-                    ? new LogicWriteOutcome(LogicWriteStatus.Unavailable, $"the tag of {point.Place} is not live", null)
-                    : await _writes.WriteTagAsync(tag, value, actor, null, LogicWriteKind.Operator, cancellationToken).ConfigureAwait(false);
+                    ? new LogicWriteOutcome(LogicWriteStatus.RuntimeUnavailable, $"the tag of {point.Place} is not live", null)
+                    : await _writes.WriteTagAsync(tag, value, actor, null, LogicWriteKind.Ordinary, cancellationToken).ConfigureAwait(false);
             }
 
             // The alarm check comes before the variable check, so a point naming both an alarm and
             // a variable is refused as read-only.
             if (point.AlarmId is not null)
             {
-                return new LogicWriteOutcome(LogicWriteStatus.ReadOnly, $"{point.Place} serves an alarm, which a client never writes", null);
+                return new LogicWriteOutcome(LogicWriteStatus.NotWritable, $"{point.Place} serves an alarm, which a client never writes", null);
             }
 
             if (point.VariableId is Guid variableId)
             {
                 VariableDefinition? variable = ResolveVariable(variableId);
                 return variable is null
-                    ? new LogicWriteOutcome(LogicWriteStatus.Unavailable, $"the variable of {point.Place} no longer exists", null)
-                    : await _writes.WriteMemoryAsync(variable, value, actor, null, LogicWriteKind.Operator, cancellationToken).ConfigureAwait(false);
+                    ? new LogicWriteOutcome(LogicWriteStatus.RuntimeUnavailable, $"the variable of {point.Place} no longer exists", null)
+                    : await _writes.WriteMemoryAsync(variable, value, actor, null, LogicWriteKind.Ordinary, cancellationToken).ConfigureAwait(false);
             }
 
-            return new LogicWriteOutcome(LogicWriteStatus.Unavailable, $"{point.Place} names no source", null);
+            return new LogicWriteOutcome(LogicWriteStatus.RuntimeUnavailable, $"{point.Place} names no source", null);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {

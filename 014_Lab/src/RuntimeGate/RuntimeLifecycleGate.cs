@@ -129,15 +129,15 @@ internal sealed class RuntimeLifecycleGate : ILicenseRenewal
         // These steps go through StopAndRecordAsync and have deadlines. The three optional owners
         // above do not: they are awaited without a limit.
         await StopAndRecordAsync(
-            RuntimeStopStep.ProcessRuntime, "process runtime",
+            RuntimeStopStep.ProcessFinalization, "process runtime",
             SuspendRuntimeAsync,
             deadlines.Finalization, failures).ConfigureAwait(false);
         await StopAndRecordAsync(
-            RuntimeStopStep.ProcessRuntime, "process stop-interlock monitor",
+            RuntimeStopStep.ProcessFinalization, "process stop-interlock monitor",
             PauseProcessStopInterlockMonitorAsync,
             deadlines.ProcessMonitor, failures).ConfigureAwait(false);
         await StopAndRecordAsync(
-            RuntimeStopStep.ProcessRuntime, "process automation monitor",
+            RuntimeStopStep.ProcessFinalization, "process automation monitor",
             PauseProcessAutomationMonitorAsync,
             deadlines.ProcessMonitor, failures).ConfigureAwait(false);
         await StopAndRecordAsync(

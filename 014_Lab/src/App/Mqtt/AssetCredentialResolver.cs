@@ -36,7 +36,7 @@ internal static class AssetCredentialResolver
         {
             // All four conditions must hold. A device whose credentials cannot be built is passed
             // over, and the scan goes on to the next device with the same host.
-            if (device.DriverKind == DriverKind.S7 &&
+            if (device.DriverKind == DriverKind.Siemens &&
                 device.S7Access == S7Access.AuthenticatedAccess &&
                 string.Equals(Normalise(device.Host), normalised, StringComparison.OrdinalIgnoreCase) &&
                 CommunicationService.BuildCredentials(device) is { } credentials)
@@ -53,5 +53,5 @@ internal static class AssetCredentialResolver
     /// The host the device's <i>address</i> names, not the text the field happens to hold.
     /// </summary>
     private static string Normalise(string? text) =>
-        DeviceHostAddress.Read(DriverKind.S7, text ?? string.Empty).Host.Trim().Trim('[', ']');
+        DeviceHostAddress.Read(DriverKind.Siemens, text ?? string.Empty).Host.Trim().Trim('[', ']');
 }

@@ -42,7 +42,7 @@ internal static class DeviceTagLocator
 		ArgumentNullException.ThrowIfNull(tag);
 		// Both rules must hold: a read-only tag refuses writes even on a driver that supports
 		// them, and any other access type still needs driver support.
-		return tag.AccessType != TagAccessType.Read && device.DriverInfo.SupportsTagWrites;
+		return tag.AccessType != TagAccessType.ReadOnly && device.DriverInfo.SupportsTagWrites;
 	}
 
 	private static (Device Device, Tag Tag)? Resolve(IEnumerable<Device> devices, Guid tagId)

@@ -236,7 +236,7 @@ internal sealed class ModbusRequestHandler
         }
         catch (ArgumentException)
         {
-            served = ModbusServedReading.Missing(ModbusServedGap.Mismatch);
+            served = ModbusServedReading.Missing(ModbusServedGap.NotRepresentable);
             return null;
         }
     }
@@ -448,10 +448,10 @@ internal sealed class ModbusRequestHandler
     // The exception a write's outcome comes to: none for a written or skipped value, an illegal address or value where the map or the value was wrong, busy where the write did not go through this time, and a device failure for everything else.
     internal static byte? MapLogicStatus(LogicWriteOutcome outcome) => outcome.Status switch
     {
-        LogicWriteStatus.Success or LogicWriteStatus.Skip => null,
-        LogicWriteStatus.NoMap => 2,
+        LogicWriteStatus.Written or LogicWriteStatus.Skip => null,
+        LogicWriteStatus.UnknownTag => 2,
         LogicWriteStatus.InvalidValue => 3,
-        LogicWriteStatus.Busy or LogicWriteStatus.Coalesced => 6,
+        LogicWriteStatus.Busy or LogicWriteStatus.Superseded => 6,
         _ => 4,
     };
 

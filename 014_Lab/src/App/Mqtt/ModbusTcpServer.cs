@@ -146,13 +146,13 @@ internal sealed class ModbusTcpServer : IAsyncDisposable, IDisposable
 			catch (SocketException why)
 			when (why.SocketErrorCode is SocketError.AccessDenied or SocketError.AddressAlreadyInUse)
 			{
-				SetState(ModbusServerStatus.PortUnavailable, why.Message, null);
+				SetState(ModbusServerStatus.PortInUse, why.Message, null);
 				journal.LogPortInUse(port);
 				return;
 			}
 			catch (SocketException why)
 			{
-				SetState(ModbusServerStatus.Faulted, why.Message, null);
+				SetState(ModbusServerStatus.Failed, why.Message, null);
 				journal.LogListenError(port, why);
 				return;
 			}
@@ -165,7 +165,7 @@ internal sealed class ModbusTcpServer : IAsyncDisposable, IDisposable
 			// and ends only through its own stop token.
 			serving = Task.Run(() => AcceptAsync(bound, stop.Token), CancellationToken.None);
 
-			SetState(ModbusServerStatus.Running, null, actual);
+			SetState(ModbusServerStatus.Listening, null, actual);
 			journal.LogListening(actual);
 		}
 		finally
@@ -224,9 +224,9 @@ internal sealed class ModbusTcpServer : IAsyncDisposable, IDisposable
 		if (bound is null)
 		{
 			// When nothing is listening, Changed is only raised if the status actually changes.
-			if (Status != ModbusServerStatus.Stopped)
+			if (Status != ModbusServerStatus.Off)
 			{
-				SetState(ModbusServerStatus.Stopped, null, null);
+				SetState(ModbusServerStatus.Off, null, null);
 			}
 
 			return;
@@ -267,7 +267,7 @@ internal sealed class ModbusTcpServer : IAsyncDisposable, IDisposable
 		serving = null;
 		listener = null;
 
-		SetState(ModbusServerStatus.Stopped, null, null);
+		SetState(ModbusServerStatus.Off, null, null);
 		journal.LogStoppedListening(port ?? 0);
 	}
 

@@ -238,7 +238,7 @@ internal sealed class MqttPublicationService : IMqttPublicationService, IDisposa
                 break;
         }
 
-        return writable ? null : MqttPublishRefusal.For( MqttPublishRefusalReason.NotWritable );
+        return writable ? null : MqttPublishRefusal.For( MqttPublishRefusalReason.SourceNotWritable );
     }
 
     /// <summary>
@@ -395,7 +395,7 @@ internal sealed class MqttPublicationService : IMqttPublicationService, IDisposa
         IReadOnlyList<MqttPublishEntry> existing = await this.LoadExistingRowsAsync( cancellationToken ).ConfigureAwait( false );
 
         MqttPublishEntry? stored = existing.FirstOrDefault( r => r.Id == candidate.Id );
-        if( !allowCreate && stored is null ) throw Refuse( MqttPublishRefusalReason.EntryNotFound );
+        if( !allowCreate && stored is null ) throw Refuse( MqttPublishRefusalReason.RowGone );
 
         // A row that is already stored keeps its broker.
         if( stored is not null ) candidate.BrokerId = stored.BrokerId;
@@ -405,7 +405,7 @@ internal sealed class MqttPublicationService : IMqttPublicationService, IDisposa
         MqttBroker? broker = candidate.BrokerId == Guid.Empty
             ? null
             : await this.RunWithConfig( r => r.GetMqttBrokerAsync( candidate.BrokerId, cancellationToken ) ).ConfigureAwait( false );
-        if( broker is null ) throw Refuse( MqttPublishRefusalReason.BrokerNotFound );
+        if( broker is null ) throw Refuse( MqttPublishRefusalReason.BrokerMissing );
         string brokerName = broker.Name;
 
         // An empty topic is filled in only once the broker is known, because the broker's prefix
@@ -425,7 +425,7 @@ internal sealed class MqttPublicationService : IMqttPublicationService, IDisposa
         if( existing.Any( candidate.PublishesSameTopic ) ) throw Refuse( MqttPublishRefusalReason.DuplicateTopic );
 
         // Rejected before anything is written.
-        if( existing.Any( candidate.PublishesOnWriteTopicOf ) ) throw Refuse( MqttPublishRefusalReason.DuplicateWriteTopic );
+        if( existing.Any( candidate.PublishesOnWriteTopicOf ) ) throw Refuse( MqttPublishRefusalReason.DuplicateTopic );
 
         // The writability check comes last because it can look up the tag through a new scope. The
         // cheaper in-memory checks refuse first.

@@ -492,9 +492,9 @@ internal sealed class MqttWriteService(
             var component = WithMqttPrefix(brokerName);
             submission = target switch
             {
-                Tag tag => funnel.WriteTagAsync(tag, value, component, null, LogicWriteKind.Value, stop),
-                VariableDefinition variable => funnel.WriteMemoryAsync(variable, value, component, null, LogicWriteKind.Value, stop),
-                _ => Task.FromResult(new LogicWriteOutcome(LogicWriteStatus.Rejected))
+                Tag tag => funnel.WriteTagAsync(tag, value, component, null, LogicWriteKind.Ordinary, stop),
+                VariableDefinition variable => funnel.WriteMemoryAsync(variable, value, component, null, LogicWriteKind.Ordinary, stop),
+                _ => Task.FromResult(new LogicWriteOutcome(LogicWriteStatus.DeviceRefused))
             };
         }
         catch
@@ -522,7 +522,7 @@ internal sealed class MqttWriteService(
             var outcome = await submission.ConfigureAwait(false);
             // Substituted is counted as accepted, so a write the funnel carried out with another
             // value is reported as a recovery, not a failure.
-            if (outcome.Status is LogicWriteStatus.Accepted or LogicWriteStatus.Substituted)
+            if (outcome.Status is LogicWriteStatus.Written or LogicWriteStatus.Substituted)
             {
                 accepted();
                 return;

@@ -43,7 +43,7 @@ sealed class StationBrokerHost : IAsyncDisposable, IDisposable
 
     MqttServer? mServer;
 
-    StationBrokerStatus mStatus = StationBrokerStatus.Stopped;
+    StationBrokerStatus mStatus = StationBrokerStatus.Off;
 
     public StationBrokerHost(BrokerLog journal, IServerPortProbe? portProbe = null, TimeProvider? time = null, int maximumClients = 100)
     {
@@ -116,7 +116,7 @@ sealed class StationBrokerHost : IAsyncDisposable, IDisposable
             // SocketException below instead.
             if (mPortProbe is not null && !mPortProbe.IsFree(port))
             {
-                this.Publish(StationBrokerStatus.PortTaken);
+                this.Publish(StationBrokerStatus.PortInUse);
                 mJournal.ReportPortInUse(port);
                 return;
             }
@@ -131,7 +131,7 @@ sealed class StationBrokerHost : IAsyncDisposable, IDisposable
                 // AddressAlreadyInUse is here because the probe reports a race, not an
                 // impossibility: something may bind between the check and StartAsync.
                 server.Dispose();
-                this.Publish(StationBrokerStatus.PortTaken, exception.Message);
+                this.Publish(StationBrokerStatus.PortInUse, exception.Message);
                 mJournal.ReportPortInUse(port);
                 return;
             }
@@ -143,7 +143,7 @@ sealed class StationBrokerHost : IAsyncDisposable, IDisposable
                 server.Dispose();
                 // GetBaseException reports the innermost cause, which is the OS message rather
                 // than a wrapper's.
-                this.Publish(StationBrokerStatus.Faulted, exception.GetBaseException().Message);
+                this.Publish(StationBrokerStatus.Failed, exception.GetBaseException().Message);
                 mJournal.ReportListenError(port, exception);
                 return;
             }
@@ -153,7 +153,7 @@ sealed class StationBrokerHost : IAsyncDisposable, IDisposable
             mServer = server;
             // BoundPort is set only here; every other Publish clears it to null because the
             // parameter defaults to null.
-            this.Publish(StationBrokerStatus.Running, boundPort: port);
+            this.Publish(StationBrokerStatus.Listening, boundPort: port);
             mJournal.ReportListening(port);
         }
         finally
@@ -279,9 +279,9 @@ sealed class StationBrokerHost : IAsyncDisposable, IDisposable
         {
             // Without a server, a status left at PortTaken or Faulted is set back to Stopped, and
             // an already stopped host raises no Changed.
-            if (this.Status != StationBrokerStatus.Stopped)
+            if (this.Status != StationBrokerStatus.Off)
             {
-                this.Publish(StationBrokerStatus.Stopped);
+                this.Publish(StationBrokerStatus.Off);
             }
 
             return;
@@ -327,7 +327,7 @@ sealed class StationBrokerHost : IAsyncDisposable, IDisposable
             mClients.Clear();
         }
 
-        this.Publish(StationBrokerStatus.Stopped);
+        this.Publish(StationBrokerStatus.Off);
         mJournal.ReportListeningStopped(port);
     }
 

@@ -95,7 +95,7 @@ internal sealed class StationBrokerService : IStationBrokerService, IRuntimeStat
     /// <inheritdoc />
     public StationBrokerStatus Status
         => _current.Enabled
-            ? (_runtimeStarted ? _host.Status : StationBrokerStatus.Stopped)
+            ? (_runtimeStarted ? _host.Status : StationBrokerStatus.Off)
             : StationBrokerStatus.Off;
 
     /// <inheritdoc />
@@ -400,11 +400,11 @@ internal sealed class StationBrokerService : IStationBrokerService, IRuntimeStat
 
         switch (clash)
         {
-            case StationPortClash.WebServer:  return StationBrokerRefusal.For(StationBrokerRefusalReason.IsWebServer, port);
-            case StationPortClash.AgentAccess: return StationBrokerRefusal.For(StationBrokerRefusalReason.IsAgentAccess, port);
-            case StationPortClash.OpcUaServer: return StationBrokerRefusal.For(StationBrokerRefusalReason.IsOpcUa,port);
-            case StationPortClash.ModbusServer:   return StationBrokerRefusal.For(StationBrokerRefusalReason.IsModbus, port);
-            case StationPortClash.InUse:     return StationBrokerRefusal.For(StationBrokerRefusalReason.InUse, port);
+            case StationPortClash.WebServer:  return StationBrokerRefusal.For(StationBrokerRefusalReason.PortIsWebServer, port);
+            case StationPortClash.AgentAccess: return StationBrokerRefusal.For(StationBrokerRefusalReason.PortIsAgentAccess, port);
+            case StationPortClash.OpcUaServer: return StationBrokerRefusal.For(StationBrokerRefusalReason.PortIsOpcUaServer,port);
+            case StationPortClash.ModbusServer:   return StationBrokerRefusal.For(StationBrokerRefusalReason.PortIsModbusServer, port);
+            case StationPortClash.InUse:     return StationBrokerRefusal.For(StationBrokerRefusalReason.PortInUse, port);
             default:                      return null;    // free
         }
     }

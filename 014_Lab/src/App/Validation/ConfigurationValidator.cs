@@ -485,7 +485,7 @@ internal sealed class ConfigurationValidator(
             {
                 AddAutomationIssue(field, text["Detail_ReturnTagRemoved"]);
             }
-            else if (!tag.Enabled || tag.AccessType == TagAccessType.Read)
+            else if (!tag.Enabled || tag.AccessType == TagAccessType.ReadOnly)
             {
                 AddAutomationIssue(field, text["Detail_ReturnTagNotWritable"]);
             }
@@ -531,7 +531,7 @@ internal sealed class ConfigurationValidator(
             if (tag == null) return text["Detail_SourceTagRemoved"];
             // A source is read from, so a write-only tag fails here. This mirrors the read-only
             // check on return tags.
-            if (!tag.Enabled || tag.AccessType == TagAccessType.Write)
+            if (!tag.Enabled || tag.AccessType == TagAccessType.WriteOnly)
             {
                 return text["Detail_SourceTagNotReadable"];
             }

@@ -174,8 +174,8 @@ internal sealed class LicenseRuntimeLimiter : IRuntimeLimiter, IDisposable
     /// <summary>The running-time limit for a license state, or <c>null</c> when it is not bounded.</summary>
     public static TimeSpan? GetLimitFor(LicenseState license) => license switch
     {
-        LicenseState.Free => FreeWindow,
-        LicenseState.Trial => GraceWindow,
+        LicenseState.Anonymous => FreeWindow,
+        LicenseState.SignedInUnlicensed => GraceWindow,
         _ => null,
     };
 

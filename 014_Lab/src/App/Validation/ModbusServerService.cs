@@ -126,7 +126,7 @@ internal sealed class ModbusServerService : IModbusServerService, IRuntimeModbus
         {
             if (this.current.Enabled == false)
             {
-                return ModbusServerStatus.Disabled;
+                return ModbusServerStatus.Off;
             }
 
             // Until StartRuntimeAsync has run, an enabled server reports Starting whatever the
@@ -318,13 +318,13 @@ internal sealed class ModbusServerService : IModbusServerService, IRuntimeModbus
         switch (StationPortRule.Of(port, webPort, agentPort, opcUaPort, isFree, null, this.stationBroker?.Configuration.Port))
         {
             case StationPortClash.WebServer:
-                return ModbusServerRefusal.For(ModbusServerRefusalReason.PortInUseByWebServer, port);
+                return ModbusServerRefusal.For(ModbusServerRefusalReason.PortIsWebServer, port);
             case StationPortClash.AgentAccess:
-                return ModbusServerRefusal.For(ModbusServerRefusalReason.PortInUseByAgentAccess, port);
+                return ModbusServerRefusal.For(ModbusServerRefusalReason.PortIsAgentAccess, port);
             case StationPortClash.OpcUaServer:
-                return ModbusServerRefusal.For(ModbusServerRefusalReason.PortInUseByOpcUaServer, port);
+                return ModbusServerRefusal.For(ModbusServerRefusalReason.PortIsOpcUaServer, port);
             case StationPortClash.MqttBroker:
-                return ModbusServerRefusal.For(ModbusServerRefusalReason.PortInUseByMqttBroker, port);
+                return ModbusServerRefusal.For(ModbusServerRefusalReason.PortIsMqttBroker, port);
             case StationPortClash.InUse:
                 return ModbusServerRefusal.For(ModbusServerRefusalReason.PortInUse, port);
             default:
@@ -371,7 +371,7 @@ internal sealed class ModbusServerService : IModbusServerService, IRuntimeModbus
                 // that entry in place.
                 if (!isNew && existing == null)
                 {
-                    throw Refuse(ModbusServerRefusalReason.NoSuchMapEntry);
+                    throw Refuse(ModbusServerRefusalReason.RowGone);
                 }
 
                 // The checks against the rest of the map come first; the source lookups, which can
@@ -441,7 +441,7 @@ internal sealed class ModbusServerService : IModbusServerService, IRuntimeModbus
         RegisterPoint point = this.listener.Map.FindById(entryId);
         if (point == null)
         {
-            return ModbusServedReading.Missing(ModbusServedGap.TagRemoved);
+            return ModbusServedReading.Missing(ModbusServedGap.SourceRemoved);
         }
 
         return ModbusRequestHandler.ConvertReading(point, this.gateway.ReadServedValue(point));
@@ -461,7 +461,7 @@ internal sealed class ModbusServerService : IModbusServerService, IRuntimeModbus
             // refused for a writable one, since nothing could receive the write.
             if (!couple.HasValue)
             {
-                return entry.Writable ? Refusal(ModbusServerRefusalReason.TagIsNotWritable) : null;
+                return entry.Writable ? Refusal(ModbusServerRefusalReason.SourceNotWritable) : null;
             }
 
             (Device device, Tag tag) = couple.GetValueOrDefault();
@@ -469,10 +469,10 @@ internal sealed class ModbusServerService : IModbusServerService, IRuntimeModbus
             // tag whole.
             if (!isStructure && tag.OpcUaType is OpcUaDataType.Structure or OpcUaDataType.Boolean or OpcUaDataType.Byte or OpcUaDataType.Int16)
             {
-                return Refusal(ModbusServerRefusalReason.PlaceTooSmallForAWholeTag);
+                return Refusal(ModbusServerRefusalReason.LengthOutOfRange);
             }
 
-            return entry.Writable && !DeviceTagLocator.CanWriteTag(device, tag) ? Refusal(ModbusServerRefusalReason.TagIsNotWritable) : null;
+            return entry.Writable && !DeviceTagLocator.CanWriteTag(device, tag) ? Refusal(ModbusServerRefusalReason.SourceNotWritable) : null;
         }
 
         Guid? variableId = entry.SourceVariableId;
@@ -485,18 +485,18 @@ internal sealed class ModbusServerService : IModbusServerService, IRuntimeModbus
         VariableDefinition variableDefinition = this.variables.Variables.FirstOrDefault((VariableDefinition x) => x.Id == id);
         if (variableDefinition == null)
         {
-            return entry.Writable ? Refusal(ModbusServerRefusalReason.TagIsNotWritable) : null;
+            return entry.Writable ? Refusal(ModbusServerRefusalReason.SourceNotWritable) : null;
         }
 
         // This depends on the order of ApplicationDataType: every type declared after Double
         // counts as too large for a place that is not a structure.
         if (!isStructure && variableDefinition.OutputType > ApplicationDataType.Real)
         {
-            return Refusal(ModbusServerRefusalReason.PlaceTooSmallForAWholeTag);
+            return Refusal(ModbusServerRefusalReason.LengthOutOfRange);
         }
 
         // Only Input variables take writes from clients; every other kind is served read only.
-        return entry.Writable && variableDefinition.Kind != VariableKind.Input ? Refusal(ModbusServerRefusalReason.TagIsNotWritable) : null;
+        return entry.Writable && variableDefinition.Kind != VariableKind.Input ? Refusal(ModbusServerRefusalReason.SourceNotWritable) : null;
     }
 
     /// <summary>

@@ -24,5 +24,5 @@ internal sealed class MqttTransportProvider : IMqttPublishSource
     /// hosted MQTT driver is loaded or it has no publish transport.
     /// </summary>
     public IMqttPublishTransport? Current =>
-        worker.FindProtocolDriver(Driver.For(DriverKind.HostedMqtt).Scheme)?.Item1 as IMqttPublishTransport;
+        worker.FindProtocolDriver(Driver.For(DriverKind.Mqtt).Scheme)?.Item1 as IMqttPublishTransport;
 }

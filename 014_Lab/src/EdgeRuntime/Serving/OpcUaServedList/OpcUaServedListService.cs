@@ -488,13 +488,13 @@ internal sealed class OpcUaServedListService : IOpcUaServedListService, IOpcUaSe
             // so an add with a known id replaces that entry and is logged as saved.
             if (!addNew && existing is null)
             {
-                throw Refusal(OpcUaServedRefusalReason.NotInTheList);
+                throw Refusal(OpcUaServedRefusalReason.RowGone);
             }
 
             // A source is served once: the check reads every stored entry.
             if (stored.Any(proposed.ServesSameSource))
             {
-                throw Refusal(OpcUaServedRefusalReason.SourceServedTwice);
+                throw Refusal(OpcUaServedRefusalReason.Duplicate);
             }
 
             var writeRefusal = await CheckRefusalAsync(proposed, cancellationToken).ConfigureAwait(false);

@@ -13,7 +13,7 @@ namespace Lab.Desktop.Application.Licensing;
 
 /// <summary>
 /// Whether this station may acquire: the answer the runtime holds, and the one moment a
-/// released moves from <see cref="LicenseState.Restricted"/> to <see cref="LicenseState.Licensed"/>.
+/// released moves from <see cref="LicenseState.SignedInUnlicensed"/> to <see cref="LicenseState.Licensed"/>.
 /// </summary>
 /// <remarks>
 /// <para>
@@ -27,7 +27,7 @@ namespace Lab.Desktop.Application.Licensing;
 /// the account record it refreshed at sign-in and on every reopen — and a copy on disk it read
 /// itself is never trusted past its own printed instant. The question is checked against the
 /// clock when it is asked and again when the license comes to an end, so a state held past its
-/// dates is no longer held: whoever reopens the station finds it <see cref="LicenseState.Restricted"/>,
+/// dates is no longer held: whoever reopens the station finds it <see cref="LicenseState.SignedInUnlicensed"/>,
 /// the Backend having said nothing.
 /// </para>
 /// <para>
@@ -233,7 +233,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
             // station means Restricted.
             AccountStation? thisStation = _account.Subscription?.Stations
                 .FirstOrDefault(s => s.Id == _station.StationId);
-            return thisStation is null || !thisStation.Licensed ? LicenseState.Restricted : LicenseState.Licensed;
+            return thisStation is null || !thisStation.Licensed ? LicenseState.SignedInUnlicensed : LicenseState.Licensed;
         }
 
         // The expiry handling reads the clock once, so the instant the evaluation saw is the
@@ -245,10 +245,10 @@ public sealed class LicenseService : ILicenseService, IDisposable
 
         SignedLicenseCheck check = result switch
         {
-            LicenseKeyVerdict.Valid => new SignedLicenseCheck(SignedLicenseStanding.Valid, Plan: plan),
+            LicenseKeyVerdict.Valid => new SignedLicenseCheck(SignedLicenseStanding.Confirmed, Plan: plan),
             LicenseKeyVerdict.Expired => new SignedLicenseCheck(SignedLicenseStanding.Expired, ExpiresAt: expiresAt),
             LicenseKeyVerdict.NotCovered => new SignedLicenseCheck(SignedLicenseStanding.NotCovered, Plan: plan),
-            _ => new SignedLicenseCheck(SignedLicenseStanding.Invalid),
+            _ => new SignedLicenseCheck(SignedLicenseStanding.NotConfirmed),
         };
 
         SignedLicense = check;
@@ -257,7 +257,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
         {
             // Whatever the stored copy was, it is not what it claimed: the released powers
             // remain, and the station identity stands.
-            return LicenseState.Restricted;
+            return LicenseState.SignedInUnlicensed;
         }
 
         // The value expiresAt - now may be tiny or already negative near the boundary;
@@ -282,7 +282,7 @@ public sealed class LicenseService : ILicenseService, IDisposable
 
         if (license is null)
         {
-            return LicenseState.None;
+            return LicenseState.Anonymous;
         }
 
         DateTimeOffset now = _time.GetUtcNow();
@@ -291,13 +291,13 @@ public sealed class LicenseService : ILicenseService, IDisposable
         // A missing plan yields None before the verdict is examined, whatever that verdict was.
         if (plan is null)
         {
-            return LicenseState.None;
+            return LicenseState.Anonymous;
         }
 
         switch (result)
         {
             case LicenseKeyVerdict.Valid:
-                SignedLicense = new SignedLicenseCheck(SignedLicenseStanding.Valid, Plan: plan);
+                SignedLicense = new SignedLicenseCheck(SignedLicenseStanding.Confirmed, Plan: plan);
                 // An offline license that verifies is held until its printed expiry, just like an
                 // online one, and is rechecked by the same timer.
                 LingerTillLapse(expiresAt - now);
@@ -306,9 +306,9 @@ public sealed class LicenseService : ILicenseService, IDisposable
                 SignedLicense = new SignedLicenseCheck(SignedLicenseStanding.NotCovered, Plan: plan);
                 // A license that verifies but does not cover this build gives None offline, while
                 // online it gives Restricted.
-                return LicenseState.None;
+                return LicenseState.Anonymous;
             default:
-                return LicenseState.None;
+                return LicenseState.Anonymous;
         }
     }
 

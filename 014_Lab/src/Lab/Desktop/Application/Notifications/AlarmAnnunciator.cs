@@ -83,7 +83,7 @@ public sealed class AlarmAnnunciator : IDisposable
         // Only a rising edge counts: an alarm entering an active state from inactive or from
         // cleared-unacknowledged. A move between the two active states falls through to the retire
         // check instead.
-        if ((f.To is AlarmState.ActiveUnacknowledged or AlarmState.ActiveAcknowledged) && (f.From is AlarmState.Inactive or AlarmState.ClearedUnacknowledged))
+        if ((f.To is AlarmState.ActiveUnacked or AlarmState.ActiveAcked) && (f.From is AlarmState.Normal or AlarmState.ClearedUnacked))
         {
             // Alarms of the acknowledge notification kind are neither shown nor announced to the
             // system, but the edge still returns here so they are never retired on activation.
@@ -99,7 +99,7 @@ public sealed class AlarmAnnunciator : IDisposable
 
         // Reaching active-acknowledged or inactive takes the alarm's notification away; any other
         // target state leaves it showing.
-        if (f.To is AlarmState.Inactive or AlarmState.ActiveAcknowledged)
+        if (f.To is AlarmState.Normal or AlarmState.ActiveAcked)
         {
             Retire(e.Alarm.Id);
         }
@@ -115,7 +115,7 @@ public sealed class AlarmAnnunciator : IDisposable
             // Marked as a station mutation so the action is refused while the runtime is stopped;
             // the task is discarded because AcknowledgeAsync reports its own failures as
             // notifications.
-            f.Add(new(_text["Annunciator_Ack"], () => _ = AcknowledgeAsync(b), isStationMutation: true, requires: LocalPermission.LogicAcknowledge));
+            f.Add(new(_text["Annunciator_Ack"], () => _ = AcknowledgeAsync(b), isStationMutation: true, requires: LocalPermission.LogicOperate));
         }
 
         f.Add(new(_text["Annunciator_OpenAlarms"], OpenAlarms));
@@ -220,7 +220,7 @@ public sealed class AlarmAnnunciator : IDisposable
         return c switch
         {
             AlarmPriority.Critical => NotificationSeverity.Error,
-            AlarmPriority.Urgent or AlarmPriority.High => NotificationSeverity.Warning,
+            AlarmPriority.Critical or AlarmPriority.High => NotificationSeverity.Warning,
             _ => NotificationSeverity.Info,
         };
     }

@@ -130,7 +130,7 @@ public sealed class OpcUaServerStartNotice
             actions.Add(new NotificationAction(this.text["ServerStart_UsePort", suggested],
                 () => _ = this.StartOnPortAsync(suggested, message),
                 true,
-                LocalPermission.ConfigureConnection,
+                LocalPermission.ConnectorConfigure,
                 this.TryUsePortBlocked));
 
         // Always offered, and needs only view permission, so the operator has a way forward even
@@ -138,7 +138,7 @@ public sealed class OpcUaServerStartNotice
         actions.Add(new NotificationAction(this.text["ServerStart_OpenConnector"],
             () => this.NavigateToServer?.Invoke(),
             false,
-            LocalPermission.ViewConnection,
+            LocalPermission.ConnectorView,
             null));
 
         // Reading noticeId under the gate lets a rebuilt notice reuse the id on screen, so Show

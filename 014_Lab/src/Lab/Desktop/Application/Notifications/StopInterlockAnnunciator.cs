@@ -84,7 +84,7 @@ public sealed class StopInterlockAnnunciator : IDisposable
                     // Every Unit of an enabled process is recorded, also inactive ones, so later
                     // changes compare against the restored state.
                     lastStates[unit.Id] = status.State;
-                    if (status.State is StopInterlockState.Fired or StopInterlockState.BlockedByOverride)
+                    if (status.State is StopInterlockState.Tripped or StopInterlockState.BlockedByOverride)
                     {
                         alarms.Add((model, unit, status, CreateAlarm(model, unit, status)));
                     }
@@ -148,7 +148,7 @@ public sealed class StopInterlockAnnunciator : IDisposable
             // override and clearing are left for RestoreCurrentState to read from the service.
             if (!restored)
             {
-                if (status.State == StopInterlockState.Fired)
+                if (status.State == StopInterlockState.Tripped)
                 {
                     pendingActivations[unitId] = (model, unit, status);
                 }
@@ -157,14 +157,14 @@ public sealed class StopInterlockAnnunciator : IDisposable
             }
 
             // A Unit never recorded counts as Inactive, so its first Fired event is announced.
-            StopInterlockState previous = lastStates.TryGetValue(unitId, out StopInterlockState last) ? last : StopInterlockState.Inactive;
+            StopInterlockState previous = lastStates.TryGetValue(unitId, out StopInterlockState last) ? last : StopInterlockState.Normal;
             lastStates[unitId] = status.State;
             if (alarmIds.TryGetValue(unitId, out Guid shown))
             {
                 previousAlarm = shown;
             }
 
-            if (status.State is StopInterlockState.Fired or StopInterlockState.BlockedByOverride)
+            if (status.State is StopInterlockState.Tripped or StopInterlockState.BlockedByOverride)
             {
                 alarm = CreateAlarm(model, unit, status);
                 alarmIds[unitId] = alarm.Id;
@@ -181,7 +181,7 @@ public sealed class StopInterlockAnnunciator : IDisposable
             // After restore, an announcement needs a change into Fired, so a repeated Fired event
             // or a Fired to Fired re-read stays silent; BlockedByOverride raises an alarm but is
             // never announced.
-            announce = status.State == StopInterlockState.Fired && (firstSinceRestore || (!wasPending && previous != StopInterlockState.Fired));
+            announce = status.State == StopInterlockState.Tripped && (firstSinceRestore || (!wasPending && previous != StopInterlockState.Tripped));
         }
 
         // The old alarm is always dismissed and a new one shown, even for an unchanged state, so
@@ -255,10 +255,10 @@ public sealed class StopInterlockAnnunciator : IDisposable
     {
         // Fired gives a Warning; BlockedByOverride, the only other state given an alarm, gives
         // Information.
-        bool fired = status.State == StopInterlockState.Fired;
+        bool fired = status.State == StopInterlockState.Tripped;
         return new Notification
         {
-            Severity = fired ? NotificationSeverity.Warning : NotificationSeverity.Information,
+            Severity = fired ? NotificationSeverity.Warning : NotificationSeverity.Info,
             Title = ActivationTitle(model, unit),
             Message = ActivationMessage(status),
             Actions = new SingleItemList<NotificationAction>(new NotificationAction(text["Interlock_OpenProcess"], OpenProcess)),

@@ -70,8 +70,8 @@ public sealed record ShellBrand(string Name, byte[]? Icon)
         string.IsNullOrEmpty(branding.LogoFile)
             ? null
             : dark && !string.IsNullOrEmpty(branding.DarkLogoFile)
-                ? BrandingImage.LogoDark
-                : BrandingImage.LogoLight;
+                ? BrandingImage.DarkLogo
+                : BrandingImage.Logo;
 
     /// The file's content, or null where there is no path or it cannot be read.
     private static byte[]? ReadFile(string? path)

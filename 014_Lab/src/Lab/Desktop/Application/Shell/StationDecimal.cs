@@ -17,11 +17,11 @@ public static class StationDecimal
     /// <summary>The station's chosen decimal separator — invariant when no service backs the
     /// page.</summary>
     public static DecimalSeparatorStyle Of(ILocalizationService? localization) =>
-        localization is null ? DecimalSeparatorStyle.InvariantPeriod : localization.Settings.DecimalSeparator;
+        localization is null ? DecimalSeparatorStyle.Point : localization.Settings.DecimalSeparator;
 
     /// <summary>Rewrites a TYPED decimal (<paramref name="value"/>) into the invariant form the model
     /// holds: text that already parses invariantly is kept, and "4,5" under
-    /// <see cref="DecimalSeparatorStyle.CommaDecimal"/> comes back as "4.5". Anything else is
+    /// <see cref="DecimalSeparatorStyle.Comma"/> comes back as "4.5". Anything else is
     /// handed back untouched with <c>false</c>.</summary>
     public static bool TryNormalize(string value, DecimalSeparatorStyle separator, out string normalized)
     {
@@ -36,7 +36,7 @@ public static class StationDecimal
         }
 
         // The comma format uses "." for grouping, so text like "1.234,5" can pass this parse.
-        if (separator is DecimalSeparatorStyle.CommaDecimal && double.TryParse(value, NumberStyles.Float, CommaDecimal, out _))
+        if (separator is DecimalSeparatorStyle.Comma && double.TryParse(value, NumberStyles.Float, CommaDecimal, out _))
         {
             var invariant = value.Replace(',', '.');
             // This second check rejects such text: "1.234,5" becomes "1.234.5", which does not
@@ -85,7 +85,7 @@ public static class StationDecimal
     {
         // An invariant station, null or empty input returns the input unchanged, with null
         // becoming "".
-        if (string.IsNullOrEmpty(invariantText) || separator is not DecimalSeparatorStyle.CommaDecimal)
+        if (string.IsNullOrEmpty(invariantText) || separator is not DecimalSeparatorStyle.Comma)
             return invariantText ?? string.Empty;
 
         if (!double.TryParse(invariantText, NumberStyles.Float, CultureInfo.InvariantCulture, out _))
@@ -98,7 +98,7 @@ public static class StationDecimal
 
     /// <summary>Formats a numeric value in the chosen style.</summary>
     public static string Write(double value, string format, DecimalSeparatorStyle separator) =>
-        value.ToString(format, separator is DecimalSeparatorStyle.CommaDecimal ? CommaDecimal : CultureInfo.InvariantCulture);
+        value.ToString(format, separator is DecimalSeparatorStyle.Comma ? CommaDecimal : CultureInfo.InvariantCulture);
 
     private static NumberFormatInfo CreateCommaDecimal()
     {

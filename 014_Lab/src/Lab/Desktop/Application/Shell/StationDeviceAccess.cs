@@ -99,17 +99,17 @@ public static class StationDeviceAccess
             var user = users.FirstOrDefault(candidate => candidate.Id == userId);
             if (user is null)
             {
-                fallbacks.Add(StationDeviceFallback.FixedUserMissing);
+                fallbacks.Add(StationDeviceFallback.FixedUserGone);
             }
             else if (!IsEligibleFixedUser(user, findRole))
             {
-                fallbacks.Add(StationDeviceFallback.FixedUserIneligible);
+                fallbacks.Add(StationDeviceFallback.FixedUserLostRemoteAccess);
             }
         }
 
         if (device.StartScreenId is System.Guid screenId && !screenExists(screenId))
         {
-            fallbacks.Add(StationDeviceFallback.StartScreenMissing);
+            fallbacks.Add(StationDeviceFallback.StartScreenGone);
         }
 
         return fallbacks;

@@ -15,8 +15,8 @@ public static class StationFirewallCommand
     {
         StationFirewallRule.OpcUa => "Fentatia Lab OPC UA",
         StationFirewallRule.Dashboard => "Fentatia Lab Dashboard",
-        StationFirewallRule.Modbus => "Fentatia Lab Modbus server",
-        StationFirewallRule.Mqtt => "Fentatia Lab MQTT broker",
+        StationFirewallRule.ModbusServer => "Fentatia Lab Modbus server",
+        StationFirewallRule.MqttBroker => "Fentatia Lab MQTT broker",
         _ => throw new ArgumentOutOfRangeException(nameof(rule), rule, null),
     };
 
@@ -25,8 +25,8 @@ public static class StationFirewallCommand
     {
         StationFirewallRule.OpcUa => "Allows OPC UA clients on this computer's local network to connect to Fentatia Lab.",
         StationFirewallRule.Dashboard => "Allows devices on this computer's local network to open dashboards served by Fentatia Lab.",
-        StationFirewallRule.Modbus => "Allows Modbus clients on this computer's local network to connect to Fentatia Lab's Modbus server.",
-        StationFirewallRule.Mqtt => "Allows MQTT devices on this computer's local network to connect to Fentatia Lab's MQTT broker.",
+        StationFirewallRule.ModbusServer => "Allows Modbus clients on this computer's local network to connect to Fentatia Lab's Modbus server.",
+        StationFirewallRule.MqttBroker => "Allows MQTT devices on this computer's local network to connect to Fentatia Lab's MQTT broker.",
         _ => throw new ArgumentOutOfRangeException(nameof(rule), rule, null),
     };
 
@@ -35,8 +35,8 @@ public static class StationFirewallCommand
     {
         StationFirewallRule.OpcUa => "--fentatia-opcua-firewall-allow",
         StationFirewallRule.Dashboard => "--fentatia-dashboard-firewall-allow",
-        StationFirewallRule.Modbus => "--fentatia-modbus-firewall-allow",
-        StationFirewallRule.Mqtt => "--fentatia-mqtt-firewall-allow",
+        StationFirewallRule.ModbusServer => "--fentatia-modbus-firewall-allow",
+        StationFirewallRule.MqttBroker => "--fentatia-mqtt-firewall-allow",
         _ => throw new ArgumentOutOfRangeException(nameof(rule), rule, null),
     };
 

@@ -35,6 +35,6 @@ public static class StationReportAccess
 
     private static bool IsSignedIn(IAccountService? account)
     {
-        return account?.State is AccountState.SignedIntoStation or AccountState.SignedIntoAuthority;
+        return account?.State is AccountState.SignedInOffline or AccountState.SignedIn;
     }
 }

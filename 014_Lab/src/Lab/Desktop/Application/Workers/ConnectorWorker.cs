@@ -289,7 +289,7 @@ public sealed class ConnectorWorker(IAppPaths paths, IEnumerable<IProtocolDriver
         if (InProcessGateway.Current is { } runtime)
             return runtime.DeliverTagWriteAsync(request);
 
-        return Task.FromResult(new EquipmentWriteResult(EquipmentWriteStatus.ConnectorNotLive,
+        return Task.FromResult(new EquipmentWriteResult(EquipmentWriteStatus.HostUnavailable,
             "The Connector runtime is not live, so nothing was sent to the equipment."));
     }
 

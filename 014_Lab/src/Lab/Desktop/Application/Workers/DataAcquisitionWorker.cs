@@ -256,7 +256,7 @@ public sealed partial class DataAcquisitionWorker
             // A null conversion is treated like a bad reading, so a Good flag always carries a
             // non-null value.
             return !snapshot.Good || tagValue is null
-                ? ((object?)null, DaqValueQuality.Absent)
+                ? ((object?)null, DaqValueQuality.Unavailable)
                 : (tagValue, DaqValueQuality.Good);
         }
 
@@ -265,13 +265,13 @@ public sealed partial class DataAcquisitionWorker
             VariableSnapshot snapshot = variable.Snapshot();
             object? variableValue = ApplicationDataConverter.ConvertVariableValue(snapshot, column.DataType);
             return !snapshot.Good || variableValue is null
-                ? ((object?)null, DaqValueQuality.Absent)
+                ? ((object?)null, DaqValueQuality.Unavailable)
                 : (variableValue, DaqValueQuality.Good);
         }
 
         // A column with neither a Tag nor a variable still yields a slot, keeping values aligned
         // with column order.
-        return (null, DaqValueQuality.Absent);
+        return (null, DaqValueQuality.Unavailable);
     }
 
     /// <summary>

@@ -221,7 +221,7 @@ public static class ModbusValueCodec
         if (ValidateTag(tag, quantity, bitAddressed) is { } refusal)
             throw ThrownWriteRefusal.Carrying<ArgumentException>(
                 new ArgumentException($"Modbus tag '{tag.Name}' cannot be carried as declared: {refusal}", nameof(tag)),
-                WriteRefusal.For(WriteRefusalReason.ConfigurationRejected));
+                WriteRefusal.For(WriteRefusalReason.ValueNotAccepted));
     }
 
     private static void RequireWireLength(AssetTag tag, ushort quantity, int actualLength)
@@ -238,14 +238,14 @@ public static class ModbusValueCodec
         => ThrownWriteRefusal.Carrying<ArgumentException>(
             new ArgumentException(
                 $"Modbus type '{tag.Type ?? "(null)"}' for tag '{tag.Name}' is not supported. Expected one of: Boolean, Short, UnsignedShort, Integer, Float, String."),
-            WriteRefusal.For(WriteRefusalReason.ConfigurationRejected));
+            WriteRefusal.For(WriteRefusalReason.ValueNotAccepted));
 
     private static Exception WrongClrType(AssetTag tag, object value)
         => ThrownWriteRefusal.Carrying<ArgumentException>(
             new ArgumentException(
                 $"Modbus type '{tag.Type}' for tag '{tag.Name}' requires a CLR {ExpectedClrType(tag.Type)}, but received {value.GetType().Name}.",
                 nameof(value)),
-            WriteRefusal.For(WriteRefusalReason.SymptomFidelity));
+            WriteRefusal.For(WriteRefusalReason.ValueNotAccepted));
 
     private static string ExpectedClrType(string? type) => type switch
     {

@@ -34,14 +34,14 @@ public sealed partial class ConnectorRuntime
 
         public bool Delivered => Status == EquipmentWriteStatus.Delivered;
 
-        public static TagDeliveryOutcome Unknown(string cause) => new(EquipmentWriteStatus.UnknownPoint, cause);
+        public static TagDeliveryOutcome Unknown(string cause) => new(EquipmentWriteStatus.UnknownTag, cause);
 
-        public static TagDeliveryOutcome NotConnected(string cause) => new(EquipmentWriteStatus.NotSent, cause);
+        public static TagDeliveryOutcome NotConnected(string cause) => new(EquipmentWriteStatus.Disconnected, cause);
 
         public static TagDeliveryOutcome Refused(string cause, WriteRefusal? coded) =>
-            new(EquipmentWriteStatus.EquipmentRefused, cause, coded);
+            new(EquipmentWriteStatus.Refused, cause, coded);
 
-        public static TagDeliveryOutcome Silent(string cause) => new(EquipmentWriteStatus.NoAnswer, cause);
+        public static TagDeliveryOutcome Silent(string cause) => new(EquipmentWriteStatus.NoResponse, cause);
     }
 
     /// <summary>

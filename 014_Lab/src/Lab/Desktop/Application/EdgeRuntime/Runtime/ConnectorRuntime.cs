@@ -403,7 +403,7 @@ public sealed partial class ConnectorRuntime : IDisposable
         if (string.IsNullOrEmpty(request.TagKey) || AssetIdFromTagName(request.TagKey) is not { } assetId)
         {
             return Task.FromResult(new EquipmentWriteResult(
-                EquipmentWriteStatus.UnknownPoint,
+                EquipmentWriteStatus.UnknownTag,
                 "The runtime carries no point of that address."));
         }
 
@@ -412,7 +412,7 @@ public sealed partial class ConnectorRuntime : IDisposable
         if (Volatile.Read(ref _deliveryShutdown) != 0)
         {
             return Task.FromResult(new EquipmentWriteResult(
-                EquipmentWriteStatus.Abandoned,
+                EquipmentWriteStatus.Superseded,
                 DeliveryHostGoneCause));
         }
 
@@ -525,7 +525,7 @@ public sealed partial class ConnectorRuntime : IDisposable
                 if (_stopped)
                 {
                     return Task.FromResult(new EquipmentWriteResult(
-                        EquipmentWriteStatus.NotSent,
+                        EquipmentWriteStatus.Disconnected,
                         DeliveryEndedCause));
                 }
 
@@ -753,7 +753,7 @@ public sealed partial class ConnectorRuntime : IDisposable
         }
 
         public override void Abandon(string cause) =>
-            _receipt.TrySetResult(new EquipmentWriteResult(EquipmentWriteStatus.NotSent, cause));
+            _receipt.TrySetResult(new EquipmentWriteResult(EquipmentWriteStatus.Disconnected, cause));
 
         public override void Supersede() =>
             _receipt.TrySetResult(new EquipmentWriteResult(EquipmentWriteStatus.Superseded, null));

@@ -8,7 +8,8 @@ namespace Lab.Desktop.Application.EdgeRuntime.Runtime;
 /// One sample on its way from the producer that made it to the tag that publishes it.
 ///
 /// <para>
-/// <see cref="Deferred"/> marks a read that will answer later.
+/// <see cref="PresentationPreferred"/> marks a sample that carries the station's presented value
+/// (scaled, substituted or held), which the presentation shows in preference to the raw reading.
 /// </para>
 /// </summary>
 public readonly record struct PublishedTagSample(
@@ -16,4 +17,4 @@ public readonly record struct PublishedTagSample(
     StatusCode Status,
     DateTime Timestamp,
     PublishedSampleKind Kind,
-    bool Deferred);
+    bool PresentationPreferred);

@@ -32,7 +32,7 @@ public sealed record ConnectorHealthSummary(ConnectionHealth Health, DeviceHealt
         {
             // Any other state, including one not yet known here, is skipped, so it can never raise
             // the figure above Online.
-            if (device.Health is not (ConnectionHealth.Offline or ConnectionHealth.Faulted))
+            if (device.Health is not (ConnectionHealth.Offline or ConnectionHealth.Offline))
             {
                 continue;
             }

@@ -158,7 +158,7 @@ public sealed partial class OpcUaClientTrustService : IOpcUaClientTrustService, 
         {
             OpcUaClientTrustState.Pending => pendingDirectory,
             OpcUaClientTrustState.Trusted => rejectedStorePath,
-            OpcUaClientTrustState.Rejected => blockedDirectory,
+            OpcUaClientTrustState.Blocked => blockedDirectory,
             _ => throw new ArgumentOutOfRangeException(
                 nameof(state),
                 state,

@@ -453,7 +453,7 @@ public static class ActionCommandDiagnostics
             if (mapping.SourceKind == LabelFieldSourceKind.Metadata && mapping.SourceId is { } metadataId)
             {
                 MetadataField? field = model.MetadataFields.FirstOrDefault(field => field.Id == metadataId);
-                return field is { Kind: MetadataFieldKind.Number };
+                return field is { Kind: MetadataFieldKind.Numeric };
             }
 
             return false;

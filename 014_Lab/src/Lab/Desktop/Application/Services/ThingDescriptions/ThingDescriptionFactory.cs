@@ -26,11 +26,11 @@ public static class ThingDescriptionFactory
         return device.DriverKind switch
         {
             DriverKind.OpcUa => OpcUaThingBuilder.BuildOpcUaDocument(device),
-            DriverKind.ModbusTcp or DriverKind.ModbusSerial =>
+            DriverKind.ModbusTcp or DriverKind.ModbusRtu =>
                 ModbusThingBuilder.BuildModbusThingDescription(device),
-            DriverKind.SiemensS7 => S7ThingBuilder.BuildS7ThingDescription(device),
-            DriverKind.OmronFins => EipVariantThingBuilder.BuildEipVariantThingDescription(device),
-            DriverKind.EthernetIp => LoRaThingBuilder.BuildLoRaThingDescription(device),
+            DriverKind.Siemens => S7ThingBuilder.BuildS7ThingDescription(device),
+            DriverKind.Omron => EipVariantThingBuilder.BuildEipVariantThingDescription(device),
+            DriverKind.Rockwell => LoRaThingBuilder.BuildLoRaThingDescription(device),
             DriverKind.Http => ChargePointThingBuilder.BuildChargePointThingDescription(device),
             DriverKind.WebSocket => EipThingBuilder.BuildEipThingDescription(device),
             DriverKind.MicrosoftOpcUaServer => EipThingBuilder2.BuildEipDocument(device),

@@ -189,12 +189,12 @@ public sealed class VelopackAppUpdateService: IAppUpdateService {
             // The release found is the one already downloaded and pending, so it is Ready without
             // downloading again.
             if (string.Equals(pending, version, StringComparison.OrdinalIgnoreCase)) {
-                SetAvailability(UpdateAvailability.Ready, version: version, notes: body, mandatory: mandatory);
+                SetAvailability(UpdateAvailability.Downloaded, version: version, notes: body, mandatory: mandatory);
                 return;
             }
 
             if (!_startupSettings.Settings.AutomaticUpdates) {
-                SetAvailability(UpdateAvailability.Offered, version: version, notes: body, mandatory: mandatory);
+                SetAvailability(UpdateAvailability.Available, version: version, notes: body, mandatory: mandatory);
                 AppLog.For(LogSource.App).Information("Update {Version} (channel {Channel}) is available; automatic updates are off, so it waits for the operator.", version, channel);
                 return;
             }
@@ -202,16 +202,16 @@ public sealed class VelopackAppUpdateService: IAppUpdateService {
             // With automatic updates on, a release outside the license is still only offered, and
             // nothing is downloaded until the operator confirms.
             if (LeavesLicense(version)) {
-                SetAvailability(UpdateAvailability.Offered, version: version, notes: body, mandatory: mandatory);
+                SetAvailability(UpdateAvailability.Available, version: version, notes: body, mandatory: mandatory);
                 AppLog.For(LogSource.App).Information("Update {Version} (channel {Channel}) is available; the perpetual license of this station does not cover it, so it waits for the operator.", version, channel);
                 return;
             }
 
             // Offered is announced before the download so listeners see the release while it
             // downloads; Ready follows only after the download completes.
-            SetAvailability(UpdateAvailability.Offered, version: version, notes: body, mandatory: mandatory);
+            SetAvailability(UpdateAvailability.Available, version: version, notes: body, mandatory: mandatory);
             await manager.DownloadAsync2(cancellationToken).ConfigureAwait(false);
-            SetAvailability(UpdateAvailability.Ready, version: version, notes: body, mandatory: mandatory);
+            SetAvailability(UpdateAvailability.Downloaded, version: version, notes: body, mandatory: mandatory);
             AppLog.For(LogSource.App).Information("Update {Version} (channel {Channel}) downloaded; it will be applied on the next restart.", version, channel);
         } catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) {
             // Shutdown.
@@ -230,14 +230,14 @@ public sealed class VelopackAppUpdateService: IAppUpdateService {
         try {
             // Only an Offered release found by a check in this run can be downloaded; in any other
             // state the call does nothing.
-            if (_manager is not null && Availability == UpdateAvailability.Offered) {
+            if (_manager is not null && Availability == UpdateAvailability.Available) {
                 // The license is checked again here because the operator may not have confirmed
                 // yet, or the license may have changed since the check.
                 if (LeavesLicense(LatestVersion)) {
                     AppLog.For(LogSource.App).Information("Update {Version} is not downloaded: the perpetual license of this station does not cover it and the operator has not confirmed leaving it.", LatestVersion);
                 } else {
                     await _manager.DownloadAsync2(cancellationToken).ConfigureAwait(false);
-                    SetAvailability(UpdateAvailability.Ready, version: LatestVersion, notes: LatestNotesMarkdown, mandatory: LatestIsMandatory);
+                    SetAvailability(UpdateAvailability.Downloaded, version: LatestVersion, notes: LatestNotesMarkdown, mandatory: LatestIsMandatory);
                     AppLog.For(LogSource.App).Information("Update {Version} downloaded on demand; it will be applied on the next restart.", LatestVersion);
                 }
             }
@@ -266,7 +266,7 @@ public sealed class VelopackAppUpdateService: IAppUpdateService {
     /// <inheritdoc />
     public bool StageExitUpdate(bool restart) {
         // Nothing is staged unless a release was downloaded and is Ready in this run.
-        if (_manager is null || Availability != UpdateAvailability.Ready) {
+        if (_manager is null || Availability != UpdateAvailability.Downloaded) {
             return false;
         }
 
@@ -342,8 +342,8 @@ public sealed class VelopackAppUpdateService: IAppUpdateService {
 
         // A download announced the Ready state while the package on disk was removed above: the warning
         // would otherwise survive with a package that is gone.
-        if (Availability == UpdateAvailability.Ready && LeavesLicense(LatestVersion)) {
-            SetAvailability(UpdateAvailability.Offered, LatestVersion, LatestNotesMarkdown, LatestIsMandatory);
+        if (Availability == UpdateAvailability.Downloaded && LeavesLicense(LatestVersion)) {
+            SetAvailability(UpdateAvailability.Available, LatestVersion, LatestNotesMarkdown, LatestIsMandatory);
         }
     }
 

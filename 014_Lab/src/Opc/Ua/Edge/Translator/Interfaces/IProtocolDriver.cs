@@ -51,6 +51,12 @@ public interface IProtocolDriver
 
     AssetTag CreateTag(ThingDescription td, object form, string assetId, byte unitId, string variableId,
         string mappedUAExpandedNodeId, string mappedUAFieldPath);
+
+    /// <summary>
+    /// The TCP endpoint a connection to the described asset dials, so a failed connection can be
+    /// explained by whether that port answers; null for a driver that dials none.
+    /// </summary>
+    System.Net.DnsEndPoint? DialedTcpEndpoint(ThingDescription td) => null;
 }
 
 /// <summary>A driver that can say which device answers behind a connection it made.</summary>
