@@ -740,7 +740,7 @@ public sealed partial class ConnectorRuntime : IDisposable
         public override void Execute(ConnectorRuntime owner)
         {
             var outcome = TagDeliveryOutcome.Accepted;
-            // The guard may decline or fail the request; its failure text becomes a LocalFailure
+            // The guard may decline or fail the request; its failure text becomes a HostUnavailable
             // answer in place of the driver outcome.
             var guardFailure = _request.ExecuteGuarded(() =>
             {
@@ -748,7 +748,7 @@ public sealed partial class ConnectorRuntime : IDisposable
                 return outcome.Delivered;
             });
             _receipt.TrySetResult(guardFailure is not null
-                ? new EquipmentWriteResult(EquipmentWriteStatus.LocalFailure, guardFailure)
+                ? new EquipmentWriteResult(EquipmentWriteStatus.HostUnavailable, guardFailure)
                 : new EquipmentWriteResult(outcome.Status, outcome.Cause, outcome.CodedRefusal));
         }
 

@@ -259,8 +259,13 @@ internal sealed class CertificateTrustRegister
         foreach (var extension in certificate.Extensions.OfType<X509SubjectAlternativeNameExtension>())
             names.AddRange(extension.EnumerateDnsNames());
 
+        // The alternative name's URI entry (an OPC UA application URI) reads "URI:..." or "URL=..."
+        // in the extension's text, depending on the platform.
         var applicationUri = certificate.Extensions.OfType<X509SubjectAlternativeNameExtension>()
-            .SelectMany(extension => extension.EnumerateUris()).FirstOrDefault()?.ToString() ?? string.Empty;
+            .SelectMany(extension => extension.Format(false).Split([',', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            .Where(part => part.StartsWith("URI:", StringComparison.OrdinalIgnoreCase) || part.StartsWith("URL=", StringComparison.OrdinalIgnoreCase))
+            .Select(part => part[4..])
+            .FirstOrDefault() ?? string.Empty;
         var commonName = certificate.GetNameInfo(X509NameType.SimpleName, false);
         return new Entry
         {

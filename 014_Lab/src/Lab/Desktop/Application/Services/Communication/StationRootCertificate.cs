@@ -319,7 +319,7 @@ public static class StationRootCertificate
     // This process's own start time in UTC.
     internal static DateTime ProcessStartTimeUtc()
     {
-        using var process = Process.GetCurrentProcess();
+        using var process = System.Diagnostics.Process.GetCurrentProcess();
         return process.StartTime.ToUniversalTime();
     }
 }
