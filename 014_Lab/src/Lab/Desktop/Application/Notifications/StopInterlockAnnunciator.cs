@@ -85,6 +85,7 @@ public sealed class StopInterlockAnnunciator : IDisposable
                     // changes compare against the restored state.
                     lastStates[unit.Id] = status.State;
                     if (status.State is StopInterlockState.Tripped or StopInterlockState.Unavailable)
+                    if (status.State is StopInterlockState.Tripped or StopInterlockState.BlockedByOverride)
                     {
                         alarms.Add((model, unit, status, CreateAlarm(model, unit, status)));
                     }
@@ -165,6 +166,7 @@ public sealed class StopInterlockAnnunciator : IDisposable
             }
 
             if (status.State is StopInterlockState.Tripped or StopInterlockState.Unavailable)
+            if (status.State is StopInterlockState.Tripped or StopInterlockState.BlockedByOverride)
             {
                 alarm = CreateAlarm(model, unit, status);
                 alarmIds[unitId] = alarm.Id;
@@ -258,7 +260,7 @@ public sealed class StopInterlockAnnunciator : IDisposable
         bool fired = status.State == StopInterlockState.Tripped;
         return new Notification
         {
-            Severity = fired ? NotificationSeverity.Warning : NotificationSeverity.Information,
+            Severity = fired ? NotificationSeverity.Warning : NotificationSeverity.Info,
             Title = ActivationTitle(model, unit),
             Message = ActivationMessage(status),
             Actions = new SingleItemList<NotificationAction>(new NotificationAction(text["Interlock_OpenProcess"], OpenProcess)),

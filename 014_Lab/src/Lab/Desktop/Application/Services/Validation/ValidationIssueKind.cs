@@ -4,6 +4,11 @@ namespace Lab.Desktop.Application.Services.Validation;
 public enum ValidationIssueKind
 {
     Component,
+/// <summary>What a validation issue is about, and so where its repair opens.</summary>
+public enum ValidationIssueKind
+{
+    Component,
+    MisroutedComponent,
     Binding,
     Command,
     Procedure,
@@ -19,9 +24,16 @@ public enum ValidationIssueKind
 public enum ProcessRepairScreen
 {
     None,
+}
+
+/// <summary>The section of the process editor a process issue is repaired in.</summary>
+public enum ProcessRepairScreen
+{
+    None = 0,
     Channels,
     Automation,
     Action,
     Procedure,
     Occurrence
+    Occurrence,
 }
