@@ -60,41 +60,41 @@ internal sealed partial class ConnectorProvisioningService : IConnectorProvision
                     // any write, so a rejected device leaves the store untouched.
                     ValidationRules.ValidateDevice(device, devices, portNames);
 
-                    if (device.DriverKind == DriverKind.OpcUa)
+                    if (device.DriverKind == DriverKind.Http)
                     {
                         var _ = device.BaseUri;
                     }
-                    if (device.DriverKind == DriverKind.BacNet)
+                    if (device.DriverKind == DriverKind.GenericSerialTcp)
                     {
                         ValidateSerialDevice(device);
                     }
-                    if (device.DriverKind == DriverKind.BacNet)
+                    if (device.DriverKind == DriverKind.GenericSerialTcp)
                     {
                         ValidateGenericTags(device);
                     }
-                    if (device.DriverKind == DriverKind.OpcUa)
+                    if (device.DriverKind == DriverKind.Scpi)
                     {
                         ValidateScpiDevice(device);
                         ValidateScpiTags(device);
                     }
-                    if (device.DriverKind == DriverKind.Mqtt)
+                    if (device.DriverKind == DriverKind.NiDaqmx)
                     {
                         ValidateDaqmxDevice(device);
                     }
-                    if (device.DriverKind == DriverKind.Script)
+                    if (device.DriverKind == DriverKind.FlukeNetDaq)
                     {
                         ValidateNetDaqDevice(device);
                         ValidateNetDaqBaseChannelConflict(device, devices);
                     }
-                    if (device.DriverKind == DriverKind.Http)
+                    if (device.DriverKind == DriverKind.Snmp)
                     {
                         ValidateSnmpDevice(device);
                     }
-                    if (device.DriverKind == DriverKind.Mtp)
+                    if (device.DriverKind == DriverKind.File)
                     {
                         ValidateFileDevice(device);
                     }
-                    if (device.DriverKind == DriverKind.Ep)
+                    if (device.DriverKind == DriverKind.Database)
                     {
                         ValidateDatabaseDevice(device);
                     }

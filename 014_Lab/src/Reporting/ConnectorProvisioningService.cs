@@ -201,7 +201,7 @@ namespace Reporting
             }
 
             // A serial device's grouping is its serial line — no folder rides along underneath.
-            if (device.DriverKind is DriverKind.ModbusRtu or DriverKind.EnergyMeter or DriverKind.Dnp3
+            if (device.DriverKind is DriverKind.ModbusRtu or DriverKind.GenericSerialTcp or DriverKind.Omron or DriverKind.Scpi
                 && device.UsesSerialLine)
             {
                 device.FolderPath = null;

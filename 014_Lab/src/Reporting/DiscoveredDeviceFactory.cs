@@ -130,7 +130,7 @@ internal static class DiscoveredDeviceFactory
                 device.SerialLineId = route.LineId;
                 device.UnitId = route.UnitId;
                 break;
-            case DriverKind.MtConnect:
+            case DriverKind.Redfish:
                 TcpOnly(uri);
                 device.ResourcePath = Path(uri);
                 break;
@@ -204,7 +204,7 @@ internal static class DiscoveredDeviceFactory
                     device.FinsResponseTimeoutMs = omron.ResponseTimeoutMs;
                 }
                 break;
-            case DriverKind.WebPkiHttps:
+            case DriverKind.Http:
                 device.UsePlainHttp = string.Equals(uri.Scheme, "http", StringComparison.OrdinalIgnoreCase);
                 device.ResourcePath = Path(uri);
                 break;
@@ -215,7 +215,7 @@ internal static class DiscoveredDeviceFactory
 
     static bool IsExpected(Uri uri, DriverKind kind, Driver driver)
         => string.Equals(uri.Scheme, driver.Scheme, StringComparison.OrdinalIgnoreCase)
-           || kind == DriverKind.WebPkiHttps && string.Equals(uri.Scheme, "https", StringComparison.OrdinalIgnoreCase);
+           || kind == DriverKind.Http && string.Equals(uri.Scheme, "https", StringComparison.OrdinalIgnoreCase);
 
     static Device FromSiemens(string endpoint, string? suggestedName)
     {

@@ -108,7 +108,7 @@ internal static class ValidationRules {
     {
         // Internal-driver devices skip the folder-space checks, but they still went through the
         // name, asset and tag checks in ValidateDevice.
-        if (device.DriverKind == DriverKind.Internal)
+        if (device.DriverKind == DriverKind.Simulated)
             return;
 
         var containerOthers = others

@@ -297,7 +297,7 @@ public sealed partial class ConnectorConfigTools
         baseUri = device.DriverKind == DriverKind.Mqtt && DeviceAwaitStatus.IsBareHostMissing(device.MqttBroker?.Host) ? null
             : (device.DriverKind == DriverKind.GenericSerialTcp && DeviceAwaitStatus.IsAwaitingConfiguration(device)
                && GenericEndpoint.Check(device, false) != GenericDeviceFault.None ? null
-            : (device.DriverKind == DriverKind.OpcPlc && DeviceAwaitStatus.IsAwaitingConfiguration(device) ? null
+            : (device.DriverKind == DriverKind.Matter && DeviceAwaitStatus.IsAwaitingConfiguration(device) ? null
             : (device.DriverKind == DriverKind.LoRaWan && DeviceAwaitStatus.IsAwaitingConfiguration(device) ? null
             : device.BaseUri))),
         tags = device.Tags.Count,

@@ -243,7 +243,7 @@ public sealed partial class ConnectorConfigTools
         {
             fields.Add("loRaWanSilenceTimeoutSeconds");
         }
-        if (driver.Kind is DriverKind.Tag123 or DriverKind.Http)
+        if (driver.Kind is DriverKind.Redfish or DriverKind.Http)
         {
             fields.Add("usePlainHttp");
         }
@@ -353,7 +353,7 @@ public sealed partial class ConnectorConfigTools
         => new[] { "wireQuantity" },
         DriverKind.Omron
         => new[] { "wireQuantity" },
-        DriverKind.NativeFunction
+        DriverKind.Simulated
         => new[] { "signalKind" },
         DriverKind.Scpi
         => new[] { "valueField", "writeTemplate" },

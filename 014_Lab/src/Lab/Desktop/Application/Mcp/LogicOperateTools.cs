@@ -321,7 +321,7 @@ public sealed class LogicOperateTools
     private static string ExampleFor(ApplicationDataType type) => type switch
     {
         ApplicationDataType.Bool => "'true' or 'false'",
-        ApplicationDataType.Real => "'42'",
+        ApplicationDataType.Integer => "'42'",
         ApplicationDataType.Real => "'42.5'",
         ApplicationDataType.DateTime => "'2026-06-10T12:00:00Z'",
         _ => "any text"

@@ -30,7 +30,7 @@ internal static class McpDeviceAddress
             return new DeviceHostReading(device.Host ?? string.Empty, null, device.Port, device.ResourcePath, DeviceHostRefusal.None);
         }
 
-        if (device.DriverKind == DriverKind.Service)
+        if (device.DriverKind == DriverKind.Http)
         {
             // The Service driver reads its address through the HTTP service endpoint recipe.
             var endpoint = HttpServiceEndpoint.Resolve(device.Host, device.Port, device.ResourcePath);

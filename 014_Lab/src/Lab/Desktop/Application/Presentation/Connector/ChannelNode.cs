@@ -419,7 +419,7 @@ public sealed partial class ChannelNode
     // The wire's size of what the point asks for: offered for Modbus strings, Omron string
     // lengths, and the drivers that read a counted block.
     public bool ShowWireQuantity => (IsModbus && OpcUaType == OpcUaDataType.String) || ShowOmronStringLength
-        || _driver.Kind is DriverKind.Fanuc or DriverKind.Omron or DriverKind.LoRaWan;
+        || _driver.Kind is DriverKind.Beckhoff or DriverKind.Omron or DriverKind.LoRaWan;
 
     /// <summary>What the wire calls its items — registers on Modbus, characters on Omron, bytes elsewhere.</summary>
     public string WireQuantityLabel(IStringLocalizer text)

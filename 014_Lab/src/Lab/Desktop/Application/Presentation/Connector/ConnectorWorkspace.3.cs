@@ -303,7 +303,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
                 }).ToList();
 
                 if (serialLine is not null && serialLine.IsModbus is false
-                    && serialLine.DriverKind == DriverKind.Mbus)
+                    && serialLine.DriverKind == DriverKind.Omron)
                 {
                     var usedUnits = serialLine.Devices.Select(device => device.UnitId).ToHashSet();
                     // M-Bus lines here use primary addresses 0 to 31. The nullable projection lets

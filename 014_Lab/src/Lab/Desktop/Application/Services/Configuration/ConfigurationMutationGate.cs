@@ -210,6 +210,32 @@ public sealed partial class ConfigurationMutationGate : IEngineeringLockService,
             cancellationToken);
     }
 
+    public Task<T> RunOptimisticAsync<T>(
+        Func<Task<T>> mutation,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(mutation);
+
+        long snapshot = Volatile.Read(ref mutationGeneration);
+        return RunStationMutationAsync<T>(
+            () => RunOptimisticCoreAsync<T>(
+                mutation,
+                snapshot,
+                cancellationToken),
+            cancellationToken);
+    }
+
+    public Task<T> RunSerializedAsync<T>(
+        Func<Task<T>> mutation,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(mutation);
+
+        return RunStationMutationAsync<T>(
+            () => RunSerializedCoreAsync<T>(mutation, cancellationToken),
+            cancellationToken);
+    }
+
     public Task RunStationMutationAsync(
         Func<Task> mutation,
         CancellationToken cancellationToken = default)
