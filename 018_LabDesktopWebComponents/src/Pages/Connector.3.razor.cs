@@ -1,3 +1,4 @@
+using static Lab.Desktop.Web.Components.Shared.DataDisplay.StateDot;
 using System.Text.Json;
 using Lab.Desktop.Application.Services.Communication;
 using Lab.Desktop.Application.Presentation.Connector;
@@ -13,7 +14,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Localization;
 using Microsoft.JSInterop;
 using Lab.Desktop.Web.Components.Shared;
-using Lab.Desktop.Web.Components.Shared.DataDisplay.StateDot;
 
 namespace Lab.Desktop.Web.Components.Pages;
 

@@ -1,21 +1,12 @@
 using Lab.Desktop.Application.Presentation.Connector;
-using Lab.Desktop.Application.Presentation.Connector.Builders;
-using Lab.Desktop.Application.Presentation.Connector.Discovery;
-using Lab.Desktop.Application.Presentation.Connector.Governance;
-using Lab.Desktop.Application.Presentation.Connector.Situations;
 using Lab.Desktop.Application.Shell;
-using Lab.Desktop.Domain.Common.Results;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Components.Communication.Discovery;
-using Lab.Desktop.Domain.Components.Communication.Editing;
 using Lab.Desktop.Domain.Components.Communication.Entities;
-using Lab.Desktop.Domain.Components.Communication.Events;
-using Lab.Desktop.Domain.Components.Communication.Modbus;
 using Lab.Desktop.Domain.Components.Communication.Pairing;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Web.Components.Shared;
 using Lab.Desktop.Web.Components.Shared.Feedback;
-using Lab.Desktop.Web.Components.Shared.Inspection;
 using Lab.Desktop.Web.Components.Shared.Navigation;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Components;
@@ -30,9 +21,6 @@ namespace Lab.Desktop.Web.Components.Pages;
 /// Page: communication connector (Modbus serial lines, MQTT brokers, OPC UA, SNMP, Matter networks and file devices).
 /// Tree with folders and per-driver grouping; the inspector shows devices with their tags.
 /// </summary>
-[Authorize(Policy = "ConnectorView")]
-[Microsoft.AspNetCore.Components.Layout(typeof(Layout.AppShell))]
-[Route("/connector")]
 public partial class Connector : ObservingComponent
 {
     private bool _isRunningCommand;

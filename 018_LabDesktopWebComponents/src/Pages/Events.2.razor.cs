@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Text;
-using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
@@ -18,7 +17,6 @@ using Lab.Desktop.Web.Components.Layout;
 using Lab.Desktop.Web.Components.Logs;
 using Lab.Desktop.Web.Components.Users;
 using Lab.Desktop.Web.Components.Shared.DataDisplay;
-using Lab.Desktop.Web.Components.Shared.Display;
 using Lab.Desktop.Web.Components.Shared.Inputs;
 using Lab.Desktop.Web.Hosting;
 using Lab.Desktop.Web.Resources;
