@@ -336,7 +336,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
             LogicWriteStatus.UnknownTag => PublicTagWriteStatus.UnknownTag,
             LogicWriteStatus.NotWritable => PublicTagWriteStatus.NotWritable,
             LogicWriteStatus.TypeMismatch => PublicTagWriteStatus.TypeMismatch,
-            LogicWriteStatus.NotWritable => PublicTagWriteStatus.AccessDenied,
+            LogicWriteStatus.SourceProtected => PublicTagWriteStatus.AccessDenied,
             LogicWriteStatus.Cancelled => PublicTagWriteStatus.Cancelled,
             LogicWriteStatus.RuntimeUnavailable =>
                 PublicTagWriteStatus.ServiceUnavailable,

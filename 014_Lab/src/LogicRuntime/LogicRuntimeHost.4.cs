@@ -184,8 +184,6 @@ internal sealed partial class LogicRuntimeHost
                 return LogicWriteOutcome.Success;
             case EquipmentWriteStatus.Refused:
                 return new LogicWriteOutcome(LogicWriteStatus.Refused, result.Reason, result.CodedRefusal);
-            case EquipmentWriteStatus.Refused:
-                return new LogicWriteOutcome(LogicWriteStatus.DeviceRefused, result.Reason, null);
             case EquipmentWriteStatus.Superseded:
                 return new LogicWriteOutcome(LogicWriteStatus.Superseded, localizer["Write_Superseded", name], null);
             case EquipmentWriteStatus.Disconnected:

@@ -54,7 +54,7 @@ internal sealed partial class ActionScriptRunner
             string last = read.Segments[read.Segments.Count - 1];
             // Observation.Now is the instant passed to Run rather than a live point, so every read
             // within one run agrees.
-            node[last] = read.Root == LogicRoot.Observation && last == "Now"
+            node[last] = read.Root == LogicRoot.System && last == "Now"
                 ? instant
                 : LogicScriptHelpers.CreateScriptPoint(handle);
         }

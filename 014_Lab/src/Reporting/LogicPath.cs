@@ -32,15 +32,15 @@ internal sealed class LogicPath : System.IEquatable<LogicPath>
     public System.Collections.Generic.IReadOnlyList<string> Segments { get; }
 
     /// <summary>Gets a value indicating whether <see cref="Root"/> is a folder-addressed root.</summary>
-    public bool IsFoldered => Root is Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Connector or Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Jobs or Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Scripts;
+    public bool IsFoldered => Root is Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Connector or Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Variables or Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Alarms;
 
     /// <summary>Gets the minimum complete-address depth for <see cref="Root"/>.</summary>
     public int MinimumLength =>
         Root switch
         {
             Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Connector => 3,
-            Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Subscriptions => 2,
-            Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Logic when Segments.Count > 2
+            Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Server => 2,
+            Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Process when Segments.Count > 2
                 && string.Equals(
                     Segments[2],
                     "Productivity",
@@ -55,20 +55,20 @@ internal sealed class LogicPath : System.IEquatable<LogicPath>
                         "Procedures",
                         System.StringComparison.Ordinal))
                 => 7,
-            Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Logic when Segments.Count > 2
+            Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Process when Segments.Count > 2
                 && string.Equals(
                     Segments[2],
                     "Productivity",
                     System.StringComparison.Ordinal)
                 => 6,
-            Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Logic when Segments.Count > 3
+            Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Process when Segments.Count > 3
                 && string.Equals(Segments[2], "LastRun", System.StringComparison.Ordinal)
                 && string.Equals(
                     Segments[3],
                     "Evaluations",
                     System.StringComparison.Ordinal)
                 => 7,
-            Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Logic when Segments.Count > 3
+            Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Process when Segments.Count > 3
                 && (string.Equals(Segments[2], "LastRun", System.StringComparison.Ordinal)
                 || string.Equals(Segments[2], "Procedure", System.StringComparison.Ordinal))
                 && string.Equals(
@@ -76,7 +76,7 @@ internal sealed class LogicPath : System.IEquatable<LogicPath>
                     "Metadata",
                     System.StringComparison.Ordinal)
                 => 5,
-            Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Logic => 4,
+            Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Process => 4,
             _ => 1
         };
 

@@ -219,7 +219,7 @@ internal sealed class LogicUsageFinder(
         return usages;
     }
 
-    private string AddressLabel(AddressReference reference)
+    private string AddressLabel(AddressReferenceUsage reference)
     {
         // The folder is resolved from the runtime by target id. If the target has no folder, or is
         // not found, the bare target name is shown.

@@ -50,7 +50,7 @@ internal sealed class ReferenceRewriter
     public async Task<AddressReferencePlan> PlanRewriteAsync(
         IReadOnlyList<TagRenameRule> replacements,
         CancellationToken cancellationToken = default,
-        Func<BulkAddressReferenceUsage, bool>? usageFilter = null,
+        Func<AddressReferenceUsage, bool>? usageFilter = null,
         bool rewriteReferences = true)
     {
         var scan = await ScanCoreAsync(
@@ -77,7 +77,7 @@ internal sealed class ReferenceRewriter
     private async Task<ScanResult> ScanCoreAsync(
         IReadOnlyList<TagRenameRule> replacements,
         bool collectOperations,
-        Func<BulkAddressReferenceUsage, bool>? usageFilter,
+        Func<AddressReferenceUsage, bool>? usageFilter,
         bool rewriteReferences,
         CancellationToken cancellationToken)
     {
@@ -107,7 +107,7 @@ internal sealed class ReferenceRewriter
                 continue;
             }
 
-            var usage = new BulkAddressReferenceUsage(
+            var usage = new AddressReferenceUsage(
                 LogicBindingKind.Variable, string.Empty, variable.Name, Guid.Empty, variable.Id);
             if (!TryCountUsage(usage, usageFilter, seenUsages))
             {
@@ -126,7 +126,7 @@ internal sealed class ReferenceRewriter
             var original = variable.CreateDetachedCopy();
             replacement.Expression = expression;
             affectedVariables.Add(new AddressReferencePlan.ReferenceOperation(
-                $"variable '{variable.Name}'", new SingleItemList<BulkAddressReferenceUsage>(usage),
+                $"variable '{variable.Name}'", new SingleItemList<AddressReferenceUsage>(usage),
                 ct => _variables.SaveVariableAsync(replacement, ct),
                 ct => _variables.SaveVariableAsync(original, ct)));
         }
@@ -142,7 +142,7 @@ internal sealed class ReferenceRewriter
                 continue;
             }
 
-            var usage = new BulkAddressReferenceUsage(
+            var usage = new AddressReferenceUsage(
                 LogicBindingKind.Action, string.Empty, action.Name, Guid.Empty, action.Id);
             if (!TryCountUsage(usage, usageFilter, seenUsages))
             {
@@ -159,7 +159,7 @@ internal sealed class ReferenceRewriter
             var original = action.CreateDetachedCopy();
             replacement.Script = script;
             operations.Add(new AddressReferencePlan.ReferenceOperation(
-                $"action '{action.Name}'", new SingleItemList<BulkAddressReferenceUsage>(usage),
+                $"action '{action.Name}'", new SingleItemList<AddressReferenceUsage>(usage),
                 ct => _actions.SaveActionAsync(replacement, ct),
                 ct => _actions.SaveActionAsync(original, ct)));
         }
@@ -172,7 +172,7 @@ internal sealed class ReferenceRewriter
                 continue;
             }
 
-            var usage = new BulkAddressReferenceUsage(
+            var usage = new AddressReferenceUsage(
                 LogicBindingKind.Alarm, string.Empty, alarm.Name, Guid.Empty, alarm.Id);
             if (!TryCountUsage(usage, usageFilter, seenUsages))
             {
@@ -195,7 +195,7 @@ internal sealed class ReferenceRewriter
                 ? _alarms.SaveReferenceRewriteAsync
                 : _alarms.SaveAlarmAsync;
             operations.Add(new AddressReferencePlan.ReferenceOperation(
-                $"alarm '{alarm.Name}'", new SingleItemList<BulkAddressReferenceUsage>(usage),
+                $"alarm '{alarm.Name}'", new SingleItemList<AddressReferenceUsage>(usage),
                 ct => save(replacement, ct),
                 ct => save(original, ct)));
         }
@@ -206,7 +206,7 @@ internal sealed class ReferenceRewriter
         {
             cancellationToken.ThrowIfCancellationRequested();
             var changedProperties = new Dictionary<Guid, string?>();
-            var usages = new List<BulkAddressReferenceUsage>();
+            var usages = new List<AddressReferenceUsage>();
             foreach (var component in dashboard.Components)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -229,7 +229,7 @@ internal sealed class ReferenceRewriter
 
                 // For dashboards, the owner is the dashboard id and the target is the component
                 // id. Other kinds use Guid.Empty as owner and their own id as target.
-                var usage = new BulkAddressReferenceUsage(
+                var usage = new AddressReferenceUsage(
                     LogicBindingKind.Dashboard, dashboard.Name, component.Kind, dashboard.Id, component.Id);
                 if (!TryCountUsage(usage, usageFilter, seenUsages))
                 {
@@ -282,8 +282,8 @@ internal sealed class ReferenceRewriter
     private readonly record struct ReferenceLocation(LogicBindingKind Kind, Guid OwnerId, Guid TargetId);
 
     private static bool TryCountUsage(
-        BulkAddressReferenceUsage usage,
-        Func<BulkAddressReferenceUsage, bool>? usageFilter,
+        AddressReferenceUsage usage,
+        Func<AddressReferenceUsage, bool>? usageFilter,
         HashSet<ReferenceLocation> seenUsages)
     {
         // A filtered-out usage is not added to seenUsages and is not counted.

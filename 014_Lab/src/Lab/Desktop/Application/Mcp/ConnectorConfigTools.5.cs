@@ -332,7 +332,7 @@ public sealed partial class ConnectorConfigTools
             "Close it, or remove it."),
         DatabaseTagFault.CommandNeedsValue => Error("databaseCommand does not hold @value, so the value written would never reach the database.",
             "Put @value where the value goes; it is always a parameter, never pasted into the text."),
-        DatabaseTagFault.CommandNeedsValue => Error("databaseCommand names a value the station does not offer.",
+        DatabaseTagFault.CommandUnknownValue => Error("databaseCommand names a value the station does not offer.",
             "A command takes @value (the value written) and @now (the station's date and time) only."),
         DatabaseTagFault.UpdateWithoutWhere => Error("databaseCommand is an UPDATE without WHERE, which would change every row of the table.",
             "Add the WHERE that names the row, or use databaseWriteMode=Cell to change the cell the tag reads."),

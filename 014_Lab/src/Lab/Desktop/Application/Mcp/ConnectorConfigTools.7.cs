@@ -102,7 +102,7 @@ public sealed partial class ConnectorConfigTools
         // message.
         return fault switch
         {
-            FileTagFault.ColumnNumberOutOfRange => Error(
+            FileTagFault.ColumnRequired => Error(
                 "A value of a CSV file needs its column.",
                 owner.FileHeaderRow > 0
                     ? "Pass address as the column's name in the header row, e.g. Force, or its number counted from 1."

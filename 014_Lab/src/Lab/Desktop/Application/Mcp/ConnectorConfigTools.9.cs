@@ -54,7 +54,7 @@ public sealed partial class ConnectorConfigTools
                 "Pass the exact topic, with no '+' or '#'."),
             MqttTagFault.CommandTopicInvalid => Error($"'{commandTopic}' is not a topic.",
                 "A topic holds no null character and is at most 65535 bytes long."),
-            MqttTagFault.PayloadTemplateNotJson => Error("The payload template must hold {value} exactly once.",
+            MqttTagFault.PayloadTemplatePlaceholder => Error("The payload template must hold {value} exactly once.",
                 "Put {value} where the written value goes, e.g. '{\"setpoint\": {value}}', or pass '' to publish the value as text."),
             MqttTagFault.PayloadTemplateNotJson => Error("The payload template is not JSON with {value} standing where a JSON value goes.",
                 "Write the template as JSON and leave {value} out of quotes, e.g. '{\"setpoint\": {value}}': the value is written as a JSON number, true or false, or a quoted string."),

@@ -220,7 +220,7 @@ public sealed class AlarmAnnunciator : IDisposable
         return c switch
         {
             AlarmPriority.Critical => NotificationSeverity.Error,
-            AlarmPriority.Critical or AlarmPriority.High => NotificationSeverity.Warning,
+            AlarmPriority.High => NotificationSeverity.Warning,
             _ => NotificationSeverity.Info,
         };
     }

@@ -27,7 +27,7 @@ public sealed record OpcUaServedSource(string Address, string Name, string Node)
 		if (id is not Guid sourceId) return null;
 		// A null kind or a kind with no case below falls through to the final null.
 		if (kind is ServedSourceKind sourceKind) switch (sourceKind) {
-			case ServedSourceKind.TagValue:
+			case ServedSourceKind.Tag:
 				// Точки держит каждое устройство; берётся первая найденная.
 				foreach (var device in devices)
 				{
@@ -51,7 +51,7 @@ public sealed record OpcUaServedSource(string Address, string Name, string Node)
 				if (alarm is null) return null;
 				var alarmAddress = LogicFolderPath.Address(folders, LogicRoot.Alarms, alarm.FolderId, alarm.Name);
 				return new OpcUaServedSource(alarmAddress, alarm.Name, OpcUaServedAddress.OfLogic(alarmAddress));
-			case ServedSourceKind.DeviceCommand:
+			case ServedSourceKind.Command:
 				var command = ServedDeviceCommands.Find(devices, sourceId);
 				if (command is null) return null;
 				// Device commands are looked up through the same enumeration that publishes them,

@@ -22,9 +22,9 @@ public static class ServedDeviceCommands
 	{
 		ArgumentNullException.ThrowIfNull(device);
 
-		// IEC61131 devices always expose the fixed builder command set, whatever their own command
+		// OCPP charge points always expose the fixed builder command set, whatever their own command
 		// list or driver support flag says.
-		if (device.DriverKind == Lab.Desktop.Domain.Components.Communication.Primitives.DriverKind.IEC61131)
+		if (device.DriverKind == Lab.Desktop.Domain.Components.Communication.Primitives.DriverKind.Ocpp)
 		{
 			foreach (var action in Admission.ChargePointThingBuilder.Commands)
 				yield return new ServedDeviceCommand(FixedCommandId(device.Id, action.Name), action.Name, device);

@@ -7,7 +7,7 @@ namespace Lab.Desktop.Application.Models.Charting;
 public sealed record CategoricalChartSpec
 {
     public string? Title { get; init; }
-    public ChartLegendPlacement Legend { get; init; } = ChartLegendPlacement.Right;
+    public ChartLegendPlacement Legend { get; init; } = ChartLegendPlacement.Outside;
     /// <summary>
     /// Defaults to an empty list, never null, so callers can iterate without a check.
     /// </summary>

@@ -101,34 +101,32 @@ public sealed record ChartPresentation
         ArgumentNullException.ThrowIfNull(drawn);
         // The with-copy is shallow, so every collection and axis below is replaced by assignment
         // on the copy; the drawn spec's own lists stay untouched.
+        // Only labelling fields of the X axis are overridden; the drawn X axis keeps everything
+        // else it was compiled with, such as its data range. The Y axes are rebuilt entirely from
+        // the layout, so no drawn Y-axis setting survives the overlay, and a null secondary
+        // presentation yields a spec with no secondary axis, even when the drawn spec had one.
+        // Plots are matched by position only: a layout holding three entries yields three plots
+        // whatever the drawn spec held, and the rebuilt plots carry no series. Each series is
+        // copied with the shared series type; the drawn series and their point lists are not
+        // modified.
         ChartSpec overlaid = drawn with
         {
             Title = Title,
             Legend = Legend,
-            Zoom = Zoom
+            Zoom = Zoom,
+            XAxis = drawn.XAxis with
+            {
+                Mode = XAxisMode,
+                AbsoluteFormat = AbsoluteTimeFormat,
+                Label = XAxis.Label,
+                EngineeringUnit = XAxis.EngineeringUnit,
+                SplitCount = XAxis.Ticks
+            },
+            PrimaryYAxis = PrimaryYAxis.ToYAxis(),
+            SecondaryYAxis = SecondaryYAxis?.ToYAxis(),
+            LowerPlots = [.. LowerPlots.Select(static plot => plot.ToPlot())],
+            Series = [.. drawn.Series.Select(WithSeriesType)],
         };
-        // Only labelling fields are overridden; the drawn X axis keeps everything else it was
-        // compiled with, such as its data range.
-        overlaid.XAxis = drawn.XAxis with
-        {
-            Mode = XAxisMode,
-            AbsoluteFormat = AbsoluteTimeFormat,
-            Label = XAxis.Label,
-            EngineeringUnit = XAxis.EngineeringUnit,
-            SplitCount = XAxis.Ticks
-        };
-        // The Y axes are rebuilt entirely from the layout, so no drawn Y-axis setting survives the
-        // overlay.
-        overlaid.PrimaryYAxis = PrimaryYAxis.ToYAxis();
-        // A null secondary presentation yields a spec with no secondary axis, even when the drawn
-        // spec had one.
-        overlaid.SecondaryYAxis = SecondaryYAxis?.ToYAxis();
-        // Plots are matched by position only: a layout holding three entries yields three plots
-        // whatever the drawn spec held, and the rebuilt plots carry no series.
-        overlaid.LowerPlots = [.. LowerPlots.Select(static plot => plot.ToPlot())];
-        // Each series is copied with the shared series type; the drawn series and their point
-        // lists are not modified.
-        overlaid.Series = [.. drawn.Series.Select(WithSeriesType)];
         return overlaid;
     }
 

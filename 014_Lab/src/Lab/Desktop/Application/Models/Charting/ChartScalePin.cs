@@ -27,6 +27,12 @@ public sealed partial record ChartScalePin
 
     public double? YMax { get; init; }
 
+    /// <summary>Whether the time axis is held at either end.</summary>
+    public bool PinsTime => XStart is not null || XEnd is not null;
+
+    /// <summary>Whether the value axis is held at either end.</summary>
+    public bool PinsValue => YMin is not null || YMax is not null;
+
     public bool Pinned => PinsTime || PinsValue;
 
     public ChartScalePin WithoutTime() => this with { XStart = null, XEnd = null };

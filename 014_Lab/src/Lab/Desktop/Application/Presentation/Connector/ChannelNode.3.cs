@@ -140,13 +140,13 @@ public sealed partial class ChannelNode
             LogicWriteStatus.TypeMismatch => text["Tag_WriteRefusedType"],
             // The device's own reason is shown as it stands only in an English
             // interface; otherwise a coded refusal is worded in the UI language.
-            LogicWriteStatus.TypeMismatch => SpeaksEnglish() && !string.IsNullOrWhiteSpace(outcome.Reason)
+            LogicWriteStatus.DeviceRefused => SpeaksEnglish() && !string.IsNullOrWhiteSpace(outcome.Reason)
                 ? text["Tag_WriteRefusedByDeviceReason", outcome.Reason.Trim().TrimEnd('.')]
                 : outcome.CodedRefusal is { } refusal
                   && WriteRefusalReasonText.For(refusal, text) is { Length: > 0 } refusalText
                     ? text["Tag_WriteRefusedByDeviceReason", refusalText]
                     : text["Tag_WriteRefusedByDevice"],
-            LogicWriteStatus.RuntimeUnavailable => text["Tag_WriteRefusedStopped"],
+            LogicWriteStatus.CommunicationUnavailable => text["Tag_WriteRefusedStopped"],
             LogicWriteStatus.Cancelled => text["Tag_WriteCancelled"],
             LogicWriteStatus.NoResponse => text["Tag_WriteNoResponse"],
             _ => text["Tag_WriteFailed"]

@@ -3,7 +3,6 @@ using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Settings.Abstractions;
 using Microsoft.Extensions.Localization;
-using static Lab.Desktop.Domain.Components.Communication.Constants.CommunicationSettings;
 
 namespace Lab.Desktop.Application.Presentation.Connector;
 
@@ -384,8 +383,7 @@ public sealed partial class ChannelNode
         // port reports the same defects through the same entry.
         FileTagFault.PatternRequired or FileTagFault.PatternInvalid
             or FileTagFault.PatternNeedsOneGroup or FileTagFault.PatternInvalid
-            or FileTagFault.TypeNotForSource or FileTagFault.FieldOutOfRange
-            or FileTagFault.TypeNotForSource or FileTagFault.TypeNotForSource =>
+            or FileTagFault.FieldOutOfRange =>
             text[$"GenericTagFault_{FileFault}"],
         FileTagFault.TypeNotForSource => text["FileTagFault_TypeNotForSource",
             string.Join(", ", FileTagAddress.TypesFor(FileSource))],

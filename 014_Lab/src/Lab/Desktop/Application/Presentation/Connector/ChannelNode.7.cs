@@ -265,7 +265,7 @@ public sealed partial class ChannelNode
         SnmpOidFault.ColumnNeedsIndex => text["Tag_SnmpColumnNeedsIndex"],
         SnmpOidFault.ScalarInstance => text["Tag_SnmpScalarInstance"],
         SnmpOidFault.BranchNamesNoValue => text["Tag_SnmpBranchNamesNoValue"],
-        SnmpOidFault.TooLong or SnmpOidFault.ArcOutOfRange or SnmpOidFault.TooLong =>
+        SnmpOidFault.TooLong or SnmpOidFault.ArcOutOfRange =>
             text["Tag_SnmpOidRange", 128],
         _ => text["Tag_AddressShapeSnmp"]
     };

@@ -165,7 +165,7 @@ public sealed partial class ChannelNode
         MqttTagFault.TopicHasWildcard => text["Tag_MqttTopicWildcard"],
         MqttTagFault.TopicInvalid => text["Tag_MqttTopicInvalid", MaxMatterEndpoint],
         MqttTagFault.ValuePathMalformed => text["Tag_MqttValuePathMalformed"],
-        MqttTagFault.PayloadTemplatePlaceholder => text["Tag_MqttCommandTopicRequired"],
+        MqttTagFault.CommandTopicRequired => text["Tag_MqttCommandTopicRequired"],
         MqttTagFault.CommandTopicHasWildcard => text["Tag_MqttCommandTopicWildcard"],
         MqttTagFault.CommandTopicInvalid => text["Tag_MqttCommandTopicInvalid", MaxMatterEndpoint],
         MqttTagFault.PayloadTemplatePlaceholder => text["Tag_MqttPayloadPlaceholder", "{value}"],
@@ -240,7 +240,7 @@ public sealed partial class ChannelNode
                 => text["Tag_ReadOnly_UnknownValue"].Value,
             PointWriteRefusal.ReportedOnly
                 => text["Tag_ReadOnly_ReportedOnly"].Value,
-            PointWriteRefusal.ReportedOnly
+            PointWriteRefusal.NotWritableFromHmi
                 => text["Tag_ReadOnly_NotWritableFromHmi"].Value,
             _ => null,
         };

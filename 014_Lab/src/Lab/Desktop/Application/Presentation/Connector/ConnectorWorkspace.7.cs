@@ -15,7 +15,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Lab.Desktop.Domain.Components.Communication.Discovery;
 using Admission;
 using Reporting;
-using OpcUa = Lab.Desktop.Domain.Components.Communication.Discovery.OpcUa;
 
 namespace Lab.Desktop.Application.Presentation.Connector;
 

@@ -83,7 +83,7 @@ public sealed partial class ConnectorWorkspace
         {
             LogicCommandStatus.Issued => DeviceCommandResult.Answered(outcome.Answer),
             LogicCommandStatus.RuntimeUnavailable => DeviceCommandResult.Failed(text["Runtime_NotRunningNoCommand"]),
-            LogicCommandStatus.RuntimeUnavailable => DeviceCommandResult.Failed(text["Command_RefusedStopped"]),
+            LogicCommandStatus.Refused => DeviceCommandResult.Failed(text["Command_RefusedStopped"]),
             LogicCommandStatus.Cancelled => DeviceCommandResult.Failed(text["Command_Cancelled"]),
             _ => DeviceCommandResult.Failed(string.IsNullOrWhiteSpace(outcome.Cause)
                 ? text["Command_NotCarriedOut"]

@@ -52,7 +52,7 @@ public sealed class SampleAddressSpace : ILogicAddressSpace
         ArgumentNullException.ThrowIfNull(address);
 
         // Designer addresses skip sampling so they keep whatever the station gives them.
-        if (address.Root == LogicRoot.Designer)
+        if (address.Root == LogicRoot.Assets)
             return _station?.Resolve(address)
                    ?? new LogicPointHandle(null, () => string.Empty, () => true);
 
@@ -127,7 +127,7 @@ public sealed class SampleAddressSpace : ILogicAddressSpace
 
             // Designer addresses never reach the sample path, so their declared types are not
             // kept.
-            if (address is null || address.Root == LogicRoot.Designer)
+            if (address is null || address.Root == LogicRoot.Assets)
                 continue;
 
             if (node.ValueType is { } type)
