@@ -63,6 +63,29 @@ public abstract class ComponentViewModel : INotifyPropertyChanged
     /// <summary>The station's number and date conventions; set by the hosting page.</summary>
     public ILocalizationService? Localization { get; set; }
 
+    /// <summary>The component's stacking layer; a higher layer draws above a lower one.</summary>
+    public int Z => Component.Z;
+
+    /// <summary>The caption drawn above the component body; empty for none.</summary>
+    public string Caption => Component.Caption;
+
+    /// <summary>Whether the component carries a caption.</summary>
+    public bool HasCaption => !string.IsNullOrWhiteSpace(Component.Caption);
+
+    /// <summary>The caption's text size in pixels; zero follows the theme's caption size.</summary>
+    public int CaptionFontSizePx => Component.CaptionFontSizePx;
+
+    public string CaptionColorLight => Component.CaptionColorLight;
+
+    public string CaptionColorDark => Component.CaptionColorDark;
+
+    public string BackgroundColorLight => Component.BackgroundColorLight;
+
+    public string BackgroundColorDark => Component.BackgroundColorDark;
+
+    /// <summary>The frame's width in pixels; zero draws no frame.</summary>
+    public int FrameThickness => Component.FrameThickness;
+
     /// <summary>The component's footprint on the grid.</summary>
     public CellRect Bounds => new(Component.X, Component.Y, Component.W, Component.H);
 
