@@ -8,5 +8,6 @@ namespace Lab.Desktop.Domain.Features.Process.Abstractions;
 /// </summary>
 public interface IOccurrenceWatcher
 {
-    IReadOnlyList<OccurrenceEvaluationDiagnostic> GetDiagnostics(Guid unitId);
+    /// <summary>The evaluation failures held for an occurrence, one per unit it failed on.</summary>
+    IReadOnlyList<OccurrenceEvaluationDiagnostic> GetDiagnostics(Guid occurrenceId);
 }

@@ -8,6 +8,8 @@ using Lab.Desktop.Domain.Features.Process.Abstractions;
 using Lab.Desktop.Domain.Features.Process.Definitions;
 using Lab.Desktop.Domain.Features.Process.History;
 using Lab.Desktop.Domain.Features.Process.Interlocks;
+using Lab.Desktop.Domain.Repository;
+using Microsoft.Extensions.DependencyInjection;
 using Lab.Desktop.Domain.Features.Process.Primitives;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
 using Lab.Desktop.Domain.Features.Process.Sessions;
@@ -253,15 +255,18 @@ internal sealed partial class ProcessService : IProcessService,
     private async Task<(ProcessModel Model, Unit Unit)> LoadModelAndUnitAsync(
         Guid unitId, CancellationToken cancellationToken)
     {
-        if (await repository.GetUnitAsync(unitId, cancellationToken)
-            .ConfigureAwait(false) is not {} unit)
-            throw new KeyNotFoundException($"Unit '{unitId}' not found.");
+        // The models are read in their own scope, so the repository lives only for this call; the
+        // unit is found in whichever model holds it.
+        await using var scope = scopeFactory.CreateAsyncScope();
+        var repository = scope.ServiceProvider.GetRequiredService<IProcessModelRepository>();
+        var models = await repository.GetAllAsync(cancellationToken).ConfigureAwait(false);
+        foreach (var model in models)
+        {
+            if (model.Units.FirstOrDefault(candidate => candidate.Id == unitId) is { } unit)
+                return (model, unit);
+        }
 
-        if (await repository.GetModelAsync(unit.ModelId, cancellationToken)
-            .ConfigureAwait(false) is not {} model)
-            throw new KeyNotFoundException($"Model '{unit.ModelId}' not found.");
-
-        return (model, unit);
+        throw new KeyNotFoundException($"Unit '{unitId}' not found.");
     }
 
     /// <summary>

@@ -224,6 +224,23 @@ namespace ProcessRuntime
             }
         }
 
+        /// <summary>
+        /// After a pause, reads every unit's interlock source again under the status gate and adds
+        /// the units whose status changed to <paramref name="changedUnits"/>.
+        /// </summary>
+        private async Task ClearSessionStopInterlocksAsync(List<Guid> changedUnits, CancellationToken cancellationToken)
+        {
+            await gate.WaitAsync(cancellationToken);
+            try
+            {
+                changedUnits.AddRange(await PollStopInterlockAsync(cancellationToken));
+            }
+            finally
+            {
+                gate.Release();
+            }
+        }
+
         private async Task ContinueStopInterlockMonitoringCoreAsync(CancellationToken cancellationToken)
         {
             var ids = new List<Guid>();

@@ -91,7 +91,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         ApplyStatuses([.. entries.Select(entry => entry.State.Status)], () =>
         {
             foreach ((Guid unitId, InterlockState state) in entries)
-                interlockStates[unitId] = state;
+                cachedSettings[unitId] = state;
         });
         // A reload never reports changed units, so the result is always empty on this path.
         return new List<Guid>();

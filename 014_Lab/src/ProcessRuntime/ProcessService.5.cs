@@ -120,16 +120,16 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     #region Evaluation-failure surfacing
 
     /// <summary>
-    /// The evaluation failures currently held for the unit, one per occurrence that failed to evaluate.
-    /// A fresh list — subscribers may keep it.
+    /// The evaluation failures currently held for the occurrence, one per unit it failed to
+    /// evaluate on. A fresh list — subscribers may keep it.
     /// </summary>
-    public IReadOnlyList<OccurrenceEvaluationDiagnostic> GetDiagnostics(Guid unitId)
+    public IReadOnlyList<OccurrenceEvaluationDiagnostic> GetDiagnostics(Guid occurrenceId)
     {
         var diagnostics = new List<OccurrenceEvaluationDiagnostic>();
         // Sorted case-insensitively by unit name, then by error text, so the order stays stable
         // from call to call.
         diagnostics.AddRange(occurrenceErrors
-            .Where(pair => pair.Key.Item2 == unitId)
+            .Where(pair => pair.Key.Item1 == occurrenceId)
             .Select(OccurrenceDiagnosticOf)
             .OrderBy(GetUnitName, StringComparer.OrdinalIgnoreCase)
             .ThenBy(GetErrorText, StringComparer.OrdinalIgnoreCase));
