@@ -112,6 +112,11 @@ public sealed class DeviceConfiguration : IEntityTypeConfiguration<Device>
 
         builder.HasKey(device => device.Id);
         builder.Property(device => device.Name).IsRequired();
+        // A device filed under no folder has no path.
+        builder.Property(device => device.FolderPath).IsRequired(false);
+        // Optional as their migrations added them: a device of another driver has neither.
+        builder.Property(device => device.ScpiVisaResource).IsRequired(false);
+        builder.Property(device => device.GenericTerminator).IsRequired(false);
         builder.Property(device => device.DriverKind)
             .HasColumnName("Driver")
             .HasConversion<string>()

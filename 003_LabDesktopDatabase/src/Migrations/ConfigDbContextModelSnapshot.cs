@@ -154,7 +154,6 @@ namespace Lab.Desktop.Database.ScratchGen
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("FolderPath")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Framing")
@@ -215,7 +214,6 @@ namespace Lab.Desktop.Database.ScratchGen
                         .HasColumnType("TEXT");
 
                     b.Property<string>("GenericTerminator")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("GenericTransport")
@@ -319,7 +317,6 @@ namespace Lab.Desktop.Database.ScratchGen
                         .HasDefaultValue("Tcp");
 
                     b.Property<string>("ScpiVisaResource")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ScpiWriteCheck")
@@ -867,6 +864,15 @@ namespace Lab.Desktop.Database.ScratchGen
                     b.Property<string>("BacnetObjectType")
                         .HasColumnType("TEXT");
 
+                    b.Property<bool>("CalibrationEnabled")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<double>("CalibrationFactor")
+                        .HasColumnType("REAL");
+
+                    b.Property<double>("CalibrationOffset")
+                        .HasColumnType("REAL");
+
                     b.Property<string>("DaqmxCjcSource")
                         .HasColumnType("TEXT");
 
@@ -932,6 +938,12 @@ namespace Lab.Desktop.Database.ScratchGen
 
                     b.Property<string>("DatabaseWriteMode")
                         .HasColumnType("TEXT");
+
+                    b.Property<int>("Decimals")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<bool>("DecimalsEnabled")
+                        .HasColumnType("INTEGER");
 
                     b.Property<Guid>("DeviceId")
                         .HasColumnType("TEXT");
@@ -1008,6 +1020,9 @@ namespace Lab.Desktop.Database.ScratchGen
                     b.Property<string>("GenericWriteTemplate")
                         .HasColumnType("TEXT");
 
+                    b.Property<bool>("InvertBool")
+                        .HasColumnType("INTEGER");
+
                     b.Property<string>("JsonPointer")
                         .HasColumnType("TEXT");
 
@@ -1018,11 +1033,20 @@ namespace Lab.Desktop.Database.ScratchGen
                         .IsRequired()
                         .HasColumnType("TEXT");
 
+                    b.Property<bool>("LimitsEnabled")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("LoRaBitMask")
+                        .HasColumnType("TEXT");
+
                     b.Property<int?>("LoRaChannel")
                         .HasColumnType("INTEGER");
 
                     b.Property<int?>("LoRaLppType")
                         .HasColumnType("INTEGER");
+
+                    b.Property<double?>("LoRaMultiplier")
+                        .HasColumnType("REAL");
 
                     b.Property<int?>("MatterAttribute")
                         .HasColumnType("INTEGER");
@@ -1033,11 +1057,22 @@ namespace Lab.Desktop.Database.ScratchGen
                     b.Property<int?>("MatterEndpoint")
                         .HasColumnType("INTEGER");
 
+                    b.Property<double>("MaxValue")
+                        .HasColumnType("REAL");
+
+                    b.Property<double>("MinValue")
+                        .HasColumnType("REAL");
+
                     b.Property<string>("ModbusEntity")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<int?>("ModbusRegister")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<bool?>("MostSignificantByte")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<bool?>("MostSignificantWord")
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("MqttCommandTopic")
@@ -1052,6 +1087,9 @@ namespace Lab.Desktop.Database.ScratchGen
                     b.Property<string>("NaNAction")
                         .IsRequired()
                         .HasColumnType("TEXT");
+
+                    b.Property<double>("NaNReplacement")
+                        .HasColumnType("REAL");
 
                     b.Property<string>("Name")
                         .IsRequired()
@@ -1071,7 +1109,16 @@ namespace Lab.Desktop.Database.ScratchGen
                         .IsRequired()
                         .HasColumnType("TEXT");
 
+                    b.Property<double>("ReadFailureReplacement")
+                        .HasColumnType("REAL");
+
+                    b.Property<int?>("S7BitPosition")
+                        .HasColumnType("INTEGER");
+
                     b.Property<int?>("S7DbNumber")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int?>("S7MaxLength")
                         .HasColumnType("INTEGER");
 
                     b.Property<int?>("S7StartByte")
@@ -1081,8 +1128,16 @@ namespace Lab.Desktop.Database.ScratchGen
                         .HasColumnType("TEXT");
 
                     b.Property<string>("S7TextType")
-                        .IsRequired()
                         .HasColumnType("TEXT");
+
+                    b.Property<bool>("ScaleEnabled")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<double>("ScaleFactor")
+                        .HasColumnType("REAL");
+
+                    b.Property<double>("ScaleOffset")
+                        .HasColumnType("REAL");
 
                     b.Property<int?>("ScpiField")
                         .HasColumnType("INTEGER");
@@ -1091,8 +1146,13 @@ namespace Lab.Desktop.Database.ScratchGen
                         .HasColumnType("TEXT");
 
                     b.Property<string>("SignalKind")
-                        .IsRequired()
                         .HasColumnType("TEXT");
+
+                    b.Property<int?>("SubstringLength")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int?>("SubstringStart")
+                        .HasColumnType("INTEGER");
 
                     b.Property<int?>("WireQuantity")
                         .HasColumnType("INTEGER");

@@ -14,7 +14,7 @@ partial class GenericSerialTcpDriver
             {
                 b.Property<Guid>("Id").HasColumnType("TEXT");
                 b.Property<string>("Name").IsRequired().HasColumnType("TEXT");
-                b.Property<string>("FolderPath").IsRequired().HasColumnType("TEXT");
+                b.Property<string>("FolderPath").HasColumnType("TEXT");
                 b.Property<bool>("Enabled").HasColumnType("INTEGER");
                 b.Property<string>("Driver").IsRequired().HasColumnType("TEXT");
                 b.Property<string>("Host").HasColumnType("TEXT");
@@ -28,7 +28,7 @@ partial class GenericSerialTcpDriver
                 b.Property<string>("GenericNotation").IsRequired().HasColumnType("TEXT").HasDefaultValue("Text");
                 b.Property<string>("GenericMessageEnd").IsRequired().HasColumnType("TEXT").HasDefaultValue("Terminator");
                 b.Property<string>("GenericStartMarker").HasColumnType("TEXT");
-                b.Property<string>("GenericTerminator").IsRequired().HasColumnType("TEXT");
+                b.Property<string>("GenericTerminator").HasColumnType("TEXT");
                 b.Property<int>("GenericMessageLength").HasColumnType("INTEGER");
                 b.Property<int>("GenericSilenceGapMs").HasColumnType("INTEGER");
                 b.Property<int>("GenericResponseTimeoutMs").HasColumnType("INTEGER");

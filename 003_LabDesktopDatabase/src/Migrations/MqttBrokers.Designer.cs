@@ -14,7 +14,7 @@ partial class MqttBrokers
             {
                 b.Property<Guid>("Id").HasColumnType("TEXT");
                 b.Property<string>("Name").IsRequired().HasColumnType("TEXT");
-                b.Property<string>("FolderPath").IsRequired().HasColumnType("TEXT");
+                b.Property<string>("FolderPath").HasColumnType("TEXT");
                 b.Property<bool>("Enabled").HasColumnType("INTEGER");
                 b.Property<string>("Driver").IsRequired().HasColumnType("TEXT");
                 b.Property<string>("Host").HasColumnType("TEXT");

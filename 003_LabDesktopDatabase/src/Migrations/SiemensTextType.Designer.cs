@@ -22,8 +22,7 @@ namespace Lab.Desktop.Database.Migrations
                 name: "S7TextType",
                 table: "Tags",
                 type: "TEXT",
-                nullable: false,
-                defaultValue: "");
+                nullable: true);
         }
 
         protected override void Down(MigrationBuilder migrationBuilder)

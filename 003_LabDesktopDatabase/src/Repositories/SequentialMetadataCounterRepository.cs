@@ -201,7 +201,7 @@ internal sealed class SequentialMetadataCounterRepository : ISequentialMetadataC
 
         var prepared = requests.Select(Prepare).ToArray();
         // Validation runs before the transaction begins, using the context's queries. The field's
-        // maximum and model must match the request, and the unit or procedure must belong to that
+        // maximum must match the request, and the unit or procedure must belong to the field's
         // model. A request built from an outdated definition is refused before any counter moves.
         await ValidatePersistedDefinitionsAsync(prepared, cancellationToken);
 
@@ -287,8 +287,9 @@ internal sealed class SequentialMetadataCounterRepository : ISequentialMetadataC
                 throw new ProcessConfigurationException(ProcedureRefusal.For(
                     ProcedureRefusalReason.MetadataFieldMissing));
             }
-            if (field.MaximumCounterValue != reservation.Request.MaximumValue
-                || field.ModelId != reservation.Request.ConfigModelId)
+            // The request names no model of its own; the field's model is held against the unit
+            // or procedure its scope names below.
+            if (field.MaximumCounterValue != reservation.Request.MaximumValue)
             {
                 throw new ProcessConfigurationException(ProcedureRefusal.For(
                     ProcedureRefusalReason.MetadataFieldMissing));
