@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Localization;
 using Microsoft.JSInterop;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
-using Lab.Desktop.Domain.Components.Communication.Points;
 using Lab.Desktop.Domain.Features.Logic.Definitions;
 using Lab.Desktop.Domain.Features.Logic.Primitives;
 using Lab.Desktop.Application.Presentation.Logic;
@@ -21,7 +20,6 @@ using Lab.Desktop.Web.Resources;
 namespace Lab.Desktop.Web.Components.Pages;
 
 [Authorize(Policy = "LogicView")]
-[Route("/logic")]
 [Layout(typeof(AppShell))]
 public partial class Logic : ObservingComponent
 {
