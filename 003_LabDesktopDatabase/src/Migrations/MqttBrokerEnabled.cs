@@ -15,12 +15,13 @@ public partial class MqttBrokerEnabled : Migration
 {
     protected override void Up(MigrationBuilder migrationBuilder)
     {
+        // Brokers stored before the switch were in use, so they come out switched on.
         migrationBuilder.AddColumn<bool>(
             name: "Enabled",
             table: "MqttBrokers",
             type: "INTEGER",
             nullable: false,
-            defaultValue: false);
+            defaultValue: true);
 
         migrationBuilder.DropColumn(
             name: "CleanSession",
