@@ -6,7 +6,14 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Lab.Desktop.Database.Migrations
 {
     /// <inheritdoc />
+    [DbContext(typeof(ConfigDbContext))]
+    [Migration("20260925033526_DevicesWithoutHostKeepLocalhost")]
     public partial class DevicesWithoutHostKeepLocalhost : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+
+        }
     }
 }

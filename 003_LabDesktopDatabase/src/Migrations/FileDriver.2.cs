@@ -6,6 +6,8 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Lab.Desktop.Database.Migrations
 {
     /// <inheritdoc />
+    [DbContext(typeof(ConfigDbContext))]
+    [Migration("20261003064302_FileDriver")]
     public partial class FileDriver : Migration
     {
     }

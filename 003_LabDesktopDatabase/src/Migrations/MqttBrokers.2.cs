@@ -5,6 +5,8 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Lab.Desktop.Database.Migrations
 {
     /// <inheritdoc />
+    [global::Microsoft.EntityFrameworkCore.Infrastructure.DbContext(typeof(Lab.Desktop.Database.ConfigDbContext))]
+    [Migration("20261002060609_MqttBrokers")]
     public partial class MqttBrokers : Migration
     {
     }

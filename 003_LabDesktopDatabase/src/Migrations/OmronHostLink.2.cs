@@ -6,6 +6,8 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Lab.Desktop.Database.Migrations
 {
     /// <inheritdoc />
+    [DbContext(typeof(ConfigDbContext))]
+    [Migration("20261005050841_OmronHostLink")]
     public partial class OmronHostLink : Migration
     {
     }

@@ -7,6 +7,8 @@ using Lab.Desktop.Database;
 
 namespace Lab.Desktop.Database.Migrations
 {
+    [DbContext(typeof(ConfigDbContext))]
+    [Migration("20261003081642_ReportsDraftArea")]
     /// <inheritdoc />
     public partial class ReportsDraftArea : Migration
     {

@@ -6,8 +6,18 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Lab.Desktop.Database.Migrations
 {
     /// <inheritdoc />
+    [DbContext(typeof(ConfigDbContext))]
+    [Migration("20261002034653_RockwellControllerFamily")]
     public partial class RockwellControllerFamily : Migration
     {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
 
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+        }
     }
 }

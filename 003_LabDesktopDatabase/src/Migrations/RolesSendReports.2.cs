@@ -7,6 +7,8 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Lab.Desktop.Database.Migrations
 {
+    [DbContext(typeof(ConfigDbContext))]
+    [Migration("20261003061727_RolesSendReports")]
     public partial class RolesSendReports : Migration
     {
     }

@@ -5,6 +5,8 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace Lab.Desktop.Database.Migrations
 {
+    [DbContext(typeof(ConfigDbContext))]
+    [Migration("20260903102323_StationInterfaceLanguage")]
     public partial class StationInterfaceLanguage : Migration
     {
     }
