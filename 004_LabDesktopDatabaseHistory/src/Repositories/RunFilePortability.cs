@@ -115,6 +115,9 @@ internal sealed class RunFilePortability(IAppPaths paths) : IRunFilePortability
             {
                 await using var context = new DaqDbContext(new DbContextOptionsBuilder<DaqDbContext>()
                     .UseSqlite(new SqliteConnectionStringBuilder { DataSource = temporaryPath, Pooling = false }.ToString()).Options);
+                // The copy is brought to this version's schema first, so a file from an earlier
+                // version has the receipt table.
+                await context.Database.MigrateAsync(cancellationToken);
                 // One receipt per file: a file imported before carries its earlier receipt, replaced here.
                 context.ImportReceipts.RemoveRange(await context.ImportReceipts.ToListAsync(cancellationToken));
                 context.ImportReceipts.Add(receipt);
