@@ -12,7 +12,7 @@ partial class OpcUaServerSwitch
     {
         modelBuilder.Entity("Lab.Desktop.Domain.Features.Settings.McpSettings", b =>
             {
-                b.Property<int>("Id").HasColumnType("INTEGER");
+                b.Property<int>("Id").ValueGeneratedOnAdd().HasAnnotation("Sqlite:Autoincrement", true).HasColumnType("INTEGER");
                 b.Property<bool>("Enabled").HasColumnType("INTEGER");
                 b.Property<int>("Port").HasColumnType("INTEGER");
                 b.Property<bool>("ConnectorReadEnabled").HasColumnType("INTEGER");
@@ -36,7 +36,7 @@ partial class OpcUaServerSwitch
 
         modelBuilder.Entity("Lab.Desktop.Domain.Components.Communication.Entities.ServerConfiguration", b =>
             {
-                b.Property<int>("Id").HasColumnType("INTEGER");
+                b.Property<int>("Id").ValueGeneratedOnAdd().HasAnnotation("Sqlite:Autoincrement", true).HasColumnType("INTEGER");
                 b.Property<int>("Port").HasColumnType("INTEGER");
                 b.Property<string>("ApplicationName").IsRequired().HasColumnType("TEXT");
                 b.Property<string>("NetworkName").IsRequired().HasColumnType("TEXT");
