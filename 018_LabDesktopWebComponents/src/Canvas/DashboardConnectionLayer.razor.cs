@@ -512,7 +512,7 @@ public class DashboardConnectionLayer : ComponentBase, IAsyncDisposable
         catch (JSException ex)
         {
             Lab.Desktop.Application.Diagnostics.AppLog
-                .For(Domain.Components.Communication.Primitives.LogSource.WebClient, "Web canvas")
+                .For(Domain.Components.Communication.Primitives.LogSource.Web, "Web canvas")
                 .Warning(ex, "The browser did not answer '{Call}'; this layer's observers and geometry stay behind.",
                     "fentatiaConnections.detach");
         }

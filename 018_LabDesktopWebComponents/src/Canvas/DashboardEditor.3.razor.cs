@@ -436,13 +436,13 @@ public partial class DashboardEditor : ComponentBase, IAsyncDisposable
             // A terminal is occupied when any network has an anchor node for this component and
             // anchor id. Anchor ids are compared ordinally.
             var state = network == null
-                ? Lab.Desktop.Web.Components.Dashboard.SymbolAnchorVisualState.Available
+                ? Lab.Desktop.Web.Components.Dashboard.SymbolAnchorVisualState.Free
                 : Lab.Desktop.Web.Components.Dashboard.SymbolAnchorVisualState.Occupied;
             // An occupied network with no connection type is marked as conflicted in addition to
             // occupied.
             if (network != null && network.ConnectionTypeKey == null)
             {
-                state |= Lab.Desktop.Web.Components.Dashboard.SymbolAnchorVisualState.TypeConflicted;
+                state |= Lab.Desktop.Web.Components.Dashboard.SymbolAnchorVisualState.Incompatible;
             }
 
             return new Lab.Desktop.Web.Components.Dashboard.SymbolAnchorPresentation

@@ -59,8 +59,8 @@ public partial class DashboardEditor : ComponentBase, IAsyncDisposable
     private string _searchedFor = string.Empty;
     private string _dashboardIconSearch = string.Empty;
     private readonly string _dashboardIconWatchToken = $"dashboard-icon-{Guid.NewGuid():N}";
-    private readonly InteropGuard _iconPickerInterop = new(LogSource.WebCanvas, "Web canvas");
-    private readonly LiveTick _tick = new(LogSource.WebCanvas, "Web canvas");
+    private readonly InteropGuard _iconPickerInterop = new(LogSource.Web, "Web canvas");
+    private readonly LiveTick _tick = new(LogSource.Web, "Web canvas");
 
     [Inject]
     private NavigationManager Nav { get; set; } = default!;
@@ -401,7 +401,7 @@ public partial class DashboardEditor : ComponentBase, IAsyncDisposable
         {
             // Only a script error is logged. Disconnect, invalid-operation and cancellation during
             // teardown are expected and ignored.
-            AppLog.For(LogSource.WebCanvas, "Web canvas").Warning(exception,
+            AppLog.For(LogSource.Web, "Web canvas").Warning(exception,
                 "The browser did not answer '{Call}'; {Consequence}.",
                 "fentatiaMasterDetail.detachSplitter", "its drag listeners stay behind");
         }

@@ -53,5 +53,5 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
     private readonly string _iconPickerWatchToken = $"led-icon-{Guid.NewGuid():N}";
 
     /// <summary>Guards the component's script interop calls.</summary>
-    private readonly InteropGuard _interop = new(LogSource.WebCanvas, "Web canvas");
+    private readonly InteropGuard _interop = new(LogSource.Web, "Web canvas");
 }

@@ -3,7 +3,6 @@ using Microsoft.JSInterop;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
 using Lab.Desktop.Domain.Features.Logic.Primitives;
 using Lab.Desktop.Application.Models.Charting;
-using Color = Lab.Desktop.Domain.Graphics.Color;
 using Lab.Desktop.Web.Components.Shared;
 using Lab.Desktop.Web.Components.Shared.Inputs;
 

@@ -90,7 +90,7 @@ public partial class AppShell : LayoutComponentBase, IDisposable
     /// The health link and the Connector rail item share this route and permission.
     /// </summary>
     internal const string HealthRoute = "/connector";
-    internal const LocalPermission HealthRoutePermission = LocalPermission.MonitorReportsView;
+    internal const LocalPermission HealthRoutePermission = LocalPermission.ConnectorView;
 
     [Inject] private NavigationManager Nav { get; set; } = default!;
     [Inject] private IJSRuntime JS { get; set; } = default!;
@@ -513,7 +513,7 @@ public partial class AppShell : LayoutComponentBase, IDisposable
     /// The health readout is a link only for viewers who may open connector reports on an unlocked
     /// device. Everyone else gets a still readout.
     /// </summary>
-    private bool HealthOpens => !DeviceLocked && _gate.Can(LocalPermission.MonitorReportsView);
+    private bool HealthOpens => !DeviceLocked && _gate.Can(LocalPermission.ConnectorView);
 
     private void NavigateToAlarms() => NavigateTo("/events?view=alarms");
 

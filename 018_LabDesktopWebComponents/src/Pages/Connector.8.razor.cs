@@ -124,7 +124,7 @@ public partial class Connector
         }
         catch (Exception ex)
         {
-            AppLog.For(LogSource.ConnectorWeb, "Connector page").Warning(ex, "The cross-references of a tag could not be read.");
+            AppLog.For(LogSource.Web, "Connector page").Warning(ex, "The cross-references of a tag could not be read.");
             // The same selection check applies on failure, so an old tag's error is not shown
             // against the new tag.
             if (!ReferenceEquals(_selectedTag, tag)) return;

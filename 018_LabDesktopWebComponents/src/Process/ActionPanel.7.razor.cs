@@ -6,11 +6,6 @@ using Lab.Desktop.Web.Components.Shared.Feedback;
 using Lab.Desktop.Web.Components.Shared.Inputs;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
-using PrintDocument = Lab.Desktop.Domain.Support.Printer.PrintDocument;
-using PrintPage = Lab.Desktop.Domain.Support.Printer.PrintPage;
-using PrintParameter = Lab.Desktop.Domain.Support.Printer.PrintParameter;
-using PrinterCommands = Lab.Desktop.Domain.Support.Printer.PrinterCommands;
-using PrinterSettings = Lab.Desktop.Domain.Support.Printer.PrinterSettings;
 
 namespace Lab.Desktop.Web.Components.Process;
 

@@ -1,4 +1,3 @@
-using AppAcquisitionService = Lab.Desktop.Application.Contracts.Process.DaqAcquisitionService;
 using DomainDaqCombinedChannelAggregation = Lab.Desktop.Domain.Features.Process.Definitions.DaqCombinedChannelAggregation;
 using DomainDaqSensorQuantity = Lab.Desktop.Domain.Features.Process.Definitions.DaqSensorQuantity;
 using DomainDaqChannel = Lab.Desktop.Domain.Features.Process.Definitions.DaqChannel;

@@ -33,7 +33,7 @@ public class ModelViewPanel : ComponentBase, IAsyncDisposable, IDisposable
     private static readonly string MoveUpGlyph = char.ConvertFromUtf32(0xE1A5);
     private static readonly string MoveDownGlyph = char.ConvertFromUtf32(0xE0D3);
 
-    private readonly InteropGuard _interop = new(LogSource.WebUi, "Web process");
+    private readonly InteropGuard _interop = new(LogSource.Web, "Web process");
     private Guid _loadedViewId;
 
     private string _name = string.Empty;

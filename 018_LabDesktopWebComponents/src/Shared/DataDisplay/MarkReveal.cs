@@ -24,7 +24,7 @@ public sealed class MarkReveal {
 
     private readonly InteropGuard _interop;
 
-    public MarkReveal(string component, LogSource area = LogSource.WebHost) {
+    public MarkReveal(string component, LogSource area = LogSource.Web) {
         ArgumentException.ThrowIfNullOrWhiteSpace(component);
         _interop = new(area, component);
     }

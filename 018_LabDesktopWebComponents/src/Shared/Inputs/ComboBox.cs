@@ -97,7 +97,7 @@ public class ComboBox<TItem, TValue> : ComponentBase, IAsyncDisposable
     [Inject] private IJSRuntime JS { get; set; } = null!;
 
     /// <summary>Isolated, so a missing <i>combo-boxes.js</i> cannot strand the list open.</summary>
-    private readonly InteropGuard _interop = new(Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.WebCombo, "Web combo box");
+    private readonly InteropGuard _interop = new(Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.Web, "Web combo box");
 
     private ElementReference _trigger;
     private DotNetObjectReference<ComboBox<TItem, TValue>>? _self;

@@ -125,7 +125,7 @@ public class KeystrokeBox : ComponentBase
     [Inject]
     private IServiceProvider Services { get; set; } = default!;
 
-    private readonly Lab.Desktop.Application.Shell.InteropGuard _interop = new(Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.BlazorServer, "Web text box");
+    private readonly Lab.Desktop.Application.Shell.InteropGuard _interop = new(Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.Web, "Web text box");
         private Microsoft.AspNetCore.Components.ElementReference _element;
  /// <summary>Set when the owner's value has to be handed to the box by script once this render is complete.</summary>
     private bool _giveValue;

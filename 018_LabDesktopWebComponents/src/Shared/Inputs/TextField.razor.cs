@@ -80,7 +80,7 @@ public class TextField : ComponentBase
     private bool _giveValue;
     private ElementReference _element;
     [Inject] private IServiceProvider Services { get; set; } = null!;
-    private readonly InteropGuard _interop = new(LogSource.WebHost, "Web text field");
+    private readonly InteropGuard _interop = new(LogSource.Web, "Web text field");
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {

@@ -59,7 +59,7 @@ public class CollectionLayout : ComponentBase, IAsyncDisposable
     /// Interop failures go through this guard together with a description of their effect, such as
     /// the divider not dragging.
     /// </summary>
-    private readonly InteropGuard _interop = new(LogSource.WebApp, "Web layout");
+    private readonly InteropGuard _interop = new(LogSource.Web, "Web layout");
     private ElementReference _splitter;
     private ElementReference _inspector;
     private bool _wired;
