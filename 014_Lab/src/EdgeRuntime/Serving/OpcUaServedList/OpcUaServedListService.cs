@@ -360,9 +360,9 @@ internal sealed class OpcUaServedListService : IOpcUaServedListService, IOpcUaSe
     /// <summary>The committed value's data type, or <see langword="null"/> when it has none an object can carry.</summary>
     public static OpcUaDataType? ToOpcUaDataType(ApplicationDataType type) => type switch
     {
-        ApplicationDataType.Boolean => OpcUaDataType.Boolean,
+        ApplicationDataType.Bool => OpcUaDataType.Boolean,
         ApplicationDataType.Integer => OpcUaDataType.Int64,
-        ApplicationDataType.Float => OpcUaDataType.Double,
+        ApplicationDataType.Real => OpcUaDataType.Double,
         ApplicationDataType.DateTime => OpcUaDataType.DateTime,
         ApplicationDataType.String => OpcUaDataType.String,
         _ => null,
@@ -410,7 +410,7 @@ internal sealed class OpcUaServedListService : IOpcUaServedListService, IOpcUaSe
             ? $"{entry.Kind} {id:D}"
             : "no source");
 
-        var log = AppLog.For(LogSource.Communication, "OPC UA server").ForContext("Operation", "Configure");
+        var log = AppLog.For(LogSource.Connector, "OPC UA server").ForContext("Operation", "Configure");
         log.Information("OPC UA server list: {Source:l} {What:l}, {Access:l}",
             where,
             what,
