@@ -63,7 +63,7 @@ public partial class ReportForm : ObservingComponent
     }
 
     // Availability and the refusal come from the shared StationReportAccess, as on the Report key.
-    private bool Offered => StationReportAccess.IsOffered(Gate.Can(LocalPermission.SubmitFeedback), Host.IsVisitorShowcase);
+    private bool Offered => StationReportAccess.IsOffered(Gate.Can(LocalPermission.ReportsSend), Host.IsVisitorShowcase);
     /// <summary>
     /// Recomputed on each read, so it always reflects the account and gate at render time.
     /// </summary>

@@ -51,7 +51,7 @@ public class ReportKey : ObservingComponent
     }
 
     // Offered and the refusal line both come from the shared StationReportAccess gate.
-    private bool Offered => StationReportAccess.IsOffered(Gate.Can(LocalPermission.SubmitFeedback), Host.IsVisitorShowcase);
+    private bool Offered => StationReportAccess.IsOffered(Gate.Can(LocalPermission.ReportsSend), Host.IsVisitorShowcase);
     private ReportRefusal Refusal => StationReportAccess.RefusalOf(Gate.IsLocal, AccountSvc);
     /// <summary>
     /// Capturing takes precedence over any refusal; the refusal uses the short wording shared with

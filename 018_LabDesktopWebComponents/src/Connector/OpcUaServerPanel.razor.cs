@@ -161,7 +161,7 @@ public partial class OpcUaServerPanel : ObservingComponent, IDisposable
         }
     }
 
-    private bool CanViewEvents => Gate.Can(LocalPermission.ViewEvents);
+    private bool CanViewEvents => Gate.Can(LocalPermission.EventsView);
 
     private Task OpenEventsWindow() =>
         InteropGuard.OptionalAsync(() =>

@@ -148,13 +148,13 @@ public partial class AppShell : LayoutComponentBase, IDisposable
     internal static readonly IReadOnlyList<ShellRailItem> TopItems =
     [
         new("Rail_Welcome", "/welcome", NodeGlyphs.Welcome,
-            LocalPermission.ViewEdit | LocalPermission.ConnectorEdit | LocalPermission.ProcessView
-            | LocalPermission.LogicEdit | LocalPermission.AgentUse | LocalPermission.SettingsEdit,
+            LocalPermission.DashboardEdit | LocalPermission.ConnectorConfigure | LocalPermission.ProcessView
+            | LocalPermission.LogicConfigure | LocalPermission.AgentManage | LocalPermission.SettingsChange,
             false, false, true, null),
         new("Rail_View", "/view", NodeGlyphs.Screen, null, false, false, false, null),
         new("Rail_Process", "/process", NodeGlyphs.Process,
-            LocalPermission.ProcessStart | LocalPermission.ProcessView | LocalPermission.ProcessStop
-            | LocalPermission.HistoriesView | LocalPermission.RecordingsExport,
+            LocalPermission.ProcessRun | LocalPermission.ProcessView | LocalPermission.ProcessRun
+            | LocalPermission.HistoriesView | LocalPermission.HistoriesExport,
             false, false, false, null),
         new("Rail_Logic", "/logic", NodeGlyphs.Logic, LocalPermission.LogicView, false, false, false, null),
         new("Rail_Connector", HealthRoute, NodeGlyphs.Connector, HealthRoutePermission, false, false, false, null),
@@ -165,9 +165,9 @@ public partial class AppShell : LayoutComponentBase, IDisposable
     [
         new("Rail_Validation", "/validation", NodeGlyphs.Validation, LocalPermission.ValidationView, false, false, false, null),
         new("Rail_Events", "/events", NodeGlyphs.Events, LocalPermission.EventsView, false, false, false, null),
-        new("Rail_Agent", "/agent", NodeGlyphs.Agent, LocalPermission.AgentUse, false, false, false, "Rail_AgentWrapped"),
-        new("Rail_RemoteAccess", "/remote-access", NodeGlyphs.RemoteAccess, LocalPermission.RemoteAccessManage, false, false, false, "Rail_RemoteAccessWrapped"),
-        new("Rail_Settings", "/settings", NodeGlyphs.Settings, LocalPermission.SettingsView, false, false, false, "Rail_SettingsWrapped"),
+        new("Rail_Agent", "/agent", NodeGlyphs.Agent, LocalPermission.AgentManage, false, false, false, "Rail_AgentWrapped"),
+        new("Rail_RemoteAccess", "/remote-access", NodeGlyphs.RemoteAccess, LocalPermission.RemoteAccessView, false, false, false, "Rail_RemoteAccessWrapped"),
+        new("Rail_Settings", "/settings", NodeGlyphs.Settings, LocalPermission.SettingsChange, false, false, false, "Rail_SettingsWrapped"),
         new("Rail_Account", "/account", string.Empty, null, true, true, false, null),
     ];
 

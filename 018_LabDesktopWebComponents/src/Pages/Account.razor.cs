@@ -177,7 +177,7 @@ public class Account : ObservingComponent
     private bool HasError => !string.IsNullOrEmpty(AccountSvc.LastError);
 
     // Viewing is open to every local user; managing the account takes the account grant.
-    private bool CanManageAccount => Gate.Can(LocalPermission.AccountManage);
+    private bool CanManageAccount => Gate.Can(LocalPermission.SettingsChange);
 
     // Connecting is only offered where the station access rules allow it for this circuit.
     private bool CanConnectAccount => StationAccountAccess.MayConnect(Gate.IsLocal);

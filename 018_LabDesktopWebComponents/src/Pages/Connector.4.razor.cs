@@ -26,7 +26,7 @@ public partial class Connector : ObservingComponent
 	/// grant. Everyone else reads the saved configuration and sees editing and
 	/// pairing disabled.
 	/// </summary>
-	public bool CanPairMatterDevice => Gate.Can(LocalPermission.ConfigureConnections);
+	public bool CanPairMatterDevice => Gate.Can(LocalPermission.ConnectorConfigure);
 
 	/// <summary>
 	/// The device name and setup code sent with a Matter pairing, bound in the

@@ -417,7 +417,7 @@ public partial class Connector
     }
 
     public bool CanApplyTwoPoint(NumericTransformStage stage) =>
-        HasTwoPointPermission(stage, Gate.Can(LocalPermission.ComponentConfigure), Gate.Can(LocalPermission.CalibrationWrite));
+        HasTwoPointPermission(stage, Gate.Can(LocalPermission.ConnectorConfigure), Gate.Can(LocalPermission.ConnectorCalibrate));
 
     /// <summary>
     /// Permission is checked first, then a running engineering operation, then read-only station,
@@ -481,8 +481,8 @@ public partial class Connector
     public string StageEditBlockReason(NumericTransformStage stage) =>
         StageEditBlockReason(
             stage,
-            Gate.Can(LocalPermission.ComponentConfigure),
-            Gate.Can(LocalPermission.CalibrationWrite),
+            Gate.Can(LocalPermission.ConnectorConfigure),
+            Gate.Can(LocalPermission.ConnectorCalibrate),
             EngineeringOperationLocked,
             StationReadOnly,
             MutationBlockReason,

@@ -160,7 +160,7 @@ public partial class Events : ComponentBase, IAsyncDisposable
 
     private bool StationReadOnly => StationMutations.IsReadOnly;
     private string ExportDeniedMessage => L["Export_Denied"];
-    private bool CanExportEvents => Gate.Can(LocalPermission.ExportEvents);
+    private bool CanExportEvents => Gate.Can(LocalPermission.EventsView);
 
     private bool ExportRefused()
     {
@@ -169,10 +169,10 @@ public partial class Events : ComponentBase, IAsyncDisposable
         return true;
     }
     private string CaptureDeniedMessage => L["Capture_Denied"];
-    private bool CanToggleCapture => Gate.Can(LocalPermission.ToggleEventCapture);
+    private bool CanToggleCapture => Gate.Can(LocalPermission.EventsView);
 
     private string ClearViewDeniedMessage => L["ClearView_Denied"];
-    private bool CanClearView => Gate.Can(LocalPermission.ToggleEventCapture);
+    private bool CanClearView => Gate.Can(LocalPermission.EventsView);
 
     /// <summary>
     /// Clearing the view is gated by the capture-toggle permission, and it is also refused while

@@ -193,7 +193,7 @@ public partial class Home : ComponentBase, IAsyncDisposable, IDashboardNavigator
     /// <summary>Whether this circuit may edit dashboard *definitions* at all — used to decide whether a
     /// materialized selection still offers a way in to <b>edit</b> (a unit view isn't a
     /// <see cref="DashboardDefinition"/>, so it can't go through the definition editor).</summary>
-    private bool CanEditDashboards => Gate.Can(LocalPermission.EditDashboards);
+    private bool CanEditDashboards => Gate.Can(LocalPermission.DashboardEdit);
 
     private bool ShowEdit => CanEditDashboards && !(_selected?.IsMaterialized ?? false);
 
@@ -225,7 +225,7 @@ public partial class Home : ComponentBase, IAsyncDisposable, IDashboardNavigator
     /// this circuit may edit units.</summary>
     private bool ShowEditInProcess => _selected is { IsMaterialized: true }
         && (SelectedUnitView is not null || SelectedUnitScreen is not null)
-        && Gate.Can(LocalPermission.EditUnits);
+        && Gate.Can(LocalPermission.ProcessManage);
 
     // ── Copy (fork a checked-in definition) ──────────────────────────────────────────
     // Copying a unit view or screen is unavailable: those are workspace assets placed by unit assembly.
@@ -354,7 +354,7 @@ public partial class Home : ComponentBase, IAsyncDisposable, IDashboardNavigator
         }
 
         // Not in the visible list. A model screen may still be addressable directly.
-        if (CanAddressModelScreen(CanEditDashboards, Gate.Can(LocalPermission.ViewUnitModels)))
+        if (CanAddressModelScreen(CanEditDashboards, Gate.Can(LocalPermission.ProcessView)))
         {
             // The visible list leaves model screens out, so the full list is fetched from the
             // service; only an id that is also a model screen opens this way.
@@ -629,7 +629,7 @@ public partial class Home : ComponentBase, IAsyncDisposable, IDashboardNavigator
     {
         // No toolbar gate stands in front of this button's handler, so permission and lock are
         // checked here as well.
-        if (!Gate.Can(LocalPermission.EditDashboards) || EngineeringLocked) return;
+        if (!Gate.Can(LocalPermission.DashboardEdit) || EngineeringLocked) return;
         var created = await Catalog.NewDashboardAsync(null);
         if (created is not null) LandOn(created);
 
@@ -681,7 +681,7 @@ public partial class Home : ComponentBase, IAsyncDisposable, IDashboardNavigator
     /// Whether this circuit may organize the navigator — new, rename, remove and the submenu items' <b>Move to …</b>.
     /// These are edits, so they want the same permission as editing.
     /// </summary>
-    private bool CanOrganizeViews => Gate.Can(LocalPermission.EditDashboards);
+    private bool CanOrganizeViews => Gate.Can(LocalPermission.DashboardEdit);
 
     // The folder toolbar's Rename and Remove act on the open folder.
     private Task RenameOpenFolderAsync() =>
@@ -762,7 +762,7 @@ public partial class Home : ComponentBase, IAsyncDisposable, IDashboardNavigator
     }
 
     /// <summary>The gate that lets row menus open at all. Each verb carries its own gate below.</summary>
-    private bool RowMenusPermitted => CanOrganizeViews || Gate.Can(LocalPermission.EditUnits);
+    private bool RowMenusPermitted => CanOrganizeViews || Gate.Can(LocalPermission.ProcessManage);
 
     /// <summary>A folder item's context menu was requested — nesting, renaming and removal are edits,
     /// so the shared menu offers it only to a circuit allowed to organize.</summary>

@@ -149,15 +149,15 @@ public partial class Process : ObservingComponent, IAsyncDisposable
     string? EditRecipesBlockReason =>
         CanEditRecipes ? EngineeringSituationReason : (string)L[EditRecipesDeniedKey];
 
-    internal bool CanManageModels => Gate.Can(LocalPermission.ManageModels);
+    internal bool CanManageModels => Gate.Can(LocalPermission.ProcessManage);
 
-    internal bool CanEditRecipes => Gate.Can(LocalPermission.EditRecipes);
+    internal bool CanEditRecipes => Gate.Can(LocalPermission.ProcessEditRecipes);
 
-    bool CanAuthorDashboards => Gate.Can(LocalPermission.AuthorDashboards);
+    bool CanAuthorDashboards => Gate.Can(LocalPermission.DashboardEdit);
 
-    bool CanRunUnits => Gate.Can(LocalPermission.RunUnits);
+    bool CanRunUnits => Gate.Can(LocalPermission.ProcessRun);
 
-    bool CanBrowseHistories => Gate.Can(LocalPermission.BrowseHistories);
+    bool CanBrowseHistories => Gate.Can(LocalPermission.HistoriesView);
 
     public bool CanRenameProcess => CanManageModels && !EngineeringLocked;
 
@@ -181,7 +181,7 @@ public partial class Process : ObservingComponent, IAsyncDisposable
 
     IReadOnlyList<ProcessNode> VisibleRoots =>
         ProcessWorkspaceState.ProjectFor(Workspace.Roots, CanManageModels, CanEditRecipes, CanBrowseHistories,
-            Gate.Can(LocalPermission.AdministerSystem));
+            Gate.Can(LocalPermission.SettingsChange));
 
     ITreeExpansion Expansion => _expansion ??= new TreeExpansion<ProcessNode>(
         () => VisibleRoots,

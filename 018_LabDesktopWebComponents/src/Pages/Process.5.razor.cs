@@ -90,7 +90,7 @@ public partial class Process : ObservingComponent, IAsyncDisposable
     /// <summary>Whether the selected model screen can be edited: it needs tree-definition rights and no
     /// engineering lock.</summary>
     private bool CanEditModelScreen => _selected is { Kind: ProcessNodeKind.ModelScreen, Screen: not null }
-        && Gate.Can(LocalPermission.TreeDefinitionWrite) && !EngineeringLocked;
+        && Gate.Can(LocalPermission.ProcessManage) && !EngineeringLocked;
 
     /// <summary>The editor buttons'/menus' disabled reason.</summary>
     private string EditModelScreenBlockReason => EngineeringSituationReason;

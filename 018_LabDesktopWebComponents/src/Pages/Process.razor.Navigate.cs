@@ -434,7 +434,7 @@ public partial class Process
     /// ribbon, a report template's, a timed test's, or a dashboard screen's.
     /// </summary>
     private bool ToolbarVisible => ToolbarStands(
-        _selected?.Kind, CanManageModels, CanEditRecipes, CanAuthorDashboards, Gate.Can(LocalPermission.RunTest));
+        _selected?.Kind, CanManageModels, CanEditRecipes, CanAuthorDashboards, Gate.Can(LocalPermission.ProcessRun));
 
     /// <summary>
     /// Whether the selection stands the toolbar for the reader holding those rights.

@@ -96,7 +96,7 @@ public partial class Users : ObservingComponent
     // ---- Gate -----------------------------------------------------------------
 
     /// <summary>True when the gate lets this page manage users and roles.</summary>
-    private bool CanManage => Gate.Can(LocalPermission.ManageUsers);
+    private bool CanManage => Gate.Can(LocalPermission.UsersManage);
 
     /// <summary>Whether the station currently refuses writes.</summary>
     private bool StationReadOnly => StationMutations.IsReadOnly;

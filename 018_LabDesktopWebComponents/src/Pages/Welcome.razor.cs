@@ -168,13 +168,13 @@ public class Welcome : ObservingComponent
 
    // Whether this operator may change the agent's settings, so the agent step's
    // button is greyed out for a role that cannot.
-   private bool CanManageAgent => Agent is not null && Gate.Can(LocalPermission.SwitchRead);
+   private bool CanManageAgent => Agent is not null && Gate.Can(LocalPermission.AgentManage);
 
    // Taking the page off the rail is only offered where a startup settings writer is
    // present, the host offers it, and this operator may change the startup settings.
    private bool CanDismiss => Startup is not null
       && WelcomeEntry.OffersDismiss(HostOptions.IsVisitorShowcase)
-      && Gate.Can(LocalPermission.StationStartupManage);
+      && Gate.Can(LocalPermission.SettingsChange);
 
    // Whether the heading carries the visitors' language notice.
    private bool CarriesLanguageNotice => WelcomeEntry.CarriesLanguageNotice(HostOptions.IsVisitorShowcase);

@@ -99,7 +99,7 @@ public partial class ActionPanel : ComponentBase, IDisposable
 
     private static bool IsCriterionColumn(DatabaseColumnMapping column)
         => DatabaseRowValueResolver.IsCriterionSource(column.SourceKind);
-    private bool MayConfigure => Gate.Can(LocalPermission.ProcessConfigure);
+    private bool MayConfigure => Gate.Can(LocalPermission.ProcessManage);
     private ProcessAction Action => Node.Action;
     private ProcessModel Model => Node.Model;
 
@@ -107,7 +107,7 @@ public partial class ActionPanel : ComponentBase, IDisposable
     /// Editing needs the configure permission, no engineering lock and a station that is not
     /// read-only; MayConfigure checks only the permission.
     /// </summary>
-    private bool CanConfigure => Gate.Can(LocalPermission.ProcessConfigure)
+    private bool CanConfigure => Gate.Can(LocalPermission.ProcessManage)
         && !EngineeringLock.IsEngineeringLocked
         && !StationMutations.IsReadOnly;
 
@@ -115,7 +115,7 @@ public partial class ActionPanel : ComponentBase, IDisposable
     /// With the permission, the station's own block reason is shown, falling back to the
     /// engineering-lock wording; without it, the role is named as the cause.
     /// </summary>
-    private string? ConfigurationBlockText => Gate.Can(LocalPermission.ProcessConfigure)
+    private string? ConfigurationBlockText => Gate.Can(LocalPermission.ProcessManage)
         ? StationMutations.MutationBlockReason ?? Lab.Desktop.Application.Shell.StationLockRefusalText.EngineeringLocked(Vocabulary)
         : L["Actions_RoleBlocks"].Value;
 

@@ -71,7 +71,7 @@ public class ActionsFolderPanel : ComponentBase, IDisposable
 /// Whether the open user is allowed to change these actions at all. A read-only user sees the full
 /// layout — the commands and their diagnostics — but enters no edits.
 /// </summary>
-    private bool CanConfigure => Gate.Can(LocalPermission.ActionCommandEdit) && !EngineeringLock.IsEngineeringLocked && !StationMutations.IsReadOnly;
+    private bool CanConfigure => Gate.Can(LocalPermission.ProcessManage) && !EngineeringLock.IsEngineeringLocked && !StationMutations.IsReadOnly;
 
     /// <summary>
 /// Why these actions sit read-only. A missing role is the answer first; otherwise the station's own
@@ -83,7 +83,7 @@ public class ActionsFolderPanel : ComponentBase, IDisposable
         {
             // A missing role is reported ahead of any station or lock reason, because editing
             // would stay refused even once those were lifted.
-            if (!Gate.Can(LocalPermission.ActionCommandEdit))
+            if (!Gate.Can(LocalPermission.ProcessManage))
             {
                 return L["Actions_RoleBlocks"].Value;
             }

@@ -110,12 +110,12 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
     private bool _deleteBusy;
 
     /// <summary>The export data action (Phase 287).</summary>
-    private bool CanExportData => Gate.Can(LocalPermission.ExportHistoryData);
+    private bool CanExportData => Gate.Can(LocalPermission.HistoriesExport);
 
     /// <summary>
     /// Delete / purge / recalc (Phase 288) — permission-only gating, never a role name.
     /// </summary>
-    private bool CanManageHistories => Gate.Can(LocalPermission.ManageHistories);
+    private bool CanManageHistories => Gate.Can(LocalPermission.HistoriesManage);
 
     /// <summary>Whether the station refuses mutations right now.</summary>
     private bool StationReadOnly => StationMutations.IsReadOnly;
@@ -141,7 +141,7 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
 
     // The label commands (Phase 295): emitting a label needs both the procedure report and the
     // tubular label permissions.
-    private const LocalPermission EmitLabelPermissions = LocalPermission.ProduceProcedureReport | LocalPermission.ProduceTubularLabel;
+    private const LocalPermission EmitLabelPermissions = LocalPermission.HistoriesExport | LocalPermission.HistoriesExport;
     private long _labelArtifactsRevision;
 
     [Inject] private IProcessService Acquisition { get; set; } = null!;

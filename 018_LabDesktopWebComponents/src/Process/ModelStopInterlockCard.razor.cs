@@ -38,7 +38,7 @@ public class ModelStopInterlockCard : ComponentBase, IDisposable
     [EditorRequired]
     public ProcessModel Model { get; set; } = default!;
 
-    private bool CanManage => Gate.Can(LocalPermission.ProcessesManage);
+    private bool CanManage => Gate.Can(LocalPermission.ProcessManage);
 
     private bool HasSignal(Unit unit) => Model.StopInterlockSourceFor(unit).HasSource;
 

@@ -312,7 +312,7 @@ public class OccurrencePanel : ComponentBase
     /// </summary>
     private Task Save() => Workspace.SaveModelAsync(Node.Model, StationMutations);
 
-    private bool CanEdit => Gate.Can(LocalPermission.ProcessEdit);
+    private bool CanEdit => Gate.Can(LocalPermission.ProcessManage);
 
     /// <summary>
     /// A blank or whitespace-only name is refused: the field reverts to the saved name and an error

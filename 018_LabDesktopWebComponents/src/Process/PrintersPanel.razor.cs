@@ -599,7 +599,7 @@ public class PrintersPanel : ComponentBase
     private string? SettingsNoSelectionText => L["Printers_NoSelection"];
 
     /// <summary>Whether the caller can change printer settings; false while engineering settings are locked.</summary>
-    private bool CanConfigure => Gate.Can(LocalPermission.ChangeProcessModel) && !Page.EngineeringLocked;
+    private bool CanConfigure => Gate.Can(LocalPermission.ProcessManage) && !Page.EngineeringLocked;
 
     /// <summary>The label of one follow-or-own choice.</summary>
     /// <param name="followsModel">Whether the choice means follow (rather than own).</param>

@@ -47,7 +47,7 @@ public partial class RunDatabaseRowsPanel : ComponentBase, IDisposable
     /// <summary>
     /// Both permissions are required. Either one alone hides the resend controls.
     /// </summary>
-    private bool MayResend => Gate.Can(LocalPermission.ActionsExecute) && Gate.Can(LocalPermission.DevicesOperate);
+    private bool MayResend => Gate.Can(LocalPermission.ProcessRun) && Gate.Can(LocalPermission.ProcessRun);
     /// <summary>
     /// A read-only station takes precedence over a resend in progress. When the boundary gives no
     /// reason of its own, fall back to the runtime-stopped text.

@@ -135,8 +135,8 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
         ? _templates.FirstOrDefault(template => template.Id == id)
         : null;
     private bool HasGenerationData => _generationDataError is null && _history is not null;
-    private bool MayCommand => Gate.Can(LocalPermission.Audit)
-                               && Gate.Can(LocalPermission.OperateDaq);
+    private bool MayCommand => Gate.Can(LocalPermission.HistoriesView)
+                               && Gate.Can(LocalPermission.ProcessRun);
     private bool CanMutate => MayCommand && !StationMutations.IsReadOnly;
     private string? StationRefusal => StationMutations.IsReadOnly
         ? StationMutations.MutationBlockReason ?? StationLockRefusalText.RuntimeStopped(Vocabulary)

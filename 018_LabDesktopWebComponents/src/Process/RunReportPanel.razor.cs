@@ -557,7 +557,7 @@ public partial class RunReportPanel : ComponentBase, IDisposable
     /// Resending needs both ExportReport and ExecuteProcess, while opening needs only ExportReport
     /// and generating only GenerateReport.
     /// </summary>
-    private bool MayResend => Gate.Can(LocalPermission.ExportReport) && Gate.Can(LocalPermission.ExecuteProcess);
+    private bool MayResend => Gate.Can(LocalPermission.HistoriesExport) && Gate.Can(LocalPermission.ProcessRun);
 
     /// <summary>
     /// A read-only station still allows reading and opening; it blocks only resend.
@@ -588,12 +588,12 @@ public partial class RunReportPanel : ComponentBase, IDisposable
         }
     }
 
-    private bool CanExport => Gate.Can(LocalPermission.GenerateReport);
+    private bool CanExport => Gate.Can(LocalPermission.HistoriesExport);
 
     /// <summary>The existing file is evidence that belongs to this session.
     /// Viewing it therefore does not require ExecuteProcess, while regeneration,
     /// resend, and OTHER files remain permission-gated.</summary>
-    private bool MayOpenPublished => Gate.Can(LocalPermission.ExportReport);
+    private bool MayOpenPublished => Gate.Can(LocalPermission.HistoriesExport);
 
     /// <summary>Why opening the published file has to wait, or null.</summary>
     internal static string? OpenPublishedFileBlockReason(

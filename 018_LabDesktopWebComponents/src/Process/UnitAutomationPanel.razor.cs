@@ -56,7 +56,7 @@ public partial class UnitAutomationPanel : ComponentBase
 
     private UnitAutomation? Automation => Unit.Automation;
     private UnitAutomationStatus Status => Processes.GetUnitAutomationStatus(Unit.Id);
-    private bool CanEdit => !Locked && Gate.Can(LocalPermission.ProcessEdit);
+    private bool CanEdit => !Locked && Gate.Can(LocalPermission.ProcessManage);
     private bool IsAutomationEnabled => Automation?.Enabled ?? false;
 
     /// <summary>

@@ -63,7 +63,7 @@ public class UnitPrintersPanel : ComponentBase
     /// Editing requires the configuration-write permission and no locked run. Disabled is checked
     /// separately wherever editing is gated.
     /// </summary>
-    private bool CanConfigure => Gate.Can(LocalPermission.ConfigurationWrite) && !Locked;
+    private bool CanConfigure => Gate.Can(LocalPermission.ProcessManage) && !Locked;
 
     /// <summary>
     /// The rows are rebuilt on every read, so the used-by text always reflects the model's current

@@ -34,7 +34,7 @@ public class UnitStopInterlockPanel : ComponentBase, IDisposable
     [Parameter, EditorRequired] public Unit Unit { get; set; } = null!;
     [Parameter] public bool Locked { get; set; }
 
-    private bool CanManageInterlock => Gate.Can(LocalPermission.ManageProcesses);
+    private bool CanManageInterlock => Gate.Can(LocalPermission.ProcessManage);
 
     protected override void OnInitialized()
     {

@@ -117,7 +117,7 @@ public partial class UnitViewPanel : ComponentBase, IAsyncDisposable
     private IReadOnlyList<Recipe> _instantRecipes = [];
     private IReadOnlyList<IdOption> _stagingOptions = [];
 
-    private bool CanOperate => Gate.Can(LocalPermission.Operate);
+    private bool CanOperate => Gate.Can(LocalPermission.ProcessRun);
 
     private bool UnitBusy => Procedures.IsUnitBusy(Unit.Id);
 

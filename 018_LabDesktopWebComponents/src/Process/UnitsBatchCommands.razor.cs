@@ -42,7 +42,7 @@ public partial class UnitsBatchCommands
     /// <summary>
     /// Governs both whether the buttons render and whether a fan-out may proceed.
     /// </summary>
-    private bool CanRun => Gate.Can(LocalPermission.ProcedureRun);
+    private bool CanRun => Gate.Can(LocalPermission.ProcessRun);
 
     /// <summary>The unit cards directly under the folder.</summary>
     private IReadOnlyList<Guid> UnitIds => UnitsOf(Folder);

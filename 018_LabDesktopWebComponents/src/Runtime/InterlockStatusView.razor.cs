@@ -31,10 +31,10 @@ public partial class InterlockStatusView
             : Banner.BannerSeverity.Caution;
 
     /// <summary>
-    /// The button lights only for a user who holds <see cref="LocalPermission.RearmStopInterlock"/>.
+    /// The button lights only for a user who holds <see cref="LocalPermission.ProcessRun"/>.
     /// <see cref="RearmAsync"/> asks again before acting.
     /// </summary>
-    private bool RolePermitsRearm => Gate.Can(LocalPermission.RearmStopInterlock);
+    private bool RolePermitsRearm => Gate.Can(LocalPermission.ProcessRun);
 
     /// <summary>
     /// Operating rights, the model's rearm readiness and an idle model must all hold, so a second

@@ -29,14 +29,14 @@ public static class StationReach
             (LocalPermission.ProcessRun, 2, "Run"), (LocalPermission.ProcessView, 1, "Look")),
         Rung(text, "Histories", mask, (LocalPermission.HistoriesManage, 3, "Manage"),
             (LocalPermission.HistoriesExport, 2, "Export"),
-            (LocalPermission.HistoriesView | LocalPermission.HistoriesOperate, 1, "View")),
+            (LocalPermission.HistoriesView | LocalPermission.HistoriesView, 1, "View")),
         Rung(text, "Logic", mask, (LocalPermission.LogicConfigure, 3, "Configure"),
             (LocalPermission.LogicOperate, 2, "Operate"), (LocalPermission.LogicView, 1, "View")),
-        Rung(text, "System", mask, (LocalPermission.SystemManageUsers, 3, "ManageUsers"),
-            (LocalPermission.SystemSettings | LocalPermission.SystemCalibration, 2, "Settings"),
-            (LocalPermission.SystemConfigureWorkspace, 2, "Configure"),
-            (LocalPermission.SystemViewEvents, 1, "Events"),
-            (LocalPermission.SystemRemoteAccess, 1, "Remote")),
+        Rung(text, "System", mask, (LocalPermission.UsersManage, 3, "ManageUsers"),
+            (LocalPermission.SettingsChange | LocalPermission.SettingsChange, 2, "Settings"),
+            (LocalPermission.RemoteAccessConfigure, 2, "Configure"),
+            (LocalPermission.EventsView, 1, "Events"),
+            (LocalPermission.RemoteAccess, 1, "Remote")),
     ];
 
     public static StationPosture PostureOf(IReadOnlyList<AreaReach> reach, IStringLocalizer text)

@@ -10,7 +10,7 @@ namespace Lab.Desktop.Web.Components.Users;
 /// <summary>
 /// One named policy per <see cref="LocalPermission"/> flag, all keyed on the single
 /// authenticated circuit identity. Callers write
-/// <c>[Authorize(Policy = nameof(LocalPermission.SystemManageUsers))]</c> and the compiler
+/// <c>[Authorize(Policy = nameof(LocalPermission.UsersManage))]</c> and the compiler
 /// stops a typo from compiling.
 /// </summary>
 public static class WebAuthorization

@@ -98,7 +98,7 @@ public sealed class WebCommandGate : IDisposable
     /// Whether the current circuit may see data at all: the shell webview and browsers on this
     /// machine always may, any other browser only when its role grants viewing.
     /// </summary>
-    public bool ViewAuthenticated => IsLocal || _origin.IsLoopback || Can(LocalPermission.ViewData);
+    public bool ViewAuthenticated => IsLocal || _origin.IsLoopback || Can(LocalPermission.DashboardView);
 
     /// <summary>Permissions this circuit carries right now.</summary>
     public LocalPermission EffectivePermissions
@@ -135,9 +135,9 @@ public sealed class WebCommandGate : IDisposable
         // Materialized dashboards are checked first, so even a dashboard manager without
         // administration cannot see one.
         if (dashboard.IsMaterialized)
-            return Can(LocalPermission.OpenAdministration);
+            return Can(LocalPermission.SettingsChange);
 
-        if (Can(LocalPermission.ManageDashboards))
+        if (Can(LocalPermission.DashboardEdit))
             return true;
 
         var allowed = dashboard.VisibleRoleIds;
@@ -217,7 +217,7 @@ public sealed class WebCommandGate : IDisposable
     }
 
     /// <summary>Whether this circuit's permissions let it operate the station.</summary>
-    public bool CanOperate => Can(LocalPermission.OperateStation);
+    public bool CanOperate => Can(LocalPermission.DashboardOperate);
 
     /// <summary>
     /// The accounts a browser may pick from to sign in. Empty on a visitor showcase, so no
