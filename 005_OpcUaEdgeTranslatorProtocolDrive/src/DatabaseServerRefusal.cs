@@ -277,7 +277,7 @@ internal sealed record DatabaseServerRefusal(EquipmentSettingFinding Finding, st
     /// <summary>The finding with the values its ID's message shows the operator.</summary>
     /// <param name="facts"> The keys of the values the finding was judged from; absent: none. </param>
     private static EquipmentSettingFinding Setting( string setting, Dictionary<string, string> values, IReadOnlyList<string>? facts = null ) =>
-        new( DriverKind.VelnovanData, setting, Array.Empty<EquipmentSettingSubject>() ) { Values = values, Facts = facts ?? Array.Empty<string>() };
+        new( DriverKind.Database, setting, Array.Empty<EquipmentSettingSubject>() ) { Values = values, Facts = facts ?? Array.Empty<string>() };
 
     /// <summary>
     /// Whether the server refused the connection: the failure's own exceptions say so, or

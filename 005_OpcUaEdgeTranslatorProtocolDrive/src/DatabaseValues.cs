@@ -36,7 +36,7 @@ internal static class DatabaseValues
             "xsd:double" or "Double" => OpcUaDataType.Double,
             "xsd:string" or "String" => OpcUaDataType.String,
             "DateTime" or "xsd:dateTime" => OpcUaDataType.DateTime,
-            _ => OpcUaDataType.Unknown
+            _ => (OpcUaDataType)(-1)
         };
         // The out type is set even when this returns false, so a caller uses it only on true.
         return DatabaseTagAddress.SupportedTypes.Contains(type);

@@ -117,7 +117,7 @@ internal sealed class MySqlDialect : DatabaseDialect
     }
 
     ///   <inheritdoc />
-    public override async Task<(IReadOnlyList<(string Schema, string Table)> Tables, bool Truncated)>
+    public override async Task<(IReadOnlyList<(string Schema, string Name)> Tables, bool Truncated)>
         ListTablesAsync(DbConnection connection,
             CancellationToken cancellationToken)
     {

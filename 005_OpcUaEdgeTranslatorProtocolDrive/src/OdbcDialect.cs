@@ -87,7 +87,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
         {
             // A plain unquoted name is passed through so the driver applies its own case rules;
             // anything else is quoted with the driver's own quote character.
-            if (!part.Quoted && DatabaseObjectName.IsPlain(part.Text))
+            if (!part.IsQuoted && DatabaseObjectName.IsPlain(part.Text))
             {
                 return part.Text;
             }
@@ -151,7 +151,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
         }
 
         /// <inheritdoc/>
-        public override async Task<(IReadOnlyList<(string Schema, string Name)> Tables, bool Clipped)> ListTablesAsync(DbConnection connection, CancellationToken cancellationToken)
+        public override async Task<(IReadOnlyList<(string Schema, string Name)> Tables, bool Truncated)> ListTablesAsync(DbConnection connection, CancellationToken cancellationToken)
         {
             ArgumentNullException.ThrowIfNull(connection);
             List<(string, string)> tables = [];

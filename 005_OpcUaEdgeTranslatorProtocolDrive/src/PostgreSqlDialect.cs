@@ -46,7 +46,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
         {
             // A quoted name keeps its case and an unquoted one is lower-cased, so Quote and the
             // server agree on the stored name; an embedded quote is doubled.
-            string name = part.Quoted ? part.Text : part.Text.ToLowerInvariant();
+            string name = part.IsQuoted ? part.Text : part.Text.ToLowerInvariant();
             return "\"" + name.Replace("\"", "\"\"", StringComparison.Ordinal) + "\"";
         }
 
@@ -115,7 +115,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
         }
 
         /// <inheritdoc/>
-        public override async Task<(IReadOnlyList<(string Schema, string Name)> Tables, bool Clipped)> ListTablesAsync(DbConnection connection, CancellationToken cancellationToken)
+        public override async Task<(IReadOnlyList<(string Schema, string Name)> Tables, bool Truncated)> ListTablesAsync(DbConnection connection, CancellationToken cancellationToken)
         {
             ArgumentNullException.ThrowIfNull(connection);
             await using DbCommand command = connection.CreateCommand();
@@ -164,7 +164,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
         {
             // Matches the lookup to the server's folding; for example "Orders" stays Orders and
             // Orders becomes orders.
-            return part.Quoted ? part.Text : part.Text.ToLowerInvariant();
+            return part.IsQuoted ? part.Text : part.Text.ToLowerInvariant();
         }
 
         private const string CancelledState = "57014";
