@@ -1,14 +1,8 @@
 using System.Collections;
 using System.Runtime.CompilerServices;
 using Lab.Desktop.Domain.Components.Communication;
-using Lab.Desktop.Domain.Components.Communication.Metadata;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
-using Lab.Desktop.Domain.Components.Identification.Interfaces;
-using Lab.Desktop.Domain.Components.Identification.Primitives;
-using Lab.Desktop.Domain.Components.Operational.Enumerations;
-using Opc.Ua.Edge.Translator.Domain;
-using Opc.Ua.Edge.Translator.Interface.Reactive;
 using Serilog;
 
 namespace Opc.Ua.Edge.Translator.ProtocolDrivers;
