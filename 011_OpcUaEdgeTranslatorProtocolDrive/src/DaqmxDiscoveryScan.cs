@@ -53,10 +53,10 @@ internal sealed class DaqmxDiscoveryScan
     {
         if (!_provider.TryGet(out var daqmx, out var unavailableReason))
         {
-            AppLog.For(LogSource.Translator).Information("The NI-DAQmx scan listed no device: {Reason}", unavailableReason);
+            AppLog.For(LogSource.Connector).Information("The NI-DAQmx scan listed no device: {Reason}", unavailableReason);
             // The scan reports one NoDevice step with a count of zero so progress listeners still
             // get a final state.
-            progress?.Report(new DiscoveryProgress(0, null, null, null, new DiscoveryStep(DiscoveryStepKind.NoDevice, null)));
+            progress?.Report(new DiscoveryProgress(0, null, null, null, new DiscoveryStep(DiscoveryStepKind.NiDaqmxAbsent, null)));
             yield break;
         }
 
@@ -71,7 +71,7 @@ internal sealed class DaqmxDiscoveryScan
             // Cancellation is checked before each device, so a device already being described is
             // still yielded.
             cancellationToken.ThrowIfCancellationRequested();
-            progress?.Report(new DiscoveryProgress(found, null, null, null, new DiscoveryStep(DiscoveryStepKind.Enumerating, device)));
+            progress?.Report(new DiscoveryProgress(found, null, null, null, new DiscoveryStep(DiscoveryStepKind.NiDaqmxReading, device)));
 
             var endpoint = DaqmxEndpoint.Build(device);
             var (description, productType) = await Task.Run(
@@ -99,7 +99,7 @@ internal sealed class DaqmxDiscoveryScan
         var status = daqmx.GetSystemDeviceNames(out var names);
         if (status < 0)
         {
-            AppLog.For(LogSource.Translator).Warning(
+            AppLog.For(LogSource.Connector).Warning(
                 "NI-DAQmx did not list its devices (error {Status}): {Reason}",
                 status, daqmx.GetExtendedErrorInfo());
             // A listing failure is logged and treated as no devices, so the scan yields nothing
@@ -156,15 +156,15 @@ internal sealed class DaqmxDiscoveryScan
             // Input membership is tested case-insensitively, matching the Distinct above, so
             // "Line0" and "line0" count as the same line.
             var measurement = digitalInputs.Contains(line, StringComparer.OrdinalIgnoreCase)
-                ? DaqmxMeasurement.DigitalStateInput
-                : DaqmxMeasurement.DigitalStateOutput;
+                ? DaqmxMeasurement.DigitalInput
+                : DaqmxMeasurement.DigitalOutput;
             channels.Add(DaqmxChannelAddress.Offered(device, line, measurement));
         }
 
         channels.AddRange(Channels(daqmx, device, DaqmxChannelList.AnalogOutputs)
             .Select(channel => DaqmxChannelAddress.Offered(device, channel, DaqmxMeasurement.VoltageOutput)));
         channels.AddRange(Channels(daqmx, device, DaqmxChannelList.CounterInputs)
-            .Select(channel => DaqmxChannelAddress.Offered(device, channel, DaqmxMeasurement.CounterInput)));
+            .Select(channel => DaqmxChannelAddress.Offered(device, channel, DaqmxMeasurement.EdgeCount)));
 
         Dictionary<string, Property> properties = new(StringComparer.Ordinal);
         foreach (var point in channels)
@@ -208,7 +208,7 @@ internal sealed class DaqmxDiscoveryScan
         var status = daqmx.GetDeviceChannels(device, list, out var names);
         if (status < 0)
         {
-            AppLog.For(LogSource.Translator).Information(
+            AppLog.For(LogSource.Connector).Information(
                 "NI-DAQmx did not list the {List} of {Device} (error {Status})", list, device, status);
             // A listing failure for one channel kind only drops that kind; the device still gets
             // its other channels.
@@ -249,7 +249,7 @@ internal sealed class DaqmxDiscoveryScan
         // The thermocouple check must run before the voltage check, or a millivolt device that
         // supports both would always be offered as voltage.
         if (millivoltsOnly && Array.IndexOf(types, ThermocoupleMeasurementType) >= 0)
-            return DaqmxMeasurement.ThermocoupleInput;
+            return DaqmxMeasurement.Thermocouple;
 
         if (Array.IndexOf(types, VoltageMeasurementType) >= 0)
             return DaqmxMeasurement.VoltageInput;
@@ -258,7 +258,7 @@ internal sealed class DaqmxDiscoveryScan
             return DaqmxMeasurement.CurrentInput;
 
         return Array.IndexOf(types, ThermocoupleMeasurementType) >= 0
-            ? DaqmxMeasurement.ThermocoupleInput
+            ? DaqmxMeasurement.Thermocouple
             : null;
     }
 
@@ -302,8 +302,8 @@ internal sealed class DaqmxDiscoveryScan
                 "integer" => TypeEnum.Integer,
                 _ => TypeEnum.Number
             },
-            ReadOnly = access is TagAccessType.Read,
-            Observable = access is not TagAccessType.Write,
+            ReadOnly = access is TagAccessType.ReadOnly,
+            Observable = access is not TagAccessType.WriteOnly,
             Forms =
             [
                 JObject.FromObject(
