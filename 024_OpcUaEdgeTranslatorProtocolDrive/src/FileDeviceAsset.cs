@@ -13,7 +13,6 @@ using Lab.Desktop.Application.EdgeRuntime.Common;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Definitions;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
-using Lab.Desktop.Domain.Components.Tags.Models;
 using Opc.Ua;
 using Opc.Ua.Edge.Translator;
 using Opc.Ua.Edge.Translator.Interfaces;
@@ -276,19 +275,19 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             {
                 // Before any file arrives, an existence tag still answers false, and every other
                 // tag waits.
-                return address.Source == FileTagSource.Existence
+                return address.Source == FileTagSource.Exists
                     ? (object)false
                     : Missing(tag, "No file has arrived in the inbox yet.", waiting: true);
             }
 
             switch (address.Source)
             {
-                case FileTagSource.Existence:
+                case FileTagSource.Exists:
                     // Existence and file name come from the tracked file alone. They answer even
                     // when the file has a problem or is gone.
                     return file.Exists;
 
-                case FileTagSource.FileName:
+                case FileTagSource.Name:
                     return file.RelativeName;
             }
 
@@ -308,16 +307,16 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
 
             switch (address.Source)
             {
-                case FileTagSource.Whole:
+                case FileTagSource.Size:
                     return file.Length;
 
-                case FileTagSource.Timestamp:
+                case FileTagSource.Modified:
                     return sourceTimestamp.Value;
 
-                case FileTagSource.LineCount:
+                case FileTagSource.Lines:
                     return file.LineCount;
 
-                case FileTagSource.Text:
+                case FileTagSource.WholeFile:
                     // The file's whole text, without its trailing line ends.
                     if (file.Document.Text is not { } asRead)
                     {
@@ -339,7 +338,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                     return address.Format switch
                     {
                         FileContentFormat.Delimited => ReadColumn(tag, address, type, file),
-                        FileContentFormat.Line => ReadLine(tag, address, type, file),
+                        FileContentFormat.Text => ReadLine(tag, address, type, file),
                         FileContentFormat.Json => ReadJson(tag, address, type, file),
                         _ => ReadXml(tag, address, type, file)
                     };
@@ -352,8 +351,8 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
 
             string? line = address.Row switch
             {
-                FileRowSelector.Numbered => reader.Row(address.RowNumber),
-                FileRowSelector.LastMatch => reader.LastMatch(new FileKeyRequest(address.KeyColumnName, address.KeyColumnNumber, address.MatchText)),
+                FileRowSelector.Number => reader.Row(address.RowNumber),
+                FileRowSelector.Matching => reader.LastMatch(new FileKeyRequest(address.KeyColumnName, address.KeyColumnNumber, address.MatchText)),
                 _ => reader.LastRow
             };
 
@@ -361,8 +360,8 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             {
                 return address.Row switch
                 {
-                    FileRowSelector.Numbered => Missing(tag, string.Create(CultureInfo.InvariantCulture, $"The file has no data row {address.RowNumber}."), waiting: false),
-                    FileRowSelector.LastMatch => Missing(tag, $"No row of the file has '{address.MatchText}' in its key column.", waiting: false),
+                    FileRowSelector.Number => Missing(tag, string.Create(CultureInfo.InvariantCulture, $"The file has no data row {address.RowNumber}."), waiting: false),
+                    FileRowSelector.Matching => Missing(tag, $"No row of the file has '{address.MatchText}' in its key column.", waiting: false),
                     _ => Missing(tag, "The file has no data row yet.", waiting: true)
                 };
             }
@@ -399,8 +398,8 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
 
             string? line = address.Row switch
             {
-                FileRowSelector.Numbered => reader.Row(address.RowNumber),
-                FileRowSelector.LastMatch => reader.LastContaining(address.MatchText),
+                FileRowSelector.Number => reader.Row(address.RowNumber),
+                FileRowSelector.Matching => reader.LastContaining(address.MatchText),
                 _ => reader.LastRow
             };
 
@@ -408,8 +407,8 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             {
                 return address.Row switch
                 {
-                    FileRowSelector.Numbered => Missing(tag, string.Create(CultureInfo.InvariantCulture, $"The file has no line {address.RowNumber}."), waiting: false),
-                    FileRowSelector.LastMatch => Missing(tag, $"No line of the file contains '{address.MatchText}'.", waiting: false),
+                    FileRowSelector.Number => Missing(tag, string.Create(CultureInfo.InvariantCulture, $"The file has no line {address.RowNumber}."), waiting: false),
+                    FileRowSelector.Matching => Missing(tag, $"No line of the file contains '{address.MatchText}'.", waiting: false),
                     _ => Missing(tag, "The file has no line yet.", waiting: true)
                 };
             }
@@ -532,14 +531,14 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                 catch (FormatException badAddress)
                 {
                     refusal = _refused.RefuseWrite(tag, badAddress.Message);
-                    coded = WriteRefusal.For(WriteRefusalReason.WriteAddressUnreadable);
+                    coded = WriteRefusal.For(WriteRefusalReason.AddressNotWritable);
                     return false;
                 }
 
                 if (!address.IsWritable)
                 {
                     refusal = "This tag is read only.";
-                    coded = WriteRefusal.For(WriteRefusalReason.TagReadOnly);
+                    coded = WriteRefusal.For(WriteRefusalReason.ReadOnlyPoint);
                     return false;
                 }
 
@@ -548,7 +547,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                 if (!_endpoint.AllowsWrites || _single is null)
                 {
                     refusal = "Writing is not turned on for this device.";
-                    coded = WriteRefusal.For(WriteRefusalReason.WriteNotAllowed);
+                    coded = WriteRefusal.For(WriteRefusalReason.DeviceTakesNoWrites);
                     return false;
                 }
 
@@ -558,7 +557,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                 {
                     if (!WriteName(value, out refusal))
                     {
-                        coded = WriteRefusal.For(WriteRefusalReason.WriteRejected);
+                        coded = WriteRefusal.For(WriteRefusalReason.ValueNotAccepted);
                         return false;
                     }
 
@@ -568,7 +567,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                 if (!FolderReachable())
                 {
                     refusal = $"The folder '{_endpoint.Folder}' cannot be reached from this station.";
-                    coded = WriteRefusal.For(WriteRefusalReason.DeviceFolderInaccessible);
+                    coded = WriteRefusal.For(WriteRefusalReason.TargetMissing);
                     return false;
                 }
 
@@ -580,12 +579,12 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
 
                 // An appended line whose template holds nothing of the written
                 // value is appended only when true is written.
-                if (address.WriteMode == FileWriteMode.Append
+                if (address.WriteMode == FileWriteMode.AppendLine
                     && address.Template is { ValueCount: 0 }
                     && value is bool and false)
                 {
                     refusal = "This tag appends its line when true is written; writing false appends nothing.";
-                    coded = WriteRefusal.For(WriteRefusalReason.NothingToRecord);
+                    coded = WriteRefusal.For(WriteRefusalReason.CommandOnTrueOnly);
                     return false;
                 }
 
@@ -593,13 +592,13 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                 {
                     // An overwrite replaces the file with the value's bare text; the template is
                     // used only when appending.
-                    bool written = address.WriteMode == FileWriteMode.Overwrite
+                    bool written = address.WriteMode == FileWriteMode.ReplaceFile
                         ? FileWriter.TryReplace(found, _endpoint, decimalComma => GenericWriteTemplate.ValueText(value, null, decimalComma), out refusal)
                         : FileWriter.TryAppendLine(found, _endpoint, decimalComma => Line(address, value, decimalComma), out refusal);
 
                     // The file is looked at again after every write.
                     _single.LookAgain();
-                    coded = written ? null : WriteRefusal.For(WriteRefusalReason.WriteRejected);
+                    coded = written ? null : WriteRefusal.For(WriteRefusalReason.ValueNotAccepted);
 
                     return written;
                 }
@@ -612,12 +611,12 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                     if (ex is DirectoryNotFoundException && !Directory.Exists(_endpoint.Folder))
                     {
                         _connected = false;
-                        coded = WriteRefusal.For(WriteRefusalReason.DeviceFolderInaccessible);
+                        coded = WriteRefusal.For(WriteRefusalReason.TargetMissing);
                     }
                     else if (ex is UnauthorizedAccessException)
                     {
                         // Other I/O failures keep the device connected.
-                        coded = WriteRefusal.For(WriteRefusalReason.WriteAccessDenied);
+                        coded = WriteRefusal.For(WriteRefusalReason.AccessRefused);
                     }
 
                     return false;
@@ -770,11 +769,11 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             refusal = fault switch
             {
                 FileDeviceFault.None => null,
-                FileDeviceFault.NoFile => "A file name tag takes the name of a file; an empty name is refused.",
-                FileDeviceFault.FullPath => $"'{text}' is a full path; the file name tag takes a name inside the device's folder.",
-                FileDeviceFault.Escapes => $"'{text}' climbs out of the device's folder, which the driver never leaves.",
-                FileDeviceFault.DeviceReserved => $"'{text}' is a name Windows keeps for a device.",
-                FileDeviceFault.BadPattern => $"'{text}' holds * or ?, which no file name holds.",
+                FileDeviceFault.NameRequired => "A file name tag takes the name of a file; an empty name is refused.",
+                FileDeviceFault.NameNotRelative => $"'{text}' is a full path; the file name tag takes a name inside the device's folder.",
+                FileDeviceFault.NameEscapesFolder => $"'{text}' climbs out of the device's folder, which the driver never leaves.",
+                FileDeviceFault.NameReserved => $"'{text}' is a name Windows keeps for a device.",
+                FileDeviceFault.NameHasWildcard => $"'{text}' holds * or ?, which no file name holds.",
                 _ => $"'{text}' holds a character no file name holds."
             };
 

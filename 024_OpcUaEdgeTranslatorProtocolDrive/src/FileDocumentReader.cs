@@ -132,8 +132,8 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                         "The file is {0} KiB; a JSON, XML or whole-file reading takes files up to {1} MiB.",
                         length / 1024,
                         MaxDocumentBytes / 1024 / 1024),
-                    missing: false,
-                    recovered: false);
+                    StillWaiting: false,
+                    ConnectionLost: false);
                 return;
             }
 
@@ -160,11 +160,11 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             // line of it is part of the structure.
             var reading = FileTextDetection.Detect(
                 new ReadOnlySpan<byte>(bytes, 0, read),
-                takeUnterminated: true,
+                isWholeFile: true,
                 format: _endpoint.Format,
                 encoding: _endpoint.Encoding,
                 separator: _endpoint.Separator,
-                decimals: _endpoint.Decimal,
+                decimalSeparator: _endpoint.Decimal,
                 lineEnd: _endpoint.LineEnd,
                 headerRow: _endpoint.HeaderRow);
 

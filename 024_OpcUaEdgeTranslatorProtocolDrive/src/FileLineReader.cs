@@ -217,7 +217,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
 
             // In a delimited file rows are counted as data rows past the header and blanks,
             // elsewhere as lines; the provisional line is the next one in that count.
-            return _endpoint.Format != FileContentFormat.Csv
+            return _endpoint.Format != FileContentFormat.Delimited
                 ? number == _lines + 1 ? _provisional : null
                 : IsDataLine(_lines + 1, _provisional) && number == _dataRows + 1 ? _provisional : null;
         }
@@ -352,8 +352,8 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                             CultureInfo.InvariantCulture,
                             "The file has a line longer than {0} KiB, which is not text in lines.",
                             MaxLineBytes / 1024),
-                        missing: false,
-                        recovered: false);
+                        StillWaiting: false,
+                        ConnectionLost: false);
                     return;
                 }
 
@@ -372,7 +372,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
         {
             _lines++;
 
-            if (_endpoint.Format == FileContentFormat.Csv)
+            if (_endpoint.Format == FileContentFormat.Delimited)
             {
                 // Lines before the header row are neither data nor header, so they count in _lines
                 // only.
@@ -440,7 +440,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
         private bool IsDataLine(int lineNumber, string line)
         {
             return !string.IsNullOrWhiteSpace(line)
-                && (_endpoint.Format != FileContentFormat.Csv || lineNumber > Math.Max(0, _endpoint.HeaderRow));
+                && (_endpoint.Format != FileContentFormat.Delimited || lineNumber > Math.Max(0, _endpoint.HeaderRow));
         }
 
         /// <summary>

@@ -93,7 +93,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
         {
             // Missing true with recovered false marks the absence as a condition to wait out, not
             // a fault in the file.
-            return new AssetReadRefusal("The file '" + relativeName + "' does not exist yet.", missing: true, recovered: false);
+            return new AssetReadRefusal("The file '" + relativeName + "' does not exist yet.", StillWaiting: true, ConnectionLost: false);
         }
 
         /// <summary>
@@ -105,8 +105,8 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             // at the next pass.
             return new AssetReadRefusal(
                 "The file '" + relativeName + "' is in use by another program; it is read again at the next pass.",
-                missing: true,
-                recovered: false);
+                StillWaiting: true,
+                ConnectionLost: false);
         }
 
         /// <summary>The failure as the operator is shown it, naming the file and the cause the operating system gave.</summary>

@@ -163,20 +163,20 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
         }
 
         /// <summary>
-        /// Null means the point can be written; only points read from the stored value are
-        /// writable.
+        /// Null means the point can be written; only the sources the domain names writable (the value, the
+        /// whole file, the file name) are.
         /// </summary>
         public PointWriteRefusal? WriteRefusal(string address)
         {
             try
             {
-                return FileTagAddress.Parse(address).Source == FileTagSource.File
-                    ? null // a stored point accepts its own value, remembered and shown by the device
-                    : PointWriteRefusal.ReadOnlySource;
+                return FileTagAddress.IsWritableSource(FileTagAddress.Parse(address).Source)
+                    ? null
+                    : PointWriteRefusal.ReportedOnly;
             }
             catch (FormatException)
             {
-                return PointWriteRefusal.BadAddress;
+                return PointWriteRefusal.UnknownValue;
             }
         }
 

@@ -32,13 +32,13 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             bool changed = false;
             switch (address.Source)
             {
-                case FileTagSource.File:
+                case FileTagSource.WholeFile:
                     changed = !NeedsDocument;
                     NeedsDocument = true;
                     break;
-                // Whether File2 needs the parsed document depends on the device's format, while
+                // Whether Lines needs the parsed document depends on the device's format, while
                 // File1 uses the format carried by its own address.
-                case FileTagSource.File2:
+                case FileTagSource.Lines:
                     if (format is FileContentFormat.Json or FileContentFormat.Xml)
                     {
                         changed = !NeedsDocument;
@@ -50,7 +50,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                         NeedsLines = true;
                     }
                     break;
-                case FileTagSource.File1:
+                case FileTagSource.Value:
                     if (address.Format is FileContentFormat.Json or FileContentFormat.Xml)
                     {
                         changed = !NeedsDocument;
@@ -67,7 +67,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                             case FileRowSelector.Number:
                                 changed |= _rowNumbers.Add(address.RowNumber);
                                 break;
-                            case FileRowSelector.Key:
+                            case FileRowSelector.Matching:
                                 // Only plain text rows are picked by key column; any other line
                                 // format is matched by containing the text.
                                 if (address.Format == FileContentFormat.Text)
