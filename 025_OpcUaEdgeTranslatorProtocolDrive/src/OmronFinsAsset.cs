@@ -15,7 +15,6 @@ using Lab.Desktop.Application.EdgeRuntime.Common;
 using Lab.Desktop.Domain.Components.Communication.Definitions;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
-using Lab.Desktop.Domain.Definitions;
 using Opc.Ua.Edge.Translator.Interfaces;
 using Opc.Ua.Edge.Translator.Models;
 
@@ -90,7 +89,7 @@ internal sealed class OmronFinsAsset : IAsyncAsset, IAssetReadDiagnostics
             var model = controller.EndCode.IsNormal ? ModelOf(controller.Data) : controller.EndCode.Describe();
             if (endpoint.Transport == FinsTransport.HostLink)
             {
-                AppLog.For(LogSource.Driver).Information(
+                AppLog.For(LogSource.Connector).Information(
                     "Connected to the Omron PLC at Host Link unit {Unit} on {SerialPort} over FINS: {Model}",
                     endpoint.HostLinkUnit,
                     endpoint.SerialPort,
@@ -101,7 +100,7 @@ internal sealed class OmronFinsAsset : IAsyncAsset, IAssetReadDiagnostics
             // Read through Client, which throws if a concurrent Disconnect has already cleared the
             // client.
             var header = Client.Header;
-            AppLog.For(LogSource.Driver).Information(
+            AppLog.For(LogSource.Connector).Information(
                 "Connected to the Omron PLC at {Endpoint} over FINS/{Transport}, PLC node {Node}, station node {SourceNode}: {Model}",
                 endpoint.Host,
                 endpoint.Transport,
@@ -119,7 +118,7 @@ internal sealed class OmronFinsAsset : IAsyncAsset, IAssetReadDiagnostics
         catch (Exception exception)
         {
             Disconnect();
-            AppLog.For(LogSource.Driver).Error(
+            AppLog.For(LogSource.Connector).Error(
                 exception,
                 "Connecting to the Omron PLC at {Endpoint} over FINS failed: {Reason:l}",
                 endpoint.Transport == FinsTransport.HostLink

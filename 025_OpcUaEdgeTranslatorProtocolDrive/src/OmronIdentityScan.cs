@@ -74,7 +74,7 @@ internal sealed class OmronIdentityScan
             var productName = RockwellControllerIdentity.ProductNameOf(response.Payload);
             if (!IsSysmacController(productName))
             {
-                AppLog.For(LogSource.Driver).Information(
+                AppLog.For(LogSource.Connector).Information(
                     "The Omron scan passed over {Address} ({ProductName}): it is no NJ, NX or NY controller",
                     response.Address,
                     productName);
@@ -84,7 +84,7 @@ internal sealed class OmronIdentityScan
             // only once.
             if (seen.Add(response.Address))
             {
-                AppLog.For(LogSource.Driver).Information("The Omron scan found the controller {ProductName} at {Address}", productName, response.Address);
+                AppLog.For(LogSource.Connector).Information("The Omron scan found the controller {ProductName} at {Address}", productName, response.Address);
                 found.Add((response.Address, productName));
             }
         }

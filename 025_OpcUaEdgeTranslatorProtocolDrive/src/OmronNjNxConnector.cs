@@ -55,7 +55,7 @@ internal sealed class OmronNjNxConnector
                 // Remembered per host, case-insensitively, so the next connect to the same host
                 // tries this route first.
                 _answeredRoutes[host] = route;
-                AppLog.For(LogSource.Driver).Information(
+                AppLog.For(LogSource.Connector).Information(
                     "The Omron NJ/NX controller at {Endpoint} answers on the CIP route {Route}", host, route);
                 return new OmronNjNxAsset(asset);
             }

@@ -8,8 +8,6 @@ using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Newtonsoft.Json;
 using Opc.Ua.Edge.Translator.Interfaces;
 using Opc.Ua.Edge.Translator.Models;
-using Opc.Ua.Edge.Translator.Services;
-using Opc.Ua.Edge.Translator.Utility;
 
 namespace Opc.Ua.Edge.Translator.ProtocolDrivers
 {
@@ -119,7 +117,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             // scanned.
             IReadOnlyList<IPAddress> broadcasts = _broadcastAddresses();
             string networks = string.Join(", ", broadcasts);
-            AppLog.For(LogSource.Communication).Information(
+            AppLog.For(LogSource.Connector).Information(
                 "The Omron scan is broadcasting the EtherNet/IP identity request on {Networks}",
                 networks);
             progress?.Report(new DiscoveryProgress(found, null, null, null,
@@ -157,7 +155,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             DeviceHostReading reading = DeviceHostAddress.Read(DriverKind.Omron, target);
             if (reading.Refusal != DeviceHostRefusal.None || reading.Host.Length == 0)
             {
-                AppLog.For(LogSource.Communication).Information("The Omron scan did not probe {Target}: it is not a host and port", target);
+                AppLog.For(LogSource.Connector).Information("The Omron scan did not probe {Target}: it is not a host and port", target);
                 return null;
             }
             // Brackets are stripped so that an IPv6 literal such as "[fe80::1]" reaches the FINS
@@ -177,14 +175,14 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                 FinsResponse? response = await asset.ProbeAsync(endpoint, cancellationToken).ConfigureAwait(false);
                 if (response is null)
                 {
-                    AppLog.For(LogSource.Communication).Information("The Omron PLC at {Target} gave no FINS answer to the scan", target);
+                    AppLog.For(LogSource.Connector).Information("The Omron PLC at {Target} gave no FINS answer to the scan", target);
                     return null;   // Nothing there, which is what silence means here.
                 }
 
                 // A node that answers with an abnormal end code is still reported as found, with
                 // no suggested name; its end code is only logged.
                 string? identity = response.EndCode.IsNormal ? OmronFinsAsset.ModelOf(response.Data) : null;
-                AppLog.For(LogSource.Communication).Information("The Omron scan found a FINS node at {Target}: {Model}",
+                AppLog.For(LogSource.Connector).Information("The Omron scan found a FINS node at {Target}: {Model}",
                     target, identity ?? response.EndCode.Describe());
 
                 return new ProtocolDiscoveryResult

@@ -1,6 +1,6 @@
 // Stand-in for the MCProtocol library (namespace MCProtocol.Mitsubishi): the PLC device types the
-// 017 driver names, each valued with its MC protocol binary device code. The driver's client
-// (its IMitsubishiClient implementation) is not in the code yet, so no client is declared here.
+// 017 driver names, each valued with its MC protocol binary device code. The driver's own client
+// (its IMitsubishiClient implementation) speaks the frames, so no client is declared here.
 namespace MCProtocol.Mitsubishi
 {
     public enum PlcDeviceType
@@ -22,5 +22,15 @@ namespace MCProtocol.Mitsubishi
         CS = 0xC4,  // counter contact
         SC = 0xC6,  // retentive timer coil
         SS = 0xC7,  // retentive timer contact
+        D = 0xA8,   // data register
+        W = 0xB4,   // link register
+        R = 0xAF,   // file register
+        ZR = 0xB0,  // file register (serial numbers)
+        SD = 0xA9,  // special register
+        SW = 0xB5,  // link special register
+        TN = 0xC2,  // timer current value
+        SN = 0xC8,  // retentive timer current value
+        CN = 0xC5,  // counter current value
+        Z = 0xCC,   // index register
     }
 }
