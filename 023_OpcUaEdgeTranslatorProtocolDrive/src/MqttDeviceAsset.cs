@@ -399,7 +399,7 @@ internal sealed class MqttDeviceAsset(
 		var parsed = tag.ReadAddressOnce(MqttParsedTagAddress.Read);
 		if (parsed.Error is { } error)
 		{
-			return Task.FromResult(AssetWriteAnswer.Refused(_refusedAddresses.RefuseWrite(tag, error), WriteRefusal.For(WriteRefusalReason.InvalidAddress)));
+			return Task.FromResult(AssetWriteAnswer.Refused(_refusedAddresses.RefuseWrite(tag, error), WriteRefusal.For(WriteRefusalReason.AddressNotWritable)));
 		}
 
 		return _endpoint.IsSparkplug
@@ -414,7 +414,7 @@ internal sealed class MqttDeviceAsset(
 		{
 			return AssetWriteAnswer.Refused(
 				"The tag names no command topic, so there is nowhere to publish the value.",
-				WriteRefusal.For(WriteRefusalReason.InvalidAddress));
+				WriteRefusal.For(WriteRefusalReason.AddressNotWritable));
 		}
 
 		string payload;
@@ -424,7 +424,7 @@ internal sealed class MqttDeviceAsset(
 		}
 		catch (ArgumentException loose)
 		{
-			return AssetWriteAnswer.Refused(loose.Message, WriteRefusal.For(WriteRefusalReason.Rejected));
+			return AssetWriteAnswer.Refused(loose.Message, WriteRefusal.For(WriteRefusalReason.ValueNotAccepted));
 		}
 
 		return Answer(await Session.PublishValueAsync(
@@ -461,7 +461,7 @@ internal sealed class MqttDeviceAsset(
 			// declare cannot be sent.
 			return AssetWriteAnswer.Refused(
 				$"The birth certificate of {scope} declares no metric '{metric}', so the edge node would not take it.",
-				WriteRefusal.For(WriteRefusalReason.UndeclaredMetric));
+				WriteRefusal.For(WriteRefusalReason.TargetMissing));
 		}
 
 		// A declared metric keeps its Sparkplug type from the birth; only an undeclared one falls
@@ -477,7 +477,7 @@ internal sealed class MqttDeviceAsset(
 		}
 		catch (ArgumentException loose)
 		{
-			return AssetWriteAnswer.Refused(loose.Message, WriteRefusal.For(WriteRefusalReason.Rejected));
+			return AssetWriteAnswer.Refused(loose.Message, WriteRefusal.For(WriteRefusalReason.ValueNotAccepted));
 		}
 
 		// A null device id means the scope is the edge node itself, so the command goes out as

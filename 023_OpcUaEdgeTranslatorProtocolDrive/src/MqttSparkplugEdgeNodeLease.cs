@@ -522,5 +522,5 @@ internal sealed class MqttSparkplugEdgeNodeLease : ISparkplugEdgeNodeLease
         return deviceId;
     }
 
-    private SerilogLogger Log => AppLog.For(Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.MQTT, "MQTT").ForContext("Broker", Session.Settings.Authority);
+    private SerilogLogger Log => AppLog.For(Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.Connector, "MQTT").ForContext("Broker", Session.Settings.Authority);
 }

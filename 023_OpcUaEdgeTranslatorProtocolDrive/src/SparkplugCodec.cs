@@ -108,8 +108,8 @@ internal static class SparkplugValues
     public static DiscoveryRefusalReason RefusalFor(SparkplugDataType type)
         => type is SparkplugDataType.DataSet or SparkplugDataType.Template or SparkplugDataType.PropertySet
             or SparkplugDataType.PropertySetList or > SparkplugDataType.PropertySetList and <= SparkplugDataType.DateTimeArray
-            ? DiscoveryRefusalReason.ArrayValue
-            : DiscoveryRefusalReason.UnsupportedDataType;
+            ? DiscoveryRefusalReason.ListOfValues
+            : DiscoveryRefusalReason.UnsupportedType;
 
     /// <summary>Converts a wire value to the .NET type its metric's declared type names.</summary>
     public static object? ToClr(SparkplugDataType type, object? wire) => (type, wire) switch
@@ -197,7 +197,7 @@ internal static class SparkplugValues
         }
 
         // The timestamp is passed through unchanged, and only the value is converted.
-        return new SparkplugMetric(name, timestampMs: timestampMs, type: type, value: wire);
+        return new SparkplugMetric(name, Alias: null, TimestampMs: timestampMs, DataType: type, IsNull: false, IsHistorical: false, Value: wire);
     }
 
     /// <summary>A Sparkplug timestamp — and the wire's <c>DateTime</c> — is Unix milliseconds.</summary>

@@ -74,7 +74,7 @@ internal static class SparkplugEdgeMetrics
         var value = Wire(type, ValueConversion.CoerceToOpcUaType(metric.Value, metric.Type), metric.Name, timestamp);
         // The Null flag comes from the converted value, so a value that cannot be carried in its
         // kind is sent as Null instead of being dropped.
-        return new SparkplugMetric(metric.Name, default, timestamp, type, Null: value is null,
+        return new SparkplugMetric(metric.Name, default, timestamp, type, IsNull: value is null,
             IsHistorical: false, value, properties);
     }
 

@@ -80,6 +80,6 @@ internal readonly record struct FinsConversation(int Network, int Node, int Unit
     internal static FinsConversation Of(OmronEndpoint endpoint)
         => new(endpoint.Network, endpoint.Node, endpoint.Unit,
                // Serial has no per-frame source to set: its control link's own answer confirms it instead.
-               endpoint.Transport == FinsTransport.Serial ? 0 : endpoint.SourceNode,
+               endpoint.Transport == FinsTransport.HostLink ? 0 : endpoint.SourceNode,
                TimeSpan.FromMilliseconds(endpoint.ResponseTimeoutMs));
 }

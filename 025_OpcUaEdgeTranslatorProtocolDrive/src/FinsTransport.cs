@@ -150,9 +150,8 @@ internal static class FinsAreaCode
         return area switch
         {
             OmronMemoryArea.Holding => bit ? (byte)0x31 : (byte)0xB1,
-            OmronMemoryArea.WorkingArea => bit ? (byte)0x32 : (byte)0xB2,
-            OmronMemoryArea.AuxiliaryArea => bit ? (byte)0x33 : (byte)0xB3,
-            OmronMemoryArea.Timer => bit ? (byte)0x02 : (byte)0x82,
+            OmronMemoryArea.Work => bit ? (byte)0x32 : (byte)0xB2,
+            OmronMemoryArea.Auxiliary => bit ? (byte)0x33 : (byte)0xB3,
             OmronMemoryArea.DataMemory => bank < 16
                 ? (bit ? (byte)(0x20 + bank) : (byte)(0xA0 + bank))
                 : (bit ? (byte)(0xE0 + bank - 16) : (byte)(0x60 + bank - 16)),

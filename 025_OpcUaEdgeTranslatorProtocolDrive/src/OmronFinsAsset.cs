@@ -71,7 +71,7 @@ internal sealed class OmronFinsAsset : IAsyncAsset, IAssetReadDiagnostics
         => ConnectAsync(OmronEndpoint.Parse(OmronEndpoint.Fins(
             ipAddress,
             port,
-            FinsTransport.EthernetUdp,
+            FinsTransport.Udp,
             0,
             0,
             0,
@@ -248,15 +248,15 @@ internal sealed class OmronFinsAsset : IAsyncAsset, IAssetReadDiagnostics
         var point = PointOf(tag);
         if ((point.RefusalFor(tag.Type) ?? LengthRefusal(point)) is { } refusal)
         {
-            return AssetWriteAnswer.Refused(_refusedAddresses.RefuseWrite(tag, refusal), WriteRefusal.For(WriteRefusalReason.InvalidAddress));
+            return AssetWriteAnswer.Refused(_refusedAddresses.RefuseWrite(tag, refusal), WriteRefusal.For(WriteRefusalReason.AddressNotWritable));
         }
         if (!FinsValueCodec.TryEncode(tag.Type, value, point.Characters, out var encoded, out var reason))
         {
             return AssetWriteAnswer.Refused(
                 _refusedAddresses.RefuseWrite(tag, reason),
                 tag.Type == "STRING"
-                    ? WriteRefusal.For(WriteRefusalReason.ValueExceedsStringLength, Math.Max(1, point.Characters))
-                    : WriteRefusal.For(WriteRefusalReason.ValueIsWrongType));
+                    ? WriteRefusal.For(WriteRefusalReason.TextTooManyBytes, Math.Max(1, point.Characters))
+                    : WriteRefusal.For(WriteRefusalReason.ValueNotAccepted));
         }
 
         var response = await Client.ExecuteAsync(
@@ -396,10 +396,10 @@ internal sealed class OmronFinsPoint
 
         named = parts[0].Trim();
         OmronFinsAddress address = default;
-        string refusal = OmronFinsAddress.Check(named, ref address) switch
+        string refusal = OmronFinsAddress.Check(named, out address) switch
         {
             OmronFinsAddressFault.None => null,
-            OmronFinsAddressFault.PastEnd => string.Format(CultureInfo.InvariantCulture, "'{0}' is past the last word of its area on any CJ, CS or CP controller.", named),
+            OmronFinsAddressFault.WordOutOfRange => string.Format(CultureInfo.InvariantCulture, "'{0}' is past the last word of its area on any CJ, CS or CP controller.", named),
             OmronFinsAddressFault.BitOutOfRange => string.Format(CultureInfo.InvariantCulture, "'{0}' names a bit past {1}: a word holds bits 00 to {1}.", named, 15),
             OmronFinsAddressFault.BankOutOfRange => string.Format(CultureInfo.InvariantCulture, "'{0}' names an extended memory bank past 18, the last one a CJ2 holds.", named),
             _ => string.Format(CultureInfo.InvariantCulture, "'{0}' is not a FINS memory address: it is an area, a word and, for one bit, a dot and the bit, for example D100, W0.01, CIO100.05 or E0_100.", named),
@@ -421,11 +421,11 @@ internal sealed class OmronFinsPoint
         {
             return FinsValueCodec.NotAFinsType(type);
         }
-        if (Address.IsBit && type != "BOOL")
+        if (Address.Bit is not null && type != "BOOL")
         {
             return string.Format(CultureInfo.InvariantCulture, "'{0}' names one bit, which is read as a BOOL.", Address.Canonical);
         }
-        if (!Address.IsBit && type == "BOOL")
+        if (Address.Bit is null && type == "BOOL")
         {
             return string.Format(CultureInfo.InvariantCulture, "a BOOL is one bit, named after a dot, and '{0}' names a whole word: write {0}.00 to {0}.15.", Address.Canonical);
         }
@@ -438,7 +438,7 @@ internal sealed class OmronFinsPoint
         return null;
     }
 
-    internal byte AreaCode => FinsAreaCode.Of(Address.Area, Address.Bank, Address.IsBit);
+    internal byte AreaCode => FinsAreaCode.Of(Address.Area, Address.Bank, Address.Bit is not null);
 
     /// <summary>
     /// A whole-word address gives bit 0.

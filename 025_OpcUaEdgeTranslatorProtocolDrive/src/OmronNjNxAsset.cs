@@ -85,7 +85,7 @@ internal sealed class OmronNjNxAsset : IAsyncAsset, IAssetReadDiagnostics
             _unpublished[tag.Name] = VariableOf(tag.Address);
             return AssetWriteAnswer.Refused(
                 UnpublishedCause(tag.Address),
-                Domain.Components.Communication.Definitions.WriteRefusal.For(Domain.Components.Communication.Primitives.WriteRefusalReason.NotSupportedByAsset));
+                Domain.Components.Communication.Definitions.WriteRefusal.For(Domain.Components.Communication.Primitives.WriteRefusalReason.TargetMissing));
         }
     }
 
@@ -120,7 +120,7 @@ internal sealed class OmronNjNxAsset : IAsyncAsset, IAssetReadDiagnostics
         return subjects.Count == 0
             ? []
             : [new Domain.Components.Communication.Configuration.EquipmentSettingFinding(
-                Domain.Components.Communication.Primitives.DriverKind.OmronNjNx, NetworkPublishSetting, subjects)];
+                Domain.Components.Communication.Primitives.DriverKind.Omron, NetworkPublishSetting, subjects)];
     }
 
     /// <summary>The variable a tag's address names, without the index or member the read appended.</summary>

@@ -99,7 +99,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                 && !string.IsNullOrWhiteSpace(targetOptions.Target))
             {
                 progress?.Report(new DiscoveryProgress(0, null, null, null,
-                    new DiscoveryStep(DiscoveryStepKind.ProbingAddress, targetOptions.Target.Trim())));
+                    new DiscoveryStep(DiscoveryStepKind.OmronFinsProbing, targetOptions.Target.Trim())));
                 // A silent or unparseable target yields nothing here, and the broadcast scan still
                 // runs afterwards.
                 if (await ProbeFinsAsync(targetOptions.Target.Trim(), cancellationToken).ConfigureAwait(false) is ProtocolDiscoveryResult probed)
@@ -121,7 +121,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                 "The Omron scan is broadcasting the EtherNet/IP identity request on {Networks}",
                 networks);
             progress?.Report(new DiscoveryProgress(found, null, null, null,
-                new DiscoveryStep(DiscoveryStepKind.SweepingNetworks, networks)));
+                new DiscoveryStep(DiscoveryStepKind.OmronBroadcasting, networks)));
 
             // The scan completes before any result is yielded, so NJ/NX controllers arrive
             // together after the response window has passed.

@@ -45,7 +45,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             }
 
             // The network logger is fetched again for each line.
-            var journal = AppLog.For(LogSource.NetworkCommunication);
+            var journal = AppLog.For(LogSource.Connector);
 
             // This is a substring match in any case, so a line with "Error" anywhere, even inside
             // a longer word, is a Warning.

@@ -88,7 +88,7 @@ internal static class S7NameDescription
         // The refusal carries the skipped count and no variable name; without skips the list is
         // empty, not null.
         refused = skipped != 0
-            ? new[] { new DiscoveryRefusal(DiscoveryRefusalReason.UnbridgedVariableType, null, skipped) }
+            ? new[] { new DiscoveryRefusal(DiscoveryRefusalReason.UnsupportedType, null, skipped) }
             : Array.Empty<DiscoveryRefusal>();
 
         return new ThingDescription

@@ -195,16 +195,16 @@ internal static class S7NameValues
         var unrepresentable = S7StringText.FirstOutsideCodePage(text);
         // Text is checked against the code page before its length, so a refusal names the first
         // character that cannot be sent rather than a byte count that would be wrong for it.
-        if (unrepresentable is { } hit) return S7NameEncoding.Refused($"the String variable {variable.Name} holds Windows-1252 characters only, and {S7StringText.Name(hit)} is not one of them; it fits once the variable is a WString in the PLC.", WriteRefusal.For(WriteRefusalReason.TextOutsideCodePage));
+        if (unrepresentable is { } hit) return S7NameEncoding.Refused($"the String variable {variable.Name} holds Windows-1252 characters only, and {S7StringText.Name(hit)} is not one of them; it fits once the variable is a WString in the PLC.", WriteRefusal.For(WriteRefusalReason.TextNeedsWString));
 
         // Without a length from an earlier read the header cannot be built, so the write is
         // refused instead of guessing a size.
-        if (declaredLength is not { } length) return S7NameEncoding.Refused($"the length the String variable {variable.Name} is declared with is not known yet: its read did not answer.", WriteRefusal.For(WriteRefusalReason.LengthUnknown));
+        if (declaredLength is not { } length) return S7NameEncoding.Refused($"the length the String variable {variable.Name} is declared with is not known yet: its read did not answer.", WriteRefusal.For(WriteRefusalReason.ValueNotAccepted));
 
         var bytes = S7StringText.Encode(text);
         // The limit is in encoded bytes, one per character of Windows-1252; for example 12 bytes
         // of text into a String declared 10 is refused.
-        if (bytes.Length > length) return S7NameEncoding.Refused(string.Create(CultureInfo.InvariantCulture, $"the text takes {bytes.Length} bytes, and the String variable {variable.Name} holds {length}."), WriteRefusal.For(WriteRefusalReason.TooLong, length));
+        if (bytes.Length > length) return S7NameEncoding.Refused(string.Create(CultureInfo.InvariantCulture, $"the text takes {bytes.Length} bytes, and the String variable {variable.Name} holds {length}."), WriteRefusal.For(WriteRefusalReason.TextTooManyBytes, length));
 
         // The value always spans the full declared length plus the header, with the unused tail
         // left zero; a 10-byte String with "abc" sends 12 bytes: 10, 3, then a, b, c and seven
@@ -222,10 +222,10 @@ internal static class S7NameValues
     /// <summary>Encodes the text into the WString's code units, behind its two-unit header.</summary>
     private static S7NameEncoding EncodeWString(S7NameVariable variable, string text, int? declaredLength)
     {
-        if (declaredLength is not { } length) return S7NameEncoding.Refused($"the length the WString variable {variable.Name} is declared with is not known yet: its read did not answer.", WriteRefusal.For(WriteRefusalReason.LengthUnknown));
+        if (declaredLength is not { } length) return S7NameEncoding.Refused($"the length the WString variable {variable.Name} is declared with is not known yet: its read did not answer.", WriteRefusal.For(WriteRefusalReason.ValueNotAccepted));
         // The check is in characters, each two bytes, so a WString of 20 holds 40 bytes and 21
         // characters are refused; the message reports both in bytes.
-        if (text.Length > length) return S7NameEncoding.Refused(string.Create(CultureInfo.InvariantCulture, $"the text takes {text.Length * 2} bytes, and the WString variable {variable.Name} holds {length * 2} ({length} characters of two bytes)."), WriteRefusal.For(WriteRefusalReason.TooLong, length * 2));
+        if (text.Length > length) return S7NameEncoding.Refused(string.Create(CultureInfo.InvariantCulture, $"the text takes {text.Length * 2} bytes, and the WString variable {variable.Name} holds {length * 2} ({length} characters of two bytes)."), WriteRefusal.For(WriteRefusalReason.TextTooManyBytes, length * 2));
 
         // Unlike String, only the written characters follow the header here; the array is not
         // padded out to the declared length.
@@ -361,7 +361,7 @@ internal static class S7NameValues
     {
         // The unit follows the maximum only when one is given, e.g. "0 to 86399999 ms".
         var suffix = unit is null ? string.Empty : $" {unit}";
-        return S7NameEncoding.Refused(string.Create(CultureInfo.InvariantCulture, $"the {type} variable {name} holds {min} to {max}{suffix}."), WriteRefusal.For(WriteRefusalReason.OutsideTheTypesRange, min, max));
+        return S7NameEncoding.Refused(string.Create(CultureInfo.InvariantCulture, $"the {type} variable {name} holds {min} to {max}{suffix}."), WriteRefusal.For(WriteRefusalReason.ValueOutOfRange, min, max));
     }
 
     /// <summary>A date's refusal, naming the first and last instants its variable holds.</summary>
@@ -371,6 +371,6 @@ internal static class S7NameValues
         // always agree.
         var minimum = DateTimeReadout.DateAndTime(first, null);
         var maximum = DateTimeReadout.DateAndTime(last, null);
-        return S7NameEncoding.Refused($"the {type} variable {name} holds {minimum} to {maximum}.", WriteRefusal.For(WriteRefusalReason.OutsideTheTypesRange, minimum, maximum));
+        return S7NameEncoding.Refused($"the {type} variable {name} holds {minimum} to {maximum}.", WriteRefusal.For(WriteRefusalReason.ValueOutOfRange, minimum, maximum));
     }
 }

@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
+using Lab.Desktop.Domain.Components.Communication.Discovery;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lextm.SharpSnmpLib;
 using Opc.Ua.Edge.Translator.Interfaces;
@@ -48,6 +49,27 @@ public class SnmpDriverTests
 
         Assert.True((await asset.WriteAsync(name, "ups-2", CancellationToken.None)).Accepted);
         Assert.Equal("ups-2", agent.ValueAt(SysName)?.ToString());
+    }
+
+    [Fact]
+    public async Task WalkOfAnAgentDescribesItsObjects()
+    {
+        await using var agent = new SnmpAgentStandIn("public", new Dictionary<string, ISnmpData>
+        {
+            [SysUpTime] = new TimeTicks(7),
+            [SysName] = new OctetString("ups-1"),
+            ["1.3.6.1.2.1.2.1.0"] = new Integer32(2),
+        });
+        var plan = SnmpDiscoveryPlan.ForAgent(new SnmpDiscoveryOptions("127.0.0.1", agent.Port, SnmpVersion.V2c, "public",
+            Subtrees: SnmpSubtrees.System));
+
+        var found = new List<ProtocolDiscoveryResult>();
+        await foreach (var result in new SnmpProtocolDriver().DiscoverAsync(new DeviceDiscoveryRequest(DriverKind.Snmp, plan), null, CancellationToken.None))
+            found.Add(result);
+
+        var device = Assert.Single(found);
+        Assert.Equal("ups-1", device.SuggestedName);
+        Assert.Equal(["sysName.0", "sysUpTime.0"], device.Description!.Properties!.Keys.Order());
     }
 
     [Fact]
