@@ -8,21 +8,13 @@ using Microsoft.JSInterop;
 using Microsoft.Extensions.Localization;
 using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Application.Shell;
-using Lab.Desktop.Domain.Features.Analysis.Entities;
 using Lab.Desktop.Domain.Components.Communication.Entities;
-using Lab.Desktop.Domain.Features.Alarms.Entities;
 using Lab.Desktop.Domain.Features.Events.Abstractions;
 using Lab.Desktop.Domain.Features.Events.Entities;
 using Lab.Desktop.Domain.Features.Events.Primitives;
-using Lab.Desktop.Domain.Features.Interlocks.Entities;
-using Lab.Desktop.Domain.Features.Scanning.Entities;
-using Lab.Desktop.Domain.Features.Occurrences.Entities;
 using Lab.Desktop.Domain.Features.Settings.Abstractions;
-using Lab.Desktop.Domain.Features.Settings.Entities;
 using Lab.Desktop.Domain.Features.Settings.Primitives;
-using Lab.Desktop.Domain.Shared.ValueObjects;
 using Lab.Desktop.Web.Components.Layout;
-using Lab.Desktop.Web.Components.Logging;
 using Lab.Desktop.Web.Components.Logs;
 using Lab.Desktop.Web.Components.Shared.Navigation;
 using Lab.Desktop.Web.Resources;
@@ -33,9 +25,6 @@ namespace Lab.Desktop.Web.Components.Pages;
 /// Monitoring console: live diagnostic logs plus archived alarm, occurrence,
 /// and interlock-stop history.
 /// </summary>
-[Authorize(Policy = "EventsView")]
-[Route("/events")]
-[Layout(typeof(AppShell))]
 public partial class Events : ComponentBase, IAsyncDisposable
 {
     internal const string ViewQueryKey = "view";
