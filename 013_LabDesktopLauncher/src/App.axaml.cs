@@ -345,11 +345,12 @@ public class App : Avalonia.Application
                 executeOnlyOnce: false);
         }
         catch (Exception exception) when (exception is UnauthorizedAccessException
-                                          or WaitHandleCannotBeOpenedException)
+                                          or WaitHandleCannotBeOpenedException
+                                          or PlatformNotSupportedException)
         {
             // This launch still owns the mutex, so closing the duplicate remains correct even when the
             // named event cannot be used to ask the original window to come forward.
-            AppLog.For(LogSource.Host).Warning(
+            AppLog.For(LogSource.App).Warning(
                 exception,
                 "A later launch over this data root cannot ask this window to come forward; it will still be turned away.");
         }
@@ -369,7 +370,7 @@ public class App : Avalonia.Application
             }
             catch (Exception exception)
             {
-                AppLog.For(LogSource.Host).Error(exception, "The demo profile could not be returned to factory.");
+                AppLog.For(LogSource.App).Error(exception, "The demo profile could not be returned to factory.");
                 FailBeforeHostStart(desktop, StartupFailure.ToolingProfileNotReset(exception));
                 return;
             }
@@ -407,7 +408,7 @@ public class App : Avalonia.Application
         }
         catch (Exception exception)
         {
-            AppLog.For(LogSource.Host).Warning(
+            AppLog.For(LogSource.App).Warning(
                 exception,
                 "Could not inspect resumable Process runs; pending configuration restore will remain deferred.");
         }
@@ -420,13 +421,13 @@ public class App : Avalonia.Application
         {
             if (restoreResult.Error is not null || restoreResult.Warning is not null)
             {
-                AppLog.For(LogSource.Host).Warning(
+                AppLog.For(LogSource.App).Warning(
                     "Pending configuration restore of '{Backup}': {Outcome}",
                     restoreResult.BackupFileName, restoreResult.Error ?? restoreResult.Warning);
             }
             else
             {
-                AppLog.For(LogSource.Host).Information(
+                AppLog.For(LogSource.App).Information(
                     "Pending configuration restore of '{Backup}': applied",
                     restoreResult.BackupFileName);
             }
@@ -600,9 +601,9 @@ public class App : Avalonia.Application
             ShellText,
             _host.Services.GetRequiredService<IStringLocalizer<Lab.Desktop.Web.Resources.ShellStrings>>(),
             hasRunningAcquisition: HasRunningAcquisitionAsync,
-            onShowRequested: ShowMainWindow,
-            onExitRequested: () => ExitAsync(),
-            toastNotifier: Program.ToastNotifier);
+            openRequested: ShowMainWindow,
+            exitRequested: () => ExitAsync(),
+            notifications: Program.ToastNotifier);
 
         ApplyShellBrand(branding);
         // Changed may fire off the UI thread; the brand is applied through the dispatcher.
@@ -659,7 +660,7 @@ public class App : Avalonia.Application
 
         if (Program.ToastNotifierFailure is { } toastFailure)
         {
-            AppLog.For(LogSource.Host).Warning(
+            AppLog.For(LogSource.App).Warning(
                 toastFailure,
                 "OS toast backend unavailable: alerts while the window is hidden or minimized degrade to in-window only");
         }
@@ -756,7 +757,7 @@ public class App : Avalonia.Application
             }
             catch (Exception exception)
             {
-                AppLog.For(LogSource.Host).Error(exception, "Demo seeding failed.");
+                AppLog.For(LogSource.App).Error(exception, "Demo seeding failed.");
             }
         }
 
@@ -806,7 +807,7 @@ public class App : Avalonia.Application
             }
             catch (Exception exception)
             {
-                AppLog.For(LogSource.Host).Warning(
+                AppLog.For(LogSource.App).Warning(
                     exception,
                     "The account session restore ended abnormally before the first update check.");
             }
@@ -923,7 +924,7 @@ public class App : Avalonia.Application
             }
             try
             {
-                AppLog.For(LogSource.Host).Error(
+                AppLog.For(LogSource.App).Error(
                     args.Exception,
                     "A background task failed with nobody waiting on its result.");
             }
@@ -956,7 +957,7 @@ public class App : Avalonia.Application
             // A further throw after the first report is not captured, but still written to the log.
             try
             {
-                AppLog.For(LogSource.Host).Error(
+                AppLog.For(LogSource.App).Error(
                     exception, "A further {Context} crash was not captured for reporting: this session already holds one.", context);
             }
             catch (Exception loggingException)
@@ -1006,7 +1007,7 @@ public class App : Avalonia.Application
         }
         catch (Exception exception)
         {
-            AppLog.For(LogSource.Host).Error(exception, "Handling the pending crash report failed.");
+            AppLog.For(LogSource.App).Error(exception, "Handling the pending crash report failed.");
         }
     }
 
@@ -1073,7 +1074,7 @@ public class App : Avalonia.Application
                 webHost.Options.RemoteEnabled,
                 webHost.Options.Port);
 
-            AppLog.For(LogSource.WebDashboard).Information(
+            AppLog.For(LogSource.Dashboard).Information(
                 "Web dashboard restarted in {Total} ms: firewall rule removed {Removed} ms, stopped {Stopped} ms, started {Started} ms, firewall rule applied {Applied} ms",
                 (int)clock.Elapsed.TotalMilliseconds,
                 (int)ruleRemoved.TotalMilliseconds,
@@ -1104,7 +1105,7 @@ public class App : Avalonia.Application
             await Lab.Desktop.Launcher.Core.DashboardFirewallRule.ApplyAsync(
                 remoteEnabled: false,
                 port: options.Port);
-            AppLog.For(LogSource.WebDashboard).Error(exception, "Web dashboard could not start on port {Port}", options.Port);
+            AppLog.For(LogSource.Dashboard).Error(exception, "Web dashboard could not start on port {Port}", options.Port);
 
             _mainWindow?.ReportShellHostUnavailable(options.Port, exception.Message);
 
@@ -1168,13 +1169,13 @@ public class App : Avalonia.Application
             await Lab.Desktop.Launcher.Core.DashboardFirewallRule.ApplyAsync(
                 webHost.Options.RemoteEnabled,
                 webHost.Options.Port);
-            AppLog.For(LogSource.WebDashboard).Information("Web dashboard started on port {Port} after an earlier failure.", webHost.Options.Port);
+            AppLog.For(LogSource.Dashboard).Information("Web dashboard started on port {Port} after an earlier failure.", webHost.Options.Port);
             return true;
         }
         catch (Exception exception)
         {
             // Still unavailable — the parked page stays, and the next attempt may well be the one that fits.
-            AppLog.For(LogSource.WebDashboard).Debug(exception, "The web dashboard still could not start.");
+            AppLog.For(LogSource.Dashboard).Debug(exception, "The web dashboard still could not start.");
             return false;
         }
         finally
@@ -1220,7 +1221,8 @@ public class App : Avalonia.Application
             event_.Set();
         }
         catch (Exception exception)
-            when (exception is WaitHandleCannotBeOpenedException or UnauthorizedAccessException)
+            when (exception is WaitHandleCannotBeOpenedException or UnauthorizedAccessException
+                  or PlatformNotSupportedException)
         {
             // The mutex remains the authoritative single-instance answer. A second instance can finish
             // closing even if its only attempt to bring the first instance forward lost this event race.
@@ -1291,7 +1293,7 @@ public class App : Avalonia.Application
         CaptureCrash(error, "Startup");
         try
         {
-            AppLog.For(LogSource.Host).Fatal(error, "Startup did not finish; the app is closing.");
+            AppLog.For(LogSource.App).Fatal(error, "Startup did not finish; the app is closing.");
         }
         catch
         {
@@ -1434,7 +1436,7 @@ public class App : Avalonia.Application
         }
         catch (Exception exception)
         {
-            AppLog.For(LogSource.Host).Warning(
+            AppLog.For(LogSource.App).Warning(
                 exception, "The first-close notice could not be shown; the window hides without it.");
             _firstCloseNoticeOpen = false;
             if (!_exitInProgress && !_exitFlowActive)
@@ -1447,11 +1449,11 @@ public class App : Avalonia.Application
 
         try
         {
-            await startupSettings.UpdateAsync(hasSeenFirstCloseNotice: true);
+            await startupSettings.UpdateAsync(trayHintShown: true);
         }
         catch (Exception exception)
         {
-            AppLog.For(LogSource.Host).Warning(
+            AppLog.For(LogSource.App).Warning(
                 exception, "The answered first-close notice could not be recorded; it shows again on the next close.");
         }
 
@@ -1635,14 +1637,14 @@ public class App : Avalonia.Application
         }
         catch (Exception exception)
         {
-            AppLog.For(LogSource.Host).Error(exception, "Teardown: starting the {Label} stop failed.", label);
+            AppLog.For(LogSource.App).Error(exception, "Teardown: starting the {Label} stop failed.", label);
             return;
         }
         // When the backstop wins, the stop task goes on running unawaited. Each stop therefore
         // waits at most its timeout, and the next component still gets its turn.
         if (await Task.WhenAny(task, Task.Delay(timeout)).ConfigureAwait(false) != task)
         {
-            AppLog.For(LogSource.Host).Warning(
+            AppLog.For(LogSource.App).Warning(
                 "Teardown: {Label} did not stop within {Seconds}s; continuing.", label, timeout.TotalSeconds);
             return;
         }
@@ -1655,7 +1657,7 @@ public class App : Avalonia.Application
         }
         catch (Exception exception)
         {
-            AppLog.For(LogSource.Host).Error(exception, "Teardown: stopping the {Label} failed.", label);
+            AppLog.For(LogSource.App).Error(exception, "Teardown: stopping the {Label} failed.", label);
         }
     }
 
@@ -1683,7 +1685,7 @@ public class App : Avalonia.Application
                 drained = Task.Run(TeardownAsync).Wait(TimeSpan.FromSeconds(4));
                 if (!drained)
                 {
-                    AppLog.For(LogSource.Host, "Desktop shutdown").Warning(
+                    AppLog.For(LogSource.App, "Desktop shutdown").Warning(
                         "OS shutdown grace expired while producers were still stopping; flushing the diagnostic root before process exit.");
                 }
             }

@@ -62,7 +62,7 @@ public partial class MainWindow
         {
             // Engine setup failures are logged, not thrown, so the app still starts with engine
             // defaults.
-            AppLog.For(LogSource.UI)
+            AppLog.For(LogSource.App)
                 .Warning(ex, "Configuring the shell webview engine globals failed.");
         }
     }
@@ -118,7 +118,7 @@ public partial class MainWindow
             // browser finally initializes.
             if (!await readyGate.WaitAsync(BrowserReadyTimeout))
             {
-                AppLog.For(LogSource.UI).Warning(
+                AppLog.For(LogSource.App).Warning(
                     "The shell webview has not initialized within {Seconds} s (a cold boot, " +
                     "an antivirus scanning the engine); the shell finishes opening when it does.",
                     BrowserReadyTimeout.TotalSeconds);
@@ -126,7 +126,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            AppLog.For(LogSource.UI).Error(ex, "Shell webview could not start.");
+            AppLog.For(LogSource.App).Error(ex, "Shell webview could not start.");
         }
     }
 
@@ -210,7 +210,7 @@ public partial class MainWindow
             // Marked only after a successful invoke, so a failed attempt may be retried on the
             // next demand.
             _hiddenStartRequested = true;
-            AppLog.For(LogSource.UI).Information(
+            AppLog.For(LogSource.App).Information(
                 "The window has not been shown, so the shell starts its drawing surface " +
                 "without it ({Width}x{Height}).",
                 size.width, size.height);
@@ -230,7 +230,7 @@ public partial class MainWindow
         }
 
         _hiddenStartFailureJournaled = true;
-        AppLog.For(LogSource.UI).Warning(
+        AppLog.For(LogSource.App).Warning(
             failure,
             "The shell could not start its drawing surface without the window; it comes up when " +
             "the window is first shown, and a report drawn before that says its chart is missing.");
@@ -398,7 +398,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            AppLog.For(LogSource.UI).Warning(ex, "Retrying the web dashboard from the shell window failed.");
+            AppLog.For(LogSource.App).Warning(ex, "Retrying the web dashboard from the shell window failed.");
         }
         finally
         {
@@ -428,13 +428,13 @@ public partial class MainWindow
         // recoverable unhandled error.
         if (kind.StartsWith("RenderProcess", StringComparison.Ordinal))
         {
-            AppLog.For(LogSource.UI, "Web surface").Error(
+            AppLog.For(LogSource.App, "Web surface").Error(
                 args.Exception,
                 "The web surface render process died ({Kind}) on frame {Pane:l}", kind, pane);
             return;
         }
 
-        AppLog.For(LogSource.UI, "Web surface").Warning(
+        AppLog.For(LogSource.App, "Web surface").Warning(
             args.Exception,
             "The web surface reported an unhandled error ({Kind}) on frame {Pane:l}", kind, pane);
     }
@@ -477,7 +477,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            AppLog.For(LogSource.UI).Warning(
+            AppLog.For(LogSource.App).Warning(
                 ex, "Installing the context-menu suppression handler failed.");
         }
     }
@@ -512,7 +512,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            AppLog.For(LogSource.UI).Warning(
+            AppLog.For(LogSource.App).Warning(
                 ex, "Installing the HTML5 fullscreen routing handler failed.");
         }
     }
@@ -714,7 +714,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            AppLog.For(LogSource.UI).Warning(ex, "Applying the desktop zoom failed.");
+            AppLog.For(LogSource.App).Warning(ex, "Applying the desktop zoom failed.");
         }
 
         // Updated even when applying threw, so the settle comparison uses the requested factor.
@@ -911,7 +911,7 @@ public partial class MainWindow
             }
             catch (Exception ex)
             {
-                AppLog.For(LogSource.UI).Warning(
+                AppLog.For(LogSource.App).Warning(
                     ex, "CDP Page.captureScreenshot dispatch failed.");
                 CompleteCdp(messageId, null);
             }
@@ -929,7 +929,7 @@ public partial class MainWindow
         if (!ReferenceEquals(winner, completion.Task))
         {
             _cdpPending.TryRemove(messageId, out _);
-            AppLog.For(LogSource.UI).Warning(
+            AppLog.For(LogSource.App).Warning(
                 "CDP screenshot timed out; falling back to html2canvas.");
             return null;
         }
@@ -980,7 +980,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            AppLog.For(LogSource.UI).Warning(
+            AppLog.For(LogSource.App).Warning(
                 ex, "Reaching the CEF browser host for CDP capture failed.");
             return null;
         }
@@ -1012,7 +1012,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            AppLog.For(LogSource.UI).Warning(
+            AppLog.For(LogSource.App).Warning(
                 ex, "Disposing the CDP DevTools observer registration failed.");
         }
         finally
@@ -1104,7 +1104,7 @@ public partial class MainWindow
                     // whenever one is set.
                     if (root.TryGetProperty("error", out JsonElement err))
                     {
-                        AppLog.For(LogSource.UI).Warning("html2canvas capture failed: {Error}", err.GetString());
+                        AppLog.For(LogSource.App).Warning("html2canvas capture failed: {Error}", err.GetString());
                         return new ShellScreenshotResult(
                             Succeeded: false,
                             Error: err.GetString(),
@@ -1150,7 +1150,7 @@ public partial class MainWindow
                 }
                 catch (FormatException ex)
                 {
-                    AppLog.For(LogSource.UI).Warning(ex, "Decoding the html2canvas PNG failed.");
+                    AppLog.For(LogSource.App).Warning(ex, "Decoding the html2canvas PNG failed.");
                     return new ShellScreenshotResult(
                         Succeeded: false,
                         Error: "The screenshot PNG was invalid.",
@@ -1162,7 +1162,7 @@ public partial class MainWindow
             }
             await Task.Delay(150);
         }
-        AppLog.For(LogSource.UI).Warning("html2canvas capture did not complete within the timeout.");
+        AppLog.For(LogSource.App).Warning("html2canvas capture did not complete within the timeout.");
         return new ShellScreenshotResult(
             Succeeded: false,
             Error: "Screenshot capture timed out.",

@@ -51,7 +51,7 @@ internal sealed class WebSurfaceHeartbeat
             beat = ++_beats;
         }
 
-        var log = AppLog.For(LogSource.Host, LogComponent);
+        var log = AppLog.For(LogSource.App, LogComponent);
         if (gap is null)
         {
             log.Information("The web surface is beating every {Cadence:N0} s", Cadence.TotalSeconds);
@@ -85,18 +85,18 @@ internal sealed class WebSurfaceHeartbeat
 
         if (last is null)
         {
-            AppLog.For(LogSource.Host, LogComponent)
+            AppLog.For(LogSource.App, LogComponent)
                 .Information("The shell closed without a single beat from the web surface");
             return;
         }
 
         TimeSpan silence = DateTimeOffset.Now - last.Value;
         if (silence >= LateAfter)
-            AppLog.For(LogSource.Host, LogComponent).Warning(
+            AppLog.For(LogSource.App, LogComponent).Warning(
                 "The shell closed with the web surface silent since {Last} ({Age:N0} s, {Beats} beats in all)",
                 SupportClock(last.Value), silence.TotalSeconds, beats);
         else
-            AppLog.For(LogSource.Host, LogComponent).Information(
+            AppLog.For(LogSource.App, LogComponent).Information(
                 "The shell closed with the web surface alive, last beat {Last} ({Beats} beats in all)",
                 SupportClock(last.Value), beats);
     }

@@ -73,13 +73,13 @@ internal static class WindowsCaptionColor
             // the title bar keeps its system colours.
             int result = DwmSetWindowAttribute(window, attribute, ref value, sizeof(uint));
             if (result != 0)
-                AppLog.For(Domain.Components.Communication.Primitives.LogSource.Host).Debug(
+                AppLog.For(Domain.Components.Communication.Primitives.LogSource.App).Debug(
                     "Window caption attribute {Attribute} was refused (0x{Result:X8}).",
                     attribute, result);
         }
         catch (Exception exception)
         {
-            AppLog.For(Domain.Components.Communication.Primitives.LogSource.Host).Debug(exception,
+            AppLog.For(Domain.Components.Communication.Primitives.LogSource.App).Debug(exception,
                 "Window caption attribute {Attribute} could not be set.", attribute);
         }
     }

@@ -33,11 +33,11 @@ internal static class WindowsFirewallRule
             // or conversion failure becomes Unknown.
             return Matches(rule, port, executablePath)
                 ? FirewallRuleState.Allowed
-                : FirewallRuleState.Missing;
+                : FirewallRuleState.NotConfigured;
         }
         catch (Exception ex) when (IsRuleNotFound(ex))
         {
-            return FirewallRuleState.Missing;
+            return FirewallRuleState.NotConfigured;
         }
         catch
         {
@@ -109,6 +109,30 @@ internal static class WindowsFirewallRule
         finally
         {
             Release(rule);
+            Release(rules);
+            Release(policy);
+        }
+    }
+
+    /// <summary>Removes the rule by name; an absent rule is no error.</summary>
+    public static void Remove(string ruleName)
+    {
+        ArgumentException.ThrowIfNullOrWhiteSpace(ruleName);
+        dynamic? policy = null;
+        dynamic? rules = null;
+
+        try
+        {
+            policy = CreateComObject("HNetCfg.FwPolicy2");
+            rules = policy.Rules;
+            rules.Remove(ruleName);
+        }
+        catch (Exception ex) when (IsRuleNotFound(ex))
+        {
+            // Nothing to remove.
+        }
+        finally
+        {
             Release(rules);
             Release(policy);
         }
