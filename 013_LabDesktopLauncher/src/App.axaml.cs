@@ -536,10 +536,7 @@ public class App : Avalonia.Application
         }
         else if (_declaredMcpPort is { } declaredPort)
         {
-            await mcpSettings.UpdateAsync(
-                port: declaredPort,
-                allowWrites: null,
-                allowRawEquipment: null);
+            await mcpSettings.UpdateAsync(port: declaredPort);
         }
 
         var developerContact = _host.Services.GetRequiredService<IDeveloperContactSettingsService>();
@@ -559,7 +556,7 @@ public class App : Avalonia.Application
         await webAccessSettings.InitializeAsync();
         if (_declaredWebPort is { } declaredWebPort)
         {
-            await webAccessSettings.UpdateAsync(port: declaredWebPort);
+            await webAccessSettings.UpdateAsync(webPort: declaredWebPort);
         }
 
         var modbusServer = _host.Services.GetRequiredService<IModbusServerService>();
@@ -1502,7 +1499,7 @@ public class App : Avalonia.Application
         }
 
         var update = _host.Services.GetRequiredService<IAppUpdateService>();
-        if (!update.StageExitUpdate(restartAfterwards: true))
+        if (!update.StageExitUpdate(restart: true))
         {
             _host.Services.GetRequiredService<IActionFeed>().Report(ShellText["Update_NotScheduled"], true);
             return;
