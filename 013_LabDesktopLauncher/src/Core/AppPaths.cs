@@ -25,6 +25,10 @@ public sealed partial class AppPaths : IAppPaths
         Directory.CreateDirectory(AcquisitionsDirectory);
     }
 
+    public string DataRoot { get; }
+
+    public string MachineDataRoot { get; }
+
     public string ConfigDatabasePath => Path.Combine(DataRoot, "config.db");
 
     public string AcquisitionsDirectory => Path.Combine(DataRoot, "acquisitions");
