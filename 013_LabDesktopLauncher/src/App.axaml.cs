@@ -836,7 +836,7 @@ public class App : Avalonia.Application
 
     /// <summary>The per-user production data root.</summary>
     private static string OperatorDataRoot =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FentatiaLab");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuadaTro");
 
     /// <summary>
     /// Data-root selection for a launch (Setup §3.1): the demo profile's root when it owns the run, otherwise a

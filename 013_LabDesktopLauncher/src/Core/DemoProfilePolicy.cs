@@ -36,7 +36,7 @@ public sealed class DemoProfilePolicy
         Evaluate(
             Environment.GetEnvironmentVariable(MachineFirewallPolicy.DemoVariableName),
             Environment.GetEnvironmentVariable(DataRootVariableName),
-            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "FentatiaLab"));
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuadaTro"));
 
     /// <summary>
     /// Only "1" or a case-insensitive "true" turns the profile on. Its root is the declared root when one is given,
