@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using Lab.Desktop.Application.Auth;
+using Lab.Desktop.Domain.Features.Account;
+using Lab.Desktop.Domain.Features.Account.Abstractions;
 using Lab.Desktop.Domain.Features.Licensing;
 using Lab.Desktop.Domain.Repository;
 
