@@ -85,7 +85,6 @@ public sealed class StopInterlockAnnunciator : IDisposable
                     // changes compare against the restored state.
                     lastStates[unit.Id] = status.State;
                     if (status.State is StopInterlockState.Tripped or StopInterlockState.Unavailable)
-                    if (status.State is StopInterlockState.Tripped or StopInterlockState.BlockedByOverride)
                     {
                         alarms.Add((model, unit, status, CreateAlarm(model, unit, status)));
                     }
@@ -166,7 +165,6 @@ public sealed class StopInterlockAnnunciator : IDisposable
             }
 
             if (status.State is StopInterlockState.Tripped or StopInterlockState.Unavailable)
-            if (status.State is StopInterlockState.Tripped or StopInterlockState.BlockedByOverride)
             {
                 alarm = CreateAlarm(model, unit, status);
                 alarmIds[unitId] = alarm.Id;

@@ -1,7 +1,6 @@
 namespace Lab.Desktop.Application.Services.UserAssets;
 
 /// <summary>Why a vector graphic source was refused (see <see cref="SvgRefusalException"/>).</summary>
-/// <summary>Why an SVG upload was refused.</summary>
 public enum SvgRefusal
 {
     Empty,
@@ -14,11 +13,4 @@ public enum SvgRefusal
     TooManyAttributes,
     DuplicateId,
     PolicyViolated
-    MissingRoot,
-    InlineEntities,
-    UnterminatedDoctype,
-    TooManyElements,
-    TooManyAttributes,
-    DuplicateId,
-    PolicyViolated,
 }

@@ -4,11 +4,6 @@ namespace Lab.Desktop.Application.Services.Validation;
 public enum ValidationIssueKind
 {
     Component,
-/// <summary>What a validation issue is about, and so where its repair opens.</summary>
-public enum ValidationIssueKind
-{
-    Component,
-    MisroutedComponent,
     Binding,
     Command,
     Procedure,
@@ -24,16 +19,9 @@ public enum ValidationIssueKind
 public enum ProcessRepairScreen
 {
     None,
-}
-
-/// <summary>The section of the process editor a process issue is repaired in.</summary>
-public enum ProcessRepairScreen
-{
-    None = 0,
     Channels,
     Automation,
     Action,
     Procedure,
     Occurrence
-    Occurrence,
 }
