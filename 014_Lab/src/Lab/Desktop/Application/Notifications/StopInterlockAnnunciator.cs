@@ -84,7 +84,7 @@ public sealed class StopInterlockAnnunciator : IDisposable
                     // Every Unit of an enabled process is recorded, also inactive ones, so later
                     // changes compare against the restored state.
                     lastStates[unit.Id] = status.State;
-                    if (status.State is StopInterlockState.Tripped or StopInterlockState.BlockedByOverride)
+                    if (status.State is StopInterlockState.Tripped or StopInterlockState.Unavailable)
                     {
                         alarms.Add((model, unit, status, CreateAlarm(model, unit, status)));
                     }
@@ -164,7 +164,7 @@ public sealed class StopInterlockAnnunciator : IDisposable
                 previousAlarm = shown;
             }
 
-            if (status.State is StopInterlockState.Tripped or StopInterlockState.BlockedByOverride)
+            if (status.State is StopInterlockState.Tripped or StopInterlockState.Unavailable)
             {
                 alarm = CreateAlarm(model, unit, status);
                 alarmIds[unitId] = alarm.Id;
@@ -258,7 +258,7 @@ public sealed class StopInterlockAnnunciator : IDisposable
         bool fired = status.State == StopInterlockState.Tripped;
         return new Notification
         {
-            Severity = fired ? NotificationSeverity.Warning : NotificationSeverity.Info,
+            Severity = fired ? NotificationSeverity.Warning : NotificationSeverity.Information,
             Title = ActivationTitle(model, unit),
             Message = ActivationMessage(status),
             Actions = new SingleItemList<NotificationAction>(new NotificationAction(text["Interlock_OpenProcess"], OpenProcess)),
