@@ -201,7 +201,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     /// Dispatches the procedure's start actions for a freshly started run,
     /// when there are any and the run still has its acquisition store.
     /// </summary>
-    private async Task QueueStartActions(ProcedureContext2 context, DaqSession session)
+    private async Task QueueStartReportsAsync(ProcedureContext2 context, DaqSession session)
     {
         ProcessActionPlan actions = BuildStartActions(
             context.Model, context.Procedure, context.Unit, ProcessActionTrigger.Start);
