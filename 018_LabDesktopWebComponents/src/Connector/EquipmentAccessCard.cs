@@ -38,7 +38,7 @@ public partial class EquipmentAccessCard
 
     [Inject] private Microsoft.JSInterop.IJSRuntime JS { get; set; } = default!;
 
-    private readonly InteropGuard _interop = new(LogSource.Ui, "OPC UA equipment access");
+    private readonly InteropGuard _interop = new(LogSource.Web, "OPC UA equipment access");
 
     protected override void OnInitialized()
     {

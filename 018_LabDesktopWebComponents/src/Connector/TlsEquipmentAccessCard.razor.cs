@@ -34,7 +34,7 @@ public partial class TlsEquipmentAccessCard : ObservingComponent
     [Inject] private IActionFeed Feed { get; init; } = null!;
     [Inject] private IJSRuntime JS { get; init; } = null!;
 
-    private readonly InteropGuard _interop = new(LogSource.Hardware, "TLS equipment access");
+    private readonly InteropGuard _interop = new(LogSource.Web, "TLS equipment access");
     [Parameter, EditorRequired] public Pages.Connector Page { get; set; } = null!;
     [Parameter, EditorRequired] public DriverKind Driver { get; set; }
 

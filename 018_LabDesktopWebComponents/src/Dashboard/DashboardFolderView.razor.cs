@@ -43,7 +43,7 @@ public partial class DashboardFolderView
     /// and the reference stays default.
     /// </summary>
     private ElementReference _wall;
-    private readonly MarkReveal _reveal = new("Folder view", LogSource.ApplicationServices);
+    private readonly MarkReveal _reveal = new("Folder view", LogSource.Web);
 
     /// <summary>A top-level screen's container as the folder view names it — the app-root label,
     /// not the container's literal name.</summary>

@@ -31,7 +31,7 @@ public class HelpDrawer : ComponentBase, IAsyncDisposable
     /// One guard for all interop calls of this panel, each named with what the reader loses if it
     /// fails.
     /// </summary>
-    private readonly InteropGuard _interop = new(LogSource.Navigation, "Help panel");
+    private readonly InteropGuard _interop = new(LogSource.Web, "Help panel");
     private ElementReference _frame;
     private ElementReference _closeButton;
     private DotNetObjectReference<HelpDrawer>? _selfRef;

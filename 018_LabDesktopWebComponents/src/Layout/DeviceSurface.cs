@@ -24,7 +24,7 @@ public class DeviceSurface : ComponentBase, IConnectedBrowserScreen, IAsyncDispo
     /// Wraps JS calls so a failed interop call is logged with the consequence text passed at each
     /// call.
     /// </summary>
-    private readonly InteropGuard _interop = new(LogSource.Device, "Remote device");
+    private readonly InteropGuard _interop = new(LogSource.Web, "Remote device");
 
     private ConnectedBrowser? _entry;
     private BrowserIdentity _browser = BrowserIdentity.Unknown;
@@ -129,7 +129,7 @@ public class DeviceSurface : ComponentBase, IConnectedBrowserScreen, IAsyncDispo
         Report();
         if (Device.Name is { } device)
         {
-            AppLog.For(LogSource.Device, "Remote access")
+            AppLog.For(LogSource.Web, "Remote access")
                 .Information("The configured device {Device} connected from {Address:l}", device, Origin.Address ?? "an unknown address");
         }
     }

@@ -210,7 +210,7 @@ public class MasterDetailLayout : ComponentBase, IAsyncDisposable
     /// rather than the connection going away.
     /// </summary>
     private static void Journal(JSException failure, string call, string consequence)
-        => AppLog.For(LogSource.Presentation, "Web layout").Warning(failure,
+        => AppLog.For(LogSource.Web, "Web layout").Warning(failure,
             "The browser did not answer '{Call}'; {Consequence}.", call, consequence);
 #pragma warning restore CA1416
 

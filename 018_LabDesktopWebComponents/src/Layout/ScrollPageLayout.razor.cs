@@ -34,7 +34,7 @@ public class ScrollPageLayout : ComponentBase, IAsyncDisposable
     // Filled by the sections through Register.
     private readonly List<ScrollSection> _sections = [];
 
-    private readonly InteropGuard _interop = new(LogSource.Presentation, "Web layout");
+    private readonly InteropGuard _interop = new(LogSource.Web, "Web layout");
 
     private ElementReference _scrollHost;
     private DotNetObjectReference<ScrollPageLayout>? _selfRef;

@@ -31,7 +31,7 @@ public class AssetsPanel : ComponentBase
     /// This wraps the interop call so that a failure is reported under the UI log source and does
     /// not propagate out of rendering.
     /// </summary>
-    readonly InteropGuard _interop = new(LogSource.Ui, "Web logic");
+    readonly InteropGuard _interop = new(LogSource.Web, "Web logic");
 
     /// <summary>The detail preview's image element, whose pixel size is read through interop.</summary>
     ElementReference _detailImage;

@@ -91,7 +91,7 @@ public partial class Events : ComponentBase, IAsyncDisposable
     /// </summary>
     private readonly CancellationTokenSource _historyRefreshCts = new();
 
-    private readonly InteropGuard _interop = new(LogSource.Shell, "Web events");
+    private readonly InteropGuard _interop = new(LogSource.Web, "Web events");
     private bool _showInfo = true;
     private bool _showWarning = true;
     private bool _showError = true;

@@ -364,7 +364,7 @@ namespace Lab.Desktop.Web.Components.Pages
                             // that fails every 500 ms writes one warning, not two a second.
                             _tickFaultJournaled = true;
                             Lab.Desktop.Application.Diagnostics.AppLog.For(
-                                Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.System, "Logic page")
+                                Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.Web, "Logic page")
                                .Warning(ex, "A live tick refresh failed; the tick keeps running.");
                         }
                     }

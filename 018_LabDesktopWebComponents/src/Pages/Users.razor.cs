@@ -50,7 +50,7 @@ public partial class Users : ObservingComponent
     private readonly TreeRevealRequest _treeReveal = new();
 
     /// <summary>Runs the reveal script and logs its failure instead of throwing into the circuit.</summary>
-    private readonly WInterop _interop = new(DCom.USERS, "Web users");
+    private readonly WInterop _interop = new(DCom.Web, "Web users");
 
     private ConfirmDialog? _confirm;
     private MessageDialog? _message;

@@ -474,7 +474,7 @@ public class Welcome : ObservingComponent
          return;
       }
 
-      AppLog.For(LogSource.Signals).Information("Welcome page taken off the rail");
+      AppLog.For(LogSource.Web).Information("Welcome page taken off the rail");
       // The clock stops before leaving, so no wait tries to advance a page on its way out.
       StopClock();
       Nav.NavigateTo(ViewRoute);

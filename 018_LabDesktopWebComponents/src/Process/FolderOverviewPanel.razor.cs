@@ -21,7 +21,7 @@ public class FolderOverviewPanel : ComponentBase
 {
     /// <summary>The marked-node wake source: a card flashes when this source is handed a mark
     /// whose target is one of its children.</summary>
-    private readonly MarkReveal _reveal = new("Folder wall", Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.Module);
+    private readonly MarkReveal _reveal = new("Folder wall", Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.Web);
 
     private ElementReference _wall;
 

@@ -18,7 +18,7 @@ public class ProcessScreenHost : ComponentBase, IAsyncDisposable
 {
     private IReadOnlyList<ComponentViewModel> _components = Array.Empty<ComponentViewModel>();
     private DashboardDefinition? _builtFrom;
-    private readonly LiveTick _tick = new(LogSource.Index, "Process screen");
+    private readonly LiveTick _tick = new(LogSource.Web, "Process screen");
     private CancellationTokenSource? _tickCts;
     private EventHandler? _gateHandler;
 

@@ -601,7 +601,7 @@ public partial class UnitViewPanel : ComponentBase, IAsyncDisposable
         InvokeAsync(() => { Rebuild(); StateHasChanged(); });
     }
 
-    private readonly LiveTick _tick = new(LogSource.UnitPanel, "Unit panel");
+    private readonly LiveTick _tick = new(LogSource.Web, "Unit panel");
 
     protected override void OnAfterRender(bool firstRender)
     {

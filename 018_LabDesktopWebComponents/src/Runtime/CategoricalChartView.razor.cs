@@ -37,7 +37,7 @@ namespace Lab.Desktop.Web.Components.Runtime
                 return;
             }
             _journaled = true;
-            AppLog.For(Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.Shell, "Web chart")
+            AppLog.For(Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.Web, "Web chart")
                   .Warning(failure, "The browser did not answer '{Call}'; {Consequence}.", call, consequence);
         }
 

@@ -35,7 +35,7 @@ public class ChartToolbar : ComponentBase, IAsyncDisposable
     [Inject] private IActionFeed Feed { get; set; } = default!;
 
     // Speaks up when an invocation fails, never bubbles into the render pipe
-    private readonly InteropGuard _interop = new(LogSource.Chart, "Web chart");
+    private readonly InteropGuard _interop = new(LogSource.Web, "Web chart");
     [Inject] private IJSRuntime JS { get; set; } = default!;
 
     [Parameter] public ChartTool Tools { get; set; } = ChartTool.OpenInWindow | ChartTool.AreaZoom | ChartTool.ResetZoom

@@ -231,7 +231,7 @@ public class ChartView : ComponentBase, IAsyncDisposable
             return;
         }
         _journaled = true;
-        AppLog.For(LogSource.Ntm, "Web chart").Warning(failure,
+        AppLog.For(LogSource.Web, "Web chart").Warning(failure,
             "The browser did not answer '{Call}'; {Consequence}.", call, consequence);
     }
 

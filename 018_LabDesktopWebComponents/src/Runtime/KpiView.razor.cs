@@ -221,7 +221,7 @@ public partial class KpiView : ComponentViewBase<KpiComponentViewModel>, IAsyncD
         // The flag is never reset, so one failing browser leaves a single warning for the life of
         // this component, whichever call failed first.
         _journaled = true;
-        AppLog.For(LogSource.Ui, "Web chart").Warning(
+        AppLog.For(LogSource.Web, "Web chart").Warning(
             failure, "The browser did not answer '{Call}'; {Consequence}.", call, consequence);
     }
 

@@ -36,7 +36,7 @@ public static class ElementFocus
         }
         catch (JSException exception)
         {
-            AppLog.For(LogSource.UserInterface, Component).Warning(exception,
+            AppLog.For(LogSource.Web, Component).Warning(exception,
                 "The browser refused focus for element '{ElementId}'; the keyboard stays where it was.",
                 element.Id);
 

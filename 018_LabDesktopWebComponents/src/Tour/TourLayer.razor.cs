@@ -35,7 +35,7 @@ public class TourLayer : ComponentBase, IAsyncDisposable
     /// </summary>
     private static readonly string CloseGlyph = char.ConvertFromUtf32(0xE6CB);
 
-    private readonly InteropGuard _interop = new(LogSource.UserInterface, "Program tour");
+    private readonly InteropGuard _interop = new(LogSource.Web, "Program tour");
 
     /// <summary>
     /// Pages this walk has asked for and that have not been drawn yet, oldest first.

@@ -44,7 +44,7 @@ public class RolesOverviewPanel : ComponentBase
 
     /// <summary>Reveals the marked row once it is rendered; a mark that
     /// names no listed row is tracked as none.</summary>
-    private readonly MarkReveal _reveal = new("Roles list", LogSource.User);
+    private readonly MarkReveal _reveal = new("Roles list", LogSource.Web);
 
     /// <summary>
     /// Resolves the mark against the rows passed in this time, so a mark naming a role that is

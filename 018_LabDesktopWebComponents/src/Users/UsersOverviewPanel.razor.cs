@@ -49,7 +49,7 @@ public class UsersOverviewPanel : ComponentBase
     /// <summary>
     /// Keeps the pending mark across renders so the marked row is revealed once its element exists.
     /// </summary>
-    private readonly MarkReveal _reveal = new("Users list", LogSource.Window);
+    private readonly MarkReveal _reveal = new("Users list", LogSource.Web);
 
     private static readonly string PersonGlyph = char.ConvertFromUtf32(0xED85);
 

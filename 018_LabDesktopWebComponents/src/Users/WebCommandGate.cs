@@ -211,7 +211,7 @@ public sealed class WebCommandGate : IDisposable
         var name = SignedInOperator?.DisplayName;
         _operatorId = null;
         if (name is not null)
-            AppLog.For(LogSource.Info, JournalComponent)
+            AppLog.For(LogSource.Web, JournalComponent)
                 .Information("{Account} signed out of {Origin:l} after it was left alone", name, Where());
         Changed?.Invoke(this, EventArgs.Empty);
     }
@@ -279,7 +279,7 @@ public sealed class WebCommandGate : IDisposable
         // The id is set before this await, so a cancelled or failed MarkLastAccessAsync still
         // leaves the circuit signed in, with no journal entry or Changed raised.
         await _users.MarkLastAccessAsync(user.Id, cancellationToken);
-        AppLog.For(LogSource.Info, JournalComponent).Information("{Account} signed in from {Origin:l}", user.DisplayName, Where());
+        AppLog.For(LogSource.Web, JournalComponent).Information("{Account} signed in from {Origin:l}", user.DisplayName, Where());
         Changed?.Invoke(this, EventArgs.Empty);
         return LocalSignInOutcome.Accepted;
     }
@@ -295,7 +295,7 @@ public sealed class WebCommandGate : IDisposable
         => [$"user:{userId:N}", "client:" + (_origin.Address ?? "unknown")];
 
     private void Journal(LocalUser? user, string reason)
-        => AppLog.For(LogSource.Info, "Station access")
+        => AppLog.For(LogSource.Web, "Station access")
             .Warning("Sign-in refused for {Account} from {Origin:l}: {Reason:l}",
                 user?.DisplayName ?? "an unknown account", Where(), reason);
 

@@ -73,7 +73,7 @@ public partial class RecipeChartWindow : ComponentBase
         }
         catch (Exception fault)
         {
-            AppLog.For(LogSource.UI, "Detached chart").Error(
+            AppLog.For(LogSource.Web, "Detached chart").Error(
                 fault,
                 "The recipe profile of a detached chart window could not be read.");
             _title = L["RecipeWindow_UnreadableTitle"];

@@ -79,7 +79,7 @@ public partial class RunChartWindow : ComponentBase
         }
         catch (Exception fault)
         {
-            AppLog.For(LogSource.UI, "Detached chart").Error(
+            AppLog.For(LogSource.Web, "Detached chart").Error(
                 fault,
                 "The recorded run of a detached chart window could not be read.");
             _title = L["RunWindow_UnreadableTitle"];

@@ -585,7 +585,7 @@ public class DataGrid<TItem> : ComponentBase, IDataGridColumnSink<TItem>
 
 
     /// <summary>if grid is not wired correctly, then all this will do is stop this element from painting</summary>
-    private readonly InteropGuard _interop = new(LogSource.Shell, "Data grid");
+    private readonly InteropGuard _interop = new(LogSource.Web, "Data grid");
     private Microsoft.AspNetCore.Components.ElementReference _gridElement;
     private object? _revealed;
     private object? _revealPending;

@@ -19,7 +19,7 @@ namespace Lab.Desktop.Web.Components.Shared.Navigation;
 /// </summary>
 public class MenuItem : ComponentBase, IDisposable
 {
-    readonly InteropGuard _interop = new(LogSource.Domain, "Web context menu");
+    readonly InteropGuard _interop = new(LogSource.Web, "Web context menu");
 
     // The level used when no parent cascades one to this item. Created once,
     // so the same row never ends up on a different level per access.

@@ -193,10 +193,10 @@ public sealed class HelpBundle
     {
         var bundle = new HelpBundle(webRootPath, AppInfo.Version, CultureInfo.CurrentUICulture.Name);
         if (bundle.IsInstalled)
-            AppLog.For(LogSource.Application, "Help")
+            AppLog.For(LogSource.Web, "Help")
                 .Information("Offline help {Version} ({Culture}) ready", bundle.Version, bundle.Culture);
         else
-            AppLog.For(LogSource.Application, "Help")
+            AppLog.For(LogSource.Web, "Help")
                 .Warning("The help panel has nothing to open: {Reason} (looked under {Path})",
                     bundle.Diagnostic, Path.Combine(webRootPath, FolderName, bundle.Version));
 

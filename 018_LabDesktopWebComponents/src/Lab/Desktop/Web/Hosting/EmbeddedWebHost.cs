@@ -498,7 +498,7 @@ public sealed partial class EmbeddedWebHost
         }
         else
         {
-            AppLog.For(LogSource.General, "Web host").Error(
+            AppLog.For(LogSource.Web, "Web host").Error(
                 "The interface files are missing from this installation ({Path}), so pages are served without their stylesheet, scripts and chart engine. " +
                 "Reinstall Fentatia Lab; the station itself keeps running.", webRoot);
         }
