@@ -165,7 +165,7 @@ public sealed partial class ChannelNode
         MqttTagFault.TopicHasWildcard => text["Tag_MqttTopicWildcard"],
         MqttTagFault.TopicInvalid => text["Tag_MqttTopicInvalid", MaxMatterEndpoint],
         MqttTagFault.ValuePathMalformed => text["Tag_MqttValuePathMalformed"],
-        MqttTagFault.PayloadTemplatePlaceholder => text["Tag_MqttCommandTopicRequired"],
+        MqttTagFault.CommandTopicRequired => text["Tag_MqttCommandTopicRequired"],
         MqttTagFault.CommandTopicHasWildcard => text["Tag_MqttCommandTopicWildcard"],
         MqttTagFault.CommandTopicInvalid => text["Tag_MqttCommandTopicInvalid", MaxMatterEndpoint],
         MqttTagFault.PayloadTemplatePlaceholder => text["Tag_MqttPayloadPlaceholder", "{value}"],
@@ -240,7 +240,7 @@ public sealed partial class ChannelNode
                 => text["Tag_ReadOnly_UnknownValue"].Value,
             PointWriteRefusal.ReportedOnly
                 => text["Tag_ReadOnly_ReportedOnly"].Value,
-            PointWriteRefusal.ReportedOnly
+            PointWriteRefusal.NotWritableFromHmi
                 => text["Tag_ReadOnly_NotWritableFromHmi"].Value,
             _ => null,
         };
@@ -419,7 +419,7 @@ public sealed partial class ChannelNode
     // The wire's size of what the point asks for: offered for Modbus strings, Omron string
     // lengths, and the drivers that read a counted block.
     public bool ShowWireQuantity => (IsModbus && OpcUaType == OpcUaDataType.String) || ShowOmronStringLength
-        || _driver.Kind is DriverKind.Fanuc or DriverKind.Omron or DriverKind.LoRaWan;
+        || _driver.Kind is DriverKind.Beckhoff or DriverKind.Omron or DriverKind.LoRaWan;
 
     /// <summary>What the wire calls its items — registers on Modbus, characters on Omron, bytes elsewhere.</summary>
     public string WireQuantityLabel(IStringLocalizer text)
