@@ -10,9 +10,6 @@ namespace Lab.Desktop.Launcher.Core;
 /// </summary>
 public sealed class DemoProfilePolicy
 {
-    /// <summary>The variable that moves the data root (the same one the application's override reads).</summary>
-    internal const string DataRootVariableName = "GANTERLAB_DATA_ROOT";
-
     /// <summary>The label the owning run leaves in the profile's root.</summary>
     internal const string OwnershipLabelFileName = "demo-profile.owner";
 
@@ -35,7 +32,7 @@ public sealed class DemoProfilePolicy
     public static DemoProfilePolicy FromEnvironment() =>
         Evaluate(
             Environment.GetEnvironmentVariable(MachineFirewallPolicy.DemoVariableName),
-            Environment.GetEnvironmentVariable(DataRootVariableName),
+            DataRootOverride.Resolve(),
             Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "QuadaTro"));
 
     /// <summary>
