@@ -34,7 +34,7 @@ public sealed class ApplicationStringsTests
         }
 
         var settings = services.GetRequiredService<IStringLocalizer<SettingsStrings>>();
-        Assert.Contains("red", settings["AssetRefusal_ColorFormat", "red"].Value);
+        Assert.Contains("red.png", settings["AssetRefusal_FileMissing", "red.png"].Value);
         Assert.True(services.GetRequiredService<IStringLocalizer<SharedStrings>>()["NoSuchKey_Anywhere"].ResourceNotFound);
     }
 
