@@ -81,4 +81,20 @@ public sealed class ApplicationStringsTests
 
         Assert.Empty(missing.Distinct());
     }
+    [Theory]
+    [InlineData(typeof(DashboardStrings), "Refusal_", typeof(Lab.Desktop.Application.Services.Dashboard.DashboardRefusalReason))]
+    [InlineData(typeof(ProcessStrings), "Refusal_", typeof(Lab.Desktop.Domain.Features.Process.Primitives.ProcedureRefusalReason))]
+    [InlineData(typeof(ProcessStrings), "RunFailureCause_", typeof(Lab.Desktop.Domain.Features.Process.Primitives.RunFailureCause))]
+    [InlineData(typeof(StationBrokerStrings), "Refusal_", typeof(Lab.Desktop.Domain.Components.Communication.Primitives.StationBrokerRefusalReason))]
+    [InlineData(typeof(ModbusServerStrings), "Refusal_", typeof(Lab.Desktop.Domain.Components.Communication.Primitives.ModbusServerRefusalReason))]
+    [InlineData(typeof(ConnectorStrings), "DriverDescription_", typeof(Lab.Desktop.Domain.Components.Communication.Primitives.DriverKind))]
+    [InlineData(typeof(ConnectorStrings), "DriverCategory_", typeof(Lab.Desktop.Domain.Components.Communication.Primitives.DriverCategory))]
+    [InlineData(typeof(ConnectorStrings), "DaqmxTagFault_", typeof(Lab.Desktop.Domain.Components.Communication.Primitives.DaqmxTagFault))]
+    public void Every_value_of_an_enum_that_builds_a_key_has_an_entry(Type marker, string prefix, Type values)
+    {
+        var resources = new ResourceManager(marker);
+        var missing = Enum.GetNames(values).Where(name => name != "None")
+            .Where(name => resources.GetString(prefix + name, System.Globalization.CultureInfo.InvariantCulture) is null);
+        Assert.Empty(missing);
+    }
 }
