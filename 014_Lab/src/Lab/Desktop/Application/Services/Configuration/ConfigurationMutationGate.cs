@@ -152,11 +152,8 @@ public sealed partial class ConfigurationMutationGate : IEngineeringLockService,
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(read);
-<<<<<<< HEAD
 
         // The read runs under the same gate as the untyped read; its result is carried out of it.
-=======
->>>>>>> appcore
         T result = default!;
         await RunGatedOperationAsync(
                 async () => result = await read().ConfigureAwait(false),
