@@ -16,7 +16,7 @@ internal sealed class BacnetWriteRefusalException : NotSupportedException
     /// </summary>
     public BacnetWriteRefusalException(string message, WriteRefusal coded)
         : base(message)
-        => this.Carrying(coded);
+        => ThrownWriteRefusal.Carrying(this, coded);
 
     /// <summary>As above, caught from the device client.</summary>
     public BacnetWriteRefusalException(
@@ -24,7 +24,7 @@ internal sealed class BacnetWriteRefusalException : NotSupportedException
         WriteRefusal coded,
         Exception innerException)
         : base(message, innerException)
-        => this.Carrying(coded);
+        => ThrownWriteRefusal.Carrying(this, coded);
 
     /// <summary>
     /// The refusal this failure carries, if it names one.
