@@ -90,7 +90,7 @@ public partial class AppShell : LayoutComponentBase, IDisposable
     /// The health link and the Connector rail item share this route and permission.
     /// </summary>
     internal const string HealthRoute = "/connector";
-    internal const LocalPermission HealthRoutePermission = LocalPermission.MonitorReportsView;
+    internal const LocalPermission HealthRoutePermission = LocalPermission.ConnectorView;
 
     [Inject] private NavigationManager Nav { get; set; } = default!;
     [Inject] private IJSRuntime JS { get; set; } = default!;
@@ -148,13 +148,13 @@ public partial class AppShell : LayoutComponentBase, IDisposable
     internal static readonly IReadOnlyList<ShellRailItem> TopItems =
     [
         new("Rail_Welcome", "/welcome", NodeGlyphs.Welcome,
-            LocalPermission.ViewEdit | LocalPermission.ConnectorEdit | LocalPermission.ProcessView
-            | LocalPermission.LogicEdit | LocalPermission.AgentUse | LocalPermission.SettingsEdit,
+            LocalPermission.DashboardEdit | LocalPermission.ConnectorConfigure | LocalPermission.ProcessView
+            | LocalPermission.LogicConfigure | LocalPermission.AgentManage | LocalPermission.SettingsChange,
             false, false, true, null),
         new("Rail_View", "/view", NodeGlyphs.Screen, null, false, false, false, null),
         new("Rail_Process", "/process", NodeGlyphs.Process,
-            LocalPermission.ProcessStart | LocalPermission.ProcessView | LocalPermission.ProcessStop
-            | LocalPermission.HistoriesView | LocalPermission.RecordingsExport,
+            LocalPermission.ProcessRun | LocalPermission.ProcessView | LocalPermission.ProcessRun
+            | LocalPermission.HistoriesView | LocalPermission.HistoriesExport,
             false, false, false, null),
         new("Rail_Logic", "/logic", NodeGlyphs.Logic, LocalPermission.LogicView, false, false, false, null),
         new("Rail_Connector", HealthRoute, NodeGlyphs.Connector, HealthRoutePermission, false, false, false, null),
@@ -165,9 +165,9 @@ public partial class AppShell : LayoutComponentBase, IDisposable
     [
         new("Rail_Validation", "/validation", NodeGlyphs.Validation, LocalPermission.ValidationView, false, false, false, null),
         new("Rail_Events", "/events", NodeGlyphs.Events, LocalPermission.EventsView, false, false, false, null),
-        new("Rail_Agent", "/agent", NodeGlyphs.Agent, LocalPermission.AgentUse, false, false, false, "Rail_AgentWrapped"),
-        new("Rail_RemoteAccess", "/remote-access", NodeGlyphs.RemoteAccess, LocalPermission.RemoteAccessManage, false, false, false, "Rail_RemoteAccessWrapped"),
-        new("Rail_Settings", "/settings", NodeGlyphs.Settings, LocalPermission.SettingsView, false, false, false, "Rail_SettingsWrapped"),
+        new("Rail_Agent", "/agent", NodeGlyphs.Agent, LocalPermission.AgentManage, false, false, false, "Rail_AgentWrapped"),
+        new("Rail_RemoteAccess", "/remote-access", NodeGlyphs.RemoteAccess, LocalPermission.RemoteAccessView, false, false, false, "Rail_RemoteAccessWrapped"),
+        new("Rail_Settings", "/settings", NodeGlyphs.Settings, LocalPermission.SettingsChange, false, false, false, "Rail_SettingsWrapped"),
         new("Rail_Account", "/account", string.Empty, null, true, true, false, null),
     ];
 
@@ -513,7 +513,7 @@ public partial class AppShell : LayoutComponentBase, IDisposable
     /// The health readout is a link only for viewers who may open connector reports on an unlocked
     /// device. Everyone else gets a still readout.
     /// </summary>
-    private bool HealthOpens => !DeviceLocked && _gate.Can(LocalPermission.MonitorReportsView);
+    private bool HealthOpens => !DeviceLocked && _gate.Can(LocalPermission.ConnectorView);
 
     private void NavigateToAlarms() => NavigateTo("/events?view=alarms");
 
