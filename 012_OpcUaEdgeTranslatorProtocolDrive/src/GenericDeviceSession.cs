@@ -340,7 +340,7 @@ internal sealed class GenericDeviceSession
         int coveredEnd;
         int sumStart;
         int end;
-        if (endpoint.ChecksumPlacement == GenericChecksumPlacement.Suffix)
+        if (endpoint.ChecksumPlacement == GenericChecksumPlacement.AfterEnd)
         {
             // Suffix layout is message, terminator, checksum. For 10 bytes with a width of 2 and a
             // terminator of 1, the sum is at 8, the message ends at 7, and coverage runs up to 8

@@ -61,7 +61,7 @@ internal sealed class GenericFramer
         _length = endpoint.MessageLength;
         _gap = TimeSpan.FromMilliseconds(endpoint.SilenceGapMs);
         _trailer = endpoint.Checksum != GenericChecksumKind.None
-            && endpoint.ChecksumPlacement == GenericChecksumPlacement.Suffix
+            && endpoint.ChecksumPlacement == GenericChecksumPlacement.AfterEnd
                 ? endpoint.ChecksumWidth
                 : 0;
         // With no start marker every byte belongs to a message, so the framer begins inside one.
