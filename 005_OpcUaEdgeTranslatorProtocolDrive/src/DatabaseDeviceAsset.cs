@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 using Lab.Desktop.Application.Diagnostics;
 using Lab.Desktop.Application.EdgeRuntime.Common;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
-using Lab.Desktop.Domain.Components.Communication.Components.Ua;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Definitions;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
