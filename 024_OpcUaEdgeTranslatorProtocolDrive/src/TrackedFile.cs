@@ -94,6 +94,10 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                 else
                 {
                     Lines.Update(stream, length, rewritten, Settled);
+
+                    // A whole file tag reads the document's text in any format.
+                    stream.Seek(0, SeekOrigin.Begin);
+                    Document.Update(stream, length, written);
                 }
             }
             catch (Exception ex) when (FileOpening.IsMissing(ex))
