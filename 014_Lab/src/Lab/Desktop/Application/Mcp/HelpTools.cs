@@ -82,7 +82,7 @@ public sealed class HelpTools
         // either an article or an error.
         if (result.Failure is { } failure || result.Article is null)
         {
-            var reason = result.Failure ?? HelpLookupFailure.ArticleNotFound;
+            var reason = result.Failure ?? HelpLookupFailure.ArticleMissing;
             return McpToolSupport.Error(result.Diagnostic ?? reason.ToString(),
                 Hint(reason, result.Cultures, result.Suggestions.Select(suggestion => suggestion.Slug).ToArray()));
         }
@@ -106,10 +106,10 @@ public sealed class HelpTools
     private static string Hint(HelpLookupFailure failure, IReadOnlyList<string> cultures, IReadOnlyList<string>? suggestions = null)
         => failure switch
         {
-            HelpLookupFailure.CultureNotCarried when cultures.Count > 0 =>
+            HelpLookupFailure.CultureMissing when cultures.Count > 0 =>
                 "The help carries these cultures: " + string.Join(", ", cultures)
                 + ". Call again with one of them as 'culture', and tell the user the documentation is not available in the language asked for.",
-            HelpLookupFailure.ArticleNotFound =>
+            HelpLookupFailure.ArticleMissing =>
                 suggestions is { Count: > 0 }
                     ? "Closest articles: " + string.Join(", ", suggestions) + ". help_search with no query lists every slug."
                     : "Call help_search to find the article's slug; with no query it lists every article.",

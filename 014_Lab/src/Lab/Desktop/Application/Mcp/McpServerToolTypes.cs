@@ -92,17 +92,17 @@ internal static class SnmpDiscoveryArguments
 					$"No Snmp device is named '{snmpDevice}'.",
 					"Call connector_browse to list the Snmp devices, or scan an address with target and snmpCommunity.");
 
-			// A configured device supplies its own address, version and credentials, so Target and
-			// SnmpCommunity stay null and Port and SnmpVersion here are only placeholders for the
+			// A configured device supplies its own address, version and credentials, so Host and
+			// Community stay null and Port and Version here are only placeholders for the
 			// record; DeviceId is what selects the agent.
 			options = new SnmpDiscoveryOptions(
-				Target: null,
+				Host: null,
 				Port: 161,
-				SnmpVersion: SnmpVersion.V2c,
-				SnmpCommunity: null,
+				Version: SnmpVersion.V2c,
+				Community: null,
 				DeviceId: device.Id,
 				Subtrees: subtrees,
-				Subtree: subtree);
+				ExtraSubtree: subtree);
 			return null;
 		}
 
@@ -113,7 +113,7 @@ internal static class SnmpDiscoveryArguments
 				"(a configured Snmp device, the only way to scan an SNMPv3 agent).");
 
 		var snmpVersionValue = SnmpVersion.V2c;
-		if (snmpVersion != null && !SnmpEndpoint.TryParseVersion(snmpVersion, ref snmpVersionValue))
+		if (snmpVersion != null && !SnmpEndpoint.TryParseVersion(snmpVersion, out snmpVersionValue))
 			return McpToolSupport.Error($"Unknown SNMP version '{snmpVersion}'.", "Pass V1 or V2c.");
 		// V3 is refused here even when parsed, because this path has no place for a user and
 		// passwords; only a configured device carries them.
@@ -134,12 +134,12 @@ internal static class SnmpDiscoveryArguments
 				"Pass the agent's UDP port, 1-65535; default 161.");
 
 		options = new SnmpDiscoveryOptions(
-			Target: target.Trim(),
+			Host: target.Trim(),
 			Port: port ?? 161,
-			SnmpVersion: snmpVersionValue,
-			SnmpCommunity: snmpCommunity,
+			Version: snmpVersionValue,
+			Community: snmpCommunity,
 			Subtrees: subtrees,
-			Subtree: subtree);
+			ExtraSubtree: subtree);
 		return null;
 	}
 

@@ -14,6 +14,12 @@ public enum HelpLookupFailure
 
     /// <summary>The article file is absent or could not be read.</summary>
     ArticleUnavailable,
+
+    /// <summary>No readable help is installed for the running version.</summary>
+    NotInstalled,
+
+    /// <summary>The help of the running version is not written in the requested culture.</summary>
+    CultureMissing,
 }
 
 /// <summary>One topic shown in Help, with enough metadata for an in-app index.</summary>
