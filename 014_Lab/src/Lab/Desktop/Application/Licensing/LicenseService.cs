@@ -213,9 +213,9 @@ public sealed class LicenseService : ILicenseService, IDisposable
         // looks at it does not claim its absence.
         SignedLicense = SignedLicenseCheck.NotChecked;
 
-        // Only SignedIn and ExpiringSoon count as a session. Every other account state takes the
-        // offline path, which relies on the stored license copy alone.
-        bool connected = _account.State is AccountState.SignedIn or AccountState.ExpiringSoon;
+        // Only SignedIn counts as a session. Every other account state takes the offline path,
+        // which relies on the stored license copy alone.
+        bool connected = _account.State is AccountState.SignedIn;
 
         if (!connected)
         {
@@ -245,9 +245,9 @@ public sealed class LicenseService : ILicenseService, IDisposable
 
         SignedLicenseCheck check = result switch
         {
-            LicenseKeyVerdict.Valid => new SignedLicenseCheck(SignedLicenseStanding.Confirmed, Plan: plan),
-            LicenseKeyVerdict.Expired => new SignedLicenseCheck(SignedLicenseStanding.Expired, ExpiresAt: expiresAt),
-            LicenseKeyVerdict.NotCovered => new SignedLicenseCheck(SignedLicenseStanding.NotCovered, Plan: plan),
+            LicenseKeyVerdict.Valid => new SignedLicenseCheck(SignedLicenseStanding.Confirmed, CoveredYear: plan),
+            LicenseKeyVerdict.Expired => new SignedLicenseCheck(SignedLicenseStanding.Expired, ExpiredOn: expiresAt),
+            LicenseKeyVerdict.NotCovered => new SignedLicenseCheck(SignedLicenseStanding.NotCovered, CoveredYear: plan),
             _ => new SignedLicenseCheck(SignedLicenseStanding.NotConfirmed),
         };
 
@@ -297,13 +297,13 @@ public sealed class LicenseService : ILicenseService, IDisposable
         switch (result)
         {
             case LicenseKeyVerdict.Valid:
-                SignedLicense = new SignedLicenseCheck(SignedLicenseStanding.Confirmed, Plan: plan);
+                SignedLicense = new SignedLicenseCheck(SignedLicenseStanding.Confirmed, CoveredYear: plan);
                 // An offline license that verifies is held until its printed expiry, just like an
                 // online one, and is rechecked by the same timer.
                 LingerTillLapse(expiresAt - now);
                 return LicenseState.Licensed;
             case LicenseKeyVerdict.NotCovered:
-                SignedLicense = new SignedLicenseCheck(SignedLicenseStanding.NotCovered, Plan: plan);
+                SignedLicense = new SignedLicenseCheck(SignedLicenseStanding.NotCovered, CoveredYear: plan);
                 // A license that verifies but does not cover this build gives None offline, while
                 // online it gives Restricted.
                 return LicenseState.Anonymous;
