@@ -63,7 +63,7 @@ internal sealed partial class ReportComposer
     )
     {
         private static string LocalizedSectionTitle(IStringLocalizer text) =>
-            ReportSectionNames.For(ReportSectionKind.Criteria, text);
+            ReportSectionNames.For(ReportSectionKind.Chart, text);
 
         public static ChartFraming Create(
             ReportTemplate definition,

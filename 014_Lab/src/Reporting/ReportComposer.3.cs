@@ -27,7 +27,7 @@ internal sealed partial class ReportComposer
         public RunImportReceipt? ImportReceipt;
         public IReadOnlyList<ReportSectionKind> SectionKinds = null!;
         public IReadOnlyList<RunMetadataValue> MetadataValues = null!;
-        public RunChartImage Figure = null!;
+        public RunChartImage Figure;
         public ChartFraming FigureCaption = null!;
         public IReadOnlyList<RunCriterionResult> CriteriaResults = null!;
         public IReadOnlyList<OccurrenceEpisode> OccurrenceEpisodes = null!;
@@ -114,7 +114,7 @@ internal sealed partial class ReportComposer
                     case ReportSectionKind.Metadata:
                         if (MetadataValues.Count > 0)
                         {
-                            Composer.ComposeComments(column, MetadataValues);
+                            Composer.ComposeMetadata(column, MetadataValues);
                         }
 
                         break;
@@ -148,7 +148,7 @@ internal sealed partial class ReportComposer
                     case ReportSectionKind.Occurrences:
                         if (OccurrenceEpisodes.Count > 0)
                         {
-                            Composer.ComposeComments(column, OccurrenceEpisodes);
+                            Composer.ComposeOccurrences(column, OccurrenceEpisodes);
                         }
 
                         // The audit timeline is built only when the template asks for it;
@@ -159,11 +159,11 @@ internal sealed partial class ReportComposer
                             : BuildOccurrenceTimeline(OccurrenceEvents, ObservationMarkers, Composer.processTextLocalizer);
                         if (occurrenceRows.Count > 0)
                         {
-                            Composer.ComposeComments(column, occurrenceRows);
+                            Composer.ComposeOccurrenceEvents(column, occurrenceRows);
                         }
 
                         break;
-                    case ReportSectionKind.Comments:
+                    case ReportSectionKind.Recipe:
                         // A single planned recipe takes precedence; the list of recipe writes
                         // prints only when no single recipe is set.
                         if (SingleRecipeWrite is not null)
@@ -338,7 +338,7 @@ internal sealed partial class ReportComposer
                         CriterionEvidenceFormatter.Worst(result, Composer.localization)];
                 }
 
-                ComposeSectionTitle(table.Cell().Element(SubtleRowStyle), evidence);
+                ComposeSegmentedCell(table.Cell().Element(SubtleRowStyle), evidence);
                 // When the result names no affected channels, the formatter supplies the text;
                 // otherwise each name is passed through the alias resolver and joined with commas.
                 table.Cell().Element(SubtleRowStyle).Text(result.AffectedChannelNames.Count == 0

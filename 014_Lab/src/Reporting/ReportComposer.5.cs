@@ -18,11 +18,11 @@ namespace Reporting;
 
 internal sealed partial class ReportComposer
 {
-    public async Task<string> GenerateReportAsync(
+    public async Task<string> PublishAsync(
         DaqSession session,
         ReportTemplate template,
         RunContext? context,
-        string documentName,
+        string? documentName,
         CancellationToken cancellationToken)
     {
         // Named reports carry no sample banner; the returned run feeds the file name below.
@@ -40,7 +40,7 @@ internal sealed partial class ReportComposer
         // get distinct files.
         string namedBase = RunExportFileNameBuilder.AppendDocumentName(
             baseName,
-            documentName);
+            documentName ?? string.Empty);
         string fileName = $"{namedBase}.pdf";
 
         string finalPath = Path.Combine(directory, fileName);
@@ -67,16 +67,16 @@ internal sealed partial class ReportComposer
     public async Task ExportReportAsync(
         DaqSession session,
         ReportTemplate template,
-        string actorDisplayName,
+        string printerQueueName,
         CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(session);
-        // A print must be attributed to an operator, so an empty or whitespace-only name is
+        // A sample is printed on a chosen queue, so an empty or whitespace-only queue name is
         // refused before any document is built.
-        if (string.IsNullOrWhiteSpace(actorDisplayName))
+        if (string.IsNullOrWhiteSpace(printerQueueName))
         {
             throw new ProcessConfigurationException(ProcedureRefusal.For(
-                ProcedureRefusalReason.OperatorIdentityRequired));
+                ProcedureRefusalReason.PrinterQueueNotChosen));
         }
 
         var (document, _) = await BuildReportDocumentAsync(
@@ -105,7 +105,7 @@ internal sealed partial class ReportComposer
             cancellationToken.ThrowIfCancellationRequested();
             await printerService.PrintAsync(
                 finalPath,
-                actorDisplayName.Trim(),
+                printerQueueName.Trim(),
                 "Fentatia Lab report sample · " + template.Name,
                 cancellationToken);
         }
@@ -209,7 +209,7 @@ internal sealed partial class ReportComposer
             ? await BuildHistorySummaryAsync(
                 data.History,
                 framing.FilterAcquisitions(data.Acquisitions),
-                framing.FilterByTime(data.Annotations, annotation => annotation.Timestamp),
+                framing.FilterByTime(data.Annotations, annotation => annotation.At),
                 cancellationToken)
             : RunChartImage.NothingToPlot;
 

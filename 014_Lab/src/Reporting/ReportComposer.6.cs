@@ -110,7 +110,7 @@ internal sealed partial class ReportComposer
     /// Archives the published report of an action in the run's store (opening the run's own store when none is given) and prints it
     /// when the action asks for it.
     /// </summary>
-    public async Task ArchiveReportAsync(DaqSession session, string reportPath, ReportTemplate template, ActionEntry action, IDaqAcquisitionStore? store, CancellationToken cancellationToken)
+    public async Task PrintAndFreezeAsync(DaqSession session, string reportPath, ReportTemplate template, ActionEntry action, IDaqAcquisitionStore? store, CancellationToken cancellationToken)
     {
         // The report bytes are stored in the run only when the action freezes its report there;
         // otherwise the artifact keeps just the file name.

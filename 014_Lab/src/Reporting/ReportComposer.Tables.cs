@@ -1,4 +1,5 @@
 using Lab.Desktop.Application.Presentation.Process;
+using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Application.Services.Process;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Features.Process.History;
@@ -64,7 +65,7 @@ internal sealed partial class ReportComposer
                     : loc["Episode_Unknown"].Value);
                 // Cells are added in header order, so the five cells per episode must stay aligned
                 // with the five header titles below.
-                ComposeSectionTitle(table.Cell().Element(SubtleRowStyle), Owner.DescribeEpisode(episode));
+                ComposeSegmentedCell(table.Cell().Element(SubtleRowStyle), Owner.DescribeEpisode(episode));
                 ComposeSubtitle(table.Cell().Element(SubtleRowStyle), OccurrenceEpisodePresentation.ActiveDurationText(episode, loc));
                 ComposeSubtitle(table.Cell().Element(SubtleRowStyle),
                     OccurrenceEpisodePresentation.UnavailableDurationText(episode, loc));
@@ -182,7 +183,7 @@ internal sealed partial class ReportComposer
 
         internal DateTimeOffset ResolveStart(OccurrenceEventReportRow row)
         {
-            return ResolveRowTimestamp(row, TimeLookup);
+            return EffectiveStart(row, TimeLookup);
         }
 
         internal int ResolveSequence(OccurrenceEventReportRow row)

@@ -70,7 +70,7 @@ internal sealed partial class ReportComposer
             var synthesisedFact = events
                 .Where(matcher.Matches)
                 .OrderBy(item => item.At)
-                .ThenBy(item => item.TransitionSequence)
+                .ThenBy(item => item.ObservationSequence)
                 .FirstOrDefault();
             if (synthesisedFact is not null)
             {
