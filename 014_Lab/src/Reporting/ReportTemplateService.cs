@@ -168,7 +168,7 @@ internal sealed class ReportTemplateService : IReportTemplateService
         DaqSessionPage recent = await repository.QueryAsync(
             new DaqSessionQuery
             {
-                States = [DaqSessionState.Aborted, DaqSessionState.Aborted],
+                States = [DaqSessionState.Completed, DaqSessionState.Aborted],
                 Limit = 1,
             },
             cancellationToken);
