@@ -10,6 +10,7 @@ using Lab.Desktop.Domain.Features.Process.History;
 using Lab.Desktop.Domain.Features.Process.Primitives;
 using Lab.Desktop.Domain.Features.Process.Sessions;
 using Lab.Desktop.Domain.Features.Settings.Abstractions;
+using Lab.Desktop.Domain.Features.Settings.Primitives;
 using Lab.Desktop.Domain.Features.UserAssets.Abstractions;
 using Lab.Desktop.Domain.Repository;
 using Microsoft.Extensions.Localization;
@@ -36,6 +37,7 @@ internal sealed partial class ReportComposer
     private readonly IPdfPrinterService printerService;
     private readonly IChartImageRenderer chartRenderer;
     private readonly IUserAssetService userAssets;
+    private readonly IStationBrandingService branding;
     private readonly ILocalizationService localization;
     private readonly IStringLocalizer<ProcessStrings> processTextLocalizer;
 
@@ -46,6 +48,7 @@ internal sealed partial class ReportComposer
         IPdfPrinterService printerService,
         IChartImageRenderer chartRenderer,
         IUserAssetService userAssets,
+        IStationBrandingService branding,
         ILocalizationService localization,
         IStringLocalizer<ProcessStrings> processTextLocalizer)
     {
@@ -55,6 +58,7 @@ internal sealed partial class ReportComposer
         this.printerService = printerService;
         this.chartRenderer = chartRenderer;
         this.userAssets = userAssets;
+        this.branding = branding;
         this.localization = localization;
         this.processTextLocalizer = processTextLocalizer;
     }
@@ -201,9 +205,12 @@ internal sealed partial class ReportComposer
         return bytes[0] == 0xFF && bytes[1] == 0xD8 && bytes[2] == 0xFF;
     }
 
-    /// <summary>The file of the template's logo, or null where it names none that resolves.</summary>
+    /// <summary>The file of the template's logo: the picked image, else the station's (light) logo;
+    /// null where it resolves to none.</summary>
     private string? ResolveLogoPath(ReportTemplate template) =>
-        template.LogoAssetId is { } assetId ? userAssets.ResolvePath(assetId) : null;
+        template.LogoAssetId is { } assetId && assetId != Guid.Empty
+            ? userAssets.ResolvePath(assetId) is { Length: > 0 } picked ? picked : null
+            : branding.ResolvePath(BrandingImage.Logo);
 
     private static SemaphoreSlim LockFor(string destinationPath) =>
         FileLocks.GetOrAdd(Path.GetFullPath(destinationPath), static _ => new SemaphoreSlim(1, 1));
