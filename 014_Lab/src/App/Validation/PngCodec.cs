@@ -295,6 +295,65 @@ internal static class PngCodec
         }
     }
 
+    /// <summary>
+    /// Encodes 8-bit RGB pixels (three bytes per pixel, rows top to bottom) as a PNG. Each row
+    /// takes the filter whose output scores lowest.
+    /// </summary>
+    public static byte[] Encode(int width, int height, byte[] pixels)
+    {
+        System.ArgumentOutOfRangeException.ThrowIfLessThan(width, 1);
+        System.ArgumentOutOfRangeException.ThrowIfLessThan(height, 1);
+        int rowBytes = width * 3;
+        System.ArgumentOutOfRangeException.ThrowIfLessThan(pixels.Length, rowBytes * height);
+
+        using var png = new System.IO.MemoryStream();
+        png.Write(Signature);
+
+        System.Span<byte> header = stackalloc byte[13];
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header, width);
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(header[4..], height);
+        header[8] = 8; // bit depth
+        header[9] = 2; // colour type: RGB
+        header[10] = 0;
+        header[11] = 0;
+        header[12] = 0;
+        WriteChunk(png, "IHDR"u8, header);
+
+        using (var data = new System.IO.MemoryStream())
+        {
+            using (var deflate = new System.IO.Compression.ZLibStream(data, System.IO.Compression.CompressionLevel.Optimal, leaveOpen: true))
+            {
+                byte[] best = new byte[rowBytes];
+                byte[] candidate = new byte[rowBytes];
+                for (int y = 0; y < height; y++)
+                {
+                    var row = new System.ReadOnlySpan<byte>(pixels, y * rowBytes, rowBytes);
+                    var prior = y == 0 ? System.ReadOnlySpan<byte>.Empty : new System.ReadOnlySpan<byte>(pixels, (y - 1) * rowBytes, rowBytes);
+                    int bestFilter = 0;
+                    long bestScore = FilterRow(0, row, prior, best);
+                    for (int filter = 1; filter <= 4; filter++)
+                    {
+                        long score = FilterRow(filter, row, prior, candidate);
+                        if (score < bestScore)
+                        {
+                            bestScore = score;
+                            bestFilter = filter;
+                            (best, candidate) = (candidate, best);
+                        }
+                    }
+
+                    deflate.WriteByte((byte)bestFilter);
+                    deflate.Write(best);
+                }
+            }
+
+            WriteChunk(png, "IDAT"u8, data.ToArray());
+        }
+
+        WriteChunk(png, "IEND"u8, System.ReadOnlySpan<byte>.Empty);
+        return png.ToArray();
+    }
+
     private static long FilterRow(
         int filter,
         System.ReadOnlySpan<byte> row,

@@ -40,7 +40,7 @@ public static class FeedbackCaptureFit
             // oversized images.
             if ((long)width * height <= maxPixels)
             {
-                var encoded = PngCodec.A(width, height, pixels);
+                var encoded = PngCodec.Encode(width, height, pixels);
                 if (encoded.Length <= maxBytes)
                 {
                     return new FeedbackCapture(encoded, width, height, Reduced: true);

@@ -44,9 +44,9 @@ public sealed class FeedbackSender : IFeedbackService
         // refused below when no token can be had.
         var requiresToken = report.Kind != FeedbackKind.Bug;
         if (requiresToken && _account.IsLocalSession)
-            return new FeedbackSendOutcome(Delivered: false, Message: _text["Report_DemoProfile"], CaptureDropped: false);
+            return new FeedbackSendOutcome(Accepted: false, Error: _text["Report_DemoProfile"], CaptureDropped: false);
 
-        var signedIn = _account.State is AccountState.AccessGranted or AccountState.Linked;
+        var signedIn = _account.State is AccountState.SignedIn or AccountState.SignedInOffline;
 
         // An anonymous report never asks the account for a token, so it carries no identity even
         // when the user is signed in.
@@ -56,7 +56,7 @@ public sealed class FeedbackSender : IFeedbackService
         // signed-out user, or one asking to stay anonymous, goes on and posts with no
         // Authorization header.
         if (requiresToken && signedIn && !report.Anonymous && string.IsNullOrEmpty(token))
-            return new FeedbackSendOutcome(Delivered: false, Message: _text["Report_SignInRequired"], CaptureDropped: false);
+            return new FeedbackSendOutcome(Accepted: false, Error: _text["Report_SignInRequired"], CaptureDropped: false);
 
         // A capture the server cannot take is not worth sending alone: the report's message is
         // what the user wrote, the screenshot decoration. Shrink it down to the server's cap;
@@ -70,7 +70,7 @@ public sealed class FeedbackSender : IFeedbackService
             // and a null result means no smaller PNG fits, so the whole report stops here.
             capture = FeedbackCaptureLimits.Fits(captureBytes) ? captureBytes : FeedbackCaptureFit.Fit(captureBytes)?.Png;
             if (capture is null)
-                return new FeedbackSendOutcome(Delivered: false, Message: _text["Report_CaptureTooLarge"], CaptureDropped: false);
+                return new FeedbackSendOutcome(Accepted: false, Error: _text["Report_CaptureTooLarge"], CaptureDropped: false);
         }
 
         try
@@ -97,14 +97,14 @@ public sealed class FeedbackSender : IFeedbackService
             {
                 // The server may discard the capture and keep the report, and says so in the body.
                 var wasDropped = capture is not null && ErrorOf(body, "capture") == "dropped";
-                return new FeedbackSendOutcome(Delivered: true, Message: null, CaptureDropped: wasDropped);
+                return new FeedbackSendOutcome(Accepted: true, Error: null, CaptureDropped: wasDropped);
             }
 
-            return new FeedbackSendOutcome(Delivered: false, Message: MessageFor(response.StatusCode, ErrorOf(body, "error")), CaptureDropped: false);
+            return new FeedbackSendOutcome(Accepted: false, Error: MessageFor(response.StatusCode, ErrorOf(body, "error")), CaptureDropped: false);
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
-            return new FeedbackSendOutcome(Delivered: false, Message: null, CaptureDropped: false);
+            return new FeedbackSendOutcome(Accepted: false, Error: null, CaptureDropped: false);
         }
         catch (Exception ex)
         {
@@ -112,7 +112,7 @@ public sealed class FeedbackSender : IFeedbackService
 
             // A null message here means the failure was not a reachability problem. The outcome
             // still reports the report as undelivered.
-            return new FeedbackSendOutcome(Delivered: false, Message: GetUnreachableMessage(ex, _text), CaptureDropped: false);
+            return new FeedbackSendOutcome(Accepted: false, Error: GetUnreachableMessage(ex, _text), CaptureDropped: false);
         }
     }
 
