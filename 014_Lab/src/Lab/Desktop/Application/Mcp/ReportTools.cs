@@ -98,7 +98,7 @@ public sealed class ReportTools {
             kind = wanted.ToString(),
             summary = line,
             included = _form.Capture is not null,
-            captureNote = _form.CaptureProblem is { } note && note != CaptureProblem.None ? note.ToString() : null,
+            captureNote = _form.CaptureProblem is { } note && note != ReportCaptureProblem.None ? note.ToString() : null,
             message = "The report form is open in the station's window with this text. Nothing has been sent: the person reads it, may correct it, and presses Send, and the outcome shows in the station's status bar, not here. Tell the person the report is waiting for them at the station.",
         };
     }
