@@ -45,7 +45,7 @@ public static class LogicCommandGate
     /// offering. The permission half stays with <see cref="CanOperate"/>.
     /// </summary>
     public static bool IsWaitingForAnswer(AlarmState state) =>
-        state is AlarmState.Missed or AlarmState.Queued;
+        state is AlarmState.ActiveUnacked or AlarmState.ClearedUnacked;
 
     /// <summary>
     /// A lock takes precedence over permission: when locked, the caller's reason is returned even

@@ -27,6 +27,19 @@ public static class ProgramTour
     /// <summary>The permissions the process lessons open with.</summary>
     public const LocalPermission ProcessModels = (LocalPermission)0x1400C0;
 
+    /// <summary>The permission the recorded-runs lesson opens with.</summary>
+    public const LocalPermission RecordsView = HistoriesView;
+
+    /// <summary>The permission the agent lessons open with.</summary>
+    public const LocalPermission AgentUse = AgentManage;
+
+    /// <summary>The permission the settings lesson opens with.</summary>
+    public const LocalPermission SettingsView = SettingsChange;
+
+    /// <summary>Every area the tour opens with; holding any one of them offers the tour.</summary>
+    public const LocalPermission Any = DashboardView | ConnectorView | LogicView | ProcessModels | RecordsView
+        | EventsView | ValidationView | AgentUse | RemoteAccess | SettingsView;
+
     /// <summary>Whether the tour is offered at all: always for a visitor's showcase, otherwise
     /// when the effective permission holds one of the areas the tour opens with.</summary>
     public static bool IsOffered(bool visitorShowcase, LocalPermission effective) =>
