@@ -40,7 +40,7 @@ public sealed class OidcAccountService : IAccountService, IDisposable
     /// Matched as an ordinal substring of the sign-in error or its description. Changing it changes
     /// which failures get a second port attempt and the port-unavailable message.
     /// </summary>
-    private const string LoopbackPortUnavailablePrefix = "fentatia_loopback_port_unavailable";
+    internal const string LoopbackPortUnavailablePrefix = "fentatia_loopback_port_unavailable";
 
     /// <summary>
     /// Access tokens count as expired this long before their stated expiry. For example, a token
@@ -1063,4 +1063,15 @@ public sealed class OidcAccountService : IAccountService, IDisposable
         Rejected,
         Transient
     }
+
+    /// <summary>The station as the account registers it: its name and the version it runs.</summary>
+    private sealed record StationVersionPayload<TName, TVersion>(
+        [property: System.Text.Json.Serialization.JsonPropertyName("name")] TName Name,
+        [property: System.Text.Json.Serialization.JsonPropertyName("version")] TVersion Version);
+
+    /// <summary>The station as the account registers it, with the integrator that looks after it.</summary>
+    private sealed record StationIntegratorPayload<TName, TIntegrator, TVersion>(
+        [property: System.Text.Json.Serialization.JsonPropertyName("name")] TName Name,
+        [property: System.Text.Json.Serialization.JsonPropertyName("integratorId")] TIntegrator IntegratorId,
+        [property: System.Text.Json.Serialization.JsonPropertyName("version")] TVersion Version);
 }
