@@ -81,7 +81,7 @@ internal sealed class LocalUserService : ILocalUserService
     private Guid ValidateAssignableRole(Guid roleId)
     {
         var role = this.FindRole(roleId) ?? throw Refusal(LocalUserRefusalReason.RoleNotOnStation);
-        if (role.Kind == LocalRoleKind.Master) throw Refusal(LocalUserRefusalReason.MasterCannotBeDeleted);
+        if (role.Kind == LocalRoleKind.Anonymous) throw Refusal(LocalUserRefusalReason.AnonymousRoleNotAssignable);
         return roleId;
     }
 
