@@ -134,7 +134,7 @@ internal sealed class DeclaredFolderService(
         // normalized is refused.
         if (!DeclaredFolderPath.TryNormalize(area, destination, out var normalizedDestination))
         {
-            throw ValidationRules.CreateException(ConfigurationNameRefusalReason.InvalidPath, Kind);
+            throw ValidationRules.CreateException(ConfigurationNameRefusalReason.FolderTooDeep, Kind);
         }
 
         var comparer = DeclaredFolderPath.Comparer(area);
@@ -175,7 +175,8 @@ internal sealed class DeclaredFolderService(
             }
 
             // The copy keeps the other stored fields of the original and takes only the new path.
-            var entity = folder.CreateDetachedCopy();
+            var entity = new DeclaredFolder { Id = folder.Id, Path = folder.Path };
+            entity.CopyStateFrom(folder);
             entity.Path = rebased;
             await SaveAsync(entity, cancellationToken).ConfigureAwait(false);
             moved++;
@@ -186,14 +187,14 @@ internal sealed class DeclaredFolderService(
     }
 
     /// <summary>
-    /// Returns null for an empty path and throws InvalidPath for one that cannot be normalized.
+    /// Returns null for an empty path and throws FolderTooDeep for one that cannot be normalized.
     /// Callers decide what empty means.
     /// </summary>
     private static string? Normalize(DeclaredFolderArea area, string? path)
     {
         if (!DeclaredFolderPath.TryNormalize(area, path, out var normalized))
         {
-            throw ValidationRules.CreateException(ConfigurationNameRefusalReason.InvalidPath, Kind);
+            throw ValidationRules.CreateException(ConfigurationNameRefusalReason.FolderTooDeep, Kind);
         }
 
         return normalized;
@@ -230,13 +231,11 @@ internal sealed class DeclaredFolderService(
     }
 
     /// <summary>
-    /// The equipment-label and ISO areas log to their own sources, and every other area logs under
-    /// Preservation.
+    /// Every area logs under the application's source.
     /// </summary>
     private static ILogger Log(DeclaredFolderArea area) => AppLog.For(area switch
     {
         DeclaredFolderArea.ProcessLabels => LogSource.App,
-        DeclaredFolderArea.IsoStore            => LogSource.App,
         _                                      => LogSource.App
     });
 }
