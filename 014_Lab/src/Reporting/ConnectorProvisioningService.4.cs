@@ -112,9 +112,10 @@ internal sealed partial class ConnectorProvisioningService : IConnectorProvision
     /// Applies a configuration change and, on failure, runs rollback, then restart, then stop only
     /// if restart failed. Each step's error is caught so later steps still run, and every collected
     /// error goes into one exception that is always thrown. The caller therefore sees the original
-    /// failure even when recovery succeeds.
+    /// failure even when recovery succeeds. Callers pass first the step that puts the stored
+    /// state back, and last the apply (null for applying the whole configuration).
     /// </summary>
-    private async Task ApplyChangeAsync(Func<Task> apply, string name, Func<Task> rollback)
+    private async Task ApplyChangeAsync(Func<Task> rollback, string name, Func<Task>? apply)
     {
         try
         {

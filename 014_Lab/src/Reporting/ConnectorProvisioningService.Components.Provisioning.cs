@@ -28,7 +28,7 @@ internal sealed partial class ConnectorProvisioningService : IConnectorProvision
             IReadOnlyList<string> portsInUse = GetSerialPortsInUse(existingDevice, device, serialLine);
             // Ports stay reserved for the whole save and the runtime apply; disposing releases
             // them on every exit path, including validation failures.
-            using (IDisposable disposable = serialPorts.A(portsInUse, ScanMode.Configuration))
+            using (IDisposable disposable = serialPorts.Reserve(portsInUse, ScanMode.Configuration))
             {
                 bool saveCompleted;
                 await using (AsyncServiceScope scope = scopeFactory.CreateAsyncScope())
