@@ -76,10 +76,10 @@ internal sealed class OpcUaServerConfig : IServerConfiguration
     public bool IsLoaded { get { lock (gate) { return loaded; } } }
 
     /// <summary>The address a client on this machine dials.</summary>
-    public string LocalEndpoint => ServerEndpoints.For(Port, NetworkName).LocalEndpoint;
+    public string LocalEndpoint => ServerEndpoints.Resolve(Port, NetworkName).LocalEndpoint;
 
     /// <summary>The address a client on another machine of the network dials.</summary>
-    public string NetworkEndpoint => ServerEndpoints.For(Port, NetworkName).NetworkEndpoint;
+    public string NetworkEndpoint => ServerEndpoints.Resolve(Port, NetworkName).NetworkEndpoint;
 
     /// <summary>
     /// Clients are pointed at the network address, not the local one.

@@ -59,7 +59,7 @@ namespace App.Mqtt
 		/// A name that is not a valid DNS name or IPv4 address leaves <see cref="HostName"/>
 		/// as <see cref="LoopbackHost" /> and is reported through <see cref="UnusableHostName"/>.
 		/// </summary>
-		public static ServerEndpoints Create(int port, string hostName = null)
+		public static ServerEndpoints Resolve(int port, string hostName = null)
 		{
 			// Port 0 is refused too, so every endpoint carries a fixed port from 1 to 65535.
 			if (port <= 0 || port > 65535)

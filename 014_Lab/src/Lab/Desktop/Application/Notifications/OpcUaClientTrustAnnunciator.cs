@@ -220,8 +220,8 @@ public sealed class OpcUaClientTrustAnnunciator : IDisposable
             Actions =
             [
                 new NotificationAction(
-                    Label: Text("Trust_Review"),
-                    OnInvoke: () => NavigateToClientAccess?.Invoke(reviewTarget))
+                    label: Text("Trust_Review"),
+                    invoke: () => NavigateToClientAccess?.Invoke(reviewTarget))
             ]
         };
     }

@@ -402,9 +402,12 @@ internal static class DriverBridgeValues
             }
         }
 
-        var finding = new EquipmentSettingFinding(kind, setting, subjects) { Values = values };
-        finding.Facts = ((JsonNode?)tagged["facts"] as JsonArray)?.Select(fact => (string?)fact).OfType<string>().ToList() ?? [];
-        finding.StationFile = (string?)tagged["stationFile"];
+        var finding = new EquipmentSettingFinding(kind, setting, subjects)
+        {
+            Values = values,
+            Facts = ((JsonNode?)tagged["facts"] as JsonArray)?.Select(fact => (string?)fact).OfType<string>().ToList() ?? [],
+            StationFile = (string?)tagged["stationFile"],
+        };
         return finding;
     }
 

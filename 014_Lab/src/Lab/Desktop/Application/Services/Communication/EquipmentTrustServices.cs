@@ -117,6 +117,15 @@ namespace Lab.Desktop.Application.Services.Communication
         public Task<int> DiscardPendingAsync(string actor, CancellationToken cancellationToken = default) =>
             _register.DiscardPendingAsync(Scope, cancellationToken);
 
+        /// <summary>The operator's decision on a server certificate; pending when none was taken.</summary>
+        public OpcUaServerTrustState StateOf(X509Certificate2 certificate) =>
+            _register.StateOf(Scope, CertificateTrustRegister.Fingerprint(certificate)) switch
+            {
+                TrustState.Trusted => OpcUaServerTrustState.Trusted,
+                TrustState.Blocked => OpcUaServerTrustState.Blocked,
+                _ => OpcUaServerTrustState.Pending,
+            };
+
         /// <summary>Records a server certificate the southbound validator refused, for the operator to decide on.</summary>
         public void RecordRefusedX509Certificate(X509Certificate2 certificate, string endpointUrl)
         {
@@ -349,10 +358,45 @@ namespace Lab.Desktop.Application.Services.Communication
     {
         public static TlsEquipmentTrustService? Current { get; internal set; }
     }
+}
+
+namespace Lab.Desktop.Application.EdgeRuntime.Hosting
+{
+    using Lab.Desktop.Application.Services.Communication;
 
     /// <summary>The OPC UA equipment trust the southbound connections consult; set while the connector runs.</summary>
     public static class OutboundOpcUaTrust
     {
         public static OpcUaServerTrustService? Service { get; internal set; }
+
+        /// <summary>
+        /// Refuses a southbound connection to a server whose certificate the operator has not trusted:
+        /// the certificate is recorded as a pending request and a BadCertificateUntrusted fault is thrown.
+        /// A server without a certificate offers no secured channel, which is refused when a login would be sent.
+        /// While no connector runs there is no trust to consult and nothing is refused.
+        /// </summary>
+        public static void EnsureApproved(string endpointUrl, byte[]? serverCertificate, bool accountRequired)
+        {
+            var service = Service;
+            if (service is null)
+                return;
+            if (serverCertificate is not { Length: > 0 })
+            {
+                if (accountRequired)
+                    throw new ServiceResultException(StatusCodes.BadSecurityChecksFailed,
+                        "The OPC UA server offers no certificate, so no login is sent to it.");
+                return;
+            }
+
+            using var certificate = X509CertificateLoader.LoadCertificate(serverCertificate);
+            if (service.StateOf(certificate) == OpcUaServerTrustState.Trusted)
+                return;
+            service.RecordRefusedX509Certificate(certificate, endpointUrl);
+            throw new ServiceResultException(StatusCodes.BadCertificateUntrusted,
+                "The OPC UA server's certificate is not trusted; approve it under the Connector's equipment access.");
+        }
+
+        /// <summary>Withdraws the trust when the connector stops, so no connection is judged by a stopped runtime's service.</summary>
+        public static void Clear() => Service = null;
     }
 }

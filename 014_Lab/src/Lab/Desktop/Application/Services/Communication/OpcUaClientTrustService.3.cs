@@ -3,12 +3,13 @@ using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Opc.Ua;
+using Log = Serilog.Log;
 
 namespace Lab.Desktop.Application.Services.Communication;
 
 public sealed partial class OpcUaClientTrustService : IOpcUaClientTrustService, IAsyncDisposable
 {
-    public async Task<int> DiscardInFlightEnrollmentsAsync(
+    public async Task<int> DiscardPendingAsync(
         string discardedBy,
         CancellationToken cancellation)
     {
@@ -97,7 +98,7 @@ public sealed partial class OpcUaClientTrustService : IOpcUaClientTrustService, 
         }
     }
 
-    public async Task<OpcUaClientCertificateInfo?> ImportTrustedCertificateAsync(
+    public async Task<OpcUaClientCertificateInfo?> ImportAndTrustAsync(
         byte[] certificateDer,
         string operatorName,
         CancellationToken cancellation)

@@ -4,9 +4,14 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
+using System.Threading.Channels;
+using App.Validation;
+using Lab.Desktop.Application.EdgeRuntime.Diagnostics;
+using Lab.Desktop.Domain.Repository;
 using App.Mqtt;
 using Opc.Ua;
 using Serilog;
+using Log = Serilog.Log;
 using Lab.Desktop.Domain.Components.Communication;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Components.Communication.Definitions;
@@ -24,6 +29,390 @@ public sealed partial class OpcUaClientTrustService : IOpcUaClientTrustService, 
 
     internal static readonly TimeSpan DefaultObservationPersistenceWindow =
         TimeSpan.FromSeconds(5);
+
+    /// <summary>How many client requests wait for review at most; a further new client is dropped and counted.</summary>
+    private const int PendingCapacity = 100;
+
+    private readonly TimeProvider timeProvider;
+    private readonly IStationMutationBoundary? mutationBoundary;
+    private readonly ConsoleTelemetry telemetry = new(null);
+    private readonly Lock stateLock = new();
+    private readonly SemaphoreSlim asyncGate = new(1, 1);
+    private readonly SemaphoreSlim persistGate = new(1, 1);
+    private readonly CancellationTokenSource shutdownSource = new();
+    private readonly Channel<string> observationQueue = Channel.CreateUnbounded<string>(new UnboundedChannelOptions { SingleReader = true });
+    private readonly Dictionary<string, ClientRecord> clientRecords = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, AttemptHistory> observations = new(StringComparer.Ordinal);
+    private readonly HashSet<string> pendingAddClientFingerprints = new(StringComparer.Ordinal);
+    private readonly HashSet<string> identifiedFingerprints = new(StringComparer.Ordinal);
+
+    // The stores live where the server's configuration names them (pki/... under the connector's
+    // working directory): the SDK's trusted peer store holds the clients the operator trusts, its
+    // rejected store what the SDK refused, and the station keeps its own pending and blocked stores.
+    private readonly string clientAccessFile;
+    private readonly string ownDirectory;
+    private readonly string rejectedStorePath;
+    private readonly string rejectedDirectory;
+    private readonly string pendingDirectory;
+    private readonly string blockedDirectory;
+
+    private CertificateValidationContext? activeValidation;
+    private CancellationTokenSource? enrollmentCancellation;
+    private DateTimeOffset? enrollmentEndsUtc;
+    private EventHandler? changedHandler;
+    private EventHandler<ClientCertificateObservedEventArgs>? annunciatorHandler;
+    private int attemptCounter;
+    private bool isWorkerRunning;
+    private Task? workerTask;
+    private volatile bool disposed;
+
+    public OpcUaClientTrustService(IAppPaths paths, IStationMutationBoundary? mutationBoundary = null, TimeProvider? timeProvider = null)
+    {
+        ArgumentNullException.ThrowIfNull(paths);
+        this.mutationBoundary = mutationBoundary;
+        this.timeProvider = timeProvider ?? TimeProvider.System;
+        string pki = Path.Combine(paths.DataRoot, "ua", "pki");
+        clientAccessFile = Path.Combine(paths.DataRoot, "trust", "opcua-clients.json");
+        ownDirectory = Path.Combine(pki, "own");
+        rejectedStorePath = Path.Combine(pki, "trusted");
+        rejectedDirectory = Path.Combine(pki, "rejected");
+        pendingDirectory = Path.Combine(pki, "pending");
+        blockedDirectory = Path.Combine(pki, "blocked");
+    }
+
+    public event EventHandler? Changed
+    {
+        add { lock (stateLock) changedHandler += value; }
+        remove { lock (stateLock) changedHandler -= value; }
+    }
+
+    /// <summary>Raised for each connection attempt of an untrusted client, after its record is updated.</summary>
+    internal event EventHandler<ClientCertificateObservedEventArgs>? ClientObserved
+    {
+        add { lock (stateLock) annunciatorHandler += value; }
+        remove { lock (stateLock) annunciatorHandler -= value; }
+    }
+
+    public IReadOnlyList<OpcUaClientCertificateInfo> Clients
+    {
+        get
+        {
+            lock (stateLock)
+                return clientRecords.Values.Select(static record => record.Info).ToArray();
+        }
+    }
+
+    public bool IsEnrollmentActive
+    {
+        get
+        {
+            lock (stateLock)
+                return enrollmentEndsUtc is { } ends && ends > timeProvider.GetUtcNow();
+        }
+    }
+
+    public DateTimeOffset? EnrollmentEndsUtc
+    {
+        get
+        {
+            lock (stateLock)
+                return enrollmentEndsUtc;
+        }
+    }
+
+    public IReadOnlyList<OpcUaClientCertificateInfo> AddClientIdentityChecks
+    {
+        get
+        {
+            lock (stateLock)
+                return pendingAddClientFingerprints
+                    .Select(FindRecord)
+                    .Where(static record => record is { Info.State: OpcUaClientTrustState.Pending })
+                    .Select(static record => record!.Info)
+                    .OrderByDescending(static info => info.LastSeenUtc)
+                    .ToArray();
+        }
+    }
+
+    public bool IsPendingReviewFull
+    {
+        get
+        {
+            lock (stateLock)
+                return CountClientRecords() >= PendingCapacity;
+        }
+    }
+
+    /// <summary>New clients dropped since the review list filled up; cleared once it has room again.</summary>
+    public int PendingCapacityDrops => Volatile.Read(ref attemptCounter);
+
+    /// <summary>Opens the Add Client window for <paramref name="duration"/>; an open window is replaced.</summary>
+    public void BeginEnrollment(TimeSpan duration)
+    {
+        ThrowIfDisposed();
+        if (duration <= TimeSpan.Zero)
+            throw new ArgumentOutOfRangeException(nameof(duration), duration, "The enrollment window must be positive.");
+        var enrollment = new CancellationTokenSource();
+        CancellationTokenSource? previous;
+        DateTimeOffset deadline;
+        lock (stateLock)
+        {
+            previous = enrollmentCancellation;
+            deadline = timeProvider.GetUtcNow() + duration;
+            enrollmentCancellation = enrollment;
+            enrollmentEndsUtc = deadline;
+        }
+
+        CancelAndDispose(previous);
+        _ = SchedulePersistenceAsync(deadline, duration, enrollment);
+        RaiseViewChanged();
+    }
+
+    /// <summary>Closes the Add Client window; its identity checks are left unanswered.</summary>
+    public void CancelEnrollment()
+    {
+        CancellationTokenSource? enrollment;
+        lock (stateLock)
+        {
+            enrollment = enrollmentCancellation;
+            if (enrollment is null && enrollmentEndsUtc is null)
+                return;
+            enrollmentCancellation = null;
+            enrollmentEndsUtc = null;
+            pendingAddClientFingerprints.Clear();
+        }
+
+        CancelAndDispose(enrollment);
+        RaiseViewChanged();
+    }
+
+    /// <summary>The operator recognised the pending client that arrived during Add Client as the one being added.</summary>
+    public void ConfirmAddClientIdentity(string fingerprint)
+    {
+        ClientRecord record = RequireRecord(fingerprint);
+        lock (stateLock)
+        {
+            if (record.Info.State != OpcUaClientTrustState.Pending || !pendingAddClientFingerprints.Remove(record.Info.Fingerprint))
+                throw new InvalidOperationException("Only a client that arrived during Add Client can be confirmed.");
+            identifiedFingerprints.Add(record.Info.Fingerprint);
+        }
+
+        RaiseViewChanged();
+    }
+
+    /// <summary>The operator did not recognise the client; it stays pending as an unknown client.</summary>
+    public void DismissAddClientIdentity(string fingerprint)
+    {
+        ClientRecord record = RequireRecord(fingerprint);
+        lock (stateLock)
+        {
+            if (!pendingAddClientFingerprints.Remove(record.Info.Fingerprint))
+                return;
+        }
+
+        RaiseViewChanged();
+    }
+
+    /// <summary>Whether the pending client was confirmed by the operator while Add Client was open.</summary>
+    internal bool WasIdentifiedDuringAddClient(string fingerprint)
+    {
+        if (!TryNormalizeFingerprint(fingerprint, out string normalized))
+            return false;
+        lock (stateLock)
+            return identifiedFingerprints.Contains(normalized);
+    }
+
+    public Task TrustAsync(string fingerprint, string actor, CancellationToken cancellationToken = default) =>
+        RunMutationAsync(() => ApplyDecisionAsync(fingerprint, OpcUaClientTrustState.Pending, OpcUaClientTrustState.Trusted, actor, revoked: false, cancellationToken), cancellationToken);
+
+    public Task BlockAsync(string fingerprint, string actor, CancellationToken cancellationToken = default) =>
+        RunMutationAsync(() => ApplyDecisionAsync(fingerprint, OpcUaClientTrustState.Pending, OpcUaClientTrustState.Blocked, actor, revoked: false, cancellationToken), cancellationToken);
+
+    /// <summary>Withdraws trust from a client: it is blocked and its live sessions are closed.</summary>
+    public Task RevokeAsync(string fingerprint, string actor, CancellationToken cancellationToken = default) =>
+        RunMutationAsync(() => ApplyDecisionAsync(fingerprint, OpcUaClientTrustState.Trusted, OpcUaClientTrustState.Blocked, actor, revoked: true, cancellationToken), cancellationToken);
+
+    /// <summary>Whether a session may be opened with this client application certificate: only a trusted one may.</summary>
+    public bool IsTrustedCertificate(X509Certificate2? certificate)
+    {
+        if (certificate is null || disposed)
+            return false;
+        string fingerprint = ComputeFingerprint(certificate.RawData);
+        lock (stateLock)
+            return FindRecord(fingerprint)?.Info.State == OpcUaClientTrustState.Trusted;
+    }
+
+    /// <summary>Binds the live validator of the running server, refreshed after each decision.</summary>
+    public void ConfigureValidation(ApplicationConfiguration configuration, CertificateValidator validator)
+    {
+        ArgumentNullException.ThrowIfNull(configuration);
+        ArgumentNullException.ThrowIfNull(validator);
+        lock (stateLock)
+            activeValidation = new CertificateValidationContext(configuration, validator);
+    }
+
+    /// <summary>Releases the validator bound by <see cref="ConfigureValidation"/>, if it is still that one.</summary>
+    public void ClearValidation(CertificateValidator validator)
+    {
+        lock (stateLock)
+        {
+            if (activeValidation is not null && ReferenceEquals(activeValidation.Validator, validator))
+                activeValidation = null;
+        }
+    }
+
+    /// <summary>
+    /// Records a client certificate the server refused as untrusted: a new client becomes a pending
+    /// request (dropped and counted while the review list is full), a known one counts an attempt.
+    /// The record is written to the stores in the background, at most once per persistence window.
+    /// </summary>
+    public void RecordRejectedCertificate(X509Certificate2 certificate)
+    {
+        if (certificate is null || disposed)
+            return;
+
+        byte[] raw = certificate.Export(X509ContentType.Cert);
+        string fingerprint = ComputeFingerprint(raw);
+        DateTimeOffset now = timeProvider.GetUtcNow();
+        ClientCertificateObservedEventArgs observed;
+        DateTimeOffset? persistAt = null;
+        lock (stateLock)
+        {
+            bool duringAdd = enrollmentEndsUtc is { } ends && ends > now;
+            ClientRecord? record = FindRecord(fingerprint);
+            bool first = record is null;
+            if (record is null)
+            {
+                if (CountClientRecords() >= PendingCapacity)
+                {
+                    Interlocked.Exchange(ref attemptCounter, IncrementSaturating(attemptCounter));
+                    Log.Warning("The OPC UA client review list is full; the new client {Fingerprint} was not added.", fingerprint);
+                    return;
+                }
+
+                record = CreateRecord(certificate, raw, OpcUaClientTrustState.Pending, now, 1, null, string.Empty);
+                if (duringAdd)
+                    pendingAddClientFingerprints.Add(fingerprint);
+            }
+            else
+            {
+                record = record with
+                {
+                    Info = record.Info with
+                    {
+                        AttemptCount = IncrementSaturating(record.Info.AttemptCount),
+                        LastSeenUtc = LaterOf(record.Info.LastSeenUtc, now),
+                    },
+                };
+            }
+
+            clientRecords[fingerprint] = record;
+            if (!observations.TryGetValue(fingerprint, out AttemptHistory? history))
+            {
+                history = new AttemptHistory(raw, record.Info.FirstSeenUtc, now, record.Info.AttemptCount, first ? 0 : record.Info.AttemptCount);
+                observations[fingerprint] = history;
+            }
+
+            history.RawCertificate = raw;
+            history.LastSeenUtc = record.Info.LastSeenUtc;
+            history.LatestAttemptCount = record.Info.AttemptCount;
+            if (!history.WorkPending)
+            {
+                history.WorkPending = true;
+                persistAt = history.NextPersistenceUtc;
+            }
+
+            observed = new ClientCertificateObservedEventArgs(record.Info, first, first && duringAdd);
+        }
+
+        if (persistAt is { } due)
+        {
+            if (due <= now)
+                EnqueueObservation(fingerprint);
+            else
+                _ = PersistObservationAsync(fingerprint, due);
+        }
+
+        RaiseAnnunciation(observed);
+        RaiseViewChanged();
+    }
+
+    private void EnqueueObservation(string fingerprint) => observationQueue.Writer.TryWrite(fingerprint);
+
+    /// <summary>Writes the observed clients to the stores and the metadata file until shutdown.</summary>
+    private async Task RunObservationWorkerAsync(CancellationToken cancellationToken)
+    {
+        await foreach (string fingerprint in observationQueue.Reader.ReadAllAsync(cancellationToken).ConfigureAwait(false))
+        {
+            ObservationSnapshot? snapshot = null;
+            OpcUaClientTrustState? state = null;
+            lock (stateLock)
+            {
+                if (observations.TryGetValue(fingerprint, out AttemptHistory? history))
+                {
+                    snapshot = new ObservationSnapshot(fingerprint, history.RawCertificate, history.FirstSeenUtc, history.LastSeenUtc, history.LatestAttemptCount);
+                    state = FindRecord(fingerprint)?.Info.State;
+                }
+            }
+
+            if (snapshot is null)
+                continue;
+
+            if (state == OpcUaClientTrustState.Pending)
+            {
+                await RunDecisionAsync(fingerprint, "write the request to the pending store", async () =>
+                {
+                    using X509Certificate2 certificate = ParseCertificate(snapshot.RawCertificate);
+                    await TrustCertificateAsync(pendingDirectory, certificate, cancellationToken).ConfigureAwait(false);
+                }).ConfigureAwait(false);
+            }
+
+            await RunDecisionAsync(fingerprint, "persist client-access metadata", PersistNowAsync).ConfigureAwait(false);
+            lock (stateLock)
+            {
+                if (observations.TryGetValue(fingerprint, out AttemptHistory? history))
+                {
+                    history.PersistedAttemptCount = snapshot.AttemptCount;
+                    history.NextPersistenceUtc = timeProvider.GetUtcNow() + DefaultObservationPersistenceWindow;
+                    history.WorkPending = false;
+                }
+            }
+        }
+    }
+
+    /// <summary>Removes the SDK's rejected-store copy of a decided client.</summary>
+    private Task RemovePendingAsync(string fingerprint, CancellationToken cancellationToken) =>
+        MoveRecordAsync(rejectedDirectory, fingerprint, cancellationToken);
+
+    /// <summary>Writes the metadata of every record (first/last seen, attempts, decision) to the client-access file.</summary>
+    private async Task PersistAsync(CancellationToken cancellationToken)
+    {
+        ClientStoreDocument document;
+        lock (stateLock)
+        {
+            document = new ClientStoreDocument
+            {
+                Clients = clientRecords.Values
+                    .Select(static record => ClientMetadata.FromInfo(record.Info))
+                    .OrderBy(static metadata => metadata.Fingerprint, StringComparer.Ordinal)
+                    .ToArray(),
+            };
+        }
+
+        await persistGate.WaitAsync(cancellationToken).ConfigureAwait(false);
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(clientAccessFile)!);
+            string temporary = clientAccessFile + ".tmp";
+            await using (FileStream stream = File.Create(temporary))
+                await JsonSerializer.SerializeAsync(stream, document, jsonOptions, cancellationToken).ConfigureAwait(false);
+            File.Move(temporary, clientAccessFile, overwrite: true);
+        }
+        finally
+        {
+            persistGate.Release();
+        }
+    }
 
     private static readonly JsonSerializerOptions jsonOptions = new()
     {
