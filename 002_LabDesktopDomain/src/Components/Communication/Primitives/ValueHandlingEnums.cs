@@ -53,7 +53,12 @@ public enum ValueSubstitution
     None,
     NaNReplaced,
     LastGoodHeld,
-    ReadFailureReplaced
+    ReadFailureReplaced,
+
+    /// <summary>
+    /// A sample substituted publicly: it carries its own raw value and source timestamp, published as they are.
+    /// </summary>
+    PublicSubstituted
 }
 
 /// <summary>Why a two-point correction cannot be worked out.</summary>

@@ -31,6 +31,15 @@ public enum RunFailureCause
 
     /// <summary>Captured-data finalization/product persistence failed.</summary>
     Finalization,
+
+    /// <summary>An acquisition's criterion-window admission failed before its row was stored.</summary>
+    Admission,
+
+    /// <summary>The run's model failed to take a stored acquisition.</summary>
+    Model,
+
+    /// <summary>The acquisition store could not be written (its heartbeat failed).</summary>
+    DatabaseWriteFailure,
 }
 
 /// <summary>

@@ -79,3 +79,13 @@ public interface IEquipmentSettingProvider
     /// <summary>The settings the device of <paramref name="assetName"/> refused on its last connect.</summary>
     IReadOnlyList<EquipmentSettingFinding> RefusedSettingsOf(string assetName);
 }
+
+/// <summary>A driver whose devices share one transport (a serial line) paced by a minimum interval between transactions.</summary>
+public interface ISharedTransportTransactionIntervalUpdater
+{
+    /// <summary>
+    /// Applies a new minimum transaction interval to the running shared transport
+    /// <paramref name="sharedTransportId"/>; false when no such transport runs or the change is refused.
+    /// </summary>
+    bool TryUpdateMinimumTransactionInterval(Guid sharedTransportId, int minimumTransactionIntervalMs);
+}
