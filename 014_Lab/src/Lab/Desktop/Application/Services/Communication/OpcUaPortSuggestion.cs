@@ -31,9 +31,9 @@ public static class OpcUaPortSuggestion
         {
             // Clashes are ruled out first with isFree assumed true, so the probe runs only on
             // ports the station rules would accept.
-            if (StationPortRule.Of(candidate, webPort, agentPort, opcUaPort: null, isFree: true, modbusPort, brokerPort) is not StationPortRefusal.None)
+            if (StationPortRule.Of(candidate, webPort, agentPort, opcUaPort: null, isFree: true, modbusPort, brokerPort) is not StationPortClash.None)
                 continue;
-            if (StationPortRule.Of(candidate, webPort, agentPort, opcUaPort: null, isFree: isFree(candidate), modbusPort, brokerPort) is StationPortRefusal.None)
+            if (StationPortRule.Of(candidate, webPort, agentPort, opcUaPort: null, isFree: isFree(candidate), modbusPort, brokerPort) is StationPortClash.None)
                 return candidate;
         }
 
