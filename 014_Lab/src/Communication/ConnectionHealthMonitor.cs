@@ -395,7 +395,7 @@ internal sealed class ConnectionHealthMonitor : IConnectionHealthService, IHealt
 
     private static bool IsLoRaWanServer(Device device) =>
         device.DriverKind == DriverKind.LoRaWan
-        && LoRaWanEndpoint.ParseRole(device.ResourcePath) == LoRaWanRole.Server;
+        && LoRaWanEndpoint.ParseRole(device.ResourcePath) == LoRaWanRole.Concentrator;
 
     /// <summary>
     /// The allowance is the tag's effective poll interval, clamped at zero, plus the reading

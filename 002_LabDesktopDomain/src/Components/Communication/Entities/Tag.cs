@@ -192,6 +192,12 @@ public sealed class Tag
         return value;
     }
 
+    /// <summary>
+    /// How long past its due time a reading may arrive before its point counts as silent: the slack a
+    /// poll, a transport retry and the delivery to the station take on top of the poll interval.
+    /// </summary>
+    public static readonly TimeSpan ReadingSilenceMargin = TimeSpan.FromSeconds(5);
+
     /// <summary>A raw value in the point's own type, or null when it does not fit it.</summary>
     public object? CoerceForWrite(object raw) => ValueConversion.CoerceToOpcUaTypeForWrite(raw, OpcUaType);
 
