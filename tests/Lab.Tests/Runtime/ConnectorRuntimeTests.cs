@@ -19,6 +19,9 @@ public class ConnectorRuntimeTests
         try
         {
             var td = simulated.BrowseAndGenerateTD("Controller", "simulated://universal-controller/UC-01");
+            // The station's Thing Description builders mark every readable point observable, which the poller reads.
+            foreach (var property in td.Properties!.Values)
+                property.Observable = true;
             await runtime.ImportThingDescriptionAsync("Controller", JsonConvert.SerializeObject(td));
 
             var deadline = DateTime.UtcNow.AddSeconds(20);

@@ -4,13 +4,26 @@ namespace Lab.Tests.Runtime;
 
 public class DriverBridgeTests
 {
-    /// <summary>The launcher's build output (the program folder), beside this test's own bin/&lt;configuration&gt;/&lt;framework&gt;.</summary>
+    /// <summary>
+    /// A program folder holding the core and its libraries: this test's own output, with the driver
+    /// bridge the launcher's build laid in its bridge-x86 folder copied beside it.
+    /// </summary>
     private static string ProgramFolder()
     {
-        var framework = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+        var program = AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar);
+        var framework = new DirectoryInfo(program);
         var configuration = framework.Parent!;
-        var root = configuration.Parent!.Parent!.Parent!.Parent!;
-        return Path.Combine(root.FullName, "013_LabDesktopLauncher", "bin", configuration.Name, framework.Name);
+        var launcher = Path.Combine(configuration.Parent!.Parent!.Parent!.Parent!.FullName,
+            "013_LabDesktopLauncher", "bin", configuration.Name, framework.Name);
+        var helperFolder = BridgedDriverManifest.HelperFolderName("x86");
+        foreach (var file in Directory.GetFiles(Path.Combine(launcher, helperFolder)))
+        {
+            Directory.CreateDirectory(Path.Combine(program, helperFolder));
+            var target = Path.Combine(program, helperFolder, Path.GetFileName(file));
+            if (!File.Exists(target))
+                File.Copy(file, target);
+        }
+        return program;
     }
 
     [Fact]
