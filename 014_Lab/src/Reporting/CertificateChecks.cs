@@ -12,7 +12,7 @@ internal static class CertificateChecks
         X509ChainStatusFlags.PartialChain |
         X509ChainStatusFlags.OfflineRevocation;
 
-    internal static X509ChainStatusFlags GetChainStatusFlags(X509Chain? chain)
+    internal static X509ChainStatusFlags StatusFlags(X509Chain? chain)
     {
         var combined = X509ChainStatusFlags.NoError;
         foreach (var status in chain?.ChainStatus ?? Array.Empty<X509ChainStatus>())
@@ -24,7 +24,7 @@ internal static class CertificateChecks
     internal static bool IsChainValid(X509Chain? chain, SslPolicyErrors sslPolicyErrors)
     {
         return sslPolicyErrors == SslPolicyErrors.None
-               && GetChainStatusFlags(chain) == X509ChainStatusFlags.NoError;
+               && StatusFlags(chain) == X509ChainStatusFlags.NoError;
     }
 
     internal static bool IsChainAcceptable(
@@ -32,12 +32,12 @@ internal static class CertificateChecks
         SslPolicyErrors sslPolicyErrors,
         SslPolicyErrors allowedSslErrorsMask = SslPolicyErrors.RemoteCertificateChainErrors)
     {
-        var status = GetChainStatusFlags(chain) & ~ToleratedChainFlags;
+        var status = StatusFlags(chain) & ~ToleratedChainFlags;
         return status == X509ChainStatusFlags.NoError
                && (sslPolicyErrors & ~allowedSslErrorsMask) == SslPolicyErrors.None;
     }
 
-    internal static bool IsWithinValidity(X509Certificate2 certificate, DateTimeOffset now)
+    internal static bool IsWithinWindowAt(X509Certificate2 certificate, DateTimeOffset now)
     {
         return now >= certificate.NotBefore.ToUniversalTime()
                && now <= certificate.NotAfter.ToUniversalTime();

@@ -1,10 +1,10 @@
-namespace App.Validation;
+namespace Lab.Desktop.Application.EdgeRuntime.Common;
 
 /// <summary>
 /// The one-line reason a driver failure gives: the message of the exception at its root, on one
 /// line, without a trailing full stop (so it reads inside a sentence).
 /// </summary>
-internal static class DriverFailureReason
+public static class DriverFailureReason
 {
     public static string Of(Exception failure)
     {
