@@ -165,7 +165,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
 
             // The endpoint is built as a string and parsed back, so the probed endpoint and the
             // address returned for connecting are the same text.
-            string address = OmronEndpoint.Fins(host, port, FinsTransport.Udp);
+            string address = OmronEndpoint.Fins(host, port, FinsTransport.Udp, 0, 0, 0, 0, OmronEndpoint.DefaultResponseTimeoutMs);
             OmronEndpoint endpoint = OmronEndpoint.Parse(address);
             cancellationToken.ThrowIfCancellationRequested();
 
