@@ -127,7 +127,7 @@ internal sealed class DatabaseDeviceAsset : IAsyncAsset, IAssetReadDiagnostics, 
             _turn.Release();
         }
 
-        AppLog.For(LogSource.Communication).Information(
+        AppLog.For(LogSource.Connector).Information(
             "Connected to the {Database} database {Where}",
             _dialect.DisplayName,
             Where());
@@ -209,7 +209,7 @@ internal sealed class DatabaseDeviceAsset : IAsyncAsset, IAssetReadDiagnostics, 
 
             object? value = address.Source switch
             {
-                DatabaseTagSource.Cell => await ReadCellAsync(tag, address, type, cancellationToken).ConfigureAwait(false),
+                DatabaseTagSource.Fields => await ReadCellAsync(tag, address, type, cancellationToken).ConfigureAwait(false),
                 DatabaseTagSource.Query => await ReadQueryAsync(tag, address, type, cancellationToken).ConfigureAwait(false),
                 _ => Missing(tag, "This tag is only written, by its own command; it reads nothing."),
             };
@@ -286,7 +286,7 @@ internal sealed class DatabaseDeviceAsset : IAsyncAsset, IAssetReadDiagnostics, 
             if (single != DatabaseFetchOutcome.Refused)
             {
                 _ = _alone.Add(address.RowGroup!);
-                AppLog.For(LogSource.Communication).Information(
+                AppLog.For(LogSource.Connector).Information(
                     "The {Database} database refused one query for the columns of a row of {Table}, so the device {Device} reads that row column by column: {Cause}",
                     _dialect.DisplayName,
                     address.Table,
@@ -305,7 +305,7 @@ internal sealed class DatabaseDeviceAsset : IAsyncAsset, IAssetReadDiagnostics, 
                 return null;
 
             case DatabaseFetchOutcome.NoRow:
-                return address.Row == DatabaseRowSelector.ByKey
+                return address.Row == DatabaseRowSelector.Key
                     ? Missing(tag, $"No row of {address.Table} has '{address.KeyValue}' in {address.KeyColumn}.")
                     : Missing(tag, $"The table {address.Table} has no row yet.", retry: true);
 
@@ -350,7 +350,7 @@ internal sealed class DatabaseDeviceAsset : IAsyncAsset, IAssetReadDiagnostics, 
     {
         DatabaseStatement query = address.Query!;
         DatabaseTagFault fault = query.CheckQuery();
-        if (fault != DatabaseTagFault.Ok)
+        if (fault != DatabaseTagFault.None)
         {
             // The query is checked on every read, before anything runs; only a single read-only
             // SELECT or WITH is executed.
@@ -396,7 +396,7 @@ internal sealed class DatabaseDeviceAsset : IAsyncAsset, IAssetReadDiagnostics, 
             return _dialect.Quote(name, connection);
         });
 
-        bool byKey = address.Row == DatabaseRowSelector.ByKey;
+        bool byKey = address.Row == DatabaseRowSelector.Key;
 
         /*
          * The key value travels as a parameter, so a value that names a table or constrains a query is
@@ -502,7 +502,7 @@ internal sealed class DatabaseDeviceAsset : IAsyncAsset, IAssetReadDiagnostics, 
     /// <summary>Record why the tag is not read.</summary>
     private object? Missing(AssetTag tag, string cause, bool retry = false)
     {
-        _missing[tag.Name] = new AssetReadRefusal(Redact(cause), Retry: retry);
+        _missing[tag.Name] = new AssetReadRefusal(Redact(cause), StillWaiting: retry);
 
         return null;
     }
@@ -524,37 +524,37 @@ internal sealed class DatabaseDeviceAsset : IAsyncAsset, IAssetReadDiagnostics, 
             }
             catch (FormatException problem)
             {
-                return AssetWriteAnswer.Refused(_refused.RefuseWrite(tag, problem.Message), WriteRefusal.For(WriteRefusalReason.BadAddress));
+                return AssetWriteAnswer.Refused(_refused.RefuseWrite(tag, problem.Message), WriteRefusal.For(WriteRefusalReason.AddressNotWritable));
             }
 
             // The checks run in this order so a bad address or type is reported even when the link
-            // is down; only a well-formed write is answered as ConnectionLost.
+            // is down; only a well-formed write is answered as NotConnected.
             if (!address.IsWritable)
             {
-                return AssetWriteAnswer.Refused("This tag is read only.", WriteRefusal.For(WriteRefusalReason.ReadOnly));
+                return AssetWriteAnswer.Refused("This tag is read only.", WriteRefusal.For(WriteRefusalReason.ReadOnlyPoint));
             }
 
             if (!DatabaseValues.TryTypeOf(tag.Type, out type))
             {
                 return AssetWriteAnswer.Refused(
                     $"The {DriverName} driver does not write a value of type {tag.Type}.",
-                    WriteRefusal.For(WriteRefusalReason.NotWritable));
+                    WriteRefusal.For(WriteRefusalReason.ValueNotAccepted));
             }
 
             if (!DatabaseValues.TryParameter(value, type, out object? parameter, out string? refusal))
             {
-                return AssetWriteAnswer.Refused(refusal!, WriteRefusal.For(WriteRefusalReason.NotWritable));
+                return AssetWriteAnswer.Refused(refusal!, WriteRefusal.For(WriteRefusalReason.ValueNotAccepted));
             }
 
             if (!IsOpen)
             {
                 _connected = false;
-                return AssetWriteAnswer.Refused(Unreachable, WriteRefusal.For(WriteRefusalReason.ConnectionLost));
+                return AssetWriteAnswer.Refused(Unreachable, WriteRefusal.For(WriteRefusalReason.NotConnected));
             }
 
             try
             {
-                return address.WriteMode == DatabaseWriteMode.RowCell
+                return address.WriteMode == DatabaseWriteMode.Cell
                     ? await WriteCellAsync(tag, address, parameter!, cancellationToken).ConfigureAwait(false)
                     : await WriteCommandAsync(tag, address, parameter!, cancellationToken).ConfigureAwait(false);
             }
@@ -564,7 +564,7 @@ internal sealed class DatabaseDeviceAsset : IAsyncAsset, IAssetReadDiagnostics, 
                  * A value held from before the write may no longer be what the database holds, so it is
                  * dropped: the row's values for a cell, and all of them for a command.
                  */
-                if (address.WriteMode == DatabaseWriteMode.RowCell && address.RowGroup is not null)
+                if (address.WriteMode == DatabaseWriteMode.Cell && address.RowGroup is not null)
                 {
                     // The keys are copied with ToArray first, because removing from the dictionary
                     // while enumerating it would throw.
@@ -590,7 +590,7 @@ internal sealed class DatabaseDeviceAsset : IAsyncAsset, IAssetReadDiagnostics, 
     {
         if (!TryNames(address, out DatabaseObjectName table, out DatabaseObjectName column, out DatabaseObjectName rowColumn, out string? refusal))
         {
-            return AssetWriteAnswer.Refused(_refused.RefuseWrite(tag, refusal!), WriteRefusal.For(WriteRefusalReason.BadAddress));
+            return AssetWriteAnswer.Refused(_refused.RefuseWrite(tag, refusal!), WriteRefusal.For(WriteRefusalReason.AddressNotWritable));
         }
 
         DbTransaction? transaction = null;
@@ -607,14 +607,14 @@ internal sealed class DatabaseDeviceAsset : IAsyncAsset, IAssetReadDiagnostics, 
 
             command.CommandTimeout = 10;
             command.CommandText = $"UPDATE {_dialect.Quote(table, connection)} SET {_dialect.Quote(column, connection)} = @value "
-                + "WHERE " + (address.Row == DatabaseRowSelector.ByKey
+                + "WHERE " + (address.Row == DatabaseRowSelector.Key
                     ? $"{_dialect.Quote(rowColumn, connection)} = @key"
                     : $"{_dialect.Quote(rowColumn, connection)} = (SELECT MAX({_dialect.Quote(rowColumn, connection)}) FROM {_dialect.Quote(table, connection)})");
 
             // This is the only statement here that puts a client's value on a text: a parameter, so no
             // .Trim() or case folding rides along to corrupt a string the row holds verbatim.
             _dialect.AddValueParameter(command, "value", parameter);
-            if (address.Row == DatabaseRowSelector.ByKey)
+            if (address.Row == DatabaseRowSelector.Key)
             {
                 // The value the tag names is the key of a row, and a key travels as typed.
                 _dialect.AddKeyParameter(command, "key", address.KeyValue!);
@@ -656,11 +656,11 @@ internal sealed class DatabaseDeviceAsset : IAsyncAsset, IAssetReadDiagnostics, 
         CancellationToken cancellationToken)
     {
         DatabaseStatement? command = address.Command;
-        if (command is null || command.CheckCommand() != DatabaseTagFault.Ok)
+        if (command is null || command.CheckCommand() != DatabaseTagFault.None)
         {
             return AssetWriteAnswer.Refused(
                 _refused.RefuseWrite(tag, "the tag's command is not one UPDATE, INSERT or procedure call holding @value."),
-                WriteRefusal.For(WriteRefusalReason.BadAddress));
+                WriteRefusal.For(WriteRefusalReason.AddressNotWritable));
         }
 
         try
@@ -687,7 +687,7 @@ internal sealed class DatabaseDeviceAsset : IAsyncAsset, IAssetReadDiagnostics, 
     {
         if (lost)
         {
-            return Coded(WriteRefusalReason.ConnectionLost);
+            return Coded(WriteRefusalReason.NotConnected);
         }
 
         // "It did not answer in time" is not one of the database's answers.
@@ -728,7 +728,7 @@ internal sealed class DatabaseDeviceAsset : IAsyncAsset, IAssetReadDiagnostics, 
                 var names = new List<string>();
                 names.AddRange(tables.Select(table => _dialect.TableField(table.Schema, table.Name)));
 
-                return new DatabaseTableList(names, complete);
+                return new DatabaseTableList(names, complete, null);
             }
             catch (Exception failure) when (IsDatabaseFailure(failure) && !cancellationToken.IsCancellationRequested)
             {
@@ -769,7 +769,7 @@ internal sealed class DatabaseDeviceAsset : IAsyncAsset, IAssetReadDiagnostics, 
 
                 // A table the driver's user cannot see is one it does not offer, and said the same way one it
                 // never saw is: there is no error to read off and no reason to repeat a refusal.
-                return columns.Count == 0 ? DatabaseTableDescription.Missing : new DatabaseTableDescription(columns, true);
+                return columns.Count == 0 ? DatabaseTableDescription.Missing : new DatabaseTableDescription(columns, true, null);
             }
             catch (Exception failure) when (IsDatabaseFailure(failure) && !cancellationToken.IsCancellationRequested)
             {
@@ -1000,7 +1000,7 @@ internal sealed class DatabaseDeviceAsset : IAsyncAsset, IAssetReadDiagnostics, 
 
         // The row column is the key column for keyed reads and the date column for newest-row
         // reads; the same parse rules apply to both.
-        string rowColumnName = address.Row == DatabaseRowSelector.ByKey ? address.KeyColumn! : address.DateColumn!;
+        string rowColumnName = address.Row == DatabaseRowSelector.Key ? address.KeyColumn! : address.DateColumn!;
         if (!DatabaseObjectName.TryParse(address.Table!, 2, out table))
         {
             refusal = $"'{address.Table}' is not a table: a name, or a schema and a name.";
@@ -1021,7 +1021,7 @@ internal sealed class DatabaseDeviceAsset : IAsyncAsset, IAssetReadDiagnostics, 
 
         // A blank or whitespace key is refused here, before a query is built, so it never reaches
         // the database.
-        if (address.Row == DatabaseRowSelector.ByKey && string.IsNullOrWhiteSpace(address.KeyValue))
+        if (address.Row == DatabaseRowSelector.Key && string.IsNullOrWhiteSpace(address.KeyValue))
         {
             refusal = "the tag names no key value.";
             return false;
@@ -1044,7 +1044,7 @@ internal sealed class DatabaseDeviceAsset : IAsyncAsset, IAssetReadDiagnostics, 
             _connected = false;
             cause = $"The connection to the {_dialect.DisplayName} database was lost: {Redact(failure.Message)}";
 
-            AppLog.For(LogSource.Communication).Warning(
+            AppLog.For(LogSource.Connector).Warning(
                 "The connection of {Device} to the {Database} database {Where} was lost: {Cause}",
                 AssetName,
                 _dialect.DisplayName,

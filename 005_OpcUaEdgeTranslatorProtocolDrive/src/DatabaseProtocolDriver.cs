@@ -173,7 +173,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                                             failure is not OperationCanceledException)
             {
                 // Whether the port itself was refused decides which rule explains the failure.
-                bool? portRefused = await DatabaseServerRefusal.PortRefusedAsync(failure, endpoint, cancellationToken)
+                bool portRefused = await DatabaseServerRefusal.PortRefusedAsync(failure, endpoint, cancellationToken)
                                             .ConfigureAwait(false);
 
                 // Returns null when no rule claims the failure, which falls through to the plain
@@ -280,7 +280,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             }
             catch (FormatException)
             {
-                return PointWriteRefusal.InvalidAddress;
+                return PointWriteRefusal.UnknownValue;
             }
         }
 

@@ -104,6 +104,11 @@ public sealed class DatabaseTagAddress
     public bool EveryWriteCounts => WriteMode == DatabaseWriteMode.Command;
 
     /// <summary>
+    /// Whether the tag takes writes at all: an address without a write part only reads.
+    /// </summary>
+    public bool IsWritable => WriteMode is not null;
+
+    /// <summary>
     /// The key designed reads of the same row share, or none for a tag that is not designed.
     /// </summary>
     public string RowGroup =>

@@ -30,6 +30,13 @@ public readonly record struct AssetWriteAnswer(
     public static AssetWriteAnswer Delivered { get; } = new(true, null);
 
     /// <summary>
+    /// A write that went out but that the equipment did not confirm landed on the one point the tag names, so it is
+    /// not counted as delivered.
+    /// </summary>
+    public static AssetWriteAnswer Unconfirmed { get; } =
+        new(false, "The equipment took the write but did not confirm that it reached the point.");
+
+    /// <summary>
     /// The refusal text and the structured cause are each optional.
     /// </summary>
     public static AssetWriteAnswer Refused(string? refusal = null, WriteRefusal? coded = null) =>
