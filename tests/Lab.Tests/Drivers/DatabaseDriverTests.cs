@@ -1,0 +1,97 @@
+using System.Net;
+using System.Net.Sockets;
+using Lab.Desktop.Domain.Components.Communication.Primitives;
+using Microsoft.Data.Sqlite;
+using Newtonsoft.Json.Linq;
+using Opc.Ua.Edge.Translator.Interfaces;
+using Opc.Ua.Edge.Translator.Models;
+using Opc.Ua.Edge.Translator.ProtocolDrivers;
+
+namespace Lab.Tests.Drivers;
+
+public class DatabaseDriverTests
+{
+    private const string Level = "newest?table=readings&column=level&by=at";
+    private const string Setpoint = "row?table=setpoints&column=value&key=name&equals=pump&write=cell";
+
+    private static ThingDescription Describe(DatabaseProtocolDriver driver, string endpoint, params string[] hrefs)
+    {
+        var td = driver.BrowseAndGenerateTD("plant", endpoint);
+        foreach (var href in hrefs)
+            td.Properties![href] = new Property { Forms = [new JObject { ["href"] = href, ["type"] = "Double" }] };
+        return td;
+    }
+
+    private static AssetTag Tag(DatabaseProtocolDriver driver, ThingDescription td, string href) =>
+        driver.CreateTag(td, new JObject { ["href"] = href, ["type"] = "Double", ["pollingTime"] = 1000 }, "plant", 0, href, "ns=2;s=x", string.Empty);
+
+    private static string SqliteFile()
+    {
+        var file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "plant.db");
+        using var connection = new SqliteConnection($"Data Source={file};Pooling=False");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText =
+            "CREATE TABLE readings (at TEXT, level REAL); " +
+            "INSERT INTO readings VALUES ('2026-01-01 08:00:00', 1.5), ('2026-01-01 09:00:00', 2.5); " +
+            "CREATE TABLE setpoints (name TEXT PRIMARY KEY, value REAL); INSERT INTO setpoints VALUES ('pump', 0);";
+        command.ExecuteNonQuery();
+        return file;
+    }
+
+    private static double StoredSetpoint(string file)
+    {
+        using var connection = new SqliteConnection($"Data Source={file};Pooling=False");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = "SELECT value FROM setpoints WHERE name = 'pump'";
+        return Convert.ToDouble(command.ExecuteScalar());
+    }
+
+    [Fact]
+    public async Task TheNewestRowIsReadAndACellIsWritten()
+    {
+        var file = SqliteFile();
+        var driver = new DatabaseProtocolDriver();
+        var td = Describe(driver, $"database://sqlite?file={Uri.EscapeDataString(file)}", Level, Setpoint);
+        var asset = await driver.CreateAndConnectAssetAsync(td, null, CancellationToken.None);
+
+        Assert.True(asset.IsConnected);
+        Assert.Equal(2.5, (await asset.ReadAsync(Tag(driver, td, Level), CancellationToken.None)).Value);
+        Assert.True((await asset.WriteAsync(Tag(driver, td, Setpoint), 3.5, CancellationToken.None)).Accepted);
+        Assert.Equal(3.5, StoredSetpoint(file));
+        await asset.DisconnectAsync(CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task BadAddressesAndReadOnlyTagsAreRefused()
+    {
+        var driver = new DatabaseProtocolDriver();
+        var td = Describe(driver, $"database://sqlite?file={Uri.EscapeDataString(SqliteFile())}", Level);
+        var asset = await driver.CreateAndConnectAssetAsync(td, null, CancellationToken.None);
+
+        var bad = Tag(driver, td, "everything?table=readings");
+        Assert.Null((await asset.ReadAsync(bad, CancellationToken.None)).Value);
+        Assert.NotNull(((IAssetReadDiagnostics)asset).ExplainMissingValue(bad));
+        Assert.Equal(PointWriteRefusal.UnknownValue, driver.WriteRefusal("everything?table=readings"));
+
+        var answer = await asset.WriteAsync(Tag(driver, td, Level), 1.0, CancellationToken.None);
+        Assert.False(answer.Accepted);
+        Assert.Equal(WriteRefusalReason.ReadOnlyPoint, answer.CodedRefusal!.Reason);
+        await asset.DisconnectAsync(CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task UnreachableServerRefusesTheConnection()
+    {
+        var closed = new TcpListener(IPAddress.Loopback, 0);
+        closed.Start();
+        var port = ((IPEndPoint)closed.LocalEndpoint).Port;
+        closed.Stop();
+        var driver = new DatabaseProtocolDriver();
+        var td = Describe(driver, $"database://postgresql?server=127.0.0.1&port={port}&database=plant", Level);
+
+        await Assert.ThrowsAnyAsync<Exception>(() =>
+            driver.CreateAndConnectAssetAsync(td, new AssetCredentials("station", "secret", string.Empty), CancellationToken.None));
+    }
+}
