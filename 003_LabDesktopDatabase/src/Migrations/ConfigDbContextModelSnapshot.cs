@@ -1283,6 +1283,12 @@ namespace Lab.Desktop.Database.ScratchGen
                         .IsRequired()
                         .HasColumnType("TEXT");
 
+                    b.Property<bool>("ShowBackground")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<bool>("ShowFrame")
+                        .HasColumnType("INTEGER");
+
                     b.Property<int>("W")
                         .HasColumnType("INTEGER");
 
@@ -1396,6 +1402,12 @@ namespace Lab.Desktop.Database.ScratchGen
 
                     b.Property<Guid>("NetworkId")
                         .HasColumnType("TEXT");
+
+                    b.Property<bool>("NeedsAdjustment")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<long>("Revision")
+                        .HasColumnType("INTEGER");
 
                     b.Property<int>("RouteMode")
                         .HasColumnType("INTEGER");

@@ -482,6 +482,8 @@ namespace Lab.Desktop.Database.Migrations
                     CaptionColorDark = table.Column<string>(type: "TEXT", maxLength: 7, nullable: false, defaultValue: "#A0A0A0"),
                     CaptionFontSizePx = table.Column<int>(type: "INTEGER", nullable: false, defaultValue: 0),
                     FrameThickness = table.Column<int>(type: "INTEGER", nullable: false, defaultValue: 1),
+                    ShowFrame = table.Column<bool>(type: "INTEGER", nullable: false),
+                    ShowBackground = table.Column<bool>(type: "INTEGER", nullable: false),
                     ContentScale = table.Column<double>(type: "REAL", nullable: false, defaultValue: 1.0)
                 },
                 constraints: table =>
@@ -558,7 +560,9 @@ namespace Lab.Desktop.Database.Migrations
                     NetworkId = table.Column<Guid>(type: "TEXT", nullable: false),
                     StartNodeId = table.Column<Guid>(type: "TEXT", nullable: false),
                     EndNodeId = table.Column<Guid>(type: "TEXT", nullable: false),
-                    RouteMode = table.Column<int>(type: "INTEGER", nullable: false)
+                    RouteMode = table.Column<int>(type: "INTEGER", nullable: false),
+                    Revision = table.Column<long>(type: "INTEGER", nullable: false),
+                    NeedsAdjustment = table.Column<bool>(type: "INTEGER", nullable: false)
                 },
                 constraints: table =>
                 {

@@ -270,7 +270,7 @@ internal sealed class DashboardService(
             }
             // The expected revision may be zero but not negative. It still has to equal the stored
             // revision, which is checked further down.
-            if (removal.ExpectedRevision < 0L)
+            if (removal.Revision < 0L)
             {
                 throw new DashboardConfigurationException(DashboardRefusal.For(
                     DashboardRefusalReason.NetworkRemovalRevisionInvalid, removal.NetworkId));
@@ -324,10 +324,10 @@ internal sealed class DashboardService(
                 throw new DashboardConfigurationException(DashboardRefusal.For(
                     DashboardRefusalReason.NetworkGone, removal.NetworkId));
             }
-            if (removal.ExpectedRevision != current.Revision)
+            if (removal.Revision != current.Revision)
             {
                 throw ConnectionNetworkRevisionConflict(
-                    removal.NetworkId, removal.ExpectedRevision, current.Revision);
+                    removal.NetworkId, removal.Revision, current.Revision);
             }
         }
 

@@ -154,7 +154,7 @@ namespace Reporting
             // touching it at either end, so a terminal joined by several segments yields whichever
             // is listed first.
             DashboardConnectionNode node = network.Nodes.First(candidate => candidate.ComponentId == terminal.ComponentId && candidate.AnchorId == terminal.AnchorId);
-            return network.Segments.First(segment => segment.FromNodeId == node.Id || segment.ToNodeId == node.Id).Id;
+            return network.Segments.First(segment => segment.StartNodeId == node.Id || segment.EndNodeId == node.Id).Id;
         }
 
         private static DashboardDefinition CreateDashboardDefinition(Guid id, string name, string description, int order, string? folder = null, string? icon = null) => new DashboardDefinition

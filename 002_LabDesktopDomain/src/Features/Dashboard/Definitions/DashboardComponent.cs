@@ -29,6 +29,12 @@ public sealed class DashboardComponent
     /// <summary>Zero follows the theme's caption size.</summary>
     public int CaptionFontSizePx { get; set; }
     public int FrameThickness { get; set; } = 1;
+
+    /// <summary>Whether the component draws its frame (at <see cref="FrameThickness"/>).</summary>
+    public bool ShowFrame { get; set; }
+
+    /// <summary>Whether the component fills its cell with its background colours.</summary>
+    public bool ShowBackground { get; set; }
     public double ContentScale { get; set; } = 1d;
 
     /// <summary>Takes every own field of the source; Id, DashboardId and the navigation stay.</summary>
@@ -50,6 +56,8 @@ public sealed class DashboardComponent
         CaptionColorDark = source.CaptionColorDark;
         CaptionFontSizePx = source.CaptionFontSizePx;
         FrameThickness = source.FrameThickness;
+        ShowFrame = source.ShowFrame;
+        ShowBackground = source.ShowBackground;
         ContentScale = source.ContentScale;
     }
 

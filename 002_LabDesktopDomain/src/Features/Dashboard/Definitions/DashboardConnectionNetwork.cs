@@ -15,6 +15,18 @@ public sealed class DashboardConnectionNetwork
     public ICollection<DashboardConnectionNode> Nodes { get; set; } = new List<DashboardConnectionNode>();
     public ICollection<DashboardConnectionSegment> Segments { get; set; } = new List<DashboardConnectionSegment>();
 
+    public DashboardConnectionNetwork()
+    {
+    }
+
+    /// <summary>
+    /// A copy of the source's own fields under a fresh Id; nodes and segments are not copied.
+    /// </summary>
+    public DashboardConnectionNetwork(DashboardConnectionNetwork source)
+    {
+        CopyStateFrom(source);
+    }
+
     /// <summary>Takes the source's own fields; Id and the child collections stay.</summary>
     public void CopyStateFrom(DashboardConnectionNetwork source)
     {
@@ -22,6 +34,18 @@ public sealed class DashboardConnectionNetwork
         DashboardId = source.DashboardId;
         ConnectionTypeKey = source.ConnectionTypeKey;
         Revision = source.Revision;
+    }
+
+    /// <summary>
+    /// A copy with the same Id whose nodes and segments (with their waypoints) are copies too,
+    /// detached from any tracked dashboard.
+    /// </summary>
+    public DashboardConnectionNetwork CreateDetachedCopy()
+    {
+        var copy = new DashboardConnectionNetwork(this) { Id = Id };
+        copy.Nodes = Nodes.Select(node => node.CreateDetachedCopy()).ToList();
+        copy.Segments = Segments.Select(segment => segment.CreateDetachedCopy()).ToList();
+        return copy;
     }
 }
 

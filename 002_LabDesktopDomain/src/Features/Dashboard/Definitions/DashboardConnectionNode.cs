@@ -39,4 +39,12 @@ public sealed class DashboardConnectionNode
         X = source.X;
         Y = source.Y;
     }
+
+    /// <summary>A copy with the same Id, detached from any tracked network.</summary>
+    public DashboardConnectionNode CreateDetachedCopy()
+    {
+        var copy = new DashboardConnectionNode { Id = Id };
+        copy.CopyStateFrom(this);
+        return copy;
+    }
 }

@@ -18,6 +18,12 @@ public sealed class DashboardConnectionSegment
     public DashboardConnectionNode? EndNode { get; set; }
     public DashboardConnectionRouteMode RouteMode { get; set; }
 
+    /// <summary>Rises with every change of the segment's route.</summary>
+    public long Revision { get; set; }
+
+    /// <summary>True when a node of a manual route moved, so its stored bends may no longer suit it.</summary>
+    public bool NeedsAdjustment { get; set; }
+
     public ICollection<DashboardConnectionWaypoint> Waypoints { get; set; } = new List<DashboardConnectionWaypoint>();
 
     /// <summary>Takes the source's own fields; Id, navigations and waypoints stay.</summary>
@@ -29,6 +35,17 @@ public sealed class DashboardConnectionSegment
         StartNodeId = source.StartNodeId;
         EndNodeId = source.EndNodeId;
         RouteMode = source.RouteMode;
+        Revision = source.Revision;
+        NeedsAdjustment = source.NeedsAdjustment;
+    }
+
+    /// <summary>A copy with the same Id and the same waypoints (copied), detached from any tracked network.</summary>
+    public DashboardConnectionSegment CreateDetachedCopy()
+    {
+        var copy = new DashboardConnectionSegment { Id = Id };
+        copy.CopyStateFrom(this);
+        copy.Waypoints = Waypoints.Select(waypoint => waypoint.CreateDetachedCopy()).ToList();
+        return copy;
     }
 }
 
@@ -49,5 +66,13 @@ public sealed class DashboardConnectionWaypoint
         Order = source.Order;
         X = source.X;
         Y = source.Y;
+    }
+
+    /// <summary>A copy with the same Id, detached from any tracked segment.</summary>
+    public DashboardConnectionWaypoint CreateDetachedCopy()
+    {
+        var copy = new DashboardConnectionWaypoint { Id = Id };
+        copy.CopyStateFrom(this);
+        return copy;
     }
 }

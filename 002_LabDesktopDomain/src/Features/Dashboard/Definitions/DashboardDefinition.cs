@@ -67,4 +67,16 @@ public sealed class DashboardDefinition
         VisibleRoleIds = source.VisibleRoleIds.ToList();
         IsMaterialized = source.IsMaterialized;
     }
+
+    /// <summary>
+    /// A copy with the same Id whose components and connection networks are copies too, detached
+    /// from any tracked context, so changing it leaves this instance as it was.
+    /// </summary>
+    public DashboardDefinition CreateDetachedCopy()
+    {
+        var copy = new DashboardDefinition(this) { Id = Id };
+        copy.Components = Components.Select(component => component.CreateDetachedCopy()).ToList();
+        copy.ConnectionNetworks = ConnectionNetworks.Select(network => network.CreateDetachedCopy()).ToList();
+        return copy;
+    }
 }

@@ -1,7 +1,7 @@
 namespace Lab.Desktop.Domain.Features.Dashboard.Primitives;
 
 /// <summary>
-/// Unspecified leaves the side open; the other values are the eight compass points.
+/// Unspecified leaves the side open; the compass values are the eight points; Bidirectional opens every side.
 /// </summary>
 public enum DashboardConnectionDirection
 {
@@ -21,5 +21,8 @@ public enum DashboardConnectionDirection
 
     West,
 
-    NorthWest
+    NorthWest,
+
+    /// <summary>Open to every side; what an unspecified side is stored as.</summary>
+    Bidirectional
 }

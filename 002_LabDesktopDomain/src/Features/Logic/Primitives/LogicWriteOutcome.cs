@@ -91,6 +91,23 @@ public enum LogicWriteStatus
     /// The write did not go through, for a reason no other status names.
     /// </summary>
     Failed,
+
+    /// <summary>
+    /// The write was taken by triggered logic, which started on it; the logic, not the write,
+    /// settles the value.
+    /// </summary>
+    TriggeredLogicStarted,
+
+    /// <summary>
+    /// The write was handed over as an operation the device carries out; the readback settles
+    /// the shown state.
+    /// </summary>
+    OperationSubmitted,
+
+    /// <summary>
+    /// The write was sent and its effect awaits the point's semantics to be known.
+    /// </summary>
+    AwaitingSemantics,
 }
 
 /// <summary>

@@ -95,9 +95,9 @@ public sealed partial record ChartScalePin
         var any = false;
         foreach (var series in drawn.Series)
         {
-            // Hidden and non-solid series are left out, so they can never make the window look
-            // filled or empty.
-            if (!series.Visible || series.Plot != ChartSeriesPlotMode.Solid)
+            // Hidden series and series drawn in a lower plot (whose rulers the pin does not hold)
+            // are left out, so they can never make the window look filled or empty.
+            if (!series.Visible || series.Plot != 0)
             {
                 continue;
             }

@@ -50,11 +50,19 @@ public enum ChartSamplingMode
     Average = 2,
 }
 
+/// <summary>
+/// Where the legend stands. The categorical charts and the editor name the same three places
+/// by their own words: Top is Inside, Bottom and Under are Outside, None is Hidden.
+/// </summary>
 public enum ChartLegendPlacement
 {
     Inside = 0,
     Outside = 1,
     Hidden = 2,
+    Top = Inside,
+    Bottom = Outside,
+    Under = Outside,
+    None = Hidden,
 }
 
 /// <summary>

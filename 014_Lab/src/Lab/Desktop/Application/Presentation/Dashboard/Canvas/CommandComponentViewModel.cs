@@ -128,7 +128,7 @@ public abstract class CommandComponentViewModel : ComponentViewModel, IStatedSiz
 	}
 
 	/// <summary>Shows <paramref name="text"/> and remembers when, so a surface coming to life again can drop a stale answer rather than present it as news.</summary>
-	protected void SetFeedback(string text, bool isError)
+	protected void SetFeedback(string text, bool isError = false)
 	{
 		FeedbackIsError = isError;
 		Feedback = text;
@@ -160,6 +160,12 @@ public abstract class CommandComponentViewModel : ComponentViewModel, IStatedSiz
 			return refusal;
 		return cause.Message;
 	}
+
+	/// <summary>The lowercase word for a value category, as a refusal names what the point takes.</summary>
+	protected string CategoryWord(ApplicationDataType type)
+		=> Vocabulary is { } words
+			? Lab.Desktop.Application.Shell.ValueCategoryNames.Lowercase(type, words)
+			: Lab.Desktop.Application.Shell.ValueCategoryNames.Recorded(type);
 
 	/// <summary>
 	/// Defaults to fitting at 12 points and ignores writes; a control that stores its size

@@ -86,6 +86,26 @@ public abstract class ComponentViewModel : INotifyPropertyChanged
     /// <summary>The frame's width in pixels; zero draws no frame.</summary>
     public int FrameThickness => Component.FrameThickness;
 
+    /// <summary>Whether the component draws its frame.</summary>
+    public bool ShowFrame => Component.ShowFrame;
+
+    /// <summary>Whether the component fills its cell with its background colours.</summary>
+    public bool ShowBackground => Component.ShowBackground;
+
+    /// <summary>Whether the caption carries its own ink rather than the theme's caption colours.</summary>
+    public bool HasCaptionInk =>
+        !string.Equals(Component.CaptionColorLight, Unstyled.CaptionColorLight, StringComparison.OrdinalIgnoreCase)
+        || !string.Equals(Component.CaptionColorDark, Unstyled.CaptionColorDark, StringComparison.OrdinalIgnoreCase);
+
+    /// <summary>Whether the caption is drawn at its stated pixel size rather than the size the cell affords.</summary>
+    public bool UsesFixedCaptionSize => Component.CaptionFontSizePx > 0;
+
+    /// <summary>The width, in ems, the caption text needs.</summary>
+    public double CaptionReserve => DisplayReserve.ForText(Component.Caption);
+
+    /// <summary>A component as it is born, whose caption colours are the theme's.</summary>
+    private static readonly DashboardComponent Unstyled = new();
+
     /// <summary>The component's footprint on the grid.</summary>
     public CellRect Bounds => new(Component.X, Component.Y, Component.W, Component.H);
 
@@ -174,6 +194,28 @@ public abstract class ComponentViewModel : INotifyPropertyChanged
 
         Component.PropertiesJson = propertiesJson;
         OnPropertyChanged(nameof(Component));
+    }
+
+    /// <summary>
+    /// The decimals a number is written with: the stated places, within what a readout writes,
+    /// or the default places where none are stated.
+    /// </summary>
+    protected static int WrittenDecimals(int? decimals)
+        => decimals is { } places
+            ? Math.Clamp(places, Components.ScalarReadout.MinDecimals, Components.ScalarReadout.MaxDecimals)
+            : DisplayReserve.DefaultDecimals;
+
+    /// <summary>
+    /// Reads a colour a picker sent: '#' and six hex digits after trimming, handed back in upper
+    /// case ("#0369a1" becomes "#0369A1"). Anything else is refused with an empty result.
+    /// </summary>
+    protected static bool TryReadColor(string? value, out string hex)
+    {
+        var trimmed = value?.Trim() ?? string.Empty;
+        var valid = trimmed.Length == 7 && trimmed[0] == '#'
+            && trimmed.AsSpan(1).IndexOfAnyExcept("0123456789abcdefABCDEF") < 0;
+        hex = valid ? trimmed.ToUpperInvariant() : string.Empty;
+        return valid;
     }
 
     /// <summary>The dashboard words for <paramref name="key"/>, or the key where there are none.</summary>

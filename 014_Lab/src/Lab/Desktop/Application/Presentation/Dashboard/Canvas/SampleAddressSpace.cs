@@ -84,7 +84,7 @@ public sealed class SampleAddressSpace : ILogicAddressSpace
             ApplicationDataType.Integer => (int)Math.Round(Number(seed)),
             ApplicationDataType.String => Words[seed % Words.Length],
             ApplicationDataType.DateTime => _reference.AddMinutes(-(seed % 180)),
-            ApplicationDataType.Unknown or ApplicationDataType.Undefined or ApplicationDataType.Null
+            ApplicationDataType.Image or ApplicationDataType.Icon or ApplicationDataType.Color
                 => string.Empty,
 
             // Any other type, or an address without a declared type, gets a decimal number.

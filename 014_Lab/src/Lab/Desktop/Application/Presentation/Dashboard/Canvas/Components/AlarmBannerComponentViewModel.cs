@@ -368,7 +368,7 @@ public sealed class AlarmBannerComponentViewModel : CommandComponentViewModel
             var reason = FailureText(exception);
             // For example, a failure on the third of five reports 2 of 5 acknowledged, with the
             // reason.
-            SetFeedback(answered == 0 ? reason : Say("AlarmBanner_AckedPartly", answered, answering.Length, reason), failed: true);
+            SetFeedback(answered == 0 ? reason : Say("AlarmBanner_AckedPartly", answered, answering.Length, reason), isError: true);
         }
         finally
         {
@@ -407,7 +407,7 @@ public sealed class AlarmBannerComponentViewModel : CommandComponentViewModel
         }
         catch (Exception exception)
         {
-            SetFeedback(FailureText(exception), failed: true);
+            SetFeedback(FailureText(exception), isError: true);
         }
         finally
         {

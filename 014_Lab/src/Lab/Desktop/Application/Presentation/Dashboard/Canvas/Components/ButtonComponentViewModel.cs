@@ -501,7 +501,7 @@ public sealed class ButtonComponentViewModel : CommandComponentViewModel
                             run.Success
                                 ? Say("Button_RanIn", (int)run.Duration.TotalMilliseconds)
                                 : run.Error ?? Say("Button_RunFailed"),
-                            warn: !run.Success);
+                            isError: !run.Success);
                     }
 
                     break;
@@ -510,7 +510,7 @@ public sealed class ButtonComponentViewModel : CommandComponentViewModel
         }
         catch (Exception error)
         {
-            SetFeedback(FailureText(error, _processText), warn: true);
+            SetFeedback(FailureText(error, _processText), isError: true);
         }
         finally
         {
@@ -547,14 +547,14 @@ public sealed class ButtonComponentViewModel : CommandComponentViewModel
                 {
                     SetFeedback(
                         Say("Input_NotThatCategory", sent ?? string.Empty, CategoryWord(variable.OutputType)),
-                        warn: true);
+                        isError: true);
                     return;
                 }
 
                 var fraction = Fraction(variable, sent);
                 if (fraction is not null)
                 {
-                    SetFeedback(fraction, warn: true);
+                    SetFeedback(fraction, isError: true);
                     return;
                 }
 
@@ -571,7 +571,7 @@ public sealed class ButtonComponentViewModel : CommandComponentViewModel
                 var engineering = PointCommand.EngineeringOf(tag, sent);
                 if (engineering is null)
                 {
-                    SetFeedback(Say("Input_NotThatType", sent ?? string.Empty, tag.OpcUaType), warn: true);
+                    SetFeedback(Say("Input_NotThatType", sent ?? string.Empty, tag.OpcUaType), isError: true);
                     return;
                 }
 
@@ -579,7 +579,7 @@ public sealed class ButtonComponentViewModel : CommandComponentViewModel
                 var fraction = Fraction(tag, sent);
                 if (fraction is not null)
                 {
-                    SetFeedback(fraction, warn: true);
+                    SetFeedback(fraction, isError: true);
                     return;
                 }
 
@@ -587,7 +587,7 @@ public sealed class ButtonComponentViewModel : CommandComponentViewModel
                 if (ValueConversion.ToReal(engineering) is { } value
                     && TagLimits.Refusal(tag, value, Words, station) is { } limit)
                 {
-                    SetFeedback(limit, warn: true);
+                    SetFeedback(limit, isError: true);
                     return;
                 }
 
@@ -626,7 +626,7 @@ public sealed class ButtonComponentViewModel : CommandComponentViewModel
             outcome.Written
                 ? Say("Button_Written")
                 : PointCommand.RefusalText(outcome, Words),
-            warn: !outcome.Written);
+            isError: !outcome.Written);
     }
 
     private void OpenDashboard()
@@ -634,7 +634,7 @@ public sealed class ButtonComponentViewModel : CommandComponentViewModel
         // Both a missing navigator and a failed Open end in the same unavailable wording.
         if (Navigator is null || _dashboardId == Guid.Empty || !Navigator.Open(_dashboardId))
         {
-            SetFeedback(Say("Button_DashboardUnavailable"), warn: true);
+            SetFeedback(Say("Button_DashboardUnavailable"), isError: true);
         }
     }
 

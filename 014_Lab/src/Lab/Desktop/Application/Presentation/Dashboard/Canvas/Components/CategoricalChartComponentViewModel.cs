@@ -360,7 +360,7 @@ public abstract class CategoricalChartComponentViewModel : ComponentViewModel
         string text = ScalarReadout.Text(value, _categorical.Format, _categorical.DurationUnit, _categorical.Decimals, Localization);
         // The unit is appended only for the plain numeric format. Other formats print their own
         // units.
-        return HasUnit && _categorical.Format == ScalarDisplayFormat.Numeric
+        return HasUnit && _categorical.Format == ScalarDisplayFormat.Number
             ? text + " " + _categorical.EngineeringUnit
             : text;
     }
@@ -439,7 +439,7 @@ public abstract class CategoricalChartComponentViewModel : ComponentViewModel
 
     /// <summary>How the legend stands.</summary>
     public static IReadOnlyList<ChartLegendPlacement> LegendPlacements { get; } =
-        Enum.GetValues<ChartLegendPlacement>();
+        [.. Enum.GetValues<ChartLegendPlacement>().Distinct()];
 
     /// <summary>How slices are arranged.</summary>
     public static IReadOnlyList<CategoricalOrder> Orders { get; } =

@@ -201,6 +201,9 @@ public sealed partial class CommentTimelineComponentViewModel : CommandComponent
         }
     }
 
+    /// <summary>Whether a row is being edited or has its deletion armed.</summary>
+    bool HasOpenGesture => _editingCommentId is not null || _armedDeleteCommentId is not null;
+
     /// <summary>Abandons any open row gesture so the surface can never become active again with a stale edit or arming.</summary>
     void EndGestures()
     {

@@ -50,7 +50,7 @@ namespace Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components
         public IReadOnlyList<string> StretchOptions => StretchModes;
 
         public IReadOnlyList<VariableBindChoice> ImageVariables
-            => VariableBindChoice.For(_logic, ApplicationDataType.CommonTypes, Vocabulary);
+            => VariableBindChoice.For(_logic, ApplicationDataType.Image, Vocabulary);
 
         public string VariableAddress
         {

@@ -291,7 +291,7 @@ public sealed class InputComponentViewModel : CommandComponentViewModel
                 // that the parsed engineering value might not carry exactly.
                 Int128 wholeNumber = default;
                 var value = _entry.Kind == InputEntryKind.WholeNumber
-                            && ValueConversion.TryGetWholeNumber(raw, ref wholeNumber)
+                            && ValueConversion.TryGetWholeNumber(raw, out wholeNumber)
                     ? raw
                     : engineeringValue;
                 var typed = PointCommand.EngineeringOf(tag, value);

@@ -48,6 +48,9 @@ internal readonly partial record struct InputEntry(
             kind == InputEntryKind.WholeNumber ? 0 : Places(statedDecimals));
     }
 
+    /// <summary>Whether either end of a band is set.</summary>
+    internal bool HasBand => Minimum is not null || Maximum is not null;
+
     /// <summary>Whether a numeric limit governs this entry.</summary>
     internal bool IsNumber
         => Kind is InputEntryKind.WholeNumber or InputEntryKind.DecimalNumber;

@@ -67,6 +67,9 @@ public sealed partial class InterlockStatusComponentViewModel : CommandComponent
     /// </summary>
     public bool OccupiesLayout => !HasUnit || State != StopInterlockState.Normal;
 
+    /// <summary>Whether a unit is selected.</summary>
+    public bool HasUnit => _unitId is not null;
+
     public StopInterlockState State => _status?.State ?? default;
 
     /// <summary>

@@ -42,7 +42,7 @@ public sealed record LabelProperties
   public bool Italic { get; init; }
 
   /// <summary>Where the label’s colour comes from (M4.33).</summary>
-  public LabelInkSource InkSource { get; init; } = LabelInkSource.Static;
+  public LabelInkSource InkSource { get; init; } = LabelInkSource.Theme;
 
   /// <summary>The light-mode colour.</summary>
   public string ColorLight { get; init; } = DefaultColorLight;

@@ -271,7 +271,7 @@ public sealed class LedComponentViewModel : ComponentViewModel, IStatedSizeEditi
     // A finite number is rendered as the numeric display would; otherwise the raw text, or a dash
     // where there is none.
     return this._code is double code
-      ? ScalarReadout.Number(code, localization: this.Localization)
+      ? ScalarReadout.Number(code, null, this.Localization)
       : this._unclaimed ?? "—";
   }
 

@@ -25,7 +25,7 @@ public sealed record LedProperties
   /// <summary>
   /// How to tell what the LED is about (M3.5.12): a pill of colour alone, or with what it says.
   /// </summary>
-  public LedPresentation Presentation { get; init; } = LedPresentation.Pill;
+  public LedPresentation Presentation { get; init; } = LedPresentation.Dot;
 
   /// <summary>
   /// What the LED says where the address reads its on state (M3.6.18): the words a label

@@ -475,7 +475,7 @@ public sealed class ProgressComponentViewModel : ComponentViewModel, IDisplaySiz
     public double? TargetFraction { get => _targetFraction; private set => SetField(ref _targetFraction, value); }
 
     /// <summary>The tick's number, or <c>—</c> while the point it follows has nothing to show yet (ST-RC-2.25).</summary>
-    public string TargetText => TargetValue is { } value ? Write(value) : ScalarReadout.Unavailable;
+    public string TargetText => TargetValue is { } value ? Write(value) : ScalarReadout.Gap;
 
     public int LitSegments
     {
@@ -527,7 +527,7 @@ public sealed class ProgressComponentViewModel : ComponentViewModel, IDisplaySiz
         if (written is not null) Learn(reading);
         // Before the first readable one, the points places shown are the ones this page fixed — what the valve's state text already does.
         _readingPlaces = ValueReadout.Places(reading, _properties.Decimals);
-        DisplayValue = written ?? ScalarReadout.Unavailable;
+        DisplayValue = written ?? ScalarReadout.Gap;
         Tone = ScaleBands.Tone(placed, _properties.Bands);
         StateName = ScaleBands.Name(placed, _properties.Bands);
         Fraction = Place(placed);

@@ -208,6 +208,9 @@ public sealed class SliderComponentViewModel : CommandComponentViewModel
     /// <summary>The stop the handle is armed at, if any.</summary>
     public double? Pending => _pending;
 
+    /// <summary>Whether a value is armed and waits for the key that writes it.</summary>
+    public bool IsArmed => _pending is not null;
+
     /// <summary>The armed value in words — empty while nothing is armed.</summary>
     public string PendingText => _pending is { } value ? Text(value) : string.Empty;
 

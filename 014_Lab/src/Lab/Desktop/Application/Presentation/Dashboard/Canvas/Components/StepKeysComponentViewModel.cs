@@ -246,19 +246,19 @@ public sealed class StepKeysComponentViewModel : CommandComponentViewModel
                     {
                         // A failed write stops the run — queued clicks are dropped.
                         _pendingSteps = 0;
-                        SetFeedback(refusal, warn: true);
+                        SetFeedback(refusal, isError: true);
                         return;
                     }
 
                     toCommit = next;
-                    SetFeedback(Say("Command_ValueWritten", Text(next)), warn: false);
+                    SetFeedback(Say("Command_ValueWritten", Text(next)), isError: false);
                 }
             }
         }
         catch (Exception exception)
         {
             _pendingSteps = 0;
-            SetFeedback(FailureText(exception), warn: true);
+            SetFeedback(FailureText(exception), isError: true);
         }
         finally
         {

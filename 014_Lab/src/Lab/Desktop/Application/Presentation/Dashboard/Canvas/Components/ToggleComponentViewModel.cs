@@ -165,17 +165,17 @@ public sealed class ToggleComponentViewModel : CommandComponentViewModel
             // not this branch, settles the shown state.
             if (!outcome.Written && outcome.Status != LogicWriteStatus.OperationSubmitted)
             {
-                SetFeedback(PointCommand.RefusalText(outcome, Words), feedbackIsWarning: true);
+                SetFeedback(PointCommand.RefusalText(outcome, Words), isError: true);
                 return;
             }
 
             // Feedback only: IsOn is not set here, and it changes only when UpdateLive sees the
             // readback.
-            SetFeedback(Say(desired ? "Toggle_OnWritten" : "Toggle_OffWritten"), feedbackIsWarning: false);
+            SetFeedback(Say(desired ? "Toggle_OnWritten" : "Toggle_OffWritten"), isError: false);
         }
         catch (Exception failure)
         {
-            SetFeedback(FailureText(failure, null), feedbackIsWarning: true);
+            SetFeedback(FailureText(failure, null), isError: true);
         }
         finally
         {
