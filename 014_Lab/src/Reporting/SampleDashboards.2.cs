@@ -301,7 +301,7 @@ namespace Reporting
             // caption at 12 pixels.
             DashboardComponent component = WithFrame(CreateComponent<T>(kind, x, y, width, height, properties, 2));
             component.Caption = caption;
-            component.CaptionFontSizePx = 12.0;
+            component.CaptionFontSizePx = 12;
             return component;
         }
 
@@ -320,7 +320,7 @@ namespace Reporting
         private static DashboardComponent WithCaptionAndName(DashboardComponent component, string caption, string name = "")
         {
             component.Caption = caption;
-            component.CaptionFontSizePx = 12.0;
+            component.CaptionFontSizePx = 12;
             // An empty name leaves the name the catalogue gave the component, so only named
             // components can be found later by name.
             if (name.Length > 0)

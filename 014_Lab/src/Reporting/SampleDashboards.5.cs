@@ -11,7 +11,7 @@ internal sealed partial class SampleDashboards
     private DashboardDefinition BuildIconAndImageDashboard()
     {
         // Each dashboard builder here passes a different number to ScenarioGuid: 431, 414 and 415.
-        DashboardDefinition dashboard = this.CreateDashboardDefinition(SimulatedTags.ScenarioGuid(431), "Icon and image", "A glyph chosen by hand or by Logic, at every size, and the four ways a picture fills its cell.", 33, "Components/Media", "Icons");
+        DashboardDefinition dashboard = CreateDashboardDefinition(SimulatedTags.ScenarioGuid(431), "Icon and image", "A glyph chosen by hand or by Logic, at every size, and the four ways a picture fills its cell.", 33, "Components/Media", "Icons");
         dashboard.Components.Add(this.CreateLabel("Icon and image: the two components whose content is a picture"));
 
         dashboard.Components.Add(this.CreateCaptionedComponent<IconProperties>("Icon", 0, 1, 4, 3, "Icon · a fixed glyph", new IconProperties { Glyph = ConvertCodePoint(0xF28C), Size = 40d }));
@@ -21,7 +21,7 @@ internal sealed partial class SampleDashboards
         dashboard.Components.Add(this.CreateCaptionedComponent<IconProperties>("Icon", 16, 1, 4, 3, "Icon · at 96", new IconProperties { Glyph = ConvertCodePoint(0xE617), Color = "#8957E5", Size = 96d }));
         // The framed component is wrapped by WithFrame first and WithCaption second, so the
         // caption goes onto the already framed component.
-        dashboard.Components.Add(this.WithCaption(this.WithFrame(this.CreateComponent<IconProperties>("Icon", 20, 1, 4, 3, new IconProperties { Glyph = ConvertCodePoint(0xE8B7), Color = "#39C5CF", Size = 48d }, 2)), "Icon · card"));
+        dashboard.Components.Add(WithCaption(WithFrame(this.CreateComponent<IconProperties>("Icon", 20, 1, 4, 3, new IconProperties { Glyph = ConvertCodePoint(0xE8B7), Color = "#39C5CF", Size = 48d }, 2)), "Icon · card"));
 
         // No Glyph is given here, so what this cell draws depends entirely on the value at
         // Variables.Line.LineMark.
@@ -54,7 +54,7 @@ internal sealed partial class SampleDashboards
         dashboard.Components.Add(this.CreateCaptionedComponent<ImageProperties>("Image", 8, 7, 4, 4, "Image · stretched to the cell", new ImageProperties { Stretch = "Fill" }));
         dashboard.Components.Add(this.CreateCaptionedComponent<ImageProperties>("Image", 12, 7, 4, 4, "Image · at its own size", new ImageProperties { Stretch = "None" }));
         // The image cells set no picture source, which the label at row 11 states in its text.
-        dashboard.Components.Add(this.WithCaption(this.WithFrame(this.CreateComponent<ImageProperties>("Image", 16, 7, 4, 4, new ImageProperties(), 2)), "Image · card"));
+        dashboard.Components.Add(WithCaption(WithFrame(this.CreateComponent<ImageProperties>("Image", 16, 7, 4, 4, new ImageProperties(), 2)), "Image · card"));
 
         // Row 11 is split into columns 0 to 15 and columns 16 to 23. The two labels together span
         // the full 24-column width that the rows above also fill.
@@ -93,7 +93,7 @@ internal sealed partial class SampleDashboards
 
     private DashboardDefinition BuildLabelDashboard()
     {
-        DashboardDefinition dashboard = this.CreateDashboardDefinition(SimulatedTags.ScenarioGuid(414), "Label · text and layout", "Fitted against stated type, the two ink sources, both alignments and the cells that fight the words.", 4, "Components/Readings", "Text T");
+        DashboardDefinition dashboard = CreateDashboardDefinition(SimulatedTags.ScenarioGuid(414), "Label · text and layout", "Fitted against stated type, the two ink sources, both alignments and the cells that fight the words.", 4, "Components/Readings", "Text T");
         dashboard.Components.Add(this.CreateLabel("Label: the written word, and how big it comes out"));
 
         dashboard.Components.Add(this.CreateCaptionedComponent<LabelProperties>("Label", 0, 1, 4, 1, "Label · fitted", new LabelProperties { Text = "Fitted" }));
@@ -131,7 +131,7 @@ internal sealed partial class SampleDashboards
         DashboardComponent boxed = this.CreateComponent<LabelProperties>("Label", 4, 6, 4, 1, new LabelProperties { Text = "Boxed, unnamed" }, 2);
         boxed.ShowFrame = true;
         dashboard.Components.Add(boxed);
-        dashboard.Components.Add(this.WithCaption(this.WithFrame(this.CreateComponent<LabelProperties>("Label", 8, 6, 4, 1, new LabelProperties { Text = "Filled" }, 2)), "Label · card"));
+        dashboard.Components.Add(WithCaption(WithFrame(this.CreateComponent<LabelProperties>("Label", 8, 6, 4, 1, new LabelProperties { Text = "Filled" }, 2)), "Label · card"));
 
         // The caption font size is set after creation, so it applies to the corner title only and
         // leaves the Label's text size alone.
@@ -159,7 +159,7 @@ internal sealed partial class SampleDashboards
 
     private DashboardDefinition BuildValueDashboard()
     {
-        DashboardDefinition dashboard = this.CreateDashboardDefinition(SimulatedTags.ScenarioGuid(415), "Value · formats and bands", "The four formats, the decimal places, the named stretches of a scale and the content knob.", 5, "Components/Readings", "Text Number Format");
+        DashboardDefinition dashboard = CreateDashboardDefinition(SimulatedTags.ScenarioGuid(415), "Value · formats and bands", "The four formats, the decimal places, the named stretches of a scale and the content knob.", 5, "Components/Readings", "Text Number Format");
         dashboard.Components.Add(this.CreateLabel("Value: one reading, written out every way the panel offers"));
 
         // The first four cells read the same address and vary only Decimals, so any difference
@@ -211,7 +211,7 @@ internal sealed partial class SampleDashboards
 
         // This card is the only Value cell here that is wrapped through WithFrame and WithCaption
         // rather than captioned directly.
-        dashboard.Components.Add(this.WithCaption(this.WithFrame(this.CreateComponent<ValueProperties>("Value", 18, 5, 6, 2, new ValueProperties { Address = "Connector.Simulated.Utilities.AirPressure", EngineeringUnit = "bar", Decimals = 2 }, 2)), "Value · card"));
+        dashboard.Components.Add(WithCaption(WithFrame(this.CreateComponent<ValueProperties>("Value", 18, 5, 6, 2, new ValueProperties { Address = "Connector.Simulated.Utilities.AirPressure", EngineeringUnit = "bar", Decimals = 2 }, 2)), "Value · card"));
 
         // The four cells in this row read the same level and differ only in ContentScale: unset,
         // 0.5, 1.5 and 2.

@@ -349,9 +349,9 @@ internal sealed partial class SampleDashboards
         // The network starts as a single run from C-2's right-75 terminal to the receiver's
         // left-50 terminal. C-1 and C-3 are then branched into that run rather than drawn as pipes
         // of their own.
-        DashboardConnectionNetwork network = PipeNetwork(dashboard, supply, receiver);
+        DashboardConnectionNetwork network = Connect(dashboard, supply, receiver);
 
-        // Single() throws unless PipeNetwork returned exactly one segment. This branch must
+        // Single() throws unless Connect returned exactly one segment. This branch must
         // therefore be added first, while the C-2 to receiver run is still the only segment.
         DashboardConnectionNetwork first = AddBranch(
             network,
@@ -359,7 +359,7 @@ internal sealed partial class SampleDashboards
             dashboard,
             AirCompressor1Tag,
             "right-75",
-            Guide(supply, receiver, 1, 3));
+            Interpolate(supply, receiver, 1, 3));
 
         // Only the network returned by the last AddBranch is listed. C-3's branch is added to
         // first, so that network already carries C-1's branch.
@@ -367,11 +367,11 @@ internal sealed partial class SampleDashboards
         [
             AddBranch(
                 first,
-                ReceiverSegmentId(first, receiver),
+                FindTerminalSegment(first, receiver),
                 dashboard,
                 AirCompressor3Tag,
                 "right-75",
-                Guide(supply, receiver, 2, 3)),
+                Interpolate(supply, receiver, 2, 3)),
         ];
     }
 

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas;
 using Lab.Desktop.Domain.Features.Dashboard.Definitions;
+using Lab.Desktop.Domain.Features.Dashboard.Primitives;
 
 namespace Reporting
 {
@@ -642,8 +643,8 @@ namespace Reporting
             var branch = ResolveTerminal(definition, "Branch pump", "left-50");
             // Both ends of the trunk are resolved before attaching, because the branch midpoint
             // below needs their coordinates as well as the network.
-            var network = Attach(definition, trunk, take);
-            // Only the first segment of the new run is used, so the branch depends on Attach
+            var network = Connect(definition, trunk, take);
+            // Only the first segment of the new run is used, so the branch depends on Connect
             // producing at least one segment. First() throws on an empty sequence.
             var trunkRun = network.Segments.First();
             // The branch point is the midpoint of the two resolved terminals. For example,

@@ -281,17 +281,17 @@ internal sealed partial class SampleDashboards
         var board = ResolveTerminal(dashboard, YardBoardId, "left-50");
         // The trunk runs from the farthest bay (bay 4) to the board, so bays 3, 2 and 1 can branch
         // off points that lie along it in order.
-        var first = ConnectTerminals(dashboard, bay4, board);
+        var first = Connect(dashboard, bay4, board);
         // Before any branch exists the first connection has exactly one segment, so Single is safe
-        // here and would throw if ConnectTerminals ever drew more than one. Bay 3 joins a quarter
+        // here and would throw if Connect ever drew more than one. Bay 3 joins a quarter
         // of the way from bay 4 to the board.
-        var second = AddBranch(first, first.Segments.Single().Id, dashboard, BayComponentId(3), "bottom-50", PointBetween(bay4, board, 1, 4));
+        var second = AddBranch(first, first.Segments.Single().Id, dashboard, BayComponentId(3), "bottom-50", Interpolate(bay4, board, 1, 4));
         // Each AddBranch splits a segment, so the segment next to the board has a new id after
         // every branch; it is looked up again here instead of reusing the one found before.
-        var third = AddBranch(second, FindSegmentAt(second, board), dashboard, BayComponentId(2), "bottom-50", PointBetween(bay4, board, 2, 4));
+        var third = AddBranch(second, FindTerminalSegment(second, board), dashboard, BayComponentId(2), "bottom-50", Interpolate(bay4, board, 2, 4));
         // The last branch reuses the segment that touches the board, so bay 1 joins nearest the
         // board at three quarters of the way from bay 4; all four bays end up on one network,
         // which is why the result is a single-element list.
-        return [AddBranch(third, FindSegmentAt(third, board), dashboard, BayComponentId(1), "bottom-50", PointBetween(bay4, board, 3, 4))];
+        return [AddBranch(third, FindTerminalSegment(third, board), dashboard, BayComponentId(1), "bottom-50", Interpolate(bay4, board, 3, 4))];
     }
 }

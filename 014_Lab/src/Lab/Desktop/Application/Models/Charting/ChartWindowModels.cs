@@ -1,10 +1,23 @@
 namespace Lab.Desktop.Application.Models.Charting;
 
+/// <summary>
+/// What the X axis counts: seconds since the window opened, the clock, or the samples in order.
+/// The pages name the same three by their own words: Duration is RelativeTime; Absolute, Clock,
+/// DateTime and Time are AbsoluteTime; Index, SampleNumber and Sequential are SampleCount.
+/// </summary>
 public enum ChartXAxisMode
 {
     RelativeTime = 0,
     AbsoluteTime = 1,
     SampleCount = 2,
+    Duration = RelativeTime,
+    Absolute = AbsoluteTime,
+    Clock = AbsoluteTime,
+    DateTime = AbsoluteTime,
+    Time = AbsoluteTime,
+    Index = SampleCount,
+    SampleNumber = SampleCount,
+    Sequential = SampleCount,
 }
 
 public enum ChartAbsoluteTimeFormat

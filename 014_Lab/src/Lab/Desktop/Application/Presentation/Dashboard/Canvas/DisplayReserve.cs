@@ -64,7 +64,7 @@ public static class DisplayReserve
         ScalarDisplayFormat format,
         int digits,
         int decimals,
-        string? unit)
+        string? unit = null)
     {
         return format switch
         {

@@ -991,7 +991,7 @@ public sealed class KpiComponentViewModel : ComponentViewModel, IDisplaySizeEdit
     {
         AnswersInWords = !ValueReadout.IsNumber(reading);
 
-        var places = ValueReadout.Places(reading);
+        var places = ValueReadout.Places(reading, null);
         // The place-dependent texts are notified only when the learned places change, so steady
         // readings cause no re-binding.
         if (places == _pointPlaces) return;

@@ -1,0 +1,64 @@
+using Lab.Desktop.Application.Presentation.Dashboard.Canvas;
+using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
+using Lab.Desktop.Domain.Features.Dashboard.Definitions;
+using Reporting;
+
+namespace Lab.Tests.Dashboard;
+
+public class DashboardComponentTests
+{
+    [Fact]
+    public void EveryKindPlacedOnADashboardComesBackAsItsOwnViewModel()
+    {
+        var catalog = new ComponentCatalog();
+        var dashboard = new DashboardDefinition { Name = "All kinds", Columns = 24, Rows = 40 };
+        var row = 0;
+        foreach (var descriptor in catalog.Components)
+        {
+            var component = catalog.CreateComponent(descriptor, new CellRect(0, row, descriptor.DefaultWidth, descriptor.DefaultHeight));
+            row += descriptor.DefaultHeight;
+            dashboard.Components.Add(component);
+        }
+        dashboard.Components.First().ShowFrame = true;
+
+        // The saved copy is what a page loads: same ids, its own component objects.
+        var saved = dashboard.CreateDetachedCopy();
+        Assert.NotSame(dashboard.Components.First(), saved.Components.First());
+
+        var viewModels = saved.Components.Select(catalog.CreateResolvedOrPlaceholderViewModel).ToList();
+        Assert.Equal(catalog.Components.Count, viewModels.Count);
+        Assert.All(viewModels, vm => Assert.IsNotType<UnknownComponentViewModel>(vm));
+        Assert.Equal(catalog.Components.Select(d => d.Kind), viewModels.Select(vm => vm.Descriptor.Kind));
+        Assert.True(viewModels[0].ShowFrame);
+        Assert.False(viewModels[1].ShowFrame);
+    }
+
+    [Fact]
+    public void UnknownKindBecomesThePlaceholderInsteadOfFailingTheDashboard()
+    {
+        var catalog = new ComponentCatalog();
+        var vm = catalog.CreateResolvedOrPlaceholderViewModel(new DashboardComponent { Kind = "FromANewerBuild" });
+        Assert.IsType<UnknownComponentViewModel>(vm);
+    }
+
+    [Theory]
+    [InlineData(true, false)]   // the session only switched the frame on: its version is kept
+    [InlineData(false, true)]   // the session left it alone: the stored version wins
+    public void MergeKeepsTheSessionsComponentOnlyWhereTheSessionChangedIt(bool sessionFramed, bool storedWins)
+    {
+        var baseline = new DashboardDefinition { Name = "Line" };
+        var component = new DashboardComponent { Kind = ComponentCatalog.ValueKind, Caption = "Before", W = 4, H = 2 };
+        baseline.Components.Add(component);
+
+        var working = baseline.CreateDetachedCopy();
+        working.Components.Single().ShowFrame = sessionFramed;
+        var stored = baseline.CreateDetachedCopy();
+        stored.Components.Single().Caption = "Renamed by another station";
+
+        DashboardMerger.MergeDashboard(working, baseline, stored);
+
+        var merged = working.Components.Single();
+        Assert.Equal(storedWins ? "Renamed by another station" : "Before", merged.Caption);
+        Assert.Equal(sessionFramed, merged.ShowFrame);
+    }
+}
