@@ -1,10 +1,23 @@
 namespace Lab.Desktop.Application.Models.Charting;
 
+/// <summary>
+/// What the X axis counts: seconds since the window opened, the clock, or the samples in order.
+/// The pages name the same three by their own words: Duration is RelativeTime; Absolute, Clock,
+/// DateTime and Time are AbsoluteTime; Index, SampleNumber and Sequential are SampleCount.
+/// </summary>
 public enum ChartXAxisMode
 {
     RelativeTime = 0,
     AbsoluteTime = 1,
     SampleCount = 2,
+    Duration = RelativeTime,
+    Absolute = AbsoluteTime,
+    Clock = AbsoluteTime,
+    DateTime = AbsoluteTime,
+    Time = AbsoluteTime,
+    Index = SampleCount,
+    SampleNumber = SampleCount,
+    Sequential = SampleCount,
 }
 
 public enum ChartAbsoluteTimeFormat
@@ -50,11 +63,19 @@ public enum ChartSamplingMode
     Average = 2,
 }
 
+/// <summary>
+/// Where the legend stands. The categorical charts and the editor name the same three places
+/// by their own words: Top is Inside, Bottom and Under are Outside, None is Hidden.
+/// </summary>
 public enum ChartLegendPlacement
 {
     Inside = 0,
     Outside = 1,
     Hidden = 2,
+    Top = Inside,
+    Bottom = Outside,
+    Under = Outside,
+    None = Hidden,
 }
 
 /// <summary>
