@@ -507,8 +507,9 @@ public sealed partial class ConfigurationMutationGate : IEngineeringLockService,
         CancellationToken cancellationToken)
     {
         T result = default!;
+        // A statement body, so the call binds to the untyped overload rather than to this one.
         await RunStationMutationCoreAsync(
-                async () => result = await mutation().ConfigureAwait(false),
+                async () => { result = await mutation().ConfigureAwait(false); },
                 bypassReadOnlyBoundary,
                 cancellationToken)
             .ConfigureAwait(false);
@@ -523,7 +524,7 @@ public sealed partial class ConfigurationMutationGate : IEngineeringLockService,
     {
         T result = default!;
         await RunCoreAsync(
-                async () => result = await mutation().ConfigureAwait(false),
+                async () => { result = await mutation().ConfigureAwait(false); },
                 cancellationToken,
                 expectedGeneration,
                 advanceAfterCompletion)
