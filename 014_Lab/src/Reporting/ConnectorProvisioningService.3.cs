@@ -140,6 +140,12 @@ internal sealed partial class ConnectorProvisioningService : IConnectorProvision
                             : ConnectorRefusal.For(ConnectorRefusalReason.SerialLineHasDevices, new object[] { persisted.Name, persisted.Devices.Count }));
                     }
 
+                    // A confirmed cascade removes the line's devices, with their tags, before the line.
+                    foreach (var deviceId in persisted.Devices.Select(device => device.Id).ToList())
+                    {
+                        await configRepository.DeleteDeviceAsync(deviceId, cancellationToken).ConfigureAwait(false);
+                    }
+
                     await configRepository.DeleteSerialLineAsync(entryId, cancellationToken).ConfigureAwait(false);
                 }
 

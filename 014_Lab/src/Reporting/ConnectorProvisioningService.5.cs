@@ -93,7 +93,7 @@ namespace Reporting
             }
         }
 
-        public async Task<bool> TryAddOrUpdateDeviceAsync(
+        public async Task<bool> SaveDeviceAsync(
             Device source,
             System.Threading.CancellationToken cancellationToken = default)
         {

@@ -62,11 +62,24 @@ namespace Reporting
             remove => changedHandler -= value;
         }
 
-        public Task DeleteSerialLineAsync(Guid lineId, bool cascadeDevices, CancellationToken cancellationToken = default) =>
-            DeleteSerialLineInternalAsync(lineId, cascadeDevices, cancellationToken, null);
-
-        public Task<bool> SaveDeviceAsync(Device device, CancellationToken cancellationToken = default) =>
-            SaveDeviceInternalAsync(device, cancellationToken, null);
+        /// <summary>Runs through the optimistic gate; the change event fires once the stored line is gone.</summary>
+        public async Task DeleteSerialLineAsync(Guid lineId, bool cascadeDevices, CancellationToken cancellationToken = default)
+        {
+            bool deleted = false;
+            try
+            {
+                await configurationMutationGate.RunOptimisticAsync(
+                    () => DeleteSerialLineInternalAsync(lineId, cascadeDevices, cancellationToken, () => deleted = true),
+                    cancellationToken).ConfigureAwait(false);
+            }
+            finally
+            {
+                if (deleted)
+                {
+                    RaiseProvisioningChanged(ConnectorProvisioningSubject.SerialLine, lineId, true);
+                }
+            }
+        }
 
         private static void EnsureDriverKindMatches(Device device, SerialLine line)
         {
