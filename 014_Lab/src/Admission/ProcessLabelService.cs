@@ -305,12 +305,12 @@ internal sealed class ProcessLabelService(
 		ProcessActionTrigger trigger, IDaqAcquisitionStore? liveStore = null,
 		CancellationToken cancellationToken = default)
 	{
-		var actions = await BuildActionPlanAsync(model, procedure, unit, trigger, cancellationToken).ConfigureAwait(false);
+		var actions = await FreezeConfigurationAsync(model, procedure, unit, trigger, cancellationToken).ConfigureAwait(false);
 
-		await ExecuteActionPlanAsync(actions, session, liveStore, cancellationToken).ConfigureAwait(false);
+		await PrintCompletionLabelsAsync(actions, session, liveStore, cancellationToken).ConfigureAwait(false);
 	}
 
-	internal async Task<AcquisitionSink> BuildActionPlanAsync(
+	internal async Task<AcquisitionSink> FreezeConfigurationAsync(
 		ProcessModel model, Procedure procedure, Unit unit,
 		ProcessActionTrigger trigger,
 		CancellationToken cancellationToken = default)
@@ -367,7 +367,7 @@ internal sealed class ProcessLabelService(
 		}, trigger, actions);
 	}
 
-	internal async Task ExecuteActionPlanAsync(
+	internal async Task PrintCompletionLabelsAsync(
 		AcquisitionSink plan, DaqSession session,
 		IDaqAcquisitionStore? liveStore = null,
 		CancellationToken cancellationToken = default)

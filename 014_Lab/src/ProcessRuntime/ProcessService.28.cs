@@ -1,4 +1,5 @@
 using Admission;
+using Reporting;
 using Lab.Desktop.Application.Diagnostics;
 using Lab.Desktop.Application.Services.Process;
 using Lab.Desktop.Domain.Components.Communication.Primitives;

@@ -11,7 +11,7 @@ namespace ProcessRuntime;
 
 internal sealed partial class ProcessService : IProcessService, IRuntimeProcessLifecycle, IOccurrenceEpisodeReader, IOccurrenceWatcher, IAsyncDisposable
 {
-    public async Task<ProcessModel?> LoadModelAsync(Guid id, CancellationToken token)
+    public async Task<ProcessModel> GetModelAsync(Guid id, CancellationToken token)
     {
         // Each load gets its own scope, so the repository lives only for this call and is disposed
         // with the scope.
@@ -21,7 +21,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         return await ProcessModel.LoadAsync(id, store, token);
     }
 
-    public async Task<IReadOnlyList<ProcessModel>> LoadModelsAsync(CancellationToken token)
+    public async Task<IReadOnlyList<ProcessModel>> GetModelsAsync(CancellationToken token)
     {
         await using var scope = scopeFactory.CreateAsyncScope();
         var store = scope.ServiceProvider
@@ -29,7 +29,22 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         return await ProcessModel.LoadAllAsync(store, token);
     }
 
-    public async Task<DaqHistory?> QueryHistoryAsync(
+    /// <summary>
+    /// Deletes the model through the configuration gate, then reloads and publishes the model list
+    /// so the cache and the unit states no longer hold it.
+    /// </summary>
+    public Task DeleteModelAsync(Guid id, CancellationToken cancellationToken = default) =>
+        configurationGate.RunOptimisticAsync(async () =>
+        {
+            await using (var scope = scopeFactory.CreateAsyncScope())
+            {
+                await scope.ServiceProvider.GetRequiredService<IProcessModelRepository>()
+                    .DeleteAsync(id, cancellationToken);
+            }
+            await ProcessSessionsAsync(await GetModelsAsync(cancellationToken), cancellationToken);
+        }, cancellationToken);
+
+    public async Task<DaqHistory> GetHistoryAsync(
         DaqSession session, CancellationToken token)
     {
         // A run with a retained store is read through that store instead of reopening its database
@@ -52,7 +67,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         return await store.GetHistoryAsync(token);
     }
 
-    public async Task<IReadOnlyList<RunDatabaseRow>> QueryRunDatabaseAsync(
+    public async Task<IReadOnlyList<RunDatabaseRow>> GetDatabaseRowsAsync(
         DaqSession session, CancellationToken token)
     {
         ArgumentNullException.ThrowIfNull(session);
@@ -63,7 +78,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         return await store.GetDatabaseRowsAsync(token).ConfigureAwait(false);
     }
 
-    public async Task<IReadOnlyList<RunCriterionResult>> QueryRunCriteriaAsync(
+    public async Task<IReadOnlyList<RunCriterionResult>> GetCriterionResultsAsync(
         DaqSession session, CancellationToken token)
     {
         // A retained store is used as is; unlike history, no fallback applies.

@@ -39,7 +39,7 @@ internal sealed partial class ProcessService
         return await store.GetRecipeWritesAsync(cancellationToken);
     }
 
-    public async Task<IReadOnlyList<RunMetadataValue>> GetMetadataAsync(
+    public async Task<IReadOnlyList<RunMetadataValue>> GetRunMetadataAsync(
         DaqSession session,
         CancellationToken cancellationToken = default)
     {
@@ -76,7 +76,7 @@ internal sealed partial class ProcessService
         return (occurrenceEvents, observationMarkers);
     }
 
-    public async Task<DaqSessionPage> QuerySessionsAsync(
+    public async Task<DaqSessionPage> GetSessionPageAsync(
         DaqSessionQuery query,
         CancellationToken cancellationToken = default)
     {

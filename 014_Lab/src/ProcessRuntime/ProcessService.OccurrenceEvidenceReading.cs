@@ -109,7 +109,7 @@ internal sealed partial class ProcessService {
                 }));
     }
 
-    private async Task<IReadOnlyList<RunOccurrenceEvent>> GetOccurrenceEventsAsync(
+    public async Task<IReadOnlyList<RunOccurrenceEvent>> GetOccurrenceEventsAsync(
         DaqSession session,
         CancellationToken ct) {
         if (acquisitionStores.TryGetValue(session.Id, out var activeStore))

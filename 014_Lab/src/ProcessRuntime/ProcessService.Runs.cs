@@ -17,7 +17,7 @@ namespace ProcessRuntime;
 internal sealed partial class ProcessService : IProcessService, IRuntimeProcessLifecycle, IOccurrenceEpisodeReader,
     IOccurrenceWatcher, IAsyncDisposable
 {
-    private async Task<IReadOnlyList<DaqSession>> GetRunningSessionsAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<DaqSession>> GetSessionsAsync(CancellationToken ct)
     {
         await using var scope = scopeFactory.CreateAsyncScope();
         var repository   = scope.ServiceProvider.GetRequiredService<IDaqSessionRepository>();
