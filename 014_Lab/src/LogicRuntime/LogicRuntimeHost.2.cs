@@ -150,7 +150,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
     {
         cancellationToken.ThrowIfCancellationRequested();
         LogicCommandOutcome outcome = await ExecuteDeviceCommandAsync(request.DeviceName,
-            request.CommandName, request.Arguments, cancellationToken);
+            request.CommandName, request.Inputs, cancellationToken);
         // Only a Cancelled outcome is treated as late; every other status is returned to the
         // caller directly.
         if (outcome.Status == LogicCommandStatus.Cancelled)
@@ -221,7 +221,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
         // The token only stops the work before it starts and cannot abort a write that is already
         // running.
         LogicWriteResult attempt = await Task.Run(
-            () => WriteValueToTag(request.VariableAddress, request.Value, request.ForceRequested),
+            () => WriteValueToTag(request.VariableAddress, request.Value, false),
             cancellationToken);
         PublicTagWriteStatus status = ToPublicTagWriteStatus(attempt.Status);
         if (status == PublicTagWriteStatus.Success)
@@ -291,7 +291,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
     {
         cancellationToken.ThrowIfCancellationRequested();
         LogicWriteResult attempt = await Task.Run(
-            () => WriteValueToTag(request.TagKey, request.Value, request.ForceRequested),
+            () => WriteValueToTag(request.TagKey, request.Value, false),
             cancellationToken);
         return ReportTagWriteResult(request, attempt);
     }
@@ -407,7 +407,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
             finished = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously),
         };
         actionQueue = closure.queue;
-        actionHost = closure.finished.Task;
+        actionQueueTask = closure.finished.Task;
         // A background thread does not keep the process alive at shutdown.
         new Thread(closure.ProcessQueue) { IsBackground = true, Name = "Fentatia Lab logic actions" }.Start();
     }

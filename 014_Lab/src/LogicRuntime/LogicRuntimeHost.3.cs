@@ -93,7 +93,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
         if (segments.Count == 0) return null;
         lock (syncRoot)
         {
-            return FindByPath(variables, LogicSection.Data, segments, delegate(VariableDefinition definition)
+            return FindByPath(variables, LogicSection.Variables, segments, delegate(VariableDefinition definition)
             {
                 return definition.Name;
             }, delegate(VariableDefinition definition)
@@ -470,7 +470,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
                 // The action name is exposed while the action runs so its writes can be attributed
                 // to it, and it is cleared afterwards even when the action throws.
                 lastSource = action.Name;
-                result = GetRuntimeServices().Execute(action, this, start);
+                result = GetRuntimeServices().Run(action, this, start);
             }
             catch (Exception exception) { result = ActionRunResult.Fail(exception.Message, TimeSpan.Zero, null); }
             finally { lastSource = null; }

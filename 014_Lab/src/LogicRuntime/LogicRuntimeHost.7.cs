@@ -33,7 +33,7 @@ internal sealed partial class LogicRuntimeHost :
 		catch (OperationCanceledException) { return; }
 
 		// Recovery is logged only when the shutdown completes without throwing.
-		try { await ShutdownAsync(CancellationToken.None); }
+		try { await PersistRetainedVariablesAsync(CancellationToken.None); }
 		catch (Exception ex) { LogRetentionFailure(ex); return; }
 
 		LogRetentionRecovery();
@@ -59,8 +59,13 @@ internal sealed partial class LogicRuntimeHost :
 			flushDueTime = null;
 			if (retentiveVariables.Count == 0) return;
 			retained = [.. retentiveVariables.Values];
-			values = retained.Select(v => new RetainedVariableValue(
-				v.Id, v.Name, (VariableScope)v.Scope, (VariableOwnerKind)v.OwnerKind, v.OwnerId, v.InitialValue)).ToList();
+			var now = DateTimeOffset.UtcNow;
+			values = retained.Select(v => new RetainedVariableValue
+			{
+				VariableId = v.Id,
+				ValueText = RetainedValueCodec.Serialize(v.Value, v.OutputType),
+				UpdatedAt = now,
+			}).ToList();
 			retentiveVariables.Clear();
 		}
 

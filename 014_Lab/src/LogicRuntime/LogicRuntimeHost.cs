@@ -394,9 +394,9 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
     Task IRuntimeLogicLifecycle.StartRuntimeAsync(CancellationToken cancellationToken) => StartRuntimeCoreAsync(cancellationToken);
 
     public Task StopAsync(CancellationToken cancellationToken = default) =>
-        stationMutation.RunStationMutationAsync(() => ParsePath(cancellationToken), cancellationToken);
+        stationMutation.RunStationMutationAsync(() => StopRuntimeCoreAsync(cancellationToken), cancellationToken);
 
-    Task IRuntimeLogicLifecycle.StopRuntimeAsync(CancellationToken cancellationToken) => ParsePath(cancellationToken);
+    Task IRuntimeLogicLifecycle.StopRuntimeAsync(CancellationToken cancellationToken) => StopRuntimeCoreAsync(cancellationToken);
 
     public async Task<LogicCommandOutcome> InvokeDeviceCommandAsync(string deviceName, string commandName, IReadOnlyList<object?> inputs, string source = "Operator", CancellationToken cancellationToken = default)
     {

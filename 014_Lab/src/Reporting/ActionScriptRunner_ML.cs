@@ -199,6 +199,22 @@ internal sealed partial class ActionScriptRunner
             Walk(child, ref state);
     }
 
+    /// <summary>
+    /// Checks the literal arguments of a WriteAndWait call as the run would: a timeout written as a
+    /// literal must be a non-negative number or null, and isContinue written as a literal must be a
+    /// boolean or null. Arguments computed at run time are checked when the call runs.
+    /// </summary>
+    private void CheckWriteAndWaitArguments(CallExpression call, ref ParseState state)
+    {
+        var arguments = call.Arguments;
+        if (arguments.Count > 1 && arguments[1] is Literal timeout &&
+            timeout.Value is not null && !(timeout.Value is double number && double.IsFinite(number) && number >= 0))
+            ParserError(_text["Script_WriteAndWaitTimeout"], ref state);
+        if (arguments.Count > 2 && arguments[2] is Literal isContinue &&
+            isContinue.Value is not (null or bool))
+            ParserError(_text["Script_WriteAndWaitContinue"], ref state);
+    }
+
     /// <summary>Whether the segments address a Process command.</summary>
     private static bool IsCommandPath(IReadOnlyList<string>? segments) =>
         segments is not null && segments.Count == 4 && segments[2] == "Commands";

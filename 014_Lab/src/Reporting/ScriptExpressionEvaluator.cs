@@ -446,6 +446,38 @@ internal sealed partial class ScriptExpressionEvaluator : IExpressionEvaluator
     }
 
     /// <summary>
+    /// Parses the expression once: a syntax error or a refused chain becomes a cached error result,
+    /// otherwise the chains and roots it reads are kept beside the program prepared for Jint.
+    /// </summary>
+    private ParsedExpression Parse(string expression)
+    {
+        Script script;
+        try
+        {
+            script = new Acornima.Parser().ParseScript(expression);
+        }
+        catch (Exception exception)
+        {
+            return ParsedExpression.WithError(m_text["Expression_Error", exception.Message]);
+        }
+
+        var (chains, roots, error) = ExtractChains(script);
+        if (error != null)
+        {
+            return ParsedExpression.WithError(error);
+        }
+
+        try
+        {
+            return new ParsedExpression(Engine.PrepareScript(expression), chains, roots, null);
+        }
+        catch (Exception exception)
+        {
+            return ParsedExpression.WithError(m_text["Expression_Error", exception.Message]);
+        }
+    }
+
+    /// <summary>
     /// Walks the syntax tree and collects every chain it reads and every root it names. An assignment,
     /// an update, a computed hop that is not a string literal or an incomplete chain is an error.
     /// </summary>
