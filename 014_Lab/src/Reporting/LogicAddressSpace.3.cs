@@ -23,7 +23,7 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
         // contains dots cannot be told apart from extra segments.
         var alarm = ((ILogicAlarmRegistry)logicRuntime).ResolveAlarmByPath(string.Join('.', address.Segments));
         return alarm == null ? null : new LogicPointHandle(
-            alarm, () => alarm.Snapshot(), () => alarm.State(), acknowledge: null);
+            alarm, () => alarm.IsActive, () => alarm.State(), refresh: null);
     }
 
     /// <summary>
@@ -63,7 +63,7 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
             MetricNames.Contains(address.Segments[5], StringComparer.Ordinal))
         {
             var field = address.Segments[5];
-            return CreateProductivityPoint(processService, unit.Id, period, snapshot => ReadMetricValue(snapshot.Metrics, field));
+            return CreateProductivityPoint(processService, unit.Id, period, snapshot => ReadMetricValue(snapshot.Summary, field));
         }
 
         if (address.Segments.Count != 7) return null;
@@ -74,7 +74,7 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
             QuantityNames.Contains(breakdown, StringComparer.Ordinal) &&
             HasQuantityMatch(processService, model, unit, period, axis))
             return CreateProductivityPoint(processService, unit.Id, period, snapshot =>
-                snapshot.Quantities.FirstOrDefault(row => string.Equals(row.Identity, axis, StringComparison.Ordinal)) is { } row
+                snapshot.Quantities.FirstOrDefault(row => string.Equals(row.Key, axis, StringComparison.Ordinal)) is { } row
                     ? ReadQuantityValue(row, breakdown)
                     : null);
 
@@ -82,7 +82,7 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
             AllMetricNames.Contains(breakdown, StringComparer.Ordinal) &&
             HasProcedureMatch(processService, model, unit, period, axis))
             return CreateProductivityPoint(processService, unit.Id, period, snapshot =>
-                snapshot.Procedures.FirstOrDefault(row => string.Equals(row.Identity, axis, StringComparison.Ordinal)) is { } row
+                snapshot.Procedures.FirstOrDefault(row => string.Equals(row.Key, axis, StringComparison.Ordinal)) is { } row
                     ? ReadMetricValue(row.Metrics, breakdown)
                     : null);
 
@@ -127,7 +127,7 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
         Unit unit,
         ProductivityPeriod period,
         string axis) =>
-        processService.GetProductivitySnapshot(unit.Id, period).Quantities.Any(row => string.Equals(row.Identity, axis, StringComparison.Ordinal)) ||
+        processService.GetProductivitySnapshot(unit.Id, period).Quantities.Any(row => string.Equals(row.Key, axis, StringComparison.Ordinal)) ||
         GetUnitIndicators(model, unit).Any(row => string.Equals(row.AxisKey, axis, StringComparison.Ordinal));
 
     private static bool HasProcedureMatch(
@@ -140,13 +140,13 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
         // Snapshot rows match by identity or by name, so an axis can be addressed either way while
         // the period has data.
         if (processService.GetProductivitySnapshot(unit.Id, period).Procedures.Any(row =>
-                string.Equals(row.Identity, axis, StringComparison.Ordinal) ||
+                string.Equals(row.Key, axis, StringComparison.Ordinal) ||
                 string.Equals(row.Name, axis, StringComparison.Ordinal)))
             return true;
         // Without snapshot data, any observed procedure makes the failure-reason axis valid, as
         // does the name of an observed procedure; with no observed procedures, nothing matches.
-        return model.Procedures.Where(static procedure => procedure.Observed).Any(procedure =>
-            string.Equals(axis, QuantityIndicator.FailureReasonAxisKey, StringComparison.Ordinal) ||
+        return model.Procedures.Where(static procedure => procedure.ProductivityEnabled).Any(procedure =>
+            string.Equals(axis, FailureReasonAxisKey, StringComparison.Ordinal) ||
             string.Equals(axis, procedure.Name, StringComparison.Ordinal));
     }
 
@@ -155,13 +155,13 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
         var console = ConsoleOrNull;
         if (console == null) return null;
         if (string.Equals(command, "Comment", StringComparison.Ordinal))
-            return new LogicPointHandle(new ProcessCommentTarget(unitId), () => null, () => true, acknowledge: null);
+            return new LogicPointHandle(new ProcessCommentTarget(unitId), () => null, () => true, refresh: null);
         // Any name of ProcessRunCommand is accepted, and the value is whether the console can
         // execute it now; "Comment" is checked first so it never reaches the enum parse.
         if (!Enum.TryParse<ProcessRunCommand>(command, out var runCommand)) return null;
         return new LogicPointHandle(
             new ProcessCommandTarget(unitId, runCommand), () => console.CanExecute(unitId, runCommand),
-            () => true, acknowledge: null);
+            () => true, refresh: null);
     }
 
     private LogicPointHandle? ResolveProcedurePoint(ProcessModel model, Guid unitId, string point)
@@ -172,7 +172,7 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
         // changes; metadata points below are bound to the procedure staged at resolve time and
         // return null when nothing is staged.
         if (point == "Procedure")
-            return new LogicPointHandle(null, () => console.Staged(unitId).ProcedureId is { } stagedId ? model.FindProcedure(stagedId)?.Name : null, () => true, acknowledge: null);
+            return new LogicPointHandle(null, () => console.Staged(unitId).ProcedureId is { } stagedId ? model.FindProcedure(stagedId)?.Name : null, () => true, refresh: null);
         var procedureId = console.Staged(unitId).ProcedureId;
         if (procedureId is not { } id || model.FindProcedure(id) is not { } procedure) return null;
         var metadataField = procedure.OrderedMetadataFields.FirstOrDefault(candidate => string.Equals(candidate.Name, point, StringComparison.Ordinal));
@@ -184,10 +184,10 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
             // the model afterwards keeps the old key, and a missing unit gives an empty value and
             // a false state.
             var scopeKey = unit == null ? null : metadataField.CounterScopeKey(unit.Id, procedure.Id);
-            return new LogicPointHandle(null, () => scopeKey == null ? string.Empty : StagedMetadataScopeValue(console, unitId, scopeKey), () => scopeKey != null, acknowledge: null);
+            return new LogicPointHandle(null, () => scopeKey == null ? string.Empty : StagedMetadataScopeValue(console, unitId, metadataField, scopeKey), () => scopeKey != null, refresh: null);
         }
         // A field that has not been staged reads as an empty string, never null.
-        return new LogicPointHandle(new ProcessStagedFieldTarget(unitId, metadataField.Name), () => console.Staged(unitId).Fields.GetValueOrDefault(metadataField.Name, string.Empty), () => true, acknowledge: null);
+        return new LogicPointHandle(new ProcessStagedFieldTarget(unitId, metadataField.Name), () => console.Staged(unitId).Fields.GetValueOrDefault(metadataField.Name, string.Empty), () => true, refresh: null);
     }
 
     private LogicPointHandle? ResolveChannelPoint(IProcessService processService, ProcessModel model, Unit unit, string name)
@@ -212,29 +212,33 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
         return new LogicPointHandle(point, () => point.Value, point.State, point.Refresh);
     }
 
-    private static LogicPointHandle? ResolveStatusPoint(IProcessService processService, Guid unitId, string field) => field switch
+    private static LogicPointHandle? ResolveStatusPoint(IProcessService processService, Guid unitId, string field)
     {
-        "Status" => CreateReadPoint(() => processService.GetUnitRunState(unitId).Status),
-        "Running" => CreateReadPoint(() => processService.GetUnitRunState(unitId).Running),
-        "Busy" => CreateReadPoint(() => processService.GetUnitRunState(unitId).Busy),
-        "Verdict" => CreateReadPoint(() => processService.GetUnitRunState(unitId).CycleVerdict),
-        "Mode" => CreateReadPoint(() => processService.GetUnitRunState(unitId).Mode),
-        "ActiveProcedure" => CreateReadPoint(() => processService.GetUnitRunState(unitId).ActiveProcedure),
-        "SegmentIndex" => CreateReadPoint(() => processService.GetUnitRunState(unitId).SegmentIndex),
-        "CycleIndex" => CreateReadPoint(() => processService.GetUnitRunState(unitId).CycleIndex),
-        "CycleCount" => CreateReadPoint(() => processService.GetUnitRunState(unitId).CycleCount),
-        "Cycle" => CreateReadPoint(() => processService.GetUnitRunState(unitId).CycleNumber),
-        "FailedCycles" => CreateReadPoint(() => processService.GetUnitRunState(unitId).FailedCycles),
-        "SamplesEvaluated" => CreateReadPoint(() => processService.GetUnitRunState(unitId).SamplesEvaluated),
-        "SamplesOut" => CreateReadPoint(() => processService.GetUnitRunState(unitId).SamplesOutOfTolerance),
-        "SamplesUnavailable" => CreateReadPoint(() => processService.GetUnitRunState(unitId).SamplesNotMeasurable),
-        "SamplesInvalid" => CreateReadPoint(() => processService.GetUnitRunState(unitId).SamplesInvalid),
-        "Elapsed" => CreateReadPoint(() => processService.GetUnitRunState(unitId).Elapsed),
-        "StartedAt" => CreateReadPoint(() => processService.GetUnitRunState(unitId).StartedAt),
-        _ => null,
-    };
+        var holder = new ProcessServiceHolder { ProcessService = processService, UnitId = unitId };
+        return field switch
+        {
+            "Status" => CreateReadPoint(holder.GetSessionState),
+            "Running" => CreateReadPoint(holder.GetIsRunning),
+            "Busy" => CreateReadPoint(holder.GetIsBusy),
+            "Verdict" => CreateReadPoint(holder.GetVerdict),
+            "Mode" => CreateReadPoint(holder.GetMode),
+            "ActiveProcedure" => CreateReadPoint(holder.GetSessionName),
+            "SegmentIndex" => CreateReadPoint(holder.GetSegmentIndex),
+            "CycleIndex" => CreateReadPoint(holder.GetCycleIndex),
+            "CycleCount" => CreateReadPoint(holder.GetCycleCount),
+            "Cycle" => CreateReadPoint(holder.GetCycleProgress),
+            "FailedCycles" => CreateReadPoint(holder.GetFailedCycleCount),
+            "SamplesEvaluated" => CreateReadPoint(holder.GetSamplesEvaluated),
+            "SamplesOut" => CreateReadPoint(holder.GetSamplesOut),
+            "SamplesUnavailable" => CreateReadPoint(holder.GetSamplesUnavailable),
+            "SamplesInvalid" => CreateReadPoint(holder.GetSamplesInvalid),
+            "Elapsed" => CreateReadPoint(holder.GetDurationSeconds),
+            "StartedAt" => CreateReadPoint(holder.GetStartedAt),
+            _ => null,
+        };
+    }
 
-    private static LogicPointHandle CreateReadPoint(Func<object?> read) => new(null, read, () => true, acknowledge: null);
+    private static LogicPointHandle CreateReadPoint(Func<object?> read) => new(null, read, () => true, refresh: null);
 
     /// <summary>
     /// Resolved on every access, so a process service or console registered later is picked up, and
@@ -262,9 +266,13 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
         // observed procedures, sorted by name ignoring case, act as the axes.
         var configured = model.QuantityIndicatorsFor(unit);
         if (configured.Count > 0)
-            return [.. configured.Select(r => (unit.Id, r.Key, r.Name))];
+        {
+            var mapper = new IndicatorMapper { Model = model };
+            return [.. configured.Select(mapper.BuildIndicatorTuple)
+                .Select(r => (unit.Id, ProductivityAddressKey.Output(r.Item1, r.Item3), r.Item2))];
+        }
 
-        return [.. model.Procedures.Where(candidate => candidate.Observed).OrderBy(candidate => candidate.Name, StringComparer.OrdinalIgnoreCase)
+        return [.. model.Procedures.Where(candidate => candidate.ProductivityEnabled).OrderBy(candidate => candidate.Name, StringComparer.OrdinalIgnoreCase)
             .Select(procedure => (unit.Id, procedure.Name, procedure.Name))];
     }
 

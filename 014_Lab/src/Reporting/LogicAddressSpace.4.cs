@@ -497,16 +497,13 @@ namespace Reporting
                     if (metadataField == null)
                         return null;
                     // Id and name are copied out so the reader delegate does not hold the field
-                    // object. An entry matches on either one, and the first match in snapshot
-                    // order wins.
+                    // object. An entry matching the id wins over one matching only the name.
                     var metadataId = metadataField.Id;
                     var metadataName = metadataField.Name;
                     return CreateHandleFromProcess(
                         service,
                         identity,
-                        snapshot => snapshot.ContextMetadata
-                            .FirstOrDefault(entry => string.Equals(entry.FieldId, metadataId, StringComparison.Ordinal) ||
-                                string.Equals(entry.FieldName, metadataName, StringComparison.Ordinal))?.String);
+                        snapshot => snapshot.Metadata.Find(metadataId, metadataName)?.Value);
                 case 7
                     when string.Equals(segments[3], "Evaluations", StringComparison.Ordinal):
                     var evaluation = ProcessTagAddresses.FindEvaluation(model, segments[4]);
@@ -523,7 +520,7 @@ namespace Reporting
                     return CreateHandleFromProcess(
                         service,
                         identity,
-                        snapshot => snapshot.Criteria.FirstOrDefault(found => found.CriterionId == criterionId) is { } aggregate
+                        snapshot => snapshot.Criteria.FirstOrDefault(found => found.SourceCriterionId == criterionId) is { } aggregate
                             ? ReadCriterionValue(aggregate, criterionField)
                             : null);
             }

@@ -36,6 +36,8 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
     private const string ImagesFolder = "Images";
     private const string IconsFolder = "Icons";
     private const string ColorsFolder = "Colors";
+    /// <summary>The productivity axis that groups failed runs by reason.</summary>
+    private const string FailureReasonAxisKey = "FailureReason";
 
     private static readonly string[] ValuePointNames =
     [
@@ -354,7 +356,7 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
     private static bool IsWithinDepthLimit(LogicAddress address) => address.Segments.Count is >= 1 and <= 4;
 
     private IReadOnlyList<LogicBrowseNode> BrowseVariables(LogicAddress address) =>
-        BrowseFolderTree<VariableDefinition>(address, LogicSection.Variables, ValueSubPointNames, logicRuntime.Variables, variable => variable.Name, variable => variable.FolderId, variable => variable.DataType);
+        BrowseFolderTree<VariableDefinition>(address, LogicSection.Variables, ValueSubPointNames, logicRuntime.Variables, variable => variable.Name, variable => variable.FolderId, variable => variable.OutputType);
 
     private IReadOnlyList<LogicBrowseNode> BrowseAlarms(LogicAddress address) =>
         BrowseFolderTree<AlarmDefinition>(address, LogicSection.Alarms, AlarmPointNames, logicRuntime.Alarms, alarm => alarm.Name, alarm => alarm.FolderId, alarm => ApplicationDataType.Bool);

@@ -127,4 +127,13 @@ public sealed class FluentIconGlyph
 
     /// <summary>The tags joined for display under the icon name.</summary>
     public string TagsText => string.Join(" · ", Tags);
+
+    /// <summary>
+    /// The glyph as SVG markup: a 24 × 24 image drawing the glyph's codepoint in the Fluent UI
+    /// System Icons font, for points that hand an icon out as an image.
+    /// </summary>
+    public string Svg =>
+        "<svg xmlns=\"http://www.w3.org/2000/svg\" viewBox=\"0 0 24 24\" width=\"24\" height=\"24\">"
+        + "<text x=\"12\" y=\"21\" text-anchor=\"middle\" font-family=\"FluentSystemIcons-Regular\" font-size=\"24\">"
+        + "&#x" + char.ConvertToUtf32(Glyph, 0).ToString("X", System.Globalization.CultureInfo.InvariantCulture) + ";</text></svg>";
 }
