@@ -112,7 +112,7 @@ internal sealed class NetDaqConfiguration
                 faults[tag] = failure;
                 continue;
             }
-            if (point.Kind != NetDaqPointKind.AnalogInput)
+            if (point.Kind != NetDaqPointKind.Analog)
             {
                 continue;
             }
@@ -200,7 +200,7 @@ internal sealed class NetDaqConfiguration
     {
         switch (point.Kind)
         {
-            case NetDaqPointKind.DigitalInput:
+            case NetDaqPointKind.DigitalLine:
                 if (model.Is2680Series)
                 {
                     // The digital lines of a 2680 Series sit on the DIO module, so they are
@@ -213,7 +213,7 @@ internal sealed class NetDaqConfiguration
                     ? FormattableString.Invariant(
                         $"a {model.DisplayName} has digital lines 0 to 7, and this tag names line {point.Line}.")
                     : null;
-            case NetDaqPointKind.DigitalOutput:
+            case NetDaqPointKind.Relay:
                 if (!model.Is2680Series)
                 {
                     return $"a {model.DisplayName} has no relays; only the DIO module of a 2680 Series has them.";
@@ -255,12 +255,12 @@ internal sealed class NetDaqConfiguration
                 return FormattableString.Invariant(
                     $"a {model.DisplayName} numbers its channels 1 to 20, and this tag names channel {point.Channel}, a 2680 Series channel.");
             }
-            if (point.Function == NetDaqFunction.Thermistors)
+            if (point.Function == NetDaqFunction.Thermistor)
             {
                 return $"a {model.DisplayName} does not measure thermistors; only the 2680 Series does.";
             }
-            if (point.Function == NetDaqFunction.Thermocouples
-                && point.Thermocouple is NetDaqThermocouple.TypeR or NetDaqThermocouple.TypeT)
+            if (point.Function == NetDaqFunction.Thermocouple
+                && point.Thermocouple is NetDaqThermocouple.L or NetDaqThermocouple.U)
             {
                 return
                     $"a {model.DisplayName} does not read type {point.Thermocouple} thermocouples; only the 2680 Series does.";
@@ -270,11 +270,11 @@ internal sealed class NetDaqConfiguration
         }
 
         var front_end = fast ? "fast (2645A, FAI)" : "precision (2640A, PAI)";
-        if (point.Range == NetDaqRange.Range50V && !fast)
+        if (point.Range == NetDaqRange.Volts50 && !fast)
         {
             return $"the 50 V range belongs to the fast front end, and this channel is on the {front_end} one.";
         }
-        if (point.Range == NetDaqRange.Range150V && fast)
+        if (point.Range == NetDaqRange.Volts300 && fast)
         {
             return $"the 150/300 V range belongs to the precision front end, and this channel is on the {front_end} one.";
         }
@@ -282,8 +282,8 @@ internal sealed class NetDaqConfiguration
         // lowest resistance ranges. Other resistance ranges may use two wires.
         if (fast && point.Wiring == NetDaqWiring.TwoWire
                  && (point.Function == NetDaqFunction.Rtd
-                     || (point.Function == NetDaqFunction.Resistance
-                         && point.Range is NetDaqRange.Range300Ohms or NetDaqRange.Range3kOhms)))
+                     || (point.Function == NetDaqFunction.Ohms
+                         && point.Range is NetDaqRange.Ohms300 or NetDaqRange.Kilohms3)))
         {
             return "the fast front end measures an RTD, and the 300 Ω and 3 kΩ ranges, over four wires only.";
         }
@@ -384,18 +384,18 @@ internal sealed class NetDaqConfiguration
     {
         var (function, range, row, extra_a, flags) = point.Function switch
         {
-            NetDaqFunction.DcVolts => (ChannelVdc, RangeCode(point.Range, NetDaqFunction.DcVolts), 0u, 0f, 0u),
-            NetDaqFunction.AcVolts => (ChannelVac, RangeCode(point.Range, NetDaqFunction.AcVolts), 0u, 0f, 0u),
-            NetDaqFunction.Resistance =>
-                (ChannelOhms, RangeCode(point.Range, NetDaqFunction.Resistance), 0u, 0f, WiresOf(point)),
+            NetDaqFunction.VoltsDc => (ChannelVdc, RangeCode(point.Range, NetDaqFunction.VoltsDc), 0u, 0f, 0u),
+            NetDaqFunction.VoltsAc => (ChannelVac, RangeCode(point.Range, NetDaqFunction.VoltsAc), 0u, 0f, 0u),
+            NetDaqFunction.Ohms =>
+                (ChannelOhms, RangeCode(point.Range, NetDaqFunction.Ohms), 0u, 0f, WiresOf(point)),
             NetDaqFunction.Frequency => (ChannelFrequency, 0u, 0u, 0f, 0u),
             NetDaqFunction.Rtd => (ChannelRtd, RtdAlpha385, 0u, (float)point.R0, WiresOf(point)),
-            NetDaqFunction.Thermocouples =>
+            NetDaqFunction.Thermocouple =>
                 (ChannelThermocouple, ThermocoupleCode(point.Thermocouple), 0u, 0f,
                     point.OpenThermocoupleCheck != false ? 1u : 0u),
             NetDaqFunction.Current =>
                 (ChannelCurrent, RangeCode(point.Range, NetDaqFunction.Current), 0u, (float)point.ShuntOhms, 0u),
-            NetDaqFunction.Thermistors =>
+            NetDaqFunction.Thermistor =>
                 (ChannelThermistor, 0u, FloatBits(point.CoefficientB), (float)point.CoefficientA, WiresOf(point)),
             _ => (0u, 0u, 0u, 0f, 0u),
         };
@@ -406,7 +406,7 @@ internal sealed class NetDaqConfiguration
         Put(span, at + 16, flags);
         // Coefficient C exists only in the 64-byte 2680 slot, at offset 24. A NetDAQ refuses
         // thermistors earlier, so this branch is reached only on the 2680 layout.
-        if (extra && point.Function == NetDaqFunction.Thermistors)
+        if (extra && point.Function == NetDaqFunction.Thermistor)
         {
             Put(span, at + 20 + 4, FloatBits(point.CoefficientC));
         }
@@ -417,17 +417,15 @@ internal sealed class NetDaqConfiguration
 
     internal static uint ThermocoupleCode(NetDaqThermocouple thermocouple) => thermocouple switch
     {
-        NetDaqThermocouple.TypeB => 24577,
-        NetDaqThermocouple.TypeC => 24833,
-        NetDaqThermocouple.TypeD => 25089,
-        NetDaqThermocouple.TypeE => 25345,
-        NetDaqThermocouple.TypeG => 25601,
-        NetDaqThermocouple.TypeJ => 25857,
-        NetDaqThermocouple.TypeK => 26113,
-        NetDaqThermocouple.TypeN => 26369,
-        NetDaqThermocouple.TypeL => 26625,
-        NetDaqThermocouple.TypeR => 26881,
-        NetDaqThermocouple.TypeT => 27137,
+        NetDaqThermocouple.B => 24577,
+        NetDaqThermocouple.C => 24833,
+        NetDaqThermocouple.E => 25345,
+        NetDaqThermocouple.J => 25857,
+        NetDaqThermocouple.K => 26113,
+        NetDaqThermocouple.N => 26369,
+        NetDaqThermocouple.L => 26625,
+        NetDaqThermocouple.R => 26881,
+        NetDaqThermocouple.T => 27137,
         _ => 27137,
     };
 
@@ -436,44 +434,44 @@ internal sealed class NetDaqConfiguration
     /// </summary>
     internal static uint RangeCode(NetDaqRange range, NetDaqFunction function)
     {
-        if (function == NetDaqFunction.AcVolts)
+        if (function == NetDaqFunction.VoltsAc)
         {
             return range switch
             {
-                NetDaqRange.Range300mV => 12289,
-                NetDaqRange.Range3V => 12546,
-                NetDaqRange.Range30V => 12804,
-                NetDaqRange.Range150V => 13584,
+                NetDaqRange.Millivolts300 => 12289,
+                NetDaqRange.Volts3 => 12546,
+                NetDaqRange.Volts30 => 12804,
+                NetDaqRange.Volts300 => 13584,
                 _ => 13064,
             };
         }
-        if (function == NetDaqFunction.Resistance)
+        if (function == NetDaqFunction.Ohms)
         {
             return range switch
             {
-                NetDaqRange.Range300Ohms => 4097,
-                NetDaqRange.Range3kOhms => 4354,
-                NetDaqRange.Range30kOhms => 4612,
-                NetDaqRange.Range300kOhms => 4872,
-                NetDaqRange.Range3MegOhms => 5136,
+                NetDaqRange.Ohms300 => 4097,
+                NetDaqRange.Kilohms3 => 4354,
+                NetDaqRange.Kilohms30 => 4612,
+                NetDaqRange.Kilohms300 => 4872,
+                NetDaqRange.Megohms3 => 5136,
                 _ => 5408,
             };
         }
         if (function == NetDaqFunction.Current)
         {
-            // Any range other than 1 A uses the other current code.
-            return range == NetDaqRange.Range1A ? 28674u : 28673u;
+            // The 4-20 mA loop uses the second current code; any other range the first.
+            return range == NetDaqRange.Loop4To20 ? 28674u : 28673u;
         }
-        if (function == NetDaqFunction.DcVolts)
+        if (function == NetDaqFunction.VoltsDc)
         {
             return range switch
             {
-                NetDaqRange.Range90mV => 8193,
-                NetDaqRange.Range300mV => 8450,
-                NetDaqRange.Range3V => 8968,
-                NetDaqRange.Range30V => 9232,
-                NetDaqRange.Range50V => 9792,
-                NetDaqRange.Range150V => 10048,
+                NetDaqRange.Millivolts90 => 8193,
+                NetDaqRange.Millivolts300 => 8450,
+                NetDaqRange.Volts3 => 8968,
+                NetDaqRange.Volts30 => 9232,
+                NetDaqRange.Volts50 => 9792,
+                NetDaqRange.Volts300 => 10048,
                 _ => 9504,
             };
         }

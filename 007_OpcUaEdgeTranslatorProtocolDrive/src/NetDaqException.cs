@@ -19,7 +19,16 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
         {
         }
 
-        public string Function { get; }
+        /// <summary>A toolbox call that answered an error status, with the toolbox's text for it.</summary>
+        public NetDaqException(string function, int code, string detail)
+            : this(System.FormattableString.Invariant(
+                $"Fluke's library refused {function}: {detail} ({NetDaqErrors.NameOf(code)} {code})"), null)
+        {
+            Function = function;
+            Code = code;
+        }
+
+        public string Function { get; } = string.Empty;
         public int Code { get; }
 
         /// <summary>

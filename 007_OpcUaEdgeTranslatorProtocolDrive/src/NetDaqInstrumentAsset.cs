@@ -135,7 +135,7 @@ internal sealed partial class NetDaqInstrumentAsset : IAsyncAsset, IAssetReadDia
 
         // Raised outside the gate for the same reason as on disconnect.
         _identified?.Invoke(this, Model);
-        AppLog.For(LogSource.DeviceIo).Information(
+        AppLog.For(LogSource.Connector).Information(
             "Connected to the Fluke {Model} with base channel {BaseChannel} at {Host} (firmware {Firmware}) " +
             "with {Points} point(s), {Refused} of them refused, scanning every {Interval} at {Speed} speed",
             Model.DisplayName, BaseChannel, _endpoint.Host, Model.MainVersion,
@@ -199,7 +199,7 @@ internal sealed partial class NetDaqInstrumentAsset : IAsyncAsset, IAssetReadDia
         {
             return AssetWriteAnswer.Refused(
                 _refusals.RefuseWrite(tag, point.Refusal!), WriteRefusal.For(
-                    WriteRefusalReason.InvalidAddress));
+                    WriteRefusalReason.AddressNotWritable));
         }
 
         // After the address for the same reason as a read.
@@ -210,7 +210,7 @@ internal sealed partial class NetDaqInstrumentAsset : IAsyncAsset, IAssetReadDia
             {
                 return AssetWriteAnswer.Refused(
                     _refusals.RefuseWrite(tag, "the instrument is not connected."),
-                    WriteRefusal.For(WriteRefusalReason.NotAConfiguredTag));
+                    WriteRefusal.For(WriteRefusalReason.NotConnected));
             }
 
             if (_configuration!.Faults.TryGetValue(point.Href, out var fault))
@@ -223,7 +223,7 @@ internal sealed partial class NetDaqInstrumentAsset : IAsyncAsset, IAssetReadDia
                 case NetDaqPointKind.Analog:
                     return AssetWriteAnswer.Refused(
                         _refusals.RefuseWrite(tag, "an analog channel is only read."),
-                        WriteRefusal.For(WriteRefusalReason.Unknown));
+                        WriteRefusal.For(WriteRefusalReason.ReadOnlyPoint));
 
                 case NetDaqPointKind.Totalizer:
                     // Clearing is the whole of what a client may do.
@@ -231,7 +231,7 @@ internal sealed partial class NetDaqInstrumentAsset : IAsyncAsset, IAssetReadDia
                     {
                         return AssetWriteAnswer.Refused(_refusals.RefuseWrite(tag,
                             $"the totalizer is only set back to 0, not to '{value}'."),
-                            WriteRefusal.For(WriteRefusalReason.TypeMismatch));
+                            WriteRefusal.For(WriteRefusalReason.ValueNotAccepted));
                     }
 
                     var cleared = await CallAsync(toolbox => toolbox.TotalizerClear(BaseChannel),
@@ -249,7 +249,7 @@ internal sealed partial class NetDaqInstrumentAsset : IAsyncAsset, IAssetReadDia
                     {
                         return AssetWriteAnswer.Refused(_refusals.RefuseWrite(tag,
                             $"a line or a relay takes true or false, not '{value}'."),
-                            WriteRefusal.For(WriteRefusalReason.TypeMismatch));
+                            WriteRefusal.For(WriteRefusalReason.ValueNotAccepted));
                     }
 
                     var mask = LineBit(address);
@@ -576,10 +576,10 @@ internal sealed partial class NetDaqInstrumentAsset : IAsyncAsset, IAssetReadDia
         return null;
     }
 
-    /// <summary>The bit of a line in the instrument's digital I/O word; a detail line's bits begin at
+    /// <summary>The bit of a line in the instrument's digital I/O word; a relay's bits begin at
     /// bit 24.</summary>
     internal static uint LineBit(NetDaqTagAddress address)
-        => address.Kind == NetDaqPointKind.Detail
+        => address.Kind == NetDaqPointKind.Relay
             ? 1u << (24 + address.Line)
             : 1u << address.Line;
 
@@ -596,6 +596,47 @@ internal sealed partial class NetDaqInstrumentAsset : IAsyncAsset, IAssetReadDia
         },
         _ => value
     };
+
+    /// <summary>Whether a written value is the number 0 (or its text), the one value a totalizer takes.</summary>
+    private static bool IsZero(object? value)
+    {
+        try
+        {
+            return value is not null and not bool
+                && Convert.ToDouble(value, CultureInfo.InvariantCulture) == 0;
+        }
+        catch (Exception exception) when (exception is FormatException or InvalidCastException or OverflowException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>A written level: a Boolean, its text, or a number (nonzero is high).</summary>
+    private static bool TryBoolean(object? value, out bool high)
+    {
+        switch (value)
+        {
+            case bool flag:
+                high = flag;
+                return true;
+            case string text when bool.TryParse(text, out high):
+                return true;
+            case null:
+                high = false;
+                return false;
+        }
+
+        try
+        {
+            high = Convert.ToDouble(value, CultureInfo.InvariantCulture) != 0;
+            return true;
+        }
+        catch (Exception exception) when (exception is FormatException or InvalidCastException or OverflowException)
+        {
+            high = false;
+            return false;
+        }
+    }
 
     private static ParsedPoint PointOf(AssetTag tag) => tag.ReadAddressOnce(ParsedPoint.Of);
 
