@@ -8,7 +8,6 @@ using Lab.Desktop.Application.Diagnostics;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Definitions;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
-using Lab.Desktop.Domain.Entities.Assets;
 using Opc.Ua.Edge.Translator.Interfaces;
 using Opc.Ua.Edge.Translator.Models;
 
@@ -173,7 +172,7 @@ internal class GenericDeviceAsset : IAsyncAsset, IAssetReadDiagnostics
             if (!Session.TryHeard(address.ListenKey, out GenericMessage? heard))
             {
                 // No value is shown: the cause says nothing matched yet
-                _refusals[tag.Name] = new AssetReadRefusal("No message from the equipment has matched this tag yet.", CanRetry: true);
+                _refusals[tag.Name] = new AssetReadRefusal("No message from the equipment has matched this tag yet.", StillWaiting: true);
                 return null;
             }
 
@@ -264,7 +263,7 @@ internal class GenericDeviceAsset : IAsyncAsset, IAssetReadDiagnostics
             // The address cannot be parsed: the cause names what is wrong, so nobody gets
             // the generic "nothing was delivered"
             refusal = $"The {DriverName} driver cannot write the address '{tag.Address}': {ex.Message}";
-            coded = WriteRefusal.For(WriteRefusalReason.UnwritableAddress);
+            coded = WriteRefusal.For(WriteRefusalReason.AddressNotWritable);
             return false;
         }
 
@@ -272,7 +271,7 @@ internal class GenericDeviceAsset : IAsyncAsset, IAssetReadDiagnostics
         if (template is null)
         {
             refusal = "This tag has no write template, so nothing is sent.";
-            coded = WriteRefusal.For(WriteRefusalReason.UnwritableAddress);
+            coded = WriteRefusal.For(WriteRefusalReason.AddressNotWritable);
             return false;
         }
 
@@ -280,7 +279,7 @@ internal class GenericDeviceAsset : IAsyncAsset, IAssetReadDiagnostics
         if (link is null || !link.CanSend)
         {
             refusal = "This device listens on UDP and sends nothing.";
-            coded = WriteRefusal.For(WriteRefusalReason.DirectionNotWritable);
+            coded = WriteRefusal.For(WriteRefusalReason.DeviceTakesNoWrites);
             return false;
         }
 
@@ -290,7 +289,7 @@ internal class GenericDeviceAsset : IAsyncAsset, IAssetReadDiagnostics
         if (template.PlaceholderCount == 0 && value is bool sent && !sent)
         {
             refusal = "This tag sends a command when true is written; writing false sends nothing.";
-            coded = WriteRefusal.For(WriteRefusalReason.FalseNotWritable);
+            coded = WriteRefusal.For(WriteRefusalReason.CommandOnTrueOnly);
             return false;
         }
 
@@ -298,14 +297,14 @@ internal class GenericDeviceAsset : IAsyncAsset, IAssetReadDiagnostics
         // sent is refused as not convertible whether or not the device is online.
         if (!template.TryRender(value, address.DecimalComma, out command, out refusal))
         {
-            coded = WriteRefusal.For(WriteRefusalReason.ValueNotConvertible);
+            coded = WriteRefusal.For(WriteRefusalReason.ValueNotAccepted);
             return false;
         }
 
         if (!link.IsConnected)
         {
             refusal = "The equipment is not connected.";
-            coded = WriteRefusal.For(WriteRefusalReason.ChannelOffline);
+            coded = WriteRefusal.For(WriteRefusalReason.NotConnected);
             return false;
         }
 
@@ -404,7 +403,7 @@ internal class GenericDeviceAsset : IAsyncAsset, IAssetReadDiagnostics
 
     private object? Refuse(AssetTag tag, string cause)
     {
-        _refusals[tag.Name] = new AssetReadRefusal(cause, CanRetry: false);
+        _refusals[tag.Name] = new AssetReadRefusal(cause);
         return null;
     }
 
@@ -436,7 +435,7 @@ internal class GenericDeviceAsset : IAsyncAsset, IAssetReadDiagnostics
             _lastRejectionReport = now;
         }
 
-        AppLog.For(LogSource.Driver, DriverName)
+        AppLog.For(LogSource.Connector, DriverName)
             .ForContext("Device", _assetName)
             .Warning(
                 "{Count} message(s) from the equipment failed their checksum and were dropped; the last one: '{Frame}'",
@@ -449,8 +448,8 @@ internal class GenericDeviceAsset : IAsyncAsset, IAssetReadDiagnostics
         dataType = type switch
         {
             "Boolean" => OpcUaDataType.Boolean,
-            "Integer" => OpcUaDataType.Integer,
-            "Long" => OpcUaDataType.Long,
+            "Integer" => OpcUaDataType.Int32,
+            "Long" => OpcUaDataType.Int64,
             "Float" => OpcUaDataType.Float,
             "Double" => OpcUaDataType.Double,
             "String" => OpcUaDataType.String,

@@ -125,7 +125,7 @@ internal sealed class GenericFramer
 
             switch (_end)
             {
-                case GenericMessageEnd.Delimiter:
+                case GenericMessageEnd.Terminator:
                     // The length test stops a terminator that overlaps the start marker from
                     // closing an empty message.
                     if (_buffer.Count >= _start.Length + _terminator.Length && EndsWith(_terminator))
@@ -142,7 +142,7 @@ internal sealed class GenericFramer
 
                     break;
 
-                case GenericMessageEnd.Length:
+                case GenericMessageEnd.FixedLength:
                     if (_buffer.Count >= _length)
                     {
                         // A Length frame carries no terminator. A configured length of 0 or 1
@@ -169,7 +169,7 @@ internal sealed class GenericFramer
     /// </summary>
     public void Tick(TimeSpan now, List<GenericFrame> frames)
     {
-        if (_end == GenericMessageEnd.Silence
+        if (_end == GenericMessageEnd.SilenceGap
             && _inMessage
             && _buffer.Count > 0
             && now - _lastByteAt >= _gap)
@@ -189,7 +189,7 @@ internal sealed class GenericFramer
     /// </summary>
     public void EndOfDatagram(List<GenericFrame> frames)
     {
-        if (_inMessage && _buffer.Count > 0 && _end != GenericMessageEnd.Length)
+        if (_inMessage && _buffer.Count > 0 && _end != GenericMessageEnd.FixedLength)
         {
             // A frame still waiting on its checksum trailer is emitted with its terminator length,
             // and TryOpen then fails it on length or checksum.
