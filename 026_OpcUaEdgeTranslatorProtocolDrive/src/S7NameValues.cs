@@ -190,6 +190,166 @@ internal static class S7NameValues
     }
 
     /// <summary>Encodes the text under a declared String length and the two-byte header that leads its value.</summary>
+    /// <summary>
+    /// Encodes a caller's value into the wire type of one named variable, or refuses it with its cause: a text too
+    /// long for the declared length, a number or a time outside the type's range, a date outside the type's span.
+    /// </summary>
+    /// <param name="declaredLength">The declared length a read of a String or WString variable found.</param>
+    /// <param name="dtlStamp">The interface timestamp a read of a DTL variable found.</param>
+    public static S7NameEncoding Encode(S7NameVariable variable, object? value, int? declaredLength, ulong? dtlStamp)
+    {
+        ArgumentNullException.ThrowIfNull(variable);
+        var name = variable.Name;
+        var type = TypeName(variable.Softdatatype);
+        try
+        {
+            switch (variable.Softdatatype)
+            {
+                case S7COMMP_SOFTDATATYPE_STRING:
+                    return EncodeString(variable, Text(value), declaredLength);
+                case S7COMMP_SOFTDATATYPE_WSTRING:
+                    return EncodeWString(variable, Text(value), declaredLength);
+                case S7COMMP_SOFTDATATYPE_CHAR:
+                {
+                    var text = Text(value);
+                    if (text.Length != 1 || S7StringText.FirstOutsideCodePage(text) is not null)
+                    {
+                        return S7NameEncoding.Refused($"the Char variable {name} holds one Windows-1252 character.", WriteRefusal.For(WriteRefusalReason.ValueNotAccepted));
+                    }
+
+                    return S7NameEncoding.Sending(new ValueUSInt(S7StringText.Encode(text)[0]));
+                }
+                case S7COMMP_SOFTDATATYPE_WCHAR:
+                {
+                    var text = Text(value);
+                    if (text.Length != 1)
+                    {
+                        return S7NameEncoding.Refused($"the WChar variable {name} holds one character.", WriteRefusal.For(WriteRefusalReason.ValueNotAccepted));
+                    }
+
+                    return Through(new PlcTagWChar(name, Address(variable), variable.Softdatatype) { Value = text[0] });
+                }
+                case S7COMMP_SOFTDATATYPE_S5TIME:
+                {
+                    var milliseconds = Convert.ToDecimal(value, CultureInfo.InvariantCulture);
+                    if (milliseconds < 0 || milliseconds > MaxS5TimeMilliseconds)
+                    {
+                        return OutOfRange(name, type, 0, MaxS5TimeMilliseconds, Unit(variable.Softdatatype));
+                    }
+
+                    return Through(S5Time(name, variable, (long)milliseconds));
+                }
+                case S7COMMP_SOFTDATATYPE_TIMEOFDAY:
+                {
+                    var milliseconds = Convert.ToDecimal(value, CultureInfo.InvariantCulture);
+                    if (milliseconds < 0 || milliseconds >= MillisecondsPerDay || milliseconds != decimal.Truncate(milliseconds))
+                    {
+                        return OutOfRange(name, type, 0, MillisecondsPerDay - 1, Unit(variable.Softdatatype));
+                    }
+
+                    return Through(new PlcTagTimeOfDay(name, Address(variable), variable.Softdatatype) { Value = (uint)milliseconds });
+                }
+                case S7COMMP_SOFTDATATYPE_LTOD:
+                {
+                    var nanoseconds = Convert.ToDecimal(value, CultureInfo.InvariantCulture);
+                    if (nanoseconds < 0 || nanoseconds >= NanosecondsPerDay || nanoseconds != decimal.Truncate(nanoseconds))
+                    {
+                        return OutOfRange(name, type, 0, NanosecondsPerDay - 1, Unit(variable.Softdatatype));
+                    }
+
+                    return Through(new PlcTagLTOD(name, Address(variable), variable.Softdatatype) { Value = (ulong)nanoseconds });
+                }
+                case S7COMMP_SOFTDATATYPE_DATE:
+                {
+                    var date = DateOf(value).Date;
+                    if (date < MinDate || date > MaxDate) return DateOutOfRange(name, type, MinDate, MaxDate);
+                    return Through(new PlcTagDate(name, Address(variable), variable.Softdatatype) { Value = date });
+                }
+                case S7COMMP_SOFTDATATYPE_DATEANDTIME:
+                {
+                    var when = DateOf(value);
+                    if (when < MinDate || when >= EndOfDateAndTime) return DateOutOfRange(name, type, MinDate, EndOfDateAndTime.AddMilliseconds(-1));
+                    return Through(new PlcTagDateAndTime(name, Address(variable), variable.Softdatatype) { Value = when });
+                }
+                case S7COMMP_SOFTDATATYPE_LDT:
+                {
+                    var when = DateOf(value);
+                    if (when < DateTime.UnixEpoch || when > MaxDtl) return DateOutOfRange(name, type, DateTime.UnixEpoch, MaxDtl);
+                    // An LDT counts nanoseconds since 1970.
+                    return Through(new PlcTagLDT(name, Address(variable), variable.Softdatatype) { Value = (ulong)(when - DateTime.UnixEpoch).Ticks * 100UL });
+                }
+                case S7COMMP_SOFTDATATYPE_DTL:
+                {
+                    var when = DateOf(value);
+                    if (when < DateTime.UnixEpoch || when > MaxDtl) return DateOutOfRange(name, type, DateTime.UnixEpoch, MaxDtl);
+                    var whole = new DateTime(when.Ticks - when.Ticks % TimeSpan.TicksPerSecond, when.Kind);
+                    var dtl = new PlcTagDTL(name, Address(variable), variable.Softdatatype)
+                    {
+                        Value = whole,
+                        ValueNanosecond = (uint)((when.Ticks - whole.Ticks) * 100L),
+                    };
+                    // The write names the interface the read found, so a CPU whose DTL layout changed refuses it.
+                    dtl.DTLInterfaceTimestamp = dtlStamp ?? 0UL;
+                    return Through(dtl);
+                }
+            }
+
+            var tag = PlcTags.TagFactory(name, Address(variable), variable.Softdatatype, false);
+            if (tag is null || StationType(variable.Softdatatype) is not { } carrier)
+            {
+                return S7NameEncoding.Refused($"the {type} variable {name} is not written by the driver.", WriteRefusal.For(WriteRefusalReason.AddressNotWritable));
+            }
+
+            object typed;
+            switch (carrier)
+            {
+                case OpcUaDataType.Boolean:
+                    typed = Flag(value);
+                    break;
+                case OpcUaDataType.Float:
+                    typed = Convert.ToSingle(value, CultureInfo.InvariantCulture);
+                    break;
+                case OpcUaDataType.Double:
+                    typed = Convert.ToDouble(value, CultureInfo.InvariantCulture);
+                    break;
+                default:
+                {
+                    if (RangeOf(variable.Softdatatype) is not { } range)
+                    {
+                        return S7NameEncoding.Refused($"the {type} variable {name} is not written by the driver.", WriteRefusal.For(WriteRefusalReason.AddressNotWritable));
+                    }
+
+                    var number = Convert.ToDecimal(value, CultureInfo.InvariantCulture);
+                    if (number < range.Minimum || number > range.Maximum || number != decimal.Truncate(number))
+                    {
+                        return OutOfRange(name, type, range.Minimum, range.Maximum, Unit(variable.Softdatatype));
+                    }
+
+                    typed = carrier switch
+                    {
+                        OpcUaDataType.Byte => (object)(byte)number,
+                        OpcUaDataType.SByte => (sbyte)number,
+                        OpcUaDataType.UInt16 => (ushort)number,
+                        OpcUaDataType.Int16 => (short)number,
+                        OpcUaDataType.UInt32 => (uint)number,
+                        OpcUaDataType.Int32 => (int)number,
+                        OpcUaDataType.UInt64 => (ulong)number,
+                        _ => (long)number,
+                    };
+                    break;
+                }
+            }
+
+            return TrySet(tag, typed)
+                ? Through(tag)
+                : S7NameEncoding.Refused($"the {type} variable {name} is not written by the driver.", WriteRefusal.For(WriteRefusalReason.AddressNotWritable));
+        }
+        catch (Exception exception) when (exception is FormatException or InvalidCastException or OverflowException)
+        {
+            return S7NameEncoding.Refused($"'{value}' is not a value of the {type} variable {name}.", WriteRefusal.For(WriteRefusalReason.ValueNotAccepted));
+        }
+    }
+
     private static S7NameEncoding EncodeString(S7NameVariable variable, string text, int? declaredLength)
     {
         var unrepresentable = S7StringText.FirstOutsideCodePage(text);
