@@ -33,6 +33,14 @@ internal static class DaqmxErrors
 
 internal sealed class DaqmxException : IOException
 {
+    /// <summary>A call of the runtime that answered an error status, with the runtime's text for it.</summary>
+    public DaqmxException(string operation, int status, string message)
+        : base(message)
+    {
+        Operation = operation;
+        Status = status;
+    }
+
     public string Operation { get; }
 
     public int Status { get; }
