@@ -1,6 +1,6 @@
 using System.Security.Cryptography;
 
-using Opc.Ua.Edge.Translator.Interfaces;
+using Lab.Desktop.Domain.Components.Communication.Primitives;
 
 namespace Matter.Core;
 
@@ -15,7 +15,7 @@ public class CommissioningPayload
     /// <summary>The 27-bit passcode; mutable so the caller can wipe it once encoded.</summary>
     public uint Passcode { get; set; }
 
-    public MatterPairingNetworkKind NetworkKind { get; set; }
+    public MatterNetworkKind NetworkKind { get; set; }
     public byte[]? ThreadDataset { get; set; }
 
     /// <summary>Wi-Fi SSID as raw bytes.</summary>

@@ -2,6 +2,7 @@ using System;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Definitions;
 using Lab.Desktop.Domain.Components.Communication.Entities;
+using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Opc.Ua.Edge.Translator.Interfaces;
 
 namespace Matter.Core
@@ -37,12 +38,12 @@ namespace Matter.Core
 			// network fields stay unset.
 			switch (network.Kind)
 			{
-				case MatterPairingNetworkKind.WiFi:
+				case MatterNetworkKind.WiFi:
 					(request.WiFiSsid, request.WiFiCredentials) = WiFiNetworkCredentialsParser.Parse(
 						network.WiFiSsid,
 						network.WiFiPassword);
 					break;
-				case MatterPairingNetworkKind.Thread:
+				case MatterNetworkKind.Thread:
 					request.ThreadDataset = ThreadOperationalDatasetParser.Parse(network.ThreadOperationalDataset);
 					break;
 				default:
