@@ -45,6 +45,9 @@ internal sealed class MatterAttributeReport
 
     internal byte? ClusterStatus { get; }
 
+    /// <summary>Whether the device answered the path with a status instead of its data.</summary>
+    internal bool IsStatus => Status is not null;
+
     internal bool Matches(MatterAttributePath path)
     {
         // A report with any null path field never matches, because lifted nullable equality with a

@@ -149,8 +149,8 @@ internal static class MatterDeviceBrowser
 		var writable = row.IsChangeableOn(accepted, true);
 		return new MatterBrowsedValue(path.Endpoint, path.Cluster, path.Attribute, cluster, row.Name,
 			row.NameKey, TypeOf(row), writable,
-			writable ? MatterReadOnlyReason.None : row.Change == MatterAttributeChange.No
-				? MatterReadOnlyReason.AlwaysReadOnly : MatterReadOnlyReason.NotServerAdvertised,
+			writable ? MatterReadOnlyReason.None : row.Change == MatterValueChange.ReadOnly
+				? MatterReadOnlyReason.ReportedOnly : MatterReadOnlyReason.NotAccepted,
 			row.Scale, row.Unit);
 	}
 
@@ -171,7 +171,7 @@ internal static class MatterDeviceBrowser
 	/// <returns>The datatype selected during browse.</returns>
 	internal static OpcUaDataType TypeOf(MatterValueType type) => type switch
 	{
-		MatterValueType.Boolean => OpcUaDataType.Bool,
+		MatterValueType.Boolean => OpcUaDataType.Boolean,
 		MatterValueType.Signed16 => OpcUaDataType.Int32,
 		_ => OpcUaDataType.UInt32
 	};
@@ -181,7 +181,7 @@ internal static class MatterDeviceBrowser
 	/// <returns>The datatype which a Read adapter preserves, or <see langword="null"/> when unsupported.</returns>
 	internal static OpcUaDataType? TypeOf(object? value) => value switch
 	{
-		bool => OpcUaDataType.Bool,
+		bool => OpcUaDataType.Boolean,
 		ulong unsigned => unsigned <= uint.MaxValue
 			? OpcUaDataType.UInt32 : OpcUaDataType.UInt64,
 		long signed => signed is >= int.MinValue and <= int.MaxValue

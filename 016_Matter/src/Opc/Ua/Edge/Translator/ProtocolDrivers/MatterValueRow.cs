@@ -364,13 +364,13 @@ internal sealed class MatterValueRow
         write = null;
         coded = null;
 
-        // This is checked first, so a read-only row is refused as Unsupported even when the value
+        // This is checked first, so a read-only row is refused as a read-only point even when the value
         // is also of the wrong type.
         if (Change == MatterValueChange.ReadOnly)
         {
             refusal = Label + " is a value the device reports, and nothing from outside sets it, so the tag is read-only.";
             coded = Lab.Desktop.Domain.Components.Communication.Definitions.WriteRefusal.For(
-                Lab.Desktop.Domain.Components.Communication.Primitives.WriteRefusalReason.Unsupported);
+                Lab.Desktop.Domain.Components.Communication.Primitives.WriteRefusalReason.ReadOnlyPoint);
             return false;
         }
 
@@ -382,7 +382,7 @@ internal sealed class MatterValueRow
             {
                 refusal = Label + " takes true or false, and " + Show(value) + " is neither.";
                 coded = Lab.Desktop.Domain.Components.Communication.Definitions.WriteRefusal.For(
-                    Lab.Desktop.Domain.Components.Communication.Primitives.WriteRefusalReason.WrongType);
+                    Lab.Desktop.Domain.Components.Communication.Primitives.WriteRefusalReason.ValueNotAccepted);
                 return false;
             }
 
@@ -400,7 +400,7 @@ internal sealed class MatterValueRow
         {
             refusal = Label + " takes a whole number, and " + Show(value) + " is not one.";
             coded = Lab.Desktop.Domain.Components.Communication.Definitions.WriteRefusal.For(
-                Lab.Desktop.Domain.Components.Communication.Primitives.WriteRefusalReason.WrongType);
+                Lab.Desktop.Domain.Components.Communication.Primitives.WriteRefusalReason.ValueNotAccepted);
             return false;
         }
 
@@ -413,7 +413,7 @@ internal sealed class MatterValueRow
                 $"{Show(value)} is outside the range Matter defines for {Label}: {Minimum} to {Maximum}.");
 
             coded = Lab.Desktop.Domain.Components.Communication.Definitions.WriteRefusal.For(
-                Lab.Desktop.Domain.Components.Communication.Primitives.WriteRefusalReason.OutOfRange,
+                Lab.Desktop.Domain.Components.Communication.Primitives.WriteRefusalReason.ValueOutOfRange,
                 Minimum,
                 Maximum);
 
