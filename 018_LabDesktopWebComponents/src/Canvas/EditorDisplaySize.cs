@@ -21,11 +21,11 @@ public class EditorDisplaySize : ComponentBase
     public bool CountsCharacters { get; set; }
 
     /// <summary>
-    /// Every mode other than Stated is shown with the fitted wording, so a new mode added later
+    /// Every mode other than Fixed (stated) is shown with the fitted wording, so a new mode added later
     /// falls back to that label until it gets its own.
     /// </summary>
     private string SizeModeName(DisplaySizeMode mode) =>
-        mode == DisplaySizeMode.Stated ? L["Format_SizeStated"] : L["Format_SizeFitted"];
+        mode == DisplaySizeMode.Fixed ? L["Format_SizeStated"] : L["Format_SizeFitted"];
 
     /// <summary>
     /// Passes straight through to the view model, so text typed here is stored there as raw text

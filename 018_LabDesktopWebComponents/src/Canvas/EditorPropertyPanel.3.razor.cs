@@ -215,8 +215,8 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
 
     private string XAxisModeName(ChartXAxisMode mode) => mode switch
     {
-        ChartXAxisMode.Clock => L["Prop_XAxisClock"],
-        ChartXAxisMode.SampleNumber => L["Prop_XAxisSampleNumber"],
+        ChartXAxisMode.AbsoluteTime => L["Prop_XAxisClock"],
+        ChartXAxisMode.SampleCount => L["Prop_XAxisSampleNumber"],
         _ => L["Prop_XAxisSinceWindow"],
     };
 

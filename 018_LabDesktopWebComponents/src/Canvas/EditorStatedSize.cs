@@ -17,10 +17,10 @@ public class EditorStatedSize : ComponentBase
     [Inject] private IStringLocalizer<DashboardStrings> L { get; set; } = default!;
 
     /// <summary>
-    /// The combo box shows each mode through this, so any mode other than Stated is labelled as
+    /// The combo box shows each mode through this, so any mode other than Fixed (stated) is labelled as
     /// fitted.
     /// </summary>
-    private string SizeModeName(DisplaySizeMode mode) => mode == DisplaySizeMode.Stated
+    private string SizeModeName(DisplaySizeMode mode) => mode == DisplaySizeMode.Fixed
         ? L[nameof(DashboardStrings.Format_SizeStated)]
         : L[nameof(DashboardStrings.Format_SizeFitted)];
 

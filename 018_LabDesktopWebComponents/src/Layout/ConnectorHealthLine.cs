@@ -33,8 +33,8 @@ public static class ConnectorHealthLine
             return text["Status_HealthOnline"];
         }
 
-        // Any health other than Silent is reported as unstable.
-        return worst.Health == ConnectionHealth.Silent
+        // Any health other than Offline (silent) is reported as unstable.
+        return worst.Health == ConnectionHealth.Offline
             ? text["Status_HealthConnectorSilent", worst.Name]
             : text["Status_HealthConnectorUnstable", worst.Name];
     }

@@ -46,7 +46,7 @@ internal readonly record struct RunIndicatorState(int RecordingCount, int HeldCo
         {
             switch (session.State)
             {
-                case DaqSessionState.Active: recording++; break;
+                case DaqSessionState.Running: recording++; break;
                 case DaqSessionState.Held: held++; break;
             }
         }

@@ -83,8 +83,8 @@ internal readonly record struct RuntimeStoppedState(
         // license is asked for first.
         return License switch
         {
-            LicenseState.NoAccount => text["Runtime_StatusSignIn"].Value!,
-            LicenseState.NoLicenses => text["Runtime_StatusAddLicense"].Value!,
+            LicenseState.Anonymous => text["Runtime_StatusSignIn"].Value!,
+            LicenseState.SignedInUnlicensed => text["Runtime_StatusAddLicense"].Value!,
             _ => CanRestart
                 ? text["Runtime_StatusRestart"].Value!
                 : text[StationInstructionKey].Value!,
@@ -97,7 +97,7 @@ internal readonly record struct RuntimeStoppedState(
     /// </summary>
     public string? StatusRoute
         => StopFailure is null
-            && License is LicenseState.NoAccount or LicenseState.NoLicenses
+            && License is LicenseState.Anonymous or LicenseState.SignedInUnlicensed
                 ? LicenseRoute
                 : null;
 

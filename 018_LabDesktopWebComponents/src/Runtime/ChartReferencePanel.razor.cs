@@ -68,7 +68,7 @@ public class ChartReferencePanel : ComponentBase
     private string TimeTitleKey => XAxisMode switch
     {
         ChartXAxisMode.AbsoluteTime => "Refs_AtInstant",
-        ChartXAxisMode.Index => "Refs_AtSample",
+        ChartXAxisMode.SampleCount => "Refs_AtSample",
         _ => "Refs_AtSecond"
     };
 

@@ -34,7 +34,7 @@ public class ChartScalePanel : ComponentBase
     [Inject] private IStringLocalizer<DashboardStrings> L { get; set; } = null!;
     [Inject] private ILocalizationService Localization { get; set; } = null!;
 
-    private bool Absolute => XAxisMode == ChartXAxisMode.Absolute;
+    private bool Absolute => XAxisMode == ChartXAxisMode.AbsoluteTime;
 
     /// <summary>
     /// Any mode other than Absolute or Sequential falls back to the seconds title, so a new mode
@@ -42,8 +42,8 @@ public class ChartScalePanel : ComponentBase
     /// </summary>
     private string TimeTitleKey => XAxisMode switch
     {
-        ChartXAxisMode.Absolute => "Scale_Period",
-        ChartXAxisMode.Sequential => "Scale_Samples",
+        ChartXAxisMode.AbsoluteTime => "Scale_Period",
+        ChartXAxisMode.SampleCount => "Scale_Samples",
         _ => "Scale_PeriodSeconds"
     };
 

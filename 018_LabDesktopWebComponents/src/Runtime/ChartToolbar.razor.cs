@@ -318,7 +318,7 @@ public class ChartToolbar : ComponentBase, IAsyncDisposable
         {
             return null;
         }
-        if (XAxisMode != ChartXAxisMode.Time)
+        if (XAxisMode != ChartXAxisMode.AbsoluteTime)
         {
             return number;
         }

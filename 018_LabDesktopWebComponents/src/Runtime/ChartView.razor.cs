@@ -407,7 +407,7 @@ public class ChartView : ComponentBase, IAsyncDisposable
         try
         {
             await JS.InvokeVoidAsync("fentatiaChart.update", _chart,
-                EChartsOptionBuilder.BuildSeriesPatchJson(delivered, _xAxisMode == ChartXAxisMode.Time), false);
+                EChartsOptionBuilder.BuildSeriesPatchJson(delivered, _xAxisMode == ChartXAxisMode.AbsoluteTime), false);
         }
         catch (JSDisconnectedException)
         {
@@ -440,7 +440,7 @@ public class ChartView : ComponentBase, IAsyncDisposable
         {
             return null;
         }
-        if (_xAxisMode != ChartXAxisMode.Time)
+        if (_xAxisMode != ChartXAxisMode.AbsoluteTime)
         {
             return new ChartVisibleRange { Min = min, Max = max };
         }

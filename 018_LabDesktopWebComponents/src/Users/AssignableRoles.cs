@@ -11,7 +11,7 @@ namespace Lab.Desktop.Web.Components.Users;
 public static class AssignableRoles
 {
     /// <summary>
-    /// Station roles are left out. The order comes from RoleOrder, and each row carries localized
+    /// The anonymous role is left out (it cannot be assigned). The order comes from RoleOrder, and each row carries localized
     /// text.
     /// </summary>
     public static IReadOnlyList<LocalRoleRow> Of(IReadOnlyList<LocalRole> roles, IStringLocalizer text)
@@ -23,7 +23,7 @@ public static class AssignableRoles
     }
 
     private static IEnumerable<LocalRole> Assignable(IReadOnlyList<LocalRole> roles)
-        => roles.Where(r => r.Kind != LocalRoleKind.Station);
+        => roles.Where(r => r.Kind != LocalRoleKind.Anonymous);
 
     /// <summary>
     /// Picks Operator if it can be assigned, otherwise the first role that is not Admin, otherwise
@@ -44,6 +44,6 @@ public static class AssignableRoles
     /// </summary>
     public static string CreationReport(string displayName, LocalRole? role, IStringLocalizer text)
         => role is null ? text["Feed_UserAdded", displayName]
-           : role.Kind == LocalRoleKind.Administrator ? text["Feed_UserAddedAsAdmin", displayName, FactoryRoleText.NameOf(role, text)]
+           : role.Kind == LocalRoleKind.Admin ? text["Feed_UserAddedAsAdmin", displayName, FactoryRoleText.NameOf(role, text)]
            : text["Feed_UserAddedInRole", displayName, FactoryRoleText.NameOf(role, text)];
 }

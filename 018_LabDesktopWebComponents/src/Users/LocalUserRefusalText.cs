@@ -25,7 +25,7 @@ public static class LocalUserRefusalText
         object[] arguments = refusal.Arguments.ToArray();
         // The PIN shape refusal reads from the shared Pin_Shape key rather than its own
         // UserRefusal_ key.
-        return refusal.Reason == LocalUserRefusalReason.PinShapeInvalid
+        return refusal.Reason == LocalUserRefusalReason.PinShape
             ? text["Pin_Shape", arguments]
             : text[$"UserRefusal_{refusal.Reason}", arguments];
     }

@@ -11,7 +11,7 @@ using Microsoft.Extensions.Localization;
 public static class RoleOrder
 {
     /// <summary>
-    /// The roles ordered for display: the built-in pair first, then the station's own roles; each
+    /// The roles ordered for display: the built-in pair (Admin, then the anonymous role) first, then the station's own roles; each
     /// group alphabetical for the signed-in language.
     /// </summary>
     public static IReadOnlyList<LocalRole> Of(IEnumerable<LocalRole> roles, IStringLocalizer text)
@@ -21,7 +21,7 @@ public static class RoleOrder
         StringComparer compare = StringComparer.Create(System.Globalization.CultureInfo.CurrentUICulture, ignoreCase: true);
 
         List<LocalRole> ordered = [];
-        // Rank splits the built-in pair from the rest; names order only within a rank, so Employee
+        // Rank splits the built-in pair from the rest; names order only within a rank, so the anonymous role
         // stays second whatever its localized name.
         ordered.AddRange(roles
             .OrderBy(Rank)
@@ -29,11 +29,11 @@ public static class RoleOrder
         return ordered;
     }
 
-    // 0 Administrator, 1 Employee, 2 every customized role in name order.
+    // 0 Admin, 1 the anonymous role, 2 every customized role in name order.
     private static int Rank(LocalRole role) => role.Kind switch
     {
-        LocalRoleKind.BuiltInAdministrator => 0,
-        LocalRoleKind.BuiltInEmployee => 1,
+        LocalRoleKind.Admin => 0,
+        LocalRoleKind.Anonymous => 1,
         _ => 2,
     };
 }

@@ -459,13 +459,13 @@ public partial class ChoiceMark : ComponentBase
                 OpenSvg(910, "0 0 44 20");
                 builder.AddMarkupContent(920,
                     "<path class=\"mark-axis\" d=\"M 4 14 L 40 14 M 10 14 L 10 16.4 M 22 14 L 22 16.4 M 34 14 L 34 16.4\"></path>");
-                if (axis == ChartXAxisMode.Time)
+                if (axis == ChartXAxisMode.AbsoluteTime)
                 {
                     builder.AddMarkupContent(921,
                         "<circle class=\"mark-outline\" cx=\"22\" cy=\"7\" r=\"4.6\"></circle>" +
                         "<path class=\"mark-hint\" d=\"M 22 7 L 22 3.8 M 22 7 L 24.6 8.4\"></path>");
                 }
-                else if (axis == ChartXAxisMode.Index)
+                else if (axis == ChartXAxisMode.SampleCount)
                 {
                     builder.AddMarkupContent(922,
                         "<circle class=\"mark-chip\" cx=\"10\" cy=\"7.6\" r=\"1.9\"></circle>" +

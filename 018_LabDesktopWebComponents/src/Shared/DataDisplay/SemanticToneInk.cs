@@ -13,22 +13,22 @@ public static class SemanticToneInk {
 
     /// <summary>The tone's CSS variable; normal is no color of its own.</summary>
     public static string? ColorVar(SemanticTone tone) => tone switch {
-        SemanticTone.Accent  => "var(--color-accent-text)",
+        SemanticTone.Information  => "var(--color-accent-text)",
         SemanticTone.Success => "var(--color-success)",
         SemanticTone.Caution => "var(--color-caution)",
-        SemanticTone.Danger  => "var(--color-critical)",
+        SemanticTone.Critical  => "var(--color-critical)",
         _                    => null
     };
 
     /// <summary>The tone's literal hex colour for the dark or light mode, for a render that cannot consume a CSS variable.</summary>
     public static string? Hex(SemanticTone tone, bool dark) => tone switch {
-        SemanticTone.Accent
+        SemanticTone.Information
         => dark ? "#38BDF8" : "#0369A1",
         SemanticTone.Success
         => dark ? "#3FB950" : "#2DA44E",
         SemanticTone.Caution
         => dark ? "#D6A531" : "#C89B14",
-        SemanticTone.Danger
+        SemanticTone.Critical
         => dark ? "#F85149" : "#D13438",
         _ => null
     };

@@ -122,7 +122,7 @@ public static class EChartsOptionBuilder
 
         // Only DateTime mode turns X values from OLE dates into epoch ms. Duration and Numeric
         // keep raw numbers.
-        var absolute = spec.XAxis.Mode == ChartXAxisMode.DateTime;
+        var absolute = spec.XAxis.Mode == ChartXAxisMode.AbsoluteTime;
         var plotCount = spec.PlotCount;
         // Plot 0 owns the primary axis and, when present, the secondary one;
         // each lower plot's axis follows them in index order.
@@ -819,7 +819,7 @@ public static class EChartsOptionBuilder
         if (absolute)
             instant = "(e&&e.format?e.format.formatTime('" + PointerTimeFormat(loc, spec.XAxis.AbsoluteFormat) + "',v)" +
                 ":''+v)";
-        else if (spec.XAxis.Mode == ChartXAxisMode.Duration)
+        else if (spec.XAxis.Mode == ChartXAxisMode.RelativeTime)
             instant = Localized(loc, "v") + "+' s'";
         else return null;
         return new RawJs("function(p){var e=window.echarts;var v=p.value;" +
@@ -1084,7 +1084,7 @@ public static class EChartsOptionBuilder
         if (!absolute)
         {
             // Duration: plain number with a trailing ' s' unit.
-            if (spec.XAxis.Mode == ChartXAxisMode.Duration)
+            if (spec.XAxis.Mode == ChartXAxisMode.RelativeTime)
                 lbl["formatter"] = loc.CommaDecimal ? new RawJs("function(v){return " + Localized(loc, "v") + "+' s';}") : "{value} s";
         }
         else
