@@ -80,6 +80,34 @@ public sealed class TourWalk
       Changed?.Invoke();
    }
 
+   /// <summary>
+   /// Keeps only the stops still <paramref name="offered"/>. The walk stays on its stop when that
+   /// stop is kept, moves on to the next kept stop when it is not, and closes when none is left.
+   /// Raises Changed only when the walk changed.
+   /// </summary>
+   public void Retain(IReadOnlyList<TourStop> offered)
+   {
+      ArgumentNullException.ThrowIfNull(offered);
+      if (!IsOpen)
+         return;
+
+      var kept = _stops.Where(offered.Contains).ToList();
+      if (kept.Count == _stops.Count)
+         return;
+
+      if (kept.Count is 0)
+      {
+         Close();
+         return;
+      }
+
+      // The first kept stop at or after the current one; past the end, the last kept stop.
+      int index = _stops.Take(_index).Count(offered.Contains);
+      _stops = kept;
+      _index = Math.Min(index, kept.Count - 1);
+      Changed?.Invoke();
+   }
+
    public void Close()
    {
       // Closing twice is a no-op, so Changed fires only on a real close.
