@@ -639,7 +639,7 @@ public partial class AppShell : LayoutComponentBase, IDisposable
         {
             // A workstation-scoped notification is never shown to a remote viewer, whether
             // dismissed or not.
-            if (notification.Scope == NotificationScope.ThisWorkstation && !isStation)
+            if (notification.Scope == NotificationScope.Station && !isStation)
             {
                 continue;
             }
@@ -796,6 +796,21 @@ public partial class AppShell : LayoutComponentBase, IDisposable
 
     // An authenticated viewer without a device start screen may be sent to the
     // welcome page, replacing the history entry it landed on.
+    /// <summary>A device that names a start screen opens on it when the visit lands on the dashboard's plain entry.</summary>
+    private void OpenOnDeviceStart()
+    {
+        if (_device.StartScreenId is null)
+        {
+            return;
+        }
+
+        var path = NormalizedPath();
+        if (path is "/" or "/view" or "/home")
+        {
+            Nav.NavigateTo(_device.StartRoute, replace: true);
+        }
+    }
+
     private void OpenOnWelcome()
     {
         // A device start screen takes precedence over the welcome page. An unauthenticated viewer
@@ -848,9 +863,9 @@ public partial class AppShell : LayoutComponentBase, IDisposable
         // Any health value outside the three listed keeps the neutral ink.
         var color = connector.Health switch
         {
-            ConnectionHealth.Healthy => "var(--color-success)",
-            ConnectionHealth.Degraded => "var(--color-caution)",
-            ConnectionHealth.Broken => "var(--color-critical)",
+            ConnectionHealth.Online => "var(--color-success)",
+            ConnectionHealth.Partial => "var(--color-caution)",
+            ConnectionHealth.Offline => "var(--color-critical)",
             _ => NeutralInk,
         };
         HealthColor = color;

@@ -83,9 +83,9 @@ public sealed class CircuitIdentity(
             return null;
         }
 
-        // Anchored so the refusal stays visible in the feed rather than scrolling away with
+        // Reported as an error so the refusal stays visible in the feed longer than
         // routine reports.
-        feed?.Report(RefusedSignInText(previous, outcome), anchor: true);
+        feed?.Report(RefusedSignInText(previous, outcome), isError: true);
         return SignInWording.Refusal(outcome, user.HasPin, text);
     }
 

@@ -22,8 +22,8 @@ public static class ConnectionDispatch
             return false;
         }
 
-        // Anchored so the refusal stays in view.
-        feed.Report(why, anchor: true);
+        // Reported as an error, so the refusal stays in view for the longer error lifetime.
+        feed.Report(why, isError: true);
         return true;
     }
 
@@ -51,7 +51,7 @@ public static class ConnectionDispatch
             return false;
         }
 
-        feed.Report(why, anchor: true);
+        feed.Report(why, isError: true);
         return true;
     }
 }

@@ -2,6 +2,7 @@ namespace Lab.Desktop.Web.Components.Users;
 
 using Lab.Desktop.Application.Presentation.Dashboard;
 using Lab.Desktop.Application.Shell;
+using Lab.Desktop.Domain.Features.LocalUsers;
 using Lab.Desktop.Domain.Features.LocalUsers.Abstractions;
 using Lab.Desktop.Domain.Features.StationDevices;
 using Lab.Desktop.Domain.Features.StationDevices.Abstractions;
@@ -86,6 +87,9 @@ public sealed class StationDeviceContext : IDisposable
 
     /// <summary>The idle wait a device facade sets, or <c>null</c> for the default.</summary>
     public TimeSpan? IdleReturn => StationDeviceAccess.IdleReturnOf(Device);
+
+    /// <summary>The account the device stands behind on every visit, or <c>null</c> — none named, gone, or holding no screen.</summary>
+    public LocalUser? FixedUser => StationDeviceAccess.FixedUserOf(Device, _users.Users, _users.FindRole);
 
     /// <summary>True for a device that refuses commands — View only.</summary>
     public bool ViewOnly => StationDeviceAccess.RefusesCommands(Device);
