@@ -186,7 +186,7 @@ __builder.CloseComponent();
 __builder.CloseElement();
 __builder.AddMarkupContent(83, "\r\n");
 __builder.OpenElement(84, "body");
-__builder.OpenComponent<Lab.Desktop.Web.Routes>(85);
+__builder.OpenComponent<Lab.Desktop.Web.Components.Routes>(85);
 __builder.AddComponentRenderMode(Microsoft.AspNetCore.Components.Web.RenderMode.InteractiveServer);
 __builder.CloseComponent();
 __builder.AddMarkupContent(86, "\r\n    \r\n    ");

@@ -50,7 +50,7 @@ public class BrandingSection : ComponentBase, IDisposable
         return BrandingFiles.UrlOf(Branding, image);
     }
 
-    private string IconAddress => BrandingFiles.UrlOf(Branding, BrandingImage.WindowIcon) ?? "/favicon.svg";
+    private string IconAddress => BrandingFiles.UrlOf(Branding, BrandingImage.Icon) ?? "/favicon.svg";
 
     protected override void OnInitialized()
     {
@@ -185,14 +185,14 @@ public class BrandingSection : ComponentBase, IDisposable
     private string Chosen(BrandingImage image) => image switch
     {
         BrandingImage.Logo => L[nameof(SettingsStrings.Branding_LogoChosen)],
-        BrandingImage.LogoOnDark => L[nameof(SettingsStrings.Branding_DarkLogoChosen)],
+        BrandingImage.DarkLogo => L[nameof(SettingsStrings.Branding_DarkLogoChosen)],
         _ => L[nameof(SettingsStrings.Branding_IconChosen)],
     };
 
     private string Removed(BrandingImage image) => image switch
     {
         BrandingImage.Logo => L[nameof(SettingsStrings.Branding_LogoRemoved)],
-        BrandingImage.LogoOnDark => L[nameof(SettingsStrings.Branding_DarkLogoRemoved)],
+        BrandingImage.DarkLogo => L[nameof(SettingsStrings.Branding_DarkLogoRemoved)],
         _ => L[nameof(SettingsStrings.Branding_IconRemoved)],
     };
 
@@ -225,7 +225,7 @@ public class BrandingSection : ComponentBase, IDisposable
                 row.AddAttribute(17, "class", "set-brand-control");
                 row.AddContent(18, PictureOn(true));
                 row.AddMarkupContent(19, "\n            ");
-                row.AddContent(20, Verbs(BrandingImage.LogoOnDark));
+                row.AddContent(20, Verbs(BrandingImage.DarkLogo));
                 row.CloseElement();
             }));
             card.CloseComponent();
@@ -255,7 +255,7 @@ public class BrandingSection : ComponentBase, IDisposable
                 row.CloseElement();
                 row.CloseElement();
                 row.AddMarkupContent(40, "\n            ");
-                row.AddContent(41, Verbs(BrandingImage.WindowIcon));
+                row.AddContent(41, Verbs(BrandingImage.Icon));
                 row.CloseElement();
             }));
             card.CloseComponent();

@@ -35,7 +35,7 @@ public class BrandHead : ComponentBase, IDisposable
     /// </summary>
     private void RenderIcon(RenderTreeBuilder head)
     {
-        string? icon = BrandingFiles.UrlOf(Branding, BrandingImage.Favicon);
+        string? icon = BrandingFiles.UrlOf(Branding, BrandingImage.Icon);
         if (icon is null)
         {
             // Fallback while no favicon URL is available, so the page never loses its icon.

@@ -49,8 +49,8 @@ public class BrandMark : ComponentBase, IDisposable
     /// a light logo, the two then shown as a for-light and for-dark pair (#512).
     /// </summary>
     private string? DarkLogoUrl
-        => ShellBrand.LogoFor(Branding.Branding, dark: true) is BrandingImage.Dark
-            ? BrandingFiles.UrlOf(Branding, BrandingImage.Dark)
+        => ShellBrand.LogoFor(Branding.Branding, dark: true) is BrandingImage.DarkLogo
+            ? BrandingFiles.UrlOf(Branding, BrandingImage.DarkLogo)
             : null;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)

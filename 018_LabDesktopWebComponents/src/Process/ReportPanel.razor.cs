@@ -664,7 +664,7 @@ public class ReportPanel : ComponentBase
         ? AssetLibrary.ResolvePath(_logoAssetId) is { Length: > 0 } picked
             ? "/asset-files/" + Uri.EscapeDataString(Path.GetFileName(picked))
             : null
-        : BrandingFiles.UrlOf(Branding, BrandingImage.ReportLogo);
+        : BrandingFiles.UrlOf(Branding, BrandingImage.Logo);
 
     /// <summary>
     /// The station logo choice always comes first, with Guid.Empty as its id, followed by the image

@@ -198,7 +198,7 @@ public class SignInPanel : ComponentBase
 				__builder.AddMarkupContent(57, "\r\n                ");
 				__builder.OpenElement(58, "span");
 				__builder.AddAttribute(59, "class", "field-description");
-				__builder.AddContent(60, SignInWording.RecoveryKeyLead(revealedFromReset: true, UsersText));
+				__builder.AddContent(60, SignInWording.RecoveryKeyLead(reset: true, UsersText));
 				__builder.CloseElement();
 				__builder.AddMarkupContent(61, "\r\n                ");
 				__builder.OpenComponent<MonoField>(62);

@@ -264,6 +264,18 @@ public partial class NumberField<TValue> : ComponentBase
         return refusal is { Length: > 0 } ? refusal : null;
     }
 
+    /// <summary>
+    /// The value as the box writes it: empty for null, integers in invariant digits, decimals
+    /// round-trip with this station's decimal separator.
+    /// </summary>
+    private string Format(TValue value) => value switch
+    {
+        null => string.Empty,
+        double d => StationDecimal.Write(d, "R", Separator),
+        IFormattable formattable => formattable.ToString(null, CultureInfo.InvariantCulture),
+        _ => value.ToString() ?? string.Empty,
+    };
+
     /// <summary>A bound written with this station's decimal separator.</summary>
     private string Bound(double value) =>
         StationDecimal.Write(value, "0.######", Separator);

@@ -38,6 +38,8 @@ using Lab.Desktop.Web.Components.Shared.Surfaces;
 using Lab.Desktop.Web.Components.Users;
 using Lab.Desktop.Web.Help;
 using Lab.Desktop.Web.Net;
+using Lab.Desktop.Web.Rendering;
+using Lab.Desktop.Web.Theme;
 using Lab.Desktop.Web.Resources;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.ResponseCompression;
@@ -522,7 +524,7 @@ public sealed partial class EmbeddedWebHost
         app.UseAuthorization();
         app.UseAntiforgery();
 
-        app.MapRazorComponents<App>()
+        app.MapRazorComponents<Lab.Desktop.Web.Components.App>()
             .AddInteractiveServerRenderMode()
             .AllowAnonymous();
 

@@ -1,5 +1,6 @@
 using System.Globalization;
 
+using Lab.Desktop.Web.Rendering;
 using Lab.Desktop.Application.Services.Settings;
 
 using Microsoft.AspNetCore.Builder;
