@@ -1,4 +1,10 @@
+using System.ComponentModel;
 using App.Mqtt;
+using Lab.Desktop.Domain.Components.Communication.Configuration;
+using Lab.Desktop.Domain.Components.Communication.Entities;
+using Lab.Desktop.Domain.Components.Communication.Primitives;
+using ModelContextProtocol.Server;
+using Opc.Ua.Edge.Translator.Models;
 using Reporting;
 
 namespace Lab.Desktop.Application.Mcp;

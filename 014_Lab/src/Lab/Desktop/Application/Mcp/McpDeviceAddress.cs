@@ -24,7 +24,7 @@ internal static class McpDeviceAddress
 
         // This check comes first, so a Service or other driver without an address field skips
         // resolution entirely.
-        if (!device.DriverInfo.Has(DriverField.Address))
+        if (!device.DriverInfo.Has(DriverField.Host))
         {
             // A driver without an address field holds no endpoint: the stored values are read as they are.
             return new DeviceHostReading(device.Host ?? string.Empty, null, device.Port, device.ResourcePath, DeviceHostRefusal.None);
