@@ -55,4 +55,10 @@ internal sealed partial class SdkOpcUaBrowseClient
         // A session opened again replaces the one before it, which is closed.
         Interlocked.Exchange(ref _session, session)?.Dispose();
     }
+
+    /// <summary>Whether the session is open and its channel up.</summary>
+    internal bool IsConnected => Volatile.Read(ref _disposed) == 0 && _session is { Connected: true };
+
+    /// <summary>The open session, for the asset's reads and writes; a missing or dropped one is refused.</summary>
+    internal ISession OpenSession => GetSession();
 }

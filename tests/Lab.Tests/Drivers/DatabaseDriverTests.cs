@@ -49,18 +49,18 @@ public class DatabaseDriverTests
     }
 
     [Fact]
-    public async Task TheNewestRowIsReadAndACellIsWritten()
+    public async Task TheNewestRowIsReadAndACellIsWrittenThroughTheRuntime()
     {
         var file = SqliteFile();
         var driver = new DatabaseProtocolDriver();
-        var td = Describe(driver, $"database://sqlite?file={Uri.EscapeDataString(file)}", Level, Setpoint);
-        var asset = await driver.CreateAndConnectAssetAsync(td, null, CancellationToken.None);
+        var td = driver.BrowseAndGenerateTD("Plant", $"database://sqlite?file={Uri.EscapeDataString(file)}");
+        td.Properties!["Level"] = RuntimeRun.Point(new JObject { ["href"] = Level, ["type"] = "Double" });
+        td.Properties["Setpoint"] = RuntimeRun.Point(new JObject { ["href"] = Setpoint, ["type"] = "Double" });
+        using var run = await RuntimeRun.ImportAsync(driver, td);
 
-        Assert.True(asset.IsConnected);
-        Assert.Equal(2.5, (await asset.ReadAsync(Tag(driver, td, Level), CancellationToken.None)).Value);
-        Assert.True((await asset.WriteAsync(Tag(driver, td, Setpoint), 3.5, CancellationToken.None)).Accepted);
+        Assert.Equal(2.5, await run.ReadAsync("Plant:Level"));
+        Assert.True(run.Runtime.WriteTag("Plant:Setpoint", 3.5));
         Assert.Equal(3.5, StoredSetpoint(file));
-        await asset.DisconnectAsync(CancellationToken.None);
     }
 
     [Fact]

@@ -1,5 +1,7 @@
 using Lab.Desktop.Domain.Components.Communication.Configuration;
+using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
+using Newtonsoft.Json.Linq;
 using Opc.Ua.Edge.Translator.Models;
 using Opc.Ua.Edge.Translator.ProtocolDrivers;
 
@@ -19,5 +21,47 @@ public class FileDriverTests
         var reading = await asset.ReadAsync(new AssetTag { Name = "Level", Address = "whole", Type = "Double" }, CancellationToken.None);
 
         Assert.Equal(42.5, reading.Value);
+    }
+
+    private static (Device Device, string Path) CsvDevice(bool writes)
+    {
+        string folder = Directory.CreateTempSubdirectory().FullName;
+        string path = Path.Combine(folder, "levels.csv");
+        File.WriteAllText(path, "time;level\n08:00;1.5\n09:00;2.5\n");
+        var device = new Device { Name = "Tank", DriverKind = DriverKind.File };
+        FileEndpoint.Typed(folder, "levels.csv", FileDeviceMode.SingleFile, FileContentFormat.Delimited).ApplyTo(device);
+        device.FileWrites = writes;
+        return (device, path);
+    }
+
+    private static string Href(Device device, string column, TagAccessType access = TagAccessType.ReadOnly) =>
+        FileTagAddress.BuildHref(device, new Tag { Name = column, Address = column, FileSource = FileTagSource.Value, AccessType = access });
+
+    [Fact]
+    public async Task A_column_of_the_last_row_is_read_and_a_row_appended_through_the_runtime()
+    {
+        var (device, path) = CsvDevice(writes: true);
+        var driver = new FileProtocolDriver();
+        var td = driver.BrowseAndGenerateTD("Tank", FileEndpoint.For(device).ToString());
+        td.Properties!["Level"] = RuntimeRun.Point(new JObject { ["href"] = Href(device, "level"), ["type"] = "Double" });
+        td.Properties["Log"] = RuntimeRun.Point(new JObject { ["href"] = Href(device, "level", TagAccessType.ReadAndWrite), ["type"] = "Double" });
+        using var run = await RuntimeRun.ImportAsync(driver, td);
+
+        Assert.Equal(2.5, await run.ReadAsync("Tank:Level"));
+        Assert.True(run.Runtime.WriteTag("Tank:Log", 3.5));
+        Assert.Contains("3.5", File.ReadAllLines(path)[^1]);
+    }
+
+    [Fact]
+    public async Task A_bad_address_and_a_missing_folder_are_refused()
+    {
+        var (device, _) = CsvDevice(writes: false);
+        var driver = new FileProtocolDriver();
+
+        Assert.Equal(PointWriteRefusal.UnknownValue, driver.WriteRefusal("nothing?at=all"));
+        Assert.Equal(PointWriteRefusal.ReportedOnly, driver.WriteRefusal("size"));
+        var gone = FileEndpoint.Typed(Path.Combine(device.FileFolder!, "gone"), "levels.csv", FileDeviceMode.SingleFile, FileContentFormat.Delimited);
+        await Assert.ThrowsAnyAsync<Exception>(() =>
+            driver.CreateAndConnectAssetAsync(driver.BrowseAndGenerateTD("Tank", gone.ToString()), null!, CancellationToken.None));
     }
 }

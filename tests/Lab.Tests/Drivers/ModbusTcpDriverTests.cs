@@ -1,7 +1,12 @@
 using System.Net;
 using System.Net.Sockets;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
+using Lab.Desktop.Application.EdgeRuntime.Diagnostics;
+using Lab.Desktop.Application.EdgeRuntime.Drivers;
+using Lab.Desktop.Application.EdgeRuntime.Runtime;
 using ModbusDevice;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Opc.Ua.Edge.Translator.Interfaces;
 using Opc.Ua.Edge.Translator.Models;
 using Opc.Ua.Edge.Translator.ProtocolDrivers;
@@ -21,20 +26,22 @@ public class ModbusTcpDriverTests
         driver.CreateTag(td, $"{{\"href\":\"{href}\",\"type\":\"{type}\",\"modbus:entity\":\"{entity}\"}}", "meter", 1, href, "ns=2;s=x", string.Empty);
 
     [Fact]
-    public async Task RegistersAndCoilsAreReadAndWritten()
+    public async Task RegistersAndCoilsAreReadAndWrittenThroughTheRuntime()
     {
         await using var device = new ModbusDeviceStandIn();
         device.SetHolding(10, 0x41C8, 0x0000);
         device.SetHolding(20, 0);
         device.SetCoil(3, true);
-        var (driver, td, asset) = await ConnectAsync(device.Port);
+        var driver = new ModbusTcpProtocolDriver();
+        var td = driver.BrowseAndGenerateTD("Meter", $"modbus+tcp://127.0.0.1:{device.Port}/1")!;
+        td.Properties!["Flow"] = RuntimeRun.Point(new() { ["href"] = "10?quantity=2", ["type"] = "Float", ["modbus:entity"] = "HoldingRegister" });
+        td.Properties["Running"] = RuntimeRun.Point(new() { ["href"] = "3?quantity=1", ["type"] = "Boolean", ["modbus:entity"] = "Coil" });
+        td.Properties["Setpoint"] = RuntimeRun.Point(new() { ["href"] = "20?quantity=1", ["type"] = "UnsignedShort", ["modbus:entity"] = "HoldingRegister" });
+        using var run = await RuntimeRun.ImportAsync(driver, td);
 
-        Assert.True(asset.IsConnected);
-        Assert.Equal(25.0f, (await asset.ReadAsync(Tag(driver, td, "10?quantity=2", "Float", "HoldingRegister"), CancellationToken.None)).Value);
-        Assert.Equal(true, (await asset.ReadAsync(Tag(driver, td, "3?quantity=1", "Boolean", "Coil"), CancellationToken.None)).Value);
-
-        var setpoint = Tag(driver, td, "20?quantity=1", "UnsignedShort", "HoldingRegister");
-        Assert.True((await asset.WriteAsync(setpoint, (ushort)7, CancellationToken.None)).Accepted);
+        Assert.Equal(25.0f, await run.ReadAsync("Meter:Flow"));
+        Assert.Equal(true, await run.ReadAsync("Meter:Running"));
+        Assert.True(run.Runtime.WriteTag("Meter:Setpoint", (ushort)7));
         Assert.Equal(7, device.Holding(20));
     }
 
@@ -70,4 +77,44 @@ public class ModbusTcpDriverTests
 
     private static WriteRefusalReason? ThrownWriteRefusalOf(Exception exception) =>
         Lab.Desktop.Application.EdgeRuntime.Common.ThrownWriteRefusal.Of(exception)?.Reason;
+}
+
+/// <summary>A device imported into a <see cref="ConnectorRuntime"/> as the station joins it, read by polling.</summary>
+internal sealed class RuntimeRun : IDisposable
+{
+    private readonly ConsoleTelemetry _telemetry = new("Lab.Tests.Drivers");
+
+    private RuntimeRun(IProtocolDriver driver)
+    {
+        var drivers = new ProtocolDriverRegistry();
+        drivers.Register(driver, DriverOrigin.Bundled);
+        Runtime = new ConnectorRuntime(drivers, _telemetry);
+    }
+
+    public ConnectorRuntime Runtime { get; }
+
+    public static Property Point(JObject form) => new() { Observable = true, Forms = [form] };
+
+    public static async Task<RuntimeRun> ImportAsync(IProtocolDriver driver, ThingDescription td, AssetCredentials? credentials = null)
+    {
+        var run = new RuntimeRun(driver);
+        await run.Runtime.ImportThingDescriptionAsync(td.Name!, JsonConvert.SerializeObject(td), credentials);
+        return run;
+    }
+
+    /// <summary>The tag's first value the polling brings, or null when none comes within ten seconds.</summary>
+    public async Task<object?> ReadAsync(string tag)
+    {
+        for (var deadline = DateTime.UtcNow.AddSeconds(10); DateTime.UtcNow < deadline; await Task.Delay(100))
+            if (Runtime.TryReadTag(tag, out var value, out _) && value is not null)
+                return value;
+        return null;
+    }
+
+    public void Dispose()
+    {
+        Runtime.Shutdown();
+        Runtime.Dispose();
+        _telemetry.Dispose();
+    }
 }
