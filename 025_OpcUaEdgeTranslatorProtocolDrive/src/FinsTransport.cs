@@ -142,8 +142,8 @@ internal sealed class FinsClient : IDisposable
 internal static class FinsAreaCode
 {
     /// <summary>
-    /// Data memory banks map by offset. Bank 3 as words is 0xA3, bank 3 as bits is 0x23, and bank
-    /// 17 as bits is 0xE1.
+    /// Data memory is one area, 0x82 as words and 0x02 as bits; extended memory banks map by offset.
+    /// Bank 3 as words is 0xA3, bank 3 as bits is 0x23, and bank 17 as bits is 0xE1.
     /// </summary>
     internal static byte Of(OmronMemoryArea area, int bank, bool bit)
     {
@@ -152,7 +152,8 @@ internal static class FinsAreaCode
             OmronMemoryArea.Holding => bit ? (byte)0x31 : (byte)0xB1,
             OmronMemoryArea.Work => bit ? (byte)0x32 : (byte)0xB2,
             OmronMemoryArea.Auxiliary => bit ? (byte)0x33 : (byte)0xB3,
-            OmronMemoryArea.DataMemory => bank < 16
+            OmronMemoryArea.DataMemory => bit ? (byte)0x02 : (byte)0x82,
+            OmronMemoryArea.ExtendedMemory => bank < 16
                 ? (bit ? (byte)(0x20 + bank) : (byte)(0xA0 + bank))
                 : (bit ? (byte)(0xE0 + bank - 16) : (byte)(0x60 + bank - 16)),
             _ => bit ? (byte)0x30 : (byte)0xB0,

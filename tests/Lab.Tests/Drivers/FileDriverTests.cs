@@ -61,7 +61,7 @@ public class FileDriverTests
         Assert.Equal(PointWriteRefusal.UnknownValue, driver.WriteRefusal("nothing?at=all"));
         Assert.Equal(PointWriteRefusal.ReportedOnly, driver.WriteRefusal("size"));
         var gone = FileEndpoint.Typed(Path.Combine(device.FileFolder!, "gone"), "levels.csv", FileDeviceMode.SingleFile, FileContentFormat.Delimited);
-        await Assert.ThrowsAnyAsync<Exception>(() =>
+        await Assert.ThrowsAsync<DirectoryNotFoundException>(() =>
             driver.CreateAndConnectAssetAsync(driver.BrowseAndGenerateTD("Tank", gone.ToString()), null!, CancellationToken.None));
     }
 }
