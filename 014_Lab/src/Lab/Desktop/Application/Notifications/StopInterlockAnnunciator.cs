@@ -258,7 +258,7 @@ public sealed class StopInterlockAnnunciator : IDisposable
         bool fired = status.State == StopInterlockState.Tripped;
         return new Notification
         {
-            Severity = fired ? NotificationSeverity.Warning : NotificationSeverity.Information,
+            Severity = fired ? NotificationSeverity.Warning : NotificationSeverity.Info,
             Title = ActivationTitle(model, unit),
             Message = ActivationMessage(status),
             Actions = new SingleItemList<NotificationAction>(new NotificationAction(text["Interlock_OpenProcess"], OpenProcess)),
