@@ -4,7 +4,7 @@ namespace Lab.Desktop.Domain.Features.Dashboard.Definitions;
 /// One component placed on a dashboard's grid: its kind, its place and size, its frame and
 /// caption look, and its kind-specific properties as JSON.
 /// </summary>
-public sealed class DashboardComponent
+public sealed record DashboardComponent
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid DashboardId { get; set; }

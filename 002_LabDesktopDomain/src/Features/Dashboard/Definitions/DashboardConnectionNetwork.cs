@@ -4,7 +4,7 @@ namespace Lab.Desktop.Domain.Features.Dashboard.Definitions;
 /// One connected drawing on a dashboard: its nodes and the segments between them, of one
 /// connection type. <see cref="Revision"/> rises with every change so concurrent edits are seen.
 /// </summary>
-public sealed class DashboardConnectionNetwork
+public sealed record DashboardConnectionNetwork
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid DashboardId { get; set; }

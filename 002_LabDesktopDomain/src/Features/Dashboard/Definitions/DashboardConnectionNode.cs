@@ -6,7 +6,7 @@ namespace Lab.Desktop.Domain.Features.Dashboard.Definitions;
 /// One node of a connection network: a component's terminal (component and anchor), a free
 /// connection point, a junction or an open end, at a place on the dashboard.
 /// </summary>
-public sealed class DashboardConnectionNode
+public sealed record DashboardConnectionNode
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid DashboardId { get; set; }

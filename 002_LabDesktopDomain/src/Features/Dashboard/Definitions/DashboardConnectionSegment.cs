@@ -6,7 +6,7 @@ namespace Lab.Desktop.Domain.Features.Dashboard.Definitions;
 /// One line of a network between two distinct nodes, routed automatically or through its
 /// waypoints.
 /// </summary>
-public sealed class DashboardConnectionSegment
+public sealed record DashboardConnectionSegment
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid DashboardId { get; set; }
@@ -50,7 +50,7 @@ public sealed class DashboardConnectionSegment
 }
 
 /// <summary>One bend of a manually routed segment, in order along it.</summary>
-public sealed class DashboardConnectionWaypoint
+public sealed record DashboardConnectionWaypoint
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public Guid SegmentId { get; set; }

@@ -7,7 +7,7 @@ namespace Lab.Desktop.Domain.Features.Dashboard.Definitions;
 /// components and connection networks drawn on it. A dashboard bound to a process model
 /// (<see cref="ModelId"/>) is that model's screen.
 /// </summary>
-public sealed class DashboardDefinition
+public sealed record DashboardDefinition
 {
     public Guid Id { get; set; } = Guid.NewGuid();
     public required string Name { get; set; }

@@ -270,7 +270,7 @@ public sealed class DashboardCatalogState : ObservableState
         {
             AppLog.For(LogSource.App, "Catalog").Error(
                 ex, "The dashboards list could not be re-read after a change elsewhere.");
-            _feed.Report(_text["Catalog_ReloadFailed"], muted: true);
+            _feed.Report(_text["Catalog_ReloadFailed"], isError: true);
         }
     }
 
@@ -722,7 +722,7 @@ public sealed class DashboardCatalogState : ObservableState
         if (!DashboardFolderPath.TryNormalize(folderPath, out var folder) || folder is null)
         {
             // The argument 2 is passed into the message text.
-            _feed.Report(_text["Catalog_FolderTooDeep", 2], muted: true);
+            _feed.Report(_text["Catalog_FolderTooDeep", 2], isError: true);
             return null;
         }
         // Model screens are never filed. The folder is still declared without them.
@@ -760,7 +760,7 @@ public sealed class DashboardCatalogState : ObservableState
         // Unlike folder creation, a null address is accepted here and means the root.
         if (!DashboardFolderPath.TryNormalize(folderPath, out var destination))
         {
-            _feed.Report(_text["Catalog_FolderTooDeep", 2], muted: true);
+            _feed.Report(_text["Catalog_FolderTooDeep", 2], isError: true);
             return false;
         }
         UnitHomeFiling? seed = null;
@@ -967,7 +967,7 @@ public sealed class DashboardCatalogState : ObservableState
         // A station lock refusal takes precedence over the generic save failure.
         _feed.Report(StationLockRefusalText.Of(exception, _vocabulary)
             ?? _text["Catalog_SaveFailed", DashboardRefusalText.Of(exception, _text) ?? exception.Message],
-            muted: true);
+            isError: true);
     }
 
     private async Task<bool> PersistAsync(DashboardDefinition dashboard)

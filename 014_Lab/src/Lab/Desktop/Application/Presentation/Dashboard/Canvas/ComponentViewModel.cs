@@ -181,6 +181,23 @@ public abstract class ComponentViewModel : INotifyPropertyChanged
         OnPropertyChanged(nameof(HasBadReading));
     }
 
+    /// <summary>
+    /// Disposes the view models that hold resources (an asset-store subscription, a loaded
+    /// drawing) when a surface drops its components; the others need nothing.
+    /// </summary>
+    public static void DisposeAll(IEnumerable<ComponentViewModel>? viewModels)
+    {
+        if (viewModels is null)
+        {
+            return;
+        }
+
+        foreach (var viewModel in viewModels)
+        {
+            (viewModel as IDisposable)?.Dispose();
+        }
+    }
+
     /// <summary>Whether an address is set, as opposed to left empty.</summary>
     protected internal static bool IsBound(string? address) => !string.IsNullOrWhiteSpace(address);
 
