@@ -48,12 +48,14 @@ public enum ChartAxisSide
 
 /// <summary>
 /// Primary and Secondary pick the Y axis a series binds to; ChartAxisSide places that axis left or
-/// right.
+/// right. The pages also call the secondary one Right and Second.
 /// </summary>
 public enum ChartYAxisSide
 {
     Primary = 0,
     Secondary = 1,
+    Right = Secondary,
+    Second = Secondary,
 }
 
 public enum ChartSamplingMode
@@ -89,11 +91,19 @@ public enum ChartDrawingPreset
     Custom = 3,
 }
 
+/// <summary>
+/// How the operator zooms: not at all, by wheel and drag, or through the navigator strip. The
+/// pages name the same three by their own words: Fixed is None, Pan is Wheel, Influence is
+/// Navigator.
+/// </summary>
 public enum ChartZoomMode
 {
     None = 0,
     Wheel = 1,
     Navigator = 2,
+    Fixed = None,
+    Pan = Wheel,
+    Influence = Navigator,
 }
 
 /// <summary>

@@ -1103,7 +1103,7 @@ public sealed class LineChartComponentViewModel : ComponentViewModel, IChartSour
 	public static IReadOnlyList<ChartSeriesType> SeriesTypes { get; } = Enum.GetValues<ChartSeriesType>();
 	public static IReadOnlyList<ChartXAxisMode> XAxisModes { get; } = [.. Enum.GetValues<ChartXAxisMode>().Distinct()];
 	public static IReadOnlyList<ChartLegendPlacement> LegendPlacements { get; } = [.. Enum.GetValues<ChartLegendPlacement>().Distinct()];
-	public static IReadOnlyList<ChartZoomMode> ZoomModes { get; } = Enum.GetValues<ChartZoomMode>();
+	public static IReadOnlyList<ChartZoomMode> ZoomModes { get; } = [.. Enum.GetValues<ChartZoomMode>().Distinct()];
 	public static IReadOnlyList<ChartAxisSide> AxisSides { get; } = Enum.GetValues<ChartAxisSide>();
 	public static IReadOnlyList<ChartWindowMode> WindowModes { get; } = Enum.GetValues<ChartWindowMode>();
 	public static IReadOnlyList<SampleRetentionMode> RetentionModes { get; } = Enum.GetValues<SampleRetentionMode>();
