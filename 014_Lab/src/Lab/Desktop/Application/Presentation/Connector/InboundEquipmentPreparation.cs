@@ -33,9 +33,9 @@ namespace Lab.Desktop.Application.Presentation.Connector
             // A tag without a cluster has no address to match on, so it can never be counted as
             // already configured or as missing.
             System.ArgumentNullException.ThrowIfNull(tag);
-            if (tag.MatterCluster is not int cluster) return null;
+            if (tag.MatterCluster is not uint cluster) return null;
             return (Lab.Desktop.Domain.Components.Communication.Configuration.TagSourceAddress.MatterEndpoint(tag.MatterEndpoint),
-                    cluster,
+                    (int)cluster,
                     Lab.Desktop.Domain.Components.Communication.Configuration.TagSourceAddress.MatterAttribute(tag.MatterAttribute));
         }
 
@@ -47,7 +47,7 @@ namespace Lab.Desktop.Application.Presentation.Connector
             System.ArgumentNullException.ThrowIfNull(channel);
             if (channel.MatterCluster is not int cluster) return null;
             return (Lab.Desktop.Domain.Components.Communication.Configuration.TagSourceAddress.MatterEndpoint(channel.MatterEndpoint),
-                    cluster,
+                    (int)cluster,
                     Lab.Desktop.Domain.Components.Communication.Configuration.TagSourceAddress.MatterAttribute(channel.MatterAttribute));
         }
 

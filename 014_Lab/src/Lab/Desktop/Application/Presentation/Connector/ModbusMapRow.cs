@@ -73,6 +73,9 @@ namespace Lab.Desktop.Application.Presentation.Connector
             }
         }
 
+        /// <summary>Whether the row serves an alarm.</summary>
+        public bool IsAlarm => SourceKind == ServedSourceKind.Alarm;
+
         /// <summary>The id of the row's reference, or none.</summary>
         public Guid? SourceId => SourceTagId ?? SourceVariableId ?? SourceAlarmId;
 

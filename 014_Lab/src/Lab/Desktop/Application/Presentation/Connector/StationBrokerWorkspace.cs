@@ -1,4 +1,5 @@
 using Lab.Desktop.Application.Resources;
+using Lab.Desktop.Domain.Components.Communication;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
