@@ -89,7 +89,7 @@ public sealed class DiscoveredDeviceItem
 		{ IsDatabase: true } device
 			=> DatabaseDevicePoints.NotYetOn(source.Tags, device).Select(t => new DiscoveredTagItem(t)).ToList(),
 		{ IsS7ByName: true } device
-			=> DevicePointIdentity.NotYetOn(source.Tags, device.ToDevice(), namespaces: null).Select(t => new DiscoveredTagItem(t)).ToList(),
+			=> DevicePointIdentity.NotYetOn(source.Tags, device.ToDevice(), namespaceUris: null).Select(t => new DiscoveredTagItem(t)).ToList(),
 		_ => source.Tags.Select(t => new DiscoveredTagItem(t)).ToList(),
 	};
 

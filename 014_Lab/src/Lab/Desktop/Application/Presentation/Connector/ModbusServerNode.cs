@@ -38,7 +38,7 @@ namespace Lab.Desktop.Application.Presentation.Connector
         public ConnectionHealth Health => Status switch
         {
             ModbusServerStatus.Listening => ConnectionHealth.Online,
-            ModbusServerStatus.Failed or ModbusServerStatus.Starting => ConnectionHealth.Offline,
+            ModbusServerStatus.Failed or ModbusServerStatus.PortInUse => ConnectionHealth.Offline,
             ModbusServerStatus.Off => ConnectionHealth.Disabled,
             _ => ConnectionHealth.Unknown,
         };
@@ -50,7 +50,7 @@ namespace Lab.Desktop.Application.Presentation.Connector
         public static ConnectorTreeFilter FilterOf(ModbusServerStatus status) => status switch
         {
             ModbusServerStatus.Off => ConnectorTreeFilter.Off,
-            ModbusServerStatus.Failed or ModbusServerStatus.Starting => ConnectorTreeFilter.Issues,
+            ModbusServerStatus.Failed or ModbusServerStatus.PortInUse => ConnectorTreeFilter.Issues,
             _ => ConnectorTreeFilter.Ok,
         };
 

@@ -52,7 +52,7 @@ public sealed class MqttPublishWorkspace : ObservableState, IDisposable
         // Source choices and names need both the variable registry and the localizer; without
         // either, ChoicesFor is empty and SourceNameOf returns empty.
         if (variables is not null && sourceText is not null)
-            _sources = new ServedSourceCatalog(communication, variables, sourceText, vocabulary: vocabulary, folders: folders, alarms: alarms);
+            _sources = new ServedSourceCatalog(communication, variables, sourceText, offersCommands: false, vocabulary: vocabulary, folders: folders, alarms: alarms);
 
         // Changes made outside this workspace refold the rows; Dispose unhooks the same handler.
         if (_publication is not null)

@@ -79,7 +79,7 @@ public sealed class OpcUaServerWorkspace : ObservableState, IDisposable
                 // The catalogue is built only when both the variable registry and its wording
                 // exist; without it the source pickers are empty and source names resolve to an
                 // empty string.
-                _sources = new ServedSourceCatalog(communication, variables, sourceText, vocabulary: vocabulary, folders: folders, alarms: alarms);
+                _sources = new ServedSourceCatalog(communication, variables, sourceText, offersCommands: true, vocabulary: vocabulary, folders: folders, alarms: alarms);
             }
 
             // Created before the event hookups and the first rebuild, so a handler that raises a

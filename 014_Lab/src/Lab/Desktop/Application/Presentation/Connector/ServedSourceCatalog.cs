@@ -143,7 +143,7 @@ public sealed class ServedSourceCatalog
                 {
                     var tag = device.Tags.FirstOrDefault(tag => tag.Id == id);
                     if (tag is not null)
-                        return ServedSourceChoice.HeldTag(tag.Id, TagName(device, tag), disabled: !tag.Enabled, _text);
+                        return ServedSourceChoice.HeldTag(tag.Id, TagName(device, tag), tagDisabled: !tag.Enabled, _text);
                 }
                 break;
             case ServedSourceKind.Variable:

@@ -250,7 +250,7 @@ public sealed class UserAssetService : IUserAssetService
 				// including case, so renaming them goes through another path. Symbols may be
 				// renamed here.
 				if ((kind is UserAssetKind.Image or UserAssetKind.Color) && !string.Equals(existing.Name, localId, StringComparison.Ordinal))
-					throw ValidationRules.CreateException(ConfigurationNameRefusalReason.RenameRequiresUpsert, kind.ToString());
+					throw ValidationRules.CreateException(ConfigurationNameRefusalReason.AssetNameIsAddress, kind.ToString());
 
 				existing.Name = localId;
 			}
