@@ -43,7 +43,7 @@ public sealed partial class ChannelNode
     public double DaqmxMinimum { get; set; }
     public double DaqmxMaximum { get; set; }
     public DaqmxTerminalConfiguration DaqmxTerminal { get; set; }
-    public DaqmxThermocoupleType DaqmxThermocouple { get; set; } = DaqmxThermocoupleType.Type;
+    public DaqmxThermocoupleType DaqmxThermocouple { get; set; } = DaqmxThermocoupleType.K;
     public DaqmxCjcSource DaqmxCjcSource { get; set; }
     public double DaqmxCjcTemperature { get; set; } = 25;
     public DaqmxShuntLocation DaqmxShunt { get; set; }
@@ -92,7 +92,7 @@ public sealed partial class ChannelNode
     public bool ShowDaqmxCjcTemperature =>
         ShowDaqmxThermocouple && DaqmxCjcSource == DaqmxCjcSource.ConstantValue;
 
-    public bool ShowDaqmxShunt => IsNiDaqmx && DaqmxMeasurement == DaqmxMeasurement.Current;
+    public bool ShowDaqmxShunt => IsNiDaqmx && DaqmxMeasurement == DaqmxMeasurement.CurrentInput;
 
     /// <summary>
     /// The shunt resistance is asked for only for an external shunt on a current measurement.
@@ -104,7 +104,7 @@ public sealed partial class ChannelNode
     /// Counter settings (edge, direction, initial count, terminal) apply only to the CounterCount
     /// measurement.
     /// </summary>
-    public bool ShowDaqmxCounter => IsNiDaqmx && DaqmxMeasurement == DaqmxMeasurement.CounterCount;
+    public bool ShowDaqmxCounter => IsNiDaqmx && DaqmxMeasurement == DaqmxMeasurement.EdgeCount;
 
     /// <summary>
     /// True when the device-relative counter channel is a chassis counter channel.
@@ -124,7 +124,7 @@ public sealed partial class ChannelNode
     public string DaqmxRangeLabel(IStringLocalizer text)
     {
         ArgumentNullException.ThrowIfNull(text);
-        return text[DaqmxMeasurement == DaqmxMeasurement.Current
+        return text[DaqmxMeasurement == DaqmxMeasurement.CurrentInput
             ? "Daqmx_RangeMilliamperes"
             : DaqmxMeasurement == DaqmxMeasurement.Thermocouple
                 ? "Daqmx_RangeCelsius"
@@ -134,7 +134,7 @@ public sealed partial class ChannelNode
     public string DaqmxRangeNote(IStringLocalizer text)
     {
         ArgumentNullException.ThrowIfNull(text);
-        return text[DaqmxMeasurement == DaqmxMeasurement.AnalogOutput
+        return text[DaqmxMeasurement == DaqmxMeasurement.VoltageOutput
             ? "Daqmx_OutputRangeNote"
             : "Daqmx_InputRangeNote"];
     }
@@ -222,8 +222,8 @@ public sealed partial class ChannelNode
     {
         DaqmxMeasurement.DigitalInput or DaqmxMeasurement.DigitalOutput =>
             text["DaqmxChannelHint_DigitalLine"],
-        DaqmxMeasurement.AnalogOutput => text["DaqmxChannelHint_AnalogOutput"],
-        DaqmxMeasurement.CounterCount => text["DaqmxChannelHint_Counter"],
+        DaqmxMeasurement.VoltageOutput => text["DaqmxChannelHint_AnalogOutput"],
+        DaqmxMeasurement.EdgeCount => text["DaqmxChannelHint_Counter"],
         _ => text["DaqmxChannelHint_AnalogInput"],
     };
 
@@ -303,9 +303,9 @@ public sealed partial class ChannelNode
         DaqmxMinimum = tag.DaqmxMinimum ?? minimum;
         DaqmxMaximum = tag.DaqmxMaximum ?? maximum;
         DaqmxTerminal = tag.DaqmxTerminal.GetValueOrDefault();
-        // These fallbacks match the property initializers (thermocouple type, 25 and 249), so a
+        // These fallbacks match the property initializers (type K, 25 and 249), so a
         // loaded tag without these fields looks the same as a fresh editor.
-        DaqmxThermocouple = tag.DaqmxThermocouple ?? DaqmxThermocoupleType.Type;
+        DaqmxThermocouple = tag.DaqmxThermocouple ?? DaqmxThermocoupleType.K;
         DaqmxCjcSource = tag.DaqmxCjcSource.GetValueOrDefault();
         DaqmxCjcTemperature = tag.DaqmxCjcTemperature ?? 25;
         DaqmxShunt = tag.DaqmxShunt.GetValueOrDefault();

@@ -48,9 +48,9 @@ public sealed partial class ChannelNode
         // including none, falls back to the general shape hint.
         return OmronFinsAddress.Check(Address, out _) switch
         {
-            OmronFinsAddressFault.WordRange => text["Tag_OmronFinsWordRange"],
-            OmronFinsAddressFault.BitRange => text["Tag_OmronFinsBitRange", 15],
-            OmronFinsAddressFault.BankRange => text["Tag_OmronFinsBankRange"],
+            OmronFinsAddressFault.WordOutOfRange => text["Tag_OmronFinsWordRange"],
+            OmronFinsAddressFault.BitOutOfRange => text["Tag_OmronFinsBitRange", 15],
+            OmronFinsAddressFault.BankOutOfRange => text["Tag_OmronFinsBankRange"],
             _ => text["Tag_AddressShapeOmronFins"]
         };
     }

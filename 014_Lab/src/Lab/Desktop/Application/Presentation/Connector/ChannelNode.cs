@@ -70,7 +70,7 @@ public sealed partial class ChannelNode
     public const int MaxWireQuantity = 65535;
 
     private static readonly int[] CatalogueClustersByName =
-        BacnetClusterCatalogue.All.Select(cluster => cluster.Id).ToArray();
+        MatterClusterCatalogue.All.Select(cluster => cluster.Id).ToArray();
 
     private FileTagSource _settledFileSource;
     private GenericTagContext _loadedGenericContext;
@@ -160,7 +160,7 @@ public sealed partial class ChannelNode
     /// </summary>
     private string MqttFaultText(IStringLocalizer text) => MqttFault switch
     {
-        MqttTagFault.TopicRequired or MqttTagFault.CommandTopicRequired
+        MqttTagFault.TopicRequired
             => text["Tag_AddressRequired", AddressLabel(text)],
         MqttTagFault.TopicHasWildcard => text["Tag_MqttTopicWildcard"],
         MqttTagFault.TopicInvalid => text["Tag_MqttTopicInvalid", MaxMatterEndpoint],

@@ -1235,7 +1235,7 @@ public sealed class DeviceNode
             // A NetDAQ tag starts from the driver's default address rather than an empty one.
             Address = IsFlukeNetDaq ? NetDaqTagAddress.Default.ToString() : string.Empty,
             DeviceId = Id,
-            OpcUaType = IsNiDaqmx ? DaqmxMeasurements.DefaultTypeOf(DaqmxMeasurement.AnalogInput)
+            OpcUaType = IsNiDaqmx ? DaqmxMeasurements.DefaultTypeOf(DaqmxMeasurement.VoltageInput)
                 : IsFlukeNetDaq ? NetDaqTagAddress.DefaultTypeOf(NetDaqPointKind.Analog)
                 : IsFile ? FileTagAddress.NaturalTypeFor(FileTagSource.Value)
                 : IsDatabase ? OpcUaDataType.String
