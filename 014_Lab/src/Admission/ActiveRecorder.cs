@@ -422,7 +422,7 @@ namespace Admission
             {
                 try
                 {
-                    await store.Record(runEvent).ConfigureAwait(false);
+                    await store.AppendOccurrenceEventAsync(runEvent).ConfigureAwait(false);
                     return;
                 }
                 catch (Exception exception)
@@ -445,7 +445,7 @@ namespace Admission
             {
                 try
                 {
-                    await store.Record(marker, cancellationToken).ConfigureAwait(false);
+                    await store.AppendOccurrenceObservationMarkerAsync(marker, cancellationToken).ConfigureAwait(false);
                     return;
                 }
                 catch (Exception exception)

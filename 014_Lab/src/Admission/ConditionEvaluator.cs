@@ -49,7 +49,7 @@ internal static class ConditionEvaluator {
             global::Lab.Desktop.Application.Services.Process.OccurrenceConditionError? error = ValidateOccurrence(occurrence, model);
             if (error is not null)
                 return global::Lab.Desktop.Domain.Features.Process.Definitions.ProcedureRefusal.For(
-                    global::Lab.Desktop.Domain.Features.Process.Primitives.ProcedureRefusalReason.OccurrenceConditionError,
+                    global::Lab.Desktop.Domain.Features.Process.Primitives.ProcedureRefusalReason.OccurrenceConditionInvalid,
                     occurrence.Name,
                     error);
             // When the procedure's datalog is not found, this check is skipped and only
@@ -62,7 +62,7 @@ internal static class ConditionEvaluator {
                     .FirstOrDefault(name => !channels.Contains(name));
                 if (unlisted is { })
                     return global::Lab.Desktop.Domain.Features.Process.Definitions.ProcedureRefusal.For(
-                        global::Lab.Desktop.Domain.Features.Process.Primitives.ProcedureRefusalReason.OccurrenceChannelNotInTheDatalog,
+                        global::Lab.Desktop.Domain.Features.Process.Primitives.ProcedureRefusalReason.OccurrenceWatchesUnrecordedChannel,
                         occurrence.Name,
                         global::Lab.Desktop.Domain.Features.Process.Definitions.ChannelIdentifiers.Reference(unlisted));
             }

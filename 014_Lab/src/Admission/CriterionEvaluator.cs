@@ -156,8 +156,8 @@ internal sealed class CriterionEvaluator
             double cycleMs = (utcNow - CycleStartedAt).TotalMilliseconds;
             bool active = criterion.Anchor switch
             {
-                EvaluationAnchorKind.ProcessCycle => true,
-                EvaluationAnchorKind.Window => cycleMs >= criterion.WindowStartMs
+                EvaluationAnchorKind.Run => true,
+                EvaluationAnchorKind.TimeWindow => cycleMs >= criterion.WindowStartMs
                     && (criterion.WindowEndMs <= 0 || cycleMs < criterion.WindowEndMs),
                 _ => Segment == criterion.SegmentIndex
                     && (utcNow - SegmentStartedAt).TotalMilliseconds >= criterion.StabilizationMs,
@@ -168,7 +168,7 @@ internal sealed class CriterionEvaluator
                 return WindowPhase.Observing;
             }
 
-            return criterion.Anchor == EvaluationAnchorKind.Window
+            return criterion.Anchor == EvaluationAnchorKind.TimeWindow
                 && criterion.WindowEndMs > 0
                 && cycleMs >= criterion.WindowEndMs
                 ? WindowPhase.Expired
@@ -356,7 +356,7 @@ internal sealed class CriterionEvaluator
             var state = _states.FirstOrDefault(state => state.Criterion.Id == marker.SourceCriterionId);
             if (marker.CycleIndex == _clock.Cycle && state is not null)
             {
-                if (state.Criterion.Mode == CriterionMode.MonitorWindow)
+                if (state.Criterion.Mode == CriterionMode.Window)
                 {
                     Interrupt(state, marker);
                     continue;
@@ -452,7 +452,7 @@ internal sealed class CriterionEvaluator
                 continue;
             }
             var criterion = state.Criterion;
-            if (criterion.Mode != CriterionMode.MonitorWindow)
+            if (criterion.Mode != CriterionMode.Window)
             {
                 continue;
             }
@@ -725,7 +725,7 @@ internal sealed class CriterionEvaluator
             {
                 // The marker is stored before the first sample is judged. After a restart, the
                 // open window is then found and reported as interrupted.
-                if (criterion.Mode == CriterionMode.MonitorWindow && !state.MarkerPersisted)
+                if (criterion.Mode == CriterionMode.Window && !state.MarkerPersisted)
                 {
                     await _store.AppendCriterionWindowMarkerAsync(
                         new RunCriterionWindowMarker
@@ -945,7 +945,7 @@ internal sealed class CriterionEvaluator
             .ToList();
         if (outcomes.Contains(CriterionOutcome.Nok))
         {
-            return RunVerdict.RunNok;
+            return RunVerdict.Nok;
         }
         if (outcomes.Contains(CriterionOutcome.Indeterminate))
         {
@@ -960,7 +960,7 @@ internal sealed class CriterionEvaluator
     {
         if (_outcomes.Contains(CriterionOutcome.Nok))
         {
-            return RunVerdict.RunNok;
+            return RunVerdict.Nok;
         }
         // A pipeline fault overrides Pass but never hides a Nok.
         if (_pipelineFailure is not null || _outcomes.Contains(CriterionOutcome.Indeterminate))
@@ -1113,7 +1113,7 @@ internal sealed class CriterionEvaluator
             outcome = CriterionOutcome.Indeterminate;
             error = state.SetupError;
         }
-        else if (criterion.Mode == CriterionMode.ProcessCycle)
+        else if (criterion.Mode == CriterionMode.Point)
         {
             (outcome, error) = state.LastClassification switch
             {
@@ -1170,10 +1170,10 @@ internal sealed class CriterionEvaluator
             SamplesUnavailable = state.SamplesUnavailable,
             SamplesInvalid = state.SamplesInvalid,
             AffectedChannelNames = [.. state.AffectedChannelNames],
-            WorstExcursion = criterion.Mode != CriterionMode.ProcessCycle
+            WorstExcursion = criterion.Mode != CriterionMode.Point
                 ? state.Worst
                 : state.LastClassification == SampleClassification.Evaluated ? state.LastExcursion : null,
-            Value = criterion.Mode != CriterionMode.ProcessCycle || state.LastClassification == SampleClassification.Evaluated
+            Value = criterion.Mode != CriterionMode.Point || state.LastClassification == SampleClassification.Evaluated
                 ? state.LastValue : null,
             MinValue = state.MinValue,
             MaxValue = state.MaxValue

@@ -657,7 +657,7 @@ internal sealed class ProcessRunConsole : IProcessRunConsole
 
             if (procedure is not null)
             {
-                return procedure.Mode == ProcessMode.Profile;
+                return procedure.Mode == ProcessMode.Temporal;
             }
         }
 
@@ -703,7 +703,7 @@ internal sealed class ProcessRunConsole : IProcessRunConsole
                 // refused as the run having already closed.
                 DaqSession active = _procedures.FindActiveSession(unitId)
                     ?? throw new ProcessConfigurationException(ProcedureRefusal.For(
-                        ProcedureRefusalReason.RunAlreadyClosed));
+                        ProcedureRefusalReason.UnitHasNoActiveRun));
 
                 await (command switch
                 {
@@ -798,10 +798,10 @@ internal sealed class ProcessRunConsole : IProcessRunConsole
         {
             DaqSession session = _procedures.FindActiveSession(unitId)
                 ?? throw new ProcessConfigurationException(ProcedureRefusal.For(
-                    ProcedureRefusalReason.CommentNeedsOpenRun));
+                    ProcedureRefusalReason.UnitHasNoRunToCommentOn));
 
             RunComment comment = await _procedures.AddCommentAsync(
-                session.Id,
+                session,
                 text,
                 actor,
                 cancellationToken);

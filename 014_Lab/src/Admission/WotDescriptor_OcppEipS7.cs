@@ -107,9 +107,9 @@ internal static class S7ThingBuilder
 {
     public static ThingDescriptionDocument BuildS7ThingDescription(Device d)
     {
-        // S7Comm access gets no S7 addressing fields; any other access value gets the full
+        // Access by name gets no S7 addressing fields; access by address gets the full
         // addressed form below.
-        if (d.S7Access == S7Access.S7Comm) return BuildBasic(d);
+        if (d.S7Access == S7Access.ByName) return BuildBasic(d);
         var props = ThingDocumentBuilder.GetEnabledTags(d).Select(t =>
         {
             // A missing target area defaults to a data block.
@@ -126,7 +126,7 @@ internal static class S7ThingBuilder
                 Writable = t.AccessType != TagAccessType.ReadOnly,
                 OpcUaType = t.OpcUaType,
                 S7Target = TagSourceAddress.S7TargetToken(target),
-                S7DbNumber = target == S7TargetArea.Outputs ? 0 : (t.S7DbNumber ?? 1),
+                S7DbNumber = target == S7TargetArea.ProcessOutput ? 0 : (t.S7DbNumber ?? 1),
                 S7Start = t.S7StartByte ?? 0,
                 S7Pos = t.OpcUaType == OpcUaDataType.Boolean ? (t.S7BitPosition ?? 0) : null,
                 S7MaxLen = t.OpcUaType == OpcUaDataType.String ? (t.S7MaxLength ?? 254) : null,

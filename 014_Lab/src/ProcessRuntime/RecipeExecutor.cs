@@ -323,7 +323,7 @@ internal sealed class RecipeExecutor : ISeatHolder
         List<PlannedWrite> ready = plannedWrites.Where((PlannedWrite w) => w.Error == null).ToList();
         switch (segment.Kind)
         {
-            case SegmentKind.Ramp:
+            case SegmentKind.Step:
                 {
                     List<WriteTicket> tickets = this.IssueWrites(ready.Select((PlannedWrite w) => (w, w.Value, (RampState?)null, LogicWriteKind.Ordinary)), token);
                     if (await this.AwaitReceiptsAsync(segment, tickets, failureAction, failedTargets, token) == SegmentOutcome.Abort)
