@@ -6,5 +6,5 @@ namespace Lab.Desktop.Application.Presentation.Logic;
 public static class LogicFolderGrid
 {
     /// Показывает ли сетка этого раздела адреса.
-    public static bool ListsAddresses(LogicSection section) => section is LogicSection.UiElement or LogicSection.Naming;
+    public static bool ListsAddresses(LogicSection section) => section is LogicSection.Variables or LogicSection.Alarms;
 }

@@ -2,6 +2,7 @@ using Admission;
 using Lab.Desktop.Application.Diagnostics;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Symbols;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
+using Lab.Desktop.Application.Presentation.Process;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
@@ -171,7 +172,7 @@ public sealed class LogicWorkspaceState : ObservableState, IDisposable
 		{
 			// The address space's own Assets root gives way to the synthetic overview below.
 			if (nav.Address is { Root: LogicRoot.Assets }) continue;
-			roots.Add(new LogicNode(nav, _addressSpace));
+			roots.Add(new LogicNode(nav, _addressSpace, includeMembers: false));
 		}
 
 		// Synthetic roots for the definition sections, filled from the registry.

@@ -37,7 +37,7 @@ public sealed record CriterionBandShape
         ArgumentNullException.ThrowIfNull(criterion);
         ArgumentNullException.ThrowIfNull(text);
 
-        var relative = criterion.LimitKind == CriterionLimitKind.DeviationFromChannel;
+        var relative = criterion.LimitKind == CriterionLimitKind.RelativeToSetpoint;
 
         var approved = EvaluationBandBuilder.Build(new[] { criterion }, _ => 0).FirstOrDefault();
         if (approved is null)

@@ -112,7 +112,7 @@ public sealed record CriterionResultShape
         // unrecorded.
         if (!Recorded(model, procedures, criterion.ChannelId)) return text["Criterion_SetupNotRecorded"];
 
-        if (criterion.LimitKind is CriterionLimitKind.CompareToChannel)
+        if (criterion.LimitKind is CriterionLimitKind.RelativeToSetpoint)
         {
             // The reference is checked for existence here; whether it is recorded is checked last,
             // after the limits.
@@ -141,7 +141,7 @@ public sealed record CriterionResultShape
 
         // Recorded the same way the channel is, on every run of that comparison: one run of a
         // multi-run comparison recording the reference must not make the model judgeable.
-        if (criterion.LimitKind == CriterionLimitKind.CompareToChannel
+        if (criterion.LimitKind == CriterionLimitKind.RelativeToSetpoint
             && !Recorded(model, procedures, criterion.ReferenceChannelId!.Value))
             return text["Criterion_SetupReferenceNotRecorded"];
 
@@ -195,7 +195,7 @@ public sealed record CriterionResultShape
         if (criterion.Max is { } max && !double.IsFinite(max)) return false;
         // Tolerance only matters for channel comparisons, and there it must be finite and not
         // negative.
-        return criterion.LimitKind != CriterionLimitKind.CompareToChannel
+        return criterion.LimitKind != CriterionLimitKind.RelativeToSetpoint
                || (double.IsFinite(criterion.Tolerance) && criterion.Tolerance >= 0);
     }
 }

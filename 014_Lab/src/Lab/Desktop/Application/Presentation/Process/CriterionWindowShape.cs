@@ -63,8 +63,8 @@ public sealed record CriterionWindowShape
     public static CriterionWindowShape Of(EvaluationCriterion criterion)
     {
         ArgumentNullException.ThrowIfNull(criterion);
-        // Only StwRun is decided by the run ending; every other mode leaves it false.
-        var decidedAtClose = criterion.Mode == CriterionMode.StwRun;
+        // Only a window criterion is decided by the run ending; a point criterion leaves it false.
+        var decidedAtClose = criterion.Mode == CriterionMode.Window;
 
         switch (criterion.Anchor)
         {

@@ -51,7 +51,7 @@ public static class LabelNumber
     /// held as declared.
     /// </summary>
     private static bool MeasuredOnReadings(LabelFieldSourceKind source) =>
-        source == LabelFieldSourceKind.CriterionMeasuredValue;
+        source == LabelFieldSourceKind.CriterionWorstExcursion;
 
     /// <summary>The format of a value printed as recorded: ungrouped, invariant,
     /// at most <see cref="MostPlaces"/> decimal places, no notation marker.</summary>

@@ -235,7 +235,7 @@ public static class ProcedureActionSelection
     {
         var marker = Marker(mapping.Marker);
 
-        if (mapping.SourceKind == LabelFieldSourceKind.MetadataField)
+        if (mapping.SourceKind == LabelFieldSourceKind.Metadata)
         {
             return mapping.SourceId is { } fieldId && prompted.Contains(fieldId)
                 ? null

@@ -109,7 +109,7 @@ public static class ProcedureRunPresentation
             channels == 1 ? "Procedure_DatalogOneWithSamples" : "Procedure_DatalogManyWithSamples",
             channels,
             interval,
-            Dashboard.Canvas.Components.ScalarReadout.Number(samples, places: 0, localization)];
+            Dashboard.Canvas.Components.ScalarReadout.Number(samples, decimals: 0, localization)];
     }
 
     /// <summary>O resultado da aplicação de um conjunto de aliases: quantas associações ele traz.</summary>
@@ -287,7 +287,7 @@ public static class ProcedureRunPresentation
     {
         return Dashboard.Canvas.Components.ScalarReadout.Number(
             value,
-            places: Shell.ReadoutPlaces.Of(value, most),
+            decimals: Shell.ReadoutPlaces.Of(value, most),
             localization);
     }
 }

@@ -375,7 +375,7 @@ public sealed class ProcessUnitBindingState : ObservableState, IDisposable
 
     private bool RejectStaleEdit()
     {
-        _feed.Report(_text["Binding_ConfigurationChanged"], error: true);
+        _feed.Report(_text["Binding_ConfigurationChanged"], isError: true);
         Raise();
         return false;
     }

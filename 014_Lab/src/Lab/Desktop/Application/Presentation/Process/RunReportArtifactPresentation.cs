@@ -95,7 +95,7 @@ public static class RunReportArtifactPresentation
         var model = models.FirstOrDefault(candidate => candidate.Units.Any(unit => unit.Id == id));
         var unit = model?.FindUnit(id);
         var configured = model is not null && unit is not null
-            ? model.PrinterQueueFor(unit, ProcessActionKind.Finish, artifact.Trigger)
+            ? model.PrinterQueueFor(unit, ProcessActionKind.Report, artifact.Trigger)
             : null;
         // Matching ignores case, and the installed spelling is returned; a null configured queue
         // matches nothing.

@@ -161,7 +161,7 @@ public sealed class RunGlabTransferService
                 DatabaseFileName = databaseFileName,
                 StartedBy = history.StartedBy,
                 Origin = history.Origin,
-                State = history.TerminationReason == RunTerminationReason.Preempted ? DaqSessionState.Aborted : NormalizeTerminalState(history.TerminalState),
+                State = history.TerminationReason == RunTerminationReason.StopInterlock ? DaqSessionState.Aborted : NormalizeTerminalState(history.TerminalState),
                 Verdict = history.Verdict,
                 TerminationReason = history.TerminationReason,
                 StartedAt = history.StartedAt,
