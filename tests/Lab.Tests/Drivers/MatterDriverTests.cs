@@ -1,0 +1,69 @@
+using Lab.Desktop.Domain.Components.Communication.Primitives;
+using Matter.Core;
+using Opc.Ua.Edge.Translator.Interfaces;
+
+namespace Lab.Tests.Drivers;
+
+public class MatterDriverTests
+{
+    [Fact]
+    public void AnAttributePathIsEncodedAsMatterTlvAndReadBack()
+    {
+        var path = new MatterAttributePath(1, 0x0402, 0);
+        byte[] encoded = new MatterTLV()
+            .AddStructure()
+            .AddList(1).AddUInt16(2, path.Endpoint).AddUInt32(3, path.Cluster).AddUInt32(4, path.Attribute).EndContainer()
+            .AddInt16(2, -1250)
+            .AddUTF8String(3, "Lab")
+            .EndContainer()
+            .Serialize();
+        // Anonymous structure; list 1: endpoint 2 (u16), cluster 3 (u32), attribute 4 (u32); int16 2; string 3.
+        Assert.Equal(Convert.FromHexString("153701250201002603020400002604000000001821021EFB2C03034C616218"), encoded);
+
+        var read = new MatterTLV(encoded);
+        read.OpenStructure();
+        read.OpenList(1);
+        Assert.Equal(path, new MatterAttributePath((ushort)read.GetUnsignedInt(2), (uint)read.GetUnsignedInt(3), (uint)read.GetUnsignedInt(4)));
+        read.CloseContainer();
+        Assert.Equal(2, read.PeekTagNumber());
+        Assert.Equal(-1250L, read.GetObject(2));
+        Assert.Equal("Lab", read.GetObject(3));
+        Assert.True(read.IsEndContainerNext());
+    }
+
+    [Fact]
+    public void ATruncatedTlvMessageIsMalformed()
+    {
+        byte[] whole = new MatterTLV().AddStructure().AddOctetString(1, new byte[300]).EndContainer().Serialize();
+        var cut = new MatterTLV(whole[..100]);
+        cut.OpenStructure();
+        Assert.Throws<FormatException>(() => cut.GetOctetString(1));
+    }
+
+    [Theory]
+    [InlineData("34970112332", 15, true)]
+    [InlineData("3497-011-2332", 15, true)]
+    [InlineData("MT:Y.K9042C00KA0648G00", 3840, false)]
+    public void ASetupCodeGivesItsDiscriminatorAndPasscode(string code, int discriminator, bool shortDiscriminator)
+    {
+        ValidatedMatterPairingInput input = MatterPairingInputParser.Parse(code, MatterPairingNetwork.Thread(
+            "0e080000000000010000000300000f35060004001fffe0020811111111222222220708fdad70bfe5aa15dd051000112233445566778899aabbccddeeff030e4f70656e54687265616444656d6f010212340410445f2b5ca6f2a93a55ce570a70efeecb0c0402a0f7f8"));
+        Assert.Equal(discriminator, input.CommissioningPayload.Discriminator);
+        Assert.Equal(20202021u, input.CommissioningPayload.Passcode);
+        Assert.Equal(shortDiscriminator ? MatterDiscriminatorKind.Short : MatterDiscriminatorKind.Long, input.DiscriminatorKind);
+        Assert.Equal(MatterNetworkKind.Thread, input.CommissioningPayload.NetworkKind);
+        Assert.True(input.MatchesDiscriminator(3840));
+    }
+
+    [Theory]
+    [InlineData("34970112333")] // check digit off by one
+    [InlineData("3497011233")] // ten digits
+    [InlineData("00000000000")] // passcode 0 is forbidden
+    [InlineData("MT:Y.K90")]
+    public void ABadSetupCodeIsRefusedAsTheSetupPayload(string code)
+    {
+        MatterPairingInputException refused = Assert.Throws<MatterPairingInputException>(() =>
+            MatterPairingInputParser.Parse(code, MatterPairingNetwork.WiFi("Lab", "password1")));
+        Assert.Equal(MatterPairingInputField.SetupPayload, refused.Field);
+    }
+}
