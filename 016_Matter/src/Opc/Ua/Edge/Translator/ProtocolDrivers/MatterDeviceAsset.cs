@@ -124,17 +124,17 @@ internal sealed class MatterDeviceAsset : IAsyncAsset, ISelfRecoveringAsset, IAs
         var address = TagAddress(tag);
         if (!address.IsUsable(out var refusal))
         {
-            return AssetWriteAnswer.Refused(_refusedAddresses.RefuseWrite(tag, refusal!), WriteRefusal.For(WriteRefusalReason.InvalidValue));
+            return AssetWriteAnswer.Refused(_refusedAddresses.RefuseWrite(tag, refusal!), WriteRefusal.For(WriteRefusalReason.AddressNotWritable));
         }
 
-        // An address with no value-table row is refused as ReadOnly, because the driver has no way
+        // An address with no value-table row is refused as a read-only point, because the driver has no way
         // to encode a write for it.
         var row = MatterValueTable.Find(address.Cluster, address.Attribute);
         if (row is null)
         {
             return AssetWriteAnswer.Refused(
                 _refusedAddresses.RefuseWrite(tag, $"the driver does not know how the device changes {UnknownValueLabel(address)}, so the tag only reads it."),
-                WriteRefusal.For(WriteRefusalReason.ReadOnly));
+                WriteRefusal.For(WriteRefusalReason.ReadOnlyPoint));
         }
 
         // The row checks the value and builds the write. When it refuses, its own reason and
