@@ -36,7 +36,7 @@ public static class AccountLicenseAttentionClassifier
         // A signed license that names its covered year outranks everything, including the account
         // state. It is shown even to a client that is signed out or has no subscription. If the
         // year is missing, this check does not fire and classification falls through.
-        if (signedLicense is { Standing: SignedLicenseStanding.PerpetualNotCovered, CoveredYear: { } coveredYear })
+        if (signedLicense is { Standing: SignedLicenseStanding.NotCovered, CoveredYear: { } coveredYear })
             return new AccountLicenseAttention(AccountLicenseAttentionKind.PerpetualNotCovered, CoveredYear: coveredYear);
         // Past this point, a subscription reminder needs a signed-in account, either current or
         // over quota. Any other state, or no subscription at all, stays quiet.

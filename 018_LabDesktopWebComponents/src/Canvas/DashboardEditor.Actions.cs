@@ -1,6 +1,7 @@
 using Lab.Desktop.Domain.Features.Dashboard.Definitions;
 using Lab.Desktop.Domain.Features.Dashboard.Primitives;
 using Lab.Desktop.Web.Resources;
+using EditorResources = Lab.Desktop.Web.Resources.DashboardStrings;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Localization;
 using Microsoft.JSInterop;

@@ -30,8 +30,8 @@ public partial class DashboardEditor : ComponentBase, IAsyncDisposable
     /// </summary>
     private static readonly IReadOnlyList<(DashboardEditorArea Area, string Label, string Glyph)> EditorAreas =
     [
-        (DashboardEditorArea.AddSymbol, "Add Symbol", AddAreaGlyph),
-        (DashboardEditorArea.SymbolProperties, "Symbol properties", PropertiesAreaGlyph),
+        (DashboardEditorArea.Add, "Add Symbol", AddAreaGlyph),
+        (DashboardEditorArea.Properties, "Symbol properties", PropertiesAreaGlyph),
         (DashboardEditorArea.Dashboard, "Dashboard", DashboardAreaGlyph),
         (DashboardEditorArea.Components, "ISA point & variables", ComponentsAreaGlyph),
     ];

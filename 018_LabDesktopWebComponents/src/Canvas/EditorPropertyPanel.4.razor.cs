@@ -12,7 +12,6 @@ using Lab.Desktop.Web.Resources;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Localization;
 using Microsoft.JSInterop;
-using App = Lab.Desktop.Application.Resources;
 
 namespace Lab.Desktop.Web.Components.Canvas;
 
@@ -356,11 +355,11 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
   private IStringLocalizer<LogicStrings> SymbolWords { get; set; } = default!;
 
   [global::Microsoft.AspNetCore.Components.Inject]
-  private IStringLocalizer<App.SharedStrings> Vocabulary { get; set; } =
+  private IStringLocalizer<Lab.Desktop.Application.Resources.SharedStrings> Vocabulary { get; set; } =
     default!;
 
   [global::Microsoft.AspNetCore.Components.Inject]
-  private IStringLocalizer<App.DashboardStrings> Words { get; set; } = default!;
+  private IStringLocalizer<Lab.Desktop.Application.Resources.DashboardStrings> Words { get; set; } = default!;
 
   [global::Microsoft.AspNetCore.Components.Inject]
   private IStringLocalizer<DashboardStrings> L { get; set; } = default!;

@@ -17,11 +17,12 @@ public sealed class LogRow
     {
         Entry = entry;
         Severity = entry.Severity;
-        Origin = entry.Origin;
+        // An entry without an origin counts as the default source, App.
+        Origin = entry.Origin ?? LogSource.App;
         Component = entry.Component;
         Timestamp = DateTimeReadout.Time(entry.TimestampUtc, localization);
         FullTimestamp = DateTimeReadout.Timestamp(entry.TimestampUtc, localization);
-        Area = entry.Origin.ToString();
+        Area = Origin.ToString();
         // Whitespace-only values count as empty too, so a blank property never produces a labelled
         // line in the copied text.
         Logger = EmptyToNull(entry.Logger);
