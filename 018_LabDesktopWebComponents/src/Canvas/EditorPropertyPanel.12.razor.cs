@@ -7,7 +7,6 @@ using Microsoft.AspNetCore.Components;
 using CanvasComponents =
     Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
 
-using static Lab.Desktop.Domain.Common.Constraints;
 
 public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDisposable
 {

@@ -5,8 +5,6 @@ using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 
 using Path = System.IO.Path;
-using Section = Lab.Desktop.Application.Models.Charting.ChartSection;
-using ScaleMode = Lab.Desktop.Application.Models.Charting.SectionScaleMode;
 using AppResources = Lab.Desktop.Application.Resources;
 using WebText = Lab.Desktop.Web.Resources;
 using CanvasPresentation = Lab.Desktop.Application.Presentation.Dashboard.Canvas;

@@ -27,7 +27,6 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.Localization;
 using Microsoft.JSInterop;
 using Timer = System.Timers.Timer;
-using CommandGateStrings = Lab.Desktop.Web.Resources.DesktopStrings;
 
 namespace Lab.Desktop.Web.Components.Pages;
 

@@ -10,7 +10,6 @@ using Lab.Desktop.Application.Services.Process;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Web.Components.Shared.Feedback;
 using Lab.Desktop.Web.Resources;
-using CriterionRelationKey = (Lab.Desktop.Domain.Features.Process.Primitives.ProcessStepKind ProviderKind, System.Guid ProviderId, Lab.Desktop.Domain.Features.Process.Primitives.ProcessStepKind CriterionKind, System.Guid CriterionId);
 using CharsetEntry = (string Label, System.Text.Encoding? Encoding);
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Localization;
