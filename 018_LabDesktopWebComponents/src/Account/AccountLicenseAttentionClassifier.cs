@@ -38,9 +38,9 @@ public static class AccountLicenseAttentionClassifier
         // year is missing, this check does not fire and classification falls through.
         if (signedLicense is { Standing: SignedLicenseStanding.NotCovered, CoveredYear: { } coveredYear })
             return new AccountLicenseAttention(AccountLicenseAttentionKind.PerpetualNotCovered, CoveredYear: coveredYear);
-        // Past this point, a subscription reminder needs a signed-in account, either current or
-        // over quota. Any other state, or no subscription at all, stays quiet.
-        if (accountState is not (AccountState.Current or AccountState.QuotaExceeded) ||
+        // Past this point, a subscription reminder needs a signed-in account, online or working
+        // from its last answer offline. Any other state, or no subscription at all, stays quiet.
+        if (accountState is not (AccountState.SignedIn or AccountState.SignedInOffline) ||
             subscription is null)
             return AccountLicenseAttention.None;
 

@@ -81,7 +81,7 @@ public partial class ReportForm : ObservingComponent
     /// </summary>
     internal static string NoticeOf(ReportRefusal refusal, bool shortForm, IStringLocalizer text) => refusal switch
     {
-        ReportRefusal.NotHere => text[shortForm ? "Report_RefusedHere" : "Report_NotOnThisScreen"],
+        ReportRefusal.NotStationScreen => text[shortForm ? "Report_RefusedHere" : "Report_NotOnThisScreen"],
         ReportRefusal.NoCredential => text[shortForm ? "Report_RefusedNoCredential" : "Report_NoCredential"],
         _ => string.Empty
     };
@@ -102,9 +102,9 @@ public partial class ReportForm : ObservingComponent
     /// <summary>The three kinds of report the form offers.</summary>
     private IReadOnlyList<ReportTypeOption> ReportTypeOptions =>
     [
-        new ReportTypeOption(L["Report_KindBug"], L["Report_KindBugHint"], FeedbackKind.BugReport),
+        new ReportTypeOption(L["Report_KindBug"], L["Report_KindBugHint"], FeedbackKind.Bug),
         new ReportTypeOption(L["Report_KindSuggestion"], L["Report_KindSuggestionHint"], FeedbackKind.Suggestion),
-        new ReportTypeOption(L["Report_KindDriver"], L["Report_KindDriverHint"], FeedbackKind.DriverProblem)
+        new ReportTypeOption(L["Report_KindDriver"], L["Report_KindDriverHint"], FeedbackKind.DriverRequest)
     ];
 
     /// <summary>The combobox's selected option — adapter over <see cref="Lab.Desktop.Application.Presentation.Feedback.ReportFormState.Kind"/>.</summary>
@@ -131,8 +131,8 @@ public partial class ReportForm : ObservingComponent
     /// </summary>
     private string? CaptureProblemNotice => Form.CaptureProblem switch
     {
-        ReportCaptureProblem.Failed => L["Report_CaptureNotTaken"].Value,
-        ReportCaptureProblem.DidNotFitTheReport => L["Report_CaptureUnfit"].Value,
+        ReportCaptureProblem.NotTaken => L["Report_CaptureNotTaken"].Value,
+        ReportCaptureProblem.TooLarge => L["Report_CaptureUnfit"].Value,
         _ => null
     };
 
@@ -159,6 +159,6 @@ public partial class ReportForm : ObservingComponent
         if (result.Outcome.Accepted)
             Feed.Report(result.Outcome.CaptureDropped ? L["Report_SentWithoutCapture", KindLabel(result.Kind)] : L["Report_Sent", KindLabel(result.Kind)]);
         else
-            Feed.Report(result.Outcome.Error ?? L["Report_Failed"].Value, failed: true);
+            Feed.Report(result.Outcome.Error ?? L["Report_Failed"].Value, isError: true);
     }
 }
