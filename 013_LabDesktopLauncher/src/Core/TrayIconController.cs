@@ -338,13 +338,13 @@ internal sealed class TrayIconController : IDisposable
     }
 
     /// <summary>
-    /// Any state other than the three listed, including unknown ones, gets the grey badge.
+    /// Any state other than the three listed, including unknown and disabled ones, gets the grey badge.
     /// </summary>
     private static (byte R, byte G, byte B) HealthRgb(ConnectionHealth health) => health switch
     {
-        ConnectionHealth.Connected => (22, 198, 12),
-        ConnectionHealth.Connecting => (255, 200, 61),
-        ConnectionHealth.Error => (232, 17, 35),
+        ConnectionHealth.Online => (22, 198, 12),
+        ConnectionHealth.Partial => (255, 200, 61),
+        ConnectionHealth.Offline => (232, 17, 35),
         _ => (138, 138, 138)
     };
 }
