@@ -34,12 +34,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                 catalog = await dialect.ReadCatalogAsync(connection, plan, cancellationToken).ConfigureAwait(false);
             }
 
-            if (catalog.Clipped)
-            {
-                progress?.Report(new DiscoveryProgress(0, null, null, null,
-                    new DiscoveryStep(DiscoveryStepKind.DatabaseScanLimited, plan.DeviceName)));
-            }
-
+            bool limited = catalog.Clipped;
             var properties = new Dictionary<string, Property>(StringComparer.Ordinal);
             int unknown = 0;
             foreach (IGrouping<(string Schema, string Table), DatabaseCatalogColumn> table in catalog.Columns
@@ -57,6 +52,13 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                     // The column the row is picked by is no value of the row.
                     if (ReferenceEquals(column, key) || ReferenceEquals(column, date))
                         continue;
+
+                    // The suggestions stop at the most values a scan offers.
+                    if (properties.Count >= DatabaseDiscoveryOptions.MaximumValues)
+                    {
+                        limited = true;
+                        break;
+                    }
 
                     if (DatabaseValues.TypeOfColumn(plan.Endpoint.Kind, column.Type, column.OdbcType) is not { } type)
                     {
@@ -91,6 +93,12 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                         Forms = [JObject.FromObject(new { href, type = WotTypeMap.XsdType(type), dataType = type.ToString() })]
                     });
                 }
+            }
+
+            if (limited)
+            {
+                progress?.Report(new DiscoveryProgress(0, null, null, null,
+                    new DiscoveryStep(DiscoveryStepKind.DatabaseScanLimited, plan.DeviceName)));
             }
 
             IReadOnlyList<DiscoveryRefusal> refused = unknown == 0

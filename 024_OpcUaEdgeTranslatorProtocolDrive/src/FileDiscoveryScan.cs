@@ -24,9 +24,6 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
     /// </summary>
     internal static class FileDiscoveryScan
     {
-        /// <summary>The most values one scan offers from inside a file; a file holding more says so.</summary>
-        private const int MaximumValues = 200;
-
         public static Task<ProtocolDiscoveryResult> ScanAsync(FileDiscoveryPlan plan, TimeProvider time,
             IProgress<DiscoveryProgress>? progress, CancellationToken cancellationToken)
         {
@@ -63,11 +60,11 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                 FileContentFormat.Xml => XmlValues(text, values),
                 _ => false,
             };
-            if (limited || values.Count > MaximumValues)
+            if (limited || values.Count > FileDiscoveryOptions.MaximumValues)
             {
                 progress?.Report(new DiscoveryProgress(0, null, null, null,
                     new DiscoveryStep(DiscoveryStepKind.FileScanLimited, endpoint.Name)));
-                values.RemoveRange(Math.Min(values.Count, MaximumValues), Math.Max(0, values.Count - MaximumValues));
+                values.RemoveRange(Math.Min(values.Count, FileDiscoveryOptions.MaximumValues), Math.Max(0, values.Count - FileDiscoveryOptions.MaximumValues));
             }
 
             string name = plan.DeviceName ?? endpoint.Name;
@@ -200,7 +197,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
 
             void Walk(JsonElement element, string path)
             {
-                if (values.Count > MaximumValues)
+                if (values.Count > FileDiscoveryOptions.MaximumValues)
                     return;
                 switch (element.ValueKind)
                 {
@@ -247,7 +244,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
 
             foreach (XElement leaf in document.Root.DescendantsAndSelf().Where(element => !element.HasElements))
             {
-                if (values.Count > MaximumValues)
+                if (values.Count > FileDiscoveryOptions.MaximumValues)
                     break;
                 string path = string.Join('/', leaf.AncestorsAndSelf().Reverse().Select(Step));
                 if (!XmlValuePath.TryParse(path, out _))

@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
+using Lab.Desktop.Domain.Components.Communication.Discovery;
+using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
@@ -32,7 +34,7 @@ public class DatabaseDriverTests
         connection.Open();
         using var command = connection.CreateCommand();
         command.CommandText =
-            "CREATE TABLE readings (at TEXT, level REAL); " +
+            "CREATE TABLE readings (at DATETIME, level REAL); " +
             "INSERT INTO readings VALUES ('2026-01-01 08:00:00', 1.5), ('2026-01-01 09:00:00', 2.5); " +
             "CREATE TABLE setpoints (name TEXT PRIMARY KEY, value REAL); INSERT INTO setpoints VALUES ('pump', 0);";
         command.ExecuteNonQuery();
@@ -79,6 +81,21 @@ public class DatabaseDriverTests
         Assert.False(answer.Accepted);
         Assert.Equal(WriteRefusalReason.ReadOnlyPoint, answer.CodedRefusal!.Reason);
         await asset.DisconnectAsync(CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task DiscoveryOffersTheColumnsOfTheMatchedTablesByTheirNewestRow()
+    {
+        var device = new Device { Name = "Plant", DriverKind = DriverKind.Database, DatabaseKind = DatabaseKind.Sqlite, DatabaseFile = SqliteFile() };
+        var plan = DatabaseDiscoveryPlan.ForDevice(device, "read*");
+
+        var found = new List<ProtocolDiscoveryResult>();
+        await foreach (var result in new DatabaseProtocolDriver().DiscoverAsync(new DeviceDiscoveryRequest(DriverKind.Database, plan), null, CancellationToken.None))
+            found.Add(result);
+
+        var point = Assert.Single(Assert.Single(found).Description!.Properties!);
+        Assert.Equal("readings.level", point.Key);
+        Assert.Equal(Level, JObject.FromObject(point.Value.Forms![0]).Value<string>("href"));
     }
 
     [Fact]

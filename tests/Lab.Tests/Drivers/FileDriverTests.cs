@@ -1,4 +1,5 @@
 using Lab.Desktop.Domain.Components.Communication.Configuration;
+using Lab.Desktop.Domain.Components.Communication.Discovery;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Newtonsoft.Json.Linq;
@@ -50,6 +51,21 @@ public class FileDriverTests
         Assert.Equal(2.5, await run.ReadAsync("Tank:Level"));
         Assert.True(run.Runtime.WriteTag("Tank:Log", 3.5));
         Assert.Contains("3.5", File.ReadAllLines(path)[^1]);
+    }
+
+    [Fact]
+    public async Task Discovery_offers_the_file_points_and_each_column_by_its_header()
+    {
+        var (device, path) = CsvDevice(writes: false);
+        var plan = FileDiscoveryPlan.ForTyped(new FileDiscoveryOptions(Folder: Path.GetDirectoryName(path)!, Name: "levels.csv"));
+
+        var found = new List<ProtocolDiscoveryResult>();
+        await foreach (var result in new FileProtocolDriver().DiscoverAsync(new DeviceDiscoveryRequest(DriverKind.File, plan), null, CancellationToken.None))
+            found.Add(result);
+
+        var points = Assert.Single(found).Description!.Properties!;
+        Assert.Equal(["exists", "level", "modified", "size", "time", "whole"], points.Keys.Order());
+        Assert.Equal(Href(device, "level"), JObject.FromObject(points["level"].Forms![0]).Value<string>("href"));
     }
 
     [Fact]
