@@ -3,6 +3,8 @@ using System.Net.Sockets;
 using System.Text;
 using App.Mqtt;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
+using Lab.Desktop.Domain.Components.Communication.Definitions;
+using Lab.Desktop.Domain.Components.Communication.Discovery;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Newtonsoft.Json.Linq;
@@ -49,6 +51,28 @@ public class MqttDriverTests
         Assert.Equal(4.5, Convert.ToDouble(await run.ReadAsync("Tank:Level")));
         Assert.True(run.Runtime.WriteTag("Tank:Pump", 2.0));
         Assert.StartsWith("2", await heard.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+    }
+
+    [Fact]
+    public async Task ListeningOnTheBrokerOffersTheRetainedTopicsUnderTheFilter()
+    {
+        await using var broker = new StationBrokerHost(new BrokerLog());
+        await broker.StartOnPortAsync(FreePort());
+        var station = new MqttBroker { Name = "Station", Host = "127.0.0.1", Port = broker.BoundPort!.Value };
+        var driver = new MqttProtocolDriver();
+        using (var publisher = driver.HoldForPublishing(Broker(station.Port), null))
+        {
+            for (var tries = 0; !publisher.IsConnected && tries < 100; tries++) await Task.Delay(100);
+            await publisher.PublishRetainedAsync("plant/tank", Encoding.UTF8.GetBytes("{\"level\":4.5,\"unit\":\"m\"}"), CancellationToken.None);
+        }
+
+        var plan = MqttDiscoveryPlan.Create(station, new MqttDiscoveryOptions(station.Id, 1, "plant/#"));
+        var found = new List<Opc.Ua.Edge.Translator.Models.ProtocolDiscoveryResult>();
+        await foreach (var result in driver.DiscoverAsync(new DeviceDiscoveryRequest(DriverKind.Mqtt, plan), null, CancellationToken.None))
+            found.Add(result);
+
+        Assert.Equal(["plant/tank/level", "plant/tank/unit"], Assert.Single(found).Description!.Properties!.Keys.Order());
+        Assert.Throws<ConnectorInputRefusalException>(() => MqttDiscoveryPlan.Create(station, new MqttDiscoveryOptions(station.Id, 1, "plant/#/x")));
     }
 
     [Fact]
