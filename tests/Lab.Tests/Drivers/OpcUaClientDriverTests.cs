@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
+using Lab.Desktop.Application.EdgeRuntime.Hosting;
+using Opc.Ua;
 using Opc.Ua.Edge.Translator.ProtocolDrivers;
 
 namespace Lab.Tests.Drivers;
@@ -17,6 +19,17 @@ public class OpcUaClientDriverTests
 
         Assert.Empty(driver.Discover(" "));
         var td = new Opc.Ua.Edge.Translator.Models.ThingDescription { Name = "Oven", Base = $"opc.tcp://127.0.0.1:{port}" };
-        await Assert.ThrowsAnyAsync<Exception>(() => driver.CreateAndConnectAssetAsync(td, null!, CancellationToken.None));
+        var before = Opc.Ua.Edge.Translator.Program.SouthboundClientConfiguration;
+        Opc.Ua.Edge.Translator.Program.SouthboundClientConfiguration = await OpcUaSouthboundClientConfiguration.CreateAsync(
+            new ApplicationConfiguration { ApplicationName = "Lab tests", ApplicationUri = "urn:lab-tests", SecurityConfiguration = new SecurityConfiguration() },
+            Directory.CreateTempSubdirectory().FullName, null, null, CancellationToken.None);
+        try
+        {
+            await Assert.ThrowsAsync<ServiceResultException>(() => driver.CreateAndConnectAssetAsync(td, null!, CancellationToken.None));
+        }
+        finally
+        {
+            Opc.Ua.Edge.Translator.Program.SouthboundClientConfiguration = before;
+        }
     }
 }
