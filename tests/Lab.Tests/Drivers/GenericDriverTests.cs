@@ -1,9 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using Lab.Desktop.Application.EdgeRuntime.Diagnostics;
-using Lab.Desktop.Application.EdgeRuntime.Drivers;
-using Lab.Desktop.Application.EdgeRuntime.Runtime;
-using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Opc.Ua.Edge.Translator.Interfaces;
 using Opc.Ua.Edge.Translator.Models;
@@ -39,11 +35,7 @@ public class GenericDriverTests
     public async Task TheRuntimePollsALineDeviceAndDeliversAWriteToIt()
     {
         await using var device = new ScpiInstrumentStandIn();
-        var drivers = new ProtocolDriverRegistry();
         var driver = new GenericProtocolDriver();
-        drivers.Register(driver, DriverOrigin.Bundled);
-        using var telemetry = new ConsoleTelemetry(null);
-        using var runtime = new ConnectorRuntime(drivers, telemetry);
         ThingDescription td = driver.BrowseAndGenerateTD("Supply", $"generic://tcp/127.0.0.1:{device.Port}?terminator=%0A");
         td.Properties = new Dictionary<string, Property>
         {
@@ -54,29 +46,10 @@ public class GenericDriverTests
                 Forms = [JObject.Parse("""{"href":"ask?send=MEAS:VOLT%3F%0A&write=VOLT%20{value}%0A","type":"xsd:double","pollingTime":100}""")],
             },
         };
-        try
-        {
-            await runtime.ImportThingDescriptionAsync("Supply", JsonConvert.SerializeObject(td));
-            Assert.Equal(12.5, await PolledAsync(runtime, "Supply:Voltage", 12.5));
-            Assert.True(runtime.WriteTagToDevice("Supply:Voltage", 3.3));
-            Assert.Equal(3.3, await PolledAsync(runtime, "Supply:Voltage", 3.3));
-        }
-        finally
-        {
-            runtime.Shutdown();
-        }
-    }
-
-    private static async Task<object?> PolledAsync(ConnectorRuntime runtime, string tag, object expected)
-    {
-        object? value = null;
-        for (var attempt = 0; attempt < 100 && !Equals(value, expected); attempt++)
-        {
-            await Task.Delay(50);
-            runtime.TryReadTag(tag, out value, out _);
-        }
-
-        return value;
+        using var host = await ConnectorRuntimeHost.OnboardAsync(driver, td);
+        Assert.Equal(12.5, await host.PolledAsync("Supply:Voltage", 12.5));
+        Assert.True(host.Write("Supply:Voltage", 3.3));
+        Assert.Equal(3.3, await host.PolledAsync("Supply:Voltage", 3.3));
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using System.Buffers.Binary;
+using Newtonsoft.Json.Linq;
 using Opc.Ua.Edge.Translator.Interfaces;
 using Opc.Ua.Edge.Translator.Models;
 using Opc.Ua.Edge.Translator.ProtocolDrivers;
@@ -53,36 +54,44 @@ public class NetDaqDriverTests
         public void PumpMessages() { }
     }
 
-    private static ThingDescription Described(string endpoint, params string[] hrefs)
+    private static ThingDescription Described(string endpoint, params (string Name, string Href, string Type)[] points)
     {
         var driver = new NetDaqProtocolDriver();
         ThingDescription td = driver.BrowseAndGenerateTD("Logger", endpoint);
-        td.Properties = hrefs.ToDictionary(href => href, href => new Property
+        td.Properties = points.ToDictionary(point => point.Name, point => new Property
         {
-            Forms = [$$"""{"href":"{{href}}","type":"xsd:double","pollingTime":1000}"""],
+            Observable = true,
+            Forms = [JObject.Parse($$"""{"href":"{{point.Href}}","type":"{{point.Type}}","pollingTime":100}""")],
         });
         return td;
     }
 
     [Fact]
-    public async Task AnInstrumentIsConfiguredFromItsTagsReadAndItsLineWritten()
+    public async Task TheRuntimeReadsAnInstrumentConfiguredFromItsTagsAndWritesItsLine()
     {
         var instrument = new Instrument2640A();
         var driver = new NetDaqProtocolDriver(() => instrument);
-        ThingDescription td = Described("netdaq://127.0.0.1/1", "ch=1", "dio=3", "relay=0");
-        IAsyncAsset asset = await driver.CreateAndConnectAssetAsync(td, NoCredentials, CancellationToken.None);
+        ThingDescription td = Described("netdaq://127.0.0.1/1", ("Volts", "ch=1", "xsd:double"), ("Line3", "dio=3", "xsd:boolean"));
+        using var host = await ConnectorRuntimeHost.OnboardAsync(driver, td);
+        Assert.Equal(12.5, await host.PolledAsync("Logger:Volts", 12.5));
+        Assert.Equal(true, await host.PolledAsync("Logger:Line3", true));
         Assert.Equal("2640A", driver.IdentityOf("Logger")!.Model);
         Assert.NotNull(instrument.Configuration);
 
-        AssetTag Tag(string href, string type) => driver.CreateTag(td, $$"""{"href":"{{href}}","type":"{{type}}","pollingTime":1000}""", "Logger", 1, href, "ns=2;s=" + href, string.Empty);
-        Assert.Equal(12.5, (await asset.ReadAsync(Tag("ch=1&fn=vdc&range=auto", "xsd:double"), CancellationToken.None)).Value);
-        Assert.Equal(true, (await asset.ReadAsync(Tag("dio=3", "xsd:boolean"), CancellationToken.None)).Value);
-
-        Assert.True((await asset.WriteAsync(Tag("dio=3", "xsd:boolean"), false, CancellationToken.None)).Accepted);
+        Assert.True(host.Write("Logger:Line3", false));
+        Assert.Equal(false, await host.PolledAsync("Logger:Line3", false));
         Assert.Equal(0u, instrument.Lines);
+    }
+
+    [Fact]
+    public async Task APointTheInstrumentLacksIsRefusedWithTheReason()
+    {
+        var driver = new NetDaqProtocolDriver(() => new Instrument2640A());
+        ThingDescription td = Described("netdaq://127.0.0.1/1", ("Relay", "relay=0", "xsd:boolean"));
+        IAsyncAsset asset = await driver.CreateAndConnectAssetAsync(td, NoCredentials, CancellationToken.None);
 
         // A NetDAQ has no relays: the configuration refused that tag with the reason.
-        AssetTag relay = Tag("relay=0", "xsd:boolean");
+        AssetTag relay = driver.CreateTag(td, """{"href":"relay=0","type":"xsd:boolean","pollingTime":1000}""", "Logger", 1, "Relay", "ns=2;s=Relay", string.Empty);
         Assert.Null((await asset.ReadAsync(relay, CancellationToken.None)).Value);
         Assert.Contains("no relays", ((IAssetReadDiagnostics)asset).ExplainMissingValue(relay)!.Cause);
     }
@@ -96,7 +105,7 @@ public class NetDaqDriverTests
 
         // Fluke's toolbox is a 32-bit Windows library: this process cannot load it and says why.
         IOException missing = await Assert.ThrowsAnyAsync<IOException>(() =>
-            driver.CreateAndConnectAssetAsync(Described("netdaq://127.0.0.1/1", "ch=1"), NoCredentials, CancellationToken.None));
+            driver.CreateAndConnectAssetAsync(Described("netdaq://127.0.0.1/1", ("Volts", "ch=1", "xsd:double")), NoCredentials, CancellationToken.None));
         Assert.Contains("NTOOL32.dll", missing.Message);
     }
 }

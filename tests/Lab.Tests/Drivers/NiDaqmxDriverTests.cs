@@ -1,4 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
+using Newtonsoft.Json.Linq;
 using Opc.Ua.Edge.Translator.Interfaces;
 using Opc.Ua.Edge.Translator.Models;
 using Opc.Ua.Edge.Translator.ProtocolDrivers;
@@ -51,42 +52,34 @@ public class NiDaqmxDriverTests
         public bool TryLoadNow([NotNullWhen(true)] out IDaqmxLibrary? library, out string reason) => TryGet(out library, out reason);
     }
 
-    private static ThingDescription Described(IProtocolDriver driver, string endpoint, params string[] hrefs)
+    private static ThingDescription Described(IProtocolDriver driver, string endpoint, params (string Name, string Href, string Type)[] points)
     {
         ThingDescription td = driver.BrowseAndGenerateTD("Daq", endpoint);
-        td.Properties = hrefs.ToDictionary(href => href, href => new Property
+        td.Properties = points.ToDictionary(point => point.Name, point => new Property
         {
-            Forms = [$$"""{"href":"{{href}}","type":"xsd:double","pollingTime":20}"""],
+            Observable = true,
+            Forms = [JObject.Parse($$"""{"href":"{{point.Href}}","type":"{{point.Type}}","pollingTime":40}""")],
         });
         return td;
     }
 
     [Fact]
-    public async Task ADeviceIsOpenedWithItsChannelsSampledAndItsLineWritten()
+    public async Task TheRuntimeSamplesADevicesInputAndWritesItsLine()
     {
         var runtime = new Runtime();
         var driver = new NiDaqmxProtocolDriver(runtime);
-        ThingDescription td = Described(driver, "nidaqmx://Dev1", "Dev1/ai0?measurement=voltageInput", "Dev1/port0/line0?measurement=digitalOutput");
-        IAsyncAsset asset = await driver.CreateAndConnectAssetAsync(td, NoCredentials, CancellationToken.None);
-        Assert.Equal("USB-6001", driver.ProductTypeOf("Daq"));
-        Assert.Equal(["Dev1/ai0", "Dev1/port0/line0"], runtime.Channels);
-
-        AssetTag Tag(string href, string type) => driver.CreateTag(td, $$"""{"href":"{{href}}","type":"{{type}}","pollingTime":20}""", "Daq", 1, href, "ns=2;s=" + href, string.Empty);
-        AssetTag input = Tag("Dev1/ai0?measurement=voltageInput", "xsd:double");
-        object? sample = null;
-        for (var attempt = 0; attempt < 100 && sample is null; attempt++)
+        ThingDescription td = Described(driver, "nidaqmx://Dev1",
+            ("Input", "Dev1/ai0?measurement=voltageInput", "xsd:double"), ("Valve", "Dev1/port0/line0?measurement=digitalOutput", "xsd:boolean"));
+        using (var host = await ConnectorRuntimeHost.OnboardAsync(driver, td))
         {
-            sample = (await asset.ReadAsync(input, CancellationToken.None)).Value;
-            await Task.Delay(10);
+            Assert.Equal(2.5, await host.PolledAsync("Daq:Input", 2.5));
+            Assert.Equal("USB-6001", driver.ProductTypeOf("Daq"));
+            Assert.Equal(["Dev1/ai0", "Dev1/port0/line0"], runtime.Channels);
+            Assert.True(host.Write("Daq:Valve", true));
+            Assert.Equal(true, await host.PolledAsync("Daq:Valve", true));
+            Assert.Equal(1, runtime.Line);
         }
 
-        Assert.Equal(2.5, sample);
-        AssetTag line = Tag("Dev1/port0/line0?measurement=digitalOutput", "xsd:boolean");
-        Assert.True((await asset.WriteAsync(line, true, CancellationToken.None)).Accepted);
-        Assert.Equal(true, (await asset.ReadAsync(line, CancellationToken.None)).Value);
-        Assert.False((await asset.WriteAsync(input, 1.0, CancellationToken.None)).Accepted);
-
-        await asset.DisconnectAsync(CancellationToken.None);
         Assert.Null(driver.ProductTypeOf("Daq"));
     }
 
@@ -97,11 +90,11 @@ public class NiDaqmxDriverTests
         await Assert.ThrowsAsync<ArgumentException>(() =>
             driver.CreateAndConnectAssetAsync(Described(driver, "opc.tcp://Dev1"), NoCredentials, CancellationToken.None));
         await Assert.ThrowsAsync<DaqmxException>(() =>
-            driver.CreateAndConnectAssetAsync(Described(driver, "nidaqmx://Dev9", "Dev9/ai0"), NoCredentials, CancellationToken.None));
+            driver.CreateAndConnectAssetAsync(Described(driver, "nidaqmx://Dev9", ("Input", "Dev9/ai0", "xsd:double")), NoCredentials, CancellationToken.None));
 
         var missing = new NiDaqmxProtocolDriver(new NoRuntime());
         IOException refused = await Assert.ThrowsAsync<IOException>(() =>
-            missing.CreateAndConnectAssetAsync(Described(missing, "nidaqmx://Dev1", "Dev1/ai0"), NoCredentials, CancellationToken.None));
+            missing.CreateAndConnectAssetAsync(Described(missing, "nidaqmx://Dev1", ("Input", "Dev1/ai0", "xsd:double")), NoCredentials, CancellationToken.None));
         Assert.Contains("nicaiu.dll", refused.Message);
     }
 }

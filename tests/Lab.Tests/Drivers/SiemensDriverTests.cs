@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
+using Newtonsoft.Json.Linq;
 using Opc.Ua.Edge.Translator.Interfaces;
 using Opc.Ua.Edge.Translator.Models;
 using Opc.Ua.Edge.Translator.ProtocolDrivers;
@@ -33,21 +34,38 @@ public class SiemensDriverTests
         driver.CreateTag(td, $$"""{"href":"{{href}}","type":"xsd:double","s7:type":"{{s7Type}}"{{(bit is null ? "" : $",\"s7:pos\":{bit}")}},"pollingTime":500}""",
             "Plc", 1, name, "ns=2;s=" + name, string.Empty);
 
+    private static Property Form(string href, string s7Type, int? bit = null) => new()
+    {
+        Type = TypeEnum.Number,
+        Observable = true,
+        Forms = [JObject.Parse($$"""{"href":"{{href}}","type":"xsd:double","s7:type":"{{s7Type}}"{{(bit is null ? "" : $",\"s7:pos\":{bit}")}},"pollingTime":100}""")],
+    };
+
     [Fact]
-    public async Task ACpuReadByAddressIsReadAndWritten()
+    public async Task TheRuntimeReadsAndWritesACpuByAddress()
     {
         await using var plc = new S7PlcStandIn();
         plc.SetBlock(1, [0x41, 0x48, 0x00, 0x00, 0b0000_0100, 0, 0, 0]); // REAL 12.5 at byte 0, bit 2 of byte 4 set
         var driver = new SiemensProtocolDriver(() => new S7CommPlusClient(), () => new ClientOnPort(plc.Port));
         ThingDescription td = driver.BrowseAndGenerateTD("Plc", "s7://127.0.0.1:0:1");
-        IAsyncAsset asset = await driver.CreateAndConnectAssetAsync(td, NoCredentials, CancellationToken.None);
+        td.Properties = new() { ["Level"] = Form("DB1?0", "REAL"), ["Pump"] = Form("DB1?4", "BOOL", 2) };
+        using var host = await ConnectorRuntimeHost.OnboardAsync(driver, td);
 
-        AssetTag level = Tag(driver, td, "Level", "DB1?0", "REAL");
-        Assert.Equal(12.5f, (await asset.ReadAsync(level, CancellationToken.None)).Value);
-        Assert.Equal(true, (await asset.ReadAsync(Tag(driver, td, "Pump", "DB1?4", "BOOL", 2), CancellationToken.None)).Value);
-
-        Assert.True((await asset.WriteAsync(level, 3.5, CancellationToken.None)).Accepted);
+        Assert.Equal(12.5f, await host.PolledAsync("Plc:Level", 12.5f));
+        Assert.Equal(true, await host.PolledAsync("Plc:Pump", true));
+        Assert.True(host.Write("Plc:Level", 3.5f));
+        Assert.Equal(3.5f, await host.PolledAsync("Plc:Level", 3.5f));
         Assert.Equal(new byte[] { 0x40, 0x60, 0x00, 0x00 }, plc.Block(1)[..4]);
+    }
+
+    [Fact]
+    public async Task AWriteOutsideTheBlockIsRefusedWithTheCpusAnswer()
+    {
+        await using var plc = new S7PlcStandIn();
+        plc.SetBlock(1, new byte[8]);
+        var driver = new SiemensProtocolDriver(() => new S7CommPlusClient(), () => new ClientOnPort(plc.Port));
+        ThingDescription td = driver.BrowseAndGenerateTD("Plc", "s7://127.0.0.1:0:1");
+        IAsyncAsset asset = await driver.CreateAndConnectAssetAsync(td, NoCredentials, CancellationToken.None);
 
         AssetWriteAnswer outside = await asset.WriteAsync(Tag(driver, td, "Far", "DB1?100", "INT"), 1, CancellationToken.None);
         Assert.False(outside.Accepted);
