@@ -40,6 +40,24 @@ public class MatterDriverTests
         Assert.Throws<FormatException>(() => cut.GetOctetString(1));
     }
 
+    [Fact]
+    public void AReceivedCounterIsADuplicateWhenSeenOrOlderThanTheWindowOfASecureSession()
+    {
+        var secure = new MessageCounterWindow(secure: true);
+        Assert.True(secure.Accept(100));
+        Assert.True(secure.Accept(132));
+        Assert.True(secure.Accept(101));
+        Assert.False(secure.Accept(101));
+        Assert.False(secure.Accept(100));
+        Assert.False(secure.Accept(99));
+
+        // The unsecured session takes an old counter as a restarted peer.
+        var unsecured = new MessageCounterWindow(secure: false);
+        Assert.True(unsecured.Accept(100));
+        Assert.True(unsecured.Accept(5));
+        Assert.False(unsecured.Accept(5));
+    }
+
     [Theory]
     [InlineData("34970112332", 15, true)]
     [InlineData("3497-011-2332", 15, true)]
