@@ -135,7 +135,7 @@ internal sealed class ProcessLabelService(
 			var template = await GetTemplateAsync(templateId, cancellationToken).ConfigureAwait(false)
 				?? throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.LabelTemplateMissing));
 			if (!template.HasPrinterCommands)
-				throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.LabelTemplateCommandsEmpty));
+				throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.LabelTemplateHasNoCommands));
 			AssertQueue(printerQueueName);
 			var commands = LabelTemplateRenderer.Render(template.Commands, values, template.Encoding);
 			// Test prints bypass the run's store, so no artifact or attempt is recorded for them.
@@ -171,10 +171,10 @@ internal sealed class ProcessLabelService(
 			session.DatabaseFileName, cancellationToken).ConfigureAwait(false);
 		var artifact = (await store.GetLabelArtifactsAsync(cancellationToken).ConfigureAwait(false))
 			.FirstOrDefault(stored => stored.Id == artifactId)
-			?? throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.LabelArtifactMissingFromRun));
+			?? throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.LabelArtifactMissing));
 		// An artifact whose generation failed has no commands and cannot be reprinted.
 		if (artifact.Commands is not { Length: > 0 })
-			throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.LabelArtifactWithoutCommands));
+			throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.LabelHasNoCommandsToSend));
 		// A reprint sends the commands that were stored with the artifact, not a fresh rendering
 		// of the current template.
 		return await PrintLabelAttemptAsync(store, artifact, printerQueueName.Trim(), artifact.Commands, cancellationToken)
@@ -268,7 +268,7 @@ internal sealed class ProcessLabelService(
 				// printer error, and the printer error survives only in the returned attempt,
 				// which this path never returns.
 				throw new ProcessConfigurationException(
-					ProcedureRefusal.For(ProcedureRefusalReason.LabelPrintFailureNotRecorded),
+					ProcedureRefusal.For(ProcedureRefusalReason.LabelQueueFailureNotRecorded),
 					persistenceException);
 			}
 			// A failed send is not rethrown: callers get an attempt with Status Failed and must
@@ -276,7 +276,7 @@ internal sealed class ProcessLabelService(
 			return attempt;
 		}
 
-		attempt.Status = LabelPrintAttemptStatus.Succeeded;
+		attempt.Status = LabelPrintAttemptStatus.SentToQueue;
 		attempt.CompletedAt = _time.GetUtcNow();
 		try
 		{
@@ -289,7 +289,7 @@ internal sealed class ProcessLabelService(
 		}
 		catch (Exception exception)
 		{
-			throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.LabelPrintPersistenceFailed), exception);
+			throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.LabelSendNotRecorded), exception);
 		}
 		return attempt;
 	}
@@ -297,7 +297,7 @@ internal sealed class ProcessLabelService(
 	private static void AssertQueue(string? printerQueueName)
 	{
 		if (string.IsNullOrWhiteSpace(printerQueueName))
-			throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.NoPrinterQueueSelected));
+			throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.PrinterQueueNotChosen));
 	}
 
 	internal async Task RunProcessActionsAsync(
@@ -448,7 +448,7 @@ internal sealed class ProcessLabelService(
 				var attempt = await PrintLabelAttemptAsync(target, artifact, queue.Trim(), commands,
 					cancellationToken)
 					.ConfigureAwait(false);
-				if (attempt.Status == LabelPrintAttemptStatus.Succeeded)
+				if (attempt.Status == LabelPrintAttemptStatus.SentToQueue)
 					AppLog.For(LogSource.Process).Information(
 						"Action {Action} for run {Run} was sent to queue {Queue}",
 						prepared.ActionName, session.Name, queue);
@@ -485,12 +485,12 @@ internal sealed class ProcessLabelService(
 		// The action name is required only for configured commands. Historical generation, which
 		// passes a null command, uses a fixed name instead.
 		if (command is not null && string.IsNullOrWhiteSpace(actionName))
-			throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.ActionNameEmpty));
+			throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.ActionNameMissing));
 		if (!template.HasPrinterCommands)
-			throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.LabelTemplateCommandsEmpty));
+			throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.LabelTemplateHasNoCommands));
 		// A Completion label reads the run's history, so it is refused when the run has none.
 		if (trigger == ProcessActionTrigger.Completion && run.History is null)
-			throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.CompletionLabelRequiresHistory));
+			throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.RunFileHasNoHistory));
 		var markers = LabelTemplateRenderer.ExtractMarkers(template.Commands);
 		// Markers are compared ordinally, so "Serial" and "serial" are different markers.
 		var groups = mappings.GroupBy(mapping => mapping.Marker, StringComparer.Ordinal)
@@ -595,14 +595,14 @@ internal sealed class ProcessLabelService(
 	{
 		var flag = verdict switch
 		{
-			RunVerdict.Go => RunVerdictFilter.Go,
-			RunVerdict.NoGo => RunVerdictFilter.NoGo,
-			RunVerdict.ManualGo => RunVerdictFilter.ManualGo,
-			_ => RunVerdictFilter.Undecided
+			RunVerdict.Ok => RunVerdictFilter.Ok,
+			RunVerdict.Nok => RunVerdictFilter.Nok,
+			RunVerdict.Indeterminate => RunVerdictFilter.Indeterminate,
+			_ => RunVerdictFilter.NoVerdict
 		};
 		// The filter is a flag set, and a run matches when its verdict's flag is contained in it.
-		// For example, a filter of Go | ManualGo accepts Go and ManualGo but rejects NoGo. Any
-		// verdict that is not Go, NoGo or ManualGo is tested against Undecided.
+		// For example, a filter of Ok | Indeterminate accepts Ok and Indeterminate but rejects Nok.
+		// A run without a verdict is tested against NoVerdict.
 		return (filter & flag) == flag;
 	}
 
@@ -619,14 +619,14 @@ internal sealed class ProcessLabelService(
 		ArgumentNullException.ThrowIfNull(session);
 		// Only finished runs can have labels generated from history.
 		if (session.IsActive)
-			throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.HistoricLabelRequiresFinishedRun));
+			throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.LabelWhileRunActive));
 		var configured = await ResolveConfiguredHistoricalLabelAsync(session, commandId, cancellationToken)
 			.ConfigureAwait(false);
 		var template = configured.Command.LabelTemplateId is { } templateId
 			? await GetTemplateAsync(templateId, cancellationToken).ConfigureAwait(false)
 			: null;
 		if (template is null)
-			throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.ConfiguredLabelTemplateMissing));
+			throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.LabelTemplateOfLabelMissing));
 		await using var store = await _storeFactory.OpenAsync(
 			session.DatabaseFileName, cancellationToken).ConfigureAwait(false);
 		var run = await BuildRunContextAsync(store, session,
@@ -657,13 +657,13 @@ internal sealed class ProcessLabelService(
 				selected = commands.FirstOrDefault(pair => pair.Command.Id == requestedId &&
 					pair.Command.Kind == ProcessActionKind.Label);
 				if (selected.Command is null)
-					throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.SelectedLabelNotFound));
+					throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.LabelNotConfiguredOnProcedure));
 			}
 			else
 			{
 				var historical = SelectHistoricalLabel(commands);
 				if (historical is null)
-					throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.ProcedureHasNoHistoricLabel));
+					throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.ProcedureConfiguresNoLabel));
 				selected = historical.Value;
 			}
 			// The unit may be absent from the current model, in which case it is passed on as
@@ -672,7 +672,7 @@ internal sealed class ProcessLabelService(
 			return new ConfiguredHistoricalLabel(model, procedure, unit, selected.Action.Name, selected.Command);
 		}
 		throw new ProcessConfigurationException(
-			ProcedureRefusal.For(ProcedureRefusalReason.RunProcedureNotInCurrentModel));
+			ProcedureRefusal.For(ProcedureRefusalReason.ProcedureGoneConfiguresNoLabel));
 	}
 
 	private static (ProcessAction Action, ProcessActionCommand Command)? SelectHistoricalLabel(
