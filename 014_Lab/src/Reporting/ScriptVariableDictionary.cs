@@ -70,7 +70,7 @@ internal sealed class ScriptVariableDictionary : IDictionary<string, object?>
             // Assigning to an unknown name throws rather than creating a variable; scripts cannot
             // add variables.
             VariableDefinition variable = ResolveVariable(PathWith(name)) ?? throw UnknownName(name);
-            if (variable.Kind is not VariableKind.Expression)
+            if (variable.Kind is VariableKind.Expression)
             {
                 throw new InvalidOperationException(_t["Script_ExpressionVariable", $"{LogicRoot.Variables}.{PathText(name)}"].Value);
             }
