@@ -51,13 +51,13 @@ public class StationBrokerRow : ObservingComponent
     /// </summary>
     protected override void OnInitialized() => Observe(Workspace);
     /// <summary>
-    /// Serving maps to success, Blocked to caution and Offline to critical. Any other health value,
+    /// Online (serving) maps to success, Partial (blocked) to caution and Offline to critical. Any other health value,
     /// including one added later, falls back to the neutral dot instead of throwing.
     /// </summary>
     private static StateDot.DotState HealthDot(ConnectionHealth health) => health switch
     {
-        ConnectionHealth.Serving => StateDot.DotState.Success,
-        ConnectionHealth.Blocked => StateDot.DotState.Caution,
+        ConnectionHealth.Online => StateDot.DotState.Success,
+        ConnectionHealth.Partial => StateDot.DotState.Caution,
         ConnectionHealth.Offline => StateDot.DotState.Critical,
         _ => StateDot.DotState.Neutral
     };

@@ -148,8 +148,8 @@ public class Account : ObservingComponent
     private AccountState State => AccountSvc.State;
     private bool IsSignedOut => State == AccountState.SignedOut;
     private bool IsSigningIn => State == AccountState.SigningIn;
-    private bool IsSignedIn => State is AccountState.Online or AccountState.Offline;
-    private bool IsOffline => State == AccountState.Offline;
+    private bool IsSignedIn => State is AccountState.SignedIn or AccountState.SignedInOffline;
+    private bool IsOffline => State == AccountState.SignedInOffline;
     private string? Email => AccountSvc.Profile?.Email;
     private string NameLine => ToNameLine(AccountSvc.Profile, L);
 
@@ -167,8 +167,8 @@ public class Account : ObservingComponent
 
     private string StatusText => State switch
     {
-        AccountState.Online => L["Status_Connected"],
-        AccountState.Offline => L["Status_Offline"],
+        AccountState.SignedIn => L["Status_Connected"],
+        AccountState.SignedInOffline => L["Status_Offline"],
         AccountState.SigningIn => L["Status_SigningIn"],
         _ => L["Status_SignedOut"],
     };

@@ -142,7 +142,7 @@ public class Agent : ObservingComponent
         {
             // The refusal goes to the shared feed because this method has no field of its own to
             // show it beside.
-            Feed.Report(block, error: true);
+            Feed.Report(block, isError: true);
 
             return;
         }
@@ -156,7 +156,7 @@ public class Agent : ObservingComponent
         catch (StationReadOnlyException ex)
         {
             // The write was already in flight when the station became read-only.
-            Feed.Report(StationLockRefusalText.StationReadOnly(ex, Vocabulary), error: true);
+            Feed.Report(StationLockRefusalText.StationReadOnly(ex, Vocabulary), isError: true);
         }
     }
 
@@ -442,20 +442,20 @@ public class Agent : ObservingComponent
         // button drawn earlier could still fire.
         if (!IsStation)
         {
-            Feed.Report(StationOnlyNote, error: true);
+            Feed.Report(StationOnlyNote, isError: true);
 
             return;
         }
 
         // The "asked" message is reported before the host is messaged. A shell that does not
         // answer then adds a separate error after it.
-        Feed.Report(asked, error: false);
+        Feed.Report(asked, isError: false);
 
         // PostHostMessageAsync returns false when the guarded interop call does not go through.
         // Only that case reports the shell's silence.
         if (!await PostHostMessageAsync(type))
         {
-            Feed.Report(L["Bundle_ShellDidNotAnswer"], error: true);
+            Feed.Report(L["Bundle_ShellDidNotAnswer"], isError: true);
         }
     }
 

@@ -35,7 +35,7 @@ internal static class StationPortRefusal
             (StationPortClash.OpcUaServer, var number) => text["Remote_PortIsOpcUaServer", number].Value,
             (StationPortClash.ModbusServer, var number) => text["Remote_PortIsModbusServer", number].Value,
             (StationPortClash.MqttBroker, var number) => text["Remote_PortIsMqttBroker", number].Value,
-            (StationPortClash.PortInUse, var number) => text["Remote_PortInUse", number].Value,
+            (StationPortClash.InUse, var number) => text["Remote_PortInUse", number].Value,
             _ => null,
         };
 }

@@ -134,7 +134,7 @@ public partial class Users : ObservingComponent
     };
 
     /// <summary>The anonymous role, a fixed role of the station.</summary>
-    private LocalRole? AnonymousRole => LocalUsers.Roles.FirstOrDefault(r => r.Kind == LocalRoleKind.Buyer);
+    private LocalRole? AnonymousRole => LocalUsers.Roles.FirstOrDefault(r => r.Kind == LocalRoleKind.Anonymous);
 
     private LocalRoleRow? AnonymousRow => AnonymousRole is { } a ? ToRoleRow(a) : null;
 
@@ -145,7 +145,7 @@ public partial class Users : ObservingComponent
         {
             // The posture is only drawn for the anonymous role; any other selected role, a gone
             // role or a non-role selection yields null.
-            if (SelectedRole is not { Kind: LocalRoleKind.Buyer })
+            if (SelectedRole is not { Kind: LocalRoleKind.Anonymous })
                 return null;
             return AnonymousRow is { } walkup ? StationReach.PostureOf(walkup.Reach, L) : null;
         }
@@ -172,7 +172,7 @@ public partial class Users : ObservingComponent
     // ---- Trees ----------------------------------------------------------------
 
     /// <summary>Every ordinary role, in role order; the two fixed roles are listed separately.</summary>
-    private IReadOnlyList<LocalRoleRow> RoleRows => RoleOrder.Of(LocalUsers.Roles.Where(r => r.Kind == LocalRoleKind.Ordinary), L).Select(ToRoleRow).ToList();
+    private IReadOnlyList<LocalRoleRow> RoleRows => RoleOrder.Of(LocalUsers.Roles.Where(r => r.Kind == LocalRoleKind.Custom), L).Select(ToRoleRow).ToList();
 
     /// <summary>The administrator role.</summary>
     private LocalRoleRow? AdminRow => LocalUsers.Roles

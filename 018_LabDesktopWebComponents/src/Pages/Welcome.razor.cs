@@ -459,7 +459,7 @@ public class Welcome : ObservingComponent
       // A device refusal is reported without trying the write.
       if (Gate.DeviceRefusal is { } gated)
       {
-         Feed.Report(gated, failed: true);
+         Feed.Report(gated, isError: true);
          return;
       }
 
@@ -470,7 +470,7 @@ public class Welcome : ObservingComponent
       }
       catch (StationReadOnlyException readOnly)
       {
-         Feed.Report(StationLockRefusalText.StationReadOnly(readOnly, Vocabulary), failed: true);
+         Feed.Report(StationLockRefusalText.StationReadOnly(readOnly, Vocabulary), isError: true);
          return;
       }
 

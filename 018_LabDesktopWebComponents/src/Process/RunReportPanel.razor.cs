@@ -273,7 +273,7 @@ public partial class RunReportPanel : ComponentBase, IDisposable
         {
             // SHOWN, not only logged: this screen renders evidence, and a
             // swallowed failure reads as an empty panel.
-            Feed.Report(L["RunReport_GenerationFailed", Refused(e)], anomaly: true);
+            Feed.Report(L["RunReport_GenerationFailed", Refused(e)], isError: true);
         }
         finally
         {
@@ -310,7 +310,7 @@ public partial class RunReportPanel : ComponentBase, IDisposable
         }
         catch (Exception e)
         {
-            Feed.Report(L["RunReport_ResendFailed", Refused(e)], anomaly: true);
+            Feed.Report(L["RunReport_ResendFailed", Refused(e)], isError: true);
             // A thrown resend may still have recorded an attempt, so the archive is re-read here
             // too.
             await TryReloadArtifactsAsync(session);
@@ -334,7 +334,7 @@ public partial class RunReportPanel : ComponentBase, IDisposable
         var path = PublishedReportFile.PathOrNull(directory, artifact.ReportFileName);
         if (path is null)
         {
-            Feed.Report(L["RunReport_FileNameRefused"], anomaly: true);
+            Feed.Report(L["RunReport_FileNameRefused"], isError: true);
             return;
         }
         _openingArtifactId = artifact.Id;
@@ -344,7 +344,7 @@ public partial class RunReportPanel : ComponentBase, IDisposable
             // of an open or stream failure.
             if (!File.Exists(path))
             {
-                Feed.Report(L["RunReport_FileGone"], anomaly: true);
+                Feed.Report(L["RunReport_FileGone"], isError: true);
                 return;
             }
             // A page viewed on the HOST opens the file in place.  A remote
@@ -355,14 +355,14 @@ public partial class RunReportPanel : ComponentBase, IDisposable
                 // A successful host open ends here; a false return falls through to the browser
                 // download below.
                 if (await FileOpener.OpenAsync(path)) return;
-                Feed.Report(L["RunReport_OpenFailedDownloading"], anomaly: true);
+                Feed.Report(L["RunReport_OpenFailedDownloading"], isError: true);
             }
             // The browser-side method name is fixed here; the script shim must define it.
             await StreamToBrowserAsync("openInNewTab", artifact.ReportFileName, "application/pdf", path);
         }
         catch (Exception e)
         {
-            Feed.Report(L["RunReport_OpenFailed", Refused(e)], anomaly: true);
+            Feed.Report(L["RunReport_OpenFailed", Refused(e)], isError: true);
         }
         finally
         {
@@ -469,7 +469,7 @@ public partial class RunReportPanel : ComponentBase, IDisposable
         {
             if (reportFailure)
             {
-                Feed.Report(L["RunReport_RefreshFailed", Refused(e)], anomaly: true);
+                Feed.Report(L["RunReport_RefreshFailed", Refused(e)], isError: true);
             }
             else if (_loadedSessionId == session.Id)
             {

@@ -125,19 +125,19 @@ public class EventsScene : WelcomeScene
 
         // Rows are listed newest first, running from 14:36:40 back to 13:51:30. Entry delays rise
         // by 150 ms per row, so the list fills in from the top.
-        builder.AddContent(48, Entry(TimeOfDay(14, 36, 40), "critical", L["Scene_AlarmPressure"], AlarmStateNames.For(AlarmState.Active, Vocabulary), 250));
+        builder.AddContent(48, Entry(TimeOfDay(14, 36, 40), "critical", L["Scene_AlarmPressure"], AlarmStateNames.For(AlarmState.ActiveUnacked, Vocabulary), 250));
         builder.AddMarkupContent(49, "\n");
-        builder.AddContent(50, Entry(TimeOfDay(14, 35, 2), "ok", L["Scene_AlarmHigh"], AlarmStateNames.For(AlarmState.Cleared, Vocabulary), 400));
+        builder.AddContent(50, Entry(TimeOfDay(14, 35, 2), "ok", L["Scene_AlarmHigh"], AlarmStateNames.For(AlarmState.ClearedUnacked, Vocabulary), 400));
         builder.AddMarkupContent(51, "\n");
         // The acknowledged state carries the operator's name after a middle dot. The alarm title
         // and the state word come from the localizers, but the name is kept as written.
-        builder.AddContent(52, Entry(TimeOfDay(14, 33, 41), "caution", L["Scene_AlarmHigh"], AlarmStateNames.For(AlarmState.Acknowledged, Vocabulary) + " · " + OperatorName, 550));
+        builder.AddContent(52, Entry(TimeOfDay(14, 33, 41), "caution", L["Scene_AlarmHigh"], AlarmStateNames.For(AlarmState.ActiveAcked, Vocabulary) + " · " + OperatorName, 550));
         builder.AddMarkupContent(53, "\n");
-        builder.AddContent(54, Entry(TimeOfDay(14, 32, 7), "critical", L["Scene_AlarmHigh"], AlarmStateNames.For(AlarmState.Active, Vocabulary), 700));
+        builder.AddContent(54, Entry(TimeOfDay(14, 32, 7), "critical", L["Scene_AlarmHigh"], AlarmStateNames.For(AlarmState.ActiveUnacked, Vocabulary), 700));
         builder.AddMarkupContent(55, "\n");
-        builder.AddContent(56, Entry(TimeOfDay(13, 58, 12), "ok", L["Scene_AlarmPressure"], AlarmStateNames.For(AlarmState.Cleared, Vocabulary), 850));
+        builder.AddContent(56, Entry(TimeOfDay(13, 58, 12), "ok", L["Scene_AlarmPressure"], AlarmStateNames.For(AlarmState.ClearedUnacked, Vocabulary), 850));
         builder.AddMarkupContent(57, "\n");
-        builder.AddContent(58, Entry(TimeOfDay(13, 51, 30), "caution", L["Scene_AlarmPressure"], AlarmStateNames.For(AlarmState.Acknowledged, Vocabulary) + " · " + OperatorName, 1000));
+        builder.AddContent(58, Entry(TimeOfDay(13, 51, 30), "caution", L["Scene_AlarmPressure"], AlarmStateNames.For(AlarmState.ActiveAcked, Vocabulary) + " · " + OperatorName, 1000));
         builder.CloseElement();
         builder.AddMarkupContent(59, "\n");
 
@@ -162,7 +162,7 @@ public class EventsScene : WelcomeScene
         builder.AddMarkupContent(73, "\n");
         builder.OpenElement(74, "span");
         builder.AddAttribute(75, "class", "wel-badge critical wel-blink");
-        builder.AddContent(76, AlarmStateNames.For(AlarmState.Active, Vocabulary));
+        builder.AddContent(76, AlarmStateNames.For(AlarmState.ActiveUnacked, Vocabulary));
         builder.CloseElement();
         builder.AddMarkupContent(77, "\n");
         builder.OpenElement(78, "span");

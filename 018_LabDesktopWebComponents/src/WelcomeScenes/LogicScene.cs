@@ -210,7 +210,7 @@ public class LogicScene : WelcomeScene
     __builder.AddContent(64, " > ");
     __builder.AddContent(65, 
 # nullable disable
-                                    Number(180)
+                                    Number(180, 0)
 # nullable restore
     );
     __builder.CloseElement();
@@ -308,7 +308,7 @@ public class LogicScene : WelcomeScene
     // left here and 80 % there. Both are literals, so change them together.
     __builder.AddContent(103, 
 # nullable disable
-                              Number(80)
+                              Number(80, 0)
 # nullable restore
     );
     __builder.CloseElement();
