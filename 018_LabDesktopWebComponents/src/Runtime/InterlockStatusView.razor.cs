@@ -22,11 +22,11 @@ public partial class InterlockStatusView
     [Inject] private WebCommandGate Gate { get; set; } = null!;
 
     /// <summary>
-    /// Only the alarming state turns the banner red and loud; every other non-armed state shows as
+    /// Only the tripped (alarming) state turns the banner red and loud; every other non-armed state shows as
     /// a caution.
     /// </summary>
     private Banner.BannerSeverity Severity =>
-        Model.State == StopInterlockState.Alarming
+        Model.State == StopInterlockState.Tripped
             ? Banner.BannerSeverity.Critical
             : Banner.BannerSeverity.Caution;
 

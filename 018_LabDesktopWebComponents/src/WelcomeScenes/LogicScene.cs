@@ -221,7 +221,7 @@ public class LogicScene : WelcomeScene
     __builder.AddAttribute(68, "class", "wel-badge critical wel-blink");
     __builder.AddContent(69, 
 # nullable disable
-        AlarmStateNames.For(AlarmState.Active, Vocabulary)
+        AlarmStateNames.For(AlarmState.ActiveUnacked, Vocabulary)
 # nullable restore
     );
     __builder.CloseElement();
