@@ -145,7 +145,7 @@ public partial class EditorScalarFormat : ComponentBase
     private string FormatName(ScalarDisplayFormat format) => format switch
     {
         ScalarDisplayFormat.Number => L["Format_Number"],
-        ScalarDisplayFormat.Percentage => L["Format_Percentage"],
+        ScalarDisplayFormat.Percent => L["Format_Percentage"],
         ScalarDisplayFormat.Duration => L["Format_Duration"],
         _ => L["Format_Text"],
     };
