@@ -504,10 +504,12 @@ internal sealed class DaqAcquisitionStore(DaqDbContext context)
 
     public Task<IReadOnlyList<RunAnnotation>> GetAnnotationsAsync(
         CancellationToken cancellationToken = default) =>
-        SerializedAsync<IReadOnlyList<RunAnnotation>>(async () => await _context.RunAnnotations
+        SerializedAsync<IReadOnlyList<RunAnnotation>>(async () => (await _context.RunAnnotations
             .AsNoTracking()
+            .ToListAsync(cancellationToken))
+            // SQLite cannot order by a DateTimeOffset, so the rows are ordered once read.
             .OrderBy(a => a.At)
-            .ToListAsync(cancellationToken),
+            .ToList(),
             cancellationToken);
 
     public Task<RunProductivityRecord> UpsertProductivityRecordAsync(
