@@ -29,7 +29,7 @@ public sealed class RunReportTests
         var (composer, session) = await RecordRunAsync(host);
 
         // Annotations stay off: the history store cannot yet order them by time on SQLite (004).
-        var template = new ReportTemplate { Name = "Run report", IncludeAnnotations = false, IncludeSignatureBlock = true };
+        var template = new ReportTemplate { Name = "Run report", IncludeSignatureBlock = true };
         var path = await composer.PublishAsync(session, template, null, "Report", CancellationToken.None);
 
         Assert.StartsWith(((IAppPaths)host.Paths).ReportsDirectory, path);
