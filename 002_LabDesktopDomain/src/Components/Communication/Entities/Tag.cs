@@ -266,6 +266,12 @@ public sealed class Tag
         or OpcUaDataType.Int16 or OpcUaDataType.UInt16 or OpcUaDataType.Int32 or OpcUaDataType.UInt32
         or OpcUaDataType.Int64 or OpcUaDataType.UInt64 or OpcUaDataType.Float or OpcUaDataType.Double;
 
+    /// <summary>Whether a failed read of a <paramref name="type"/> point may be replaced by the numeric replacement value.</summary>
+    public static bool ReadFailureReplacementApplies(OpcUaDataType type) => IsNumeric(type);
+
+    /// <summary>Whether a read-failure policy applies to a point of this access: only to points that are read.</summary>
+    public static bool ReadFailurePolicyApplies(TagAccessType access) => access != TagAccessType.WriteOnly;
+
     /// <summary>
     /// Carries the readings of the tag this one replaces, when it is the same point (same Id);
     /// true when something was carried.

@@ -90,7 +90,7 @@ public sealed partial class ChannelNode
     public double CalibrationOffset { get; set; }
 
     /// <summary>What to deliver when the device reports a floating point NaN.</summary>
-    public NaNAction NaNAction { get; set; } = NaNAction.LastGoodValue;
+    public NaNAction NaNAction { get; set; } = NaNAction.PassThrough;
 
     /// <summary>Value delivered under NaNAction.Replace.</summary>
     public double NaNReplacement { get; set; }
@@ -700,12 +700,12 @@ public sealed partial class ChannelNode
         && OpcUaClrType.IsInteger(CreatePipelinePreviewTag().EngineeringType);
 
     /// <summary>
-    /// Only Clamp and Substitute put a limit value into the delivered reading. Other actions cannot
+    /// Only Clamp and ErrorAndClamp put a limit value into the delivered reading. Other actions cannot
     /// carry the limits' decimals into a whole-number type.
     /// </summary>
     private bool ClampHasDecimals =>
         LimitsEnabled
-        && LimitAction is LimitAction.Clamp or LimitAction.Substitute
+        && LimitAction is LimitAction.Clamp or LimitAction.ErrorAndClamp
         && (HasDecimals(MinValue) || HasDecimals(MaxValue));
 
     /// <summary>

@@ -94,32 +94,57 @@ public sealed partial class ChannelNode
     /// Writes the entered value to the channel and reports how the write ended.
     public async Task WriteValueAsync(IStringLocalizer text)
     {
-        // A null request means the entered value could not be turned into a write for this
-        // channel's type, so nothing is sent.
-        var request = CreateLogicWriteRequest();
-
-        if (request == null)
-        {
-            SetWriteStatus(text["Tag_WriteRefusedType"]);
-
+        ArgumentNullException.ThrowIfNull(text);
+        // A null value means nothing is sent: no writer, a write already running, or an entered
+        // value that could not be turned into a write for this channel's type.
+        var value = PrepareWrite(text);
+        if (value is null)
             return;
-        }
 
-        // IsWriting is set before the await and cleared in the finally, so it drops back to false
-        // even when the write throws.
+        // IsWriting is set before the await and cleared in the finally, so a second call made
+        // meanwhile sends nothing, and the flag drops back to false even when the write throws.
         IsWriting = true;
         WriteStatus = text["Tag_Writing"];
 
         try
         {
-            // ConfigureAwait(true) resumes on the captured context, so the status and the flag are
-            // set back on that context after the await.
-            WriteStatus = WriteResultText(await LogicRuntime.WriteValueAsync(request).ConfigureAwait(true), text);
+            WriteStatus = WriteResultText(await WriteRaw!(TagKey ?? string.Empty, value).ConfigureAwait(false), text);
         }
         finally
         {
             IsWriting = false;
         }
+    }
+
+    /// <summary>
+    /// The value to send, or null when nothing should be written; each null path sets
+    /// WriteStatus except when no writer is set or a write is already running.
+    /// </summary>
+    private object? PrepareWrite(IStringLocalizer text)
+    {
+        if (WriteRaw is null || IsWriting)
+            return null;
+        var entered = BuildWriteInput();
+        if (entered is null)
+        {
+            WriteStatus = text["Tag_WriteNeedsValue"];
+            return null;
+        }
+        var tag = CreatePipelinePreviewTag();
+        var raw = tag.ReverseToRaw(entered);
+        // The range message is shown only when the type has a known integer range; otherwise an
+        // out-of-range value falls through to CoerceForWrite.
+        if (ValueConversion.IsOutsideIntegerRange(raw, tag.OpcUaType) && ValueConversion.TryGetIntegerRange(tag.OpcUaType, out Int128 min, out Int128 max))
+        {
+            WriteStatus = text["Tag_WriteOutsideTypeRange", WriteText?.Trim() ?? string.Empty, tag.OpcUaType,
+                min.ToString(CultureInfo.InvariantCulture), max.ToString(CultureInfo.InvariantCulture)];
+            return null;
+        }
+        // A null from ReverseToRaw skips coercion and is reported as not converted.
+        var value = raw is not null ? tag.CoerceForWrite(raw) : null;
+        if (value is null)
+            WriteStatus = text["Tag_WriteNotConverted"];
+        return value;
     }
 
     /// The operator's account of how a setpoint write ended.
@@ -232,7 +257,7 @@ public sealed partial class ChannelNode
         // stays valid.
         if (!SimulatedSignalKindCompatibility.IsCompatible(SignalKind, OpcUaType, AccessType))
         {
-            SignalKind = SimulatedSignalKindCompatibility.Default(OpcUaType, AccessType);
+            SignalKind = SimulatedSignalKindCompatibility.Default(OpcUaType, AccessType, Address);
         }
     }
 
@@ -297,22 +322,25 @@ public sealed partial class ChannelNode
         preview.ApplyReading(
             reading.Raw, communicationGood, reading.SourceTimestamp,
             reading.ApplicationTimestamp);
+        // Every stage is read from one pass of the tag's chain.
+        var stages = preview.Snapshot();
 
         // The gap mark is shown only when both the pipeline and the reading hold no raw value.
-        var rawText = preview.ValueRaw is null && reading.Raw is null
+        var rawText = stages.ValueRaw is null && reading.Raw is null
             ? "—"
-            : FormatRaw(preview.ValueRaw);
+            : FormatRaw(stages.ValueRaw);
 
-        var scaledText = StageText(preview.ValueScaled);
-        var calibratedText = StageText(preview.ValueCalibrated);
-        var checkedText = StageText(preview.ValueChecked);
-        var limitedText = StageText(preview.ValueLimited);
+        var scaledText = StageText(stages.ValueScaled);
+        var calibratedText = StageText(stages.ValueCalibrated);
+        // The value checked against the limits is the calibrated one.
+        var checkedText = StageText(stages.ValueCalibrated);
+        var limitedText = StageText(stages.ValueLimited);
         // Only the rounded stage is written at the rounding places, and only while decimals are
         // enabled.
-        var roundedText = StageText(preview.ValueRounded, DecimalsEnabled ? RoundingPlaces : null);
+        var roundedText = StageText(stages.ValueRounded, DecimalsEnabled ? RoundingPlaces : null);
 
-        var finalFault = preview.LimitFault;
-        var final = preview.Value;
+        var finalFault = stages.LimitFault;
+        var final = stages.Value;
 
         var finalRawText = final is null ? "—" : FormatReading(final);
         // Numbers are written at the channel's decimals without the unit; any other value is
@@ -321,9 +349,9 @@ public sealed partial class ChannelNode
             ? "—"
             : IsNumber(final) ? WrittenNumber(final) : finalRawText;
 
-        var substitution = preview.Substitution;
-        var lastSourceAt = preview.SourceTimeStamp();
-        var lastApplicationAt = preview.ApplicationTimeStamp();
+        var substitution = stages.Substitution;
+        var lastSourceAt = stages.SourceTimestamp;
+        var lastApplicationAt = stages.ApplicationTimestamp;
 
         // The last-seen mark is set only for a failed link that was not a silent one, with a
         // source stamp and an active substitution.
@@ -484,10 +512,10 @@ public sealed partial class ChannelNode
         JsonPointer = IsRedfish && !string.IsNullOrWhiteSpace(JsonPointer) ? JsonPointer.Trim() : null,
         EipPath = IsEip ? Math.Clamp(EipPath, 0, MaxEipPath) : null,
         BacnetObjectType = IsBacnet ? BacnetObjectType : null,
-        BacnetInstance = IsBacnet ? Math.Max(0, BacnetInstance) : null,
+        BacnetInstance = IsBacnet ? (uint)Math.Max(0, BacnetInstance) : null,
         OcppConnector = IsOcpp ? Math.Max(1, OcppConnector) : null,
         MatterEndpoint = IsMatter ? Math.Clamp(MatterEndpoint, 0, ushort.MaxValue) : null,
-        MatterCluster = IsMatter ? MatterCluster : null,
+        MatterCluster = IsMatter ? (uint?)MatterCluster : null,
         MatterAttribute = IsMatter ? Math.Max(0, MatterAttribute) : null,
         MqttValuePath = ShowMqttTopicFields && !string.IsNullOrWhiteSpace(MqttValuePath)
             ? MqttValuePath.Trim()
@@ -504,12 +532,12 @@ public sealed partial class ChannelNode
     /// A limit action that applies only to real types reads as off for any
     /// other type.
     private static LimitAction NormalizeLimitAction(LimitAction action, OpcUaDataType type)
-        => action == LimitAction.Route && !OpcUaClrType.IsReal(type)
-            ? LimitAction.Off
+        => action == LimitAction.NaN && !OpcUaClrType.IsReal(type)
+            ? LimitAction.Null
             : action;
 
     /// The read-failure action in its persisted shape: a replacement the
-    /// type cannot take reads as off.
+    /// type cannot take reads as showing the error.
     private ReadFailureAction NormalizedReadFailureAction =>
         NormalizeReadFailureAction(ReadFailureAction, OpcUaType);
 
@@ -521,7 +549,7 @@ public sealed partial class ChannelNode
         OpcUaDataType type)
         => action == ReadFailureAction.Replace
             && !Tag.ReadFailureReplacementApplies(type)
-                ? ReadFailureAction.Off
+                ? ReadFailureAction.ShowError
                 : action;
 
     private string FormatValue(object number)

@@ -217,6 +217,9 @@ public sealed partial class ChannelNode
     /// <summary>How the value's row is found in a delimited file.</summary>
     public FileRowSelector FileRow { get; set; } = FileRowSelector.Last;
 
+    /// <summary>The line a fresh FixedLine tag reads: the first.</summary>
+    private const int DefaultFileRowNumber = 1;
+
     /// <summary>The 1-based line for the FixedLine mode.</summary>
     public int? FileRowNumber { get; set; } = DefaultFileRowNumber;
 
@@ -284,9 +287,9 @@ public sealed partial class ChannelNode
         ArgumentNullException.ThrowIfNull(text);
         return text[FileDevice.Format switch
         {
-            FileContentFormat.Json => nameof(LocalizedStrings.FileTag_JsonPathLabel),
-            FileContentFormat.Xml => nameof(LocalizedStrings.FileTag_XmlPathLabel),
-            _ => nameof(LocalizedStrings.FileTag_ColumnLabel),
+            FileContentFormat.Json => "FileTag_JsonPathLabel",
+            FileContentFormat.Xml => "FileTag_XmlPathLabel",
+            _ => "FileTag_ColumnLabel",
         }];
     }
 
@@ -296,11 +299,11 @@ public sealed partial class ChannelNode
         ArgumentNullException.ThrowIfNull(text);
         return FileDevice.Format switch
         {
-            FileContentFormat.Json => text[nameof(LocalizedStrings.FileTag_JsonPathNote)],
-            FileContentFormat.Xml => text[nameof(LocalizedStrings.FileTag_XmlPathNote)],
+            FileContentFormat.Json => text["FileTag_JsonPathNote"],
+            FileContentFormat.Xml => text["FileTag_XmlPathNote"],
             _ => FileDevice.HeaderRow > 0
-                ? text[nameof(LocalizedStrings.FileTag_ColumnNote)]
-                : text[nameof(LocalizedStrings.FileTag_ColumnNumberNote)],
+                ? text["FileTag_ColumnNote"]
+                : text["FileTag_ColumnNumberNote"],
         };
     }
 

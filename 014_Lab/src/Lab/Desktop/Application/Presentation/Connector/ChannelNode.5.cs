@@ -482,7 +482,13 @@ public sealed partial class ChannelNode
             GenericWriteTemplate = template.ToTyped(to);
         }
 
-        string? ConvertGenericBytes(string? value) => GenericBytes.ConvertOrDefault(value, from, to);
+        string? ConvertGenericBytes(string? value)
+        {
+            if (value is null) return null;
+            // An unreadable entry comes back unchanged, so a half-typed value is kept.
+            GenericBytes.TryConvert(value, from, to, out var converted);
+            return converted;
+        }
     }
 
     /// <summary>

@@ -15,11 +15,10 @@ public sealed partial class ChannelNode
         Enum.GetValues<LimitAction>();
 
     /// <summary>
-    /// LimitBeforeScale is left out for non-real types, which is what LimitActions hands out for
-    /// them.
+    /// NaN is left out for non-real types, which is what LimitActions hands out for them.
     /// </summary>
     private static readonly LimitAction[] NonRealLimitActions =
-        Enum.GetValues<LimitAction>().Where(action => action != LimitAction.LimitBeforeScale).ToArray();
+        Enum.GetValues<LimitAction>().Where(action => action != LimitAction.NaN).ToArray();
 
     private ReadoutPass _readouts;
     private DateTimeOffset? _errorRecordedAt;
@@ -513,7 +512,7 @@ public sealed partial class ChannelNode
 
             // The preview is built from an unsaved tag of the node, so it follows edits before
             // they are stored.
-            return TagSourceAddress.BuildHref(device, ToTag(device.Id));
+            return TagSourceAddress.BuildHref(device, ToTag(device.Id, IsSimulated));
         }
     }
 
@@ -522,9 +521,9 @@ public sealed partial class ChannelNode
 
     public IReadOnlyList<SimulatedSignalKind> SignalKinds => CompatibleSignalKinds;
     /// <summary>
-    /// Only static, dynamic and pattern signals start from a default value.
+    /// Only static and dynamic signals start from a default value.
     /// </summary>
-    public bool ShowDefaultValue => IsSimulated && SignalKind is SimulatedSignalKind.SetpointHold or SimulatedSignalKind.RandomWalk or SimulatedSignalKind.Pattern;
+    public bool ShowDefaultValue => IsSimulated && SignalKind is SimulatedSignalKind.SetpointHold or SimulatedSignalKind.RandomWalk;
     public bool ShowDefaultBool => ShowDefaultValue && OpcUaType == OpcUaDataType.Boolean;
     public bool ShowDefaultDate => ShowDefaultValue && OpcUaType == OpcUaDataType.DateTime;
     /// <summary>
