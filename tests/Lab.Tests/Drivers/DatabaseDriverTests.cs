@@ -1,5 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
+using Lab.Desktop.Domain.Components.Communication.Discovery;
+using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json.Linq;
@@ -32,7 +34,7 @@ public class DatabaseDriverTests
         connection.Open();
         using var command = connection.CreateCommand();
         command.CommandText =
-            "CREATE TABLE readings (at TEXT, level REAL); " +
+            "CREATE TABLE readings (at DATETIME, level REAL); " +
             "INSERT INTO readings VALUES ('2026-01-01 08:00:00', 1.5), ('2026-01-01 09:00:00', 2.5); " +
             "CREATE TABLE setpoints (name TEXT PRIMARY KEY, value REAL); INSERT INTO setpoints VALUES ('pump', 0);";
         command.ExecuteNonQuery();
@@ -49,18 +51,18 @@ public class DatabaseDriverTests
     }
 
     [Fact]
-    public async Task TheNewestRowIsReadAndACellIsWritten()
+    public async Task TheNewestRowIsReadAndACellIsWrittenThroughTheRuntime()
     {
         var file = SqliteFile();
         var driver = new DatabaseProtocolDriver();
-        var td = Describe(driver, $"database://sqlite?file={Uri.EscapeDataString(file)}", Level, Setpoint);
-        var asset = await driver.CreateAndConnectAssetAsync(td, null, CancellationToken.None);
+        var td = driver.BrowseAndGenerateTD("Plant", $"database://sqlite?file={Uri.EscapeDataString(file)}");
+        td.Properties!["Level"] = RuntimeRun.Point(new JObject { ["href"] = Level, ["type"] = "Double" });
+        td.Properties["Setpoint"] = RuntimeRun.Point(new JObject { ["href"] = Setpoint, ["type"] = "Double" });
+        using var run = await RuntimeRun.ImportAsync(driver, td);
 
-        Assert.True(asset.IsConnected);
-        Assert.Equal(2.5, (await asset.ReadAsync(Tag(driver, td, Level), CancellationToken.None)).Value);
-        Assert.True((await asset.WriteAsync(Tag(driver, td, Setpoint), 3.5, CancellationToken.None)).Accepted);
+        Assert.Equal(2.5, await run.ReadAsync("Plant:Level"));
+        Assert.True(run.Runtime.WriteTag("Plant:Setpoint", 3.5));
         Assert.Equal(3.5, StoredSetpoint(file));
-        await asset.DisconnectAsync(CancellationToken.None);
     }
 
     [Fact]
@@ -79,6 +81,21 @@ public class DatabaseDriverTests
         Assert.False(answer.Accepted);
         Assert.Equal(WriteRefusalReason.ReadOnlyPoint, answer.CodedRefusal!.Reason);
         await asset.DisconnectAsync(CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task DiscoveryOffersTheColumnsOfTheMatchedTablesByTheirNewestRow()
+    {
+        var device = new Device { Name = "Plant", DriverKind = DriverKind.Database, DatabaseKind = DatabaseKind.Sqlite, DatabaseFile = SqliteFile() };
+        var plan = DatabaseDiscoveryPlan.ForDevice(device, "read*");
+
+        var found = new List<ProtocolDiscoveryResult>();
+        await foreach (var result in new DatabaseProtocolDriver().DiscoverAsync(new DeviceDiscoveryRequest(DriverKind.Database, plan), null, CancellationToken.None))
+            found.Add(result);
+
+        var point = Assert.Single(Assert.Single(found).Description!.Properties!);
+        Assert.Equal("readings.level", point.Key);
+        Assert.Equal(Level, JObject.FromObject(point.Value.Forms![0]).Value<string>("href"));
     }
 
     [Fact]
