@@ -155,17 +155,17 @@ internal sealed class OpcUaServedListService : IOpcUaServedListService, IOpcUaSe
                 var tag = await DeviceTagLocator.FindDeviceTagAsync(communication, scopes, entry.SourceTagId!.Value, cancellationToken).ConfigureAwait(false);
 
                 return tag is not null && DeviceTagLocator.CanWriteTag(tag.Value.Item1, tag.Value.Item2)
-                    ? null : OpcUaServedRefusal.For(OpcUaServedRefusalReason.WriteIntoSilence);
+                    ? null : OpcUaServedRefusal.For(OpcUaServedRefusalReason.SourceNotWritable);
             case ServedSourceKind.Variable:
                 var variable = variables.Variables.FirstOrDefault(v => v.Id == entry.SourceVariableId);
 
-                // Only Value-kind variables take writes. A variable that is not found is refused
+                // Only memory variables take writes. A variable that is not found is refused
                 // too.
-                return variable?.Kind == VariableKind.Value ? null
-                    : OpcUaServedRefusal.For(OpcUaServedRefusalReason.WriteIntoSilence);
+                return variable?.Kind == VariableKind.Memory ? null
+                    : OpcUaServedRefusal.For(OpcUaServedRefusalReason.SourceNotWritable);
             default:
                 // Any other kind asking for write access is refused.
-                return OpcUaServedRefusal.For(OpcUaServedRefusalReason.WriteIntoSilence);
+                return OpcUaServedRefusal.For(OpcUaServedRefusalReason.SourceNotWritable);
         }
     }
 
@@ -336,7 +336,7 @@ internal sealed class OpcUaServedListService : IOpcUaServedListService, IOpcUaSe
                             LogicFolderPath.Address(logicFolders, LogicRoot.Variables, variable.FolderId, variable.Name),
                             FolderChain(logicFolders, LogicRoot.Variables, variable.FolderId),
                             dataType,
-                            entry.Writable && variable.Kind == VariableKind.Value));
+                            entry.Writable && variable.Kind == VariableKind.Memory));
                     }
 
                     break;
