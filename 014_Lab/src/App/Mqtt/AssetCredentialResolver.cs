@@ -37,7 +37,7 @@ internal static class AssetCredentialResolver
             // All four conditions must hold. A device whose credentials cannot be built is passed
             // over, and the scan goes on to the next device with the same host.
             if (device.DriverKind == DriverKind.Siemens &&
-                device.S7Access == S7Access.AuthenticatedAccess &&
+                device.S7Access == S7Access.ByName &&
                 string.Equals(Normalise(device.Host), normalised, StringComparison.OrdinalIgnoreCase) &&
                 CommunicationService.BuildCredentials(device) is { } credentials)
             {

@@ -1,0 +1,35 @@
+using Lab.Desktop.Domain.Components.Communication.Entities;
+using Lab.Desktop.Domain.Components.Communication.Primitives;
+using Opc.Ua.Edge.Translator.Models;
+
+namespace Communication;
+
+/// <summary>
+/// The station's communication host: the configured devices and the connector runtime that serves them.
+/// </summary>
+public sealed partial class CommunicationService
+{
+    /// <summary>
+    /// The credentials a driver connects to <paramref name="device"/> with, or null when the device
+    /// carries none. For SNMP the password is the v1/v2c community or the v3 authentication password,
+    /// and the pre-shared key the v3 privacy password, as the SNMP driver reads them.
+    /// </summary>
+    public static AssetCredentials? BuildCredentials(Device device)
+    {
+        ArgumentNullException.ThrowIfNull(device);
+        var snmp = device.DriverKind == DriverKind.Snmp;
+        var password = snmp && device.SnmpVersion != SnmpVersion.V3 ? device.SnmpCommunity : device.Password;
+        var preSharedKey = snmp ? device.SnmpPrivacyPassword : null;
+        if (string.IsNullOrEmpty(device.Username) && string.IsNullOrEmpty(password)
+            && string.IsNullOrEmpty(device.BearerToken) && string.IsNullOrEmpty(preSharedKey))
+        {
+            return null;
+        }
+
+        return new AssetCredentials(
+            device.Username ?? string.Empty,
+            password ?? string.Empty,
+            device.BearerToken ?? string.Empty,
+            string.IsNullOrEmpty(preSharedKey) ? null : preSharedKey);
+    }
+}
