@@ -85,9 +85,9 @@ public sealed class AlarmAnnunciator : IDisposable
         // check instead.
         if ((f.To is AlarmState.ActiveUnacked or AlarmState.ActiveAcked) && (f.From is AlarmState.Normal or AlarmState.ClearedUnacked))
         {
-            // Alarms of the acknowledge notification kind are neither shown nor announced to the
+            // Alarms of the status-bar notification kind are neither shown nor announced to the
             // system, but the edge still returns here so they are never retired on activation.
-            if (e.Alarm.Notification != AlarmNotificationKind.Acknowledge)
+            if (e.Alarm.Notification != AlarmNotificationKind.StatusBar)
             {
                 Annunciate(e.Alarm);
 
