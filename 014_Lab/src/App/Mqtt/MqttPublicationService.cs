@@ -227,9 +227,9 @@ internal sealed class MqttPublicationService : IMqttPublicationService, IDisposa
 
             case ServedSourceKind.Variable:
                 VariableDefinition? variable = this.variables.Variables.FirstOrDefault( v => v.Id == entry.SourceVariableId );
-                // Of the variables, only kind Free counts as writable. An id that is not found is
+                // Of the variables, only memory variables count as writable. An id that is not found is
                 // refused the same way as a variable of the wrong kind.
-                writable = variable is not null && variable.Kind == VariableKind.Free;
+                writable = variable is not null && variable.Kind == VariableKind.Memory;
                 break;
 
             default:
