@@ -1,6 +1,10 @@
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
 using Lab.Desktop.Domain.Features.Dashboard.Definitions;
+using Lab.Desktop.Domain.Features.Dashboard.Primitives;
+using Lab.Desktop.Domain.Repository;
+using Lab.Tests.Database;
+using Microsoft.Extensions.DependencyInjection;
 using Reporting;
 
 namespace Lab.Tests.Dashboard;
@@ -60,5 +64,36 @@ public class DashboardComponentTests
         var merged = working.Components.Single();
         Assert.Equal(storedWins ? "Renamed by another station" : "Before", merged.Caption);
         Assert.Equal(sessionFramed, merged.ShowFrame);
+    }
+
+    [Fact]
+    public async Task SavedDashboardKeepsItsChromeAndItsManualRoute()
+    {
+        await using var host = new DatabaseHost();
+        await host.MigrateAsync();
+        var dashboard = new DashboardDefinition { Name = "Air", Columns = 24, Rows = 12 };
+        var symbol = new DashboardComponent { Kind = ComponentCatalog.SymbolKind, W = 4, H = 2, ShowFrame = true, ShowBackground = true };
+        dashboard.Components.Add(symbol);
+        var network = DashboardConnectionNetworkGraph.CreateTerminalToPointConnection(dashboard.Id,
+            symbol.Id, "right-50", 4, 1, DashboardConnectionRole.Output, DashboardConnectionDirection.East, "gas", 8, 1);
+        var segment = network.Segments.Single();
+        network = DashboardConnectionNetworkGraph.SetManualRoute(network, segment.Id, [(6d, 1d)]);
+        // Moving the free end of a manual route flags the route for adjustment and bumps its revision.
+        var point = network.Nodes.Single(node => node.Kind != DashboardConnectionNodeKind.Terminal);
+        network = DashboardConnectionNetworkGraph.MoveNode(network, point.Id, 8, 3);
+        dashboard.ConnectionNetworks.Add(network);
+
+        using (var scope = host.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<IDashboardRepository>().SaveAsync(dashboard.CreateDetachedCopy());
+
+        using (var scope = host.Services.CreateScope())
+        {
+            var read = await scope.ServiceProvider.GetRequiredService<IDashboardRepository>().GetAsync(dashboard.Id);
+            Assert.NotNull(read);
+            var component = Assert.Single(read.Components);
+            Assert.True(component.ShowFrame && component.ShowBackground);
+            var route = Assert.Single(Assert.Single(read.ConnectionNetworks).Segments);
+            Assert.Equal((DashboardConnectionRouteMode.Manual, 2L, true, 1), (route.RouteMode, route.Revision, route.NeedsAdjustment, route.Waypoints.Count));
+        }
     }
 }
