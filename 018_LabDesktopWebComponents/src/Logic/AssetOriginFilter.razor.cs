@@ -20,7 +20,7 @@ public class AssetOriginFilter : ComponentBase
 
     /// <summary>The three filter choices, in display order.</summary>
     private static readonly IReadOnlyList<AssetOrigin> Options =
-        [AssetOrigin.All, AssetOrigin.System, AssetOrigin.Installation];
+        [AssetOrigin.All, AssetOrigin.System, AssetOrigin.Mine];
 
     /// <summary>
     /// A per-instance id ties the label to its combo box, so two filters on one screen never share
@@ -72,7 +72,7 @@ public class AssetOriginFilter : ComponentBase
     private string OptionLabel(AssetOrigin origin) => origin switch
     {
         AssetOrigin.System => L["Asset_OriginSystem"],
-        AssetOrigin.Installation => L["Asset_OriginMine"],
+        AssetOrigin.Mine => L["Asset_OriginMine"],
         _ => L["Asset_OriginAll"],
     };
 }

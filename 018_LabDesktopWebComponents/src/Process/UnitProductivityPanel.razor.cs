@@ -456,7 +456,7 @@ public class UnitProductivityPanel : ComponentBase
     /// Any unit other than Hours is worded as days. The singular key is chosen only for a length of
     /// exactly 1.
     /// </summary>
-    private static string WindowUnitText(ProductivityTimeUnit unit, int length, IStringLocalizer text) => unit == ProductivityTimeUnit.Hours
+    private static string WindowUnitText(ProductivityTimeUnit unit, int length, IStringLocalizer text) => unit == ProductivityTimeUnit.Hour
         ? text[length == 1 ? "UnitProductivity_WindowHour" : "UnitProductivity_WindowHours"]
         : text[length == 1 ? "UnitProductivity_WindowDay" : "UnitProductivity_WindowDays"];
 }

@@ -92,7 +92,7 @@ public class ViewCardStaging : ComponentBase
     {
         // A sequence field is shown read-only as its preview, with no input and no change
         // callback; CanStage and StageBlockReason do not apply to it.
-        if (field.Kind == MetadataFieldKind.Sequence)
+        if (field.Kind == MetadataFieldKind.Sequential)
         {
             builder.OpenElement(0, "span");
             builder.AddAttribute(1, "class", "unit-staging-preview");
