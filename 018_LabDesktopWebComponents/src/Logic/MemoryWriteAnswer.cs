@@ -32,8 +32,8 @@ internal static class MemoryWriteAnswer
         }
 
         // A refused write with no recorded reason falls back to the stopped-runtime wording, so
-        // the answer is never empty; PlcNotRunning uses that wording even when a reason exists.
-        return outcome.Status == LogicWriteStatus.PlcNotRunning
+        // the answer is never empty; RuntimeUnavailable (the PLC is not running) uses that wording even when a reason exists.
+        return outcome.Status == LogicWriteStatus.RuntimeUnavailable
             ? StationLockRefusalText.RuntimeStopped(vocabulary)
             : outcome.Reason ?? StationLockRefusalText.RuntimeStopped(vocabulary);
     }

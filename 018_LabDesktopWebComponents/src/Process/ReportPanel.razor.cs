@@ -97,27 +97,27 @@ public class ReportPanel : ComponentBase
         builder.OpenComponent<LabelledField>(5);
         builder.AddComponentParameter(6, "Label", L["Report_NameLabel"].Value);
         builder.AddComponentParameter(7, "Class", "ui-field-stack");
-        builder.AddAttribute(8, "ChildContent", (RenderFragment)(field =>
+        builder.AddAttribute(8, "ChildContent", (RenderFragment)(@field =>
         {
-            field.OpenComponent<TextField>(9);
-            field.AddComponentParameter(10, "Value", _name);
-            field.AddComponentParameter(11, "ValueChanged", EventCallback.Factory.Create<string>(this, OnNameChanged));
-            field.AddComponentParameter(12, "CommitOnBlur", true);
-            field.AddComponentParameter(13, "Class", "w-200");
-            field.CloseComponent();
+            @field.OpenComponent<TextField>(9);
+            @field.AddComponentParameter(10, "Value", _name);
+            @field.AddComponentParameter(11, "ValueChanged", EventCallback.Factory.Create<string>(this, OnNameChanged));
+            @field.AddComponentParameter(12, "CommitOnBlur", true);
+            @field.AddComponentParameter(13, "Class", "w-200");
+            @field.CloseComponent();
         }));
         builder.CloseComponent();
 
         builder.OpenComponent<LabelledField>(14);
         builder.AddComponentParameter(15, "Label", L["Report_TitleLabel"].Value);
         builder.AddComponentParameter(16, "Class", "ui-field-stack");
-        builder.AddAttribute(17, "ChildContent", (RenderFragment)(field =>
+        builder.AddAttribute(17, "ChildContent", (RenderFragment)(@field =>
         {
-            field.OpenComponent<TextField>(18);
-            field.AddComponentParameter(19, "Value", _title ?? string.Empty);
-            field.AddComponentParameter(20, "ValueChanged", EventCallback.Factory.Create<string>(this, OnTitleChanged));
-            field.AddComponentParameter(21, "Class", "w-200");
-            field.CloseComponent();
+            @field.OpenComponent<TextField>(18);
+            @field.AddComponentParameter(19, "Value", _title ?? string.Empty);
+            @field.AddComponentParameter(20, "ValueChanged", EventCallback.Factory.Create<string>(this, OnTitleChanged));
+            @field.AddComponentParameter(21, "Class", "w-200");
+            @field.CloseComponent();
         }));
         builder.CloseComponent();
 
@@ -125,14 +125,14 @@ public class ReportPanel : ComponentBase
 
         builder.OpenComponent<LabelledField>(22);
         builder.AddComponentParameter(23, "Label", L["Report_HeaderTextLabel"].Value);
-        builder.AddAttribute(24, "ChildContent", (RenderFragment)(field =>
+        builder.AddAttribute(24, "ChildContent", (RenderFragment)(@field =>
         {
-            field.OpenComponent<TextField>(25);
-            field.AddComponentParameter(26, "Value", _headerText ?? string.Empty);
-            field.AddComponentParameter(27, "ValueChanged", EventCallback.Factory.Create<string>(this, OnHeaderChanged));
-            field.AddComponentParameter(28, "Multiline", true);
-            field.AddComponentParameter(29, "MinHeightPx", 56);
-            field.CloseComponent();
+            @field.OpenComponent<TextField>(25);
+            @field.AddComponentParameter(26, "Value", _headerText ?? string.Empty);
+            @field.AddComponentParameter(27, "ValueChanged", EventCallback.Factory.Create<string>(this, OnHeaderChanged));
+            @field.AddComponentParameter(28, "Multiline", true);
+            @field.AddComponentParameter(29, "MinHeightPx", 56);
+            @field.CloseComponent();
         }));
         builder.CloseComponent();
     };
@@ -394,15 +394,15 @@ public class ReportPanel : ComponentBase
                 builder.OpenComponent<LabelledField>(137);
                 builder.AddComponentParameter(138, "Label", L["Report_MinutesLabel"].Value);
                 builder.AddComponentParameter(139, "Class", "ui-field-stack");
-                builder.AddAttribute(140, "ChildContent", (RenderFragment)(field =>
+                builder.AddAttribute(140, "ChildContent", (RenderFragment)(@field =>
                 {
-                    field.OpenComponent<NumberField<int>>(141);
-                    field.AddComponentParameter(142, "Value", _chartWindowMinutes);
-                    field.AddComponentParameter(143, "ValueChanged", EventCallback.Factory.Create<int>(this, OnChartWindowMinutesChanged));
-                    field.AddComponentParameter(144, "Min", (double?)1);
-                    field.AddComponentParameter(145, "Disabled", !row.Enabled);
-                    field.AddComponentParameter(146, "Class", "w-90");
-                    field.CloseComponent();
+                    @field.OpenComponent<NumberField<int>>(141);
+                    @field.AddComponentParameter(142, "Value", _chartWindowMinutes);
+                    @field.AddComponentParameter(143, "ValueChanged", EventCallback.Factory.Create<int>(this, OnChartWindowMinutesChanged));
+                    @field.AddComponentParameter(144, "Min", (double?)1);
+                    @field.AddComponentParameter(145, "Disabled", !row.Enabled);
+                    @field.AddComponentParameter(146, "Class", "w-90");
+                    @field.CloseComponent();
                 }));
                 builder.CloseComponent();
             }

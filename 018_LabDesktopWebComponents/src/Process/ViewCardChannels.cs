@@ -58,7 +58,7 @@ public sealed class ViewCardChannels : ComponentBase
         builder.OpenComponent<ViewCardHead>(0);
         // The title comes from the shared slot-name lookup rather than a literal, so this card's
         // heading cannot drift from the name used elsewhere for the Channels slot.
-        builder.AddComponentParameter(1, nameof(ViewCardHead.Title), ProcessViewCardNames.For(ProcessViewCardKind.Channels, LayerText));
+        builder.AddComponentParameter(1, nameof(ViewCardHead.Title), ProcessViewCardNames.For(ProcessViewCardKind.ChannelChart, LayerText));
         builder.CloseComponent();
         builder.AddMarkupContent(2, "\r\n    ");
         builder.OpenElement(3, "div");

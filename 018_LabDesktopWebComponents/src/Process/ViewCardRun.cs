@@ -73,7 +73,7 @@ public class ViewCardRun : ComponentBase
     private void RenderCard(RenderTreeBuilder builder)
     {
         builder.OpenComponent<ViewCardHead>(0);
-        builder.AddComponentParameter(1, "Title", ProcessViewCardNames.For(ProcessViewCardKind.Run, LayerText));
+        builder.AddComponentParameter(1, "Title", ProcessViewCardNames.For(ProcessViewCardKind.RunCommands, LayerText));
         builder.AddComponentParameter(2, "Aside", (RenderFragment)RenderRecordingState);
         builder.CloseComponent();
 
