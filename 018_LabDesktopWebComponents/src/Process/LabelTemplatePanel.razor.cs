@@ -409,7 +409,7 @@ public partial class LabelTemplatePanel
     {
         if (size > MaximumFileBytes)
             return ProcedureRefusalText.For(
-                ProcedureRefusal.For(ProcedureRefusalReason.TextTooLarge), layerText, vocabulary);
+                ProcedureRefusal.For(ProcedureRefusalReason.LabelTemplateTooLarge), layerText, vocabulary);
         // An empty file is refused here so no zero-byte command set can replace the stored one.
         return size is 0 ? text["LabelTemplate_FileEmpty"].Value : null;
     }
@@ -446,7 +446,7 @@ public partial class LabelTemplatePanel
             string size = FileSizeReadout.Of(Template.Commands.Length, Localization);
             // The CRLF wording applies only to readable text, since opaque bytes have no newline
             // style read from them.
-            return _isText && _newline is LabelTemplateNewline.Crlf
+            return _isText && _newline is LabelTemplateNewline.CrLf
                 ? L["LabelTemplate_StoredWithCrLf", origin, size]
                 : L["LabelTemplate_Stored", origin, size];
         }
