@@ -536,14 +536,14 @@ public class ReportPanel : ComponentBase
             var reason = StationLockRefusalText.Of(exception, Vocabulary) ?? exception.Message;
             // A read-only station's reason is shown as it stands; any other lock is wrapped in the
             // not-saved sentence.
-            Feed.Report(exception is StationReadOnlyException ? reason : L["Report_EditNotSaved", reason].Value, failure: true);
+            Feed.Report(exception is StationReadOnlyException ? reason : L["Report_EditNotSaved", reason].Value, isError: true);
             return false;
         }
         catch (InvalidOperationException exception)
         {
             // Other invalid-operation refusals, such as a rejected name, are worded from the
             // exception and reported as a failure.
-            Feed.Report(L["Report_EditNotSaved", ConfigurationNameRefusalText.Of(exception, Vocabulary)], failure: true);
+            Feed.Report(L["Report_EditNotSaved", ConfigurationNameRefusalText.Of(exception, Vocabulary)], isError: true);
             return false;
         }
     }
@@ -558,7 +558,7 @@ public class ReportPanel : ComponentBase
         if (trimmed.Length == 0)
         {
             _name = previous; // Revert the field rather than leave a blank on screen.
-            Feed.Report(L["Report_NameRequired"], failure: true);
+            Feed.Report(L["Report_NameRequired"], isError: true);
             return;
         }
         _name = trimmed;

@@ -161,14 +161,14 @@ public partial class RunDatabaseRowsPanel : ComponentBase, IDisposable
         try
         {
             var attempt = await Processes.ResendDatabaseRowAsync(session, row.Id);
-            Feed.Report(attempt.Status == DatabaseRowAttemptStatus.Completed
+            Feed.Report(attempt.Status == DatabaseRowAttemptStatus.Written
                 ? L["RunDatabase_Written", row.TableName].Value
                 : L["RunDatabase_NotWritten", attempt.Error ?? string.Empty].Value,
-                failed: attempt.Status != DatabaseRowAttemptStatus.Completed);
+                isError: attempt.Status != DatabaseRowAttemptStatus.Written);
         }
         catch (Exception ex)
         {
-            Feed.Report(L["RunDatabase_ResendFailed", Refused(ex) ?? ex.Message].Value, failed: true);
+            Feed.Report(L["RunDatabase_ResendFailed", Refused(ex) ?? ex.Message].Value, isError: true);
         }
         finally { _busyRowId = null; }
         // Reload so the new attempt shows up in the row's attempt list.
@@ -193,17 +193,17 @@ public partial class RunDatabaseRowsPanel : ComponentBase, IDisposable
     /// </summary>
     private string StatusText(DatabaseRowAttemptStatus? status) => status switch
     {
-        DatabaseRowAttemptStatus.Completed => L["RunDatabase_StatusWritten"].Value,
-        DatabaseRowAttemptStatus.Failed => L["RunDatabase_StatusRefused"].Value,
-        DatabaseRowAttemptStatus.Incomplete => L["RunDatabase_StatusUncertain"].Value,
+        DatabaseRowAttemptStatus.Written => L["RunDatabase_StatusWritten"].Value,
+        DatabaseRowAttemptStatus.Refused => L["RunDatabase_StatusRefused"].Value,
+        DatabaseRowAttemptStatus.Sending => L["RunDatabase_StatusUncertain"].Value,
         _ => L["RunDatabase_StatusNeverSent"].Value
     };
 
     private static string StatusClass(DatabaseRowAttemptStatus? status) => status switch
     {
-        DatabaseRowAttemptStatus.Completed => "sent",
-        DatabaseRowAttemptStatus.Failed => "failed",
-        DatabaseRowAttemptStatus.Incomplete => "uncertain",
+        DatabaseRowAttemptStatus.Written => "sent",
+        DatabaseRowAttemptStatus.Refused => "failed",
+        DatabaseRowAttemptStatus.Sending => "uncertain",
         _ => "neutral"
     };
 
