@@ -527,7 +527,7 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
         }
         catch (Exception exception)
         {
-            Feed.Report(L["RunLabels_RecordFailed", Refused(exception)], error: true);
+            Feed.Report(L["RunLabels_RecordFailed", Refused(exception)], isError: true);
         }
         finally
         {
@@ -547,15 +547,15 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
             var attempt = await Labels.ReprintAsync(session, artifact.Id, queue);
             // A returned attempt may be a refusal and not an exception; both paths reload so the
             // new attempt shows in the list.
-            Feed.Report(attempt.Status == LabelPrintAttemptStatus.Sent
+            Feed.Report(attempt.Status == LabelPrintAttemptStatus.SentToQueue
                     ? L["RunLabels_SentToQueue", attempt.PrinterQueueName]
                     : L["RunLabels_SendRefused", attempt.Error ?? string.Empty],
-                error: attempt.Status != LabelPrintAttemptStatus.Sent);
+                isError: attempt.Status != LabelPrintAttemptStatus.SentToQueue);
             await TryReloadArtifactsAsync(session);
         }
         catch (Exception exception)
         {
-            Feed.Report(L["RunLabels_SendFailed", Refused(exception)], error: true);
+            Feed.Report(L["RunLabels_SendFailed", Refused(exception)], isError: true);
             // The send may have been recorded before failing, so the list is refreshed on this
             // path too.
             await TryReloadArtifactsAsync(session);
@@ -651,7 +651,7 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
             // User-triggered refreshes report to the feed; silent ones leave an inline error only
             // when the run is still shown.
             if (reportFailure)
-                Feed.Report(L["RunLabels_RefreshFailed", Refused(exception)], error: true);
+                Feed.Report(L["RunLabels_RefreshFailed", Refused(exception)], isError: true);
             else if (_loadedSessionId == session.Id)
             {
                 _loadError = L["RunLabels_RefreshFailed", Refused(exception)];
@@ -891,8 +891,8 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
             .FirstOrDefault();
         return latest?.Status switch
         {
-            LabelPrintAttemptStatus.Sent => "sent",
-            LabelPrintAttemptStatus.Uncertain => "uncertain",
+            LabelPrintAttemptStatus.SentToQueue => "sent",
+            LabelPrintAttemptStatus.Sending => "uncertain",
             LabelPrintAttemptStatus.Failed => "failed",
             _ => "neutral",
         };
@@ -900,16 +900,16 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
 
     private string AttemptStatusText(LabelPrintAttemptStatus status) => L[status switch
     {
-        LabelPrintAttemptStatus.Uncertain => "RunLabels_AttemptUncertain",
-        LabelPrintAttemptStatus.Sent => "RunLabels_AttemptSent",
+        LabelPrintAttemptStatus.Sending => "RunLabels_AttemptUncertain",
+        LabelPrintAttemptStatus.SentToQueue => "RunLabels_AttemptSent",
         LabelPrintAttemptStatus.Failed => "RunLabels_AttemptFailed",
         _ => "RunLabels_AttemptUnknown",
     }];
 
     private static string AttemptStatusClass(LabelPrintAttemptStatus status) => status switch
     {
-        LabelPrintAttemptStatus.Uncertain => "uncertain",
-        LabelPrintAttemptStatus.Sent => "sent",
+        LabelPrintAttemptStatus.Sending => "uncertain",
+        LabelPrintAttemptStatus.SentToQueue => "sent",
         LabelPrintAttemptStatus.Failed => "failed",
         _ => "neutral",
     };

@@ -302,10 +302,10 @@ public partial class RunReportPanel : ComponentBase, IDisposable
             // both paths re-read the archive so the new attempt row appears.
             var attempt = await Processes.ResendReportAsync(session, artifact.Id, queue);
             Feed.Report(
-                attempt.Status == LabelPrintAttemptStatus.Queued
+                attempt.Status == LabelPrintAttemptStatus.SentToQueue
                     ? L["RunReport_SentToQueue", attempt.PrinterQueueName]
                     : L["RunReport_SendFailed", attempt.Error ?? string.Empty],
-                anomaly: attempt.Status != LabelPrintAttemptStatus.Queued);
+                isError: attempt.Status != LabelPrintAttemptStatus.SentToQueue);
             await TryReloadArtifactsAsync(session);
         }
         catch (Exception e)
@@ -1010,7 +1010,7 @@ public partial class RunReportPanel : ComponentBase, IDisposable
                 builder.AddAttribute(104, "class", "hist-label-status " + AttemptStatusClass(attempt.Status));
                 // A pending attempt gets a hint that its outcome is not yet known; other statuses
                 // get no title.
-                builder.AddAttribute(105, "title", attempt.Status == LabelPrintAttemptStatus.Pending
+                builder.AddAttribute(105, "title", attempt.Status == LabelPrintAttemptStatus.Sending
                     ? L["RunReport_SendingUnknown"].Value
                     : null);
                 builder.AddContent(106, AttemptStatusText(attempt.Status));
