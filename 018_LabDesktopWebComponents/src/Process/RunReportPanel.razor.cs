@@ -634,6 +634,23 @@ public partial class RunReportPanel : ComponentBase, IDisposable
             ?? (queuePicked ? null : text["RunReport_PickQueue"].Value);
     }
 
+    /// <summary>Why opening the published file has to wait right now, or null.</summary>
+    private string? OpenBlockReason =>
+        OpenPublishedFileBlockReason(_openingArtifactId is not null, _busyArtifactId is not null, _generating, L);
+
+    /// <summary>Why a new report cannot be generated right now, or null.</summary>
+    private string? GenerateBlockReason =>
+        RenderReportBlockReason(_loading, _generating, _busyArtifactId is not null, _openingArtifactId is not null, Session.IsActive, L);
+
+    /// <summary>Why the queue picker is disabled right now, or null.</summary>
+    private string? ResendQueuePickBlockReason =>
+        ResendQueueBlockReason(StationRefusal, _busyArtifactId is not null, _openingArtifactId is not null, _generating, _installedQueues.Count > 0, L);
+
+    /// <summary>Why this artifact's Resend button is disabled right now, or null.</summary>
+    private string? ResendBlockReason(RunReportArtifact artifact) =>
+        SubmitRegisteredBlockReason(StationRefusal, _busyArtifactId is not null, _openingArtifactId is not null, _generating,
+            _installedQueues.Count > 0, !string.IsNullOrWhiteSpace(QueueFor(artifact.Id)), L);
+
     /// <summary>Why a new report cannot be rendered right now, or null.</summary>
     internal static string? RenderReportBlockReason(
         bool loading, bool generating, bool sending, bool opening, bool runActive,
