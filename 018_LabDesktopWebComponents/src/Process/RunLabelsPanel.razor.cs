@@ -712,25 +712,25 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
         AddText(options, LabelFieldSourceKind.ProcedureCode, L["RunLabels_SourceProcedureCode"], history?.ProcedureCode);
         // The run id is always available, so at least this option and the start time exist even
         // without history.
-        AddText(options, LabelFieldSourceKind.SessionId, L["RunLabels_SourceRunId"], Session.Id.ToString("D"));
-        AddDate(options, LabelFieldSourceKind.SessionStartedAt,
+        AddText(options, LabelFieldSourceKind.RunId, L["RunLabels_SourceRunId"], Session.Id.ToString("D"));
+        AddDate(options, LabelFieldSourceKind.RunStartedAt,
             L["RunLabels_SourceRunStarted"], history?.StartedAt ?? Session.StartedAt);
         // Finish time and duration are offered only for finished runs; a negative duration from
         // clock skew is clamped to zero.
         if ((history?.FinishedAt ?? Session.FinishedAt) is { } finished)
         {
-            AddDate(options, LabelFieldSourceKind.SessionFinishedAt,
+            AddDate(options, LabelFieldSourceKind.RunFinishedAt,
                 L["RunLabels_SourceRunFinished"], finished);
             // Example: started 10:00:00, finished 10:02:30 gives 150 seconds.
-            AddNumber(options, LabelFieldSourceKind.SessionDurationSeconds,
+            AddNumber(options, LabelFieldSourceKind.RunDuration,
                 L["RunLabels_SourceRunDuration"],
                 Math.Max(0, (finished - (history?.StartedAt ?? Session.StartedAt)).TotalSeconds));
         }
-        AddText(options, LabelFieldSourceKind.SessionState,
+        AddText(options, LabelFieldSourceKind.RunState,
             L["RunLabels_SourceRunState"], (history?.TerminalState ?? Session.State).ToString());
-        AddText(options, LabelFieldSourceKind.SessionVerdict,
+        AddText(options, LabelFieldSourceKind.RunVerdict,
             L["RunLabels_SourceRunVerdict"], VerdictText(history?.Verdict ?? Session.Verdict));
-        AddText(options, LabelFieldSourceKind.TerminationReason,
+        AddText(options, LabelFieldSourceKind.RunTerminationReason,
             L["RunLabels_SourceRunTermination"],
             TerminationText(history?.TerminationReason ?? Session.TerminationReason));
         // Blank metadata values are skipped; the source id prefers the metadata field definition
@@ -742,7 +742,7 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
                 ? SourceValueShape.Number
                 : SourceValueShape.Text;
             options.Add(Source(
-                LabelFieldSourceKind.RunMetadata,
+                LabelFieldSourceKind.Metadata,
                 L["RunLabels_SourceMetadata", value.Name],
                 value.Value,
                 shape,
@@ -759,7 +759,7 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
                     criterion.CycleNumber, L[key].Value].Value;
             AddCriterionText(options, criterion, LabelFieldSourceKind.CriterionName,
                 Facet("RunLabels_FacetName"), criterion.CriterionName);
-            AddCriterionText(options, criterion, LabelFieldSourceKind.CriterionChannelName,
+            AddCriterionText(options, criterion, LabelFieldSourceKind.CriterionChannel,
                 Facet("RunLabels_FacetChannel"), criterion.ChannelName);
             AddCriterionText(options, criterion, LabelFieldSourceKind.CriterionLimits,
                 Facet("RunLabels_FacetLimits"), criterion.Limits);
@@ -772,7 +772,7 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
             if (criterion.WindowStartedAt is { } windowStarted)
                 AddCriterionDate(options, criterion, LabelFieldSourceKind.CriterionWindowStartedAt,
                     Facet("RunLabels_FacetWindowStart"), windowStarted);
-            AddCriterionDate(options, criterion, LabelFieldSourceKind.CriterionWindowEndedAt,
+            AddCriterionDate(options, criterion, LabelFieldSourceKind.CriterionClosedAt,
                 Facet("RunLabels_FacetWindowEnd"), criterion.ClosedAt);
             AddCriterionNumber(options, criterion,
                 LabelFieldSourceKind.CriterionSamplesEvaluated,
@@ -930,8 +930,8 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
 
     private static string OutcomeText(CriterionOutcome outcome) => outcome switch
     {
-        CriterionOutcome.OK => "OK",
-        CriterionOutcome.NOK => "NOK",
+        CriterionOutcome.Ok => "OK",
+        CriterionOutcome.Nok => "NOK",
         _ => "Indeterminate",
     };
 
