@@ -738,7 +738,7 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
         foreach (var value in _metadata.Where(value => !string.IsNullOrWhiteSpace(value.Value))
                      .OrderBy(value => value.Order).ThenBy(value => value.Id))
         {
-            var shape = value.Kind == MetadataFieldKind.Number
+            var shape = value.Kind == MetadataFieldKind.Numeric
                 ? SourceValueShape.Number
                 : SourceValueShape.Text;
             options.Add(Source(
@@ -922,8 +922,8 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
 
     private static string VerdictText(RunVerdict verdict) => verdict switch
     {
-        RunVerdict.OK => "OK",
-        RunVerdict.NOK => "NOK",
+        RunVerdict.Ok => "OK",
+        RunVerdict.Nok => "NOK",
         RunVerdict.Indeterminate => "Indeterminate",
         _ => "None",
     };
