@@ -527,7 +527,7 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
         }
         catch (Exception exception)
         {
-            Feed.Report(L["RunLabels_RecordFailed", Refused(exception)], error: true);
+            Feed.Report(L["RunLabels_RecordFailed", Refused(exception)], isError: true);
         }
         finally
         {
@@ -547,15 +547,15 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
             var attempt = await Labels.ReprintAsync(session, artifact.Id, queue);
             // A returned attempt may be a refusal and not an exception; both paths reload so the
             // new attempt shows in the list.
-            Feed.Report(attempt.Status == LabelPrintAttemptStatus.Sent
+            Feed.Report(attempt.Status == LabelPrintAttemptStatus.SentToQueue
                     ? L["RunLabels_SentToQueue", attempt.PrinterQueueName]
                     : L["RunLabels_SendRefused", attempt.Error ?? string.Empty],
-                error: attempt.Status != LabelPrintAttemptStatus.Sent);
+                isError: attempt.Status != LabelPrintAttemptStatus.SentToQueue);
             await TryReloadArtifactsAsync(session);
         }
         catch (Exception exception)
         {
-            Feed.Report(L["RunLabels_SendFailed", Refused(exception)], error: true);
+            Feed.Report(L["RunLabels_SendFailed", Refused(exception)], isError: true);
             // The send may have been recorded before failing, so the list is refreshed on this
             // path too.
             await TryReloadArtifactsAsync(session);
@@ -651,7 +651,7 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
             // User-triggered refreshes report to the feed; silent ones leave an inline error only
             // when the run is still shown.
             if (reportFailure)
-                Feed.Report(L["RunLabels_RefreshFailed", Refused(exception)], error: true);
+                Feed.Report(L["RunLabels_RefreshFailed", Refused(exception)], isError: true);
             else if (_loadedSessionId == session.Id)
             {
                 _loadError = L["RunLabels_RefreshFailed", Refused(exception)];
@@ -712,25 +712,25 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
         AddText(options, LabelFieldSourceKind.ProcedureCode, L["RunLabels_SourceProcedureCode"], history?.ProcedureCode);
         // The run id is always available, so at least this option and the start time exist even
         // without history.
-        AddText(options, LabelFieldSourceKind.SessionId, L["RunLabels_SourceRunId"], Session.Id.ToString("D"));
-        AddDate(options, LabelFieldSourceKind.SessionStartedAt,
+        AddText(options, LabelFieldSourceKind.RunId, L["RunLabels_SourceRunId"], Session.Id.ToString("D"));
+        AddDate(options, LabelFieldSourceKind.RunStartedAt,
             L["RunLabels_SourceRunStarted"], history?.StartedAt ?? Session.StartedAt);
         // Finish time and duration are offered only for finished runs; a negative duration from
         // clock skew is clamped to zero.
         if ((history?.FinishedAt ?? Session.FinishedAt) is { } finished)
         {
-            AddDate(options, LabelFieldSourceKind.SessionFinishedAt,
+            AddDate(options, LabelFieldSourceKind.RunFinishedAt,
                 L["RunLabels_SourceRunFinished"], finished);
             // Example: started 10:00:00, finished 10:02:30 gives 150 seconds.
-            AddNumber(options, LabelFieldSourceKind.SessionDurationSeconds,
+            AddNumber(options, LabelFieldSourceKind.RunDuration,
                 L["RunLabels_SourceRunDuration"],
                 Math.Max(0, (finished - (history?.StartedAt ?? Session.StartedAt)).TotalSeconds));
         }
-        AddText(options, LabelFieldSourceKind.SessionState,
+        AddText(options, LabelFieldSourceKind.RunState,
             L["RunLabels_SourceRunState"], (history?.TerminalState ?? Session.State).ToString());
-        AddText(options, LabelFieldSourceKind.SessionVerdict,
+        AddText(options, LabelFieldSourceKind.RunVerdict,
             L["RunLabels_SourceRunVerdict"], VerdictText(history?.Verdict ?? Session.Verdict));
-        AddText(options, LabelFieldSourceKind.TerminationReason,
+        AddText(options, LabelFieldSourceKind.RunTerminationReason,
             L["RunLabels_SourceRunTermination"],
             TerminationText(history?.TerminationReason ?? Session.TerminationReason));
         // Blank metadata values are skipped; the source id prefers the metadata field definition
@@ -738,11 +738,11 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
         foreach (var value in _metadata.Where(value => !string.IsNullOrWhiteSpace(value.Value))
                      .OrderBy(value => value.Order).ThenBy(value => value.Id))
         {
-            var shape = value.Kind == MetadataFieldKind.Number
+            var shape = value.Kind == MetadataFieldKind.Numeric
                 ? SourceValueShape.Number
                 : SourceValueShape.Text;
             options.Add(Source(
-                LabelFieldSourceKind.RunMetadata,
+                LabelFieldSourceKind.Metadata,
                 L["RunLabels_SourceMetadata", value.Name],
                 value.Value,
                 shape,
@@ -759,7 +759,7 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
                     criterion.CycleNumber, L[key].Value].Value;
             AddCriterionText(options, criterion, LabelFieldSourceKind.CriterionName,
                 Facet("RunLabels_FacetName"), criterion.CriterionName);
-            AddCriterionText(options, criterion, LabelFieldSourceKind.CriterionChannelName,
+            AddCriterionText(options, criterion, LabelFieldSourceKind.CriterionChannel,
                 Facet("RunLabels_FacetChannel"), criterion.ChannelName);
             AddCriterionText(options, criterion, LabelFieldSourceKind.CriterionLimits,
                 Facet("RunLabels_FacetLimits"), criterion.Limits);
@@ -772,7 +772,7 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
             if (criterion.WindowStartedAt is { } windowStarted)
                 AddCriterionDate(options, criterion, LabelFieldSourceKind.CriterionWindowStartedAt,
                     Facet("RunLabels_FacetWindowStart"), windowStarted);
-            AddCriterionDate(options, criterion, LabelFieldSourceKind.CriterionWindowEndedAt,
+            AddCriterionDate(options, criterion, LabelFieldSourceKind.CriterionClosedAt,
                 Facet("RunLabels_FacetWindowEnd"), criterion.ClosedAt);
             AddCriterionNumber(options, criterion,
                 LabelFieldSourceKind.CriterionSamplesEvaluated,
@@ -891,8 +891,8 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
             .FirstOrDefault();
         return latest?.Status switch
         {
-            LabelPrintAttemptStatus.Sent => "sent",
-            LabelPrintAttemptStatus.Uncertain => "uncertain",
+            LabelPrintAttemptStatus.SentToQueue => "sent",
+            LabelPrintAttemptStatus.Sending => "uncertain",
             LabelPrintAttemptStatus.Failed => "failed",
             _ => "neutral",
         };
@@ -900,16 +900,16 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
 
     private string AttemptStatusText(LabelPrintAttemptStatus status) => L[status switch
     {
-        LabelPrintAttemptStatus.Uncertain => "RunLabels_AttemptUncertain",
-        LabelPrintAttemptStatus.Sent => "RunLabels_AttemptSent",
+        LabelPrintAttemptStatus.Sending => "RunLabels_AttemptUncertain",
+        LabelPrintAttemptStatus.SentToQueue => "RunLabels_AttemptSent",
         LabelPrintAttemptStatus.Failed => "RunLabels_AttemptFailed",
         _ => "RunLabels_AttemptUnknown",
     }];
 
     private static string AttemptStatusClass(LabelPrintAttemptStatus status) => status switch
     {
-        LabelPrintAttemptStatus.Uncertain => "uncertain",
-        LabelPrintAttemptStatus.Sent => "sent",
+        LabelPrintAttemptStatus.Sending => "uncertain",
+        LabelPrintAttemptStatus.SentToQueue => "sent",
         LabelPrintAttemptStatus.Failed => "failed",
         _ => "neutral",
     };
@@ -922,16 +922,16 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
 
     private static string VerdictText(RunVerdict verdict) => verdict switch
     {
-        RunVerdict.OK => "OK",
-        RunVerdict.NOK => "NOK",
+        RunVerdict.Ok => "OK",
+        RunVerdict.Nok => "NOK",
         RunVerdict.Indeterminate => "Indeterminate",
         _ => "None",
     };
 
     private static string OutcomeText(CriterionOutcome outcome) => outcome switch
     {
-        CriterionOutcome.OK => "OK",
-        CriterionOutcome.NOK => "NOK",
+        CriterionOutcome.Ok => "OK",
+        CriterionOutcome.Nok => "NOK",
         _ => "Indeterminate",
     };
 

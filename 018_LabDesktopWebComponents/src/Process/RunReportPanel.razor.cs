@@ -302,10 +302,10 @@ public partial class RunReportPanel : ComponentBase, IDisposable
             // both paths re-read the archive so the new attempt row appears.
             var attempt = await Processes.ResendReportAsync(session, artifact.Id, queue);
             Feed.Report(
-                attempt.Status == LabelPrintAttemptStatus.Queued
+                attempt.Status == LabelPrintAttemptStatus.SentToQueue
                     ? L["RunReport_SentToQueue", attempt.PrinterQueueName]
                     : L["RunReport_SendFailed", attempt.Error ?? string.Empty],
-                anomaly: attempt.Status != LabelPrintAttemptStatus.Queued);
+                isError: attempt.Status != LabelPrintAttemptStatus.SentToQueue);
             await TryReloadArtifactsAsync(session);
         }
         catch (Exception e)
@@ -633,6 +633,23 @@ public partial class RunReportPanel : ComponentBase, IDisposable
         return ResendQueueBlockReason(stationRefusal, sending, opening, generating, queueInstalled, text)
             ?? (queuePicked ? null : text["RunReport_PickQueue"].Value);
     }
+
+    /// <summary>Why opening the published file has to wait right now, or null.</summary>
+    private string? OpenBlockReason =>
+        OpenPublishedFileBlockReason(_openingArtifactId is not null, _busyArtifactId is not null, _generating, L);
+
+    /// <summary>Why a new report cannot be generated right now, or null.</summary>
+    private string? GenerateBlockReason =>
+        RenderReportBlockReason(_loading, _generating, _busyArtifactId is not null, _openingArtifactId is not null, Session.IsActive, L);
+
+    /// <summary>Why the queue picker is disabled right now, or null.</summary>
+    private string? ResendQueuePickBlockReason =>
+        ResendQueueBlockReason(StationRefusal, _busyArtifactId is not null, _openingArtifactId is not null, _generating, _installedQueues.Count > 0, L);
+
+    /// <summary>Why this artifact's Resend button is disabled right now, or null.</summary>
+    private string? ResendBlockReason(RunReportArtifact artifact) =>
+        SubmitRegisteredBlockReason(StationRefusal, _busyArtifactId is not null, _openingArtifactId is not null, _generating,
+            _installedQueues.Count > 0, !string.IsNullOrWhiteSpace(QueueFor(artifact.Id)), L);
 
     /// <summary>Why a new report cannot be rendered right now, or null.</summary>
     internal static string? RenderReportBlockReason(
@@ -1010,7 +1027,7 @@ public partial class RunReportPanel : ComponentBase, IDisposable
                 builder.AddAttribute(104, "class", "hist-label-status " + AttemptStatusClass(attempt.Status));
                 // A pending attempt gets a hint that its outcome is not yet known; other statuses
                 // get no title.
-                builder.AddAttribute(105, "title", attempt.Status == LabelPrintAttemptStatus.Pending
+                builder.AddAttribute(105, "title", attempt.Status == LabelPrintAttemptStatus.Sending
                     ? L["RunReport_SendingUnknown"].Value
                     : null);
                 builder.AddContent(106, AttemptStatusText(attempt.Status));
