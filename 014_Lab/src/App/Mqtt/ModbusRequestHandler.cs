@@ -445,13 +445,13 @@ internal sealed class ModbusRequestHandler
         return answer;
     }
 
-    // The exception a write's outcome comes to: none for a written or skipped value, an illegal address or value where the map or the value was wrong, busy where the write did not go through this time, and a device failure for everything else.
+    // The exception a write's outcome comes to: none for a written value, an illegal address or value where the map or the value was wrong, busy where a later write took its place, and a device failure for everything else.
     internal static byte? MapLogicStatus(LogicWriteOutcome outcome) => outcome.Status switch
     {
-        LogicWriteStatus.Written or LogicWriteStatus.Skip => null,
+        LogicWriteStatus.Written => null,
         LogicWriteStatus.UnknownTag => 2,
         LogicWriteStatus.InvalidValue => 3,
-        LogicWriteStatus.Busy or LogicWriteStatus.Superseded => 6,
+        LogicWriteStatus.Superseded => 6,
         _ => 4,
     };
 

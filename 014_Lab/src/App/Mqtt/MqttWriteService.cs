@@ -520,9 +520,7 @@ internal sealed class MqttWriteService(
         try
         {
             var outcome = await submission.ConfigureAwait(false);
-            // Substituted is counted as accepted, so a write the funnel carried out with another
-            // value is reported as a recovery, not a failure.
-            if (outcome.Status is LogicWriteStatus.Written or LogicWriteStatus.Substituted)
+            if (outcome.Status is LogicWriteStatus.Written)
             {
                 accepted();
                 return;
