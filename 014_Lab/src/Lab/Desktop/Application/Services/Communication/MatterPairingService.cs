@@ -96,88 +96,13 @@ public sealed class MatterPairingService (ConnectorWorker worker, IStationMutati
         };
     }
 
-    /// <summary>
-    /// These maps are one-to-one by name; adding a member to either enum needs a matching arm here,
-    /// or the new value throws instead of being translated.
-    /// </summary>
-    internal static MatterPairingStage ToTranslatorStage (MatterPairingStage stage) => stage switch {
-        MatterPairingStage.Validating => MatterPairingStage.Validating,
-        MatterPairingStage.SearchingBluetooth => MatterPairingStage.SearchingBluetooth,
-        MatterPairingStage.Pairing => MatterPairingStage.Pairing,
-        MatterPairingStage.ConfiguringNetwork => MatterPairingStage.ConfiguringNetwork,
-        MatterPairingStage.WaitingForNetwork => MatterPairingStage.WaitingForNetwork,
-        MatterPairingStage.SavingFabric => MatterPairingStage.SavingFabric,
-        MatterPairingStage.Completed => MatterPairingStage.Completed,
-        _ => throw new ArgumentOutOfRangeException (nameof (stage), stage, null),
-    };
-
-    internal static MatterPairingFailure ToTranslatorFailure (MatterPairingFailure failure) => failure switch {
-        MatterPairingFailure.InvalidSetupCode => MatterPairingFailure.InvalidSetupCode,
-        MatterPairingFailure.InvalidThreadDataset => MatterPairingFailure.InvalidThreadDataset,
-        MatterPairingFailure.InvalidWiFiCredentials => MatterPairingFailure.InvalidWiFiCredentials,
-        MatterPairingFailure.BluetoothUnavailable => MatterPairingFailure.BluetoothUnavailable,
-        MatterPairingFailure.BluetoothPermissionDenied => MatterPairingFailure.BluetoothPermissionDenied,
-        MatterPairingFailure.BluetoothDisabled => MatterPairingFailure.BluetoothDisabled,
-        MatterPairingFailure.DeviceNotFound => MatterPairingFailure.DeviceNotFound,
-        MatterPairingFailure.SetupCodeRejected => MatterPairingFailure.SetupCodeRejected,
-        MatterPairingFailure.DeviceNeedsWiFi => MatterPairingFailure.DeviceNeedsWiFi,
-        MatterPairingFailure.DeviceNeedsThread => MatterPairingFailure.DeviceNeedsThread,
-        MatterPairingFailure.DeviceUsesEthernet => MatterPairingFailure.DeviceUsesEthernet,
-        MatterPairingFailure.DeviceNetworkNotReported => MatterPairingFailure.DeviceNetworkNotReported,
-        MatterPairingFailure.WiFiNetworkNotFound => MatterPairingFailure.WiFiNetworkNotFound,
-        MatterPairingFailure.WiFiAuthenticationFailed => MatterPairingFailure.WiFiAuthenticationFailed,
-        MatterPairingFailure.NetworkJoinFailed => MatterPairingFailure.NetworkJoinFailed,
-        MatterPairingFailure.OperationalSessionFailed => MatterPairingFailure.OperationalSessionFailed,
-        MatterPairingFailure.FabricPersistenceFailed => MatterPairingFailure.FabricPersistenceFailed,
-        MatterPairingFailure.CommissioningBusy => MatterPairingFailure.CommissioningBusy,
-        MatterPairingFailure.Unexpected => MatterPairingFailure.Unexpected,
-        _ => throw new ArgumentOutOfRangeException (nameof (failure), failure, null),
-    };
-
-    internal static MatterPairingStage ToDomainStage (MatterPairingStage stage) => stage switch {
-        MatterPairingStage.Validating => MatterPairingStage.Validating,
-        MatterPairingStage.SearchingBluetooth => MatterPairingStage.SearchingBluetooth,
-        MatterPairingStage.Pairing => MatterPairingStage.Pairing,
-        MatterPairingStage.ConfiguringNetwork => MatterPairingStage.ConfiguringNetwork,
-        MatterPairingStage.WaitingForNetwork => MatterPairingStage.WaitingForNetwork,
-        MatterPairingStage.SavingFabric => MatterPairingStage.SavingFabric,
-        MatterPairingStage.Completed => MatterPairingStage.Completed,
-        _ => throw new ArgumentOutOfRangeException (nameof (stage), stage, null),
-    };
-
-    internal static MatterPairingFailure ToDomainFailure (MatterPairingFailure failure) => failure switch {
-        MatterPairingFailure.InvalidSetupCode => MatterPairingFailure.InvalidSetupCode,
-        MatterPairingFailure.InvalidThreadDataset => MatterPairingFailure.InvalidThreadDataset,
-        MatterPairingFailure.InvalidWiFiCredentials => MatterPairingFailure.InvalidWiFiCredentials,
-        MatterPairingFailure.BluetoothUnavailable => MatterPairingFailure.BluetoothUnavailable,
-        MatterPairingFailure.BluetoothPermissionDenied => MatterPairingFailure.BluetoothPermissionDenied,
-        MatterPairingFailure.BluetoothDisabled => MatterPairingFailure.BluetoothDisabled,
-        MatterPairingFailure.DeviceNotFound => MatterPairingFailure.DeviceNotFound,
-        MatterPairingFailure.SetupCodeRejected => MatterPairingFailure.SetupCodeRejected,
-        MatterPairingFailure.DeviceNeedsWiFi => MatterPairingFailure.DeviceNeedsWiFi,
-        MatterPairingFailure.DeviceNeedsThread => MatterPairingFailure.DeviceNeedsThread,
-        MatterPairingFailure.DeviceUsesEthernet => MatterPairingFailure.DeviceUsesEthernet,
-        MatterPairingFailure.DeviceNetworkNotReported => MatterPairingFailure.DeviceNetworkNotReported,
-        MatterPairingFailure.WiFiNetworkNotFound => MatterPairingFailure.WiFiNetworkNotFound,
-        MatterPairingFailure.WiFiAuthenticationFailed => MatterPairingFailure.WiFiAuthenticationFailed,
-        MatterPairingFailure.NetworkJoinFailed => MatterPairingFailure.NetworkJoinFailed,
-        MatterPairingFailure.OperationalSessionFailed => MatterPairingFailure.OperationalSessionFailed,
-        MatterPairingFailure.FabricPersistenceFailed => MatterPairingFailure.FabricPersistenceFailed,
-        MatterPairingFailure.CommissioningBusy => MatterPairingFailure.CommissioningBusy,
-        MatterPairingFailure.Unexpected => MatterPairingFailure.Unexpected,
-        _ => throw new ArgumentOutOfRangeException (nameof (failure), failure, null),
-    };
-
-    /// <summary>
-    /// Throws ArgumentOutOfRangeException for a stage with no domain counterpart, which would
-    /// surface from the driver's Report call.
-    /// </summary>
+    /// <summary>The driver port reports on the domain's own stage and failure enums, so these copy them across.</summary>
     internal static MatterPairingProgress ToDomainProgress (Opc.Ua.Edge.Translator.Interfaces.MatterPairingProgress progress) =>
-        new (ToDomainStage (progress.Stage), progress.CanCancel);
+        new (progress.Stage, progress.CanCancel);
 
     internal static MatterPairingException ToDomainException (Opc.Ua.Edge.Translator.Interfaces.MatterPairingException failure)
     {
-        return new MatterPairingException (ToDomainFailure (failure.Failure), failure.CommissionedNodeId, failure);
+        return new MatterPairingException (failure.Failure, failure.CommissionedNodeId, failure);
     }
 
     /// <summary>Remembers the last stage the driver announced, without widening the driver port's own progress type.</summary>
