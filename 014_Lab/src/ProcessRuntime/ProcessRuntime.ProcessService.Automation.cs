@@ -169,7 +169,7 @@ internal sealed partial class ProcessService
     command switch
     {
       ProcessRunCommand.Start => session is { IsRunning: true },
-      ProcessRunCommand.Pause => session is { State: DaqSessionState.Held },
+      ProcessRunCommand.Hold => session is { State: DaqSessionState.Held },
       ProcessRunCommand.Resume => session is { IsActive: true },
       ProcessRunCommand.Stop => session is { IsActive: true },
       _ => false

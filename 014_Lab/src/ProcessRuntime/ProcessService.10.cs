@@ -170,7 +170,7 @@ internal sealed partial class ProcessService : IProcessService,
                 return;
             }
         }
-        _ = ReleaseMaterializationAsync(session.Id);
+        _ = InterlockStopInternalAsync(session.Id);
     }
 
     /// <summary>
@@ -290,8 +290,8 @@ internal sealed partial class ProcessService : IProcessService,
     /// </summary>
     public string? GetUnitExecutionBlockReason(Guid unitId)
     {
-        if (!processModels.Any(model => model.Units.Any(unit =>
-                unit.Id == unitId && unit.StopInterlock is { Enabled: true })))
+        if (!processModels.Any(model => model.StopInterlockEnabled && model.Units.Any(unit =>
+                unit.Id == unitId)))
             return null;
         lock (syncRoot)
         {

@@ -87,7 +87,7 @@ namespace ProcessRuntime
                 {
                     foreach (StatusChange change in changes)
                     {
-                        change.State.Status = change.Status;
+                        change.Runtime.Status = change.Status;
                     }
 
                     foreach ((Guid unitId, InterlockState state) in additions)
@@ -219,7 +219,7 @@ namespace ProcessRuntime
             {
                 foreach (StatusChange change in changes)
                 {
-                    change.State.Status = change.Status;
+                    change.Runtime.Status = change.Status;
                 }
             });
         }
@@ -361,7 +361,7 @@ namespace ProcessRuntime
 
             foreach (ProcessModel model in models)
             {
-                List<ProcessChannel> channels = model.Channels.Where(channel => channel.IsWritable).ToList();
+                List<ProcessChannel> channels = model.Channels.Where(channel => channel.Role.IsWritable()).ToList();
                 foreach (Unit unit in model.Units)
                 {
                     foreach (ProcessChannel channel in channels)

@@ -155,8 +155,7 @@ namespace ProcessRuntime
                         reason = localizer["Interlock_WaitingFirstReading"];
                     break;
             }
-            status.Reason = reason;
-            return status;
+            return status with { Reason = reason };
         }
 
         private void RecordInterlockTrip(ProcessModel model, Unit unit, StopInterlockStatus status)
@@ -296,6 +295,14 @@ namespace ProcessRuntime
             return ResumeRuntimeOperationsCore();
         }
 
+        private Task SuspendRuntimeOperationsCore()
+        {
+            // Pausing only stops new operations from starting; runs already going keep running.
+            using (stateLock.EnterScope())
+                isPaused = true;
+            return Task.CompletedTask;
+        }
+
         private Task ResumeRuntimeOperationsCore()
         {
             using (stateLock.EnterScope())
@@ -310,14 +317,14 @@ namespace ProcessRuntime
         }
         private static Task[] ArchiveUnitsAsync(IEnumerable<ActiveRun> runs) =>
             runs
-                .Select(run => run.Completion)
+                .Select(run => run.Completion.Value)
                 .ToArray();
 
         private void CompleteSessions(IEnumerable<ActiveRun> runs)
         {
             // Only runs whose completion task has already finished are removed. Unfinished runs
             // keep their handles.
-            var finished = runs.Where(run => run.Completion.IsCompleted).ToHashSet();
+            var finished = runs.Where(run => run.Completion.IsValueCreated && run.Completion.Value.IsCompleted).ToHashSet();
             if (finished.Count == 0)
                 return;
             // Iterates over a copy because RemoveRunActor changes activeSessionHandles.
@@ -490,7 +497,7 @@ namespace ProcessRuntime
         private bool HasActiveRenameLease(Guid ownerId)
         {
             using var scope = stateLock.EnterScope();
-            return renameLeases.Values.Any(lease => lease.Owner == ownerId);
+            return renameLeases.Values.Any(lease => lease.OwnerId == ownerId);
         }
 
         private RunPreparationToken BeginRunPreparation(bool trackActiveSessions = false)

@@ -165,6 +165,8 @@ namespace ProcessRuntime
             {
                 public Func<ActiveRun, Task> Callback;
                 public ActiveRun Owner;
+
+                public Task Run() => Callback(Owner);
             }
         }
     }

@@ -342,14 +342,6 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             return ct.IsCompleted;
         }
 
-        internal IEnumerable<(ProcessModel, Unit)> SelectUnitPairs(ProcessModel ct)
-        {
-            ModelScope obj = new ModelScope { Process = ct };
-            // The selection is lazy. Process.Units is read each time the result is enumerated, and
-            // every unit is paired with the same captured process.
-            return System.Linq.Enumerable.Select(obj.Process.Units, obj.PairWithProcess);
-        }
-
         internal bool UnitHasAutomation((ProcessModel, Unit) item)
         {
             // Units without automation are rejected here, so later steps that read Automation from
@@ -579,7 +571,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         {
             // A session qualifies only if it has a unit and was not imported. Sessions without a
             // UnitId are rejected here before the state is read.
-            if (ct.UnitId.HasValue && !ct.IsImported)
+            if (ct.UnitId.HasValue && ct.ImportedAt is null)
             {
                 DaqSessionState state = ct.State;
                 // Casting to uint folds two range checks into one: states 3, 4 and 5 give 0, 1 and

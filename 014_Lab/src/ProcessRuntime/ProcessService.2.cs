@@ -147,8 +147,8 @@ internal sealed partial class ProcessService :
         logicRuntime = logic;
         logicWriteSink = logicWrites;
         this.eventJournal = eventJournal;
-        ico = worker;
-        idx = notifications;
+        dataAcquisitionWorker = worker;
+        notificationService = notifications;
         notificationBridge = systemNotifications;
         this.uiDispatcher = uiDispatcher;
         reportService = reports;
@@ -167,8 +167,8 @@ internal sealed partial class ProcessService :
         databaseTableService = databaseTables ?? UnavailableDatabaseTableService.Instance;
         // The service subscribes to the worker here but nothing shown unsubscribes. The worker
         // therefore keeps this instance reachable for as long as the worker lives.
-        ico.AcquisitionRecorded += OnAcquisitionRecorded;
-        ico.SessionFaulted += OnSessionFaulted;
+        dataAcquisitionWorker.AcquisitionRecorded += OnAcquisitionRecorded;
+        dataAcquisitionWorker.SessionFaulted += OnSessionFaulted;
     }
 
     private string FormatRefusal(ProcedureRefusal refusal) =>
@@ -204,6 +204,13 @@ internal sealed partial class ProcessService :
             while (!ReferenceEquals(current, expected));
         }
     }
+
+    /// <summary>
+    /// The acquisition of a run faulted: the run is failed with the fault's cause, in the
+    /// background, since the worker raises this from its own loop.
+    /// </summary>
+    private void OnSessionFaulted(object? sender, SessionFaultedEventArgs e)
+        => _ = HandleRunFailureAsync(e.SessionId, e.Cause);
 
     private void OnAcquisitionRecorded(AcquisitionRecordedEventArgs args)
     {
@@ -328,9 +335,9 @@ internal sealed partial class ProcessService :
     public IReadOnlyList<DaqSession> GetActiveSessionsSnapshot()
     {
         var snapshot = new List<DaqSession>();
-        // Abandoned sessions are left out even though they can still be in the dictionary. The
+        // Ended sessions are left out even though they can still be in the dictionary. The
         // list is copied, so later changes to the live set do not affect it.
-        snapshot.AddRange(sessions.Values.Where(session => !session.Context.Abandoned));
+        snapshot.AddRange(sessions.Values.Where(session => session.State is not (DaqSessionState.Completed or DaqSessionState.Aborted or DaqSessionState.Failed)));
         return new ListReadOnlyWrapper<DaqSession>(snapshot);
     }
 

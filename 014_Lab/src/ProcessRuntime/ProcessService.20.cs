@@ -95,7 +95,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         /// a file are never rebuilt.
         /// </summary>
         internal bool NeedsProductivityRebuild(DaqSession session) =>
-            !session.IsProductivityProjectionCurrent && !session.IsImported && !string.IsNullOrWhiteSpace(session.DatabaseFileName);
+            !session.IsProductivityProjectionCurrent && session.ImportedAt is null && !string.IsNullOrWhiteSpace(session.DatabaseFileName);
 
         internal bool IsRecordDone(RunProductivityRecord record) => record.IsCompleted;
 
@@ -279,7 +279,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         /// imported sessions are excluded.
         /// </summary>
         internal bool IsStoppedNotImported(DaqSession session) =>
-            session.State == DaqSessionState.Completed && !session.IsImported;
+            session.State == DaqSessionState.Completed && session.ImportedAt is null;
 
         internal bool CanResume(DaqSession session) => session.IsResumable;
 
@@ -330,17 +330,6 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         internal (ProcessModel, Unit)? ToNullableUsage((ProcessModel, Unit) item) => item;
 
         internal bool HasStopInterlock(ProcessModel model) => model.StopInterlockEnabled;
-
-        /// <summary>
-        /// Pairs each unit with its owning model. The enumeration is deferred, so it reads
-        /// model.Units only when the result is iterated.
-        /// </summary>
-        internal IEnumerable<(ProcessModel, Unit)> GetUnitUsages(ProcessModel model)
-        {
-            var context = new ModelUsageContext();
-            context.Model8 = model;
-            return context.Model8.Units.Select(context.PairWithModel);
-        }
 
         internal IEnumerable<Guid> GetSessionIds(RunPreparation preparation) => preparation.SessionIds;
 
@@ -447,21 +436,6 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                 $"{Model6.Name} · {Unit6.Name}",
                 Procedure3.Name);
         }
-    }
-
-    private sealed class ModelIdentityFilter
-    {
-        public ProcessModel Model12;
-        public ProcessService Owner;
-
-        internal bool HasSameId(ProcessModel model) => model.Id == Model12.Id;
-
-        internal bool HasDifferentId(ProcessModel model) => model.Id != Model12.Id;
-
-        /// <summary>
-        /// Runs with CancellationToken.None, so this unit build cannot be cancelled by the caller.
-        /// </summary>
-        internal Task RunAsync() => Owner.BuildUnitsAsync(Model12, CancellationToken.None);
     }
 
     private sealed class CounterFieldMatcher

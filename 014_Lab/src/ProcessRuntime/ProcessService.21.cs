@@ -18,15 +18,6 @@ namespace ProcessRuntime;
 
 internal sealed partial class ProcessService : IProcessService, IRuntimeProcessLifecycle, IOccurrenceEpisodeReader, IOccurrenceWatcher, IAsyncDisposable
 {
-    private sealed class ProcessCancelClosure
-    {
-        public ProcessService Owner = null!;
-        public CancellationToken CancelToken;
-
-        internal Task<bool> TryRunAsync(Guid unitId)
-            => Owner.TryLoadUnitAsync(unitId, CancelToken);
-    }
-
     private sealed class StartPumpClosure
     {
         public ProcessService Owner = null!;
@@ -45,15 +36,6 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         /// </summary>
         internal bool IsExpired(KeyValuePair<Guid, UnitCacheEntry> entry)
             => entry.Value.NextExpirationAt <= Cutoff;
-    }
-
-    private sealed class PublishContext
-    {
-        public ProcessService Owner = null!;
-        public CancellationToken CancelToken;
-
-        internal Task<bool> TryRunUnitAsync(Unit unit)
-            => Owner.TryLoadUnitAsync(unit.Id, CancelToken);
     }
 
     private sealed class ProductivityWindowClosure

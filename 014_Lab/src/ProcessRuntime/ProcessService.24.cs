@@ -85,7 +85,7 @@ namespace ProcessRuntime
             // through GetOpenedWindows.
             state.Result = EvaluationAdmission.Refused;
 
-            DaqAcquisition acquisition = await acquisitionSampler.SampleOnceAsync(
+            DaqAcquisition acquisition = await dataAcquisitionWorker.SampleOnceAsync(
                 store,
                 BuildDaqColumns(context),
                 state.Evaluator == null
@@ -99,7 +99,7 @@ namespace ProcessRuntime
                 await state.Result.AwaitJudgedAsync(cancellationToken);
 
             if (recorders.TryGetValue(session.Id, out ActiveRecorder recorder))
-                await recorder.RecordAsync(acquisition, cancellationToken);
+                await recorder.SubmitAsync(acquisition, cancellationToken);
         }
 
         private async Task SaveRunRecordsAsync(
@@ -262,6 +262,22 @@ namespace ProcessRuntime
                 // Runs even when waiting on the gate is cancelled or clearing throws, so every
                 // session already added to ids is still completed.
                 CompleteSessions(ids);
+            }
+        }
+    
+        /// <summary>
+        /// One sample taken outside the acquisition loop: the row goes to the run's evaluator,
+        /// whose admission is kept so the caller can wait for the row to be judged.
+        /// </summary>
+        private sealed class AcquisitionState
+        {
+            public CriterionEvaluator? Evaluator;
+            public EvaluationAdmission Result;
+
+            public IReadOnlyCollection<RunCriterionWindowMarker> GetOpenedWindows(DaqAcquisition acquisition)
+            {
+                Result = Evaluator!.SubmitAndWait(acquisition);
+                return Result.OpenedWindows;
             }
         }
     }

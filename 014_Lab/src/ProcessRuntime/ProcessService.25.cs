@@ -26,7 +26,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         lock (metadataSync)
         {
             if (materializations.ContainsKey(session.Id))
-                throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.RunBeingMaterialized));
+                throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.SessionDeleteRunHoldsLocks));
         }
 
         if (session.UnitId is { } drainingUnitId)
@@ -66,7 +66,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         }
 
         if (session.UnitId is { } unitId)
-            await TryLoadUnitAsync(unitId, CancellationToken.None);
+            await RefreshUnitAsync(unitId, CancellationToken.None);
     }
 
     private async Task InitializeStoreAsync(DaqAcquisitionStoreHandle handle)
@@ -100,8 +100,8 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         }
         finally
         {
-            acquisitionEvents.AcquisitionRecorded -= OnAcquisitionRecorded;
-            acquisitionEvents.SessionFaulted -= OnSessionFaulted;
+            dataAcquisitionWorker.AcquisitionRecorded -= OnAcquisitionRecorded;
+            dataAcquisitionWorker.SessionFaulted -= OnSessionFaulted;
         }
     }
 
@@ -111,7 +111,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             return;
 
         MarkSessionCompleted(record, runId);
-        await ReleaseMaterializationAsync(runId);
+        await InterlockStopInternalAsync(runId);
     }
 
     /// <summary>

@@ -120,7 +120,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         else if (commands.Count > 1)
         {
             selected = null;
-            conflict = UnitAutomationCommandResult.InvalidSignalSet;
+            conflict = UnitAutomationCommandResult.ConflictingCommands;
         }
         else
             selected = commands[0];
@@ -146,9 +146,9 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                 if (selection.Procedure is null || !selection.SelectorQualityGood)
                     RecordCommandResult(runtime, command, UnitAutomationCommandResult.InvalidSelection, timestamp, selection.Reason);
                 else if (!metadata.Valid)
-                    RecordCommandResult(runtime, command, UnitAutomationCommandResult.InvalidArgument, timestamp, metadata.Reason);
+                    RecordCommandResult(runtime, command, UnitAutomationCommandResult.InvalidMetadata, timestamp, metadata.Reason);
                 else if (!isReady)
-                    RecordCommandResult(runtime, command, UnitAutomationCommandResult.Busy, timestamp,
+                    RecordCommandResult(runtime, command, UnitAutomationCommandResult.UnitNotReady, timestamp,
                         localizer["Automation_NotReadyForStart"]);
                 else
                 {
@@ -161,7 +161,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             {
                 DaqSession session = FindActiveSession(unit.Id);
                 if (!IsCommandSatisfied(command, session))
-                    RecordCommandResult(runtime, command, UnitAutomationCommandResult.Rejected, timestamp,
+                    RecordCommandResult(runtime, command, UnitAutomationCommandResult.IncompatibleCommand, timestamp,
                         localizer["Automation_IncompatibleCommand"]);
                 else
                 {
@@ -183,7 +183,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         {
             // InvalidOperationException from a run operation is treated as a state refusal. Start
             // reports it as Busy and every other command reports it as Rejected.
-            RecordCommandResult(runtime, command, command == ProcessRunCommand.Start ? UnitAutomationCommandResult.Busy : UnitAutomationCommandResult.Rejected,
+            RecordCommandResult(runtime, command, command == ProcessRunCommand.Start ? UnitAutomationCommandResult.UnitNotReady : UnitAutomationCommandResult.IncompatibleCommand,
                 timestamp, ex.Message);
         }
         catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
@@ -191,7 +191,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             // The filter lets OperationCanceledException propagate only when this token requested
             // it. That cancellation records no result and skips the outcome log. Any other
             // exception, including a foreign cancellation, is recorded as InternalError.
-            RecordCommandResult(runtime, command, UnitAutomationCommandResult.InternalError, timestamp, ex.Message);
+            RecordCommandResult(runtime, command, UnitAutomationCommandResult.InternalFailure, timestamp, ex.Message);
             AppLog.For(LogSource.Process).Error(ex, "Procedure command (Automation): {Command} on '{Unit}' failed internally", command, unit.Name);
         }
         // This logs whichever result was recorded last on the runtime, from a normal branch or

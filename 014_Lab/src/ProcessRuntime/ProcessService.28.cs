@@ -97,11 +97,11 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 
         await using var store = await this.daqStoreFactory.OpenAsync(session.DatabaseFileName, cancellationToken);
 
-        if (run.Procedure.ProductiveOutputMode == ProductiveOutputMode.This)
+        if (run.Procedure.ProductiveOutputMode == ProductiveOutputMode.PerCompletedCycle)
         {
             var key = FormatCycleKey(session.CurrentCycleIndex);
             var existing = (await store.GetProductivityRecordsAsync(cancellationToken))
-                .FirstOrDefault(record => record.Sequence == key);
+                .FirstOrDefault(record => record.OccurrenceKey == key);
             // A record already completed for this cycle is enqueued again instead of being
             // rebuilt. This keeps a repeated completion from writing a second record for the same
             // cycle.

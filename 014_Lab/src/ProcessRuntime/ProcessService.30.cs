@@ -89,4 +89,26 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             session.DatabaseFileName, token);
         return await store.GetCriterionResultsAsync(token);
     }
+
+    /// <summary>
+    /// Saves the model, then reloads and publishes the model list. Channel identifier replacements,
+    /// when given, are applied to the published models so running occurrences follow the rename.
+    /// A copy saved from another model is stored as a model of its own.
+    /// </summary>
+    private async Task SaveCopiedModel(
+        ProcessModel model, IReadOnlyDictionary<string, string>? channelIdentifierReplacements,
+        CancellationToken cancellationToken, ProcessModel? source)
+    {
+        await using (var scope = scopeFactory.CreateAsyncScope())
+        {
+            await scope.ServiceProvider.GetRequiredService<IProcessModelRepository>()
+                .SaveAsync(model, cancellationToken);
+        }
+
+        if (channelIdentifierReplacements is not null)
+            await ApplyReplacementsAsync(channelIdentifierReplacements, new List<Guid>(), cancellationToken);
+        else
+            await ProcessSessionsAsync(await GetModelsAsync(cancellationToken), cancellationToken);
+        modelsChangedHandlers?.Invoke(this, model);
+    }
 }

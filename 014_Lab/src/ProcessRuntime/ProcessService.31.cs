@@ -22,9 +22,9 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         IDaqAcquisitionStore acquisitionStore,
         CancellationToken cancellationToken)
     {
-        // Only Output and Both record productive output here; any other mode ends the run with
+        // Only per-run and fixed-quantity modes record productive output here; any other mode ends the run with
         // nothing recorded, and the record is dated from the session's start.
-        if (context.Procedure.ProductiveOutputMode is ProductiveOutputMode.Output or ProductiveOutputMode.Both)
+        if (context.Procedure.ProductiveOutputMode is ProductiveOutputMode.PerCompletedRun or ProductiveOutputMode.FixedQuantityPerCompletion)
         {
             await CreateRunProductivityAsync(session, context, acquisitionStore, "run", null, session.StartedAt, cancellationToken);
         }

@@ -60,7 +60,7 @@ namespace ProcessRuntime
                     source.Item2.BooleanDeclared && source.Item2.QualityGood)) &&
                 commandRequests.Count == 0)
             {
-                state.CommandResult = UnitAutomationCommandResult.None;
+                state.CommandResult = UnitAutomationCommandResult.Idle;
             }
 
             var selection = ResolveProcedureSelection(facility, automationDefinition);

@@ -98,14 +98,14 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         {
             Kind = EventJournalKind.Occurrence,
             UnitId = unitId,
-            Scope = OccurrenceEventScope.Any,
+            Scope = null,
             ObservationId = observationId,
             Offset = offset,
             Limit = limit,
         }, ct).ConfigureAwait(false);
         // The journal applies offset and limit before this filter, so a page can hold fewer than
         // limit events even when more exist.
-        return entries.OfType<OccurrenceEvent>().Where(IsScopeGlobal).ToList();
+        return entries.OfType<OccurrenceEvent>().Where(DelegateCache.Instance.IsScopeGlobal).ToList();
     }
 
     private static async Task<RunSnapshot?> LoadRunRecordAsync(IDaqAcquisitionStore store, Guid runId)

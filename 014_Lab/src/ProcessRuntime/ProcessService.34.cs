@@ -56,7 +56,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                 // Pending records read before the failure are queued for follow-up; if opening the
                 // store itself failed, outcomes is still the empty list and nothing is queued.
                 foreach (var outcome in outcomes.Where(
-                             record => record.State == ProductivityState.Pending))
+                             record => !record.IsCompleted))
                     Enqueue(outcome);
 
                 AppLog.For(LogSource.Process).Warning(ex,
@@ -71,21 +71,21 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         IDaqAcquisitionStore dueRepository,
         CancellationToken cancellationToken)
     {
-        if (context.Procedure.ProductiveOutputMode != ProductiveOutputMode.Scalar)
+        if (context.Procedure.ProductiveOutputMode != ProductiveOutputMode.PerCompletedCycle)
             return;
 
         var canonical = await dueRepository.GetProductivityRecordsAsync(cancellationToken);
         // Highest accepted cycle index, or -1 when no record is accepted, e.g. accepted cycles 0,
         // 2 and 5 give 5.
         var completedCycle = canonical
-            .Where(record => record.State == ProductivityState.Accepted)
-            .Select(record => record.Address.CycleIndex)
+            .Where(record => record.IsCompleted && record.Outcome == ProductivityOutcome.Ok)
+            .Select(record => record.CycleIndex.GetValueOrDefault(-1))
             .DefaultIfEmpty(-1)
             .Max();
         // Counts distinct cycles, so two invalidated records for cycle 3 count once.
         var failedCycles = canonical
-            .Where(record => record.State == ProductivityState.Invalidated)
-            .Select(record => record.Address.CycleIndex)
+            .Where(record => record.IsCompleted && record.Outcome == ProductivityOutcome.Nok)
+            .Select(record => record.CycleIndex.GetValueOrDefault(-1))
             .Distinct()
             .Count();
         // Counters only ever move forward through Math.Max, so a store that reports fewer cycles
@@ -107,7 +107,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 
         // Pending records are queued whether or not the counters changed.
         foreach (var outcome in canonical.Where(record =>
-                     record.State == ProductivityState.Pending))
+                     !record.IsCompleted))
             Enqueue(outcome);
     }
 
@@ -174,13 +174,11 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 
     private async Task ResumeSessionsCoreAsync(IReadOnlyList<DaqSession> sessions, CancellationToken ct)
     {
-        // Sessions left terminal but still flagged as saving were cut off by a shutdown mid-save
+        // Sessions left in the saving state were cut off by a shutdown mid-save
         // and are recorded as failed.
         var failedRuns = sessions
             .Where(
-                session => session.State == DaqSessionState.Terminal
-                           && session.Saving
-                           && ProductivityRecovery.IsTerminal(session.State));
+                session => session.State == DaqSessionState.Saving);
 
         foreach (var failedRun in failedRuns)
         {
@@ -188,7 +186,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             // Fail assigns; only a null original falls back to the value Fail left.
             var finishedAt = failedRun.FinishedAt;
             failedRun.Verdict = RunVerdict.Nok;
-            failedRun.Fail(RunFailureCause.Unexpected);
+            failedRun.Fail(RunFailureCause.InterruptedSave);
             failedRun.FinishedAt = finishedAt ?? failedRun.FinishedAt;
             await StopSessionAsync(failedRun, ct);
             AppLog.For(LogSource.Process)

@@ -158,13 +158,13 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     /// Releases a pending run's seat and resumes its held session; the seat and the hold are
     /// restored when the unit turns out to be blocked.
     /// </summary>
-    private async Task CompleteRunAsync(Guid sessionId, CancellationToken cancellationToken)
+    private async Task ReleaseRunAsync(Guid sessionId, CancellationToken cancellationToken)
     {
         // A blocked unit is refused before the seat is touched.
         if (sessions.TryGetValue(sessionId, out DaqSession? current) && current.UnitId is Guid currentUnitId)
             ThrowIfUnitBlocked(currentUnitId);
         if (!pendingRuns.TryGetValue(sessionId, out ISeatHolder? seat))
-            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.RunNotPending));
+            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.RunHasNoTemporalProfileToResume));
         seat.Release();
         if (sessions.TryGetValue(sessionId, out DaqSession? session))
             session.ResumeFromHold();

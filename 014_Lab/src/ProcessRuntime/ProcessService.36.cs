@@ -33,8 +33,8 @@ internal sealed partial class ProcessService
 
             await ResumeSessionsCoreAsync(allSessions, cancellationToken);
 
-            // Only runs whose requested state is Paused are treated as interrupted and resumed.
-            List<DaqSession> interruptedRuns = allSessions.Where(static run => run.RequestedState == DaqSessionState.Held)
+            // Only runs left resumable (created or running) are treated as interrupted and resumed.
+            List<DaqSession> interruptedRuns = allSessions.Where(static run => run.IsResumable)
                 .ToList();
 
             List<DaqSession> legacyRunsWithoutOwnerIdentity = [];
@@ -47,7 +47,7 @@ internal sealed partial class ProcessService
                 {
                     foreach (DaqSession run in group)
                     {
-                        run.Fail(RunFailureCause.MissingOwnerIdentity);
+                        run.Fail(RunFailureCause.Resume);
                         await StopSessionAsync(run, cancellationToken);
                     }
 
@@ -55,15 +55,15 @@ internal sealed partial class ProcessService
                 }
 
                 List<DaqSession> ordered = group
-                    .OrderBy(static run => run.CreatedAtUtc)
+                    .OrderBy(static run => run.StartedAt)
                     .ThenBy(static run => run.Id)
                     .ToList();
-                // The oldest run keeps the unit. Ties on CreatedAtUtc are broken by Id, so the
+                // The oldest run keeps the unit. Ties on StartedAt are broken by Id, so the
                 // same run wins on every start-up. Every later run on the same unit is failed.
                 legacyRunsWithoutOwnerIdentity.Add(ordered[0]);
                 foreach (DaqSession duplicate in ordered.Skip(1))
                 {
-                    duplicate.Fail(RunFailureCause.MissingOwnerIdentity);
+                    duplicate.Fail(RunFailureCause.Resume);
                     await StopSessionAsync(duplicate, cancellationToken);
                     AppLog.For(LogSource.Process).Error(
                         "Legacy run {Run} was failed during resume because unit {UnitId} is already owned by older run {OwnerRun}",
@@ -72,7 +72,7 @@ internal sealed partial class ProcessService
             }
 
             List<DaqSession> runs = legacyRunsWithoutOwnerIdentity
-                .OrderBy(static run => run.CreatedAtUtc)
+                .OrderBy(static run => run.StartedAt)
                 .ThenBy(static run => run.Id)
                 .ToList();
             // Admission runs while the preparation token is still open, and the token is aborted
@@ -131,7 +131,7 @@ internal sealed partial class ProcessService
                                 : null;
                             if (context is null)
                             {
-                                run.Fail(RunFailureCause.MissingOwnerIdentity);
+                                run.Fail(RunFailureCause.Resume);
                                 await StopSessionAsync(run, cancellationToken);
                                 continue;
                             }
@@ -196,7 +196,7 @@ internal sealed partial class ProcessService
                             // Manual-stop runs that are not already running are held. A state
                             // change is raised either way, and the run still goes to the
                             // activation list.
-                            if (context.Procedure.Mode == ProcessMode.ManualStop)
+                            if (context.Procedure.Mode == ProcessMode.Instant)
                             {
                                 if (run.State != DaqSessionState.Running)
                                 {
@@ -219,7 +219,7 @@ internal sealed partial class ProcessService
                                 if (persistedActivation)
                                 {
                                     MarkSessionCompleted(preparation, run.Id);
-                                    await FailRunAsync(run.Id, RunFailureCause.MissingOwnerIdentity);
+                                    await FailRunAsync(run.Id, RunFailureCause.Resume);
                                 }
                                 else
                                 {
@@ -229,7 +229,7 @@ internal sealed partial class ProcessService
                                             await RunSetpointSetAsync(
                                                 context, store!, run.Id, run.Name, CancellationToken.None);
 
-                                        run.Fail(RunFailureCause.MissingOwnerIdentity);
+                                        run.Fail(RunFailureCause.Resume);
                                         await StopSessionAsync(run, CancellationToken.None);
                                         if (context is not null && store is not null)
                                             await CompleteRunAsync(
@@ -322,7 +322,7 @@ internal sealed partial class ProcessService
                             try
                             {
                                 MarkSessionCompleted(preparation, runId);
-                                await FailRunAsync(runId, RunFailureCause.MissingOwnerIdentity);
+                                await FailRunAsync(runId, RunFailureCause.Resume);
                             }
                             catch (Exception cleanupException)
                             {
@@ -363,7 +363,7 @@ internal sealed partial class ProcessService
                     {
                         try
                         {
-                            await FailRunAsync(runId, RunFailureCause.MissingOwnerIdentity);
+                            await FailRunAsync(runId, RunFailureCause.Resume);
                         }
                         catch (Exception exception)
                         {

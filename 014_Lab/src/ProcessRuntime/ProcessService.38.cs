@@ -73,10 +73,10 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 
                 // A snapshot needs at least one bound column; if every column is unbound the run
                 // is refused naming the unit.
-                if (this.BuildDaqColumns(context).All(IsColumnUnbound))
+                if (this.BuildDaqColumns(context).All(DelegateCache.Instance.IsColumnUnbound))
                 {
                     throw new ProcessConfigurationException(ProcedureRefusal.For(
-                        ProcedureRefusalReason.MeasurementColumnMissing,
+                        ProcedureRefusalReason.NoBoundDatalogChannel,
                         selectedUnit.Name));
                 }
 
@@ -92,7 +92,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                 // Admission is checked before the acquisition store is created, so a refused
                 // duplicate run leaves no store behind.
                 if (!this.TryAdmitSession(preparation, container.Id))
-                    throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.RunAlreadyActive));
+                    throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.RunAlreadyEnding));
 
                 DaqAcquisitionStoreHandle databaseHandle = await this.daqStoreFactory.CreateForDefinitionAsync(
                     container.Name,
@@ -154,7 +154,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                             else
                                 await this.FailRunAsync(
                                     container.Id,
-                                    RunFailureCause.ControllerUnavailable);
+                                    RunFailureCause.Start);
                         }
                         catch (Exception cleanupException)
                         {
@@ -171,7 +171,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                         // while failing the session are swallowed so disposal still runs.
                         try
                         {
-                            container.Fail(RunFailureCause.ControllerUnavailable);
+                            container.Fail(RunFailureCause.Start);
                             await this.StopSessionAsync(container, CancellationToken.None);
                         }
                         catch

@@ -83,7 +83,7 @@ namespace ProcessRuntime {
                 // StopAcquisitionAsync to one call per run id even when it is listed in several.
                 runIds = acquisitionStores.Keys
                     .Concat(recorders.Keys)
-                    .Concat(acquisitionEngine.RunningSessionIds)
+                    .Concat(dataAcquisitionWorker.RunningSessionIds)
                     .Distinct()
                     .ToList();
             }
@@ -137,7 +137,7 @@ namespace ProcessRuntime {
             {
                 unitToSession.Clear();
                 leases = renameLeases.Values
-                    .Select(lease => lease.owner)
+                    .Select(lease => lease.OwnerId)
                     .OfType<DeferredAction>()
                     .ToList();
                 renameLeases.Clear();
@@ -198,7 +198,7 @@ namespace ProcessRuntime {
         {
             try
             {
-                await acquisitionEngine.StopAsync(runId).ConfigureAwait(false);
+                await dataAcquisitionWorker.StopAsync(runId).ConfigureAwait(false);
             }
             finally
             {
@@ -206,7 +206,7 @@ namespace ProcessRuntime {
                 // engine stop throws; the engine error still propagates afterwards.
                 if (recorders.TryRemove(runId, out var recorder))
                 {
-                    await recorder.StopAsync(CancellationToken.None).ConfigureAwait(false);
+                    await recorder.WaitForCompletionAsync(CancellationToken.None).ConfigureAwait(false);
                 }
             }
         }

@@ -53,7 +53,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // handler then runs for every session either way.
         if (recorders.TryGetValue(e.SessionId, out var wireup))
         {
-            wireup.OnRecord(e.Acquisition);
+            wireup.TrySubmit(e.Acquisition);
         }
 
         OnAcquisitionRecorded(e);
@@ -90,42 +90,39 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             FinishedAt = session.FinishedAt,
             SavedAt = DateTimeOffset.UtcNow
         };
-        // Only non-derived channels feed the bands and chart layout. Every ordered channel,
-        // derived ones included, still gets a channel snapshot below.
-        var channels = (run.Datalog?.OrderedChannels ?? [])
-            .Select(channel => (ProcessChannel)channel)
+        // Only readable channels feed the bands and chart layout. Every ordered channel still gets
+        // a channel snapshot below.
+        var ordered = (run.Datalog?.OrderedChannels ?? [])
+            .Select(channel => channel.Channel)
             .OfType<ProcessChannel>()
-            .Where(channel => !channel.IsDerived()).ToList();
+            .ToList();
+        var channels = ordered.Where(channel => channel.Role.IsReadable()).ToList();
         var bands = ChannelChartAppearance.Bands(channels);
         var chart = ChannelChartAppearance.Chart(channels);
-        // The primary Y axis comes first and the lower plots' axes follow in plot order. AxisIndex
-        // resolves a channel's axis against this list, so that order decides the axis titles.
+        // The primary Y axis comes first and the lower plots' axes follow in plot order, the same
+        // order as the bands, so a band's unit is read from the axis at its index.
         var axes = new List<ChartAxisPresentation> { chart.PrimaryYAxis }
             .Concat(chart.LowerPlots.Select(plot => plot.YAxis)).ToList();
-        history.Groups = [.. bands.Select((title, index) => new DaqGroupSnapshot { Title = title, Index = index })];
+        history.Groups = [.. bands.Select((title, index) => new DaqGroupSnapshot
+        {
+            Name = title,
+            EngineeringUnit = index < axes.Count ? axes[index].EngineeringUnit : null,
+            Order = index
+        })];
         // Order is the position in OrderedChannels, starting at 0. The first channel gets Order 0
         // and the third gets Order 2.
-        history.Channels = [.. (run.Datalog?.OrderedChannels ?? []).Select((channel, index) => new DaqChannelSnapshot
+        history.Channels = [.. ordered.Select((channel, index) => new DaqChannelSnapshot
         {
             Name = channel.Name,
-            GroupTitle = bands[ChannelChartAppearance.BandIndex(channel)],
-            Unit = channel.Unit,
-            Min = channel.Range?.Min.Value,
-            Max = channel.Range?.Max.Value,
-            Order = index,
-            Colour = ChannelChartAppearance.HexColour(channel.Index),
-            PlotRole = ChannelChartAppearance.PlotRole(channel),
-            PlotBase = channel is Observe { Plot: not null } observe
-                ? observe.Plot.ConvertAtOrigin.Multiply(observe.Plot.Multiplier).Value
-                : null,
-            Sign = channel.Sign.Multiplier.Value,
-            AxisTitle = HistoryPresentation.AxisTitle(
-                ChannelChartAppearance.AxisIndex(channel.YAxis, axes)),
-            LineStyle = ChannelChartAppearance.LineStyleCode(channel.LineStyle),
-            LineWidth = channel.LineWidth,
-            ShowsMarkers = channel.ShowsMarkers,
-            YAxis = channel.YAxis.ToChartAxis(),
-            YValue = channel.YValue.ToChartValueSource()
+            ChartGroup = ChannelChartAppearance.GroupOf(channel),
+            ChannelIndex = ChannelChartAppearance.PlotOf(channel, bands),
+            TagKey = unit.Bindings.FirstOrDefault(binding => binding.ChannelId == channel.Id)?.TagKey,
+            ChannelNumber = channel.Number,
+            Alias = channel.Alias,
+            EngineeringUnit = channel.EngineeringUnit,
+            Color = ChannelChartAppearance.Ink(model, channel),
+            VisibleOnChart = channel.Role.IsReadable(),
+            Order = index
         })];
         return history;
     }
@@ -136,7 +133,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     /// </summary>
     public Task StopAsync(CancellationToken cancellationToken = default)
         => configurationGate.RunStationMutationAsync(
-            () => _acquisitionDaq?.Session.RequestExternalStopNowAsync() ?? Task.CompletedTask,
+            () => StopRuntime(cancellationToken),
             cancellationToken);
 
     Task IRuntimeProcessLifecycle.StopRuntimeAsync(CancellationToken ct)
@@ -249,7 +246,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     {
         // No last-run record is kept for a missing session, a session without a unit, or an
         // imported session.
-        if (session is null || !session.UnitId.HasValue || session.IsImported)
+        if (session is null || !session.UnitId.HasValue || session.ImportedAt is not null)
         {
             return null;
         }

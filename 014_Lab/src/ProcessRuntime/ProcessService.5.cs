@@ -103,7 +103,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         if (!aliasIds.TryAdd(monitorName, notification.Id)) return;
 
         AppLog.For(LogSource.Process).Error(exception, "{Monitor} could not complete a pass; it will retry", monitorName);
-        notifications.Show(notification);
+        notificationService.Show(notification);
     }
 
     private void ReportMonitorRecovered(string monitorName)
@@ -113,7 +113,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         if (!aliasIds.TryRemove(monitorName, out var notificationId)) return;
 
         AppLog.For(LogSource.Process).Information("{Monitor} completed a pass again", monitorName);
-        notifications.Dismiss(notificationId);
+        notificationService.Dismiss(notificationId);
     }
 
     #endregion Monitor faults

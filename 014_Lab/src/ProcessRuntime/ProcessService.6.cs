@@ -270,8 +270,8 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // row leaves the window. For example, with a 24h window, a row at 09:00 built at 15:00
         // expires the entry at 09:00 the next day.
         var nextRowExpiration = rows
-            .Where(row => row.OccurredAt.HasValue)
-            .Select(row => AddWindowClamped(row.OccurredAt!.Value, window))
+            .Where(row => row.CompletedAt.HasValue)
+            .Select(row => AddWindowClamped(row.CompletedAt!.Value, window))
             .Where(expiration => expiration > builtAt)
             .DefaultIfEmpty(DateTimeOffset.MaxValue)
             .Min();
@@ -296,9 +296,9 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         DateTimeOffset windowStart,
         DateTimeOffset generatedAt)
     {
-        // Rows with no OccurredAt fail both comparisons and are left out.
+        // Rows with no CompletedAt fail both comparisons and are left out.
         var scopedRows = rows
-            .Where(row => row.OccurredAt >= windowStart && row.OccurredAt <= generatedAt)
+            .Where(row => row.CompletedAt >= windowStart && row.CompletedAt <= generatedAt)
             .ToList();
         var procedureRows = scopedRows
             .GroupBy(row => (row.ProcedureId, row.ProcedureName))
@@ -381,7 +381,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             {
                 rowsByOutput.TryGetValue(output, out var outputRows);
                 outputRows ??= [];
-                var latest = outputRows.OrderBy(row => row.OccurredAt).LastOrDefault();
+                var latest = outputRows.OrderBy(row => row.CompletedAt).LastOrDefault();
                 var sourceLabel = sources.Select(definition.FindProcedure)
                     .Select(procedure => procedure?.OutputLabel)
                     .FirstOrDefault(label => string.Equals(label?.Trim(), output, StringComparison.OrdinalIgnoreCase));

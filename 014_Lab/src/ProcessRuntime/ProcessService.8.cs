@@ -1,3 +1,5 @@
+using Lab.Desktop.Domain.Components.Communication.Primitives;
+using Lab.Desktop.Application.Diagnostics;
 using Admission;
 
 using Lab.Desktop.Application.Services.Process;
@@ -415,7 +417,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     /// <inheritdoc/>
     public Task HoldRunAsync(Guid sessionId, CancellationToken cancellationToken = default)
     {
-        return configurationGate.RunStationMutationAsync(() => CompleteRunAsync(sessionId, cancellationToken), cancellationToken);
+        return configurationGate.RunStationMutationAsync(() => CancelSupersededExecutionAsync(sessionId, cancellationToken), cancellationToken);
     }
 
     /// <inheritdoc/>
@@ -439,4 +441,52 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // Failure always runs to completion with no cancellation and records no stopping actor.
         return StopSessionAsync(sessionId, RunOutcome.Failed, null, failureCause, CancellationToken.None);
     }
+
+    private Task ExecuteStopRunAsync(Guid sessionId, RunActor? actor, CancellationToken cancellationToken)
+        => EndRunWithKindAsync(sessionId, RunOutcome.Stopped, actor ?? RunActor.Station, cancellationToken);
+
+    private Task ExecuteAbortRunAsync(Guid sessionId, RunActor? actor, CancellationToken cancellationToken)
+        => EndRunWithKindAsync(sessionId, RunOutcome.Aborted, actor ?? RunActor.Station, cancellationToken);
+
+    /// <summary>
+    /// A NOK at the procedure's abort severity aborts the run. The evaluator awaits this callback
+    /// on its reader, and ending the run waits for that reader, so the abort is started in the
+    /// background and the callback returns at once.
+    /// </summary>
+    private Task StartInBackground(DaqSession session, RunCriterionResult result)
+    {
+        AppLog.For(LogSource.Process).Warning(
+            "Run {Run} is aborted: criterion {Criterion} judged NOK at the abort severity",
+            session.Id, result.CriterionName);
+        _ = ApplyAbortAsync(session.Id);
+        return Task.CompletedTask;
+    }
+
+    private async Task ApplyAbortAsync(Guid sessionId)
+    {
+        try
+        {
+            await EndRunWithKindAsync(sessionId, RunOutcome.Aborted, RunActor.Station, CancellationToken.None);
+        }
+        catch (Exception ex)
+        {
+            AppLog.For(LogSource.Process).Error(ex, "Aborting run {Run} did not complete", sessionId);
+        }
+    }
+
+    /// <summary>The acquisition's heartbeat: stamps the session as alive and saves it.</summary>
+    private Task AwaitSession(DaqSession session, CancellationToken cancellationToken)
+    {
+        session.Touch();
+        return StopSessionAsync(session, cancellationToken);
+    }
+
+    /// <summary>
+    /// Hands a captured row to the run's evaluator; the criterion windows it opens are stored with
+    /// the row. A run without an evaluator opens none.
+    /// </summary>
+    private IReadOnlyCollection<RunCriterionWindowMarker> GetWindowMarkers(DaqSession session, DaqAcquisition acquisition)
+        => evaluationEntries.TryGetValue(session.Id, out var evaluator)
+            ? evaluator.Submit(acquisition).OpenedWindows
+            : Array.Empty<RunCriterionWindowMarker>();
 }

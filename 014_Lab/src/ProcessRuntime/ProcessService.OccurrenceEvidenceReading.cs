@@ -43,7 +43,7 @@ internal sealed partial class ProcessService {
                     .ConfigureAwait(false);
             } else {
                 (currentObservations, (events, observations)) = await recorder
-                    .ReadWithCurrentObservationsAsync(
+                    .ReadWithSnapshotAsync(
                         token => GetHistoricalOccurrenceEvidenceAsync(session, token),
                         ct)
                     .ConfigureAwait(false);
@@ -94,7 +94,7 @@ internal sealed partial class ProcessService {
         // observations, so episodes are never cut off before recorded activity.
         var currentTime = LatestActivity(
             now,
-            events.Select(e => e.OccurredAt),
+            events.Select(e => e.At),
             currentObservations);
         return new OccurrenceEpisodeReadResult(
             events,
@@ -117,5 +117,15 @@ internal sealed partial class ProcessService {
 
         await using var store = await daqStoreFactory.OpenAsync(session.DatabaseFileName, ct);
         return await store.GetOccurrenceEventsAsync(ct);
+    }
+
+    /// <summary>
+    /// The occurrence events and observation markers the run's file holds, read together.
+    /// </summary>
+    private async Task<(IReadOnlyList<RunOccurrenceEvent>, IReadOnlyList<RunOccurrenceObservationMarker>)>
+        GetHistoricalOccurrenceEvidenceAsync(DaqSession session, CancellationToken ct) {
+        var events = await GetOccurrenceEventsAsync(session, ct).ConfigureAwait(false);
+        var observations = await GetOccurrenceObservationMarkersAsync(session, ct).ConfigureAwait(false);
+        return (events, observations);
     }
 }

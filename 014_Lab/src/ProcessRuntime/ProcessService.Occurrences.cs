@@ -51,7 +51,7 @@ namespace ProcessRuntime
 
             try
              {
-                await recorder.StartAsync(cancellationToken).ConfigureAwait(false);
+                await recorder.RecordObservationSessionsAsync(cancellationToken).ConfigureAwait(false);
 
                 return recorder;
             }
@@ -60,7 +60,7 @@ namespace ProcessRuntime
                 // The stop uses CancellationToken.None so it still runs when the failure came from
                 // cancellation of the caller's token; throw then rethrows the original exception,
                 // not one from the stop.
-                await recorder.StopAsync(CancellationToken.None).ConfigureAwait(false);
+                await recorder.WaitForCompletionAsync(CancellationToken.None).ConfigureAwait(false);
 
                 throw;
             }

@@ -352,11 +352,11 @@ internal sealed partial class ProcessService : IProcessService,
             run => RemoveRunActor(sessionId, run), null, null);
 
     /// <summary>
-    /// A session can retire only once ico no longer reports it running and it has left the sessions
+    /// A session can retire only once the acquisition worker no longer reports it running and it has left the sessions
     /// map.
     /// </summary>
     private bool CanRetireSession(DaqSession session) =>
-        !ico.IsRunning(session.Id) && !sessions.ContainsKey(session.Id);
+        !dataAcquisitionWorker.IsRunning(session.Id) && !sessions.ContainsKey(session.Id);
 
     private Task ShutdownRecoveryAsync() =>
         ReportMonitorFaultAsync(cancellationSource.Token);

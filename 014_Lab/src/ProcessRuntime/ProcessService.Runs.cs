@@ -73,7 +73,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // error.
         if (!pendingRuns.TryGetValue(sessionId, out var activeRun))
             throw new ProcessConfigurationException(
-                ProcedureRefusal.For(ProcedureRefusalReason.RunNotPending, Array.Empty<object>()));
+                ProcedureRefusal.For(ProcedureRefusalReason.RunHasNoTemporalProfileToHold, Array.Empty<object>()));
 
         // The run is acquired and the session held before stopping, so nothing else uses them
         // while the stop is in progress.

@@ -13,11 +13,17 @@ using Lab.Desktop.Domain.Features.Process.History;
 using Lab.Desktop.Domain.Features.Process.Primitives;
 using Lab.Desktop.Domain.Features.Process.Sessions;
 using Lab.Desktop.Domain.Repository;
+using Lab.Desktop.Domain.Features.Process.Definitions;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace ProcessRuntime;
 
 internal sealed partial class ProcessService
 {
+    /// <summary>A pending record of the unit whose run was not removed.</summary>
+    private bool IsUnitOutsideSessions(RunProductivityRecord record, Guid unitId)
+        => record.UnitId == unitId && !removedSessions.Contains(record.SessionId);
+
     private async Task FlushUnitProductivityAsync(Guid unitId, CancellationToken cancellationToken)
     {
         RunProductivityRecord[] pending;
@@ -33,7 +39,7 @@ internal sealed partial class ProcessService
         if (pending.Length == 0)
         {
             // Nothing is queued for the unit, so its figures are read back from the store
-            await TryLoadUnitAsync(unitId, cancellationToken).ConfigureAwait(false);
+            await RefreshUnitAsync(unitId, cancellationToken).ConfigureAwait(false);
             return;
         }
 
@@ -159,7 +165,7 @@ internal sealed partial class ProcessService
             lock (snapshotLock)
             {
                 unitIds = snapshotCache
-                    .Where(entry => IsExpired(entry, now))
+                    .Where(new ExpiredEntryFilter { Cutoff = now }.IsExpired)
                     .Select(entry => entry.Key)
                     .ToArray();
             }
@@ -230,7 +236,7 @@ internal sealed partial class ProcessService
 
                     // The reload ignores cancellation so a drain that has saved its records always
                     // finishes refreshing the unit.
-                    await TryLoadUnitAsync(unitId, CancellationToken.None).ConfigureAwait(false);
+                    await RefreshUnitAsync(unitId, CancellationToken.None).ConfigureAwait(false);
 
                     // A record queued during the reload starts another pass instead of being left behind
                     lock (snapshotLock)
@@ -282,7 +288,7 @@ internal sealed partial class ProcessService
     {
         try
         {
-            await labelService.PrintLabelsAsync(
+            await labelService.RunProcessActionsAsync(
                     definition.Model,
                     definition.Procedure,
                     definition.Unit,
@@ -314,5 +320,48 @@ internal sealed partial class ProcessService
             // actions is never blocked.
             actionsCompleted.TrySetResult(true);
         }
+    }
+
+    /// <summary>
+    /// Reads the unit's completed rows back from the productivity projection and rebuilds its
+    /// cached figures. False when the read failed; the unit then shows unavailable figures that
+    /// expire soon, so a later pass reads it again.
+    /// </summary>
+    private async Task<bool> RefreshUnitAsync(Guid unitId, CancellationToken cancellationToken)
+    {
+        if (FindModelForUnit(unitId) is not (var model, var unit))
+        {
+            RemoveProductivity(unitId);
+            return true;
+        }
+
+        DateTimeOffset now = timeProvider.GetUtcNow();
+        // The read covers both periods: the rolling window and the local day, whichever starts
+        // earlier.
+        DateTimeOffset windowStart = SubtractWindow(now, GetProductivityWindow(model, unit));
+        DateTimeOffset dayStart = StartOfLocalDay(now);
+        DateTimeOffset from = windowStart < dayStart ? windowStart : dayStart;
+        try
+        {
+            IReadOnlyList<ProductivityProjectionRow> rows;
+            await using (AsyncServiceScope scope = scopeFactory.CreateAsyncScope())
+            {
+                rows = await scope.ServiceProvider.GetRequiredService<IProductivityProjectionRepository>()
+                    .QueryAsync(unitId, from, now.AddTicks(1), cancellationToken)
+                    .ConfigureAwait(false);
+            }
+
+            lock (snapshotLock)
+                snapshotCache[unitId] = BuildUnitCacheEntry(model, unit, rows, now);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
+        {
+            AppLog.For(LogSource.Process).Warning(ex, "Productivity of Unit {UnitId} could not be read back; it shows as unavailable until the next read", unitId);
+            SetUnavailableProductivity(unitId);
+            return false;
+        }
+
+        NotifyProductivityChanged(unitId);
+        return true;
     }
 }

@@ -27,7 +27,7 @@ internal sealed partial class ProcessService
         var location = FindUnitLocation(unitId);
         if (!location.HasValue)
         {
-            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.UnitNotFound));
+            throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.UnitHasNoEnabledInterlock));
         }
         var (model, unit) = location.Value;
         var source = model.StopInterlockSourceFor(unit);

@@ -47,10 +47,10 @@ internal sealed partial class ProcessService : IProcessService,
             {
             var mapping = automation.MetadataMappings.FirstOrDefault(m =>
                 m.ProcedureId == procedure.Id && m.MetadataFieldId == field.Id);
-            // Alarm-episode fields take no direct value. An AutomaticOccurrence mapping records
+            // Sequential fields take no direct value. An AutomaticOccurrence mapping records
             // the field id for later filling; otherwise a required field is a problem and an
             // optional one is omitted.
-            if (field.Kind == MetadataFieldKind.AlarmEpisode)
+            if (field.Kind == MetadataFieldKind.Sequential)
                 {
                 if (mapping?.SourceKind ==
                     UnitAutomationMetadataSourceKind.Automatic)
@@ -326,7 +326,7 @@ internal sealed partial class ProcessService : IProcessService,
         IStringLocalizer strings) => outcome.Status switch
         {
             LogicWriteStatus.DeviceRefused => strings["Automation_ReturnDeviceRefused"],
-            LogicWriteStatus.Indeterminate => strings["Automation_ReturnNoResponse"],
+            LogicWriteStatus.NoResponse => strings["Automation_ReturnNoResponse"],
             _ => outcome.Reason ?? strings["Automation_ReturnWriteFailed"]
         };
 
