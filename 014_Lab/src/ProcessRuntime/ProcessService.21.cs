@@ -408,5 +408,9 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     private sealed partial class LabelResolver
     {
         public IReadOnlyDictionary<string, string> Labels = null!;
+
+        /// <summary>The label of an identifier, or the identifier itself when it has none.</summary>
+        internal string Resolve(string identifier)
+            => Labels.TryGetValue(identifier, out var label) ? label : identifier;
     }
 }

@@ -124,7 +124,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 
         Recipe? recipe = context.Procedure.RecipeId is Guid recipeId ? context.Model.FindRecipe(recipeId) : null;
         // The session is saved before any runner starts.
-        await PersistSessionAsync(session, context, store, ct);
+        await StopSessionAsync(session, ct);
 
         if (context.Procedure.Mode == ProcessMode.Instant)
         {

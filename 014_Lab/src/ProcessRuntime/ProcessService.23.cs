@@ -42,11 +42,11 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 		// Returning here skips the repository scope, the gate and the change notification when no
 		// field qualifies.
 		if (list.Count == 0) { return; }
-		List<SequentialMetadataCounterRequest> configurations = list.Select<(ProcedureContext2, MetadataField), SequentialMetadataCounterRequest>(((ProcedureContext2 Context, MetadataField Field) slot) => new SequentialMetadataCounterRequest
-		{
-			ProcedureCode = slot.Context.Procedure.Code,
-			MetadataCode = slot.Field.Code
-		}).ToList();
+		List<SequentialMetadataCounterRequest> configurations = list.Select<(ProcedureContext2, MetadataField), SequentialMetadataCounterRequest>(((ProcedureContext2 Context, MetadataField Field) slot) => new SequentialMetadataCounterRequest(
+			slot.Field.Id,
+			slot.Field.CounterScopeKey(slot.Context.Unit.Id, slot.Context.Procedure.Id),
+			slot.Field.InitialCounterValue,
+			slot.Field.MaximumCounterValue)).ToList();
 		IReadOnlyList<long> readOnlyList;
 		await using (AsyncServiceScope volunteer = this.scopeFactory.CreateAsyncScope())
 		{
@@ -146,10 +146,10 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 		{
 			return false;
 		}
-		await this.configurationGate.RunAsync(async () =>
+		await this.configurationGate.RunAsync(new AliasApplier
 		{
-			await this.acquisitionStore.UpdateVariablesForAliasAsync(unitId, unit.Memory, model, procedure, aliases).ConfigureAwait(continueOnCapturedContext: false);
-		}, ct);
+			UnitId21 = unitId, Aliases = aliases, Model6 = model, Unit6 = unit, Owner = this, Token = ct, Procedure3 = procedure
+		}.ApplyAliasesAsync, ct);
 		return true;
 	}
 
@@ -162,7 +162,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 		RunPreparationToken preparation = this.BeginRunPreparation(false);
 		try
 		{
-			using (await this.configurationGate.LockAsync(ct).ConfigureAwait(continueOnCapturedContext: false))
+			using (await this.configurationGate.EnterProcessMutationAsync(ct).ConfigureAwait(continueOnCapturedContext: false))
 			{
 				this.ThrowIfUnitBlocked(unitId);
 				(ProcessModel model, Unit unit) = await this.LoadModelAndUnitAsync(unitId, ct);

@@ -102,6 +102,24 @@ namespace ProcessRuntime
                 await recorder.SubmitAsync(acquisition, cancellationToken);
         }
 
+        /// <summary>
+        /// Opens the productivity record of a starting cycle. Only the per-cycle mode keeps a
+        /// record per cycle; the other modes record once per run.
+        /// </summary>
+        private async Task LoadRunRecordsAsync(
+            DaqSession session,
+            ProcedureContext2 context,
+            IDaqAcquisitionStore store,
+            int cycleIndex,
+            CancellationToken cancellationToken)
+        {
+            if (context.Procedure.ProductiveOutputMode != ProductiveOutputMode.PerCompletedCycle)
+                return;
+
+            await CreateRunProductivityAsync(
+                session, context, store, FormatCycleKey(cycleIndex), cycleIndex, timeProvider.GetUtcNow(), cancellationToken);
+        }
+
         private async Task SaveRunRecordsAsync(
             DaqSession session,
             ProcedureContext2 context,

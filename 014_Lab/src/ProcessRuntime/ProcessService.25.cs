@@ -152,7 +152,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                     return;
                 // Creates the entry while the lock is held so that a run which has not registered
                 // yet still receives the stop; only skipped once the service is disposed.
-                request = activeSessionHandles.GetOrAdd(runId, _ => CreateAbortedCompletion(runId));
+                request = activeSessionHandles.GetOrAdd(runId, CreateRunActor);
             }
             request.Stop(outcome, actor, failureCause);
         }

@@ -6,6 +6,7 @@ using Lab.Desktop.Domain.Features.Process.Abstractions;
 using Lab.Desktop.Domain.Features.Process.Primitives;
 using Lab.Desktop.Domain.Features.Process.Sessions;
 using Lab.Desktop.Domain.Repository;
+using Reporting;
 
 namespace ProcessRuntime;
 
@@ -18,7 +19,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     /// </summary>
     private async Task ProcessRunActorAsync(Guid runId, ActiveRun slot, CancellationToken cancellationToken)
     {
-        await ActivateSessionAsync(runId).ConfigureAwait(false);
+        await WaitForRunPreparationsAsync(runId).ConfigureAwait(false);
 
         if (pendingRuns.TryRemove(runId, out var seat))
         {
@@ -42,7 +43,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             var hadSession = session is not null;
             if (session is null)
             {
-                session = await OpenSessionAsync(runId, cancellationToken);
+                session = await GetSessionAsync(runId, cancellationToken);
             }
 
             await StopAcquisitionAsync(runId);
@@ -109,7 +110,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         {
             try
             {
-                session = await OpenSessionAsync(runId, cancellationToken);
+                session = await GetSessionAsync(runId, cancellationToken);
             }
             catch (Exception ex)
             {
@@ -141,7 +142,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                     // that did not fail take a verdict from CompleteAsync.
                     if (slot.Disposition == RunOutcome.Failed)
                     {
-                        await evaluation.AbortAsync(CancellationToken.None);
+                        await evaluation.SuspendAsync(CancellationToken.None);
                     }
                     else
                     {
@@ -204,9 +205,9 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             catch (Exception)
             {
                 // Any failure while settling the run turns it into a Failed run with an
-                // internal-error cause before the exception is rethrown, so the finally blocks
+                // finalization cause before the exception is rethrown, so the finally blocks
                 // seal a Failed outcome.
-                slot.Stop(RunOutcome.Failed, null, RunFailureCause.InternalError);
+                slot.Stop(RunOutcome.Failed, null, RunFailureCause.Finalization);
                 if (session is not null && session.State != DaqSessionState.Failed)
                 {
                     try
@@ -241,7 +242,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                 }
                 catch
                 {
-                    slot.Stop(RunOutcome.Failed, null, RunFailureCause.InternalError);
+                    slot.Stop(RunOutcome.Failed, null, RunFailureCause.Finalization);
                     throw;
                 }
             }
@@ -260,7 +261,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                     }
                     catch
                     {
-                        slot.Stop(RunOutcome.Failed, null, RunFailureCause.InternalError);
+                        slot.Stop(RunOutcome.Failed, null, RunFailureCause.Finalization);
                         throw;
                     }
                 }

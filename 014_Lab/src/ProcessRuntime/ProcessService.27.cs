@@ -127,7 +127,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 
         // These are the sources whose command was not among the detected commands. They are
         // reported in the outcome log only.
-        string[] blockedSources = sources.Where(source => !commands.Contains(source.Source.Command)).Select(source => source.Source.SignalName).ToArray();
+        string[] blockedSources = sources.Where(source => !commands.Contains(source.Source.Command)).Select(source => $"{source.Source.Command}:{source.Winner.Name}").ToArray();
         DateTimeOffset timestamp = timeProvider.GetUtcNow();
         if (conflict is { } conflictResult)
         {

@@ -155,6 +155,13 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         await this.HandleSessionAsync(session);
     }
 
+    /// <summary>Reads the unit's productivity back once the session's records are drained.</summary>
+    private async Task HandleSessionAsync(DaqSession session)
+    {
+        if (session.UnitId is Guid unitId)
+            await this.RefreshUnitAsync(unitId, CancellationToken.None);
+    }
+
     private async Task<DaqSession> GetSessionAsync(Guid sessionId, CancellationToken cancellationToken)
     {
         await using var scope = this.scopeFactory.CreateAsyncScope();

@@ -38,7 +38,7 @@ namespace ProcessRuntime
             // Falls back to the default template both when no id is found and when loading the id
             // returns null.
             ReportTemplate template = loaded ?? ReportTemplate.Default;
-            return await reportService.A(session, template, null, null, cancellationToken);
+            return await reportService.PublishAsync(session, template, null, null, cancellationToken);
         }
 
         public async Task<IReadOnlyList<DaqAcquisition>> GetAcquisitionsAsync(DaqSession session, CancellationToken cancellationToken)

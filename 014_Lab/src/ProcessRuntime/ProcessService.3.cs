@@ -49,9 +49,9 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             // A counter reset is demanded only when a field was already sequential with the same
             // scope. A new field, a kind change or a scope change passes without this check.
             if (old is null || old.Kind != MetadataFieldKind.Sequential || old.CounterScope != field.CounterScope) continue;
-            // A counter blocks the edit only when both its scope and its slot sequence match the
-            // field's layout slots exactly, in the same order.
-            var counter = currentCounters.FirstOrDefault(c => c.Scope == field.CounterScope && c.Slots.SequenceEqual(field.LayoutSlots));
+            // A counter of the field blocks the edit when its next value no longer fits the
+            // field's digits.
+            var counter = currentCounters.FirstOrDefault(c => c.MetadataFieldId == field.Id && c.NextValue > field.MaximumCounterValue);
             if (counter is not null) throw new ProcessConfigurationException(ProcedureRefusal.For(
                 ProcedureRefusalReason.SequentialCounterDigitsBelowNextValue, field.Name, counter.NextValue));
         }
@@ -265,7 +265,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             // value can tell it is stale. The checked add throws on overflow rather than wrapping
             // back to a value already used.
             nextCounterValues[unitId] = checked(nextCounterValues.GetValueOrDefault(unitId) + 1);
-            foreach (var key in actionGates.Keys.Where(k => k.UnitId == unitId).ToList())
+            foreach (var key in actionGates.Keys.Where(k => k.Item2 == unitId).ToList())
             {
                 actionGates.Remove(key);
             }
@@ -284,6 +284,10 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         release?.Release();
     }
 
+    /// <summary>The occurrence keys configured for the unit, as a copy.</summary>
+    private List<(Guid, Guid)> EnumerateOccurrenceKeys(Guid unitId)
+        => [.. lastSettings.Keys.Where(key => key.Item2 == unitId)];
+
     private void ResetUnitOccurrences(ProcedureContext2 context)
     {
         lock (actionGates)
@@ -293,7 +297,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             // gates, clear its errors and bump cycleLimit. On top of that it arms every enabled
             // occurrence whose armed mode is Always.
             nextCounterValues[unitId] = checked(nextCounterValues.GetValueOrDefault(unitId) + 1);
-            foreach (var key in actionGates.Keys.Where(k => k.UnitId == unitId).ToList())
+            foreach (var key in actionGates.Keys.Where(k => k.Item2 == unitId).ToList())
             {
                 actionGates.Remove(key);
             }

@@ -274,10 +274,10 @@ namespace ProcessRuntime
                 {
                     try
                     {
-                        // The latch is marked persisted only after ApplyUnitAsync succeeds. On
+                        // The latch is marked persisted only after PersistStopInterlockLatchAsync succeeds. On
                         // failure the flag stays false, so the next scan tries again and execution
                         // stays blocked.
-                        await ApplyUnitAsync(evaluation.Unit.Id, cancellationToken);
+                        await PersistStopInterlockLatchAsync(evaluation.Unit.Id, cancellationToken);
                         lock (syncRoot)
                         {
                             if (cachedSettings.TryGetValue(evaluation.Unit.Id, out var latchedState))
@@ -324,7 +324,7 @@ namespace ProcessRuntime
                     }
                 }
             }
-            await ExecuteCancellableAsync(cancellationToken);
+            await ReleaseUnitsAsync(cancellationToken);
         }
     }
 }

@@ -49,6 +49,26 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         }
     }
 
+    /// <summary>
+    /// Marks each session's productivity projection as current once its rows are written, so a
+    /// later start does not rebuild it.
+    /// </summary>
+    private async Task ArchiveUnitsAsync(IEnumerable<Guid> sessionIds)
+    {
+        await using var scope = scopeFactory.CreateAsyncScope();
+        var repository = scope.ServiceProvider.GetRequiredService<IDaqSessionRepository>();
+        foreach (var sessionId in sessionIds)
+        {
+            var session = sessions.TryGetValue(sessionId, out var live)
+                ? live
+                : await repository.GetAsync(sessionId, CancellationToken.None).ConfigureAwait(false);
+            if (session is null || session.IsProductivityProjectionCurrent)
+                continue;
+            session.IsProductivityProjectionCurrent = true;
+            await repository.SaveAsync(session, CancellationToken.None).ConfigureAwait(false);
+        }
+    }
+
     private async Task ProcessSessionsAsync(IReadOnlyList<ProcessModel> models, CancellationToken ct)
     {
         // The cancellation token only cancels the wait. Once the gate is held, the status changes

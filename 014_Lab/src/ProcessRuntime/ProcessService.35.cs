@@ -24,7 +24,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // An empty batch returns an empty scope without entering the gate.
         if (unitIds.Count == 0)
             return new DisposableScope([]);
-        IDisposable? gate = await configurationGate.EnterAsync(cancellationToken).ConfigureAwait(false);
+        IDisposable? gate = await configurationGate.EnterProcessMutationAsync(cancellationToken).ConfigureAwait(false);
         try
         {
             // A start naming the same unit twice is refused before any lease is taken, since

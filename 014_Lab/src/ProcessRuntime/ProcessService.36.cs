@@ -102,7 +102,7 @@ internal sealed partial class ProcessService
                     {
                         ISequentialMetadataCounterRepository counters =
                             scope.ServiceProvider.GetRequiredService<ISequentialMetadataCounterRepository>();
-                        await PersistCountersAsync(counters, cancellationToken);
+                        await InitializeCountersAsync(counters, cancellationToken);
                     }
 
                     await ReleaseUnitsAsync(cancellationToken);

@@ -1,3 +1,5 @@
+using Lab.Desktop.Application.Diagnostics;
+using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Admission;
 using Lab.Desktop.Application.Services.Process;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
@@ -60,6 +62,154 @@ namespace ProcessRuntime
         }
 
         /// <summary>
+        /// Runs the action against the run's live store, or against its file opened for this call
+        /// when the run has ended.
+        /// </summary>
+        private async Task WithAcquisitionStore(DaqSession session, Func<IDaqAcquisitionStore, Task> action)
+        {
+            if (acquisitionStores.TryGetValue(session.Id, out var live))
+            {
+                await action(live).ConfigureAwait(false);
+                return;
+            }
+
+            await using var store = await daqStoreFactory.OpenAsync(session.DatabaseFileName, CancellationToken.None)
+                .ConfigureAwait(false);
+            await action(store).ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// The database-row commands of a trigger, each with its column bindings in column order.
+        /// </summary>
+        private static ActionPlan BuildActionPlan(ProcessModel model, Procedure procedure, Unit unit, ProcessActionTrigger trigger)
+        {
+            var rows = model.CommandsFor(procedure)
+                .Where(pair => pair.Command.Kind == ProcessActionKind.DatabaseRow && pair.Command.Trigger == trigger)
+                .Select(pair => new ActionDefinition2(
+                    pair.Command.Id,
+                    pair.Action.Name,
+                    pair.Command.DatabaseDeviceId,
+                    pair.Command.DatabaseTable ?? string.Empty,
+                    pair.Command.VerdictFilter,
+                    [.. pair.Command.OrderedDatabaseColumns
+                        .Where(column => column.SourceKind != DatabaseColumnSourceKind.None)
+                        .Select(column => new ColumnBinding(
+                            column.Column,
+                            column.SourceKind,
+                            column.SourceId,
+                            procedure.OrderedMetadataFields.FirstOrDefault(field => field.Id == column.SourceId)?.Name ?? string.Empty,
+                            column.FixedText ?? string.Empty))]))
+                .ToList();
+            return new ActionPlan(trigger, unit.Name, unit.Code ?? string.Empty, rows);
+        }
+
+        /// <summary>
+        /// Queues the plan's rows for the run in the background: each row is frozen into the run
+        /// file, then inserted, and the attempt is recorded. With a verdict, only rows whose filter
+        /// admits it are written. The task stays findable per run and trigger until it ends.
+        /// </summary>
+        private void WriteDatabaseRows(DaqSession session, ActionPlan plan, RunVerdict? verdict, LastRunSnapshot? lastRun)
+        {
+            var rows = plan.Rows
+                .Where(row => verdict is not { } judged || MatchesVerdictFilter(row.VerdictFilter, judged))
+                .ToList();
+            if (rows.Count == 0)
+                return;
+
+            var key = (session.Id, plan.Trigger);
+            var task = WriteDatabaseRowsAsync(session, plan, rows, verdict, lastRun);
+            pendingActionTasks[key] = task;
+            task.ContinueWith(
+                _ => pendingActionTasks.TryRemove(new KeyValuePair<(Guid, ProcessActionTrigger), Task>(key, task)),
+                CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
+        }
+
+        private async Task WriteDatabaseRowsAsync(
+            DaqSession session, ActionPlan plan, IReadOnlyList<ActionDefinition2> rows, RunVerdict? verdict, LastRunSnapshot? lastRun)
+        {
+            foreach (var definition in rows)
+            {
+                var deviceId = definition.DeviceId ?? Guid.Empty;
+                var deviceName = communicationService.Connector.Devices
+                    .FirstOrDefault(device => device.Id == deviceId)?.AssetName ?? deviceId.ToString();
+                try
+                {
+                    var values = definition.Columns
+                        .Select(column => new DatabaseRowValue(column.Column, ResolveColumnValue(column, session, plan, verdict, lastRun)))
+                        .ToList();
+                    var row = new RunDatabaseRow
+                    {
+                        SourceCommandId = definition.CommandId,
+                        ActionName = definition.GroupName,
+                        Trigger = plan.Trigger,
+                        DeviceId = deviceId,
+                        DeviceName = deviceName,
+                        TableName = definition.Table,
+                    };
+                    for (var index = 0; index < values.Count; index++)
+                        row.Values.Add(RunDatabaseRowValue.From(values[index].Column, values[index].Value, index));
+                    await WithAcquisitionStore(session, store => store.AppendDatabaseRowAsync(row)).ConfigureAwait(false);
+                    var attempt = await WriteRowAsync(session, row.Id, deviceId, definition.Table, values).ConfigureAwait(false);
+                    LogRowAttempt(session.Name, definition.GroupName, definition.Table, deviceName, attempt, false);
+                }
+                catch (Exception ex)
+                {
+                    AppLog.For(LogSource.Process).Warning(ex,
+                        "The row of action {Group} for run {Run} could not be recorded", definition.GroupName, session.Name);
+                }
+            }
+        }
+
+        /// <summary>The value a column takes from the run, as its binding names it.</summary>
+        private object? ResolveColumnValue(
+            ColumnBinding column, DaqSession session, ActionPlan plan, RunVerdict? verdict, LastRunSnapshot? lastRun)
+        {
+            var criterion = column.SourceId is Guid criterionId ? lastRun?.FindCriterion(criterionId) : null;
+            return column.Source switch
+            {
+                DatabaseColumnSourceKind.FixedText => column.FixedText,
+                DatabaseColumnSourceKind.Metadata => (lastRun?.Metadata ?? FindRunningMetadata(session.UnitId ?? Guid.Empty))
+                    .Find(column.SourceId ?? Guid.Empty, column.FieldName)?.Value,
+                DatabaseColumnSourceKind.RunId => session.Id.ToString(),
+                DatabaseColumnSourceKind.Procedure => lastRun?.Procedure ?? session.Name,
+                DatabaseColumnSourceKind.UnitName => plan.UnitName,
+                DatabaseColumnSourceKind.UnitCode => plan.UnitCode,
+                DatabaseColumnSourceKind.Status => (lastRun?.Status ?? session.State).ToString(),
+                DatabaseColumnSourceKind.Verdict => (verdict ?? session.Verdict).ToString(),
+                DatabaseColumnSourceKind.StartedAt => session.StartedAt.UtcDateTime,
+                DatabaseColumnSourceKind.FinishedAt => session.FinishedAt?.UtcDateTime,
+                DatabaseColumnSourceKind.Elapsed => session.FinishedAt is { } finishedAt
+                    ? (finishedAt - session.StartedAt).TotalSeconds
+                    : null,
+                DatabaseColumnSourceKind.CycleCount => session.CycleCount,
+                DatabaseColumnSourceKind.FailedCycles => session.FailedCycleCount,
+                DatabaseColumnSourceKind.CriterionOutcome => criterion?.Outcome.ToString(),
+                DatabaseColumnSourceKind.CriterionPassed => criterion?.Passed,
+                DatabaseColumnSourceKind.CriterionValue => criterion?.Value,
+                DatabaseColumnSourceKind.CriterionMinValue => criterion?.MinValue,
+                DatabaseColumnSourceKind.CriterionMaxValue => criterion?.MaxValue,
+                DatabaseColumnSourceKind.CriterionLimits => criterion?.Limits,
+                DatabaseColumnSourceKind.CriterionWorstExcursion => criterion?.WorstExcursion,
+                DatabaseColumnSourceKind.CriterionFailedCycles => criterion?.FailedCycles,
+                _ => null,
+            };
+        }
+
+        /// <summary>
+        /// Sends a recorded row again by hand, with the values frozen when it was first recorded.
+        /// </summary>
+        private async Task<RunDatabaseRowAttempt> ResendDatabaseRowCore(DaqSession session, Guid rowId, CancellationToken cancellationToken)
+        {
+            var rows = await GetDatabaseRowsAsync(session, cancellationToken).ConfigureAwait(false);
+            var row = rows.FirstOrDefault(candidate => candidate.Id == rowId)
+                ?? throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.DatabaseRowMissing));
+            var values = row.OrderedValues.Select(value => new DatabaseRowValue(value.Column, value.ToValue())).ToList();
+            var attempt = await WriteRowAsync(session, row.Id, row.DeviceId, row.TableName, values).ConfigureAwait(false);
+            LogRowAttempt(session.Name, row.ActionName, row.TableName, row.DeviceName, attempt, true);
+            return attempt;
+        }
+
+        /// <summary>
         /// Inserts one database row and records the attempt (start, outcome and completion time)
         /// in the session's acquisition store. A failed insert is recorded, not thrown.
         /// </summary>
@@ -78,7 +228,7 @@ namespace ProcessRuntime
             };
             // The Pending attempt is stored before the insert runs. A crash during the insert then
             // leaves a Pending row that shows an attempt was started.
-            await WithAcquisitionStore(session, store => store.AddDatabaseRowAttemptAsync(rowId, attempt))
+            await WithAcquisitionStore(session, store => store.BeginDatabaseRowAttemptAsync(rowId, attempt))
                 .ConfigureAwait(false);
 
             DatabaseRowAnswer answer;
@@ -101,7 +251,7 @@ namespace ProcessRuntime
             // The error is cleared on success so no refusal text stays on a written row.
             attempt.Error = answer.Written ? null : answer.Refusal;
             attempt.CompletedAt = timeProvider.GetUtcNow();
-            await WithAcquisitionStore(session, store => store.UpdateDatabaseRowAttemptAsync(rowId, attempt))
+            await WithAcquisitionStore(session, store => store.CompleteDatabaseRowAttemptAsync(attempt.Id, attempt.Status, attempt.Error, attempt.CompletedAt!.Value))
                 .ConfigureAwait(false);
 
             return attempt;
@@ -110,6 +260,17 @@ namespace ProcessRuntime
         /// <summary>
         /// Sets the next value of a sequential metadata counter and notifies the owning model.
         /// </summary>
+        /// <summary>
+        /// Reloads every counter state from the repository and publishes them as a whole, keyed
+        /// by field and scope key. Callers hold the metadata gate.
+        /// </summary>
+        private async Task InitializeCountersAsync(
+            ISequentialMetadataCounterRepository counterRepository, CancellationToken cancellationToken)
+        {
+            var states = await counterRepository.GetAllAsync(cancellationToken);
+            metadataCounterStates = states.ToDictionary(state => (state.MetadataFieldId, state.ScopeKey));
+        }
+
         private async Task StartRunAsync2(Guid counterId, long nextValue, CancellationToken cancellationToken)
         {
             // Checks run in a fixed order: unknown counter, unknown field, non-sequential field,
@@ -119,7 +280,7 @@ namespace ProcessRuntime
                     ProcedureRefusal.For(ProcedureRefusalReason.MetadataCounterStateMissing));
             var field = processModels
                 .SelectMany(model => model.MetadataFields)
-                .FirstOrDefault(candidate => candidate.Id == counterState.FieldId)
+                .FirstOrDefault(candidate => candidate.Id == counterState.MetadataFieldId)
                 ?? throw new ProcessConfigurationException(
                     ProcedureRefusal.For(ProcedureRefusalReason.MetadataFieldMissing));
 

@@ -9,6 +9,10 @@ using Lab.Desktop.Domain.Features.Process.Definitions;
 using Lab.Desktop.Domain.Features.Process.Primitives;
 using Lab.Desktop.Domain.Features.Process.Sessions;
 using Lab.Desktop.Domain.Repository;
+using Lab.Desktop.Domain.Features.Process.History;
+using Lab.Desktop.Application.Shell;
+using Cycling;
+using Reporting;
 
 namespace ProcessRuntime;
 
@@ -18,10 +22,10 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 
     /// <summary>Starts a run under its own run preparation.</summary>
     public async Task<DaqSession> StartRunCoreAsync(
-        Guid jobExecutionId,
         Guid procedureId,
-        IReadOnlyDictionary<string, string> metadataValues,
-        IReadOnlyCollection<Guid> unitIds,
+        Guid unitId,
+        IReadOnlyDictionary<string, string?>? metadataValues,
+        IReadOnlyCollection<Guid>? automaticMetadataFieldIds,
         ProcessRunOrigin origin,
         RunActor runActor,
         CancellationToken ct)
@@ -30,9 +34,147 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         try
         {
             return await this.StartRunWithOptionsAsync(
-                jobExecutionId, procedureId, metadataValues, unitIds, preparation, origin, runActor, ct);
+                procedureId, unitId, metadataValues, automaticMetadataFieldIds, preparation, origin, runActor, ct);
         }
         finally { this.EndRunPreparation(preparation); }
+    }
+
+    /// <summary>
+    /// Starts a procedure on a unit: the unit is reserved, the procedure checked, the metadata
+    /// taken (sequential numbers reserved), the run file created and the session saved as
+    /// running; the run is then bound to the unit, its evaluation, occurrence recorder, runner
+    /// and acquisition started, and its start actions queued. The run goes on in the background
+    /// until it completes or is stopped.
+    /// </summary>
+    private async Task<DaqSession> StartRunWithOptionsAsync(
+        Guid procedureId,
+        Guid unitId,
+        IReadOnlyDictionary<string, string?>? metadataValues,
+        IReadOnlyCollection<Guid>? automaticMetadataFieldIds,
+        RunPreparationToken preparation,
+        ProcessRunOrigin origin,
+        RunActor runActor,
+        CancellationToken ct)
+    {
+        DisposableScope sessions = await this.AcquireSessionsAsync(new SingleItemList<Guid>(unitId), false, ct);
+        RenameTarget target = sessions.Single();
+        try
+        {
+            ProcedureContext2 context = await this.LoadRunAsync(procedureId, unitId, ct)
+                ?? throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.NothingToRun));
+            ProcedureRefusal? refusal = ConditionEvaluator.CheckProcedure(context.Model, context.Procedure);
+            if (refusal is not null)
+                throw new ProcessConfigurationException(refusal);
+
+            IReadOnlyDictionary<string, string>? supplied = metadataValues?
+                .Where(pair => pair.Value is not null)
+                .ToDictionary(pair => pair.Key, pair => pair.Value!, StringComparer.Ordinal);
+            List<RunMetadataValue> metadata = BuildRunMetadata(
+                context, supplied, StationDecimal.Of(this.localization), false, automaticMetadataFieldIds);
+
+            DaqSession session = new()
+            {
+                ProcedureId = context.Procedure.Id,
+                UnitId = context.Unit.Id,
+                Origin = origin,
+                StartedBy = runActor,
+                CycleCount = context.Procedure.EffectiveCycleCount,
+                Name = context.Procedure.Name,
+                DatabaseFileName = string.Empty
+            };
+            if (!this.TryAdmitSession(preparation, session.Id))
+                throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.RunAlreadyEnding));
+
+            DaqAcquisitionStoreHandle handle = await this.daqStoreFactory.CreateForDefinitionAsync(session.Name, ct);
+            bool started = false;
+            try
+            {
+                DateTimeOffset startedAt = this.timeProvider.GetUtcNow();
+                await this.SaveRunMetadataAsync(context, metadata, automaticMetadataFieldIds, startedAt, ct);
+                await handle.Store.SaveMetadataAsync(metadata, ct);
+                session.IndexMetadata(metadata);
+                this.StoreFrozenMetadata(session.Id, metadata);
+                session.DatabaseFileName = handle.DatabaseFileName;
+                session.Start(startedAt);
+                // The running state is saved before the run is bound, so a restart finds it.
+                await this.StopSessionAsync(session, ct);
+                this.ExecuteRun(session, context, handle.Store, target, preparation, false);
+                started = true;
+
+                if (context.Procedure.EvaluationId is Guid evaluationId
+                    && context.Model.FindEvaluation(evaluationId) is { } evaluation)
+                {
+                    this.evaluationEntries[session.Id] = this.CreateRunContext(
+                        session, context, evaluation, handle.Store, null, null);
+                }
+
+                ActiveRecorder? recorder = await this.ObserveOccurrenceAsync(
+                    session, context, handle.Store, OccurrenceObservationReason.RunStarted, ct);
+                if (recorder is not null)
+                    this.recorders[session.Id] = recorder;
+
+                this.completionSources[session.Id] = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                Recipe? recipe = context.Procedure.RecipeId is Guid recipeId ? context.Model.FindRecipe(recipeId) : null;
+                // An instant run has no runner: it lasts until it is stopped.
+                if (context.Procedure.Mode != ProcessMode.Instant)
+                {
+                    if (recipe is { Kind: RecipeKind.Temporal })
+                    {
+                        RecipeExecutor executor = this.CreateUnitRunner(session, context, recipe, handle.Store);
+                        this.pendingRuns[session.Id] = executor;
+                        executor.StartCycle(0, 0, false);
+                    }
+                    else
+                    {
+                        CycleRunner runner = this.CreateCycleRunner(session, context, handle.Store);
+                        this.pendingRuns[session.Id] = runner;
+                        runner.Start(0, false);
+                    }
+                }
+
+                this.StartAcquisition(session, handle.Store, context);
+                this.MarkSessionCompleted(preparation, session.Id);
+                this.QueueStartActions(context, session);
+                this.OnRunStateChanged(session.Id);
+                return session;
+            }
+            catch
+            {
+                if (started)
+                {
+                    this.MarkSessionCompleted(preparation, session.Id);
+                    try
+                    {
+                        await this.FailRunAsync(session.Id, RunFailureCause.Start);
+                    }
+                    catch (Exception cleanupException)
+                    {
+                        AppLog.For(LogSource.Process).Warning(
+                            cleanupException, "Run {Run} could not finish cleanup after a failed start", session.Id);
+                    }
+                }
+                else
+                {
+                    try
+                    {
+                        session.Fail(RunFailureCause.Start);
+                        if (session.DatabaseFileName.Length > 0)
+                            await this.StopSessionAsync(session, CancellationToken.None);
+                    }
+                    catch
+                    {
+                    }
+
+                    await handle.Store.DisposeAsync();
+                }
+
+                throw;
+            }
+        }
+        finally
+        {
+            this.ReleaseSessions(sessions);
+        }
     }
 
     private async Task<DaqSession> SnapshotCoreAsync(
@@ -195,6 +337,49 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         {
             this.EndRunPreparation(preparation);
         }
+    }
+
+    /// <summary>
+    /// The report commands of a trigger in their configured order, each with a document name that
+    /// is unique within the plan and the printer queue the unit uses for reports.
+    /// </summary>
+    private static ProcessActionPlan BuildStartActions(
+        ProcessModel model, Procedure procedure, Unit unit, ProcessActionTrigger trigger)
+    {
+        HashSet<string> usedNames = new(StringComparer.OrdinalIgnoreCase);
+        List<ActionEntry> actions = [];
+        foreach ((ProcessAction action, ProcessActionCommand command) in model.CommandsFor(procedure))
+        {
+            if (command.Kind != ProcessActionKind.Report || command.Trigger != trigger)
+                continue;
+            string documentName = BuildUniqueActionName(action, command, usedNames);
+            usedNames.Add(documentName);
+            actions.Add(new ActionEntry(
+                action.Name, command.Id, command.ReportTemplateId, documentName, trigger,
+                command.VerdictFilter, command.AutoPrint, command.FreezeInRun,
+                model.PrinterQueueFor(unit, ProcessActionKind.Report, trigger)));
+        }
+
+        return new ProcessActionPlan(trigger, actions);
+    }
+
+    /// <summary>
+    /// The completion reports of an ended run, dispatched in the background; the task is
+    /// forgotten once it has finished.
+    /// </summary>
+    private sealed class ExecutionScope
+    {
+        public ProcessService Owner = null!;
+        public Guid Key;
+        public DaqSession Session = null!;
+        public ProcessActionPlan Criteria = null!;
+        public RunVerdict Verdict;
+        public Task Task = null!;
+
+        internal Task Finish() => Owner.DispatchActionsAsync(Session, Criteria, Verdict, null);
+
+        internal void RemoveTask(Task finished)
+            => Owner.autoReportTasks.TryRemove(new KeyValuePair<Guid, Task>(Key, finished));
     }
 
     /// <summary>

@@ -58,7 +58,7 @@ namespace ProcessRuntime {
             {
                 // A failing run finalizer is only logged, so one faulted run cannot stop the
                 // remaining shutdown steps.
-                try { await Task.WhenAll(detached.Select(run => run.Completion)).ConfigureAwait(false); }
+                try { await Task.WhenAll(detached.Select(run => run.Completion.Value)).ConfigureAwait(false); }
                 catch (Exception error)
                 {
                     global::Lab.Desktop.Application.Diagnostics.AppLog.For(global::Lab.Desktop.Domain.Components.Communication.Primitives.LogSource.App)

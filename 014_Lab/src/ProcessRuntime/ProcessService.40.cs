@@ -55,7 +55,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             // Preparations are awaited together with the stops, so a preparation that finishes
             // during suspension is drained before its runtime ends are read.
             await WhenAllCollectingErrorsAsync(
-                    preparations.Select(preparation => preparation.Completion).Concat(stopTasks),
+                    preparations.Select(preparation => preparation.Completion.Task).Concat(stopTasks),
                     failures)
                 .ConfigureAwait(false);
         }
@@ -84,7 +84,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         {
             // A null key set is passed to take whatever runs are still active after the earlier
             // passes.
-            remainingRuns = FindUnitsByTagKeys(null);
+            remainingRuns = FindUnitsByTagKeys((IReadOnlySet<Guid>?)null);
         }
 
         try
@@ -129,20 +129,20 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             return;
         }
 
-        // Tag and variable maps are built once and shared through the ref context by every check.
-        var context = default(StopInterlockContext);
+        // Tag and variable maps are built once and shared by every check.
         var devices = await services.GetRequiredService<IConfigRepository>().GetDevicesAsync(cancellationToken);
-        context.TagsById = devices.SelectMany(device => device.Tags).ToDictionary(tag => tag.Id);
+        var tagsById = devices.SelectMany(device => device.Tags).ToDictionary(tag => tag.Id);
         var variables = await services.GetRequiredService<IVariableRepository>().GetAllAsync(cancellationToken);
-        context.VariablesById = variables.ToDictionary(variable => variable.Id);
+        var variablesById = variables.ToDictionary(variable => variable.Id);
 
         ValidateStopInterlock(
             model.DefaultStopInterlockSource,
             model.Name,
             ProcedureRefusalReason.ModelDefaultInterlockSourceInvalid,
-            ProcedureRefusalReason.ModelDefaultInterlockSourceInvalid,
-            ProcedureRefusalReason.ModelDefaultInterlockSourceInvalid,
-            ref context);
+            ProcedureRefusalReason.ModelDefaultInterlockTagNotBoolean,
+            ProcedureRefusalReason.ModelDefaultInterlockVariableNotBoolean,
+            tagsById,
+            variablesById);
 
         foreach (var unit in model.Units)
         {
@@ -155,9 +155,10 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                     source,
                     unit.Name,
                     ProcedureRefusalReason.UnitInterlockSourceInvalid,
-                    ProcedureRefusalReason.UnitInterlockSourceInvalid,
-                    ProcedureRefusalReason.UnitInterlockSourceInvalid,
-                    ref context);
+                    ProcedureRefusalReason.UnitInterlockTagNotBoolean,
+                    ProcedureRefusalReason.UnitInterlockVariableNotBoolean,
+                    tagsById,
+                    variablesById);
             }
         }
     }
@@ -172,7 +173,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             lock (stateLock)
             {
                 pending = runPreparations.Values
-                    .Select(preparation => preparation.SessionIds.Contains(processId) ? preparation.Completion : null)
+                    .Select(preparation => preparation.SessionIds.Contains(processId) ? preparation.Completion.Task : null)
                     .OfType<Task>()
                     .ToArray();
             }

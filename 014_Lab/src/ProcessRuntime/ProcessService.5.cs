@@ -16,9 +16,9 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     private void ApplyStatusChanges(IReadOnlyList<DaqSession> sessions)
     {
         var pending = sessions
-            .Where(IsSessionLive)
-            .GroupBy(SelectSessionUnitId)
-            .Select(GetGroupKey)
+            .Where(DelegateCache.Instance.IsSessionLive)
+            .GroupBy(DelegateCache.Instance.SelectSessionUnitId)
+            .Select(group => DelegateCache.Instance.GetGroupKey(group))
             .Where(IsUnmapped)
             .ToList();
         // With no unmapped live unit there is nothing to chain, and the running pipeline is left
@@ -34,6 +34,54 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             databaseRowsTask = Task.Run(() => RunPipeline(previous, pending));
         }
     }
+
+    /// <summary>A unit whose last run is not yet recorded.</summary>
+    private bool IsUnmapped(DaqSession session)
+        => session.UnitId is Guid unitId && !lastRunSnapshots.ContainsKey(unitId);
+
+    /// <summary>
+    /// Rebuilds each unit's last-run record from its latest ended run, after the pipeline it
+    /// replaces; a run whose file cannot be read keeps what the session itself holds.
+    /// </summary>
+    private async Task RunPipeline(Task previous, IReadOnlyList<DaqSession> pending)
+    {
+        try
+        {
+            await previous.ConfigureAwait(false);
+        }
+        catch (Exception ex)
+        {
+            AppLog.For(LogSource.Process).Warning(ex, "An earlier last-run rebuild did not complete");
+        }
+
+        foreach (var session in pending)
+        {
+            RunSnapshot? record = null;
+            try
+            {
+                await using var store = await daqStoreFactory.OpenAsync(session.DatabaseFileName, CancellationToken.None)
+                    .ConfigureAwait(false);
+                record = await LoadRunRecordAsync(store, session.Id).ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                AppLog.For(LogSource.Process).Warning(ex, "Run {Run} could not be opened to rebuild its unit's last-run record", session.Id);
+            }
+
+            CaptureLastRun(session, null, session.State, session.Verdict, record);
+        }
+    }
+
+    /// <summary>A Logic action command of the trigger.</summary>
+    private static bool IsTriggerCommand((ProcessAction Action, ProcessActionCommand Command) entry, ProcessActionTrigger trigger)
+        => entry.Command.Kind == ProcessActionKind.LogicAction && entry.Command.Trigger == trigger;
+
+    /// <summary>Without a verdict every action passes; with one, the action's filter decides.</summary>
+    private static bool PassesVerdictFilter(ProcessActionEntry action, RunVerdict? verdict)
+        => verdict is not { } judged || MatchesVerdictFilter(action.VerdictFilter, judged);
+
+    /// <summary>An error key of the unit.</summary>
+    private static bool IsMissingKey((Guid, Guid) key, Guid unitId) => key.Item2 == unitId;
 
     private string? FindProcedureName(Guid procedureId)
     {
@@ -63,7 +111,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         var actions = new List<ProcessActionEntry>();
         actions.AddRange(model.CommandsFor(procedure)
             .Where(entry => IsTriggerCommand(entry, trigger))
-            .Select(ActionEntryOf));
+            .Select(pair => DelegateCache.Instance.AutomationId(pair)));
         return new TriggerContext(trigger, unit.Name, new ListReadOnlyWrapper<ProcessActionEntry>(actions));
     }
 
@@ -130,9 +178,9 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // from call to call.
         diagnostics.AddRange(occurrenceErrors
             .Where(pair => pair.Key.Item1 == occurrenceId)
-            .Select(OccurrenceDiagnosticOf)
-            .OrderBy(GetUnitName, StringComparer.OrdinalIgnoreCase)
-            .ThenBy(GetErrorText, StringComparer.OrdinalIgnoreCase));
+            .Select(pair => DelegateCache.Instance.GetCurrentObservation(pair))
+            .OrderBy(DelegateCache.Instance.GetUnitName, StringComparer.OrdinalIgnoreCase)
+            .ThenBy(DelegateCache.Instance.GetErrorText, StringComparer.OrdinalIgnoreCase));
         return new ListReadOnlyWrapper<OccurrenceEvaluationDiagnostic>(diagnostics);
     }
 

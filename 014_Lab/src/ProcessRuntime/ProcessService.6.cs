@@ -304,30 +304,35 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             .GroupBy(row => (row.ProcedureId, row.ProcedureName))
             .ToDictionary(group => group.Key, group => group.ToList());
 
-        // Procedures from the model with no rows still appear, with empty figures. The None
-        // procedure, matched by id or by name, is excluded. Keys are matched on the pair of id and
-        // name, so a procedure renamed in the rows shows up twice.
+        // Productive procedures from the model with no rows still appear, with empty figures. Keys
+        // are matched on the pair of id and name, so a procedure renamed in the rows shows up
+        // twice.
         var procedures = procedureRows.Keys
             .Concat(definition.Procedures
-                .Where(procedure =>
-                    procedure.Id != ProcedureIds.None &&
-                    !string.Equals(procedure.Name, ProcedureNames.None, StringComparison.OrdinalIgnoreCase))
+                .Where(procedure => procedure.ProductivityEnabled)
                 .Select(procedure => (procedure.Id, procedure.Name)))
             .Distinct()
             .ToArray()
             .Select(key =>
             {
                 procedureRows.TryGetValue(key, out var procedure);
+                procedure ??= [];
+                // The declared output unit wins; a procedure no longer in the model keeps the
+                // unit its latest row carried.
+                var outputUnit = definition.FindProcedure(key.Item1)?.ProductiveOutputUnit?.Trim()
+                    ?? procedure.LastOrDefault()?.OutputUnit.Trim()
+                    ?? string.Empty;
                 return new ProcedureProductivitySnapshot(
                     key.Item1,
+                    ProductivityAddressKey.Procedure(key.Item1, outputUnit),
                     key.Item2,
-                    definition.FindProcedure(key.Item1)?.Code ?? string.Empty,
-                    windowStart,
-                    generatedAt,
-                    ArchiveUnitsAsync(procedure ?? []));
+                    outputUnit,
+                    procedure.Sum(row => row.Quantity),
+                    CompleteSessions(procedure),
+                    ArchiveUnitsAsync(procedure));
             })
-            .OrderBy(snapshot => snapshot.ProcedureName, StringComparer.OrdinalIgnoreCase)
-            .ThenBy(snapshot => snapshot.ProcedureCode, StringComparer.OrdinalIgnoreCase)
+            .OrderBy(snapshot => snapshot.Name, StringComparer.OrdinalIgnoreCase)
+            .ThenBy(snapshot => snapshot.Key, StringComparer.OrdinalIgnoreCase)
             .ToList();
 
         var quantities = BuildQuantitySnapshots(
@@ -356,7 +361,9 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // With no indicators, each procedure's own quantity is reported instead.
         if (indicators.Count == 0)
         {
-            return procedures.Select(procedure => procedure.Quantity)
+            return procedures.Select(procedure => new ProductivityQuantitySnapshot(
+                    procedure.ProcedureId, procedure.Key, procedure.Name, procedure.OutputUnit,
+                    procedure.Quantity, procedure.RatePerHour))
                 .OrderBy(quantity => quantity.Name, StringComparer.OrdinalIgnoreCase)
                 .ThenBy(quantity => quantity.OutputUnit, StringComparer.OrdinalIgnoreCase)
                 .ToList();
@@ -375,7 +382,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             foreach (var output in rowsByOutput.Keys.Concat(sources
                          .Select(definition.FindProcedure)
                          .Where(procedure => procedure is not null)
-                         .Select(procedure => procedure!.OutputLabel))
+                         .Select(procedure => procedure!.ProductiveOutputUnit ?? string.Empty))
                      .Distinct(StringComparer.Ordinal)
                      .Order(StringComparer.Ordinal))
             {
@@ -383,7 +390,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                 outputRows ??= [];
                 var latest = outputRows.OrderBy(row => row.CompletedAt).LastOrDefault();
                 var sourceLabel = sources.Select(definition.FindProcedure)
-                    .Select(procedure => procedure?.OutputLabel)
+                    .Select(procedure => procedure?.ProductiveOutputUnit)
                     .FirstOrDefault(label => string.Equals(label?.Trim(), output, StringComparison.OrdinalIgnoreCase));
                 // The declared label is preferred when it matches without regard to case and
                 // surrounding spaces. Otherwise the latest row's trimmed unit is used, or else the
@@ -396,7 +403,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                     ProductivityAddressKey.Output(indicator.Id, resolvedOutput),
                     indicator.Name,
                     resolvedOutput,
-                    outputRows.Sum(row => row.QuantityDelta),
+                    outputRows.Sum(row => row.Quantity),
                     CompleteSessions(outputRows)));
             }
         }

@@ -1,5 +1,6 @@
 using Serilog.Context;
 using Lab.Desktop.Application.Diagnostics;
+using Lab.Desktop.Application.Notifications;
 using Lab.Desktop.Application.Services.Process;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Process.Definitions;
@@ -27,18 +28,19 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // lower it; e.g. 9 Ok and 1 Nok give 90. With no qualified rows it is null, not 0.
         var yield = qualifiedTotal > 0 ? outcomes.Ok * 100.0 / qualifiedTotal : (double?)null;
         var nonSafety = values.Where(x => x.Outcome is ProductivityOutcome.Ok or ProductivityOutcome.Nok).ToList();
-        var nonSafetyDuration = nonSafety.Sum(x => x.ObservationDuration.TotalMilliseconds);
-        // Availability is productive time over observed time for Ok and Nok rows only, as a
-        // percentage; e.g. 45 min productive in 60 min observed gives 75. Zero observed time
+        var nonSafetyDuration = nonSafety.Sum(x => (x.Duration ?? TimeSpan.Zero).TotalMilliseconds);
+        // Productivity is the time the output takes at the reference rate over the observed time,
+        // for Ok and Nok rows only, as a percentage; e.g. 45 min at reference rate in 60 min
+        // observed gives 75. Zero observed time
         // yields null instead of dividing by zero.
         var availability = nonSafetyDuration > 0
-            ? nonSafety.Sum(x => x.ProductiveOperation.TotalMilliseconds) * 100.0 / nonSafetyDuration
+            ? nonSafety.Sum(x => ReferenceTime(x).TotalMilliseconds) * 100.0 / nonSafetyDuration
             : (double?)null;
-        // Interrupted and Crash runs are left out of the cycle-time median so cut-short runs do
+        // Aborted and failed runs are left out of the cycle-time median so cut-short runs do
         // not pull it down; Invalid and Unknown runs still count.
         var durations = values
             .Where(x => x.Outcome is not ProductivityOutcome.Aborted and not ProductivityOutcome.Failed)
-            .Select(x => (TimeSpan?)x.ProductiveOperation)
+            .Select(x => x.Duration)
             .Where(x => x.HasValue)
             .Select(x => x!.Value)
             .Order()
@@ -66,11 +68,18 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     private static double? CompleteSessions(IEnumerable<ProductivityProjectionRow> rows)
     {
         var values = rows.ToList();
-        var total = values.Sum(item => item.ProductiveOperation.TotalMilliseconds);
-        // Ratio of Productive to ProductiveOperation time, as a fraction rather than a percentage;
-        // a zero or negative denominator returns null.
-        return total <= 0 ? null : values.Sum(item => item.Productive.TotalMilliseconds) / total;
+        var total = values.Sum(item => (item.Duration ?? TimeSpan.Zero).TotalHours);
+        // Output per hour of observed time; a zero or negative denominator returns null.
+        return total <= 0 ? null : values.Sum(item => item.Quantity) / total;
     }
+
+    /// <summary>
+    /// The time the row's output takes at its reference rate; zero without a reference rate.
+    /// </summary>
+    private static TimeSpan ReferenceTime(ProductivityProjectionRow row)
+        => row.ReferenceOutputRatePerHour is double rate and > 0
+            ? TimeSpan.FromHours(row.Quantity / rate)
+            : TimeSpan.Zero;
     private (ProcessModel Model, Unit Unit)? FindModelForUnit(Guid unitId)
     {
         foreach (var model in processModels)
@@ -229,6 +238,71 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     {
         uiDispatcher.Post(() => NotifyOccurrenceSafetyFault(definition, processModelName));
     }
+    /// <summary>
+    /// An occurrence started on a unit: shown as a notification naming the occurrence and the unit.
+    /// Runs on the UI dispatcher.
+    /// </summary>
+    private void NotifyOccurrenceSafetyFault(OccurrenceDefinition definition, string processModelName)
+    {
+        notificationService.Show(new Notification
+        {
+            Severity = definition.Severity == OccurrenceSeverity.Critical
+                ? NotificationSeverity.Error
+                : NotificationSeverity.Warning,
+            Title = localizer["Occurrence_SystemNotificationTitle", definition.Severity, processModelName],
+            Message = string.IsNullOrWhiteSpace(definition.Message) ? definition.Name : definition.Name + ": " + definition.Message,
+        });
+    }
+
+    /// <summary>
+    /// The standing occurrence watcher: once a second every always-armed judge of a unit without a
+    /// run is given the unit's current channel values; each transition it reports is confirmed,
+    /// logged and shown. Every finished pass is counted and announced.
+    /// </summary>
+    private async Task RunPollingAsync(CancellationToken cancellationToken)
+    {
+        using var timer = new PeriodicTimer(TimeSpan.FromSeconds(1), timeProvider);
+        while (await timer.WaitForNextTickAsync(cancellationToken).ConfigureAwait(false))
+        {
+            var now = timeProvider.GetUtcNow();
+            foreach (var model in processModels)
+            {
+                var channels = model.OrderedChannels;
+                var labels = channels
+                    .GroupBy(channel => channel.Name, StringComparer.Ordinal)
+                    .ToDictionary(group => group.Key, group => group.First().DisplayName, StringComparer.Ordinal);
+                foreach (var unit in model.Units)
+                {
+                    // A unit with a run is watched by the run's own recorder.
+                    if (unitToSession.ContainsKey(unit.Id)) continue;
+                    var values = new Dictionary<string, object?>(StringComparer.Ordinal);
+                    foreach (var channel in channels)
+                        values[channel.Name] = ReadBoundValue(model.ResolveBinding(channel, unit), channel.DataType);
+                    foreach (var definition in model.Occurrences)
+                    {
+                        IReadOnlyList<OccurrenceJudge.OccurrenceTransition> transitions;
+                        lock (actionGates)
+                        {
+                            if (!actionGates.TryGetValue((definition.Id, unit.Id), out var judge)) continue;
+                            transitions = judge.Evaluate(values, new HashSet<string>(StringComparer.Ordinal), now);
+                            foreach (var transition in transitions) judge.Confirm(transition);
+                        }
+                        foreach (var transition in transitions)
+                        {
+                            var message = BuildOccurrenceMessage(transition, labels);
+                            LogOccurrence(definition, unit.Name, transition.Kind, message);
+                            if (transition.Kind == OccurrenceEventKind.Activated)
+                                PostOccurrenceUpdate(definition, unit.Name);
+                            else
+                                PostOccurrenceEvent(definition, unit.Name, transition.Kind, message);
+                        }
+                    }
+                }
+            }
+            RaiseSweepCompleted();
+        }
+    }
+
     private void NotifySystemOfOccurrence(RunOccurrenceEvent occurrenceEvent, string modelName)
     {
         // Only Warning and SafetyStop severities raise a system notification; every other severity

@@ -47,7 +47,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 
             // GetOrAdd keeps one run per session when two callers race. If another caller adds a
             // run first, that run is returned and the factory result is dropped.
-            execution = this.activeSessionHandles.GetOrAdd(sessionId, this.CreateAbortedCompletion);
+            execution = this.activeSessionHandles.GetOrAdd(sessionId, this.CreateRunActor);
         }
 
         // Every run handed out here has just been stopped with an Aborted outcome, so callers

@@ -81,7 +81,7 @@ namespace ProcessRuntime
                 // An occurrence counts only when both armed and enabled. The sequence is lazy, so
                 // processModels is read during enumeration, not at the call.
                 foreach (var occurrence in model.Occurrences
-                             .Where(o => o.IsArmed && o.IsEnabled))
+                             .Where(o => o.ArmedMode == OccurrenceArmedMode.Always && o.Enabled))
                  {
                     yield return (occurrence.Id, unitId);
                 }

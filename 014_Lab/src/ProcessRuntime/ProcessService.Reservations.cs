@@ -339,6 +339,10 @@ internal sealed partial class ProcessService : IProcessService,
             LazyThreadSafetyMode.ExecutionAndPublication);
     }
 
+    /// <summary>The unit's queued productivity records, saved and read back.</summary>
+    private Task ConsumeCommandMailboxAsync(Guid unitId) =>
+        FlushUnitProductivityAsync(unitId, CancellationToken.None);
+
     private bool IsSessionAbsent(Guid sessionId) =>
         !sessions.ContainsKey(sessionId);
 
@@ -347,9 +351,24 @@ internal sealed partial class ProcessService : IProcessService,
         IEnumerable<ProductivityProjectionRow> rows) =>
         rows.LongCount(row => row.Outcome == outcome);
 
+    /// <summary>
+    /// The lifecycle actor of a run: its completion ends the tracked run with the outcome the
+    /// stops recorded on it. A session that is not tracked gets an aborted completion that only
+    /// forgets itself.
+    /// </summary>
+    private ActiveRun CreateRunActor(Guid sessionId) =>
+        sessions.ContainsKey(sessionId)
+            ? new ActiveRun(RunOutcome.Completed,
+                run => ProcessRunActorAsync(sessionId, run, CancellationToken.None))
+            : CreateAbortedCompletion(sessionId);
+
     private ActiveRun CreateAbortedCompletion(Guid sessionId) =>
         new ActiveRun(RunOutcome.Aborted,
-            run => RemoveRunActor(sessionId, run), null, null);
+            run =>
+            {
+                RemoveRunActor(sessionId, run);
+                return Task.CompletedTask;
+            }, null, null);
 
     /// <summary>
     /// A session can retire only once the acquisition worker no longer reports it running and it has left the sessions

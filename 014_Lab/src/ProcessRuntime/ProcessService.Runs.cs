@@ -117,7 +117,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                 beforeFlush = cycleLimit;
                 var liveItems = new List<OccurrenceObservationSnapshot>();
                 liveItems.AddRange(actionGates.Where(pair => pair.Key.Item2 == observationId)
-                    .Select(pair => pair.Value.ToObservationSnapshot()));
+                    .Select(pair => pair.Value.CurrentObservation));
                 liveAtQuery = new ListReadOnlyWrapper<OccurrenceObservationSnapshot>(liveItems);
             }
 
@@ -130,7 +130,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                     cancellationToken)
                 .ConfigureAwait(false);
 
-            var liveSnapshots = liveAtQuery.Where(static snapshot => snapshot.IsOccurrenceInProgress).ToList();
+            var liveSnapshots = liveAtQuery.Where(DelegateCache.Instance.IsConfirmedActive).ToList();
             foreach (var snapshot in liveSnapshots)
             {
                 // An observation already present in the first page needs no further reading.
@@ -147,7 +147,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                         .ConfigureAwait(false);
 
                     events.AddRange(page);
-                    if (page.Any(item => item.EventType == OccurrenceEventType.Activate) || page.Count < 5000)
+                    if (page.Any(DelegateCache.Instance.IsProcessEvent) || page.Count < 5000)
                         break;
 
                     skip += page.Count;
@@ -164,7 +164,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                 // snapshot is consistent with the events.
                 if (beforeFlush == cycleLimit)
                 {
-                    var now = LatestActivity(verifiedSince, events.Select(item => item.OccurredAt), liveAtQuery);
+                    var now = LatestActivity(verifiedSince, events.Select(item => item.At), liveAtQuery);
                     return OccurrenceEpisodeBuilder.BuildJournal(events, new OccurrenceEpisodeBuildOptions
                     {
                         Now = now,
@@ -181,7 +181,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 
         // Reached only when every attempt saw cycleLimit change. Current observations are left
         // empty because no snapshot is known to agree with the events.
-        var fallbackNow = LatestActivity(verifiedSince, events.Select(item => item.OccurredAt),
+        var fallbackNow = LatestActivity(verifiedSince, events.Select(item => item.At),
             Array.Empty<OccurrenceObservationSnapshot>());
         return OccurrenceEpisodeBuilder.BuildJournal(events, new OccurrenceEpisodeBuildOptions
         {

@@ -307,7 +307,7 @@ internal sealed partial class ProcessService
         {
             try
             {
-                await ExecuteSessionAsync(definition, session).ConfigureAwait(false);
+                await QueueStartReportsAsync(definition, session).ConfigureAwait(false);
             }
             catch (Exception ex)
             {

@@ -59,7 +59,7 @@ internal sealed partial class ProcessService : IProcessService,
                     statuses.Add(new UnitAutomationMetadataStatus(
                         field.Id, field.Name,
                         localizer["Automation_MetadataAutomaticSequence"], null,
-                        true, true));
+                        true, true, null));
                     continue;
                     }
                 if (field.Required)
@@ -75,7 +75,7 @@ internal sealed partial class ProcessService : IProcessService,
                     }
                 statuses.Add(new UnitAutomationMetadataStatus(
                     field.Id, field.Name, localizer["Automation_MetadataOmitted"], null,
-                    true, true));
+                    true, true, null));
                 continue;
                 }
             if (mapping is null || mapping.SourceKind ==
@@ -155,7 +155,7 @@ internal sealed partial class ProcessService : IProcessService,
             // A point or variable that does not declare a numeric type gives null, which later
             // reports the field as incompatible.
             if (!value.NumericDeclared) return null;
-            var number = value.Value.ToReal();
+            var number = ValueConversion.ToReal(value.Value);
             return number is null
                 ? null
                 : number.Value.ToString("R", CultureInfo.InvariantCulture);
@@ -415,21 +415,21 @@ internal sealed partial class ProcessService : IProcessService,
                     UnitAutomationReturnKind.Ready => "",
                     UnitAutomationReturnKind.Active => "",
                     UnitAutomationReturnKind.SelectedCode
-                        when runtime.SelectorQualityGood =>
-                            runtime.SelectedCode?.ToString(
+                        when runtime.Status.SelectorQualityGood =>
+                            runtime.Status.SelectedCode?.ToString(
                                 CultureInfo.InvariantCulture),
                     UnitAutomationReturnKind.CommandResult =>
                         ((long)runtime.CommandResult).ToString(
                             CultureInfo.InvariantCulture),
                     _ => null
                 };
+                var error = ValidateReturnTag(mapping.Kind, tag, localizer);
                 return new UnitAutomationReturnStatus(
                     mapping.Kind,
-                    localizer[GetSharedResourceName(mapping.Kind)].Value,
-                    mapping.TagId, tag?.Alias ?? tag?.Name,
-                    value, tag?.AccessType,
-                    value is not null && ValidateReturnTag(
-                        mapping.Kind, tag, localizer) is null);
+                    tag?.Alias ?? tag?.Name ?? string.Empty,
+                    value is not null && error is null,
+                    error,
+                    null);
             }));
         return new ListReadOnlyWrapper<UnitAutomationReturnStatus>(statuses);
     }
@@ -464,7 +464,7 @@ internal sealed partial class ProcessService : IProcessService,
     private static bool TryGetInteger(object? raw, out long code)
     {
         code = 0;
-        var number = raw.ToReal();
+        var number = ValueConversion.ToReal(raw);
         if (number is null || !double.IsFinite(number.Value) ||
             number.Value != Math.Truncate(number.Value) ||
             number.Value is < long.MinValue or > long.MaxValue)
