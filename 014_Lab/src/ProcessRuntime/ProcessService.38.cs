@@ -62,7 +62,8 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         {
             ProcedureContext2 context = await this.LoadRunAsync(procedureId, unitId, ct)
                 ?? throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.NothingToRun));
-            ProcedureRefusal? refusal = ConditionEvaluator.CheckProcedure(context.Model, context.Procedure);
+            ProcedureRefusal? refusal = context.Model.ValidateProcedure(context.Procedure)
+                ?? ConditionEvaluator.CheckProcedure(context.Model, context.Procedure);
             if (refusal is not null)
                 throw new ProcessConfigurationException(refusal);
 

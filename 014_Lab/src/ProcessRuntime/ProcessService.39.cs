@@ -137,7 +137,7 @@ namespace ProcessRuntime {
             {
                 unitToSession.Clear();
                 leases = renameLeases.Values
-                    .Select(lease => lease.OwnerId)
+                    .Select(lease => lease.EngineeringLease)
                     .OfType<DeferredAction>()
                     .ToList();
                 renameLeases.Clear();
