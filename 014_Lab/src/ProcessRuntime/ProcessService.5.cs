@@ -295,7 +295,11 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     #region Unit productivity snapshots
 
     /// <summary>Raised with the unit's id whenever its productivity snapshot changed.</summary>
-    public event EventHandler<Guid>? ProductivityChanged;
+    public event EventHandler<Guid>? ProductivityChanged
+    {
+        add => productivityObservers += value;
+        remove => productivityObservers -= value;
+    }
 
     /// <summary>
     /// Returns the unit's cached productivity snapshot, rebuilding it from the cached rows once it has expired.
