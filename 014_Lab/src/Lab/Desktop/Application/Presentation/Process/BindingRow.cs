@@ -45,7 +45,7 @@ public sealed class BindingRow
         _resolveTagType      = resolveTagType;
         _resolveVariableType = resolveVariableType;
         // With no source provider the row offers only the "none" option.
-        _availableSources    = availableSources ?? (() => new[] { BindingSourceChoice.None(vocabulary) });
+        _availableSources    = availableSources ?? new Func<IReadOnlyList<BindingSourceChoice>>(() => new[] { BindingSourceChoice.None(vocabulary) });
         _sharedWriters       = sharedWriters;
     }
 
@@ -167,7 +167,7 @@ public sealed class BindingRow
         // picture is null.
         if (!string.IsNullOrWhiteSpace(VariableKey)
             && _resolveVariableType?.Invoke(VariableKey) is { } variableType
-            && PointPicture.Of(variableType, value, vocabulary: _vocabulary) is { } picture)
+            && PointPicture.Of(variableType, value, assetPath: null, vocabulary: _vocabulary) is { } picture)
         {
             // A gap picture reads as no text at all instead of falling back to the formatter.
             return picture.IsGap ? null : picture.Words;

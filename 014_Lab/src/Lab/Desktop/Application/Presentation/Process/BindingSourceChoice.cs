@@ -20,7 +20,7 @@ public sealed record BindingSourceChoice(
     string? UnavailableReason = null)
 {
     /// <summary>The unset row: naming nothing, never greyed.</summary>
-    public static BindingSourceChoice None(IStringLocalizer<ProcessEditorResources> vocabulary)
+    public static BindingSourceChoice None(IStringLocalizer? vocabulary)
     {
         // The empty key belongs to no tag or variable; with both keys null this row clears the
         // binding.
@@ -39,7 +39,7 @@ public sealed record BindingSourceChoice(
     public static BindingSourceChoice Variable(
         string variableKey,
         string name,
-        IStringLocalizer<ProcessEditorResources> text)
+        IStringLocalizer text)
     {
         ArgumentNullException.ThrowIfNull(text);
         // Variables leave CanRead and CanWrite at their defaults, so any channel role accepts them
@@ -52,7 +52,7 @@ public sealed record BindingSourceChoice(
     }
 
     /// <summary>A binding that still names a tag whose definition is gone.</summary>
-    public static BindingSourceChoice UnavailableTag(string tagKey, IStringLocalizer<ProcessEditorResources> text)
+    public static BindingSourceChoice UnavailableTag(string tagKey, IStringLocalizer text)
     {
         ArgumentNullException.ThrowIfNull(text);
         // A gone tag keeps its key so the current binding still shows, but is never selectable;
@@ -71,7 +71,7 @@ public sealed record BindingSourceChoice(
     /// <summary>A binding that still names a variable whose definition is gone.</summary>
     public static BindingSourceChoice UnavailableVariable(
         string variableKey,
-        IStringLocalizer<ProcessEditorResources> text)
+        IStringLocalizer text)
     {
         ArgumentNullException.ThrowIfNull(text);
         // Same shape as the gone tag, with the stale key in VariableKey instead, and a prefix of
@@ -91,7 +91,7 @@ public sealed record BindingSourceChoice(
     ///     Greys this candidate out for a channel whose role it cannot serve,
     ///     carrying the reason the learner is shown.
     /// </summary>
-    public BindingSourceChoice NotOfferedFor(ChannelRole role, IStringLocalizer<ProcessEditorResources> text)
+    public BindingSourceChoice NotOfferedFor(ChannelRole role, IStringLocalizer text)
     {
         ArgumentNullException.ThrowIfNull(text);
         // Only the selectability and reason change; key, name and source keys are copied, so the
@@ -108,7 +108,7 @@ public sealed record BindingSourceChoice(
     /// <summary>
     /// Both gone rows share this one reason, whatever kind of source vanished.
     /// </summary>
-    private static string GoneReason(IStringLocalizer<ProcessEditorResources> text)
+    private static string GoneReason(IStringLocalizer text)
     {
         return text["Source_Gone"].Value;
     }

@@ -177,15 +177,15 @@ public sealed class ProcessViewCardSample : IChartSource, IDisposable
 
         component.Items.Add(new OccurrenceListItem(
             Name: (string)this._text["Sample_OccurrenceName"],
-            Detail: (string)this._text["Sample_OccurrenceDetail"],
+            Message: (string)this._text["Sample_OccurrenceDetail"],
             Severity: OccurrenceSeverity.Warning,
             Status: OccurrenceEpisodePresentation.StatusText(OccurrenceEpisodeStatus.Cleared, this._text),
-            Duration: "4 min 12 s",
-            AcknowledgedBy: "None",
-            Starred: false,
-            UnitBusy: false,
-            CanStar: false,
-            CanPin: false));
+            ActiveTime: "4 min 12 s",
+            UnavailableTime: "0 s",
+            IsActive: false,
+            HadSignalLoss: false,
+            HasIncompleteSignalCoverage: false,
+            IsCurrentlyUnavailable: false));
         return component;
     }
 
@@ -237,13 +237,13 @@ public sealed class ProcessViewCardSample : IChartSource, IDisposable
                 Array.Empty<ProcedureProductivitySnapshot>());
         }
 
-        // Fixed outcome counts for the invented shift. FirstPassYield below comes from Ok and Nok
+        // Fixed outcome counts for the invented shift. YieldPercent below comes from Ok and Nok
         // only, so with Nok at 0 it is 100 even though one run is counted as Failed.
-        var outcomes = new ProductivityOutcomeCounts(Ok: 18, FirstPassOk: 17, RetestOk: 1, Nok: 0, NoVerdict: 0, Failed: 1, Aborted: 0);
+        var outcomes = new ProductivityOutcomeCounts(Finalized: 18, Ok: 18, Nok: 0, Indeterminate: 0, Unclassified: 0, Aborted: 0, Failed: 1);
         var metrics = new ProductivityMetricsSnapshot(
-            ProductivityScore: 86.4,
-            FirstPassYield: outcomes.Ok * 100d / (outcomes.Ok + outcomes.Nok),
-            AverageCycle: TimeSpan.FromMinutes(42),
+            ProductivityPercent: 86.4,
+            YieldPercent: outcomes.Ok * 100d / (outcomes.Ok + outcomes.Nok),
+            TypicalElapsed: TimeSpan.FromMinutes(42),
             Outcomes: outcomes);
 
         var quantities = new List<ProductivityQuantitySnapshot>(procedures.Count);

@@ -155,6 +155,40 @@ public sealed partial class ProcessWorkspaceState : ObservableState, IDisposable
         Raise();
     }
 
+    /// <summary>The dashboards that belong to a model; station dashboards are not drawn in the process tree.</summary>
+    private async Task<IReadOnlyList<DashboardDefinition>> ReadModelScreensAsync()
+    {
+        var dashboards = await _dashboards.GetDashboardsAsync();
+        return dashboards.Where(dashboard => dashboard.IsModelScreen).ToList();
+    }
+
+    /// <summary>Rereads the model dashboards and redraws the tree; a change to a station dashboard leaves it as it stands.</summary>
+    private async void OnDashboardsChanged(object? sender, DashboardDefinition? changed)
+    {
+        if (_disposed || changed is { IsModelScreen: false })
+        {
+            return;
+        }
+
+        IReadOnlyList<DashboardDefinition> screens;
+        try
+        {
+            screens = await ReadModelScreensAsync();
+        }
+        catch (Exception exception)
+        {
+            Report(exception.Message, isError: true);
+            return;
+        }
+
+        using (_treeGate.EnterScope())
+        {
+            _modelScreens = screens;
+            RebuildTree();
+        }
+        Raise();
+    }
+
     public IReadOnlyList<VariableChoice> AvailableVariables { get; private set; } = [];
     public IReadOnlyList<BindingSourceChoice> AvailableSources { get; private set; } = [];
     public IReadOnlyList<StopInterlockSourceChoice> AvailableStopInterlockSources { get; private set; } = [];
@@ -547,8 +581,8 @@ public sealed partial class ProcessWorkspaceState : ObservableState, IDisposable
         Dictionary<Guid, Guid> criteria)
         => mapping.SourceKind switch
         {
-            LabelFieldSourceKind.MetadataField => Remap(mapping.SourceId, fields),
-            >= LabelFieldSourceKind.CriteriaEvaluation and <= LabelFieldSourceKind.CriterionDeviation
+            LabelFieldSourceKind.Metadata => Remap(mapping.SourceId, fields),
+            >= LabelFieldSourceKind.CriterionName and <= LabelFieldSourceKind.CriterionWorstExcursion
                 => Remap(mapping.SourceId, criteria),
             _ => null,
         };

@@ -51,7 +51,7 @@ public sealed partial class ProcessWorkspaceState : ObservableState, IDisposable
     private void RefreshStopInterlockSources(IReadOnlyList<LogicFolder> folders)
     {
         var tags = _communication.Connector.Devices.Where(device => device.Enabled)
-            .SelectMany(device => device.AcquirableTags.Where(tag => tag.OpcUaType is OpcTagDataType.Boolean && tag.GatewayKey is not null)
+            .SelectMany(device => device.AcquirableTags.Where(tag => tag.OpcUaType is OpcUaDataType.Boolean && tag.GatewayKey is not null)
                 .Select(tag => StopInterlockSourceChoice.Tag(tag.Id,
                     $"{device.DriverInfo.DisplayName} · {device.Name} · {tag.Name}",
                     _text)))
@@ -71,12 +71,13 @@ public sealed partial class ProcessWorkspaceState : ObservableState, IDisposable
     {
         var tags = _communication.Connector.Devices.Where(device => device.Enabled)
             .SelectMany(device => device.WritableTags
-                .Where(tag => tag.OpcUaType is OpcTagDataType.Boolean && tag.GatewayKey is not null)
+                .Where(tag => tag.OpcUaType is OpcUaDataType.Boolean && tag.GatewayKey is not null)
                 .Select(tag => AutomationSourceChoice.Tag(tag.Id,
-                    $"{device.DriverInfo.DisplayName} · {device.Name} · {tag.Name}", _vocabulary)))
+                    $"{device.DriverInfo.DisplayName} · {device.Name} · {tag.Name}", tag.OpcUaType,
+                    tag.AccessType != TagAccessType.WriteOnly, tag.AccessType != TagAccessType.ReadOnly, _text)))
             .OrderBy(choice => choice.Name, StringComparer.OrdinalIgnoreCase);
         var variables = _logic.Variables.Where(variable => variable.OutputType is ApplicationDataType.Bool)
-            .Select(variable => AutomationSourceChoice.Variable(variable.Id, VariableName(folders, variable), _vocabulary))
+            .Select(variable => AutomationSourceChoice.Variable(variable.Id, VariableName(folders, variable), variable.OutputType, _text))
             .OrderBy(choice => choice.Name, StringComparer.OrdinalIgnoreCase);
         var all = new List<AutomationSourceChoice> { AutomationSourceChoice.None(_vocabulary) };
         all.AddRange(tags);

@@ -231,6 +231,25 @@ public sealed partial class ProcessWorkspaceState : ObservableState, IDisposable
     static List<T> FiledRows<T>(IEnumerable<T> rows, Func<T, string> pathOf, string folder) =>
         rows.Where(row => ProcessFolderPath.IsWithin(pathOf(row), folder)).ToList();
 
+    /// <summary>
+    /// Carries the expansion of a re-filed folder onto its row at the destination. The folder rows
+    /// beneath it changed their paths with it, so they are matched by their own name; every other
+    /// row keeps its identity and is matched by it.
+    /// </summary>
+    static void CarryRebasedExpansion(ProcessNode previous, ProcessNode rebuilt)
+    {
+        rebuilt.IsExpanded = previous.IsExpanded;
+        foreach (var child in rebuilt.Children)
+        {
+            var kept = child.Kind is ProcessNodeKind.Folder
+                ? previous.Children.FirstOrDefault(old => old.Kind is ProcessNodeKind.Folder
+                    && old.FolderCategory == child.FolderCategory
+                    && ProcessFolderPath.Comparer.Equals(ProcessFolderPath.Name(old.FolderPath), ProcessFolderPath.Name(child.FolderPath)))
+                : previous.Children.FirstOrDefault(old => old.Identity == child.Identity);
+            if (kept is not null) CarryRebasedExpansion(kept, child);
+        }
+    }
+
     void RebuildFor(ProcessNodeKind category)
     {
         // Report and label folders live in the template tree. Every other category lives in the

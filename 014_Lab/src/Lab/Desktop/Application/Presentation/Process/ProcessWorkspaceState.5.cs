@@ -6,11 +6,43 @@ using Lab.Desktop.Domain.Features.Process.Primitives;
 using Microsoft.Extensions.Localization;
 using System.Collections;
 using Lab.Desktop.Application.Resources;
+using Lab.Desktop.Application.Shell;
 
 namespace Lab.Desktop.Application.Presentation.Process;
 
 public sealed partial class ProcessWorkspaceState : ObservableState, IDisposable
 {
+    /// <summary>
+    /// Saves a model and redraws the tree, so a row added or renamed shows. A refusal is reported
+    /// in the operator's words (station lock, procedure or name refusal) and false is returned
+    /// instead of throwing; the model keeps the edit, and the caller decides whether to undo it.
+    /// </summary>
+    public async Task<bool> TrySaveModelAsync(ProcessModel model, IStationMutationBoundary? connection = null)
+    {
+        ArgumentNullException.ThrowIfNull(model);
+        try
+        {
+            connection?.ThrowIfMutationBlocked();
+            await _procedures.SaveModelAsync(model);
+        }
+        catch (Exception exception) when (exception is not OperationCanceledException)
+        {
+            Report(StationLockRefusalText.Of(exception, _vocabulary) ?? RefusalText(exception), isError: true);
+            return false;
+        }
+
+        using (_treeGate.EnterScope())
+        {
+            RebuildTree();
+        }
+        Raise();
+        return true;
+    }
+
+    /// <summary>Saves a model as <see cref="TrySaveModelAsync"/> does, for callers that need no answer.</summary>
+    public Task SaveModelAsync(ProcessModel model, IStationMutationBoundary? connection = null)
+        => TrySaveModelAsync(model, connection);
+
     /// <summary>Drops a datalog from the model and clears the procedures that referenced it.</summary>
     public Task RemoveDatalogAsync(ProcessModel model, Datalog datalog, IStationMutationBoundary? connection = null)
     {
@@ -398,7 +430,7 @@ public sealed partial class ProcessWorkspaceState : ObservableState, IDisposable
             {
                 ActionId = action.Id,
                 Order = action.Commands.Count,
-                Kind = ProcessActionKind.WriteAssignments,
+                Kind = ProcessActionKind.LogicAction,
                 Trigger = ProcessActionTrigger.Completion
             };
             action.Commands.Add(command);

@@ -141,4 +141,19 @@ public sealed partial class ProcessWorkspaceState : ObservableState, IDisposable
 
         return await ReFileAsync(category, normalized, renamed, connection);
     }
+
+    /// <summary>The model's row in the tree as it stands, or null when the tree draws no such model.</summary>
+    public ProcessNode? FindModelNode(Guid modelId) =>
+        FindModelRow(FindRoot(ProcessNodeKind.ModelsRoot)?.Children ?? [], modelId);
+
+    /// <summary>Searches the model rows depth first, descending only through folder rows.</summary>
+    static ProcessNode? FindModelRow(IReadOnlyList<ProcessNode> rows, Guid modelId)
+    {
+        foreach (var row in rows)
+        {
+            if (row.Kind is ProcessNodeKind.Model && row.OwningModel?.Id == modelId) return row;
+            if (row.Kind is ProcessNodeKind.Folder && FindModelRow(row.Children, modelId) is { } deeper) return deeper;
+        }
+        return null;
+    }
 }

@@ -64,7 +64,7 @@ public sealed partial class ProcessWorkspaceState : ObservableState, IDisposable
 			}
 			// A refusal from the station lock is reported in its own wording; any other failure
 			// falls back to the generic message carrying the exception text.
-			Report(StationLockRefusalText.Of(caught, _vocabulary) ?? _text["Workspace_ModelNotCopied", caught.Message], raiseChanged: true);
+			Report(StationLockRefusalText.Of(caught, _vocabulary) ?? _text["Workspace_ModelNotCopied", caught.Message], isError: true);
 			Raise();
 			return null;
 		}
@@ -79,7 +79,7 @@ public sealed partial class ProcessWorkspaceState : ObservableState, IDisposable
 			{
 				// A failed dashboard does not undo the model copy; the loop continues so the
 				// remaining dashboards are still attempted.
-				Report(_text["Workspace_ScreenNotCopied", screen.Name, StationLockRefusalText.Of(caught, _vocabulary) ?? caught.Message], raiseChanged: true);
+				Report(_text["Workspace_ScreenNotCopied", screen.Name, StationLockRefusalText.Of(caught, _vocabulary) ?? caught.Message], isError: true);
 			}
 		}
 
@@ -95,6 +95,18 @@ public sealed partial class ProcessWorkspaceState : ObservableState, IDisposable
 		}
 		Raise();
 		return copy;
+	}
+
+	/// <summary>The dashboards of one model, sorted by name as the tree draws them.</summary>
+	public IReadOnlyList<DashboardDefinition> ScreensOf(ProcessModel model)
+	{
+		ArgumentNullException.ThrowIfNull(model);
+		using (_treeGate.EnterScope())
+		{
+			return _modelScreens.Where(screen => screen.ModelId == model.Id)
+				.OrderBy(screen => screen.Name, StringComparer.OrdinalIgnoreCase)
+				.ToList();
+		}
 	}
 
 	/// <summary>Copies a model dashboard with renewed identities and retargets the process addresses in its component properties.</summary>

@@ -349,7 +349,7 @@ public static class ActionCommandDiagnostics
         ArgumentNullException.ThrowIfNull(mapping);
         List<string> remarks = [];
 
-        if (mapping.SourceKind == LabelFieldSourceKind.NotMapped)
+        if (mapping.SourceKind == LabelFieldSourceKind.None)
         {
             remarks.Add(text["ActionRemark_MappingNoSource"]);
             return remarks;
@@ -425,7 +425,7 @@ public static class ActionCommandDiagnostics
         // Procedures in other modes count as one cycle, and DefaultIfEmpty keeps Max from throwing
         // on a model with no procedures; e.g. counting procedures with 3 and 5 cycles give 5.
         return Math.Max(1, model.Procedures
-            .Select(procedure => procedure.Mode == ProcessMode.Counting ? procedure.EffectiveCycleCount : 1)
+            .Select(procedure => procedure.Mode == ProcessMode.Temporal ? procedure.EffectiveCycleCount : 1)
             .DefaultIfEmpty(1)
             .Max());
     }
@@ -466,7 +466,7 @@ public static class ActionCommandDiagnostics
     public static bool AvailableAtStart(LabelFieldSourceKind source) => source.AvailableAtStart();
 
     public static bool IsCriterionSource(LabelFieldSourceKind source)
-        => source is >= LabelFieldSourceKind.CriterionValue and <= LabelFieldSourceKind.CriterionMissingCount;
+        => source is >= LabelFieldSourceKind.CriterionName and <= LabelFieldSourceKind.CriterionWorstExcursion;
 
     /// <summary>The command card's header line, e.g. <c>#1 - Label - On completion</c>.</summary>
     public static string CommandLabel(ProcessActionCommand command, int index, IStringLocalizer text)
