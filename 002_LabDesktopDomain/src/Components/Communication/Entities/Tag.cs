@@ -291,6 +291,28 @@ public sealed class Tag
         return true;
     }
 
+    public Tag()
+    {
+    }
+
+    /// <summary>
+    /// A copy of every setting of <paramref name="source"/> under a fresh Id, attached to no device
+    /// instance and without a reading.
+    /// </summary>
+    [System.Diagnostics.CodeAnalysis.SetsRequiredMembers]
+    public Tag(Tag source)
+    {
+        ArgumentNullException.ThrowIfNull(source);
+        foreach (var property in CopiedSettings)
+            property.SetValue(this, property.GetValue(source));
+    }
+
+    /// <summary>The settings the copy constructor carries: every public settable property but Id and Device.</summary>
+    private static readonly System.Reflection.PropertyInfo[] CopiedSettings = typeof(Tag).GetProperties()
+        .Where(property => property.SetMethod is { IsPublic: true }
+                           && property.Name is not (nameof(Id) or nameof(Device)))
+        .ToArray();
+
     /// <summary>A copy with the same Id and fields and no reading, detached from any device instance.</summary>
     public Tag CreateDetachedCopy()
     {
