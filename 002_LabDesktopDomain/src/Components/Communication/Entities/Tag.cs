@@ -272,6 +272,67 @@ public sealed class Tag
         or OpcUaDataType.Int16 or OpcUaDataType.UInt16 or OpcUaDataType.Int32 or OpcUaDataType.UInt32
         or OpcUaDataType.Int64 or OpcUaDataType.UInt64 or OpcUaDataType.Float or OpcUaDataType.Double;
 
+    /// <summary>The value the tag presents at the end of its pipeline, as a real number; null when it is not one.</summary>
+    public double? ValueToReal() => ValueConversion.ToReal(Snapshot().Value);
+
+    /// <summary>
+    /// Works out the straight line that carries the two values read at <paramref name="stage"/> (with the stage as
+    /// it is now) onto the two expected values: that line is the correction, and the stage's factor and offset with
+    /// the correction laid over them are the candidate. A disabled stage counts as factor 1 and offset 0.
+    /// </summary>
+    public bool TryCalculateTwoPointCorrection(
+        NumericTransformStage stage,
+        double expected1,
+        double read1,
+        double expected2,
+        double read2,
+        out TwoPointCorrection correction,
+        out TwoPointCorrectionFailure failure)
+    {
+        (failure, correction) = Check();
+        return failure == TwoPointCorrectionFailure.None;
+
+        (TwoPointCorrectionFailure, TwoPointCorrection) Check()
+        {
+            if (stage is not (NumericTransformStage.Scale or NumericTransformStage.Calibration))
+                return (TwoPointCorrectionFailure.UnsupportedStage, default);
+            if (!IsNumeric(OpcUaType))
+                return (TwoPointCorrectionFailure.NonNumericTag, default);
+            if (!double.IsFinite(expected1) || !double.IsFinite(read1)
+                || !double.IsFinite(expected2) || !double.IsFinite(read2))
+                return (TwoPointCorrectionFailure.NonFinitePoint, default);
+            if (expected1 == expected2)
+                return (TwoPointCorrectionFailure.ExpectedValuesEqual, default);
+            var expectedSpan = expected2 - expected1;
+            var readSpan = read2 - read1;
+            if (!double.IsFinite(expectedSpan) || !double.IsFinite(readSpan))
+                return (TwoPointCorrectionFailure.DifferenceOverflow, default);
+            // Readings closer than a few units in the last place of the larger one cannot be told apart.
+            if (Math.Abs(readSpan) <= 4 * double.Epsilon
+                || Math.Abs(readSpan) <= Math.Max(Math.Abs(read1), Math.Abs(read2)) * 1e-12)
+                return (TwoPointCorrectionFailure.ReadValuesIndistinguishable, default);
+            var (enabled, baseFactor, baseOffset) = stage == NumericTransformStage.Scale
+                ? (ScaleEnabled, ScaleFactor, ScaleOffset)
+                : (CalibrationEnabled, CalibrationFactor, CalibrationOffset);
+            if (!enabled)
+                (baseFactor, baseOffset) = (1d, 0d);
+            else if (!double.IsFinite(baseFactor) || !double.IsFinite(baseOffset) || baseFactor == 0d)
+                return (TwoPointCorrectionFailure.CurrentStageInvalid, default);
+            var correctionFactor = expectedSpan / readSpan;
+            var correctionOffset = expected1 - correctionFactor * read1;
+            if (!double.IsFinite(correctionFactor) || !double.IsFinite(correctionOffset))
+                return (TwoPointCorrectionFailure.CorrectionOverflow, default);
+            var candidateFactor = correctionFactor * baseFactor;
+            var candidateOffset = correctionFactor * baseOffset + correctionOffset;
+            if (!double.IsFinite(candidateFactor) || !double.IsFinite(candidateOffset))
+                return (TwoPointCorrectionFailure.CandidateOverflow, default);
+            if (candidateFactor == 0d || !double.IsFinite(1d / candidateFactor))
+                return (TwoPointCorrectionFailure.CandidateNotInvertible, default);
+            return (TwoPointCorrectionFailure.None, new TwoPointCorrection(stage, enabled, baseFactor, baseOffset,
+                correctionFactor, correctionOffset, candidateFactor, candidateOffset));
+        }
+    }
+
     /// <summary>Whether a failed read of a <paramref name="type"/> point may be replaced by the numeric replacement value.</summary>
     public static bool ReadFailureReplacementApplies(OpcUaDataType type) => IsNumeric(type);
 
