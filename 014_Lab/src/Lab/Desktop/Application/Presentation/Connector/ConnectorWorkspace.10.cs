@@ -21,7 +21,7 @@ namespace Lab.Desktop.Application.Presentation.Connector;
             // A node id of zero means commissioning did not finish, so no device is created.
             if (result.NodeId == 0UL)
             {
-                throw new MatterPairingException(MatterPairingFailure.CommissioningDidNotFinish);
+                throw new MatterPairingException(MatterPairingFailure.Unexpected);
             }
 
             // The name is made unique under the driver, and the folder is folded onto
@@ -196,7 +196,7 @@ namespace Lab.Desktop.Application.Presentation.Connector;
                 {
                     // The device being moved is left out of the drawn folders, so its current
                     // folder does not count toward folding.
-                    filed = DeviceFolderPath.Fold(filed, DrawnFolderPaths(offered, leaving: device));
+                    filed = DeviceFolderPath.Fold(filed, DrawnFolderPaths(offered, except: device));
                 }
             }
             // A null folder and an empty folder both mean the top level here. So moving from null

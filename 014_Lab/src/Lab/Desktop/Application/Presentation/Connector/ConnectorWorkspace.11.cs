@@ -28,21 +28,21 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
         {
             // Only devices filed directly at this folder are taken; the list is copied under the
             // gate so the awaits below never read the live collection.
-            devices = [.. driver.Devices.Where((device) => DeviceFolderPath.IsAt(device.FolderPath, folder))];
+            devices = [.. driver.Devices.Where((device) => DeviceFolderPath.IsSame(device.FolderPath, folder))];
         }
 
         // A non-null failure means the run stopped partway, with connected of devices.Count
         // already moved.
-        var (connected, references, failure) = await RefileAllAsync(driver, devices, folder, target: null);
+        var (connected, references, failure) = await RefileAllAsync(driver, devices, folder, destination: null);
         if (failure is not null)
         {
-            _feed.Report(_text[devices.Count == 1 ? "Folder_RemoveStoppedOne" : "Folder_RemoveStoppedMany", DeviceFolderPath.Name(folder), connected, devices.Count, failure], failed: true);
+            _feed.Report(_text[devices.Count == 1 ? "Folder_RemoveStoppedOne" : "Folder_RemoveStoppedMany", DeviceFolderPath.Name(folder), connected, devices.Count, failure], isError: true);
             return false;
         }
 
         // The declaration is carried only after every device moved, so a partial failure leaves
         // the folder declared.
-        await CarryDeclarationAsync(driver, folder, target: null);
+        await CarryDeclarationAsync(driver, folder, destination: null);
 
         _feed.Report(WithReferenceCount(_text[connected switch
         {
@@ -67,7 +67,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
 
         if (!DeviceFolderPath.TryCombine(DeviceFolderPath.Parent(folder), newName, out var renamed) || renamed is null)
         {
-            _feed.Report(_text["Folder_NameSeparator", '/']!, failed: true);
+            _feed.Report(_text["Folder_NameSeparator", '/']!, isError: true);
             return false;
         }
 
@@ -85,7 +85,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
             // A case-only rename passes IsSame and skips the name-taken check, since the matching
             // drawn path is the folder itself.
             if (!DeviceFolderPath.IsSame(folder, renamed) &&
-                DrawnFolderPaths(driver, excludingDeviceId: null).Any((path) => DeviceFolderPath.IsAt(path, folder)))
+                DrawnFolderPaths(driver, except: null).Any((path) => DeviceFolderPath.IsWithin(path, renamed)))
             {
                 halted = _text["Folder_NameTaken", newName.Trim()]!;
             }
@@ -97,13 +97,13 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
             {
                 // Unlike remove, prefix matching takes devices in nested subfolders too, so their
                 // paths are rewritten under the new name.
-                devices = [.. driver.Devices.Where((device) => DeviceFolderPath.HasPrefix(device.FolderPath, folder))];
+                devices = [.. driver.Devices.Where((device) => DeviceFolderPath.IsWithin(device.FolderPath, folder))];
             }
         }
 
         if (halted is not null)
         {
-            _feed.Report(halted, failed: true);
+            _feed.Report(halted, isError: true);
             return false;
         }
 
@@ -111,7 +111,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
         var (connected, references, failure) = await RefileAllAsync(driver, devices, folder, renamed);
         if (failure is not null)
         {
-            _feed.Report(_text[devices.Count == 1 ? "Folder_RenameStoppedOne" : "Folder_RenameStoppedMany", DeviceFolderPath.Name(folder), connected, devices.Count, failure, renamed], failed: true);
+            _feed.Report(_text[devices.Count == 1 ? "Folder_RenameStoppedOne" : "Folder_RenameStoppedMany", DeviceFolderPath.Name(folder), connected, devices.Count, failure, renamed], isError: true);
             return false;
         }
 

@@ -23,12 +23,12 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
         var devices = await Device.LoadAllAsync(config);
         var serialLines = await SerialLine.LoadAllAsync(config);
         var mqttBrokers = await MqttBroker.LoadAllAsync(config);
-        var devicesByKind = devices.GroupBy(static device => device.Kind)
+        var devicesByKind = devices.GroupBy(static device => device.DriverKind)
             .ToDictionary(static device => device.Key, static device => device.ToList());
         var configured = new HashSet<DriverKind>(devicesByKind.Keys);
         foreach (var serialLine in serialLines) configured.Add(serialLine.DriverKind);
         if (mqttBrokers.Count > 0) configured.Add(DriverKind.Mqtt);
-        var listed = Driver.All.Select(static driver => driver.Kind).Where(CommunicationDriverStage.IsListed)
+        var listed = Driver.All.Select(static driver => driver.Kind)
             .ToHashSet();
         var declared = await ReadDeclaredFoldersAsync(listed);
         // Matter networks load only when the Matter driver is listed; otherwise an empty list
@@ -79,7 +79,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
             _groups.Clear();
             _channelsByTag.Clear();
             _devicesByAsset.Clear();
-            foreach (var driver in Driver.All.Where(IsManageable).OrderBy(static driver => driver.Name))
+            foreach (var driver in Driver.All.OrderBy(static driver => driver.DisplayName))
             {
                 var groupVm = new DriverGroupNode(driver,
                     _discovery.GetDiscoverySupport(driver.Kind),
@@ -94,7 +94,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
                 if (SerialLine.Serves(driver.Kind))
                 {
                     var lineNodes = serialLines.Where(line => line.DriverKind == driver.Kind)
-                        .OrderBy(static line => line.Endpoint, StringComparer.OrdinalIgnoreCase)
+                        .OrderBy(static line => line.SerialPort, StringComparer.OrdinalIgnoreCase)
                         .Select(line => new SerialLineNode(line))
                         .ToArray();
                     groupVm.SetSerialLines(lineNodes);
@@ -407,9 +407,9 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
     {
         ArgumentNullException.ThrowIfNull(device);
 
-        // Missing or Offline, enabled, with a per-device prerequisite and a non-empty endpoint.
+        // Offline, enabled, with a per-device prerequisite and a non-empty endpoint.
         // Only when all four hold is the endpoint passed to the lookup.
-        var explains = device.Health is ConnectionHealth.Missing or ConnectionHealth.Offline
+        var explains = device.Health is ConnectionHealth.Offline
                        && device.IsOperationallyEnabled
                        && DriverPrerequisite.For(device.Kind) is { PerDevice: true }
                        && device.Endpoint is { Length: > 0 } endpoint

@@ -372,7 +372,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
         // once.
         foreach (DriverKind kind in kinds.Where(kind => kind != DriverKind.ModbusRtu).Distinct())
         {
-            declared[kind] = await _folderRegister.ListAsync(DeclaredFolderArea.Webserver, kind.ToString());
+            declared[kind] = await _folderRegister.ListAsync(DeclaredFolderArea.ConnectorDevices, kind.ToString());
         }
         return declared;
     }
@@ -383,7 +383,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
             return;
         }
         IReadOnlyList<string> declared = await _folderRegister.ListAsync(
-            DeclaredFolderArea.Webserver, ScopeOf(driver));
+            DeclaredFolderArea.ConnectorDevices, ScopeOf(driver));
         ConnectorTreeSnapshot before;
         lock (_treeGate)
         {
@@ -413,16 +413,16 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
         try
         {
             if (destination is null)
-                await _folderRegister.WithdrawAsync(DeclaredFolderArea.Webserver, scope, folder);
+                await _folderRegister.WithdrawAsync(DeclaredFolderArea.ConnectorDevices, scope, folder);
             else
-                await _folderRegister.RebaseAsync(DeclaredFolderArea.Webserver, scope, folder, destination);
+                await _folderRegister.RebaseAsync(DeclaredFolderArea.ConnectorDevices, scope, folder, destination);
         }
         catch (Exception exception)
         {
             // A register failure is reported but not rethrown: the files have already moved, and
             // the refresh below still runs.
             _feed.Report(_text["Folder_RecordLeftBehind", DeviceFolderPath.Name(folder), RefusalText(exception)],
-                IsFailure: true);
+                isError: true);
         }
         // The register is upserted and deleted key by key, so reading it back is the whole truth of what is declared:
         // the record drawn for a new name, the one withdrawn, and the missing row of a folder that was never declared.
@@ -523,7 +523,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
     {
         // Only healthy or connected-without-data counts as a connection; once recorded, a device
         // stays recorded even if its health later drops.
-        if (health is ConnectionHealth.Healthy or ConnectionHealth.ConnectedNoData)
+        if (health is ConnectionHealth.Online or ConnectionHealth.Partial)
         {
             // TryAdd keeps the first sighting, and the dictionary is used as a set, so the stored
             // value is always 0.
@@ -533,14 +533,13 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
     }
 
     /// <summary>
-    /// Which passive station endpoint a device's own identity is addressed at, null otherwise. LoRaWAN and IEC 61850 are
+    /// Which passive station endpoint a device's own identity is addressed at, null otherwise. OCPP and LoRaWAN are
     /// the two carriers aimed at a device by its own identifier rather than by one endpoint for a whole community:
-    /// <c>Webserver-LoRaWan-devEui-…</c> on the one endpoint, and LN objects carrying the device's name down the one
-    /// endpoint the profile opens.
+    /// a charge point's identity on the OCPP endpoint, and <c>Webserver-LoRaWan-devEui-…</c> on the one endpoint.
     /// </summary>
     internal static InboundEquipmentServer? ServerOf(DeviceNode device) => device.Kind switch
     {
-        DriverKind.Siemens => InboundEquipmentServer.IsoOnTcp,
+        DriverKind.Ocpp => InboundEquipmentServer.Ocpp,
         DriverKind.LoRaWan when device.IsLoRaConcentrator => InboundEquipmentServer.LoRaWan,
         _ => null
     };
@@ -589,9 +588,9 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
         if (request.Network.CheckUsable() is not null)
         {
             // The two trailing arguments are passed as their default values.
-            throw new MatterPairingException(request.Network.Kind == MatterNetworkKind.NoNetwork
-                    ? MatterPairingFailure.NoNetworkSelected
-                    : MatterPairingFailure.NetworkMissingOnDisk, default, default);
+            throw new MatterPairingException(request.Network.Kind == MatterNetworkKind.Thread
+                    ? MatterPairingFailure.InvalidThreadDataset
+                    : MatterPairingFailure.InvalidWiFiCredentials, default, default);
         }
         // Taken before the serialized mutation run and released after it, so only one device add
         // is in flight at a time and the gate is freed even if pairing throws or is cancelled.
@@ -599,7 +598,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
         try
         {
             return await _configurationMutations.RunSerializedAsync(
-                () => PairMatterDeviceCoreAsync(driver, desiredName, folderPath, request, progress, cancellationToken),
+                () => PairMatterDeviceAsync(driver, request, desiredName, folderPath, progress, cancellationToken),
                 cancellationToken).ConfigureAwait(false);
         }
         finally

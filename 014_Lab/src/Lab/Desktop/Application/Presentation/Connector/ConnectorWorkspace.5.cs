@@ -62,7 +62,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
                 // A network that is refused is never added to the tree, so the drawn list matches
                 // what the store holds.
                 try { await _provisioning.SaveMatterNetworkAsync(domain, CancellationToken.None).ConfigureAwait(false); }
-                catch (Exception exception) { _feed.Report(_text["MatterNetwork_NotAdded", WriteRefusalText(exception)], isTransient: true); return null; }
+                catch (Exception exception) { _feed.Report(_text["MatterNetwork_NotAdded", WriteRefusalText(exception)], isError: true); return null; }
                 var node = new MatterNetworkNode(domain);
                 using (_treeGate.EnterScope())
                     driver.SetMatterNetworks(OrderNetworks([.. driver.MatterNetworks, node]));
@@ -165,7 +165,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
                 }
                 catch (Exception exception)
                 {
-                    _feed.Report(_text["MatterNetwork_EditNotSaved", WriteRefusalText(exception)], isTransient: true);
+                    _feed.Report(_text["MatterNetwork_EditNotSaved", WriteRefusalText(exception)], isError: true);
                     // The editor goes back to the stored row, or drops a network that no longer has one.
                     await ReloadMatterNetworkAsync(network).ConfigureAwait(false);
                     Raise();
@@ -212,7 +212,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
                     // The network stays, and its saves may run again.
                     using (_pendingNetworkSaveGate.EnterScope())
                         _removedNetworks.Remove(network.Id);
-                    _feed.Report(_text["MatterNetwork_NotRemoved", WriteRefusalText(exception)], isTransient: true);
+                    _feed.Report(_text["MatterNetwork_NotRemoved", WriteRefusalText(exception)], isError: true);
                     return false;
                 }
                 using (_treeGate.EnterScope())
@@ -357,7 +357,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
             using (MarkSelfMutation(domain.Id))
             {
                 try { await _provisioning.SaveMqttBrokerAsync(domain, CancellationToken.None); }
-                catch (Exception exception) { _feed.Report(_text["Broker_NotAdded", WriteRefusalText(exception)], isTransient: true); return null; }
+                catch (Exception exception) { _feed.Report(_text["Broker_NotAdded", WriteRefusalText(exception)], isError: true); return null; }
                 var node = new MqttBrokerNode(domain);
                 using (_treeGate.EnterScope())
                 {
@@ -472,7 +472,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
             // the newer one decide.
             if (!IsCurrentBrokerGeneration(broker.Id, generation) || !broker.IsValid)
                 return false;
-            return await PersistBrokerCoreAsync(broker, generation).ConfigureAwait(false);
+            return await SaveMqttBrokerAsync(broker, generation).ConfigureAwait(false);
         }
         finally { operationGate.Release(); }
     }
@@ -535,7 +535,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
                 // then saved under the generation handed back here, because the delete's own
                 // generation is already out of date.
                 ReactivateBrokerAfterFailedDelete(broker, deleteGeneration, out var edited, out var editedGeneration);
-                _feed.Report(_text["Broker_NotDeleted", WriteRefusalText(deleteError)], isTransient: true);
+                _feed.Report(_text["Broker_NotDeleted", WriteRefusalText(deleteError)], isError: true);
                 // The node saved is the one kept by ScheduleSave while the delete ran, and that
                 // save still passes the validity and generation checks.
                 if (edited is not null)

@@ -420,7 +420,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
         // One slot per device; a newer line replaces an older one and the cap bounds the map
         // against a host that serves assets the database does not have.
         if (_unplacedDeviceLines.TryGetValue(asset, out var held)
-            && held.Entry.TimestampUtc > entry.TimestampUtc)
+            && held.Log.TimestampUtc > entry.TimestampUtc)
             return;
         // A full map still accepts replacements for assets it already holds, but no new assets.
         if (!_unplacedDeviceLines.ContainsKey(asset)

@@ -159,7 +159,8 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
     {
         var entry = device.ToDevice().Tags.FirstOrDefault(candidate => candidate.Id == tag.Id);
         // A tag not found on the device counts as stored, so an unsaved rename of it is refused.
-        return entry is null || await _provisioning.IsStoredAsync(entry).ConfigureAwait(false);
+        return entry is null || await LoadDeviceFromStoreAsync(device.Id).ConfigureAwait(false) is { } stored
+            && stored.Tags.Any(candidate => candidate.Id == entry.Id);
     }
 
     /// <summary>
@@ -412,114 +413,11 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
             if (!IsCurrentSerialLineGeneration(line.Id, generation))
                 return false;
 
-            return line.IsValid && await PersistSerialLineCoreAsync(line, generation).ConfigureAwait(false);
+            return line.IsValid && await SaveSerialLineAsync(line, generation).ConfigureAwait(false);
         }
         finally
         {
             operationGate.Release();
-        }
-    }
-
-    private async Task<bool> PersistSerialLineCoreAsync(SerialLineNode line, long generation)
-    {
-        SerialLineNode targetLine = line;
-        var save = targetLine.ToNewSerialLine();
-        // Marks both the saved copy's id and the node's id as the workspace's own change.
-        using var _ = MarkSelfMutation(save.Id, targetLine.Id);
-        try
-        {
-            SerialLine committed;
-            // Loops until the service takes the save: each collision deletes the line that holds
-            // the unit and then saves again, now as the line that was displaced.
-            while (true)
-            {
-                SerialLine displaced;
-                try
-                {
-                    committed = await _provisioning.SaveSerialLineAsync(save).ConfigureAwait(false);
-                    break;
-                }
-                catch (SerialLineUnitCollisionException ex)
-                {
-                    displaced = ex.Displaced;
-                }
-                catch (Exception ex)
-                {
-                    return Refused(ex);
-                }
-
-                try
-                {
-                    await _provisioning.DeleteSerialLineAsync(displaced.Id).ConfigureAwait(false);
-                }
-                catch (Exception ex)
-                {
-                    return Refused(ex, "The previous line could not be removed, line port {0}. {1}", targetLine.SerialPort);
-                }
-
-                // The line that was displaced is the one being saved, so the line and its devices
-                // are gone from the service; it is marked deleted and its gate and generation are
-                // dropped, so no later save of it runs.
-                if (displaced.Id == targetLine.Id)
-                {
-                    foreach (var device in targetLine.Devices)
-                        _ = _provisioning.DeleteDeviceAsync(device.Id).ConfigureAwait(false);
-
-                    using (_pendingLineSaveGate.EnterScope())
-                    {
-                        _deletedSerialLines.Add(targetLine.Id);
-                        // The generation is removed only when a gate was registered, so the two
-                        // maps keep the same keys.
-                        if (_serialLineOperationGates.Remove(targetLine.Id))
-                            _serialLineGenerations.Remove(targetLine.Id);
-                    }
-
-                    using (_treeGate.EnterScope())
-                    {
-                        // The null-forgiving operator assumes the line still sits under a driver
-                        // in the tree; without one this line throws.
-                        var displacedGroup = FindDriverOf(targetLine)!;
-                        var displacedDevices = targetLine.Devices.Select(device => device.Id).ToHashSet();
-                        displacedGroup.SetDevices(displacedGroup.Devices.Where(device => !displacedDevices.Contains(device.Id)));
-                        displacedGroup.SetSerialLines(displacedGroup.SerialLines.Where(candidate => !ReferenceEquals(candidate, targetLine)));
-                        displacedGroup.RecalculateHealth();
-                        RebuildPollIndex();
-                        RebuildTreeNodes();
-                    }
-                }
-
-                targetLine = new SerialLineNode(displaced);
-                save = targetLine.ToNewSerialLine();
-                // Each pass marks the new ids as the workspace's own change, so the notices that
-                // the next save causes are not taken for changes made elsewhere.
-                using var __ = MarkSelfMutation(save.Id, targetLine.Id);
-            }
-
-            bool reload;
-            using (_pendingLineSaveGate.EnterScope())
-            {
-                // Generation and pending map are read under one lock, so a delete or newer save
-                // that came in during the write makes this result stale and it is dropped.
-                if (!IsCurrentSerialLineGenerationLocked(line.Id, generation))
-                    return false;
-
-                // A save scheduled while this write ran will write again, so the node is not
-                // overwritten with the committed state now and no reload is needed.
-                reload = _pendingLineSaves.ContainsKey(line.Id);
-                if (!reload)
-                    targetLine.CommitTo(committed);
-            }
-
-            // A reload runs only when no later save is waiting; with one, true is returned without
-            // a reload.
-            return reload || await ReloadSerialLineAsync(targetLine, generation).ConfigureAwait(false);
-        }
-        finally
-        {
-            // The copy saved is disposed after the last pass, whether the write succeeded, was
-            // refused or returned stale.
-            if (save is DatabaseEntity entity)
-                await entity.DisposeAsync().ConfigureAwait(false);
         }
     }
 

@@ -197,7 +197,7 @@ public sealed partial class ConnectorWorkspace
         // build is reported as refused even when the record already lists it.
         if (!_driverAvailability.IsAvailable(driver.Kind))
         {
-            _feed.Report(_text["Driver_NotAdded", ConnectorDriverText.MissingNotice(_text)], autoFade: true);
+            _feed.Report(_text["Driver_NotAdded", ConnectorDriverText.MissingNotice(_text)], isError: true);
             return false;
         }
 
@@ -208,7 +208,7 @@ public sealed partial class ConnectorWorkspace
         try { await _configurationMutations.RunSerializedAsync(() => StoreDriverAsync(driver.Kind, added: true)); }
         catch (Exception exception)
         {
-            _feed.Report(_text["Driver_NotAdded", WriteRefusalText(exception)], autoFade: true);
+            _feed.Report(_text["Driver_NotAdded", WriteRefusalText(exception)], isError: true);
             return false;
         }
 
@@ -243,7 +243,7 @@ public sealed partial class ConnectorWorkspace
         // RebuildTreeNodes would mark it added again at once.
         if (driver.HasDrawnChildren)
         {
-            _feed.Report(_text["Driver_NotRemoved", _text["Driver_RemoveHasChildren"]], autoFade: true);
+            _feed.Report(_text["Driver_NotRemoved", _text["Driver_RemoveHasChildren"]], isError: true);
             return false;
         }
 
@@ -252,7 +252,7 @@ public sealed partial class ConnectorWorkspace
         try { await _configurationMutations.RunSerializedAsync(() => StoreDriverAsync(driver.Kind, added: false)); }
         catch (Exception exception)
         {
-            _feed.Report(_text["Driver_NotRemoved", WriteRefusalText(exception)], autoFade: true);
+            _feed.Report(_text["Driver_NotRemoved", WriteRefusalText(exception)], isError: true);
             return false;
         }
 

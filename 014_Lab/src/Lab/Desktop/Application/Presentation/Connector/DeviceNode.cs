@@ -440,7 +440,7 @@ public sealed class DeviceNode
             // Switching roles rewrites ServerId: a concentrator gets the default region's token
             // and a sensor has it cleared, so a concentrator's region token is never kept as a
             // sensor's application key.
-            ServerId = value == LoRaWanRole.Concentrator ? LoRaWanEndpoint.Token(LoRaWanRegion.Default) : null;
+            ServerId = value == LoRaWanRole.Concentrator ? LoRaWanEndpoint.Token(LoRaWanRegion.Eu868) : null;
         }
     }
 
@@ -987,7 +987,7 @@ public sealed class DeviceNode
     public void RecalculateHealth() => Health = !IsOperationallyEnabled
         ? ConnectionHealth.Disabled
         : ReportedHealth == ConnectionHealth.Disabled
-            ? ConnectionHealth.Stopped
+            ? ConnectionHealth.Unknown
             : ReportedHealth;
 
     /// <summary>Whether the device's runtime is waiting for a certificate to be accepted.</summary>

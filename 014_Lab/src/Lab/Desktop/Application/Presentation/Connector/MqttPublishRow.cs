@@ -89,11 +89,6 @@ public sealed class MqttPublishRow : IAutosavedRow<MqttPublishEntry>
     {
         (SourceKind, SourceId) = ServedSourceChoice.Parse(key);
 
-        // A folder is not a source a row can publish, so picking one leaves the row with no source
-        // at all.
-        if (SourceKind == ServedSourceKind.Folder)
-            (SourceKind, SourceId) = (null, null);
-
         // Picking a variable or an alarm drops Access to None, so a row never saves as writable on
         // a kind that takes no writes.
         if (!KindTakesWrites)

@@ -396,12 +396,12 @@ public sealed class TwoPointAssistantSession
     /// </summary>
     private static string MessageFor(TwoPointCorrectionFailure failure, IStringLocalizer text) => failure switch
     {
-        TwoPointCorrectionFailure.NotNumeric => text["TwoPoint_NonNumericTag"],
+        TwoPointCorrectionFailure.NonNumericTag => text["TwoPoint_NonNumericTag"],
         TwoPointCorrectionFailure.NonFinitePoint => text["TwoPoint_NonFinitePoint"],
-        TwoPointCorrectionFailure.EqualExpected => text["TwoPoint_ExpectedValuesEqual"],
-        TwoPointCorrectionFailure.EqualObservation => text["TwoPoint_ReadValuesIndistinguishable"],
+        TwoPointCorrectionFailure.ExpectedValuesEqual => text["TwoPoint_ExpectedValuesEqual"],
+        TwoPointCorrectionFailure.ReadValuesIndistinguishable => text["TwoPoint_ReadValuesIndistinguishable"],
         TwoPointCorrectionFailure.DifferenceOverflow => text["TwoPoint_DifferenceOverflow"],
-        TwoPointCorrectionFailure.CurrentIncompatible => text["TwoPoint_CurrentStageInvalid"],
+        TwoPointCorrectionFailure.CurrentStageInvalid => text["TwoPoint_CurrentStageInvalid"],
         TwoPointCorrectionFailure.CorrectionOverflow => text["TwoPoint_CorrectionOverflow"],
         TwoPointCorrectionFailure.CandidateOverflow => text["TwoPoint_CandidateOverflow"],
         TwoPointCorrectionFailure.CandidateNotInvertible => text["TwoPoint_CandidateNotInvertible"],
