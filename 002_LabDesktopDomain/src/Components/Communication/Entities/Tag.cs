@@ -140,6 +140,13 @@ public sealed class Tag
     public DatabaseWriteMode? DatabaseWriteMode { get; set; }
     public string? DatabaseCommand { get; set; }
 
+    /// <summary>
+    /// The path a discovery found the point under, when it differs from the name it was offered as; kept in memory
+    /// only, for the scan's list to show.
+    /// </summary>
+    [System.ComponentModel.DataAnnotations.Schema.NotMapped]
+    public string? DiscoveredPath { get; set; }
+
     /// <summary>The latest reading, kept in memory only.</summary>
     [System.ComponentModel.DataAnnotations.Schema.NotMapped]
     public TagReading Reading { get; private set; } = TagReading.Empty;
