@@ -161,6 +161,24 @@ public sealed class DatabaseEndpoint
         };
     }
 
+    /// <summary>
+    /// The reverse of <see cref="For"/>: writes this endpoint onto the device's database settings, its host and its
+    /// port. Empty text is stored as null, an awaiting address is null in the settings.
+    /// </summary>
+    public void ApplyTo(Device device)
+    {
+        ArgumentNullException.ThrowIfNull(device);
+        device.DatabaseKind = Kind;
+        device.Host = Server.Length == 0 ? null : Server;
+        device.DatabaseInstance = Instance;
+        device.Port = Port;
+        device.DatabaseName = Database.Length == 0 ? null : Database;
+        device.DatabaseFile = File.Length == 0 ? null : File;
+        device.DatabaseOdbc = Odbc.Length == 0 ? null : Odbc;
+        device.DatabaseWindowsSignIn = WindowsSignIn;
+        device.DatabaseEncryption = Encryption;
+    }
+
     /// <summary>True when both name one database: one kind, one server, instance and port, one database, file or source.</summary>
     public bool SameDatabase(DatabaseEndpoint other)
     {
