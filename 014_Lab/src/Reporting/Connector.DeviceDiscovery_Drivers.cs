@@ -66,7 +66,7 @@ internal sealed partial class DeviceDiscoveryService
     int? eipPath = null;
     int? ocppConnector = null;
     BacnetObjectKind? bacnetObjectType = null;
-    int? bacnetInstance = null;
+    uint? bacnetInstance = null;
     int? matterEndpoint = null;
     int? matterCluster = null;
     int? matterAttribute = null;
@@ -133,7 +133,7 @@ internal sealed partial class DeviceDiscoveryService
       if (parts.Length == 2 &&
           int.TryParse(parts[0], out var objectType) &&
           Enum.IsDefined(typeof(BacnetObjectKind), objectType) &&
-          int.TryParse(parts[1], out var instance))
+          uint.TryParse(parts[1], out var instance))
       {
         address = string.Empty;
         bacnetObjectType = (BacnetObjectKind)objectType;
@@ -204,7 +204,7 @@ internal sealed partial class DeviceDiscoveryService
       BacnetObjectType = bacnetObjectType,
       BacnetInstance = bacnetInstance,
       MatterEndpoint = matterEndpoint,
-      MatterCluster = matterCluster,
+      MatterCluster = (uint?)matterCluster,
       MatterAttribute = matterAttribute,
       MqttValuePath = mqttValuePath,
       ScaleEnabled = true,

@@ -222,13 +222,13 @@ internal static class DiscoveredDeviceFactory
         var attached = SiemensEndpoint.Parse(endpoint);
         // This access mode keeps the parsed Host but names the device after DialedHost, and it
         // skips the authority checks below.
-        if (attached is { Access: S7Access.SupportManager })
+        if (attached is { Access: S7Access.ByName })
         {
             return new Device
             {
                 Name = Name(suggestedName, attached.DialedHost),
                 DriverKind = DriverKind.Siemens,
-                S7Access = S7Access.SupportManager,
+                S7Access = S7Access.ByName,
                 Host = attached.Host,
                 Enabled = true
             };
