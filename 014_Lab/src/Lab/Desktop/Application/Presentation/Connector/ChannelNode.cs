@@ -77,9 +77,9 @@ public sealed partial class ChannelNode
     private OmronProtocol _loadedOmronProtocol;
     private FinsTransport _loadedFinsTransport;
     private S7Access _loadedS7Access;
-    private ChannelReadingSnapshot _latestReading;
+    private ChannelReadingSnapshot _latestReading = ChannelReadingSnapshot.Empty;
     private string? _lastError;
-    private readonly Dictionary<string, string> _otherSignalArgs;
+    private readonly Dictionary<string, string> _otherSignalArgs = new(StringComparer.OrdinalIgnoreCase);
     private FileTagContext _loadedFileContext;
 
     public string? TagKey { get; set; }

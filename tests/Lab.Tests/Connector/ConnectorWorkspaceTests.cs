@@ -1,0 +1,151 @@
+using System.Reflection;
+using Admission;
+using App.Mqtt;
+using Communication;
+using Lab.Desktop.Application.Presentation.Connector;
+using Lab.Desktop.Application.Resources;
+using Lab.Desktop.Application.Services.Communication;
+using Lab.Desktop.Application.Services.Configuration;
+using Lab.Desktop.Application.Shell;
+using Lab.Desktop.Application.Workers;
+using Lab.Desktop.Domain.Components.Communication.Abstractions;
+using Lab.Desktop.Domain.Components.Communication.Definitions;
+using Lab.Desktop.Domain.Components.Communication.Discovery;
+using Lab.Desktop.Domain.Components.Communication.Entities;
+using Lab.Desktop.Domain.Components.Communication.Primitives;
+using Lab.Desktop.Domain.Features.Configuration.Abstractions;
+using Lab.Desktop.Domain.Features.Logic.Abstractions;
+using Lab.Desktop.Domain.Repository;
+using Lab.Tests.Database;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Localization;
+using Opc.Ua.Edge.Translator.ProtocolDrivers;
+using Reporting;
+
+namespace Lab.Tests.Connector;
+
+/// <summary>The Connector page's workspace over the station's configuration database, with the simulated driver built in.</summary>
+public sealed class ConnectorWorkspaceTests : IAsyncLifetime
+{
+    private readonly DatabaseHost _host = new();
+    private readonly Communication _communication = new();
+    private readonly Feed _feed = new();
+    private readonly IStringLocalizer<ConnectorStrings> _text =
+        new ServiceCollection().AddLogging().AddLocalization().BuildServiceProvider()
+            .GetRequiredService<IStringLocalizer<ConnectorStrings>>();
+    private DeviceDiscoveryService _discovery = null!;
+    private ConnectorWorkspace _workspace = null!;
+
+    public async Task InitializeAsync()
+    {
+        await _host.MigrateAsync();
+        var scopes = _host.Services.GetRequiredService<IServiceScopeFactory>();
+        var gate = new ConfigurationMutationGate();
+        var worker = new ConnectorWorker(_host.Paths, [new SimulatedProtocolDriver()]);
+        _discovery = new DeviceDiscoveryService(worker, scopes, new PortReservationService(), _text);
+        _workspace = new ConnectorWorkspace(scopes, _communication, Unused<ILogicWriteFunnel>(),
+            new ConnectionHealthMonitor(_communication, worker, _text),
+            new ConnectorProvisioningService(scopes, _communication, gate), _discovery,
+            Unused<IMatterPairingService>(), new LocalizationService(scopes), _feed, gate,
+            Unused<IConfigurationRenameService>(), new DeclaredFolderService(scopes, gate),
+            new DriverAvailabilityService(worker), _text);
+        await _workspace.LoadAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        _workspace.Dispose();
+        await _host.DisposeAsync();
+    }
+
+    private DriverGroupNode Simulated => _workspace.DriverGroups.Single(group => group.Kind == DriverKind.Simulated);
+
+    private async Task<IReadOnlyList<Device>> StoredDevicesAsync()
+    {
+        await using var scope = _host.Services.CreateAsyncScope();
+        return await scope.ServiceProvider.GetRequiredService<IConfigRepository>().GetDevicesAsync();
+    }
+
+    [Fact]
+    public async Task A_device_added_through_the_workspace_is_stored_and_drawn_under_its_driver()
+    {
+        var added = await _workspace.AddDeviceAsync(Simulated, "Oven");
+
+        Assert.NotNull(added);
+        var stored = Assert.Single(await StoredDevicesAsync());
+        Assert.Equal(("Oven", DriverKind.Simulated), (stored.Name, stored.DriverKind));
+        Assert.Contains(Simulated.Devices, device => device.Id == stored.Id);
+        Assert.DoesNotContain(_feed.Reports, report => report.IsError);
+    }
+
+    [Fact]
+    public async Task A_discovered_device_becomes_a_stored_device_with_the_points_its_driver_described()
+    {
+        var found = new List<Device>();
+        await foreach (var device in _discovery.DiscoverAsync(new DeviceDiscoveryRequest(DriverKind.Simulated)))
+            found.Add(device);
+        var candidate = found.First(device => device.Tags.Count > 0);
+
+        var added = await _workspace.AddDiscoveredDeviceAsync(Simulated, candidate, "Found", [.. candidate.Tags]);
+
+        Assert.NotNull(added);
+        var stored = Assert.Single(await StoredDevicesAsync());
+        Assert.Equal((DriverKind.Simulated, candidate.Tags.Count), (stored.DriverKind, stored.Tags.Count));
+        Assert.All(stored.Tags, tag => Assert.DoesNotContain(candidate.Tags, offered => offered.Id == tag.Id));
+    }
+
+    [Fact]
+    public void Two_point_assistant_works_out_the_gain_and_offset_that_carry_both_reads_onto_the_expected_values()
+    {
+        var device = new Device { Name = "Scale", DriverKind = DriverKind.Simulated };
+        var tag = new Tag { Name = "Weight", OpcUaType = OpcUaDataType.Double, ScaleEnabled = true, ScaleFactor = 10, ScaleOffset = 1 };
+        var session = new TwoPointAssistantSession(NumericTransformStage.Scale)
+        {
+            Point1Expected = 0, Point1Read = 2, Point2Expected = 100, Point2Read = 52
+        };
+
+        var evaluation = session.Evaluate(new ChannelNode(device, tag), _text);
+
+        Assert.Null(evaluation.Error);
+        var correction = evaluation.Correction!.Value;
+        Assert.Equal((2d, -4d), (correction.CorrectionFactor, correction.CorrectionOffset));
+        Assert.Equal((20d, -2d), (correction.CandidateFactor, correction.CandidateOffset));
+        session.Point2Read = 2;
+        Assert.Equal(_text["TwoPoint_ReadValuesIndistinguishable"], session.Evaluate(new ChannelNode(device, tag), _text).Error);
+    }
+
+    private static T Unused<T>() where T : class => DispatchProxy.Create<T, UnusedProxy>();
+
+    /// <summary>A dependency these jobs never reach: any call fails the test.</summary>
+    public class UnusedProxy : DispatchProxy
+    {
+        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
+            => throw new InvalidOperationException($"{targetMethod?.Name} was not expected here.");
+    }
+
+    private sealed class Feed : IActionFeed
+    {
+        public List<(string Message, bool IsError)> Reports { get; } = [];
+        public void Report(string message, bool isError = false) => Reports.Add((message, isError));
+    }
+
+    private sealed class Communication : ICommunicationService
+    {
+        public Lab.Desktop.Domain.Components.Communication.Entities.Connector Connector { get; } = new();
+        public bool IsAvailable => true;
+        public bool IsRunning => false;
+        public DateTimeOffset? StartedAt => null;
+        public IReadOnlyList<ClientSessionInfo> Sessions => [];
+        public IReadOnlyList<Log> Logs => [];
+        public event EventHandler<Log>? LogRecorded { add { } remove { } }
+        public Task ApplyConfigurationAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        public Task RestartAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        public Task StartAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        public Task StopAsync(CancellationToken cancellationToken = default) => Task.CompletedTask;
+        public bool RefreshTag(Tag tag) => false;
+        public Tag? ResolveTagByAlias(string alias) => null;
+        public Tag? ResolveTagByKey(string tagKey) => null;
+        public bool TryWriteValue(string tagKey, object? value) => false;
+        public void ClearLogs() { }
+    }
+}
