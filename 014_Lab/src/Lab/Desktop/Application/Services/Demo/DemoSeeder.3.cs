@@ -20,7 +20,6 @@ public sealed partial class DemoSeeder
     /// </summary>
     private async Task SeedAsync2(CardSeedRecord sample)
     {
-        var matcher = new ArtifactMatcher { sample = sample };
         using var cancel = new CancellationTokenSource(DefaultWait);
         try
         {
@@ -36,7 +35,7 @@ public sealed partial class DemoSeeder
             var reports = await processService.GetReportArtifactsAsync(sample.Session, default);
             // Only the report whose source matches the sample's layout is drawn again; when
             // several match, the first one returned wins.
-            var report = reports.FirstOrDefault(matcher.SourceMatchesLayout);
+            var report = reports.FirstOrDefault(report => report.SourceTemplateId == sample.Layout.Id);
             if (report is null)
             {
                 AppLog.For(LogSource.App).Warning(

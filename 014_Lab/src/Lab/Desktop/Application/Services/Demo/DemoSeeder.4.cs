@@ -11,7 +11,7 @@ public sealed partial class DemoSeeder
     /// declares and seeds the dashboards. When a sample report card is present,
     /// the sample report is drawn in the background.
     /// </summary>
-    public async Task SeedAsync(DemoSeedMode mode, CancellationToken cancellationToken)
+    public async Task SeedAsync(DemoSeedMode mode, CancellationToken cancellationToken = default)
     {
         var modeIds = await ResolveSeedIdsAsync(mode, cancellationToken);
         var statedContent = await sampleContent.StateStationContentAsync(cancellationToken);
@@ -19,8 +19,8 @@ public sealed partial class DemoSeeder
         // as a member of the profile.
         var memberIds = await FilterExistingIdsAsync(modeIds, cancellationToken);
         await SeedBaseContentAsync(cancellationToken);
-        var (selection, drawing) = await PrepareSeedDataAsync(cancellationToken);
-        await SeedLabelTemplatesAsync(cancellationToken);
+        // The label and report templates are saved with the sample model they serve.
+        var (selection, drawing) = await DemoAsync(cancellationToken);
         await SeedSampleContentAsync(statedContent, memberIds, selection, cancellationToken);
         await SeedDashboardsAsync(cancellationToken);
         // The sample report is drawn off the calling thread, so SeedAsync returns before it
@@ -29,6 +29,16 @@ public sealed partial class DemoSeeder
         SampleReportDrawn = drawing is null
             ? Task.CompletedTask
             : Task.Run(() => SeedAsync2(drawing));
+    }
+
+    /// <summary>
+    /// The station content beside the sample model: the welcome page is put away and the served
+    /// OPC UA rows are stated.
+    /// </summary>
+    private async Task SeedBaseContentAsync(CancellationToken cancellationToken)
+    {
+        await HideWelcomePageAsync(cancellationToken);
+        await SyncServedListAsync(cancellationToken);
     }
 
     /// <summary>
@@ -67,13 +77,13 @@ public sealed partial class DemoSeeder
 
         // Folder paths and filings come from the stored seed state, loaded after the template
         // layers have been withdrawn.
-        var home = await LoadSeedStateAsync(cancellationToken);
+        var home = await SeedDashboardsAsync(cancellationToken);
         withdrawn += await CountSeedItemsAsync(home.FolderPaths, cancellationToken);
 
         withdrawn += await SampleContent.WithdrawLayerAsync(
             await unitHomeFilingService.GetAllAsync(cancellationToken),
             home.FilingIds,
-            filing => (filing.Id, filing.Name),
+            filing => (filing.Id, filing.FolderPath),
             id => unitHomeFilingService.DeleteAsync(id, cancellationToken),
             "unit Home filing");
 

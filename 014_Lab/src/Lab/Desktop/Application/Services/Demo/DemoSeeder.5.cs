@@ -33,7 +33,7 @@ public sealed partial class DemoSeeder
         var built = new List<Guid>();
         foreach (var dashboard in sampleContent.BuildScreens(unitIds))
         {
-            await sampleContent.RestateScreenAsync(dashboard, cancellationToken);
+            await sampleContent.ReplaceScreenAsync(dashboard, cancellationToken);
             built.Add(dashboard.Id);
         }
         return built;

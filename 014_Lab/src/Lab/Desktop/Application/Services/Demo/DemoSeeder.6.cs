@@ -58,7 +58,7 @@ public sealed partial class DemoSeeder
     {
         IReadOnlyList<ProcessModel> processModels = await processService.GetModelsAsync(cancellationToken);
         List<DashboardDefinition> modelScreens =
-            (await dashboardService.GetDashboardsAsync(cancellationToken)).Where(IsModelScreenOf).ToList();
+            (await dashboardService.GetDashboardsAsync(cancellationToken)).Where(dashboard => dashboard.IsModelScreen).ToList();
         UnitHomeEntries homeEntries = UnitHomeViewBuilder.Build(processModels, modelScreens, null);
         // Folder paths are gathered with the dashboard comparer so a folder shared by several
         // units is reported once.

@@ -14,7 +14,7 @@ public sealed partial class DemoSeeder
         // path rules.
         var needed = new HashSet<string>(folderPaths, DashboardFolderPath.Comparer);
 
-        var declared = await declaredFolderService.ListAsync(DeclaredFolderArea.Local, null, ct);
+        var declared = await declaredFolderService.ListAsync(DeclaredFolderArea.Dashboards, null, ct);
 
         var withdrawn = 0;
 
@@ -23,10 +23,10 @@ public sealed partial class DemoSeeder
         {
             // A folder stays if it is kept itself or holds any kept folder, so a kept leaf also
             // protects every ancestor; the check scans all kept paths for each declared folder.
-            if (needed.Contains(withdrawFolder) || needed.Any(f => DashboardFolderPath.contains(withdrawFolder, f))) continue;
+            if (needed.Contains(withdrawFolder) || needed.Any(f => DashboardFolderPath.IsWithin(f, withdrawFolder))) continue;
 
             // Adds the count the service reports rather than one per call.
-            withdrawn += await declaredFolderService.WithdrawAsync(DeclaredFolderArea.Local, null, withdrawFolder, ct);
+            withdrawn += await declaredFolderService.WithdrawAsync(DeclaredFolderArea.Dashboards, null, withdrawFolder, ct);
         }
 
         return withdrawn;

@@ -203,7 +203,7 @@ public sealed partial class DemoSeeder
 			RecipeId = recipe.Id,
 			DatalogId = datalog.Id,
 			EvaluationId = evaluation.Id,
-			ProductiveOutputMode = ProductiveOutputMode.EnteredCount,
+			ProductiveOutputMode = ProductiveOutputMode.PerCompletedRun,
 			ProductiveOutputUnit = "assemblies",
 			ReferenceOutputRate = 60,
 		};
@@ -238,13 +238,13 @@ public sealed partial class DemoSeeder
 			684,
 			690,
 			[
-				BuildLabelMapping("VERDICT", LabelFieldSourceKind.Verdict, null, null),
-				BuildLabelMapping("SERIAL", LabelFieldSourceKind.MetadataValue, serialField.Id, null),
-				BuildLabelMapping("BATCH", LabelFieldSourceKind.MetadataValue, batchField.Id, 0),
-				BuildLabelMapping("UNIT", LabelFieldSourceKind.Unit, null, null),
+				BuildLabelMapping("VERDICT", LabelFieldSourceKind.RunVerdict, null, null),
+				BuildLabelMapping("SERIAL", LabelFieldSourceKind.Metadata, serialField.Id, null),
+				BuildLabelMapping("BATCH", LabelFieldSourceKind.Metadata, batchField.Id, 0),
+				BuildLabelMapping("UNIT", LabelFieldSourceKind.UnitName, null, null),
 				BuildLabelMapping("STATE", LabelFieldSourceKind.RunState, null, null),
-				BuildLabelMapping("FINISHED", LabelFieldSourceKind.RunFinished, null, null),
-				BuildLabelMapping("DURATION", LabelFieldSourceKind.RunDurationSeconds, null, 1),
+				BuildLabelMapping("FINISHED", LabelFieldSourceKind.RunFinishedAt, null, null),
+				BuildLabelMapping("DURATION", LabelFieldSourceKind.RunDuration, null, 1),
 			]);
 		reportAction.Commands.Add(confirmationCommand);
 		reportAction.Commands.Add(new ProcessActionCommand

@@ -15,9 +15,9 @@ public sealed partial class DemoSeeder
         await localUserSession.SignOutAsync(cancellationToken);
         var withdrawn = 0;
         // The list is copied before deleting, so removing users does not change the collection
-        // being enumerated. The anonymous identity is kept because it is the walk-up identity
+        // being enumerated. A user of the anonymous role is kept because it is the walk-up identity
         // every visitor uses.
-        foreach (var user in localUserService.Users.Where(u => !UserIdentities.SameId(u.Id, UserIdentities.Anonymous)).ToList())
+        foreach (var user in localUserService.Users.Where(u => u.RoleId != FactoryRoles.AnonymousRoleId).ToList())
         {
             await localUserService.DeleteUserAsync(user.Id, cancellationToken);
             withdrawn++;

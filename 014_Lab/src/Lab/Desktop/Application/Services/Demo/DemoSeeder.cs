@@ -184,12 +184,12 @@ public sealed partial class DemoSeeder
         // These kinds are seeded enabled and come first, in this order, with Order 0 to 5.
         ProcessViewCardKind[] cardKinds =
         [
-            ProcessViewCardKind.UnitSummary,
-            ProcessViewCardKind.Procedures,
-            ProcessViewCardKind.Metadata,
-            ProcessViewCardKind.RunHistory,
-            ProcessViewCardKind.Evaluations,
-            ProcessViewCardKind.Labels,
+            ProcessViewCardKind.RunState,
+            ProcessViewCardKind.RunCommands,
+            ProcessViewCardKind.Staging,
+            ProcessViewCardKind.Comments,
+            ProcessViewCardKind.Occurrences,
+            ProcessViewCardKind.QuickActions,
         ];
         int order = 0;
         foreach (ProcessViewCardKind kind in cardKinds)
@@ -348,8 +348,8 @@ public sealed partial class DemoSeeder
             BuildLabelMapping("REVISION", LabelFieldSourceKind.ModelRevision),
             BuildLabelMapping("UNIT", LabelFieldSourceKind.UnitName),
             BuildLabelMapping("PROCEDURE", LabelFieldSourceKind.ProcedureName),
-            BuildLabelMapping("SERIAL", LabelFieldSourceKind.MetadataField, serialFieldId),
-            BuildLabelMapping("STARTED", LabelFieldSourceKind.RunStarted),
+            BuildLabelMapping("SERIAL", LabelFieldSourceKind.Metadata, serialFieldId),
+            BuildLabelMapping("STARTED", LabelFieldSourceKind.RunStartedAt),
             BuildLabelMapping("RUN_ID", LabelFieldSourceKind.RunId),
         ];
     }

@@ -129,7 +129,7 @@ public sealed partial class SampleContent
                 // A section is created only for samples that have logic, and its id becomes the
                 // owner passed to the logic delegate. Logic always runs before that sample's
                 // tutorial.
-                var logicId = await this.CreateSectionAsync(LogicSection.Logic, sample.LogicFolder, null, token);
+                var logicId = await this.CreateSectionAsync(LogicSection.Variables, sample.LogicFolder, null, token);
                 await logic(logicId, token);
             }
 

@@ -129,10 +129,11 @@ public sealed partial class SampleContent
         this.DashboardIds.Clear();
         this.ProcessIds.Clear();
 
-        // The order matters: process models first, then support items, then the plant run.
+        // The order matters: process models first, then support items, then the plant: its
+        // devices and the plant run.
         await SeedAllAsync(token);
         await SeedSupportAsync(token);
-        await RunPlantAsync(token);
+        await PopulateAsync(token);
 
         // The spreads copy each list, so clearing them in a later build does not change a state
         // that has already been returned.

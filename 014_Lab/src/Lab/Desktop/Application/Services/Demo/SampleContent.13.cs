@@ -34,7 +34,7 @@ public sealed partial class SampleContent
         var processModels = await ProcessService.GetModelsAsync(cancellationToken);
         removed += await WithdrawLayerAsync(processModels, declared.ProcessModelIds,
             model => (model.Id, model.Name),
-            id => ProcessService.DeleteAsync(id, cancellationToken),
+            id => ProcessService.DeleteModelAsync(id, cancellationToken),
             "process model");
 
         // The repositories are resolved from one scope and that scope is disposed once devices are
@@ -78,27 +78,40 @@ public sealed partial class SampleContent
             var devices = await Device.LoadAllAsync(configRepository, cancellationToken);
             removed += await WithdrawLayerAsync(devices, declared.DeviceIds,
                 device => (device.Id, device.Name),
-                id => configRepository.DeleteAsync(id, cancellationToken),
+                id => configRepository.DeleteDeviceAsync(id, cancellationToken),
                 "device");
         }
 
         // Folder layers deepest first, so a parent is removed after its children.
-        removed += await WithdrawLayerAsync(((ILogicFolderRegistry)LogicRuntime).Folders.OrderByDescending(folder => folder.Depth).ToList(), declared.FolderIds,
+        removed += await WithdrawLayerAsync(((ILogicFolderRegistry)LogicRuntime).Folders.OrderByDescending(FolderDepth).ToList(), declared.FolderIds,
             folder => (folder.Id, folder.Name),
-            id => LogicRuntime.DeleteFolderAsync(id, cancellationToken),
+            id => FolderService.DeleteFolderAsync(id, cancellationToken),
             "logic folder");
 
         // Screens last.
         var dashboards = await DashboardService.GetDashboardsAsync(cancellationToken);
-        // Only dashboards marked as lab pages are matched against the screen ids, so an id that
-        // names any other dashboard is left in place.
-        removed += await WithdrawLayerAsync(dashboards.Where(dashboard => dashboard.IsLabPage).ToList(), screenIds,
+        // Only the station's own pages are matched against the screen ids; a process model's
+        // screen is left in place.
+        removed += await WithdrawLayerAsync(dashboards.Where(dashboard => !dashboard.IsModelScreen).ToList(), screenIds,
             dashboard => (dashboard.Id, dashboard.Name),
-            id => DashboardService.DeleteAsync(id, cancellationToken),
+            id => DashboardService.DeleteDashboardAsync(id, cancellationToken),
             "screen");
 
         // The total reflects only the deletions that happened; content that was already gone adds
         // nothing.
         return removed;
+    }
+
+    /// <summary>How many folders stand above this one in the registry: 0 for a top-level folder.</summary>
+    private int FolderDepth(LogicFolder folder)
+    {
+        var folders = ((ILogicFolderRegistry)LogicRuntime).Folders;
+        var depth = 0;
+        // Bounded by the folder count, so a parent loop in stored data cannot spin forever.
+        for (var parentId = folder.ParentId; parentId is Guid id && depth < folders.Count; depth++)
+        {
+            parentId = folders.FirstOrDefault(candidate => candidate.Id == id)?.ParentId;
+        }
+        return depth;
     }
 }

@@ -102,11 +102,10 @@ public sealed partial class SampleContent
             ModelId = modelId,
             Name = "Lot acceptance"
         };
-        // Upper mode with no lower bound: the reject share only warns above 5 %.
-        evaluationDefinition.Criteria.Add(CreateCriterion(1, 542, evaluationDefinition, "Reject share under the shift limit", channel1.Id, 0, null, 5, CriterionMode.Upper, CriterionSeverity.Minor, EvaluationAnchorKind.None, 0, 0));
-        // This criterion carries a lower bound of 345 but uses Upper mode, unlike the tensile load
-        // criterion, which uses Band for its two bounds.
-        evaluationDefinition.Criteria.Add(CreateCriterion(1, 543, evaluationDefinition, "Net weight inside the 350 ml band", channel2.Id, 1, 345, 354, CriterionMode.Upper, CriterionSeverity.Critical, EvaluationAnchorKind.None, 0, 0));
+        // No lower bound: the reject share only warns above 5 %.
+        evaluationDefinition.Criteria.Add(CreateCriterion(1, 542, evaluationDefinition, "Reject share under the shift limit", channel1.Id, 0, null, 5, CriterionMode.Window, CriterionSeverity.Minor, EvaluationAnchorKind.Run, 0, 0));
+        // This criterion carries both bounds, 345 and 354, like the tensile load criterion.
+        evaluationDefinition.Criteria.Add(CreateCriterion(1, 543, evaluationDefinition, "Net weight inside the 350 ml band", channel2.Id, 1, 345, 354, CriterionMode.Window, CriterionSeverity.Critical, EvaluationAnchorKind.Run, 0, 0));
         model.Evaluations.Add(evaluationDefinition);
         MetadataField metadataField = new()
         {
@@ -139,15 +138,14 @@ public sealed partial class SampleContent
             MetadataFieldId = metadataField.Id
         });
         model.Procedures.Add(procedure);
-        model.Views.Add(CreateProcessView(1, 506, modelId, SampleContent.BottlingLine2Tags.LotViewId, new ProcessViewCardKind[] { ProcessViewCardKind.Header, ProcessViewCardKind.Staging, ProcessViewCardKind.RunState, ProcessViewCardKind.ChannelChart, ProcessViewCardKind.LastCycle }));
+        model.Views.Add(CreateProcessView(1, 506, modelId, SampleContent.BottlingLine2Tags.LotViewId, new ProcessViewCardKind[] { ProcessViewCardKind.RunCommands, ProcessViewCardKind.Staging, ProcessViewCardKind.RunState, ProcessViewCardKind.ChannelChart, ProcessViewCardKind.Productivity }));
         // No awaits are needed, so the finished model is wrapped in a completed task.
         return Task.FromResult<ProcessModel>(model);
     }
 
     internal SampleDefinition CreateCompressedAirSimulation()
     {
-        // The dashboard selector delegate is created once, on first use, and cached in
-        // SelectorCache. Later calls reuse the same delegate.
+        // The sample's screen is built from the SampleDashboards instance handed in.
         return new SampleDefinition
         {
             Number = 3,
@@ -156,7 +154,7 @@ public sealed partial class SampleContent
             Devices = new SingleItemList<Device>(SampleContent.BuildCompressedAirDevice()),
             Logic = new Func<Guid, CancellationToken, Task>(this.RunCompressedAirLogic),
             Tutorial = new Func<CancellationToken, Task>(this.RunCompressedAirTutorial),
-            Screens = SampleContent.SelectorCache.SecondaryDashboardsSelector ?? (SampleContent.SelectorCache.SecondaryDashboardsSelector = new Func<SampleDashboards, IReadOnlyList<DashboardDefinition>>(SampleContent.SelectorCache.SelectorsInstance.SelectSecondaryDashboards))
+            Screens = dashboards => [dashboards.BuildCompressedAirDashboard()]
         };
     }
 
@@ -165,25 +163,25 @@ public sealed partial class SampleContent
     {
         // The device id comes from item 1, and tag ids from items 101 and up in the same id space.
         Device device = SampleContent.CreateDevice("CompressedAir", SampleContent.CompressedAirTags.ResolveItemId(1), 1000, "Air");
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(101), "HeaderPressure", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "bar", "/HeaderPressure?min=6.8&max=7.4&period=150&phase=0", TagAccessType.ReadOnly));
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(102), "DewPoint", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "°C", "/DewPoint?min=-30&max=-18&period=260&phase=0", TagAccessType.ReadOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(101), "HeaderPressure", OpcUaDataType.Double, SimulatedSignalKind.Sine, "bar", "/HeaderPressure?min=6.8&max=7.4&period=150&phase=0", TagAccessType.ReadOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(102), "DewPoint", OpcUaDataType.Double, SimulatedSignalKind.Sine, "°C", "/DewPoint?min=-30&max=-18&period=260&phase=0", TagAccessType.ReadOnly));
         // WithLimits clamps the range to 0..80, although the simulated square wave swings from -50
         // to 80. The negative half of the period therefore reads as an idle unit at 0 %.
-        device.Tags.Add(SampleContent.WithLimits(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(103), "Unit1Load", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "%", "/Unit1Load?min=-50&max=80&period=200&phase=0", TagAccessType.ReadOnly), 0d, 80d));
+        device.Tags.Add(SampleContent.WithLimits(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(103), "Unit1Load", OpcUaDataType.Double, SimulatedSignalKind.Sine, "%", "/Unit1Load?min=-50&max=80&period=200&phase=0", TagAccessType.ReadOnly), 0d, 80d));
         // Unit 2 has no limits and stays between 84 and 100 %, the heavily loaded unit.
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(104), "Unit2Load", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "%", "/Unit2Load?min=84&max=100&period=200&phase=120", TagAccessType.ReadOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(104), "Unit2Load", OpcUaDataType.Double, SimulatedSignalKind.Sine, "%", "/Unit2Load?min=84&max=100&period=200&phase=120", TagAccessType.ReadOnly));
         // Same as unit 1: the range is clamped to 0..75 and the phase is offset by 240, so the
         // three units take turns.
-        device.Tags.Add(SampleContent.WithLimits(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(105), "Unit3Load", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "%", "/Unit3Load?min=-50&max=75&period=200&phase=240", TagAccessType.ReadOnly), 0d, 75d));
+        device.Tags.Add(SampleContent.WithLimits(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(105), "Unit3Load", OpcUaDataType.Double, SimulatedSignalKind.Sine, "%", "/Unit3Load?min=-50&max=75&period=200&phase=240", TagAccessType.ReadOnly), 0d, 75d));
         // Run hours are constant defaults polled only every 34 s. Units 2 and 3 poll at 26 s and
         // 30 s, so their refreshes do not line up.
-        device.Tags.Add(SampleContent.WithPollingInterval(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(106), "Unit1Hours", OpcUaDataType.Int64, SimulatedSignalKind.DefaultVariable, "h", "/Unit1Hours?default=21205", TagAccessType.ReadOnly), 34000));
-        device.Tags.Add(SampleContent.WithPollingInterval(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(107), "Unit2Hours", OpcUaDataType.Int64, SimulatedSignalKind.DefaultVariable, "h", "/Unit2Hours?default=21480", TagAccessType.ReadOnly), 26000));
-        device.Tags.Add(SampleContent.WithPollingInterval(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(108), "Unit3Hours", OpcUaDataType.Int64, SimulatedSignalKind.DefaultVariable, "h", "/Unit3Hours?default=21360", TagAccessType.ReadOnly), 30000));
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(109), "RoomTemperature", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "°C", "/RoomTemperature?min=27&max=39&period=220&phase=0", TagAccessType.ReadOnly));
+        device.Tags.Add(SampleContent.WithPollingInterval(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(106), "Unit1Hours", OpcUaDataType.Int64, SimulatedSignalKind.SetpointHold, "h", "/Unit1Hours?default=21205", TagAccessType.ReadOnly), 34000));
+        device.Tags.Add(SampleContent.WithPollingInterval(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(107), "Unit2Hours", OpcUaDataType.Int64, SimulatedSignalKind.SetpointHold, "h", "/Unit2Hours?default=21480", TagAccessType.ReadOnly), 26000));
+        device.Tags.Add(SampleContent.WithPollingInterval(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(108), "Unit3Hours", OpcUaDataType.Int64, SimulatedSignalKind.SetpointHold, "h", "/Unit3Hours?default=21360", TagAccessType.ReadOnly), 30000));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(109), "RoomTemperature", OpcUaDataType.Double, SimulatedSignalKind.Sine, "°C", "/RoomTemperature?min=27&max=39&period=220&phase=0", TagAccessType.ReadOnly));
         // A write step that holds for 35 from a baseline of 0. The tutorial drives it to trip the
         // lead compressor.
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(110), "LeadTrip", OpcUaDataType.Double, SimulatedSignalKind.ConditionTestStep, string.Empty, "/LeadTrip?baseline=0&hold=35", TagAccessType.WriteOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(110), "LeadTrip", OpcUaDataType.Double, SimulatedSignalKind.Pulse, string.Empty, "/LeadTrip?baseline=0&hold=35", TagAccessType.WriteOnly));
         return device;
     }
 
@@ -200,7 +198,7 @@ public sealed partial class SampleContent
             Logic = new Func<Guid, CancellationToken, Task>(this.RunTensileLogic),
             Tutorial = new Func<CancellationToken, Task>(this.RunTensileTutorial),
             Model = new Func<CancellationToken, Task<ProcessModel>>(this.BuildTensileProcessModel),
-            Screens = SampleContent.SelectorCache.TertiaryDashboardsSelector ?? (SampleContent.SelectorCache.TertiaryDashboardsSelector = new Func<SampleDashboards, IReadOnlyList<DashboardDefinition>>(SampleContent.SelectorCache.SelectorsInstance.SelectTertiaryDashboards))
+            Screens = dashboards => [dashboards.BuildTensileDashboard(), dashboards.BuildPullChartDashboard()]
         };
     }
 
@@ -210,9 +208,9 @@ public sealed partial class SampleContent
         // This rig polls at 250 ms, faster than the 1000 ms of the other two devices.
         Device device = SampleContent.CreateDevice("TensileRig", SampleContent.ElementIds.ResolveItemId(1), 250, "Tensile");
         // The Boolean pull demand step is the command source that starts the automated pull.
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.ElementIds.ResolveItemId(101), "PullDemand", OpcUaDataType.Boolean, SimulatedSignalKind.ConditionTestStep, string.Empty, "/PullDemand?baseline=false&hold=26", TagAccessType.WriteOnly));
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.ElementIds.ResolveItemId(102), "GripPressure", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "bar", "/GripPressure?min=9.4&max=10.6&period=37", TagAccessType.ReadOnly));
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.ElementIds.ResolveItemId(103), "FrameTemperature", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "°C", "/FrameTemperature?min=21.5&max=23.5&period=190", TagAccessType.ReadOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.ElementIds.ResolveItemId(101), "PullDemand", OpcUaDataType.Boolean, SimulatedSignalKind.Pulse, string.Empty, "/PullDemand?baseline=false&hold=26", TagAccessType.WriteOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.ElementIds.ResolveItemId(102), "GripPressure", OpcUaDataType.Double, SimulatedSignalKind.Sine, "bar", "/GripPressure?min=9.4&max=10.6&period=37", TagAccessType.ReadOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.ElementIds.ResolveItemId(103), "FrameTemperature", OpcUaDataType.Double, SimulatedSignalKind.Sine, "°C", "/FrameTemperature?min=21.5&max=23.5&period=190", TagAccessType.ReadOnly));
         return device;
     }
 
@@ -289,13 +287,13 @@ public sealed partial class SampleContent
             ModelId = modelId,
             Name = "Pull acceptance"
         };
-        // Band mode checks both bounds, so the final load must sit between 25 and 45 kN. The end
+        // The window checks both bounds, so the final load must sit between 25 and 45 kN. The end
         // of the load curve falls to 0 once the crosshead passes about 11.3 mm (57.86 / 14 + 7.2),
         // so a pull that runs too long ends outside the band.
-        evaluationDefinition.Criteria.Add(CreateCriterion(7, 542, evaluationDefinition, "Load at the end of the pull", processChannel.Id, 0, 25, 45, CriterionMode.Window, CriterionSeverity.Minor, EvaluationAnchorKind.None, 0, 0));
+        evaluationDefinition.Criteria.Add(CreateCriterion(7, 542, evaluationDefinition, "Load at the end of the pull", processChannel.Id, 0, 25, 45, CriterionMode.Window, CriterionSeverity.Minor, EvaluationAnchorKind.Run, 0, 0));
         // The failure limit of 8.5 mm lies on the falling branch of the load curve, past the 7.2
         // mm peak.
-        evaluationDefinition.Criteria.Add(CreateCriterion(7, 543, evaluationDefinition, "Extensometer inside its travel", processChannel1.Id, 1, null, 8.5, CriterionMode.Upper, CriterionSeverity.Critical, EvaluationAnchorKind.None, 0, 0));
+        evaluationDefinition.Criteria.Add(CreateCriterion(7, 543, evaluationDefinition, "Extensometer inside its travel", processChannel1.Id, 1, null, 8.5, CriterionMode.Window, CriterionSeverity.Critical, EvaluationAnchorKind.Run, 0, 0));
         model.Evaluations.Add(evaluationDefinition);
         MetadataField metadataField = new()
         {
@@ -329,7 +327,7 @@ public sealed partial class SampleContent
             MetadataFieldId = metadataField.Id
         });
         model.Procedures.Add(procedure);
-        model.Views.Add(CreateProcessView(7, 506, modelId, SampleContent.ElementIds.RigTertiaryId, new ProcessViewCardKind[] { ProcessViewCardKind.Header, ProcessViewCardKind.Staging, ProcessViewCardKind.RunState, ProcessViewCardKind.ChannelChart, ProcessViewCardKind.ChannelChart, ProcessViewCardKind.LastCycle }));
+        model.Views.Add(CreateProcessView(7, 506, modelId, SampleContent.ElementIds.RigTertiaryId, new ProcessViewCardKind[] { ProcessViewCardKind.RunCommands, ProcessViewCardKind.Staging, ProcessViewCardKind.RunState, ProcessViewCardKind.ChannelChart, ProcessViewCardKind.Occurrences, ProcessViewCardKind.Productivity }));
         // The automation is taken from the unit, not built fresh. It is fixed to the demonstration
         // pull, and a Start command comes from the tag named by TensileItemId.
         UnitAutomation unitAutomation = item.EnsureAutomation();
@@ -357,7 +355,7 @@ public sealed partial class SampleContent
             Devices = new SingleItemList<Device>(SampleContent.BuildSeedlingDevice()),
             Logic = new Func<Guid, CancellationToken, Task>(this.RunSeedlingLogic),
             Tutorial = new Func<CancellationToken, Task>(this.EvaluateSeedlingFormulaAsync),
-            Screens = SampleContent.SelectorCache.ExtraDashboardsSelector ?? (SampleContent.SelectorCache.ExtraDashboardsSelector = new Func<SampleDashboards, IReadOnlyList<DashboardDefinition>>(SampleContent.SelectorCache.SelectorsInstance.SelectExtraDashboards))
+            Screens = dashboards => [dashboards.BuildNurseryDashboard()]
         };
     }
 
@@ -365,15 +363,15 @@ public sealed partial class SampleContent
     private static Device BuildSeedlingDevice()
     {
         Device device = SampleContent.CreateDevice("SeedlingBench", SampleContent.PointIds.ResolveItemId(1), 1000, "Nursery");
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(101), "Irradiance", OpcUaDataType.Double, SimulatedSignalKind.ConditionTestStep, "W/m²", "/Irradiance?baseline=120&hold=48", TagAccessType.WriteOnly));
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(102), "VentMotorRunning", OpcUaDataType.Boolean, SimulatedSignalKind.ConditionTestStep, string.Empty, "/VentMotorRunning?baseline=false&hold=12", TagAccessType.WriteOnly));
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(103), "AirProbe", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "°C", "/AirProbe?min=19.4&max=21.8&period=210", TagAccessType.ReadOnly));
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(104), "AirHumidity", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "%RH", "/AirHumidity?min=58&max=74&period=160", TagAccessType.ReadOnly));
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(105), "Row1Probe", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "%", "/Row1Probe?min=34&max=42&period=300&phase=0", TagAccessType.ReadOnly));
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(106), "Row2Probe", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "%", "/Row2Probe?min=30&max=38&period=300&phase=140", TagAccessType.ReadOnly));
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(107), "Row3Probe", OpcUaDataType.Double, SimulatedSignalKind.RangeSquare, "%", "/Row3Probe?min=39&max=47&period=300&phase=250", TagAccessType.ReadOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(101), "Irradiance", OpcUaDataType.Double, SimulatedSignalKind.Pulse, "W/m²", "/Irradiance?baseline=120&hold=48", TagAccessType.WriteOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(102), "VentMotorRunning", OpcUaDataType.Boolean, SimulatedSignalKind.Pulse, string.Empty, "/VentMotorRunning?baseline=false&hold=12", TagAccessType.WriteOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(103), "AirProbe", OpcUaDataType.Double, SimulatedSignalKind.Sine, "°C", "/AirProbe?min=19.4&max=21.8&period=210", TagAccessType.ReadOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(104), "AirHumidity", OpcUaDataType.Double, SimulatedSignalKind.Sine, "%RH", "/AirHumidity?min=58&max=74&period=160", TagAccessType.ReadOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(105), "Row1Probe", OpcUaDataType.Double, SimulatedSignalKind.Sine, "%", "/Row1Probe?min=34&max=42&period=300&phase=0", TagAccessType.ReadOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(106), "Row2Probe", OpcUaDataType.Double, SimulatedSignalKind.Sine, "%", "/Row2Probe?min=30&max=38&period=300&phase=140", TagAccessType.ReadOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(107), "Row3Probe", OpcUaDataType.Double, SimulatedSignalKind.Sine, "%", "/Row3Probe?min=39&max=47&period=300&phase=250", TagAccessType.ReadOnly));
         // Water used today starts at 0 and is polled every 2 minutes.
-        device.Tags.Add(SampleContent.WithPollingInterval(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(108), "WaterToday", OpcUaDataType.Int64, SimulatedSignalKind.DefaultVariable, "L", "/WaterToday?default=0", TagAccessType.ReadOnly), 120000));
+        device.Tags.Add(SampleContent.WithPollingInterval(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(108), "WaterToday", OpcUaDataType.Int64, SimulatedSignalKind.SetpointHold, "L", "/WaterToday?default=0", TagAccessType.ReadOnly), 120000));
         return device;
     }
 

@@ -32,7 +32,7 @@ public sealed partial class SampleContent
             Logic = RunLogicAsync,
             Tutorial = RunTutorialAsync,
             Model = CreateChargingSessionModelAsync,
-            Screens = dashboards => [dashboards.BuildChargeYardDashboard()],
+            Screens = dashboards => [dashboards.BuildChargeYardDashboard(), dashboards.BuildSessionDashboard()],
         };
     }
 
@@ -215,7 +215,7 @@ public sealed partial class SampleContent
         });
 
         model.Views.Add(CreateProcessView(10, 506, model.Id, ChargeYardTags.ChargeYardAltId,
-            [ProcessViewCardKind.Summary, ProcessViewCardKind.ChannelChart, ProcessViewCardKind.Channels, ProcessViewCardKind.Evaluation, ProcessViewCardKind.Datalog]));
+            [ProcessViewCardKind.RunCommands, ProcessViewCardKind.ChannelChart, ProcessViewCardKind.RunState, ProcessViewCardKind.Occurrences, ProcessViewCardKind.Comments]));
 
         return Task.FromResult(model);
     }

@@ -13,7 +13,7 @@ namespace Lab.Desktop.Application.Services.Demo;
 
 public sealed partial class SampleContent
 {
-    private async Task ReplaceScreenAsync(DashboardDefinition screen, CancellationToken ct)
+    internal async Task ReplaceScreenAsync(DashboardDefinition screen, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(screen);
         // Deleting by id before saving makes a re-run replace the stored screen instead of adding
@@ -68,7 +68,7 @@ public sealed partial class SampleContent
             Message = message,
             RequiresAck = requiresAck,
             OnDelayMs = onDelayMs,
-            Notification = AlarmNotificationKind.Active
+            Notification = AlarmNotificationKind.Sticky
         };
         AlarmIds.Add(alarm.Id);
         await AlarmService.SaveAlarmAsync(alarm, ct);
@@ -81,7 +81,7 @@ public sealed partial class SampleContent
         await using (var scope = ScopeFactory.CreateAsyncScope())
         {
             var saved = (await Device.LoadAllAsync(scope.ServiceProvider.GetRequiredService<IConfigRepository>(), ct))
-                .FirstOrDefault(d => string.Equals(d.Nombre, device.Nombre, StringComparison.Ordinal));
+                .FirstOrDefault(d => string.Equals(d.Name, device.Name, StringComparison.Ordinal));
             // Reusing the stored id for a device with the same name, compared case-sensitively,
             // updates that device instead of creating a duplicate.
             if (saved is not null) device.Id = saved.Id;

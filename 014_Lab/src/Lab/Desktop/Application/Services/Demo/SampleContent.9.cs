@@ -19,7 +19,7 @@ public sealed partial class SampleContent
         // Tag ids are grouped by device in blocks of twenty (101–110, 121–127, 141–146, 161–168),
         // so ids stay unique across devices. A new tag should take the next free id inside its own
         // block, not one in a neighbouring block.
-        var controller = CreateDevice("DemoController", clientId: 1, updateRateMs: 500);
+        var controller = CreateDevice("DemoController", 1, 500);
         controller.Tags.Add(CreateTag(
             101, "ProcessValue", OpcUaDataType.Double, SimulatedSignalKind.Ramp, "°C"));
         controller.Tags.Add(CreateTag(
@@ -32,33 +32,33 @@ public sealed partial class SampleContent
             105, "Running", OpcUaDataType.Boolean, SimulatedSignalKind.ToggleBool));
         controller.Tags.Add(CreateTag(
             106, "Pressure", OpcUaDataType.Double, SimulatedSignalKind.Ramp, "bar",
-            scriptExpression: "/Pressure?min=0&max=10&period=23"));
+            address: "/Pressure?min=0&max=10&period=23"));
         controller.Tags.Add(CreateTag(
             107, "Level", OpcUaDataType.Double, SimulatedSignalKind.Ramp, "%",
-            scriptExpression: "/Level?min=0&max=100&period=45"));
+            address: "/Level?min=0&max=100&period=45"));
         controller.Tags.Add(CreateTag(
             108, "Speed", OpcUaDataType.Double, SimulatedSignalKind.Sine, "rpm"));
         controller.Tags.Add(CreateTag(
             109, "Mode", OpcUaDataType.Int32, SimulatedSignalKind.SetpointHold,
-            scriptExpression: "/Mode?default=1", access: TagAccessType.ReadAndWrite));
+            address: "/Mode?default=1", access: TagAccessType.ReadAndWrite));
         controller.Tags.Add(CreateTag(
             110, "Status", OpcUaDataType.String, SimulatedSignalKind.Counter));
 
         // BottlingLine and HeatTreat use the same 500 ms update rate as the controller; Utilities
         // uses 1000 ms.
-        var line = CreateDevice("BottlingLine", clientId: 2, updateRateMs: 500);
+        var line = CreateDevice("BottlingLine", 2, 500);
         line.Tags.Add(CreateTag(
             121, "FillRate", OpcUaDataType.Double, SimulatedSignalKind.Ramp, "bottles/min",
-            scriptExpression: "/FillRate?min=240&max=360&period=30"));
+            address: "/FillRate?min=240&max=360&period=30"));
         line.Tags.Add(CreateTag(
             122, "RejectRate", OpcUaDataType.Double, SimulatedSignalKind.RandomWalk, "%",
-            scriptExpression: "/RejectRate?default=3"));
+            address: "/RejectRate?default=3"));
         line.Tags.Add(CreateTag(
             123, "MotorCurrent", OpcUaDataType.Double, SimulatedSignalKind.Ramp, "A",
-            scriptExpression: "/MotorCurrent?min=8&max=14&period=17"));
+            address: "/MotorCurrent?min=8&max=14&period=17"));
         line.Tags.Add(CreateTag(
             124, "Vibration", OpcUaDataType.Double, SimulatedSignalKind.RandomWalk, "mm/s",
-            scriptExpression: "/Vibration?default=3"));
+            address: "/Vibration?default=3"));
         line.Tags.Add(CreateTag(
             125, "GoodCount", OpcUaDataType.Int32, SimulatedSignalKind.Counter));
         line.Tags.Add(CreateTag(
@@ -67,38 +67,38 @@ public sealed partial class SampleContent
             127, "CapperReady", OpcUaDataType.Boolean, SimulatedSignalKind.ToggleBool));
 
         // Client ids 1–4 are assigned one per device in order; each new device needs its own id.
-        var utilities = CreateDevice("Utilities", clientId: 3, updateRateMs: 1000);
+        var utilities = CreateDevice("Utilities", 3, 1000);
         utilities.Tags.Add(CreateTag(
             141, "ActivePower", OpcUaDataType.Double, SimulatedSignalKind.Ramp, "kW",
-            scriptExpression: "/ActivePower?min=40&max=120&period=60"));
+            address: "/ActivePower?min=40&max=120&period=60"));
         utilities.Tags.Add(CreateTag(
             142, "EnergyToday", OpcUaDataType.Int32, SimulatedSignalKind.Counter, "kWh"));
         utilities.Tags.Add(CreateTag(
             143, "WaterFlow", OpcUaDataType.Double, SimulatedSignalKind.Ramp, "m³/h",
-            scriptExpression: "/WaterFlow?min=0.5&max=4&period=40"));
+            address: "/WaterFlow?min=0.5&max=4&period=40"));
         utilities.Tags.Add(CreateTag(
             144, "AirPressure", OpcUaDataType.Double, SimulatedSignalKind.Ramp, "bar",
-            scriptExpression: "/AirPressure?min=5.5&max=7.5&period=25"));
+            address: "/AirPressure?min=5.5&max=7.5&period=25"));
         utilities.Tags.Add(CreateTag(
             145, "AmbientTemperature", OpcUaDataType.Double, SimulatedSignalKind.Ramp, "°C",
-            scriptExpression: "/AmbientTemperature?min=18&max=27&period=90"));
+            address: "/AmbientTemperature?min=18&max=27&period=90"));
         utilities.Tags.Add(CreateTag(
             146, "Humidity", OpcUaDataType.Double, SimulatedSignalKind.Ramp, "%",
-            scriptExpression: "/Humidity?min=35&max=65&period=70"));
+            address: "/Humidity?min=35&max=65&period=70"));
 
-        var heatTreat = CreateDevice("HeatTreat", clientId: 4, updateRateMs: 500);
+        var heatTreat = CreateDevice("HeatTreat", 4, 500);
         heatTreat.Tags.Add(CreateTag(
             161, "ZoneA", OpcUaDataType.Double, SimulatedSignalKind.Ramp, "°C",
-            scriptExpression: "/ZoneA?min=180&max=240&period=35"));
+            address: "/ZoneA?min=180&max=240&period=35"));
         heatTreat.Tags.Add(CreateTag(
             162, "ZoneB", OpcUaDataType.Double, SimulatedSignalKind.Ramp, "°C",
-            scriptExpression: "/ZoneB?min=180&max=240&period=35&phase=120"));
+            address: "/ZoneB?min=180&max=240&period=35&phase=120"));
         heatTreat.Tags.Add(CreateTag(
             163, "ZoneC", OpcUaDataType.Double, SimulatedSignalKind.Ramp, "°C",
-            scriptExpression: "/ZoneC?min=180&max=240&period=35&phase=240"));
+            address: "/ZoneC?min=180&max=240&period=35&phase=240"));
         heatTreat.Tags.Add(CreateTag(
             164, "ChamberPressure", OpcUaDataType.Double, SimulatedSignalKind.Ramp, "mbar",
-            scriptExpression: "/ChamberPressure?min=-2&max=6&period=20"));
+            address: "/ChamberPressure?min=-2&max=6&period=20"));
         heatTreat.Tags.Add(CreateTag(
             165, "DoorClosed", OpcUaDataType.Boolean, SimulatedSignalKind.ToggleBool));
         heatTreat.Tags.Add(CreateTag(
@@ -107,7 +107,7 @@ public sealed partial class SampleContent
             167, "CycleSeconds", OpcUaDataType.Int32, SimulatedSignalKind.Counter, "s"));
         heatTreat.Tags.Add(CreateTag(
             168, "Recipe", OpcUaDataType.Int32, SimulatedSignalKind.SetpointHold,
-            scriptExpression: "/Recipe?default=2", access: TagAccessType.ReadAndWrite));
+            address: "/Recipe?default=2", access: TagAccessType.ReadAndWrite));
 
         // Seeding runs one device at a time and only after all four are fully built, so every
         // device is stored with its whole tag list; the remaining demo content is seeded only
@@ -117,6 +117,6 @@ public sealed partial class SampleContent
         await SeedDeviceAsync(utilities, cancellationToken);
         await SeedDeviceAsync(heatTreat, cancellationToken);
 
-        await RunDemoSeedAsync(cancellationToken);
+        await RunPlantAsync(cancellationToken);
     }
 }

@@ -73,25 +73,6 @@ public sealed partial class SampleContent
         return result;
     }
 
-    public async Task RestateScreenAsync(DashboardDefinition screen, CancellationToken cancellationToken = default)
-    {
-        // Checked before any scope is created or role entered, so a null screen causes no side
-        // effects.
-        if (screen is null) throw new ArgumentNullException(nameof(screen));
-        using var scope = ScopeFactory.CreateScope();
-        var roles = scope.ServiceProvider.GetRequiredService<ICommandRoleBinder>();
-        // Commands in this scope run under the known role, which the dashboard service calls below
-        // rely on.
-        roles.Enter(roles.KnownRoleId);
-        // The published copy is read unstaged; if none exists the screen is saved first so staging
-        // always has a base record to apply the edited screen to.
-        var current = await DashboardService.GetDashboardAsync(screen.Id, CancellationToken.None, staged: false)
-            ?? await DashboardService.SaveDashboardAsync(screen, CancellationToken.None);
-        // The lookup and save ignore the caller's token so that, once started, the base record is
-        // not left half created; only the staging step can be cancelled.
-        await DashboardService.StageDashboardAsync(current.WithScreen(screen), cancellationToken);
-    }
-
     private partial Task SeedAllAsync(CancellationToken cancellationToken);
 
     private partial Task SeedDeviceAsync(Device device, CancellationToken cancellationToken);
@@ -107,7 +88,7 @@ public sealed partial class SampleContent
             PollingIntervalMs = pollingIntervalMs
         };
 
-    private static Tag CreateTag(int number, string name, OpcUaDataType dataType, SimulatedSignalKind signal, string unit,
+    private static Tag CreateTag(int number, string name, OpcUaDataType dataType, SimulatedSignalKind signal, string unit = "",
         string address = "", TagAccessType access = TagAccessType.ReadOnly) =>
         new Tag
         {
@@ -382,7 +363,7 @@ public sealed partial class SampleContent
             Logic = SeedModelAsync,
             Tutorial = SeedTutorialAsync,
             Model = BuildBottlingProcessModel,
-            Screens = dashboards => dashboards.BuildBottlingLineDashboard()
+            Screens = dashboards => [dashboards.BuildBottlingLineDashboard(), dashboards.BuildLotChartDashboard()]
         };
 
     private static Device CreateBottlingDevice()
