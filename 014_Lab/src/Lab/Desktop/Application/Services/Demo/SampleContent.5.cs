@@ -1,4 +1,6 @@
 using System.Linq;
+using Lab.Desktop.Application.Diagnostics;
+using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Features.Dashboard.Definitions;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
@@ -21,7 +23,18 @@ public sealed partial class SampleContent
         await DashboardService.DeleteDashboardAsync(screen.Id, ct);
         await DashboardService.SaveDashboardAsync(screen, ct);
 
-        var networks = SampleDashboards.GetConnectionNetworks(screen);
+        IReadOnlyList<DashboardConnectionNetwork> networks;
+        try
+        {
+            networks = SampleDashboards.GetConnectionNetworks(screen);
+        }
+        catch (InvalidOperationException exception)
+        {
+            // A connected symbol the system catalogue has not got (its libraries are not
+            // installed): the screen stays, drawn without its connection lines.
+            AppLog.For(LogSource.App).Warning("Sample screen {Screen} is stated without its connection lines: {Reason}", screen.Name, exception.Message);
+            return;
+        }
         if (networks is { Count: > 0 })
             await DashboardService.SaveConnectionNetworksAsync(screen, networks, [], ct);
     }
