@@ -165,6 +165,9 @@ namespace Reporting
             Order = order,
             FolderPath = folder,
             Icon = icon,
+            // Every sample page is laid out on the same 24 by 12 grid.
+            Columns = 24,
+            Rows = 12,
         };
 
         /// <summary>

@@ -294,6 +294,9 @@ public sealed partial class DemoSeeder
             Description = "The recorded temperature of whichever unit opens it.",
             Icon = "Temperature",
             ModelId = model.Id,
+            // The chart fills the whole 24 by 12 grid.
+            Columns = 24,
+            Rows = 12,
         };
         DashboardComponent chart = componentCatalog.CreateComponent(componentCatalog.Find("LineChart"), new CellRect(0, 0, 24, 12));
         chart.PropertiesJson = ComponentCatalog.Serialize(new LineChartProperties
