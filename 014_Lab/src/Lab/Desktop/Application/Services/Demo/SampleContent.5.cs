@@ -1,4 +1,6 @@
 using System.Linq;
+using Lab.Desktop.Application.Diagnostics;
+using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Features.Dashboard.Definitions;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
@@ -13,7 +15,7 @@ namespace Lab.Desktop.Application.Services.Demo;
 
 public sealed partial class SampleContent
 {
-    private async Task ReplaceScreenAsync(DashboardDefinition screen, CancellationToken ct)
+    internal async Task ReplaceScreenAsync(DashboardDefinition screen, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(screen);
         // Deleting by id before saving makes a re-run replace the stored screen instead of adding
@@ -21,7 +23,18 @@ public sealed partial class SampleContent
         await DashboardService.DeleteDashboardAsync(screen.Id, ct);
         await DashboardService.SaveDashboardAsync(screen, ct);
 
-        var networks = SampleDashboards.GetConnectionNetworks(screen);
+        IReadOnlyList<DashboardConnectionNetwork> networks;
+        try
+        {
+            networks = SampleDashboards.GetConnectionNetworks(screen);
+        }
+        catch (InvalidOperationException exception)
+        {
+            // A connected symbol the system catalogue has not got (its libraries are not
+            // installed): the screen stays, drawn without its connection lines.
+            AppLog.For(LogSource.App).Warning("Sample screen {Screen} is stated without its connection lines: {Reason}", screen.Name, exception.Message);
+            return;
+        }
         if (networks is { Count: > 0 })
             await DashboardService.SaveConnectionNetworksAsync(screen, networks, [], ct);
     }
@@ -68,7 +81,7 @@ public sealed partial class SampleContent
             Message = message,
             RequiresAck = requiresAck,
             OnDelayMs = onDelayMs,
-            Notification = AlarmNotificationKind.Active
+            Notification = AlarmNotificationKind.Sticky
         };
         AlarmIds.Add(alarm.Id);
         await AlarmService.SaveAlarmAsync(alarm, ct);
@@ -81,7 +94,7 @@ public sealed partial class SampleContent
         await using (var scope = ScopeFactory.CreateAsyncScope())
         {
             var saved = (await Device.LoadAllAsync(scope.ServiceProvider.GetRequiredService<IConfigRepository>(), ct))
-                .FirstOrDefault(d => string.Equals(d.Nombre, device.Nombre, StringComparison.Ordinal));
+                .FirstOrDefault(d => string.Equals(d.Name, device.Name, StringComparison.Ordinal));
             // Reusing the stored id for a device with the same name, compared case-sensitively,
             // updates that device instead of creating a duplicate.
             if (saved is not null) device.Id = saved.Id;
