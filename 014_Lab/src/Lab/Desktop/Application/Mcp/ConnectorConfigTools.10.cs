@@ -33,7 +33,7 @@ public sealed partial class ConnectorConfigTools
 
         // Shunt settings belong only to current measurement; both the choice and the ohms go
         // together so an External shunt with no resistance cannot remain.
-        if (measurement != DaqmxMeasurement.CurrentVoltage)
+        if (measurement != DaqmxMeasurement.CurrentInput)
         {
             tag.DaqmxShunt = null;
             tag.DaqmxShuntOhms = null;
@@ -41,7 +41,7 @@ public sealed partial class ConnectorConfigTools
 
         // Thermocouple type and both cold-junction fields go together, so a ConstantValue source
         // never outlives its temperature.
-        if (measurement != DaqmxMeasurement.Temperature)
+        if (measurement != DaqmxMeasurement.Thermocouple)
         {
             tag.DaqmxThermocouple = null;
             tag.DaqmxCjcSource = null;
@@ -423,10 +423,10 @@ public sealed partial class ConnectorConfigTools
 
             var hostLinkError = OmronEndpoint.CheckHostLink(unit, timeoutMs) switch
             {
-                OmronDeviceFault.TimeoutInvalid => Error(
+                OmronDeviceFault.ResponseTimeoutOutOfRange => Error(
                     $"finsResponseTimeoutMs {timeoutMs} is outside 100-60000.",
                     "Pass a value from 100 through 60000 ms; default 2000."),
-                OmronDeviceFault.UnitNumberInvalid => Error(
+                OmronDeviceFault.HostLinkUnitOutOfRange => Error(
                     $"unitId {unit} is outside 0-31, the Host Link unit numbers.",
                     "Pass the unit number set in the PLC's PLC Setup for its serial port, 0-31."),
                 _ => null,
@@ -493,19 +493,19 @@ public sealed partial class ConnectorConfigTools
             switch (OmronEndpoint.Check(network, node, unitInPlc,
                         sourceNode, timeout))
             {
-                case OmronDeviceFault.NetworkInvalid:
+                case OmronDeviceFault.NetworkOutOfRange:
                     return Error($"finsNetwork {network} is outside 0-127.",
                         "Pass 0 for the network this station is on, or the PLC's FINS network as its routing tables name it.");
-                case OmronDeviceFault.NodeInvalid:
+                case OmronDeviceFault.NodeOutOfRange:
                     return Error($"finsNode {node} is outside 0-254.",
                         "Pass the PLC's FINS node, 1-254, or 0 for automatic.");
-                case OmronDeviceFault.UnitInvalid:
+                case OmronDeviceFault.UnitOutOfRange:
                     return Error($"finsUnit {unitInPlc} is outside 0-255.",
                         "Pass 0 for the CPU unit.");
-                case OmronDeviceFault.SourceNodeInvalid:
+                case OmronDeviceFault.SourceNodeOutOfRange:
                     return Error($"finsSourceNode {sourceNode} is outside 0-254.",
                         "Pass this station's FINS node, 1-254, or 0 for automatic.");
-                case OmronDeviceFault.TimeoutInvalid:
+                case OmronDeviceFault.ResponseTimeoutOutOfRange:
                     return Error($"finsResponseTimeoutMs {timeout} is outside 100-60000.",
                         "Pass a value from 100 through 60000 ms; default 2000.");
             }

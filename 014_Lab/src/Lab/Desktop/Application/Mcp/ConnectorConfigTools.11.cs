@@ -110,15 +110,15 @@ public sealed partial class ConnectorConfigTools
         // listed gets the general form message.
         return OmronFinsAddress.Check(address, out _) switch
         {
-            OmronFinsAddressFault.PastEnd => Error(
+            OmronFinsAddressFault.WordOutOfRange => Error(
                 "'" + address + "' is past the last word of its area on any CJ, CS or CP controller.",
                 $"The areas end at CIO{OmronFinsAddress.LastWordOf(OmronMemoryArea.Cio)}, W{OmronFinsAddress.LastWordOf(OmronMemoryArea.Work)}, " +
                     $"H{OmronFinsAddress.LastWordOf(OmronMemoryArea.Holding)}, A{OmronFinsAddress.LastWordOf(OmronMemoryArea.Auxiliary)} " +
                     $"and D{OmronFinsAddress.LastWordOf(OmronMemoryArea.DataMemory)} (each extended memory bank as D)."),
-            OmronFinsAddressFault.BadBit => Error(
+            OmronFinsAddressFault.BitOutOfRange => Error(
                 $"'{address}' names a bit past 15.",
                 "A word holds bits 00 to 15, e.g. W0.01 or D100.15."),
-            OmronFinsAddressFault.BadBank => Error(
+            OmronFinsAddressFault.BankOutOfRange => Error(
                 "'" + address + "' names an extended memory bank past 18 (hexadecimal).",
                 "Banks are 0 to 18 in hexadecimal, e.g. E0_100 or E18_0; a bank a smaller controller lacks is its own answer."),
             _ => Error(
@@ -574,25 +574,25 @@ public sealed partial class ConnectorConfigTools
     /// </summary>
     private static object ScpiDeviceFaultError(Device device, ScpiDeviceFault fault) => fault switch
     {
-        ScpiDeviceFault.TcpPortOutOfRange => Error(
+        ScpiDeviceFault.PortOutOfRange => Error(
             "A Tcp device's port is out of range.",
             "Pass port from 1 through 65535, or 0 for the SCPI socket 5025."),
-        ScpiDeviceFault.VisaResourceMissing => Error(
+        ScpiDeviceFault.VisaResourceRequired => Error(
             "A Visa device needs the instrument's VISA resource.",
             "Pass visaResource as VISA lists it, e.g. USB0::0x0957::0x1A07::MY12345678::INSTR or "
             + "GPIB0::22::INSTR; device_discover driver=Scpi lists them."),
-        ScpiDeviceFault.VisaResourceMalformed => Error(
+        ScpiDeviceFault.VisaResourceInvalid => Error(
             $"visaResource '{device.ScpiVisaResource}' holds a space or a character outside printable "
             + "ASCII, or is longer than 255 characters.",
             "Pass the resource exactly as VISA lists it."),
-        ScpiDeviceFault.ResponseTimeoutOutOfRange => Error(
+        ScpiDeviceFault.TimeoutOutOfRange => Error(
             "responseTimeoutMs is out of range.",
             "Pass responseTimeoutMs from 100 through 60000."),
-        ScpiDeviceFault.MalformedSetupCommand => Error(
+        ScpiDeviceFault.SetupCommandInvalid => Error(
             "A setup command holds a character outside printable ASCII (a typographic quote, a non-breaking "
             + "space), which no instrument reads.",
             "Retype the command with plain ASCII characters, one command per line."),
-        ScpiDeviceFault.TooManySetupCommands => Error(
+        ScpiDeviceFault.SetupTooLong => Error(
             "There are too many setup commands, or one is too long.",
             "Send at most 32 commands of at most "
             + "512 characters each."),

@@ -15,25 +15,25 @@ public sealed partial class ConnectorConfigTools
     /// </summary>
     private static object? ScpiTagFaultError(Tag tag, ScpiTagFault fault) => fault switch
     {
-        ScpiTagFault.AddressRequired => Error(
+        ScpiTagFault.QueryRequired => Error(
             "The tag is read and its address names no query.",
             "Pass address, the query the instrument is asked, e.g. 'MEAS:VOLT:DC?', or accessType=WriteOnly."),
-        ScpiTagFault.AddressNotPrintableAscii => Error(
+        ScpiTagFault.QueryInvalid => Error(
             $"address '{tag.Address}' holds a character outside printable ASCII, or is longer than {512} characters.",
             "Retype the query with plain ASCII characters, as the instrument's manual writes it."),
-        ScpiTagFault.FieldNotPositive => Error(
+        ScpiTagFault.FieldOutOfRange => Error(
             $"valueField {tag.ScpiField} is out of range.",
             $"Pass valueField from 1 through {1000}, or 0 to read the whole answer."),
-        ScpiTagFault.WriteTemplateMissing => Error(
+        ScpiTagFault.WriteCommandRequired => Error(
             "The tag is written (accessType WriteOnly or ReadAndWrite) and no writeTemplate is given.",
             "Pass writeTemplate, the command a write sends with {value} where the value goes, e.g. 'VOLT {value}', or accessType=ReadOnly."),
-        ScpiTagFault.WriteTemplateNotPrintableAscii => Error(
+        ScpiTagFault.WriteCommandInvalid => Error(
             $"writeTemplate '{tag.ScpiWriteCommand}' holds a character outside printable ASCII, a brace that is not {{value}} or {{value:FORMAT}}, the value twice, or is too long.",
             "Write the command as the instrument's manual does, with {value} once where the value goes."),
-        ScpiTagFault.WriteTemplateLacksValue => Error(
+        ScpiTagFault.WriteCommandNeedsValue => Error(
             $"writeTemplate '{tag.ScpiWriteCommand}' does not hold {{value}}, so the written value would never be sent.",
             "Put {value}, or {value:FORMAT} with a .NET number format, where the value goes. Only a Boolean tag may send a fixed command without {value}, which writing true sends."),
-        ScpiTagFault.WriteTemplateFormatInvalid => Error(
+        ScpiTagFault.WriteFormatInvalid => Error(
             $"writeTemplate '{tag.ScpiWriteCommand}' has a format that does not format a number, or formats a value that is not a number.",
             "Use a .NET numeric format such as 0.000, F2 or E3 after 'value:', on a numeric tag only."),
         _ => Error(

@@ -3,6 +3,10 @@ using App.Mqtt;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
+using Lab.Desktop.Application.Diagnostics;
+using Lab.Desktop.Domain.Features.Configuration;
+using Lab.Desktop.Domain.Repository;
+using Microsoft.Extensions.DependencyInjection;
 using ModelContextProtocol.Server;
 using Opc.Ua.Edge.Translator.Models;
 using Reporting;
@@ -74,11 +78,11 @@ public sealed partial class ConnectorConfigTools
         new(device.Username, device.Password, device.BearerToken, null);
 
     /// <summary>
-    /// UnitRun means the port is held by a configuration change in progress; any other purpose is
+    /// Configuration means the port is held by a configuration change in progress; any other purpose is
     /// treated as discovery, which the user can cancel.
     /// </summary>
     private static string SerialPortConflictHint(PortInUseException conflict) =>
-        conflict.Purpose == SerialPortOperationPurpose.UnitRun
+        conflict.Purpose == ScanMode.Configuration
             ? $"Wait for the configuration change on serial port {conflict.SerialPort} to finish, then retry."
             : $"Wait for discovery on serial port {conflict.SerialPort} to finish or cancel it, then retry.";
 
@@ -294,7 +298,7 @@ public sealed partial class ConnectorConfigTools
             : null,
         mqttMode = device.DriverKind == DriverKind.Mqtt ? device.MqttMode.ToString() : null,
         mqttSilenceTimeoutSeconds =
-            device.DriverKind == DriverKind.Mqtt && device.MqttMode == MqttDriverMode.NeverSilent
+            device.DriverKind == DriverKind.Mqtt && device.MqttMode == MqttDeviceMode.Plain
                 ? device.MqttSilenceTimeoutSeconds
                 : (int?)null,
         spbGroupId = device.DriverKind == DriverKind.Mqtt ? device.SparkplugGroupId : null,
@@ -313,7 +317,7 @@ public sealed partial class ConnectorConfigTools
     };
 
     /// <summary>
-    /// The tag field follows the family: data-file families take dataFileAddress, MicroGlobal takes
+    /// The tag field follows the family: data-file families take dataFileAddress, Micro800 takes
     /// globalVariableName, and every other family takes controllerTagName.
     /// </summary>
     private static object[] RockwellFamilyCapabilities() => RockwellControllerFamilies.All
@@ -324,16 +328,16 @@ public sealed partial class ConnectorConfigTools
             family = family.ToString(),
             plcs = family switch
             {
-                RockwellControllerFamily.Pccc => "PLC-5 with an Ethernet port (PLC-5/20E, /40E, /80E), "
+                RockwellControllerFamily.Plc5 => "PLC-5 with an Ethernet port (PLC-5/20E, /40E, /80E), "
                     + "and the others through a 1761-NET-ENI",
-                RockwellControllerFamily.Slc => "SLC 5/05, and the other SLC 500 processors through a 1761-NET-ENI",
+                RockwellControllerFamily.Slc500 => "SLC 5/05, and the other SLC 500 processors through a 1761-NET-ENI",
                 RockwellControllerFamily.MicroLogix => "MicroLogix 1100 and 1400, and the others through a 1761-NET-ENI",
-                RockwellControllerFamily.MicroGlobal => "Micro820, Micro850, Micro870",
+                RockwellControllerFamily.Micro800 => "Micro820, Micro850, Micro870",
                 _ => "ControlLogix, CompactLogix"
             },
             universal = family == RockwellControllerFamily.ControlLogix,
             tagField = RockwellControllerFamilies.UsesDataFileAddress(family) ? "dataFileAddress"
-                : family == RockwellControllerFamily.MicroGlobal ? "globalVariableName" : "controllerTagName",
+                : family == RockwellControllerFamily.Micro800 ? "globalVariableName" : "controllerTagName",
             tagSyntax = RockwellControllerFamilies.UsesDataFileAddress(family)
                 ? $"Data file address: the file letter and number, a colon and the element, then a member after a dot "
                     + $"or a bit after a slash. N7:0 and B3:0 (Int16 or UInt16), B3:0/2 and N7:0/15 (Boolean, bits 0-15), "
@@ -342,12 +346,12 @@ public sealed partial class ConnectorConfigTools
                     + $"C5:0.OV, C5:0.UN (Boolean), S:1 or S2:1 (the status file), I:0/1 and O:0/1 (the input and "
                     + $"output image, element = the word's position in it). A timer, counter or control element "
                     + $"needs its member. String (ST), ASCII, BCD, message and PID files are not read. "
-                    + (family == RockwellControllerFamily.Pccc
+                    + (family == RockwellControllerFamily.Plc5
                         ? $"On a PLC-5 the I and O files are refused: their addresses are octal, which the driver does not read. "
                         : "")
                     + $"opcUaType must be one of the types the file holds; omitted, it takes the file's own. A file "
                     + $"the controller does not hold reads as an error on the first read."
-                : family == RockwellControllerFamily.MicroGlobal
+                : family == RockwellControllerFamily.Micro800
                     ? "Global variable name, e.g. Level; eipPath is the offset inside it."
                     : "Controller tag name, e.g. Level or Program:Main.Counter; eipPath is the offset inside it.",
             routesThroughBackplane = RockwellControllerFamilies.RoutesThroughBackplane(family),
@@ -379,10 +383,10 @@ public sealed partial class ConnectorConfigTools
     /// </summary>
     private static object[] TransmissionModeCapabilities() => new[]
         {
-            ModbusSerialMode.Binary, ModbusSerialMode.Ascii
+            ModbusSerialMode.Rtu, ModbusSerialMode.Ascii
         }.Select(value => (object)new
         {
-            mode = value.ToString(), isDefault = value == ModbusSerialMode.Binary,
+            mode = value.ToString(), isDefault = value == ModbusSerialMode.Rtu,
             behavior = value == ModbusSerialMode.Ascii
                 ? "Frames written as hexadecimal text from ':' to CR LF, checked by an LRC: older equipment that "
                   + "speaks only ASCII."

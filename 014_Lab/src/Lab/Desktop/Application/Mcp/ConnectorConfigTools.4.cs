@@ -57,13 +57,13 @@ public sealed partial class ConnectorConfigTools
             return null;
         }
         // An EtherNet/IP hint depends on the controller family. Data file families get an N7:0
-        // style example, Omron gets a variable name, and every other family gets the driver's
+        // style example, Micro800 gets a global variable name, and every other family gets the driver's
         // generic hint.
         var hint = driver.Kind != DriverKind.Rockwell
             ? driver.AddressHint
             : RockwellControllerFamilies.UsesDataFileAddress(target.ControllerFamily)
                 ? "a data file address, e.g. N7:0, F8:1, B3:0/2 or T4:0.ACC (driver_capabilities controllerFamilies)"
-                : target.ControllerFamily == RockwellControllerFamily.Omron
+                : target.ControllerFamily == RockwellControllerFamily.Micro800
                     ? "global variable name, e.g. Level"
                     : driver.AddressHint;
         // The hint's trailing periods are trimmed before one is added, so a hint that already ends
@@ -96,11 +96,11 @@ public sealed partial class ConnectorConfigTools
         var reading = DataFileAddress.Check(address, family, out _);
         return reading switch
         {
-            DataFileAddressFault.IncompleteTimerOrCounter
+            DataFileAddressFault.MemberRequired
                 => Error($"'{address}' names a timer, counter or control element without one of the members the driver reads.", "Add the member: EN, TT, DN, PRE or ACC on a timer (T4:0.ACC), CU, CD, DN, OV, UN, PRE or ACC on a counter (C5:0.DN), LEN or POS on a control element (R6:0.LEN)."),
             DataFileAddressFault.BitOutOfRange
                 => Error($"'{address}' names a bit past 15.", "A data file word holds bits 0 to 15, e.g. B3:0/2 or N7:0/15."),
-            DataFileAddressFault.PlcFiveIo
+            DataFileAddressFault.OctalIo
                 => Error($"'{address}' is an I/O address of a PLC-5, whose I/O image is numbered in octal, which the driver does not read.", "Read the point through a data file the program copies it into, e.g. an N or B file."),
             _ => Error($"'{address}' is not a data file address a {family} controller is read by.", "Write the file, its number, a colon and the element, then a member or a bit: N7:0, F8:1, B3:0/2, L9:0, T4:0.ACC, C5:0.DN, R6:0.LEN, I:0/1, O:0/1 or S:1/15."),
         };
@@ -128,7 +128,7 @@ public sealed partial class ConnectorConfigTools
             DeviceHostRefusal.PortNotKept
                 => Error($"host '{host}' names port {reading.Port}, and {driver.DisplayName} devices carry no port field.",
                     driver.DefaultPort > 0 ? $"Pass the host alone: this driver always talks to port {driver.DefaultPort}." : "Pass the host alone: this driver's address carries no port."),
-            DeviceHostRefusal.NotAName
+            DeviceHostRefusal.UnbracketedIpv6
                 => Error($"host '{host}' holds an IPv6 address without brackets, so its port cannot be told apart from it.", "Put the address in brackets, e.g. '[fe80::1]:4840', or pass it alone without a scheme."),
             DeviceHostRefusal.NotAName
                 => Error($"host '{host}' is neither an IP address nor a name a name service can look up.",
@@ -162,7 +162,7 @@ public sealed partial class ConnectorConfigTools
         {
             fields.Add("serialLineId");
         }
-        if (driver.Kind == DriverKind.Scpi)
+        if (driver.Kind == DriverKind.GenericSerialTcp)
         {
             fields.AddRange(new[] { "transport", "serialLineId", "notation", "messageEnd", "startMarker", "terminator", "messageLength", "silenceGapMs", "responseTimeoutMs", "checksum", "checksumFormat", "checksumPlacement", "checksumSkipFirst", "checksumSkipLast", "silenceTimeoutSeconds" });
         }
@@ -221,21 +221,21 @@ public sealed partial class ConnectorConfigTools
         {
             fields.AddRange(new[] { "transport", "serialLineId", "visaResource", "terminator", "responseTimeoutMs", "writeCheck", "setupCommands" });
         }
-        if (driver.Has(DriverField.DeviceAmsNetId))
+        if (driver.Has(DriverField.AmsNetId))
         {
             fields.AddRange(new[] { "amsNetId", "plcAmsNetId" });
         }
-        if (driver.Has(DriverField.Node))
+        if (driver.Has(DriverField.DeviceId))
         {
             fields.Add("deviceId");
         }
-        if (driver.Has(DriverField.Server))
+        if (driver.Has(DriverField.ServerId))
         {
             fields.Add("serverId");
         }
         // LoRaWAN lists resourcePath even when its driver does not declare
-        // DriverField.DriverResourcePath.
-        if (driver.Has(DriverField.DriverResourcePath) || driver.Kind == DriverKind.LoRaWan)
+        // DriverField.ResourcePath.
+        if (driver.Has(DriverField.ResourcePath) || driver.Kind == DriverKind.LoRaWan)
         {
             fields.Add("resourcePath");
         }
@@ -259,7 +259,7 @@ public sealed partial class ConnectorConfigTools
         {
             fields.AddRange(new[] { "username", "password" });
         }
-        if (driver.Has(DriverField.Token))
+        if (driver.Has(DriverField.BearerToken))
         {
             fields.Add("bearerToken");
         }
@@ -272,15 +272,15 @@ public sealed partial class ConnectorConfigTools
     {
         // Only the plain (non-TLS) port is reported. A port of 0 or below is treated as "no port"
         // and becomes null.
-        var port = driver.DefaultPortFor(secure: false);
+        var port = driver.DefaultPortFor(usePlainHttp: true);
         return port > 0 ? port : null;
     }
 
     /// <summary>The plain and the TLS port when they differ, or null when one port serves both.</summary>
     private static object? DefaultPortByTransportOf(Driver driver)
     {
-        var open = driver.DefaultPortFor(secure: false);
-        var secure = driver.DefaultPortFor(secure: true);
+        var open = driver.DefaultPortFor(usePlainHttp: true);
+        var secure = driver.DefaultPortFor(usePlainHttp: false);
         // The property names are the JSON keys a caller reads: useTls holds the plain port and
         // useTlsTrue the TLS port. For example, ports 4840 and 4843 give { useTls = 4840,
         // useTlsTrue = 4843 }, while equal ports give null.
@@ -345,7 +345,7 @@ public sealed partial class ConnectorConfigTools
         => new[] { "matterEndpoint", "matterCluster", "matterAttribute" },
         DriverKind.LoRaWan
         => new[] { "loRaChannel", "loRaLppType", "wireQuantity", "mostSignificantByte" },
-        DriverKind.Mqtt
+        DriverKind.Redfish
         => new[] { "jsonPointer" },
         DriverKind.Mqtt
         => new[] { "mqttValuePath", "mqttCommandTopic", "mqttPayloadTemplate" },
@@ -364,7 +364,7 @@ public sealed partial class ConnectorConfigTools
             "daqmxCjcSource", "daqmxCjcTemperature", "daqmxShunt", "daqmxShuntOhms", "daqmxEdge",
             "daqmxCountDirection", "daqmxInitialCount", "daqmxCounterTerminal"
         },
-        DriverKind.Scpi
+        DriverKind.GenericSerialTcp
         => new[] { "tagMode", "request", "messageFilter", "messageFilterText", "valueExtraction", "valueStart", "valueLength", "valueSeparator", "valueField", "valuePattern", "decimalComma", "writeTemplate", "writeAcknowledgement" },
         DriverKind.File
         => new[] { "fileSource", "fileRow", "fileRowNumber", "fileKeyColumn", "fileMatchText", "fileWriteMode", "fileLineTemplate", "valueExtraction", "valueStart", "valueLength", "valueSeparator", "valueField", "valuePattern" },
@@ -439,8 +439,8 @@ public sealed partial class ConnectorConfigTools
                 fieldsBlurb = "databaseTable (a name, or schema.name; quotes or brackets for a name with spaces or capitals, e.g. dbo.[Order Lines]), address = the column of the value, and the row:",
                 rowSelection = new object[]
                 {
-                    new { databaseRow = nameof(DatabaseRowSelection.Key), isDefault = true, needs = "the row whose databaseKeyColumn holds databaseKeyValue (typed as text; the database converts it to the column's type). No row is that tag's failed read; more than one row too, since a tag reads one row." },
-                    new { databaseRow = nameof(DatabaseRowSelection.Newest), isDefault = false, needs = "the most recent row: the one with the highest databaseDateColumn (a date and time, or a number that only grows, such as an identity column), built as WHERE column = (SELECT MAX(column) FROM table), which every database reads alike; a tie reads the first row." },
+                    new { databaseRow = nameof(DatabaseRowSelector.Key), isDefault = true, needs = "the row whose databaseKeyColumn holds databaseKeyValue (typed as text; the database converts it to the column's type). No row is that tag's failed read; more than one row too, since a tag reads one row." },
+                    new { databaseRow = nameof(DatabaseRowSelector.Newest), isDefault = false, needs = "the most recent row: the one with the highest databaseDateColumn (a date and time, or a number that only grows, such as an identity column), built as WHERE column = (SELECT MAX(column) FROM table), which every database reads alike; a tie reads the first row." },
                 },
                 oneQueryForAllYourTags = "Tags of one device that read the same table and the same row are read in one query per pass; if the database refuses that query (a column the table lacks), the tag's column is read alone and that row column by column from then on.",
             },
@@ -461,7 +461,7 @@ public sealed partial class ConnectorConfigTools
             },
         },
         parameters = "A value only ever enters a statement as a parameter, never pasted into the text. The station offers @value (the value written, in the tag's type; commands only, required there) and @now (the station's local date and time when the statement runs; queries and commands). Any other @name is refused; @@name (a SQL Server function) is not a parameter. ODBC receives them by position.",
-        types = $"{nameof(TagValueType.Boolean)}, {nameof(TagValueType.Int32)}, {nameof(TagValueType.Int64)}, {nameof(TagValueType.Float)}, {nameof(TagValueType.Double)}, {nameof(TagValueType.String)}, {nameof(TagValueType.DateTime)}. Reading a cell, a whole-number tag refuses a value with a fraction rather than rounding it; writing is the other way: a value with a fraction written to a whole-number tag with no Scale or Calibration is rounded to the nearest whole number (halves away from zero), not refused. An empty cell (NULL) is the tag's failed read.",
+        types = $"{nameof(OpcUaDataType.Boolean)}, {nameof(OpcUaDataType.Int32)}, {nameof(OpcUaDataType.Int64)}, {nameof(OpcUaDataType.Float)}, {nameof(OpcUaDataType.Double)}, {nameof(OpcUaDataType.String)}, {nameof(OpcUaDataType.DateTime)}. Reading a cell, a whole-number tag refuses a value with a fraction rather than rounding it; writing is the other way: a value with a fraction written to a whole-number tag with no Scale or Calibration is rounded to the nearest whole number (halves away from zero), not refused. An empty cell (NULL) is the tag's failed read.",
         timeLimits = "A connection is waited for at most 10 s, and every statement runs at most 10 s. A statement that runs out of time, or that the database refuses, costs that read (the tag's failed read with the database's words) and the device keeps reading; a lost connection takes the device offline until it connects again.",
         databaseProtection = "Ask the database's administrator for a user with only the permissions the station needs: reading, and writing only to the tables its tags change. The password is protected at rest and never shown, journaled or answered back.",
         discovery = $"device_discover driver={nameof(DriverKind.Database)} databaseDevice=<a configured Database device> (optional databaseTables: a table name or a pattern with *, e.g. Recipe*) signs in as the device does, lists the tables and views and offers one tag per column a tag type reads, named Table.Column, read only. A table with a date and time column is read at its most recent row (by the first such column); one without, at the row of the smallest value of its primary key (or first column), which the operator then changes; a table without rows and without a date column is left out. At most 100 tables and 500 values. Add the tags the device lacks with tag_upsert.",
@@ -493,20 +493,20 @@ public sealed partial class ConnectorConfigTools
                         name = "Order quantity",
                         databaseTable = "dbo.ProductionOrders",
                         address = "Quantity",
-                        databaseRow = nameof(DatabaseRowSelection.Key),
+                        databaseRow = nameof(DatabaseRowSelector.Key),
                         databaseKeyColumn = "OrderNo",
                         databaseKeyValue = "4711",
-                        opcUaType = nameof(TagValueType.Int32),
+                        opcUaType = nameof(OpcUaDataType.Int32),
                     },
                     new
                     {
                         name = "Order product",
                         databaseTable = "dbo.ProductionOrders",
                         address = "ProductCode",
-                        databaseRow = nameof(DatabaseRowSelection.Key),
+                        databaseRow = nameof(DatabaseRowSelector.Key),
                         databaseKeyColumn = "OrderNo",
                         databaseKeyValue = "4711",
-                        opcUaType = nameof(TagValueType.String),
+                        opcUaType = nameof(OpcUaDataType.String),
                         why = "the same table and row: both tags are read in one query",
                     },
                 },
@@ -531,9 +531,9 @@ public sealed partial class ConnectorConfigTools
                         name = "Oven setpoint",
                         databaseTable = "recipe_setpoints",
                         address = "oven_temperature",
-                        databaseRow = nameof(DatabaseRowSelection.Newest),
+                        databaseRow = nameof(DatabaseRowSelector.Newest),
                         databaseDateColumn = "updated_at",
-                        opcUaType = nameof(TagValueType.Double),
+                        opcUaType = nameof(OpcUaDataType.Double),
                     },
                 },
             },
@@ -550,7 +550,7 @@ public sealed partial class ConnectorConfigTools
                         accessType = nameof(TagAccessType.WriteOnly),
                         databaseWriteMode = nameof(DatabaseWriteMode.Command),
                         databaseCommand = "INSERT INTO test_results (station, result, recorded_at) VALUES ('Line 3', @value, @now)",
-                        opcUaType = nameof(TagValueType.Double),
+                        opcUaType = nameof(OpcUaDataType.Double),
                         why = "every write is one row; none is dropped for a newer one",
                     },
                 },
@@ -583,7 +583,7 @@ public sealed partial class ConnectorConfigTools
                         name = "Shift target",
                         databaseQuery = "SELECT TargetQty FROM ShiftPlan WHERE ShiftDate = Date()",
                         databaseTagSource = nameof(DatabaseTagSource.Query),
-                        opcUaType = nameof(TagValueType.Int32),
+                        opcUaType = nameof(OpcUaDataType.Int32),
                     },
                 },
             },

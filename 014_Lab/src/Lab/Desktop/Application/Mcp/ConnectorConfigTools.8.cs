@@ -16,7 +16,7 @@ public sealed partial class ConnectorConfigTools
     private static object NetDaqTagRefusal(Domain.Components.Communication.Entities.Tag tag, Domain.Components.Communication.Primitives.NetDaqTagFault fault, NetDaqTagAddress? point) =>
         fault switch
         {
-            Domain.Components.Communication.Primitives.NetDaqTagFault.AddressInvalid => Error($"Tag '{tag.Name}' names no Fluke NetDAQ point.", "Pass address as ch=<channel>&fn=<function>…, dio=<line>, relay=<relay> or totalizer; see driver_capabilities flukeNetDaq."),
+            Domain.Components.Communication.Primitives.NetDaqTagFault.AddressRequired => Error($"Tag '{tag.Name}' names no Fluke NetDAQ point.", "Pass address as ch=<channel>&fn=<function>…, dio=<line>, relay=<relay> or totalizer; see driver_capabilities flukeNetDaq."),
             Domain.Components.Communication.Primitives.NetDaqTagFault.AddressInvalid => Error($"'{tag.Address}' is not a Fluke NetDAQ point, or names a range, a thermocouple or a part its function does not take.", "Pass e.g. ch=3&fn=tc&tc=T&otc=on, ch=5&fn=vdc&range=3v, dio=0, relay=2 or totalizer; see driver_capabilities flukeNetDaq.functions."),
             Domain.Components.Communication.Primitives.NetDaqTagFault.ChannelOutOfRange => Error($"Channel {point?.Channel} is neither a NetDAQ channel (1-20) nor a 2680 Series one (101-620: the module 1-6, then the channel 01-20).", "Pass the channel as the instrument's panel numbers it."),
             Domain.Components.Communication.Primitives.NetDaqTagFault.LineOutOfRange => Error($"Digital line {point?.Line} is outside 0-19.", "A NetDAQ has lines 0-7; the DIO module of a 2680 Series has 0-19."),
@@ -282,7 +282,7 @@ public sealed partial class ConnectorConfigTools
                     return false;
                 // Template rewrites are collected here and applied only after every tag's fields
                 // have parsed. 'template' is non-null because TryParse returned None.
-                converted.Add(() => tag.GenericWriteTemplate = template!.Render(to));
+                converted.Add(() => tag.GenericWriteTemplate = template!.ToTyped(to));
             }
         }
         // Runs the collected template rewrites once the loops finish without a false return.
@@ -299,9 +299,9 @@ public sealed partial class ConnectorConfigTools
         {
             if (string.IsNullOrEmpty(bytes))
                 return true;
-            if (!GenericMessageBytes.TryParse(bytes, from, out byte[]? parsed))
+            if (!GenericBytes.TryParse(bytes, from, out byte[] parsed))
                 return false;
-            set(GenericMessageBytes.Render(parsed!, to));
+            set(GenericBytes.Format(parsed, to));
             return true;
         }
     }

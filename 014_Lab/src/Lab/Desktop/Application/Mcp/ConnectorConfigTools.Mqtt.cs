@@ -76,7 +76,7 @@ public sealed partial class ConnectorConfigTools
                 cancellationToken).ConfigureAwait(false);
         }
 
-        if (!TryParseBrokerId(id, allowEmpty: false, out var brokerId, out var failure))
+        if (!TryParseBrokerId(id, required: false, out var brokerId, out var failure))
         {
             return failure!;
         }
@@ -341,7 +341,7 @@ public sealed partial class ConnectorConfigTools
 
         // Delete accepts an empty id at parse time. Any id that does not match a broker, including
         // one parsed from an empty string, is then refused as "No MQTT broker has id".
-        if (!TryParseBrokerId(id, allowEmpty: true, out var brokerId, out var failure))
+        if (!TryParseBrokerId(id, required: false, out var brokerId, out var failure))
         {
             return failure!;
         }
@@ -504,7 +504,7 @@ public sealed partial class ConnectorConfigTools
         Guid? wantedBrokerId = null;
         // An empty mqttBrokerId is accepted at parse time, and it may leave wantedBrokerId null.
         // The device then falls back to its current broker.
-        if (mqttBrokerId is not null && !TryParseBrokerId(mqttBrokerId, allowEmpty: true, out wantedBrokerId, out var failure))
+        if (mqttBrokerId is not null && !TryParseBrokerId(mqttBrokerId, required: false, out wantedBrokerId, out var failure))
         {
             return failure!;
         }

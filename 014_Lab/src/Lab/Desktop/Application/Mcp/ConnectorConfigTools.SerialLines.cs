@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using App.Mqtt;
 using ModelContextProtocol.Server;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using AppLog = Lab.Desktop.Application.Diagnostics.AppLog;

@@ -106,7 +106,7 @@ public sealed partial class ConnectorConfigTools
         [Description("BACnet: object type — AnalogInput, AnalogOutput, AnalogValue, BinaryInput, BinaryOutput, BinaryValue, MultiState*.")]
         string? bacnetObjectType = null,
         [Description("BACnet: object instance number.")]
-        int? bacnetInstance = null,
+        uint? bacnetInstance = null,
         [Description("OCPP: connector number on the charge point.")]
         int? ocppConnector = null,
         [Description("Matter: which output of the device to read (endpoint, 0-65535). Endpoint 0 is the node itself, so the first controllable output is 1.")]
@@ -509,7 +509,7 @@ public sealed partial class ConnectorConfigTools
         if (matterAttribute is < 0)
             return Error($"matterAttribute {matterAttribute} is out of range.",
                 "Matter attribute ids start at 0, which is the cluster's own value.");
-        int? parsedMatterCluster = null;
+        uint? parsedMatterCluster = null;
         // A JSON null is treated the same as an omitted cluster.
         if (matterCluster is { } clusterInput && clusterInput.ValueKind is not (JsonValueKind.Null or JsonValueKind.Undefined))
         {
@@ -517,7 +517,7 @@ public sealed partial class ConnectorConfigTools
                 return Error($"matterCluster {clusterInput.GetRawText()} names no Matter cluster.",
                     "Pass the cluster's id (6, or the text '0x0006') or its catalog name, e.g. 'On/Off' or 'Level Control'. " +
                     "device_discover lists the points a paired device publishes.");
-            parsedMatterCluster = cluster;
+            parsedMatterCluster = (uint)cluster;
         }
         if (parsedMatterCluster is not null && !TypedTagFieldNames(driverInfo.Kind).Contains("matterCluster"))
             return Error($"{driverInfo.DisplayName} tags carry no Matter cluster.",

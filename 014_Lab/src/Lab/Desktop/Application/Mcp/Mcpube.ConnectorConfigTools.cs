@@ -11,6 +11,10 @@ namespace Lab.Desktop.Application.Mcp;
 
 public sealed partial class ConnectorConfigTools
 {
+    // The serial formats SerialLineFormat accepts, in its display order; the 7-bit ones are
+    // offered only in Ascii mode.
+    private const string SerialFormatWords = "8N1, 8N2, 8E1, 8E2, 8O1, 8O2, 7N2, 7E1, 7E2 or 7O1 (7 data bits only in Ascii mode)";
+
     /// <summary>
     /// Create or update a serial line; only the supplied fields change.
     /// </summary>
@@ -88,7 +92,7 @@ public sealed partial class ConnectorConfigTools
                 cancellationToken).ConfigureAwait(false);
         }
 
-        if (!TryParseLineId(id, create: false, out var lineId, out var error)) return error;
+        if (!TryParseLineId(id, required: false, out var lineId, out var error)) return error;
         if (!TryParseDriver(driver, out var targetDriver, out var driverError)) return driverError;
         // This rejects a known driver family that cannot sit on a serial line, before anything is
         // loaded.

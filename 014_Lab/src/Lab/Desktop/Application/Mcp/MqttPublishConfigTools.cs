@@ -287,17 +287,17 @@ public sealed class MqttPublishConfigTools
             // rule.
             var next = refusal.Reason switch
             {
-                MqttPublishRefusalReason.SourcePublished =>
+                MqttPublishRefusalReason.DuplicateSource =>
                     "Call mqtt_publish_list for the row that publishes it, and edit that one.",
-                MqttPublishRefusalReason.TopicPublished =>
+                MqttPublishRefusalReason.DuplicateTopic =>
                     "Pass another topic, or edit the row that publishes on this one.",
-                MqttPublishRefusalReason.EntryUnknown => "Call mqtt_publish_list for the rows that exist.",
-                MqttPublishRefusalReason.BrokerUnknown => "Call mqtt_broker_list for the brokers that exist.",
-                MqttPublishRefusalReason.SourceUnknown =>
+                MqttPublishRefusalReason.RowGone => "Call mqtt_publish_list for the rows that exist.",
+                MqttPublishRefusalReason.BrokerMissing => "Call mqtt_broker_list for the brokers that exist.",
+                MqttPublishRefusalReason.SourceRequiredForWrites =>
                     "Pass source, or access ReadOnly.",
-                MqttPublishRefusalReason.AccessUnsupported =>
+                MqttPublishRefusalReason.SourceNotWritable =>
                     "Pass a tag with write access on a driver that writes, or a memory variable, or access ReadOnly.",
-                MqttPublishRefusalReason.WriteLoop =>
+                MqttPublishRefusalReason.TopicIsWriteTopic =>
                     "Pass a topic that is not another row's topic plus /set, nor one whose /set is another row's topic.",
                 _ => "Pass a topic of plain levels separated by '/', with no + or # and not starting with $, or "
                     + "omit it for the suggested one.",
