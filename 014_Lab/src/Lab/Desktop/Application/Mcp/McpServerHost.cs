@@ -23,6 +23,7 @@ using Lab.Desktop.Domain.Features.Settings.Abstractions;
 using Lab.Desktop.Domain.Features.StationDevices.Abstractions;
 using Lab.Desktop.Domain.Features.UserAssets.Abstractions;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Localization;
