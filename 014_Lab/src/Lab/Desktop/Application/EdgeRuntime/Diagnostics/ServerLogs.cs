@@ -18,6 +18,26 @@ public static class ServerLogs
     /// <summary>Forgets the server once it has stopped.</summary>
     public static void Clear() => Volatile.Write(ref s_server, null);
 
+    /// <summary>The client sessions open on the running server; empty while no server runs.</summary>
+    public static IReadOnlyList<Lab.Desktop.Domain.Components.Communication.Entities.ClientSessionInfo> Sessions()
+    {
+        var server = Volatile.Read(ref s_server);
+        if (server is null)
+            return [];
+
+        var now = DateTimeOffset.UtcNow;
+        return server.SessionManager.GetSessions()
+            .Select(session => new Lab.Desktop.Domain.Components.Communication.Entities.ClientSessionInfo(
+                session.Id.ToString(),
+                session.SessionDiagnostics.SessionName,
+                session.SessionDiagnostics.SessionName,
+                session.Identity?.DisplayName ?? string.Empty,
+                now,
+                now,
+                session.ClientCertificate is null ? string.Empty : Convert.ToHexString(SHA256.HashData(session.ClientCertificate.RawData))))
+            .ToArray();
+    }
+
     /// <summary>
     /// Closes every live session whose client application certificate has the SHA-256
     /// <paramref name="fingerprint"/>; answers how many were closed and how many could not be.

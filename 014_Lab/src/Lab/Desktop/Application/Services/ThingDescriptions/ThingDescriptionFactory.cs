@@ -30,10 +30,9 @@ public static class ThingDescriptionFactory
                 ModbusThingBuilder.BuildModbusThingDescription(device),
             DriverKind.Siemens => S7ThingBuilder.BuildS7ThingDescription(device),
             DriverKind.Omron => EipVariantThingBuilder.BuildEipVariantThingDescription(device),
-            DriverKind.Rockwell => LoRaThingBuilder.BuildLoRaThingDescription(device),
-            DriverKind.Http => ChargePointThingBuilder.BuildChargePointThingDescription(device),
-            DriverKind.WebSocket => EipThingBuilder.BuildEipThingDescription(device),
-            DriverKind.MicrosoftOpcUaServer => EipThingBuilder2.BuildEipDocument(device),
+            DriverKind.LoRaWan => LoRaThingBuilder.BuildLoRaThingDescription(device),
+            DriverKind.Ocpp => ChargePointThingBuilder.BuildChargePointThingDescription(device),
+            DriverKind.Rockwell => EipThingBuilder.BuildEipThingDescription(device),
             _ => GenericThingBuilder.BuildGenericThingDescription(device)
         };
     }
