@@ -128,6 +128,8 @@ public enum ChartTool
     /// New tools need the next power of two (2048); a non-power would overlap existing bits.
     /// </summary>
     ReferenceLines = 1024,
+    /// <summary>The bar-series switch a categorical chart masks out of its toolbar.</summary>
+    Bar = 2048,
 }
 
 /// <summary>
