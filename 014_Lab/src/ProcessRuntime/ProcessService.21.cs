@@ -18,15 +18,6 @@ namespace ProcessRuntime;
 
 internal sealed partial class ProcessService : IProcessService, IRuntimeProcessLifecycle, IOccurrenceEpisodeReader, IOccurrenceWatcher, IAsyncDisposable
 {
-    private sealed class ProcessCancelClosure
-    {
-        public ProcessService Owner = null!;
-        public CancellationToken CancelToken;
-
-        internal Task<bool> TryRunAsync(Guid unitId)
-            => Owner.TryLoadUnitAsync(unitId, CancelToken);
-    }
-
     private sealed class StartPumpClosure
     {
         public ProcessService Owner = null!;
@@ -45,15 +36,6 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         /// </summary>
         internal bool IsExpired(KeyValuePair<Guid, UnitCacheEntry> entry)
             => entry.Value.NextExpirationAt <= Cutoff;
-    }
-
-    private sealed class PublishContext
-    {
-        public ProcessService Owner = null!;
-        public CancellationToken CancelToken;
-
-        internal Task<bool> TryRunUnitAsync(Unit unit)
-            => Owner.TryLoadUnitAsync(unit.Id, CancelToken);
     }
 
     private sealed class ProductivityWindowClosure
@@ -426,5 +408,9 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     private sealed partial class LabelResolver
     {
         public IReadOnlyDictionary<string, string> Labels = null!;
+
+        /// <summary>The label of an identifier, or the identifier itself when it has none.</summary>
+        internal string Resolve(string identifier)
+            => Labels.TryGetValue(identifier, out var label) ? label : identifier;
     }
 }

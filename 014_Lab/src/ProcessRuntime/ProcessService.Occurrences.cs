@@ -51,7 +51,7 @@ namespace ProcessRuntime
 
             try
              {
-                await recorder.StartAsync(cancellationToken).ConfigureAwait(false);
+                await recorder.RecordObservationSessionsAsync(cancellationToken).ConfigureAwait(false);
 
                 return recorder;
             }
@@ -60,7 +60,7 @@ namespace ProcessRuntime
                 // The stop uses CancellationToken.None so it still runs when the failure came from
                 // cancellation of the caller's token; throw then rethrows the original exception,
                 // not one from the stop.
-                await recorder.StopAsync(CancellationToken.None).ConfigureAwait(false);
+                await recorder.WaitForCompletionAsync(CancellationToken.None).ConfigureAwait(false);
 
                 throw;
             }
@@ -81,7 +81,7 @@ namespace ProcessRuntime
                 // An occurrence counts only when both armed and enabled. The sequence is lazy, so
                 // processModels is read during enumeration, not at the call.
                 foreach (var occurrence in model.Occurrences
-                             .Where(o => o.IsArmed && o.IsEnabled))
+                             .Where(o => o.ArmedMode == OccurrenceArmedMode.Always && o.Enabled))
                  {
                     yield return (occurrence.Id, unitId);
                 }
