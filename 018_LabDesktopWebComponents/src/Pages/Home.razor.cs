@@ -321,7 +321,7 @@ public partial class Home : ComponentBase, IAsyncDisposable, IDashboardNavigator
 
         // A working selection is set first so the route lookup and the feed message have a
         // fallback to name.
-        SetSelection(DashboardCatalogState.ResolveSelection(VisibleDashboards, selected: null));
+        SetSelection(DashboardCatalogState.ResolveSelection(VisibleDashboards, current: null));
         _wasLockedOnDevice = LockedOnDevice;
         // A locked station ignores the route and always opens on its start screen, or stays on the
         // fallback when none is visible.
@@ -372,7 +372,7 @@ public partial class Home : ComponentBase, IAsyncDisposable, IDashboardNavigator
         var hidden = Catalog.Dashboards.FirstOrDefault(d => d.Id == id);
         Feed.Report(hidden is not null
             ? L["Link_HiddenScreen", hidden.Name, OpenedInstead]
-            : L["Link_UnknownScreen", OpenedInstead], warning: true);
+            : L["Link_UnknownScreen", OpenedInstead], isError: true);
     }
 
     /// <summary>Whether this circuit may open a <b>model</b> screen directly by the address bar.</summary>
@@ -558,7 +558,7 @@ public partial class Home : ComponentBase, IAsyncDisposable, IDashboardNavigator
             _isNavigationOverlayOpen = false;
             // With no visible start screen it falls back to the first screen the circuit may see,
             // which may be none.
-            SetSelection(DeviceStartScreen ?? DashboardCatalogState.ResolveSelection(VisibleDashboards, selected: null));
+            SetSelection(DeviceStartScreen ?? DashboardCatalogState.ResolveSelection(VisibleDashboards, current: null));
             RebuildComponents();
             StateHasChanged();
         });
@@ -580,7 +580,7 @@ public partial class Home : ComponentBase, IAsyncDisposable, IDashboardNavigator
         if (!_isEditMode && !CanEditSelected)
         {
             var blockReason = EditCommandBlockReason;
-            if (blockReason is not null) Feed.Report(blockReason, warning: true);
+            if (blockReason is not null) Feed.Report(blockReason, isError: true);
             return;
         }
 
