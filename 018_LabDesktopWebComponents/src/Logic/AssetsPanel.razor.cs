@@ -8,6 +8,7 @@ using Lab.Desktop.Web.Components.Shared.Inputs;
 using Lab.Desktop.Web.Components.Shared.Surfaces;
 using Lab.Desktop.Web.Resources;
 using Lab.Desktop.Application.Shell;
+using Lab.Desktop.Application.Presentation.Process;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Localization;
 using Microsoft.JSInterop;

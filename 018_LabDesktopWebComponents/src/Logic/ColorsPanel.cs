@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Lab.Desktop.Application.Presentation.Logic;
 using Lab.Desktop.Application.Shell;
+using Lab.Desktop.Application.Presentation.Process;
 using Lab.Desktop.Domain.Features.Configuration;
 using Lab.Desktop.Web.Components.Shared.Inputs;
 using Lab.Desktop.Web.Components.Shared.Surfaces;

@@ -8,6 +8,7 @@ using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Symbols;
 using Lab.Desktop.Application.Presentation.Logic;
 using Lab.Desktop.Application.Services.UserAssets;
 using Lab.Desktop.Application.Shell;
+using Lab.Desktop.Application.Presentation.Process;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Features.Configuration;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
@@ -364,7 +365,7 @@ public partial class Logic : ObservingComponent
         }
         catch (Exception ex)
         {
-            Report(L["Image_ImportFailed", ex.Message], failed: true);
+            Report(L["Image_ImportFailed", ex.Message], isError: true);
         }
         finally
         {
@@ -426,11 +427,11 @@ public partial class Logic : ObservingComponent
             }
             catch (StationReadOnlyException caught)
             {
-                Report(caught, failed: true);
+                Report(caught, isError: true);
             }
             catch (ConfigurationUpgradeException caught)
             {
-                Report(caught, failed: true);
+                Report(caught, isError: true);
             }
 
             // Even after a successful format upgrade the original mutation is not re-run. The
@@ -458,15 +459,15 @@ public partial class Logic : ObservingComponent
             }
             catch (StationReadOnlyException caught)
             {
-                Report(caught, failed: true);
+                Report(caught, isError: true);
             }
             catch (ConfigurationUpgradeException caught)
             {
-                Report(caught, failed: true);
+                Report(caught, isError: true);
             }
             catch (ConfigurationNameException caught)
             {
-                Report(caught, failed: true);
+                Report(caught, isError: true);
             }
             catch (ConfigurationOutOfSyncException)
             {
@@ -482,12 +483,12 @@ public partial class Logic : ObservingComponent
         }
         catch (StationReadOnlyException caught)
         {
-            Report(caught, failed: true);
+            Report(caught, isError: true);
             return (false, default);
         }
         catch (ConfigurationNameException caught)
         {
-            Report(caught, failed: true);
+            Report(caught, isError: true);
             return (false, default);
         }
         catch (ConfigurationMissingException)
@@ -501,7 +502,7 @@ public partial class Logic : ObservingComponent
             // The working copy is gone too, so the startup recovery singleton owns this
             // recovery notice. True if the async mutation API ever throws this directly,
             // it still needs exactly the same once-only visibility.
-            Report(L["Engineering_Recovered"], failed: true);
+            Report(L["Engineering_Recovered"], isError: true);
             return (false, default);
         }
         catch (EngineeringLockedException caught)
@@ -588,7 +589,7 @@ public partial class Logic : ObservingComponent
         var reason = LogicConfigureBlockReason;
         if (reason is null) return false;
 
-        Report(reason, failed: true);
+        Report(reason, isError: true);
         return true;
     }
 
@@ -606,7 +607,7 @@ public partial class Logic : ObservingComponent
         var reason = LogicOperateBlockReason;
         if (reason is null) return false;
 
-        Report(reason, failed: true);
+        Report(reason, isError: true);
         return true;
     }
 
@@ -645,7 +646,7 @@ public partial class Logic : ObservingComponent
         // that is answered here, in the operator's sentence.
         catch (StationReadOnlyException caught)
         {
-            Report(caught, failed: true);
+            Report(caught, isError: true);
         }
     }
 
@@ -703,7 +704,7 @@ public partial class Logic : ObservingComponent
         }
         catch (StationReadOnlyException caught)
         {
-            Report(caught, failed: true);
+            Report(caught, isError: true);
         }
     }
 
@@ -716,7 +717,7 @@ public partial class Logic : ObservingComponent
         // A draft whose name cannot be saved is refused before anything runs.
         if (RunNameRefusal is { } nameRefusal)
         {
-            Report(nameRefusal, failed: true);
+            Report(nameRefusal, isError: true);
             return;
         }
 
@@ -730,18 +731,18 @@ public partial class Logic : ObservingComponent
             catch (StationReadOnlyException caught)
             {
                 ReloadSelectedDraft();
-                Report(caught, failed: true);
+                Report(caught, isError: true);
                 return;
             }
             catch (ConfigurationNameException caught)
             {
-                Report(caught, failed: true);
+                Report(caught, isError: true);
                 return;
             }
             catch (EngineeringLockedException caught)
             {
                 ReloadSelectedDraft();
-                Report(caught, failed: true);
+                Report(caught, isError: true);
             }
         }
 
@@ -757,7 +758,7 @@ public partial class Logic : ObservingComponent
         }
         catch (StationReadOnlyException caught)
         {
-            Report(caught, failed: true);
+            Report(caught, isError: true);
         }
     }
 

@@ -102,11 +102,11 @@ public partial class Logic : ObservingComponent
         }
         catch (EngineeringLockedException lockedException)
         {
-            Report(lockedException, surface: true);
+            Report(lockedException, isError: true);
         }
         catch (StationReadOnlyException stationReadOnly)
         {
-            Report(stationReadOnly, surface: true);
+            Report(stationReadOnly, isError: true);
         }
     }
 
@@ -187,7 +187,7 @@ public partial class Logic : ObservingComponent
         // Reached only after one of the four deletes finished; a cancelled confirm or a thrown
         // refusal never closes the editor.
         CloseDefinitionEditor(place);
-        Report(L["Feed_Deleted"], surface: false);
+        Report(L["Feed_Deleted"], isError: false);
     }
 
     /// <summary>
@@ -280,7 +280,7 @@ public partial class Logic : ObservingComponent
                 if (copy is not null)
                 {
                     LandOn(copy);
-                    Report(L["Copy_Done", copy.Name], surface: false);
+                    Report(L["Copy_Done", copy.Name], isError: false);
                 }
             }
             else if (sourceAction is { } action)
@@ -289,7 +289,7 @@ public partial class Logic : ObservingComponent
                 if (copy is not null)
                 {
                     LandOn(copy);
-                    Report(L["Copy_Done", copy.Name], surface: false);
+                    Report(L["Copy_Done", copy.Name], isError: false);
                 }
             }
             else if (sourceTrigger is { } trigger)
@@ -298,7 +298,7 @@ public partial class Logic : ObservingComponent
                 if (copy is not null)
                 {
                     LandOn(copy);
-                    Report(L["Copy_Done", copy.Name], surface: false);
+                    Report(L["Copy_Done", copy.Name], isError: false);
                 }
             }
             else if (sourceAlarm is { } alarm)
@@ -307,13 +307,13 @@ public partial class Logic : ObservingComponent
                 if (copy is not null)
                 {
                     LandOn(copy);
-                    Report(L["Copy_Done", copy.Name], surface: false);
+                    Report(L["Copy_Done", copy.Name], isError: false);
                 }
             }
         }
         catch (InvalidOperationException ex)
         {
-            Report(ex, surface: true);
+            Report(ex, isError: true);
         }
     }
 
@@ -487,7 +487,7 @@ public partial class Logic : ObservingComponent
 
         string reason = ConnectionTypeEditBlockReason;
         if (!string.IsNullOrEmpty(reason))
-            Report(reason, surface: true);
+            Report(reason, isError: true);
         return true;
     }
 
@@ -506,7 +506,7 @@ public partial class Logic : ObservingComponent
             try
             {
                 await command();
-                Report(success, surface: false);
+                Report(success, isError: false);
             }
             catch (Exception ex)
             {

@@ -558,12 +558,12 @@ public partial class Logic : ObservingComponent
             // The handler may resume off the render context after the awaited persist, so the
             // redraw is marshalled through InvokeAsync.
             await InvokeAsync(StateHasChanged);
-            Report(ex, failure: true);
+            Report(ex, isError: true);
         }
         catch (Exception ex)
         {
             settle(false);
-            Report(L["Editor_SaveFailed", ex.Message], failure: true);
+            Report(L["Editor_SaveFailed", ex.Message], isError: true);
         }
     }
 
@@ -646,7 +646,7 @@ public partial class Logic : ObservingComponent
         }
         catch (InvalidOperationException ex)
         {
-            Report(ex, failure: true);
+            Report(ex, isError: true);
             // On failure the selection is left as it was, since the folder kept its old name.
             return;
         }
@@ -720,7 +720,7 @@ public partial class Logic : ObservingComponent
         }
         catch (InvalidOperationException ex)
         {
-            Report(ex, failure: true);
+            Report(ex, isError: true);
         }
     }
 
@@ -764,7 +764,7 @@ public partial class Logic : ObservingComponent
         }
         catch (InvalidOperationException ex)
         {
-            Report(ex, failure: true);
+            Report(ex, isError: true);
         }
     }
 
@@ -778,7 +778,7 @@ public partial class Logic : ObservingComponent
         }
         catch (InvalidOperationException ex)
         {
-            Report(ex, failure: true);
+            Report(ex, isError: true);
         }
     }
 
@@ -792,7 +792,7 @@ public partial class Logic : ObservingComponent
         }
         catch (InvalidOperationException ex)
         {
-            Report(ex, failure: true);
+            Report(ex, isError: true);
         }
     }
 

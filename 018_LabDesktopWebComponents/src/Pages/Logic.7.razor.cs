@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Lab.Desktop.Application.Presentation.Logic;
 using Lab.Desktop.Application.Shell;
+using Lab.Desktop.Application.Presentation.Process;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
 using Lab.Desktop.Domain.Features.Logic.Definitions;
 using Lab.Desktop.Domain.Features.Logic.Primitives;

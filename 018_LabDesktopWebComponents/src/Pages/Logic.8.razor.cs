@@ -85,7 +85,7 @@ public partial class Logic : ObservingComponent
         catch (Exception exception) when (
             exception is EngineeringLockedException or StationReadOnlyException)
         {
-            Report(exception, failure: true);
+            Report(exception, isError: true);
             return null;
         }
     }
@@ -498,20 +498,20 @@ public partial class Logic : ObservingComponent
                 switch (section)
                 {
                     case LogicSection.Variables:
-                        AddItem(builder, VariableGlyph, L["Menu_NewVariable"], destructive: false,
+                        AddItem(builder, VariableGlyph, L["Menu_NewVariable"], danger: false,
                             disabled: situationDisabled, () => NewVariable(into),
                             reason: situationReason);
                         break;
                     case LogicSection.Actions:
-                        AddItem(builder, ActionGlyph, L["Menu_NewAction"], destructive: false,
+                        AddItem(builder, ActionGlyph, L["Menu_NewAction"], danger: false,
                             disabled: situationDisabled, () => NewAction(into), reason: situationReason);
                         break;
                     case LogicSection.Triggers:
-                        AddItem(builder, TriggerGlyph, L["Menu_NewTrigger"], destructive: false,
+                        AddItem(builder, TriggerGlyph, L["Menu_NewTrigger"], danger: false,
                             disabled: situationDisabled, () => NewTrigger(into), reason: situationReason);
                         break;
                     case LogicSection.Alarms:
-                        AddItem(builder, AlarmGlyph, L["Menu_NewAlarm"], destructive: false,
+                        AddItem(builder, AlarmGlyph, L["Menu_NewAlarm"], danger: false,
                             disabled: situationDisabled, () => NewAlarm(into), reason: situationReason);
                         break;
                 }
@@ -523,7 +523,7 @@ public partial class Logic : ObservingComponent
                     builder,
                     FolderGlyph,
                     L["Menu_NewFolder"],
-                    destructive: false,
+                    danger: false,
                     disabled: situationDisabled || !nestableUnderFolder,
                     () => NewFolderAsync(section, into),
                     reason: situationReason ?? (nestableUnderFolder ? null : FolderNestBlockReason));
@@ -535,16 +535,16 @@ public partial class Logic : ObservingComponent
             // The separator only divides this entry from configure entries that may sit above it.
             if (HasLogicConfigure)
                 AddSeparator(builder);
-            AddItem(builder, AckGlyph, L["Toolbar_AckAll"], destructive: false,
+            AddItem(builder, AckGlyph, L["Toolbar_AckAll"], danger: false,
                 disabled: !CanAcknowledgeAll, AcknowledgeAllAsync, reason: AcknowledgeAllBlockReason);
         }
 
         if (node.Action != null && HasLogicOperate)
-            AddItem(builder, RunGlyph, L["Toolbar_Run"], destructive: false,
+            AddItem(builder, RunGlyph, L["Toolbar_Run"], danger: false,
                 disabled: !CanRunAction, RunActionAsync, reason: RunActionBlockReason);
 
         if (node.Alarm != null && HasLogicOperate)
-            AddItem(builder, AckGlyph, L["Toolbar_Acknowledge"], destructive: false,
+            AddItem(builder, AckGlyph, L["Toolbar_Acknowledge"], danger: false,
                 disabled: !CanAcknowledgeSelected, AcknowledgeSelectedAsync, reason: AcknowledgeSelectedBlockReason);
 
         // Everything below changes configuration, so operate-only users stop after the run and
@@ -554,10 +554,10 @@ public partial class Logic : ObservingComponent
 
         //Enable/Disable and further section actions are configure-only.
         if (CanShowEnable)
-            AddItem(builder, EnableGlyph, L["Toolbar_Enable"], destructive: false, disabled: situationDisabled,
+            AddItem(builder, EnableGlyph, L["Toolbar_Enable"], danger: false, disabled: situationDisabled,
                 () => { ToggleEnabled(); return Task.CompletedTask; }, reason: situationReason);
         if (CanShowDisable)
-            AddItem(builder, DisableGlyph, L["Toolbar_Disable"], destructive: false, disabled: situationDisabled,
+            AddItem(builder, DisableGlyph, L["Toolbar_Disable"], danger: false, disabled: situationDisabled,
                 () => { ToggleEnabled(); return Task.CompletedTask; }, reason: situationReason);
 
         if (folder != null)
@@ -580,17 +580,17 @@ public partial class Logic : ObservingComponent
 
         if (node.Variable != null || node.Action != null || node.Trigger != null || node.Alarm != null)
         {
-            AddItem(builder, CopyGlyph, L["Toolbar_Copy"], destructive: false, disabled: situationDisabled,
+            AddItem(builder, CopyGlyph, L["Toolbar_Copy"], danger: false, disabled: situationDisabled,
                 () => CopyNodeAsync(node), reason: situationReason);
-            AddItem(builder, DeleteGlyph, DeleteLabel, destructive: true,
+            AddItem(builder, DeleteGlyph, DeleteLabel, danger: true,
                 disabled: situationDisabled, () => DeleteNodeAsync(node), reason: situationReason);
         }
 
         if (folder is { } own)
         {
             AddSeparator(builder);
-            AddItem(builder, RenameGlyph, L["Menu_RenameFolder"], destructive: false, disabled: situationDisabled, () => StartFolderRename(node), reason: situationReason);
-            AddItem(builder, DeleteGlyph, L["Menu_RemoveFolder"], destructive: true,
+            AddItem(builder, RenameGlyph, L["Menu_RenameFolder"], danger: false, disabled: situationDisabled, () => StartFolderRename(node), reason: situationReason);
+            AddItem(builder, DeleteGlyph, L["Menu_RemoveFolder"], danger: true,
                 disabled: situationDisabled,
                 () =>
                 {

@@ -3,6 +3,7 @@
 
 using System.Globalization;
 using Lab.Desktop.Application.Presentation.Logic;
+using Lab.Desktop.Application.Presentation.Process;
 using Lab.Desktop.Domain.Features.Configuration;
 using Lab.Desktop.Domain.Features.Configuration.Primitives;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;

@@ -10,6 +10,7 @@ using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Features.Logic.Definitions;
 using Lab.Desktop.Domain.Features.Logic.Primitives;
 using Lab.Desktop.Application.Presentation.Logic;
+using Lab.Desktop.Application.Presentation.Process;
 using Lab.Desktop.Domain.Features.Settings.Abstractions;
 using Lab.Desktop.Web.Components.Layout;
 using Lab.Desktop.Web.Components.Shared;
