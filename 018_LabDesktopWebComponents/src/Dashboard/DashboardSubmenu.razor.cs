@@ -181,7 +181,7 @@ public class DashboardSubmenu : ComponentBase
         if (RenamingFolder is not null)
         {
             // Selecting the text lets typing replace the old name outright.
-            await ElementFocus.TryFocusAsync(_renameInput, selectText: true);
+            await ElementFocus.TryFocusAsync(_renameInput);
 
             return;
         }
@@ -199,7 +199,7 @@ public class DashboardSubmenu : ComponentBase
         // a missing entry simply leaves focus where it is.
         if (toRow && name is not null && _folderRows.TryGetValue(name, out ElementReference row))
         {
-            await ElementFocus.TryFocusAsync(row, selectText: true);
+            await ElementFocus.TryFocusAsync(row);
         }
     }
 

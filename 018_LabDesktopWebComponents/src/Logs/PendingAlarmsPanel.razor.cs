@@ -1,3 +1,4 @@
+using Lab.Desktop.Web.Components.Pages.Alarms;
 using Lab.Desktop.Web.Components.Shared.DataDisplay;
 using Lab.Desktop.Web.Components.Shared.Surfaces;
 using Lab.Desktop.Domain.Features.Configuration;
@@ -51,7 +52,7 @@ public class PendingAlarmsPanel : ComponentBase, IDisposable
 
     private string AckRowTitle(AlarmDefinition alarm) => L["Pending_AckRowTitle", alarm.Name];
 
-    private bool SummaryInterrupts => _summary.Worst == AlarmPriority.Emergency;
+    private bool SummaryInterrupts => _summary.Worst == AlarmPriority.Critical;
 
     /// <summary>Permission to answer an alarm.</summary>
     private bool HasLogicOperate => Gate.Can(LocalPermission.LogicOperate);
@@ -302,18 +303,18 @@ public class PendingAlarmsPanel : ComponentBase, IDisposable
     {
         if (_acking) return;
         var blocked = BlockReason;
-        // A refusal is reported to the feed as worth opening instead of failing silently. _acking
+        // A refusal is reported to the feed as an error instead of failing silently. _acking
         // stays clear in this case.
-        if (blocked is not null) { Feed.Report(blocked, worthOpening: true); return; }
+        if (blocked is not null) { Feed.Report(blocked, isError: true); return; }
         _acking = true;
         try
         {
             await Runtime.AcknowledgeAlarmAsync(alarm, AnsweringIdentity);
-            Feed.Report(L["Pending_Acknowledged", alarm.Name], worthOpening: false);
+            Feed.Report(L["Pending_Acknowledged", alarm.Name], isError: false);
         }
         catch (StationReadOnlyException ex)
         {
-            Feed.Report(StationLockRefusalText.StationReadOnly(ex, Vocabulary), worthOpening: true);
+            Feed.Report(StationLockRefusalText.StationReadOnly(ex, Vocabulary), isError: true);
         }
         finally
         {
@@ -329,16 +330,16 @@ public class PendingAlarmsPanel : ComponentBase, IDisposable
     {
         if (_acking) return;
         var blocked = BlockReason;
-        if (blocked is not null) { Feed.Report(blocked, worthOpening: true); return; }
+        if (blocked is not null) { Feed.Report(blocked, isError: true); return; }
         _acking = true;
         try
         {
             await Runtime.AcknowledgeAllAlarmsAsync(AnsweringIdentity);
-            Feed.Report(L["Pending_AllAcknowledged"], worthOpening: false);
+            Feed.Report(L["Pending_AllAcknowledged"], isError: false);
         }
         catch (StationReadOnlyException ex)
         {
-            Feed.Report(StationLockRefusalText.StationReadOnly(ex, Vocabulary), worthOpening: true);
+            Feed.Report(StationLockRefusalText.StationReadOnly(ex, Vocabulary), isError: true);
         }
         finally
         {

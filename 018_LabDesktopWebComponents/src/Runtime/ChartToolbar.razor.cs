@@ -38,8 +38,8 @@ public class ChartToolbar : ComponentBase, IAsyncDisposable
     private readonly InteropGuard _interop = new(LogSource.Web, "Web chart");
     [Inject] private IJSRuntime JS { get; set; } = default!;
 
-    [Parameter] public ChartTool Tools { get; set; } = ChartTool.OpenInWindow | ChartTool.AreaZoom | ChartTool.ResetZoom
-        | ChartTool.SavePng | ChartTool.CopyPng | ChartTool.Series | ChartTool.Tooltip | ChartTool.Fullscreen;
+    [Parameter] public ChartTool Tools { get; set; } = ChartTool.Detach | ChartTool.AreaZoom | ChartTool.ResetZoom
+        | ChartTool.SavePng | ChartTool.CopyPng | ChartTool.SeriesVisibility | ChartTool.Tooltip | ChartTool.Fullscreen;
     [Parameter] public string? Title { get; set; }
     [Parameter] public string? DetachUrl { get; set; }
     [Parameter] public ChartScalePin Pin { get; set; } = ChartScalePin.Free;
@@ -62,9 +62,9 @@ public class ChartToolbar : ComponentBase, IAsyncDisposable
         builder.AddAttribute(1, "class", "chart-toolbar");
         builder.AddElementReferenceCapture(2, element => _root = element);
 
-        if (HasDetach && Has(ChartTool.OpenInWindow))
+        if (HasDetach && Has(ChartTool.Detach))
         {
-            ToolButton(builder, 3, ChartTool.OpenInWindow, null, NameOf(ChartTool.OpenInWindow), OpenInWindow);
+            ToolButton(builder, 3, ChartTool.Detach, null, NameOf(ChartTool.Detach), OpenInWindow);
         }
         if (Has(ChartTool.AreaZoom))
         {
@@ -74,12 +74,12 @@ public class ChartToolbar : ComponentBase, IAsyncDisposable
         {
             ToolButton(builder, 5, ChartTool.ResetZoom, null, NameOf(ChartTool.ResetZoom), ResetZoom);
         }
-        if (Has(ChartTool.Scale))
+        if (Has(ChartTool.ManualScale))
         {
             builder.OpenElement(6, "div");
             builder.AddAttribute(7, "class", "menu");
             // The scale button stays highlighted while a pin is set, even with the panel closed.
-            ToolButton(builder, 8, ChartTool.Scale, Open(Popover.Scale) || Pin.Pinned ? "active" : null, NameOf(ChartTool.Scale), ToggleScale);
+            ToolButton(builder, 8, ChartTool.ManualScale, Open(Popover.Scale) || Pin.Pinned ? "active" : null, NameOf(ChartTool.ManualScale), ToggleScale);
             if (Open(Popover.Scale))
             {
                 builder.OpenComponent<ChartScalePanel>(9);
@@ -91,11 +91,11 @@ public class ChartToolbar : ComponentBase, IAsyncDisposable
             }
             builder.CloseElement();
         }
-        if (Has(ChartTool.Statistics))
+        if (Has(ChartTool.WindowStatistics))
         {
             builder.OpenElement(14, "div");
             builder.AddAttribute(15, "class", "menu");
-            ToolButton(builder, 16, ChartTool.Statistics, Open(Popover.Statistics) ? "active" : null, NameOf(ChartTool.Statistics), ToggleStatistics);
+            ToolButton(builder, 16, ChartTool.WindowStatistics, Open(Popover.Statistics) ? "active" : null, NameOf(ChartTool.WindowStatistics), ToggleStatistics);
             if (Open(Popover.Statistics))
             {
                 builder.OpenComponent<ChartStatisticsPanel>(17);
@@ -104,12 +104,12 @@ public class ChartToolbar : ComponentBase, IAsyncDisposable
             }
             builder.CloseElement();
         }
-        if (Has(ChartTool.References))
+        if (Has(ChartTool.ReferenceLines))
         {
             builder.OpenElement(19, "div");
             builder.AddAttribute(20, "class", "menu");
             // The references button stays highlighted while any reference line exists.
-            ToolButton(builder, 21, ChartTool.References, Open(Popover.References) || References.Any ? "active" : null, NameOf(ChartTool.References), ToggleReferences);
+            ToolButton(builder, 21, ChartTool.ReferenceLines, Open(Popover.References) || References.Any ? "active" : null, NameOf(ChartTool.ReferenceLines), ToggleReferences);
             if (Open(Popover.References))
             {
                 builder.OpenComponent<ChartReferencePanel>(22);
@@ -128,11 +128,11 @@ public class ChartToolbar : ComponentBase, IAsyncDisposable
         {
             ToolButton(builder, 27, ChartTool.CopyPng, null, NameOf(ChartTool.CopyPng), CopyPng);
         }
-        if (Has(ChartTool.Series))
+        if (Has(ChartTool.SeriesVisibility))
         {
             builder.OpenElement(28, "div");
             builder.AddAttribute(29, "class", "menu");
-            ToolButton(builder, 30, ChartTool.Series, Open(Popover.Series) ? "active" : null, NameOf(ChartTool.Series), ToggleMenu);
+            ToolButton(builder, 30, ChartTool.SeriesVisibility, Open(Popover.Series) ? "active" : null, NameOf(ChartTool.SeriesVisibility), ToggleMenu);
             if (Open(Popover.Series))
             {
                 builder.OpenElement(31, "div");

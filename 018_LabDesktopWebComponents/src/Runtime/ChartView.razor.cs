@@ -29,7 +29,7 @@ public class ChartView : ComponentBase, IAsyncDisposable
 
     [Parameter] public string? Notice { get; set; }
 
-    [Parameter] public ChartTool Tools { get; set; } = ChartTool.All;
+    [Parameter] public ChartTool Tools { get; set; } = Enum.GetValues<ChartTool>().Aggregate(ChartTool.None, (all, tool) => all | tool);
 
     [Parameter] public ChartDrawing Drawing { get; set; } = ChartDrawing.Default;
 
@@ -249,11 +249,11 @@ public class ChartView : ComponentBase, IAsyncDisposable
 
     /// <summary>
     ///     The drawings actually handed to the ECharts toolbox. The slider's zoom is folded into the same
-    ///     <see cref="ChartTool.DataZoom"/> flag as each driven host's own brush, so the flag alone cannot
+    ///     <see cref="ChartTool.AreaZoom"/> flag as each driven host's own brush, so the flag alone cannot
     ///     tell them apart; without a detach target the zoom tool is left out.
     /// </summary>
     private ChartTool DrawnTools =>
-        !string.IsNullOrEmpty(DetachUrl) ? Tools : Tools & ~ChartTool.DataZoom;
+        !string.IsNullOrEmpty(DetachUrl) ? Tools : Tools & ~ChartTool.AreaZoom;
 
     /// <summary>
     ///     The spec as presented: the source's spec, pinned, with its references and reduced to the visible

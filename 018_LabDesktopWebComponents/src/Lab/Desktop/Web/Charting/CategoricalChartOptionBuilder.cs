@@ -79,9 +79,7 @@ public static class CategoricalChartOptionBuilder
 
         CategoricalChartSpec spec = chart.BuildCategoricalSpec();
 
-        // The Bar tool is masked out before any room is measured, so it never earns toolbar or
-        // touch room here.
-        ChartTool invitations = chart.Toolbox & ~ChartTool.Bar;
+        ChartTool invitations = chart.Toolbox;
 
         Dictionary<string, object> option = Option(chart, spec, invitations, false, dark);
 
@@ -678,7 +676,7 @@ public static class CategoricalChartOptionBuilder
     {
         var option = Frame(heading, spec.Legend, dark);
 
-        bool half = pie.Ring == PieChartRing.Half;
+        bool half = pie.Ring == PieChartRing.HalfDoughnut;
 
         // Inside placement puts the labels in the wedges, so no leaders or edge room are needed.
         bool replaces = pie.LabelPlacement == PieLabelPlacement.Inside;
@@ -1043,12 +1041,12 @@ public static class CategoricalChartOptionBuilder
 
     private static object[] Radius(PieChartRing ring, bool outsideLabels) => new object[]
     {
-        ring == PieChartRing.None ? Percent(0) : Percent(RingHolePercent),
+        ring == PieChartRing.Pie ? Percent(0) : Percent(RingHolePercent),
         Percent(OuterPercent(ring, outsideLabels)),
     };
 
     // Outside labels shrink the ring to leave room for the leaders and text.
-    private static double OuterPercent(PieChartRing ring, bool outsideLabels) => ring == PieChartRing.Half
+    private static double OuterPercent(PieChartRing ring, bool outsideLabels) => ring == PieChartRing.HalfDoughnut
         ? outsideLabels ? HalfRingOuterPercentLabelled : HalfRingOuterPercent
         : outsideLabels
             ? RingOuterPercentLabelled
@@ -1072,7 +1070,7 @@ public static class CategoricalChartOptionBuilder
             };
 
             // A label carrying a share also carries the value and the share in its tooltip.
-            if (pie.Labels is PieLabelContent.Percentage or PieLabelContent.ValuePercentage)
+            if (pie.Labels is PieLabelContent.Percent or PieLabelContent.ValueAndPercent)
             {
                 series["tooltip"] = new Dictionary<string, object>
                 {
@@ -1089,8 +1087,8 @@ public static class CategoricalChartOptionBuilder
         string? caption = content switch
         {
             PieLabelContent.Value => slice.Text,
-            PieLabelContent.Percentage => slice.Share ?? "—",
-            PieLabelContent.ValuePercentage => $"{slice.Text} ({slice.Share ?? "—"})",
+            PieLabelContent.Percent => slice.Share ?? "—",
+            PieLabelContent.ValueAndPercent => $"{slice.Text} ({slice.Share ?? "—"})",
             _ => null,
         };
 

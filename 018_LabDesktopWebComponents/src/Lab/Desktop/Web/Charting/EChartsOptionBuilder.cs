@@ -982,7 +982,7 @@ public static class EChartsOptionBuilder
                 label["overflow"] = "truncate";
                 label["ellipsis"] = "…";
             }
-            var once = marker.Range == ChartMarkerRange.Once;
+            var once = marker.Range != ChartMarkerLabelPlacer.MarkerRange.Inside;
             var data = new Dictionary<string, object?>
             {
                 ["xAxis"] = absolute ? OaDateToEpochMs(marker.PlottedX) : marker.PlottedX,

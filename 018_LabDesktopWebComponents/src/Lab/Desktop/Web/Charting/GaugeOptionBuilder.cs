@@ -149,7 +149,7 @@ public static class GaugeOptionBuilder
         (DialFit largest, List<(double Width, DialFit Tier)> tiers) = Fit(gauge, dial);
 
         Dictionary<string, object?> needleArea = new() { ["show"] = needle };
-        if (gauge.Pointer == GaugePointer.Rectangle)
+        if (gauge.Pointer == GaugePointer.Marker)
         {
             needleArea["icon"] = "rect";
             // The rectangle needle is kept no wider than the untuned track width.
