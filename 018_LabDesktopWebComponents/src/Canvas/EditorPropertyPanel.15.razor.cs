@@ -175,7 +175,7 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
         __builder.AddMarkupContent(2463, "\r\n                ");
         __builder.OpenComponent<ChoiceMark>(2464);
         // The mark is passed as object because the Option parameter is checked against that type.
-        __builder.AddComponentParameter(2465, "Option", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<object>(ChoiceSwitchMark.BarsLyingDown));
+        __builder.AddComponentParameter(2465, "Option", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<object>(ChoiceSwitchMark.BarsHorizontal));
         __builder.CloseComponent();
         __builder.AddMarkupContent(2466, "\r\n                ");
         __builder.OpenElement(2467, "span");

@@ -94,7 +94,7 @@ public partial class ChoiceMark : ComponentBase
     /// <summary>Banded progress: start, length and tone of each span along the track.</summary>
     private static readonly (double Y, double Height, SemanticTone Tone)[] MarkBands =
     [
-        (0d, 0.45d, SemanticTone.Error), (0.45d, 0.30d, SemanticTone.Warning), (0.75d, 0.25d, SemanticTone.Success),
+        (0d, 0.45d, SemanticTone.Critical), (0.45d, 0.30d, SemanticTone.Caution), (0.75d, 0.25d, SemanticTone.Success),
     ];
 
     /// <summary>Columns in declared order.</summary>
@@ -141,7 +141,7 @@ public partial class ChoiceMark : ComponentBase
             mode => mode,
             mode => CriterionWindowShape.Of(new EvaluationCriterion
             {
-                Anchor = EvaluationAnchorKind.Immediately,
+                Anchor = EvaluationAnchorKind.TimeWindow,
                 WindowStartMs = 1000,
                 WindowEndMs = 3000,
                 Mode = mode,
@@ -350,7 +350,7 @@ public partial class ChoiceMark : ComponentBase
                         builder.CloseElement();
                     }
                 }
-                else if (progress == ProgressPresentation.Banded)
+                else if (progress == ProgressPresentation.Range)
                 {
                     foreach (var (start, length, tone) in MarkBands)
                     {
@@ -571,14 +571,14 @@ public partial class ChoiceMark : ComponentBase
             case AlarmBannerPresentation banner:
                 OpenMark(1400, "banner", banner);
                 OpenSvg(1410, "0 0 44 20");
-                if (banner == AlarmBannerPresentation.Chips)
+                if (banner == AlarmBannerPresentation.SeveritySummary)
                 {
                     builder.AddMarkupContent(1420,
                         "<rect class=\"mark-chip\" x=\"4\" y=\"7\" width=\"10\" height=\"6\" rx=\"3\"></rect>" +
                         "<rect class=\"mark-chip\" x=\"17\" y=\"7\" width=\"10\" height=\"6\" rx=\"3\"></rect>" +
                         "<rect class=\"mark-chip\" x=\"30\" y=\"7\" width=\"10\" height=\"6\" rx=\"3\"></rect>");
                 }
-                else if (banner == AlarmBannerPresentation.Ticker)
+                else if (banner == AlarmBannerPresentation.CompactSummary)
                 {
                     builder.AddMarkupContent(1421,
                         "<rect class=\"mark-chip\" x=\"4\" y=\"8\" width=\"4\" height=\"4\" rx=\"1\"></rect>" +
@@ -607,7 +607,7 @@ public partial class ChoiceMark : ComponentBase
                         "<path class=\"mark-slice\" d=\"M 12 10 L 12 2.6 A 7.4 7.4 0 0 1 18.41 13.7 Z\"></path>" +
                         "<circle class=\"mark-outline\" cx=\"12\" cy=\"10\" r=\"7.4\"></circle>");
                 }
-                else if (ring == PieChartRing.HalfDonut)
+                else if (ring == PieChartRing.HalfDoughnut)
                 {
                     builder.AddMarkupContent(1521,
                         "<path class=\"mark-ring\" d=\"M 6.2 15 A 5.8 5.8 0 0 1 17.8 15\"></path>" +
@@ -702,9 +702,9 @@ public partial class ChoiceMark : ComponentBase
                 OpenMark(2000, "window", windowMode);
                 OpenSvg(2010, "0 0 44 20");
                 Trace(2020, "polyline", "mark-ghost", Points(Curve(4d, 40d, GhostSamples)));
-                // "All" shows the whole wave in a wide plot. Any other mode shows only the last
+                // "Retained" shows the whole wave in a wide plot. Any other mode shows only the last
                 // stretch, x 28–40, in a narrow plot at the right, with 8 samples.
-                if (windowMode == ChartWindowMode.All)
+                if (windowMode == ChartWindowMode.Retained)
                 {
                     builder.AddMarkupContent(2030,
                         "<rect class=\"mark-plot\" x=\"2\" y=\"2\" width=\"40\" height=\"16\" rx=\"2\"></rect>");
@@ -724,7 +724,7 @@ public partial class ChoiceMark : ComponentBase
             case SelectorPresentation selector:
                 OpenMark(2100, "choice", selector);
                 OpenSvg(2110, "0 0 44 20");
-                if (selector == SelectorPresentation.Dropdown)
+                if (selector == SelectorPresentation.List)
                 {
                     builder.AddMarkupContent(2120,
                         "<rect class=\"mark-outline\" x=\"4\" y=\"6\" width=\"36\" height=\"9\" rx=\"2\"></rect>" +
@@ -887,7 +887,7 @@ public partial class ChoiceMark : ComponentBase
                     "<rect class=\"mark-plot\" x=\"2\" y=\"2\" width=\"40\" height=\"16\" rx=\"2\"></rect>");
                 // Only relative limits follow a reference channel, so only they show the reference
                 // trace behind the band.
-                if (limit == CriterionLimitKind.Relative)
+                if (limit == CriterionLimitKind.RelativeToSetpoint)
                 {
                     Trace(2930, "polyline", "mark-ghost", LimitTrace);
                 }
@@ -1046,8 +1046,8 @@ public partial class ChoiceMark : ComponentBase
     /// <summary>The trace a sampling mode leaves of the spiky ghost curve.</summary>
     private static string SpikeTrace(ChartSamplingMode sampling) => sampling switch
     {
-        ChartSamplingMode.Sampling => "3,13 9,11.5 15,7 21,14 27,11.5 33,12 41,10.6",
-        ChartSamplingMode.Filtering => "3,12.3 9,11.9 15,11.4 21,11.9 27,11.8 33,11.7 41,11.4",
+        ChartSamplingMode.PreserveShape => "3,13 9,11.5 15,7 21,14 27,11.5 33,12 41,10.6",
+        ChartSamplingMode.Average => "3,12.3 9,11.9 15,11.4 21,11.9 27,11.8 33,11.7 41,11.4",
         _ => "3,13 9,11.8 15,3 21,17 27,11.2 33,12 41,10.5",
     };
 
@@ -1123,18 +1123,18 @@ public partial class ChoiceMark : ComponentBase
         Math.Abs(to - from) < 1e-9 ? (low + high) / 2d : low + (value - from) / (to - from) * (high - low);
 
     /// <summary>The profile chart's series for a two-segment sample recipe:
-    /// a hold, then a segment of the given kind.</summary>
+    /// a soak, then a segment of the given kind.</summary>
     private static IReadOnlyList<(double X, double Y)> SegmentProfile(SegmentKind kind)
     {
-        var channel = new ProcessChannel { Number = 1, Name = "Mark", DataType = ApplicationDataType.Float };
+        var channel = new ProcessChannel { Number = 1, Name = "Mark", DataType = ApplicationDataType.Real };
         var process = new ProcessModel { Name = "Mark", Channels = [channel] };
-        var recipe = new Recipe { Name = "Mark", Kind = RecipeKind.Ramp };
-        // The first hold carries the level to 0.35. The tested segment then starts from there,
+        var recipe = new Recipe { Name = "Mark", Kind = RecipeKind.Temporal };
+        // The first soak carries the level to 0.35. The tested segment then starts from there,
         // making ramps and steps toward 0.85 visible.
-        recipe.Segments.Add(Segment(0, SegmentKind.Hold, channel.Id, target: SegmentCarried));
-        // A pause gets no target, so its trace shows what the chart does with a segment that sets
+        recipe.Segments.Add(Segment(0, SegmentKind.Soak, channel.Id, target: SegmentCarried));
+        // A step gets no target, so its trace shows what the chart does with a segment that sets
         // nothing.
-        recipe.Segments.Add(Segment(1, kind, channel.Id, kind == SegmentKind.Pause ? null : SegmentTarget));
+        recipe.Segments.Add(Segment(1, kind, channel.Id, kind == SegmentKind.Step ? null : SegmentTarget));
 
         var chart = new RecipeProfileChart();
         chart.SetSource(process, recipe);
@@ -1170,17 +1170,17 @@ public partial class ChoiceMark : ComponentBase
         {
             SimulatedSignalKind.Sine =>
                 Sampled(t => SignalMid + SignalSwing * Math.Sin(2 * Math.PI * SignalCycles * t)),
-            SimulatedSignalKind.Square =>
+            SimulatedSignalKind.ToggleBool =>
                 [(0d, SignalLow), (1d / 3, SignalHigh), (2d / 3, SignalLow), (1d, SignalHigh)],
             SimulatedSignalKind.RandomWalk =>
                 Sampled(t => SignalMid + SignalSwing * (0.3 * Math.Sin(9.7 * t + 0.6)
                     + 0.24 * Math.Sin(21.3 * t + 2.1) + 0.16 * Math.Sin(29.3 * t))),
-            SimulatedSignalKind.RampUp => Staircase(Climb(SignalHolds)),
-            SimulatedSignalKind.Triangular => Staircase([SignalHigh, SignalLow, SignalHigh, SignalLow]),
-            SimulatedSignalKind.Trapezoidal => Staircase([SignalLow, SignalMid, SignalHigh, SignalLow]),
-            SimulatedSignalKind.StepUp =>
+            SimulatedSignalKind.Counter => Staircase(Climb(SignalHolds)),
+            SimulatedSignalKind.EnumString => Staircase([SignalHigh, SignalLow, SignalHigh, SignalLow]),
+            SimulatedSignalKind.Ramp => Staircase([SignalLow, SignalMid, SignalHigh, SignalLow]),
+            SimulatedSignalKind.SetpointHold =>
                 [(0d, SignalLow), (SignalWrite, SignalLow), (SignalWrite, SignalHigh), (1d, SignalHigh)],
-            SimulatedSignalKind.StepDown =>
+            SimulatedSignalKind.Pulse =>
             [
                 (0d, SignalLow), (SignalWrite, SignalLow), (SignalWrite, SignalHigh),
                 (SignalFall, SignalHigh), (SignalFall, SignalLow), (1d, SignalLow),
@@ -1228,7 +1228,7 @@ public partial class ChoiceMark : ComponentBase
         Judged(AnchorWindows[anchor]);
 
     private static (double X, double Width) ModeStretch() =>
-        Judged(ModeWindows[CriterionMode.Stretched]);
+        Judged(ModeWindows[CriterionMode.Window]);
 
     private static IReadOnlyList<(double X, bool Judged)> ModeSamples(CriterionMode mode)
     {
@@ -1240,6 +1240,19 @@ public partial class ChoiceMark : ComponentBase
             .Select(index => (
                 X: stretch.X + stretch.Width * (index + 0.5d) / ModeDots,
                 Judged: !decidedAtClose || index == last))];
+    }
+
+    /// <summary>The track an anchor kind judges on: a segment anchor's track is divided into steps.</summary>
+    private static IReadOnlyList<(double X, double Width)> AnchorCells(EvaluationAnchorKind anchor) =>
+        Cells(anchor == EvaluationAnchorKind.Segment);
+
+    /// <summary>The judged span of a window shape along the track, never thinner than the floor.</summary>
+    private static (double X, double Width) Judged(CriterionWindowShape shape)
+    {
+        var span = TrackRight - TrackLeft;
+        var opens = Math.Clamp(shape.OpensAt, 0d, 1d);
+        var closes = Math.Clamp(shape.ClosesAt, opens, 1d);
+        return (TrackLeft + opens * span, Math.Max(TrackFloor, (closes - opens) * span));
     }
 
     private static IReadOnlyList<(double X, double Width)> Cells(bool divided)
