@@ -321,7 +321,7 @@ public partial class Home : ComponentBase, IAsyncDisposable, IDashboardNavigator
 
         // A working selection is set first so the route lookup and the feed message have a
         // fallback to name.
-        SetSelection(DashboardCatalogState.ResolveSelection(VisibleDashboards, current: null!));
+        SetSelection(DashboardCatalogState.ResolveSelection(VisibleDashboards, current: null));
         _wasLockedOnDevice = LockedOnDevice;
         // A locked station ignores the route and always opens on its start screen, or stays on the
         // fallback when none is visible.
@@ -558,7 +558,7 @@ public partial class Home : ComponentBase, IAsyncDisposable, IDashboardNavigator
             _isNavigationOverlayOpen = false;
             // With no visible start screen it falls back to the first screen the circuit may see,
             // which may be none.
-            SetSelection(DeviceStartScreen ?? DashboardCatalogState.ResolveSelection(VisibleDashboards, current: null!));
+            SetSelection(DeviceStartScreen ?? DashboardCatalogState.ResolveSelection(VisibleDashboards, current: null));
             RebuildComponents();
             StateHasChanged();
         });

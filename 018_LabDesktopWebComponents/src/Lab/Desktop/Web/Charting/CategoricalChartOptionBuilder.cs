@@ -79,9 +79,7 @@ public static class CategoricalChartOptionBuilder
 
         CategoricalChartSpec spec = chart.BuildCategoricalSpec();
 
-        // The Bar tool is masked out before any room is measured, so it never earns toolbar or
-        // touch room here.
-        ChartTool invitations = chart.Toolbox & ~ChartTool.Bar;
+        ChartTool invitations = chart.Toolbox;
 
         Dictionary<string, object> option = Option(chart, spec, invitations, false, dark);
 
