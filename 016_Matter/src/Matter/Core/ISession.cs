@@ -31,6 +31,15 @@ public interface ISession
     /// <summary>Sends one encoded message.</summary>
     Task SendAsync(byte[] message);
 
+    /// <summary>The clock the session's waits and retransmissions run on.</summary>
+    TimeProvider Time { get; }
+
+    /// <summary>A message of the session as it goes on the wire: encrypted and authenticated over a secure session.</summary>
+    byte[] Encode(MessageFrame frame);
+
+    /// <summary>A datagram received on the session, authenticated and decrypted over a secure session.</summary>
+    MessageFrame Decode(byte[] datagram);
+
     /// <summary>Ends the session and closes its connection.</summary>
     void Close();
 }

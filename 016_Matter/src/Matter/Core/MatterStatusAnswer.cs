@@ -49,4 +49,26 @@ internal static class MatterStatusReader
         payload.CloseContainer();
         return new MatterStatusAnswer(status ?? throw new FormatException("A status carried no status code."), clusterStatus);
     }
+
+    /// <summary>Reads a Status Response message (Matter Core spec §10.7.1): a structure holding the status under tag 0.</summary>
+    internal static MatterStatusAnswer ReadStatusResponse(MatterTLV payload)
+    {
+        ArgumentNullException.ThrowIfNull(payload);
+        byte? status = null;
+        payload.OpenStructure();
+        while (!payload.IsEndContainerNext())
+        {
+            var field = payload.PeekTagNumber();
+            if (field == 0)
+            {
+                status = checked((byte)payload.GetUnsignedInt(0));
+                continue;
+            }
+
+            payload.GetObject(field);
+        }
+
+        payload.CloseContainer();
+        return new MatterStatusAnswer(status ?? throw new FormatException("A status response carried no status code."), null);
+    }
 }

@@ -154,7 +154,7 @@ internal sealed class MessageReader
 
             // A faulted or cancelled read does not throw here; its outcome is checked below, after
             // the lock.
-            await read.ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
+            await ((Task)read).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
 
             lock (_gate)
             {

@@ -11,6 +11,8 @@ public enum ProtocolOpCode : byte
     ReportData = 0x05,
     WriteRequest = 0x06,
     WriteResponse = 0x07,
+    InvokeRequest = 0x08,
+    InvokeResponse = 0x09,
     Acknowledgement = 0x10,
     CASESigma1 = 0x30,
     CASESigma2 = 0x31,

@@ -228,9 +228,9 @@ namespace Matter.Core
 			lock (_counterGate)
 			{
 				return new MessageFrame(
-					MessageFlags.Version,
+					MessageFlags.Version1,
 					Session.PeerSessionId,
-					SecurityFlags.None,
+					SecurityFlags.UnicastSession,
 					Session.MessageCounter++,
 					Session.SourceNodeId,
 					Session.DestinationNodeId,

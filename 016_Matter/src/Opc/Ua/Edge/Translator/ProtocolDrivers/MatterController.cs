@@ -5,6 +5,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
+using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Makaretu.Dns;
 using Matter.Core;
 using Opc.Ua.Edge.Translator.Interfaces;
@@ -63,10 +64,24 @@ internal sealed partial class MatterController : IMatterController, IDisposable
             throw new ArgumentNullException(nameof(request));
         }
 
-        var input = ValidatedMatterPairingInput.Create(request.Endpoint, request.PairingCode,
-            request.FabricLabel, request.RequestFabricCheck, _fabric.RootNodeId);
-        // The shutdown token is kept on its own as well as linked, so that commissioning
-        // configuration can tell controller shutdown apart from the caller's cancellation.
+        progress?.Report(new MatterPairingProgress(MatterPairingStage.Validating, true));
+        ValidatedMatterPairingInput input;
+        try
+        {
+            input = MatterPairingInputParser.Parse(request.SetupPayload, request.Network);
+        }
+        catch (MatterPairingInputException invalid)
+        {
+            throw new MatterPairingException(invalid.Field switch
+            {
+                MatterPairingInputField.SetupPayload => MatterPairingFailure.InvalidSetupCode,
+                MatterPairingInputField.ThreadOperationalDataset => MatterPairingFailure.InvalidThreadDataset,
+                _ => MatterPairingFailure.InvalidWiFiCredentials,
+            }, null, invalid);
+        }
+
+        // The shutdown token is linked, so that a pairing stops on controller shutdown as well as
+        // on the caller's cancellation.
         var runShutdown = _shutdown.Token;
         using var operation = CancellationTokenSource.CreateLinkedTokenSource(
             cancellationToken, runShutdown);
@@ -75,53 +90,33 @@ internal sealed partial class MatterController : IMatterController, IDisposable
         using var commissioningTurn = await _commissioningGate.EnterAsync(operation.Token)
             .ConfigureAwait(false);
         var operationToken = operation.Token;
-        Node node;
-        if (input.CommissionerPaseScope is { } scope)
-        {
-            var nodeId = AllocateOperationalNodeId();
-            node = await CommissionWithCasPaseAsync(scope, input.RootCertificate, input.IcaCertificate,
-                input.AttestationTrustStore, nodeId, input.FabricLabel,
-                input.AttestationClientContext, input.NodeNetworkCredentials, progress,
-                ConfigureCommissioning(input.CommissioningConfiguration, operationToken, runShutdown),
-                operationToken).ConfigureAwait(false);
-        }
-        else
-        {
-            // The allocator is passed as a delegate rather than a value, so that the id is drawn
-            // only when the commissioner needs it.
-            node = await StartCommissioner().CommissionPairingCodeAsync(
-                input.BlePairingPayload!, input.RootCertificate, input.IcaCertificate,
-                input.AttestationTrustStore, AllocateOperationalNodeId, input.FabricLabel,
-                input.AttestationClientContext, input.NodeNetworkCredentials, progress,
-                ConfigureCommissioning(input.CommissioningConfiguration, operationToken, runShutdown),
-                operationToken).ConfigureAwait(false);
-            // Discovery starts only after a BLE commission, because the new node then has to be
-            // found on the IP network.
-            StartOperationalDiscovery();
-        }
+        // The allocator is passed as a delegate rather than a value, so that the id is drawn
+        // only when the commissioner needs it.
+        var node = await StartCommissioner().CommissionAsync(input, AllocateOperationalNodeId, progress,
+            operationToken).ConfigureAwait(false);
+        // Discovery starts only after a BLE commission, because the new node then has to be
+        // found on the IP network.
+        StartOperationalDiscovery();
 
         if (!node.IsCommissioned)
         {
-            throw new MatterCommissioningException(
-                "The device accepted pairing but not operational-credential provisioning.");
+            throw new MatterPairingException(MatterPairingFailure.NetworkJoinFailed, node.NodeId);
         }
 
-        if (input.RequestFabricCheck)
+        // The fabric is saved only after commissioning has succeeded. A failed pairing therefore
+        // leaves the saved fabric unchanged.
+        progress?.Report(new MatterPairingProgress(MatterPairingStage.SavingFabric, false));
+        try
         {
-            progress?.Report(new MatterPairingProgress(MatterPairingStage.ConfirmingFabric,
-                "Confirming device Fabric membership."));
-            if (!await FabricConfirmation.IsCurrentMemberAsync(node, _fabric, operationToken)
-                .ConfigureAwait(false))
-            {
-                throw new MatterCommissioningTransportException(
-                    "The device did not respond as a member of the local Fabric.");
-            }
+            await _fabric.SaveAsync(operationToken).ConfigureAwait(false);
+        }
+        catch (Exception exception) when (IsFabricPersistenceFailure(exception))
+        {
+            throw new MatterPairingException(MatterPairingFailure.FabricPersistenceFailed, node.NodeId, exception);
         }
 
-        // The fabric is saved only after commissioning, and the optional membership check, have
-        // succeeded. A failed pairing therefore leaves the saved fabric unchanged.
-        await _fabric.SaveAsync(operationToken).ConfigureAwait(false);
-        return new MatterPairingResult(node.NodeId, node.RootNodeId, node.FabricId);
+        progress?.Report(new MatterPairingProgress(MatterPairingStage.Completed, false));
+        return new MatterPairingResult(node.NodeId);
     }
 
     public bool MatchesConfiguredEndpoint(string? discoveredEndpoint, string? configuredEndpoint)
