@@ -26,10 +26,10 @@ public abstract class MatterSession : ISession
     public uint MessageCounter { get; set; }
 
     /// <summary>This node's id, as the first exchange on the session names it.</summary>
-    public ulong SourceNodeId { get; internal set; }
+    public ulong SourceNodeId { get; set; }
 
     /// <summary>The peer's node id, as the first exchange on the session names it.</summary>
-    public ulong DestinationNodeId { get; internal set; }
+    public ulong DestinationNodeId { get; set; }
 
     public MessageRetransmission? Retransmission { get; init; }
 

@@ -1,0 +1,88 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using Matter.Core;
+using MatterNode;
+using Newtonsoft.Json.Linq;
+using Opc.Ua.Edge.Translator.ProtocolDrivers;
+
+namespace Lab.Tests.Drivers;
+
+public class MatterRuntimeTests
+{
+    private const ulong NodeId = 0x0000_0000_00C0_FFEE;
+
+    private static string Endpoint(ulong nodeId) => $"matter://node-{nodeId:X16}/commissioned/{nodeId:X16}";
+
+    /// <summary>A Fabric in memory holding one commissioned node at 127.0.0.1:<paramref name="port"/>.</summary>
+    private static Fabric FabricWith(ECDsa nodeKey, int port, out byte[] noc)
+    {
+        var fabric = Fabric.Create();
+        using (var certificate = fabric.CA.GenerateOperationalCert(nodeKey, NodeId, fabric.FabricId))
+        {
+            noc = fabric.CA.GenerateCertMessage(certificate);
+        }
+
+        fabric.AddNode(new Node
+        {
+            NodeId = NodeId,
+            RootNodeId = fabric.RootNodeId,
+            FabricId = fabric.FabricId,
+            LastKnownIpAddress = "127.0.0.1",
+            LastKnownPort = (ushort)port,
+            OperationalNOCAsTLV = noc,
+            SubjectPublicKey = ECDsa.Create(nodeKey.ExportParameters(false)),
+            IsCommissioned = true,
+        });
+        return fabric;
+    }
+
+    [Fact]
+    public async Task AttributesAreReadAndWrittenThroughTheRuntimeOverACaseSession()
+    {
+        using var nodeKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var fabric = FabricWith(nodeKey, 0, out var noc);
+        var device = new MatterNodeStandIn(NodeId, fabric.FabricId, nodeKey, noc,
+            fabric.CA.GenerateUncompressed65ByteKey(fabric.CA.RootKeyPair), fabric.OperationalIPK);
+        // The node's address is the stand-in's, once it listens.
+        fabric.Nodes.Values.Single().LastKnownPort = (ushort)device.Port;
+        await using (device)
+        {
+            device.Set(1, 0x0402, 0, (short)2150);
+            device.Set(1, 0x0202, 2, (byte)10);
+            using var driver = new MatterProtocolDriver(() => new MatterController(fabric));
+            var td = driver.BrowseAndGenerateTD("Room", Endpoint(NodeId))!;
+            td.Properties!["Temperature"] = RuntimeRun.Point(new JObject { ["href"] = "1/1026/0", ["type"] = "xsd:short" });
+            td.Properties["Fan"] = RuntimeRun.Point(new JObject { ["href"] = "1/514/2", ["type"] = "xsd:byte" });
+            using var run = await RuntimeRun.ImportAsync(driver, td);
+
+            Assert.Equal((short)2150, await run.ReadAsync("Room:Temperature"));
+            Assert.True(run.Runtime.WriteTag("Room:Fan", (byte)40));
+            Assert.Equal(40UL, device.Get(1, 0x0202, 2));
+            Assert.Equal(1, device.SessionsEstablished);
+        }
+    }
+
+    [Fact]
+    public async Task ANodeOutsideTheFabricOrOneThatDoesNotAnswerIsRefused()
+    {
+        using var nodeKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var closed = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var port = ((IPEndPoint)closed.Client.LocalEndPoint!).Port;
+        closed.Dispose();
+        var fabric = FabricWith(nodeKey, port, out _);
+        using var driver = new MatterProtocolDriver(() => new MatterController(fabric));
+
+        var stranger = driver.BrowseAndGenerateTD("Stranger", Endpoint(0x42))!;
+        using var unknown = await RuntimeRun.ImportAsync(driver, stranger);
+        var refused = await unknown.Runtime.ReconnectAssetAsync("Stranger");
+        Assert.False(refused.Reconnected);
+        Assert.Contains("not present in this fabric", refused.Cause);
+
+        var silent = driver.BrowseAndGenerateTD("Silent", Endpoint(NodeId))!;
+        using var unreachable = await RuntimeRun.ImportAsync(driver, silent);
+        var failed = await unreachable.Runtime.ReconnectAssetAsync("Silent");
+        Assert.False(failed.Reconnected);
+        Assert.Contains("Sigma1", failed.Cause);
+    }
+}
