@@ -361,13 +361,24 @@ public sealed class MatterNodeStandIn : IAsyncDisposable
     private static void AddPath(MatterTLV tlv, int tag, ushort endpoint, uint cluster, uint attribute) =>
         tlv.AddList(tag).AddUInt16(2, endpoint).AddUInt32(3, cluster).AddUInt32(4, attribute).EndContainer();
 
-    private static void AddValue(MatterTLV tlv, int tag, object value)
+    /// <summary>A value of the table: a scalar, a list (an array of its items) or a structure (an object[] of its fields, tagged 0, 1, ...).</summary>
+    private static void AddValue(MatterTLV tlv, int? tag, object value)
     {
         switch (value)
         {
             case bool flag: tlv.AddBool(tag, flag); break;
             case long or int or short or sbyte: tlv.AddInt64(tag, Convert.ToInt64(value)); break;
             case string text: tlv.AddUTF8String(tag, text); break;
+            case object[] fields:
+                tlv.AddStructure(tag);
+                for (var index = 0; index < fields.Length; index++) AddValue(tlv, index, fields[index]);
+                tlv.EndContainer();
+                break;
+            case System.Collections.IEnumerable items:
+                tlv.AddArray(tag);
+                foreach (var item in items) AddValue(tlv, null, item);
+                tlv.EndContainer();
+                break;
             default: tlv.AddUInt64(tag, Convert.ToUInt64(value)); break;
         }
     }

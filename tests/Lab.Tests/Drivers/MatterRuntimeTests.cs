@@ -37,15 +37,21 @@ public class MatterRuntimeTests
         return fabric;
     }
 
+    /// <summary>A node stand-in commissioned into a new Fabric, which records its address.</summary>
+    private static (Fabric Fabric, MatterNodeStandIn Device) CommissionedNode(ECDsa nodeKey)
+    {
+        var fabric = FabricWith(nodeKey, 0, out var noc);
+        var device = new MatterNodeStandIn(NodeId, fabric.FabricId, nodeKey, noc,
+            fabric.CA.GenerateUncompressed65ByteKey(fabric.CA.RootKeyPair), fabric.OperationalIPK);
+        fabric.Nodes.Values.Single().LastKnownPort = (ushort)device.Port;
+        return (fabric, device);
+    }
+
     [Fact]
     public async Task AttributesAreReadAndWrittenThroughTheRuntimeOverACaseSession()
     {
         using var nodeKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
-        var fabric = FabricWith(nodeKey, 0, out var noc);
-        var device = new MatterNodeStandIn(NodeId, fabric.FabricId, nodeKey, noc,
-            fabric.CA.GenerateUncompressed65ByteKey(fabric.CA.RootKeyPair), fabric.OperationalIPK);
-        // The node's address is the stand-in's, once it listens.
-        fabric.Nodes.Values.Single().LastKnownPort = (ushort)device.Port;
+        var (fabric, device) = CommissionedNode(nodeKey);
         await using (device)
         {
             device.Set(1, 0x0402, 0, (short)2150);
@@ -62,6 +68,36 @@ public class MatterRuntimeTests
             Assert.Equal(1, device.SessionsEstablished);
         }
     }
+
+    [Fact]
+    public async Task TheBrowseOffersTheValuesOfTheServerClustersOfEachEndpoint()
+    {
+        using var nodeKey = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var (fabric, device) = CommissionedNode(nodeKey);
+        await using (device)
+        {
+            // Descriptor: endpoint 1, a temperature sensor serving Temperature Measurement and Fan Control.
+            device.Set(0, 0x1D, 3, new ulong[] { 1 });
+            device.Set(1, 0x1D, 0, new List<object> { new object[] { 0x0302UL, 1UL } });
+            device.Set(1, 0x1D, 1, new ulong[] { 0x0402, 0x0202 });
+            device.Set(1, 0x0402, 0xFFFB, new ulong[] { 0, 0xFFFB });
+            device.Set(1, 0x0202, 0xFFFB, new ulong[] { 2, 0x00FE });
+            device.Set(1, 0x0402, 0, (short)2150);
+            device.Set(1, 0x0202, 2, (byte)10);
+            using var driver = new MatterProtocolDriver(() => new MatterController(fabric));
+
+            var td = (await driver.BrowseAndGenerateTDAsync("Room", Endpoint(NodeId), CancellationToken.None))!;
+
+            // Attribute 0x00FE answers UnsupportedAttribute and is left out.
+            Assert.Equal(2, td.Properties!.Count);
+            var temperature = td.Properties.Values.Single(property => Href(property) == "1/1026/0");
+            Assert.True(temperature.ReadOnly);
+            Assert.False(td.Properties.Values.Single(property => Href(property) == "1/514/2").ReadOnly);
+        }
+    }
+
+    private static string? Href(Opc.Ua.Edge.Translator.Models.Property property) =>
+        ((MatterPropertyForm)property.Forms![0]).Href;
 
     [Fact]
     public async Task ANodeOutsideTheFabricOrOneThatDoesNotAnswerIsRefused()

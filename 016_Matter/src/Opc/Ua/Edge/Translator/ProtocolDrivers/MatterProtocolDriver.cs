@@ -1,5 +1,6 @@
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
+using Lab.Desktop.Application.EdgeRuntime.NodeManager;
 using Matter.Core;
 using Newtonsoft.Json;
 using Opc.Ua.Edge.Translator.Interfaces;
@@ -56,6 +57,65 @@ public sealed class MatterProtocolDriver : IProtocolDriver, IMatterPairingDriver
         Properties = [],
         Actions = [],
     };
+
+    /// <summary>
+    /// The description of the commissioned node the endpoint names, with a property for each value
+    /// its browse offers (its descriptor's endpoints and server clusters, their attribute and
+    /// accepted command lists); a value's form carries its name key, scale, unit and why it is read only.
+    /// </summary>
+    public async Task<ThingDescription?> BrowseAndGenerateTDAsync(string assetName, string assetEndpoint,
+        CancellationToken cancellationToken)
+    {
+        var description = BrowseAndGenerateTD(assetName, assetEndpoint)!;
+        var controller = _controller.Value;
+        using var lease = controller.AcquireNode(assetEndpoint?.Trim());
+        var browse = await MatterDeviceBrowser.BrowseAsync(
+            (paths, token) => controller.ReadAttributesAsync(lease, paths, token), cancellationToken).ConfigureAwait(false);
+        foreach (var value in browse.Values)
+        {
+            if (value.Type is not { } type)
+            {
+                continue;
+            }
+
+            description.Properties![$"{value.Endpoint}.{value.ClusterName}.{value.Name}".Replace(' ', '_')] = new Property
+            {
+                Title = value.Name,
+                Type = type switch
+                {
+                    OpcUaDataType.Boolean => TypeEnum.Boolean,
+                    OpcUaDataType.String => TypeEnum.String,
+                    OpcUaDataType.Float or OpcUaDataType.Double => TypeEnum.Number,
+                    _ => TypeEnum.Integer,
+                },
+                OpcUaType = OpcUaBuiltInTypes.NodeId(type),
+                ReadOnly = !value.Writable,
+                Observable = true,
+                Forms =
+                [
+                    new MatterPropertyForm
+                    {
+                        Href = $"{value.Endpoint}/{value.Cluster}/{value.Attribute}",
+                        Type = type switch
+                        {
+                            OpcUaDataType.Boolean => TypeString.Boolean,
+                            OpcUaDataType.Float => TypeString.Float,
+                            OpcUaDataType.Double => TypeString.Double,
+                            OpcUaDataType.String => TypeString.String,
+                            _ => TypeString.Int,
+                        },
+                        PollingTime = 1000,
+                        NameKey = value.NameKey,
+                        ReadOnlyReason = value.ReadOnlyReason == MatterReadOnlyReason.None ? null : value.ReadOnlyReason.ToString(),
+                        Scale = value.Scale,
+                        Unit = value.Unit,
+                    },
+                ],
+            };
+        }
+
+        return description;
+    }
 
     /// <summary>Leases the node the description's base address names and opens its session.</summary>
     public async Task<IAsyncAsset> CreateAndConnectAssetAsync(ThingDescription td, AssetCredentials credentials,
