@@ -84,4 +84,17 @@ public class MatterDriverTests
             MatterPairingInputParser.Parse(code, MatterPairingNetwork.WiFi("Lab", "password1")));
         Assert.Equal(MatterPairingInputField.SetupPayload, refused.Field);
     }
+
+    [Theory]
+    [InlineData("34970112333", MatterPairingFailure.InvalidSetupCode)]
+    [InlineData("34970112332", MatterPairingFailure.BluetoothUnavailable)]
+    public async Task PairingThroughTheDriverRefusesABadCodeAndAStationWithoutBluetooth(string code, MatterPairingFailure failure)
+    {
+        using var driver = new Opc.Ua.Edge.Translator.ProtocolDrivers.MatterProtocolDriver(
+            () => new Opc.Ua.Edge.Translator.ProtocolDrivers.MatterController(Fabric.Create()));
+        var refused = await Assert.ThrowsAsync<MatterPairingException>(() => driver.PairAsync(
+            new MatterPairingRequest(code, MatterPairingNetwork.WiFi("Lab", "password1")),
+            new Progress<MatterPairingProgress>(), CancellationToken.None));
+        Assert.Equal(failure, refused.Failure);
+    }
 }
