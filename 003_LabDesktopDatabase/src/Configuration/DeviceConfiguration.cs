@@ -277,6 +277,7 @@ public sealed class DeviceConfiguration : IEntityTypeConfiguration<Device>
 
         // Runtime-derived views over the persisted endpoints: nothing to map.
         builder.Ignore(device => device.AcquirableTags);
+        builder.Ignore(device => device.WritableTags);
         builder.Ignore(device => device.DeviceSegment);
         builder.Ignore(device => device.ThingId);
         builder.Ignore(device => device.AssetName);
