@@ -97,11 +97,11 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 
         await using var store = await this.daqStoreFactory.OpenAsync(session.DatabaseFileName, cancellationToken);
 
-        if (run.Procedure.ProductiveOutputMode == ProductiveOutputMode.This)
+        if (run.Procedure.ProductiveOutputMode == ProductiveOutputMode.PerCompletedCycle)
         {
             var key = FormatCycleKey(session.CurrentCycleIndex);
             var existing = (await store.GetProductivityRecordsAsync(cancellationToken))
-                .FirstOrDefault(record => record.Sequence == key);
+                .FirstOrDefault(record => record.OccurrenceKey == key);
             // A record already completed for this cycle is enqueued again instead of being
             // rebuilt. This keeps a repeated completion from writing a second record for the same
             // cycle.
@@ -153,6 +153,13 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         this.Enqueue(runRecord);
         await this.GetUnitDrainTask(run.Unit.Id);
         await this.HandleSessionAsync(session);
+    }
+
+    /// <summary>Reads the unit's productivity back once the session's records are drained.</summary>
+    private async Task HandleSessionAsync(DaqSession session)
+    {
+        if (session.UnitId is Guid unitId)
+            await this.RefreshUnitAsync(unitId, CancellationToken.None);
     }
 
     private async Task<DaqSession> GetSessionAsync(Guid sessionId, CancellationToken cancellationToken)
