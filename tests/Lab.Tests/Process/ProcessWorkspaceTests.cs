@@ -1,4 +1,5 @@
 using System.Reflection;
+using Lab.Desktop.Application.Presentation.Dashboard.Canvas;
 using Lab.Desktop.Application.Presentation.Process;
 using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Application.Services.Process;
@@ -213,6 +214,22 @@ public sealed class ProcessWorkspaceTests : IAsyncLifetime
 
         Assert.Equal([(LogicUsageKind.ProcessCommand, command.Id), (LogicUsageKind.Trigger, trigger.Id)],
             usages.Select(usage => (usage.Kind, usage.TargetId)));
+    }
+
+    [Fact]
+    public void A_view_sample_invents_a_shift_for_the_productive_procedures_only()
+    {
+        var model = new ProcessModel { Name = "Mix" };
+        model.Procedures.Add(new Procedure { Name = "Fill", ModelId = model.Id, ProductiveOutputMode = ProductiveOutputMode.PerCompletedRun });
+        model.Procedures.Add(new Procedure { Name = "Clean", ModelId = model.Id });
+
+        using var sample = new ProcessViewCardSample(model, new ComponentCatalog(), Text, Vocabulary);
+
+        Assert.Equal("Clean", sample.StagedProcedure!.Name);
+        Assert.Single(sample.Occurrences.Items);
+        var fill = Assert.Single(sample.Productivity.Procedures);
+        Assert.Equal(("Fill", 24d, 3d), (fill.Name, fill.Quantity, fill.RatePerHour));
+        Assert.Equal(18, sample.Productivity.Summary.Outcomes.Ok);
     }
 
     private sealed class RecordingFeed : IActionFeed
