@@ -153,6 +153,9 @@ public sealed class Device
 
     public IEnumerable<Tag> AcquirableTags =>
         Tags.Where(t => t.Enabled && t.AccessType != TagAccessType.WriteOnly);
+
+    public IEnumerable<Tag> WritableTags =>
+        Tags.Where(t => t.Enabled && t.AccessType != TagAccessType.ReadOnly);
     /// <summary>
     /// A tag interval of zero or less falls back to the device interval. For example, a tag set to
     /// 0 on a device set to 1000 polls every 1000 ms.

@@ -70,7 +70,7 @@ public sealed partial class ProcessWorkspaceState : ObservableState, IDisposable
     private void RefreshAutomationSources(IReadOnlyList<LogicFolder> folders)
     {
         var tags = _communication.Connector.Devices.Where(device => device.Enabled)
-            .SelectMany(device => device.Tags.Where(tag => tag.Enabled && tag.AccessType != TagAccessType.ReadOnly)
+            .SelectMany(device => device.WritableTags
                 .Where(tag => tag.OpcUaType is OpcUaDataType.Boolean && tag.GatewayKey is not null)
                 .Select(tag => AutomationSourceChoice.Tag(tag.Id,
                     $"{device.DriverInfo.DisplayName} · {device.Name} · {tag.Name}", tag.OpcUaType,
