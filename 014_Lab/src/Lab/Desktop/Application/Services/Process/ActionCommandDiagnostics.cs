@@ -423,7 +423,7 @@ public static class ActionCommandDiagnostics
     {
         ArgumentNullException.ThrowIfNull(model);
         // Procedures in other modes count as one cycle, and DefaultIfEmpty keeps Max from throwing
-        // on a model with no procedures; e.g. counting procedures with 3 and 5 cycles give 5.
+        // on a model with no procedures; e.g. temporal procedures with 3 and 5 cycles give 5.
         return Math.Max(1, model.Procedures
             .Select(procedure => procedure.Mode == ProcessMode.Temporal ? procedure.EffectiveCycleCount : 1)
             .DefaultIfEmpty(1)
