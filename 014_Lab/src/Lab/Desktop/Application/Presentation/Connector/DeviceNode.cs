@@ -306,7 +306,7 @@ public sealed class DeviceNode
     public bool ShowFraming => Kind == DriverKind.ModbusTcp;
 
     /// <summary>The shared offer every device's choice draws from.</summary>
-    public static IReadOnlyList<ModbusTcpFraming> Framings { get; }
+    public static IReadOnlyList<ModbusTcpFraming> Framings { get; } = Enum.GetValues<ModbusTcpFraming>();
 
     /// <summary>What one framing reads as.</summary>
     public static string FramingName(ModbusTcpFraming framing, IStringLocalizer text) => ConnectorOptionNames.For(framing, text);
@@ -333,7 +333,7 @@ public sealed class DeviceNode
         : null;
 
     /// <summary>The MQTT modes offered.</summary>
-    public static IReadOnlyList<MqttDeviceMode> MqttModes { get; }
+    public static IReadOnlyList<MqttDeviceMode> MqttModes { get; } = Enum.GetValues<MqttDeviceMode>();
 
     /// <summary>One MQTT mode's name in the current culture.</summary>
     public static string MqttModeName(MqttDeviceMode mode, IStringLocalizer text) => ConnectorOptionNames.For(mode, text);
@@ -1424,10 +1424,10 @@ public sealed class DeviceNode
     #region Database collection
 
     /// <summary>The database kinds the driver can collect from.</summary>
-    public static IReadOnlyList<DatabaseKind> DatabaseKinds { get; }
+    public static IReadOnlyList<DatabaseKind> DatabaseKinds { get; } = Enum.GetValues<DatabaseKind>();
 
     /// <summary>How the driver's connection to the database may be protected.</summary>
-    public static IReadOnlyList<DatabaseEncryption> DatabaseEncryptions { get; }
+    public static IReadOnlyList<DatabaseEncryption> DatabaseEncryptions { get; } = Enum.GetValues<DatabaseEncryption>();
 
     /// <summary>Whether the open device collects from a database.</summary>
     public bool IsDatabase => Kind == DriverKind.Database;
@@ -1691,22 +1691,22 @@ public sealed class DeviceNode
     #region File collection
 
     /// <summary>The file device modes offered.</summary>
-    public static IReadOnlyList<FileDeviceMode> FileModes { get; }
+    public static IReadOnlyList<FileDeviceMode> FileModes { get; } = Enum.GetValues<FileDeviceMode>();
 
     /// <summary>The data file layouts the file source speaks.</summary>
-    public static IReadOnlyList<FileContentFormat> FileFormats { get; }
+    public static IReadOnlyList<FileContentFormat> FileFormats { get; } = Enum.GetValues<FileContentFormat>();
 
     /// <summary>The encodings the file source reads and writes.</summary>
-    public static IReadOnlyList<FileTextEncoding> FileEncodings { get; }
+    public static IReadOnlyList<FileTextEncoding> FileEncodings { get; } = Enum.GetValues<FileTextEncoding>();
 
     /// <summary>The characters a delimited file separates its fields with.</summary>
-    public static IReadOnlyList<FileFieldSeparator> FileSeparators { get; }
+    public static IReadOnlyList<FileFieldSeparator> FileSeparators { get; } = Enum.GetValues<FileFieldSeparator>();
 
     /// <summary>The characters a delimited file writes and reads as the point of its decimal numbers.</summary>
-    public static IReadOnlyList<FileDecimalSeparator> FileDecimals { get; }
+    public static IReadOnlyList<FileDecimalSeparator> FileDecimals { get; } = Enum.GetValues<FileDecimalSeparator>();
 
     /// <summary>How a delimited file ends each of its lines.</summary>
-    public static IReadOnlyList<FileLineEnd> FileLineEnds { get; }
+    public static IReadOnlyList<FileLineEnd> FileLineEnds { get; } = Enum.GetValues<FileLineEnd>();
 
     /// <summary>Whether the open device collects from a file.</summary>
     public bool IsFile => Kind == DriverKind.File;
@@ -1915,22 +1915,22 @@ public sealed class DeviceNode
     #region Generic collection
 
     /// <summary>The network transports a fixed-layout frame can travel over.</summary>
-    public static IReadOnlyList<GenericTransport> GenericNetworkTransports { get; }
+    public static IReadOnlyList<GenericTransport> GenericNetworkTransports { get; } = [GenericTransport.TcpClient, GenericTransport.UdpListen];
 
     /// <summary>The notations a terminator and marker can be written in.</summary>
-    public static IReadOnlyList<GenericNotation> GenericNotations { get; }
+    public static IReadOnlyList<GenericNotation> GenericNotations { get; } = Enum.GetValues<GenericNotation>();
 
     /// <summary>How a message ends, as the device editor offers them.</summary>
-    public static IReadOnlyList<GenericMessageEnd> GenericMessageEnds { get; }
+    public static IReadOnlyList<GenericMessageEnd> GenericMessageEnds { get; } = Enum.GetValues<GenericMessageEnd>();
 
     /// <summary>Every checksum algorithm, as the device editor offers them.</summary>
-    public static IReadOnlyList<GenericChecksumKind> GenericChecksums { get; }
+    public static IReadOnlyList<GenericChecksumKind> GenericChecksums { get; } = Enum.GetValues<GenericChecksumKind>();
 
     /// <summary>How a computed checksum is written as characters.</summary>
-    public static IReadOnlyList<GenericChecksumFormat> GenericChecksumFormats { get; }
+    public static IReadOnlyList<GenericChecksumFormat> GenericChecksumFormats { get; } = Enum.GetValues<GenericChecksumFormat>();
 
     /// <summary>Where a message's checksum sits.</summary>
-    public static IReadOnlyList<GenericChecksumPlacement> GenericChecksumPlacements { get; }
+    public static IReadOnlyList<GenericChecksumPlacement> GenericChecksumPlacements { get; } = Enum.GetValues<GenericChecksumPlacement>();
 
     /// <summary>Whether the open device is a generic serial/TCP one.</summary>
     public bool IsGenericSerialTcp => Kind == DriverKind.GenericSerialTcp;
@@ -2286,13 +2286,13 @@ public sealed class DeviceNode
     #region SCPI collection
 
     /// <summary>The network transports the driver can carry its commands over.</summary>
-    public static IReadOnlyList<ScpiTransport> ScpiNetworkTransports { get; }
+    public static IReadOnlyList<ScpiTransport> ScpiNetworkTransports { get; } = [ScpiTransport.Tcp, ScpiTransport.Visa];
 
     /// <summary>Every line ending the draft can end its commands with.</summary>
-    public static IReadOnlyList<ScpiTerminator> ScpiTerminators { get; }
+    public static IReadOnlyList<ScpiTerminator> ScpiTerminators { get; } = Enum.GetValues<ScpiTerminator>();
 
     /// <summary>Every way a written value can be checked at its instrument.</summary>
-    public static IReadOnlyList<ScpiWriteCheck> ScpiWriteChecks { get; }
+    public static IReadOnlyList<ScpiWriteCheck> ScpiWriteChecks { get; } = Enum.GetValues<ScpiWriteCheck>();
 
     /// <summary>Whether the open device reads an instrument over SCPI.</summary>
     public bool IsScpi => Kind == DriverKind.Scpi;
