@@ -270,8 +270,8 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // row leaves the window. For example, with a 24h window, a row at 09:00 built at 15:00
         // expires the entry at 09:00 the next day.
         var nextRowExpiration = rows
-            .Where(row => row.OccurredAt.HasValue)
-            .Select(row => AddWindowClamped(row.OccurredAt!.Value, window))
+            .Where(row => row.CompletedAt.HasValue)
+            .Select(row => AddWindowClamped(row.CompletedAt!.Value, window))
             .Where(expiration => expiration > builtAt)
             .DefaultIfEmpty(DateTimeOffset.MaxValue)
             .Min();
@@ -296,38 +296,43 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         DateTimeOffset windowStart,
         DateTimeOffset generatedAt)
     {
-        // Rows with no OccurredAt fail both comparisons and are left out.
+        // Rows with no CompletedAt fail both comparisons and are left out.
         var scopedRows = rows
-            .Where(row => row.OccurredAt >= windowStart && row.OccurredAt <= generatedAt)
+            .Where(row => row.CompletedAt >= windowStart && row.CompletedAt <= generatedAt)
             .ToList();
         var procedureRows = scopedRows
             .GroupBy(row => (row.ProcedureId, row.ProcedureName))
             .ToDictionary(group => group.Key, group => group.ToList());
 
-        // Procedures from the model with no rows still appear, with empty figures. The None
-        // procedure, matched by id or by name, is excluded. Keys are matched on the pair of id and
-        // name, so a procedure renamed in the rows shows up twice.
+        // Productive procedures from the model with no rows still appear, with empty figures. Keys
+        // are matched on the pair of id and name, so a procedure renamed in the rows shows up
+        // twice.
         var procedures = procedureRows.Keys
             .Concat(definition.Procedures
-                .Where(procedure =>
-                    procedure.Id != ProcedureIds.None &&
-                    !string.Equals(procedure.Name, ProcedureNames.None, StringComparison.OrdinalIgnoreCase))
+                .Where(procedure => procedure.ProductivityEnabled)
                 .Select(procedure => (procedure.Id, procedure.Name)))
             .Distinct()
             .ToArray()
             .Select(key =>
             {
                 procedureRows.TryGetValue(key, out var procedure);
+                procedure ??= [];
+                // The declared output unit wins; a procedure no longer in the model keeps the
+                // unit its latest row carried.
+                var outputUnit = definition.FindProcedure(key.Item1)?.ProductiveOutputUnit?.Trim()
+                    ?? procedure.LastOrDefault()?.OutputUnit.Trim()
+                    ?? string.Empty;
                 return new ProcedureProductivitySnapshot(
                     key.Item1,
+                    ProductivityAddressKey.Procedure(key.Item1, outputUnit),
                     key.Item2,
-                    definition.FindProcedure(key.Item1)?.Code ?? string.Empty,
-                    windowStart,
-                    generatedAt,
-                    ArchiveUnitsAsync(procedure ?? []));
+                    outputUnit,
+                    procedure.Sum(row => row.Quantity),
+                    CompleteSessions(procedure),
+                    ArchiveUnitsAsync(procedure));
             })
-            .OrderBy(snapshot => snapshot.ProcedureName, StringComparer.OrdinalIgnoreCase)
-            .ThenBy(snapshot => snapshot.ProcedureCode, StringComparer.OrdinalIgnoreCase)
+            .OrderBy(snapshot => snapshot.Name, StringComparer.OrdinalIgnoreCase)
+            .ThenBy(snapshot => snapshot.Key, StringComparer.OrdinalIgnoreCase)
             .ToList();
 
         var quantities = BuildQuantitySnapshots(
@@ -356,7 +361,9 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // With no indicators, each procedure's own quantity is reported instead.
         if (indicators.Count == 0)
         {
-            return procedures.Select(procedure => procedure.Quantity)
+            return procedures.Select(procedure => new ProductivityQuantitySnapshot(
+                    procedure.ProcedureId, procedure.Key, procedure.Name, procedure.OutputUnit,
+                    procedure.Quantity, procedure.RatePerHour))
                 .OrderBy(quantity => quantity.Name, StringComparer.OrdinalIgnoreCase)
                 .ThenBy(quantity => quantity.OutputUnit, StringComparer.OrdinalIgnoreCase)
                 .ToList();
@@ -375,15 +382,15 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             foreach (var output in rowsByOutput.Keys.Concat(sources
                          .Select(definition.FindProcedure)
                          .Where(procedure => procedure is not null)
-                         .Select(procedure => procedure!.OutputLabel))
+                         .Select(procedure => procedure!.ProductiveOutputUnit ?? string.Empty))
                      .Distinct(StringComparer.Ordinal)
                      .Order(StringComparer.Ordinal))
             {
                 rowsByOutput.TryGetValue(output, out var outputRows);
                 outputRows ??= [];
-                var latest = outputRows.OrderBy(row => row.OccurredAt).LastOrDefault();
+                var latest = outputRows.OrderBy(row => row.CompletedAt).LastOrDefault();
                 var sourceLabel = sources.Select(definition.FindProcedure)
-                    .Select(procedure => procedure?.OutputLabel)
+                    .Select(procedure => procedure?.ProductiveOutputUnit)
                     .FirstOrDefault(label => string.Equals(label?.Trim(), output, StringComparison.OrdinalIgnoreCase));
                 // The declared label is preferred when it matches without regard to case and
                 // surrounding spaces. Otherwise the latest row's trimmed unit is used, or else the
@@ -396,7 +403,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                     ProductivityAddressKey.Output(indicator.Id, resolvedOutput),
                     indicator.Name,
                     resolvedOutput,
-                    outputRows.Sum(row => row.QuantityDelta),
+                    outputRows.Sum(row => row.Quantity),
                     CompleteSessions(outputRows)));
             }
         }
