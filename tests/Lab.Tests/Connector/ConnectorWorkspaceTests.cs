@@ -8,6 +8,7 @@ using Lab.Desktop.Application.Services.Communication;
 using Lab.Desktop.Application.Services.Configuration;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Application.Workers;
+using Lab.Desktop.Domain.Components.Communication;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Components.Communication.Definitions;
 using Lab.Desktop.Domain.Components.Communication.Discovery;
@@ -34,6 +35,7 @@ public sealed class ConnectorWorkspaceTests : IAsyncLifetime
         new ServiceCollection().AddLogging().AddLocalization().BuildServiceProvider()
             .GetRequiredService<IStringLocalizer<ConnectorStrings>>();
     private DeviceDiscoveryService _discovery = null!;
+    private IConnectorProvisioningService _provisioning = null!;
     private ConnectorWorkspace _workspace = null!;
 
     public async Task InitializeAsync()
@@ -41,11 +43,12 @@ public sealed class ConnectorWorkspaceTests : IAsyncLifetime
         await _host.MigrateAsync();
         var scopes = _host.Services.GetRequiredService<IServiceScopeFactory>();
         var gate = new ConfigurationMutationGate();
-        var worker = new ConnectorWorker(_host.Paths, [new SimulatedProtocolDriver()]);
+        var worker = new ConnectorWorker(_host.Paths, [new SimulatedProtocolDriver(), new ModbusRtuProtocolDriver()]);
         _discovery = new DeviceDiscoveryService(worker, scopes, new PortReservationService(), _text);
+        _provisioning = new ConnectorProvisioningService(scopes, _communication, gate);
         _workspace = new ConnectorWorkspace(scopes, _communication, Unused<ILogicWriteFunnel>(),
             new ConnectionHealthMonitor(_communication, worker, _text),
-            new ConnectorProvisioningService(scopes, _communication, gate), _discovery,
+            _provisioning, _discovery,
             Unused<IMatterPairingService>(), new LocalizationService(scopes), _feed, gate,
             Unused<IConfigurationRenameService>(), new DeclaredFolderService(scopes, gate),
             new DriverAvailabilityService(worker), _text);
@@ -92,6 +95,23 @@ public sealed class ConnectorWorkspaceTests : IAsyncLifetime
         var stored = Assert.Single(await StoredDevicesAsync());
         Assert.Equal((DriverKind.Simulated, candidate.Tags.Count), (stored.DriverKind, stored.Tags.Count));
         Assert.All(stored.Tags, tag => Assert.DoesNotContain(candidate.Tags, offered => offered.Id == tag.Id));
+    }
+
+    [Fact]
+    public async Task A_unit_sweep_of_a_serial_line_an_enabled_device_uses_is_refused_before_the_port_is_opened()
+    {
+        var line = new SerialLine { Name = "Line 1", SerialPort = "COM9" };
+        await _provisioning.SaveSerialLineAsync(line);
+        await _provisioning.SaveDeviceAsync(new Device { Name = "Pump", DriverKind = DriverKind.ModbusRtu, SerialLineId = line.Id, UnitId = 3 });
+
+        var refused = await Assert.ThrowsAsync<ConnectorRefusalException>(async () =>
+        {
+            await foreach (var _ in _discovery.DiscoverAsync(new DeviceDiscoveryRequest(DriverKind.ModbusRtu, new ModbusRtuDiscoveryOptions(line.Id))))
+            {
+            }
+        });
+
+        Assert.Equal(ConnectorRefusalReason.SerialLineIsBusy, refused.Refusal.Reason);
     }
 
     [Fact]
