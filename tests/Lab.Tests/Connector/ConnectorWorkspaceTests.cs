@@ -14,7 +14,9 @@ using Lab.Desktop.Domain.Components.Communication.Definitions;
 using Lab.Desktop.Domain.Components.Communication.Discovery;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
+using Lab.Desktop.Domain.Features.Configuration;
 using Lab.Desktop.Domain.Features.Configuration.Abstractions;
+using Lab.Desktop.Domain.Features.Configuration.Primitives;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
 using Lab.Desktop.Domain.Repository;
 using Lab.Tests.Database;
@@ -31,6 +33,7 @@ public sealed class ConnectorWorkspaceTests : IAsyncLifetime
     private readonly DatabaseHost _host = new();
     private readonly Communication _communication = new();
     private readonly Feed _feed = new();
+    private readonly Renames _renames = new();
     private readonly IStringLocalizer<ConnectorStrings> _text =
         new ServiceCollection().AddLogging().AddLocalization().BuildServiceProvider()
             .GetRequiredService<IStringLocalizer<ConnectorStrings>>();
@@ -50,7 +53,7 @@ public sealed class ConnectorWorkspaceTests : IAsyncLifetime
             new ConnectionHealthMonitor(_communication, worker, _text),
             _provisioning, _discovery,
             Unused<IMatterPairingService>(), new LocalizationService(scopes), _feed, gate,
-            Unused<IConfigurationRenameService>(), new DeclaredFolderService(scopes, gate),
+            _renames, new DeclaredFolderService(scopes, gate),
             new DriverAvailabilityService(worker), _text);
         await _workspace.LoadAsync();
     }
@@ -98,6 +101,21 @@ public sealed class ConnectorWorkspaceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_folder_renamed_onto_a_name_another_folder_holds_is_refused_and_otherwise_carries_its_devices()
+    {
+        var pump = await _workspace.AddDeviceAsync(Simulated, "Pump", "Hall A");
+        await _workspace.AddDeviceAsync(Simulated, "Valve", "Hall B");
+
+        Assert.False(await _workspace.RenameFolderAsync(Simulated, "Hall A", "Hall B"));
+        Assert.Equal("Hall A", pump!.FolderPath);
+        Assert.Empty(_renames.Refiled);
+
+        Assert.True(await _workspace.RenameFolderAsync(Simulated, "Hall A", "Hall C"));
+        Assert.Equal("Hall C", pump.FolderPath);
+        Assert.Equal([(pump.Id, "Hall C")], _renames.Refiled);
+    }
+
+    [Fact]
     public async Task A_unit_sweep_of_a_serial_line_an_enabled_device_uses_is_refused_before_the_port_is_opened()
     {
         var line = new SerialLine { Name = "Line 1", SerialPort = "COM9" };
@@ -141,6 +159,24 @@ public sealed class ConnectorWorkspaceTests : IAsyncLifetime
     {
         protected override object? Invoke(MethodInfo? targetMethod, object?[]? args)
             => throw new InvalidOperationException($"{targetMethod?.Name} was not expected here.");
+    }
+
+    /// <summary>Records the refiles the workspace asks the store for.</summary>
+    private sealed class Renames : IConfigurationRenameService
+    {
+        public List<(Guid DeviceId, string? FolderPath)> Refiled { get; } = [];
+
+        public Task<int> RefileDeviceAsync(Guid deviceId, string? folderPath, CancellationToken cancellationToken = default)
+        {
+            Refiled.Add((deviceId, folderPath));
+            return Task.FromResult(0);
+        }
+
+        public Task<ConfigurationRenamePreview> PreviewAsync(ConfigurationRenameKind kind, Guid id, string? newName, CancellationToken cancellationToken = default)
+            => throw new InvalidOperationException("No preview is asked here.");
+
+        public Task<int> RenameAsync(ConfigurationRenameKind kind, Guid id, string? newName, CancellationToken cancellationToken = default)
+            => throw new InvalidOperationException("No rename is asked here.");
     }
 
     private sealed class Feed : IActionFeed
