@@ -414,12 +414,12 @@ internal sealed class ConfigurationValidator(
         if (automation is not { Enabled: true }) return;
 
         // A Start command source is required, and an empty source list also fails this check.
-        if (automation.CommandSources.All(source => source.Command != UnitAutomationCommand.Start))
+        if (automation.CommandSources.All(source => source.Command != ProcessRunCommand.Start))
         {
             AddAutomationIssue(text["Field_Commands"], text["Detail_NoStartSource"]);
         }
 
-        if (automation.SelectionMode == UnitAutomationSelectionMode.FixedProcedure)
+        if (automation.SelectionMode == UnitAutomationSelectionMode.Fixed)
         {
             if (automation.FixedProcedureId is not { } fixedId || model.FindProcedure(fixedId) == null)
             {
@@ -469,8 +469,8 @@ internal sealed class ConfigurationValidator(
                 AddReferenceIssue(text["Field_MetadataNamed", field.Name],
                     mapping.TagId, mapping.VariableId, expected);
             }
-            else if (mapping.SourceKind == UnitAutomationMetadataSourceKind.AutoDateTime &&
-                     field.Kind != MetadataFieldKind.DateTime)
+            else if (mapping.SourceKind == UnitAutomationMetadataSourceKind.Automatic &&
+                     field.Kind != MetadataFieldKind.Sequential)
             {
                 AddAutomationIssue(text["Field_MetadataNamed", field.Name],
                     text["Detail_NoAutomaticGeneration"]);
@@ -489,12 +489,12 @@ internal sealed class ConfigurationValidator(
             {
                 AddAutomationIssue(field, text["Detail_ReturnTagNotWritable"]);
             }
-            else if (value.Kind is UnitAutomationReturnKind.Busy or UnitAutomationReturnKind.Done &&
+            else if (value.Kind is UnitAutomationReturnKind.Ready or UnitAutomationReturnKind.Active &&
                      tag.OpcUaType != OpcUaDataType.Boolean)
             {
                 AddAutomationIssue(field, text["Detail_ReturnNeedsBooleanTag"]);
             }
-            else if (value.Kind is UnitAutomationReturnKind.ExecutionCounter or UnitAutomationReturnKind.ErrorCounter &&
+            else if (value.Kind is UnitAutomationReturnKind.SelectedCode or UnitAutomationReturnKind.CommandResult &&
                      !IsInteger(tag.OpcUaType))
             {
                 AddAutomationIssue(field, text["Detail_ReturnNeedsIntegerTag"]);

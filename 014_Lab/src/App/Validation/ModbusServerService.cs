@@ -129,10 +129,10 @@ internal sealed class ModbusServerService : IModbusServerService, IRuntimeModbus
                 return ModbusServerStatus.Off;
             }
 
-            // Until StartRuntimeAsync has run, an enabled server reports Starting whatever the
-            // listener says; after StopRuntimeAsync it goes back to Starting, not to the
+            // Until StartRuntimeAsync has run, an enabled server reports RuntimeStopped whatever the
+            // listener says; after StopRuntimeAsync it goes back to RuntimeStopped, not to the
             // listener's Stopped.
-            return this.runtimeWanted ? this.listener.Status : ModbusServerStatus.Starting;
+            return this.runtimeWanted ? this.listener.Status : ModbusServerStatus.RuntimeStopped;
         }
     }
 
@@ -452,7 +452,7 @@ internal sealed class ModbusServerService : IModbusServerService, IRuntimeModbus
     /// </summary>
     private async Task<ModbusServerRefusal> ValidateEntryAsync(ModbusMapEntry entry, CancellationToken cancellationToken)
     {
-        bool isStructure = entry.DataType == OpcUaDataType.Structure;
+        bool isStructure = entry.DataType == OpcUaDataType.String;
         Guid? tagId = entry.SourceTagId;
         if (tagId.HasValue)
         {
@@ -467,7 +467,7 @@ internal sealed class ModbusServerService : IModbusServerService, IRuntimeModbus
             (Device device, Tag tag) = couple.GetValueOrDefault();
             // Only a structure place is refused for a tag of those types; other places take the
             // tag whole.
-            if (!isStructure && tag.OpcUaType is OpcUaDataType.Structure or OpcUaDataType.Boolean or OpcUaDataType.Byte or OpcUaDataType.Int16)
+            if (!isStructure && tag.OpcUaType is OpcUaDataType.String or OpcUaDataType.Boolean or OpcUaDataType.Byte or OpcUaDataType.Int16)
             {
                 return Refusal(ModbusServerRefusalReason.LengthOutOfRange);
             }
@@ -495,8 +495,8 @@ internal sealed class ModbusServerService : IModbusServerService, IRuntimeModbus
             return Refusal(ModbusServerRefusalReason.LengthOutOfRange);
         }
 
-        // Only Input variables take writes from clients; every other kind is served read only.
-        return entry.Writable && variableDefinition.Kind != VariableKind.Input ? Refusal(ModbusServerRefusalReason.SourceNotWritable) : null;
+        // Only Memory variables take writes from clients; every other kind is served read only.
+        return entry.Writable && variableDefinition.Kind != VariableKind.Memory ? Refusal(ModbusServerRefusalReason.SourceNotWritable) : null;
     }
 
     /// <summary>
