@@ -129,9 +129,9 @@ internal sealed class ModbusServerService : IModbusServerService, IRuntimeModbus
                 return ModbusServerStatus.Off;
             }
 
-            // Until StartRuntimeAsync has run, an enabled server reports RuntimeStopped whatever the
-            // listener says; after StopRuntimeAsync it goes back to RuntimeStopped, not to the
-            // listener's Stopped.
+            // Until StartRuntimeAsync has run, an enabled server reports RuntimeStopped whatever
+            // the listener says; after StopRuntimeAsync it goes back to RuntimeStopped, not to
+            // the listener's Off.
             return this.runtimeWanted ? this.listener.Status : ModbusServerStatus.RuntimeStopped;
         }
     }
@@ -465,9 +465,9 @@ internal sealed class ModbusServerService : IModbusServerService, IRuntimeModbus
             }
 
             (Device device, Tag tag) = couple.GetValueOrDefault();
-            // Only a structure place is refused for a tag of those types; other places take the
-            // tag whole.
-            if (!isStructure && tag.OpcUaType is OpcUaDataType.String or OpcUaDataType.Boolean or OpcUaDataType.Byte or OpcUaDataType.Int16)
+            // As for a variable below, a tag of a type declared after Double (text and the other
+            // non-numeric types) fits only a text place; other places take the tag whole.
+            if (!isStructure && tag.OpcUaType > OpcUaDataType.Double)
             {
                 return Refusal(ModbusServerRefusalReason.LengthOutOfRange);
             }
