@@ -68,8 +68,8 @@ public class DashboardCanvas : ComponentBase
     }
 
     private string CellStyle(ComponentViewModel vm, int collapsedLeadingRows) =>
-        $"grid-column:{vm.X + 1} / span {vm.W};" +
-        $"grid-row:{RuntimeY(vm, collapsedLeadingRows) + 1} / span {vm.H};" +
+        $"grid-column:{vm.Bounds.X + 1} / span {vm.Bounds.W};" +
+        $"grid-row:{RuntimeY(vm, collapsedLeadingRows) + 1} / span {vm.Bounds.H};" +
         $"z-index:{Math.Clamp(vm.Z, -1000000000, 1000000000)};";
 
     private static IDictionary<string, object?> ViewParameters(ComponentViewModel vm) => new Dictionary<string, object?> { ["Vm"] = vm };
@@ -81,10 +81,10 @@ public class DashboardCanvas : ComponentBase
     /// </summary>
     internal static int LeadingCollapsedRows(IReadOnlyList<ComponentViewModel> components)
     {
-        var interlock = components.OfType<InterlockStatusComponentViewModel>().FirstOrDefault(vm => vm.Y == 0 && !vm.OccupiesLayout);
-        return interlock is null || components.Any(vm => !ReferenceEquals(vm, interlock) && vm.Y < interlock.H)
+        var interlock = components.OfType<InterlockStatusComponentViewModel>().FirstOrDefault(vm => vm.Bounds.Y == 0 && !vm.OccupiesLayout);
+        return interlock is null || components.Any(vm => !ReferenceEquals(vm, interlock) && vm.Bounds.Y < interlock.Bounds.H)
             ? 0
-            : interlock.H;
+            : interlock.Bounds.H;
     }
 
     internal static int RuntimeRows(DashboardDefinition dashboard, IReadOnlyList<ComponentViewModel> components) =>
@@ -95,5 +95,5 @@ public class DashboardCanvas : ComponentBase
     /// the collapsed band is left unchanged.
     /// </summary>
     internal static int RuntimeY(ComponentViewModel component, int collapsedLeadingRows) =>
-        component.Y < collapsedLeadingRows ? component.Y : component.Y - collapsedLeadingRows;
+        component.Bounds.Y < collapsedLeadingRows ? component.Bounds.Y : component.Bounds.Y - collapsedLeadingRows;
 }

@@ -74,10 +74,10 @@ public partial class DashboardEditor : ComponentBase, IAsyncDisposable
             // space in the class list.
             builder.AddAttribute(21, "class", "dash-cell edit-cmp " + (vm.IsSelected ? "selected" : null));
             builder.AddAttribute(22, "data-id", vm.Component.Id);
-            builder.AddAttribute(23, "data-x", vm.X);
-            builder.AddAttribute(24, "data-y", vm.Y);
-            builder.AddAttribute(25, "data-w", vm.W);
-            builder.AddAttribute(26, "data-h", vm.H);
+            builder.AddAttribute(23, "data-x", vm.Bounds.X);
+            builder.AddAttribute(24, "data-y", vm.Bounds.Y);
+            builder.AddAttribute(25, "data-w", vm.Bounds.W);
+            builder.AddAttribute(26, "data-h", vm.Bounds.H);
             // The lambda captures this loop's vm, so each cell reports its own component.
             builder.AddAttribute<MouseEventArgs>(27, "oncontextmenu", EventCallback.Factory.Create<MouseEventArgs>(this, e => OnComponentContextMenu(vm, e)));
             builder.AddEventPreventDefaultAttribute(28, "oncontextmenu", true);
@@ -1089,13 +1089,13 @@ public partial class DashboardEditor : ComponentBase, IAsyncDisposable
                         builder.AddContent(587, "X");
                         builder.OpenElement(588, "input");
                         builder.AddAttribute(589, "type", "number");
-                        builder.AddAttribute(590, "value", BindConverter.FormatValue(BoundText(propertyVm.X), CultureInfo.InvariantCulture));
+                        builder.AddAttribute(590, "value", BindConverter.FormatValue(BoundText(propertyVm.Bounds.X), CultureInfo.InvariantCulture));
                         // The binder hands raw text to SetBound along with the current value,
                         // which it can fall back on when the text is not accepted. Invariant
                         // culture keeps the decimal form independent of the user's locale.
                         builder.AddAttribute<ChangeEventArgs>(591, "onchange", EventCallback.Factory.CreateBinder(this,
-                            RuntimeHelpers.CreateInferredBindSetter<string>(text => SetBound(v => propertyVm.X = v, text, propertyVm.X), BoundText(propertyVm.X)),
-                            BoundText(propertyVm.X), CultureInfo.InvariantCulture));
+                            RuntimeHelpers.CreateInferredBindSetter<string>(text => SetBound(v => propertyVm.Bounds.X = v, text, propertyVm.Bounds.X), BoundText(propertyVm.Bounds.X)),
+                            BoundText(propertyVm.Bounds.X), CultureInfo.InvariantCulture));
                         // SetUpdatesAttributeName tells the renderer that the browser changes
                         // "value", so the diff keeps the DOM value in step with the model.
                         builder.SetUpdatesAttributeName("value");
@@ -1109,10 +1109,10 @@ public partial class DashboardEditor : ComponentBase, IAsyncDisposable
                         builder.AddContent(595, "Y");
                         builder.OpenElement(596, "input");
                         builder.AddAttribute(597, "type", "number");
-                        builder.AddAttribute(598, "value", BindConverter.FormatValue(BoundText(propertyVm.Y), CultureInfo.InvariantCulture));
+                        builder.AddAttribute(598, "value", BindConverter.FormatValue(BoundText(propertyVm.Bounds.Y), CultureInfo.InvariantCulture));
                         builder.AddAttribute<ChangeEventArgs>(599, "onchange", EventCallback.Factory.CreateBinder(this,
-                            RuntimeHelpers.CreateInferredBindSetter<string>(text => SetBound(v => propertyVm.Y = v, text, propertyVm.Y), BoundText(propertyVm.Y)),
-                            BoundText(propertyVm.Y), CultureInfo.InvariantCulture));
+                            RuntimeHelpers.CreateInferredBindSetter<string>(text => SetBound(v => propertyVm.Bounds.Y = v, text, propertyVm.Bounds.Y), BoundText(propertyVm.Bounds.Y)),
+                            BoundText(propertyVm.Bounds.Y), CultureInfo.InvariantCulture));
                         builder.SetUpdatesAttributeName("value");
                         builder.CloseElement();
                         builder.CloseElement();
@@ -1124,10 +1124,10 @@ public partial class DashboardEditor : ComponentBase, IAsyncDisposable
                         builder.AddContent(603, (string)L["Layout_Width"]);
                         builder.OpenElement(604, "input");
                         builder.AddAttribute(605, "type", "number");
-                        builder.AddAttribute(606, "value", BindConverter.FormatValue(BoundText(propertyVm.W), CultureInfo.InvariantCulture));
+                        builder.AddAttribute(606, "value", BindConverter.FormatValue(BoundText(propertyVm.Bounds.W), CultureInfo.InvariantCulture));
                         builder.AddAttribute<ChangeEventArgs>(607, "onchange", EventCallback.Factory.CreateBinder(this,
-                            RuntimeHelpers.CreateInferredBindSetter<string>(text => SetBound(v => propertyVm.W = v, text, propertyVm.W), BoundText(propertyVm.W)),
-                            BoundText(propertyVm.W), CultureInfo.InvariantCulture));
+                            RuntimeHelpers.CreateInferredBindSetter<string>(text => SetBound(v => propertyVm.Bounds.W = v, text, propertyVm.Bounds.W), BoundText(propertyVm.Bounds.W)),
+                            BoundText(propertyVm.Bounds.W), CultureInfo.InvariantCulture));
                         builder.SetUpdatesAttributeName("value");
                         builder.CloseElement();
                         builder.CloseElement();
@@ -1139,10 +1139,10 @@ public partial class DashboardEditor : ComponentBase, IAsyncDisposable
                         builder.AddContent(611, (string)L["Layout_Height"]);
                         builder.OpenElement(612, "input");
                         builder.AddAttribute(613, "type", "number");
-                        builder.AddAttribute(614, "value", BindConverter.FormatValue(BoundText(propertyVm.H), CultureInfo.InvariantCulture));
+                        builder.AddAttribute(614, "value", BindConverter.FormatValue(BoundText(propertyVm.Bounds.H), CultureInfo.InvariantCulture));
                         builder.AddAttribute<ChangeEventArgs>(615, "onchange", EventCallback.Factory.CreateBinder(this,
-                            RuntimeHelpers.CreateInferredBindSetter<string>(text => SetBound(v => propertyVm.H = v, text, propertyVm.H), BoundText(propertyVm.H)),
-                            BoundText(propertyVm.H), CultureInfo.InvariantCulture));
+                            RuntimeHelpers.CreateInferredBindSetter<string>(text => SetBound(v => propertyVm.Bounds.H = v, text, propertyVm.Bounds.H), BoundText(propertyVm.Bounds.H)),
+                            BoundText(propertyVm.Bounds.H), CultureInfo.InvariantCulture));
                         builder.SetUpdatesAttributeName("value");
                         builder.CloseElement();
                         builder.CloseElement();

@@ -392,8 +392,8 @@ public partial class DashboardEditor : ComponentBase, IAsyncDisposable
         var layer = RenderedComponentLayer(vm.Z);
         // The grid CSS is 1-based while model positions are 0-based. For example, X=2 with W=3
         // gives "grid-column:3 / span 3".
-        return $"grid-column:{vm.X + 1} / span {vm.W};" +
-               $"grid-row:{vm.Y + 1} / span {vm.H};z-index:{layer};";
+        return $"grid-column:{vm.Bounds.X + 1} / span {vm.Bounds.W};" +
+               $"grid-row:{vm.Bounds.Y + 1} / span {vm.Bounds.H};z-index:{layer};";
     }
 
     /// <summary>

@@ -172,7 +172,7 @@ public partial class EditorPropertyPanel
     /// </summary>
     private static Action PresetAction(GaugeComponentViewModel gauge, GaugePreset preset) => () => gauge.ApplyPreset(preset);
 
-    private static Action GlyphAction(LedComponentSymbol led, FluentIconGlyph g) => () => SetGlyph(led, g.Glyph);
+    private static Action GlyphAction(IconComponentViewModel icon, FluentIconGlyph g) => () => SetGlyph(icon, g.Glyph);
 
     /// <summary>
     /// These closures read Editor when they run, not when they are created, so they act on whatever
@@ -202,5 +202,5 @@ public partial class EditorPropertyPanel
 
     private Action<string> TypeConfigurationChanged(SymbolTypeConfigurationDefinition configuration) => value => Editor.SetTypeConfiguration(configuration.Id, value);
 
-    private Action StateRemoved(LedComponentSymbol symbol, LedStateRowViewModel row) => () => RemoveState(symbol, row);
+    private Action StateRemoved(LedComponentViewModel symbol, LedStateRowViewModel row) => () => RemoveState(symbol, row);
 }

@@ -166,7 +166,7 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
     /// it shows its caption and is at most one row tall.
     /// </summary>
     internal static bool AnswerTakesTheTitle(ComponentViewModel command) =>
-        command is CommandComponentViewModel && command.HasCaption && !(command.H > 1);
+        command is CommandComponentViewModel && command.HasCaption && !(command.Bounds.H > 1);
 
     /// <summary>
     /// Safe to call twice: after the first call nothing is watched, so the second call detaches

@@ -199,8 +199,8 @@ public class DashboardScreenThumbnail : ComponentBase, IDisposable
         var runtimeY = DashboardCanvas.RuntimeY(vm, collapsedLeadingRows);
         // CSS grid lines are 1-based, so a tile at X = 0 with W = 3 becomes "grid-column:1 / span
         // 3".
-        return FormattableString.Invariant($"grid-column:{vm.X + 1} / span {vm.W};")
-            + FormattableString.Invariant($"grid-row:{runtimeY + 1} / span {vm.H};")
+        return FormattableString.Invariant($"grid-column:{vm.Bounds.X + 1} / span {vm.Bounds.W};")
+            + FormattableString.Invariant($"grid-row:{runtimeY + 1} / span {vm.Bounds.H};")
             + FormattableString.Invariant($"z-index:{Math.Clamp(vm.Z, -1000000000, 1000000000)};");
     }
 
