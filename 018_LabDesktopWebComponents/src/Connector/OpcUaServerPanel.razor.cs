@@ -25,7 +25,7 @@ public partial class OpcUaServerPanel : ObservingComponent, IDisposable
     /// <summary>The hosting page; receives the shared reply closure through <c>RunOpcUaCommandAsync</c>.</summary>
     [Parameter, EditorRequired] public Pages.Connector Page { get; set; } = null!;
     [Inject] private IStringLocalizer<OpcUaStrings> L { get; set; } = null!;
-    [Inject] private IStringLocalizer<OpcUaServerStrings> LayerText { get; set; } = null!;
+    [Inject] private IStringLocalizer<Lab.Desktop.Application.Resources.OpcUaServerStrings> LayerText { get; set; } = null!;
     [Inject] private OpcUaServerWorkspace Workspace { get; set; } = null!;
     [Inject] private ICommunicationService Communication { get; set; } = null!;
     [Inject] private IServerConfiguration ServerConfig { get; set; } = null!;

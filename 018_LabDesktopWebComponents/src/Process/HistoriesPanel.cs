@@ -1,8 +1,4 @@
-using DomainDaqCombinedChannelAggregation = Lab.Desktop.Domain.Features.Process.Definitions.DaqCombinedChannelAggregation;
-using DomainDaqSensorQuantity = Lab.Desktop.Domain.Features.Process.Definitions.DaqSensorQuantity;
-using DomainDaqChannel = Lab.Desktop.Domain.Features.Process.Definitions.DaqChannel;
 using DomainDaqHistory = Lab.Desktop.Domain.Features.Process.History.DaqHistory;
-using DomainDaqMemoryPoint = Lab.Desktop.Domain.Features.Process.History.DaqMemoryPoint;
 using DomainDaqSession = Lab.Desktop.Domain.Features.Process.Sessions.DaqSession;
 using Serilog;
 using Lab.Desktop.Application.Presentation.Process;
