@@ -513,9 +513,9 @@ public class ActionsFolderPanel : ComponentBase, IDisposable
     {
         var subject = command.Kind switch
         {
-            ProcessActionKind.UnitReport => FindReportLayout(command.ReportTemplateId)?.Name ?? L["Actions_NoReport"].Value,
+            ProcessActionKind.Report => FindReportLayout(command.ReportTemplateId)?.Name ?? L["Actions_NoReport"].Value,
             ProcessActionKind.LogicAction => FindLogicAction(command.LogicActionId)?.Name ?? L["Actions_NoLogicAction"].Value,
-            ProcessActionKind.DatabaseSaveValues => string.IsNullOrWhiteSpace(command.DatabaseTable)
+            ProcessActionKind.DatabaseRow => string.IsNullOrWhiteSpace(command.DatabaseTable)
                 ? L["Actions_NoDatabaseTable"].Value
                 : L["Actions_DatabaseTarget", command.DatabaseTable, FindDevice(command.DatabaseDeviceId)?.Name ?? L["Actions_NoDatabaseDevice"].Value].Value,
             _ => FindLabelTemplate(command.LabelTemplateId)?.Name ?? L["Actions_NoTemplate"].Value,

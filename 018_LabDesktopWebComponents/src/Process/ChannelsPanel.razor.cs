@@ -208,7 +208,7 @@ public partial class ChannelsPanel
     /// A caution class while some channels are still missing.
     /// </summary>
     private string? CoverageClass(Unit unit)
-        => Workspace.Coverage(Model, unit).Missing > 0 ? "as-units-missing" : null;
+        => Workspace.Coverage(Model, unit) is var (bound, total) && total - bound > 0 ? "as-units-missing" : null;
 
     /// <summary>
     /// The wording, on its own — localized through the page's own
@@ -287,9 +287,9 @@ public partial class ChannelsPanel
     {
         var sample = ValueReadout.Text(row.DataType switch
         {
-            ApplicationDataType.Boolean => true,
+            ApplicationDataType.Bool => true,
             ApplicationDataType.Integer => 24L,
-            ApplicationDataType.Double => 24.53,
+            ApplicationDataType.Real => 24.53,
             ApplicationDataType.String => "OK",
             ApplicationDataType.DateTime => DateTimeOffset.Now,
             ApplicationDataType.Color => "#2F6FED",

@@ -287,7 +287,7 @@ public partial class EvaluationPanel : ComponentBase
     private string LimitConsequence(CriterionLimitKind kind) => kind switch
     {
         CriterionLimitKind.FixedBand => L["Evaluation_LimitFixedBand"].Value,
-        CriterionLimitKind.Relative => L["Evaluation_LimitRelative"].Value,
+        CriterionLimitKind.RelativeToSetpoint => L["Evaluation_LimitRelative"].Value,
         _ => string.Empty,
     };
 
@@ -433,7 +433,7 @@ public partial class EvaluationPanel : ComponentBase
         {
             // The base exception is unwrapped so the refusal text is built from the underlying
             // cause rather than a wrapper.
-            Feed.Report(ConfigurationNameRefusalText.Of(exception.GetBaseException(), Vocabulary), isWarning: true);
+            Feed.Report(ConfigurationNameRefusalText.Of(exception.GetBaseException(), Vocabulary), isError: true);
         }
     }
 }

@@ -78,7 +78,7 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
         }
 
         // The interlock text is used only when no stopping actor is recorded.
-        if (run.TerminationReason == RunTerminationReason.Interlock)
+        if (run.TerminationReason == RunTerminationReason.StopInterlock)
         {
             return text["Histories_Interlock"];
         }

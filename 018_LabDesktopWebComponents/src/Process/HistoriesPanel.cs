@@ -240,7 +240,7 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
     /// </summary>
     internal static bool IsDeletable(DomainDaqSession run) =>
         run.State is not (DaqSessionState.Created
-            or DaqSessionState.Running or DaqSessionState.Paused);
+            or DaqSessionState.Running or DaqSessionState.Held);
 
     private bool CanCheck(DomainDaqSession run) =>
         CanManageHistories && !StationReadOnly && IsDeletable(run);
@@ -359,7 +359,7 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
     /// than "not active".
     /// </summary>
     private bool CanExportGlab => _selectedHistory is { State: DaqSessionState.Completed
-        or DaqSessionState.Canceled or DaqSessionState.Failed } && !_runVerbBusy;
+        or DaqSessionState.Aborted or DaqSessionState.Failed } && !_runVerbBusy;
 
     private bool CanImport => CanImportRun(CanExportData, StationReadOnly, _runVerbBusy);
 

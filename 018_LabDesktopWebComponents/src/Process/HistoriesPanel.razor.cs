@@ -552,8 +552,8 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
     /// </summary>
     internal static IReadOnlyList<DaqSessionState> StateFilterValues(string? filter) => filter switch
     {
-        "Histories_StateRunning" => [DaqSessionState.Running, DaqSessionState.Resumed],
-        "Histories_StateHeld" => [DaqSessionState.Paused],
+        "Histories_StateRunning" => [DaqSessionState.Running, DaqSessionState.Running],
+        "Histories_StateHeld" => [DaqSessionState.Held],
         "Histories_StateCompleted" => [DaqSessionState.Completed],
         "Histories_StateAborted" => [DaqSessionState.Aborted],
         "Histories_StateFailed" => [DaqSessionState.Failed],

@@ -162,11 +162,11 @@ public class ModelStopInterlockCard : ComponentBase, IDisposable
     private bool CanChangeStopInterlock => CanManage && !StopInterlockConfigurationLocked;
 
     /// <summary>
-    /// A unit holds the switch while it is busy, or while its interlock is in the Running or
-    /// TimingOut state.
+    /// A unit holds the switch while it is busy, or while its interlock is in the Normal or
+    /// Tripped state.
     /// </summary>
     internal static bool UnitHoldsTheSwitch(bool busy, StopInterlockState state)
-        => busy || state is StopInterlockState.Running or StopInterlockState.TimingOut;
+        => busy || state is StopInterlockState.Normal or StopInterlockState.Tripped;
 
     protected override void OnInitialized()
     {

@@ -329,7 +329,7 @@ public class ModelUnitsSection : ComponentBase
     /// unit with zero channels gets no class.
     /// </summary>
     private string? CoverageClass(Unit unit) =>
-        Workspace.Coverage(Model, unit).Total > 0 ? "as-units-missing" : null;
+        Workspace.Coverage(Model, unit).Item2 > 0 ? "as-units-missing" : null;
 
     /// <summary>
     /// Picking the unit first means that editing a code in the grid also opens that unit in the

@@ -420,7 +420,7 @@ public class ModelViewPanel : ComponentBase, IAsyncDisposable, IDisposable
         // Card has a value for every row that is not a screen, since screen rows return above.
         switch (row.Card!.Value)
         {
-            case ProcessViewCardKind.Run:
+            case ProcessViewCardKind.RunCommands:
                 builder.OpenComponent<ViewCardRun>(132);
                 builder.AddComponentParameter(133, "Options", Sample.StagingOptions);
                 builder.AddComponentParameter(134, "StagedProcedureId", Sample.StagedProcedureId);
@@ -468,7 +468,7 @@ public class ModelViewPanel : ComponentBase, IAsyncDisposable, IDisposable
 
                 break;
 
-            case ProcessViewCardKind.Channels:
+            case ProcessViewCardKind.ChannelChart:
                 builder.OpenComponent<ViewCardChannels>(150);
                 builder.AddComponentParameter(151, "Source", Sample);
                 builder.CloseComponent();

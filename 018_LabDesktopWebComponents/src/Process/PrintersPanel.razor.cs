@@ -34,10 +34,10 @@ public class PrintersPanel : ComponentBase
     /// <summary>Each (action, command) combination a unit carries a queue for.</summary>
     private static readonly (ProcessActionKind Kind, ProcessActionTrigger Trigger)[] Combinations =
     [
-        (ProcessActionKind.Label, ProcessActionTrigger.ActionStart),
-        (ProcessActionKind.Label, ProcessActionTrigger.ActionCompleted),
-        (ProcessActionKind.Report, ProcessActionTrigger.ActionStart),
-        (ProcessActionKind.Report, ProcessActionTrigger.ActionCompleted),
+        (ProcessActionKind.Label, ProcessActionTrigger.Start),
+        (ProcessActionKind.Label, ProcessActionTrigger.Completion),
+        (ProcessActionKind.Report, ProcessActionTrigger.Start),
+        (ProcessActionKind.Report, ProcessActionTrigger.Completion),
     ];
 
     /// <summary>

@@ -49,7 +49,7 @@ public partial class ProcedureDetailPanel : ComponentBase
 
     /// <summary>The abort check's limit — no check, or the severity that halts the run on NOK.</summary>
     private static IReadOnlyList<CriterionSeverity?> AbortSeverityOptions { get; } =
-        [null, CriterionSeverity.Advisory, CriterionSeverity.Discrepancy, CriterionSeverity.Blocking];
+        [null, CriterionSeverity.Minor, CriterionSeverity.Major, CriterionSeverity.Critical];
 
     private static readonly string WindowGlyph = NodeGlyphs.Commands;
     private static readonly string RecipeGlyph = ProcessGlyphs.ForKind(ProcessNodeKind.Recipe);
@@ -80,7 +80,7 @@ public partial class ProcedureDetailPanel : ComponentBase
     private IReadOnlyList<MetadataField> ProcedureCounterFields =>
     [
         .. Procedure.OrderedMetadataFields.Where(
-        metadata => metadata.Kind == MetadataFieldKind.Counter
+        metadata => metadata.Kind == MetadataFieldKind.Sequential
             && metadata.CounterScope is MetadataCounterScope.Procedure or MetadataCounterScope.Unit),
     ];
 
@@ -217,7 +217,7 @@ public partial class ProcedureDetailPanel : ComponentBase
         // Occurrence. The third argument records whether that Occurrence is armed selectably.
         _occurrenceChoices = [.. model.Occurrences
             .OrderBy(o => o.Name)
-            .Select(o => new OccurrenceChoice(o.Id, o.Name, o.ArmedMode == OccurrenceArmedMode.Selectable,
+            .Select(o => new OccurrenceChoice(o.Id, o.Name, o.ArmedMode == OccurrenceArmedMode.DuringProcedure,
                 procedure.Occurrences.Any(x => x.OccurrenceId == o.Id)))];
         // The chart source is re-pointed here so that it follows the Recipe of a newly supplied
         // Node.
@@ -289,7 +289,7 @@ public partial class ProcedureDetailPanel : ComponentBase
             // A blank or whitespace-only name restores the text box to the stored name, reports a
             // refusal and never reaches the save.
             _name = Procedure.Name;
-            Feed.Report(L["Procedure_NameRequired"], refused: true);
+            Feed.Report(L["Procedure_NameRequired"], isError: true);
             StateHasChanged();
             return;
         }
@@ -339,7 +339,7 @@ public partial class ProcedureDetailPanel : ComponentBase
         await CommitAsync(() =>
         {
             Procedure.ProductiveOutputMode = mode;
-            if (mode is ProductiveOutputMode.PerRun or ProductiveOutputMode.PerCycle)
+            if (mode is ProductiveOutputMode.PerCompletedRun or ProductiveOutputMode.PerCompletedCycle)
             {
                 // PerRun and PerCycle always count one unit of output per run or cycle, so any
                 // quantity typed for Fixed is replaced with 1.
@@ -361,7 +361,7 @@ public partial class ProcedureDetailPanel : ComponentBase
     private bool ProductiveOutputModeDisabled(ProductiveOutputMode mode) =>
         mode == ProductiveOutputMode.Disabled && ProcedureUsedByQuantityIndicator
         || mode != ProductiveOutputMode.Disabled && string.IsNullOrWhiteSpace(Procedure.ProductiveOutputUnit)
-        || mode == ProductiveOutputMode.PerCycle && Procedure.Mode != ProcessMode.Temporal;
+        || mode == ProductiveOutputMode.PerCompletedCycle && Procedure.Mode != ProcessMode.Temporal;
 
     private string? ProductiveOutputModeHint(ProductiveOutputMode mode)
     {
@@ -377,7 +377,7 @@ public partial class ProcedureDetailPanel : ComponentBase
             return L["Procedure_SetOutputUnitFirst"];
         }
 
-        return mode == ProductiveOutputMode.PerCycle && Procedure.Mode != ProcessMode.Temporal
+        return mode == ProductiveOutputMode.PerCompletedCycle && Procedure.Mode != ProcessMode.Temporal
             ? L["Procedure_CycleNeedsTemporal"].Value
             : null;
     }
@@ -388,8 +388,8 @@ public partial class ProcedureDetailPanel : ComponentBase
     private string ProductiveOutputModeLabel(ProductiveOutputMode mode) => mode switch
     {
         ProductiveOutputMode.Disabled => L["Procedure_OutputModeDisabled"],
-        ProductiveOutputMode.PerRun => L["Procedure_OutputModePerRun"],
-        ProductiveOutputMode.PerCycle => L["Procedure_OutputModePerCycle"],
+        ProductiveOutputMode.PerCompletedRun => L["Procedure_OutputModePerRun"],
+        ProductiveOutputMode.PerCompletedCycle => L["Procedure_OutputModePerCycle"],
         _ => L["Procedure_OutputModeFixed"],
     };
 
@@ -404,7 +404,7 @@ public partial class ProcedureDetailPanel : ComponentBase
         // refuse is also rejected, and that indicator is named in the report.
         if (Procedure.ProductivityEnabled && normalized is null)
         {
-            Feed.Report(L["Procedure_OutputUnitRequired"], refused: true);
+            Feed.Report(L["Procedure_OutputUnitRequired"], isError: true);
             StateHasChanged();
             return;
         }
@@ -412,7 +412,7 @@ public partial class ProcedureDetailPanel : ComponentBase
         QuantityIndicator? clash = Node.Model.QuantityRefusingOutputUnit(Procedure.Id, normalized);
         if (clash is not null)
         {
-            Feed.Report(L["Procedure_QuantityUnitClash", clash.Name], refused: true);
+            Feed.Report(L["Procedure_QuantityUnitClash", clash.Name], isError: true);
             StateHasChanged();
             return;
         }

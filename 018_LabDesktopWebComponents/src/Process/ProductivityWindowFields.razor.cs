@@ -62,7 +62,7 @@ public partial class ProductivityWindowFields : ComponentBase
     /// Localizes the visible selector entry.
     /// </summary>
     internal static string WindowUnitLabel(ProductivityTimeUnit unit, IStringLocalizer text)
-        => unit == ProductivityTimeUnit.Hours ? text["Window_UnitHours"] : text["Window_UnitDays"];
+        => unit == ProductivityTimeUnit.Hour ? text["Window_UnitHours"] : text["Window_UnitDays"];
 
     /// <summary>
     /// Writes to the Unit when one is set, otherwise to the model, and reverts that same field if

@@ -145,7 +145,7 @@ public partial class RecipePanel : ComponentBase
     }
 
     private string TimeCountingConsequence(SegmentRow row) =>
-        row.TimeCounting == SegmentTimeCounting.WaitsForGoal
+        row.TimeCounting == SegmentTimeCounting.WaitUntilDelivered
             ? L["Recipe_TimeCountingWaitEffect"]
             : L["Recipe_TimeCountingSendEffect"];
 
@@ -198,7 +198,7 @@ public partial class RecipePanel : ComponentBase
         if (name.Length == 0)
         {
             _name = Recipe.Name;
-            Feed.Report(L["Recipe_NameRequired"], failed: true);
+            Feed.Report(L["Recipe_NameRequired"], isError: true);
             return;
         }
         _name = name;
@@ -342,7 +342,7 @@ public partial class RecipePanel : ComponentBase
         var segment = new RecipeSegment
         {
             RecipeId = Recipe.Id,
-            Kind = SegmentKind.Hold,
+            Kind = SegmentKind.Soak,
             DurationMs = 60000,
             Order = Recipe.Segments.Count,
         };

@@ -466,7 +466,7 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
         draft.Shape = option.Shape;
         // A new source resets format, decimals and confirmation, so a previous confirmation never
         // carries over to different data.
-        draft.ValueFormat = LabelValueFormat.AsRecorded;
+        draft.ValueFormat = LabelValueFormat.Default;
         draft.DecimalPlaces = null;
         draft.Confirmed = false;
     }
@@ -513,14 +513,14 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
                 SourceId = draft.SourceId,
                 SourceCycleIndex = draft.SourceCycleIndex,
                 ValueFormat = draft.Shape == SourceValueShape.DateTime
-                    ? draft.ValueFormat : LabelValueFormat.AsRecorded,
+                    ? draft.ValueFormat : LabelValueFormat.Default,
                 DecimalPlaces = draft.Shape == SourceValueShape.Number ? draft.DecimalPlaces : null,
             }).ToArray();
             var artifact = await Labels.GenerateHistoricalArtifactAsync(
                 session, templateId, mappings);
             // The artifact is already stored by now, so success is reported even when the panel
             // has since moved to another run.
-            Feed.Report(L["RunLabels_Recorded", artifact.TemplateName], error: false);
+            Feed.Report(L["RunLabels_Recorded", artifact.TemplateName], isError: false);
             if (_loadedSessionId != session.Id) return;
             ClearTemplateSelection();
             await TryReloadArtifactsAsync(session);
@@ -692,7 +692,7 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
         var model = _models.FirstOrDefault(model => model.Units.Any(unit => unit.Id == unitId));
         var unit = model?.FindUnit(unitId);
         var configured = model is not null && unit is not null
-            ? model.PrinterQueueFor(unit, ProcessActionKind.Start, artifact.Trigger)
+            ? model.PrinterQueueFor(unit, ProcessActionKind.Label, artifact.Trigger)
             : null;
         // A configured queue is suggested only if it is installed here, matched
         // case-insensitively, and returned in the installed spelling.
@@ -937,7 +937,7 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
 
     private static string TerminationText(RunTerminationReason reason) => reason switch
     {
-        RunTerminationReason.Interlock => "Interlock",
+        RunTerminationReason.StopInterlock => "Interlock",
         _ => "None",
     };
 

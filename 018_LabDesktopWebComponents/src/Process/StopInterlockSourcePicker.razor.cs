@@ -30,7 +30,7 @@ public class StopInterlockSourcePicker : ComponentBase
     [Inject] private IStringLocalizer<WebProcessStrings> L { get; set; } = null!;
 
     /// <summary>The source being configured.</summary>
-    [Parameter, EditorRequired] public StopInterlockSource Source { get; set; } = null!;
+    [Parameter, EditorRequired] public StopInterlockSource Source { get; set; }
 
     /// <summary>True when both combos lock.</summary>
     [Parameter] public bool Disabled { get; set; }

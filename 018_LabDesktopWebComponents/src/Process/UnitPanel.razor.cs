@@ -66,9 +66,9 @@ public partial class UnitPanel
         : awaitingSetpoints ? (text["UnitStatus_WaitingSetpoints"].Value, "as-pill-caution", DotState.Caution)
         : state switch
         {
-            DaqSessionState.Recording => (text["UnitStatus_Recording"].Value, "as-pill-success", DotState.Success),
+            DaqSessionState.Running => (text["UnitStatus_Recording"].Value, "as-pill-success", DotState.Success),
             DaqSessionState.Held => (text["UnitStatus_Held"].Value, "as-pill-caution", DotState.Caution),
-            DaqSessionState.Finalizing => (text["UnitStatus_Saving"].Value, string.Empty, DotState.Neutral),
+            DaqSessionState.Saving => (text["UnitStatus_Saving"].Value, string.Empty, DotState.Neutral),
             null => (text["UnitStatus_Preparing"].Value, string.Empty, DotState.Neutral),
             _ => (text["UnitStatus_Finalizing"].Value, string.Empty, DotState.Neutral),
         };

@@ -224,8 +224,8 @@ public class UnitPrintersPanel : ComponentBase
     /// </summary>
     private static readonly (ProcessActionKind Kind, ProcessActionTrigger Trigger)[] Combinations =
     [
-        (ProcessActionKind.Document, ProcessActionTrigger.Start),
-        (ProcessActionKind.Document, ProcessActionTrigger.Completion),
+        (ProcessActionKind.Report, ProcessActionTrigger.Start),
+        (ProcessActionKind.Report, ProcessActionTrigger.Completion),
         (ProcessActionKind.Report, ProcessActionTrigger.Start),
         (ProcessActionKind.Report, ProcessActionTrigger.Completion),
     ];

@@ -826,7 +826,7 @@ public partial class UnitViewPanel : ComponentBase, IAsyncDisposable
                 // without a case render an empty slot.
                 switch (row.Card!.Value)
                 {
-                    case ProcessViewCardKind.Run:
+                    case ProcessViewCardKind.RunState:
                         builder.OpenComponent<ViewCardRun>(22);
                         builder.AddComponentParameter(23, "Permitted", CanOperate);
                         builder.AddComponentParameter(24, "Options", StagingOptions);

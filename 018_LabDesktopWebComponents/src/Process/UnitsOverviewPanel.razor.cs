@@ -67,9 +67,9 @@ public partial class UnitsOverviewPanel : IDisposable
             {
                 case StopInterlockState.Tripped:
                     return (L["UnitStatus_StopTripped"], "as-overview-status-critical");
-                case StopInterlockState.Held:
+                case StopInterlockState.AwaitingReset:
                     return (L["UnitStatus_AwaitingReset"], "as-overview-status-caution");
-                case StopInterlockState.Pending:
+                case StopInterlockState.Unavailable:
                     return (L["UnitStatus_StopUnavailable"], "as-overview-status-caution");
             }
         }
