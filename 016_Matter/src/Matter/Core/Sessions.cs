@@ -59,7 +59,18 @@ public sealed class UnsecureSession : MatterSession
     /// <summary>Whether its messages ask for a reliable acknowledgement (MRP, §4.12).</summary>
     public bool UseMRP { get; init; }
 
-    public override byte[] Encode(MessageFrame frame) => frame.Serialize();
+    /// <summary>
+    /// The message in plain text. The initiator's unsecured messages name no destination node
+    /// (§4.13.2.1): the peer is the one the connection reaches.
+    /// </summary>
+    public override byte[] Encode(MessageFrame frame)
+    {
+        ArgumentNullException.ThrowIfNull(frame);
+        return frame.MessagePayload.ExchangeFlags.HasFlag(ExchangeFlags.Initiator)
+            ? new MessageFrame(frame.MessageFlags, frame.SessionID, frame.SecurityFlags, frame.MessageCounter,
+                frame.SourceNodeID, 0, 0, frame.MessagePayload).Serialize()
+            : frame.Serialize();
+    }
 
     public override MessageFrame Decode(byte[] datagram) => MessageFrame.Deserialize(datagram, true);
 }
