@@ -49,6 +49,26 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         }
     }
 
+    /// <summary>
+    /// Marks each session's productivity projection as current once its rows are written, so a
+    /// later start does not rebuild it.
+    /// </summary>
+    private async Task ArchiveUnitsAsync(IEnumerable<Guid> sessionIds)
+    {
+        await using var scope = scopeFactory.CreateAsyncScope();
+        var repository = scope.ServiceProvider.GetRequiredService<IDaqSessionRepository>();
+        foreach (var sessionId in sessionIds)
+        {
+            var session = sessions.TryGetValue(sessionId, out var live)
+                ? live
+                : await repository.GetAsync(sessionId, CancellationToken.None).ConfigureAwait(false);
+            if (session is null || session.IsProductivityProjectionCurrent)
+                continue;
+            session.IsProductivityProjectionCurrent = true;
+            await repository.SaveAsync(session, CancellationToken.None).ConfigureAwait(false);
+        }
+    }
+
     private async Task ProcessSessionsAsync(IReadOnlyList<ProcessModel> models, CancellationToken ct)
     {
         // The cancellation token only cancels the wait. Once the gate is held, the status changes
@@ -98,14 +118,14 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         {
             Kind = EventJournalKind.Occurrence,
             UnitId = unitId,
-            Scope = OccurrenceEventScope.Any,
+            Scope = null,
             ObservationId = observationId,
             Offset = offset,
             Limit = limit,
         }, ct).ConfigureAwait(false);
         // The journal applies offset and limit before this filter, so a page can hold fewer than
         // limit events even when more exist.
-        return entries.OfType<OccurrenceEvent>().Where(IsScopeGlobal).ToList();
+        return entries.OfType<OccurrenceEvent>().Where(DelegateCache.Instance.IsScopeGlobal).ToList();
     }
 
     private static async Task<RunSnapshot?> LoadRunRecordAsync(IDaqAcquisitionStore store, Guid runId)

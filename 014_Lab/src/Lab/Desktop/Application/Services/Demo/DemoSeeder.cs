@@ -184,12 +184,12 @@ public sealed partial class DemoSeeder
         // These kinds are seeded enabled and come first, in this order, with Order 0 to 5.
         ProcessViewCardKind[] cardKinds =
         [
-            ProcessViewCardKind.UnitSummary,
-            ProcessViewCardKind.Procedures,
-            ProcessViewCardKind.Metadata,
-            ProcessViewCardKind.RunHistory,
-            ProcessViewCardKind.Evaluations,
-            ProcessViewCardKind.Labels,
+            ProcessViewCardKind.RunState,
+            ProcessViewCardKind.RunCommands,
+            ProcessViewCardKind.Staging,
+            ProcessViewCardKind.Comments,
+            ProcessViewCardKind.Occurrences,
+            ProcessViewCardKind.QuickActions,
         ];
         int order = 0;
         foreach (ProcessViewCardKind kind in cardKinds)
@@ -294,6 +294,9 @@ public sealed partial class DemoSeeder
             Description = "The recorded temperature of whichever unit opens it.",
             Icon = "Temperature",
             ModelId = model.Id,
+            // The chart fills the whole 24 by 12 grid.
+            Columns = 24,
+            Rows = 12,
         };
         DashboardComponent chart = componentCatalog.CreateComponent(componentCatalog.Find("LineChart"), new CellRect(0, 0, 24, 12));
         chart.PropertiesJson = ComponentCatalog.Serialize(new LineChartProperties
@@ -348,8 +351,8 @@ public sealed partial class DemoSeeder
             BuildLabelMapping("REVISION", LabelFieldSourceKind.ModelRevision),
             BuildLabelMapping("UNIT", LabelFieldSourceKind.UnitName),
             BuildLabelMapping("PROCEDURE", LabelFieldSourceKind.ProcedureName),
-            BuildLabelMapping("SERIAL", LabelFieldSourceKind.MetadataField, serialFieldId),
-            BuildLabelMapping("STARTED", LabelFieldSourceKind.RunStarted),
+            BuildLabelMapping("SERIAL", LabelFieldSourceKind.Metadata, serialFieldId),
+            BuildLabelMapping("STARTED", LabelFieldSourceKind.RunStartedAt),
             BuildLabelMapping("RUN_ID", LabelFieldSourceKind.RunId),
         ];
     }
