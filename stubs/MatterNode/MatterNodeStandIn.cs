@@ -3,7 +3,8 @@
 // CASE responder it checks Sigma1's destination id against its Fabric, answers Sigma2 with its
 // operational certificate and signature, checks Sigma3 and confirms the session with a status report;
 // over the secure session it answers Read Requests with a Report Data and Write Requests with a
-// Write Response, from the attribute table it holds. Every reliable message is acknowledged on its reply.
+// Write Response, from the attribute table it holds, and the On/Off cluster's Off, On and Toggle
+// commands (0, 1, 2) with a status in the Invoke Response. Every reliable message is acknowledged on its reply.
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
@@ -117,6 +118,7 @@ public sealed class MatterNodeStandIn : IAsyncDisposable
             (0, ProtocolOpCode.CASESigma3) => Sigma3(request),
             (InteractionModel, ProtocolOpCode.ReadRequest) => (ProtocolOpCode.ReportData, InteractionModel, Report(request)),
             (InteractionModel, ProtocolOpCode.WriteRequest) => (ProtocolOpCode.WriteResponse, InteractionModel, Write(request)),
+            (InteractionModel, ProtocolOpCode.InvokeRequest) => (ProtocolOpCode.InvokeResponse, InteractionModel, Invoke(request)),
             _ => null,
         };
         if (answer is not { } reply)
@@ -307,6 +309,75 @@ public sealed class MatterNodeStandIn : IAsyncDisposable
                 AddPath(response, 0, path.Item1, path.Item2, path.Item3);
                 response.AddStructure(1).AddUInt8(0, 0).EndContainer();
                 response.EndContainer();
+            }
+
+            tlv.CloseContainer();
+        }
+
+        return response.EndContainer().AddUInt8(255, 12).EndContainer().Serialize();
+    }
+
+    /// <summary>
+    /// Runs the commands of an Invoke Request: Off, On and Toggle of the On/Off cluster (0x0006) set
+    /// its OnOff attribute; any other command is answered with status UnsupportedCommand (0x81).
+    /// </summary>
+    private byte[] Invoke(byte[] invokeRequest)
+    {
+        var tlv = new MatterTLV(invokeRequest);
+        var response = new MatterTLV().AddStructure().AddBool(0, false).AddArray(1);
+        tlv.OpenStructure();
+        while (!tlv.IsEndContainerNext())
+        {
+            var tag = tlv.PeekTagNumber();
+            if (tag != 2)
+            {
+                tlv.GetObject(tag);
+                continue;
+            }
+
+            tlv.OpenArray(2);
+            while (!tlv.IsEndContainerNext())
+            {
+                tlv.OpenStructure();
+                ulong endpoint = 0, cluster = 0, command = 0;
+                while (!tlv.IsEndContainerNext())
+                {
+                    var field = tlv.PeekTagNumber();
+                    if (field != 0)
+                    {
+                        tlv.GetObject(field);
+                        continue;
+                    }
+
+                    tlv.OpenList(0);
+                    while (!tlv.IsEndContainerNext())
+                    {
+                        var part = tlv.PeekTagNumber();
+                        var value = tlv.GetObject(part) is ulong unsigned ? unsigned : 0;
+                        if (part == 0) endpoint = value;
+                        if (part == 1) cluster = value;
+                        if (part == 2) command = value;
+                    }
+
+                    tlv.CloseContainer();
+                }
+
+                tlv.CloseContainer();
+                byte status = 0;
+                if (cluster == 0x0006 && command <= 2)
+                {
+                    var on = command == 2 ? Get((ushort)endpoint, 0x0006, 0) is not true : command == 1;
+                    Set((ushort)endpoint, 0x0006, 0, on);
+                }
+                else
+                {
+                    status = 0x81;
+                }
+
+                response.AddStructure().AddStructure(1)
+                    .AddList(0).AddUInt16(0, (ushort)endpoint).AddUInt32(1, (uint)cluster).AddUInt32(2, (uint)command).EndContainer()
+                    .AddStructure(1).AddUInt8(0, status).EndContainer()
+                    .EndContainer().EndContainer();
             }
 
             tlv.CloseContainer();

@@ -56,15 +56,20 @@ public class MatterRuntimeTests
         {
             device.Set(1, 0x0402, 0, (short)2150);
             device.Set(1, 0x0202, 2, (byte)10);
+            device.Set(1, 0x0006, 0, false);
             using var driver = new MatterProtocolDriver(() => new MatterController(fabric));
             var td = driver.BrowseAndGenerateTD("Room", Endpoint(NodeId))!;
-            td.Properties!["Temperature"] = RuntimeRun.Point(new JObject { ["href"] = "1/1026/0", ["type"] = "xsd:short" });
+            td.Properties!["Light"] = RuntimeRun.Point(new JObject { ["href"] = "1/6/0", ["type"] = "xsd:boolean" });
+            td.Properties["Temperature"] = RuntimeRun.Point(new JObject { ["href"] = "1/1026/0", ["type"] = "xsd:short" });
             td.Properties["Fan"] = RuntimeRun.Point(new JObject { ["href"] = "1/514/2", ["type"] = "xsd:byte" });
             using var run = await RuntimeRun.ImportAsync(driver, td);
 
             Assert.Equal((short)2150, await run.ReadAsync("Room:Temperature"));
             Assert.True(run.Runtime.WriteTag("Room:Fan", (byte)40));
             Assert.Equal(40UL, device.Get(1, 0x0202, 2));
+            // The lamp is switched by the On/Off cluster's On command, not by an attribute write.
+            Assert.True(run.Runtime.WriteTag("Room:Light", true));
+            Assert.Equal(true, device.Get(1, 0x0006, 0));
             Assert.Equal(1, device.SessionsEstablished);
         }
     }
