@@ -97,4 +97,24 @@ public class MatterDriverTests
             new Progress<MatterPairingProgress>(), CancellationToken.None));
         Assert.Equal(failure, refused.Failure);
     }
+
+    [Fact]
+    public async Task TheFabricKeepsItsRootKeyAndItsNodesAcrossASave()
+    {
+        var path = Path.Combine(Path.GetTempPath(), $"matter-{Guid.NewGuid():N}", "fabric.json");
+        var fabric = Fabric.Load(path);
+        using var nodeKey = System.Security.Cryptography.ECDsa.Create(System.Security.Cryptography.ECCurve.NamedCurves.nistP256);
+        fabric.AddNode(new Node { NodeId = 0xC5, LastKnownIpAddress = "127.0.0.1", LastKnownPort = 5540, SubjectPublicKey = nodeKey, IsCommissioned = true });
+        await fabric.SaveAsync();
+
+        var loaded = Fabric.Load(path);
+        // The compressed fabric id and the IPK derive from the root key, the fabric id and the epoch key.
+        Assert.Equal(fabric.CompressedFabricId, loaded.CompressedFabricId);
+        Assert.Equal(fabric.OperationalIPK, loaded.OperationalIPK);
+        var node = Assert.Single(loaded.Nodes.Values);
+        Assert.Equal((0xC5UL, (ushort)5540), (node.NodeId, node.LastKnownPort));
+        Assert.Equal(nodeKey.ExportParameters(false).Q.X, node.SubjectPublicKey!.ExportParameters(false).Q.X);
+        Assert.True(loaded.UpdateNodeWithIPAddress("00000000000000C5", "127.0.0.2", 5541));
+        Directory.Delete(Path.GetDirectoryName(path)!, true);
+    }
 }
