@@ -117,4 +117,18 @@ public class MatterDriverTests
         Assert.True(loaded.UpdateNodeWithIPAddress("00000000000000C5", "127.0.0.2", 5541));
         Directory.Delete(Path.GetDirectoryName(path)!, true);
     }
+
+    [Fact]
+    public void AnOperationalAnnouncementGivesTheAddressOfANodeOfThisFabricOnly()
+    {
+        var lamp = new Makaretu.Dns.DomainName("lamp.local");
+        var resolved = Opc.Ua.Edge.Translator.ProtocolDrivers.MatterController.ResolveOperationalAdvertisements(
+            [
+                new Makaretu.Dns.SRVRecord { Name = new("00000000000000AB-00000000000000C5._matter._tcp.local"), Target = lamp, Port = 5540 },
+                new Makaretu.Dns.SRVRecord { Name = new("00000000000000AC-00000000000000C6._matter._tcp.local"), Target = lamp, Port = 5540 },
+            ],
+            [new Makaretu.Dns.ARecord { Name = lamp, Address = System.Net.IPAddress.Loopback }],
+            Convert.FromHexString("00000000000000AB"));
+        Assert.Equal(("00000000000000C5", System.Net.IPAddress.Loopback, (ushort)5540), Assert.Single(resolved));
+    }
 }
