@@ -32,7 +32,7 @@ internal sealed partial class ConfigurationRenameService
         // Published references are counted from the address replacements, while visualization
         // bindings are counted from the tag key replacements; both sets come from the same
         // preliminary operation.
-        var publishedReferences = await this.projectReferences.A(
+        var publishedReferences = await this.projectReferences.PlanRewriteAsync(
             preliminary.AddressReplacements,
             cancellationToken);
         var visualizationReferences = await BindingRenamePlan.CountAffectedAsync(

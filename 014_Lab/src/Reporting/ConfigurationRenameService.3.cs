@@ -93,7 +93,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
             .AcquireConfigurationMutationLeaseAsync(cancellationToken);
         await using (configurationLease)
         {
-            var addressPlan = await this.projectReferences.A(
+            var addressPlan = await this.projectReferences.PlanRewriteAsync(
                 operation.AddressReplacements,
                 cancellationToken,
                 null,
@@ -102,7 +102,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
                 this.processService,
                 operation.TagKeyReplacements,
                 cancellationToken);
-            var textualReferenceMutation = v.A(
+            var textualReferenceMutation = StagedMetadataMutation.Create(
                 this.processRunConsole,
                 operation.StagedMetadataRename);
             var metadataStaged = false;
@@ -113,7 +113,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
                 // them in reverse.
                 await addressPlan.Apply(cancellationToken);
                 await bindingPlan.ApplyAsync(cancellationToken);
-                textualReferenceMutation.A();
+                textualReferenceMutation.Apply();
                 metadataStaged = true;
                 await operation.Apply(cancellationToken);
             }
@@ -131,7 +131,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
                         list);
                 }
 
-                TryRollback(textualReferenceMutation.a, "staged metadata", list);
+                TryRollback(textualReferenceMutation.Rollback, "staged metadata", list);
                 await RollbackAsync(
                     bindingPlan.RollbackAsync,
                     "Process bindings",
