@@ -24,18 +24,18 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
         return kind switch
         {
             ConfigurationRenameKind.Device => await BuildDeviceOperationAsync(entityId, name, null, cancellationToken, null),
-            ConfigurationRenameKind.Tag => await BuildFolderOperationAsync(entityId, name, cancellationToken),
+            ConfigurationRenameKind.Tag => await BuildTagOperationAsync(entityId, name, cancellationToken),
             ConfigurationRenameKind.Variable => BuildVariableOperation(entityId, name),
             ConfigurationRenameKind.Alarm => BuildAlarmOperation(entityId, name),
-            ConfigurationRenameKind.Recipe => await BuildUserAssetOperationAsync(UserAssetKind.Recipe, entityId, name, cancellationToken),
-            ConfigurationRenameKind.Task => await BuildUserAssetOperationAsync(UserAssetKind.Task, entityId, name, cancellationToken),
-            ConfigurationRenameKind.Report => await BuildUserAssetOperationAsync(UserAssetKind.Report, entityId, name, cancellationToken),
-            ConfigurationRenameKind.ProcessModel => await BuildUnitOperationAsync(entityId, name, cancellationToken),
-            ConfigurationRenameKind.ProcessUnit => await BuildChannelOperationAsync(entityId, name, cancellationToken),
-            ConfigurationRenameKind.ProcessChannel => await BuildProcessUnitOperationAsync(entityId, name, cancellationToken),
-            ConfigurationRenameKind.ProcessEvaluation => await BuildLocalOperationAsync(entityId, name, cancellationToken),
-            ConfigurationRenameKind.ProcessCriterion => await BuildTagOperationAsync(entityId, name, cancellationToken),
-            ConfigurationRenameKind.ProcessMetadata => await BuildMetadataOperationAsync(entityId, name, cancellationToken),
+            ConfigurationRenameKind.Image => await BuildUserAssetOperationAsync(UserAssetKind.Image, entityId, name, cancellationToken),
+            ConfigurationRenameKind.Icon => await BuildUserAssetOperationAsync(UserAssetKind.Icon, entityId, name, cancellationToken),
+            ConfigurationRenameKind.Color => await BuildUserAssetOperationAsync(UserAssetKind.Color, entityId, name, cancellationToken),
+            ConfigurationRenameKind.ProcessModel => await BuildProcessModelOperationAsync(entityId, name, cancellationToken),
+            ConfigurationRenameKind.ProcessUnit => await BuildUnitOperationAsync(entityId, name, cancellationToken),
+            ConfigurationRenameKind.ProcessChannel => await BuildChannelRenameOperationAsync(entityId, name, cancellationToken),
+            ConfigurationRenameKind.ProcessEvaluation => await BuildEvaluationOperationAsync(entityId, name, cancellationToken),
+            ConfigurationRenameKind.ProcessCriterion => await BuildCriterionRenameOperationAsync(entityId, name, cancellationToken),
+            ConfigurationRenameKind.ProcessMetadata => await BuildMetadataFieldOperationAsync(entityId, name, cancellationToken),
             _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, null)
         };
     }
