@@ -11,6 +11,7 @@ using Lab.Desktop.Application.Licensing;
 using Lab.Desktop.Application.Mcp;
 using Lab.Desktop.Application.Models.Charting;
 using Lab.Desktop.Application.Notifications;
+using Lab.Desktop.Application.Presentation.Connector;
 using Lab.Desktop.Application.Presentation.Feedback;
 using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Application.Services.Communication;
