@@ -1228,8 +1228,8 @@ public class DriverPanel : ComponentBase
         ConnectionHealth health) => health switch
     {
         ConnectionHealth.Online => Lab.Desktop.Web.Components.Shared.DataDisplay.StateDot.DotState.Success,
-        ConnectionHealth.Reconnecting => Lab.Desktop.Web.Components.Shared.DataDisplay.StateDot.DotState.Caution,
-        ConnectionHealth.Failed => Lab.Desktop.Web.Components.Shared.DataDisplay.StateDot.DotState.Critical,
+        ConnectionHealth.Partial => Lab.Desktop.Web.Components.Shared.DataDisplay.StateDot.DotState.Caution,
+        ConnectionHealth.Offline => Lab.Desktop.Web.Components.Shared.DataDisplay.StateDot.DotState.Critical,
         _ => Lab.Desktop.Web.Components.Shared.DataDisplay.StateDot.DotState.Neutral
     };
 }

@@ -195,9 +195,9 @@ public class DriversPanel : ComponentBase
     /// </summary>
     private static StateDot.DotState HealthDot(ConnectionHealth health) => health switch
     {
-        ConnectionHealth.Valid => StateDot.DotState.Success,
-        ConnectionHealth.Caution => StateDot.DotState.Caution,
-        ConnectionHealth.Incomplete => StateDot.DotState.Critical,
+        ConnectionHealth.Online => StateDot.DotState.Success,
+        ConnectionHealth.Partial => StateDot.DotState.Caution,
+        ConnectionHealth.Offline => StateDot.DotState.Critical,
         _ => StateDot.DotState.Neutral,
     };
 }

@@ -671,9 +671,9 @@ public class ModbusServerPanel : ObservingComponent
     /// The server's health as the header dot tints it.
     private static StateDot.DotState HealthDot(Application.Presentation.Connector.ConnectionHealth health) => health switch
     {
-        Application.Presentation.Connector.ConnectionHealth.Settled => StateDot.DotState.Success,
-        Application.Presentation.Connector.ConnectionHealth.Late => StateDot.DotState.Caution,
-        Application.Presentation.Connector.ConnectionHealth.Faulted => StateDot.DotState.Critical,
+        Application.Presentation.Connector.ConnectionHealth.Online => StateDot.DotState.Success,
+        Application.Presentation.Connector.ConnectionHealth.Partial => StateDot.DotState.Caution,
+        Application.Presentation.Connector.ConnectionHealth.Offline => StateDot.DotState.Critical,
         _ => StateDot.DotState.Neutral,
     };
 

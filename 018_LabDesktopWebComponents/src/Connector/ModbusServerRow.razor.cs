@@ -65,8 +65,8 @@ public class ModbusServerRow : ObservingComponent
 	private static StateDot.DotState HealthDot(ConnectionHealth health) => health switch
 	{
 		ConnectionHealth.Online => StateDot.DotState.Success,
-		ConnectionHealth.Audit => StateDot.DotState.Caution,
-		ConnectionHealth.Block => StateDot.DotState.Critical,
+		ConnectionHealth.Partial => StateDot.DotState.Caution,
+		ConnectionHealth.Offline => StateDot.DotState.Critical,
 		_ => StateDot.DotState.Neutral
 	};
 }

@@ -93,9 +93,9 @@ public class MqttBrokerPanel : ComponentBase
     /// </summary>
     private static StateDot.DotState HealthDot(ConnectionHealth health) => health switch
     {
-        ConnectionHealth.Connected => StateDot.DotState.Success,
-        ConnectionHealth.Paused => StateDot.DotState.Caution,
-        ConnectionHealth.Error => StateDot.DotState.Critical,
+        ConnectionHealth.Online => StateDot.DotState.Success,
+        ConnectionHealth.Partial => StateDot.DotState.Caution,
+        ConnectionHealth.Offline => StateDot.DotState.Critical,
         _ => StateDot.DotState.Neutral
     };
 

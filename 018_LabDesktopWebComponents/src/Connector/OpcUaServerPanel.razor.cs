@@ -171,7 +171,7 @@ public partial class OpcUaServerPanel : ObservingComponent, IDisposable
     internal static StateDot.DotState HealthDot(ConnectionHealth health) => health switch
     {
         ConnectionHealth.Online => StateDot.DotState.Success,
-        ConnectionHealth.Degraded => StateDot.DotState.Caution,
+        ConnectionHealth.Partial => StateDot.DotState.Caution,
         ConnectionHealth.Offline => StateDot.DotState.Critical,
         _ => StateDot.DotState.Neutral,
     };

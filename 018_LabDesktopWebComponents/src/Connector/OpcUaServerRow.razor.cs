@@ -69,8 +69,8 @@ public class OpcUaServerRow : ObservingComponent
     /// </summary>
     private static StateDot.DotState HealthDot(ConnectionHealth health) => health switch
     {
-        ConnectionHealth.Connected => StateDot.DotState.Success,
-        ConnectionHealth.Degraded => StateDot.DotState.Caution,
+        ConnectionHealth.Online => StateDot.DotState.Success,
+        ConnectionHealth.Partial => StateDot.DotState.Caution,
         ConnectionHealth.Refused => StateDot.DotState.Critical,
         _ => StateDot.DotState.Neutral,
     };

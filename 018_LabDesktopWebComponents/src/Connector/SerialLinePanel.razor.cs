@@ -79,7 +79,7 @@ public partial class SerialLinePanel
     private static StateDot.DotState HealthDot(ConnectionHealth health) => health switch
     {
         ConnectionHealth.Success => StateDot.DotState.Success,
-        ConnectionHealth.Caution => StateDot.DotState.Caution,
+        ConnectionHealth.Partial => StateDot.DotState.Caution,
         ConnectionHealth.Critical => StateDot.DotState.Critical,
         _ => StateDot.DotState.Neutral,
     };

@@ -301,9 +301,9 @@ public partial class StationBrokerPanel : ObservingComponent
 
     private static DotState HealthDot(ConnectionHealth health) => health switch
     {
-        ConnectionHealth.Connected => DotState.Success,
+        ConnectionHealth.Online => DotState.Success,
         ConnectionHealth.Connecting => DotState.Caution,
-        ConnectionHealth.Failed => DotState.Critical,
+        ConnectionHealth.Offline => DotState.Critical,
         _ => DotState.Neutral
     };
 }

@@ -220,7 +220,7 @@ public partial class Connector : ObservingComponent
     {
         ConnectionHealth.Communicating => DotState.Success,
         ConnectionHealth.Busy => DotState.Caution,
-        ConnectionHealth.Error => DotState.Critical,
+        ConnectionHealth.Offline => DotState.Critical,
         _ => DotState.Neutral
     };
 
