@@ -15,13 +15,13 @@ internal sealed class SymbolInspectorSession
 
     public static SymbolInspectorControlKind ControlFor(SymbolBindKind kind) => kind switch
     {
-        SymbolBindKind.Number2 or SymbolBindKind.Number3 or SymbolBindKind.Percent
-            or SymbolBindKind.Dashoffset or SymbolBindKind.AlphaPercent or SymbolBindKind.StrokeWidth
+        SymbolBindKind.Rotate or SymbolBindKind.Opacity or SymbolBindKind.Translate or SymbolBindKind.Scale
+            or SymbolBindKind.Spin or SymbolBindKind.StrokeWidth or SymbolBindKind.Fill or SymbolBindKind.Stroke
                 => SymbolInspectorControlKind.Number,
-        SymbolBindKind.Bool or SymbolBindKind.Visible or SymbolBindKind.Class or SymbolBindKind.Alarm
+        SymbolBindKind.Visible or SymbolBindKind.SpinEnabled
                 => SymbolInspectorControlKind.Toggle,
         SymbolBindKind.Text => SymbolInspectorControlKind.Text,
-        SymbolBindKind.Color or SymbolBindKind.Fill => SymbolInspectorControlKind.Color,
+        SymbolBindKind.FillColor or SymbolBindKind.StrokeColor => SymbolInspectorControlKind.Color,
         _ => SymbolInspectorControlKind.Unsupported
     };
 
@@ -182,7 +182,7 @@ internal sealed class SymbolInspectorSession
         => control switch
         {
             SymbolInspectorControlKind.Number => NeutralNumber(source),
-            SymbolInspectorControlKind.Toggle => source.Kind is SymbolBindKind.Alarm,
+            SymbolInspectorControlKind.Toggle => source.Kind is SymbolBindKind.Visible,
             SymbolInspectorControlKind.Text => string.Empty,
             SymbolInspectorControlKind.Color => NeutralColor(source),
             _ => string.Empty
@@ -206,7 +206,7 @@ internal sealed class SymbolInspectorSession
     private static string NeutralColor(SymbolBinding source) => NormalizeColor(source.OnColor);
 
     /// <summary>
-    /// Colours are checked by projecting them through a throwaway Color binding; anything the
+    /// Colours are checked by projecting them through a throwaway FillColor binding; anything the
     /// projector rejects becomes the fallback colour, so stored colour values are always
     /// projector-accepted strings.
     /// </summary>
@@ -214,7 +214,7 @@ internal sealed class SymbolInspectorSession
     {
         var candidate = value?.Trim() ?? string.Empty;
         var applied = SymbolBindingProjector.Project(
-            new SymbolBinding { Name = "previewColor", ElementId = "preview-color", Kind = SymbolBindKind.Color },
+            new SymbolBinding { Name = "previewColor", ElementId = "preview-color", Kind = SymbolBindKind.FillColor },
             candidate,
             true,
             null,
@@ -227,14 +227,14 @@ internal sealed class SymbolInspectorSession
         => value.Length == 7 && value[0] == '#' && value[1..].All(Uri.IsHexDigit);
 
     /// <summary>
-    /// Stroke width defaults to OutMin when that is a valid width, else 0.5; alpha percent defaults
-    /// to a finite non-zero InMax, so a preview starts fully opaque; other numbers default to a
+    /// Stroke width defaults to OutMin when that is a valid width, else 0.5; opacity defaults
+    /// to a finite non-zero InMax, so a preview starts fully opaque (opacity); other numbers default to a
     /// finite InMin, else 0.
     /// </summary>
     private static double NeutralNumber(SymbolBinding source)
         => source.Kind is SymbolBindKind.StrokeWidth
             ? SymbolStrokeWidth.IsValid(source.OutMin) ? source.OutMin : 0.5
-        : source.Kind is SymbolBindKind.AlphaPercent && double.IsFinite(source.InMax) && source.InMax != 0
+        : source.Kind is SymbolBindKind.Opacity && double.IsFinite(source.InMax) && source.InMax != 0
             ? source.InMax
             : double.IsFinite(source.InMin) ? source.InMin : 0;
 
