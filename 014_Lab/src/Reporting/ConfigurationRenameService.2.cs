@@ -42,7 +42,7 @@ internal sealed partial class ConfigurationRenameService
         // The total is the sum of three independent counts, for example 2 published, 3
         // visualization and 1 internal reference give 6.
         return new Lab.Desktop.Domain.Features.Configuration.ConfigurationRenamePreview(
-            publishedReferences +
+            publishedReferences.Count +
                 visualizationReferences +
                 preliminary.InternalReferenceCount,
             preliminary.IdentityChanges);

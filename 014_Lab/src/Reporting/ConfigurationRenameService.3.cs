@@ -169,7 +169,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
         var assets = await this.userAssetService
             .GetAllAsync(cancellationToken);
         var userAsset = assets.FirstOrDefault(
-            (UserAsset item) => item.IdAggregate == guid)
+            (UserAsset item) => item.Id == guid)
                         ?? throw ValidationRules
                             .CreateException(ConfigurationNameRefusalReason.TargetGone,
                                 kind.ToString(),
@@ -210,7 +210,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
             addressReplacements,
             Array.Empty<TagRenameRule>(),
             Array.Empty<string>(),
-            token => this.CommitAsync(guid, newName, token),
-            token => this.CommitAsync(guid, oldName, token));
+            token => this.userAssetService.RenameAsync(guid, newName, token),
+            token => this.userAssetService.RenameAsync(guid, oldName, token));
     }
 }

@@ -1,5 +1,6 @@
 using Lab.Desktop.Domain.Features.Configuration.Abstractions;
 using Lab.Desktop.Domain.Features.Configuration.Primitives;
+using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Features.UserAssets.Primitives;
 using Lab.Desktop.Domain.Repository;
@@ -61,7 +62,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
         // contains the device, so callers must pass an inventory that includes it.
         if (knownDevices is null)
         {
-            await using var devicesLoadAsyncScope = _serviceProvider.CreateAsyncScope();
+            await using var devicesLoadAsyncScope = scopeFactory.CreateAsyncScope();
             var dataSource = devicesLoadAsyncScope.ServiceProvider.GetRequiredService<IConfigRepository>();
             deviceInventory = await dataSource.GetDevicesAsync(cancellationToken);
 
@@ -149,5 +150,72 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
             formerGatewayKeys,
             closure.SaveDeviceNameAsync,
             closure.SaveDeviceTagsAsync);
+    }
+
+    /// <summary>
+    /// The device id and requested name of one device or tag rename, with the device lookups.
+    /// </summary>
+    private sealed class DeviceIdClosure
+    {
+        public Guid DeviceId;
+        public string NewName8 = string.Empty;
+        public ConfigurationRenameService Owner = null!;
+
+        internal bool MatchesDeviceId(Device device) => device.Id == DeviceId;
+
+        internal bool IsSameDevice(Device device) => device.Id == DeviceId;
+    }
+
+    /// <summary>
+    /// The device (and, for a tag rename, the tag) being renamed, its affected tags with their
+    /// former names, the address projections and the save callbacks of the operation.
+    /// </summary>
+    private sealed class DeviceTagRenameClosure
+    {
+        public DeviceIdClosure IdClosure = null!;
+        public Device Device = null!;
+        public Guid TagId;
+        public Tag? Tag;
+        /// <summary>The device name the rollback writes back.</summary>
+        public string NewName9 = string.Empty;
+        public Tag[] Tags = [];
+        public Dictionary<Guid, string> NameById = new();
+
+        internal bool IsTargetTag(Tag tag) => tag.Id == TagId;
+
+        internal string GatewayKeyOf(Tag tag) => TagAddressing.GatewayKey(Device, tag);
+
+        internal string GatewayKeyFor(Tag tag) => TagAddressing.GatewayKey(Device, tag);
+
+        internal string ConnectorAliasOf(Tag tag) => TagAddressing.Alias(Device, tag);
+
+        internal string ConnectorAliasFor(Tag tag) => TagAddressing.Alias(Device, tag);
+
+        /// <summary>Writes the new name onto the tag, or onto the device for a device rename, and saves the device.</summary>
+        internal async Task SaveDeviceNameAsync(CancellationToken cancellationToken)
+        {
+            if (Tag is null)
+            {
+                Device.Name = IdClosure.NewName8;
+            }
+            else
+            {
+                Tag.Name = IdClosure.NewName8;
+            }
+
+            await IdClosure.Owner.connectorProvisioning.SaveDeviceAsync(Device, cancellationToken);
+        }
+
+        /// <summary>Restores the device name and the former names of the affected tags, and saves the device.</summary>
+        internal async Task SaveDeviceTagsAsync(CancellationToken cancellationToken)
+        {
+            Device.Name = NewName9;
+            foreach (var tag in Tags)
+            {
+                tag.Name = NameById[tag.Id];
+            }
+
+            await IdClosure.Owner.connectorProvisioning.SaveDeviceAsync(Device, cancellationToken);
+        }
     }
 }

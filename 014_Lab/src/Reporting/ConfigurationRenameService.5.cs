@@ -38,13 +38,13 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
         // loading anything. A refused path throws the invalid-segment reason for "Device".
         if (!DeviceFolderPath.TryNormalize(newFolderPath, out context.NewFolderPath))
         {
-            throw ValidationRules.CreateException(ConfigurationNameRefusalReason.FolderPathContainsInvalidSegment, "Device");
+            throw ValidationRules.CreateException(ConfigurationNameRefusalReason.FolderTooDeep, "Device");
         }
 
         IReadOnlyList<Device> devices;
         // The scope is disposed once the devices are loaded. The list and the found device are
         // still used after it closes.
-        await using (var scope = _scopeFactory.CreateAsyncScope())
+        await using (var scope = scopeFactory.CreateAsyncScope())
         {
             devices = await scope.ServiceProvider.GetRequiredService<IConfigRepository>().GetDevicesAsync(cancellationToken);
             context.Device = devices.FirstOrDefault(filter.IsDeviceWithId)
@@ -226,5 +226,106 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
             0,
             null,
             false);
+    }
+
+    /// <summary>Finds the device a refile moves.</summary>
+    private sealed class DeviceFilterClosure
+    {
+        public Guid DeviceId;
+        public ConfigurationRenameService Owner = null!;
+
+        internal bool IsDeviceWithId(Device device) => device.Id == DeviceId;
+    }
+
+    /// <summary>
+    /// The device a refile moves, its former and new folder path, the tag alias projections and
+    /// the save callbacks of the operation.
+    /// </summary>
+    private sealed class DeviceFolderClosure
+    {
+        public DeviceFilterClosure FilterClosure = null!;
+        public string NewFolderPath = string.Empty;
+        public Device Device = null!;
+        /// <summary>The folder path the device had before the refile.</summary>
+        public string AliasFolderPath = string.Empty;
+
+        internal string GetTagAlias(Tag tag) => TagAddressing.Alias(Device, tag);
+
+        internal string GetTagAliasKey(Tag tag) => TagAddressing.Alias(Device, tag);
+
+        internal async Task SaveDeviceFolderAsync(CancellationToken cancellationToken)
+        {
+            Device.FolderPath = NewFolderPath;
+            await FilterClosure.Owner.connectorProvisioning.SaveDeviceAsync(Device, cancellationToken);
+        }
+
+        internal async Task SaveDeviceFolderAliasAsync(CancellationToken cancellationToken)
+        {
+            Device.FolderPath = AliasFolderPath;
+            await FilterClosure.Owner.connectorProvisioning.SaveDeviceAsync(Device, cancellationToken);
+        }
+    }
+
+    /// <summary>
+    /// The channel a rename targets, its model (as listed and as freshly loaded for the restore),
+    /// the channel keys of the old and new name, and the occurrence conditions it rewrites.
+    /// </summary>
+    private sealed partial class ChannelRenameClosure
+    {
+        public Guid ChannelId;
+        /// <summary>The new channel name.</summary>
+        public string RewriteTarget = string.Empty;
+        public ConfigurationRenameService Owner = null!;
+        public ProcessModel Model = null!;
+        public ProcessChannel Channel = null!;
+        /// <summary>A separately loaded copy of the model, saved by the restore.</summary>
+        public ProcessModel ModelToSave = null!;
+        public string ProcessKey = string.Empty;
+        /// <summary>Segment of the old channel name.</summary>
+        public string NewChannelKey = string.Empty;
+        /// <summary>Segment of the new channel name.</summary>
+        public string OldChannelKey = string.Empty;
+        /// <summary>Old channel identifier to new one.</summary>
+        public Dictionary<string, string> ReferenceMap = new(StringComparer.Ordinal);
+        /// <summary>New channel identifier back to the old one.</summary>
+        public Dictionary<string, string> ReferenceRewrites = new(StringComparer.Ordinal);
+        public (OccurrenceDefinition Occurrence, string Rewritten)[] Occurrences = [];
+
+        internal bool ContainsChannel(ProcessModel model) => model.FindChannel(ChannelId) is not null;
+
+        internal string BuildNewChannelKey(Unit unit) =>
+            $"Process.{ProcessKey}.{TagAddressing.Segment(unit.Name)}.Channels.{NewChannelKey}";
+
+        internal string BuildOldChannelKey(Unit unit) =>
+            $"Process.{ProcessKey}.{TagAddressing.Segment(unit.Name)}.Channels.{OldChannelKey}";
+
+        internal (OccurrenceDefinition Occurrence, string Rewritten) RewriteOccurrence(OccurrenceDefinition occurrence) =>
+            (occurrence, ChannelExpressions.ReplaceChannelReferences(occurrence.Condition, ReferenceMap));
+
+        /// <summary>
+        /// Restores the model as it was loaded before the rename; with rewritten conditions the
+        /// save carries the reverse reference map.
+        /// </summary>
+        internal async Task SaveRewrittenModelAsync(CancellationToken cancellationToken)
+        {
+            if (Occurrences.Length == 0)
+            {
+                await Owner.processService.SaveModelAsync(ModelToSave, cancellationToken);
+            }
+            else
+            {
+                await Owner.processService.SaveModelReferenceRewriteAsync(ModelToSave, ReferenceRewrites, cancellationToken);
+            }
+        }
+    }
+
+    /// <summary>Shared predicates of the rename operations.</summary>
+    private sealed class Selectors
+    {
+        public static readonly Selectors Instance = new();
+
+        /// <summary>True when the rewrite changed the occurrence's condition.</summary>
+        internal bool RewriteChanged((OccurrenceDefinition Occurrence, string Rewritten) pair) =>
+            !string.Equals(pair.Occurrence.Condition, pair.Rewritten, StringComparison.Ordinal);
     }
 }

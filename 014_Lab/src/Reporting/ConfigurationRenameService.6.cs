@@ -127,7 +127,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
         // The per-unit key rules come first in the combined list, followed by the procedure rules.
         IReadOnlyList<TagRenameRule> replacements = [.. nextReplacements, .. procedureReplacements];
 
-        var change = new RuntimeNameChange(
+        var change = new MetadataRenameStage(
             context.Model.Units.Select(unit => unit.Id).ToArray(),
             oldName,
             context.FieldName);
@@ -236,5 +236,48 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
             0,
             null,
             false);
+    }
+
+    /// <summary>The model a rename targets, as listed and as freshly loaded for the restore.</summary>
+    private sealed class ProcessModelRenameClosure
+    {
+        public Guid ModelId;
+        public string NewName13 = string.Empty;
+        public ConfigurationRenameService Owner = null!;
+        public ProcessModel Model = null!;
+        public ProcessModel ModelToSave = null!;
+
+        internal bool MatchesModelId(ProcessModel model) => model.Id == ModelId;
+
+        internal async Task SaveModelNameAsync(CancellationToken cancellationToken)
+        {
+            Model.Name = NewName13;
+            await Owner.processService.SaveModelAsync(Model, cancellationToken);
+        }
+
+        internal Task SaveModelAsync(CancellationToken cancellationToken) =>
+            Owner.processService.SaveModelAsync(ModelToSave, cancellationToken);
+    }
+
+    /// <summary>The unit a rename targets and its model, as listed and as freshly loaded for the restore.</summary>
+    private sealed class UnitRenameClosure
+    {
+        public Guid UnitId;
+        public string NewName3 = string.Empty;
+        public ConfigurationRenameService Owner = null!;
+        public ProcessModel Model = null!;
+        public Unit Unit = null!;
+        public ProcessModel ModelToSave = null!;
+
+        internal bool ContainsUnit(ProcessModel model) => model.FindUnit(UnitId) is not null;
+
+        internal async Task SaveUnitNameAsync(CancellationToken cancellationToken)
+        {
+            Unit.Name = NewName3;
+            await Owner.processService.SaveModelAsync(Model, cancellationToken);
+        }
+
+        internal Task SaveUnitModelAsync(CancellationToken cancellationToken) =>
+            Owner.processService.SaveModelAsync(ModelToSave, cancellationToken);
     }
 }

@@ -19,7 +19,7 @@ namespace Reporting
 	{
 		private async Task<RenameOperation> BuildTagOperationAsync(Guid tagId, string newName, CancellationToken cancellationToken)
 		{
-			await using AsyncServiceScope scope = this.serviceProvider.CreateAsyncScope();
+			await using AsyncServiceScope scope = this.scopeFactory.CreateAsyncScope();
 			IReadOnlyList<Device> devices = await scope.ServiceProvider.GetRequiredService<IConfigRepository>().GetDevicesAsync(cancellationToken);
 			// The tag is resolved to its owning device, and the rename is planned as a device
 			// operation that reuses the device list already loaded.

@@ -78,8 +78,8 @@ internal sealed partial class ConfigurationRenameService(
         var addresses = ZipAddressReplacements(new[] { oldPath + TagAddressing.Segment(oldName) },
             new[] { oldPath + TagAddressing.Segment(newName) });
         return new RenameOperation(oldName, newName, addresses, Array.Empty<TagRenameRule>(), Array.Empty<string>(),
-            cancellation => CommitAsync(id, newName, cancellation),
-            cancellation => CommitAsync(id, oldName, cancellation));
+            cancellation => SaveVariableNameAsync(id, newName, cancellation),
+            cancellation => SaveVariableNameAsync(id, oldName, cancellation));
     }
 
     private RenameOperation BuildAlarmOperation(Guid id, string newName)
@@ -96,8 +96,8 @@ internal sealed partial class ConfigurationRenameService(
         var addresses = ZipAddressReplacements(new[] { oldPath + TagAddressing.Segment(oldName) },
             new[] { oldPath + TagAddressing.Segment(newName) });
         return new RenameOperation(oldName, newName, addresses, Array.Empty<TagRenameRule>(), Array.Empty<string>(),
-            cancellation => CommitFolderAsync(id, newName, cancellation),
-            cancellation => CommitFolderAsync(id, oldName, cancellation));
+            cancellation => SaveAlarmNameAsync(id, newName, cancellation),
+            cancellation => SaveAlarmNameAsync(id, oldName, cancellation));
     }
 
     /// <summary>

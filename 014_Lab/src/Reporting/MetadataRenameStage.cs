@@ -2,12 +2,12 @@ using Lab.Desktop.Domain.Features.Process.Abstractions;
 
 namespace Reporting;
 
-/// <summary>A staged metadata field of a unit that a rename carries from its old name to its new one.</summary>
-internal sealed record MetadataRenameStage(Guid UnitId, string OldFieldName, string NewFieldName, string Value);
+/// <summary>A metadata field renamed on the given units, whose staged values move from the old name to the new one.</summary>
+internal sealed record MetadataRenameStage(IReadOnlyList<Guid> UnitIds, string OldFieldName, string NewFieldName);
 
 /// <summary>
-/// Moves a staged metadata field to its new name on the run console, and moves it back on rollback;
-/// with no field to move, both do nothing.
+/// Moves each unit's staged value of the field to its new name on the run console, and moves it back
+/// on rollback; units with no staged value, or no stage at all, are left alone.
 /// </summary>
 internal sealed class StagedMetadataMutation(IProcessRunConsole console, MetadataRenameStage? stage)
 {
@@ -16,17 +16,24 @@ internal sealed class StagedMetadataMutation(IProcessRunConsole console, Metadat
 
     public void Apply()
     {
-        if (stage is null)
-            return;
-        console.RemoveStagedField(stage.UnitId, stage.OldFieldName);
-        console.SetStagedField(stage.UnitId, stage.NewFieldName, stage.Value);
+        if (stage is not null)
+            Move(stage.OldFieldName, stage.NewFieldName);
     }
 
     public void Rollback()
     {
-        if (stage is null)
-            return;
-        console.RemoveStagedField(stage.UnitId, stage.NewFieldName);
-        console.SetStagedField(stage.UnitId, stage.OldFieldName, stage.Value);
+        if (stage is not null)
+            Move(stage.NewFieldName, stage.OldFieldName);
+    }
+
+    private void Move(string from, string to)
+    {
+        foreach (var unitId in stage!.UnitIds)
+        {
+            if (console.Staged(unitId).Fields?.TryGetValue(from, out var value) != true)
+                continue;
+            console.RemoveStagedField(unitId, from);
+            console.SetStagedField(unitId, to, value!);
+        }
     }
 }
