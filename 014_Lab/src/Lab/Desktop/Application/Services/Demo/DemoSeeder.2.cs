@@ -57,7 +57,8 @@ public sealed partial class DemoSeeder
         (704, ServedSourceKind.Tag, "110", false),
         (705, ServedSourceKind.Tag, "121", false),
         (706, ServedSourceKind.Tag, "125", false),
-        (711, ServedSourceKind.Variable, "Loop.Setpoint", true),
+        // A served variable is read only: of the served kinds a tag and an alarm alone take writes.
+        (711, ServedSourceKind.Variable, "Loop.Setpoint", false),
         (712, ServedSourceKind.Variable, "Loop.Deviation", false),
         (713, ServedSourceKind.Variable, "Line.ShiftCount", false),
         (721, ServedSourceKind.Alarm, "Air header pressure low", false),

@@ -191,7 +191,8 @@ public sealed partial class SampleContent
             Mode = ProcessMode.Instant,
             DatalogId = datalog.Id,
             EvaluationId = sessionEvaluation.Id,
-            ProductiveOutputMode = ProductiveOutputMode.PerCompletedCycle,
+            // An instant session has no cycles: each finished run is one session.
+            ProductiveOutputMode = ProductiveOutputMode.PerCompletedRun,
             ProductiveOutputUnit = "sessions",
             ReferenceOutputRate = 2,
         };
