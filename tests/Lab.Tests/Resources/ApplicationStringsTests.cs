@@ -43,7 +43,10 @@ public sealed class ApplicationStringsTests
     {
         var root = AppContext.BaseDirectory;
         while (!File.Exists(Path.Combine(root, "Lab.sln"))) root = Path.GetDirectoryName(root)!;
-        var known = Markers.ToDictionary(m => m.FullName!, m => new ResourceManager(m));
+        // The web UI's markers too: every class of its Resources namespace.
+        var web = typeof(Lab.Desktop.Web.Resources.SharedStrings).Assembly.GetTypes()
+            .Where(t => t.Namespace == "Lab.Desktop.Web.Resources" && t.Name.EndsWith("Strings"));
+        var known = Markers.Concat(web).ToDictionary(m => m.FullName!, m => new ResourceManager(m));
         var files = Directory.EnumerateFiles(root, "*.*", SearchOption.AllDirectories)
             .Where(f => (f.EndsWith(".cs") || f.EndsWith(".razor")) && !Regex.IsMatch(f, @"[\\/](bin|obj|tests|stubs)[\\/]"))
             .GroupBy(f => Path.Combine(Path.GetDirectoryName(f)!, Path.GetFileName(f).Split('.')[0]));
@@ -56,16 +59,19 @@ public sealed class ApplicationStringsTests
             {
                 var aliases = Regex.Matches(text, @"using\s+(\w+)\s*=\s*([\w\.]+)\s*;")
                     .ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
-                var app = text.Contains("using Lab.Desktop.Application.Resources;") && !text.Contains("using Lab.Desktop.Web.Resources;");
-                var launcher = text.Contains("using Lab.Desktop.Launcher.Resources;") && !text.Contains("using Lab.Desktop.Web.Resources;");
+                // Where a name is looked up as C# does: the enclosing namespaces, closest first, then
+                // the imported ones (taken only when exactly one of them holds the name).
+                var space = Regex.Match(text, @"(?m)^\s*@?namespace\s+([\w\.]+)").Groups[1].Value.Split('.', StringSplitOptions.RemoveEmptyEntries);
+                var enclosing = Enumerable.Range(0, space.Length + 1).Reverse().Select(n => string.Join('.', space.Take(n))).ToList();
+                var imported = Regex.Matches(text, @"(?m)^\s*@?using\s+([\w\.]+)\s*;?\s*$").Select(m => m.Groups[1].Value).ToList();
                 foreach (Match m in Regex.Matches(text, @"IStringLocalizer<([\w\.]+)>\??\s+(\w+)"))
                 {
                     var type = m.Groups[1].Value;
                     var head = type.Split('.')[0];
                     if (aliases.TryGetValue(head, out var full)) type = full + type[head.Length..];
-                    else if (!type.Contains('.') && app) type = "Lab.Desktop.Application.Resources." + type;
-                    else if (type == "ShellStrings" && launcher) type = typeof(ShellStrings).FullName!;
-                    if (known.ContainsKey(type)) names[m.Groups[2].Value] = type;
+                    var inScope = enclosing.Select(n => n.Length == 0 ? type : n + "." + type).FirstOrDefault(known.ContainsKey);
+                    var byImport = imported.Select(n => n + "." + type).Where(known.ContainsKey).Distinct().ToList();
+                    if ((inScope ?? (byImport.Count == 1 ? byImport[0] : null)) is { } found) names[m.Groups[2].Value] = found;
                 }
             }
 
@@ -75,7 +81,7 @@ public sealed class ApplicationStringsTests
             {
                 var key = m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
                 if (known[type].GetString(key, System.Globalization.CultureInfo.InvariantCulture) is null)
-                    missing.Add($"{type.Split('.')[^1]}: {key}");
+                    missing.Add($"{type}: {key}");
             }
         }
 
