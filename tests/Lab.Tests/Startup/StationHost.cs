@@ -1,0 +1,74 @@
+using Lab.Desktop.Application;
+using Lab.Desktop.Application.Auth;
+using Lab.Desktop.Domain.Features.Account.Abstractions;
+using Lab.Desktop.Application.Licensing;
+using Lab.Desktop.Application.Shell;
+using Lab.Desktop.Database;
+using Lab.Desktop.Database.History;
+using Lab.Desktop.Domain.Repository;
+using Lab.Desktop.Launcher.Core;
+using Lab.Desktop.Web;
+using Lab.Tests.Database;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using Opc.Ua.Edge.Translator.ProtocolDrivers;
+using Opc.Ua.Edge.Translator.Interfaces;
+
+namespace Lab.Tests.Startup;
+
+/// <summary>
+/// The station's container as the program builds it — the application, its two databases and,
+/// when asked, the web UI — over a fresh temporary data root, with the seams the launcher
+/// supplies for its account session.
+/// </summary>
+internal sealed class StationHost : IAsyncDisposable
+{
+    private StationHost(IHost host, IServiceCollection registered, DatabaseHost.TestPaths paths)
+    {
+        Host = host;
+        Registered = registered;
+        Paths = paths;
+    }
+
+    public IHost Host { get; }
+    public IServiceCollection Registered { get; }
+    public DatabaseHost.TestPaths Paths { get; }
+    public IServiceProvider Services => Host.Services;
+
+    public static async Task<StationHost> StartAsync(bool web = false, bool builtInSimulated = false)
+    {
+        var paths = new DatabaseHost.TestPaths(Path.Combine(Path.GetTempPath(), "lab-station-" + Guid.NewGuid().ToString("N")));
+        IServiceCollection? registered = null;
+        var host = Microsoft.Extensions.Hosting.Host.CreateDefaultBuilder()
+            .ConfigureServices(services =>
+            {
+                services.AddSingleton<IAppPaths>(paths);
+                services.AddSingleton(new AccountOptions());
+                services.AddDesktopApplication();
+                services.AddDesktopDatabase();
+                services.AddDesktopHistoryDatabase();
+                if (web)
+                    services.AddDesktopWeb();
+                services.AddSingleton<IAccountTokenStore, DpapiAccountTokenStore>();
+                services.AddSingleton<IStationIdentity, FileStationIdentity>();
+                services.AddSingleton<IUiDispatcher, AvaloniaUiDispatcher>();
+                if (builtInSimulated)
+                    services.AddSingleton<IProtocolDriver, SimulatedProtocolDriver>();
+                registered = services;
+            })
+            .Build();
+        await host.Services.MigrateConfigDatabaseAsync();
+        await host.Services.MigrateHistoryIndexDatabaseAsync();
+        await host.Services.MigrateEventsDatabaseAsync();
+        return new StationHost(host, registered!, paths);
+    }
+
+    public async ValueTask DisposeAsync()
+    {
+        if (Host is IAsyncDisposable disposable)
+            await disposable.DisposeAsync();
+        else
+            Host.Dispose();
+        try { Directory.Delete(Paths.DataRoot, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+}
