@@ -1,0 +1,83 @@
+using System.Net;
+using System.Net.Sockets;
+using Lab.Desktop.Application;
+using Lab.Desktop.Application.Auth;
+using Lab.Desktop.Application.Mcp;
+using Lab.Desktop.Application.Shell;
+using Lab.Desktop.Database;
+using Lab.Desktop.Database.History;
+using Lab.Desktop.Domain.Features.Account.Abstractions;
+using Lab.Desktop.Domain.Features.Configuration.Abstractions;
+using Lab.Desktop.Domain.Features.Settings;
+using Lab.Desktop.Domain.Repository;
+using Lab.Desktop.Launcher.Core;
+using Lab.Tests.Database;
+using Microsoft.Extensions.DependencyInjection;
+using ModelContextProtocol.Client;
+
+namespace Lab.Tests.Mcp;
+
+/// <summary>The agent endpoint as the program starts it: from the station's own container, on a free loopback port.</summary>
+public sealed class McpServerHostTests : IAsyncLifetime
+{
+    private readonly DatabaseHost.TestPaths _paths = new(Path.Combine(Path.GetTempPath(), "lab-mcp-" + Guid.NewGuid().ToString("N")));
+    private ServiceProvider _services = null!;
+    private McpServerHost _host = null!;
+
+    public async Task InitializeAsync()
+    {
+        var services = new ServiceCollection();
+        // What the launcher registers beside the application, its databases and the account.
+        services.AddSingleton<IAppPaths>(_paths);
+        services.AddDesktopApplication();
+        services.AddDesktopDatabase();
+        services.AddDesktopHistoryDatabase();
+        services.AddSingleton(new AccountOptions());
+        services.AddSingleton<IAccountTokenStore, DpapiAccountTokenStore>();
+        services.AddSingleton<IStationIdentity, FileStationIdentity>();
+        services.AddSingleton<IUiDispatcher, AvaloniaUiDispatcher>();
+        _services = services.BuildServiceProvider();
+        await _services.MigrateConfigDatabaseAsync();
+        await _services.MigrateHistoryIndexDatabaseAsync();
+        await _services.MigrateEventsDatabaseAsync();
+        _host = _services.GetRequiredService<McpServerHost>();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _host.StopAsync();
+        await _services.DisposeAsync();
+        try { Directory.Delete(_paths.DataRoot, recursive: true); } catch (IOException) { }
+    }
+
+    [Fact]
+    public async Task A_client_lists_the_tools_and_a_serial_line_upsert_is_stored()
+    {
+        await _host.StartAsync(new McpSettings { Enabled = true, Port = FreePort() });
+        Assert.True(_host.IsRunning);
+
+        await using var client = await McpClient.CreateAsync(
+            new HttpClientTransport(new HttpClientTransportOptions { Endpoint = new Uri(_host.Endpoint) }));
+        var tools = (await client.ListToolsAsync()).Select(tool => tool.Name).ToList();
+        Assert.Contains("driver_capabilities", tools);
+        Assert.Contains("serial_line_upsert", tools);
+        Assert.Contains("serial_line_delete", tools);
+
+        var result = await client.CallToolAsync("serial_line_upsert",
+            new Dictionary<string, object?> { ["name"] = "Bench line", ["serialPort"] = "COM9" });
+
+        Assert.NotEqual(true, result.IsError);
+        await using var scope = _services.CreateAsyncScope();
+        var line = Assert.Single(await scope.ServiceProvider.GetRequiredService<IConfigRepository>().GetSerialLinesAsync());
+        Assert.Equal(("Bench line", "COM9"), (line.Name, line.SerialPort));
+    }
+
+    private static int FreePort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+}
