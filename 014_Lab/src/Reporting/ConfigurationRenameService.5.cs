@@ -35,7 +35,8 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
         context.FilterClosure = filter;
 
         // Normalization runs before any repository access, so a bad path is refused without
-        // loading anything. A refused path throws the invalid-segment reason for "Device".
+        // loading anything. A refused path throws the FolderTooDeep reason for "Device", as the declared
+        // folders do for a path that cannot be normalized.
         if (!DeviceFolderPath.TryNormalize(newFolderPath, out context.NewFolderPath))
         {
             throw ValidationRules.CreateException(ConfigurationNameRefusalReason.FolderTooDeep, "Device");
