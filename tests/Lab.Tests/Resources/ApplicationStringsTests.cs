@@ -77,7 +77,7 @@ public sealed class ApplicationStringsTests
 
             foreach (var (name, type) in names)
             foreach (var text in texts)
-            foreach (Match m in Regex.Matches(text, (name.Length > 4 ? @"(?<!\w)" : @"(?<![\w\.])") + name + @"\s*(?:\[|\.GetString\()\s*(?:""(\w+)""|nameof\((?:[\w\.]+\.)?(\w+)\))"))
+            foreach (Match m in Regex.Matches(text, (name.Length > 4 ? @"(?<!\w)" : @"(?<![\w\.])") + name + @"\s*(?:\[|\.GetString\()\s*(?:""(\w+)""|nameof\((?:[\w\.]+\.)?(\w+)\))\s*[\],)]"))
             {
                 var key = m.Groups[1].Success ? m.Groups[1].Value : m.Groups[2].Value;
                 if (known[type].GetString(key, System.Globalization.CultureInfo.InvariantCulture) is null)
