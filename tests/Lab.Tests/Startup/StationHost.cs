@@ -48,10 +48,14 @@ internal sealed class StationHost : IAsyncDisposable
                 services.AddDesktopDatabase();
                 services.AddDesktopHistoryDatabase();
                 if (web)
+                {
                     services.AddDesktopWeb();
+                    services.AddSingleton<IThemeController, Lab.Desktop.Launcher.Themes.AppThemeController>();
+                }
                 services.AddSingleton<IAccountTokenStore, DpapiAccountTokenStore>();
                 services.AddSingleton<IStationIdentity, FileStationIdentity>();
                 services.AddSingleton<IUiDispatcher, AvaloniaUiDispatcher>();
+                services.AddSingleton<IShellNavigator, ShellNavigator>();
                 if (builtInSimulated)
                     services.AddSingleton<IProtocolDriver, SimulatedProtocolDriver>();
                 registered = services;

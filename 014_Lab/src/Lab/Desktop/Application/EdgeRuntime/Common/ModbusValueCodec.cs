@@ -188,7 +188,7 @@ public static class ModbusValueCodec
                 new ArgumentException(
                     $"UTF-8 value for Modbus tag '{tag.Name}' requires {required} byte(s), but quantity {quantity} provides {capacity}.",
                     nameof(value)),
-                WriteRefusal.For(WriteRefusalReason.ValueOutOfRange, capacity));
+                WriteRefusal.For(WriteRefusalReason.TextTooManyBytes, capacity));
 
         var wireBytes = new byte[capacity];
         StrictUtf8.GetBytes(value.AsSpan(), wireBytes);
