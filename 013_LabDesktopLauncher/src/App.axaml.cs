@@ -53,7 +53,6 @@ using Lab.Desktop.Web;
 using Lab.Desktop.Web.Hosting;
 using Lab.Desktop.Web.Net;
 using Lab.Desktop.Web.Resources;
-using Lab.Desktop.Web.Shell;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.JSInterop;
@@ -1111,7 +1110,7 @@ public class App : Avalonia.Application
                 Severity = NotificationSeverity.Warning,
                 Title = ShellText["Boot_WebDashboardFailedTitle"],
                 Message = exception.Message,
-                Scope = NotificationScope.Page
+                Scope = NotificationScope.Station
             });
         }
         finally

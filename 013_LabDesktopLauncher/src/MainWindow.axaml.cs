@@ -331,10 +331,10 @@ public partial class MainWindow
             _shellNoticeShown = true;
             ShellWebView.LoadUrl(
                 ShellUnavailablePage.BuildDataUrl(
-                    loopbackPort: _shellHostPort ?? _webHost.Options.Port,
+                    port: _shellHostPort ?? _webHost.Options.Port,
                     logsDirectory: _paths?.LogsDirectory,
-                    hostFailure: _shellHostFailure,
-                    isDark: !ThemeManager.IsEffectiveLight()),
+                    reason: _shellHostFailure,
+                    dark: !ThemeManager.IsEffectiveLight()),
                 null);
         }
 
@@ -819,12 +819,12 @@ public partial class MainWindow
         if (!_webReady)
         {
             return new ShellScreenshotResult(
-                Succeeded: false,
+                Success: false,
                 Error: "The shell webview is not ready.",
                 VisibleRegions: Array.Empty<string>(),
-                TargetRegion: null,
-                Width: null,
-                Height: null);
+                Region: null,
+                PixelWidth: null,
+                PixelHeight: null);
         }
 
         // CDP is tried first; a null result means fall back, while a non-null result is final even
@@ -946,12 +946,12 @@ public partial class MainWindow
         (int? width, int? height) = ReadPngPixelSize(bytes);
 
         return new ShellScreenshotResult(
-            Succeeded: true,
+            Success: true,
             Error: null,
             VisibleRegions: visibleRegions,
-            TargetRegion: targetRegion,
-            Width: width,
-            Height: height);
+            Region: targetRegion,
+            PixelWidth: width,
+            PixelHeight: height);
     }
 
     private void CompleteCdp(int messageId, byte[]? bytes)
@@ -1106,12 +1106,12 @@ public partial class MainWindow
                     {
                         AppLog.For(LogSource.App).Warning("html2canvas capture failed: {Error}", err.GetString());
                         return new ShellScreenshotResult(
-                            Succeeded: false,
+                            Success: false,
                             Error: err.GetString(),
                             VisibleRegions: ReadVisibleRegions(root),
-                            TargetRegion: null,
-                            Width: null,
-                            Height: null);
+                            Region: null,
+                            PixelWidth: null,
+                            PixelHeight: null);
                     }
                     if (root.TryGetProperty("data", out JsonElement data))
                     {
@@ -1135,12 +1135,12 @@ public partial class MainWindow
                                 ? h.GetInt32() : null;
 
                             return new ShellScreenshotResult(
-                                Succeeded: succeeded,
+                                Success: succeeded,
                                 Error: null,
                                 VisibleRegions: visibleRegions,
-                                TargetRegion: targetRegion,
-                                Width: width,
-                                Height: height);
+                                Region: targetRegion,
+                                PixelWidth: width,
+                                PixelHeight: height);
                         }
                     }
                 }
@@ -1152,24 +1152,24 @@ public partial class MainWindow
                 {
                     AppLog.For(LogSource.App).Warning(ex, "Decoding the html2canvas PNG failed.");
                     return new ShellScreenshotResult(
-                        Succeeded: false,
+                        Success: false,
                         Error: "The screenshot PNG was invalid.",
                         VisibleRegions: Array.Empty<string>(),
-                        TargetRegion: null,
-                        Width: null,
-                        Height: null);
+                        Region: null,
+                        PixelWidth: null,
+                        PixelHeight: null);
                 }
             }
             await Task.Delay(150);
         }
         AppLog.For(LogSource.App).Warning("html2canvas capture did not complete within the timeout.");
         return new ShellScreenshotResult(
-            Succeeded: false,
+            Success: false,
             Error: "Screenshot capture timed out.",
             VisibleRegions: Array.Empty<string>(),
-            TargetRegion: null,
-            Width: null,
-            Height: null);
+            Region: null,
+            PixelWidth: null,
+            PixelHeight: null);
     }
 
     private static IReadOnlyList<string> ReadVisibleRegions(JsonElement root)

@@ -188,7 +188,7 @@ internal sealed class UiAutomationService(
             return new UiScreenshotResult(null, region, null, null, error, capture.VisibleRegions);
         }
 
-        return new UiScreenshotResult(path, capture.Region, capture.PixelWidth, capture.PixelHeight, VisibleRegions: capture.VisibleRegions);
+        return new UiScreenshotResult(path, capture.Region, capture.PixelWidth, capture.PixelHeight, Error: null, VisibleRegions: capture.VisibleRegions);
     }
 
     /// <summary>
