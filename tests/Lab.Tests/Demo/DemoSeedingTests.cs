@@ -39,7 +39,7 @@ namespace Lab.Tests.Demo;
 public sealed class DemoSeedingTests
 {
     [Fact]
-    public async Task Demo_seeding_states_the_sample_station()
+    public async Task Demo_seeding_states_the_sample_station_and_a_second_run_duplicates_nothing()
     {
         var paths = new DatabaseHost.TestPaths(Path.Combine(Path.GetTempPath(), "lab-demo-" + Guid.NewGuid().ToString("N")));
         await using var provider = BuildStation(paths);
@@ -60,6 +60,10 @@ public sealed class DemoSeedingTests
             Assert.True(first.Variables > 80 && first.Alarms >= 10, $"{first.Variables} variables, {first.Alarms} alarms");
             Assert.Equal("Bottling lot 350 ml | Charging session 22 kW | Temperature Test | Tensile pull on steel 1020", first.Models);
             Assert.True(first.Dashboards > 30, $"{first.Dashboards} dashboards");
+
+            // Seeding again restates the same rows under their fixed ids.
+            await seeder.SeedAsync(DemoSeedMode.Blank);
+            Assert.Equal(first, await CountAsync(provider));
         }
         finally
         {

@@ -39,6 +39,8 @@ public sealed class EvaluationDefinition
     public ICollection<EvaluationCriterion> Criteria { get; set; } = new List<EvaluationCriterion>();
 
     /// <summary>Criteria in evaluation order.</summary>
+    /// <remarks>The store maps this as a navigation too (the migrations' EvaluationDefinitionId), so it is a
+    /// list that loading can add to.</remarks>
     public IReadOnlyList<EvaluationCriterion> OrderedCriteria =>
-        [.. this.Criteria.OrderBy(c => c.Order)];
+        this.Criteria.OrderBy(c => c.Order).ToList();
 }
