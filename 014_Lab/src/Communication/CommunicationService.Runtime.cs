@@ -1,6 +1,7 @@
 using Lab.Desktop.Application.Diagnostics;
 using Lab.Desktop.Application.EdgeRuntime.Diagnostics;
 using Lab.Desktop.Application.EdgeRuntime.Runtime;
+using Lab.Desktop.Application.Presentation.Connector;
 using Lab.Desktop.Application.Services.Communication;
 using Lab.Desktop.Application.Services.ThingDescriptions;
 using Lab.Desktop.Application.Workers;
@@ -22,7 +23,7 @@ namespace Communication;
 /// configured tags, and opens the OPC UA server plane when the server is enabled.
 /// </summary>
 public sealed partial class CommunicationService
-    : ICommunicationService, IRuntimeCommunicationLifecycle, IRuntimeCommunicationWrite, IDeviceHealth, ILinkStateReader, IDisposable
+    : ICommunicationService, IRuntimeCommunicationLifecycle, IRuntimeCommunicationWrite, IDeviceHealth, ILinkStateReader, IExpiryLookup, IDisposable
 {
     /// <summary>The session log keeps this many records; the oldest are dropped.</summary>
     private const int MaxLogs = 5000;
@@ -38,6 +39,8 @@ public sealed partial class CommunicationService
     // The Thing Description each onboarded asset was imported with, so an apply re-imports only
     // the devices whose description changed.
     private readonly Dictionary<string, string> _imported = new(StringComparer.Ordinal);
+    // When each onboarded asset's current description was imported (guarded by _imported's lock).
+    private readonly Dictionary<string, DateTimeOffset> _importedAt = new(StringComparer.Ordinal);
     private readonly Dictionary<Guid, DateTimeOffset> _lastSeen = [];
     private ConnectorRuntime? _observedRuntime;
 
@@ -143,7 +146,7 @@ public sealed partial class CommunicationService
                 AppLog.For(LogSource.Connector).Warning("The connector did not stop within five seconds and was force-stopped.");
             else
                 await stop.ConfigureAwait(false);
-            lock (_imported) _imported.Clear();
+            lock (_imported) { _imported.Clear(); _importedAt.Clear(); }
             StartedAt = null;
         }
         finally
@@ -272,7 +275,7 @@ public sealed partial class CommunicationService
         foreach (var assetName in stale)
         {
             _worker.RemoveThingDescription(assetName);
-            lock (_imported) _imported.Remove(assetName);
+            lock (_imported) { _imported.Remove(assetName); _importedAt.Remove(assetName); }
         }
 
         List<Exception> refusals = [];
@@ -283,7 +286,7 @@ public sealed partial class CommunicationService
             try
             {
                 await _worker.ImportThingDescriptionAsync(assetName, want.JsonLd, BuildCredentials(want.Device)).ConfigureAwait(false);
-                lock (_imported) _imported[assetName] = want.JsonLd;
+                lock (_imported) { _imported[assetName] = want.JsonLd; _importedAt[assetName] = DateTimeOffset.Now; }
             }
             catch (Exception exception)
             {
@@ -294,6 +297,13 @@ public sealed partial class CommunicationService
 
         if (refusals.Count == 1) throw refusals[0];
         if (refusals.Count > 1) throw new AggregateException(refusals);
+    }
+
+    /// <inheritdoc />
+    public DateTimeOffset? GetExpiry(string assetName)
+    {
+        lock (_imported)
+            return _importedAt.TryGetValue(assetName, out var importedAt) ? importedAt : null;
     }
 
     /// <summary>The device's Thing Description as the runtime imports it (JSON-LD).</summary>
