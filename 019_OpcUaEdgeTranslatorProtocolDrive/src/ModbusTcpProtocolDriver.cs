@@ -76,49 +76,54 @@ public sealed class ModbusTcpProtocolDriver : IProtocolDriver
             yield break;
         }
 
-        var pacer = new ModbusTcpDiscoveryTransactionPacer(TimeProvider.System, options.MinimumTransactionIntervalMs);
-        progress?.Report(new DiscoveryProgress(0, options.UnitIds.Count, null, null,
-            new DiscoveryStep(DiscoveryStepKind.ModbusTcpScanning, options.Target, Hosts: 1, UnitIds: options.UnitIds.Count)));
+        // A CIDR target stands for every address of its block; the plan checks the options as the page does.
+        var plan = ModbusTcpDiscoveryPlan.Create(options);
+        var pacer = new ModbusTcpDiscoveryTransactionPacer(TimeProvider.System, plan.MinimumTransactionIntervalMs);
+        progress?.Report(new DiscoveryProgress(0, plan.ProbeCount, null, null,
+            new DiscoveryStep(DiscoveryStepKind.ModbusTcpScanning, options.Target, Hosts: plan.Hosts.Count, UnitIds: plan.UnitIds.Count)));
         int probed = 0;
         int found = 0;
-        foreach (byte unitId in options.UnitIds)
+        foreach (string host in plan.Hosts)
         {
-            cancellationToken.ThrowIfCancellationRequested();
-            progress?.Report(new DiscoveryProgress(probed, options.UnitIds.Count, null, null,
-                new DiscoveryStep(DiscoveryStepKind.ModbusTcpProbing, options.Target, unitId)));
-            ModbusTcpProbeResult result = await pacer.ExecuteAsync(
-                token => ProbeAsync(options.Target, options.Port, unitId, options.Framing, token),
-                cancellationToken).ConfigureAwait(false);
-            probed++;
-            if (!result.IsPresent)
+            foreach (byte unitId in plan.UnitIds)
             {
-                if (!result.ConnectionUsable)
+                cancellationToken.ThrowIfCancellationRequested();
+                progress?.Report(new DiscoveryProgress(probed, plan.ProbeCount, null, null,
+                    new DiscoveryStep(DiscoveryStepKind.ModbusTcpProbing, host, unitId)));
+                ModbusTcpProbeResult result = await pacer.ExecuteAsync(
+                    token => ProbeAsync(host, plan.Port, unitId, plan.Framing, token),
+                    cancellationToken).ConfigureAwait(false);
+                probed++;
+                if (!result.IsPresent)
                 {
-                    // Nothing listens on the host: the other unit ids would fail the same way.
-                    progress?.Report(new DiscoveryProgress(probed, options.UnitIds.Count, null, null,
-                        new DiscoveryStep(DiscoveryStepKind.ModbusTcpHostSkipped, options.Target)));
-                    yield break;
+                    if (!result.ConnectionUsable)
+                    {
+                        // Nothing listens on the host: the other unit ids would fail the same way.
+                        progress?.Report(new DiscoveryProgress(probed, plan.ProbeCount, null, null,
+                            new DiscoveryStep(DiscoveryStepKind.ModbusTcpHostSkipped, host)));
+                        break;
+                    }
+                    continue;
                 }
-                continue;
-            }
 
-            found++;
-            var endpoint = ModbusTcpEndpoint.Create(options.Target, options.Port, unitId, options.Framing);
-            progress?.Report(new DiscoveryProgress(probed, options.UnitIds.Count, null, null,
-                new DiscoveryStep(DiscoveryStepKind.ModbusTcpProbed, options.Target, unitId)));
-            string? identity = string.Join(' ', new[] { result.VendorName, result.ProductCode, result.Revision }
-                .Where(part => !string.IsNullOrWhiteSpace(part)));
-            yield return new ProtocolDiscoveryResult
-            {
-                Endpoint = endpoint.ToString(),
-                SuggestedName = string.IsNullOrWhiteSpace(identity)
-                    ? $"{endpoint.Host} unit {unitId.ToString(CultureInfo.InvariantCulture)}"
-                    : identity,
-                BrowseChannels = false,
-            };
+                found++;
+                var endpoint = ModbusTcpEndpoint.Create(host, plan.Port, unitId, plan.Framing);
+                progress?.Report(new DiscoveryProgress(probed, plan.ProbeCount, null, null,
+                    new DiscoveryStep(DiscoveryStepKind.ModbusTcpProbed, host, unitId)));
+                string? identity = string.Join(' ', new[] { result.VendorName, result.ProductCode, result.Revision }
+                    .Where(part => !string.IsNullOrWhiteSpace(part)));
+                yield return new ProtocolDiscoveryResult
+                {
+                    Endpoint = endpoint.ToString(),
+                    SuggestedName = string.IsNullOrWhiteSpace(identity)
+                        ? $"{endpoint.Host} unit {unitId.ToString(CultureInfo.InvariantCulture)}"
+                        : identity,
+                    BrowseChannels = false,
+                };
+            }
         }
 
-        progress?.Report(new DiscoveryProgress(probed, options.UnitIds.Count, null, null,
+        progress?.Report(new DiscoveryProgress(probed, plan.ProbeCount, null, null,
             new DiscoveryStep(DiscoveryStepKind.ModbusProbesCompleted, options.Target, Hosts: found)));
     }
 

@@ -113,6 +113,7 @@ public sealed class ModbusDeviceStandIn : IAsyncDisposable
     private byte[] Answer(byte[] pdu)
     {
         var function = pdu[0];
+        if (pdu.Length < 5) return Exception(function, 0x01);
         var start = BinaryPrimitives.ReadUInt16BigEndian(pdu.AsSpan(1, 2));
         var second = BinaryPrimitives.ReadUInt16BigEndian(pdu.AsSpan(3, 2));
         lock (_holding)

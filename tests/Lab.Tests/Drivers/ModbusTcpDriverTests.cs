@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using Lab.Desktop.Domain.Components.Communication.Discovery;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Application.EdgeRuntime.Diagnostics;
 using Lab.Desktop.Application.EdgeRuntime.Drivers;
@@ -62,6 +63,17 @@ public class ModbusTcpDriverTests
 
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
             asset.WriteAsync(Tag(driver, td, "5?quantity=1", "Short", "InputRegister"), (short)1, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task ACidrTargetIsProbedHostByHost()
+    {
+        await using var device = new ModbusDeviceStandIn();
+        var request = new DeviceDiscoveryRequest(DriverKind.ModbusTcp, new ModbusTcpDiscoveryOptions("127.0.0.0/31", device.Port, [1]));
+
+        var found = await new ModbusTcpProtocolDriver().DiscoverAsync(request, null, CancellationToken.None).ToListAsync();
+
+        Assert.StartsWith("127.0.0.1", Assert.Single(found).SuggestedName);
     }
 
     [Fact]
