@@ -1,4 +1,5 @@
 using Lab.Desktop.Application.EdgeRuntime.Bridge;
+using Lab.Desktop.Application.EdgeRuntime.Drivers;
 
 namespace Lab.Tests.Runtime;
 
@@ -33,14 +34,17 @@ public class DriverBridgeTests
         var folder = Directory.CreateTempSubdirectory("bridged-driver-").FullName;
         try
         {
+            // A driver folder under drivers/ that declares bridge.json, as the station finds it at start.
             const string assembly = "Opc.Ua.Edge.Translator.ProtocolDriver.Simulated.dll";
-            File.Copy(Path.Combine(program, assembly), Path.Combine(folder, assembly));
-            File.WriteAllText(Path.Combine(folder, BridgedDriverManifest.FileName),
+            var driverFolder = Directory.CreateDirectory(Path.Combine(folder, "Simulated")).FullName;
+            File.Copy(Path.Combine(program, assembly), Path.Combine(driverFolder, assembly));
+            File.WriteAllText(Path.Combine(driverFolder, BridgedDriverManifest.FileName),
                 $$"""{ "scheme": "simulated", "architecture": "x86", "assembly": "{{assembly}}" }""");
-            Assert.True(BridgedDriverManifest.TryRead(folder, out var manifest, out var problem), problem);
-            Assert.Null(problem);
+            var registry = new ProtocolDriverRegistry();
 
-            await using var driver = new BridgedProtocolDriver(manifest!, new DesktopProcessDriverBridgeLauncher(manifest!, program));
+            Assert.Equal(1, DriverLoadContext.LoadProtocolDrivers(registry, folder));
+            Assert.True(registry.TryGetByScheme("simulated", out var registered, out _));
+            await using var driver = Assert.IsType<BridgedProtocolDriver>(registered);
             var endpoints = driver.Discover(null).ToList();
 
             Assert.Contains(endpoints, endpoint => endpoint.StartsWith("simulated://universal-controller/", StringComparison.Ordinal));

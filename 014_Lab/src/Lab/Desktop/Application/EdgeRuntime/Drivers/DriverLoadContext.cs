@@ -1,6 +1,7 @@
 using System.Reflection;
 using System.Runtime.Loader;
 using Lab.Desktop.Application.Diagnostics;
+using Lab.Desktop.Application.EdgeRuntime.Bridge;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Opc.Ua.Edge.Translator.Interfaces;
 using Serilog;
@@ -45,9 +46,27 @@ public sealed class DriverLoadContext : AssemblyLoadContext
         }
 
         int registered = 0;
+        var bridgedFolders = new HashSet<string>(StringComparer.Ordinal);
         foreach (string path in Directory.EnumerateFiles(folder, DriverAssemblyPrefix + "*.dll", SearchOption.AllDirectories)
                      .OrderBy(path => path, StringComparer.OrdinalIgnoreCase))
         {
+            // A driver folder below this one that declares bridge.json runs in its helper process: the station
+            // registers the bridged driver the manifest names (once per folder) and loads nothing from it itself.
+            string driverFolder = Path.GetDirectoryName(Path.GetFullPath(path))!;
+            if (!string.Equals(driverFolder, Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar), StringComparison.Ordinal)
+                && BridgedDriverManifest.TryRead(driverFolder, out var manifest, out var problem))
+            {
+                if (problem is not null)
+                    Journal.Warning("The bridged driver in {DriverFolder} was not registered: {Problem}", driverFolder, problem);
+                else if (bridgedFolders.Add(driverFolder)
+                         && registry.Register(new BridgedProtocolDriver(manifest!, new DesktopProcessDriverBridgeLauncher(manifest!)), DriverOrigin.Bundled))
+                {
+                    registered++;
+                    Journal.Information("Registered bridged protocol driver {DriverScheme} from {DriverFolder}.", manifest!.Scheme, driverFolder);
+                }
+                continue;
+            }
+
             // A driver the station already holds in its own context (one built in) is not loaded a second time.
             string name = Path.GetFileNameWithoutExtension(path);
             if (Default.Assemblies.Any(assembly => string.Equals(assembly.GetName().Name, name, StringComparison.OrdinalIgnoreCase)))
