@@ -98,22 +98,6 @@ public partial class Process : ObservingComponent, IAsyncDisposable
         }
     }
 
-    private async Task MoveTemplateAsync(ReportTemplate template, string? folderPath)
-    {
-        if (await Workspace.MoveTemplateAsync(template, folderPath))
-        {
-            OpenMovedTemplate(template);
-        }
-    }
-
-    private async Task MoveLabelTemplateAsync(LabelTemplate template, string? folderPath)
-    {
-        if (await Workspace.MoveLabelTemplateAsync(template, folderPath))
-        {
-            OpenMovedTemplate(template);
-        }
-    }
-
     private void AddMoveItem(
         RenderTreeBuilder builder,
         ProcessNodeKind category,

@@ -105,7 +105,7 @@ public partial class Process : ObservingComponent, IAsyncDisposable
 
     /// <summary>Declares a new folder under <paramref name="parent"/>, lets <paramref name="move"/> place anything
     /// into it, then expands the tree to it and starts renaming it. Does nothing while managing is blocked.</summary>
-    private async Task NewFolderAsync(ProcessNodeKind category, string parent, Func<string, Task>? move = null)
+    private async Task NewFolderAsync(ProcessNodeKind category, string? parent = null, Func<string, Task>? move = null)
     {
         // Stops silently when managing is blocked, when no unique path is available, or when the
         // workspace refuses the declaration. In those cases nothing is moved and no rename starts.
@@ -436,11 +436,11 @@ public partial class Process : ObservingComponent, IAsyncDisposable
 
     /// <inheritdoc cref="ProcessWorkspace.PreviewModelRenameAsync"/>
     public Task<ConfigurationRenamePreview> PreviewModelRenameAsync(ProcessModel model, string newName, CancellationToken cancellationToken) =>
-        PreviewProcessRenameAsync(ConfigurationRenameKind.Model, model.Id, newName, cancellationToken);
+        PreviewProcessRenameAsync(ConfigurationRenameKind.ProcessModel, model.Id, newName, cancellationToken);
 
     /// <summary>Commits a model rename and applies the normalized name to the model.</summary>
     public Task CommitModelRenameAsync(ProcessModel model, string newName) => CommitProcessRenameAsync(
-        ConfigurationRenameKind.Model,
+        ConfigurationRenameKind.ProcessModel,
         model.Id,
         newName,
         "Model",
@@ -448,11 +448,11 @@ public partial class Process : ObservingComponent, IAsyncDisposable
 
     /// <inheritdoc cref="ProcessWorkspace.PreviewUnitRenameAsync"/>
     public Task<ConfigurationRenamePreview> PreviewUnitRenameAsync(Unit unit, string newName, CancellationToken cancellationToken) =>
-        PreviewProcessRenameAsync(ConfigurationRenameKind.Unit, unit.Id, newName, cancellationToken);
+        PreviewProcessRenameAsync(ConfigurationRenameKind.ProcessUnit, unit.Id, newName, cancellationToken);
 
     /// <summary>Commits a unit rename and applies the normalized name to the unit.</summary>
     public Task CommitUnitRenameAsync(Unit unit, string newName) => CommitProcessRenameAsync(
-        ConfigurationRenameKind.Unit,
+        ConfigurationRenameKind.ProcessUnit,
         unit.Id,
         newName,
         "Unit",
@@ -460,11 +460,11 @@ public partial class Process : ObservingComponent, IAsyncDisposable
 
     /// <inheritdoc cref="ProcessWorkspace.PreviewChannelRenameAsync"/>
     public Task<ConfigurationRenamePreview> PreviewChannelRenameAsync(ProcessChannel channel, string newName, CancellationToken cancellationToken) =>
-        PreviewProcessRenameAsync(ConfigurationRenameKind.Channel, channel.Id, newName, cancellationToken);
+        PreviewProcessRenameAsync(ConfigurationRenameKind.ProcessChannel, channel.Id, newName, cancellationToken);
 
     /// <summary>Commits a channel rename and applies the normalized name to the channel.</summary>
     public Task CommitChannelRenameAsync(ProcessChannel channel, string newName) => CommitProcessRenameAsync(
-        ConfigurationRenameKind.Channel,
+        ConfigurationRenameKind.ProcessChannel,
         channel.Id,
         newName,
         "Channel",

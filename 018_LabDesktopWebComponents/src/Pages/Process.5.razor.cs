@@ -21,29 +21,29 @@ public partial class Process : ObservingComponent, IAsyncDisposable
 
     /// <summary>Previews a metadata field's rename.</summary>
     public Task<ConfigurationRenamePreview> PreviewMetadataRenameAsync(MetadataField field, string newName, CancellationToken cancellationToken)
-        => PreviewProcessRenameAsync(ConfigurationRenameKind.MetadataField, field.Id, newName, cancellationToken);
+        => PreviewProcessRenameAsync(ConfigurationRenameKind.ProcessMetadata, field.Id, newName, cancellationToken);
 
     /// <summary>Rename a metadata field.</summary>
     public Task CommitMetadataRenameAsync(MetadataField field, string newName)
-        => CommitProcessRenameAsync(ConfigurationRenameKind.MetadataField, field.Id, newName, "MetadataField",
+        => CommitProcessRenameAsync(ConfigurationRenameKind.ProcessMetadata, field.Id, newName, "MetadataField",
             normalized => field.Name = normalized);
 
     /// <summary>An evaluation's rename.</summary>
     public Task<ConfigurationRenamePreview> PreviewEvaluationRenameAsync(EvaluationDefinition evaluation, string newName, CancellationToken cancellationToken)
-        => PreviewProcessRenameAsync(ConfigurationRenameKind.Evaluation, evaluation.Id, newName, cancellationToken);
+        => PreviewProcessRenameAsync(ConfigurationRenameKind.ProcessEvaluation, evaluation.Id, newName, cancellationToken);
 
     /// <summary>Rename an evaluation.</summary>
     public Task CommitEvaluationRenameAsync(EvaluationDefinition evaluation, string newName)
-        => CommitProcessRenameAsync(ConfigurationRenameKind.Evaluation, evaluation.Id, newName, "Evaluation",
+        => CommitProcessRenameAsync(ConfigurationRenameKind.ProcessEvaluation, evaluation.Id, newName, "Evaluation",
             normalized => evaluation.Name = normalized);
 
     /// <summary>Previews a criterion's rename.</summary>
     public Task<ConfigurationRenamePreview> PreviewCriterionRenameAsync(EvaluationCriterion criterion, string newName, CancellationToken cancellationToken)
-        => PreviewProcessRenameAsync(ConfigurationRenameKind.Criterion, criterion.Id, newName, cancellationToken);
+        => PreviewProcessRenameAsync(ConfigurationRenameKind.ProcessCriterion, criterion.Id, newName, cancellationToken);
 
     /// <summary>Rename a criterion; an empty name clears it.</summary>
     public Task CommitCriterionRenameAsync(EvaluationCriterion criterion, string newName)
-        => CommitProcessRenameAsync(ConfigurationRenameKind.Criterion, criterion.Id, newName, "Criterion",
+        => CommitProcessRenameAsync(ConfigurationRenameKind.ProcessCriterion, criterion.Id, newName, "Criterion",
             normalized => criterion.Name = normalized.Length > 0 ? normalized : null);
 
     private Task<ConfigurationRenamePreview> PreviewProcessRenameAsync(ConfigurationRenameKind kind, Guid id, string newName, CancellationToken cancellationToken)

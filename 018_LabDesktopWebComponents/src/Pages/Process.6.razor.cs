@@ -538,8 +538,9 @@ public partial class Process : ObservingComponent, IAsyncDisposable
                     __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.Histories:
-                    __builder2.OpenComponent<HistoriesPanel>(319);
-                    __builder2.CloseComponent();
+                    // waits on HistoriesPanel compiling: its element is parked below (//~) until then
+                    //~ __builder2.OpenComponent<HistoriesPanel>(319);
+                    //~ __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.ReportSampleGroup:
                     __builder2.OpenComponent<FolderOverviewPanel>(320);
@@ -617,39 +618,44 @@ public partial class Process : ObservingComponent, IAsyncDisposable
                 // model Id. Switching between two models rebuilds the panel, while staying on the
                 // same model keeps it.
                 case ProcessNodeKind.Channel:
-                    __builder2.OpenComponent<ChannelsPanel>(360);
-                    __builder2.AddComponentParameter(361, "Page", this);
-                    __builder2.AddComponentParameter(362, "Model", _selected.Model);
-                    __builder2.SetKey(_selected.Model.Id);
-                    __builder2.CloseComponent();
+                    // waits on ChannelsPanel compiling: its element is parked below (//~) until then
+                    //~ __builder2.OpenComponent<ChannelsPanel>(360);
+                    //~ __builder2.AddComponentParameter(361, "Page", this);
+                    //~ __builder2.AddComponentParameter(362, "Model", _selected.Model);
+                    //~ __builder2.SetKey(_selected.Model.Id);
+                    //~ __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.Metadata:
-                    __builder2.OpenComponent<MetadataPanel>(363);
-                    __builder2.AddComponentParameter(364, "Page", this);
-                    __builder2.AddComponentParameter(365, "Model", _selected.Model);
-                    __builder2.SetKey(_selected.Model.Id);
-                    __builder2.CloseComponent();
+                    // waits on MetadataPanel compiling: its element is parked below (//~) until then
+                    //~ __builder2.OpenComponent<MetadataPanel>(363);
+                    //~ __builder2.AddComponentParameter(364, "Page", this);
+                    //~ __builder2.AddComponentParameter(365, "Model", _selected.Model);
+                    //~ __builder2.SetKey(_selected.Model.Id);
+                    //~ __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.Automation:
-                    __builder2.OpenComponent<AutomationPanel>(366);
-                    __builder2.AddComponentParameter(367, "Page", this);
-                    __builder2.AddComponentParameter(368, "Model", _selected.Model);
-                    __builder2.SetKey(_selected.Model.Id);
-                    __builder2.CloseComponent();
+                    // waits on AutomationPanel compiling: its element is parked below (//~) until then
+                    //~ __builder2.OpenComponent<AutomationPanel>(366);
+                    //~ __builder2.AddComponentParameter(367, "Page", this);
+                    //~ __builder2.AddComponentParameter(368, "Model", _selected.Model);
+                    //~ __builder2.SetKey(_selected.Model.Id);
+                    //~ __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.Productivity:
-                    __builder2.OpenComponent<ProductivityPanel>(369);
-                    __builder2.AddComponentParameter(370, "Page", this);
-                    __builder2.AddComponentParameter(371, "Model", _selected.Model);
-                    __builder2.SetKey(_selected.Model.Id);
-                    __builder2.CloseComponent();
+                    // waits on ProductivityPanel compiling: its element is parked below (//~) until then
+                    //~ __builder2.OpenComponent<ProductivityPanel>(369);
+                    //~ __builder2.AddComponentParameter(370, "Page", this);
+                    //~ __builder2.AddComponentParameter(371, "Model", _selected.Model);
+                    //~ __builder2.SetKey(_selected.Model.Id);
+                    //~ __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.Printers:
-                    __builder2.OpenComponent<PrintersPanel>(372);
-                    __builder2.AddComponentParameter(373, "Page", this);
-                    __builder2.AddComponentParameter(374, "Model", _selected.Model);
-                    __builder2.SetKey(_selected.Model.Id);
-                    __builder2.CloseComponent();
+                    // waits on PrintersPanel compiling: its element is parked below (//~) until then
+                    //~ __builder2.OpenComponent<PrintersPanel>(372);
+                    //~ __builder2.AddComponentParameter(373, "Page", this);
+                    //~ __builder2.AddComponentParameter(374, "Model", _selected.Model);
+                    //~ __builder2.SetKey(_selected.Model.Id);
+                    //~ __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.UnitGroup:
                     // The units overview has no key, so its instance is reused across unit groups.
@@ -697,10 +703,11 @@ public partial class Process : ObservingComponent, IAsyncDisposable
                     __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.Procedure:
-                    __builder2.OpenComponent<ProcedureDetailPanel>(401);
-                    __builder2.AddComponentParameter(402, "Node", _selected);
-                    __builder2.SetKey(_selected.Procedure.Id);
-                    __builder2.CloseComponent();
+                    // waits on ProcedureDetailPanel compiling: its element is parked below (//~) until then
+                    //~ __builder2.OpenComponent<ProcedureDetailPanel>(401);
+                    //~ __builder2.AddComponentParameter(402, "Node", _selected);
+                    //~ __builder2.SetKey(_selected.Procedure.Id);
+                    //~ __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.DatalogGroup:
                     __builder2.OpenComponent<FolderOverviewPanel>(403);
@@ -731,10 +738,11 @@ public partial class Process : ObservingComponent, IAsyncDisposable
                     __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.ModelView:
-                    __builder2.OpenComponent<ModelViewPanel>(421);
-                    __builder2.AddComponentParameter(422, "Node", _selected);
-                    __builder2.SetKey(_selected.View.Id);
-                    __builder2.CloseComponent();
+                    // waits on ModelViewPanel compiling: its element is parked below (//~) until then
+                    //~ __builder2.OpenComponent<ModelViewPanel>(421);
+                    //~ __builder2.AddComponentParameter(422, "Node", _selected);
+                    //~ __builder2.SetKey(_selected.View.Id);
+                    //~ __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.ModelScreenGroup:
                     __builder2.OpenComponent<FolderOverviewPanel>(423);
@@ -782,11 +790,12 @@ public partial class Process : ObservingComponent, IAsyncDisposable
                     __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.Evaluation:
-                    __builder2.OpenComponent<EvaluationPanel>(451);
-                    __builder2.AddComponentParameter(452, "Page", this);
-                    __builder2.AddComponentParameter(453, "Node", _selected);
-                    __builder2.SetKey(_selected.Evaluation.Id);
-                    __builder2.CloseComponent();
+                    // waits on EvaluationPanel compiling: its element is parked below (//~) until then
+                    //~ __builder2.OpenComponent<EvaluationPanel>(451);
+                    //~ __builder2.AddComponentParameter(452, "Page", this);
+                    //~ __builder2.AddComponentParameter(453, "Node", _selected);
+                    //~ __builder2.SetKey(_selected.Evaluation.Id);
+                    //~ __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.OccurrenceGroup:
                     __builder2.OpenComponent<FolderOverviewPanel>(454);
@@ -800,10 +809,11 @@ public partial class Process : ObservingComponent, IAsyncDisposable
                     __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.Occurrence:
-                    __builder2.OpenComponent<OccurrencePanel>(462);
-                    __builder2.AddComponentParameter(463, "Node", _selected);
-                    __builder2.SetKey(_selected.Occurrence.Id);
-                    __builder2.CloseComponent();
+                    // waits on OccurrencePanel compiling: its element is parked below (//~) until then
+                    //~ __builder2.OpenComponent<OccurrencePanel>(462);
+                    //~ __builder2.AddComponentParameter(463, "Node", _selected);
+                    //~ __builder2.SetKey(_selected.Occurrence.Id);
+                    //~ __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.ActionGroup:
                     __builder2.OpenComponent<ActionsFolderPanel>(464);
@@ -815,11 +825,12 @@ public partial class Process : ObservingComponent, IAsyncDisposable
                     __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.Action:
-                    __builder2.OpenComponent<ActionPanel>(467);
-                    __builder2.AddComponentParameter(468, "Node", _selected);
-                    __builder2.AddComponentParameter(469, "CreatedRow", CreatedRow);
-                    __builder2.SetKey(_selected.Action.Id);
-                    __builder2.CloseComponent();
+                    // waits on ActionPanel compiling: its element is parked below (//~) until then
+                    //~ __builder2.OpenComponent<ActionPanel>(467);
+                    //~ __builder2.AddComponentParameter(468, "Node", _selected);
+                    //~ __builder2.AddComponentParameter(469, "CreatedRow", CreatedRow);
+                    //~ __builder2.SetKey(_selected.Action.Id);
+                    //~ __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.AliasSetGroup:
                     __builder2.OpenComponent<FolderOverviewPanel>(470);
@@ -846,29 +857,30 @@ public partial class Process : ObservingComponent, IAsyncDisposable
             // captures it once so the whole render uses one value.
             if (_editingScreen is { } screen)
             {
-                __builder2.OpenComponent<DashboardEditor>(481);
-                __builder2.AddComponentParameter(482, "Dashboard", screen);
-                // When a dashboard is deleted from inside the editor, the page is told so it can
-                // leave edit mode and update the tree.
-                __builder2.AddComponentParameter(483, "OnDeleted", EventCallback.Factory.Create(this, ModelScreenDeletedInEditorAsync));
-                __builder2.AddAttribute(484, "Toolbar", (RenderFragment)(__builder3 =>
-                {
-                    __builder3.OpenElement(485, "div");
-                    __builder3.AddAttribute(486, "class", "ui-md-toolbar");
-                    __builder3.OpenElement(487, "div");
-                    __builder3.AddAttribute(488, "class", "ui-md-toolbar-left");
-                    __builder3.OpenComponent<ToolbarButton>(489);
-                    __builder3.AddComponentParameter(490, "Glyph", EditScreenDoneGlyph);
-                    __builder3.AddComponentParameter(491, "Label", (string)L["Verb_DoneEditing"]);
-                    __builder3.AddComponentParameter(492, "Tooltip", (string)L["Verb_DoneEditingTooltip"]);
-                    // Done only ends editing. The editor has no cancel here, so whatever the
-                    // editor holds by then stays in place.
-                    __builder3.AddComponentParameter(493, "OnClick", EventCallback.Factory.Create(this, EndModelScreenEdit));
-                    __builder3.CloseComponent();
-                    __builder3.CloseElement();
-                    __builder3.CloseElement();
-                }));
-                __builder2.CloseComponent();
+                // waits on DashboardEditor compiling: its element is parked below (//~) until then
+                //~ __builder2.OpenComponent<DashboardEditor>(481);
+                //~ __builder2.AddComponentParameter(482, "Dashboard", screen);
+                //~ // When a dashboard is deleted from inside the editor, the page is told so it can
+                //~ // leave edit mode and update the tree.
+                //~ __builder2.AddComponentParameter(483, "OnDeleted", EventCallback.Factory.Create(this, ModelScreenDeletedInEditorAsync));
+                //~ __builder2.AddAttribute(484, "Toolbar", (RenderFragment)(__builder3 =>
+                //~ {
+                    //~ __builder3.OpenElement(485, "div");
+                    //~ __builder3.AddAttribute(486, "class", "ui-md-toolbar");
+                    //~ __builder3.OpenElement(487, "div");
+                    //~ __builder3.AddAttribute(488, "class", "ui-md-toolbar-left");
+                    //~ __builder3.OpenComponent<ToolbarButton>(489);
+                    //~ __builder3.AddComponentParameter(490, "Glyph", EditScreenDoneGlyph);
+                    //~ __builder3.AddComponentParameter(491, "Label", (string)L["Verb_DoneEditing"]);
+                    //~ __builder3.AddComponentParameter(492, "Tooltip", (string)L["Verb_DoneEditingTooltip"]);
+                    //~ // Done only ends editing. The editor has no cancel here, so whatever the
+                    //~ // editor holds by then stays in place.
+                    //~ __builder3.AddComponentParameter(493, "OnClick", EventCallback.Factory.Create(this, EndModelScreenEdit));
+                    //~ __builder3.CloseComponent();
+                    //~ __builder3.CloseElement();
+                    //~ __builder3.CloseElement();
+                //~ }));
+                //~ __builder2.CloseComponent();
             }
         }));
         __builder.CloseComponent();

@@ -75,7 +75,7 @@ public partial class Process : ObservingComponent, IAsyncDisposable
         }
     }
 
-    private async Task MoveLabelTemplateToFolderAsync(LabelTemplate template, string folderPath)
+    private async Task MoveLabelTemplateAsync(LabelTemplate template, string? folderPath)
     {
         if (!CanManageModels || EngineeringLocked)
         {
@@ -105,10 +105,10 @@ public partial class Process : ObservingComponent, IAsyncDisposable
             return;
         }
 
-        OpenMovedRow(ProcessNodeKind.LabelTemplate, template.Id);
+        OpenMovedRow(ProcessNodeKind.Label, template.Id);
     }
 
-    private async Task MoveReportTemplateToFolderAsync(ReportTemplate template, string folderPath)
+    private async Task MoveTemplateAsync(ReportTemplate template, string? folderPath)
     {
         // Report templates are gated by the station's write state instead of the model permission
         // check used for label templates.
@@ -131,10 +131,10 @@ public partial class Process : ObservingComponent, IAsyncDisposable
             return;
         }
 
-        OpenMovedRow(ProcessNodeKind.ReportTemplate, template.Id);
+        OpenMovedRow(ProcessNodeKind.Report, template.Id);
     }
 
-    private async Task NewLabelTemplateAsync(string folderPath)
+    private async Task NewLabelTemplateInAsync(string? folderPath)
     {
         if (!CanManageModels || EngineeringLocked)
         {
@@ -145,7 +145,7 @@ public partial class Process : ObservingComponent, IAsyncDisposable
         var template = new LabelTemplate
         {
             Name = UniqueTemplateName(L["LabelTemplate_NewName"], Labels.GetCachedTemplates().Select(existing => existing.Name)),
-            Encoding = LabelTemplateEncoding.Zpl,
+            Encoding = LabelTemplateEncoding.Utf8,
             FolderPath = ProcessFolderPath.TryNormalize(folderPath, out var normalized) ? normalized : null,
         };
 
@@ -159,10 +159,10 @@ public partial class Process : ObservingComponent, IAsyncDisposable
             return;
         }
 
-        await LandOnAsync(ProcessNodeKind.LabelTemplate, template.Id);
+        await LandOnAsync(ProcessNodeKind.Label, template.Id);
     }
 
-    private async Task NewReportTemplateAsync(string folderPath)
+    private async Task NewTemplateInAsync(string? folderPath)
     {
         if (EngineeringLocked)
         {
@@ -186,10 +186,10 @@ public partial class Process : ObservingComponent, IAsyncDisposable
             return;
         }
 
-        await LandOnAsync(ProcessNodeKind.ReportTemplate, template.Id);
+        await LandOnAsync(ProcessNodeKind.Report, template.Id);
     }
 
-    private async Task ReleaseBindingsAsync()
+    private async Task TrackSelectionAsync()
     {
         // Live bindings are kept while a screen is selected and released for every other
         // selection, including none.

@@ -268,12 +268,6 @@ public partial class Process
     /// </summary>
     private Task NewTemplateAsync() => NewTemplateInAsync(null);
 
-    private async Task NewTemplateInAsync(string? folderPath)
-    {
-        ReportTemplate created = await Templates.CreateTemplateAsync(name: null, folderPath);
-        await LandOnAsync(new ProcessNode(created));
-    }
-
     /// <summary>
     /// Asks before erasing a report template: it and every listing of it are removed.
     /// </summary>
@@ -282,7 +276,7 @@ public partial class Process
         if (EngineeringLocked)
         {
             // This gate runs before the confirmation, so a locked station never shows the dialog.
-            Feed.Report(MutationBlockReason!, log: true);
+            Feed.Report(MutationBlockReason!, isError: true);
             return;
         }
 
@@ -306,7 +300,7 @@ public partial class Process
         }
         catch (Exception error) when (error is StationReadOnlyException or EngineeringLockedException)
         {
-            Feed.Report(RefusalText(error), log: true);
+            Feed.Report(RefusalText(error), isError: true);
             return;
         }
 
@@ -319,12 +313,6 @@ public partial class Process
     /// </summary>
     private Task NewLabelTemplateAsync() => NewLabelTemplateInAsync(null);
 
-    private async Task NewLabelTemplateInAsync(string? folderPath)
-    {
-        LabelTemplate created = await Labels.CreateTemplateAsync(name: null, folderPath);
-        await LandOnAsync(new ProcessNode(created));
-    }
-
     /// <summary>
     /// Asks before erasing a label template: it and every listing of it are removed. The
     /// tree reload repaints the relation columns of models that named it.
@@ -334,7 +322,7 @@ public partial class Process
         // Labels also need the manage-models right, which the report delete does not check here.
         if (!CanManageModels || EngineeringLocked)
         {
-            Feed.Report(LabelTemplateMutationBlockReason!, log: true);
+            Feed.Report(LabelTemplateMutationBlockReason!, isError: true);
             return;
         }
 
@@ -357,7 +345,7 @@ public partial class Process
         }
         catch (Exception error) when (error is StationReadOnlyException or EngineeringLockedException)
         {
-            Feed.Report(RefusalText(error), log: true);
+            Feed.Report(RefusalText(error), isError: true);
             return;
         }
 
@@ -411,7 +399,7 @@ public partial class Process
 
     private async Task NewModelInAsync(string? folderPath)
     {
-        ProcessNode? created = await Workspace.NewModelAsync(folderPath, StationMutations);
+        ProcessNode? created = await Workspace.CreateModelAsync(folderPath, StationMutations);
         // A null result means the workspace made no model, for example because it was refused. In
         // that case nothing is selected.
         if (created is not null)
@@ -576,7 +564,7 @@ public partial class Process
             AddNewFolderDestination(destinations, ProcessNodeKind.ProcessModel, L["Category_Models"]);
             AddNewFolderDestination(destinations, ProcessNodeKind.ReportTemplate, L["Category_Reports"]);
             AddNewFolderDestination(destinations, ProcessNodeKind.LabelTemplate, L["Category_Labels"]);
-        }, disabled: ManageBlockReason is not null, disabledReason: ManageBlockReason);
+        }, disabled: ManageBlockReason is not null, tooltip: ManageBlockReason);
     };
 
     /// <summary>
@@ -584,19 +572,19 @@ public partial class Process
     /// managing is blocked.
     /// </summary>
     private void AddNewItem(RenderTreeBuilder builder, string glyph, string label, Func<string?, Task> create)
-        => MenuContent.Item(builder, this, glyph, label, () => create(null), disabled: ManageBlockReason is not null, disabledReason: ManageBlockReason);
+        => MenuContent.Item(builder, this, glyph, label, () => create(null), disabled: ManageBlockReason is not null, tooltip: ManageBlockReason);
 
     /// <summary>
     /// One item of the New Folder submenu: a category to create a folder in.
     /// </summary>
     private void AddNewFolderDestination(RenderTreeBuilder builder, ProcessNodeKind category, string categoryName)
-        => MenuContent.Item(builder, this, NodeGlyphs.Folder, categoryName, () => NewFolderAsync(category), disabled: ManageBlockReason is not null, disabledReason: ManageBlockReason);
+        => MenuContent.Item(builder, this, NodeGlyphs.Folder, categoryName, () => NewFolderAsync(category), disabled: ManageBlockReason is not null, tooltip: ManageBlockReason);
 
     /// <summary>
     /// The node's owning category and folder path, if the node has one — read from its own
     /// reference first, then recovered by matching the live catalog.
     /// </summary>
     private (ProcessNodeKind Category, string Path)? FilingOf(ProcessNode node) =>
-        FindFiling(Workspace.Roots, category: null, path: null, node, declaredOnly: true)
-        ?? FindFiling(Workspace.Roots, category: null, path: null, node, declaredOnly: false);
+        FindFiling(Workspace.Roots, category: null, folder: null, node, byReference: true)
+        ?? FindFiling(Workspace.Roots, category: null, folder: null, node, byReference: false);
 }
