@@ -809,11 +809,10 @@ public partial class Process : ObservingComponent, IAsyncDisposable
                     __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.Occurrence:
-                    // waits on OccurrencePanel compiling: its element is parked below (//~) until then
-                    //~ __builder2.OpenComponent<OccurrencePanel>(462);
-                    //~ __builder2.AddComponentParameter(463, "Node", _selected);
-                    //~ __builder2.SetKey(_selected.Occurrence.Id);
-                    //~ __builder2.CloseComponent();
+                    __builder2.OpenComponent<OccurrencePanel>(462);
+                    __builder2.AddComponentParameter(463, "Node", _selected);
+                    __builder2.SetKey(_selected.Occurrence.Id);
+                    __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.ActionGroup:
                     __builder2.OpenComponent<ActionsFolderPanel>(464);

@@ -409,23 +409,23 @@ public class OccurrencePanel : ComponentBase
     }
 
     /// <summary>
-    /// Warning and Alarm map to their tones; any other severity, including values added later,
-    /// falls back to Info.
+    /// Warning and Critical map to their tones; any other severity, including values added later,
+    /// falls back to Information.
     /// </summary>
     private static SemanticTone Tone(OccurrenceSeverity severity) => severity switch
     {
-        OccurrenceSeverity.Warning => SemanticTone.Warning,
-        OccurrenceSeverity.Alarm => SemanticTone.Alarm,
-        _ => SemanticTone.Info,
+        OccurrenceSeverity.Warning => SemanticTone.Caution,
+        OccurrenceSeverity.Critical => SemanticTone.Critical,
+        _ => SemanticTone.Information,
     };
 
     /// <summary>
-    /// Info has no pill class, so the pill keeps only the base style.
+    /// Information has no pill class, so the pill keeps only the base style.
     /// </summary>
     private string SeverityPillClass => Tone(_severity) switch
     {
-        SemanticTone.Warning => "as-pill-caution",
-        SemanticTone.Alarm => "as-pill-critical",
+        SemanticTone.Caution => "as-pill-caution",
+        SemanticTone.Critical => "as-pill-critical",
         _ => string.Empty,
     };
 }
