@@ -626,12 +626,11 @@ public partial class Process : ObservingComponent, IAsyncDisposable
                     //~ __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.Metadata:
-                    // waits on MetadataPanel compiling: its element is parked below (//~) until then
-                    //~ __builder2.OpenComponent<MetadataPanel>(363);
-                    //~ __builder2.AddComponentParameter(364, "Page", this);
-                    //~ __builder2.AddComponentParameter(365, "Model", _selected.Model);
-                    //~ __builder2.SetKey(_selected.Model.Id);
-                    //~ __builder2.CloseComponent();
+                    __builder2.OpenComponent<MetadataPanel>(363);
+                    __builder2.AddComponentParameter(364, "Page", this);
+                    __builder2.AddComponentParameter(365, "Model", _selected.Model);
+                    __builder2.SetKey(_selected.Model.Id);
+                    __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.Automation:
                     // waits on AutomationPanel compiling: its element is parked below (//~) until then

@@ -351,7 +351,7 @@ public class MetadataPanel : ComponentBase
             {
                 // Per-unit counters show one row for this unit. Every other kept scope shows one
                 // row per applicable procedure, matching CounterStateCount.
-                if (counter.CounterScope == MetadataCounterScope.PerUnit)
+                if (counter.CounterScope == MetadataCounterScope.Unit)
                 {
                     settings.OpenComponent<MetadataCounterStateRow>(173);
                     settings.AddComponentParameter(174, "Label", counter.Name);
@@ -1143,7 +1143,7 @@ public class MetadataPanel : ComponentBase
     /// </summary>
     private int CounterStateCount()
         => UnitCounterFields.Sum(field
-            => field.CounterScope == MetadataCounterScope.PerUnit
+            => field.CounterScope == MetadataCounterScope.Unit
                 ? 1
                 : ApplicableProcedures(field).Count);
 
@@ -1157,8 +1157,8 @@ public class MetadataPanel : ComponentBase
             .Where(metadata => metadata.CounterScope switch
             {
                 // A counter what the model names, or what a procedure labels.
-                MetadataCounterScope.PerUnit => metadata.Required || ApplicableProcedures(metadata).Count > 0,
-                MetadataCounterScope.PerProcedureUnit => ApplicableProcedures(metadata).Count > 0,
+                MetadataCounterScope.Unit => metadata.Required || ApplicableProcedures(metadata).Count > 0,
+                MetadataCounterScope.ProcedureUnit => ApplicableProcedures(metadata).Count > 0,
                 _ => false
             })
             .OrderBy(static metadata => metadata.Order)
@@ -1217,7 +1217,7 @@ public class MetadataPanel : ComponentBase
     private string PreviewMeaning(MetadataField field) => L[field.CounterScope switch
     {
         MetadataCounterScope.Model => "Metadata_PreviewMeaningModel",
-        MetadataCounterScope.PerUnit => "Metadata_PreviewMeaningUnit",
+        MetadataCounterScope.Unit => "Metadata_PreviewMeaningUnit",
         _ => "Metadata_PreviewMeaningProcedure"
     }];
 
@@ -1252,7 +1252,7 @@ public class MetadataPanel : ComponentBase
     private string MetadataKindLabel(MetadataFieldKind kind) => kind switch
     {
         MetadataFieldKind.Text => L["Metadata_KindText"],
-        MetadataFieldKind.Number => L["Metadata_KindNumber"],
+        MetadataFieldKind.Numeric => L["Metadata_KindNumber"],
         _ => L["Metadata_KindSequential"]
     };
 
@@ -1260,7 +1260,7 @@ public class MetadataPanel : ComponentBase
     private string KindConsequence(MetadataFieldKind kind) => kind switch
     {
         MetadataFieldKind.Text => L["Metadata_KindTextConsequence"],
-        MetadataFieldKind.Number => L["Metadata_KindNumberConsequence"],
+        MetadataFieldKind.Numeric => L["Metadata_KindNumberConsequence"],
         MetadataFieldKind.Sequential => L["Metadata_KindSequentialConsequence"],
         _ => string.Empty
     };
@@ -1272,8 +1272,8 @@ public class MetadataPanel : ComponentBase
     private string CounterScopeLabel(MetadataCounterScope scope) => scope switch
     {
         MetadataCounterScope.Model => L["Metadata_ScopeWholeModel"],
-        MetadataCounterScope.PerUnit => L["Metadata_ScopePerUnit"],
-        MetadataCounterScope.PerProcedure => L["Metadata_ScopePerProcedure"],
+        MetadataCounterScope.Unit => L["Metadata_ScopePerUnit"],
+        MetadataCounterScope.Procedure => L["Metadata_ScopePerProcedure"],
         _ => L["Metadata_ScopePerProcedureUnit"]
     };
 
