@@ -31,6 +31,16 @@ public sealed record AutomationSourceChoice(
 
     public bool IsNumeric => DataType is ApplicationDataType.Integer or ApplicationDataType.Real;
 
+    /// <summary>A tag rather than a variable (or no source).</summary>
+    public bool IsTag => TagId is not null;
+
+    /// <summary>
+    /// Whether the source's value can fill a text metadata field: every plain value type reads as
+    /// text; pictures, icons, colors and sources of unknown type do not.
+    /// </summary>
+    public bool IsMetadataCompatible => DataType is ApplicationDataType.Bool or ApplicationDataType.Integer
+        or ApplicationDataType.Real or ApplicationDataType.String or ApplicationDataType.DateTime;
+
     public static AutomationSourceChoice Tag(Guid id, string name, OpcUaDataType type, bool canRead, bool canWrite, IStringLocalizer text)
     {
         ArgumentNullException.ThrowIfNull(text);
