@@ -633,12 +633,11 @@ public partial class Process : ObservingComponent, IAsyncDisposable
                     __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.Automation:
-                    // waits on AutomationPanel compiling: its element is parked below (//~) until then
-                    //~ __builder2.OpenComponent<AutomationPanel>(366);
-                    //~ __builder2.AddComponentParameter(367, "Page", this);
-                    //~ __builder2.AddComponentParameter(368, "Model", _selected.Model);
-                    //~ __builder2.SetKey(_selected.Model.Id);
-                    //~ __builder2.CloseComponent();
+                    __builder2.OpenComponent<AutomationPanel>(366);
+                    __builder2.AddComponentParameter(367, "Page", this);
+                    __builder2.AddComponentParameter(368, "Model", _selected.Model);
+                    __builder2.SetKey(_selected.Model.Id);
+                    __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.Productivity:
                     // waits on ProductivityPanel compiling: its element is parked below (//~) until then

@@ -18,18 +18,18 @@ namespace Lab.Desktop.Web.Components.Process;
 public partial class UnitAutomationPanel : ComponentBase
 {
     private static readonly IReadOnlyList<UnitAutomationSelectionMode> SelectionModes =
-        [UnitAutomationSelectionMode.Fixed, UnitAutomationSelectionMode.CodeSelector];
+        [UnitAutomationSelectionMode.Fixed, UnitAutomationSelectionMode.NumericSelector];
     private static readonly IReadOnlyList<ProcessRunCommand> Commands =
-        [ProcessRunCommand.Start, ProcessRunCommand.Stop, ProcessRunCommand.Abort,
-         ProcessRunCommand.Clear, ProcessRunCommand.ErrorRecognition];
+        [ProcessRunCommand.Start, ProcessRunCommand.Hold, ProcessRunCommand.Resume,
+         ProcessRunCommand.Stop, ProcessRunCommand.Abort];
     private static readonly IReadOnlyList<UnitAutomationReturnKind> ReturnKinds =
         [UnitAutomationReturnKind.Ready, UnitAutomationReturnKind.Active,
          UnitAutomationReturnKind.SelectedCode, UnitAutomationReturnKind.CommandResult];
     private static readonly IReadOnlyList<UnitAutomationCommandResult> CommandResults =
-        [UnitAutomationCommandResult.NotApplicable, UnitAutomationCommandResult.Executed,
-         UnitAutomationCommandResult.Refused, UnitAutomationCommandResult.Cleared,
-         UnitAutomationCommandResult.NonZeroUnitErrorCode,
-         UnitAutomationCommandResult.UnitError, UnitAutomationCommandResult.Error];
+        [UnitAutomationCommandResult.Idle, UnitAutomationCommandResult.Accepted,
+         UnitAutomationCommandResult.UnitNotReady, UnitAutomationCommandResult.InvalidSelection,
+         UnitAutomationCommandResult.InvalidMetadata, UnitAutomationCommandResult.IncompatibleCommand,
+         UnitAutomationCommandResult.ConflictingCommands, UnitAutomationCommandResult.InternalFailure];
 
     // The icon font's remove and add glyphs, as every other list of the station uses them.
     private static readonly string RemoveGlyph = char.ConvertFromUtf32(0xE667);
@@ -101,7 +101,7 @@ public partial class UnitAutomationPanel : ComponentBase
             // single fixed procedure, or none. Distinct keeps a procedure that is mapped to
             // several codes from being listed twice. Ids with no matching procedure in the model
             // are dropped.
-            IEnumerable<Guid> ids = automation.SelectionMode == UnitAutomationSelectionMode.CodeSelector
+            IEnumerable<Guid> ids = automation.SelectionMode == UnitAutomationSelectionMode.NumericSelector
                 ? automation.ProcedureSelections.OrderBy(selection => selection.Code).Select(selection => selection.ProcedureId)
                 : automation.FixedProcedureId is { } fixedId ? [fixedId] : [];
             return [.. ids.Distinct().Select(Model.FindProcedure).OfType<Lab.Desktop.Domain.Features.Process.Definitions.Procedure>()];
@@ -171,7 +171,7 @@ public partial class UnitAutomationPanel : ComponentBase
         var options = new List<MetadataSourceOption> { MetadataSourceOption.None(L) };
         // Calculated fields can only be empty or filled automatically by the app, so no fixed
         // value or source is offered for them.
-        if (field.Kind == MetadataFieldKind.Calculated)
+        if (field.Kind == MetadataFieldKind.Sequential)
         {
             options.Add(MetadataSourceOption.Automatic(L));
             return options;
@@ -202,7 +202,7 @@ public partial class UnitAutomationPanel : ComponentBase
         => mapping?.SourceKind switch
         {
             UnitAutomationMetadataSourceKind.Fixed => "fixed",
-            UnitAutomationMetadataSourceKind.AppAutomatic => "automatic",
+            UnitAutomationMetadataSourceKind.Automatic => "automatic",
             UnitAutomationMetadataSourceKind.Tag => SourceKey(mapping.TagId, null),
             UnitAutomationMetadataSourceKind.Variable => SourceKey(null, mapping.VariableId),
             _ => string.Empty
@@ -404,7 +404,7 @@ public partial class UnitAutomationPanel : ComponentBase
                     ? mapping.FixedValue
                     : null);
             else if (key == "automatic")
-                mapping.Use(UnitAutomationMetadataSourceKind.AppAutomatic);
+                mapping.Use(UnitAutomationMetadataSourceKind.Automatic);
             else
             {
                 // The key came from the option list, but the sources may have changed since it was
@@ -677,13 +677,13 @@ public partial class UnitAutomationPanel : ComponentBase
     private string ResultText(UnitAutomationCommandResult result)
         => L[result switch
         {
-            UnitAutomationCommandResult.NotApplicable => "Automation_Result0",
-            UnitAutomationCommandResult.Executed => "Automation_Result1",
-            UnitAutomationCommandResult.Refused => "Automation_Result2",
-            UnitAutomationCommandResult.Cleared => "Automation_Result3",
-            UnitAutomationCommandResult.NonZeroUnitErrorCode => "Automation_Result4",
-            UnitAutomationCommandResult.UnitError => "Automation_Result5",
-            UnitAutomationCommandResult.Error => "Automation_Result6",
+            UnitAutomationCommandResult.Idle => "Automation_Result0",
+            UnitAutomationCommandResult.Accepted => "Automation_Result1",
+            UnitAutomationCommandResult.UnitNotReady => "Automation_Result2",
+            UnitAutomationCommandResult.InvalidSelection => "Automation_Result3",
+            UnitAutomationCommandResult.InvalidMetadata => "Automation_Result4",
+            UnitAutomationCommandResult.IncompatibleCommand => "Automation_Result5",
+            UnitAutomationCommandResult.ConflictingCommands => "Automation_Result6",
             _ => "Automation_Result7"
         }];
 
