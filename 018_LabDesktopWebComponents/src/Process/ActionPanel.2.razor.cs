@@ -46,7 +46,7 @@ public partial class ActionPanel : ComponentBase, IDisposable
         // and the table's description for that device and table has been read back; until then the
         // list is empty.
         if (command is null
-            || command.Kind != ProcessActionKind.DatabaseUpdate
+            || command.Kind != ProcessActionKind.DatabaseRow
             || command.DatabaseDeviceId is not { } device
             || StoredTable(command) is not { } table
             || !_tableDescriptions.TryGetValue((device, table), out var description))
@@ -262,7 +262,7 @@ public partial class ActionPanel : ComponentBase, IDisposable
 
         if (name.Length == 0)
         {
-            Feed.Report(L["Action_NameRequired"], error: true);
+            Feed.Report(L["Action_NameRequired"], isError: true);
             _name = Action.Name;
             return;
         }
@@ -290,7 +290,7 @@ public partial class ActionPanel : ComponentBase, IDisposable
     {
         // Any trigger other than RunCompleted is treated as the start of a run, where there is no
         // verdict to filter on.
-        if (command.Trigger != ProcessActionTrigger.RunCompleted)
+        if (command.Trigger != ProcessActionTrigger.Completion)
         {
             return L["Action_VerdictsNotAtStart"];
         }
@@ -302,7 +302,7 @@ public partial class ActionPanel : ComponentBase, IDisposable
             words.Add(L["Action_VerdictOk"]);
         }
 
-        if (VerdictSelected(command, RunVerdictFilter.NotOk))
+        if (VerdictSelected(command, RunVerdictFilter.Nok))
         {
             words.Add(L["Action_VerdictNok"]);
         }
@@ -312,7 +312,7 @@ public partial class ActionPanel : ComponentBase, IDisposable
             words.Add(L["Action_VerdictIndeterminate"]);
         }
 
-        if (VerdictSelected(command, RunVerdictFilter.NotEvaluated))
+        if (VerdictSelected(command, RunVerdictFilter.NoVerdict))
         {
             words.Add(L["Action_VerdictNone"]);
         }
@@ -330,17 +330,17 @@ public partial class ActionPanel : ComponentBase, IDisposable
     {
         // Reports and logic results have no markers. A database update reports columns that have a
         // value source against all stored columns, for example 3 of 5.
-        if (command.Kind == ProcessActionKind.ReportResult)
+        if (command.Kind == ProcessActionKind.Report)
         {
             return L["Action_MarkersNotForReport"];
         }
 
-        if (command.Kind == ProcessActionKind.StoreLogicResult)
+        if (command.Kind == ProcessActionKind.LogicAction)
         {
             return L["Action_MarkersNotForLogic"];
         }
 
-        if (command.Kind == ProcessActionKind.DatabaseUpdate)
+        if (command.Kind == ProcessActionKind.DatabaseRow)
         {
             var mappings = command.DatabaseColumns;
 
@@ -387,9 +387,9 @@ public partial class ActionPanel : ComponentBase, IDisposable
     /// </summary>
     private string KindConsequence(ProcessActionCommand command) => command.Kind switch
     {
-        ProcessActionKind.ReportResult => L["Action_KindReportResult"],
-        ProcessActionKind.StoreLogicResult => L["Action_KindLogicResult"],
-        ProcessActionKind.DatabaseUpdate => L["Action_KindDatabaseResult"],
+        ProcessActionKind.Report => L["Action_KindReportResult"],
+        ProcessActionKind.LogicAction => L["Action_KindLogicResult"],
+        ProcessActionKind.DatabaseRow => L["Action_KindDatabaseResult"],
         _ => L["Action_KindLabelResult"]
     };
 
@@ -399,13 +399,13 @@ public partial class ActionPanel : ComponentBase, IDisposable
     /// </summary>
     private string TriggerConsequence(ProcessActionCommand command) => (command.Kind, command.Trigger) switch
     {
-        (ProcessActionKind.ReportResult, ProcessActionTrigger.RunStart) => L["Action_TriggerReportAtStart"],
-        (ProcessActionKind.ReportResult, _) => L["Action_TriggerReportAtEnd"],
-        (ProcessActionKind.StoreLogicResult, ProcessActionTrigger.RunStart) => L["Action_TriggerLogicAtStart"],
-        (ProcessActionKind.StoreLogicResult, _) => L["Action_TriggerLogicAtEnd"],
-        (ProcessActionKind.DatabaseUpdate, ProcessActionTrigger.RunStart) => L["Action_TriggerDatabaseAtStart"],
-        (ProcessActionKind.DatabaseUpdate, _) => L["Action_TriggerDatabaseAtEnd"],
-        (_, ProcessActionTrigger.RunStart) => L["Action_TriggerLabelAtStart"],
+        (ProcessActionKind.Report, ProcessActionTrigger.Start) => L["Action_TriggerReportAtStart"],
+        (ProcessActionKind.Report, _) => L["Action_TriggerReportAtEnd"],
+        (ProcessActionKind.LogicAction, ProcessActionTrigger.Start) => L["Action_TriggerLogicAtStart"],
+        (ProcessActionKind.LogicAction, _) => L["Action_TriggerLogicAtEnd"],
+        (ProcessActionKind.DatabaseRow, ProcessActionTrigger.Start) => L["Action_TriggerDatabaseAtStart"],
+        (ProcessActionKind.DatabaseRow, _) => L["Action_TriggerDatabaseAtEnd"],
+        (_, ProcessActionTrigger.Start) => L["Action_TriggerLabelAtStart"],
         _ => L["Action_TriggerLabelAtEnd"]
     };
     private string TemplateConsequence(ProcessActionCommand command)

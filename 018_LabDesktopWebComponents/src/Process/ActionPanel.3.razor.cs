@@ -143,8 +143,8 @@ public partial class ActionPanel : ComponentBase, IDisposable
     private string TemplateFieldLabel(ProcessActionCommand command) => command.Kind switch
     {
         ProcessActionKind.Report => L["Action_TemplateFieldReport"],
-        ProcessActionKind.Logic => L["Action_TemplateFieldLogic"],
-        ProcessActionKind.DatabaseRecord => L["Action_DatabaseDeviceLabel"],
+        ProcessActionKind.LogicAction => L["Action_TemplateFieldLogic"],
+        ProcessActionKind.DatabaseRow => L["Action_DatabaseDeviceLabel"],
         _ => L["Action_TemplateFieldLabel"]
     };
 
@@ -155,8 +155,8 @@ public partial class ActionPanel : ComponentBase, IDisposable
     private Guid? TemplateId(ProcessActionCommand command) => command.Kind switch
     {
         ProcessActionKind.Report => command.ReportTemplateId,
-        ProcessActionKind.Logic => command.LogicActionId,
-        ProcessActionKind.DatabaseRecord => command.DatabaseDeviceId,
+        ProcessActionKind.LogicAction => command.LogicActionId,
+        ProcessActionKind.DatabaseRow => command.DatabaseDeviceId,
         _ => command.LabelTemplateId
     };
 
@@ -164,9 +164,9 @@ public partial class ActionPanel : ComponentBase, IDisposable
     {
         ProcessActionKind.Report => BuildTemplateOptions(command.ReportTemplateId, L["Action_SelectReport"], "Action_MissingReport",
             ReportTemplates.GetCachedTemplates().Select(template => (template.Id, template.Name))),
-        ProcessActionKind.Logic => BuildTemplateOptions(command.LogicActionId, L["Action_SelectLogicAction"], "Action_MissingLogicAction",
+        ProcessActionKind.LogicAction => BuildTemplateOptions(command.LogicActionId, L["Action_SelectLogicAction"], "Action_MissingLogicAction",
             Logic.Actions.Select(action => (action.Id, LogicActionName(action)))),
-        ProcessActionKind.DatabaseRecord => BuildTemplateOptions(command.DatabaseDeviceId, L["Action_SelectDatabaseDevice"], "Action_MissingDatabaseDevice",
+        ProcessActionKind.DatabaseRow => BuildTemplateOptions(command.DatabaseDeviceId, L["Action_SelectDatabaseDevice"], "Action_MissingDatabaseDevice",
             DatabaseDevices().Select(device => (device.Id, device.Name))),
         _ => BuildTemplateOptions(command.LabelTemplateId, L["Action_SelectTemplate"], "Action_MissingTemplate",
             Labels.GetCachedTemplates().Select(template => (template.Id, template.Name)))
@@ -187,7 +187,7 @@ public partial class ActionPanel : ComponentBase, IDisposable
         // choice.
         if (selected is { } id && entries.All(entry => entry.Id != id))
         {
-            options.Add(new TemplateOption(id, L[missingKey, id.ToString("D")], Missing: true));
+            options.Add(new TemplateOption(id, L[missingKey, id.ToString("D")], Disabled: true));
         }
 
         options.AddRange(entries
@@ -253,7 +253,7 @@ public partial class ActionPanel : ComponentBase, IDisposable
             options.Add(new SourceOption(
                 current.SourceKind,
                 L["Action_SourceUnavailable", SourceKindLabel(command.Trigger, current.SourceKind, L)],
-                Missing: true));
+                Disabled: true));
         }
 
         return options;

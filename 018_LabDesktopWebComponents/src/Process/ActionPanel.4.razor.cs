@@ -33,7 +33,7 @@ public partial class ActionPanel : ComponentBase, IDisposable
         __builder.AddComponentParameter(1, "Glyph", Node.Glyph);
         __builder.AddComponentParameter(2, "Title", _name);
         __builder.AddComponentParameter(3, "Sub", L["Action_Sub"].Value);
-        __builder.AddAttribute(4, "Pills", new RenderFragment(RenderHeaderPills));
+        __builder.AddAttribute(4, "Pills", new RenderFragment(CommandCountPill));
         __builder.CloseComponent();
         // When editing is blocked, the banner still appears above the editor, and every handler
         // also refuses the edit through EnsureCanConfigure.
@@ -41,25 +41,25 @@ public partial class ActionPanel : ComponentBase, IDisposable
         {
             __builder.OpenComponent<Banner>(8);
             __builder.AddComponentParameter(9, "Severity", Banner.BannerSeverity.Caution);
-            __builder.AddAttribute(10, "ChildContent", new RenderFragment(RenderConfigurationBlock));
+            __builder.AddAttribute(10, "ChildContent", new RenderFragment(ConfigurationBlockContent));
             __builder.CloseComponent();
         }
         if (_labelTemplateError is not null)
         {
             __builder.OpenComponent<Banner>(12);
             __builder.AddComponentParameter(13, "Severity", Banner.BannerSeverity.Caution);
-            __builder.AddAttribute(14, "ChildContent", new RenderFragment(RenderLabelTemplateError));
+            __builder.AddAttribute(14, "ChildContent", new RenderFragment(LabelLibraryFailedContent));
             __builder.CloseComponent();
         }
         if (_reportTemplateError is not null)
         {
             __builder.OpenComponent<Banner>(16);
             __builder.AddComponentParameter(17, "Severity", Banner.BannerSeverity.Caution);
-            __builder.AddAttribute(18, "ChildContent", new RenderFragment(RenderReportTemplateError));
+            __builder.AddAttribute(18, "ChildContent", new RenderFragment(ReportLibraryFailedContent));
             __builder.CloseComponent();
         }
         __builder.OpenComponent<Card>(20);
-        __builder.AddAttribute(21, "ChildContent", new RenderFragment(RenderNameCard));
+        __builder.AddAttribute(21, "ChildContent", new RenderFragment(NameCardContent));
         __builder.CloseComponent();
         __builder.AddMarkupContent(41, "\r\n\r\n");
         __builder.OpenComponent<CollectionLayout>(42);
@@ -70,12 +70,12 @@ public partial class ActionPanel : ComponentBase, IDisposable
         __builder.AddComponentParameter(47, "InspectorTitle",
             SelectedCommand is { } selected ? CommandLabel(selected) : null);
         __builder.AddComponentParameter(48, "NoSelectionText", L["Action_NoSelection"].Value);
-        __builder.AddAttribute(49, "Collection", new RenderFragment(RenderCommandCollection));
+        __builder.AddAttribute(49, "Collection", new RenderFragment(RenderCommandGrid));
         __builder.AddAttribute(155, "Inspector", new RenderFragment(RenderCommandInspector));
         __builder.CloseComponent();
         __builder.AddMarkupContent(588, "\r\n\r\n");
         __builder.OpenComponent<ConfirmDialog>(589);
-        __builder.AddComponentReferenceCapture(590, CaptureConfirmDialog);
+        __builder.AddComponentReferenceCapture(590, component => _confirm = (ConfirmDialog)component);
         __builder.CloseComponent();
     }
 
@@ -123,9 +123,9 @@ public partial class ActionPanel : ComponentBase, IDisposable
     private Task ChangeTemplateAsync(ProcessActionCommand command, Guid? templateId) =>
         command.Kind switch
         {
-            ProcessActionKind.ReportLayout => ChangeReportLayoutAsync(command, templateId),
+            ProcessActionKind.Report => ChangeReportLayoutAsync(command, templateId),
             ProcessActionKind.LogicAction => ChangeLogicActionAsync(command, templateId),
-            ProcessActionKind.Database => ChangeDatabaseDeviceAsync(command, templateId),
+            ProcessActionKind.DatabaseRow => ChangeDatabaseDeviceAsync(command, templateId),
             _ => ChangeLabelTemplateAsync(command, templateId)
         };
 
@@ -265,7 +265,7 @@ public partial class ActionPanel : ComponentBase, IDisposable
         mapping.SourceKind = sourceKind;
         mapping.SourceId = null;
         mapping.SourceCycleIndex = null;
-        mapping.ValueFormat = LabelValueFormat.AsSaved;
+        mapping.ValueFormat = LabelValueFormat.Default;
         mapping.DecimalPlaces = null;
         if (await Workspace.TrySaveModelAsync(Model, StationMutations))
             return;
@@ -288,7 +288,7 @@ public partial class ActionPanel : ComponentBase, IDisposable
         var previous = MappingState.From(mapping);
         mapping.SourceId = metadataId;
         mapping.SourceCycleIndex = null;
-        mapping.ValueFormat = LabelValueFormat.AsSaved;
+        mapping.ValueFormat = LabelValueFormat.Default;
         // Decimal places are kept only when the new binding is a numeric metadata field; any other
         // field, or no field at all, clears them.
         if (metadataId is { } id
@@ -358,7 +358,7 @@ public partial class ActionPanel : ComponentBase, IDisposable
         var previous = MappingState.From(mapping);
         mapping.DecimalPlaces = places;
         // Setting decimal places resets the date format to AsSaved for the same reason.
-        mapping.ValueFormat = LabelValueFormat.AsSaved;
+        mapping.ValueFormat = LabelValueFormat.Default;
         if (!await Workspace.TrySaveModelAsync(Model, StationMutations))
             previous.ApplyTo(mapping);
     }
@@ -379,10 +379,10 @@ public partial class ActionPanel : ComponentBase, IDisposable
         if (UsesDateFormat(mapping))
             mapping.DecimalPlaces = null;
         else if (UsesDecimalPlaces(mapping))
-            mapping.ValueFormat = LabelValueFormat.AsSaved;
+            mapping.ValueFormat = LabelValueFormat.Default;
         else
         {
-            mapping.ValueFormat = LabelValueFormat.AsSaved;
+            mapping.ValueFormat = LabelValueFormat.Default;
             mapping.DecimalPlaces = null;
         }
 

@@ -14,14 +14,14 @@ public partial class ActionPanel
     private static readonly IReadOnlyList<ColumnSourceEntry> CompletionColumnSources =
     [
         new(DatabaseColumnSourceKind.RunId, "Action_SourceRunId"),
-        new(DatabaseColumnSourceKind.ProcedureName, "Action_SourceProcedureName"),
+        new(DatabaseColumnSourceKind.Procedure, "Action_SourceProcedureName"),
         new(DatabaseColumnSourceKind.UnitName, "Action_SourceUnitName"),
         new(DatabaseColumnSourceKind.UnitCode, "Action_SourceUnitCode"),
-        new(DatabaseColumnSourceKind.RunTerminalState, "Action_SourceRunTerminalState"),
-        new(DatabaseColumnSourceKind.RunVerdict, "Action_SourceRunVerdict"),
-        new(DatabaseColumnSourceKind.RunStartedAt, "Action_SourceRunStartedAt"),
-        new(DatabaseColumnSourceKind.RunFinishedAt, "Action_SourceRunFinishedAt"),
-        new(DatabaseColumnSourceKind.RunDuration, "Action_SourceRunDuration"),
+        new(DatabaseColumnSourceKind.Status, "Action_SourceRunTerminalState"),
+        new(DatabaseColumnSourceKind.Verdict, "Action_SourceRunVerdict"),
+        new(DatabaseColumnSourceKind.StartedAt, "Action_SourceRunStartedAt"),
+        new(DatabaseColumnSourceKind.FinishedAt, "Action_SourceRunFinishedAt"),
+        new(DatabaseColumnSourceKind.Elapsed, "Action_SourceRunDuration"),
         new(DatabaseColumnSourceKind.CycleCount, "Action_DatabaseSourceCycleCount"),
         new(DatabaseColumnSourceKind.FailedCycles, "Action_DatabaseSourceFailedCycles"),
         new(DatabaseColumnSourceKind.CriterionOutcome, "Action_SourceCriterionOutcome"),
@@ -47,7 +47,7 @@ public partial class ActionPanel
     /// </summary>
     private static readonly IReadOnlyList<SourceEntry> CompletionSourceCatalog =
     [
-        new(LabelFieldSourceKind.NotMapped, "Action_SourceNotMapped"),
+        new(LabelFieldSourceKind.None, "Action_SourceNotMapped"),
         new(LabelFieldSourceKind.ModelName, "Action_SourceModelName"),
         new(LabelFieldSourceKind.ModelRevision, "Action_SourceModelRevision"),
         new(LabelFieldSourceKind.UnitName, "Action_SourceUnitName"),
@@ -58,17 +58,17 @@ public partial class ActionPanel
         new(LabelFieldSourceKind.RunStartedAt, "Action_SourceRunStartedAt"),
         new(LabelFieldSourceKind.RunFinishedAt, "Action_SourceRunFinishedAt"),
         new(LabelFieldSourceKind.RunDuration, "Action_SourceRunDuration"),
-        new(LabelFieldSourceKind.RunTerminalState, "Action_SourceRunTerminalState"),
+        new(LabelFieldSourceKind.RunState, "Action_SourceRunTerminalState"),
         new(LabelFieldSourceKind.RunVerdict, "Action_SourceRunVerdict"),
-        new(LabelFieldSourceKind.RunTermination, "Action_SourceRunTermination"),
+        new(LabelFieldSourceKind.RunTerminationReason, "Action_SourceRunTermination"),
         new(LabelFieldSourceKind.CriterionName, "Action_SourceCriterionName"),
         new(LabelFieldSourceKind.CriterionChannel, "Action_SourceCriterionChannel"),
         new(LabelFieldSourceKind.CriterionLimits, "Action_SourceCriterionLimits"),
         new(LabelFieldSourceKind.CriterionSeverity, "Action_SourceCriterionSeverity"),
         new(LabelFieldSourceKind.CriterionOutcome, "Action_SourceCriterionOutcome"),
         new(LabelFieldSourceKind.CriterionError, "Action_SourceCriterionError"),
-        new(LabelFieldSourceKind.CriterionWindowStarted, "Action_SourceCriterionWindowStarted"),
-        new(LabelFieldSourceKind.CriterionWindowClosed, "Action_SourceCriterionWindowClosed"),
+        new(LabelFieldSourceKind.CriterionWindowStartedAt, "Action_SourceCriterionWindowStarted"),
+        new(LabelFieldSourceKind.CriterionClosedAt, "Action_SourceCriterionWindowClosed"),
         new(LabelFieldSourceKind.CriterionSamplesEvaluated, "Action_SourceCriterionSamplesEvaluated"),
         new(LabelFieldSourceKind.CriterionSamplesOut, "Action_SourceCriterionSamplesOut"),
         new(LabelFieldSourceKind.CriterionSamplesUnavailable, "Action_SourceCriterionSamplesUnavailable"),
@@ -84,7 +84,7 @@ public partial class ActionPanel
     /// </summary>
     private static readonly IReadOnlyList<SourceEntry> StartSourceCatalog =
     [
-        new(LabelFieldSourceKind.NotMapped, "Action_SourceNotMapped"),
+        new(LabelFieldSourceKind.None, "Action_SourceNotMapped"),
         new(LabelFieldSourceKind.ModelName, "Action_SourceModelName"),
         new(LabelFieldSourceKind.ModelRevision, "Action_SourceModelRevision"),
         new(LabelFieldSourceKind.UnitName, "Action_SourceUnitName"),
@@ -93,7 +93,7 @@ public partial class ActionPanel
         new(LabelFieldSourceKind.ProcedureCode, "Action_SourceProcedureCode"),
         new(LabelFieldSourceKind.RunId, "Action_SourceRunId"),
         new(LabelFieldSourceKind.RunStartedAt, "Action_SourceRunStartedAt"),
-        new(LabelFieldSourceKind.RunTerminalState, "Action_SourceRunState"),
+        new(LabelFieldSourceKind.RunState, "Action_SourceRunState"),
     ];
 
     /// <summary>

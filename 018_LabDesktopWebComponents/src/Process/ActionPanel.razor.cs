@@ -83,7 +83,7 @@ public partial class ActionPanel : ComponentBase, IDisposable
     /// </summary>
     private void EnsureDatabaseFacts(ProcessActionCommand? command)
     {
-        if (command is null || command.Kind != ProcessActionKind.DatabaseInsert ||
+        if (command is null || command.Kind != ProcessActionKind.DatabaseRow ||
             command.DatabaseDeviceId is not { } deviceId)
         {
             return;
@@ -187,7 +187,7 @@ public partial class ActionPanel : ComponentBase, IDisposable
         if (StoredTable(command) is { } stored && !available.Contains(stored, StringComparer.Ordinal))
         {
             options.Add(tables is { Refusal: null }
-                ? new TableOption(stored, L["Action_DatabaseTableNotListed", stored], Compromised: true)
+                ? new TableOption(stored, L["Action_DatabaseTableNotListed", stored], Disabled: true)
                 : new TableOption(stored, stored));
         }
 
@@ -407,11 +407,11 @@ public partial class ActionPanel : ComponentBase, IDisposable
 
         if (CatalogueMetadata.Count > 0)
         {
-            options.Add(new ColumnSourceOption(DatabaseColumnSourceKind.MetadataField, L[MetadataSourceKey]));
+            options.Add(new ColumnSourceOption(DatabaseColumnSourceKind.Metadata, L[MetadataSourceKey]));
         }
 
         // Completion fact sources are only offered for the Completed trigger.
-        if (command.Trigger == ProcessActionTrigger.Completed)
+        if (command.Trigger == ProcessActionTrigger.Completion)
         {
             // Criterion sources are only offered while the model declares criteria.
             options.AddRange(CompletionColumnSources
@@ -425,7 +425,7 @@ public partial class ActionPanel : ComponentBase, IDisposable
             && options.All(option => option.Value != column.SourceKind))
         {
             options.Add(new ColumnSourceOption(column.SourceKind,
-                L["Action_SourceUnavailable", ColumnSourceLabel(column.SourceKind)], Compromised: true));
+                L["Action_SourceUnavailable", ColumnSourceLabel(column.SourceKind)], Disabled: true));
         }
 
         return options;
@@ -436,7 +436,7 @@ public partial class ActionPanel : ComponentBase, IDisposable
     {
         DatabaseColumnSourceKind.None => L["Action_DatabaseSourceNone"],
         DatabaseColumnSourceKind.FixedText => L["Action_DatabaseSourceFixedText"],
-        DatabaseColumnSourceKind.MetadataField => L[MetadataSourceKey],
+        DatabaseColumnSourceKind.Metadata => L[MetadataSourceKey],
         _ => L[CompletionColumnSources.FirstOrDefault(entry => entry.Kind == source)?.Key ?? "Action_DatabaseSourceNone"],
     };
 

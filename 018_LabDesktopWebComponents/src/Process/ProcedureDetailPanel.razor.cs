@@ -109,7 +109,7 @@ public partial class ProcedureDetailPanel : ComponentBase
         {
             // The refusal is recomputed on every read, and the markup reads it on every render, so
             // the caution note tracks each edit as it is made.
-            ProcedureRefusal? refusal = ProcessWorkspaceState.ValidateProcedure(Node.Model, Procedure);
+            ProcedureRefusal? refusal = Node.Model.ValidateProcedure(Procedure);
             return refusal is null ? null : ProcedureRefusalText.For(refusal, LayerText, Vocabulary);
         }
     }
