@@ -76,9 +76,9 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
     {
         // The run is read again so the occurrence query and the selection check use the current
         // session rather than the caller's copy.
-        session = await HistoryQuery.ReadLiveRunAsync(session.Id, Culture, cancellationToken);
-        var result = await OccurrenceEpisodeQuery.ReadForWorkbenchAsync(
-            session.Id, ChannelNames(), Culture, cancellationToken);
+        session = await Acquisition.FindSessionAsync(session.Id, cancellationToken) ?? session;
+        var result = await OccurrenceEpisodes.GetOccurrenceEvidenceAsync(
+            session, DateTimeOffset.UtcNow, cancellationToken);
         var events = result.Events;
         var observationSessions = result.ObservationSessions;
         var episodes = result.Episodes;

@@ -146,8 +146,8 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
         {
             null => string.Empty,
             OccurrenceEventKind.Cleared => L["Histories_TransitionCleared"],
-            OccurrenceEventKind.SourceUnavailable => L["Histories_TransitionUnavailable"],
-            OccurrenceEventKind.SourceAvailable => L["Histories_TransitionRestored"],
+            OccurrenceEventKind.Unavailable => L["Histories_TransitionUnavailable"],
+            OccurrenceEventKind.Restored => L["Histories_TransitionRestored"],
             _ => L["Histories_TransitionActivated"],
         };
     }
@@ -183,8 +183,8 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
     private static string EpisodeStatusClass(OccurrenceEpisode episode) => episode.Status switch
     {
         OccurrenceEpisodeStatus.Active => "active",
-        OccurrenceEpisodeStatus.SourceUnavailable or OccurrenceEpisodeStatus.SourceUncertain
-            or OccurrenceEpisodeStatus.AmbiguousTermination or OccurrenceEpisodeStatus.NoTermination => "uncertain",
+        OccurrenceEpisodeStatus.Interrupted or OccurrenceEpisodeStatus.Incomplete
+            or OccurrenceEpisodeStatus.Inconsistent => "uncertain",
         _ => string.Empty,
     };
 
@@ -282,10 +282,10 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
         OccurrenceObservationReason reason,
         IStringLocalizer text) => reason switch
         {
-            OccurrenceObservationReason.OperatorResume => text["Histories_SessionAfterResume"],
-            OccurrenceObservationReason.OutsideRun => text["Histories_SessionOutsideRun"],
+            OccurrenceObservationReason.RunResumed => text["Histories_SessionAfterResume"],
+            OccurrenceObservationReason.OutsideRunResumed => text["Histories_SessionOutsideRun"],
             OccurrenceObservationReason.DefinitionChanged => text["Histories_SessionAfterDefinition"],
-            OccurrenceObservationReason.WatcherUnavailable => text["Histories_SessionAfterWatcher"],
+            OccurrenceObservationReason.WatcherStarted => text["Histories_SessionAfterWatcher"],
             _ => text["Histories_SessionOfRun"],
         };
 

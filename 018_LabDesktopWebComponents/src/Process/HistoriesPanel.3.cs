@@ -16,7 +16,7 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
     /// cancelled; each tick alternates between a plain re-render and a fresh read, so the session
     /// and its evidence are re-read every two seconds.
     /// </summary>
-    private async Task WatchSessionAsync(DaqSession session, CancellationToken cancellationToken)
+    private async Task LiveOccurrenceTickAsync(DaqSession session, CancellationToken cancellationToken)
     {
         using PeriodicTimer timer = new(TimeSpan.FromSeconds(1));
         // Starts true so the first flip makes the first tick a re-render only; the first read
@@ -44,9 +44,6 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
                 // Declared outside the try so a failed read leaves them unassigned and the state
                 // update below is reached only with a complete set.
                 DaqSession? refreshed = null;
-                IReadOnlyList<OccurrenceEvent>? observations = null;
-                IReadOnlyList<ObservationSession>? observationSessions = null;
-                IReadOnlyList<OccurrenceEpisode>? episodes = null;
                 try
                 {
                     refreshed = await Acquisition.FindSessionAsync(session.Id, cancellationToken);
@@ -62,17 +59,10 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
                     // Later reads and the final IsActive check use the latest copy, not the one
                     // passed in.
                     session = refreshed;
-                    // One evidence read for the same timestamp: events,
-                    // observation sessions and episodes.
-                    OccurrenceEpisodeReadResult evidence = await OccurrenceEpisodes.GetOccurrenceEvidenceAsync(
-                        session,
-                        DateTimeOffset.UtcNow,
-                        cancellationToken);
-                    // All three lists come from one evidence result, so the map never mixes
-                    // events, sessions and episodes from different reads.
-                    observations = evidence.Events;
-                    observationSessions = evidence.ObservationSessions;
-                    episodes = evidence.Episodes;
+                    // One evidence read for the same timestamp: events, observation sessions
+                    // and episodes, applied on the renderer's dispatcher so rendering never sees
+                    // a half-updated set.
+                    await RefreshLiveRunAsync(session, cancellationToken);
                 }
                 catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
                 {
@@ -87,16 +77,6 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
                     await InvokeAsync(StateHasChanged);
                     continue;
                 }
-
-                // Assigned on the renderer's dispatcher so rendering never sees a half-updated set
-                // of map values.
-                await InvokeAsync(() =>
-                {
-                    Session = session;
-                    MapEvents = observations;
-                    MapSessions = observationSessions;
-                    MapEpisodes = episodes;
-                });
 
                 // Once the session reports inactive, the list is reloaded once and polling stops;
                 // an active session keeps the loop going.

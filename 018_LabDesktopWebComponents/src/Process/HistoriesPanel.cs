@@ -74,7 +74,7 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
         catch (Exception exception)
         {
             Feed.Report(L["Histories_UnitFilterUnavailable", Refused(exception)],
-                transient: true);
+                isError: true);
         }
     }
 
@@ -126,7 +126,7 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
         catch (Exception exception)
         {
             var failure = L["Histories_RunListFailed", Refused(exception)];
-            Feed.Report(failure, transient: true);
+            Feed.Report(failure, isError: true);
             if (generation == _loadGeneration)
             {
                 _listStatus = failure;
@@ -492,7 +492,7 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
             _selectedHistory = null;
             ClearRunDetail();
             _status = L["Histories_CouldNotOpen", session.Name, Refused(exception)];
-            Feed.Report(_status, transient: true);
+            Feed.Report(_status, isError: true);
         }
         await InvokeAsync(StateHasChanged);
     }
@@ -522,7 +522,7 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
 
     private void ReportSelectionFailure(Exception exception)
     {
-        Feed.Report(L["Histories_OpeningFailed", Refused(exception)], transient: true);
+        Feed.Report(L["Histories_OpeningFailed", Refused(exception)], isError: true);
     }
 
     private async Task LoadAsync(DomainDaqSession session, long ticket)
@@ -534,7 +534,8 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
         var criteria = await Acquisition.GetCriterionResultsAsync(session);
         var occurrenceEvidence = await OccurrenceEpisodes.GetOccurrenceEvidenceAsync(
             session,
-            DateTimeOffset.UtcNow);
+            DateTimeOffset.UtcNow,
+            CancellationToken.None);
         var comments = (await Acquisition.GetCommentsAsync(session))
             .Select(comment => CreateCommentRow(session, comment))
             .ToList();
@@ -647,7 +648,7 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
         ArgumentNullException.ThrowIfNull(text);
         // Only an interlock trip yields a label; every other termination returns null and reads as
         // ended.
-        return run.TerminationReason == RunTerminationReason.InterlockTrip
+        return run.TerminationReason == RunTerminationReason.StopInterlock
             ? text["Histories_Interlock"].Value
             : null;
     }

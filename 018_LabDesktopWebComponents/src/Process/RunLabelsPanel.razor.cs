@@ -195,6 +195,24 @@ public partial class RunLabelsPanel : ComponentBase, IDisposable
                                                               ?? L["RunLabels_PrintPurpose"].Value;
 
     /// <summary>
+    /// Why no queue can be picked right now: a station refusal, a send in flight, or no queue
+    /// installed on the station; null while one can be picked.
+    /// </summary>
+    private string? QueuePickBlockReason =>
+        SendBlockReason(StationRefusal, _busyArtifactId is not null, _installedQueues.Count > 0, L);
+
+    /// <summary>
+    /// Why the artifact's frozen bytes cannot be sent now, the queue pick included; null when
+    /// they can.
+    /// </summary>
+    private string? PrintBlockReason(RunLabelArtifact artifact) => PrintFrozenBytesBlockReason(
+        StationRefusal,
+        _busyArtifactId is not null,
+        _installedQueues.Count > 0,
+        !string.IsNullOrWhiteSpace(QueueFor(artifact.Id)),
+        L);
+
+    /// <summary>
     /// Reasons are checked in priority order: a station refusal wins, then an in-flight send, then
     /// a missing queue; null means sending is allowed.
     /// </summary>
