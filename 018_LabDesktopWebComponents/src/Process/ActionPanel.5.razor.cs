@@ -253,7 +253,7 @@ namespace Lab.Desktop.Web.Components.Process
                 case ProcessActionKind.Label:
                     RenderToggle(builder, 60, L["Action_PrintAutomatically"], null, command.AutoPrint,
                         value => ChangeAutoPrintAsync(command, value));
-                    RenderToggle(builder, 70, L["Action_KeepItInTheRun"], null, command.FreezeInRun,
+                    RenderToggle(builder, 74, L["Action_KeepItInTheRun"], null, command.FreezeInRun,
                         value => ChangeFreezeInRunAsync(command, value));
                     RenderMarkers(builder, command);
                     break;
@@ -261,9 +261,9 @@ namespace Lab.Desktop.Web.Components.Process
                     RenderToggle(builder, 60, L["Action_ReportPrintingLabel"], ReportPrintLegend, command.AutoPrint,
                         value => ChangeAutoPrintAsync(command, value));
                     RenderField(builder, 66, string.Empty, ReportPrintConsequence(command));
-                    RenderToggle(builder, 70, L["Action_ReportCopyLabel"], ReportCopyLegend, command.FreezeInRun,
+                    RenderToggle(builder, 74, L["Action_ReportCopyLabel"], ReportCopyLegend, command.FreezeInRun,
                         value => ChangeFreezeInRunAsync(command, value));
-                    RenderField(builder, 76, string.Empty, ReportCopyConsequence(command));
+                    RenderField(builder, 80, string.Empty, ReportCopyConsequence(command));
                     break;
                 case ProcessActionKind.DatabaseRow:
                     RenderDatabase(builder, command);
