@@ -59,25 +59,19 @@ public class ProcedureActionsCard : ComponentBase
     }
 
     /// <summary>
-    /// One choice per model action in model order. Emission text: zero actuations gives the
-    /// no-actuation text, one names its device, several give the count and the distinct device
-    /// names, so two actuations on the same device read "2" with one name. Unfound devices show the
-    /// Unknown text.
+    /// One choice per model action in model order. The emission is the sentence naming what the
+    /// action runs at the procedure's start and completion; the notes are the action's remarks for
+    /// this procedure, a logic action or database device resolved from the live runtime and
+    /// connector.
     /// </summary>
     private List<ActionChoice> BuildChoices() =>
         Model.OrderedActions.Select(action => new ActionChoice(
             action.Id,
-            action.LocalizedName(LayerText),
-            action.Setup.Actuations.Count == 0
-                ? L["ActionEmission_NoActuation"]
-                : action.Setup.Actuations.Count == 1
-                    ? L["ActionEmission_SingleActuation", FindDevice(action.Setup.Actuations[0].DeviceId)?.Name ?? L["Unknown"]]
-                    : L["ActionEmission_MultiActuation", action.Setup.Actuations.Count,
-                        string.Join(", ", action.Setup.Actuations
-                            .Select(setting => FindDevice(setting.DeviceId)?.Name ?? L["Unknown"])
-                            .Distinct())],
+            action.Name,
+            ProcedureActionSelection.Emission(action, LayerText),
             Procedure.Actions.Any(selection => selection.ActionId == action.Id),
-            ComponentResultBindingReadiness.MissingParameters(Model, action)))
+            ProcedureActionSelection.Diagnostics(Model, Procedure, action, LayerText,
+                LogicActions.ResolveActionById, FindDevice)))
         .ToList();
 
     /// <summary>
@@ -210,8 +204,7 @@ public class ProcedureActionsCard : ComponentBase
     }
 
     /// <summary>
-    /// Looks only in the connector's current device list; a device not there yields null and the
-    /// Unknown text.
+    /// Looks only in the connector's current device list; a device not there yields null.
     /// </summary>
     private Device? FindDevice(Guid deviceId) =>
         Communication.Connector.Devices.FirstOrDefault(device => device.Id == deviceId);
