@@ -41,7 +41,7 @@ public class ProcedureActionsCard : ComponentBase
     public Procedure Procedure { get; set; } = default!;
 
     // Local copy of every catalog action as a selectable choice, with the
-    // device emission it produces when chosen.
+    // emission it produces when chosen.
     private List<ActionChoice> _choices = new();
 
     /// <summary>
