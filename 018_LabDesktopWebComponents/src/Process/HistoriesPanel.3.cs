@@ -41,8 +41,8 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
                     continue;
                 }
 
-                // Declared outside the try so a failed read leaves them unassigned and the state
-                // update below is reached only with a complete set.
+                // A failed read leaves the panel's evidence as it was; the evidence lists change
+                // only once the whole read has landed.
                 DaqSession? refreshed = null;
                 try
                 {
