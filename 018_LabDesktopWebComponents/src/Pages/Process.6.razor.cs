@@ -538,9 +538,8 @@ public partial class Process : ObservingComponent, IAsyncDisposable
                     __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.Histories:
-                    // waits on HistoriesPanel compiling: its element is parked below (//~) until then
-                    //~ __builder2.OpenComponent<HistoriesPanel>(319);
-                    //~ __builder2.CloseComponent();
+                    __builder2.OpenComponent<HistoriesPanel>(319);
+                    __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.ReportSampleGroup:
                     __builder2.OpenComponent<FolderOverviewPanel>(320);
@@ -618,12 +617,11 @@ public partial class Process : ObservingComponent, IAsyncDisposable
                 // model Id. Switching between two models rebuilds the panel, while staying on the
                 // same model keeps it.
                 case ProcessNodeKind.Channel:
-                    // waits on ChannelsPanel compiling: its element is parked below (//~) until then
-                    //~ __builder2.OpenComponent<ChannelsPanel>(360);
-                    //~ __builder2.AddComponentParameter(361, "Page", this);
-                    //~ __builder2.AddComponentParameter(362, "Model", _selected.Model);
-                    //~ __builder2.SetKey(_selected.Model.Id);
-                    //~ __builder2.CloseComponent();
+                    __builder2.OpenComponent<ChannelsPanel>(360);
+                    __builder2.AddComponentParameter(361, "Page", this);
+                    __builder2.AddComponentParameter(362, "Model", _selected.Model);
+                    __builder2.SetKey(_selected.Model.Id);
+                    __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.Metadata:
                     __builder2.OpenComponent<MetadataPanel>(363);
@@ -640,20 +638,18 @@ public partial class Process : ObservingComponent, IAsyncDisposable
                     __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.Productivity:
-                    // waits on ProductivityPanel compiling: its element is parked below (//~) until then
-                    //~ __builder2.OpenComponent<ProductivityPanel>(369);
-                    //~ __builder2.AddComponentParameter(370, "Page", this);
-                    //~ __builder2.AddComponentParameter(371, "Model", _selected.Model);
-                    //~ __builder2.SetKey(_selected.Model.Id);
-                    //~ __builder2.CloseComponent();
+                    __builder2.OpenComponent<ProductivityPanel>(369);
+                    __builder2.AddComponentParameter(370, "Page", this);
+                    __builder2.AddComponentParameter(371, "Model", _selected.Model);
+                    __builder2.SetKey(_selected.Model.Id);
+                    __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.Printers:
-                    // waits on PrintersPanel compiling: its element is parked below (//~) until then
-                    //~ __builder2.OpenComponent<PrintersPanel>(372);
-                    //~ __builder2.AddComponentParameter(373, "Page", this);
-                    //~ __builder2.AddComponentParameter(374, "Model", _selected.Model);
-                    //~ __builder2.SetKey(_selected.Model.Id);
-                    //~ __builder2.CloseComponent();
+                    __builder2.OpenComponent<PrintersPanel>(372);
+                    __builder2.AddComponentParameter(373, "Page", this);
+                    __builder2.AddComponentParameter(374, "Model", _selected.Model);
+                    __builder2.SetKey(_selected.Model.Id);
+                    __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.UnitGroup:
                     // The units overview has no key, so its instance is reused across unit groups.
@@ -701,11 +697,10 @@ public partial class Process : ObservingComponent, IAsyncDisposable
                     __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.Procedure:
-                    // waits on ProcedureDetailPanel compiling: its element is parked below (//~) until then
-                    //~ __builder2.OpenComponent<ProcedureDetailPanel>(401);
-                    //~ __builder2.AddComponentParameter(402, "Node", _selected);
-                    //~ __builder2.SetKey(_selected.Procedure.Id);
-                    //~ __builder2.CloseComponent();
+                    __builder2.OpenComponent<ProcedureDetailPanel>(401);
+                    __builder2.AddComponentParameter(402, "Node", _selected);
+                    __builder2.SetKey(_selected.Procedure.Id);
+                    __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.DatalogGroup:
                     __builder2.OpenComponent<FolderOverviewPanel>(403);
@@ -736,11 +731,10 @@ public partial class Process : ObservingComponent, IAsyncDisposable
                     __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.ModelView:
-                    // waits on ModelViewPanel compiling: its element is parked below (//~) until then
-                    //~ __builder2.OpenComponent<ModelViewPanel>(421);
-                    //~ __builder2.AddComponentParameter(422, "Node", _selected);
-                    //~ __builder2.SetKey(_selected.View.Id);
-                    //~ __builder2.CloseComponent();
+                    __builder2.OpenComponent<ModelViewPanel>(421);
+                    __builder2.AddComponentParameter(422, "Node", _selected);
+                    __builder2.SetKey(_selected.View.Id);
+                    __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.ModelScreenGroup:
                     __builder2.OpenComponent<FolderOverviewPanel>(423);
@@ -788,12 +782,11 @@ public partial class Process : ObservingComponent, IAsyncDisposable
                     __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.Evaluation:
-                    // waits on EvaluationPanel compiling: its element is parked below (//~) until then
-                    //~ __builder2.OpenComponent<EvaluationPanel>(451);
-                    //~ __builder2.AddComponentParameter(452, "Page", this);
-                    //~ __builder2.AddComponentParameter(453, "Node", _selected);
-                    //~ __builder2.SetKey(_selected.Evaluation.Id);
-                    //~ __builder2.CloseComponent();
+                    __builder2.OpenComponent<EvaluationPanel>(451);
+                    __builder2.AddComponentParameter(452, "Page", this);
+                    __builder2.AddComponentParameter(453, "Node", _selected);
+                    __builder2.SetKey(_selected.Evaluation.Id);
+                    __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.OccurrenceGroup:
                     __builder2.OpenComponent<FolderOverviewPanel>(454);
@@ -822,12 +815,11 @@ public partial class Process : ObservingComponent, IAsyncDisposable
                     __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.Action:
-                    // waits on ActionPanel compiling: its element is parked below (//~) until then
-                    //~ __builder2.OpenComponent<ActionPanel>(467);
-                    //~ __builder2.AddComponentParameter(468, "Node", _selected);
-                    //~ __builder2.AddComponentParameter(469, "CreatedRow", CreatedRow);
-                    //~ __builder2.SetKey(_selected.Action.Id);
-                    //~ __builder2.CloseComponent();
+                    __builder2.OpenComponent<ActionPanel>(467);
+                    __builder2.AddComponentParameter(468, "Node", _selected);
+                    __builder2.AddComponentParameter(469, "CreatedRow", CreatedRow);
+                    __builder2.SetKey(_selected.Action.Id);
+                    __builder2.CloseComponent();
                     break;
                 case ProcessNodeKind.AliasSetGroup:
                     __builder2.OpenComponent<FolderOverviewPanel>(470);

@@ -31,17 +31,14 @@ public partial class UnitViewPanel : ComponentBase, IAsyncDisposable
     [
         ProcessRunCommand.Start,
         ProcessRunCommand.Stop,
-        ProcessRunCommand.Cancel,
-        ProcessRunCommand.Interrupt,
-        ProcessRunCommand.Resume,
-        ProcessRunCommand.Next,
-        ProcessRunCommand.NextCycle,
-        ProcessRunCommand.PreviousCycle
+        ProcessRunCommand.Abort,
+        ProcessRunCommand.Hold,
+        ProcessRunCommand.Resume
     ];
 
-    /// The commands a non-streaming process does not offer.
-    private static readonly ProcessRunCommand[] WindowCommands =
-        [ProcessRunCommand.Next, ProcessRunCommand.NextCycle, ProcessRunCommand.PreviousCycle];
+    /// The commands a non-streaming process does not offer. The domain's run commands hold no
+    /// window commands (next, next cycle, previous cycle), so none is dropped.
+    private static readonly ProcessRunCommand[] WindowCommands = [];
 
     /// <summary>Resource key for the not-cycling readout.</summary>
     private const string NoCycleKey = "UnitView_NotCycling";
@@ -186,7 +183,7 @@ public partial class UnitViewPanel : ComponentBase, IAsyncDisposable
         _evaluations = [.. Model.Evaluations.OrderBy(e => e.Name)];
         // Only instant-parameter recipes can be applied from the quick-action card.
         _instantRecipes = [.. Model.Recipes
-            .Where(r => r.Kind == RecipeKind.InstantParameters)
+            .Where(r => r.Kind == RecipeKind.Instant)
             .OrderBy(r => r.Name)];
         // The first option has a null id and stands for "nothing staged"; procedures follow sorted
         // by name.
@@ -254,14 +251,14 @@ public partial class UnitViewPanel : ComponentBase, IAsyncDisposable
         _hosted.Clear();
 
         // Only cards the view displays are built.
-        _comments = Host<CommentTimelineComponentViewModel>(ProcessViewCardKind.CommentTimeline, "CommentTimeline",
+        _comments = Host<CommentTimelineComponentViewModel>(ProcessViewCardKind.Comments, "CommentTimeline",
             ComponentCatalog.Serialize(new CommentTimelineProperties { Unit = Unit.Id.ToString() }));
-        _occurrences = Host<OccurrenceListComponentViewModel>(ProcessViewCardKind.OccurrenceList, "OccurrenceList",
+        _occurrences = Host<OccurrenceListComponentViewModel>(ProcessViewCardKind.Occurrences, "OccurrenceList",
             ComponentCatalog.Serialize(new OccurrenceListProperties { Unit = Unit.Id.ToString() }));
         // The chart card is built from the unit's chart properties; its signature is part of the
         // layout signature, so a changed chart appearance rebuilds every hosted card, not just the
         // chart.
-        _chart = Host<LineChartComponentViewModel>(ProcessViewCardKind.LineChart, "LineChart",
+        _chart = Host<LineChartComponentViewModel>(ProcessViewCardKind.ChannelChart, "LineChart",
             ComponentCatalog.Serialize(ChartProperties()));
         // The interlock banner is not a view card: it is created whenever the model enables the
         // stop interlock, regardless of the view's card list, and is rendered above all cards.
@@ -321,11 +318,11 @@ public partial class UnitViewPanel : ComponentBase, IAsyncDisposable
         {
             ProcessViewCardKind.QuickActions => HasQuickActions,
             // Only readable channels chart; a unit with none loses the card.
-            ProcessViewCardKind.LineChart => _chart is not null &&
+            ProcessViewCardKind.ChannelChart => _chart is not null &&
                 Model.Channels.Any(channel => channel.Role.IsReadable()),
-            ProcessViewCardKind.StagingFields => HasStagingFields,
-            ProcessViewCardKind.CommentTimeline => _comments is not null,
-            ProcessViewCardKind.OccurrenceList => _occurrences is not null,
+            ProcessViewCardKind.Staging => HasStagingFields,
+            ProcessViewCardKind.Comments => _comments is not null,
+            ProcessViewCardKind.Occurrences => _occurrences is not null,
             _ => true
         };
     }
@@ -419,14 +416,14 @@ public partial class UnitViewPanel : ComponentBase, IAsyncDisposable
     /// drops the window commands.
     /// </summary>
     internal static IReadOnlyList<ProcessRunCommand> LifecycleCommandsFor(ProcessMode? mode) =>
-        mode is null or ProcessMode.Streaming
+        mode is null or ProcessMode.Temporal
             ? Lifecycle
             : [.. Lifecycle.Where(command => !WindowCommands.Contains(command))];
 
     /// <summary>
     /// Only a streaming process, or one of unknown mode, shows a cycle readout.
     /// </summary>
-    internal static bool ShowsCycle(ProcessMode? mode) => mode is null or ProcessMode.Streaming;
+    internal static bool ShowsCycle(ProcessMode? mode) => mode is null or ProcessMode.Temporal;
 
     private IReadOnlyList<IdOption> StagingOptions => _stagingOptions;
 
@@ -722,6 +719,27 @@ public partial class UnitViewPanel : ComponentBase, IAsyncDisposable
     /// The snapshot and the evaluation both call SnapshotAsync; a null evaluation id records a
     /// snapshot only.
     /// </summary>
+    private bool CanSnapshot => CanRunSessionQuickAction(CanOperate, UnitBusy, UnitExecutionBlocked,
+        RuntimeOperationBlocked, _sessionActionInProgress, _snapshotDatalogId is not null);
+
+    private bool CanEvaluateNow => CanRunSessionQuickAction(CanOperate, UnitBusy, UnitExecutionBlocked,
+        RuntimeOperationBlocked, _sessionActionInProgress, _evaluateDatalogId is not null && _evaluationId is not null);
+
+    private bool CanApplyRecipe => CanRunRecipeQuickAction(CanOperate, UnitExecutionBlocked,
+        RuntimeOperationBlocked, _recipeActionInProgress, _recipeId is not null);
+
+    private string? SnapshotBlockReason => SessionQuickActionRefusal(UnitExecutionBlockReason,
+        RuntimeOperationBlockReason, UnitBusy, _sessionActionInProgress, _snapshotDatalogId is not null,
+        "UnitView_PickDatalogFirst", L);
+
+    private string? EvaluateNowBlockReason => SessionQuickActionRefusal(UnitExecutionBlockReason,
+        RuntimeOperationBlockReason, UnitBusy, _sessionActionInProgress,
+        _evaluateDatalogId is not null && _evaluationId is not null,
+        _evaluateDatalogId is null ? "UnitView_PickDatalogFirst" : "UnitView_PickEvaluationFirst", L);
+
+    private string? ApplyRecipeBlockReason => RecipeQuickActionRefusal(UnitExecutionBlockReason,
+        RuntimeOperationBlockReason, _recipeActionInProgress, _recipeId is not null, L);
+
     private Task SnapshotAsync() => CanSnapshot && _snapshotDatalogId is { } datalogId
         ? RunActionAsync(() => Procedures.SnapshotAsync(Unit.Id, datalogId, null, Actor),
             L["UnitView_SnapshotRecorded"], reservesUnit: true)
@@ -826,7 +844,7 @@ public partial class UnitViewPanel : ComponentBase, IAsyncDisposable
                 // without a case render an empty slot.
                 switch (row.Card!.Value)
                 {
-                    case ProcessViewCardKind.RunState:
+                    case ProcessViewCardKind.RunCommands:
                         builder.OpenComponent<ViewCardRun>(22);
                         builder.AddComponentParameter(23, "Permitted", CanOperate);
                         builder.AddComponentParameter(24, "Options", StagingOptions);
@@ -849,7 +867,7 @@ public partial class UnitViewPanel : ComponentBase, IAsyncDisposable
                         builder.AddComponentParameter(38, "ExecutionBlockReason", UnitExecutionBlockReason);
                         builder.CloseComponent();
                         break;
-                    case ProcessViewCardKind.StagingFields:
+                    case ProcessViewCardKind.Staging:
                         builder.OpenComponent<ViewCardStaging>(39);
                         builder.AddComponentParameter(40, "Staged", StagedProcedure);
                         builder.AddComponentParameter(41, "CanStage", CanStage);
@@ -870,7 +888,7 @@ public partial class UnitViewPanel : ComponentBase, IAsyncDisposable
                         builder.AddComponentParameter(50, "VerdictOfLastRun", VerdictOfLastRun);
                         builder.CloseComponent();
                         break;
-                    case ProcessViewCardKind.CommentTimeline:
+                    case ProcessViewCardKind.Comments:
                         if (_comments is { } comments)
                         {
                             builder.OpenComponent<ViewCardComments>(51);
@@ -878,7 +896,7 @@ public partial class UnitViewPanel : ComponentBase, IAsyncDisposable
                             builder.CloseComponent();
                         }
                         break;
-                    case ProcessViewCardKind.OccurrenceList:
+                    case ProcessViewCardKind.Occurrences:
                         if (_occurrences is { } occurrences)
                         {
                             builder.OpenComponent<ViewCardOccurrences>(53);
@@ -886,7 +904,7 @@ public partial class UnitViewPanel : ComponentBase, IAsyncDisposable
                             builder.CloseComponent();
                         }
                         break;
-                    case ProcessViewCardKind.LineChart:
+                    case ProcessViewCardKind.ChannelChart:
                         if (_chart is { } chart)
                         {
                             builder.OpenComponent<ViewCardChannels>(55);
