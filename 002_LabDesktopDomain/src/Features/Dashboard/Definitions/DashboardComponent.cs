@@ -68,4 +68,18 @@ public sealed record DashboardComponent
         copy.CopyStateFrom(this);
         return copy;
     }
+
+    public DashboardComponent()
+    {
+    }
+
+    /// <summary>
+    /// A copy of the source's fields and dashboard under a fresh Id (a duplicate on the board);
+    /// the dashboard navigation is not copied.
+    /// </summary>
+    public DashboardComponent(DashboardComponent source)
+    {
+        CopyStateFrom(source);
+        DashboardId = source.DashboardId;
+    }
 }

@@ -16,8 +16,9 @@ public sealed record DashboardDefinition
     public string? FolderPath { get; set; }
     public int Order { get; set; }
     public Guid? ModelId { get; set; }
-    public int Columns { get; set; }
-    public int Rows { get; set; }
+    /// <summary>The grid's width in cells; a new dashboard starts on the 24 by 12 grid the sample pages use.</summary>
+    public int Columns { get; set; } = 24;
+    public int Rows { get; set; } = 12;
     public bool IsStartup { get; set; }
     public bool ShowOnHome { get; set; }
     public bool ShowStatusBarInFullScreen { get; set; }

@@ -64,7 +64,20 @@ public abstract class ComponentViewModel : INotifyPropertyChanged
     public ILocalizationService? Localization { get; set; }
 
     /// <summary>The component's stacking layer; a higher layer draws above a lower one.</summary>
-    public int Z => Component.Z;
+    public int Z
+    {
+        get => Component.Z;
+        set
+        {
+            if (Component.Z == value)
+            {
+                return;
+            }
+
+            Component.Z = value;
+            OnPropertyChanged();
+        }
+    }
 
     /// <summary>The caption drawn above the component body; empty for none.</summary>
     public string Caption => Component.Caption;
@@ -106,8 +119,26 @@ public abstract class ComponentViewModel : INotifyPropertyChanged
     /// <summary>A component as it is born, whose caption colours are the theme's.</summary>
     private static readonly DashboardComponent Unstyled = new();
 
-    /// <summary>The component's footprint on the grid.</summary>
-    public CellRect Bounds => new(Component.X, Component.Y, Component.W, Component.H);
+    /// <summary>
+    /// The component's footprint on the grid. Setting it asks <see cref="BoundsRequested"/> where
+    /// the editor hooked one (applied directly otherwise); a request that changes nothing bumps
+    /// <see cref="BoundsRevision"/>.
+    /// </summary>
+    public CellRect Bounds
+    {
+        get => new(Component.X, Component.Y, Component.W, Component.H);
+        set
+        {
+            var applied = BoundsRequested is { } request ? request(this, value) : value != Bounds;
+            if (!applied)
+            {
+                BoundsRevision++;
+                return;
+            }
+
+            ApplyBounds(value);
+        }
+    }
 
     /// <summary>Moves or resizes the component to <paramref name="bounds"/>.</summary>
     public void ApplyBounds(CellRect bounds)
@@ -211,6 +242,7 @@ public abstract class ComponentViewModel : INotifyPropertyChanged
 
         Component.PropertiesJson = propertiesJson;
         OnPropertyChanged(nameof(Component));
+        PropertiesEdited?.Invoke();
     }
 
     /// <summary>
@@ -263,4 +295,37 @@ public abstract class ComponentViewModel : INotifyPropertyChanged
         OnPropertyChanged(propertyName);
         return true;
     }
+
+    /// <summary>The component's own name; empty shows the derived identification. A change is reported to <see cref="PropertiesEdited"/>.</summary>
+    public string Name
+    {
+        get => Component.Name;
+        set
+        {
+            var name = value ?? string.Empty;
+            if (string.Equals(Component.Name, name, StringComparison.Ordinal))
+            {
+                return;
+            }
+
+            Component.Name = name;
+            OnPropertyChanged();
+            PropertiesEdited?.Invoke();
+        }
+    }
+
+    /// <summary>
+    /// Bumps on every bounds request that changed nothing (refused, or clamped back onto the
+    /// bounds in force), so an input showing the typed text is drawn afresh from the model.
+    /// </summary>
+    public int BoundsRevision { get; private set; }
+
+    /// <summary>
+    /// The editor's hook for a bounds change asked through <see cref="Bounds"/>: it places the
+    /// component (clamped to the grid) and saves it, answering false when nothing changed.
+    /// </summary>
+    public Func<ComponentViewModel, CellRect, bool>? BoundsRequested { get; set; }
+
+    /// <summary>The editor's hook that saves the component after its properties were edited.</summary>
+    public Action? PropertiesEdited { get; set; }
 }
