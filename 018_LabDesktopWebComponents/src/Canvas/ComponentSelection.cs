@@ -123,6 +123,34 @@ public sealed class ComponentSelection
         return changed;
     }
 
+    /// <summary>
+    /// Lifts the selection above <paramref name="top"/> (the highest layer outside it), keeping
+    /// the selected components' order among themselves; false when every one already sits there.
+    /// </summary>
+    public bool BringToFront(int top) => Restack(top + 1);
+
+    /// <summary>
+    /// Lowers the selection beneath <paramref name="bottom"/> (the lowest layer outside it),
+    /// keeping the selected components' order among themselves; false when nothing moved.
+    /// </summary>
+    public bool SendToBack(int bottom) => Restack(bottom - _items.Count);
+
+    private bool Restack(int first)
+    {
+        var changed = false;
+        var layer = first;
+        foreach (var item in _items.OrderBy(item => item.Z).ToList())
+        {
+            if (item.Z != layer)
+            {
+                item.Z = layer;
+                changed = true;
+            }
+            layer++;
+        }
+        return changed;
+    }
+
     private string? Shared(Func<DashboardComponent, string> read, IEqualityComparer<string>? comparer = null)
     {
         if (_items.Count == 0)

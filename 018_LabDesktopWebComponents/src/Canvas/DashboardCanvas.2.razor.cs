@@ -97,7 +97,7 @@ public partial class DashboardEditor : ComponentBase, IAsyncDisposable
 		var selection = Selection;
 		// The top is taken over unselected components only, so the selection's own Z values do not
 		// raise the bar; with nothing else on the canvas it is 0.
-		int top = _components.Except(selection.Components).Select(c => c.Z).DefaultIfEmpty(0).Max();
+		int top = _components.Except(selection.Items).Select(c => c.Z).DefaultIfEmpty(0).Max();
 		// Saving happens only when the selection reports that an order actually changed.
 		if (selection.BringToFront(top))
 		{
@@ -110,7 +110,7 @@ public partial class DashboardEditor : ComponentBase, IAsyncDisposable
 		var selection = Selection;
 		// The mirror of the front case: the lowest Z among unselected components, or 0 when every
 		// component is selected.
-		int bottom = _components.Except(selection.Components).Select(c => c.Z).DefaultIfEmpty(0).Min();
+		int bottom = _components.Except(selection.Items).Select(c => c.Z).DefaultIfEmpty(0).Min();
 		if (selection.SendToBack(bottom))
 		{
 			await PersistSelectionAsync();
@@ -412,7 +412,7 @@ public partial class DashboardEditor : ComponentBase, IAsyncDisposable
 	}
 
 	private IReadOnlyList<LocalRole> VisibilityRoles =>
-		RoleOrder.Of(LocalUsers.Roles.Where(r => r.Kind is not LocalRoleKind.Operator), RoleWords);
+		RoleOrder.Of(LocalUsers.Roles.Where(r => r.Kind is not LocalRoleKind.Admin), RoleWords);
 
 	private async Task ToggleRoleVisibility(Guid roleId, ChangeEventArgs e)
 	{

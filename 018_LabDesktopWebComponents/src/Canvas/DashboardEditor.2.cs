@@ -30,9 +30,7 @@ public partial class DashboardEditor : Microsoft.AspNetCore.Components.Component
             return;
         }
 
-        var bounds = c.Bounds;
-        bounds.X = x;
-        bounds.Y = y;
+        var bounds = c.Bounds with { X = x, Y = y };
         // Clamping can pull a move back inside the grid, so the stored position may differ from
         // the requested one.
         var placed = DashboardLayout.Clamp(bounds, Dashboard.Columns, Dashboard.Rows);
@@ -70,10 +68,8 @@ public partial class DashboardEditor : Microsoft.AspNetCore.Components.Component
             return;
         }
 
-        var bounds = c.Bounds;
         // A zero or negative width or height becomes 1, so an item never collapses to nothing.
-        bounds.W = Math.Max(1, w);
-        bounds.H = Math.Max(1, h);
+        var bounds = c.Bounds with { W = Math.Max(1, w), H = Math.Max(1, h) };
         var placed = DashboardLayout.Clamp(bounds, Dashboard.Columns, Dashboard.Rows);
         if (placed != c.Bounds)
         {
@@ -106,9 +102,9 @@ public partial class DashboardEditor : Microsoft.AspNetCore.Components.Component
     {
         var sourceType = symbol.ResolveTerminalType(gesture.SourceAnchorId);
         var targetNode = network.Nodes.FirstOrDefault(node => node.Id == nodeId);
-        // An output node carries the network's own type, while any other node offers its snapshot;
+        // A junction carries the network's own type, while any other node offers its snapshot;
         // this key only feeds the note shown when the result stays untyped.
-        var connectionTypeKey = targetNode is { Kind: DashboardConnectionNodeKind.Output }
+        var connectionTypeKey = targetNode is { Kind: DashboardConnectionNodeKind.Junction }
             ? network.ConnectionTypeKey
             : targetNode?.ConnectionTypeKeySnapshot;
         try
@@ -130,7 +126,7 @@ public partial class DashboardEditor : Microsoft.AspNetCore.Components.Component
             var terminalNode = next.Nodes.FirstOrDefault(node => node.ComponentId == componentId && node.AnchorId == gesture.SourceAnchorId);
             var segment = terminalNode is null
                 ? null
-                : next.Segments.FirstOrDefault(value => value.Role == DashboardConnectionNodeHelper.SegmentRoleFor(terminalNode.Kind));
+                : next.Segments.FirstOrDefault(value => value.StartNodeId == terminalNode.Id || value.EndNodeId == terminalNode.Id);
             if (segment is not null)
             {
                 SelectConnectionSegment(segment.Id);

@@ -1094,7 +1094,7 @@ public partial class DashboardEditor : ComponentBase, IAsyncDisposable
                         // which it can fall back on when the text is not accepted. Invariant
                         // culture keeps the decimal form independent of the user's locale.
                         builder.AddAttribute<ChangeEventArgs>(591, "onchange", EventCallback.Factory.CreateBinder(this,
-                            RuntimeHelpers.CreateInferredBindSetter<string>(text => SetBound(v => propertyVm.Bounds.X = v, text, propertyVm.Bounds.X), BoundText(propertyVm.Bounds.X)),
+                            RuntimeHelpers.CreateInferredBindSetter<string>(text => SetBound(v => propertyVm.Bounds = propertyVm.Bounds with { X = v }, text, propertyVm.Bounds.X), BoundText(propertyVm.Bounds.X)),
                             BoundText(propertyVm.Bounds.X), CultureInfo.InvariantCulture));
                         // SetUpdatesAttributeName tells the renderer that the browser changes
                         // "value", so the diff keeps the DOM value in step with the model.
@@ -1111,7 +1111,7 @@ public partial class DashboardEditor : ComponentBase, IAsyncDisposable
                         builder.AddAttribute(597, "type", "number");
                         builder.AddAttribute(598, "value", BindConverter.FormatValue(BoundText(propertyVm.Bounds.Y), CultureInfo.InvariantCulture));
                         builder.AddAttribute<ChangeEventArgs>(599, "onchange", EventCallback.Factory.CreateBinder(this,
-                            RuntimeHelpers.CreateInferredBindSetter<string>(text => SetBound(v => propertyVm.Bounds.Y = v, text, propertyVm.Bounds.Y), BoundText(propertyVm.Bounds.Y)),
+                            RuntimeHelpers.CreateInferredBindSetter<string>(text => SetBound(v => propertyVm.Bounds = propertyVm.Bounds with { Y = v }, text, propertyVm.Bounds.Y), BoundText(propertyVm.Bounds.Y)),
                             BoundText(propertyVm.Bounds.Y), CultureInfo.InvariantCulture));
                         builder.SetUpdatesAttributeName("value");
                         builder.CloseElement();
@@ -1126,7 +1126,7 @@ public partial class DashboardEditor : ComponentBase, IAsyncDisposable
                         builder.AddAttribute(605, "type", "number");
                         builder.AddAttribute(606, "value", BindConverter.FormatValue(BoundText(propertyVm.Bounds.W), CultureInfo.InvariantCulture));
                         builder.AddAttribute<ChangeEventArgs>(607, "onchange", EventCallback.Factory.CreateBinder(this,
-                            RuntimeHelpers.CreateInferredBindSetter<string>(text => SetBound(v => propertyVm.Bounds.W = v, text, propertyVm.Bounds.W), BoundText(propertyVm.Bounds.W)),
+                            RuntimeHelpers.CreateInferredBindSetter<string>(text => SetBound(v => propertyVm.Bounds = propertyVm.Bounds with { W = v }, text, propertyVm.Bounds.W), BoundText(propertyVm.Bounds.W)),
                             BoundText(propertyVm.Bounds.W), CultureInfo.InvariantCulture));
                         builder.SetUpdatesAttributeName("value");
                         builder.CloseElement();
@@ -1141,7 +1141,7 @@ public partial class DashboardEditor : ComponentBase, IAsyncDisposable
                         builder.AddAttribute(613, "type", "number");
                         builder.AddAttribute(614, "value", BindConverter.FormatValue(BoundText(propertyVm.Bounds.H), CultureInfo.InvariantCulture));
                         builder.AddAttribute<ChangeEventArgs>(615, "onchange", EventCallback.Factory.CreateBinder(this,
-                            RuntimeHelpers.CreateInferredBindSetter<string>(text => SetBound(v => propertyVm.Bounds.H = v, text, propertyVm.Bounds.H), BoundText(propertyVm.Bounds.H)),
+                            RuntimeHelpers.CreateInferredBindSetter<string>(text => SetBound(v => propertyVm.Bounds = propertyVm.Bounds with { H = v }, text, propertyVm.Bounds.H), BoundText(propertyVm.Bounds.H)),
                             BoundText(propertyVm.Bounds.H), CultureInfo.InvariantCulture));
                         builder.SetUpdatesAttributeName("value");
                         builder.CloseElement();

@@ -430,7 +430,7 @@ public partial class DashboardEditor : ComponentBase, IAsyncDisposable
         {
             var network = Dashboard!.ConnectionNetworks
                 .FirstOrDefault((candidate) => candidate.Nodes.Any((node) =>
-                    node.Kind == DashboardConnectionNodeKind.ComponentAnchor &&
+                    node.Kind == DashboardConnectionNodeKind.Terminal &&
                     node.ComponentId == symbol.Component.Id &&
                     string.Equals(node.AnchorId, terminal.AnchorId, StringComparison.Ordinal)));
             // A terminal is occupied when any network has an anchor node for this component and

@@ -158,15 +158,15 @@ public partial class DashboardEditor : ComponentBase, IAsyncDisposable
                     {
                         // The symbol no longer defines this anchor: detach the node so
                         // the measured state cannot reintroduce it.
-                        node.Kind = DashboardConnectionNodeKind.Free;
+                        node.Kind = DashboardConnectionNodeKind.OpenEnd;
                         node.ComponentId = null;
                         node.AnchorId = null;
-                        node.Role = DashboardConnectionRole.Generic;
-                        // A detached free node keeps any explicit direction. Only Undefined
-                        // becomes NonDirectional, so the node never ends up with no direction.
-                        if (node.Direction == DashboardConnectionDirection.Undefined)
+                        node.Role = DashboardConnectionRole.Bidirectional;
+                        // A detached free node keeps any explicit direction. Only Unspecified
+                        // becomes Bidirectional, so the node never ends up with no direction.
+                        if (node.Direction == DashboardConnectionDirection.Unspecified)
                         {
-                            node.Direction = DashboardConnectionDirection.NonDirectional;
+                            node.Direction = DashboardConnectionDirection.Bidirectional;
                         }
                     }
                     else
@@ -198,7 +198,7 @@ public partial class DashboardEditor : ComponentBase, IAsyncDisposable
                             // before the global dirty pump reaches an off-screen section.
                             foreach (var segment in clone.Segments.Where(segment =>
                                 (segment.StartNodeId == node.Id || segment.EndNodeId == node.Id)
-                                && segment.RouteMode == DashboardConnectionRouteMode.Ordinary))
+                                && segment.RouteMode == DashboardConnectionRouteMode.Automatic))
                             {
                                 segment.NeedsAdjustment = true;
                                 // checked makes a revision overflow throw rather than wrap. The

@@ -352,7 +352,12 @@ public partial class DashboardEditor
             // Dragging a member of the selection moves the whole selection. Dragging any other
             // component moves only that component.
             var selection = _selection.Contains(component) ? Selection : ComponentSelection.Of(component);
-            await _commands.ExecuteAsync(new MoveAction(selection, (x, y)));
+            var dx = x - component.Bounds.X;
+            var dy = y - component.Bounds.Y;
+            foreach (var member in selection.Items)
+            {
+                await MoveByIdAsync(member.Component.Id.ToString(), member.Bounds.X + dx, member.Bounds.Y + dy);
+            }
             await InvokeAsync(StateHasChanged);
         }
     }
@@ -362,7 +367,7 @@ public partial class DashboardEditor
     {
         if (Find(id) is { } component)
         {
-            await _commands.ExecuteAsync(new ResizeAction(component, w, h));
+            await ResizeByIdAsync(component.Component.Id.ToString(), w, h);
             await InvokeAsync(StateHasChanged);
         }
     }
@@ -417,12 +422,12 @@ public partial class DashboardEditor
         {
             // A point can be taken away here. Any other node only gets a hint explaining
             // why it cannot be removed on its own.
-            if (node.Kind == DashboardConnectionNodeKind.Point)
+            if (node.Kind == DashboardConnectionNodeKind.ConnectionPoint)
             {
                 await RemoveSelectedConnectionPointAsync();
                 return;
             }
-            Feed.Report(node.Kind == DashboardConnectionNodeKind.Branch
+            Feed.Report(node.Kind == DashboardConnectionNodeKind.Junction
                 ? L[nameof(EditorResources.Conn_RemoveBranchHint)]
                 : L[nameof(EditorResources.Conn_RemoveOpenEndHint)]);
             return;
@@ -595,12 +600,12 @@ public partial class DashboardEditor
                     sourceComponent.ResolveTerminalType(gesture.SourceAnchorId),
                     gesture.TargetX,
                     gesture.TargetY);
-                await SaveNetworksAsync([branched]);
+                await SaveNetworksAsync([branched], []);
                 // The new branch node is found by its kind and by the drop position within the
                 // Nearly tolerance. First throws if no node matches, and the catch below reports
                 // that.
                 SelectConnectionNode(branched.Nodes
-                    .First(node => node.Kind == DashboardConnectionNodeKind.Branch
+                    .First(node => node.Kind == DashboardConnectionNodeKind.Junction
                         && Nearly(node.X, gesture.TargetX)
                         && Nearly(node.Y, gesture.TargetY)).Id);
                 Feed.Report(L[nameof(EditorResources.Feed_BranchCreated)]);
@@ -623,7 +628,7 @@ public partial class DashboardEditor
             var wireType = sourceComponent.ResolveTerminalType(gesture.SourceAnchorId);
             // The type check applies only to branch nodes. Points and open ends accept the
             // terminal, possibly leaving the network undefined.
-            if (node.Kind == DashboardConnectionNodeKind.Branch)
+            if (node.Kind == DashboardConnectionNodeKind.Junction)
             {
                 if (existingNetwork.ConnectionTypeKey is null)
                 {
@@ -640,8 +645,8 @@ public partial class DashboardEditor
             // Undefined is allowed here, with a note saying what was produced. Refusing it
             // would leave an operator unable to finish a network whose rest is undefined,
             // and undefined is a reachable state rather than an invalid one.
-            await ConnectTerminalToNodeAsync(
-                gesture, existingNetwork, nodeId, sourceId, sourceComponent, sourceTerminal, allowUndefined: true);
+            await ConnectTerminalAsync(
+                nodeId, sourceId, gesture, sourceComponent, existingNetwork, sourceTerminal, allowUndefined: true);
             return;
         }
 
@@ -695,52 +700,11 @@ public partial class DashboardEditor
                 sourceComponent.ResolveTerminalType(gesture.SourceAnchorId),
                 gesture.TargetX,
                 gesture.TargetY);
-            await SaveNetworksAsync([network]);
+            await SaveNetworksAsync([network], []);
             // The freshly created point node is selected, so the operator can drag it on at once.
             SelectConnectionNode(network.Nodes
-                .First(node => node.Kind == DashboardConnectionNodeKind.Point).Id);
+                .First(node => node.Kind == DashboardConnectionNodeKind.ConnectionPoint).Id);
             Feed.Report(L[nameof(EditorResources.Feed_PointCreated)]);
-        }
-        catch (Exception exception)
-        {
-            ReportConnectionError(exception);
-        }
-    }
-
-    // A free terminal brought onto a node already in the network. The whole
-    // network is rewritten as one change, so the drop costs one undo step.
-    private async Task ConnectTerminalToNodeAsync(
-        DashboardTerminalConnectionGesture gesture,
-        DashboardConnectionNetwork network,
-        Guid nodeId,
-        Guid componentId,
-        SymbolComponentViewModel symbol,
-        SymbolTerminalDefinition terminal,
-        bool allowUndefined)
-    {
-        try
-        {
-            var connected = DashboardConnectionNetworkGraph.ConnectTerminalToNode(
-                network,
-                nodeId,
-                componentId,
-                gesture.SourceAnchorId,
-                SymbolTerminalResolver.ResolveRole(terminal.Role),
-                ResolveDirection(symbol, terminal),
-                symbol.ResolveTerminalType(gesture.SourceAnchorId),
-                allowUndefined);
-            await SaveNetworksAsync([connected]);
-            // Single throws unless the result has exactly one segment. That exception is reported
-            // by the catch below.
-            SelectConnectionSegment(connected.Segments.Single().Id);
-            Feed.Report(connected.ConnectionTypeKey is null
-                ? UndefinedConnectionNote(
-                    symbol.ResolveTerminalType(gesture.SourceAnchorId),
-                    network.ConnectionTypeKey?.Length == 0
-                        ? network.ConnectionType.TypeName
-                        : network.ConnectionType.Description,
-                    L)
-                : L[nameof(EditorResources.Feed_JoinedNetwork), TypeLabel(connected.ConnectionTypeKey, L)].Value);
         }
         catch (Exception exception)
         {
@@ -782,7 +746,7 @@ public partial class DashboardEditor
                 allowUndefined);
             // The save happens before the selection, so the segment id is selected against
             // networks that are already stored.
-            await SaveNetworksAsync([network]);
+            await SaveNetworksAsync([network], []);
             // The one segment of the wire just drawn, selected by identity.
             SelectConnectionSegment(network.Segments.Single().Id);
             // An undefined result is explained by naming both terminal types. A defined one

@@ -154,7 +154,7 @@ public partial class DashboardEditor
         // Only a connection point or a dangling end can be re-attached to a terminal; junctions
         // and terminal-bound nodes are refused.
         if (endpoint.Kind is not DashboardConnectionNodeKind.ConnectionPoint
-            and not DashboardConnectionNodeKind.DanglingEnd)
+            and not DashboardConnectionNodeKind.OpenEnd)
         {
             ReportConnectionError(L["Feed_OnlyLooseEndReconnects"]);
             return;

@@ -28,12 +28,12 @@ public partial class DashboardEditor : ComponentBase, IAsyncDisposable
     /// <summary>
     /// One entry per tool-pane area, pairing the area with the label and glyph shown for it.
     /// </summary>
-    private static readonly IReadOnlyList<(DashboardEditorArea Area, string Label, string Glyph)> EditorAreas =
+    private static readonly IReadOnlyList<(DashboardEditorArea Area, string NameKey, string Glyph)> EditorAreas =
     [
-        (DashboardEditorArea.Add, "Add Symbol", AddAreaGlyph),
-        (DashboardEditorArea.Properties, "Symbol properties", PropertiesAreaGlyph),
-        (DashboardEditorArea.Dashboard, "Dashboard", DashboardAreaGlyph),
-        (DashboardEditorArea.Components, "ISA point & variables", ComponentsAreaGlyph),
+        (DashboardEditorArea.Add, "Area_Add", AddAreaGlyph),
+        (DashboardEditorArea.Properties, "Area_Properties", PropertiesAreaGlyph),
+        (DashboardEditorArea.Dashboard, "Area_Dashboard", DashboardAreaGlyph),
+        (DashboardEditorArea.Components, "Area_Components", ComponentsAreaGlyph),
     ];
 
     /// <summary>
@@ -45,9 +45,9 @@ public partial class DashboardEditor : ComponentBase, IAsyncDisposable
 
     private static readonly IReadOnlyList<DashboardConnectionRole> PointRoles =
     [
-        DashboardConnectionRole.Read,
-        DashboardConnectionRole.Write,
-        DashboardConnectionRole.ReadWrite,
+        DashboardConnectionRole.Input,
+        DashboardConnectionRole.Output,
+        DashboardConnectionRole.Bidirectional,
     ];
 
     /// <summary>

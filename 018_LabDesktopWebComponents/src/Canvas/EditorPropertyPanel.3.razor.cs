@@ -364,9 +364,9 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
 
     private string PieLabelName(PieLabelContent content) => content switch
     {
-        PieLabelContent.NameAndReading => L["Prop_PieNameAndReading"],
-        PieLabelContent.NameAndShare => L["Prop_PieNameAndShare"],
-        PieLabelContent.NameReadingShare => L["Prop_PieNameReadingShare"],
+        PieLabelContent.Value => L["Prop_PieNameAndReading"],
+        PieLabelContent.Percent => L["Prop_PieNameAndShare"],
+        PieLabelContent.ValueAndPercent => L["Prop_PieNameReadingShare"],
         PieLabelContent.None => L["Prop_Nothing"],
         _ => L["Prop_PieNameOnly"],
     };
@@ -529,8 +529,8 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
     /// </summary>
     private string AccentName(AccentSource source) => source switch
     {
-        AccentSource.Series => L["Prop_AccentAColor"],
-        AccentSource.Point => L["Prop_AccentAColorPoint"],
+        AccentSource.Color => L["Prop_AccentAColor"],
+        AccentSource.Address => L["Prop_AccentAColorPoint"],
         _ => L["Prop_AccentOrdinaryInk"],
     };
 
@@ -556,7 +556,7 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
     /// <summary>The inline trend's kind as the operator reads it.</summary>
     private string MiniChartName(KpiMiniChart mode) => mode switch
     {
-        KpiMiniChart.Line => L["Prop_MiniLine"],
+        KpiMiniChart.Sparkline => L["Prop_MiniLine"],
         KpiMiniChart.Histogram => L["Prop_MiniHistogram"],
         _ => L["Prop_Nothing"],
     };

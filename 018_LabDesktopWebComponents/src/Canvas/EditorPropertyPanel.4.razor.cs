@@ -22,13 +22,13 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
   ) =>
     presentation switch
     {
-      ProgressPresentation.Segments => L["Prop_ProgressSegments"],
+      ProgressPresentation.Segmented => L["Prop_ProgressSegments"],
       ProgressPresentation.Range => L["Prop_ProgressRange"],
       _ => L["Prop_ProgressBar"],
     };
 
   private string ProgressOrientationName(ProgressOrientation orientation) =>
-    orientation == ProgressOrientation.Up
+    orientation == ProgressOrientation.Vertical
       ? L["Prop_ProgressUp"]
       : L["Prop_ProgressAcross"];
 
@@ -75,7 +75,7 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
       : L["Prop_SelectorKeys"];
 
   private string LedPresentationName(LedPresentation presentation) =>
-    presentation == LedPresentation.Written
+    presentation == LedPresentation.Label
       ? L["Prop_LedWritten"]
       : L["Prop_LedLamp"];
 
@@ -108,8 +108,8 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
   ) =>
     presentation switch
     {
-      AlarmBannerPresentation.OneLine => L["Prop_AlarmsOneLine"],
-      AlarmBannerPresentation.BySeverity => L["Prop_AlarmsBySeverity"],
+      AlarmBannerPresentation.CompactSummary => L["Prop_AlarmsOneLine"],
+      AlarmBannerPresentation.SeveritySummary => L["Prop_AlarmsBySeverity"],
       _ => L["Prop_AlarmsEveryPending"],
     };
 
@@ -125,7 +125,7 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
   private string ButtonActionName(ButtonAction action) =>
     action switch
     {
-      ButtonAction.RunUnitManagerCommand => L["Prop_ActionUnitCommand"],
+      ButtonAction.CommandPoint => L["Prop_ActionUnitCommand"],
       ButtonAction.OpenDashboard => L["Prop_ActionOpenDashboard"],
       ButtonAction.RunLogicAction => L["Prop_ActionLogicAction"],
       _ => L["Prop_ActionWriteValue"],

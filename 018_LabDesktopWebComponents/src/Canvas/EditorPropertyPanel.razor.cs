@@ -17,12 +17,12 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
 {
     private object? _loadedEditorFor;
     /// <summary>
-    /// Start from the empty catalog so the three suggestion lists are never null before a catalog
-    /// is loaded.
+    /// Null until first asked for; SyncSuggestions drops them again when the catalog or the
+    /// screen model changes.
     /// </summary>
-    private IReadOnlyList<AddressSuggestion> _untypedSuggestions = AddressCatalog.Empty.UntypedSuggestions;
-    private IReadOnlyList<AddressSuggestion> _writablePoints = AddressCatalog.Empty.WritablePoints;
-    private IReadOnlyList<AddressSuggestion> _commandPoints = AddressCatalog.Empty.CommandPoints;
+    private IReadOnlyList<AddressSuggestion>? _untypedSuggestions;
+    private IReadOnlyList<AddressSuggestion>? _writablePoints;
+    private IReadOnlyList<AddressSuggestion>? _commandPoints;
     /// <summary>
     /// Null until a process model has been offered to this panel.
     /// </summary>
@@ -38,10 +38,10 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
     private ComponentViewModel? _watched;
 
     /// <summary>
-    /// One shared list for every panel instance, taken from the configuration view model and never
-    /// reassigned here.
+    /// One shared list for every panel instance: every pointer the gauge offers, never reassigned
+    /// here.
     /// </summary>
-    private static readonly IReadOnlyList<Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components.GaugePointer> GaugePointers = EditorConfigurationViewModel.GaugePointers;
+    private static readonly IReadOnlyList<Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components.GaugePointer> GaugePointers = Enum.GetValues<Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components.GaugePointer>();
 
     /// <summary>
     /// Each accent or colour revision counter starts at zero and is kept per panel instance,
@@ -53,13 +53,13 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
 
     private int _progressAccentRevision;
 
-    private static readonly IReadOnlyList<ButtonAction> ButtonActions;
+    private static readonly IReadOnlyList<ButtonAction> ButtonActions = Enum.GetValues<ButtonAction>();
 
     private int _buttonColorRevision;
 
     /// <summary>Os graus que o controlo "Rodar" oferece.</summary>
     private static readonly IReadOnlyList<int> RotationDegreeOptions =
-        [.. Enumerable.Range(0, 4).Select(quadrant => quadrant * Lab.Desktop.Application.Presentation.Dashboard.Canvas.Ui.GeometryCodec.RotationQuadrant)];
+        [.. Enumerable.Range(0, 4).Select(quadrant => quadrant * 90)];
 
     /// <summary>A fila do botão aberta no picker de ícone; nulo com ele fechado.</summary>
     private LedStateRowViewModel? _iconPickerRow;
