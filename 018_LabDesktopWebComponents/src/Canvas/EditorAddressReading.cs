@@ -75,7 +75,7 @@ public class EditorAddressReading : ComponentBase
 
         switch (reading.Preview)
         {
-            case AddressReadingPreview.Colour:
+            case AddressReadingPreview.Swatch:
                 __builder.OpenElement(5, "span");
                 __builder.AddAttribute(6, "class", "editor-address-reading-swatch");
                 // A colour reading is the CSS colour text itself, used directly as the swatch

@@ -202,7 +202,7 @@ public partial class EditorPropertyPanel
         builder.AddComponentParameter(5, "DisplaySelector", new Func<AddressSuggestion, string>(suggestion => suggestion.Address));
         builder.AddComponentParameter(6, "ValueSelector", new Func<AddressSuggestion, string>(suggestion => suggestion.Address));
         builder.AddComponentParameter(7, "OptionGlyph", new Func<AddressSuggestion, string>(suggestion => suggestion.Glyph));
-        builder.AddComponentParameter(8, "OptionTooltip", new Func<AddressSuggestion, string>(suggestion => suggestion.Tooltip));
+        builder.AddComponentParameter(8, "OptionTooltip", new Func<AddressSuggestion, string>(suggestion => suggestion.TypeName));
         builder.AddComponentParameter(9, "MaxOptions", MaxAddressSuggestions);
         builder.AddComponentParameter(10, "Placeholder", (string)L["Prop_Address2"]);
         builder.AddComponentParameter(11, "AriaLabel", (string)L["Prop_PointAddress"]);

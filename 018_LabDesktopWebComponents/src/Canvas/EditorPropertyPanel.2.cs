@@ -36,12 +36,12 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
 		// Editable lets the user type an address that is not in the suggestion list. Both
 		// selectors return Address, so picking a suggestion stores exactly its address text.
 		__builder.OpenComponent<ComboBox<AddressSuggestion, string>>(714);
-		__builder.AddComponentParameter(715, "Items", RuntimeHelpers.TypeCheck<IReadOnlyList<AddressSuggestion>>(Suggest(TrustedProcessDataType)));
+		__builder.AddComponentParameter(715, "Items", RuntimeHelpers.TypeCheck<IReadOnlyList<AddressSuggestion>>(Suggest(Lab.Desktop.Domain.Features.Process.Primitives.ApplicationDataType.Real)));
 		__builder.AddComponentParameter(716, "Editable", RuntimeHelpers.TypeCheck<bool>(true));
 		__builder.AddComponentParameter(717, "DisplaySelector", (Func<AddressSuggestion, string>)((option) => option.Address));
 		__builder.AddComponentParameter(718, "ValueSelector", (Func<AddressSuggestion, string>)((option) => option.Address));
-		__builder.AddComponentParameter(719, "OptionGlyph", (Func<AddressSuggestion, string>)((option) => option.Description));
-		__builder.AddComponentParameter(720, "OptionTooltip", (Func<AddressSuggestion, string>)((option) => option.ToString()));
+		__builder.AddComponentParameter(719, "OptionGlyph", (Func<AddressSuggestion, string>)((option) => option.Glyph));
+		__builder.AddComponentParameter(720, "OptionTooltip", (Func<AddressSuggestion, string>)((option) => option.TypeName));
 		// Caps how many suggestions the list shows.
 		__builder.AddComponentParameter(721, "MaxOptions", RuntimeHelpers.TypeCheck<int>(MaxAddressSuggestions));
 		__builder.AddComponentParameter(722, "AriaLabel", RuntimeHelpers.TypeCheck<string>(L["Prop_Address"]));

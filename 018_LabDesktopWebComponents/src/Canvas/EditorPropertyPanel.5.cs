@@ -33,7 +33,7 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
 
         // Only the part for the current action is rendered. Switching actions leaves Address,
         // Value and the selected ids on the view model as they were; they simply stop being shown.
-        if (button.Action == ButtonAction.Point)
+        if (button.Action == ButtonAction.WriteValue)
         {
             // The four branches start at 20, 30, 40 and 50. Each branch keeps its own band of
             // sequence numbers, so switching actions replaces the branch's content rather than
@@ -49,7 +49,7 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
             builder.CloseComponent();
             builder.CloseElement();
         }
-        else if (button.Action == ButtonAction.Command)
+        else if (button.Action == ButtonAction.CommandPoint)
         {
             AddAddressField(builder, 30, "Prop_Command", CommandPoints(), button);
             builder.AddMarkupContent(31, " ");
@@ -58,7 +58,7 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
             builder.AddContent(34, (string)L["Prop_FiringTheCommandIsTheWholeInstructionThereIs"]);
             builder.CloseElement();
         }
-        else if (button.Action == ButtonAction.Dashboard)
+        else if (button.Action == ButtonAction.OpenDashboard)
         {
             // The dashboard and logic fields bind a nullable Guid, so "nothing selected" is null
             // rather than Guid.Empty. The callback passed in here decides which property on the
@@ -71,7 +71,7 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
             builder.AddContent(44, (string)L["Prop_AScreenRunningFullScreenStaysFullScreenWhenT"]);
             builder.CloseElement();
         }
-        else if (button.Action == ButtonAction.Logic)
+        else if (button.Action == ButtonAction.RunLogicAction)
         {
             AddIdField(builder, 50, "Prop_Action", LogicActionOptions(button), button.SelectedActionId,
                 id => button.SelectedActionId = id);
@@ -92,13 +92,13 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
         builder.OpenComponent<ComboBox<AddressSuggestion, string>>(4);
         builder.AddComponentParameter(5, "Items", items);
         // Editable lets the user enter an address that isn't among the suggestions. ValueSelector
-        // returns the suggestion's name, so picking a suggestion stores that same name as the
+        // returns the suggestion's address, so picking a suggestion stores that same text as the
         // Address.
         builder.AddComponentParameter(6, "Editable", true);
-        builder.AddComponentParameter(7, "DisplaySelector", new Func<AddressSuggestion, string>(s => s.Name));
-        builder.AddComponentParameter(8, "ValueSelector", new Func<AddressSuggestion, string>(s => s.Name));
+        builder.AddComponentParameter(7, "DisplaySelector", new Func<AddressSuggestion, string>(s => s.Address));
+        builder.AddComponentParameter(8, "ValueSelector", new Func<AddressSuggestion, string>(s => s.Address));
         builder.AddComponentParameter(9, "OptionGlyph", new Func<AddressSuggestion, string>(s => s.Glyph));
-        builder.AddComponentParameter(10, "OptionTooltip", new Func<AddressSuggestion, string>(s => DescribePoint(s)));
+        builder.AddComponentParameter(10, "OptionTooltip", new Func<AddressSuggestion, string>(s => s.TypeName));
         builder.AddComponentParameter(11, "MaxOptions", MaxAddressSuggestions);
         builder.AddComponentParameter(12, "AriaLabel", (string)L[labelKey]);
         builder.AddComponentParameter(13, "Value", button.Address);

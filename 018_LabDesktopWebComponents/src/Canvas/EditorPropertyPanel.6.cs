@@ -20,6 +20,9 @@ namespace Lab.Desktop.Web.Components.Canvas
     {
         #region Plot management
 
+        /// <summary>The line chart whose plots and series this panel edits.</summary>
+        private LineChartComponentViewModel PlotVm => (LineChartComponentViewModel)Vm!;
+
         /// <summary>Removes a plot from the chart.</summary>
         private void RemovePlot(int plot)
         {
@@ -48,10 +51,10 @@ namespace Lab.Desktop.Web.Components.Canvas
             builder.OpenComponent<ComboBox<AddressSuggestion, string>>(2);
             builder.AddComponentParameter(3, "Items", this.Suggest(ApplicationDataType.Real));
             builder.AddComponentParameter(4, "Editable", true);
-            builder.AddComponentParameter(5, "DisplaySelector", (AddressSuggestion a) => a.Label);
+            builder.AddComponentParameter(5, "DisplaySelector", (AddressSuggestion a) => a.Address);
             builder.AddComponentParameter(6, "ValueSelector", (AddressSuggestion a) => a.Address);
             builder.AddComponentParameter(7, "OptionGlyph", (AddressSuggestion a) => a.Glyph);
-            builder.AddComponentParameter(8, "OptionTooltip", (AddressSuggestion a) => a.Tooltip);
+            builder.AddComponentParameter(8, "OptionTooltip", (AddressSuggestion a) => a.TypeName);
             builder.AddComponentParameter(9, "MaxOptions", MaxAddressSuggestions);
             builder.AddComponentParameter(10, "Placeholder", this.L["Prop_Address2"].Value);
             builder.AddComponentParameter(11, "AriaLabel", this.L["Prop_SeriesAddress"].Value);
@@ -177,8 +180,8 @@ namespace Lab.Desktop.Web.Components.Canvas
                     builder.AddAttribute(74, "class", "edit-field");
                     builder.AddContent(75, this.L["Prop_Axis"].Value);
                     builder.OpenComponent<ComboBox<ChartYAxisSide, ChartYAxisSide>>(76);
-                    builder.AddComponentParameter(77, "Items", ChartSeriesRowViewModel.Axes);
-                    builder.AddComponentParameter(78, "DisplaySelector", new Func<ChartYAxisSide, string>(this.AxisLabel));
+                    builder.AddComponentParameter(77, "Items", Enum.GetValues<ChartYAxisSide>());
+                    builder.AddComponentParameter(78, "DisplaySelector", new Func<ChartYAxisSide, string>(this.AxisName));
                     builder.AddComponentParameter(79, "ValueSelector", (ChartYAxisSide side) => side);
                     builder.AddComponentParameter(80, "Value", s.Axis);
                     builder.AddComponentParameter(81, "ValueChanged", EventCallback.Factory.Create<ChartYAxisSide>(this, v => s.Axis = v));

@@ -231,10 +231,10 @@ public partial class EditorPropertyPanel
         // Editable lets the user type an address that is not in the list, so the Address value can
         // be any string, not only one of the suggestions.
         builder.AddComponentParameter(137, "Editable", true);
-        builder.AddComponentParameter(138, "DisplaySelector", new Func<AddressSuggestion, string>(SuggestionDisplay));
-        builder.AddComponentParameter(139, "ValueSelector", new Func<AddressSuggestion, string>(SuggestionValue));
-        builder.AddComponentParameter(140, "OptionGlyph", new Func<AddressSuggestion, string>(SuggestionGlyph));
-        builder.AddComponentParameter(141, "OptionTooltip", new Func<AddressSuggestion, string>(SuggestionTooltip));
+        builder.AddComponentParameter(138, "DisplaySelector", new Func<AddressSuggestion, string>(suggestion => suggestion.Address));
+        builder.AddComponentParameter(139, "ValueSelector", new Func<AddressSuggestion, string>(suggestion => suggestion.Address));
+        builder.AddComponentParameter(140, "OptionGlyph", new Func<AddressSuggestion, string>(suggestion => suggestion.Glyph));
+        builder.AddComponentParameter(141, "OptionTooltip", new Func<AddressSuggestion, string>(suggestion => suggestion.TypeName));
         builder.AddComponentParameter(142, "MaxOptions", MaxAddressSuggestions);
         builder.AddComponentParameter(143, "AriaLabel", L["Prop_Address"].Value);
         builder.AddComponentParameter(144, "Value", value.Address);
@@ -249,4 +249,17 @@ public partial class EditorPropertyPanel
         builder.AddComponentParameter(148, "Address", value.Address);
         builder.CloseComponent();
     }
+
+    /// <summary>The small mark of a horizontal alignment choice.</summary>
+    private static RenderFragment AcrossMark(LabelHorizontalAlignment alignment) => ChoiceMarkOf(alignment);
+
+    /// <summary>The small mark of a vertical alignment choice.</summary>
+    private static RenderFragment DownMark(LabelVerticalAlignment alignment) => ChoiceMarkOf(alignment);
+
+    private static RenderFragment ChoiceMarkOf(object option) => mark =>
+    {
+        mark.OpenComponent<Lab.Desktop.Web.Components.Shared.DataDisplay.ChoiceMark>(0);
+        mark.AddComponentParameter(1, "Option", option);
+        mark.CloseComponent();
+    };
 }

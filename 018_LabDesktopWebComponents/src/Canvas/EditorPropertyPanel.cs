@@ -137,19 +137,17 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
             builder.AddAttribute(432, "class", "edit-field");
             builder.AddContent(433, L["Prop_ColorPoint"].Value);
             builder.OpenComponent<ComboBox<AddressSuggestion, string>>(435);
-            // The colour point only offers long numeric addresses, and the reading below is told
-            // it presents that same type, so the suggestion list and the preview agree on what the
+            // The colour point only offers colour addresses, and the reading below is told it
+            // presents that same type, so the suggestion list and the preview agree on what the
             // point should hold.
-            builder.AddComponentParameter(436, "Items", Suggest(ApplicationDataType.NumericLong));
+            builder.AddComponentParameter(436, "Items", Suggest(ApplicationDataType.Color));
             builder.AddComponentParameter(437, "Editable", true);
             builder.AddComponentParameter(438, "DisplaySelector", new Func<AddressSuggestion, string>(a => a.Address));
             builder.AddComponentParameter(439, "ValueSelector", new Func<AddressSuggestion, string>(a => a.Address));
-            // A null address in a suggestion is passed on as an empty string, so glyph and badge
-            // lookup never receive null.
             builder.AddComponentParameter(440, "OptionGlyph",
-                new Func<AddressSuggestion, string>(a => OpcUaAddress.GlyphFor(a.Address ?? string.Empty)));
+                new Func<AddressSuggestion, string>(a => a.Glyph));
             builder.AddComponentParameter(441, "OptionTooltip",
-                new Func<AddressSuggestion, string>(a => OpcUaAddress.BadgeFor(a.Address ?? string.Empty)));
+                new Func<AddressSuggestion, string>(a => a.TypeName));
             builder.AddComponentParameter(442, "MaxOptions", MaxAddressSuggestions);
             builder.AddComponentParameter(443, "AriaLabel", L["Prop_ColorPoint"].Value);
             // The field is editable, so the bound value may be free text that matches no
@@ -162,7 +160,7 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
 
             builder.OpenComponent<EditorAddressReading>(447);
             builder.AddComponentParameter(448, "Address", gauge.AccentAddress);
-            builder.AddComponentParameter(449, "Presents", (ApplicationDataType?)ApplicationDataType.NumericLong);
+            builder.AddComponentParameter(449, "Presents", (ApplicationDataType?)ApplicationDataType.Color);
             // PaintsOnCanvas marks this reading as one that drives what the canvas draws, unlike
             // the plain KPI reading, which sets no such flag.
             builder.AddComponentParameter(450, "PaintsOnCanvas", true);
@@ -177,16 +175,15 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
         builder.AddAttribute(462, "class", "edit-field");
         builder.AddContent(463, L["Prop_Address"].Value);
         builder.OpenComponent<ComboBox<AddressSuggestion, string>>(465);
-        // The KPI suggestion list is filtered to alarm-table addresses, unlike the gauge's numeric
-        // colour point.
-        builder.AddComponentParameter(466, "Items", Suggest(ApplicationDataType.AlarmTable));
+        // The KPI suggestion list is filtered to real addresses, unlike the gauge's colour point.
+        builder.AddComponentParameter(466, "Items", Suggest(ApplicationDataType.Real));
         builder.AddComponentParameter(467, "Editable", true);
         builder.AddComponentParameter(468, "DisplaySelector", new Func<AddressSuggestion, string>(a => a.Address));
         builder.AddComponentParameter(469, "ValueSelector", new Func<AddressSuggestion, string>(a => a.Address));
         builder.AddComponentParameter(470, "OptionGlyph",
-            new Func<AddressSuggestion, string>(a => OpcUaAddress.GlyphFor(a.Address ?? string.Empty)));
+            new Func<AddressSuggestion, string>(a => a.Glyph));
         builder.AddComponentParameter(471, "OptionTooltip",
-            new Func<AddressSuggestion, string>(a => OpcUaAddress.BadgeFor(a.Address ?? string.Empty)));
+            new Func<AddressSuggestion, string>(a => a.TypeName));
         builder.AddComponentParameter(472, "MaxOptions", MaxAddressSuggestions);
         builder.AddComponentParameter(473, "AriaLabel", L["Prop_Address"].Value);
         builder.AddComponentParameter(474, "Value", kpi.Address);

@@ -2,6 +2,7 @@ using Lab.Desktop.Application.Presentation.Dashboard.Canvas;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
 using Lab.Desktop.Domain.Features.Dashboard.Definitions;
 using Lab.Desktop.Domain.Features.Dashboard.Primitives;
+using Lab.Desktop.Application.Services.Configuration;
 using Lab.Desktop.Domain.Repository;
 using Lab.Tests.Database;
 using Microsoft.Extensions.DependencyInjection;
@@ -95,5 +96,41 @@ public class DashboardComponentTests
             var route = Assert.Single(Assert.Single(read.ConnectionNetworks).Segments);
             Assert.Equal((DashboardConnectionRouteMode.Manual, 2L, true, 1), (route.RouteMode, route.Revision, route.NeedsAdjustment, route.Waypoints.Count));
         }
+    }
+
+    [Fact]
+    public async Task NewDashboardWithNoGridStatedIsSavedOnTheDefaultGrid()
+    {
+        await using var host = new DatabaseHost();
+        await host.MigrateAsync();
+        var service = new DashboardService(host.Services.GetRequiredService<IServiceScopeFactory>(), new ConfigurationMutationGate());
+
+        // The editor's new-dashboard path names the dashboard and nothing else.
+        var dashboard = new DashboardDefinition { Name = "New dashboard" };
+        await service.SaveDashboardAsync(dashboard);
+
+        var read = Assert.Single(await service.GetDashboardsAsync());
+        Assert.Equal((24, 12), (read.Columns, read.Rows));
+    }
+
+    [Fact]
+    public void BoundsAskedThroughTheEditorHookApplyOrBumpTheRevision()
+    {
+        var catalog = new ComponentCatalog();
+        var vm = catalog.CreateResolvedOrPlaceholderViewModel(
+            catalog.CreateComponent(catalog.Find(ComponentCatalog.ValueKind)!, new CellRect(0, 0, 4, 2)));
+        // The editor's hook: clamp onto a 24-column grid, refuse what changes nothing.
+        vm.BoundsRequested = (target, rect) =>
+        {
+            var clamped = DashboardLayout.Clamp(rect, 24, 12);
+            if (clamped == target.Bounds) return false;
+            target.ApplyBounds(clamped);
+            return true;
+        };
+
+        vm.Bounds = vm.Bounds with { X = 30 };
+        Assert.Equal((20, 0), (vm.Bounds.X, vm.BoundsRevision));
+        vm.Bounds = vm.Bounds with { X = 99 };
+        Assert.Equal((20, 1), (vm.Bounds.X, vm.BoundsRevision));
     }
 }
