@@ -1,13 +1,103 @@
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.Extensions.Localization;
 using Lab.Desktop.Application.Models.Charting;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
 using Lab.Desktop.Application.Presentation.Process;
+using Lab.Desktop.Domain.Features.Process.Primitives;
 using Lab.Desktop.Web.Components.Shared.Inputs;
 
 namespace Lab.Desktop.Web.Components.Canvas;
 
 public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDisposable
 {
+    /// <summary>
+    /// Draws the sections of the selected component's kind, each section holding the editors its
+    /// parts build. Every case owns its own band of sequence numbers, so switching the selection
+    /// from one kind to another replaces the sections instead of patching one into another.
+    /// </summary>
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
+    {
+        // Vm is read once, so every pattern test and every fragment below sees the same instance.
+        var component = Vm;
+        switch (component)
+        {
+            case LabelComponentViewModel label:
+                Section(builder, 0, "Prop_Content", content =>
+                {
+                    content.AddContent(0, _labelSection(label));
+                    RenderLabelEditor(content, label);
+                });
+                break;
+
+            case FrameComponentViewModel frame:
+                Section(builder, 10, "Prop_Content", content => RenderFrameEditor(content, frame));
+                break;
+
+            case ValueComponentViewModel value:
+                Section(builder, 20, "Prop_Data", content => RenderValueEditor(content, value));
+                ScaleBands(builder, 30, value.Bands, null);
+                break;
+
+            case GaugeComponentViewModel gauge:
+                Section(builder, 40, "Prop_Content", content => BuildGaugeFields(content, gauge));
+                ScaleBands(builder, 50, gauge.Bands, gauge.Target);
+                break;
+
+            case KpiComponentViewModel kpi:
+                Section(builder, 60, "Prop_Data", content => BuildKpiAddressFields(content, kpi));
+                Section(builder, 70, "Prop_Format", content => content.AddContent(0, KpiFields(kpi)));
+                ScaleBands(builder, 80, kpi.Bands, kpi.Target);
+                break;
+
+            case ProgressComponentViewModel progress:
+                Section(builder, 90, "Prop_Data", content => content.AddContent(0, ProgressAddressFields(progress)));
+                Section(builder, 100, "Prop_Format", content => content.AddContent(0, ProgressRangeFields(progress)));
+                ScaleBands(builder, 110, progress.Bands, progress.Target);
+                break;
+
+            case ButtonComponentViewModel button:
+                Section(builder, 120, "Prop_Action", content => content.AddContent(0, ButtonActionFields(button)));
+                Section(builder, 130, "Prop_ColorAndIcon", content => content.AddContent(0, ButtonAppearanceFields(button)));
+                break;
+
+            case SymbolComponentViewModel symbol:
+                Section(builder, 140, "Prop_Connections", content => RenderSymbolTypeConfigurations(content, symbol));
+                Section(builder, 150, "Prop_Orientation", content => RenderSymbolOrientation(content, symbol));
+                break;
+
+            // Any kind not matched above, and a null selection, shows the hint instead of sections.
+            default:
+                builder.OpenElement(2935, "div");
+                builder.AddAttribute(2936, "class", "edit-hint");
+                builder.AddContent(2937, L["Prop_NoEditablePropertiesForThisComponent"]);
+                builder.CloseElement();
+                break;
+        }
+    }
+
+    /// <summary>One titled section at <paramref name="sequence"/>, whose content the fragment draws.</summary>
+    private void Section(RenderTreeBuilder builder, int sequence, string titleKey, RenderFragment content)
+    {
+        builder.OpenComponent<EditorPropertySection>(sequence);
+        builder.AddAttribute(sequence + 1, nameof(EditorPropertySection.Title), L[titleKey].Value);
+        builder.AddAttribute(sequence + 2, nameof(EditorPropertySection.ChildContent), content);
+        builder.CloseComponent();
+    }
+
+    /// <summary>
+    /// The kind's scale bands, with its target where it has one; target suggestions are the real
+    /// addresses, capped like every address list.
+    /// </summary>
+    private void ScaleBands(RenderTreeBuilder builder, int sequence, ScaleBandRows bands, ScaleTargetField? target)
+    {
+        builder.OpenComponent<EditorScaleBands>(sequence);
+        builder.AddComponentParameter(sequence + 1, nameof(EditorScaleBands.Bands), bands);
+        builder.AddComponentParameter(sequence + 2, nameof(EditorScaleBands.Target), target);
+        builder.AddComponentParameter(sequence + 3, nameof(EditorScaleBands.Separator), Separator);
+        builder.AddComponentParameter(sequence + 4, nameof(EditorScaleBands.TargetSuggestions), Suggest(ApplicationDataType.Real));
+        builder.AddComponentParameter(sequence + 5, nameof(EditorScaleBands.MaxSuggestions), MaxAddressSuggestions);
+        builder.CloseComponent();
+    }
 }
