@@ -23,22 +23,13 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
         builder.AddComponentParameter(4, "Items", this.WritablePoints());
         builder.AddComponentParameter(5, "Editable", true);
         builder.AddComponentParameter(6, "DisplaySelector",
-            (AddressSuggestion suggestion) => suggestion.Strip +
-                                              suggestion.Representation);
+            (AddressSuggestion suggestion) => suggestion.Address);
         builder.AddComponentParameter(7, "ValueSelector",
             (AddressSuggestion suggestion) => suggestion.Address);
         builder.AddComponentParameter(8, "OptionGlyph",
-            (AddressSuggestion suggestion) => suggestion.Tag +
-                                              suggestion.Unit);
+            (AddressSuggestion suggestion) => suggestion.Glyph);
         builder.AddComponentParameter(9, "OptionTooltip",
-            (AddressSuggestion suggestion) => suggestion.Strip +
-                                              " | " + suggestion.Address + ": " +
-                                              suggestion.CurrentValue + " (" +
-                                              suggestion.Representation + suggestion.Unit + ")" +
-                                              suggestion.WriteMemory +
-                                              suggestion.History +
-                                              suggestion.Speculative +
-                                              suggestion.Identity);
+            (AddressSuggestion suggestion) => suggestion.TypeName);
         builder.AddComponentParameter(10, "MaxOptions", MaxAddressSuggestions);
         builder.AddComponentParameter(11, "AriaLabel", this.L["Prop_AddressMemoryVariableOrWritableTag"].Value);
         builder.AddComponentParameter(12, "Value", steps.Address);
@@ -180,25 +171,16 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
         // together when the resource changes.
         builder.AddContent(2, this.L["Prop_AddressMemoryVariableWritableTagNextOrComman"].Value);
         builder.OpenComponent<ComboBox<AddressSuggestion, string>>(3);
-        builder.AddComponentParameter(4, "Items", this.Suggest());
+        builder.AddComponentParameter(4, "Items", this.Suggest(null));
         builder.AddComponentParameter(5, "Editable", true);
         builder.AddComponentParameter(6, "DisplaySelector",
-            (AddressSuggestion suggestion) => suggestion.Strip +
-                                              suggestion.Representation);
+            (AddressSuggestion suggestion) => suggestion.Address);
         builder.AddComponentParameter(7, "ValueSelector",
             (AddressSuggestion suggestion) => suggestion.Address);
         builder.AddComponentParameter(8, "OptionGlyph",
-            (AddressSuggestion suggestion) => suggestion.Tag +
-                                              suggestion.Unit);
+            (AddressSuggestion suggestion) => suggestion.Glyph);
         builder.AddComponentParameter(9, "OptionTooltip",
-            (AddressSuggestion suggestion) => suggestion.Strip +
-                                              " | " + suggestion.Address + ": " +
-                                              suggestion.CurrentValue + " (" +
-                                              suggestion.Representation + suggestion.Unit + ")" +
-                                              suggestion.WriteMemory +
-                                              suggestion.History +
-                                              suggestion.Speculative +
-                                              suggestion.Identity);
+            (AddressSuggestion suggestion) => suggestion.TypeName);
         // MaxAddressSuggestions caps how many options the combo box lists. Both address fields
         // share this limit.
         builder.AddComponentParameter(10, "MaxOptions", MaxAddressSuggestions);

@@ -58,8 +58,51 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
                 break;
 
             case ButtonComponentViewModel button:
+                Section(builder, 115, "Prop_Content", content => content.AddContent(0, ButtonLabelField(button)));
                 Section(builder, 120, "Prop_Action", content => content.AddContent(0, ButtonActionFields(button)));
                 Section(builder, 130, "Prop_ColorAndIcon", content => content.AddContent(0, ButtonAppearanceFields(button)));
+                break;
+
+            case StepKeysComponentViewModel step:
+                Section(builder, 160, "Prop_Data", content => content.AddContent(0, StepKeysAddressField(step)));
+                Section(builder, 170, "Prop_Format", content => content.AddContent(0, StepKeysDecimalsField(step)));
+                Section(builder, 180, "Prop_Step", content => content.AddContent(0, StepKeysRangeFields(step)));
+                Section(builder, 190, "Prop_Type", content => content.AddContent(0, StepKeysStatedSize(step)));
+                break;
+
+            case InputComponentViewModel input:
+                Section(builder, 200, "Prop_Data", content => content.AddContent(0, InputAddressField(input)));
+                Section(builder, 210, "Prop_Number", content => content.AddContent(0, InputRangeFields(input)));
+                Section(builder, 220, "Prop_Type", content => content.AddContent(0, InputStatedSize(input)));
+                break;
+
+            case LedComponentViewModel led:
+                Section(builder, 230, "Prop_State", content =>
+                {
+                    foreach (var row in led.States.Rows)
+                    {
+                        content.AddContent(0, StateRows(row));
+                    }
+                });
+                break;
+
+            case LineChartComponentViewModel line:
+                Section(builder, 240, "Prop_Data", content =>
+                {
+                    foreach (var series in line.Series)
+                    {
+                        content.AddContent(0, SeriesRowFields(series, line.PlotName));
+                    }
+                });
+                Section(builder, 250, "Prop_Chart", content =>
+                {
+                    YAxisFields(content, this, line);
+                    if (line.HasSecondaryAxis)
+                    {
+                        SecondaryYAxisFields(content, this, line);
+                    }
+                });
+                Section(builder, 260, "Prop_Evaluation", content => PlotSourcesSection(content, this, line));
                 break;
 
             case SymbolComponentViewModel symbol:

@@ -17,6 +17,8 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
         // The localizer is read once into a local so every label in this fragment comes from the
         // same instance.
         var words = L;
+        // The LED whose states these rows are: its palette and face decide what each row offers.
+        var context = (LedComponentViewModel)Vm!;
         __builder.OpenElement(0, "div");
         __builder.AddAttribute(1, "class", "edit-row");
         __builder.OpenElement(2, "input");
@@ -96,14 +98,14 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
             23,
             "value",
             row.Text);
-        // Unlike the value box, free text goes through ChangeText with no display conversion, so
+        // Unlike the value box, free text goes through S with no display conversion, so
         // what the user types is what the row holds.
         __builder.AddAttribute(
             24,
             "onchange",
             EventCallback.Factory.Create<ChangeEventArgs>(
                 this,
-                e => row.Text = ChangeText(e)));
+                e => row.Text = S(e)));
         __builder.CloseElement();
         // An enumerated face has nothing to draw, so it hides both icon
         // controls — a leftover glyph would sit inert beside the state.
@@ -119,7 +121,7 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
                 // example to tell clicks inside it from clicks outside.
                 __builder.AddElementReferenceCapture(
                     27,
-                    element => iconPickerContent = element);
+                    element => _iconPickerRoot = element);
                 __builder.OpenElement(28, "button");
                 __builder.AddAttribute(29, "type", "button");
                 __builder.AddAttribute(30, "class", "icon-grid-trigger");
@@ -178,7 +180,7 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
                     "ValueChanged",
                     EventCallback.Factory.Create<string>(
                         this,
-                        SetIconSearch));
+                        SearchIcons));
                 __builder.AddComponentParameter(
                     49,
                     "Placeholder",

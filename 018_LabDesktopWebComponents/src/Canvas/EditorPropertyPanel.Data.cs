@@ -1,4 +1,5 @@
 using Lab.Desktop.Application.Models.Charting;
+using Microsoft.AspNetCore.Components;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
 
 namespace Lab.Desktop.Web.Components.Canvas;
@@ -116,7 +117,7 @@ public partial class EditorPropertyPanel
             // Both axis pickers take their choices from the same shared AxisSides list, so adding
             // a side there adds it to both.
             __builder3.AddComponentParameter(2175, "Items", (object)LineChartComponentViewModel.AxisSides);
-            __builder3.AddComponentParameter(2176, "DisplaySelector", (object)new System.Func<ChartAxisSide, string>(panel.fos));
+            __builder3.AddComponentParameter(2176, "DisplaySelector", (object)new System.Func<ChartAxisSide, string>(panel.AxisSideName));
             // The selector returns the item itself, so the picked value is exactly the
             // ChartAxisSide from the list.
             __builder3.AddComponentParameter(2177, "ValueSelector", (object)((System.Func<ChartAxisSide, ChartAxisSide>)(v => v)));
@@ -212,9 +213,9 @@ public partial class EditorPropertyPanel
             __builder3.AddMarkupContent(2247, "\r\n                        ");
             __builder3.OpenComponent<Shared.Inputs.ComboBox<ChartAxisSide, ChartAxisSide>>(2248);
             __builder3.AddComponentParameter(2249, "Items", (object)LineChartComponentViewModel.AxisSides);
-            // The display text comes from a different method than the main axis picker, while the
+            // The display text comes from the same AxisSideName as the main axis picker, and the
             // option marks below use the same Left/Right captions.
-            __builder3.AddComponentParameter(2250, "DisplaySelector", (object)new System.Func<ChartAxisSide, string>(panel.fot));
+            __builder3.AddComponentParameter(2250, "DisplaySelector", (object)new System.Func<ChartAxisSide, string>(panel.AxisSideName));
             __builder3.AddComponentParameter(2251, "ValueSelector", (object)((System.Func<ChartAxisSide, ChartAxisSide>)(v => v)));
             __builder3.AddComponentParameter(2252, "Value", (object)chart.SecondaryYAxisSide);
             __builder3.AddComponentParameter(2253, "ValueChanged", (object)Microsoft.AspNetCore.Components.EventCallback.Factory.Create<ChartAxisSide>(panel, ((System.Action<ChartAxisSide>)(v => chart.SecondaryYAxisSide = v))));
