@@ -37,11 +37,18 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
 
             case ValueComponentViewModel value:
                 Section(builder, 20, "Prop_Data", content => RenderValueEditor(content, value));
+                Section(builder, 25, "Prop_Format", content => BuildValueUnitAndFormat(content, value));
                 ScaleBands(builder, 30, value.Bands, null);
                 break;
 
             case GaugeComponentViewModel gauge:
-                Section(builder, 40, "Prop_Content", content => BuildGaugeFields(content, gauge));
+                Section(builder, 40, "Prop_Content", content =>
+                {
+                    BuildGaugeLabel(content, gauge);
+                    BuildGaugeFields(content, gauge);
+                });
+                Section(builder, 44, "Prop_Data", content => BuildGaugeAddress(content, gauge));
+                Section(builder, 47, "Prop_Format", content => BuildGaugeRangeAndFormat(content, gauge));
                 ScaleBands(builder, 50, gauge.Bands, gauge.Target);
                 break;
 
