@@ -846,30 +846,29 @@ public partial class Process : ObservingComponent, IAsyncDisposable
             // captures it once so the whole render uses one value.
             if (_editingScreen is { } screen)
             {
-                // waits on DashboardEditor compiling: its element is parked below (//~) until then
-                //~ __builder2.OpenComponent<DashboardEditor>(481);
-                //~ __builder2.AddComponentParameter(482, "Dashboard", screen);
-                //~ // When a dashboard is deleted from inside the editor, the page is told so it can
-                //~ // leave edit mode and update the tree.
-                //~ __builder2.AddComponentParameter(483, "OnDeleted", EventCallback.Factory.Create(this, ModelScreenDeletedInEditorAsync));
-                //~ __builder2.AddAttribute(484, "Toolbar", (RenderFragment)(__builder3 =>
-                //~ {
-                    //~ __builder3.OpenElement(485, "div");
-                    //~ __builder3.AddAttribute(486, "class", "ui-md-toolbar");
-                    //~ __builder3.OpenElement(487, "div");
-                    //~ __builder3.AddAttribute(488, "class", "ui-md-toolbar-left");
-                    //~ __builder3.OpenComponent<ToolbarButton>(489);
-                    //~ __builder3.AddComponentParameter(490, "Glyph", EditScreenDoneGlyph);
-                    //~ __builder3.AddComponentParameter(491, "Label", (string)L["Verb_DoneEditing"]);
-                    //~ __builder3.AddComponentParameter(492, "Tooltip", (string)L["Verb_DoneEditingTooltip"]);
-                    //~ // Done only ends editing. The editor has no cancel here, so whatever the
-                    //~ // editor holds by then stays in place.
-                    //~ __builder3.AddComponentParameter(493, "OnClick", EventCallback.Factory.Create(this, EndModelScreenEdit));
-                    //~ __builder3.CloseComponent();
-                    //~ __builder3.CloseElement();
-                    //~ __builder3.CloseElement();
-                //~ }));
-                //~ __builder2.CloseComponent();
+                __builder2.OpenComponent<DashboardEditor>(481);
+                __builder2.AddComponentParameter(482, "Dashboard", screen);
+                // When a dashboard is deleted from inside the editor, the page is told so it can
+                // leave edit mode and update the tree.
+                __builder2.AddComponentParameter(483, "OnDeleted", EventCallback.Factory.Create(this, ModelScreenDeletedInEditorAsync));
+                __builder2.AddAttribute(484, "Toolbar", (RenderFragment)(__builder3 =>
+                {
+                    __builder3.OpenElement(485, "div");
+                    __builder3.AddAttribute(486, "class", "ui-md-toolbar");
+                    __builder3.OpenElement(487, "div");
+                    __builder3.AddAttribute(488, "class", "ui-md-toolbar-left");
+                    __builder3.OpenComponent<ToolbarButton>(489);
+                    __builder3.AddComponentParameter(490, "Glyph", EditScreenDoneGlyph);
+                    __builder3.AddComponentParameter(491, "Label", (string)L["Verb_DoneEditing"]);
+                    __builder3.AddComponentParameter(492, "Tooltip", (string)L["Verb_DoneEditingTooltip"]);
+                    // Done only ends editing. The editor has no cancel here, so whatever the
+                    // editor holds by then stays in place.
+                    __builder3.AddComponentParameter(493, "OnClick", EventCallback.Factory.Create(this, EndModelScreenEdit));
+                    __builder3.CloseComponent();
+                    __builder3.CloseElement();
+                    __builder3.CloseElement();
+                }));
+                __builder2.CloseComponent();
             }
         }));
         __builder.CloseComponent();
