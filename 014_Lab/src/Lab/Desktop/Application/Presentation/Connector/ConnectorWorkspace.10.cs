@@ -177,7 +177,7 @@ namespace Lab.Desktop.Application.Presentation.Connector;
         ///     were moved, 0 when the device already sits there, or null when the move
         ///     was refused.
         /// </summary>
-        private async Task<int?> RefileDeviceAsync(DeviceNode device, string? folderPath)
+        internal async Task<int?> RefileDeviceAsync(DeviceNode device, string? folderPath)
         {
             ArgumentNullException.ThrowIfNull(device);
             if (RefuseRemovedDevice(device))

@@ -174,7 +174,7 @@ public sealed partial class ConnectorWorkspace
     }
 
     // Declares a device folder under the driver; the path is folded onto the drawn folders and refused when a device already owns the segment.
-    private async Task<string?> CreateTagFolderAsync(DriverGroupNode driver, string path)
+    internal async Task<string?> CreateTagFolderAsync(DriverGroupNode driver, string path)
     {
         ArgumentNullException.ThrowIfNull(driver);
         if (driver.IsModbusRtu)
