@@ -85,7 +85,7 @@ public partial class Connector : ObservingComponent
             string? refusal = NewBlockReason;
             AddDriversByCategory(sub, toAdd, (rows, target) => MenuContent.Item(
                 rows, this, null, target.Name,
-                () => AddDriverAsync(target), pending: false, disabled: refusal is not null, refusal));
+                () => AddDriverAsync(target), danger: false, disabled: refusal is not null, refusal));
         }, disabled: blocked is not null, blocked);
     }
 
@@ -116,52 +116,52 @@ public partial class Connector : ObservingComponent
         // refuses everything except Tag, so tags can still be added to existing devices. The lock
         // reason always wins over the missing-driver notice.
         string? refusal = NewBlockReason
-            ?? (driver.IsDriverMissing && verb != ConnectorNewMenuVerb.Tag ? ConnectorDriverText.MissingNotice(LayerText) : null);
+            ?? (driver.IsDriverMissing && verb != ConnectorNewMenuVerb.NewTag ? ConnectorDriverText.MissingNotice(LayerText) : null);
         switch (verb)
         {
-            case ConnectorNewMenuVerb.Device:
+            case ConnectorNewMenuVerb.NewDevice:
                 // The node picks the new device's parent: a serial line, a broker or a folder. Any
                 // other node, such as the driver itself, creates the device directly under the
                 // driver.
                 AddNewMenuItem(builder, L["Menu_NewDevice"], node switch
                 {
-                    SerialLineNode line => () => CreateDeviceAsync(driver, null, line),
-                    MqttBrokerNode broker => () => CreateDeviceAsync(driver, null, null, broker),
-                    DeviceFolderNode folder => () => CreateDeviceAsync(driver, folder),
-                    _ => () => CreateDeviceAsync(driver)
+                    SerialLineNode line => () => AddDeviceToLine(driver, line),
+                    MqttBrokerNode broker => () => AddDeviceToBroker(driver, broker),
+                    DeviceFolderNode folder => () => AddDeviceToDriver(driver, folder.Path),
+                    _ => () => AddDeviceToDriver(driver)
                 }, refusal ?? (driver.IsMatter ? MatterNetworkMissingReason(driver.HasUsableMatterNetwork, L) : null));
                 break;
-            case ConnectorNewMenuVerb.SerialLine:
-                AddNewMenuItem(builder, L["Menu_NewSerialLine"], () => CreateSerialLineAsync(driver), refusal);
+            case ConnectorNewMenuVerb.NewSerialLine:
+                AddNewMenuItem(builder, L["Menu_NewSerialLine"], () => AddSerialLineToDriver(driver), refusal);
                 break;
-            case ConnectorNewMenuVerb.Broker:
-                AddNewMenuItem(builder, L["Menu_NewBroker"], () => CreateBrokerAsync(driver), refusal);
+            case ConnectorNewMenuVerb.NewBroker:
+                AddNewMenuItem(builder, L["Menu_NewBroker"], () => AddMqttBrokerToDriver(driver), refusal);
                 break;
-            case ConnectorNewMenuVerb.Pair:
-                AddNewMenuItem(builder, L["Menu_PairDevice"], () => PairDeviceAsync(driver),
+            case ConnectorNewMenuVerb.PairDevice:
+                AddNewMenuItem(builder, L["Menu_PairDevice"], () => AddDeviceToDriver(driver),
                     refusal ?? MatterNetworkMissingReason(driver.HasUsableMatterNetwork, L));
                 break;
-            case ConnectorNewMenuVerb.Folder:
-                AddNewMenuItem(builder, L["Menu_NewFolder"], () => CreateDeviceFolderAsync(driver), refusal);
+            case ConnectorNewMenuVerb.NewFolder:
+                AddNewMenuItem(builder, L["Menu_NewFolder"], () => NewFolderAsync(driver, null, null), refusal);
                 break;
-            case ConnectorNewMenuVerb.Subfolder:
+            case ConnectorNewMenuVerb.NewSubfolder:
                 // Subfolder is only offered for a folder node. For any other node the verb adds no
                 // item rather than a disabled one.
                 if (node is DeviceFolderNode parent)
-                    AddNewMenuItem(builder, L["Menu_NewSubfolder"], () => CreateDeviceFolderAsync(driver, parent), refusal);
+                    AddNewMenuItem(builder, L["Menu_NewSubfolder"], () => NewFolderAsync(driver, parent.Path, null), refusal);
                 break;
-            case ConnectorNewMenuVerb.Tag:
+            case ConnectorNewMenuVerb.NewTag:
                 // Tag needs a device node; otherwise the verb is silently skipped. The device's
                 // own refusal applies only after the general one.
                 if (node is DeviceNode device)
-                    AddNewMenuItem(builder, L["Menu_NewTag"], () => CreateTagAsync(device),
+                    AddNewMenuItem(builder, L["Menu_NewTag"], () => AddTagToDevice(device),
                         refusal ?? device.AddTagRefusal(LayerText));
                 break;
         }
     }
 
     private void AddNewMenuItem(RenderTreeBuilder builder, string label, Func<Task> create, string? refusal)
-        => MenuContent.Item(builder, this, AddGlyph, label, create, pending: false, disabled: refusal is not null, refusal);
+        => MenuContent.Item(builder, this, AddGlyph, label, create, danger: false, disabled: refusal is not null, refusal);
 
     /// <summary>Drivers grouped by category, each group under its category heading.</summary>
     private void AddDriversByCategory(RenderTreeBuilder builder, IEnumerable<DriverGroupNode> drivers,
@@ -374,7 +374,7 @@ public partial class Connector : ObservingComponent
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "ui-tree-rowline");
         AddIcon(builder, 2, tag.TypeGlyph, 18);
-        AddLabel(builder, 7, tag.Name, highlight: false);
+        AddLabel(builder, 7, tag.Name, semibold: false);
         DeviceNode? device = DeviceOfRow(tag);
         // When the tag belongs to a device, the device decides the tag's error mark. A tag with no
         // device shows its own last error.

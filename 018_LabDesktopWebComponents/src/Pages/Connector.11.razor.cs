@@ -2,6 +2,7 @@ using Lab.Desktop.Application.Presentation.Connector;
 using Lab.Desktop.Application.Services.Communication;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
+using Lab.Desktop.Domain.Components.Communication.Discovery;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Web.Components.Connector;
@@ -94,7 +95,7 @@ public partial class Connector : ObservingComponent
             AddMenuItem(builder, RefreshGlyph, L["Toolbar_RefreshAll"], danger: false,
                 disabled: EngineeringLocked, onClick: RefreshAsync, tooltip: ConfigureSituationReason);
         },
-        DriverGroupNode selectedDriver => BuildDriverMenu(selectedDriver),
+        DriverGroupNode selectedDriver => builder => AddDriverMenuItems(builder, selectedDriver),
         OpcUaServerNode => builder =>
         {
             if (CanConfigureConnector)
@@ -149,8 +150,8 @@ public partial class Connector : ObservingComponent
                 disabled: _isDiscovering || EngineeringLocked,
                 onClick: DeleteSelectedSerialLineAsync, tooltip: SerialLineSituationReason);
         },
-        MqttBrokerNode when CanConfigureConnector => builder => AddDriverSubmenu(builder, node),
-        DeviceNode when CanConfigureConnector => builder => AddDriverSubmenu(builder, node),
+        MqttBrokerNode broker when CanConfigureConnector => builder => AddMqttBrokerMenuItems(builder, broker),
+        DeviceNode device when CanConfigureConnector => builder => AddDeviceMenuItems(builder, device),
         ChannelNode => builder =>
         {
             // The value is copyable by every viewer; the edit verbs need configure rights.
@@ -311,7 +312,7 @@ public partial class Connector : ObservingComponent
 
     private int _snmpScanPort = 161;
     private string _snmpScanCommunity = string.Empty;
-    private SnmpSubtrees _snmpScanSubtrees = SnmpSubtrees.Default;
+    private SnmpSubtrees _snmpScanSubtrees = SnmpDiscoveryOptions.DefaultSubtrees;
     private string _snmpScanExtraSubtree = string.Empty;
 
     /// <summary>

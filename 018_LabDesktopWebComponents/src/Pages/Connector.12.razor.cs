@@ -51,8 +51,8 @@ public partial class Connector : ObservingComponent
                     DriverBusySituationReason ?? (driver.IsDriverMissing ? ConnectorDriverText.MissingNotice(LayerText) : null));
             }
 
-            ConnectorNewMenuVerb[] verbs = ConnectorNewMenu.VerbsOf(driver, driver);
-            if (verbs.Contains(ConnectorNewMenuVerb.Folder))
+            IReadOnlyList<ConnectorNewMenuVerb> verbs = ConnectorNewMenu.VerbsOf(driver, driver);
+            if (verbs.Contains(ConnectorNewMenuVerb.NewFolder))
             {
                 // The item stays, disabled with its reason, rather than vanishing.
                 string? folderReason = NewBlockReason

@@ -14,7 +14,7 @@ public partial class Connector : ObservingComponent
     /// Starts one device search for the selected driver, or re-checks the saved device given in
     /// paired; found rows stream into the list as they arrive, and the run ends with one report.
     /// </summary>
-    private async Task DiscoverAsync(DeviceNode? paired)
+    private async Task DiscoverCoreAsync(DeviceNode? paired)
     {
         // A new search does not start while one is already running.
         if (ConfigureRefused()) return;
@@ -44,7 +44,7 @@ public partial class Connector : ObservingComponent
             Report(L["Discovery_SnmpDeviceNotSaved"], true);
             return;
         }
-        if (driver.Kind == DriverKind.SiemensS7 && paired is null && !await FlushSiemensScanDeviceAsync().ConfigureAwait(true))
+        if (driver.Kind == DriverKind.Siemens && paired is null && !await FlushSiemensScanDeviceAsync().ConfigureAwait(true))
         {
             Report(L["Discovery_SiemensDeviceNotSaved"], true);
             return;
@@ -93,19 +93,18 @@ public partial class Connector : ObservingComponent
         DiscoveryScanFacts? facts = null;
         var progress = new Progress<DiscoveryProgress>(p =>
         {
-            // Facts record every progress item, including plain Progress ones, even after this run
-            // stops being current; only the visible text is gated.
-            facts?.Record(p);
-            if (IsCurrentDiscovery(generation, cancellation, discoveryDriverKind) && p is { Kind: not DiscoveryProgressKind.Progress })
+            // Facts record every progress item before passing it on, even after this run stops
+            // being current; only the visible text is gated.
+            if (IsCurrentDiscovery(generation, cancellation, discoveryDriverKind))
             {
                 _discoveryProgressText = _discoveredDevices.Count > 0
-                    ? L["Discovery_ProgressWithCount", _discoveredDevices.Count, p.Text]
-                    : p.Text;
+                    ? L["Discovery_ProgressWithCount", _discoveredDevices.Count, FormatDiscoveryProgress(p)]
+                    : FormatDiscoveryProgress(p);
                 _ = InvokeAsync(StateHasChanged);
             }
         });
-        // Facts wraps the same progress sink, so the lambda above sees facts only once this
-        // assignment has run; earlier reports skip Record.
+        // Facts wraps the progress sink, so every report is recorded before the lambda above
+        // sees it.
         facts = new DiscoveryScanFacts(progress);
 
         try

@@ -161,6 +161,14 @@ public partial class Connector : ObservingComponent
             // run holds its own source.
             cancellation.Dispose();
         }
+
+        // The scan's progress line, shown only while this run is still the current one.
+        void AddDiscoveryProgress(DiscoveryProgress progress)
+        {
+            if (_componentDisposed || !IsCurrentDiscovery(generation, cancellation, driverKind)) return;
+            _discoveryProgressText = FormatDiscoveryProgress(progress);
+            _ = InvokeAsync(StateHasChanged);
+        }
     }
 
 #endregion
@@ -192,7 +200,7 @@ public partial class Connector : ObservingComponent
     /// <param name="command">The audited station mutation.</param>
     /// <param name="onSuccess">What a success additionally reports, if anything.</param>
     /// <returns>Whether the command worked through.</returns>
-    private async Task<bool> RunOpcUaCommandAsync(string busyMessage,
+    internal async Task<bool> RunOpcUaCommandAsync(string busyMessage,
         Func<Task> command, Action? onSuccess = null)
     {
         // Busy is raised before the first await so a second click, which checks busy in the

@@ -240,33 +240,33 @@ public partial class Connector : ObservingComponent
         var total = progress.Total ?? 0;
         return step.Kind switch
         {
-            DiscoveryStepKind.RtuScanning =>
+            DiscoveryStepKind.ModbusRtuScanning =>
                 text["Discovery_RtuScanning", step.Target ?? string.Empty, Count(text, total, "Discovery_OneProbe", "Discovery_Probes")].Value,
 
-            DiscoveryStepKind.RtuUnitProbing =>
+            DiscoveryStepKind.ModbusRtuProbing =>
                 text["Discovery_RtuProbing", step.UnitId ?? 0, progress.Completed + 1, total].Value,
 
             // How it ended matters when Found reads zero
-            DiscoveryStepKind.RtuUnitProbed =>
+            DiscoveryStepKind.ModbusRtuProbed =>
                 text["Discovery_RtuProbed", progress.Completed, total, step.UnitId ?? 0].Value,
 
-            DiscoveryStepKind.TcpScanning =>
+            DiscoveryStepKind.ModbusTcpScanning =>
                 text["Discovery_TcpScanning", Count(text, step.Hosts ?? 0, "Discovery_OneHost", "Discovery_Hosts"), Count(text, step.UnitIds ?? 0, "Discovery_OneUnitId", "Discovery_UnitIds")].Value,
 
-            DiscoveryStepKind.TcpHostProbing =>
+            DiscoveryStepKind.ModbusTcpProbing =>
                 text["Discovery_TcpProbing", step.Target ?? string.Empty, step.UnitId ?? 0].Value,
 
-            DiscoveryStepKind.TcpHostSkipped =>
+            DiscoveryStepKind.ModbusTcpHostSkipped =>
                 text["Discovery_TcpHostSkipped", step.Target ?? string.Empty].Value,
 
-            DiscoveryStepKind.TcpHostProbed =>
+            DiscoveryStepKind.ModbusTcpProbed =>
                 text["Discovery_TcpProbed", progress.Completed, total, step.Target ?? string.Empty, step.UnitId ?? 0].Value,
 
             // Closes the sweep, which otherwise just stopped
-            DiscoveryStepKind.SweepCompleted =>
+            DiscoveryStepKind.ModbusProbesCompleted =>
                 text["Discovery_ProbesCompleted", Count(text, total, "Discovery_OneProbe", "Discovery_Probes")].Value,
 
-            DiscoveryStepKind.EipBroadcasting =>
+            DiscoveryStepKind.RockwellBroadcasting =>
                 text["Discovery_EipBroadcasting", step.Target ?? string.Empty].Value,
 
             DiscoveryStepKind.OmronFinsProbing =>
@@ -396,9 +396,9 @@ public partial class Connector : ObservingComponent
     static string DescribeRefusal(DiscoveryRefusal refusal, IStringLocalizer text)
     {
         // The type is named only when the reason is an unsupported data type and the type is
-        // known. Every other reason except an unidentified address falls to the unknown-type
+        // known. Every other reason except a list of values falls to the unknown-type
         // wording.
-        if (refusal is { Reason: DiscoveryRefusalReason.UnsupportedDataType, Type: not null } typed)
+        if (refusal is { Reason: DiscoveryRefusalReason.UnsupportedType, Type: not null } typed)
         {
             var type = typed.Type.Value;
             return typed.Count is 1
@@ -406,7 +406,7 @@ public partial class Connector : ObservingComponent
                 : text["Discovery_RefusedTypeMany", typed.Count, type].Value;
         }
 
-        if (refusal is { Reason: DiscoveryRefusalReason.UnidentifiedAddress })
+        if (refusal is { Reason: DiscoveryRefusalReason.ListOfValues })
         {
             return Count(text, refusal.Count, "Discovery_RefusedListOne", "Discovery_RefusedListMany");
         }

@@ -55,7 +55,7 @@ public partial class Connector : ObservingComponent
             // usages are; a refusal leaves every reference untouched.
             if (!CanMutateUsages(usages, Gate.Can(LocalPermission.ProcessManage)))
             {
-                Report(L["Replace_AllNeedsProcessManage"], refusal: true);
+                Report(L["Replace_AllNeedsProcessManage"], isError: true);
                 return;
             }
 
@@ -67,13 +67,13 @@ public partial class Connector : ObservingComponent
             Report(changed is 0 ? L["Replace_Nothing"]
                 : L[changed is 1 ? "Replace_AllDoneOne" : "Replace_AllDoneMany",
                     changed, replacement.Alias],
-                refusal: false);
+                isError: false);
         }
         catch (Exception ex)
         {
             // A failure is reported, not thrown, so the usages reload below still runs after a
             // partial or refused swap.
-            Report(L["Replace_AllFailed", ReplaceRefusal(ex)], refusal: true);
+            Report(L["Replace_AllFailed", ReplaceRefusal(ex)], isError: true);
         }
 
         // The swap may have changed which references exist; show what is true
@@ -218,8 +218,8 @@ public partial class Connector : ObservingComponent
     /// </summary>
     private static DotState HealthDot(ConnectionHealth health) => health switch
     {
-        ConnectionHealth.Communicating => DotState.Success,
-        ConnectionHealth.Busy => DotState.Caution,
+        ConnectionHealth.Online => DotState.Success,
+        ConnectionHealth.Partial => DotState.Caution,
         ConnectionHealth.Offline => DotState.Critical,
         _ => DotState.Neutral
     };
@@ -238,7 +238,7 @@ public partial class Connector : ObservingComponent
 
         // Discovery is cancelled and cleared before base disposal, while the fields it uses are
         // still live.
-        CancelAndClearDiscovery(disposing: true);
+        CancelAndClearDiscovery(clearTarget: false);
         base.Dispose();
 
         // OnDeactivated runs only when activation happened, so a page disposed before it activated
@@ -272,7 +272,7 @@ public partial class Connector : ObservingComponent
         {
             // A busy situation is reported as a notice, not a refusal, unlike the remove path
             // below.
-            Report(refusal, refusal: false);
+            Report(refusal, isError: false);
             return;
         }
 
@@ -284,7 +284,7 @@ public partial class Connector : ObservingComponent
         }
 
         LandOn(driver);
-        Report(L["Crud_DriverAdded", driver.Name], refusal: false);
+        Report(L["Crud_DriverAdded", driver.Name], isError: false);
     }
 
     private async Task RemoveDriverAsync(DriverGroupNode driver)
@@ -296,7 +296,7 @@ public partial class Connector : ObservingComponent
 
         if (RemoveDriverReason(driver) is { } refusal)
         {
-            Report(refusal, refusal: true);
+            Report(refusal, isError: true);
             return;
         }
 
@@ -320,7 +320,7 @@ public partial class Connector : ObservingComponent
         }
 
         ReapplyFilterIfActive();
-        Report(L["Crud_DriverRemoved", driver.Name], refusal: false);
+        Report(L["Crud_DriverRemoved", driver.Name], isError: false);
     }
 
     private async Task AddTagToDevice(DeviceNode device)
@@ -524,8 +524,8 @@ public partial class Connector : ObservingComponent
         _fileScanDeviceId = Guid.Empty;
         _fileScanFolder = string.Empty;
         _fileScanName = string.Empty;
-        _fileScanMode = FileDeviceMode.Read;
-        _fileScanFormat = FileContentFormat.Line;
+        _fileScanMode = FileDeviceMode.SingleFile;
+        _fileScanFormat = FileContentFormat.Text;
     }
 
     /*
@@ -588,7 +588,7 @@ public partial class Connector : ObservingComponent
             return;
         }
 
-        var created = await State.CreateFolderAsync(driver, path);
+        var created = await State.CreateTagFolderAsync(driver, path);
         if (created is null)
         {
             return;   // the refusal is already shown
@@ -602,7 +602,7 @@ public partial class Connector : ObservingComponent
         }
         else
         {
-            Report(L["Folder_Created", DeviceFolderPath.Name(created)], refusal: false);
+            Report(L["Folder_Created", DeviceFolderPath.Name(created)], isError: false);
         }
 
         // One rebuild had settled the tree by now, so the node exists unless

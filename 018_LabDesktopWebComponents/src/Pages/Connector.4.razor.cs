@@ -108,7 +108,7 @@ public partial class Connector : ObservingComponent
 	public string MatterPairingStatus => (_matterPairingProgress?.Stage) switch
 	{
 		MatterPairingStage.Validating => L["Matter_StageValidating"],
-		MatterPairingStage.Searching => L["Matter_StageSearching"],
+		MatterPairingStage.SearchingBluetooth => L["Matter_StageSearching"],
 		MatterPairingStage.Pairing => L["Matter_StagePairing"],
 		MatterPairingStage.ConfiguringNetwork => _matterPairingKind == MatterNetworkKind.WiFi
 			? L["Matter_StageConfiguringWiFi"]
@@ -215,7 +215,7 @@ public partial class Connector : ObservingComponent
 		{
 			// Submit is already disabled here; this only matters if the list empties
 			// between enabling it and pressing it.
-			Report(L["Matter_NeedsNetwork"], failed: true);
+			Report(L["Matter_NeedsNetwork"], isError: true);
 			return;
 		}
 
@@ -254,7 +254,7 @@ public partial class Connector : ObservingComponent
 			}
 			else
 			{
-				Report(L["Matter_PairedWithoutDevice"], failed: true);
+				Report(L["Matter_PairedWithoutDevice"], isError: true);
 			}
 		}
 		catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
@@ -267,17 +267,17 @@ public partial class Connector : ObservingComponent
 		catch (Exception exception) when (exception is EngineeringLockedException or StationReadOnlyException)
 		{
 			// Falls back to the exception's own message when there is no lock wording for it.
-			Report(StationLockRefusalText.Of(exception, Vocabulary) ?? exception.Message, failed: true);
+			Report(StationLockRefusalText.Of(exception, Vocabulary) ?? exception.Message, isError: true);
 		}
 		catch (MatterPairingException exception)
 		{
-			Report(MatterFailureText(exception, L), failed: true);
+			Report(MatterFailureText(exception, L), isError: true);
 		}
 		catch (Exception)
 		{
 			// This surface reports only that the operation stopped, without echoing
 			// a payload or diagnostic.
-			Report(L["Matter_FailedNothingSaved"], failed: true);
+			Report(L["Matter_FailedNothingSaved"], isError: true);
 		}
 		finally
 		{
@@ -390,20 +390,20 @@ public partial class Connector : ObservingComponent
 			MatterPairingFailure.BluetoothDisabled => text["Matter_FailBluetoothDisabled"],
 			MatterPairingFailure.DeviceNotFound => text["Matter_FailDeviceNotFound"],
 			MatterPairingFailure.SetupCodeRejected => text["Matter_FailSetupCodeRejected"],
-			MatterPairingFailure.NetworkKindMismatch => text["Matter_FailDeviceNeedsWiFi"],
+			MatterPairingFailure.DeviceNeedsWiFi => text["Matter_FailDeviceNeedsWiFi"],
 			MatterPairingFailure.DeviceNeedsThread => text["Matter_FailDeviceNeedsThread"],
 			MatterPairingFailure.DeviceUsesEthernet => text["Matter_FailDeviceUsesEthernet"],
-			MatterPairingFailure.NetworkNotReported => text["Matter_FailDeviceNetworkNotReported"],
+			MatterPairingFailure.DeviceNetworkNotReported => text["Matter_FailDeviceNetworkNotReported"],
 			MatterPairingFailure.WiFiNetworkNotFound => text["Matter_FailWiFiNetworkNotFound"],
 			MatterPairingFailure.WiFiAuthenticationFailed => text["Matter_FailWiFiAuthenticationFailed"],
 			MatterPairingFailure.NetworkJoinFailed => exception.CommissionedNodeId is null
 				? text["Matter_FailNetworkRefused"]
 				: text["Matter_FailNetworkJoinFailed"],
 			MatterPairingFailure.OperationalSessionFailed => text["Matter_FailOperationalSessionFailed"],
-			MatterPairingFailure.FabricStorageFailed => exception.CommissionedNodeId is null
+			MatterPairingFailure.FabricPersistenceFailed => exception.CommissionedNodeId is null
 				? text["Matter_FailFabricBeforeStart"]
 				: text["Matter_FailFabricAfterCommissioning"],
-			MatterPairingFailure.OperationAlreadyInProgress => text["Matter_FailCommissioningBusy"],
+			MatterPairingFailure.CommissioningBusy => text["Matter_FailCommissioningBusy"],
 			_ => exception.CommissionedNodeId is null ? text["Matter_FailedNothingSaved"] : text["Matter_FailAfterCommissioning"]
 		};
 		// The node id is written as 16 upper-case hex digits, zero padded; for example 0x1A reads
@@ -572,7 +572,7 @@ public partial class Connector : ObservingComponent
 
 	/// <summary>Refusals that point at the network's name.</summary>
 	internal static bool IsMatterNetworkNameRefusal(MatterNetworkRefusalReason reason) =>
-		reason is MatterNetworkRefusalReason.NameRequired or MatterNetworkRefusalReason.NameAlreadyUsed
+		reason is MatterNetworkRefusalReason.NameRequired or MatterNetworkRefusalReason.NameTaken
 			or MatterNetworkRefusalReason.WiFiNameTooLong;
 
 	internal static string MatterNetworkRefusalText(MatterNetworkRefusal refusal, MatterNetworkKind kind, IStringLocalizer text) =>
@@ -580,18 +580,18 @@ public partial class Connector : ObservingComponent
 		{
 			MatterNetworkRefusalReason.NameRequired => kind == MatterNetworkKind.WiFi
 				? text["MatterNetworks_RefusalWiFiNameRequired"].Value : text["MatterNetworks_RefusalThreadNameRequired"].Value,
-			MatterNetworkRefusalReason.NameAlreadyUsed => text["MatterNetworks_RefusalNameTaken"].Value,
+			MatterNetworkRefusalReason.NameTaken => text["MatterNetworks_RefusalNameTaken"].Value,
 			MatterNetworkRefusalReason.WiFiNameTooLong => text["MatterNetworks_RefusalWiFiNameTooLong"].Value,
 			MatterNetworkRefusalReason.WiFiPasswordLength => text["MatterNetworks_RefusalWiFiPasswordLength"].Value,
 			MatterNetworkRefusalReason.WiFiPasswordCharacters => text["MatterNetworks_RefusalWiFiPasswordCharacters"].Value,
-			MatterNetworkRefusalReason.DatasetRequired => text["MatterNetworks_RefusalDatasetRequired"].Value,
-			MatterNetworkRefusalReason.DatasetNotHexadecimal => text["MatterNetworks_RefusalDatasetNotHexadecimal"].Value,
-			MatterNetworkRefusalReason.DatasetTooLong => text["MatterNetworks_RefusalDatasetTooLong"].Value,
-			MatterNetworkRefusalReason.DatasetMalformed => text["MatterNetworks_RefusalDatasetMalformed"].Value,
-			MatterNetworkRefusalReason.DatasetDuplicateElement => text["MatterNetworks_RefusalDatasetDuplicateElement"].Value,
-			MatterNetworkRefusalReason.DatasetMissingElement => text["MatterNetworks_RefusalDatasetMissingElement", refusal.ThreadElement ?? string.Empty].Value,
-			MatterNetworkRefusalReason.DatasetInvalidElement => text["MatterNetworks_RefusalDatasetInvalidElement", refusal.ThreadElement ?? string.Empty].Value,
-			MatterNetworkRefusalReason.CredentialUnreadable => kind == MatterNetworkKind.WiFi
+			MatterNetworkRefusalReason.ThreadDatasetRequired => text["MatterNetworks_RefusalDatasetRequired"].Value,
+			MatterNetworkRefusalReason.ThreadDatasetNotHexadecimal => text["MatterNetworks_RefusalDatasetNotHexadecimal"].Value,
+			MatterNetworkRefusalReason.ThreadDatasetTooLong => text["MatterNetworks_RefusalDatasetTooLong"].Value,
+			MatterNetworkRefusalReason.ThreadDatasetMalformed => text["MatterNetworks_RefusalDatasetMalformed"].Value,
+			MatterNetworkRefusalReason.ThreadDatasetDuplicateElement => text["MatterNetworks_RefusalDatasetDuplicateElement"].Value,
+			MatterNetworkRefusalReason.ThreadDatasetMissingElement => text["MatterNetworks_RefusalDatasetMissingElement", refusal.ThreadElement ?? string.Empty].Value,
+			MatterNetworkRefusalReason.ThreadDatasetInvalidElement => text["MatterNetworks_RefusalDatasetInvalidElement", refusal.ThreadElement ?? string.Empty].Value,
+			MatterNetworkRefusalReason.SecretUnreadable => kind == MatterNetworkKind.WiFi
 				? text["MatterNetworks_RefusalPasswordUnreadable"].Value : text["MatterNetworks_RefusalDatasetUnreadable"].Value,
 			_ => refusal.ToString()
 		};

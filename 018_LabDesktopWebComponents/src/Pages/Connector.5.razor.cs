@@ -121,12 +121,12 @@ public partial class Connector
     /// True only while the action means something: the host says the exception is missing.
     /// Unknown and unsupported hosts offer nothing.
     /// </summary>
-    public bool ShowModbusFirewallAction => _modbusFirewallState == FirewallRuleState.Missing;
+    public bool ShowModbusFirewallAction => _modbusFirewallState == FirewallRuleState.NotConfigured;
 
     public string ModbusFirewallStatusText => _modbusFirewallState switch
     {
-        FirewallRuleState.Present => ModbusText["Firewall_Allowed", ModbusWorkspace.Port].Value,
-        FirewallRuleState.Missing => ModbusText["Firewall_NotConfigured", ModbusWorkspace.Port].Value,
+        FirewallRuleState.Allowed => ModbusText["Firewall_Allowed", ModbusWorkspace.Port].Value,
+        FirewallRuleState.NotConfigured => ModbusText["Firewall_NotConfigured", ModbusWorkspace.Port].Value,
         FirewallRuleState.Unsupported => ModbusText["Firewall_Unsupported"].Value,
         _ => ModbusText["Firewall_Unknown"].Value,
     };
@@ -145,7 +145,7 @@ public partial class Connector
         try
         {
             _modbusFirewallState = await Firewall.GetStateAsync(
-                StationFirewallRule.ModbusTcp, ModbusWorkspace.Port);
+                StationFirewallRule.ModbusServer, ModbusWorkspace.Port);
         }
         catch
         {
@@ -181,10 +181,10 @@ public partial class Connector
         await InvokeAsync(StateHasChanged);
         try
         {
-            _modbusFirewallState = await Firewall.AllowAsync(StationFirewallRule.ModbusTcp, port);
+            _modbusFirewallState = await Firewall.AllowAsync(StationFirewallRule.ModbusServer, port);
             // The host can answer without throwing yet leave the exception absent or unsupported;
             // that answer is reported as an error using the status wording.
-            if (_modbusFirewallState != FirewallRuleState.Present)
+            if (_modbusFirewallState != FirewallRuleState.Allowed)
                 Report(ModbusFirewallStatusText, true);
             else
                 Report(ModbusText["Firewall_Applied", port]);
@@ -574,9 +574,9 @@ public partial class Connector
     }
 
     private MqttDiscoveryOptions BuildMqttOptions() => new(
-        brokerId: _selectedBroker?.Id ?? Guid.Empty,
-        listenSeconds: _mqttListenSeconds,
-        topicFilter: string.IsNullOrWhiteSpace(_mqttTopicFilter) ? null : _mqttTopicFilter.Trim());
+        BrokerId: _selectedBroker?.Id ?? Guid.Empty,
+        ListenSeconds: _mqttListenSeconds,
+        TopicFilter: string.IsNullOrWhiteSpace(_mqttTopicFilter) ? null : _mqttTopicFilter.Trim());
 
     #endregion
 

@@ -289,8 +289,8 @@ public partial class Connector : ObservingComponent
         var status = OpcUaWorkspace.Status;
         // The test only reads the workspace status and session count. It sends nothing to the
         // server.
-        if (status is OpcUaServerStatus.Disabled
-            or OpcUaServerStatus.Failed or OpcUaServerStatus.Unavailable)
+        if (status is OpcUaServerStatus.Off
+            or OpcUaServerStatus.Failed or OpcUaServerStatus.RuntimeStopped)
         {
             Report(OpcUaText["Server_TestStopped"], isError: false);
             return;
@@ -315,7 +315,7 @@ public partial class Connector : ObservingComponent
         // Starting is reported as a start failure on the configured port.
         if (OpcUaWorkspace.Status == OpcUaServerStatus.Failed)
             Report(OpcUaText["Server_Error", OpcUaWorkspace.FailureText ?? string.Empty], isError: true);
-        else if (OpcUaWorkspace.Status is not OpcUaServerStatus.Running and not OpcUaServerStatus.Starting)
+        else if (OpcUaWorkspace.Status is not OpcUaServerStatus.Listening and not OpcUaServerStatus.Starting)
             Report(OpcUaText["Server_StartFailedPort", OpcUaWorkspace.Port], isError: true);
         else
             Report(success, isError: false);
@@ -518,7 +518,7 @@ public partial class Connector : ObservingComponent
                 // plan error.
                 if (_selectedBroker is { } broker && !broker.CanDiscover) return null;
                 if (!TryGetMqttPlan(out var plan, out var reason)) return reason;
-                return L["Discovery_MqttScope", plan.BrokerAuthority, plan.ListenSeconds].Value;
+                return L["Discovery_MqttScope", plan.Broker.BrokerAuthority, plan.ListenSeconds].Value;
             }
             // When neither a TCP driver, a serial line nor MQTT discovery is selected, there is no
             // message.

@@ -434,15 +434,15 @@ public partial class Connector
     {
         // A null correction means the two points were not both entered; it is reported before any
         // permission check.
-        if (correction is not { } candidate) { Report(L["TwoPoint_IncompletePoints"], error: true); return false; }
+        if (correction is not { } candidate) { Report(L["TwoPoint_IncompletePoints"], isError: true); return false; }
         var reason = TwoPointApplyBlockReason(candidate.Stage);
-        if (reason is not null) { Report(reason, error: true); return false; }
+        if (reason is not null) { Report(reason, isError: true); return false; }
         // The state call can still refuse after the pre-check passed; the reason is recomputed so
         // a lock or permission change that happened meanwhile is named, with a generic message
         // only when nothing blocks.
         if (!await State.ApplyTwoPointCorrectionAsync(tag, candidate))
         {
-            Report(TwoPointApplyBlockReason(candidate.Stage) ?? L["TwoPoint_NothingApplied"].Value, error: true);
+            Report(TwoPointApplyBlockReason(candidate.Stage) ?? L["TwoPoint_NothingApplied"].Value, isError: true);
             return false;
         }
 
@@ -462,7 +462,7 @@ public partial class Connector
     /// items.
     /// </summary>
     internal static bool CanMutateUsages(IEnumerable<TagUsage> usages, bool canManageProcess) =>
-        canManageProcess || usages.All(usage => usage.Kind is not (TagUsageKind.TagServer or TagUsageKind.Alarm));
+        canManageProcess || usages.All(usage => usage.Kind is not (TagUsageKind.Variable or TagUsageKind.Alarm));
 
     /// <summary>
     /// Scale needs configure permission; calibration accepts either configure or calibration-write.
@@ -511,7 +511,7 @@ public partial class Connector
     /// <summary>
     /// Surfaces a refused stage edit as an error.
     /// </summary>
-    public void ReportStageEditBlocked(string reason) => Report(reason, error: true);
+    public void ReportStageEditBlocked(string reason) => Report(reason, isError: true);
 
     public async Task CommitStageEditAsync(ChannelNode tag, NumericTransformStage stage)
     {
@@ -520,7 +520,7 @@ public partial class Connector
         var mutationBlockReason = StageEditBlockReason(stage);
         if (mutationBlockReason is not null)
         {
-            Report(mutationBlockReason, error: true);
+            Report(mutationBlockReason, isError: true);
             await State.ReloadStageAsync(tag, stage);
             return;
         }

@@ -51,14 +51,14 @@ public partial class Connector
         _selectedDriver = DriverOf(node);
         _selectionContext = node switch
         {
-            DriversFolderNode => SelectionContextType.Standard,
+            DriversFolderNode => SelectionContextType.DriversFolder,
             ModbusServerNode => SelectionContextType.ModbusServer,
             OpcUaServerNode => SelectionContextType.OpcUaServer,
             StationBrokerNode => SelectionContextType.StationBroker,
             DriverGroupNode => SelectionContextType.Driver,
-            SerialLineNode => SelectionContextType.Line,
-            MqttBrokerNode => SelectionContextType.Broker,
-            DeviceFolderNode => SelectionContextType.Folder,
+            SerialLineNode => SelectionContextType.SerialLine,
+            MqttBrokerNode => SelectionContextType.MqttBroker,
+            DeviceFolderNode => SelectionContextType.DeviceFolder,
             DeviceNode => SelectionContextType.Device,
             ChannelNode => SelectionContextType.Tag,
             _ => SelectionContextType.None,
@@ -68,7 +68,7 @@ public partial class Connector
         // A running or finished discovery is dropped only when the driver kind or the line or
         // broker changes. Moving between devices or tags under the same scope keeps it.
         if (ChangesScanScope(kindAfter, scopeAfter, kindBefore, scopeBefore))
-            CancelAndClearDiscovery(progressOnly: true);
+            CancelAndClearDiscovery(clearTarget: false);
 
         _replacementTags = State.ReplacementTagsFor(_selectedTag);
         _selectedReplacementTag = null;
@@ -80,7 +80,7 @@ public partial class Connector
         if (_selectedTag is { } tagNow) _ = LoadUsagesAsync(tagNow);
         // An active tree filter is applied again so that it reflects the new selection. No
         // announcement is made.
-        if (IsFiltering) ApplyTreeFilter(announce: false);
+        if (IsFiltering) ApplyTreeFilter(expandMatches: false);
     }
 
     private void OnDeviceChannelsReplaced(object sender, DeviceNode device) =>
@@ -239,7 +239,7 @@ public partial class Connector
 
     #region discovery — Siemens
     /// <summary>True when the selected driver is the Siemens S7 driver.</summary>
-    public bool IsSiemensDiscovery => _selectedDriver?.Kind == DriverKind.SiemensS7;
+    public bool IsSiemensDiscovery => _selectedDriver?.Kind == DriverKind.Siemens;
 
     /// <summary>
     /// The saved device the scan starts from; empty to type an address instead.
@@ -276,7 +276,7 @@ public partial class Connector
 
     /// <summary>The hint shown for a typed S7 address.</summary>
     public string SiemensScanHostHint =>
-        ConnectorDriverText.DiscoveryTargetHint(Driver.For(DriverKind.SiemensS7), LayerText) ?? string.Empty;
+        ConnectorDriverText.DiscoveryTargetHint(Driver.For(DriverKind.Siemens), LayerText) ?? string.Empty;
 
     /// <summary>Why the current scan start cannot be scanned; null when it can.</summary>
     public string? SiemensScanRefusal => IsSiemensDiscovery && !TryGetSiemensOptions(out _, out var error) ? error : null;
@@ -285,7 +285,7 @@ public partial class Connector
     /// Only devices of the selected S7 driver that are S7 by name are offered, sorted by name
     /// ignoring case. Any other driver offers none.
     /// </summary>
-    private IReadOnlyList<DeviceNode> SiemensScanDevices => _selectedDriver?.Kind == DriverKind.SiemensS7
+    private IReadOnlyList<DeviceNode> SiemensScanDevices => _selectedDriver?.Kind == DriverKind.Siemens
         ? _selectedDriver.Devices.Where(device => device.IsS7ByName)
             .OrderBy(device => device.Name, StringComparer.CurrentCultureIgnoreCase).ToArray()
         : [];
@@ -310,10 +310,10 @@ public partial class Connector
             return true;
         }
         // A typed address is checked only when no saved start is selected.
-        if (!DiscoveryTargetFormat.IsAccepted(DriverKind.SiemensS7, _discoveryTarget))
+        if (!DiscoveryTargetFormat.IsAccepted(DriverKind.Siemens, _discoveryTarget))
         {
             options = null;
-            error = ConnectorDriverText.DiscoveryTargetRequirement(DriverKind.SiemensS7, LayerText);
+            error = ConnectorDriverText.DiscoveryTargetRequirement(DriverKind.Siemens, LayerText);
             return false;
         }
         options = new SiemensDiscoveryOptions(_discoveryTarget, null);
@@ -418,14 +418,14 @@ public partial class Connector
         InvalidateDiscoveryScope();
     }
 
-    /// <summary>The built-in subtree combinations on offer.</summary>
+    /// <summary>The built-in subtrees on offer, one checkbox each.</summary>
     public static IReadOnlyList<SnmpSubtrees> SnmpScanSubtreeChoices { get; } =
     [
-        SnmpSubtrees.Standard,
-        SnmpSubtrees.Standard | SnmpSubtrees.Uptime,
-        SnmpSubtrees.Standard | SnmpSubtrees.HostResources,
-        SnmpSubtrees.All,
-        SnmpSubtrees.None,
+        SnmpSubtrees.System,
+        SnmpSubtrees.Interfaces,
+        SnmpSubtrees.Ups,
+        SnmpSubtrees.Sensors,
+        SnmpSubtrees.HostResources,
     ];
 
     /// <summary>An extra subtree walked beside the built-in ones.</summary>

@@ -1,6 +1,7 @@
 using Lab.Desktop.Application.Presentation.Connector;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Components.Communication.Definitions;
+using Lab.Desktop.Domain.Components.Communication.Discovery;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Web.Components.Layout;
@@ -40,7 +41,7 @@ public partial class Connector : ObservingComponent
         _snmpScanPort = 161;
         _snmpScanVersion = Lab.Desktop.Domain.Components.Communication.Primitives.SnmpVersion.V1;
         _snmpScanCommunity = string.Empty;
-        _snmpScanSubtrees = SnmpSubtrees.SystemOid | SnmpSubtrees.InterfaceOid | SnmpSubtrees.Ipv6Oid | SnmpSubtrees.SensorOid;
+        _snmpScanSubtrees = SnmpDiscoveryOptions.DefaultSubtrees;
         _snmpScanExtraSubtree = string.Empty;
     }
     #endregion
@@ -430,35 +431,35 @@ public partial class Connector : ObservingComponent
 
     // A device's place in the Status filter.
     internal static ConnectorTreeFilter DeviceBucket(DeviceNode device) => !device.IsOperationallyEnabled
-        ? ConnectorTreeFilter.Disabled
+        ? ConnectorTreeFilter.Off
         : device.IsAwaitingAddress
-            ? ConnectorTreeFilter.Online
-            : device.Health is ConnectionHealth.Failing or ConnectionHealth.Unknown
-                ? ConnectorTreeFilter.Fault
-                : ConnectorTreeFilter.Online;
+            ? ConnectorTreeFilter.Ok
+            : device.Health is ConnectionHealth.Offline or ConnectionHealth.Unknown
+                ? ConnectorTreeFilter.Issues
+                : ConnectorTreeFilter.Ok;
 
     /// <summary>
     /// Unknown health counts as a fault, so a line not yet heard from appears under Fault rather
     /// than Online.
     /// </summary>
     private static ConnectorTreeFilter LineBucket(SerialLineNode line) => !line.Enabled
-        ? ConnectorTreeFilter.Disabled
-        : line.Health is ConnectionHealth.Failing or ConnectionHealth.Unknown
-            ? ConnectorTreeFilter.Fault
-            : ConnectorTreeFilter.Online;
+        ? ConnectorTreeFilter.Off
+        : line.Health is ConnectionHealth.Offline or ConnectionHealth.Unknown
+            ? ConnectorTreeFilter.Issues
+            : ConnectorTreeFilter.Ok;
 
     // A broker connection is settled by the MQTT client layer, so the station health stays Unknown until DeviceNode.OnEngineState maps the broker to Failing/Operational.
     private static ConnectorTreeFilter BrokerBucket(MqttBrokerNode broker) => !broker.Enabled
-        ? ConnectorTreeFilter.Disabled
-        : broker.Health is ConnectionHealth.Failing or ConnectionHealth.Unknown
-            ? ConnectorTreeFilter.Fault
-            : ConnectorTreeFilter.Online;
+        ? ConnectorTreeFilter.Off
+        : broker.Health is ConnectionHealth.Offline or ConnectionHealth.Unknown
+            ? ConnectorTreeFilter.Issues
+            : ConnectorTreeFilter.Ok;
 
     // A tag is live only when its own device reads it, and a device reads nothing once the device itself is off.
     internal static ConnectorTreeFilter TagBucket(DeviceNode device, ChannelNode channel) => !channel.Enabled
-        ? ConnectorTreeFilter.Disabled
+        ? ConnectorTreeFilter.Off
         : ReadsTagsOf(device)
-            ? channel.NeedsAttention ? ConnectorTreeFilter.Fault : channel.IsLive ? ConnectorTreeFilter.Online : channel.AccessType is TagAccessType.Write || (channel.IsAwaitingFirstValue && device.Driver.WaitingIsNotSilence) ? ConnectorTreeFilter.Online : ConnectorTreeFilter.Fault
+            ? channel.NeedsAttention ? ConnectorTreeFilter.Issues : channel.IsLive ? ConnectorTreeFilter.Ok : channel.AccessType is TagAccessType.WriteOnly || (channel.IsAwaitingFirstValue && device.Driver.WaitingIsNotSilence) ? ConnectorTreeFilter.Ok : ConnectorTreeFilter.Issues
             : DeviceBucket(device);
 
     // Whether the driver's own read loop runs over a device's tags at all: it is on, and it has an address to read at.

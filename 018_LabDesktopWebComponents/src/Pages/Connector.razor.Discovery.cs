@@ -250,7 +250,7 @@ public partial class Connector : ObservingComponent
     public string? DeviceScanAddBlockReason(DiscoveredDeviceItem? offer)
         => AddDiscoveredTagsBlockReason(offer);
 
-    public Task DiscoverTagsCommand(DeviceNode device) => DiscoverDeviceTagsAsync(device);
+    public Task DiscoverTagsCommand(DeviceNode device) => RunDeviceScanAsync(device);
 
     public Task AddDeviceScanTagsCommand(DeviceNode? device) => AddDeviceScanTagsAsync(device);
 
@@ -305,7 +305,7 @@ public partial class Connector : ObservingComponent
         ArgumentNullException.ThrowIfNull(paired, nameof(paired));
         // Paired scans always use EthernetIp with the paired device's endpoint, whatever driver is
         // selected.
-        return new DeviceDiscoveryRequest(DriverKind.EthernetIp, new TargetDiscoveryOptions(paired.Endpoint));
+        return new DeviceDiscoveryRequest(DriverKind.Rockwell, new TargetDiscoveryOptions(paired.Endpoint));
     }
 
     internal static string PairedScanClosing(string deviceName, bool offersTags, IStringLocalizer text)
@@ -462,7 +462,7 @@ public partial class Connector : ObservingComponent
             _modbusTcpPort = 502;
             _modbusTcpUnitIds = "1";
             _modbusTcpMinimumTransactionIntervalMs = 0;
-            _modbusTcpFraming = ModbusTcpFraming.MbapTcp;
+            _modbusTcpFraming = ModbusTcpFraming.Mbap;
             _modbusRtuStartUnitId = 1;
             _modbusRtuEndUnitId = 32;
             _mqttListenSeconds = 10;
@@ -533,7 +533,7 @@ public partial class Connector : ObservingComponent
             return true;
         }
 
-        if (driver.Kind == DriverKind.SiemensS7)
+        if (driver.Kind == DriverKind.Siemens)
         {
             if (!TryGetSiemensOptions(out SiemensDiscoveryOptions? siemensOptions, out error))
             {

@@ -165,7 +165,7 @@ public partial class Connector : ObservingComponent
         }
         // Captured before the await, since the selection can change while the move runs.
         var wasSelected = ReferenceEquals(_selectedNode, device);
-        var references = await State.MoveDeviceAsync(device, folderPath);
+        var references = await State.RefileDeviceAsync(device, folderPath);
         // A null result means the move did not happen, so nothing is reported.
         if (references is not { } relocated) return;
 
@@ -304,7 +304,7 @@ public partial class Connector : ObservingComponent
         if (!await State.DeleteSerialLineAsync(line, childCount > 0))
         {
             // A failed delete must not claim success.
-            Report(L["Crud_DeleteLineFailed", name], error: true);
+            Report(L["Crud_DeleteLineFailed", name], isError: true);
             return;
         }
 
@@ -354,7 +354,7 @@ public partial class Connector : ObservingComponent
         if (!await State.DeleteDeviceAsync(device))
         {
             // A failed delete must not claim success.
-            Report(L["Crud_DeleteDeviceFailed", name], error: true);
+            Report(L["Crud_DeleteDeviceFailed", name], isError: true);
             return;
         }
 
@@ -402,7 +402,7 @@ public partial class Connector : ObservingComponent
         {
             // A station-lock refusal is reported in the workspace's own wording. Any other failure
             // shows the exception message.
-            Report(L["Crud_ChangeFailed", StationLockRefusalText.Of(error, Vocabulary) ?? error.Message], error: true);
+            Report(L["Crud_ChangeFailed", StationLockRefusalText.Of(error, Vocabulary) ?? error.Message], isError: true);
         }
     }
 
@@ -474,7 +474,7 @@ public partial class Connector : ObservingComponent
         }
         catch (Exception error)
         {
-            Report(L["Crud_ChangeFailed", StationLockRefusalText.Of(error, Vocabulary) ?? error.Message], error: true);
+            Report(L["Crud_ChangeFailed", StationLockRefusalText.Of(error, Vocabulary) ?? error.Message], isError: true);
         }
     }
 
