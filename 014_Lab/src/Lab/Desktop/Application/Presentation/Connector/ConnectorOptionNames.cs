@@ -50,4 +50,25 @@ public static class ConnectorOptionNames
         }
         return words.ToString();
     }
+
+    /// <summary>
+    /// What <paramref name="value"/> is called when it applies to a line of a file, read under
+    /// <c>{Type}Line_{Value}</c>; a value without such a text keeps its usual name (<see cref="For{T}"/>).
+    /// </summary>
+    public static string ForLine<T>(T value, IStringLocalizer text) where T : struct, Enum
+    {
+        ArgumentNullException.ThrowIfNull(text);
+        LocalizedString name = text[$"{typeof(T).Name}Line_{value}"];
+        return name.ResourceNotFound ? For(value, text) : name.Value;
+    }
+
+    /// <summary>
+    /// The note beside a file setting left on Automatic that names what was detected, or
+    /// <c>null</c> while nothing is detected yet.
+    /// </summary>
+    public static string? FileAutomatic(string? detected, IStringLocalizer text)
+    {
+        ArgumentNullException.ThrowIfNull(text);
+        return string.IsNullOrWhiteSpace(detected) ? null : text["File_AutomaticDetected", detected].Value;
+    }
 }

@@ -30,6 +30,15 @@ namespace Lab.Desktop.Domain.Components.Communication.Abstractions
         Task RevokeAsync(string fingerprint, string actor, CancellationToken cancellationToken = default);
 
         Task<int> DiscardPendingAsync(string actor, CancellationToken cancellationToken = default);
+
+        /// <summary>Trusts a pending server certificate.</summary>
+        Task ApproveAsync(string fingerprint, string actor, CancellationToken cancellationToken = default);
+
+        /// <summary>Refuses a pending server certificate.</summary>
+        Task BlockAsync(string fingerprint, string actor, CancellationToken cancellationToken = default);
+
+        /// <summary>Returns a blocked server certificate to review.</summary>
+        Task UnblockAsync(string fingerprint, string actor, CancellationToken cancellationToken = default);
     }
 
     /// <summary>Which equipment the station's own inbound servers (OCPP, LoRaWAN) accept by client certificate.</summary>
@@ -50,6 +59,15 @@ namespace Lab.Desktop.Domain.Components.Communication.Abstractions
         Task RevokeAsync(InboundEquipmentServer server, string fingerprint, string actor, CancellationToken cancellationToken = default);
 
         Task<int> DiscardPendingAsync(InboundEquipmentServer server, string actor, CancellationToken cancellationToken = default);
+
+        /// <summary>Trusts a pending client certificate of equipment.</summary>
+        Task ApproveAsync(InboundEquipmentServer server, string fingerprint, string actor, CancellationToken cancellationToken = default);
+
+        /// <summary>Refuses a pending client certificate of equipment.</summary>
+        Task BlockAsync(InboundEquipmentServer server, string fingerprint, string actor, CancellationToken cancellationToken = default);
+
+        /// <summary>Returns a blocked client certificate of equipment to review.</summary>
+        Task UnblockAsync(InboundEquipmentServer server, string fingerprint, string actor, CancellationToken cancellationToken = default);
     }
 
     /// <summary>Which TLS certificates of equipment the station's drivers accept beyond the system's own trust.</summary>
@@ -72,6 +90,15 @@ namespace Lab.Desktop.Domain.Components.Communication.Abstractions
         Task RevokeApprovalAsync(DriverKind driver, string fingerprint, string actor, CancellationToken cancellationToken = default);
 
         Task<int> DiscardPendingAsync(DriverKind driver, string actor, CancellationToken cancellationToken = default);
+
+        /// <summary>Trusts a pending certificate of equipment.</summary>
+        Task ApproveAsync(DriverKind driver, string fingerprint, string actor, CancellationToken cancellationToken = default);
+
+        /// <summary>Refuses a pending certificate of equipment.</summary>
+        Task BlockAsync(DriverKind driver, string fingerprint, string actor, CancellationToken cancellationToken = default);
+
+        /// <summary>Returns a blocked certificate of equipment to review.</summary>
+        Task UnblockAsync(DriverKind driver, string fingerprint, string actor, CancellationToken cancellationToken = default);
     }
 }
 
@@ -116,6 +143,15 @@ namespace Lab.Desktop.Application.Services.Communication
 
         public Task<int> DiscardPendingAsync(string actor, CancellationToken cancellationToken = default) =>
             _register.DiscardPendingAsync(Scope, cancellationToken);
+
+        public Task ApproveAsync(string fingerprint, string actor, CancellationToken cancellationToken = default) =>
+            _register.DecideAsync(Scope, fingerprint, TrustState.Trusted, actor, cancellationToken);
+
+        public Task BlockAsync(string fingerprint, string actor, CancellationToken cancellationToken = default) =>
+            _register.DecideAsync(Scope, fingerprint, TrustState.Blocked, actor, cancellationToken);
+
+        public Task UnblockAsync(string fingerprint, string actor, CancellationToken cancellationToken = default) =>
+            _register.DecideAsync(Scope, fingerprint, TrustState.Pending, actor, cancellationToken);
 
         /// <summary>The operator's decision on a server certificate; pending when none was taken.</summary>
         public OpcUaServerTrustState StateOf(X509Certificate2 certificate) =>
@@ -207,6 +243,15 @@ namespace Lab.Desktop.Application.Services.Communication
 
         public Task<int> DiscardPendingAsync(InboundEquipmentServer server, string actor, CancellationToken cancellationToken = default) =>
             _register.DiscardPendingAsync(Scope(server), cancellationToken);
+
+        public Task ApproveAsync(InboundEquipmentServer server, string fingerprint, string actor, CancellationToken cancellationToken = default) =>
+            _register.DecideAsync(Scope(server), fingerprint, TrustState.Trusted, actor, cancellationToken);
+
+        public Task BlockAsync(InboundEquipmentServer server, string fingerprint, string actor, CancellationToken cancellationToken = default) =>
+            _register.DecideAsync(Scope(server), fingerprint, TrustState.Blocked, actor, cancellationToken);
+
+        public Task UnblockAsync(InboundEquipmentServer server, string fingerprint, string actor, CancellationToken cancellationToken = default) =>
+            _register.DecideAsync(Scope(server), fingerprint, TrustState.Pending, actor, cancellationToken);
 
         /// <summary>
         /// Whether the inbound server accepts the client certificate a piece of equipment presented:
@@ -300,6 +345,15 @@ namespace Lab.Desktop.Application.Services.Communication
 
         public Task<int> DiscardPendingAsync(DriverKind driver, string actor, CancellationToken cancellationToken = default) =>
             _register.DiscardPendingAsync(Scope(driver), cancellationToken);
+
+        public Task ApproveAsync(DriverKind driver, string fingerprint, string actor, CancellationToken cancellationToken = default) =>
+            _register.DecideAsync(Scope(driver), fingerprint, TrustState.Trusted, actor, cancellationToken);
+
+        public Task BlockAsync(DriverKind driver, string fingerprint, string actor, CancellationToken cancellationToken = default) =>
+            _register.DecideAsync(Scope(driver), fingerprint, TrustState.Blocked, actor, cancellationToken);
+
+        public Task UnblockAsync(DriverKind driver, string fingerprint, string actor, CancellationToken cancellationToken = default) =>
+            _register.DecideAsync(Scope(driver), fingerprint, TrustState.Pending, actor, cancellationToken);
 
         /// <summary>Judges a certificate a driver's TLS handshake met.</summary>
         public TlsCertificateVerdict Admit(DriverKind driver, string? endpoint, X509Certificate2 certificate, X509Chain? chain, SslPolicyErrors errors)

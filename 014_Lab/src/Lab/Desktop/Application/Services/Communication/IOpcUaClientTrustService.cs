@@ -42,4 +42,7 @@ public interface IOpcUaClientTrustService
     Task<int> DiscardPendingAsync(string actor, CancellationToken cancellationToken = default);
 
     Task<OpcUaClientCertificateInfo?> ImportAndTrustAsync(byte[] certificate, string actor, CancellationToken cancellationToken = default);
+
+    /// <summary>Returns a blocked client to review, pending a new decision.</summary>
+    Task UnblockAsync(string fingerprint, string actor, CancellationToken cancellationToken = default);
 }
