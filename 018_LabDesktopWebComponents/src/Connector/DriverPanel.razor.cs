@@ -1181,13 +1181,13 @@ public class DriverPanel : ComponentBase
                 builder.CloseComponent();
             }
 
-            // HTTP push and LoRaWAN are mutually exclusive kinds, and each gets the inbound access
+            // OCPP and LoRaWAN are mutually exclusive kinds, and each gets the inbound access
             // card for its own server. A missing driver gets neither card.
-            if (Driver.Kind == DriverKind.HttpPush && !Driver.IsDriverMissing)
+            if (Driver.Kind == DriverKind.Ocpp && !Driver.IsDriverMissing)
             {
                 builder.OpenComponent<InboundEquipmentAccessCard>(260);
                 builder.AddComponentParameter(261, "Page", Page);
-                builder.AddComponentParameter(262, "Server", InboundEquipmentServer.HttpPush);
+                builder.AddComponentParameter(262, "Server", InboundEquipmentServer.Ocpp);
                 builder.CloseComponent();
             }
             else if (Driver.Kind == DriverKind.LoRaWan && !Driver.IsDriverMissing)

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Lab.Desktop.Application.Presentation.Connector;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
+using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Settings.Abstractions;
 using Lab.Desktop.Web.Resources;
@@ -128,11 +129,11 @@ public partial class EquipmentAccessCard
         }
         catch (IOException)
         {
-            Feed.Report(L["Equipment_ImportTooLarge", file.Name], error: true);
+            Feed.Report(L["Equipment_ImportTooLarge", file.Name], isError: true);
         }
         catch (Exception ex)
         {
-            Feed.Report(L["Clients_ImportFailed", file.Name, ConnectorRefusalText.Of(ex, ConnectorText)], error: true);
+            Feed.Report(L["Clients_ImportFailed", file.Name, ConnectorRefusalText.Of(ex, ConnectorText)], isError: true);
         }
         finally
         {
@@ -184,7 +185,7 @@ public partial class EquipmentAccessCard
         }
         catch (Exception ex)
         {
-            Feed.Report(L["Clients_DiscardFailed", ConnectorRefusalText.Of(ex, ConnectorText)], error: true);
+            Feed.Report(L["Clients_DiscardFailed", ConnectorRefusalText.Of(ex, ConnectorText)], isError: true);
         }
         finally
         {
@@ -213,7 +214,7 @@ public partial class EquipmentAccessCard
         }
         catch (Exception ex)
         {
-            Feed.Report(L["Equipment_ChangeFailed", ConnectorRefusalText.Of(ex, ConnectorText)], error: true);
+            Feed.Report(L["Equipment_ChangeFailed", ConnectorRefusalText.Of(ex, ConnectorText)], isError: true);
         }
         finally
         {
@@ -227,7 +228,7 @@ public partial class EquipmentAccessCard
         // specific reasons below.
         if (!Page.CanConfigureConnector)
         {
-            Feed.Report(Pages.Connector.ConnectorConfigureDeniedMessage(Page.Text), error: true);
+            Feed.Report(Pages.Connector.ConnectorConfigureDeniedMessage(Page.Text), isError: true);
             return false;
         }
 
@@ -237,7 +238,7 @@ public partial class EquipmentAccessCard
         }
 
         // Falls back to a generic refusal when no specific reason applies.
-        Feed.Report(EquipmentAccessActionTooltip ?? L["Equipment_ChangeRefused"], error: true);
+        Feed.Report(EquipmentAccessActionTooltip ?? L["Equipment_ChangeRefused"], isError: true);
         return false;
     }
 
@@ -278,4 +279,17 @@ public partial class EquipmentAccessCard
             "the reviewed equipment's row is highlighted but not scrolled into view",
             () => JS.InvokeVoidAsync("fentatiaScrollSpy.reveal", EquipmentReviewRowId(fingerprint)).AsTask());
     }
+
+    private Task ApproveEquipmentAsync(string fingerprint, string displayName) =>
+        RunEquipmentDecisionAsync(fingerprint, displayName, EquipmentTrust.ApproveAsync, L["Equipment_Approved", displayName]);
+
+    private Task BlockEquipmentAsync(string fingerprint, string displayName) =>
+        RunEquipmentDecisionAsync(fingerprint, displayName, EquipmentTrust.BlockAsync, L["Equipment_Blocked", displayName]);
+
+    private Task UnblockEquipmentAsync(string fingerprint, string displayName) =>
+        RunEquipmentDecisionAsync(fingerprint, displayName, EquipmentTrust.UnblockAsync, L["Equipment_Unblocked", displayName]);
+
+    /// <summary>When and by whom the server's certificate was decided on.</summary>
+    private string EquipmentDecisionText(OpcUaServerCertificateInfo server) =>
+        CertificateRoster.DecisionText(server.DecisionUtc, server.DecisionBy, L, Localization);
 }

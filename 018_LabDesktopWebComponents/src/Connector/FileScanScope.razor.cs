@@ -117,7 +117,7 @@ public class FileScanScope : ComponentBase
             builder.AddAttribute(43, "class", "ui-field-stack");
             builder.OpenComponent<LabelledField>(44);
             builder.AddComponentParameter(45, "Label",
-                (string)(Page.FileScanMode == FileDeviceMode.Pattern ? L["File_PatternLabel"] : L["File_NameLabel"]));
+                (string)(Page.FileScanMode == FileDeviceMode.Inbox ? L["File_PatternLabel"] : L["File_NameLabel"]));
             builder.AddComponentParameter(46, "LabelClass", "cn-field-label");
             builder.AddAttribute(47, "ChildContent", (RenderFragment)(field =>
             {

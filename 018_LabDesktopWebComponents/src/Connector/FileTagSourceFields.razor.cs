@@ -150,8 +150,8 @@ public class FileTagSourceFields : ComponentBase
         // address block, whether or not that block rendered.
         __builder.CloseElement(); // outer Source div
 
-        // This note depends only on the source being WholeLine, not on any Show* flag.
-        if (Tag.FileSource == FileTagSource.WholeLine)
+        // This note depends only on the source being Lines, not on any Show* flag.
+        if (Tag.FileSource == FileTagSource.Lines)
         {
             __builder.OpenElement(27, "div");
             __builder.AddAttribute(28, "style", "font-size:var(--font-size-eyebrow);color:var(--color-text-secondary);margin-top:var(--space-2)");
@@ -413,8 +413,8 @@ public class FileTagSourceFields : ComponentBase
             __builder.AddMarkupContent(155, "\r\n            ");
             __builder.OpenElement(156, "div");
             __builder.AddAttribute(157, "style", "font-size:var(--font-size-eyebrow);color:var(--color-text-secondary);margin-top:var(--space-2)");
-            // Any mode other than Append shows the replace note.
-            __builder.AddContent(158, (string)(Tag.FileWriteMode == FileWriteMode.Append ? L["FileTag_AppendNote"] : L["FileTag_ReplaceNote"]));
+            // Any mode other than AppendLine shows the replace note.
+            __builder.AddContent(158, (string)(Tag.FileWriteMode == FileWriteMode.AppendLine ? L["FileTag_AppendNote"] : L["FileTag_ReplaceNote"]));
             __builder.CloseElement();
             // This closes only the inner div that holds the write-mode picker and its note. The
             // outer Write Mode wrapper stays open so the template field can sit in the same row.
@@ -453,9 +453,9 @@ public class FileTagSourceFields : ComponentBase
             __builder.CloseElement(); // outer Write Mode div
         }
 
-        // This note shows only for a File tag that takes its value from a referenced file and is
-        // not read-only, so writes are possible.
-        if (Tag.IsFile && Tag.FileSource == FileTagSource.ReferencedFile && Tag.AccessType != TagAccessType.ReadOnly)
+        // This note shows only for a File tag that takes the file's name and is not read-only, so
+        // writes are possible.
+        if (Tag.IsFile && Tag.FileSource == FileTagSource.Name && Tag.AccessType != TagAccessType.ReadOnly)
         {
             __builder.OpenElement(174, "div");
             __builder.AddAttribute(175, "style", "font-size:var(--font-size-eyebrow);color:var(--color-text-secondary);margin-top:var(--space-2)");

@@ -38,16 +38,16 @@ public partial class GenericDeviceCards : ComponentBase
       Page.CommitDeviceEdit(Device);
    }
 
-   // Un fin de mensaje distinto de ninguno deja la ubicación del checksum en ninguna.
+   // Un fin de mensaje distinto del terminador deja la ubicación del checksum antes del fin.
    private void SetMessageEnd(GenericMessageEnd end) => Set(() =>
    {
       Device.GenericMessageEnd = end;
 
-      // Only a message end of None keeps the current checksum placement; any other end resets it
-      // to None.
-      if (end != GenericMessageEnd.None)
+      // Only a terminator end keeps the current checksum placement (a checksum after the end needs
+      // a terminator); any other end resets it to BeforeEnd.
+      if (end != GenericMessageEnd.Terminator)
       {
-         Device.GenericChecksumPlacement = GenericChecksumPlacement.None;
+         Device.GenericChecksumPlacement = GenericChecksumPlacement.BeforeEnd;
       }
    });
 

@@ -559,11 +559,11 @@ public partial class InboundEquipmentAccessCard : ObservingComponent
         }
         catch (IOException)
         {
-            Feed.Report(L["Equipment_ImportTooLarge", file.Name], severe: true);
+            Feed.Report(L["Equipment_ImportTooLarge", file.Name], isError: true);
         }
         catch (Exception refusal)
         {
-            Feed.Report(L["Clients_ImportFailed", file.Name, ConnectorRefusalText.Of(refusal, ConnectorText)], severe: true);
+            Feed.Report(L["Clients_ImportFailed", file.Name, ConnectorRefusalText.Of(refusal, ConnectorText)], isError: true);
         }
         finally
         {
@@ -577,7 +577,7 @@ public partial class InboundEquipmentAccessCard : ObservingComponent
     {
         // Revoking always asks for confirmation first. If the operator cancels, nothing is
         // reported or changed.
-        if (!await _revokeConfirm.ConfirmAsync(L["Equipment_RevokeConfirmBody", displayName])) return;
+        if (!await _revokeConfirm.ConfirmAsync(L["Equipment_RevokeConfirmTitle", displayName], L["Equipment_RevokeConfirmBody", displayName])) return;
         await RunDecisionAsync(
             fingerprint,
             displayName,
@@ -610,7 +610,7 @@ public partial class InboundEquipmentAccessCard : ObservingComponent
         }
         catch (Exception refusal)
         {
-            Feed.Report(L["Clients_DiscardFailed", ConnectorRefusalText.Of(refusal, ConnectorText)], severe: true);
+            Feed.Report(L["Clients_DiscardFailed", ConnectorRefusalText.Of(refusal, ConnectorText)], isError: true);
         }
         finally
         {
@@ -644,7 +644,7 @@ public partial class InboundEquipmentAccessCard : ObservingComponent
         }
         catch (Exception refusal)
         {
-            Feed.Report(L["Equipment_ChangeFailed", ConnectorRefusalText.Of(refusal, ConnectorText)], severe: true);
+            Feed.Report(L["Equipment_ChangeFailed", ConnectorRefusalText.Of(refusal, ConnectorText)], isError: true);
         }
         finally
         {
@@ -663,11 +663,24 @@ public partial class InboundEquipmentAccessCard : ObservingComponent
         // the tooltip reason, or falls back to a general refusal text.
         if (!Page.CanConfigureConnector)
         {
-            Feed.Report(Pages.Connector.ConnectorConfigureDeniedMessage(Page.Text), severe: true);
+            Feed.Report(Pages.Connector.ConnectorConfigureDeniedMessage(Page.Text), isError: true);
             return false;
         }
         if (CanChangeAccess && !_busy) return true;
-        Feed.Report(AccessActionTooltip ?? L["Equipment_ChangeRefused"], severe: true);
+        Feed.Report(AccessActionTooltip ?? L["Equipment_ChangeRefused"], isError: true);
         return false;
     }
+
+    private Task ApproveAsync(string fingerprint, string displayName) =>
+        RunDecisionAsync(fingerprint, displayName, Trust.ApproveAsync, L["Equipment_Approved", displayName]);
+
+    private Task BlockAsync(string fingerprint, string displayName) =>
+        RunDecisionAsync(fingerprint, displayName, Trust.BlockAsync, L["Equipment_Blocked", displayName]);
+
+    private Task UnblockAsync(string fingerprint, string displayName) =>
+        RunDecisionAsync(fingerprint, displayName, Trust.UnblockAsync, L["Equipment_Unblocked", displayName]);
+
+    /// <summary>When and by whom the certificate was decided on.</summary>
+    private string DecisionText(InboundEquipmentCertificateInfo certificate) =>
+        CertificateRoster.DecisionText(certificate.DecisionUtc, certificate.DecisionBy, L, Localization);
 }

@@ -202,17 +202,17 @@ public class MatterPairingPanel : ComponentBase
             // The dots are hidden from assistive tech; the status line below, in a polite live
             // region, is what gets announced.
             builder.AddAttribute(100, "aria-hidden", "true");
-            builder.AddContent(101, Step(MatterPairingStage.Validate, L["Pairing_StepValidate"]));
+            builder.AddContent(101, Step(MatterPairingStage.Validating, L["Pairing_StepValidate"]));
             builder.AddMarkupContent(102, "\r\n                ");
-            builder.AddContent(103, Step(MatterPairingStage.Discover, L["Pairing_StepFind"]));
+            builder.AddContent(103, Step(MatterPairingStage.SearchingBluetooth, L["Pairing_StepFind"]));
             builder.AddMarkupContent(104, "\r\n                ");
-            builder.AddContent(105, Step(MatterPairingStage.Pair, L["Pairing_StepPair"]));
+            builder.AddContent(105, Step(MatterPairingStage.Pairing, L["Pairing_StepPair"]));
             builder.AddMarkupContent(106, "\r\n                ");
-            // Only five steps are drawn; ProvisionNetwork has no dot of its own and lights the
-            // JoinNetwork step instead.
-            builder.AddContent(107, Step(MatterPairingStage.JoinNetwork, L["Pairing_StepJoinNetwork"]));
+            // Only five steps are drawn; ConfiguringNetwork has no dot of its own and lights the
+            // WaitingForNetwork step instead.
+            builder.AddContent(107, Step(MatterPairingStage.WaitingForNetwork, L["Pairing_StepJoinNetwork"]));
             builder.AddMarkupContent(108, "\r\n                ");
-            builder.AddContent(109, Step(MatterPairingStage.Save, L["Pairing_StepSave"]));
+            builder.AddContent(109, Step(MatterPairingStage.SavingFabric, L["Pairing_StepSave"]));
             builder.CloseElement();
             builder.AddMarkupContent(110, "\r\n            ");
             builder.OpenElement(111, "div");
@@ -270,7 +270,7 @@ public class MatterPairingPanel : ComponentBase
     {
         var reached = Page.IsMatterPairingStepReached(stage);
         var current = Page.CurrentMatterPairingStage == stage
-            || (stage == MatterPairingStage.JoinNetwork && Page.CurrentMatterPairingStage == MatterPairingStage.ProvisionNetwork);
+            || (stage == MatterPairingStage.WaitingForNetwork && Page.CurrentMatterPairingStage == MatterPairingStage.ConfiguringNetwork);
         builder.OpenElement(0, "div");
         // A step can be both reached and current; unset flags leave blank gaps in the class list,
         // which the browser ignores.

@@ -639,7 +639,7 @@ public class ModbusServerPanel : ObservingComponent
     private static StateDot.DotState FirewallDot(FirewallRuleState state) => state switch
     {
         FirewallRuleState.Allowed => StateDot.DotState.Success,
-        FirewallRuleState.Partial => StateDot.DotState.Caution,
+        FirewallRuleState.NotConfigured => StateDot.DotState.Caution,
         _ => StateDot.DotState.Neutral,
     };
 

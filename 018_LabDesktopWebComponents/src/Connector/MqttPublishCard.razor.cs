@@ -388,7 +388,7 @@ public partial class MqttPublishCard : ObservingComponent
                     (Func<TagAccessType, string>)(access => ConnectorOptionNames.For(access, LayerText)));
                 content.AddComponentParameter(169, "ValueSelector", (Func<TagAccessType, TagAccessType>)(access => access));
                 content.AddComponentParameter(170, "OptionDisabled",
-                    (Func<TagAccessType, bool>)(access => access != TagAccessType.Read && !Workspace.SourceTakesWrites(row)));
+                    (Func<TagAccessType, bool>)(access => access != TagAccessType.ReadOnly && !Workspace.SourceTakesWrites(row)));
                 content.AddComponentParameter(171, "OptionTooltip",
                     (Func<TagAccessType, string?>)(access => AccessOptionTooltip(row, access)));
                 content.AddComponentParameter(172, "Value", row.Access);
@@ -438,6 +438,10 @@ public partial class MqttPublishCard : ObservingComponent
         }
         builder.CloseElement();
     }
+
+    /// <summary>Whether the broker's prefix is one its validation refuses (empty or holding a wildcard).</summary>
+    private bool PrefixRefused =>
+        MqttPublishTopic.Check(MqttPublishTopic.NormalizePrefix(Broker.PublishTopicPrefix)) is not null;
 
     /// <summary>The topic prefix's edit, under the authoring role's gate.</summary>
     private void SetPrefix(string value)
@@ -516,7 +520,7 @@ public partial class MqttPublishCard : ObservingComponent
     /// than letting the choice end in an error message.
     /// </summary>
     private string? AccessOptionTooltip(MqttPublishRow row, TagAccessType access) =>
-        access == TagAccessType.Read || Workspace.SourceTakesWrites(row)
+        access == TagAccessType.ReadOnly || Workspace.SourceTakesWrites(row)
             ? null
             : L[nameof(MqttPublishStrings.Row_SourceTakesNoWrites)].Value;
 

@@ -138,15 +138,15 @@ public partial class OpcUaClientAccessCard : ObservingComponent
 
     private DotState FirewallDot => _firewallState switch
     {
-        FirewallRuleState.RequiredMissing => DotState.Caution,
-        FirewallRuleState.Ready => DotState.Success,
+        FirewallRuleState.NotConfigured => DotState.Caution,
+        FirewallRuleState.Allowed => DotState.Success,
         _ => DotState.Neutral,
     };
 
     private string FirewallStatusText => _firewallState switch
     {
-        FirewallRuleState.Ready => L["Clients_FirewallAllowed", ServerConfig.Port],
-        FirewallRuleState.RequiredMissing => L["Clients_FirewallNotConfigured", ServerConfig.Port],
+        FirewallRuleState.Allowed => L["Clients_FirewallAllowed", ServerConfig.Port],
+        FirewallRuleState.NotConfigured => L["Clients_FirewallNotConfigured", ServerConfig.Port],
         FirewallRuleState.Unsupported => L["Clients_FirewallUnsupported"],
         _ => L["Firewall_Unknown"],
     };
@@ -154,7 +154,7 @@ public partial class OpcUaClientAccessCard : ObservingComponent
     /// <summary>
     /// The fix button is offered only when the rule is known to be required and is missing.
     /// </summary>
-    private bool ShowFirewallAction => _firewallState == FirewallRuleState.RequiredMissing;
+    private bool ShowFirewallAction => _firewallState == FirewallRuleState.NotConfigured;
 
     /// <summary>The notice for a full review list, worded by how many client identities were
     /// dropped while the list was full.</summary>
@@ -394,7 +394,7 @@ public partial class OpcUaClientAccessCard : ObservingComponent
     {
         try
         {
-            _firewallState = await Firewall.GetStateAsync(StationFirewallRule.OpcUaTcpServer, ServerConfig.Port, CancellationToken.None);
+            _firewallState = await Firewall.GetStateAsync(StationFirewallRule.OpcUa, ServerConfig.Port, CancellationToken.None);
         }
         catch
         {
@@ -414,8 +414,8 @@ public partial class OpcUaClientAccessCard : ObservingComponent
         {
             // The state returned by AllowAsync replaces the current one, so the button stays
             // visible only while the rule is still missing.
-            _firewallState = await Firewall.AllowAsync(StationFirewallRule.OpcUaTcpServer, ServerConfig.Port, CancellationToken.None);
-            if (_firewallState == FirewallRuleState.Ready)
+            _firewallState = await Firewall.AllowAsync(StationFirewallRule.OpcUa, ServerConfig.Port, CancellationToken.None);
+            if (_firewallState == FirewallRuleState.Allowed)
                 Feed.Report(L["Clients_FirewallApplied", ServerConfig.Port].Value, false);
             else
                 Feed.Report(FirewallStatusText, true);
@@ -463,4 +463,17 @@ public partial class OpcUaClientAccessCard : ObservingComponent
             "the reviewed client's row is highlighted but not scrolled into view",
             () => JS.InvokeVoidAsync("fentatiaScrollSpy.reveal", ClientReviewRowId(fingerprint)).AsTask());
     }
+
+    private Task TrustClientAsync(string fingerprint, string displayName) =>
+        RunClientDecisionAsync(fingerprint, displayName, ClientTrust.TrustAsync, L["Clients_Trusted", displayName].Value);
+
+    private Task BlockClientAsync(string fingerprint, string displayName) =>
+        RunClientDecisionAsync(fingerprint, displayName, ClientTrust.BlockAsync, L["Clients_Blocked", displayName].Value);
+
+    private Task UnblockClientAsync(string fingerprint, string displayName) =>
+        RunClientDecisionAsync(fingerprint, displayName, ClientTrust.UnblockAsync, L["Clients_Unblocked", displayName].Value);
+
+    /// <summary>When and by whom the client's certificate was decided on.</summary>
+    private string DecisionText(OpcUaClientCertificateInfo client) =>
+        CertificateRoster.DecisionText(client.DecisionUtc, client.DecisionBy, L, Localization);
 }

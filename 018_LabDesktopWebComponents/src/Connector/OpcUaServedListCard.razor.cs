@@ -230,7 +230,7 @@ public class OpcUaServedListCard : Shared.ObservingComponent
                 // Read is always offered; every other access mode is greyed out when the source
                 // takes no writes, so the current value can still be shown while being impossible
                 // to choose.
-                content.AddComponentParameter(99, "OptionDisabled", new Func<TagAccessType, bool>(access => access != TagAccessType.Read && !Workspace.SourceTakesWrites(row)));
+                content.AddComponentParameter(99, "OptionDisabled", new Func<TagAccessType, bool>(access => access != TagAccessType.ReadOnly && !Workspace.SourceTakesWrites(row)));
                 content.AddComponentParameter(100, "OptionTooltip", new Func<TagAccessType, string?>(access => AccessOptionTooltip(row, access)));
                 content.AddComponentParameter(101, "Value", row.Access);
                 content.AddComponentParameter(102, "ValueChanged", EventCallback.Factory.Create<TagAccessType>(this, v =>
@@ -308,7 +308,7 @@ public class OpcUaServedListCard : Shared.ObservingComponent
     /// step with the OptionDisabled rule.
     /// </summary>
     private string? AccessOptionTooltip(OpcUaServedRow row, TagAccessType access) =>
-        access == TagAccessType.Read || Workspace.SourceTakesWrites(row)
+        access == TagAccessType.ReadOnly || Workspace.SourceTakesWrites(row)
             ? null
             : L["Row_SourceTakesNoWrites"].Value;
 

@@ -71,7 +71,7 @@ public class OpcUaServerRow : ObservingComponent
     {
         ConnectionHealth.Online => StateDot.DotState.Success,
         ConnectionHealth.Partial => StateDot.DotState.Caution,
-        ConnectionHealth.Refused => StateDot.DotState.Critical,
+        ConnectionHealth.Offline => StateDot.DotState.Critical,
         _ => StateDot.DotState.Neutral,
     };
 }

@@ -78,9 +78,9 @@ public partial class SerialLinePanel
     /// </summary>
     private static StateDot.DotState HealthDot(ConnectionHealth health) => health switch
     {
-        ConnectionHealth.Success => StateDot.DotState.Success,
+        ConnectionHealth.Online => StateDot.DotState.Success,
         ConnectionHealth.Partial => StateDot.DotState.Caution,
-        ConnectionHealth.Critical => StateDot.DotState.Critical,
+        ConnectionHealth.Offline => StateDot.DotState.Critical,
         _ => StateDot.DotState.Neutral,
     };
 

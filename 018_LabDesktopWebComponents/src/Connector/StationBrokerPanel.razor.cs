@@ -209,11 +209,11 @@ public partial class StationBrokerPanel : ObservingComponent
         await InvokeAsync(StateHasChanged);
     }
 
-    private bool ShowFirewallAction => _firewallState == FirewallRuleState.Missing;
+    private bool ShowFirewallAction => _firewallState == FirewallRuleState.NotConfigured;
 
     private DotState FirewallDot => _firewallState switch
     {
-        FirewallRuleState.Missing => DotState.Caution,
+        FirewallRuleState.NotConfigured => DotState.Caution,
         FirewallRuleState.Allowed => DotState.Success,
         _ => DotState.Neutral
     };
@@ -221,7 +221,7 @@ public partial class StationBrokerPanel : ObservingComponent
     private string FirewallStatusText => _firewallState switch
     {
         FirewallRuleState.Allowed => L["Firewall_Allowed", Workspace.Port].Value,
-        FirewallRuleState.Missing => L["Firewall_NotConfigured", Workspace.Port].Value,
+        FirewallRuleState.NotConfigured => L["Firewall_NotConfigured", Workspace.Port].Value,
         FirewallRuleState.Unsupported => L["Firewall_Unsupported"].Value,
         _ => L["Firewall_Unknown"].Value
     };
@@ -243,7 +243,7 @@ public partial class StationBrokerPanel : ObservingComponent
         try
         {
             // Any failure to read the rule is shown as Unknown rather than breaking the panel.
-            _firewallState = await Firewall.GetStateAsync(StationFirewallRule.BrokerInbound, Workspace.Port, CancellationToken.None);
+            _firewallState = await Firewall.GetStateAsync(StationFirewallRule.MqttBroker, Workspace.Port, CancellationToken.None);
         }
         catch
         {
@@ -263,7 +263,7 @@ public partial class StationBrokerPanel : ObservingComponent
         var reason = FirewallActionReason;
         if (reason is not null)
         {
-            Feed.Report(reason, error: true);
+            Feed.Report(reason, isError: true);
             return;
         }
 
@@ -277,18 +277,18 @@ public partial class StationBrokerPanel : ObservingComponent
 
         try
         {
-            _firewallState = await Firewall.AllowAsync(StationFirewallRule.BrokerInbound, port, CancellationToken.None);
+            _firewallState = await Firewall.AllowAsync(StationFirewallRule.MqttBroker, port, CancellationToken.None);
             if (_firewallState == FirewallRuleState.Allowed)
                 Feed.Report(L["Firewall_Applied", port].Value);
             else
-                Feed.Report(FirewallStatusText, error: true);
+                Feed.Report(FirewallStatusText, isError: true);
         }
         catch (Exception ex)
         {
             // After an exception the rule's real state is not known, so it is shown as Unknown
             // rather than Missing.
             _firewallState = FirewallRuleState.Unknown;
-            Feed.Report(L["Firewall_Failed", ex.Message].Value, error: true);
+            Feed.Report(L["Firewall_Failed", ex.Message].Value, isError: true);
         }
         finally
         {
@@ -302,7 +302,7 @@ public partial class StationBrokerPanel : ObservingComponent
     private static DotState HealthDot(ConnectionHealth health) => health switch
     {
         ConnectionHealth.Online => DotState.Success,
-        ConnectionHealth.Connecting => DotState.Caution,
+        ConnectionHealth.Partial => DotState.Caution,
         ConnectionHealth.Offline => DotState.Critical,
         _ => DotState.Neutral
     };

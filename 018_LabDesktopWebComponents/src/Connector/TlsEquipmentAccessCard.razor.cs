@@ -908,4 +908,17 @@ public partial class TlsEquipmentAccessCard : ObservingComponent
         builder.AddComponentReferenceCapture(345, dialog => _discardConfirm = (ConfirmDialog)dialog);
         builder.CloseComponent();
     }
+
+    private Task ApproveAsync(string fingerprint, string displayName) =>
+        RunDecisionAsync(fingerprint, displayName, Trust.ApproveAsync, L["Equipment_Approved", displayName]);
+
+    private Task BlockAsync(string fingerprint, string displayName) =>
+        RunDecisionAsync(fingerprint, displayName, Trust.BlockAsync, L["Equipment_Blocked", displayName]);
+
+    private Task UnblockAsync(string fingerprint, string displayName) =>
+        RunDecisionAsync(fingerprint, displayName, Trust.UnblockAsync, L["Equipment_Unblocked", displayName]);
+
+    /// <summary>When and by whom the certificate was decided on.</summary>
+    private string DecisionText(TlsEquipmentCertificateInfo certificate) =>
+        CertificateRoster.DecisionText(certificate.DecisionUtc, certificate.DecisionBy, L, Localization);
 }

@@ -31,16 +31,16 @@ public partial class TwoPointStageAssistant
 
     /// <summary>Session created once for the first render and exposed only to this component's markup methods.</summary>
     private TwoPointAssistantSession Session => _session ??= new(Stage);
-    /// <summary>True only for the Final stage, whose preview adds the final value column.</summary>
-    private bool ShowFinal => Stage is NumericTransformStage.Final;
+    /// <summary>True only for the Scale stage (the last of the pipeline), whose preview adds the final value column.</summary>
+    private bool ShowFinal => Stage is NumericTransformStage.Scale;
     /// <summary>True while any retained textbox contains text rejected by locale parsing.</summary>
     private bool HasInvalidText => !_point1ExpectedValid || !_point1ReadValid || !_point2ExpectedValid || !_point2ReadValid;
     /// <summary>True when the draft supplies both expected/read pairs.</summary>
     private bool InputsComplete => Session is { Point1Expected: not null, Point1Read: not null, Point2Expected: not null, Point2Read: not null };
     /// <summary>
-    /// Final takes captures from the scale basis; the other stages use calibration.
+    /// Scale takes captures from the scale basis; the other stages use calibration.
     /// </summary>
-    private string CaptureDescription => Stage is NumericTransformStage.Final
+    private string CaptureDescription => Stage is NumericTransformStage.Scale
         ? L["TwoPoint_CaptureUsesScale"]
         : L["TwoPoint_CaptureUsesCalibration"];
 
