@@ -28,7 +28,7 @@ public partial class Connector : ObservingComponent
     private Guid? _deviceScanDeviceId;
     private IReadOnlyList<DiscoveryRefusal>? _discoveryRefusedChannels;
     private DiscoveryProgress _discoveryCut;
-    private static readonly TimeSpan PrerequisiteScanPatience;
+    private static readonly TimeSpan PrerequisiteScanPatience = TimeSpan.FromSeconds(10);
     private FileDeviceMode _fileScanMode;
     private FileContentFormat _fileScanFormat;
     private DeviceFolderNode? _renamingFolder;
@@ -56,7 +56,7 @@ public partial class Connector : ObservingComponent
     private string? _clientReviewFingerprint;
     private string? _equipmentReviewFingerprint;
     private bool _opcUaBusy;
-    private static readonly TimeSpan DiscoveryCleanupNoticeDelay;
+    private static readonly TimeSpan DiscoveryCleanupNoticeDelay = TimeSpan.FromSeconds(2);
     private ConfirmDialog _confirm = default!;
     private ContextMenu _treeMenu = default!;
     private object? _selectedNode;
@@ -87,19 +87,19 @@ public partial class Connector : ObservingComponent
     private ServersFolderNode? _serversFolder;
     private IReadOnlyList<object>? _treeRoots;
     private ITreeExpansion? _expansion;
-    private static readonly string AddGlyph;
-    private static readonly string RefreshGlyph;
-    private static readonly string EnableGlyph;
-    private static readonly string DisableGlyph;
-    private static readonly string DeleteGlyph;
-    private static readonly string CopyGlyph;
-    private static readonly string DiscoverGlyph;
-    private static readonly string DismissGlyph;
-    private static readonly string FolderGlyph;
-    private static readonly string OpenGlyph;
-    private static readonly string MoveGlyph;
-    private static readonly string RenameGlyph;
-    private static readonly string TestGlyph;
+    private static readonly string AddGlyph = char.ConvertFromUtf32(0xE00D);
+    private static readonly string RefreshGlyph = char.ConvertFromUtf32(0xE16F);
+    private static readonly string EnableGlyph = char.ConvertFromUtf32(0xEE5F);
+    private static readonly string DisableGlyph = char.ConvertFromUtf32(0xF14F);
+    private static readonly string DeleteGlyph = char.ConvertFromUtf32(0xE667);
+    private static readonly string CopyGlyph = char.ConvertFromUtf32(0xE5D3);
+    private static readonly string DiscoverGlyph = char.ConvertFromUtf32(0xEFA3);
+    private static readonly string DismissGlyph = char.ConvertFromUtf32(0xE6CB);
+    private static readonly string FolderGlyph = NodeGlyphs.Folder;
+    private static readonly string OpenGlyph = char.ConvertFromUtf32(0xE48A);
+    private static readonly string MoveGlyph = char.ConvertFromUtf32(0xE10F);
+    private static readonly string RenameGlyph = char.ConvertFromUtf32(0xE82D);
+    private static readonly string TestGlyph = char.ConvertFromUtf32(0xEE5F);
 
     /// <summary>Adds a device under a driver: an RTU driver gets a serial line, an MQTT driver a broker, and a Matter driver
     /// opens pairing.</summary>
