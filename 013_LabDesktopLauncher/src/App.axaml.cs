@@ -166,7 +166,7 @@ public class App : Avalonia.Application
         AvaloniaXamlLoader.Load(this);
     }
 
-    private static void ConfigureServices(
+    internal static void ConfigureServices(
         HostBuilderContext context,
         IServiceCollection services,
         DemoProfilePolicy demoProfile)

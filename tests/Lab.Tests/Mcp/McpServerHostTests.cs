@@ -12,12 +12,14 @@ using Lab.Desktop.Domain.Features.Settings;
 using Lab.Desktop.Domain.Repository;
 using Lab.Desktop.Launcher.Core;
 using Lab.Tests.Database;
+using Lab.Tests.Startup;
 using Microsoft.Extensions.DependencyInjection;
 using ModelContextProtocol.Client;
 
 namespace Lab.Tests.Mcp;
 
 /// <summary>The agent endpoint as the program starts it: from the station's own container, on a free loopback port.</summary>
+[Collection(ProgramStartCollection.Name)]
 public sealed class McpServerHostTests : IAsyncLifetime
 {
     private readonly DatabaseHost.TestPaths _paths = new(Path.Combine(Path.GetTempPath(), "lab-mcp-" + Guid.NewGuid().ToString("N")));
@@ -26,6 +28,9 @@ public sealed class McpServerHostTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        // The endpoint's content root is the working directory, which another test's station may have left in a
+        // data root it deleted.
+        ProgramStartCollection.LeaveDataRoot();
         var services = new ServiceCollection();
         // What the launcher registers beside the application, its databases and the account.
         services.AddSingleton<IAppPaths>(_paths);

@@ -2,13 +2,15 @@ using System.Globalization;
 using System.Text.Json;
 using Lab.Desktop.Application.Models.Charting;
 using Lab.Desktop.Web.Charting;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace Lab.Desktop.Launcher.Core.Charting;
 
 /// <summary>
 /// Renders a chart to PNG in the shell's own web surface: the chart's ECharts options (as the pages build them) are
 /// mounted on a detached element off screen, drawn without animation, read back as a PNG data URL and removed.
-/// Null while the surface is not ready or when the page holds no chart helper.
+/// Null while the surface is not ready or when the page holds no chart helper. The bridge is the main window, whose
+/// web host reaches this renderer through the report services, so it is resolved at first use, not at construction.
 /// </summary>
 internal sealed class ShellChartImageRenderer : IChartImageRenderer
 {
@@ -16,13 +18,16 @@ internal sealed class ShellChartImageRenderer : IChartImageRenderer
     private static readonly TimeSpan ReadyPoll = TimeSpan.FromMilliseconds(250);
     private static readonly TimeSpan ReadyLimit = TimeSpan.FromSeconds(60);
 
-    private readonly IShellChartBridge _bridge;
+    private readonly IServiceProvider _services;
+    private IShellChartBridge? _bridge;
 
-    public ShellChartImageRenderer(IShellChartBridge bridge) => _bridge = bridge;
+    public ShellChartImageRenderer(IServiceProvider services) => _services = services;
+
+    private IShellChartBridge Bridge => _bridge ??= _services.GetRequiredService<IShellChartBridge>();
 
     public async Task<byte[]?> RenderPngAsync(ChartSpec spec, int width, int height, bool dark, CancellationToken cancellationToken = default)
     {
-        if (!_bridge.IsReady || width <= 0 || height <= 0)
+        if (!Bridge.IsReady || width <= 0 || height <= 0)
         {
             return null;
         }
@@ -40,7 +45,7 @@ internal sealed class ShellChartImageRenderer : IChartImageRenderer
             "}finally{window.fentatiaChart.dispose(el);el.remove();}})()";
 
         cancellationToken.ThrowIfCancellationRequested();
-        string? url = await _bridge.ExecuteScriptAsync(script);
+        string? url = await Bridge.ExecuteScriptAsync(script);
         if (url is null || !url.StartsWith(PngPrefix, StringComparison.Ordinal))
         {
             return null;
@@ -53,7 +58,7 @@ internal sealed class ShellChartImageRenderer : IChartImageRenderer
     public async Task<bool> WaitUntilReadyAsync(CancellationToken cancellationToken = default)
     {
         var waited = TimeSpan.Zero;
-        while (!_bridge.IsReady)
+        while (!Bridge.IsReady)
         {
             if (waited >= ReadyLimit)
             {

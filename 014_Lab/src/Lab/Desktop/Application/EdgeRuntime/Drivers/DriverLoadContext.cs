@@ -31,8 +31,9 @@ public sealed class DriverLoadContext : AssemblyLoadContext
 
     /// <summary>
     /// Registers in <paramref name="registry"/> every driver found in <paramref name="folder"/> and its sub-folders
-    /// (one driver assembly each). A folder that does not exist holds no drivers; a driver that fails to load is
-    /// logged and skipped, so one broken driver keeps no other from loading.
+    /// (one driver assembly each: the one named as its sub-folder; the others beside it are that driver's libraries,
+    /// which may be another driver's assembly it builds on). A folder that does not exist holds no drivers; a driver
+    /// that fails to load is logged and skipped, so one broken driver keeps no other from loading.
     /// </summary>
     /// <returns>How many drivers were registered.</returns>
     public static int LoadProtocolDrivers(ProtocolDriverRegistry registry, string folder)
@@ -48,9 +49,17 @@ public sealed class DriverLoadContext : AssemblyLoadContext
         foreach (string path in Directory.EnumerateFiles(folder, DriverAssemblyPrefix + "*.dll", SearchOption.AllDirectories)
                      .OrderBy(path => path, StringComparer.OrdinalIgnoreCase))
         {
-            // A driver the station already holds in its own context (one built in) is not loaded a second time.
             string name = Path.GetFileNameWithoutExtension(path);
-            if (Default.Assemblies.Any(assembly => string.Equals(assembly.GetName().Name, name, StringComparison.OrdinalIgnoreCase)))
+            string? driverFolder = Path.GetDirectoryName(Path.GetFullPath(path));
+            if (!string.Equals(driverFolder, Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar), StringComparison.Ordinal)
+                && !string.Equals(Path.GetFileName(driverFolder), name, StringComparison.OrdinalIgnoreCase))
+            {
+                continue;
+            }
+
+            // A driver the station already holds (one built in, registered from its own context) is not loaded a
+            // second time.
+            if (registry.AllDrivers.Any(driver => string.Equals(driver.GetType().Assembly.GetName().Name, name, StringComparison.OrdinalIgnoreCase)))
             {
                 continue;
             }
