@@ -37,6 +37,7 @@ internal sealed class StationHost : IAsyncDisposable
 
     public static async Task<StationHost> StartAsync(bool web = false, bool builtInSimulated = false)
     {
+        LeaveDataRoot();
         var paths = new DatabaseHost.TestPaths(Path.Combine(Path.GetTempPath(), "lab-station-" + Guid.NewGuid().ToString("N")));
         IServiceCollection? registered = null;
         var host = Microsoft.Extensions.Hosting.Host.CreateDefaultBuilder()
@@ -73,6 +74,29 @@ internal sealed class StationHost : IAsyncDisposable
             await disposable.DisposeAsync();
         else
             Host.Dispose();
+        LeaveDataRoot(Paths.DataRoot);
         try { Directory.Delete(Paths.DataRoot, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+    }
+
+    /// <summary>
+    /// The station's OPC UA host moves the process's working directory into the data root, and a host builder reads
+    /// the working directory: a root is left before it is deleted, and a working directory another test deleted is
+    /// left before a host is built.
+    /// </summary>
+    internal static void LeaveDataRoot(string? root = null)
+    {
+        string current;
+        try
+        {
+            current = Directory.GetCurrentDirectory();
+        }
+        catch (IOException)
+        {
+            Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+            return;
+        }
+        if (root is not null && (current + Path.DirectorySeparatorChar).StartsWith(
+                Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+            Directory.SetCurrentDirectory(AppContext.BaseDirectory);
     }
 }
