@@ -28,7 +28,7 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
         __builder.AddMarkupContent(2381, "\r\n                    ");
         __builder.OpenComponent<ComboBox<ChartWindowMode, ChartWindowMode>>(2382);
         __builder.AddComponentParameter(2383, "Items", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<IReadOnlyList<ChartWindowMode>>(LineChartComponentViewModel.WindowModes));
-        __builder.AddComponentParameter(2384, "DisplaySelector", new Func<ChartWindowMode, string>(ShowLabel));
+        __builder.AddComponentParameter(2384, "DisplaySelector", new Func<ChartWindowMode, string>(WindowModeName));
         // The items are the enum values themselves, so the selected item is its own value.
         __builder.AddComponentParameter(2385, "ValueSelector", (Func<ChartWindowMode, ChartWindowMode>)((x) => x));
         __builder.AddComponentParameter(2386, "Value", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<ChartWindowMode>(lineChart.WindowMode));
@@ -39,15 +39,14 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
         __builder.AddAttribute(2389, "OptionMark", (RenderFragment<ChartWindowMode>)((mode) => (__builder3) =>
         {
             __builder3.OpenComponent<ChoiceMark>(3);
-            // Only Moves gets the drawn-window mark. Every other mode gets the live-readings mark,
+            // Only Rolling gets the drawn-window mark. Every other mode gets the live-readings mark,
             // so a new mode will fall into the second group unless it is added here.
-            __builder3.AddComponentParameter(4, "Option", mode == ChartWindowMode.Moves ? ChoiceSwitchMark.ShowADrawnWindow : ChoiceSwitchMark.ShowTheLiveReadingsOnTheirOwn);
+            __builder3.AddComponentParameter(4, "Option", mode == ChartWindowMode.Rolling ? ChoiceSwitchMark.ShowADrawnWindow : ChoiceSwitchMark.ShowTheLiveReadingsOnTheirOwn);
             __builder3.CloseComponent();
             __builder3.AddMarkupContent(5, "\r\n                    ");
             __builder3.OpenElement(6, "span");
-            // The option row passes the label from ShowLabel through GetText, while the box's
-            // display text uses ShowLabel directly.
-            __builder3.AddContent(7, GetText(ShowLabel(mode)));
+            // The option row shows the same WindowModeName text as the box.
+            __builder3.AddContent(7, WindowModeName(mode));
             __builder3.CloseElement();
         }
         ));
@@ -98,7 +97,7 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
         __builder.AddMarkupContent(2411, "\r\n                ");
         __builder.OpenComponent<ComboBox<SampleRetentionMode, SampleRetentionMode>>(2412);
         __builder.AddComponentParameter(2413, "Items", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<IReadOnlyList<SampleRetentionMode>>(LineChartComponentViewModel.RetentionModes));
-        __builder.AddComponentParameter(2414, "DisplaySelector", new Func<SampleRetentionMode, string>(RetentionLabel));
+        __builder.AddComponentParameter(2414, "DisplaySelector", new Func<SampleRetentionMode, string>(RetentionModeName));
         __builder.AddComponentParameter(2415, "ValueSelector", (Func<SampleRetentionMode, SampleRetentionMode>)((x) => x));
         __builder.AddComponentParameter(2416, "Value", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<SampleRetentionMode>(lineChart.RetentionMode));
         __builder.AddComponentParameter(2417, "ValueChanged", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<EventCallback<SampleRetentionMode>>(EventCallback.Factory.Create<SampleRetentionMode>(this, global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.CreateInferredEventCallback(this, __value => lineChart.RetentionMode = __value, lineChart.RetentionMode))));
@@ -277,7 +276,7 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
             __builder.AddMarkupContent(2528, "\r\n                    ");
             __builder.OpenComponent<ComboBox<ChartLegendPlacement, ChartLegendPlacement>>(2529);
             __builder.AddComponentParameter(2530, "Items", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<IReadOnlyList<ChartLegendPlacement>>(CategoricalChartComponentViewModel.LegendPlacements));
-            __builder.AddComponentParameter(2531, "DisplaySelector", new Func<ChartLegendPlacement, string>(LegendLabel));
+            __builder.AddComponentParameter(2531, "DisplaySelector", new Func<ChartLegendPlacement, string>(LegendName));
             __builder.AddComponentParameter(2532, "ValueSelector", (Func<ChartLegendPlacement, ChartLegendPlacement>)((x) => x));
             // The box shows the current placement, and picking one writes straight to the model
             // through ValueChanged.
@@ -287,15 +286,14 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
             __builder.AddAttribute(2536, "OptionMark", (RenderFragment<ChartLegendPlacement>)((placement) => (__builder3) =>
             {
                 __builder3.OpenComponent<ChoiceMark>(3503);
-                // Each placement supplies its own mark and name, so a new placement needs both
-                // MarkOption and MarkName to show correctly here.
-                __builder3.AddComponentParameter(3504, "Option", placement.MarkOption());
+                // The placement is its own mark, and LegendName gives its name, so a new placement
+                // needs an arm in both to show correctly here.
+                __builder3.AddComponentParameter(3504, "Option", placement);
                 __builder3.CloseComponent();
                 __builder3.AddMarkupContent(3505, "\r\n                        ");
                 __builder3.OpenElement(3506, "span");
-                // The name from MarkName goes through GetText, so what appears in the list is the
-                // translated text.
-                __builder3.AddContent(3507, GetText(placement.MarkName()));
+                // LegendName reads the localized text, so what appears in the list is translated.
+                __builder3.AddContent(3507, LegendName(placement));
                 __builder3.CloseElement();
             }
             ));

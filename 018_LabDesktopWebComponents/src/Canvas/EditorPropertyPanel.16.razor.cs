@@ -55,12 +55,16 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
             case KpiComponentViewModel kpi:
                 Section(builder, 60, "Prop_Data", content => BuildKpiAddressFields(content, kpi));
                 Section(builder, 70, "Prop_Format", content => content.AddContent(0, KpiFields(kpi)));
+                Section(builder, 73, "Prop_MiniChart", content => RenderKpiChartSection(content, kpi));
+                Section(builder, 76, "Prop_History", content => RenderKpiRetentionSection(content, kpi));
                 ScaleBands(builder, 80, kpi.Bands, kpi.Target);
                 break;
 
             case ProgressComponentViewModel progress:
+                Section(builder, 85, "Prop_Content", content => RenderProgressLabelSection(content, progress));
                 Section(builder, 90, "Prop_Data", content => content.AddContent(0, ProgressAddressFields(progress)));
                 Section(builder, 100, "Prop_Format", content => content.AddContent(0, ProgressRangeFields(progress)));
+                Section(builder, 105, "Prop_Track", content => RenderProgressTrack(content, progress));
                 ScaleBands(builder, 110, progress.Bands, progress.Target);
                 break;
 
@@ -68,6 +72,24 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
                 Section(builder, 115, "Prop_Content", content => content.AddContent(0, ButtonLabelField(button)));
                 Section(builder, 120, "Prop_Action", content => content.AddContent(0, ButtonActionFields(button)));
                 Section(builder, 130, "Prop_ColorAndIcon", content => content.AddContent(0, ButtonAppearanceFields(button)));
+                break;
+
+            case ToggleComponentViewModel toggle:
+                Section(builder, 290, "Prop_Data", content => RenderToggleAddress(content, toggle));
+                Section(builder, 295, "Prop_Type", content => RenderToggleSize(content, toggle));
+                break;
+
+            case SelectorComponentViewModel selector:
+                Section(builder, 300, "Prop_Data", content => RenderSelectorAddress(content, selector));
+                Section(builder, 305, "Prop_Options", content => RenderSelectorChoices(content, selector));
+                Section(builder, 310, "Prop_Type", content => RenderSelectorSize(content, selector));
+                break;
+
+            case SliderComponentViewModel slider:
+                Section(builder, 315, "Prop_Data", content => RenderSliderAddress(content, slider));
+                Section(builder, 320, "Prop_Format", content => RenderSliderFormat(content, slider));
+                Section(builder, 325, "Prop_Travel", content => RenderSliderLimits(content, slider));
+                Section(builder, 330, "Prop_Type", content => RenderSliderSize(content, slider));
                 break;
 
             case StepKeysComponentViewModel step:
@@ -84,6 +106,7 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
                 break;
 
             case LedComponentViewModel led:
+                Section(builder, 225, "Prop_Data", content => RenderLedAddress(content, led));
                 Section(builder, 230, "Prop_State", content =>
                 {
                     foreach (var row in led.States.Rows)
@@ -103,6 +126,7 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
                 });
                 Section(builder, 250, "Prop_Chart", content =>
                 {
+                    RenderRollingWindowChart(content, line);
                     YAxisFields(content, this, line);
                     if (line.HasSecondaryAxis)
                     {
@@ -110,6 +134,21 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
                     }
                 });
                 Section(builder, 260, "Prop_Evaluation", content => PlotSourcesSection(content, this, line));
+                break;
+
+            case CategoricalChartComponentViewModel categorical:
+                // Bar and pie charts share the categorical editor: their categories, order and
+                // format, with their scale bands below.
+                builder.OpenComponent<EditorCategoricalChart>(270);
+                builder.AddComponentParameter(271, nameof(EditorCategoricalChart.Chart), categorical);
+                builder.AddComponentParameter(272, nameof(EditorCategoricalChart.Suggestions), Suggest(ApplicationDataType.Real));
+                builder.AddComponentParameter(273, nameof(EditorCategoricalChart.MaxSuggestions), MaxAddressSuggestions);
+                builder.CloseComponent();
+                if (categorical is BarChartComponentViewModel bar)
+                {
+                    Section(builder, 275, "Prop_Bars", content => RenderBarChartOptions(content, bar));
+                }
+                ScaleBands(builder, 280, categorical.Bands, null);
                 break;
 
             case SymbolComponentViewModel symbol:
