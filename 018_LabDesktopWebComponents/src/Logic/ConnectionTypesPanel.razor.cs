@@ -79,7 +79,7 @@ public class ConnectionTypesPanel : ComponentBase
         row.OpenElement(20, "code");
         row.AddContent(21, type.TypeKey);
         row.CloseElement();
-        if (type.IsCustomized)
+        if (type.IsOverridden)
         {
             row.OpenElement(22, "span");
             row.AddAttribute(23, "class", "lg-connection-type-custom");
@@ -180,7 +180,7 @@ public class ConnectionTypesPanel : ComponentBase
             row.AddAttribute(76, "class", "ui-btn ui-btn-default lg-connection-type-reset");
             // Restoring is disabled when the type is already at its default, since there is
             // nothing to undo.
-            row.AddAttribute(77, "disabled", !Page.CanEditConnectionTypes || !type.IsCustomized);
+            row.AddAttribute(77, "disabled", !Page.CanEditConnectionTypes || !type.IsOverridden);
             row.AddAttribute(78, "title", Page.ConnectionTypeResetTooltip(type));
             row.AddAttribute(79, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this,
                 () => Page.ResetConnectionTypeAsync(type.TypeKey)));

@@ -625,7 +625,7 @@ public class SymbolsPanel : ComponentBase
         SymbolBindKind.Translate => "Translate",
         SymbolBindKind.Scale => "Scale",
         SymbolBindKind.Stroke => "Stroke",
-        SymbolBindKind.SpinSpeed => "Spin (°/s)",
+        SymbolBindKind.Spin => "Spin (°/s)",
         SymbolBindKind.SpinEnabled => "Spin enabled",
         SymbolBindKind.FillColor => "Fill color",
         SymbolBindKind.StrokeColor => "Stroke color",

@@ -1,6 +1,7 @@
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Symbols;
 using Lab.Desktop.Application.Presentation.Logic;
+using Lab.Desktop.Domain.Features.Configuration;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Features.Settings.Abstractions;
@@ -197,6 +198,25 @@ public partial class Logic : ObservingComponent
     }
 
     /// <summary>
+    /// Writes the scheduled icon markup after the pause, while it is still the open draft's save or
+    /// the one a close detached; the selection then takes the stored row.
+    /// </summary>
+    private async Task SaveIconAfterDelayAsync(CancellationTokenSource owner, long session, Guid id, string name, string svg)
+    {
+        try
+        {
+            await Task.Delay(AssetAutosaveDelay, owner.Token);
+            if (session != _iconDraftSession && !IsDetachedIconAutosave(session, id)) return;
+            await State.SaveIconAsync(name, svg, id);
+            await InvokeAsync(() => ReconcileIconSelection(id));
+        }
+        catch (OperationCanceledException) { }
+        catch (ConfigurationNameException caught) { ReportAssetSaveError(caught); }
+        catch (StationReadOnlyException caught) { ReportAssetSaveError(caught); }
+        finally { owner.Dispose(); }
+    }
+
+    /// <summary>
     /// The field is cleared before Cancel so no other path can cancel or dispose the same source
     /// twice.
     /// </summary>
@@ -347,8 +367,8 @@ public partial class Logic : ObservingComponent
 
     /// <summary>Presentation state now supplied by AssetLibraryLayout.</summary>
     public AssetLibraryMode SymbolsMode => !_symbolEditorOpen
-        ? (SelectedSymbol is null ? AssetLibraryMode.Catalog : AssetLibraryMode.SelectedAsset)
-        : _symbolCreating ? AssetLibraryMode.Creating : AssetLibraryMode.Editing;
+        ? (SelectedSymbol is null ? AssetLibraryMode.Browse : AssetLibraryMode.Detail)
+        : _symbolCreating ? AssetLibraryMode.Create : AssetLibraryMode.Edit;
 
     /// <summary>Changes when the inspector changes between catalogue, creation, and editing.</summary>
     public string SymbolInspectorSourceKey => _symbolEditorOpen

@@ -145,8 +145,8 @@ public partial class Logic : ObservingComponent
     {
         try
         {
-            await Task.Delay(VariableListPresenter.AutoWriteDelay, owner.Token);
-            await State.SaveSymbolAsync(id, name, definition);
+            await Task.Delay(AssetAutosaveDelay, owner.Token);
+            await State.SaveSymbolAsync(name, definition, id);
 
             // The pending write counts as the current draft's only while its token was never
             // cancelled and no new draft session has started. Only then may it clear the creating
@@ -163,7 +163,7 @@ public partial class Logic : ObservingComponent
             {
                 // The default id is passed rather than the captured one, so the store decides
                 // where the picked definition lands. The inspector's pin is not touched.
-                await State.SaveSymbolAsync(default, name, definition);
+                await State.SaveSymbolAsync(name, definition, default);
                 PublishSetting();
             }
         }
@@ -172,6 +172,12 @@ public partial class Logic : ObservingComponent
         catch (StationReadOnlyException caught) { ReportAssetSaveError(caught); }
         finally { owner.Dispose(); }
     }
+
+    /// <summary>A delayed save finishes off the render thread: the page is redrawn on it.</summary>
+    private void PublishSetting() => _ = InvokeAsync(StateHasChanged);
+
+    /// <summary>A delayed asset save the store refused names its refusal in the feed.</summary>
+    private void ReportAssetSaveError(Exception caught) => _ = InvokeAsync(() => Report(caught, isError: true));
 
     private void CancelSymbolAutosave()
     {
@@ -240,8 +246,8 @@ public partial class Logic : ObservingComponent
     /// <summary>The active rendering mode: the editor while it is open, else
     /// the picked card's detail, else the list.</summary>
     public AssetLibraryMode ImagesMode => _imageEditorOpen
-        ? AssetLibraryMode.Editor
-        : _selectedAsset is not null ? AssetLibraryMode.Detail : AssetLibraryMode.List;
+        ? AssetLibraryMode.Edit
+        : _selectedAsset is not null ? AssetLibraryMode.Detail : AssetLibraryMode.Browse;
 
     /// <summary>The picked image as it appears where a process references
     /// it: under the images folder.</summary>
@@ -302,7 +308,7 @@ public partial class Logic : ObservingComponent
             // category's name.
             return extension is { Length: > 1 }
                 ? extension.TrimStart('.').ToUpperInvariant()
-                : ValueCategoryNames.For(ApplicationDataType.Unknown, Vocabulary);
+                : ValueCategoryNames.For(null, Vocabulary);
         }
     }
 
@@ -380,12 +386,9 @@ public partial class Logic : ObservingComponent
     }
 
     /// <summary>
-    /// Applies one engineering-asset manifest mutation with the same losslessness rule as the
-    /// process apply: clear the unhandled disk-full flag, run the mutation against the file's
-    /// present content, and on legacy damage or a disk-full refusal offer the explicit
-    /// JSON-only rewrite (which may notice out-of-band saves and ask again before overwriting
-    /// newer work). Every other failure stays relayed once in the existing catch handlers, and
-    /// the store's recovery announcement wins without a second report here.
+    /// Applies one engineering-asset mutation. A refusal the store raises (read-only station, a
+    /// name clash, a running Unit's lock, a file the store could not write) is relayed once in
+    /// the handlers below and leaves the result unrecorded.
     /// </summary>
     /// <remarks>
     /// The result flag lets import callers publish only a returned identity: every fault
@@ -396,7 +399,7 @@ public partial class Logic : ObservingComponent
         => (await TryEngineeringAssetMutationAsync(async () =>
         {
             await mutation();
-            return Unit.Value;
+            return true;
         }, interactive)).recorded;
 
     /// <inheritdoc cref="TryEngineeringAssetMutationAsync(Func{Task}, bool)"/>
@@ -405,80 +408,12 @@ public partial class Logic : ObservingComponent
     {
         try
         {
-            // The flag is cleared before the mutation, so a recovery raised by this attempt is the
-            // only one seen afterwards.
-            State.ClearUnhandledEngineeringRecovery();
             return (true, await mutation());
         }
-        catch (ConfigurationLegacyException)
+        catch (IOException caught)
         {
-            // Non-interactive callers get no prompt. They just receive a failed result without a
-            // report.
-            if (!interactive || !await _confirm.ConfirmAsync(L["Asset_UpgradeTitle"], L["Asset_UpgradeDetail"])) return (false, default);
-
-            try
-            {
-                // Only when the permanent client is still there to own the reconnect.
-                await EngineeringCircuitCoordinator.UpgradeEngineeringFormatAsync(() => State.UpgradeSavedFormatAsync());
-            }
-            catch (ConfigurationLegacyException)
-            {
-                Report(L["Asset_UpgradeNoChange"]);
-            }
-            catch (StationReadOnlyException caught)
-            {
-                Report(caught, isError: true);
-            }
-            catch (ConfigurationUpgradeException caught)
-            {
-                Report(caught, isError: true);
-            }
-
-            // Even after a successful format upgrade the original mutation is not re-run. The
-            // result stays unrecorded and the operator repeats the action.
-            return (false, default);
-        }
-        catch (IOException)
-        {
-            // Any IOException, including disk-full, is treated as a reason to offer the rewrite.
-            // Non-interactive callers again fail silently.
-            if (!interactive || !await _confirm.ConfirmAsync(L["Asset_FormatRewriteTitle"], L["Asset_FormatRewriteDetail"])) return (false, default);
-
-            try
-            {
-                await EngineeringCircuitCoordinator.UpgradeEngineeringFormatAsync(() => State.UpgradeSavedFormatAsync());
-                Report(L["Asset_FormatRewroteSaved"]);
-            }
-            catch (ConfigurationLegacyException)
-            {
-                Report(L["Asset_FormatRewriteNoChange"]);
-            }
-            catch (ConfigurationLegacyFormatUnchangedException)
-            {
-                Report(L["Asset_FormatRewroteNoChange"]);
-            }
-            catch (StationReadOnlyException caught)
-            {
-                Report(caught, isError: true);
-            }
-            catch (ConfigurationUpgradeException caught)
-            {
-                Report(caught, isError: true);
-            }
-            catch (ConfigurationNameException caught)
-            {
-                Report(caught, isError: true);
-            }
-            catch (ConfigurationOutOfSyncException)
-            {
-                Report(L["Asset_FormatOutOfSync"]);
-            }
-
-            return (false, default);
-        }
-        catch (ConfigurationOutOfSyncException)
-        {
-            Report(L["Asset_OutOfSync"]);
+            // The store could not write its file; the operator repeats the action once it can.
+            Report(caught, isError: true);
             return (false, default);
         }
         catch (StationReadOnlyException caught)
@@ -491,30 +426,10 @@ public partial class Logic : ObservingComponent
             Report(caught, isError: true);
             return (false, default);
         }
-        catch (ConfigurationMissingException)
+        catch (EngineeringLockedException)
         {
-            // The store has already announced the damage, restored the committed
-            // manifest and cancelled the failed working copy once.
-            return (false, default);
-        }
-        catch (ConfigurationRecoveryException)
-        {
-            // The working copy is gone too, so the startup recovery singleton owns this
-            // recovery notice. True if the async mutation API ever throws this directly,
-            // it still needs exactly the same once-only visibility.
-            Report(L["Engineering_Recovered"], isError: true);
-            return (false, default);
-        }
-        catch (EngineeringLockedException caught)
-        {
-            // The store already ran its retry steps first (unlock-and-retry for a
-            // foreign lock, the automatic transient retry for a sharing violation);
-            // what reaches here is the step that could not help, so the message
-            // says what the operator can actually do next.
-            Report(caught.IsUsersHolding
-                ? L["Asset_SaveLockedBackup", BackupsFolder.DisplayPath]
-                : L["Asset_ReserveLocked"],
-                failed: true);
+            // A running Unit holds the configuration; the message says what blocks the save.
+            Report(L["Asset_ReserveLocked"], isError: true);
             return (false, default);
         }
     }
@@ -754,7 +669,7 @@ public partial class Logic : ObservingComponent
             Report(result.Success
                 ? RunSucceededLine(result)
                 : L["Run_Failed", result.Error ?? string.Empty],
-                failed: !result.Success);
+                isError: !result.Success);
         }
         catch (StationReadOnlyException caught)
         {

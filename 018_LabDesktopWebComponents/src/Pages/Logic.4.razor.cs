@@ -222,13 +222,13 @@ public partial class Logic : ObservingComponent
     private (LogicSection Kind, Guid? FolderId)? OpenDefinitionPlace()
     {
         if (_selectedVariable is { } variable)
-            return (LogicSection.Variable, variable.FolderId);
+            return (LogicSection.Variables, variable.FolderId);
         if (_selectedAction is { } action)
-            return (LogicSection.Action, action.FolderId);
+            return (LogicSection.Actions, action.FolderId);
         if (_selectedTrigger is { } trigger)
-            return (LogicSection.Trigger, trigger.FolderId);
+            return (LogicSection.Triggers, trigger.FolderId);
         if (_selectedAlarm is { } alarm)
-            return (LogicSection.Alarm, alarm.FolderId);
+            return (LogicSection.Alarms, alarm.FolderId);
         return null;
     }
 
@@ -400,7 +400,7 @@ public partial class Logic : ObservingComponent
         // The lock reason wins over both the restore and the already-default hints.
         if (EngineeringLocked)
             return MutationBlockReason!;
-        return type.IsCustomized
+        return type.IsOverridden
             ? L["ConnectionType_RestoreTooltip", ConnectionTypeName(type)]
             : L["ConnectionType_AlreadyDefaultTooltip", ConnectionTypeName(type)];
     }
@@ -425,13 +425,13 @@ public partial class Logic : ObservingComponent
         {
             Report(
                 HexColor.FormatReason(Vocabulary),
-                surface: true);
+                isError: true);
             return;
         }
 
         await RunConnectionTypeCommandAsync(
             () => ConnectionTypes.UpdateAsync(
-                typeKey, color: normalized, thickness: null),
+                typeKey, color: normalized, strokeWidth: null),
             L["ConnectionType_ColorSaved"]);
     }
 
@@ -454,7 +454,7 @@ public partial class Logic : ObservingComponent
 
         await RunConnectionTypeCommandAsync(
             () => ConnectionTypes.UpdateAsync(
-                typeKey, color: null, thickness: thickness),
+                typeKey, color: null, strokeWidth: thickness),
             L["ConnectionType_ThicknessSaved"]);
     }
 
@@ -514,7 +514,7 @@ public partial class Logic : ObservingComponent
                 // own message.
                 Report(
                     DashboardRefusalText.Of(ex, ConnectionTypeRefusals) ?? ex.Message,
-                    surface: true);
+                    isError: true);
             }
         }
         finally
@@ -671,7 +671,7 @@ public partial class Logic : ObservingComponent
         // A name that would surface under one address prefix twice is
         // refused whole, not silently shadowed in the exchange surface.
         string? collision = State.AddressCollision(
-            LogicSection.Variable, draft.Id, draft.Name, draft.FolderId, LayerText);
+            LogicSection.Variables, draft.Id, draft.Name, draft.FolderId, LayerText);
         // The collision check runs before the expression check, so a clashing name is reported
         // even if the expression is also wrong.
         if (collision is not null)
@@ -697,7 +697,7 @@ public partial class Logic : ObservingComponent
             return L["Draft_NameRequired"];
 
         return State.AddressCollision(
-            LogicSection.Action, draft.Id, draft.Name, draft.FolderId, LayerText);
+            LogicSection.Actions, draft.Id, draft.Name, draft.FolderId, LayerText);
     }
 
     private string? ValidateActionDraft(ActionDefinition draft) =>
@@ -712,7 +712,7 @@ public partial class Logic : ObservingComponent
             return null;
 
         return State.AddressCollision(
-            LogicSection.Trigger, _selectedTrigger.Id, TriggerName.Trim(),
+            LogicSection.Triggers, _selectedTrigger.Id, TriggerName.Trim(),
             _selectedTrigger.FolderId, LayerText);
     }
 
@@ -747,7 +747,7 @@ public partial class Logic : ObservingComponent
         if (_selectedAlarm is { } current)
         {
             string? collision = State.AddressCollision(
-                LogicSection.Alarm, current.Id, name, current.FolderId, LayerText);
+                LogicSection.Alarms, current.Id, name, current.FolderId, LayerText);
             if (collision is not null)
                 return collision;
         }
@@ -824,7 +824,7 @@ public partial class Logic : ObservingComponent
     }
 
     public string VariableAddressText => ItemAddressText(
-        LogicRoot.Variable, State.Runtime.Folders,
+        LogicRoot.Variables, State.Runtime.Folders,
         _selectedVariable?.FolderId, Name, "Variable");
 
     public VariableKind Kind

@@ -77,7 +77,7 @@ public partial class Logic : ObservingComponent
         {
             _name = string.Empty;
             _kind = VariableKind.Expression;
-            _outputType = ApplicationDataType.Double;
+            _outputType = ApplicationDataType.Real;
             _unit = null;
             _description = null;
             _expression = string.Empty;
@@ -140,7 +140,7 @@ public partial class Logic : ObservingComponent
     // Where the action being edited SITS in the hierarchy: its section and real
     // folder path, which for an action outside every folder is the bare section
     // name.
-    public string ActionLocationText => ItemLocationText(SectionName(LogicSection.Action),
+    public string ActionLocationText => ItemLocationText(SectionName(LogicSection.Actions),
         State.Runtime.Folders, _selectedAction?.FolderId, ActionName, SharedText["Kind_Action"]);
 
     // ENABLED, SCRIPT and DESCRIPTION are STOREd fields, so each gets the change
@@ -219,7 +219,7 @@ public partial class Logic : ObservingComponent
 
     // Where the trigger being edited SITS: its section and real folder path, or
     // the bare section for one outside every folder.
-    public string TriggerLocationText => ItemLocationText(SectionName(LogicSection.Trigger),
+    public string TriggerLocationText => ItemLocationText(SectionName(LogicSection.Triggers),
         State.Runtime.Folders, _selectedTrigger?.FolderId, TriggerName, SharedText["Kind_Trigger"]);
 
     // Every trigger field is STOREd, so each setter gets the change guard a store
@@ -296,7 +296,7 @@ public partial class Logic : ObservingComponent
             _triggerName = string.Empty;
             _triggerEnabled = true;
             _triggerDescription = null;
-            _triggerKind = TriggerKind.Cyclic;
+            _triggerKind = TriggerKind.Interval;
             // The default interval is written as text because the field binds the raw string; it
             // parses to 1000 ms.
             _triggerIntervalText = "1000";
@@ -449,14 +449,14 @@ public partial class Logic : ObservingComponent
             _alarmEnabled = true;
             _alarmDescription = null;
             _condition = string.Empty;
-            _alarmPriority = AlarmPriority.Warning;
+            _alarmPriority = AlarmPriority.Medium;
             _alarmMessage = null;
             // Both delays reset to the text "0", matching how loaded delays are shown through
             // ToString.
             _onDelayText = "0";
             _offDelayText = "0";
             _alarmRequiresAck = true;
-            _alarmNotification = AlarmNotificationKind.None;
+            _alarmNotification = AlarmNotificationKind.Sticky;
             _alarmValidationMessage = null;
             _alarmConditionMessage = null;
             _alarmBaseline.Clear();
@@ -601,9 +601,9 @@ public partial class Logic : ObservingComponent
     // Whether the folder's listing column shows addresses or names: the Actions
     // and Triggers roots decide by their section, a selected folder by its own.
     public bool FolderGridListsAddresses => _selectedNode is not null && State.IsActionsRoot(_selectedNode)
-        ? LogicFolderGrid.ListsAddresses(LogicSection.Action)
+        ? LogicFolderGrid.ListsAddresses(LogicSection.Actions)
         : _selectedNode is not null && State.IsTriggersRoot(_selectedNode)
-            ? LogicFolderGrid.ListsAddresses(LogicSection.Trigger)
+            ? LogicFolderGrid.ListsAddresses(LogicSection.Triggers)
             : _currentContext is LogicSelectionContext.Folder
                 && _selectedFolder is not null
                     ? LogicFolderGrid.ListsAddresses(_selectedFolder.Section)
@@ -665,18 +665,18 @@ public partial class Logic : ObservingComponent
     // Actions folder it's "New Action", not a generic "Add row".
     public string SelectedFolderCreateLabel => _selectedFolder?.Section switch
     {
-        LogicSection.Action => L["Menu_NewAction"],
-        LogicSection.Trigger => L["Menu_NewTrigger"],
-        LogicSection.Alarm => L["Menu_NewAlarm"],
+        LogicSection.Actions => L["Menu_NewAction"],
+        LogicSection.Triggers => L["Menu_NewTrigger"],
+        LogicSection.Alarms => L["Menu_NewAlarm"],
         _ => L["Menu_NewVariable"]
     };
 
     // The kind's own marker for that action.
     public string SelectedFolderCreateGlyph => _selectedFolder?.Section switch
     {
-        LogicSection.Action => ActionGlyph,
-        LogicSection.Trigger => TriggerGlyph,
-        LogicSection.Alarm => AlarmGlyph,
+        LogicSection.Actions => ActionGlyph,
+        LogicSection.Triggers => TriggerGlyph,
+        LogicSection.Alarms => AlarmGlyph,
         _ => VariableGlyph
     };
 
@@ -692,9 +692,9 @@ public partial class Logic : ObservingComponent
         ? Task.CompletedTask
         : folder.Section switch
         {
-            LogicSection.Action => NewAction(folder.Id),
-            LogicSection.Trigger => NewTrigger(folder.Id),
-            LogicSection.Alarm => NewAlarm(folder.Id),
+            LogicSection.Actions => NewAction(folder.Id),
+            LogicSection.Triggers => NewTrigger(folder.Id),
+            LogicSection.Alarms => NewAlarm(folder.Id),
             _ => NewVariable(folder.Id)
         };
     public Task NewFolderInSelectedFolderAsync()
@@ -829,7 +829,7 @@ public partial class Logic : ObservingComponent
             // Children are loaded under the tree gate so this walk cannot build a node's children
             // while another walk is doing so.
             using (State.TreeGate.EnterScope())
-                node.EnsureChildren(includeSystem: false);
+                node.EnsureChildren();
             // A node is marked expanded only when the target lies beneath it; the walk still loads
             // children of the branches it passes through.
             if (ExpandTo(node.Children, folder))

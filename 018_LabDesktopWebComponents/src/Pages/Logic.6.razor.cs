@@ -432,7 +432,7 @@ namespace Lab.Desktop.Web.Components.Pages
 
             // A constant shows its stored value, not the draft's evaluation, and its referenced
             // tags are not refreshed.
-            if (draft.Kind == VariableKind.Constant)
+            if (draft.Kind == VariableKind.Memory)
             {
                 UpdateValueOrPreview(draft, variable.Value);
                 return;
@@ -502,7 +502,7 @@ namespace Lab.Desktop.Web.Components.Pages
                     // An image value must parse as an asset Guid; anything else leaves no image.
                     _previewImagePath = Guid.TryParse(raw, out var assetId) ? State.ResolveAssetPath(assetId) : null;
                     break;
-                case ApplicationDataType.Glyph:
+                case ApplicationDataType.Icon:
                     _previewGlyph = raw;
                     break;
                 case ApplicationDataType.Color:
@@ -557,9 +557,9 @@ namespace Lab.Desktop.Web.Components.Pages
             // shows the moment of this tick.
             _pointTimestamp = handle.Target switch
             {
-                Tag => DisplayPointTime(handle.TagReading?.SourceTimestamp),
-                VariableDefinition => DisplayPointTime(handle.VariableReading?.ApplicationTimestamp),
-                _ => DisplayPointTime(DateTimeOffset.Now),
+                Tag => TimestampText(handle.TagReading?.SourceTimestamp),
+                VariableDefinition => TimestampText(handle.VariableReading?.ApplicationTimestamp),
+                _ => TimestampText(DateTimeOffset.Now),
             };
         }
     }

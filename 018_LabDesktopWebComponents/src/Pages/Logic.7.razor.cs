@@ -233,7 +233,7 @@ public partial class Logic
 
     public string PointValue => _pointValue;
 
-    public PointPicture PointShown => _pointPicture;
+    public PointPicture? PointShown => _pointPicture;
 
     public string PointQuality => _pointQuality;
 
@@ -337,9 +337,9 @@ public partial class Logic
         }
 
         AddFilteredSection(roots, "Actions", NodeGlyphs.Action, term,
-            State.Runtime.Actions.Select(a => new LogicNode(a.Name, LogicNodeKind.Definition, a, null)).ToList());
+            State.Runtime.Actions.Select(a => new LogicNode(a.Name, LogicNodeKind.Member, a, null)).ToList());
         AddFilteredSection(roots, "Triggers", NodeGlyphs.Trigger, term,
-            State.Runtime.Triggers.Select(t => new LogicNode(t.Name, LogicNodeKind.Definition, t)).ToList());
+            State.Runtime.Triggers.Select(t => new LogicNode(t.Name, LogicNodeKind.Member, t)).ToList());
         AddFilteredAssets(roots, term);
 
         // The filtered roots are grouped and ordered the same way as the full tree.
@@ -406,14 +406,14 @@ public partial class Logic
         // A leaf is kept only when its own name matches.
         if (node.Kind != LogicNodeKind.Folder)
         {
-            return nameMatches ? new LogicNode(node, AddressSpace) : null;
+            return nameMatches ? new LogicNode(node, AddressSpace, includeMembers: false) : null;
         }
 
         var children = new List<LogicNode>();
         foreach (var child in AddressSpace.Browse(node.Address))
         {
-            // Section children are skipped while filtering.
-            if (child.Kind == LogicNodeKind.Section)
+            // Member children are skipped while filtering, as in the full tree.
+            if (child.Kind == LogicNodeKind.Member)
             {
                 continue;
             }
@@ -429,7 +429,7 @@ public partial class Logic
             return null;
         }
 
-        var trimmed = new LogicNode(node, AddressSpace);
+        var trimmed = new LogicNode(node, AddressSpace, includeMembers: false);
         if (children.Count > 0)
         {
             trimmed.SetChildren(children);

@@ -22,7 +22,7 @@ public partial class Logic : ObservingComponent
         // Menu-level "new" always creates at the section top, with no folder.
         MenuContent.Item(builder, this, glyph, label, () => create(null),
             disabled: LogicConfigureSituationReason != null,
-            reason: LogicConfigureSituationReason);
+            tooltip: LogicConfigureSituationReason);
     }
 
     private void AddNewFolderDestination(RenderTreeBuilder builder, LogicSection section)
@@ -30,7 +30,7 @@ public partial class Logic : ObservingComponent
         MenuContent.Item(builder, this, FolderGlyph, SectionName(section),
             () => NewFolderAsync(section, null),
             disabled: LogicConfigureSituationReason != null,
-            reason: LogicConfigureSituationReason);
+            tooltip: LogicConfigureSituationReason);
     }
 
     private async Task NewVariable(Guid? folderId = null)
@@ -187,7 +187,7 @@ public partial class Logic : ObservingComponent
             _showFolderPanel = true;
             ShowOnly(folder: true, point: false);
         }
-        else if (node is { Kind: LogicNodeKind.AddressFolder, Address: { } folderAddress })//browse folder address node
+        else if (node is { Kind: LogicNodeKind.Folder, Address: { } folderAddress })//browse folder address node
         {
             _folderChildren.Clear();
             foreach (var row in AddressSpace.Browse(folderAddress))
@@ -200,7 +200,7 @@ public partial class Logic : ObservingComponent
             _showFolderPanel = true;
             ShowOnly(folder: true, point: false);
         }
-        else if (node is { Kind: LogicNodeKind.AddressLeaf, Address: { } leafAddress })
+        else if (node is { Kind: LogicNodeKind.Point, Address: { } leafAddress })
         {
             // Live value fields are nulled so the details panel never shows a previous point's
             // value under the new address.
@@ -500,19 +500,19 @@ public partial class Logic : ObservingComponent
                     case LogicSection.Variables:
                         AddItem(builder, VariableGlyph, L["Menu_NewVariable"], danger: false,
                             disabled: situationDisabled, () => NewVariable(into),
-                            reason: situationReason);
+                            tooltip: situationReason);
                         break;
                     case LogicSection.Actions:
                         AddItem(builder, ActionGlyph, L["Menu_NewAction"], danger: false,
-                            disabled: situationDisabled, () => NewAction(into), reason: situationReason);
+                            disabled: situationDisabled, () => NewAction(into), tooltip: situationReason);
                         break;
                     case LogicSection.Triggers:
                         AddItem(builder, TriggerGlyph, L["Menu_NewTrigger"], danger: false,
-                            disabled: situationDisabled, () => NewTrigger(into), reason: situationReason);
+                            disabled: situationDisabled, () => NewTrigger(into), tooltip: situationReason);
                         break;
                     case LogicSection.Alarms:
                         AddItem(builder, AlarmGlyph, L["Menu_NewAlarm"], danger: false,
-                            disabled: situationDisabled, () => NewAlarm(into), reason: situationReason);
+                            disabled: situationDisabled, () => NewAlarm(into), tooltip: situationReason);
                         break;
                 }
 
@@ -526,7 +526,7 @@ public partial class Logic : ObservingComponent
                     danger: false,
                     disabled: situationDisabled || !nestableUnderFolder,
                     () => NewFolderAsync(section, into),
-                    reason: situationReason ?? (nestableUnderFolder ? null : FolderNestBlockReason));
+                    tooltip: situationReason ?? (nestableUnderFolder ? null : FolderNestBlockReason));
             }
         }
         
@@ -536,16 +536,16 @@ public partial class Logic : ObservingComponent
             if (HasLogicConfigure)
                 AddSeparator(builder);
             AddItem(builder, AckGlyph, L["Toolbar_AckAll"], danger: false,
-                disabled: !CanAcknowledgeAll, AcknowledgeAllAsync, reason: AcknowledgeAllBlockReason);
+                disabled: !CanAcknowledgeAll, AcknowledgeAllAsync, tooltip: AcknowledgeAllBlockReason);
         }
 
         if (node.Action != null && HasLogicOperate)
             AddItem(builder, RunGlyph, L["Toolbar_Run"], danger: false,
-                disabled: !CanRunAction, RunActionAsync, reason: RunActionBlockReason);
+                disabled: !CanRunAction, RunActionAsync, tooltip: RunActionBlockReason);
 
         if (node.Alarm != null && HasLogicOperate)
             AddItem(builder, AckGlyph, L["Toolbar_Acknowledge"], danger: false,
-                disabled: !CanAcknowledgeSelected, AcknowledgeSelectedAsync, reason: AcknowledgeSelectedBlockReason);
+                disabled: !CanAcknowledgeSelected, AcknowledgeSelectedAsync, tooltip: AcknowledgeSelectedBlockReason);
 
         // Everything below changes configuration, so operate-only users stop after the run and
         // acknowledge entries.
@@ -555,10 +555,10 @@ public partial class Logic : ObservingComponent
         //Enable/Disable and further section actions are configure-only.
         if (CanShowEnable)
             AddItem(builder, EnableGlyph, L["Toolbar_Enable"], danger: false, disabled: situationDisabled,
-                () => { ToggleEnabled(); return Task.CompletedTask; }, reason: situationReason);
+                () => { ToggleEnabled(); return Task.CompletedTask; }, tooltip: situationReason);
         if (CanShowDisable)
             AddItem(builder, DisableGlyph, L["Toolbar_Disable"], danger: false, disabled: situationDisabled,
-                () => { ToggleEnabled(); return Task.CompletedTask; }, reason: situationReason);
+                () => { ToggleEnabled(); return Task.CompletedTask; }, tooltip: situationReason);
 
         if (folder != null)
         {
@@ -581,15 +581,15 @@ public partial class Logic : ObservingComponent
         if (node.Variable != null || node.Action != null || node.Trigger != null || node.Alarm != null)
         {
             AddItem(builder, CopyGlyph, L["Toolbar_Copy"], danger: false, disabled: situationDisabled,
-                () => CopyNodeAsync(node), reason: situationReason);
+                () => CopyNodeAsync(node), tooltip: situationReason);
             AddItem(builder, DeleteGlyph, DeleteLabel, danger: true,
-                disabled: situationDisabled, () => DeleteNodeAsync(node), reason: situationReason);
+                disabled: situationDisabled, () => DeleteNodeAsync(node), tooltip: situationReason);
         }
 
         if (folder is { } own)
         {
             AddSeparator(builder);
-            AddItem(builder, RenameGlyph, L["Menu_RenameFolder"], danger: false, disabled: situationDisabled, () => StartFolderRename(node), reason: situationReason);
+            AddItem(builder, RenameGlyph, L["Menu_RenameFolder"], danger: false, disabled: situationDisabled, () => StartFolderRename(node), tooltip: situationReason);
             AddItem(builder, DeleteGlyph, L["Menu_RemoveFolder"], danger: true,
                 disabled: situationDisabled,
                 () =>
@@ -599,7 +599,7 @@ public partial class Logic : ObservingComponent
                     SelectFolder(own);
                     return RemoveFolderAsync();
                 },
-                reason: situationReason);
+                tooltip: situationReason);
         }
     };
 }

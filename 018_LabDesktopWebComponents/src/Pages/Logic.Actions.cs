@@ -165,9 +165,9 @@ public partial class Logic
     /// <returns>The mark's id, or <c>null</c>.</returns>
     private static string? TourMarkOf(LogicNode node) => node.Address switch
     {
-        { Root: LogicRoot.Library, Segments.Count: 0 } => "logic-connector",
+        { Root: LogicRoot.Connector, Segments.Count: 0 } => "logic-connector",
         { Root: LogicRoot.Variables, Segments.Count: 0 } => "logic-variables",
-        { Root: LogicRoot.Alarming, Segments.Count: 0 } => "logic-alarms",
+        { Root: LogicRoot.Alarms, Segments.Count: 0 } => "logic-alarms",
         _ => null,
     };
 

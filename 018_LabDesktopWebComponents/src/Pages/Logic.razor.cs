@@ -10,6 +10,7 @@ using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Features.Logic.Definitions;
 using Lab.Desktop.Domain.Features.Logic.Primitives;
 using Lab.Desktop.Application.Presentation.Logic;
+using Lab.Desktop.Domain.Features.Configuration;
 using Lab.Desktop.Application.Presentation.Process;
 using Lab.Desktop.Domain.Features.Settings.Abstractions;
 using Lab.Desktop.Web.Components.Layout;
@@ -195,7 +196,7 @@ public partial class Logic : ObservingComponent
     private string? _pointValue;
 
     /// <summary>The typed rendering synchronized with the latest observed value line.</summary>
-    private PointPicture _pointPicture = new PointPicture(PointPictureKind.Unavailable, "—");
+    private PointPicture? _pointPicture;
 
     /// <summary>The resolved quality label.</summary>
     private string? _pointQuality;
@@ -206,7 +207,7 @@ public partial class Logic : ObservingComponent
     private LogicFolder? _selectedFolder;
 
     /// <summary>The editable variable draft.</summary>
-    private VariableKind _kind = VariableKind.OnOff;
+    private VariableKind _kind = VariableKind.Expression;
     /// <summary>The unit draft.</summary>
     private string? _unit;
     /// <summary>The description draft.</summary>
@@ -251,7 +252,7 @@ public partial class Logic : ObservingComponent
     private string? _triggerDescription;
 
     /// <summary>The rule's shape.</summary>
-    private TriggerKind _triggerKind = TriggerKind.BooleanAsserted;
+    private TriggerKind _triggerKind = TriggerKind.Interval;
 
     /// <summary>The action a run rule asks for.</summary>
     private Guid? _triggerActionId;
@@ -268,7 +269,7 @@ public partial class Logic : ObservingComponent
     private string? _alarmMessage;
 
     /// <summary>Where a notification goes.</summary>
-    private AlarmNotificationKind _alarmNotification = AlarmNotificationKind.Indicator;
+    private AlarmNotificationKind _alarmNotification = AlarmNotificationKind.StatusBar;
 
     /// <summary>The error for the generated alarm editor's fixed-form fields.</summary>
     private string? _alarmValidationMessage;
@@ -386,8 +387,8 @@ public partial class Logic : ObservingComponent
 
     /// <summary>The mode the active draft owns, for one canonical asset surface.</summary>
     public AssetLibraryMode ColorsMode => _colorEditorOpen
-        ? _colorCreating ? AssetLibraryMode.CreateAssetDraft : AssetLibraryMode.EditAsset
-        : _selectedColor is null ? AssetLibraryMode.ChooseAsset : AssetLibraryMode.InspectAsset;
+        ? _colorCreating ? AssetLibraryMode.Create : AssetLibraryMode.Edit
+        : _selectedColor is null ? AssetLibraryMode.Browse : AssetLibraryMode.Detail;
 
     public void SelectColor(ColorRow row)
     {
@@ -522,7 +523,7 @@ public partial class Logic : ObservingComponent
         _editingColorId = null;
         _colorDraftError = null;
         // Focus goes to the kept row, or to the new-colour control when nothing is selected.
-        QueueAssetFocus(_selectedColor is { } kept ? ColorItemId(kept) : "lg-new-color", restoreFocus: closing);
+        QueueAssetFocus(_selectedColor is { } kept ? ColorItemId(kept) : "lg-new-color", reveal: closing);
     }
 
     public async Task DeleteColorAsync(ColorRow row)
@@ -620,6 +621,25 @@ public partial class Logic : ObservingComponent
         // Fire-and-forget; the delayed save owns its token source and session, which is how it
         // later judges whether it is stale.
         _ = SaveColorAfterDelayAsync(owner, session, id, name, value);
+    }
+
+    /// <summary>
+    /// Writes the scheduled colour after the pause, while it is still the open draft's save or the
+    /// one a close detached; the selection then takes the stored row.
+    /// </summary>
+    private async Task SaveColorAfterDelayAsync(CancellationTokenSource owner, long session, Guid id, string name, string value)
+    {
+        try
+        {
+            await Task.Delay(AssetAutosaveDelay, owner.Token);
+            if (session != _colorDraftSession && !IsDetachedColorAutosave(session, id)) return;
+            await State.SaveColorAsync(name, value, id);
+            await InvokeAsync(() => ReconcileColorSelection(id));
+        }
+        catch (OperationCanceledException) { }
+        catch (ConfigurationNameException caught) { ReportAssetSaveError(caught); }
+        catch (StationReadOnlyException caught) { ReportAssetSaveError(caught); }
+        finally { owner.Dispose(); }
     }
 
     /// <summary>
@@ -790,8 +810,8 @@ public partial class Logic : ObservingComponent
 
     /// <summary>The mode the active draft owns, for one canonical asset surface.</summary>
     public AssetLibraryMode IconsMode => _iconEditorOpen
-        ? _iconCreating ? AssetLibraryMode.CreateAssetDraft : AssetLibraryMode.EditAsset
-        : _selectedIcon is null ? AssetLibraryMode.ChooseAsset : AssetLibraryMode.InspectAsset;
+        ? _iconCreating ? AssetLibraryMode.Create : AssetLibraryMode.Edit
+        : _selectedIcon is null ? AssetLibraryMode.Browse : AssetLibraryMode.Detail;
 
     /// <summary>Rebuilds the icon rows only when their actual source changed.</summary>
     public void RebuildIconRows()
