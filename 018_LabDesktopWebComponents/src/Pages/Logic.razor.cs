@@ -332,7 +332,8 @@ public partial class Logic : ObservingComponent
 
     private bool _showAlarmActions;
 
-    private List<LogicNode> _filteredRoots = [];
+    /// <summary>The filtered copy of the tree; null while no filter is in effect.</summary>
+    private List<LogicNode>? _filteredRoots;
 
     private ITreeExpansion? _expansion;
 
