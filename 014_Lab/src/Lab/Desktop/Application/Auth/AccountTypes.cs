@@ -43,6 +43,9 @@ public sealed class AccountPerpetualSeat
     public Guid? StationId { get; set; }
     public bool Refunded { get; set; }
     public int MovesLeft { get; set; }
+
+    /// <summary>Whether the seat is in use: it sits on a station, whose licence it carries.</summary>
+    public bool ActiveForLicense => StationId is not null;
 }
 
 /// <summary>What a signed-in session keeps between starts.</summary>

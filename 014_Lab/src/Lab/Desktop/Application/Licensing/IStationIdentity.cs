@@ -8,4 +8,10 @@ public interface IStationIdentity
 
     /// <summary>The station's display name.</summary>
     string StationName { get; }
+
+    /// <summary>
+    /// Whether the id lives only for this run (it could not be kept in the data root), so a licence
+    /// bound to it would not outlast a restart. An identity that keeps its id says false.
+    /// </summary>
+    bool HasVolatileIdentity => false;
 }
