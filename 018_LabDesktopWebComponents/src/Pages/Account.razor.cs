@@ -250,24 +250,24 @@ public class Account : ObservingComponent
 
     private IntegratorProfile? IntegratorProfileData => IntegratorProfileSvc.Profile;
 
-    // Fetched meta exists in exactly two states: Fetched (card) and RefreshFailed with a profile
+    // Fetched meta exists in exactly two states: Ok (card) and StaleOffline with a profile
     // already cached (stale card). Every other status is a label for the absent one.
     private bool ShowIntegratorProfile =>
         IntegratorProfileData is not null
-        && IntegratorProfileSvc.Status is IntegratorProfileStatus.Fetched
-            or IntegratorProfileStatus.RefreshFailed;
+        && IntegratorProfileSvc.Status is IntegratorProfileStatus.Ok
+            or IntegratorProfileStatus.StaleOffline;
 
     private bool ShowIntegratorNotFound => IntegratorProfileSvc.Status == IntegratorProfileStatus.NotFound;
 
     private bool ShowIntegratorOffline =>
-        IntegratorProfileSvc.Status == IntegratorProfileStatus.RefreshFailed
+        IntegratorProfileSvc.Status == IntegratorProfileStatus.StaleOffline
         && IntegratorProfileData is null;
 
     private bool ShowIntegratorLoading => IntegratorProfileSvc.Status == IntegratorProfileStatus.Loading;
 
     // A failed refresh over a cached profile: the card still shows, marked as offline.
     private bool IntegratorProfileIsStale =>
-        IntegratorProfileSvc.Status == IntegratorProfileStatus.RefreshFailed
+        IntegratorProfileSvc.Status == IntegratorProfileStatus.StaleOffline
         && IntegratorProfileData is not null;
 
     // The updated line under the integrator card; the full date and time is its tooltip.
@@ -340,8 +340,8 @@ public class Account : ObservingComponent
         if (_confirm is not null && !await _confirm.ConfirmAsync(
                 L["SignOut_ConfirmTitle"].Value,
                 SignOutConfirmBody(
-                    onPerpetualLicense: Limiter.SignedLicense?.Standing is SignedLicenseStanding.Active
-                        or SignedLicenseStanding.Revoked,
+                    onPerpetualLicense: Limiter.SignedLicense?.Standing is SignedLicenseStanding.Confirmed
+                        or SignedLicenseStanding.NotCovered,
                     text: L)))
             return;
 
@@ -424,14 +424,14 @@ public class Account : ObservingComponent
             Limiter.SignedLicense,
             AccountLicenseAttentionClassifier.RunningVersionYear);
 
-    // The perpetual year this station's own signed license covers; a revoked license still names
+    // The perpetual year this station's own signed license covers; one that no longer covers this version still names
     // the year it covered.
     private int? StationPerpetualYear
     {
         get
         {
             var signed = Limiter.SignedLicense;
-            if (signed is { Standing: SignedLicenseStanding.Active or SignedLicenseStanding.Revoked,
+            if (signed is { Standing: SignedLicenseStanding.Confirmed or SignedLicenseStanding.NotCovered,
                     CoveredYear: { } year })
                 return year;
             return null;

@@ -309,13 +309,13 @@ public class Agent : ObservingComponent
         // the running one.
         var refusal = StationPortRefusal.Of(
             port,
-            takenByWeb: WebAccess.Settings.EffectiveWebPort,
-            takenByModbus: null,
-            pendingModbus: ServerConfig.Port,
+            webPort: WebAccess.Settings.EffectiveWebPort,
+            agentPort: null,
+            opcUaPort: ServerConfig.Port,
             PortProbe.IsFree(port),
             PortText,
-            stationModbusPort: StationModbusServer.Configuration.Port,
-            stationMqttPort: StationMqttBroker.Configuration.Port);
+            modbusPort: StationModbusServer.Configuration.Port,
+            brokerPort: StationMqttBroker.Configuration.Port);
 
         if (refusal is not null)
         {
@@ -333,7 +333,7 @@ public class Agent : ObservingComponent
         // The old refusal is cleared before the write. A write that ApplyMcpSettingAsync turns
         // away is then reported in the feed, not beside the field.
         _portRefusal = null;
-        await ApplyMcpSettingAsync(() => Mcp.UpdateAsync(mcpListenPort: port));
+        await ApplyMcpSettingAsync(() => Mcp.UpdateAsync(port: port));
     }
 
     /// <summary>
@@ -1047,53 +1047,53 @@ public class Agent : ObservingComponent
 
         builder.AddContent(9, Eyebrow(L["Areas_GroupConnector"]));
         builder.AddContent(10, AreaToggle("Areas_ConnectorReadLabel", "Areas_ConnectorReadDescription", CapTier.Read,
-            S.ConnectorReadEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(connectorReadEnabled: v))));
+            S.ConnectorReadEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(connectorRead: v))));
         builder.AddContent(11, AreaToggle("Areas_ConnectorConfigureLabel", "Areas_ConnectorConfigureDescription", CapTier.Configure,
-            S.ConnectorConfigureEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(connectorConfigureEnabled: v))));
+            S.ConnectorConfigureEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(connectorConfigure: v))));
         builder.AddContent(12, AreaToggle("Areas_ConnectorOperateLabel", "Areas_ConnectorOperateDescription", CapTier.Operate,
-            S.ServerOperateEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(serverOperateEnabled: v))));
+            S.ServerOperateEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(serverOperate: v))));
 
         builder.AddContent(13, Eyebrow(L["Areas_GroupLogic"]));
         builder.AddContent(14, AreaToggle("Areas_LogicReadLabel", "Areas_LogicReadDescription", CapTier.Read,
-            S.LogicReadEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(logicReadEnabled: v))));
+            S.LogicReadEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(logicRead: v))));
         builder.AddContent(15, AreaToggle("Areas_LogicConfigureLabel", "Areas_LogicConfigureDescription", CapTier.Configure,
-            S.LogicConfigureEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(logicConfigureEnabled: v))));
+            S.LogicConfigureEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(logicConfigure: v))));
         builder.AddContent(16, AreaToggle("Areas_LogicOperateLabel", "Areas_LogicOperateDescription", CapTier.Operate,
-            S.LogicOperateEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(logicOperateEnabled: v))));
+            S.LogicOperateEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(logicOperate: v))));
 
         builder.AddContent(17, Eyebrow(L["Areas_GroupLogs"]));
         builder.AddContent(18, AreaToggle("Areas_LogsReadLabel", "Areas_LogsReadDescription", CapTier.Read,
-            S.LogsReadEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(logsReadEnabled: v))));
+            S.LogsReadEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(logsRead: v))));
 
         builder.AddContent(19, Eyebrow(L["Areas_GroupDashboard"]));
         builder.AddContent(20, AreaToggle("Areas_DashboardConfigureLabel", "Areas_DashboardConfigureDescription", CapTier.Configure,
-            S.DashboardConfigureEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(dashboardConfigureEnabled: v))));
+            S.DashboardConfigureEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(dashboardConfigure: v))));
 
         builder.AddContent(21, Eyebrow(L["Areas_GroupProcess"]));
         builder.AddContent(22, AreaToggle("Areas_ProcessReadLabel", "Areas_ProcessReadDescription", CapTier.Read,
-            S.ProcessReadEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(processReadEnabled: v))));
+            S.ProcessReadEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(proceduresRead: v))));
         builder.AddContent(23, AreaToggle("Areas_ProcessConfigureLabel", "Areas_ProcessConfigureDescription", CapTier.Configure,
-            S.ProcessConfigureEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(processConfigureEnabled: v))));
+            S.ProcessConfigureEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(proceduresConfigure: v))));
         builder.AddContent(24, AreaToggle("Areas_ProcessOperateLabel", "Areas_ProcessOperateDescription", CapTier.Operate,
-            S.ProcessOperateEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(processOperateEnabled: v))));
+            S.ProcessOperateEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(proceduresOperate: v))));
 
         builder.AddContent(25, Eyebrow(L["Areas_GroupUi"]));
         builder.AddContent(26, AreaToggle("Areas_UiAutomateLabel", "Areas_UiAutomateDescription", CapTier.Operate,
-            S.UiAutomateEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(uiAutomateEnabled: v))));
+            S.UiAutomateEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(uiAutomate: v))));
 
         builder.AddContent(27, Eyebrow(L["Areas_GroupBackups"]));
         builder.AddContent(28, AreaToggle("Areas_BackupManageLabel", "Areas_BackupManageDescription", CapTier.Configure,
-            S.BackupManageEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(backupManageEnabled: v))));
+            S.BackupManageEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(backupManage: v))));
         builder.AddContent(29, AreaToggle("Areas_BackupRestoreLabel", "Areas_BackupRestoreDescription", CapTier.Restore,
-            S.BackupRestoreEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(backupRestoreEnabled: v))));
+            S.BackupRestoreEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(backupRestore: v))));
 
         builder.AddContent(30, Eyebrow(L["Areas_GroupSettings"]));
         builder.AddContent(31, AreaToggle("Areas_SettingsManageLabel", "Areas_SettingsManageDescription", CapTier.Configure,
-            S.SettingsManageEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(settingsManageEnabled: v))));
+            S.SettingsManageEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(settingsManage: v))));
 
         builder.AddContent(32, Eyebrow(L["Areas_GroupReports"]));
         builder.AddContent(33, AreaToggle("Areas_ReportsDraftLabel", "Areas_ReportsDraftDescription", CapTier.Read,
-            S.ReportsDraftEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(reportsDraftEnabled: v))));
+            S.ReportsDraftEnabled, v => ApplyMcpSettingAsync(() => Mcp.UpdateAsync(reportsDraft: v))));
 
         builder.CloseElement();
     }

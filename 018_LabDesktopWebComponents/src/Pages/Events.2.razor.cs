@@ -124,7 +124,7 @@ public partial class Events : ComponentBase, IAsyncDisposable
         OccurrenceEvent { Severity: OccurrenceSeverity.Warning } => "caution",
         OccurrenceEvent { Severity: OccurrenceSeverity.Critical } => "critical",
         StopInterlockEvent { EventKind: StopInterlockEventKind.Tripped } => "critical",
-        StopInterlockEvent { EventKind: StopInterlockEventKind.Bypassed } => "caution",
+        StopInterlockEvent { EventKind: StopInterlockEventKind.SourceSafe } => "caution",
         _ => "neutral"
     };
 
@@ -435,7 +435,7 @@ public partial class Events : ComponentBase, IAsyncDisposable
 
         switch (row.Severity)
         {
-            case LogSeverity.Info: InfoCount += delta; break;
+            case LogSeverity.Information: InfoCount += delta; break;
             case LogSeverity.Warning: WarningCount += delta; break;
             case LogSeverity.Error: ErrorCount += delta; break;
         }
@@ -443,7 +443,7 @@ public partial class Events : ComponentBase, IAsyncDisposable
 
     private bool LevelEnabled(LogSeverity severity) => severity switch
     {
-        LogSeverity.Info => _showInfo,
+        LogSeverity.Information => _showInfo,
         LogSeverity.Warning => _showWarning,
         LogSeverity.Error => _showError,
         _ => true
@@ -473,7 +473,7 @@ public partial class Events : ComponentBase, IAsyncDisposable
 
             switch (row.Severity)
             {
-                case LogSeverity.Info:
+                case LogSeverity.Information:
                     info++;
                     break;
                 case LogSeverity.Warning:
@@ -546,7 +546,7 @@ public partial class Events : ComponentBase, IAsyncDisposable
         // Unknown severities change nothing.
         _ = severity switch
         {
-            LogSeverity.Info => _showInfo = !_showInfo,
+            LogSeverity.Information => _showInfo = !_showInfo,
             LogSeverity.Warning => _showWarning = !_showWarning,
             LogSeverity.Error => _showError = !_showError,
             _ => false
@@ -559,7 +559,7 @@ public partial class Events : ComponentBase, IAsyncDisposable
         {
             // A cleared buffer invalidates every row, the selection and the unseen count, so the
             // view is rebuilt from the service rather than patched.
-            if (e.Kind == DiagnosticLogChangeKind.Cleared)
+            if (e.Kind == DiagnosticLogChangeKind.Clear)
             {
                 _unseenCount = 0;
                 _selectedRow = null;

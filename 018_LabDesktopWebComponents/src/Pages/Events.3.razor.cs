@@ -6,6 +6,7 @@ using Lab.Desktop.Domain.Components.Diagnostics;
 using Lab.Desktop.Domain.Features.Configuration;
 using Lab.Desktop.Domain.Features.Configuration.Abstractions;
 using Lab.Desktop.Domain.Features.Settings.Abstractions;
+using Lab.Desktop.Application.Presentation.Process;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Web.Components.Logs;
 using Lab.Desktop.Web.Components.Shared.DataDisplay;

@@ -1,6 +1,7 @@
 using System.Text;
 using System.Text.Json;
 using Lab.Desktop.Application.Services.Events;
+using Lab.Desktop.Application.Presentation.Process;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Features.Events.Entities;
 using Lab.Desktop.Domain.Features.Events.Primitives;
@@ -127,8 +128,8 @@ public partial class Events
 
         var json = history.Kind switch
         {
-            EventJournalKind.Alarms => BuildAlarmHistoryJson(entries.OfType<AlarmEvent>(), Localization, Vocabulary),
-            EventJournalKind.Occurrences => BuildOccurrenceHistoryJson(entries.OfType<OccurrenceEvent>(), Localization),
+            EventJournalKind.Alarm => BuildAlarmHistoryJson(entries.OfType<AlarmEvent>(), Localization, Vocabulary),
+            EventJournalKind.Occurrence => BuildOccurrenceHistoryJson(entries.OfType<OccurrenceEvent>(), Localization),
             _ => BuildInterlockHistoryJson(entries.OfType<StopInterlockEvent>(), Localization),
         };
         var fileName = $"{HistoryExportPrefix(history)}-{DateTime.Now:yyyyMMdd-HHmmss}.json";
@@ -195,7 +196,7 @@ internal static string BuildAlarmHistoryJson(
         }
         catch (Exception)
         {
-            Feed.Report(L["Export_Failed"], detail: true);
+            Feed.Report(L["Export_Failed"], isError: true);
             return null;
         }
     }
@@ -211,8 +212,8 @@ internal static string BuildAlarmHistoryJson(
     private static string HistoryExportPrefix(HistoryViewState history) =>
         history.Kind switch
         {
-            EventJournalKind.Alarms => "alarm-history",
-            EventJournalKind.Occurrences => "occurrence-history",
+            EventJournalKind.Alarm => "alarm-history",
+            EventJournalKind.Occurrence => "occurrence-history",
             _ => "interlock-history",
         };
     private async Task StreamHistoryToBrowserAsync(
@@ -227,7 +228,7 @@ internal static string BuildAlarmHistoryJson(
         }
         catch
         {
-            Feed.Report(L["Export_Failed"], detail: true);
+            Feed.Report(L["Export_Failed"], isError: true);
         }
     }
     private string HistoryTimestamp(IEventJournalEntry entry) => DateTimeReadout.DateAndTime(entry.At, Localization);

@@ -9,9 +9,12 @@ using Microsoft.Extensions.Localization;
 using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Components.Communication.Entities;
+using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Events.Abstractions;
 using Lab.Desktop.Domain.Features.Events.Entities;
 using Lab.Desktop.Domain.Features.Events.Primitives;
+using Lab.Desktop.Domain.Features.Logic.Primitives;
+using Lab.Desktop.Domain.Features.Process.Primitives;
 using Lab.Desktop.Domain.Features.Settings.Abstractions;
 using Lab.Desktop.Domain.Features.Settings.Primitives;
 using Lab.Desktop.Web.Components.Layout;
@@ -39,8 +42,8 @@ public partial class Events : ComponentBase, IAsyncDisposable
         [AllSeverities, OccurrenceSeverity.Critical.ToString(), OccurrenceSeverity.Warning.ToString(),
          OccurrenceSeverity.Info.ToString()];
     private static readonly IReadOnlyList<string> InterlockTransitionFilters =
-        [AllTransitions, InterlockEntryState.Tripped.ToString(), InterlockEntryState.SourceSafe.ToString(),
-         InterlockEntryState.Rearmed.ToString()];
+        [AllTransitions, StopInterlockEventKind.Tripped.ToString(), StopInterlockEventKind.SourceSafe.ToString(),
+         StopInterlockEventKind.Rearmed.ToString()];
     private const int HistoryPageSize = 500;
     private string? _addressedView;
     private static readonly string RefreshGlyph;
@@ -54,7 +57,7 @@ public partial class Events : ComponentBase, IAsyncDisposable
     private long _historyChangeGeneration;
     private CancellationTokenSource? _historyLoadCts;
     private CancellationTokenSource? _historySearchCts;
-    private static readonly (string, string)[] AlarmSourceWords;
+    private static readonly (string Source, string Name)[] AlarmSourceWords;
     internal const string AllAreas = "all-areas";
     internal const string AllComponents = "all-components";
     private static readonly IReadOnlyList<string> AreaFilters;
@@ -84,7 +87,7 @@ public partial class Events : ComponentBase, IAsyncDisposable
     private System.Timers.Timer? _captureTimer;
     private bool _rebuildScheduled;
     private const string TimestampColumn = "Timestamp";
-    private static readonly (string, Func<Log, ILocalizationService, string>)[] ConsoleExportColumns;
+    private static readonly (string Header, Func<Log, ILocalizationService, string?> Value)[] ConsoleExportColumns;
 
     [Inject] private IEventJournalService EventJournal { get; set; } = null!;
     [SupplyParameterFromQuery(Name = ViewQueryKey)] public string? ViewName { get; set; }
@@ -120,6 +123,60 @@ public partial class Events : ComponentBase, IAsyncDisposable
                 : L["History_Status", history.Rows.Count, history.Page + 1];
         }
     }
+
+    /// <summary>
+    /// The page's glyphs (the same code points the other pages use for the same commands), the
+    /// alarm sources the station names in words, the console's areas and its export columns.
+    /// </summary>
+    static Events()
+    {
+        RefreshGlyph = G(0xE16F);
+        ErrorGlyph = G(0xE86D);
+        HistoryGlyph = NodeGlyphs.Histories;
+        SearchGlyph = G(0xEFA3);
+        WrapGlyph = G(0xE0E1);
+        FollowGlyph = G(0xE0D3);
+        ClearGlyph = G(0xE667);
+        OpenWindowGlyph = G(0xECC8);
+        ExportGlyph = G(0xE0DB);
+        CopyGlyph = G(0xE5D3);
+        CloseGlyph = G(0xE6CB);
+        CaptureStartGlyph = G(0xEE5F);
+        SupportGlyph = G(0xEED9);
+        // The sources the logic runtime itself writes on an alarm transition; any other source
+        // (the user or client that acknowledged) is shown as it was recorded.
+        AlarmSourceWords = [("Logic", "Source_Logic"), ("Configuration", "Source_Configuration")];
+        AreaFilters = [AllAreas, .. Enum.GetNames<LogSource>()];
+        ConsoleExportColumns =
+        [
+            (TimestampColumn, (entry, localization) => DateTimeReadout.Timestamp(entry.TimestampUtc, localization)),
+            ("Level", (entry, _) => entry.Severity.ToString()),
+            ("Area", (entry, _) => (entry.Origin ?? LogSource.App).ToString()),
+            ("Component", (entry, _) => entry.Component),
+            ("Message", (entry, _) => entry.Message),
+            ("Exception", (entry, _) => entry.Exception),
+            ("Logger", (entry, _) => entry.Logger),
+            ("Device", (entry, _) => entry.AssetName),
+            ("Tag", (entry, _) => entry.TagName),
+            ("Operation", (entry, _) => entry.Operation),
+            ("Client", (entry, _) => entry.Client),
+            ("Session", (entry, _) => entry.Session),
+            ("Unit", (entry, _) => entry.Unit),
+            ("Procedure", (entry, _) => entry.Procedure),
+            ("Run", (entry, _) => entry.RunId),
+            ("RemoteDevice", (entry, _) => entry.RemoteDevice),
+        ];
+    }
+
+    /// <summary>
+    /// True when a search, a level other than all, or a date range narrows the active journal tab.
+    /// </summary>
+    private bool IsHistoryFiltered =>
+        ActiveHistory is { } history
+        && (history.Search.Length > 0
+            || history.Level != history.AllLevels
+            || history.From is not null
+            || history.To is not null);
 
     private string HistoryEmptyTitle
     {
@@ -196,9 +253,9 @@ public partial class Events : ComponentBase, IAsyncDisposable
         nameof(AlarmPriority.Low) => L["Level_Low"],
         nameof(OccurrenceSeverity.Warning) => L["Level_Warning"],
         nameof(OccurrenceSeverity.Info) => L["Level_Info"],
-        nameof(InterlockEntryState.Tripped) => L["Level_Tripped"],
-        nameof(InterlockEntryState.SourceSafe) => L["Level_SourceSafe"],
-        nameof(InterlockEntryState.Rearmed) => L["Level_Rearmed"],
+        nameof(StopInterlockEventKind.Tripped) => L["Level_Tripped"],
+        nameof(StopInterlockEventKind.SourceSafe) => L["Level_SourceSafe"],
+        nameof(StopInterlockEventKind.Rearmed) => L["Level_Rearmed"],
         _ => value,
     };
 
@@ -346,7 +403,7 @@ public partial class Events : ComponentBase, IAsyncDisposable
                     // A page that already shows rows keeps them and only reports the failed
                     // refresh; a page never loaded shows the error state instead.
                     if (history.Loaded)
-                        Feed.Report(L["History_RefreshFailed", HistoryLabel(history)], error: true);
+                        Feed.Report(L["History_RefreshFailed", HistoryLabel(history)], isError: true);
                     else
                     {
                         // Published with the retry in one synchronous block: no
@@ -589,7 +646,7 @@ public partial class Events : ComponentBase, IAsyncDisposable
     {
         if (ActiveHistory?.Selected is not { } entry) return;
         var ok = await CopyToClipboardAsync(HistoryEntryText(entry));
-        Feed.Report(ok ? L["Copy_EventCopied"] : L["Copy_Refused"], error: !ok);
+        Feed.Report(ok ? L["Copy_EventCopied"] : L["Copy_Refused"], isError: !ok);
     }
 
     // ---------- export ----------

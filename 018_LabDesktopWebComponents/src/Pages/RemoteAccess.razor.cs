@@ -76,7 +76,7 @@ public class RemoteAccess : ObservingComponent
         // returns. Any non-blank remote access error marks the binding as failed.
         return new RemoteAccessBinding(
             options.RemoteEnabled || options.PublicDemo,
-            options.PublicDemo || LanInfo.GetRemoteUrl(options) is not null,
+            options.PublicDemo || StationWebAddress.Of(options) is { Listening: true, NetworkUrl: not null },
             options.Port,
             !string.IsNullOrWhiteSpace(options.RemoteAccessError),
             options.IsVisitorShowcase);
@@ -188,7 +188,7 @@ public class RemoteAccess : ObservingComponent
         var settings = WebAccess.Settings;
         return AskBeforeRemoteRestartAsync(
             enabled ? RemoteText["Remote_RestartOnEnable"] : RemoteText["Remote_RestartOnDisable"],
-            () => WebAccess.UpdateAsync(enabled: enabled, port: null, requireTls: null, certificateThumbprint: null),
+            () => WebAccess.UpdateAsync(remoteEnabled: enabled, webPort: null, requireTls: null),
             portAfter: settings.EffectiveWebPort, tlsAfter: settings.RequireTls, remoteAfter: enabled);
     }
 

@@ -111,9 +111,9 @@ public partial class Settings : ObservingComponent, IAsyncDisposable
     private IReadOnlyList<EnumOption<DateFormat>> DateFormatOptions =>
         new[]
         {
-            new EnumOption<DateFormat>((string)L["Localization_DateDayMonthYear"], DateFormat.GermanDayMonthYear),
-            new EnumOption<DateFormat>((string)L["Localization_DateMonthDayYear"], DateFormat.AmericanMonthDayYear),
-            new EnumOption<DateFormat>((string)L["Localization_DateYearMonthDay"], DateFormat.IsoYearMonthDay),
+            new EnumOption<DateFormat>((string)L["Localization_DateDayMonthYear"], DateFormat.DayMonthYear),
+            new EnumOption<DateFormat>((string)L["Localization_DateMonthDayYear"], DateFormat.MonthDayYear),
+            new EnumOption<DateFormat>((string)L["Localization_DateYearMonthDay"], DateFormat.YearMonthDay),
         };
 
     /// <summary>
@@ -133,8 +133,8 @@ public partial class Settings : ObservingComponent, IAsyncDisposable
     private IReadOnlyList<EnumOption<DecimalSeparatorStyle>> DecimalSeparatorOptions =>
         new[]
         {
-            new EnumOption<DecimalSeparatorStyle>((string)L["Localization_SeparatorPoint"], DecimalSeparatorStyle.PointThousands),
-            new EnumOption<DecimalSeparatorStyle>((string)L["Localization_SeparatorComma"], DecimalSeparatorStyle.CommaThousands),
+            new EnumOption<DecimalSeparatorStyle>((string)L["Localization_SeparatorPoint"], DecimalSeparatorStyle.Point),
+            new EnumOption<DecimalSeparatorStyle>((string)L["Localization_SeparatorComma"], DecimalSeparatorStyle.Comma),
         };
 
     /// <summary>
@@ -305,7 +305,7 @@ public partial class Settings : ObservingComponent, IAsyncDisposable
         }
         catch (Exception exception)
         {
-            Feed.Report(L["Backups_DismissFailed", exception.Message], danger: true);
+            Feed.Report(L["Backups_DismissFailed", exception.Message], isError: true);
         }
     }
 
@@ -326,7 +326,7 @@ public partial class Settings : ObservingComponent, IAsyncDisposable
         }
         catch (Exception exception)
         {
-            Feed.Report(L["Backups_CreateFailed", BackupRefusalText(exception)], danger: true);
+            Feed.Report(L["Backups_CreateFailed", BackupRefusalText(exception)], isError: true);
         }
         finally
         {
@@ -355,7 +355,7 @@ public partial class Settings : ObservingComponent, IAsyncDisposable
         var blockReason = ExportBlockReason;
         if (blockReason is not null)
         {
-            Feed.Report(blockReason, danger: true);
+            Feed.Report(blockReason, isError: true);
             return;
         }
 
@@ -386,15 +386,15 @@ public partial class Settings : ObservingComponent, IAsyncDisposable
                     : L["Backups_Exported",
                         export.File.FileName,
                         Credentials(export.SecretsCarried)],
-                danger: export.SecretsLeftBehind > 0);
+                isError: export.SecretsLeftBehind > 0);
         }
         catch (StationReadOnlyException exception)
         {
-            Feed.Report(StationLockRefusalText.StationReadOnly(exception, Vocabulary), danger: true);
+            Feed.Report(StationLockRefusalText.StationReadOnly(exception, Vocabulary), isError: true);
         }
         catch (Exception exception)
         {
-            Feed.Report(L["Backups_ExportFailed", BackupRefusalText(exception)], danger: true);
+            Feed.Report(L["Backups_ExportFailed", BackupRefusalText(exception)], isError: true);
         }
         finally
         {
@@ -471,7 +471,7 @@ public partial class Settings : ObservingComponent, IAsyncDisposable
 
         if (OperationalMutationLocked)
         {
-            Feed.Report(MutationBlockReason, danger: true);
+            Feed.Report(MutationBlockReason, isError: true);
             return;
         }
 
@@ -489,11 +489,11 @@ public partial class Settings : ObservingComponent, IAsyncDisposable
         }
         catch (StationReadOnlyException exception)
         {
-            Feed.Report(StationLockRefusalText.StationReadOnly(exception, Vocabulary), danger: true);
+            Feed.Report(StationLockRefusalText.StationReadOnly(exception, Vocabulary), isError: true);
         }
         catch (Exception exception)
         {
-            Feed.Report(L["Backups_ExportRestoreFailed", BackupRefusalText(exception)], danger: true);
+            Feed.Report(L["Backups_ExportRestoreFailed", BackupRefusalText(exception)], isError: true);
         }
         finally
         {
@@ -507,7 +507,7 @@ public partial class Settings : ObservingComponent, IAsyncDisposable
         {
             if (OperationalMutationLocked)
             {
-                Feed.Report(MutationBlockReason, danger: true);
+                Feed.Report(MutationBlockReason, isError: true);
             }
 
             return;
@@ -539,11 +539,11 @@ public partial class Settings : ObservingComponent, IAsyncDisposable
         }
         catch (StationReadOnlyException exception)
         {
-            Feed.Report(StationLockRefusalText.StationReadOnly(exception, Vocabulary), danger: true);
+            Feed.Report(StationLockRefusalText.StationReadOnly(exception, Vocabulary), isError: true);
         }
         catch (Exception exception)
         {
-            Feed.Report(L["Backups_RestoreFailed", BackupRefusalText(exception)], danger: true);
+            Feed.Report(L["Backups_RestoreFailed", BackupRefusalText(exception)], isError: true);
         }
         finally
         {
@@ -555,7 +555,7 @@ public partial class Settings : ObservingComponent, IAsyncDisposable
     {
         if (StationReadOnly)
         {
-            Feed.Report(MutationBlockReason, danger: true);
+            Feed.Report(MutationBlockReason, isError: true);
             return;
         }
 
@@ -567,11 +567,11 @@ public partial class Settings : ObservingComponent, IAsyncDisposable
         }
         catch (StationReadOnlyException exception)
         {
-            Feed.Report(StationLockRefusalText.StationReadOnly(exception, Vocabulary), danger: true);
+            Feed.Report(StationLockRefusalText.StationReadOnly(exception, Vocabulary), isError: true);
         }
         catch (Exception exception)
         {
-            Feed.Report(L["Backups_PendingRestoreCancelFailed", exception.Message], danger: true);
+            Feed.Report(L["Backups_PendingRestoreCancelFailed", exception.Message], isError: true);
         }
     }
 
@@ -588,7 +588,7 @@ public partial class Settings : ObservingComponent, IAsyncDisposable
         var deleteBlockReason = BackupDeleteBlockReason(row);
         if (deleteBlockReason is not null)
         {
-            Feed.Report(deleteBlockReason, danger: true);
+            Feed.Report(deleteBlockReason, isError: true);
             return;
         }
 
@@ -615,13 +615,13 @@ public partial class Settings : ObservingComponent, IAsyncDisposable
         }
         catch (StationReadOnlyException exception)
         {
-            Feed.Report(StationLockRefusalText.StationReadOnly(exception, Vocabulary), danger: true);
+            Feed.Report(StationLockRefusalText.StationReadOnly(exception, Vocabulary), isError: true);
         }
         catch (Exception exception)
         {
             Feed.Report(row.Portable
                 ? L["Backups_DeleteExportFailed", BackupRefusalText(exception)]
-                : L["Backups_DeleteFailed", BackupRefusalText(exception)], danger: true);
+                : L["Backups_DeleteFailed", BackupRefusalText(exception)], isError: true);
         }
         finally
         {
@@ -680,7 +680,7 @@ public partial class Settings : ObservingComponent, IAsyncDisposable
         {
             if (StationReadOnly)
             {
-                Feed.Report(MutationBlockReason, danger: true);
+                Feed.Report(MutationBlockReason, isError: true);
             }
 
             return;
@@ -704,11 +704,11 @@ public partial class Settings : ObservingComponent, IAsyncDisposable
         }
         catch (StationReadOnlyException exception)
         {
-            Feed.Report(StationLockRefusalText.StationReadOnly(exception, Vocabulary), danger: true);
+            Feed.Report(StationLockRefusalText.StationReadOnly(exception, Vocabulary), isError: true);
         }
         catch (Exception exception)
         {
-            Feed.Report(L["Backups_IndexRebuildFailed", exception.Message], danger: true);
+            Feed.Report(L["Backups_IndexRebuildFailed", exception.Message], isError: true);
         }
         finally
         {
@@ -817,7 +817,7 @@ public partial class Settings : ObservingComponent, IAsyncDisposable
         var blockReason = StationMutations.MutationBlockReason;
         if (blockReason is not null)
         {
-            Feed.Report(blockReason, danger: true);
+            Feed.Report(blockReason, isError: true);
             return false;
         }
 
@@ -828,7 +828,7 @@ public partial class Settings : ObservingComponent, IAsyncDisposable
         }
         catch (StationReadOnlyException exception)
         {
-            Feed.Report(StationLockRefusalText.StationReadOnly(exception, Vocabulary), danger: true);
+            Feed.Report(StationLockRefusalText.StationReadOnly(exception, Vocabulary), isError: true);
             return false;
         }
     }
@@ -878,7 +878,7 @@ public partial class Settings : ObservingComponent, IAsyncDisposable
     /// installed.
     /// </summary>
     private string? UpdateMeta =>
-        UpdateMetaFor(Updates.UpdatesItself, Version, Updates.LastCheckedAtUtc, Updates.LastError, Localization.FormatDateTime, L);
+        UpdateMetaFor(Updates.UpdatesItself, Version, Updates.LastCheckedAt, Updates.LastError, Localization.FormatDateTime, L);
 
     /// <summary>
     /// What is running and when the last check finished, beside it.
@@ -1084,7 +1084,7 @@ public partial class Settings : ObservingComponent, IAsyncDisposable
             // service described is reported here.
             if (Updates.Availability != UpdateAvailability.Downloaded && Updates.LastError is { } failure)
             {
-                Feed.Report(failure, danger: true);
+                Feed.Report(failure, isError: true);
             }
         }
         finally
@@ -1199,10 +1199,16 @@ public partial class Settings : ObservingComponent, IAsyncDisposable
             return;
         }
 
-        _lastCaptureResult = await Dispatcher.UiDispatchAsync(
-            path => UiAutomation?.CaptureWindowAsync(null, path:path),
-            successReply:path => L["Crash_ScreenshotSaved", path],
-            refusedReply:body => L["Crash_ScreenshotFailed", body]);
+        // A host without UI automation has no window to capture; the button then does nothing.
+        if (UiAutomation is null)
+        {
+            return;
+        }
+
+        var capture = await UiAutomation.CaptureScreenshotAsync();
+        _lastCaptureResult = capture is { Error: null, Path: { } path }
+            ? L["Crash_ScreenshotSaved", path]
+            : L["Crash_ScreenshotFailed", capture.Error ?? string.Empty];
     }
 
     private static string ProductName => "Fentatia Lab";
@@ -1368,7 +1374,7 @@ public partial class Settings : ObservingComponent, IAsyncDisposable
             }
             catch (StationReadOnlyException exception)
             {
-                Feed.Report(StationLockRefusalText.StationReadOnly(exception, Vocabulary), danger: true);
+                Feed.Report(StationLockRefusalText.StationReadOnly(exception, Vocabulary), isError: true);
             }
 
             // Re-read the actual registry state so the switch never lies.
@@ -1397,7 +1403,7 @@ public partial class Settings : ObservingComponent, IAsyncDisposable
     /// </summary>
     private string SelectedInterfaceLanguage
     {
-        get => InterfaceLanguages.Effective(Localization.Settings.InterfaceLanguage);
+        get => InterfaceLanguages.Effective(Localization.Settings.InterfaceLanguage, launchOverride: string.Empty);
         set => PersistLocalization(interfaceLanguage: value);
     }
 

@@ -685,7 +685,7 @@ public partial class Users : ObservingComponent
             : "—",
         BuildSubText(user),
         IsMaster: user.IsMaster,
-        IsYou: user.Id == Gate.Operator?.Id);
+        IsCurrent: user.Id == Gate.Operator?.Id);
 
     /// <summary>
     /// Fixed-role names and descriptions come from the role text helper, so renamed fixed roles

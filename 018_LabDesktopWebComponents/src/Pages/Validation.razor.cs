@@ -151,7 +151,7 @@ namespace Lab.Desktop.Web.Components.Pages
             }
             catch (Exception exception)
             {
-                _feed.Report(L["Rescan_Failed", exception.Message], error: true);
+                _feed.Report(L["Rescan_Failed", exception.Message], isError: true);
             }
             finally
             {
@@ -216,6 +216,23 @@ namespace Lab.Desktop.Web.Components.Pages
             ValidationIssueKind.MisroutedComponent => ComponentGlyph,
             _ => BindingGlyph,
         };
+
+        /// <summary>Sorts the scan's problems into the page's groups by the editor that repairs
+        /// them: the process editor, the logic editor and the dashboards.</summary>
+        /// <param name="text">The cultured strings to write the group titles and hints in.</param>
+        private static IReadOnlyList<ValidationGroup> Group(IReadOnlyList<ValidationIssue> issues, IStringLocalizer text)
+        {
+            var groups = new List<ValidationGroup>();
+            AddGroup(groups, text["Group_Process"], NodeGlyphs.Process, text["Hint_Process"], issues,
+                ValidationIssueKind.Binding, ValidationIssueKind.Command,
+                ValidationIssueKind.Procedure, ValidationIssueKind.Occurrence);
+            AddGroup(groups, text["Group_Logic"], NodeGlyphs.Logic, text["Hint_Logic"], issues,
+                ValidationIssueKind.Variable, ValidationIssueKind.ExpressionVariable,
+                ValidationIssueKind.Action, ValidationIssueKind.Alarm);
+            AddGroup(groups, text["Group_Dashboards"], NodeGlyphs.ContentView, text["Hint_Dashboards"], issues,
+                ValidationIssueKind.Component, ValidationIssueKind.MisroutedComponent);
+            return groups;
+        }
 
         /// <summary>Adds one group if there is at least one problem of its kind — an empty
         /// group is not shown at all, it would only tell the reader about a thing that is fine.</summary>

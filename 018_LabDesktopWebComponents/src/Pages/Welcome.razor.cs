@@ -466,7 +466,7 @@ public class Welcome : ObservingComponent
       try
       {
          // Only a read-only station is turned into a feed message. Any other failure propagates.
-         await Startup.UpdateAsync(showAtStartup: false);
+         await Startup.UpdateAsync(showWelcomePage: false);
       }
       catch (StationReadOnlyException readOnly)
       {

@@ -140,11 +140,39 @@ public partial class RemoteAccessClients : ObservingComponent
 
     private string FallbackText(StationDevice device, StationDeviceFallback fallback) => fallback switch
     {
-        StationDeviceFallback.FixedUserMissing => L["Device_FixedUserGone"],
-        StationDeviceFallback.FixedUserNotEligible =>
+        StationDeviceFallback.FixedUserGone => L["Device_FixedUserGone"],
+        StationDeviceFallback.FixedUserLostRemoteAccess =>
             L["Device_FixedUserLostAccess", Users.Users.FirstOrDefault(user => user.Id == device.FixedUserId)?.DisplayName ?? string.Empty],
         _ => L["Device_StartScreenGone"],
     };
+
+    /// <summary>What the device falls back on now: its fixed user gone or no longer eligible, its start screen gone.</summary>
+    private IReadOnlyList<StationDeviceFallback> FallbacksOf(StationDevice device) =>
+        StationDeviceAccess.FallbacksOf(device, Users.Users, Users.FindRole, ScreenExists);
+
+    /// <summary>The second line of a device row: whether it is connected now, the screen it opens on and the user it signs in as.</summary>
+    private string DeviceLine(StationDevice device, bool connected)
+    {
+        var parts = new List<string> { (connected ? L["Device_ConnectedNow"] : L["Device_NotConnected"]).Value };
+        if (StartScreenName(device) is { } screen)
+        {
+            parts.Add(screen);
+        }
+        if (StoredFixedUser(device) is { } userId && Users.Users.FirstOrDefault(user => user.Id == userId) is { } fixedUser)
+        {
+            parts.Add(L["Device_SignsInAs", fixedUser.DisplayName].Value);
+        }
+        return string.Join(", ", parts);
+    }
+
+    /// <summary>The users the device may be fixed to sign in as, after the choice of none (whoever signs in on it).</summary>
+    private IReadOnlyList<DeviceChoice> UserChoices(StationDevice device)
+    {
+        var choices = new List<DeviceChoice> { new(null, L["Device_SignInNone"]) };
+        choices.AddRange(StationDeviceAccess.EligibleFixedUsers(Users.Users, Users.FindRole)
+            .Select(user => new DeviceChoice(user.Id, user.DisplayName)));
+        return choices;
+    }
 
     /// <summary>Manuell katalogisierte Seiten, im Katalog selbst bestimmte Reihenfolge.</summary>
     private IEnumerable<DashboardDefinition> Screens => Catalog.Dashboards.Where(dashboard => !dashboard.IsMaterialized);
@@ -228,7 +256,7 @@ public partial class RemoteAccessClients : ObservingComponent
         var current = Devices.Find(device.Id);
         if (current is null)
         {
-            Feed.Report(L["Device_Gone"], error: true);
+            Feed.Report(L["Device_Gone"], isError: true);
             return;
         }
         // The change is applied to a detached copy. A refusal below or from the service therefore
@@ -239,7 +267,7 @@ public partial class RemoteAccessClients : ObservingComponent
         // Der feste Anmeldename ist die eine Auswahl, die nur darf, wer Nutzerkonten bearbeiten darf; die Oberfläche fragt es schon. Der Bau prüft es noch einmal (M §6), und allein die Änderung zählt, nicht ein erneutes Eintragen des Angemeldeten.
         if (draft.FixedUserId != current.FixedUserId && !MayChooseFixedUser)
         {
-            Feed.Report(L["Device_FixedUserNeedsManageUsers"], error: true);
+            Feed.Report(L["Device_FixedUserNeedsManageUsers"], isError: true);
             return;
         }
 
@@ -250,12 +278,12 @@ public partial class RemoteAccessClients : ObservingComponent
         }
         catch (StationDeviceException exception)
         {
-            Feed.Report(RefusalText(exception.Reason), error: true);
+            Feed.Report(RefusalText(exception.Reason), isError: true);
         }
         catch (StationReadOnlyException exception)
         {
             // Die Oberfläche hatte es schon gesagt (Shell §3.2); die Zusage, die vorliegt, ist die, die der Bau gilt zu machen.
-            Feed.Report(StationLockRefusalText.StationReadOnly(exception, Vocabulary), error: true);
+            Feed.Report(StationLockRefusalText.StationReadOnly(exception, Vocabulary), isError: true);
         }
     }
 
@@ -290,7 +318,7 @@ public partial class RemoteAccessClients : ObservingComponent
         }
         else
         {
-            Feed.Report(L["Connected_Gone"], error: true);
+            Feed.Report(L["Connected_Gone"], isError: true);
         }
     }
 
@@ -308,7 +336,7 @@ public partial class RemoteAccessClients : ObservingComponent
         var offered = await Browsers.OpenAsync(browser.Id, DeviceKeyExchange.AddressFor(document));
         if (!offered)
         {
-            Feed.Report(L["Connected_Gone"], error: true);
+            Feed.Report(L["Connected_Gone"], isError: true);
             return;
         }
         // The device is only awaited once the key was actually offered. When it appears in the
@@ -360,7 +388,7 @@ public partial class RemoteAccessClients : ObservingComponent
         catch (StationReadOnlyException exception)
         {
             // Die Oberfläche hatte es schon gesagt (Shell §3.2); die Zusage, die vorliegt, ist die, die der Bau gilt zu machen.
-            Feed.Report(StationLockRefusalText.StationReadOnly(exception, Vocabulary), error: true);
+            Feed.Report(StationLockRefusalText.StationReadOnly(exception, Vocabulary), isError: true);
         }
     }
 

@@ -193,7 +193,7 @@ public partial class RemoteAccessPanel : ObservingComponent
 			L["Remote_RestartOnPortMove", port.ToString(System.Globalization.CultureInfo.InvariantCulture)],
 			() => WebAccess.UpdateAsync(webPort: port),
 			port, WebAccess.Settings.RequireTls, WebAccess.Settings.RemoteEnabled,
-			after: ClearDrafts);
+			settled: ClearDrafts);
 	}
 
 	private string? _portRefusal;
@@ -237,9 +237,9 @@ public partial class RemoteAccessPanel : ObservingComponent
 		// different change from replacing them.
 		await Page.AskBeforeRemoteRestartAsync(
 			declared.Length == 0 ? L["Remote_RestartOnNamesCleared"] : L["Remote_RestartOnNames"],
-			() => WebAccess.UpdateAsync(hostNames: declared),
+			() => WebAccess.UpdateAsync(declaredHostNames: declared),
 			WebAccess.Settings.EffectiveWebPort, WebAccess.Settings.RequireTls, WebAccess.Settings.RemoteEnabled,
-			after: ClearDrafts);
+			settled: ClearDrafts);
 	}
 
 	private string? _hostNamesRefusal;
@@ -267,24 +267,24 @@ public partial class RemoteAccessPanel : ObservingComponent
 
 	private StateDot.DotState FirewallDot => _firewallState switch
 	{
-		FirewallRuleState.Enabled => StateDot.DotState.Success,
-		FirewallRuleState.Disabled => StateDot.DotState.Caution,
+		FirewallRuleState.Allowed => StateDot.DotState.Success,
+		FirewallRuleState.NotConfigured => StateDot.DotState.Caution,
 		_ => StateDot.DotState.Neutral,
 	};
 
 	private string FirewallStatusText => _firewallState switch
 	{
-		FirewallRuleState.Enabled => L["RemoteFirewall_Allowed", HostOptions.Port].Value,
-		FirewallRuleState.Disabled => L["RemoteFirewall_NotConfigured", HostOptions.Port].Value,
-		FirewallRuleState.Inactive => L["RemoteFirewall_Unsupported"].Value,
+		FirewallRuleState.Allowed => L["RemoteFirewall_Allowed", HostOptions.Port].Value,
+		FirewallRuleState.NotConfigured => L["RemoteFirewall_NotConfigured", HostOptions.Port].Value,
+		FirewallRuleState.Unsupported => L["RemoteFirewall_Unsupported"].Value,
 		_ => L["RemoteFirewall_Unknown"].Value,
 	};
 
 	/// <summary>
-	/// The action appears only for a rule known to be Disabled; Unknown and Inactive offer nothing
+	/// The action appears only for a rule known to be NotConfigured; Unknown and Unsupported offer nothing
 	/// to press.
 	/// </summary>
-	private bool ShowFirewallAction => _firewallState == FirewallRuleState.Disabled;
+	private bool ShowFirewallAction => _firewallState == FirewallRuleState.NotConfigured;
 
 	private string? FirewallActionTooltip
 	{
@@ -325,7 +325,7 @@ public partial class RemoteAccessPanel : ObservingComponent
 		{
 			// Any exception, including a platform without the firewall, leaves the state Unknown
 			// and the page still renders.
-			_firewallState = await Firewall.GetStateAsync(StationFirewallRule.RemoteAccess, HostOptions.Port);
+			_firewallState = await Firewall.GetStateAsync(StationFirewallRule.Dashboard, HostOptions.Port);
 		}
 		catch
 		{
@@ -359,8 +359,8 @@ public partial class RemoteAccessPanel : ObservingComponent
 		await InvokeAsync(StateHasChanged);
 		try
 		{
-			_firewallState = await Firewall.AllowAsync(StationFirewallRule.RemoteAccess, port);
-			if (_firewallState == FirewallRuleState.Enabled)
+			_firewallState = await Firewall.AllowAsync(StationFirewallRule.Dashboard, port);
+			if (_firewallState == FirewallRuleState.Allowed)
 			{
 				Feed.Report(L["RemoteFirewall_Applied", port].Value);
 			}
