@@ -51,6 +51,17 @@ public sealed class ProgramStartCollection
             .ConfigureServices((context, services) => LauncherApp.ConfigureServices(context, services, DemoProfilePolicy.FromEnvironment()))
             .Build();
 
+    /// <summary>The drivers folder the launcher's build laid beside the program.</summary>
+    public static string LauncherDrivers
+    {
+        get
+        {
+            var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
+            return Path.Combine(output.Parent!.Parent!.Parent!.Parent!.Parent!.FullName,
+                "013_LabDesktopLauncher", "bin", output.Parent.Name, output.Name, "drivers");
+        }
+    }
+
     private static readonly string[] LaunchPortVariables =
         ["GANTERLAB_WEB_PORT", "GANTERLAB_MCP_PORT", "GANTERLAB_OPCUA_PORT", "GANTERLAB_MODBUS_PORT", "GANTERLAB_MQTT_PORT"];
 

@@ -131,9 +131,7 @@ public class ProgramStartTests
     /// </summary>
     private static string LayDrivers()
     {
-        var output = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar));
-        var launcher = Path.Combine(output.Parent!.Parent!.Parent!.Parent!.Parent!.FullName,
-            "013_LabDesktopLauncher", "bin", output.Parent.Name, output.Name, "drivers");
+        var launcher = ProgramStartCollection.LauncherDrivers;
         var target = Path.Combine(AppContext.BaseDirectory, "drivers");
         foreach (var file in Directory.GetFiles(launcher, "*", SearchOption.AllDirectories))
         {
