@@ -53,9 +53,8 @@ public class ProgramStartTests
             var services = ((LauncherApp)Avalonia.Application.Current!).Services;
 
             using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{ports["GANTERLAB_WEB_PORT"]}/") };
-            // The home page and a second page (the Connector page once it is in the build; until then the not-found
-            // page), the stylesheet they link and the chart script.
-            foreach (var page in new[] { "/", "/not-found" })
+            // The home page and the Connector page, the stylesheet they link and the chart script.
+            foreach (var page in new[] { "/", "/connector" })
             {
                 using var response = await http.GetAsync(page);
                 var html = await response.Content.ReadAsStringAsync();
