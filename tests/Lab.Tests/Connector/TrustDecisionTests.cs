@@ -6,9 +6,10 @@ using Lab.Desktop.Domain.Repository;
 
 namespace Lab.Tests.Connector;
 
-public class InboundEquipmentDecisionTests : IDisposable
+/// <summary>The decisions the connector's access cards take on certificates.</summary>
+public class TrustDecisionTests : IDisposable
 {
-    private readonly string _root = Path.Combine(Path.GetTempPath(), "lab-inbound-" + Guid.NewGuid().ToString("N"));
+    private readonly string _root = Path.Combine(Path.GetTempPath(), "lab-trust-decisions-" + Guid.NewGuid().ToString("N"));
 
     public void Dispose()
     {
@@ -24,13 +25,18 @@ public class InboundEquipmentDecisionTests : IDisposable
         public string MachineDataRoot => root;
     }
 
+    private static X509Certificate2 SelfSigned(string name)
+    {
+        using var key = RSA.Create(2048);
+        return new CertificateRequest($"CN={name}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+    }
+
     [Fact]
     public async Task BlockedEquipmentReturnsToReviewAndIsAdmittedOnlyOnceApproved()
     {
         var trust = new InboundEquipmentTrustService(new Paths(_root));
-        using var key = RSA.Create(2048);
-        using var certificate = new CertificateRequest("CN=charger", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
-            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(30));
+        using var certificate = SelfSigned("charger");
 
         Assert.False(trust.Admit(InboundEquipmentServer.Ocpp, certificate, "127.0.0.1"));
         var fingerprint = Assert.Single(trust.Certificates(InboundEquipmentServer.Ocpp)).Fingerprint;
@@ -47,5 +53,22 @@ public class InboundEquipmentDecisionTests : IDisposable
         Assert.Equal("Ann", Assert.Single(trust.Certificates(InboundEquipmentServer.Ocpp)).DecisionBy);
         // Another server keeps its own list.
         Assert.Empty(trust.Certificates(InboundEquipmentServer.LoRaWan));
+    }
+
+    [Fact]
+    public async Task OnlyABlockedClientReturnsToReview()
+    {
+        await using var trust = new OpcUaClientTrustService(new Paths(_root));
+        await trust.InitializeAsync(CancellationToken.None);
+        using var certificate = SelfSigned("client");
+        trust.RecordRejectedCertificate(certificate);
+        var fingerprint = Assert.Single(trust.Clients).Fingerprint;
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => trust.UnblockAsync(fingerprint, "Ann"));
+        await trust.BlockAsync(fingerprint, "Ann");
+        await trust.UnblockAsync(fingerprint, "Ann");
+
+        Assert.Equal(OpcUaClientTrustState.Pending, Assert.Single(trust.Clients).State);
+        Assert.False(trust.IsTrustedCertificate(certificate));
     }
 }
