@@ -259,7 +259,7 @@ public partial class Connector : ObservingComponent
         {
             case DriversFolderNode folder: RenderDriversFolderRow(builder, folder); break;
             case ServersFolderNode serversFolder: RenderServersFolderRow(builder, serversFolder); break;
-            // not compiled yet (OpcUaServerRow, conncomp): case OpcUaServerNode: builder.OpenComponent<OpcUaServerRow>(0); builder.CloseComponent(); break;
+            case OpcUaServerNode: builder.OpenComponent<OpcUaServerRow>(0); builder.CloseComponent(); break;
             case ModbusServerNode: builder.OpenComponent<ModbusServerRow>(0); builder.CloseComponent(); break;
             case StationBrokerNode: builder.OpenComponent<StationBrokerRow>(0); builder.CloseComponent(); break;
             case DriverGroupNode driver: RenderDriverRow(builder, driver); break;
