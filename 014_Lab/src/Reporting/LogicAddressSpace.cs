@@ -229,7 +229,7 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
 
     // The folder nodes, all openable, keyed by one address form.
     private static LogicBrowseNode CreateNode(string name, LogicAddress address) =>
-        new(name, LogicNodeKind.Point, address, address.ToExpressionText(), true, null, false);
+        new(name, LogicNodeKind.Folder, address, address.ToExpressionText(), true, null, false);
 
     // The communication library's standard data type as the one behind a point binds to.
     private static ApplicationDataType ToApplicationDataType(OpcUaDataType type) => WotTypeMap.WotType(type) switch

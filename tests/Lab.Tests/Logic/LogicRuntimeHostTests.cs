@@ -124,6 +124,15 @@ public sealed class LogicRuntimeHostTests : IAsyncLifetime
     }
 
     /// <summary>The equipment path: each write runs its guard, as the router does, and is delivered.</summary>
+    [Fact]
+    public void The_address_space_roots_are_folders_so_a_walk_reaches_the_points_beneath_them()
+    {
+        var space = _services.GetRequiredService<ILogicAddressSpace>();
+
+        Assert.All(space.Browse(null), root => Assert.Equal(LogicNodeKind.Folder, root.Kind));
+        Assert.Contains(ILogicAddressSpace.Flatten(space), point => point.ExpressionText == "System.Now");
+    }
+
     private sealed class RecordingWrites : IRuntimeCommunicationWrite
     {
         public readonly TaskCompletionSource<EquipmentWriteRequest> Next = new(TaskCreationOptions.RunContinuationsAsynchronously);
