@@ -129,14 +129,17 @@ public abstract class ComponentViewModel : INotifyPropertyChanged
         get => new(Component.X, Component.Y, Component.W, Component.H);
         set
         {
+            // The editor's hook places (and clamps) the bounds itself; without one they apply as
+            // given.
             var applied = BoundsRequested is { } request ? request(this, value) : value != Bounds;
             if (!applied)
             {
                 BoundsRevision++;
-                return;
             }
-
-            ApplyBounds(value);
+            else if (BoundsRequested is null)
+            {
+                ApplyBounds(value);
+            }
         }
     }
 
