@@ -127,11 +127,9 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
                 Section(builder, 250, "Prop_Chart", content =>
                 {
                     RenderRollingWindowChart(content, line);
-                    YAxisFields(content, this, line);
-                    if (line.HasSecondaryAxis)
-                    {
-                        SecondaryYAxisFields(content, this, line);
-                    }
+                    // Shape, legend and zoom, then the axis cards (the value axes among them) and
+                    // the stacked plots with their fields.
+                    RenderLineChartLayout(content, line);
                 });
                 Section(builder, 260, "Prop_Evaluation", content => PlotSourcesSection(content, this, line));
                 break;

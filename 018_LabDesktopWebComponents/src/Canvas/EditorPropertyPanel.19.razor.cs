@@ -10,24 +10,6 @@ namespace Lab.Desktop.Web.Components.Canvas;
 public partial class EditorPropertyPanel
 {
     /// <summary>
-    /// Renders one "edit-plot" block per entry in LineChartComponentViewModel.PlotIndices, so the
-    /// number of plot editors follows that list and not how many plots currently hold data.
-    /// </summary>
-    private RenderFragment LinePlots(LineChartComponentViewModel chart) => builder =>
-    {
-        // Every iteration reuses the same sequence numbers 2265 to 2267. The renderer diffs the
-        // blocks by their position in this loop, so reordering PlotIndices moves field values
-        // between plot editors instead of moving the editors.
-        foreach (var plot in LineChartComponentViewModel.PlotIndices)
-        {
-            builder.OpenElement(2265, "div");
-            builder.AddAttribute(2266, "class", "edit-plot");
-            builder.AddContent(2267, PlotFields(chart, plot));
-            builder.CloseElement();
-        }
-    };
-
-    /// <summary>
     /// The sequence numbers in this fragment must stay fixed literals that only increase in source
     /// order. Blazor's diff matches frames by these numbers, so computing them or reusing one
     /// within the fragment makes it patch the wrong element.
@@ -115,14 +97,14 @@ public partial class EditorPropertyPanel
         // and the selected item is stored directly.
         builder.OpenComponent<ComboBox<ChartAxisSide, ChartAxisSide>>(2315);
         builder.AddComponentParameter(2316, "Items", LineChartComponentViewModel.AxisSides);
-        builder.AddComponentParameter(2317, "DisplaySelector", new Func<ChartAxisSide, string>(AxisSideLabel));
+        builder.AddComponentParameter(2317, "DisplaySelector", new Func<ChartAxisSide, string>(AxisSideName));
         builder.AddComponentParameter(2318, "ValueSelector", new Func<ChartAxisSide, ChartAxisSide>(side => side));
         builder.AddComponentParameter(2319, "Value", chart.PlotSide(plot));
         builder.AddComponentParameter(2320, "ValueChanged", EventCallback.Factory.Create<ChartAxisSide>(this, v => chart.SetPlotSide(plot, v)));
         builder.AddComponentParameter(2321, "AriaLabel", L["Prop_DrawnOnThe"].Value);
         // OptionMark is added with AddAttribute rather than AddComponentParameter, as a template
         // that draws a preview for each side option.
-        builder.AddAttribute(2322, "OptionMark", new RenderFragment<ChartAxisSide>(side => SidePreview(side)));
+        builder.AddAttribute(2322, "OptionMark", new RenderFragment<ChartAxisSide>(side => ChoiceMarkOf(side)));
         builder.CloseComponent();
         builder.CloseElement();
 
@@ -173,6 +155,9 @@ public partial class EditorPropertyPanel
     private static Action PresetAction(GaugeComponentViewModel gauge, GaugePreset preset) => () => gauge.ApplyPreset(preset);
 
     private static Action GlyphAction(IconComponentViewModel icon, FluentIconGlyph g) => () => SetGlyph(icon, g.Glyph);
+
+    /// <summary>The symbol whose slots this panel edits.</summary>
+    private SymbolComponentViewModel Editor => (SymbolComponentViewModel)Vm!;
 
     /// <summary>
     /// These closures read Editor when they run, not when they are created, so they act on whatever
