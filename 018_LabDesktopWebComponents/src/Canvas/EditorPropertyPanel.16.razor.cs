@@ -150,6 +150,7 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
                 break;
 
             case SymbolComponentViewModel symbol:
+                Section(builder, 135, "Prop_Data", content => RenderSymbolSlots(content, symbol));
                 Section(builder, 140, "Prop_Connections", content => RenderSymbolTypeConfigurations(content, symbol));
                 Section(builder, 150, "Prop_Orientation", content => RenderSymbolOrientation(content, symbol));
                 break;

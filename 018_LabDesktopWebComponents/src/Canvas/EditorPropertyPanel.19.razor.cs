@@ -3,7 +3,11 @@ using Lab.Desktop.Application.Models.Charting;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Symbols;
 using Lab.Desktop.Web.Components.Shared.Inputs;
+using Lab.Desktop.Application.Presentation.Logic;
+using Lab.Desktop.Application.Services.Logic;
+using Lab.Desktop.Domain.Features.Process.Primitives;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 
 namespace Lab.Desktop.Web.Components.Canvas;
 
@@ -147,6 +151,150 @@ public partial class EditorPropertyPanel
 
         builder.CloseElement();
     };
+
+    /// <summary>
+    /// One row per slot the symbol's drawing declares: the source buttons, then the fixed value
+    /// editor of the slot's value type or the address box, and the slot's rejection reason.
+    /// </summary>
+    private void RenderSymbolSlots(RenderTreeBuilder builder, SymbolComponentViewModel symbol)
+    {
+        if (symbol.AssetSlots.Count == 0)
+        {
+            builder.OpenElement(2806, "div");
+            builder.AddAttribute(2807, "class", "edit-hint");
+            builder.AddContent(2808, L["Prop_ThisSymbolDeclaresNoDynamicInputs"].Value);
+            builder.CloseElement();
+        }
+
+        foreach (var slot in symbol.AssetSlots)
+        {
+            // The value type selects both the fixed-value editor and the address suggestions.
+            var want = SymbolSlotContract.ValueType(slot.Kind);
+            var fixedSelected = symbol.UsesFixedValue(slot.Name);
+            builder.OpenElement(2814, "div");
+            builder.AddAttribute(2815, "class", "edit-field symbol-slot");
+            builder.OpenElement(2817, "div");
+            builder.AddAttribute(2818, "class", "symbol-slot-head");
+            builder.OpenElement(2820, "span");
+            builder.AddAttribute(2821, "class", "symbol-slot-name");
+            builder.AddAttribute(2822, "title", slot.ElementId + " · " + EffectName(slot.Kind));
+            builder.AddContent(2823, slot.Name);
+            builder.CloseElement();
+            builder.OpenElement(2825, "span");
+            builder.AddAttribute(2826, "class", "symbol-slot-expects");
+            builder.AddContent(2827, SymbolSlotContract.Describe(slot, Words, Vocabulary, Separator));
+            builder.CloseElement();
+            builder.CloseElement();
+
+            builder.OpenElement(2831, "div");
+            builder.AddAttribute(2832, "class", "symbol-slot-source");
+            builder.AddAttribute(2833, "role", "group");
+            builder.AddAttribute(2834, "aria-label", L["Prop_SlotSource", slot.Name].Value);
+            builder.OpenElement(2836, "button");
+            builder.AddAttribute(2837, "type", "button");
+            builder.AddAttribute(2838, "class", "ui-btn ui-btn-default" + (fixedSelected ? null : " is-selected"));
+            builder.AddAttribute(2839, "aria-pressed", fixedSelected ? "false" : "true");
+            builder.AddAttribute(2840, "onclick", EventCallback.Factory.Create(this, SlotAddressSelected(slot)));
+            builder.AddContent(2841, L["Prop_Address"].Value);
+            builder.CloseElement();
+            builder.OpenElement(2843, "button");
+            builder.AddAttribute(2844, "type", "button");
+            builder.AddAttribute(2845, "class", "ui-btn ui-btn-default" + (fixedSelected ? " is-selected" : null));
+            builder.AddAttribute(2846, "aria-pressed", fixedSelected ? "true" : "false");
+            builder.AddAttribute(2847, "onclick", EventCallback.Factory.Create(this, SlotFixedValueSelected(slot)));
+            builder.AddContent(2848, L["Prop_FixedValue"].Value);
+            builder.CloseElement();
+            builder.CloseElement();
+
+            if (fixedSelected && want == ApplicationDataType.Bool)
+            {
+                builder.OpenComponent<Switch>(2852);
+                builder.AddComponentParameter(2853, "Value", IsOn(ConstantText(symbol, slot)));
+                builder.AddComponentParameter(2854, "AriaLabel", slot.Name);
+                builder.AddComponentParameter(2855, "Label", BooleanText(IsOn(ConstantText(symbol, slot))));
+                builder.AddComponentParameter(2856, "ValueChanged", EventCallback.Factory.Create(this, ConstantToggled(slot)));
+                builder.CloseComponent();
+            }
+            else if (fixedSelected && want == ApplicationDataType.Color)
+            {
+                // Editable, so a hex outside the named list can be entered; it commits on blur.
+                builder.OpenComponent<ComboBox<NamedColor, string>>(2859);
+                builder.AddComponentParameter(2860, "Items", SymbolComponentViewModel.ConstantColors);
+                builder.AddComponentParameter(2861, "Editable", true);
+                builder.AddComponentParameter(2862, "DisplaySelector", new Func<NamedColor, string>(ConstantColorLabel));
+                builder.AddComponentParameter(2863, "ValueSelector", new Func<NamedColor, string>(color => color.Hex));
+                builder.AddComponentParameter(2864, "Placeholder", "#RRGGBB");
+                builder.AddComponentParameter(2865, "CommitOnBlur", true);
+                builder.AddComponentParameter(2866, "AriaLabel", L["Prop_SlotValue", slot.Name].Value);
+                builder.AddComponentParameter(2867, "Value", ConstantText(symbol, slot));
+                builder.AddComponentParameter(2868, "ValueChanged", EventCallback.Factory.Create(this, ConstantEntered(slot)));
+                builder.CloseComponent();
+            }
+            else if (fixedSelected && want == ApplicationDataType.Real)
+            {
+                // min and max only hint the browser; the text still commits through Taken.
+                builder.OpenElement(2871, "input");
+                builder.AddAttribute(2872, "inputmode", "decimal");
+                builder.AddAttribute(2873, "min", RangeMin(slot));
+                builder.AddAttribute(2874, "max", RangeMax(slot));
+                builder.AddAttribute(2875, "aria-label", L["Prop_SlotValue", slot.Name].Value);
+                builder.AddAttribute(2876, "placeholder", SymbolSlotContract.Describe(slot, Words, Vocabulary, Separator));
+                builder.AddAttribute(2877, "value", Shown(ConstantText(symbol, slot)));
+                builder.AddAttribute(2878, "onchange", EventCallback.Factory.Create(this, ConstantTakenChanged(slot)));
+                builder.CloseElement();
+            }
+            else if (fixedSelected)
+            {
+                builder.OpenElement(2881, "input");
+                builder.AddAttribute(2882, "aria-label", L["Prop_SlotValue", slot.Name].Value);
+                builder.AddAttribute(2883, "placeholder", L["Prop_Text2"].Value);
+                builder.AddAttribute(2884, "value", ConstantText(symbol, slot));
+                builder.AddAttribute(2885, "onchange", EventCallback.Factory.Create(this, ConstantChanged(slot)));
+                builder.CloseElement();
+            }
+            else
+            {
+                // Editable, so an address not in the suggestions still commits on blur.
+                builder.OpenComponent<ComboBox<AddressSuggestion, string>>(2888);
+                builder.AddComponentParameter(2889, "Items", Suggest(want));
+                builder.AddComponentParameter(2890, "Editable", true);
+                builder.AddComponentParameter(2891, "DisplaySelector", new Func<AddressSuggestion, string>(a => a.Address));
+                builder.AddComponentParameter(2892, "ValueSelector", new Func<AddressSuggestion, string>(a => a.Address));
+                builder.AddComponentParameter(2893, "OptionGlyph", new Func<AddressSuggestion, string>(a => a.Glyph));
+                builder.AddComponentParameter(2894, "OptionTooltip", new Func<AddressSuggestion, string>(a => a.TypeName));
+                builder.AddComponentParameter(2895, "MaxOptions", MaxAddressSuggestions);
+                builder.AddComponentParameter(2896, "AriaLabel", L["Prop_SlotAddress", slot.Name].Value);
+                builder.AddComponentParameter(2897, "Placeholder", L["Prop_Address2"].Value);
+                builder.AddComponentParameter(2898, "CommitOnBlur", true);
+                builder.AddComponentParameter(2899, "Value", symbol.GetSlotAddress(slot.Name));
+                builder.AddComponentParameter(2900, "ValueChanged", EventCallback.Factory.Create(this, SlotAddressChanged(slot)));
+                builder.CloseComponent();
+                builder.OpenComponent<EditorAddressReading>(2902);
+                builder.AddComponentParameter(2903, "Address", symbol.GetSlotAddress(slot.Name));
+                builder.AddComponentParameter(2904, "Presents", (ApplicationDataType?)want);
+                builder.CloseComponent();
+                if (IsDirectColorSlot(slot))
+                {
+                    builder.OpenElement(2907, "span");
+                    builder.AddAttribute(2908, "class", "edit-hint");
+                    builder.AddContent(2909, L["Prop_BindAnAssetsColorsAddressOrAColorOutputVaria"].Value);
+                    builder.CloseElement();
+                }
+            }
+
+            // The slot's rejection reason shows whichever source is active.
+            if (_constantErrors.TryGetValue(slot.Name, out var constantError))
+            {
+                builder.OpenElement(2914, "div");
+                builder.AddAttribute(2915, "class", "editor-field-error");
+                builder.AddAttribute(2916, "role", "alert");
+                builder.AddContent(2917, constantError);
+                builder.CloseElement();
+            }
+
+            builder.CloseElement();
+        }
+    }
 
     /// <summary>
     /// Each factory below returns a closure over its arguments so that a button in a list acts on
