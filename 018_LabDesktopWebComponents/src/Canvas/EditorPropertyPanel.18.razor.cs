@@ -33,7 +33,7 @@ public partial class EditorPropertyPanel
             builder.AddComponentParameter(6, "ValueSelector", new Func<string, string>(type => type));
             builder.AddComponentParameter(7, "Value", symbol.GetTypeConfiguration(configuration.Id));
             builder.AddComponentParameter(8, "ValueChanged",
-                EventCallback.Factory.Create<string>(this, (string value) => symbol.SetTypeConfiguration(configuration.Id, value)));
+                EventCallback.Factory.Create<string>(this, TypeConfigurationChanged(configuration)));
             builder.AddComponentParameter(9, "AriaLabel", configuration.Name);
             builder.CloseComponent();
             builder.OpenElement(10, "span");
