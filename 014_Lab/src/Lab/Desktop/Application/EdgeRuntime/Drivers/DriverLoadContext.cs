@@ -48,13 +48,14 @@ public sealed class DriverLoadContext : AssemblyLoadContext
 
         int registered = 0;
         var bridgedFolders = new HashSet<string>(StringComparer.Ordinal);
+        string rootFolder = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar);
         foreach (string path in Directory.EnumerateFiles(folder, DriverAssemblyPrefix + "*.dll", SearchOption.AllDirectories)
                      .OrderBy(path => path, StringComparer.OrdinalIgnoreCase))
         {
             // A driver folder below this one that declares bridge.json runs in its helper process: the station
             // registers the bridged driver the manifest names (once per folder) and loads nothing from it itself.
             string driverFolder = Path.GetDirectoryName(Path.GetFullPath(path))!;
-            if (!string.Equals(driverFolder, Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar), StringComparison.Ordinal)
+            if (!string.Equals(driverFolder, rootFolder, StringComparison.Ordinal)
                 && BridgedDriverManifest.TryRead(driverFolder, out var manifest, out var problem))
             {
                 if (problem is not null)
@@ -69,7 +70,7 @@ public sealed class DriverLoadContext : AssemblyLoadContext
             }
 
             string name = Path.GetFileNameWithoutExtension(path);
-            if (!string.Equals(driverFolder, Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar), StringComparison.Ordinal)
+            if (!string.Equals(driverFolder, rootFolder, StringComparison.Ordinal)
                 && !string.Equals(Path.GetFileName(driverFolder), name, StringComparison.OrdinalIgnoreCase))
             {
                 continue;
