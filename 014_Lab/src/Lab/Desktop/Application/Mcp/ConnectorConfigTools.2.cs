@@ -293,7 +293,7 @@ public sealed partial class ConnectorConfigTools
 			// The match is case-insensitive across every driver. For example, "Meter" under
 			// ModbusTcp and "METER" under Snmp count as two matches, and the caller must name a
 			// driver.
-			var driverMatches = ((IReadOnlyList<Device>)_provisioning.Current.Devices)
+			var driverMatches = ((IReadOnlyList<Device>)_communication.Connector.Devices)
 				.Where(d => string.Equals(d.Name, displayName, StringComparison.OrdinalIgnoreCase))
 				.ToList();
 			// A single match, or none, falls through. One match is then updated; none leads to a
@@ -307,9 +307,9 @@ public sealed partial class ConnectorConfigTools
 		// When a driver is given, the name only has to be unique within that driver. Without one,
 		// the check above has already ensured there is at most one match, so FirstOrDefault is not
 		// choosing among several.
-		var existing = ((IReadOnlyList<Device>)_provisioning.Current.Devices)
+		var existing = ((IReadOnlyList<Device>)_communication.Connector.Devices)
 			.FirstOrDefault(d => string.Equals(d.Name, displayName, StringComparison.OrdinalIgnoreCase)
-				&& (kind == null || d.Driver == kind));
+				&& (kind == null || d.DriverKind == kind));
 		// An existing device is always updated and never recreated, so its driver cannot change
 		// here. A different driver with the same name reaches this point only when 'driver' is
 		// passed, and in that case it creates a second device.
