@@ -1,11 +1,14 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Text.Json;
 using Lab.Desktop.Application;
 using Lab.Desktop.Application.Auth;
 using Lab.Desktop.Application.Mcp;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Database;
 using Lab.Desktop.Database.History;
+using Lab.Desktop.Domain.Components.Communication.Entities;
+using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Account.Abstractions;
 using Lab.Desktop.Domain.Features.Configuration.Abstractions;
 using Lab.Desktop.Domain.Features.Settings;
@@ -15,6 +18,7 @@ using Lab.Tests.Database;
 using Lab.Tests.Startup;
 using Microsoft.Extensions.DependencyInjection;
 using ModelContextProtocol.Client;
+using ModelContextProtocol.Protocol;
 
 namespace Lab.Tests.Mcp;
 
@@ -75,6 +79,59 @@ public sealed class McpServerHostTests : IAsyncLifetime
         await using var scope = _services.CreateAsyncScope();
         var line = Assert.Single(await scope.ServiceProvider.GetRequiredService<IConfigRepository>().GetSerialLinesAsync());
         Assert.Equal(("Bench line", "COM9"), (line.Name, line.SerialPort));
+    }
+
+    [Fact]
+    public async Task A_device_is_created_updated_and_deleted_through_device_upsert_and_device_delete()
+    {
+        await _host.StartAsync(new McpSettings { Enabled = true, Port = FreePort() });
+        await using var client = await McpClient.CreateAsync(
+            new HttpClientTransport(new HttpClientTransportOptions { Endpoint = new Uri(_host.Endpoint) }));
+
+        // A whole address is read apart into host and port.
+        var created = await CallAsync(client, "device_upsert",
+            new() { ["name"] = "Press 1", ["driver"] = "ModbusTcp", ["host"] = "localhost:1502", ["enabled"] = false });
+        Assert.Equal(true, created.GetProperty("created").GetBoolean());
+        var updated = await CallAsync(client, "device_upsert", new() { ["name"] = "press 1", ["unitId"] = 7 });
+        Assert.Equal(true, updated.GetProperty("updated").GetBoolean());
+        var device = Assert.Single(await StoredDevicesAsync());
+        Assert.Equal(("Press 1", DriverKind.ModbusTcp, "localhost", 1502, (byte)7),
+            (device.Name, device.DriverKind, device.Host, device.Port, device.UnitId));
+
+        var deleted = await CallAsync(client, "device_delete", new() { ["name"] = "Press 1" });
+        Assert.Equal(true, deleted.GetProperty("deleted").GetBoolean());
+        Assert.Empty(await StoredDevicesAsync());
+    }
+
+    [Fact]
+    public async Task Device_upsert_refuses_what_the_driver_does_not_take_and_a_create_without_driver()
+    {
+        await _host.StartAsync(new McpSettings { Enabled = true, Port = FreePort() });
+        await using var client = await McpClient.CreateAsync(
+            new HttpClientTransport(new HttpClientTransportOptions { Endpoint = new Uri(_host.Endpoint) }));
+
+        // A field of another driver, on create and on update; a new name without a driver.
+        var foreign = await CallAsync(client, "device_upsert",
+            new() { ["name"] = "Press 1", ["driver"] = "ModbusTcp", ["host"] = "localhost", ["fileFolder"] = "C:\\Logs" });
+        Assert.Contains("fileFolder", foreign.GetProperty("error").GetString());
+        await CallAsync(client, "device_upsert", new() { ["name"] = "Press 1", ["driver"] = "ModbusTcp", ["host"] = "localhost", ["enabled"] = false });
+        var foreignOnUpdate = await CallAsync(client, "device_upsert", new() { ["name"] = "Press 1", ["daqmxDevice"] = "Dev1" });
+        Assert.Contains("daqmxDevice", foreignOnUpdate.GetProperty("error").GetString());
+        var driverless = await CallAsync(client, "device_upsert", new() { ["name"] = "Press 2", ["host"] = "localhost" });
+        Assert.Contains("'driver' is required", driverless.GetProperty("error").GetString());
+        Assert.Equal(1, (await StoredDevicesAsync()).Count);
+    }
+
+    private static async Task<JsonElement> CallAsync(McpClient client, string tool, Dictionary<string, object?> arguments)
+    {
+        var result = await client.CallToolAsync(tool, arguments);
+        return JsonDocument.Parse(result.Content.OfType<TextContentBlock>().Single().Text).RootElement;
+    }
+
+    private async Task<IReadOnlyList<Device>> StoredDevicesAsync()
+    {
+        await using var scope = _services.CreateAsyncScope();
+        return await scope.ServiceProvider.GetRequiredService<IConfigRepository>().GetDevicesAsync();
     }
 
     private static int FreePort()
