@@ -1,0 +1,130 @@
+using System.Net;
+using System.Net.Sockets;
+using Lab.Desktop.Domain.Components.Communication.Configuration;
+using Lab.Desktop.Domain.Components.Communication.Entities;
+using Lab.Desktop.Domain.Components.Communication.Primitives;
+
+namespace Lab.Desktop.Application.Mcp;
+
+/// <summary>device_upsert's create paths for the NiDaqmx, Snmp, File, Database, FlukeNetDaq and Matter drivers.</summary>
+public sealed partial class ConnectorConfigTools
+{
+    /// <summary>Creates a NiDaqmx device on the NI MAX device name given; without one it is saved and waits for it.</summary>
+    private async Task<object> CreateNiDaqmxDeviceAsync(string displayName, bool enabled, string? daqmxDevice,
+        CancellationToken cancellationToken)
+    {
+        var device = NewDevice(displayName, enabled, DriverKind.NiDaqmx);
+        if (ApplyDaqmxDeviceFields(device, daqmxDevice) is { } refused)
+            return refused;
+        return await SaveUpsertedDeviceAsync(device, created: true, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>Creates an Snmp device at host and port (161 by default) with its version, community or SNMPv3 settings,
+    /// timeout and retries; a device without a host or a credential is saved and waits for it.</summary>
+    private async Task<object> CreateSnmpDeviceAsync(string displayName, bool enabled, string? host, int? port,
+        string? snmpVersion, string? snmpCommunity, string? snmpSecurityLevel, string? snmpAuthProtocol,
+        string? snmpPrivacyProtocol, string? snmpPrivacyPassword, int? responseTimeoutMs, int? snmpRetries,
+        CancellationToken cancellationToken)
+    {
+        var device = NewDevice(displayName, enabled, DriverKind.Snmp);
+        if (ApplyDeviceAddress(device, host, port, null, null) is { } badAddress)
+            return badAddress;
+        if (ApplySnmpDeviceFields(device, snmpVersion, snmpCommunity, snmpSecurityLevel, snmpAuthProtocol,
+                snmpPrivacyProtocol, snmpPrivacyPassword, responseTimeoutMs, snmpRetries) is { } refused)
+            return refused;
+        return await SaveUpsertedDeviceAsync(device, created: true, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>Creates a File device on the folder, file and reading given; without a folder or a file name it is
+    /// saved and waits for them.</summary>
+    private async Task<object> CreateFileDeviceAsync(string displayName, bool enabled, string? fileFolder,
+        string? fileName, string? fileMode, string? fileFormat, string? fileEncoding, string? fileSeparator,
+        string? fileDecimal, int? fileHeaderRow, bool? fileWrites, string? fileHeaderText, string? fileLineEnd,
+        CancellationToken cancellationToken)
+    {
+        var device = NewDevice(displayName, enabled, DriverKind.File);
+        if (ApplyFileDeviceFields(device, fileFolder, fileName, fileMode, fileFormat, fileEncoding, fileSeparator,
+                fileDecimal, fileHeaderRow, fileWrites, fileHeaderText, fileLineEnd) is { } refused)
+            return refused;
+        return await SaveUpsertedDeviceAsync(device, created: true, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>Creates a Database device of the kind given (SqlServer by default) where its database is, with its
+    /// sign-in; a device that does not yet say where its database is is saved and waits for it.</summary>
+    private async Task<object> CreateDatabaseDeviceAsync(string displayName, bool enabled, string? databaseKind,
+        string? host, int? port, string? databaseName, string? databaseInstance, string? username, string? password,
+        bool? databaseWindowsSignIn, string? databaseEncryption, string? databaseFile, string? databaseOdbc,
+        CancellationToken cancellationToken)
+    {
+        var device = NewDevice(displayName, enabled, DriverKind.Database);
+        // Host and port go through the database fields alone: they read 'server\INSTANCE' and 'server,port' apart and
+        // take port 0 as the database's own, where ApplyDeviceAddress would refuse any port on a driver without one.
+        if (ApplyDatabaseDeviceFields(device, host, port, username, password, databaseKind, databaseName,
+                databaseInstance, databaseWindowsSignIn, databaseEncryption, databaseFile, databaseOdbc) is { } refused)
+            return refused;
+        // The database fields check the sign-in against the kind but do not hold it; '' leaves it empty.
+        device.Username = string.IsNullOrEmpty(username) ? null : username;
+        device.Password = string.IsNullOrEmpty(password) ? null : password;
+        return await SaveUpsertedDeviceAsync(device, created: true, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>Creates a FlukeNetDaq device at host (an IPv4 address or a name, always on TCP port 4369) with its base
+    /// channel and scan speed; without a host or a base channel it is saved and waits for them.</summary>
+    private async Task<object> CreateFlukeNetDaqDeviceAsync(string displayName, bool enabled, string? host, int? port,
+        int? netDaqBaseChannel, string? netDaqScanSpeed, CancellationToken cancellationToken)
+    {
+        // The instrument is always on 4369, which the driver keeps no port for: 4369 (or 0) is taken as said and
+        // dropped, in port or after the host; any other port is refused.
+        if (port is not null && port != 0 && port != NetDaqEndpoint.TcpPort)
+            return Error($"port {port}: a Fluke NetDAQ instrument is always reached on TCP port {NetDaqEndpoint.TcpPort}.",
+                "Omit port; pass the instrument's address in host and its base channel in netDaqBaseChannel.");
+        if (host is not null
+            && DeviceHostAddress.Read(DriverKind.FlukeNetDaq, host) is { Refusal: DeviceHostRefusal.PortNotKept, Port: NetDaqEndpoint.TcpPort } withPort)
+            host = withPort.Host;
+
+        var device = NewDevice(displayName, enabled, DriverKind.FlukeNetDaq);
+        if (ApplyDeviceAddress(device, host, null, null, null) is { } badAddress)
+            return badAddress;
+        // Fluke's library reaches the instrument over IPv4 only.
+        if (device.Host is { } bare && IPAddress.TryParse(bare.Trim('[', ']'), out var literal)
+            && literal.AddressFamily == AddressFamily.InterNetworkV6)
+            return Error($"host '{host}' is an IPv6 address; Fluke's library reaches a NetDAQ instrument over IPv4 only.",
+                "Pass the instrument's IPv4 address, or a name that resolves to one.");
+        if (ApplyNetDaqDeviceFields(device, netDaqBaseChannel, netDaqScanSpeed) is { } refused)
+            return refused;
+        return await SaveUpsertedDeviceAsync(device, created: true, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>Creates a Matter device on a node already commissioned into the station's fabric, named by the
+    /// hexadecimal node id device_discover returns; pairing a new node stays with the Connector page.</summary>
+    private async Task<object> CreateMatterDeviceAsync(string displayName, bool enabled, string? matterNodeId,
+        CancellationToken cancellationToken)
+    {
+        if (!MatterCommissionedEndpoint.TryParseConfiguration(MatterCommissionedEndpoint.CommissionedServerId, matterNodeId, out var nodeId))
+            return Error($"matterNodeId '{matterNodeId}' is not a Matter node id.",
+                "Pass the node's id as device_discover driver=Matter returns it in resourcePath: up to 16 hexadecimal digits, not zero, e.g. 00000000000000A1.");
+
+        bool commissioned;
+        try
+        {
+            commissioned = await IsMatterNodeCommissionedAsync(nodeId, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception failure) when (failure is not OperationCanceledException)
+        {
+            return Error($"Looking for Matter node {nodeId:X16} failed: {failure.Message}",
+                "Retry, or call device_discover driver=Matter to see whether Matter discovery works on this station.");
+        }
+        if (!commissioned)
+            return Error($"No commissioned Matter node {nodeId:X16} is found on this station.",
+                "Call device_discover driver=Matter and pass the resourcePath of a node it lists; a new node is paired on the Connector page, not through this tool.");
+
+        // As the Connector page stores a node it paired. Discovery does not say which network the node was paired
+        // on, so MatterNetworkName stays unset, as for a node paired before it was recorded.
+        var endpoint = MatterCommissionedEndpoint.Create(nodeId);
+        var device = NewDevice(displayName, enabled, DriverKind.Matter);
+        device.Identifier = endpoint.Identifier;
+        device.ServerId = endpoint.ServerId;
+        device.ResourcePath = endpoint.ResourcePath;
+        return await SaveUpsertedDeviceAsync(device, created: true, cancellationToken).ConfigureAwait(false);
+    }
+}
