@@ -104,6 +104,23 @@ public sealed class McpServerHostTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task An_mqtt_device_is_created_under_the_broker_it_names()
+    {
+        await _host.StartAsync(new McpSettings { Enabled = true, Port = FreePort() });
+        await using var client = await McpClient.CreateAsync(
+            new HttpClientTransport(new HttpClientTransportOptions { Endpoint = new Uri(_host.Endpoint) }));
+        var broker = await CallAsync(client, "mqtt_broker_upsert", new() { ["name"] = "Plant broker", ["enabled"] = false });
+        var brokerId = broker.GetProperty("broker").GetProperty("id").GetString();
+
+        var created = await CallAsync(client, "device_upsert",
+            new() { ["name"] = "Meter", ["driver"] = "Mqtt", ["mqttBrokerId"] = brokerId, ["silenceTimeoutSeconds"] = 60 });
+
+        Assert.Equal(true, created.GetProperty("created").GetBoolean());
+        var device = Assert.Single(await StoredDevicesAsync());
+        Assert.Equal((Guid.Parse(brokerId!), 60), (device.MqttBrokerId!.Value, device.MqttSilenceTimeoutSeconds));
+    }
+
+    [Fact]
     public async Task Device_upsert_refuses_what_the_driver_does_not_take_and_a_create_without_driver()
     {
         await _host.StartAsync(new McpSettings { Enabled = true, Port = FreePort() });

@@ -848,6 +848,20 @@ public sealed partial class ConnectorConfigTools
 				allowUnsecuredSession ?? false, cancellationToken).ConfigureAwait(false);
 		}
 
+		// An Mqtt device is reached through its broker: it takes the broker and its own fields, no host.
+		if (kind == DriverKind.Mqtt)
+		{
+			if (MqttDeviceFieldRefusal(DriverKind.Mqtt, mqttBrokerId, mqttMode, sparkplugGroupId, sparkplugEdgeNodeId, sparkplugDeviceId,
+				host, port, unitId, serialLineId, rack, slot, amsNetId, deviceId, matterNodeId, serverId, resourcePath,
+				identifier, username, password, bearerToken) is { } mqttRefusal)
+				return mqttRefusal;
+			var mqttDevice = NewDevice(displayName, enabled ?? true, DriverKind.Mqtt);
+			if (await ApplyMqttDeviceFieldsAsync(mqttDevice, displayName, mqttBrokerId, mqttMode, sparkplugGroupId,
+				sparkplugEdgeNodeId, sparkplugDeviceId, silenceTimeoutSeconds, cancellationToken).ConfigureAwait(false) is { } mqttFieldRefusal)
+				return mqttFieldRefusal;
+			return await SaveUpsertedDeviceAsync(mqttDevice, created: true, cancellationToken).ConfigureAwait(false);
+		}
+
 		// Only the remaining network drivers reach this point, and a host is required for them
 		// before creation. The dedicated branches above let host stay empty and wait for it
 		// instead.

@@ -178,16 +178,12 @@ public sealed partial class ConnectorConfigTools
 
     /// <summary>
     /// Creates a device of a driver with no create path of its own (Simulated, OpcDa, Mitsubishi, Iec61850, Redfish,
-    /// LoRaWan…), with only the fields that driver takes. An Mqtt device is refused: it needs its broker, which this
-    /// call does not carry.
+    /// LoRaWan…), with only the fields that driver takes.
     /// </summary>
     private async Task<object> CreateTcpDeviceAsync(string displayName, bool enabled, DriverKind kind, string host,
         int? port, int? unitId, int? pollingIntervalMs, int? minimumTransactionIntervalMs,
         CancellationToken cancellationToken)
     {
-        if (kind == DriverKind.Mqtt)
-            return Error("An Mqtt device is created under its broker, which device_upsert cannot name on create.",
-                "Add the device under its broker on the Connector page, then set its fields with device_upsert.");
         if (FieldNotTakenGiven(kind, out var notTaken, ("unitId", unitId), ("minimumTransactionIntervalMs", minimumTransactionIntervalMs)))
             return notTaken!;
 
