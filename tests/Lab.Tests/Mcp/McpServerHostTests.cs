@@ -91,15 +91,15 @@ public sealed class McpServerHostTests : IAsyncLifetime
         // A whole address is read apart into host and port.
         var created = await CallAsync(client, "device_upsert",
             new() { ["name"] = "Press 1", ["driver"] = "ModbusTcp", ["host"] = "localhost:1502", ["enabled"] = false });
-        Assert.Equal(true, created.GetProperty("created").GetBoolean());
+        Assert.True(created.GetProperty("created").GetBoolean());
         var updated = await CallAsync(client, "device_upsert", new() { ["name"] = "press 1", ["unitId"] = 7 });
-        Assert.Equal(true, updated.GetProperty("updated").GetBoolean());
+        Assert.True(updated.GetProperty("updated").GetBoolean());
         var device = Assert.Single(await StoredDevicesAsync());
         Assert.Equal(("Press 1", DriverKind.ModbusTcp, "localhost", 1502, (byte)7),
             (device.Name, device.DriverKind, device.Host, device.Port, device.UnitId));
 
         var deleted = await CallAsync(client, "device_delete", new() { ["name"] = "Press 1" });
-        Assert.Equal(true, deleted.GetProperty("deleted").GetBoolean());
+        Assert.True(deleted.GetProperty("deleted").GetBoolean());
         Assert.Empty(await StoredDevicesAsync());
     }
 
@@ -115,7 +115,7 @@ public sealed class McpServerHostTests : IAsyncLifetime
         var created = await CallAsync(client, "device_upsert",
             new() { ["name"] = "Meter", ["driver"] = "Mqtt", ["mqttBrokerId"] = brokerId, ["silenceTimeoutSeconds"] = 60 });
 
-        Assert.Equal(true, created.GetProperty("created").GetBoolean());
+        Assert.True(created.GetProperty("created").GetBoolean());
         var device = Assert.Single(await StoredDevicesAsync());
         Assert.Equal((Guid.Parse(brokerId!), 60), (device.MqttBrokerId!.Value, device.MqttSilenceTimeoutSeconds));
     }
@@ -136,7 +136,7 @@ public sealed class McpServerHostTests : IAsyncLifetime
         Assert.Contains("daqmxDevice", foreignOnUpdate.GetProperty("error").GetString());
         var driverless = await CallAsync(client, "device_upsert", new() { ["name"] = "Press 2", ["host"] = "localhost" });
         Assert.Contains("'driver' is required", driverless.GetProperty("error").GetString());
-        Assert.Equal(1, (await StoredDevicesAsync()).Count);
+        Assert.Single(await StoredDevicesAsync());
     }
 
     private static async Task<JsonElement> CallAsync(McpClient client, string tool, Dictionary<string, object?> arguments)

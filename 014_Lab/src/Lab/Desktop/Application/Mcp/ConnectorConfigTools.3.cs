@@ -289,7 +289,7 @@ public sealed partial class ConnectorConfigTools
         snmp = SnmpSummary(device),
         file = FileSummary(device, fileStatus),
         database = DatabaseSummary(device),
-        usePlainHttp = device.DriverKind is DriverKind.Http or DriverKind.Http ? device.UsePlainHttp : (bool?)null,
+        usePlainHttp = device.DriverKind is DriverKind.AvevaPi or DriverKind.Http ? device.UsePlainHttp : (bool?)null,
         allowUnsecuredSession = device.DriverKind == DriverKind.OpcUa ? device.AllowUnsecuredSession : (bool?)null,
         controllerFamily = device.DriverKind == DriverKind.Rockwell ? device.ControllerFamily.ToString() : null,
         s7Access = device.DriverKind == DriverKind.Siemens ? device.S7Access.ToString() : null,

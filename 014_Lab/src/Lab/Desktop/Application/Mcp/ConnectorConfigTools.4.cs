@@ -243,7 +243,7 @@ public sealed partial class ConnectorConfigTools
         {
             fields.Add("loRaWanSilenceTimeoutSeconds");
         }
-        if (driver.Kind is DriverKind.Redfish or DriverKind.Http)
+        if (driver.Kind is DriverKind.AvevaPi or DriverKind.Http)
         {
             fields.Add("usePlainHttp");
         }

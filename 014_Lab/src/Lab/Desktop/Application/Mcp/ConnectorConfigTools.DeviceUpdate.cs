@@ -81,12 +81,9 @@ public sealed partial class ConnectorConfigTools
             if (existing.FinsTransport == FinsTransport.HostLink)
                 taken.Add("unitId");
         }
-        // A Rockwell controller's route is the slot alone; usePlainHttp is read by the drivers whose port follows it.
+        // A Rockwell controller's route is the slot alone.
         if (kind == DriverKind.Rockwell)
             taken.Remove("rack");
-        taken.Remove("usePlainHttp");
-        if (driver.PortFollowsTransport)
-            taken.Add("usePlainHttp");
         (string Field, object? Value)[] shared =
         [
             ("host", host), ("unitId", unitId), ("serialLineId", serialLineId),

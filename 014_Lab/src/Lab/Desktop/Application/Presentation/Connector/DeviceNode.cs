@@ -387,7 +387,7 @@ public sealed class DeviceNode
 
     public bool ShowBearerToken => Driver.Has(DriverField.BearerToken);
 
-    public bool ShowTransport => Kind is DriverKind.Http or DriverKind.Http;
+    public bool ShowTransport => Kind is DriverKind.AvevaPi or DriverKind.Http;
 
     /// <summary>The controller generations the connector can read.</summary>
     public IReadOnlyList<RockwellControllerFamily> ControllerFamilies => RockwellControllerFamilies.All;
