@@ -116,6 +116,9 @@ namespace Opc.Ua
             var host = new EndpointHost(this, endpointUri, endpoints, certificateValidator);
             if (!Hosts.TryAdd(key, host))
             {
+                // The server's alternate address differs from its primary by the host name alone: the same listener.
+                if (Hosts.TryGetValue(key, out EndpointHost? held) && ReferenceEquals(held.Server, this))
+                    return;
                 throw new ServiceResultException(StatusCodes.BadCommunicationError,
                     "Another OPC UA server already listens at " + endpointUri + ".");
             }
