@@ -1,6 +1,8 @@
+using System.Globalization;
 using App.Mqtt;
 using Lab.Desktop.Application.Diagnostics;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
+using Lab.Desktop.Domain.Components.Communication.Definitions;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 
@@ -98,6 +100,97 @@ public sealed partial class ConnectorConfigTools
             device = DeviceSummary(stored),
             next = created ? "Add tags with tag_upsert." : null,
         };
+    }
+
+    /// <summary>A Modbus unit id, 1-247; null once taken, else the refusal.</summary>
+    private static object? ApplyUnitId(Device target, int unitId)
+    {
+        if (unitId is < 1 or > 247)
+            return Error($"unitId {unitId} is outside 1-247.", "Pass the Modbus unit id the device answers to, from 1 through 247.");
+        target.UnitId = (byte)unitId;
+        return null;
+    }
+
+    /// <summary>A Modbus TCP device's minimum interval between transactions; null once taken, else the refusal.</summary>
+    private static object? ApplyTransactionInterval(Device target, int intervalMs)
+    {
+        try
+        {
+            Device.ValidateMinimumTransactionIntervalMs(intervalMs);
+        }
+        catch (ConnectorInputRefusalException refusal)
+        {
+            return Error(refusal.Message,
+                $"Pass minimumTransactionIntervalMs from {Device.MinimumAllowedTransactionIntervalMs} through {Device.MaximumAllowedTransactionIntervalMs}.");
+        }
+        target.MinimumTransactionIntervalMs = intervalMs;
+        return null;
+    }
+
+    /// <summary>A Modbus TCP device's framing; null once taken, else the refusal.</summary>
+    private static object? ApplyFraming(Device target, string framing)
+    {
+        if (!TryParseFraming(framing, out var parsed))
+            return Error($"Unknown framing '{framing}'.",
+                "Pass Mbap (Modbus TCP proper) or Rtu (the RTU frame sent raw over the socket, for a serial-to-Ethernet converter in transparent mode). See driver_capabilities framings.");
+        target.Framing = parsed;
+        return null;
+    }
+
+    /// <summary>A Rockwell controller's family; null once taken, else the refusal.</summary>
+    private static object? ApplyControllerFamily(Device target, string controllerFamily)
+    {
+        if (!TryParseControllerFamily(controllerFamily, out var family))
+            return Error($"Unknown Rockwell controller family '{controllerFamily}'.",
+                "Pass ControlLogix (ControlLogix and CompactLogix), Plc5, Slc500, MicroLogix or Micro800. See driver_capabilities controllerFamilies.");
+        target.ControllerFamily = family;
+        return null;
+    }
+
+    /// <summary>A Beckhoff PLC's own AMS Net Id, six numbers from 0 to 255; '' clears it. Null once taken, else the refusal.</summary>
+    private static object? ApplyPlcAmsNetId(Device target, string plcAmsNetId)
+    {
+        var netId = plcAmsNetId.Trim();
+        var parts = netId.Split('.');
+        if (netId.Length > 0 && (parts.Length != 6
+                || !parts.All(part => byte.TryParse(part, NumberStyles.None, CultureInfo.InvariantCulture, out _))))
+            return Error($"plcAmsNetId '{plcAmsNetId}' is not an AMS Net Id.",
+                "Pass six numbers from 0 to 255 separated by dots (e.g. 5.12.34.56.1.1), as TwinCAT XAE shows it under SYSTEM > Routes, NetId Management; '' for the host's IPv4 address followed by .1.1.");
+        target.PlcAmsNetId = netId.Length == 0 ? null : netId;
+        return null;
+    }
+
+    /// <summary>
+    /// Puts the device on the Matter node the hexadecimal id names, which must already be commissioned into the
+    /// station's fabric (device_discover lists it), stored as the Connector page stores a node it paired. Null once
+    /// taken, else the refusal.
+    /// </summary>
+    private async Task<object?> ApplyMatterNodeAsync(Device target, string? matterNodeId, CancellationToken cancellationToken)
+    {
+        if (!MatterCommissionedEndpoint.TryParseConfiguration(MatterCommissionedEndpoint.CommissionedServerId, matterNodeId, out var nodeId))
+            return Error($"matterNodeId '{matterNodeId}' is not a Matter node id.",
+                "Pass the node's id as device_discover driver=Matter returns it in resourcePath: up to 16 hexadecimal digits, not zero, e.g. 00000000000000A1.");
+
+        bool commissioned;
+        try
+        {
+            commissioned = await IsMatterNodeCommissionedAsync(nodeId, cancellationToken).ConfigureAwait(false);
+        }
+        catch (Exception failure) when (failure is not OperationCanceledException)
+        {
+            return Error($"Looking for Matter node {nodeId:X16} failed: {failure.Message}",
+                "Retry, or call device_discover driver=Matter to see whether Matter discovery works on this station.");
+        }
+        if (!commissioned)
+            return Error($"No commissioned Matter node {nodeId:X16} is found on this station.",
+                "Call device_discover driver=Matter and pass the resourcePath of a node it lists; a new node is paired on the Connector page, not through this tool.");
+
+        // Discovery does not say which network the node was paired on, so MatterNetworkName stays as it is.
+        var endpoint = MatterCommissionedEndpoint.Create(nodeId);
+        target.Identifier = endpoint.Identifier;
+        target.ServerId = endpoint.ServerId;
+        target.ResourcePath = endpoint.ResourcePath;
+        return null;
     }
 
     /// <summary>The first of the fields given (not null), refused as belonging to another driver; false when none is.</summary>

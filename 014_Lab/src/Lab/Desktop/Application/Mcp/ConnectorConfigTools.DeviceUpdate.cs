@@ -1,5 +1,4 @@
 using Lab.Desktop.Domain.Components.Communication.Configuration;
-using Lab.Desktop.Domain.Components.Communication.Definitions;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Configuration.Abstractions;
@@ -154,12 +153,8 @@ public sealed partial class ConnectorConfigTools
             return brokerRefusal;
 
         // A Modbus unit id; an Omron Host Link unit number was taken by the Omron helper.
-        if (unitId is { } unit && driver.UsesUnitId)
-        {
-            if (unit is < 1 or > 247)
-                return Error($"unitId {unit} is outside 1-247.", "Pass the Modbus unit id, from 1 through 247.");
-            copy.UnitId = (byte)unit;
-        }
+        if (unitId is { } unit && driver.UsesUnitId && ApplyUnitId(copy, unit) is { } badUnit)
+            return badUnit;
 
         if (serialLineId is not null)
         {
@@ -185,32 +180,10 @@ public sealed partial class ConnectorConfigTools
             return Error($"Unit {copy.UnitId} on this line is already device '{holder.Name}'.",
                 "Pass the Host Link unit number (unitId, 0-31) no other PLC on the line uses.");
 
-        if (minimumTransactionIntervalMs is { } transactionInterval)
-        {
-            try
-            {
-                Device.ValidateMinimumTransactionIntervalMs(transactionInterval);
-            }
-            catch (ConnectorInputRefusalException refusal)
-            {
-                return Error(refusal.Message, "Pass minimumTransactionIntervalMs from 0 through 1000.");
-            }
-            copy.MinimumTransactionIntervalMs = transactionInterval;
-        }
-
-        if (framing is not null)
-        {
-            if (!TryParseFraming(framing, out var frame))
-                return Error($"Unknown framing '{framing}'.", "Pass Mbap (Modbus TCP proper) or Rtu (the RTU frame raw over the socket). See driver_capabilities framings.");
-            copy.Framing = frame;
-        }
-
-        if (controllerFamily is not null)
-        {
-            if (!TryParseControllerFamily(controllerFamily, out var family))
-                return Error($"Unknown controller family '{controllerFamily}'.", "Pass ControlLogix, Plc5, Slc500, MicroLogix or Micro800. See driver_capabilities controllerFamilies.");
-            copy.ControllerFamily = family;
-        }
+        if (((minimumTransactionIntervalMs is { } transactionInterval ? ApplyTransactionInterval(copy, transactionInterval) : null)
+                ?? (framing is null ? null : ApplyFraming(copy, framing))
+                ?? (controllerFamily is null ? null : ApplyControllerFamily(copy, controllerFamily))) is { } badModbusOrFamily)
+            return badModbusOrFamily;
         // The slot routes through a backplane only on ControlLogix/CompactLogix; the family checked is the one saved.
         if (slot is not null && kind == DriverKind.Rockwell && !copy.ControllerFamily.RoutesThroughBackplane())
             return Error($"A {copy.ControllerFamily} controller answers on its own Ethernet port and has no backplane slot.",
@@ -222,15 +195,8 @@ public sealed partial class ConnectorConfigTools
 
         if (amsNetId is not null)
             copy.AmsNetId = amsNetId.Trim().Length == 0 ? null : amsNetId.Trim();
-        if (plcAmsNetId is not null)
-        {
-            var netId = plcAmsNetId.Trim();
-            var parts = netId.Split('.');
-            if (netId.Length > 0 && (parts.Length != 6 || !parts.All(part => byte.TryParse(part, out _))))
-                return Error($"plcAmsNetId '{plcAmsNetId}' is not an AMS Net Id.",
-                    "Pass six numbers from 0 to 255 separated by dots, e.g. 5.12.34.56.1.1, or '' for the host's address followed by .1.1.");
-            copy.PlcAmsNetId = netId.Length == 0 ? null : netId;
-        }
+        if (plcAmsNetId is not null && ApplyPlcAmsNetId(copy, plcAmsNetId) is { } badNetId)
+            return badNetId;
         if (deviceId is { } objectId)
             copy.DeviceId = objectId;
         if (allowUnsecuredSession is { } unsecured)
@@ -258,18 +224,8 @@ public sealed partial class ConnectorConfigTools
                     : Error("serverId is not a LoRaWAN application key.", "Pass the sensor's application key, 32 hexadecimal digits.");
         }
 
-        if (matterNodeId is not null)
-        {
-            if (!MatterCommissionedEndpoint.TryParseConfiguration(MatterCommissionedEndpoint.CommissionedServerId, matterNodeId, out var nodeId))
-                return Error($"matterNodeId '{matterNodeId}' is not a Matter node id.", "Pass the hexadecimal matterNodeId device_discover returned.");
-            if (!await IsMatterNodeCommissionedAsync(nodeId, cancellationToken).ConfigureAwait(false))
-                return Error($"No commissioned Matter node has id {nodeId:X16}.",
-                    "Call device_discover with driver=Matter and pass a matterNodeId it returns; pairing a new node is done on the Connector page.");
-            var node = MatterCommissionedEndpoint.Create(nodeId);
-            copy.Identifier = node.Identifier;
-            copy.ServerId = node.ServerId;
-            copy.ResourcePath = node.ResourcePath;
-        }
+        if (matterNodeId is not null && await ApplyMatterNodeAsync(copy, matterNodeId, cancellationToken).ConfigureAwait(false) is { } badNode)
+            return badNode;
 
         // Filing is an address change: as the Connector page does, the rename service moves the stored device and
         // rewrites every reference to its tag addresses. A save that fails afterwards files the device back.

@@ -100,31 +100,9 @@ public sealed partial class ConnectorConfigTools
     private async Task<object> CreateMatterDeviceAsync(string displayName, bool enabled, string? matterNodeId,
         CancellationToken cancellationToken)
     {
-        if (!MatterCommissionedEndpoint.TryParseConfiguration(MatterCommissionedEndpoint.CommissionedServerId, matterNodeId, out var nodeId))
-            return Error($"matterNodeId '{matterNodeId}' is not a Matter node id.",
-                "Pass the node's id as device_discover driver=Matter returns it in resourcePath: up to 16 hexadecimal digits, not zero, e.g. 00000000000000A1.");
-
-        bool commissioned;
-        try
-        {
-            commissioned = await IsMatterNodeCommissionedAsync(nodeId, cancellationToken).ConfigureAwait(false);
-        }
-        catch (Exception failure) when (failure is not OperationCanceledException)
-        {
-            return Error($"Looking for Matter node {nodeId:X16} failed: {failure.Message}",
-                "Retry, or call device_discover driver=Matter to see whether Matter discovery works on this station.");
-        }
-        if (!commissioned)
-            return Error($"No commissioned Matter node {nodeId:X16} is found on this station.",
-                "Call device_discover driver=Matter and pass the resourcePath of a node it lists; a new node is paired on the Connector page, not through this tool.");
-
-        // As the Connector page stores a node it paired. Discovery does not say which network the node was paired
-        // on, so MatterNetworkName stays unset, as for a node paired before it was recorded.
-        var endpoint = MatterCommissionedEndpoint.Create(nodeId);
         var device = NewDevice(displayName, enabled, DriverKind.Matter);
-        device.Identifier = endpoint.Identifier;
-        device.ServerId = endpoint.ServerId;
-        device.ResourcePath = endpoint.ResourcePath;
+        if (await ApplyMatterNodeAsync(device, matterNodeId, cancellationToken).ConfigureAwait(false) is { } refused)
+            return refused;
         return await SaveUpsertedDeviceAsync(device, created: true, cancellationToken).ConfigureAwait(false);
     }
 }

@@ -1,4 +1,3 @@
-using System.Globalization;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Definitions;
 using Lab.Desktop.Domain.Components.Communication.Entities;
@@ -32,44 +31,12 @@ public sealed partial class ConnectorConfigTools
     /// <summary>Creates a Modbus TCP device: Mbap unless framing says Rtu, unit 1 where the call names none.</summary>
     private async Task<object> CreateModbusTcpDeviceAsync(string displayName, bool enabled, string? host, int? port,
         int? unitId, int? pollingIntervalMs, int? minimumTransactionIntervalMs, string? framing,
-        CancellationToken cancellationToken)
-    {
-        var parsedFraming = ModbusTcpFraming.Mbap;
-        if (framing is not null && !TryParseFraming(framing, out parsedFraming))
-            return Error($"Unknown framing '{framing}'.",
-                "Pass Mbap (Modbus TCP proper) or Rtu (the RTU frame sent raw over the socket, for a serial-to-Ethernet converter in transparent mode). See driver_capabilities framings.");
-
-        return await CreateNetworkDeviceAsync(displayName, enabled, DriverKind.ModbusTcp, host, port, null, false, device =>
-        {
-            device.Framing = parsedFraming;
-            if (unitId is { } unit)
-            {
-                // In the RTU frame the unit id is the unit's address on its serial bus, which the serial standard limits.
-                var rtu = parsedFraming == ModbusTcpFraming.Rtu;
-                var (lowest, highest) = rtu ? (ModbusRtuEndpoint.MinimumUnitId, ModbusRtuEndpoint.MaximumUnitId) : (0, 255);
-                if (unit < lowest || unit > highest)
-                    return Error($"unitId {unit} is outside {lowest}-{highest}.",
-                        rtu
-                            ? "With framing Rtu, pass the unit's address on its serial bus, from 1 through 247."
-                            : "Pass the unit id the device answers to, from 0 through 255, or omit it for 1.");
-                device.UnitId = (byte)unit;
-            }
-            if (minimumTransactionIntervalMs is { } interval)
-            {
-                try
-                {
-                    Device.ValidateMinimumTransactionIntervalMs(interval);
-                }
-                catch (ConnectorInputRefusalException refusal)
-                {
-                    return Error(refusal.Message,
-                        $"Pass minimumTransactionIntervalMs from {Device.MinimumAllowedTransactionIntervalMs} through {Device.MaximumAllowedTransactionIntervalMs}, or omit it for {Device.DefaultMinimumTransactionIntervalMs}.");
-                }
-                device.MinimumTransactionIntervalMs = interval;
-            }
-            return ApplyPollingInterval(device, pollingIntervalMs);
-        }, cancellationToken).ConfigureAwait(false);
-    }
+        CancellationToken cancellationToken) =>
+        await CreateNetworkDeviceAsync(displayName, enabled, DriverKind.ModbusTcp, host, port, null, false, device =>
+            (framing is null ? null : ApplyFraming(device, framing))
+            ?? (unitId is { } unit ? ApplyUnitId(device, unit) : null)
+            ?? (minimumTransactionIntervalMs is { } interval ? ApplyTransactionInterval(device, interval) : null)
+            ?? ApplyPollingInterval(device, pollingIntervalMs), cancellationToken).ConfigureAwait(false);
 
     /// <summary>Creates a Rockwell device, a ControlLogix unless controllerFamily says otherwise; only a
     /// ControlLogix/CompactLogix takes a slot (its CIP route through the backplane), 0 where the call names none.</summary>
@@ -78,19 +45,15 @@ public sealed partial class ConnectorConfigTools
     {
         if (FieldNotTakenGiven(DriverKind.Rockwell, out var notTaken, ("unitId", unitId)))
             return notTaken!;
-        var family = RockwellControllerFamily.ControlLogix;
-        if (controllerFamily is not null && !TryParseControllerFamily(controllerFamily, out family))
-            return Error($"Unknown Rockwell controller family '{controllerFamily}'.",
-                "Pass ControlLogix (ControlLogix and CompactLogix), Plc5, Slc500, MicroLogix or Micro800. See driver_capabilities controllerFamilies.");
-        if (slot is not null && !family.RoutesThroughBackplane())
-            return Error($"A {family} controller answers on its own Ethernet port, with no backplane route, so it takes no slot.",
-                "Omit slot, or pass controllerFamily ControlLogix for a ControlLogix or CompactLogix controller.");
-        if (slot < 0)
-            return Error($"slot {slot} is not a chassis position.", "Pass the controller's slot in its chassis, counted from 0.");
-
         return await CreateNetworkDeviceAsync(displayName, enabled, DriverKind.Rockwell, host, port, null, false, device =>
         {
-            device.ControllerFamily = family;
+            if (controllerFamily is not null && ApplyControllerFamily(device, controllerFamily) is { } badFamily)
+                return badFamily;
+            if (slot is not null && !device.ControllerFamily.RoutesThroughBackplane())
+                return Error($"A {device.ControllerFamily} controller answers on its own Ethernet port, with no backplane route, so it takes no slot.",
+                    "Omit slot, or pass controllerFamily ControlLogix for a ControlLogix or CompactLogix controller.");
+            if (slot < 0)
+                return Error($"slot {slot} is not a chassis position.", "Pass the controller's slot in its chassis, counted from 0.");
             device.Slot = slot ?? 0;
             return ApplyPollingInterval(device, pollingIntervalMs);
         }, cancellationToken).ConfigureAwait(false);
@@ -101,16 +64,10 @@ public sealed partial class ConnectorConfigTools
     private async Task<object> CreateAdsDeviceAsync(string displayName, bool enabled, string? host, int? port,
         string? amsNetId, string? plcAmsNetId, CancellationToken cancellationToken)
     {
-        var plcNetId = NullIfBlank(plcAmsNetId);
-        if (plcNetId is not null && !IsAmsNetId(plcNetId))
-            return Error($"plcAmsNetId '{plcAmsNetId}' is not an AMS Net Id.",
-                "Pass six numbers from 0 to 255 separated by dots (e.g. 5.12.34.56.1.1), as TwinCAT XAE shows it under SYSTEM > Routes, NetId Management; omit it for the host's IPv4 address followed by .1.1.");
-
         return await CreateNetworkDeviceAsync(displayName, enabled, DriverKind.Beckhoff, host, port, null, false, device =>
         {
             device.AmsNetId = NullIfBlank(amsNetId);
-            device.PlcAmsNetId = plcNetId;
-            return null;
+            return plcAmsNetId is null ? null : ApplyPlcAmsNetId(device, plcAmsNetId);
         }, cancellationToken).ConfigureAwait(false);
     }
 
@@ -238,13 +195,5 @@ public sealed partial class ConnectorConfigTools
         target.Username = NullIfBlank(username);
         target.Password = string.IsNullOrEmpty(password) ? null : password;
         target.BearerToken = string.IsNullOrEmpty(bearerToken) ? null : bearerToken;
-    }
-
-    /// <summary>Whether the text is an AMS Net Id: six numbers from 0 to 255 separated by dots.</summary>
-    private static bool IsAmsNetId(string text)
-    {
-        var parts = text.Split('.');
-        return parts.Length == 6
-            && parts.All(part => byte.TryParse(part, NumberStyles.None, CultureInfo.InvariantCulture, out _));
     }
 }
