@@ -1,9 +1,11 @@
+using Lab.Desktop.Application.Diagnostics;
 using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Components.Diagnostics;
 using Lab.Desktop.Domain.Repository;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Localization;
+using Lab.Tests.Database;
 
 namespace Lab.Tests.Settings;
 
@@ -25,11 +27,33 @@ public sealed class BackupNoteAndCaptureTests
     }
 
     [Fact]
-    public void A_running_capture_ends_fifteen_minutes_after_it_started_and_a_stopped_one_has_no_end()
+    public async Task A_capture_stops_by_itself_when_its_fifteen_minute_window_ends()
     {
-        var started = new DateTime(2026, 1, 2, 3, 4, 5, DateTimeKind.Utc);
+        var clock = new ManualClock();
+        var logs = new DiagnosticLogService(new DatabaseHost.TestPaths(Path.GetTempPath()), clock);
 
-        Assert.Equal(started.AddMinutes(15), DiagnosticCaptureState.StartedAt(started).EndsAtUtc);
-        Assert.Null(DiagnosticCaptureState.Off.EndsAtUtc);
+        await logs.StartCaptureAsync();
+        Assert.True(logs.Capture.IsActive);
+        Assert.Equal(TimeSpan.FromMinutes(15), clock.Due);
+        clock.Fire();
+
+        Assert.False(logs.Capture.IsActive);
+        Assert.Null(logs.Capture.EndsAtUtc);
+    }
+
+    /// <summary>A clock whose one timer fires when the test says.</summary>
+    private sealed class ManualClock : TimeProvider
+    {
+        private TimerCallback? _callback;
+
+        public TimeSpan Due { get; private set; }
+
+        public override ITimer CreateTimer(TimerCallback callback, object? state, TimeSpan dueTime, TimeSpan period)
+        {
+            (_callback, Due) = (callback, dueTime);
+            return base.CreateTimer(_ => { }, null, Timeout.InfiniteTimeSpan, Timeout.InfiniteTimeSpan);
+        }
+
+        public void Fire() => _callback!(null);
     }
 }

@@ -22,6 +22,7 @@ public sealed class DiagnosticLogService : IDiagnosticLogService
     private readonly Lock _gate = new();
     private readonly List<Log> _entries = [];
     private DiagnosticCaptureState _capture = new(false, null);
+    private ITimer? _captureEnd;
 
     public DiagnosticLogService(IAppPaths paths)
         : this(paths, TimeProvider.System)
@@ -97,6 +98,8 @@ public sealed class DiagnosticLogService : IDiagnosticLogService
             }
 
             _capture = new DiagnosticCaptureState(true, _time.GetUtcNow().UtcDateTime);
+            // A capture lasts its window, then stops by itself.
+            _captureEnd = _time.CreateTimer(_ => _ = StopCaptureAsync(), null, DiagnosticCaptureState.Window, Timeout.InfiniteTimeSpan);
         }
 
         CaptureChanged?.Invoke(this, EventArgs.Empty);
@@ -115,6 +118,8 @@ public sealed class DiagnosticLogService : IDiagnosticLogService
             }
 
             _capture = new DiagnosticCaptureState(false, null);
+            _captureEnd?.Dispose();
+            _captureEnd = null;
         }
 
         AppLog.For(LogSource.App, "Diagnostic capture").Information("Diagnostic capture stopped.");
