@@ -15,9 +15,9 @@ public enum RemoteAccessStatus
     /// <summary>Listening, but the station has no address to be reached at.</summary>
     NoNetwork,
 
-    /// <summary>Serving a connected device.</summary>
-    Serving,
-
     /// <summary>The listener was refused.</summary>
     Failed,
+
+    // The remote-access panel reads the listening state under another name: the same state.
+    Serving = Listening,
 }
