@@ -7,8 +7,8 @@ public enum ConnectorProvisioningSubject
     SerialLine,
     MqttBroker,
     MatterNetwork,
-    /// <summary>The list of Matter networks as a whole.</summary>
-    MatterNetworks,
-    /// <summary>The same subject as <see cref="MqttBroker"/>, under the name publication code uses.</summary>
-    Broker = MqttBroker
+
+    // Readers name some subjects otherwise than the provisioning service raises them: the same subject.
+    Broker = MqttBroker,
+    MatterNetworks = MatterNetwork,
 }
