@@ -11,8 +11,8 @@ public enum UsersNodeKind
     /// <summary>The folder of the roles.</summary>
     RolesRoot,
     Role,
-    /// <summary>The station's own root entry.</summary>
-    Station,
-    /// <summary>The factory roles the station ships with.</summary>
-    Factory
+
+    // The rows read the two other top-level headings under other names than the tree builds them with.
+    Station = SignIn,
+    Factory = UsersRoot,
 }
