@@ -1,70 +1,45 @@
 using Lab.Desktop.Application.Presentation.Process;
-using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Application.Shell;
-using Lab.Desktop.Domain.Components.Communication.Abstractions;
-using Lab.Desktop.Domain.Features.Configuration.Abstractions;
 using Lab.Desktop.Domain.Features.Dashboard.Abstractions;
 using Lab.Desktop.Domain.Features.Dashboard.Definitions;
-using Lab.Desktop.Domain.Features.Logic.Abstractions;
-using Lab.Desktop.Domain.Features.Process.Abstractions;
 using Lab.Desktop.Domain.Features.Process.Definitions;
 using Lab.Desktop.Domain.Features.Process.Primitives;
 using Lab.Desktop.Domain.Repository;
-using Lab.Tests.Database;
+using Lab.Tests.Startup;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Localization;
 using static Lab.Tests.Process.ProcessWorkspaceTests;
 
 namespace Lab.Tests.Process;
 
-/// <summary>The workspace edits the Process page and its panels ask for, over the station's own model store.</summary>
+/// <summary>
+/// The workspace edits the Process page and its panels ask for, on the workspace as the program builds it from the
+/// station's container; the action feed the launcher supplies is a recording one.
+/// </summary>
 public sealed class ProcessPageEditsTests : IAsyncLifetime
 {
-    private readonly DatabaseHost _db = new();
-    private readonly List<DashboardDefinition> _dashboards = [];
-    private ServiceProvider _services = null!;
+    private StationHost _station = null!;
     private ProcessWorkspaceState _workspace = null!;
 
     public async Task InitializeAsync()
     {
-        await _db.MigrateAsync();
-        _services = new ServiceCollection().AddLogging().AddLocalization().BuildServiceProvider();
-        _workspace = new ProcessWorkspaceState(
-            Stand<IProcessService>.Create(new()
-            {
-                ["SaveModelAsync"] = args => StoreAsync((ProcessModel)args[0]!),
-                ["GetModelsAsync"] = _ => StoredAsync(),
-            }),
-            Stand<ICommunicationService>.Create(), Stand<ILogicRuntime>.Create(), Stand<IActionFeed>.Create(),
-            Stand<IReportTemplateService>.Create(), Stand<IProcessLabelService>.Create(), Stand<IDeclaredFolderService>.Create(),
-            Stand<IDashboardService>.Create(new()
-            {
-                ["GetDashboardsAsync"] = _ => Task.FromResult<IReadOnlyList<DashboardDefinition>>(_dashboards.ToList()),
-                ["SaveDashboardAsync"] = args => { _dashboards.Add((DashboardDefinition)args[0]!); return Task.CompletedTask; },
-                ["DeleteDashboardAsync"] = args => { _dashboards.RemoveAll(d => d.Id == (Guid)args[0]!); return Task.CompletedTask; },
-            }),
-            _services.GetRequiredService<IStringLocalizer<ProcessStrings>>(),
-            _services.GetRequiredService<IStringLocalizer<SharedStrings>>());
+        _station = await StationHost.StartAsync();
+        _workspace = ActivatorUtilities.CreateInstance<ProcessWorkspaceState>(_station.Services, (IActionFeed)new RecordingFeed());
     }
 
     public async Task DisposeAsync()
     {
         _workspace.Dispose();
-        await _services.DisposeAsync();
-        await _db.DisposeAsync();
-    }
-
-    private async Task StoreAsync(ProcessModel model)
-    {
-        await using var scope = _db.Services.CreateAsyncScope();
-        await scope.ServiceProvider.GetRequiredService<IProcessModelRepository>().SaveAsync(model);
+        await _station.DisposeAsync();
     }
 
     private async Task<IReadOnlyList<ProcessModel>> StoredAsync()
     {
-        await using var scope = _db.Services.CreateAsyncScope();
+        await using var scope = _station.Services.CreateAsyncScope();
         return await scope.ServiceProvider.GetRequiredService<IProcessModelRepository>().GetAllAsync();
     }
+
+    private Task<IReadOnlyList<DashboardDefinition>> DashboardsAsync() =>
+        _station.Services.GetRequiredService<IDashboardService>().GetDashboardsAsync();
 
     [Fact]
     public async Task A_removed_procedure_leaves_no_unit_automation_choosing_it()
@@ -92,10 +67,10 @@ public sealed class ProcessPageEditsTests : IAsyncLifetime
 
         var node = await _workspace.NewModelScreenAsync(model);
 
-        Assert.Equal(model.Id, Assert.Single(_dashboards).ModelId);
+        Assert.Equal(model.Id, Assert.Single(await DashboardsAsync()).ModelId);
         Assert.Same(node, _workspace.FindModelScreenNode(node!.Screen!.Id));
         await _workspace.RemoveModelScreenAsync(node.Screen);
-        Assert.Empty(_dashboards);
+        Assert.Empty(await DashboardsAsync());
         Assert.Null(_workspace.FindModelScreenNode(node.Screen.Id));
     }
 

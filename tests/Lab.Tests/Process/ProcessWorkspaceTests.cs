@@ -1,13 +1,9 @@
-using System.Reflection;
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas;
 using Lab.Desktop.Application.Presentation.Process;
 using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Application.Services.Process;
 using Lab.Desktop.Application.Shell;
-using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
-using Lab.Desktop.Domain.Components.Communication.Entities;
-using Lab.Desktop.Domain.Features.Configuration.Abstractions;
 using Lab.Desktop.Domain.Features.Dashboard.Abstractions;
 using Lab.Desktop.Domain.Features.Dashboard.Definitions;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
@@ -17,74 +13,41 @@ using Lab.Desktop.Domain.Features.Process.Abstractions;
 using Lab.Desktop.Domain.Features.Process.Definitions;
 using Lab.Desktop.Domain.Features.Process.Primitives;
 using Lab.Desktop.Domain.Repository;
-using Lab.Tests.Database;
+using Lab.Tests.Startup;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Localization;
 
 namespace Lab.Tests.Process;
 
 /// <summary>
-/// The Process workspace over the station's own model store. The process runtime is not in the
-/// build yet, so a stand-in passes its model saves and reads straight to the store, as it does.
+/// The Process workspace as the program builds it, from the station's container over its own model store. Only the
+/// action feed is the test's own: the launcher or the page's circuit supplies it, and here it records what is reported.
 /// </summary>
 public sealed class ProcessWorkspaceTests : IAsyncLifetime
 {
-    private readonly DatabaseHost _db = new();
     private readonly RecordingFeed _feed = new();
-    private readonly List<DashboardDefinition> _dashboards = [];
-    private readonly List<VariableDefinition> _variables = [];
-    private ServiceProvider _services = null!;
-    private IProcessService _process = null!;
-    private ICommunicationService _communication = null!;
+    private StationHost _station = null!;
     private ProcessWorkspaceState _workspace = null!;
 
-    private IStringLocalizer<ProcessStrings> Text => _services.GetRequiredService<IStringLocalizer<ProcessStrings>>();
-    private IStringLocalizer<SharedStrings> Vocabulary => _services.GetRequiredService<IStringLocalizer<SharedStrings>>();
+    private IServiceProvider Services => _station.Services;
+    private IStringLocalizer<ProcessStrings> Text => Services.GetRequiredService<IStringLocalizer<ProcessStrings>>();
+    private IStringLocalizer<SharedStrings> Vocabulary => Services.GetRequiredService<IStringLocalizer<SharedStrings>>();
 
     public async Task InitializeAsync()
     {
-        await _db.MigrateAsync();
-        _services = new ServiceCollection().AddLogging().AddLocalization().BuildServiceProvider();
-        _process = Stand<IProcessService>.Create(new()
-        {
-            ["SaveModelAsync"] = args => StoreAsync((ProcessModel)args[0]!),
-            ["SaveModelCopyAsync"] = args => StoreAsync((ProcessModel)args[0]!),
-            ["GetModelsAsync"] = _ => StoredAsync(),
-        });
-        _communication = Stand<ICommunicationService>.Create(new() { ["get_Connector"] = _ => new Lab.Desktop.Domain.Components.Communication.Entities.Connector() });
-        _workspace = new ProcessWorkspaceState(
-            _process,
-            _communication,
-            Stand<ILogicRuntime>.Create(new() { ["get_Variables"] = _ => _variables.ToList() }),
-            _feed,
-            Stand<IReportTemplateService>.Create(),
-            Stand<IProcessLabelService>.Create(),
-            Stand<IDeclaredFolderService>.Create(),
-            Stand<IDashboardService>.Create(new()
-            {
-                ["GetDashboardsAsync"] = _ => Task.FromResult<IReadOnlyList<DashboardDefinition>>(_dashboards.ToList()),
-                ["SaveDashboardAsync"] = args => { _dashboards.Add((DashboardDefinition)args[0]!); return Task.CompletedTask; },
-            }),
-            Text,
-            Vocabulary);
+        _station = await StationHost.StartAsync();
+        _workspace = ActivatorUtilities.CreateInstance<ProcessWorkspaceState>(Services, (IActionFeed)_feed);
     }
 
     public async Task DisposeAsync()
     {
         _workspace.Dispose();
-        await _services.DisposeAsync();
-        await _db.DisposeAsync();
-    }
-
-    private async Task StoreAsync(ProcessModel model)
-    {
-        await using var scope = _db.Services.CreateAsyncScope();
-        await scope.ServiceProvider.GetRequiredService<IProcessModelRepository>().SaveAsync(model);
+        await _station.DisposeAsync();
     }
 
     private async Task<IReadOnlyList<ProcessModel>> StoredAsync()
     {
-        await using var scope = _db.Services.CreateAsyncScope();
+        await using var scope = Services.CreateAsyncScope();
         return await scope.ServiceProvider.GetRequiredService<IProcessModelRepository>().GetAllAsync();
     }
 
@@ -122,11 +85,12 @@ public sealed class ProcessWorkspaceTests : IAsyncLifetime
     {
         var source = (await _workspace.CreateModelAsync(null, null))!.Model;
         string oldRoot = "Process." + TagAddressing.Segment(source.Name);
-        _dashboards.Add(new DashboardDefinition
+        var dashboards = Services.GetRequiredService<IDashboardService>();
+        await dashboards.SaveDashboardAsync(new DashboardDefinition
         {
             Name = "Overview",
             ModelId = source.Id,
-            Components = [new DashboardComponent { Kind = "Label", PropertiesJson = $"{{\"ValueAddress\":\"{oldRoot}.Units.A\"}}" }],
+            Components = [new DashboardComponent { Kind = "Label", W = 2, H = 1, PropertiesJson = $"{{\"ValueAddress\":\"{oldRoot}.Units.A\"}}" }],
         });
         await _workspace.LoadAsync();
 
@@ -134,7 +98,7 @@ public sealed class ProcessWorkspaceTests : IAsyncLifetime
 
         Assert.Equal(source.Name + " (2)", copy.Name);
         Assert.Equal(2, (await StoredAsync()).Count);
-        var screen = Assert.Single(_dashboards, dashboard => dashboard.ModelId == copy.Id);
+        var screen = Assert.Single(await dashboards.GetDashboardsAsync(), dashboard => dashboard.ModelId == copy.Id);
         Assert.Contains($"Process.{TagAddressing.Segment(copy.Name)}.Units.A", screen.Components.Single().PropertiesJson);
     }
 
@@ -156,7 +120,7 @@ public sealed class ProcessWorkspaceTests : IAsyncLifetime
     public async Task Selecting_a_variable_source_binds_the_unit_channel_and_stores_it()
     {
         var speed = new VariableDefinition { Name = "Speed", OutputType = ApplicationDataType.Real };
-        _variables.Add(speed);
+        await Services.GetRequiredService<IVariableService>().SaveVariableAsync(speed);
         var model = (await _workspace.CreateModelAsync(null, null))!.Model;
         var unit = new Unit { Name = "Line 1", ModelId = model.Id };
         model.Channels.Add(new ProcessChannel { Number = 1, Name = "Speed", ModelId = model.Id });
@@ -165,7 +129,7 @@ public sealed class ProcessWorkspaceTests : IAsyncLifetime
         await _workspace.LoadAsync();
         model = _workspace.FindModelNode(model.Id)!.Model;
         unit = model.Units.Single();
-        using var bindings = new ProcessUnitBindingState(_workspace, _process, _communication, _feed, Text, Vocabulary);
+        using var bindings = ActivatorUtilities.CreateInstance<ProcessUnitBindingState>(Services, _workspace, (IActionFeed)_feed);
         bindings.Track(model, unit);
         var row = Assert.Single(bindings.Rows);
 
@@ -192,7 +156,9 @@ public sealed class ProcessWorkspaceTests : IAsyncLifetime
     [Fact]
     public async Task The_usages_of_a_logic_action_list_the_process_commands_and_triggers_that_run_it()
     {
-        var actionId = Guid.NewGuid();
+        var logicAction = new ActionDefinition { Name = "Finish" };
+        await Services.GetRequiredService<IActionService>().SaveActionAsync(logicAction);
+        var actionId = logicAction.Id;
         var model = new ProcessModel { Name = "Mix" };
         var action = new ProcessAction { Name = "Finish", ModelId = model.Id };
         var command = new ProcessActionCommand { Kind = ProcessActionKind.LogicAction, LogicActionId = actionId };
@@ -200,17 +166,11 @@ public sealed class ProcessWorkspaceTests : IAsyncLifetime
         // A label command carrying a stale action id is not a usage.
         action.Commands.Add(new ProcessActionCommand { Kind = ProcessActionKind.Label, LogicActionId = actionId, Order = 1 });
         model.Actions.Add(action);
+        await Services.GetRequiredService<IProcessService>().SaveModelAsync(model);
         var trigger = new TriggerDefinition { Name = "Pump start", ActionId = actionId };
-        var logic = Stand<ILogicRuntime>.Create(new() { ["get_Triggers"] = _ => new[] { trigger } });
-        using var scoped = new ServiceCollection()
-            .AddSingleton(Stand<IProcessService>.Create(new() { ["GetCachedModels"] = _ => new[] { model } }))
-            .BuildServiceProvider();
-        var finder = new global::Reporting.LogicUsageFinder(scoped.GetRequiredService<IServiceScopeFactory>(), logic,
-            new global::Reporting.ReferenceRewriter(logic, Stand<IVariableService>.Create(), Stand<IActionService>.Create(),
-                Stand<IAlarmService>.Create(), Stand<IDashboardService>.Create()),
-            _services.GetRequiredService<IStringLocalizer<ConnectorStrings>>(), Text);
+        await Services.GetRequiredService<ITriggerService>().SaveTriggerAsync(trigger);
 
-        var usages = await finder.FindActionUsagesAsync(actionId);
+        var usages = await Services.GetRequiredService<ILogicReferenceService>().FindActionUsagesAsync(actionId);
 
         Assert.Equal([(LogicUsageKind.ProcessCommand, command.Id), (LogicUsageKind.Trigger, trigger.Id)],
             usages.Select(usage => (usage.Kind, usage.TargetId)));
@@ -223,7 +183,7 @@ public sealed class ProcessWorkspaceTests : IAsyncLifetime
         model.Procedures.Add(new Procedure { Name = "Fill", ModelId = model.Id, ProductiveOutputMode = ProductiveOutputMode.PerCompletedRun });
         model.Procedures.Add(new Procedure { Name = "Clean", ModelId = model.Id });
 
-        using var sample = new ProcessViewCardSample(model, new ComponentCatalog(), Text, Vocabulary);
+        using var sample = new ProcessViewCardSample(model, Services.GetRequiredService<ComponentCatalog>(), Text, Vocabulary);
 
         Assert.Equal("Clean", sample.StagedProcedure!.Name);
         Assert.Single(sample.Occurrences.Items);
@@ -232,38 +192,10 @@ public sealed class ProcessWorkspaceTests : IAsyncLifetime
         Assert.Equal(18, sample.Productivity.Summary.Outcomes.Ok);
     }
 
-    private sealed class RecordingFeed : IActionFeed
+    /// <summary>The action feed the launcher supplies, recording what is reported.</summary>
+    internal sealed class RecordingFeed : IActionFeed
     {
         public List<(string Message, bool IsError)> Reports { get; } = [];
         public void Report(string message, bool isError = false) => Reports.Add((message, isError));
-    }
-
-    /// <summary>A service that answers the named members through the given handlers and every other one with an empty result.</summary>
-    public class Stand<T> : DispatchProxy where T : class
-    {
-        private Dictionary<string, Func<object?[], object?>> _handlers = [];
-
-        public static T Create(Dictionary<string, Func<object?[], object?>>? handlers = null)
-        {
-            var proxy = Create<T, Stand<T>>();
-            ((Stand<T>)(object)proxy)._handlers = handlers ?? [];
-            return proxy;
-        }
-
-        protected override object? Invoke(MethodInfo? targetMethod, object?[]? args) =>
-            _handlers.TryGetValue(targetMethod!.Name, out var handler) ? handler(args ?? []) : Empty(targetMethod.ReturnType);
-
-        private static object? Empty(Type type)
-        {
-            if (type == typeof(void) || type == typeof(string)) return null;
-            if (type == typeof(Task)) return Task.CompletedTask;
-            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>))
-                return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(type.GetGenericArguments()[0])
-                    .Invoke(null, [Empty(type.GetGenericArguments()[0])]);
-            if (type.IsGenericType && type.IsInterface && type.GetGenericArguments() is [var item]
-                && type.IsAssignableFrom(item.MakeArrayType()))
-                return Array.CreateInstance(item, 0);
-            return type.IsValueType ? Activator.CreateInstance(type) : null;
-        }
     }
 }

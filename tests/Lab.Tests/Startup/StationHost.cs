@@ -23,6 +23,8 @@ namespace Lab.Tests.Startup;
 /// </summary>
 internal sealed class StationHost : IAsyncDisposable
 {
+    private bool _ownsDataRoot = true;
+
     private StationHost(IHost host, IServiceCollection registered, DatabaseHost.TestPaths paths)
     {
         Host = host;
@@ -35,10 +37,23 @@ internal sealed class StationHost : IAsyncDisposable
     public DatabaseHost.TestPaths Paths { get; }
     public IServiceProvider Services => Host.Services;
 
-    public static async Task<StationHost> StartAsync(bool web = false, bool builtInSimulated = false)
+    public static Task<StationHost> StartAsync(bool web = false, bool builtInSimulated = false) =>
+        StartAsync(new DatabaseHost.TestPaths(Path.Combine(Path.GetTempPath(), "lab-station-" + Guid.NewGuid().ToString("N"))), web, builtInSimulated);
+
+    /// <summary>
+    /// Shuts this station down but keeps its data root, and starts the station again over it, as the program's next
+    /// start would; the new station owns the root from then on.
+    /// </summary>
+    public async Task<StationHost> RestartAsync(bool web = false, bool builtInSimulated = false)
+    {
+        _ownsDataRoot = false;
+        await DisposeAsync();
+        return await StartAsync(Paths, web, builtInSimulated);
+    }
+
+    private static async Task<StationHost> StartAsync(DatabaseHost.TestPaths paths, bool web, bool builtInSimulated)
     {
         LeaveDataRoot();
-        var paths = new DatabaseHost.TestPaths(Path.Combine(Path.GetTempPath(), "lab-station-" + Guid.NewGuid().ToString("N")));
         IServiceCollection? registered = null;
         var host = Microsoft.Extensions.Hosting.Host.CreateDefaultBuilder()
             .ConfigureServices(services =>
@@ -75,7 +90,8 @@ internal sealed class StationHost : IAsyncDisposable
         else
             Host.Dispose();
         LeaveDataRoot(Paths.DataRoot);
-        try { Directory.Delete(Paths.DataRoot, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        if (_ownsDataRoot)
+            try { Directory.Delete(Paths.DataRoot, recursive: true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 
     /// <summary>
