@@ -43,7 +43,7 @@ public static class BrowserFileStaging
         ArgumentNullException.ThrowIfNull(file);
         if (file.Size > maxBytes)
         {
-            throw new ArgumentException(ImportedImageFile.SizeRefusal(maxBytes, text));
+            throw new ArgumentException(ImportedSymbolFile.SizeRefusal(maxBytes, text));
         }
 
         await using var source = file.OpenReadStream(maxBytes);
