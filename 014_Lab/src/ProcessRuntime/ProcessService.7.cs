@@ -239,20 +239,11 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         uiDispatcher.Post(() => NotifyOccurrenceSafetyFault(definition, processModelName));
     }
     /// <summary>
-    /// An occurrence started on a unit: shown as a notification naming the occurrence and the unit.
-    /// Runs on the UI dispatcher.
+    /// An occurrence started on a unit: shown as a notification naming the occurrence and the unit, by the notifier
+    /// that holds them. Runs on the UI dispatcher.
     /// </summary>
-    private void NotifyOccurrenceSafetyFault(OccurrenceDefinition definition, string processModelName)
-    {
-        notificationService.Show(new Notification
-        {
-            Severity = definition.Severity == OccurrenceSeverity.Critical
-                ? NotificationSeverity.Error
-                : NotificationSeverity.Warning,
-            Title = localizer["Occurrence_SystemNotificationTitle", definition.Severity, processModelName],
-            Message = string.IsNullOrWhiteSpace(definition.Message) ? definition.Name : definition.Name + ": " + definition.Message,
-        });
-    }
+    private void NotifyOccurrenceSafetyFault(OccurrenceDefinition definition, string unitName) =>
+        new OccurrenceNotifier { Owner = this, Definition = definition, UnitName2 = unitName }.ShowNotification();
 
     /// <summary>
     /// The standing occurrence watcher: once a second every always-armed judge of a unit without a
