@@ -30,12 +30,3 @@ public sealed class MatterNetworkRefusalException(MatterNetworkRefusal refusal)
     }
 }
 
-/// <summary>
-/// A serial line save refused because another stored line already holds the units (port) it
-/// asks for; <see cref="Displaced"/> is that line, which the caller may remove before retrying.
-/// </summary>
-public sealed class SerialLineUnitCollisionException(SerialLine displaced, string message)
-    : InvalidOperationException(message)
-{
-    public SerialLine Displaced { get; } = displaced ?? throw new ArgumentNullException(nameof(displaced));
-}
