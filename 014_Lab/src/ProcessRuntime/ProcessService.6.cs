@@ -296,41 +296,21 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         DateTimeOffset windowStart,
         DateTimeOffset generatedAt)
     {
-        // Rows with no CompletedAt fail both comparisons and are left out.
-        var scopedRows = rows
-            .Where(row => row.CompletedAt >= windowStart && row.CompletedAt <= generatedAt)
-            .ToList();
-        var procedureRows = scopedRows
-            .GroupBy(row => (row.ProcedureId, row.ProcedureName))
+        // The period closure keeps completed rows inside the window and builds one snapshot per
+        // procedure and normalized output unit.
+        var window = new PeriodClosure { WindowStart = windowStart, WindowEnd = generatedAt, Model7 = definition };
+        var scopedRows = rows.Where(window.IsInWindow).ToList();
+        window.RowsByKey = scopedRows
+            .GroupBy(DelegateCache.Instance.ToOutputKey)
             .ToDictionary(group => group.Key, group => group.ToList());
 
-        // Productive procedures from the model with no rows still appear, with empty figures. Keys
-        // are matched on the pair of id and name, so a procedure renamed in the rows shows up
-        // twice.
-        var procedures = procedureRows.Keys
+        // Productive procedures from the model with no rows still appear, with empty figures.
+        var procedures = window.RowsByKey.Keys
             .Concat(definition.Procedures
-                .Where(procedure => procedure.ProductivityEnabled)
-                .Select(procedure => (procedure.Id, procedure.Name)))
+                .Where(DelegateCache.Instance.HasProductiveOutput)
+                .Select(DelegateCache.Instance.ToProductiveOutputKey))
             .Distinct()
-            .ToArray()
-            .Select(key =>
-            {
-                procedureRows.TryGetValue(key, out var procedure);
-                procedure ??= [];
-                // The declared output unit wins; a procedure no longer in the model keeps the
-                // unit its latest row carried.
-                var outputUnit = definition.FindProcedure(key.Item1)?.ProductiveOutputUnit?.Trim()
-                    ?? procedure.LastOrDefault()?.OutputUnit.Trim()
-                    ?? string.Empty;
-                return new ProcedureProductivitySnapshot(
-                    key.Item1,
-                    ProductivityAddressKey.Procedure(key.Item1, outputUnit),
-                    key.Item2,
-                    outputUnit,
-                    procedure.Sum(row => row.Quantity),
-                    CompleteSessions(procedure),
-                    ArchiveUnitsAsync(procedure));
-            })
+            .Select(window.BuildSnapshot)
             .OrderBy(snapshot => snapshot.Name, StringComparer.OrdinalIgnoreCase)
             .ThenBy(snapshot => snapshot.Key, StringComparer.OrdinalIgnoreCase)
             .ToList();
