@@ -27,15 +27,16 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
     }
 
     /// <summary>
-    /// Expects at least four segments: model, unit, section and point. Model and unit names match
-    /// case-sensitively, and the first match wins when names repeat.
+    /// Expects at least four segments: model, unit, section and point. Model and unit match by the
+    /// segment form of their names (as addresses are built), case-sensitively, and the first match
+    /// wins when names repeat.
     /// </summary>
     private LogicPointHandle? ResolveProcessPoint2(LogicAddress address)
     {
         var processService = ProcessOrNull;
         if (processService == null) return null;
         var model = FindModelByName(processService.GetCachedModels(), address.Segments[0]);
-        var unit = model?.Units.FirstOrDefault(candidate => string.Equals(candidate.Name, address.Segments[1], StringComparison.Ordinal));
+        var unit = model?.Units.FirstOrDefault(new UnitSegmentMatcher { Address = address }.MatchesUnitName);
         if (model == null || unit == null) return null;
         return address.Segments[2] switch
         {
@@ -256,7 +257,7 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
         // Fewer than two segments cannot name a model and a unit.
         if (address.Segments.Count < 2) return null;
         var model = FindModelByName(CachedProcessModels, address.Segments[0]);
-        var unit = model?.Units.FirstOrDefault(candidate => string.Equals(candidate.Name, address.Segments[1], StringComparison.Ordinal));
+        var unit = model?.Units.FirstOrDefault(new UnitSegmentMatcher { Address = address }.MatchesUnitName);
         return model != null && unit != null ? (model, unit) : null;
     }
 
@@ -287,14 +288,14 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
         var console = ConsoleOrNull;
         if (console == null) return null;
         var model = FindModelByName(CachedProcessModels, address.Segments[0]);
-        var unit = model?.Units.FirstOrDefault(candidate => string.Equals(candidate.Name, address.Segments[1], StringComparison.Ordinal));
+        var unit = model?.Units.FirstOrDefault(new UnitSegmentMatcher { Address = address }.MatchesUnitName);
         // Null when nothing is staged or when the staged id is no longer in the model.
         if (model == null || unit == null || console.Staged(unit.Id).ProcedureId is not { } procedureId) return null;
         return model.FindProcedure(procedureId);
     }
 
     private static ProcessModel? FindModelByName(IReadOnlyList<ProcessModel> models, string name) =>
-        models.FirstOrDefault(candidate => string.Equals(candidate.Name, name, StringComparison.Ordinal));
+        models.FirstOrDefault(new ProcessNameMatcher { ExpectedName = name }.MatchesModelName);
 
     private static IEnumerable<string> IconNames => FluentIconCatalog.All.Select(icon => icon.Name);
     private static IEnumerable<string> ColorNames => ColorCatalog.All.Select(color => color.Name);

@@ -1,10 +1,14 @@
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
+using Lab.Desktop.Domain.Features.Logic.Abstractions;
+using Lab.Desktop.Domain.Features.Logic.Primitives;
+using Lab.Desktop.Domain.Features.Process.Abstractions;
 using Lab.Desktop.Domain.Features.Process.Definitions;
 using Lab.Desktop.Domain.Features.Process.Primitives;
 using Lab.Desktop.Domain.Features.Process.Sessions;
 using Lab.Desktop.Domain.Repository;
+using Admission;
 using Lab.Tests.Startup;
 using Microsoft.Extensions.DependencyInjection;
 using ProcessRuntime;
@@ -69,6 +73,21 @@ public sealed class ProcessRunTests
         // A manual (instant) run has no runner to take up: the resume ends it as stopped.
         await WaitUntilAsync(async () => (await LoadAsync(after, runId)).State == DaqSessionState.Completed);
         Assert.False(process.IsUnitRunning(unit.Id));
+    }
+
+    [Fact]
+    public async Task A_unit_channel_resolves_in_logic_at_the_address_the_station_builds_from_its_names()
+    {
+        await using var station = await StationHost.StartAsync(builtInSimulated: true);
+        var (model, unit, _) = await SaveRigAsync(station);
+        await ((IProcessService)await StartAsync(station)).SaveModelAsync(model);
+        var space = station.Services.GetRequiredService<ILogicAddressSpace>();
+
+        // "Bench 1" stands as Bench_1 in the address, as every process address is built.
+        var address = LogicAddress.TryParse(ProcessTagAddresses.UnitChannelAddress(model, unit, model.Channels.Single()))!;
+
+        Assert.NotNull(space.Resolve(address));
+        Assert.Contains(space.Browse(new LogicAddress(LogicRoot.Process, "Rig")), node => node.Name == "Bench 1");
     }
 
     /// <summary>Starts the station's communication, so the rig's tag is read, and hands back its process service.</summary>
