@@ -1,6 +1,7 @@
 using Lab.Desktop.Application.Presentation.Dashboard.Canvas.Components;
 using Lab.Desktop.Application.Services.Logic;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
+using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
@@ -193,7 +194,7 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
 
     private LogicPointHandle? ResolveChannelPoint(IProcessService processService, ProcessModel model, Unit unit, string name)
     {
-        var channel = model.Channels.FirstOrDefault(candidate => string.Equals(candidate.Name, name, StringComparison.Ordinal));
+        var channel = model.Channels.FirstOrDefault(candidate => string.Equals(TagAddressing.Segment(candidate.Name), name, StringComparison.Ordinal));
         if (channel == null) return null;
 
         var binding = model.ResolveBinding(channel, unit);

@@ -83,7 +83,7 @@ public sealed class ProcessRunTests
         await ((IProcessService)await StartAsync(station)).SaveModelAsync(model);
         var space = station.Services.GetRequiredService<ILogicAddressSpace>();
 
-        // "Bench 1" stands as Bench_1 in the address, as every process address is built.
+        // "Bench 1" and "Inlet pressure" stand as Bench_1 and Inlet_pressure in the address, as every process address is built.
         var address = LogicAddress.TryParse(ProcessTagAddresses.UnitChannelAddress(model, unit, model.Channels.Single()))!;
 
         Assert.NotNull(space.Resolve(address));
@@ -122,7 +122,7 @@ public sealed class ProcessRunTests
         var rig = new Device { Name = "Rig", DriverKind = DriverKind.Simulated, Enabled = true, PollingIntervalMs = 100 };
         rig.Tags.Add(new Tag { Name = "Pressure", OpcUaType = OpcUaDataType.Double, AccessType = TagAccessType.ReadOnly, SignalKind = SimulatedSignalKind.Sine });
         var model = new ProcessModel { Name = "Rig" };
-        var channel = new ProcessChannel { Number = 1, Name = "Pressure", Role = ChannelRole.ReadOnly, ModelId = model.Id };
+        var channel = new ProcessChannel { Number = 1, Name = "Inlet pressure", Role = ChannelRole.ReadOnly, ModelId = model.Id };
         var unit = new Unit { Name = "Bench 1", ModelId = model.Id };
         unit.Bindings.Add(new ChannelBinding { ChannelId = channel.Id, UnitId = unit.Id, TagKey = "Simulated.Rig:Pressure" });
         var datalog = new Datalog { Name = "Log", ModelId = model.Id, IntervalMs = 100 };
