@@ -341,9 +341,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // With no indicators, each procedure's own quantity is reported instead.
         if (indicators.Count == 0)
         {
-            return procedures.Select(procedure => new ProductivityQuantitySnapshot(
-                    procedure.ProcedureId, procedure.Key, procedure.Name, procedure.OutputUnit,
-                    procedure.Quantity, procedure.RatePerHour))
+            return procedures.Select(DelegateCache.Instance.ToQuantitySnapshot)
                 .OrderBy(quantity => quantity.Name, StringComparer.OrdinalIgnoreCase)
                 .ThenBy(quantity => quantity.OutputUnit, StringComparer.OrdinalIgnoreCase)
                 .ToList();
