@@ -311,8 +311,8 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                 .Select(DelegateCache.Instance.ToProductiveOutputKey))
             .Distinct()
             .Select(window.BuildSnapshot)
-            .OrderBy(snapshot => snapshot.Name, StringComparer.OrdinalIgnoreCase)
-            .ThenBy(snapshot => snapshot.Key, StringComparer.OrdinalIgnoreCase)
+            .OrderBy(DelegateCache.Instance.GetProcedureName, StringComparer.OrdinalIgnoreCase)
+            .ThenBy(DelegateCache.Instance.GetSnapshotOutputUnit, StringComparer.OrdinalIgnoreCase)
             .ToList();
 
         var quantities = BuildQuantitySnapshots(
