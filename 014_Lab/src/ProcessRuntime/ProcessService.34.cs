@@ -78,8 +78,8 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // Highest accepted cycle index, or -1 when no record is accepted, e.g. accepted cycles 0,
         // 2 and 5 give 5.
         var completedCycle = canonical
-            .Where(record => record.IsCompleted && record.Outcome == ProductivityOutcome.Ok)
-            .Select(record => record.CycleIndex.GetValueOrDefault(-1))
+            .Where(DelegateCache.Instance.IsSuccessfulCycle)
+            .Select(DelegateCache.Instance.GetCycleIndexValue)
             .DefaultIfEmpty(-1)
             .Max();
         // Counts distinct cycles, so two invalidated records for cycle 3 count once.
