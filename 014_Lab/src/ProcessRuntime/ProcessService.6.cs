@@ -270,7 +270,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // row leaves the window. For example, with a 24h window, a row at 09:00 built at 15:00
         // expires the entry at 09:00 the next day.
         var nextRowExpiration = rows
-            .Where(row => row.CompletedAt.HasValue)
+            .Where(DelegateCache.Instance.HasCompletionTime)
             .Select(row => AddWindowClamped(row.CompletedAt!.Value, window))
             .Where(expiration => expiration > builtAt)
             .DefaultIfEmpty(DateTimeOffset.MaxValue)
