@@ -68,9 +68,9 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     private static double? CompleteSessions(IEnumerable<ProductivityProjectionRow> rows)
     {
         var values = rows.ToList();
-        var total = values.Sum(item => (item.Duration ?? TimeSpan.Zero).TotalHours);
+        var total = values.Sum(DelegateCache.Instance.GetDurationHoursOrZero);
         // Output per hour of observed time; a zero or negative denominator returns null.
-        return total <= 0 ? null : values.Sum(item => item.Quantity) / total;
+        return total <= 0 ? null : values.Sum(DelegateCache.Instance.GetQuantityValue) / total;
     }
 
     /// <summary>
