@@ -324,7 +324,7 @@ namespace ProcessRuntime
         {
             // Only runs whose completion task has already finished are removed. Unfinished runs
             // keep their handles.
-            var finished = runs.Where(run => run.Completion.IsValueCreated && run.Completion.Value.IsCompleted).ToHashSet();
+            var finished = runs.Where(DelegateCache.Instance.IsRuntimeFinished).ToHashSet();
             if (finished.Count == 0)
                 return;
             // Iterates over a copy because RemoveRunActor changes activeSessionHandles.
