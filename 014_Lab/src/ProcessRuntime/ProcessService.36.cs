@@ -34,7 +34,7 @@ internal sealed partial class ProcessService
             await ResumeSessionsCoreAsync(allSessions, cancellationToken);
 
             // Only runs left resumable (created or running) are treated as interrupted and resumed.
-            List<DaqSession> interruptedRuns = allSessions.Where(static run => run.IsResumable)
+            List<DaqSession> interruptedRuns = allSessions.Where(DelegateCache.Instance.CanResume)
                 .ToList();
 
             List<DaqSession> legacyRunsWithoutOwnerIdentity = [];
