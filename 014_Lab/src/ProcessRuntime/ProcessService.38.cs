@@ -166,7 +166,12 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                     {
                     }
 
-                    await handle.Store.DisposeAsync();
+                    // A run file that never got its session (its metadata could not be saved) is
+                    // closed and removed; one the failed session points at is only closed.
+                    if (session.DatabaseFileName.Length > 0)
+                        await handle.Store.DisposeAsync();
+                    else
+                        await this.InitializeStoreAsync(handle);
                 }
 
                 throw;
