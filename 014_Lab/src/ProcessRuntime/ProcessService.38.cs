@@ -88,8 +88,12 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 
             DaqAcquisitionStoreHandle handle = await this.daqStoreFactory.CreateForDefinitionAsync(session.Name, ct);
             bool started = false;
+            Recipe? recipe = context.Procedure.RecipeId is Guid recipeId ? context.Model.FindRecipe(recipeId) : null;
             try
             {
+                // The recipe's written channels are held for the run before anything is saved; a
+                // channel another run or recipe holds refuses the start.
+                this.AcquireRecipeLocks(session.Id, context, recipe);
                 DateTimeOffset startedAt = this.timeProvider.GetUtcNow();
                 await this.SaveRunMetadataAsync(context, metadata, automaticMetadataFieldIds, startedAt, ct);
                 await handle.Store.SaveMetadataAsync(metadata, ct);
@@ -114,8 +118,10 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                 if (recorder is not null)
                     this.recorders[session.Id] = recorder;
 
+                // An instant recipe's setpoints are written as the run starts.
+                if (recipe is { Kind: RecipeKind.Instant })
+                    await this.WriteRecipeSetpoints(context, recipe, handle.Store, session.Id, ct);
                 this.completionSources[session.Id] = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-                Recipe? recipe = context.Procedure.RecipeId is Guid recipeId ? context.Model.FindRecipe(recipeId) : null;
                 // An instant run has no runner: it lasts until it is stopped.
                 if (context.Procedure.Mode != ProcessMode.Instant)
                 {
@@ -137,6 +143,9 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                 this.MarkSessionCompleted(preparation, session.Id);
                 this.QueueStartActions(context, session);
                 this.OnRunStateChanged(session.Id);
+                // A stop interlock that ended while the recipe was being applied stops the run now.
+                if (this.SealMaterialization(session.Id))
+                    _ = this.InterlockStopInternalAsync(session.Id);
                 return session;
             }
             catch
@@ -166,6 +175,8 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                     {
                     }
 
+                    this.TryRemoveMaterialization(session.Id, out _);
+                    this.sourceLockRegistry.Release(session.Id);
                     // A run file that never got its session (its metadata could not be saved) is
                     // closed and removed; one the failed session points at is only closed.
                     if (session.DatabaseFileName.Length > 0)

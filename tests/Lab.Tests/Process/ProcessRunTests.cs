@@ -90,6 +90,25 @@ public sealed class ProcessRunTests
         Assert.Contains(space.Browse(new LogicAddress(LogicRoot.Process, "Rig")), node => node.Name == "Bench 1");
     }
 
+    [Fact]
+    public async Task An_instant_recipe_writes_its_setpoints_as_its_run_starts()
+    {
+        await using var station = await StationHost.StartAsync(builtInSimulated: true);
+        var (model, unit, procedure) = await SaveRigAsync(station);
+        var channel = model.Channels.Single();
+        channel.Role = ChannelRole.ReadWrite;
+        var recipe = new Recipe { Name = "Purge", ModelId = model.Id, Kind = RecipeKind.Instant };
+        recipe.Setpoints.Add(new RecipeSetpoint { RecipeId = recipe.Id, ChannelId = channel.Id, Value = "2.5" });
+        model.Recipes.Add(recipe);
+        procedure.RecipeId = recipe.Id;
+        var process = await StartAsync(station);
+        await process.SaveModelAsync(model);
+
+        var session = await process.StartRunAsync(procedure.Id, unit.Id);
+
+        Assert.Contains(await process.GetRecipeWritesAsync(session), write => write.ChannelName == "Inlet pressure");
+    }
+
     /// <summary>Starts the station's communication, so the rig's tag is read, and hands back its process service.</summary>
     private static async Task<ProcessService> StartAsync(StationHost station)
     {
