@@ -93,7 +93,9 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     /// <summary>
     /// Saves the model, then reloads and publishes the model list. Channel identifier replacements,
     /// when given, are applied to the published models so running occurrences follow the rename.
-    /// A copy saved from another model is stored as a model of its own.
+    /// A copy saved from another model is stored as a model of its own. Before it is saved, the
+    /// model's sequential counters must still fit their fields, the units with a run or a latched
+    /// interlock must keep their interlock, and every interlock source must read a boolean.
     /// </summary>
     private async Task SaveCopiedModel(
         ProcessModel model, IReadOnlyDictionary<string, string>? channelIdentifierReplacements,
@@ -101,6 +103,12 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     {
         await using (var scope = scopeFactory.CreateAsyncScope())
         {
+            ProcessModel? persisted = (await GetModelsAsync(cancellationToken)).FirstOrDefault(saved => saved.Id == model.Id);
+            ValidateSequentialCounters(model, persisted, metadataCounterStates.Values.ToList());
+            HashSet<Guid> protectedUnitIds = [.. unitToSession.Keys];
+            CollectLatchedUnits(protectedUnitIds);
+            ValidateStopInterlocks(persisted, model, protectedUnitIds);
+            await InitializeProcessAsync(model, scope.ServiceProvider, cancellationToken);
             await scope.ServiceProvider.GetRequiredService<IProcessModelRepository>()
                 .SaveAsync(model, cancellationToken);
         }

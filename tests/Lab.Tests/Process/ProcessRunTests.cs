@@ -3,6 +3,7 @@ using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
 using Lab.Desktop.Domain.Features.Logic.Primitives;
+using Lab.Desktop.Domain.Features.Process;
 using Lab.Desktop.Domain.Features.Process.Abstractions;
 using Lab.Desktop.Domain.Features.Process.Definitions;
 using Lab.Desktop.Domain.Features.Process.Primitives;
@@ -107,6 +108,19 @@ public sealed class ProcessRunTests
         var session = await process.StartRunAsync(procedure.Id, unit.Id);
 
         Assert.Contains(await process.GetRecipeWritesAsync(session), write => write.ChannelName == "Inlet pressure");
+    }
+
+    [Fact]
+    public async Task A_model_whose_stop_interlock_reads_a_number_is_refused_on_save()
+    {
+        await using var station = await StationHost.StartAsync(builtInSimulated: true);
+        var (model, _, _) = await SaveRigAsync(station);
+        await using var scope = station.Services.CreateAsyncScope();
+        var devices = await scope.ServiceProvider.GetRequiredService<IConfigRepository>().GetDevicesAsync();
+        model.StopInterlockEnabled = true;
+        model.StopInterlockTagId = devices.SelectMany(device => device.Tags).Single(tag => tag.Name == "Pressure").Id;
+
+        await Assert.ThrowsAsync<ProcessConfigurationException>(() => ((IProcessService)station.Services.GetRequiredService<ProcessService>()).SaveModelAsync(model));
     }
 
     /// <summary>Starts the station's communication, so the rig's tag is read, and hands back its process service.</summary>
