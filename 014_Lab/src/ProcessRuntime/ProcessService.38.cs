@@ -153,6 +153,8 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                 if (started)
                 {
                     this.MarkSessionCompleted(preparation, session.Id);
+                    // The start actions will not run, so the run's end does not wait for them.
+                    this.SignalStartCompleted(session.Id);
                     try
                     {
                         await this.FailRunAsync(session.Id, RunFailureCause.Start);
