@@ -111,6 +111,9 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             await InitializeProcessAsync(model, scope.ServiceProvider, cancellationToken);
             await scope.ServiceProvider.GetRequiredService<IProcessModelRepository>()
                 .SaveAsync(model, cancellationToken);
+            // The model's counters follow its saved fields and scopes at once, not at its next run.
+            await SeedCounterAsync(scope.ServiceProvider.GetRequiredService<ISequentialMetadataCounterRepository>(),
+                model.Id, cancellationToken);
         }
 
         if (channelIdentifierReplacements is not null)
