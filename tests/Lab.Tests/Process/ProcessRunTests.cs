@@ -3,6 +3,7 @@ using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
 using Lab.Desktop.Domain.Features.Logic.Primitives;
+using Lab.Desktop.Domain.Features.Process;
 using Lab.Desktop.Domain.Features.Process.Abstractions;
 using Lab.Desktop.Domain.Features.Process.Definitions;
 using Lab.Desktop.Domain.Features.Process.Primitives;
@@ -88,6 +89,38 @@ public sealed class ProcessRunTests
 
         Assert.NotNull(space.Resolve(address));
         Assert.Contains(space.Browse(new LogicAddress(LogicRoot.Process, "Rig")), node => node.Name == "Bench 1");
+    }
+
+    [Fact]
+    public async Task An_instant_recipe_writes_its_setpoints_as_its_run_starts()
+    {
+        await using var station = await StationHost.StartAsync(builtInSimulated: true);
+        var (model, unit, procedure) = await SaveRigAsync(station);
+        var channel = model.Channels.Single();
+        channel.Role = ChannelRole.ReadWrite;
+        var recipe = new Recipe { Name = "Purge", ModelId = model.Id, Kind = RecipeKind.Instant };
+        recipe.Setpoints.Add(new RecipeSetpoint { RecipeId = recipe.Id, ChannelId = channel.Id, Value = "2.5" });
+        model.Recipes.Add(recipe);
+        procedure.RecipeId = recipe.Id;
+        var process = await StartAsync(station);
+        await process.SaveModelAsync(model);
+
+        var session = await process.StartRunAsync(procedure.Id, unit.Id);
+
+        Assert.Contains(await process.GetRecipeWritesAsync(session), write => write.ChannelName == "Inlet pressure");
+    }
+
+    [Fact]
+    public async Task A_model_whose_stop_interlock_reads_a_number_is_refused_on_save()
+    {
+        await using var station = await StationHost.StartAsync(builtInSimulated: true);
+        var (model, _, _) = await SaveRigAsync(station);
+        await using var scope = station.Services.CreateAsyncScope();
+        var devices = await scope.ServiceProvider.GetRequiredService<IConfigRepository>().GetDevicesAsync();
+        model.StopInterlockEnabled = true;
+        model.StopInterlockTagId = devices.SelectMany(device => device.Tags).Single(tag => tag.Name == "Pressure").Id;
+
+        await Assert.ThrowsAsync<ProcessConfigurationException>(() => ((IProcessService)station.Services.GetRequiredService<ProcessService>()).SaveModelAsync(model));
     }
 
     /// <summary>Starts the station's communication, so the rig's tag is read, and hands back its process service.</summary>
