@@ -75,6 +75,22 @@ public class EquipmentTrustTests : IDisposable
     }
 
     [Fact]
+    public async Task ExpiredCertificateIsRefusedEvenWhenApproved()
+    {
+        var trust = new TlsEquipmentTrustService(new Paths(_root));
+        using var key = RSA.Create(2048);
+        using var certificate = new CertificateRequest("CN=old-meter", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-30), DateTimeOffset.UtcNow.AddDays(-1));
+        using var chain = new X509Chain();
+        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+        chain.Build(certificate);
+
+        await trust.ImportAndTrustAsync(DriverKind.Http, certificate.RawData, "operator");
+        Assert.Equal(TlsCertificateVerdict.Refused,
+            trust.Admit(DriverKind.Http, "https://127.0.0.1:8443", certificate, chain, SslPolicyErrors.RemoteCertificateChainErrors));
+    }
+
+    [Fact]
     public void WriteRefusalIsFoundThroughTheExceptionsThatWrapIt()
     {
         var refusal = WriteRefusal.For(WriteRefusalReason.ValueOutOfRange, 6);

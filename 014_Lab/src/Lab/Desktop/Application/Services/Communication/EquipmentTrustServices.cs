@@ -6,6 +6,7 @@ using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Repository;
 using Opc.Ua;
+using Reporting;
 using TrustState = Lab.Desktop.Application.Services.Communication.CertificateTrustRegister.TrustState;
 
 namespace Lab.Desktop.Domain.Components.Communication.Abstractions
@@ -362,14 +363,15 @@ namespace Lab.Desktop.Application.Services.Communication
             var state = _register.StateOf(Scope(driver), CertificateTrustRegister.Fingerprint(certificate));
             if (state == TrustState.Blocked)
                 return TlsCertificateVerdict.Blocked;
-            if (errors == SslPolicyErrors.None)
+            if (CertificateChecks.IsChainValid(chain, errors))
                 return TlsCertificateVerdict.AcceptedByWindowsTrust;
+            // Only a certificate that fails nothing but the chain's trust can be approved; a wrong
+            // name, a missing certificate or a hard chain fault (expired, revoked) stays refused,
+            // approved or not.
+            if (!CertificateChecks.IsChainAcceptable(chain, errors))
+                return TlsCertificateVerdict.Refused;
             if (state == TrustState.Trusted)
                 return TlsCertificateVerdict.AcceptedByApproval;
-            // Only a certificate that fails nothing but the chain's trust can be approved; a wrong
-            // name or a missing certificate stays refused.
-            if (errors != SslPolicyErrors.RemoteCertificateChainErrors)
-                return TlsCertificateVerdict.Refused;
             return _register.Observe(Scope(driver), certificate, endpoint) is null
                 ? TlsCertificateVerdict.Refused
                 : TlsCertificateVerdict.AwaitingApproval;
