@@ -1,6 +1,7 @@
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
+using App.Mqtt;
 
 namespace Lab.Desktop.Application.Services.Communication;
 
@@ -255,10 +256,6 @@ internal sealed class CertificateTrustRegister
 
     private static Entry Describe(string scope, X509Certificate2 certificate, string? endpoint, DateTimeOffset now)
     {
-        var names = new List<string>();
-        foreach (var extension in certificate.Extensions.OfType<X509SubjectAlternativeNameExtension>())
-            names.AddRange(extension.EnumerateDnsNames());
-
         // The alternative name's URI entry (an OPC UA application URI) reads "URI:..." or "URL=..."
         // in the extension's text, depending on the platform.
         var applicationUri = certificate.Extensions.OfType<X509SubjectAlternativeNameExtension>()
@@ -266,16 +263,15 @@ internal sealed class CertificateTrustRegister
             .Where(part => part.StartsWith("URI:", StringComparison.OrdinalIgnoreCase) || part.StartsWith("URL=", StringComparison.OrdinalIgnoreCase))
             .Select(part => part[4..])
             .FirstOrDefault() ?? string.Empty;
-        var commonName = certificate.GetNameInfo(X509NameType.SimpleName, false);
         return new Entry
         {
             Scope = scope,
             Fingerprint = Fingerprint(certificate),
-            DisplayName = string.IsNullOrWhiteSpace(commonName) ? certificate.Subject : commonName,
+            DisplayName = CertificateNames.GetDisplayName(certificate),
             Subject = certificate.Subject,
             Issuer = certificate.Issuer,
             ApplicationUri = applicationUri,
-            DomainNames = names,
+            DomainNames = [.. CertificateNames.GetSubjectAlternativeDnsNames(certificate)],
             Endpoint = endpoint ?? string.Empty,
             NotBeforeUtc = new DateTimeOffset(certificate.NotBefore.ToUniversalTime()),
             NotAfterUtc = new DateTimeOffset(certificate.NotAfter.ToUniversalTime()),
