@@ -325,7 +325,7 @@ namespace Reporting
             var model = FindModelByName(processes, segments[0]);
             // An unknown model or unit under a recognised shape gives an empty listing rather than
             // null.
-            if (model == null || !model.Units.Any(unit => string.Equals(TagAddressing.Segment(unit.Name), segments[1], StringComparison.Ordinal)))
+            if (model == null || !model.Units.Any(new UnitSegmentFilter { Address = path }.MatchesUnitSegment))
                 return Array.Empty<LogicBrowseNode>();
 
             if (fixedMetadataNode)
