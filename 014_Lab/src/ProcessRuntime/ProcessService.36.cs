@@ -32,6 +32,10 @@ internal sealed partial class ProcessService
             }
 
             await ResumeSessionsCoreAsync(allSessions, cancellationToken);
+            // Each unit's last run comes back from its newest completed run.
+            await RebuildLastRunsAsync([.. allSessions.Where(DelegateCache.Instance.IsStoppedNotImported)
+                .Where(session => DelegateCache.Instance.GetUnitIdOrNull(session) is not null)
+                .OrderByDescending(DelegateCache.Instance.GetStartTime)]);
 
             // Only runs left resumable (created or running) are treated as interrupted and resumed.
             List<DaqSession> interruptedRuns = allSessions.Where(DelegateCache.Instance.CanResume)

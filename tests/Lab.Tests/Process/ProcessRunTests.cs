@@ -77,6 +77,22 @@ public sealed class ProcessRunTests
     }
 
     [Fact]
+    public async Task A_units_last_run_is_known_again_after_a_restart()
+    {
+        await using var before = await StationHost.StartAsync(builtInSimulated: true);
+        var (_, unit, procedure) = await SaveRigAsync(before);
+        var first = await StartAsync(before);
+        var session = await first.StartRunAsync(procedure.Id, unit.Id);
+        await first.StopRunAsync(session.Id);
+        await using var after = await before.RestartAsync(builtInSimulated: true);
+
+        var process = await StartAsync(after);
+        await process.ResumeRunningAsync();
+
+        Assert.Equal(session.Id, process.FindLastRun(unit.Id)?.RunId);
+    }
+
+    [Fact]
     public async Task A_unit_channel_resolves_in_logic_at_the_address_the_station_builds_from_its_names()
     {
         await using var station = await StationHost.StartAsync(builtInSimulated: true);
