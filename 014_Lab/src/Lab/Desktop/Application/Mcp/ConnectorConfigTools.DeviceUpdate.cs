@@ -119,12 +119,7 @@ public sealed partial class ConnectorConfigTools
             return addressRefusal;
 
         // '' clears a credential. They go on before the helpers, which check the sign-in they make (Snmp V3).
-        if (username is not null)
-            copy.Username = username.Trim().Length == 0 ? null : username.Trim();
-        if (password is not null)
-            copy.Password = password.Length == 0 ? null : password;
-        if (bearerToken is not null)
-            copy.BearerToken = bearerToken.Length == 0 ? null : bearerToken;
+        ApplyCredentials(copy, username, password, bearerToken);
 
         // Each helper applies its fields on its own driver and refuses them on another one. transport, terminator,
         // responseTimeoutMs and silenceTimeoutSeconds reach the GenericSerialTcp helper only on its own driver: Scpi,

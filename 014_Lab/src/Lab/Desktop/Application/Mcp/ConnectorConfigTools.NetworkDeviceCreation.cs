@@ -24,7 +24,7 @@ public sealed partial class ConnectorConfigTools
                 device.Rack = rack ?? SiemensEndpoint.DefaultRack;
                 device.Slot = slot ?? SiemensEndpoint.DefaultSlot;
             }
-            ApplyNewDeviceCredentials(device, username, password, null);
+            ApplyCredentials(device, username, password, null);
             return null;
         }, cancellationToken).ConfigureAwait(false);
 
@@ -92,7 +92,7 @@ public sealed partial class ConnectorConfigTools
         CancellationToken cancellationToken) =>
         await CreateNetworkDeviceAsync(displayName, enabled, DriverKind.Http, host, port, resourcePath, usePlainHttp, device =>
         {
-            ApplyNewDeviceCredentials(device, username, password, bearerToken);
+            ApplyCredentials(device, username, password, bearerToken);
             return null;
         }, cancellationToken).ConfigureAwait(false);
 
@@ -103,7 +103,7 @@ public sealed partial class ConnectorConfigTools
         CancellationToken cancellationToken) =>
         await CreateNetworkDeviceAsync(displayName, enabled, DriverKind.AvevaPi, host, port, resourcePath, usePlainHttp, device =>
         {
-            ApplyNewDeviceCredentials(device, username, password, bearerToken);
+            ApplyCredentials(device, username, password, bearerToken);
             return null;
         }, cancellationToken).ConfigureAwait(false);
 
@@ -129,7 +129,7 @@ public sealed partial class ConnectorConfigTools
         await CreateNetworkDeviceAsync(displayName, enabled, DriverKind.OpcUa, host, null, null, false, device =>
         {
             device.AllowUnsecuredSession = allowUnsecuredSession;
-            ApplyNewDeviceCredentials(device, username, password, null);
+            ApplyCredentials(device, username, password, null);
             return null;
         }, cancellationToken).ConfigureAwait(false);
 
@@ -188,12 +188,15 @@ public sealed partial class ConnectorConfigTools
         return null;
     }
 
-    /// <summary>Takes a new device's credentials: a blank one is none, the user name is trimmed, a secret is kept as
-    /// written.</summary>
-    private static void ApplyNewDeviceCredentials(Device target, string? username, string? password, string? bearerToken)
+    /// <summary>Takes the credentials a call gave onto the device: one omitted is kept, a blank one is none, the user
+    /// name is trimmed, a secret is kept as written.</summary>
+    private static void ApplyCredentials(Device target, string? username, string? password, string? bearerToken)
     {
-        target.Username = NullIfBlank(username);
-        target.Password = string.IsNullOrEmpty(password) ? null : password;
-        target.BearerToken = string.IsNullOrEmpty(bearerToken) ? null : bearerToken;
+        if (username is not null)
+            target.Username = NullIfBlank(username);
+        if (password is not null)
+            target.Password = password.Length == 0 ? null : password;
+        if (bearerToken is not null)
+            target.BearerToken = bearerToken.Length == 0 ? null : bearerToken;
     }
 }
