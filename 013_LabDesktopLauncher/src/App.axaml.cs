@@ -492,16 +492,9 @@ public class App : Avalonia.Application
         // The trust lists are loaded before any driver can connect.
         await _host.Services.GetRequiredService<IInboundEquipmentTrustService>().InitializeAsync();
         await _host.Services.GetRequiredService<ITlsEquipmentTrustService>().InitializeAsync();
-        // The declared port passes the other fields back unchanged. Only the port differs.
         if (_declaredOpcUaPort is { } declaredOpcUaPort)
         {
-            await serverConfiguration.UpdateAsync(
-                declaredOpcUaPort,
-                serverConfiguration.ApplicationName,
-                serverConfiguration.NetworkName,
-                serverConfiguration.AuthMode,
-                serverConfiguration.Username,
-                serverConfiguration.Password);
+            serverConfiguration.DeclarePort(declaredOpcUaPort);
         }
         if (_demoProfile.IsEnabled)
         {
@@ -512,14 +505,13 @@ public class App : Avalonia.Application
         // The reload event may have fired before the first page subscribed: read the settings once now.
         var mcpSettings = _host.Services.GetRequiredService<IMcpSettingsService>();
         await mcpSettings.InitializeAsync();
-        // The demo profile begins with agent access on, on a declared port if any. A declared port is otherwise
-        // applied for this launch only (Setup.md §3.1); under a real install the remaining agent-access choices stay
-        // the operator's own persisted ones.
+        // The demo profile begins with agent access on. A declared port is applied for this launch only (Setup.md
+        // §3.1); under a real install the remaining agent-access choices stay the operator's own persisted ones.
         if (_demoProfile.IsEnabled)
         {
             await mcpSettings.UpdateAsync(
                 true,
-                _declaredMcpPort,
+                null,
                 null,
                 null,
                 null,
@@ -533,9 +525,9 @@ public class App : Avalonia.Application
                 true,
                 true);
         }
-        else if (_declaredMcpPort is { } declaredPort)
+        if (_declaredMcpPort is { } declaredPort)
         {
-            await mcpSettings.UpdateAsync(port: declaredPort);
+            mcpSettings.DeclarePort(declaredPort);
         }
 
         var developerContact = _host.Services.GetRequiredService<IDeveloperContactSettingsService>();
@@ -555,7 +547,7 @@ public class App : Avalonia.Application
         await webAccessSettings.InitializeAsync();
         if (_declaredWebPort is { } declaredWebPort)
         {
-            await webAccessSettings.UpdateAsync(webPort: declaredWebPort);
+            webAccessSettings.DeclarePort(declaredWebPort);
         }
 
         var modbusServer = _host.Services.GetRequiredService<IModbusServerService>();

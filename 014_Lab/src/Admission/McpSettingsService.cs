@@ -22,6 +22,9 @@ sealed class McpSettingsService : IMcpSettingsService
 
     public McpSettings Settings { get; private set; }
 
+    /// <summary>The stored port, which a port declared for one launch leaves in the store.</summary>
+    int storedPort = McpSettings.DefaultPort;
+
     public event EventHandler? Changed;
 
     /// <summary>
@@ -35,7 +38,10 @@ sealed class McpSettingsService : IMcpSettingsService
             .ServiceProvider
             .GetRequiredService<IMcpSettingsRepository>()
             .GetAsync(cancellationToken);
+        storedPort = Settings.Port;
     }
+
+    public void DeclarePort(int port) => Settings.Port = port;
 
     /// <summary>
     /// All edits go through the station mutation boundary, so Settings is read and replaced inside
@@ -114,7 +120,7 @@ sealed class McpSettingsService : IMcpSettingsService
         var next = new McpSettings
         {
             Enabled = enabled ?? Settings.Enabled,
-            Port = port ?? Settings.Port,
+            Port = port ?? storedPort,
             ConnectorReadEnabled = connectorRead ?? Settings.ConnectorReadEnabled,
             ConnectorConfigureEnabled =
                 connectorConfigure ?? Settings.ConnectorConfigureEnabled,
@@ -147,7 +153,9 @@ sealed class McpSettingsService : IMcpSettingsService
             .GetRequiredService<IMcpSettingsRepository>()
             .SaveAsync(next, cancellationToken);
         // Settings is replaced only after the save completes; if SaveAsync throws, the in-memory
-        // values and the Changed event stay as they were.
+        // values and the Changed event stay as they were. A port declared for this launch stays in force.
+        storedPort = next.Port;
+        next.Port = port ?? Settings.Port;
         Settings = next;
         // Changed fires inside the station mutation, after the new Settings is visible, so
         // handlers read the saved values.

@@ -16,6 +16,9 @@ internal sealed class WebAccessSettingsService(
 {
     public WebAccessSettings Settings { get; private set; } = new();
 
+    /// <summary>The stored port, which a port declared for one launch leaves in the store.</summary>
+    private int storedWebPort = WebAccessSettings.DefaultWebPort;
+
     public event EventHandler? Changed;
 
     public async Task InitializeAsync(CancellationToken cancellationToken = default)
@@ -26,7 +29,10 @@ internal sealed class WebAccessSettingsService(
         var repository = scope.ServiceProvider.GetRequiredService<IWebAccessSettingsRepository>();
 
         Settings = await repository.GetAsync(cancellationToken).ConfigureAwait(false);
+        storedWebPort = Settings.WebPort;
     }
+
+    public void DeclarePort(int webPort) => Settings.WebPort = webPort;
 
     public Task UpdateAsync(
         bool? remoteEnabled = null,
@@ -51,7 +57,7 @@ internal sealed class WebAccessSettingsService(
         var settingsToSave = new WebAccessSettings
         {
             RemoteEnabled = remoteEnabled ?? Settings.RemoteEnabled,
-            WebPort = webPort ?? Settings.WebPort,
+            WebPort = webPort ?? storedWebPort,
             RequireTls = requireTls ?? Settings.RequireTls,
             DeclaredHostNames = declaredHostNames ?? Settings.DeclaredHostNames
         };
@@ -61,7 +67,9 @@ internal sealed class WebAccessSettingsService(
         await repository.SaveAsync(settingsToSave, cancellationToken).ConfigureAwait(false);
 
         // Settings is replaced only after SaveAsync succeeds, so a failed or cancelled save leaves
-        // the old values and raises no Changed event.
+        // the old values and raises no Changed event. A port declared for this launch stays in force.
+        storedWebPort = settingsToSave.WebPort;
+        settingsToSave.WebPort = webPort ?? Settings.WebPort;
         Settings = settingsToSave;
         Changed?.Invoke(this, EventArgs.Empty);
     }

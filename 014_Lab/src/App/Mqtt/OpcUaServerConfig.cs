@@ -132,6 +132,11 @@ internal sealed class OpcUaServerConfig : IServerConfiguration
         }
     }
 
+    public void DeclarePort(int port)
+    {
+        lock (gate) this.port = port;
+    }
+
     /// <summary>
     /// Warns when username and password authentication is on but no password
     /// could be read, since every client sign-in is then refused.

@@ -282,8 +282,8 @@ internal sealed class StationBrokerService : IStationBrokerService, IRuntimeStat
     }
 
     /// <summary>
-    /// Declare the broker's port before the runtime starts, persisting it when it differs
-    /// from the stored one. Unlike <see cref="SetPortAsync"/> this does not check the port
+    /// Declare the broker's port before the runtime starts, for this launch only: it is never
+    /// stored. Unlike <see cref="SetPortAsync"/> this does not check the port
     /// against other listeners.
     /// </summary>
     /// <param name="port"></param>
@@ -300,15 +300,7 @@ internal sealed class StationBrokerService : IStationBrokerService, IRuntimeStat
         try
         {
             var broker = await LoadBrokerAsync(cancellationToken).ConfigureAwait(false);
-            if (broker.Port != port)
-            {
-                broker.Port = port;
-                await SaveBrokerAsync(broker, cancellationToken).ConfigureAwait(false);
-                // This only updates an existing entry; it never creates one. Failures are
-                // journaled, not thrown.
-                await SyncMqttBrokerAsync(broker, cancellationToken).ConfigureAwait(false);
-            }
-
+            broker.Port = port;
             Apply(broker);
             // Marks the configuration as loaded, so StartRuntimeAsync does not reload it and
             // override the declared port.

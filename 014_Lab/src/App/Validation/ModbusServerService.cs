@@ -256,7 +256,7 @@ internal sealed class ModbusServerService : IModbusServerService, IRuntimeModbus
         return this.RunLockedAsync(() => this.ApplyPortAsync(port, cancellationToken), cancellationToken);
     }
 
-    /// <summary>Moves it to a port, the engineering lock and the port checks notwithstanding.</summary>
+    /// <summary>Moves it to a port for this launch, unsaved, the engineering lock and the port checks notwithstanding.</summary>
     public async Task DeclarePortAsync(int port, CancellationToken cancellationToken = default(CancellationToken))
     {
         if (port < 1 || port > 65535)
@@ -270,13 +270,9 @@ internal sealed class ModbusServerService : IModbusServerService, IRuntimeModbus
         try
         {
             ModbusServer server = await this.ReadServerAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-            // Writes only when the port differs, yet it always re-applies the row read from the
-            // store and marks the server loaded, so it also works as a reload.
-            if (server.Port != port)
-            {
-                server.Port = port;
-                await this.SaveServerAsync(server, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-            }
+            // The port is declared for this launch only and never saved; the row read from the
+            // store is applied with it and the server marked loaded, so it also works as a reload.
+            server.Port = port;
 
             // The listener is not restarted here; a running listener keeps its old port until the
             // next start.

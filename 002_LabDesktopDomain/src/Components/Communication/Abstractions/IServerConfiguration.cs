@@ -74,6 +74,9 @@ public interface IServerConfiguration
         string password,
         CancellationToken cancellationToken = default);
 
+    /// <summary>Puts a port declared for this launch in force without storing it.</summary>
+    void DeclarePort(int port);
+
     /// <summary>Persist whether the OPC UA server companion should listen, and push the same value to the connector.</summary>
     Task SetEnabledAsync(bool enabled, CancellationToken cancellationToken = default) =>
         Task.CompletedTask;

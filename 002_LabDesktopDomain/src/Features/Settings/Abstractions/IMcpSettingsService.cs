@@ -14,6 +14,9 @@ public interface IMcpSettingsService
 
     Task InitializeAsync(CancellationToken cancellationToken = default);
 
+    /// <summary>Puts a port declared for this launch in force without storing it.</summary>
+    void DeclarePort(int port);
+
     Task UpdateAsync(
         bool? enabled = null,
         int? port = null,

@@ -13,6 +13,9 @@ public interface IWebAccessSettingsService
 
     Task InitializeAsync(CancellationToken cancellationToken = default);
 
+    /// <summary>Puts a port declared for this launch in force without storing it.</summary>
+    void DeclarePort(int webPort);
+
     Task UpdateAsync(
         bool? remoteEnabled = null,
         int? webPort = null,
