@@ -325,7 +325,7 @@ public sealed partial class EmbeddedWebHost
         if (HostKeySource.DeclaredKeyIgnored(options.PublicDemo))
             AppLog.For(LogSource.Web).Warning(
                 "Web host ignores {Variable:l}: it is taken only in a profile whose data root {DataRootVariable:l} moved, never for a published demonstration, and only as 32 to 128 ASCII letters, digits, '-' or '_'; this start holds a random host key",
-                "GANTERLAB_HOST_KEY", "GANTERLAB_DATA_ROOT");
+                HostKeySource.VariableName, DataRootOverride.Variable);
 
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
