@@ -722,17 +722,25 @@ public partial class AppShell : LayoutComponentBase, IDisposable
         {
             try
             {
-                // "Always send" is never remembered while the runtime is stopped. The flag is
-                // forced to false then.
-                await _crashConsent.SubmitAsync(alwaysSend && !RuntimeState.IsStopped, CancellationToken.None);
+                try
+                {
+                    // "Always send" is never remembered while the runtime is stopped. The flag is
+                    // forced to false then.
+                    await _crashConsent.SubmitAsync(alwaysSend && !RuntimeState.IsStopped, CancellationToken.None);
+                }
+                catch (StationReadOnlyException failure)
+                {
+                    // The station is read-only: report it and answer without remembering "Always send".
+                    _feedService?.Report(StationLockRefusalText.StationReadOnly(failure, Vocabulary), isError: true);
+                    // On a read-only station the answer is given a second time with "Always send" off.
+                    // The crash is still answered, and only the remembered choice is dropped.
+                    await _crashConsent.SubmitAsync(alwaysSend: false, CancellationToken.None);
+                }
             }
-            catch (StationReadOnlyException failure)
+            catch (InvalidOperationException refused)
             {
-                // The station is read-only: report it and answer without remembering "Always send".
-                _feedService?.Report(StationLockRefusalText.StationReadOnly(failure, Vocabulary), isError: true);
-                // On a read-only station the answer is given a second time with "Always send" off.
-                // The crash is still answered, and only the remembered choice is dropped.
-                await _crashConsent.SubmitAsync(alwaysSend: false, CancellationToken.None);
+                // The send was not accepted: its error is shown and the report stays pending.
+                _feedService?.Report(refused.Message, isError: true);
             }
         }
     }
