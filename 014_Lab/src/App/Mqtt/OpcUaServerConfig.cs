@@ -42,6 +42,9 @@ internal sealed class OpcUaServerConfig : IServerConfiguration
     private readonly object gate = new();
 
     private int port = DefaultPort;
+    /// <summary>The stored port, and the one declared for this launch (never stored) that stands in for it.</summary>
+    private int storedPort = DefaultPort;
+    private int? declaredPort;
     private string applicationName = DefaultApplicationName;
     private string networkName = string.Empty;
     private bool enabled;
@@ -107,7 +110,8 @@ internal sealed class OpcUaServerConfig : IServerConfiguration
             lock (gate)
             {
                 // A stored 0 or 70000 falls back to 4840 rather than failing the whole load.
-                port = configuration.Port is > 0 and <= 65535 ? configuration.Port : DefaultPort;
+                storedPort = configuration.Port is > 0 and <= 65535 ? configuration.Port : DefaultPort;
+                port = declaredPort ?? storedPort;
                 applicationName = string.IsNullOrWhiteSpace(configuration.ApplicationName)
                     ? DefaultApplicationName : configuration.ApplicationName;
                 networkName = configuration.NetworkName?.Trim() ?? string.Empty;
@@ -134,7 +138,11 @@ internal sealed class OpcUaServerConfig : IServerConfiguration
 
     public void DeclarePort(int port)
     {
-        lock (gate) this.port = port;
+        lock (gate)
+        {
+            declaredPort = port;
+            this.port = port;
+        }
     }
 
     /// <summary>
@@ -243,10 +251,14 @@ internal sealed class OpcUaServerConfig : IServerConfiguration
         // part of it.
         string configuredPassword = password ?? string.Empty;
 
+        // The port declared for this launch is passed back by the page unchanged: the stored one stays.
+        int portToStore;
+        lock (gate) portToStore = configuredPort == declaredPort ? storedPort : configuredPort;
+
         await using var scope = scopeFactory.CreateAsyncScope();
         var repository = scope.ServiceProvider.GetRequiredService<IConfigRepository>();
         await repository.UpdateServerConfigurationAsync(
-            configuredPort,
+            portToStore,
             configuredApplicationName,
             configuredNetworkName,
             authMode,
@@ -258,6 +270,9 @@ internal sealed class OpcUaServerConfig : IServerConfiguration
         lock (gate)
         {
             this.port = configuredPort;
+            this.storedPort = portToStore;
+            // A port the operator chose outright replaces the declared one for the rest of the launch.
+            if (configuredPort != declaredPort) this.declaredPort = null;
             this.applicationName = configuredApplicationName;
             this.networkName = configuredNetworkName;
             this.authMode = authMode;
