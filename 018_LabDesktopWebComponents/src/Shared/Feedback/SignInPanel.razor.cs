@@ -129,7 +129,7 @@ public class SignInPanel : ComponentBase
 						__builder.AddComponentParameter(18, "Glyph", LockGlyph);
 						__builder.AddComponentParameter(19, "Size", 15);
 						__builder.AddComponentParameter(20, "Class", "signin-roster-afford");
-						__builder.AddComponentParameter(21, "Title", L["SignIn_PinRequired"]);
+						__builder.AddComponentParameter(21, "Title", L["SignIn_PinRequired"].Value);
 						__builder.CloseComponent();
 					}
 					else
@@ -138,7 +138,7 @@ public class SignInPanel : ComponentBase
 						__builder.AddComponentParameter(23, "Glyph", EnterGlyph);
 						__builder.AddComponentParameter(24, "Size", 15);
 						__builder.AddComponentParameter(25, "Class", "signin-roster-afford");
-						__builder.AddComponentParameter(26, "Title", L["SignIn_SignsInOnTap"]);
+						__builder.AddComponentParameter(26, "Title", L["SignIn_SignsInOnTap"].Value);
 						__builder.CloseComponent();
 					}
 					__builder.CloseElement();
