@@ -204,7 +204,7 @@ public class DevicePanel : ComponentBase
             body.AddComponentParameter(72, "PreviewAsync", new Func<string, CancellationToken, Task<ConfigurationRenamePreview>>(
                 (v, token) => Page.PreviewDeviceRenameAsync(Device, v, token)));
             body.AddComponentParameter(73, "CommitAsync", new Func<string, Task>(v => Page.CommitDeviceRenameAsync(Device, v)));
-            body.AddComponentParameter(74, "AriaLabel", L["LinePanel_NameLabel"].Value);
+            body.AddComponentParameter(74, "Legend", L["LinePanel_NameLabel"].Value);
             body.CloseComponent();
             body.CloseElement();
             body.AddMarkupContent(75, "\r\n            ");

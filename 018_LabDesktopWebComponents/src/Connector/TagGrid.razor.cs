@@ -136,7 +136,7 @@ public class TagGrid : ComponentBase
                 // always applies to this one row.
                 cell.AddComponentParameter(40, "PreviewAsync", (Func<string, CancellationToken, Task<ConfigurationRenamePreview>>)((v, token) => Page.PreviewTagRenameAsync(context, v, token)));
                 cell.AddComponentParameter(41, "CommitAsync", (Func<string, Task>)(v => Page.CommitTagRenameAsync(context, v)));
-                cell.AddComponentParameter(42, "AriaLabel", (string)L["LinePanel_NameLabel"]);
+                cell.AddComponentParameter(42, "Legend", (string)L["LinePanel_NameLabel"]);
                 cell.CloseComponent();
                 cell.AddMarkupContent(43, "\r\n                    ");
                 cell.OpenComponent<ConnectorErrorMark>(44);

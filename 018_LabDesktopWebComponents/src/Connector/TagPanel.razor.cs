@@ -159,7 +159,7 @@ public class TagPanel : ComponentBase
             // and checked before it is applied. The field itself never writes `Tag.Name`.
             surface.AddComponentParameter(46, "PreviewAsync", new Func<string, CancellationToken, Task<ConfigurationRenamePreview>>((v, token) => Page.PreviewTagRenameAsync(Tag, v, token)));
             surface.AddComponentParameter(47, "CommitAsync", new Func<string, Task>(v => Page.CommitTagRenameAsync(Tag, v)));
-            surface.AddComponentParameter(48, "AriaLabel", L["TagPanel_TagNameLabel"].Value);
+            surface.AddComponentParameter(48, "Legend", L["TagPanel_TagNameLabel"].Value);
             surface.CloseComponent();
             surface.AddMarkupContent(49, "\r\n\r\n        ");
 
