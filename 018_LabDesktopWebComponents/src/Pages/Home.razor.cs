@@ -71,7 +71,7 @@ public partial class Home : ComponentBase, IAsyncDisposable, IDashboardNavigator
     [Parameter] public string? Id { get; set; }
 
     /// <summary><c>?edit=1</c> — go straight into editing (the editor's "Edit screen" link).</summary>
-    [SupplyParameterFromQuery(Name = "edit")] public bool Edit { get; set; }
+    [SupplyParameterFromQuery(Name = "edit")] public string? Edit { get; set; }
 
     /// <summary>
     /// <c>?focus=&lt;component guid&gt;</c> — with <c>edit</c>, open the editor with that component selected.
@@ -330,7 +330,7 @@ public partial class Home : ComponentBase, IAsyncDisposable, IDashboardNavigator
         Device.ReturnToStartRequested += OnReturnToStartRequested;
         // ?edit=1 is honored only when the screen that ended up selected may be edited and the
         // station is not locked; otherwise it is silently ignored.
-        if (Edit && CanEditSelected && !LockedOnDevice) _isEditMode = true;
+        if ((Edit == "1" || bool.TryParse(Edit, out var edit) && edit) && CanEditSelected && !LockedOnDevice) _isEditMode = true;
         _focusComponentId = EditorFocus.Parse(Focus);
         RebuildComponents();
     }
