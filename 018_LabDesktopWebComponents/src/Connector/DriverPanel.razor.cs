@@ -412,6 +412,14 @@ public class DriverPanel : ComponentBase
                 columns.CloseComponent();
             }));
             builder.CloseComponent();
+            // The broker's TLS certificates wait for approval on this card, as in the general branch.
+            if (!Driver.IsDriverMissing)
+            {
+                builder.OpenComponent<TlsEquipmentAccessCard>(266);
+                builder.AddComponentParameter(267, "Page", Page);
+                builder.AddComponentParameter(268, "Driver", Driver.Kind);
+                builder.CloseComponent();
+            }
         }
         else
         {
