@@ -1,5 +1,6 @@
 namespace Lab.Desktop.Web.Components.Shared.Inputs;
 
+using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Features.Configuration;
 using Lab.Desktop.Web.Resources;
 using Microsoft.AspNetCore.Components;
@@ -15,6 +16,7 @@ using Microsoft.Extensions.Localization;
 public class RenameField : ComponentBase, IDisposable
 {
     [Inject] private IStringLocalizer<SharedStrings> L { get; set; } = default!;
+    [Inject] private IStringLocalizer<Lab.Desktop.Application.Resources.SharedStrings> Vocabulary { get; set; } = default!;
 
     [Parameter] public string Value { get; set; } = string.Empty;
     [Parameter] public Func<string, CancellationToken, Task<ConfigurationRenamePreview>>? PreviewAsync { get; set; }
@@ -27,6 +29,8 @@ public class RenameField : ComponentBase, IDisposable
     private CancellationTokenSource? _preview;
     private ConfigurationRenamePreview? _shown;
     private string _previewed = string.Empty;
+    // Why the last commit was refused; shown below the field until the next entry.
+    private string? _refusal;
 
     protected override void OnParametersSet()
     {
@@ -40,6 +44,7 @@ public class RenameField : ComponentBase, IDisposable
         _preview?.Dispose();
         _preview = null;
         _previewed = text;
+        _refusal = null;
         if (PreviewAsync is null || string.IsNullOrWhiteSpace(text) || text == Value)
         {
             _shown = null;
@@ -61,8 +66,16 @@ public class RenameField : ComponentBase, IDisposable
     {
         _preview?.Cancel();
         _shown = null;
+        _refusal = null;
         if (CommitAsync is null || text == Value) return;
-        await CommitAsync(text);
+        try
+        {
+            await CommitAsync(text);
+        }
+        catch (ConfigurationNameException caught)
+        {
+            _refusal = ConfigurationNameRefusalText.For(caught.Refusal, Vocabulary);
+        }
     }
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -83,6 +96,14 @@ public class RenameField : ComponentBase, IDisposable
             builder.OpenElement(10, "span");
             builder.AddAttribute(11, "class", "field-description");
             builder.AddContent(12, L["Rename_Follows", shown.ReferenceCount].Value);
+            builder.CloseElement();
+        }
+        if (_refusal is not null)
+        {
+            builder.OpenElement(13, "div");
+            builder.AddAttribute(14, "class", "ui-note-caution");
+            builder.AddAttribute(15, "role", "alert");
+            builder.AddContent(16, _refusal);
             builder.CloseElement();
         }
         builder.CloseElement();
