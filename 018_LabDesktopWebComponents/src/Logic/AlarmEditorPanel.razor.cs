@@ -17,7 +17,7 @@ public partial class AlarmEditorPanel
 {
     [Parameter, EditorRequired] public Pages.Logic Page { get; set; } = null!;
 
-    [Inject] private IStringLocalizer<SharedStrings> Vocabulary { get; set; } = null!;
+    [Inject] private IStringLocalizer<Lab.Desktop.Application.Resources.SharedStrings> Vocabulary { get; set; } = null!;
     [Inject] private IStringLocalizer<LogicStrings>  L { get; set; } = null!;
     [Inject] private ILocalizationService            Localization { get; set; } = null!;
 

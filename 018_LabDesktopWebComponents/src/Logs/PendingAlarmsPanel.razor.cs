@@ -24,7 +24,7 @@ namespace Lab.Desktop.Web.Components.Logs;
 /// or all at once.</summary>
 public class PendingAlarmsPanel : ComponentBase, IDisposable
 {
-    [Inject] private IStringLocalizer<SharedStrings> Vocabulary { get; set; } = null!;
+    [Inject] private IStringLocalizer<Lab.Desktop.Application.Resources.SharedStrings> Vocabulary { get; set; } = null!;
     [Inject] private IStringLocalizer<LogicStrings> LogicWords { get; set; } = null!;
     [Inject] private IStringLocalizer<EventsStrings> L { get; set; } = null!;
     [Inject] private ILocalizationService Localization { get; set; } = null!;

@@ -41,7 +41,7 @@ public partial class Events : ComponentBase, IAsyncDisposable
     [Inject] private ILocalizationService Localization { get; set; } = default!;
     [Inject] private WebHostOptions Host { get; set; } = default!;
     [Inject] private IStringLocalizer<EventsStrings> L { get; set; } = default!;
-    [Inject] private IStringLocalizer<SharedStrings> Vocabulary { get; set; } = default!;
+    [Inject] private IStringLocalizer<Lab.Desktop.Application.Resources.SharedStrings> Vocabulary { get; set; } = default!;
     [Inject] private IStringLocalizer<ProcessStrings> OccurrenceText { get; set; } = default!;
 
     /// <summary>
