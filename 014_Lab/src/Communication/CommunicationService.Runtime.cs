@@ -319,7 +319,8 @@ public sealed partial class CommunicationService
             {
                 ["href"] = property.Href,
                 ["op"] = new JArray(Ops(property)),
-                ["type"] = property.ModbusType ?? property.XsdType,
+                ["type"] = property.ModbusType ?? property.EipType ?? (device.DriverKind is DriverKind.Mitsubishi or DriverKind.BacNet
+                    ? property.OpcUaType?.ToString() : null) ?? property.XsdType,
                 ["pollingTime"] = property.PollingTimeMs,
             };
             var signalKind = property.SignalKind ?? tag?.SignalKind;
