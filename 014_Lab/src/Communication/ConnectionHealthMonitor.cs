@@ -315,11 +315,6 @@ internal sealed class ConnectionHealthMonitor : IConnectionHealthService, IHealt
         if (DeviceAwaitStatus.IsAwaitingConfiguration(device))
             return ConnectionHealth.Unknown;
 
-        // A reachable device is rated Unknown, never Online, even when every tag is fresh. This
-        // check comes after the loop so that every enabled tag is still refreshed.
-        if (reachable)
-            return ConnectionHealth.Unknown;
-
         // No receiving tags means only the driver's connection flag can rate the device. A false
         // flag is still Unknown while the last reply is within some tag's allowance, and a null
         // flag means the driver cannot tell.
@@ -359,10 +354,10 @@ internal sealed class ConnectionHealthMonitor : IConnectionHealthService, IHealt
 
     private ConnectionHealth SummariseLoRaWanServer(Device device, DateTimeOffset now)
     {
-        if (DeviceAwaitStatus.IsAwaitingConfiguration(device) || (m_devices?.IsReachable(device) ?? false))
+        if (DeviceAwaitStatus.IsAwaitingConfiguration(device))
             return ConnectionHealth.Unknown;
 
-        if (m_linkState?.GetLinkState(device) == true)
+        if (m_linkState?.GetLinkState(device) == true || (m_devices?.IsReachable(device) ?? false))
             return ConnectionHealth.Online;
 
         var lastSeen = m_devices?.GetLastSeen(device);
@@ -374,8 +369,9 @@ internal sealed class ConnectionHealthMonitor : IConnectionHealthService, IHealt
 
     private ConnectionHealth SummariseLinkedDevice(Device device, DateTimeOffset now, ConnectionHealth tagHealth)
     {
+        // A reachable device is rated by its tags.
         if (m_devices?.IsReachable(device) ?? false)
-            return ConnectionHealth.Unknown;
+            return tagHealth;
 
         if (m_linkState?.GetLinkState(device) == true)
         {

@@ -32,7 +32,7 @@ public sealed record ConnectorHealthSummary(ConnectionHealth Health, DeviceHealt
         {
             // Any other state, including one not yet known here, is skipped, so it can never raise
             // the figure above Online.
-            if (device.Health is not (ConnectionHealth.Offline or ConnectionHealth.Offline))
+            if (device.Health is not (ConnectionHealth.Offline or ConnectionHealth.Partial))
             {
                 continue;
             }
@@ -45,7 +45,7 @@ public sealed record ConnectorHealthSummary(ConnectionHealth Health, DeviceHealt
             }
         }
 
-        // An empty list, or one with no Offline or Faulted device, yields Online with no device
+        // An empty list, or one with no Offline or Partial device, yields Online with no device
         // named.
         return new ConnectorHealthSummary(worst?.Health ?? ConnectionHealth.Online, worst, true);
     }
