@@ -36,6 +36,8 @@ internal static class OpcUaApplicationCertificateLifecycle
         if (string.IsNullOrWhiteSpace(identifier.StorePath))
             identifier.StorePath = "pki/own";
 
+        // Looked up under the subject it is issued with, not the configuration file's.
+        identifier.SubjectName = subject;
         var existing = await identifier.FindAsync(true, configuration.ApplicationUri, telemetry, cancellationToken).ConfigureAwait(false);
         if (existing is not null && Fits(existing, subject, configuration.ApplicationUri, hostNames))
         {
@@ -55,7 +57,6 @@ internal static class OpcUaApplicationCertificateLifecycle
 
         identifier.Certificate = issued;
         identifier.Thumbprint = issued.Thumbprint;
-        identifier.SubjectName = subject;
         HostLog.Information(
             existing is null
                 ? "Issued the OPC UA application certificate {Thumbprint}."
