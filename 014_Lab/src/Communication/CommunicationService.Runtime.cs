@@ -120,6 +120,7 @@ public sealed partial class CommunicationService
                 await _server.LoadAsync(cancellationToken).ConfigureAwait(false);
                 await _worker.StartRuntimeAsync(_server.ApplicationName, _server.NetworkName, cancellationToken).ConfigureAwait(false);
                 StartedAt = DateTimeOffset.UtcNow;
+                Connector.State = ConnectorState.Running;
                 ObserveRuntime();
                 await ApplyCoreAsync(cancellationToken).ConfigureAwait(false);
             }
@@ -148,6 +149,7 @@ public sealed partial class CommunicationService
                 await stop.ConfigureAwait(false);
             lock (_imported) { _imported.Clear(); _importedAt.Clear(); }
             StartedAt = null;
+            Connector.State = ConnectorState.Stopped;
         }
         finally
         {
@@ -172,6 +174,8 @@ public sealed partial class CommunicationService
                 return;
         }
 
+        // The stored switch follows, so the server stays on across restarts.
+        await _server.SetEnabledAsync(true, cancellationToken).ConfigureAwait(false);
         await _lifecycle.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
@@ -186,6 +190,8 @@ public sealed partial class CommunicationService
     /// <summary>Closes the OPC UA listener; the devices keep running.</summary>
     public async Task StopServerAsync(CancellationToken cancellationToken = default)
     {
+        // The stored switch follows, so the server stays off across restarts.
+        await _server.SetEnabledAsync(false, cancellationToken).ConfigureAwait(false);
         await _lifecycle.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
         {
