@@ -156,7 +156,8 @@ internal sealed class MqttLifecycleHost : IRuntimeMqttPublicationLifecycle, IAsy
             .GroupBy(entry => entry.BrokerId)
             .ToDictionary(group => group.Key, group => (IReadOnlyList<MqttPublishEntry>)group.ToList());
 
-        // Links whose broker left, was disabled, lost its rows or changed its address are let go.
+        // Links whose broker left, was disabled, lost its rows or changed its address (publish format and Sparkplug group
+        // included) are let go.
         foreach (var (brokerId, link) in _links.ToList())
         {
             var broker = brokers.FirstOrDefault(candidate => candidate.Id == brokerId);
@@ -203,9 +204,10 @@ internal sealed class MqttLifecycleHost : IRuntimeMqttPublicationLifecycle, IAsy
         return new BrokerLink(address, transport.HoldForPublishing(address, credentials), null);
     }
 
-    private static string AddressOf(MqttBroker broker) =>
+    private string AddressOf(MqttBroker broker) =>
         MqttEndpoint.Create(broker.Id, broker.Host, broker.Port, broker.UseTls, broker.ClientId, broker.KeepAliveSeconds,
-            MqttDeviceMode.Plain).ToString();
+            broker.PublishFormat == MqttPublishFormat.SparkplugB ? MqttDeviceMode.SparkplugB : MqttDeviceMode.Plain,
+            broker.SparkplugGroupId, _publication.EdgeNodeId).ToString();
 
     /// <summary>Publishes each row whose message changed since it was last delivered, retained.</summary>
     private async Task PublishPlainAsync(MqttBroker broker, BrokerLink link, IReadOnlyList<MqttPublishEntry> rows, CancellationToken token)
