@@ -196,6 +196,8 @@ namespace Lab.Desktop.Application.EdgeRuntime.Hosting
             // as is.
             if (!_clientTrust.IsTrustedCertificate(certificate))
             {
+                // Offered for approval on the client access card.
+                _clientTrust.RecordRejectedCertificate(certificate!);
                 ServerLog.Warning("OPC UA client session rejected: the application certificate is not currently trusted.");
                 throw ServiceResultException.Create(StatusCodes.BadCertificateUntrusted,
                     "The OPC UA client application certificate is not trusted.");
