@@ -129,7 +129,8 @@ public partial class Process : ObservingComponent, IAsyncDisposable
     }
 
     internal static bool IsUnitSurface(ProcessNodeKind? kind) =>
-        kind is ProcessNodeKind.Unit or ProcessNodeKind.UnitRun or ProcessNodeKind.UnitMonitor;
+        kind is ProcessNodeKind.Unit or ProcessNodeKind.UnitRun or ProcessNodeKind.UnitMonitor
+            or ProcessNodeKind.UnitView or ProcessNodeKind.UnitGroup;
 
     internal static bool IsUnitOperatingSurface(ProcessNodeKind? kind) =>
         kind is ProcessNodeKind.UnitRun or ProcessNodeKind.UnitMonitor;
