@@ -93,7 +93,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // Only readable channels feed the bands and chart layout. Every ordered channel still gets
         // a channel snapshot below.
         var ordered = (run.Datalog?.OrderedChannels ?? [])
-            .Select(channel => channel.Channel)
+            .Select(channel => model.FindChannel(channel.ChannelId))
             .OfType<ProcessChannel>()
             .ToList();
         var channels = ordered.Where(channel => channel.Role.IsReadable()).ToList();
@@ -109,13 +109,13 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             EngineeringUnit = index < axes.Count ? axes[index].EngineeringUnit : null,
             Order = index
         })];
-        // Order is the position in OrderedChannels, starting at 0. The first channel gets Order 0
-        // and the third gets Order 2.
+        // Order and ChannelIndex are the position in OrderedChannels, starting at 0, which is the
+        // channel's column in the run's samples. The first channel gets 0 and the third gets 2.
         history.Channels = [.. ordered.Select((channel, index) => new DaqChannelSnapshot
         {
             Name = channel.Name,
             ChartGroup = ChannelChartAppearance.GroupOf(channel),
-            ChannelIndex = ChannelChartAppearance.PlotOf(channel, bands),
+            ChannelIndex = index,
             TagKey = unit.Bindings.FirstOrDefault(binding => binding.ChannelId == channel.Id)?.TagKey,
             ChannelNumber = channel.Number,
             Alias = channel.Alias,
