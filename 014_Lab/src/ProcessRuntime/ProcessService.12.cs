@@ -111,7 +111,7 @@ namespace ProcessRuntime
             return new StopInterlockStatus
             {
                 UnitId = unitId,
-                State = StopInterlockState.Normal,
+                State = StopInterlockState.Unavailable,
                 Reason = localizer["Interlock_NotEnabled"],
             };
         }
