@@ -126,14 +126,8 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // The session is saved before any runner starts.
         await StopSessionAsync(session, ct);
 
-        if (context.Procedure.Mode == ProcessMode.Instant)
-        {
-            // Manual runs get no runner and no acquisition start here.
-            ApplyUnitStateAsync(sessionId, false);
-            return;
-        }
-
-        if (context.Procedure.Mode == ProcessMode.Controlled)
+        // An instant run has no runner: it records on until it is stopped, as at its start.
+        if (context.Procedure.Mode != ProcessMode.Instant)
         {
             if (recipe != null && recipe.Kind == RecipeKind.Temporal)
             {
