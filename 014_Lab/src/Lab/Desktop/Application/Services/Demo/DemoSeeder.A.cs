@@ -199,7 +199,7 @@ public sealed partial class DemoSeeder
 			ModelId = model.Id,
 			Name = "Soak test",
 			Code = "SOAK",
-			Mode = ProcessMode.Temporal,
+			Mode = ProcessMode.Instant,
 			RecipeId = recipe.Id,
 			DatalogId = datalog.Id,
 			EvaluationId = evaluation.Id,
