@@ -3,6 +3,7 @@ using Lab.Desktop.Database;
 using Lab.Desktop.Database.History;
 using Lab.Desktop.Domain.Features.Dashboard.Abstractions;
 using Lab.Desktop.Domain.Features.Process.Abstractions;
+using Lab.Desktop.Domain.Features.Process.Primitives;
 using Lab.Desktop.Domain.Repository;
 using Lab.Tests.Startup;
 using LogicRuntime;
@@ -41,6 +42,9 @@ public sealed class DemoSeedingTests
                 Assert.True(first.Variables > 80 && first.Alarms >= 10, $"{first.Variables} variables, {first.Alarms} alarms");
                 Assert.Equal("Bottling lot 350 ml | Charging session 22 kW | Temperature Test | Tensile pull on steel 1020", first.Models);
                 Assert.True(first.Dashboards > 30, $"{first.Dashboards} dashboards");
+                // The soak test's sample run is recorded and ended.
+                Assert.Contains(await provider.GetRequiredService<IProcessService>().GetSessionsAsync(),
+                    session => session.Name == "Soak test" && session.State == DaqSessionState.Completed);
 
                 // Seeding again restates the same rows under their fixed ids.
                 await seeder.SeedAsync(DemoSeedMode.Blank);

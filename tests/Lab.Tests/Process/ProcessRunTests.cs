@@ -1,6 +1,8 @@
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
+using Lab.Desktop.Domain.Features.Configuration.Abstractions;
+using Lab.Desktop.Application.Presentation.Process;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
 using Lab.Desktop.Domain.Features.Logic.Primitives;
 using Lab.Desktop.Domain.Features.Process;
@@ -44,6 +46,21 @@ public sealed class ProcessRunTests
     }
 
     [Fact]
+    public async Task A_running_unit_holds_the_engineering_lock_yet_its_operate_view_and_the_units_overview_stay_usable()
+    {
+        await using var station = await StationHost.StartAsync(builtInSimulated: true);
+        var (_, unit, procedure) = await SaveRigAsync(station);
+        await (await StartAsync(station)).StartRunAsync(procedure.Id, unit.Id);
+
+        var locked = station.Services.GetRequiredService<IEngineeringLockService>().IsEngineeringLocked;
+
+        Assert.True(locked);
+        Assert.False(Lab.Desktop.Web.Components.Pages.Process.LocksDetail(ProcessNodeKind.UnitView, false, locked));
+        Assert.False(Lab.Desktop.Web.Components.Pages.Process.LocksDetail(ProcessNodeKind.UnitGroup, false, locked));
+        Assert.True(Lab.Desktop.Web.Components.Pages.Process.LocksDetail(ProcessNodeKind.Procedure, false, locked));
+    }
+
+    [Fact]
     public async Task An_aborted_run_ends_aborted_and_a_second_start_on_a_busy_unit_is_refused()
     {
         await using var station = await StationHost.StartAsync(builtInSimulated: true);
@@ -59,21 +76,54 @@ public sealed class ProcessRunTests
     }
 
     [Fact]
-    public async Task A_run_left_running_by_a_restart_is_taken_up_again_and_ended_by_the_resume()
+    public async Task A_stopped_runs_history_names_its_channels_at_their_sample_columns()
+    {
+        await using var station = await StationHost.StartAsync(builtInSimulated: true);
+        var (_, unit, procedure) = await SaveRigAsync(station);
+        var process = await StartAsync(station);
+        var session = await process.StartRunAsync(procedure.Id, unit.Id);
+        await WaitUntilAsync(async () => (await process.GetAcquisitionsAsync(session, default)).Any(row => row.ValueAt(0) is not null));
+
+        await process.StopRunAsync(session.Id);
+
+        var stopped = await LoadAsync(station, session.Id);
+        var channel = Assert.Single((await process.GetHistoryAsync(stopped, default)).Channels);
+        Assert.Equal("Inlet pressure", channel.Name);
+        Assert.Contains(await process.GetAcquisitionsAsync(stopped, default), row => row.ValueAt(channel.ChannelIndex) is not null);
+    }
+
+    [Fact]
+    public async Task A_run_left_running_by_a_restart_records_on_after_the_resume_until_it_is_stopped()
     {
         await using var before = await StationHost.StartAsync(builtInSimulated: true);
         var (_, unit, procedure) = await SaveRigAsync(before);
         // The station goes down with the run still recorded as running.
         var runId = (await (await StartAsync(before)).StartRunAsync(procedure.Id, unit.Id)).Id;
         await using var after = await before.RestartAsync(builtInSimulated: true);
-        Assert.Equal(DaqSessionState.Running, (await LoadAsync(after, runId)).State);
-
         var process = await StartAsync(after);
+        var recorded = (await process.GetAcquisitionsAsync(await LoadAsync(after, runId), default)).Count;
+
         await process.ResumeRunningAsync();
 
-        // A manual (instant) run has no runner to take up: the resume ends it as stopped.
-        await WaitUntilAsync(async () => (await LoadAsync(after, runId)).State == DaqSessionState.Completed);
-        Assert.False(process.IsUnitRunning(unit.Id));
+        // A manual (instant) run has no runner: it is running again and records on.
+        Assert.True(process.IsUnitRunning(unit.Id));
+        await WaitUntilAsync(async () => (await process.GetAcquisitionsAsync(await LoadAsync(after, runId), default)).Count > recorded + 2);
+        Assert.Equal(DaqSessionState.Running, (await LoadAsync(after, runId)).State);
+        await process.StopRunAsync(runId);
+        Assert.Equal(DaqSessionState.Completed, (await LoadAsync(after, runId)).State);
+    }
+
+    [Fact]
+    public async Task A_model_whose_stop_interlock_is_off_lets_its_switch_be_turned_on()
+    {
+        await using var station = await StationHost.StartAsync(builtInSimulated: true);
+        var (_, unit, _) = await SaveRigAsync(station);
+        var process = await StartAsync(station);
+        await process.ResumeRunningAsync();
+
+        // The model settings card refuses the switch while a unit holds it.
+        Assert.False(Lab.Desktop.Web.Components.Process.ModelStopInterlockCard.UnitHoldsTheSwitch(
+            process.IsUnitBusy(unit.Id), process.GetStopInterlockStatus(unit.Id).State));
     }
 
     [Fact]
