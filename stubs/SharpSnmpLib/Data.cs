@@ -22,6 +22,7 @@ namespace Lextm.SharpSnmpLib
         ResponsePdu = 0xA2,
         SetRequestPdu = 0xA3,
         GetBulkRequestPdu = 0xA5,
+        ReportPdu = 0xA8,
     }
 
     /// <summary>The error-status of a response PDU (RFC 3416); other values arrive as their number.</summary>

@@ -1,7 +1,9 @@
 // Stand-in for Lextm.SharpSnmpLib: SNMP v1/v2c request and response messages (BER encoded) sent
-// over UDP. SNMPv3 is refused with a NotSupportedException.
+// over UDP, and SNMPv3 messages (RFC 3412) under the user-based security model (Security.cs).
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using Lextm.SharpSnmpLib.Security;
 
 namespace Lextm.SharpSnmpLib.Messaging
 {
@@ -49,7 +51,7 @@ namespace Lextm.SharpSnmpLib.Messaging
             if (version == VersionCode.V3)
             {
                 throw new NotSupportedException(
-                    "SNMPv3 is not supported: this stand-in of SharpSnmpLib speaks only SNMP v1 and v2c.");
+                    "A community message is SNMP v1 or v2c; SNMPv3 is sent as a SecureMessage.");
             }
 
             Version = version;
@@ -94,6 +96,40 @@ namespace Lextm.SharpSnmpLib.Messaging
         }
     }
 
+    /// <summary>The authoritative engine of an SNMPv3 exchange (the agent): its id, boots and time (RFC 3414 2.2).</summary>
+    public sealed record EngineParameters(OctetString EngineId, int Boots, int Time);
+
+    /// <summary>
+    /// An SNMPv3 message (RFC 3412) under the user-based security model: signed when the user
+    /// authenticates, its scoped PDU (context engine = the authoritative engine, default context)
+    /// encrypted when the user encrypts.
+    /// </summary>
+    public sealed class SecureMessage(int messageId, UsmUser user, EngineParameters engine, SnmpPdu pdu, bool reportable) : ISnmpMessage
+    {
+        public VersionCode Version => VersionCode.V3;
+        public OctetString Community => User.Name;
+        public int MessageId { get; } = messageId;
+        public UsmUser User { get; } = user ?? throw new ArgumentNullException(nameof(user));
+        public EngineParameters Engine { get; } = engine ?? throw new ArgumentNullException(nameof(engine));
+        public bool Reportable { get; } = reportable;
+        public ISnmpPdu Pdu() => pdu;
+        public byte[] ToBytes() => Ber.EncodeSecureMessage(this, pdu);
+    }
+
+    /// <summary>A message refused by the user-based security model, with the usmStats counter a report names (RFC 3414 3.2).</summary>
+    internal sealed class UsmStatsException(ObjectIdentifier counter, int messageId, OctetString userName)
+        : FormatException($"SNMPv3 message {messageId} refused: {counter}.")
+    {
+        public static readonly ObjectIdentifier UnknownUserNames = new("1.3.6.1.6.3.15.1.1.3.0");
+        public static readonly ObjectIdentifier UnknownEngineIds = new("1.3.6.1.6.3.15.1.1.4.0");
+        public static readonly ObjectIdentifier WrongDigests = new("1.3.6.1.6.3.15.1.1.5.0");
+        public static readonly ObjectIdentifier DecryptionErrors = new("1.3.6.1.6.3.15.1.1.6.0");
+
+        public ObjectIdentifier Counter { get; } = counter;
+        public int MessageId { get; } = messageId;
+        public OctetString UserName { get; } = userName;
+    }
+
     public static class SnmpMessageExtension
     {
         /// <summary>Sends the request to the agent and waits for the response with the same request id.</summary>
@@ -118,9 +154,34 @@ namespace Lextm.SharpSnmpLib.Messaging
             using var udp = new UdpClient(receiver.AddressFamily);
             await udp.SendAsync(request.ToBytes(), receiver, token).ConfigureAwait(false);
             var requestId = request.Pdu().RequestId.ToInt32();
+            var secure = request as SecureMessage;
             while (true)
             {
                 var datagram = await udp.ReceiveAsync(token).ConfigureAwait(false);
+                if (secure is not null)
+                {
+                    SecureMessage answer;
+                    try
+                    {
+                        answer = Ber.DecodeSecureMessage(datagram.Buffer, (_, _) => secure.User);
+                    }
+                    catch (FormatException)
+                    {
+                        continue; // not an SNMPv3 message, or one whose digest does not verify: discarded
+                    }
+
+                    // A response matches the request's message id and comes at its security level;
+                    // a report may come at a lower level (RFC 3412 7.2).
+                    if (answer.MessageId == secure.MessageId
+                        && (answer.Pdu().TypeCode == SnmpType.ReportPdu
+                            || (answer.User.Authenticates == secure.User.Authenticates && answer.User.Encrypts == secure.User.Encrypts)))
+                    {
+                        return answer;
+                    }
+
+                    continue;
+                }
+
                 ResponseMessage response;
                 try
                 {
@@ -139,10 +200,16 @@ namespace Lextm.SharpSnmpLib.Messaging
         }
     }
 
-    /// <summary>The BER subset SNMP v1/v2c messages use.</summary>
+    /// <summary>The BER subset SNMP messages use.</summary>
     internal static class Ber
     {
-        public static byte[] EncodeMessage(VersionCode version, OctetString community, SnmpPdu pdu)
+        private const int MaximumMessageSize = 65507;
+        private const int UserSecurityModel = 3;
+
+        public static byte[] EncodeMessage(VersionCode version, OctetString community, SnmpPdu pdu) =>
+            Tlv(0x30, [.. Encode(new Integer32((int)version)), .. Encode(community), .. EncodePdu(pdu)]);
+
+        private static byte[] EncodePdu(ISnmpPdu pdu)
         {
             var bindings = new List<byte>();
             foreach (var variable in pdu.Variables)
@@ -150,12 +217,111 @@ namespace Lextm.SharpSnmpLib.Messaging
                 bindings.AddRange(Tlv(0x30, [.. Encode(variable.Id), .. Encode(variable.Data)]));
             }
 
-            var body = Tlv((byte)pdu.TypeCode,
+            return Tlv((byte)pdu.TypeCode,
             [
                 .. Encode(pdu.RequestId), .. Encode(pdu.ErrorStatus), .. Encode(pdu.ErrorIndex),
                 .. Tlv(0x30, [.. bindings]),
             ]);
-            return Tlv(0x30, [.. Encode(new Integer32((int)version)), .. Encode(community), .. body]);
+        }
+
+        /// <summary>
+        /// An SNMPv3 message: the scoped PDU encrypted when the user encrypts, then the whole message
+        /// signed with the authentication parameters zeroed and the digest put in their place (RFC 3414 6.3.1).
+        /// </summary>
+        public static byte[] EncodeSecureMessage(SecureMessage message, ISnmpPdu pdu)
+        {
+            var user = message.User;
+            var engine = message.Engine;
+            byte[] data = Tlv(0x30, [.. Encode(engine.EngineId), .. Encode(new OctetString([])), .. EncodePdu(pdu)]);
+            byte[] salt = [];
+            if (user.Encrypts)
+            {
+                data = Encode(new OctetString(user.Privacy.Encrypt(user.PrivacyKey!, engine.Boots, engine.Time, data, out salt)));
+            }
+
+            var flags = (byte)((user.Authenticates ? 1 : 0) | (user.Encrypts ? 2 : 0) | (message.Reportable ? 4 : 0));
+            byte[] header = Tlv(0x30,
+            [
+                .. Encode(new Integer32(message.MessageId)), .. Encode(new Integer32(MaximumMessageSize)),
+                .. Encode(new OctetString([flags])), .. Encode(new Integer32(UserSecurityModel)),
+            ]);
+            byte[] Whole(byte[] digest) => Tlv(0x30,
+            [
+                .. Encode(new Integer32((int)VersionCode.V3)), .. header,
+                .. Tlv(0x04, Tlv(0x30,
+                [
+                    .. Encode(engine.EngineId), .. Encode(new Integer32(engine.Boots)), .. Encode(new Integer32(engine.Time)),
+                    .. Encode(user.Name), .. Encode(new OctetString(digest)), .. Encode(new OctetString(salt)),
+                ])),
+                .. data,
+            ]);
+            var unsigned = Whole(new byte[user.Authentication.DigestLength]);
+            return user.Authenticates ? Whole(user.Authentication.Sign(user.AuthenticationKey!, unsigned)) : unsigned;
+        }
+
+        /// <summary>
+        /// Reads an SNMPv3 message: the user its security parameters name (looked up by engine id
+        /// and user name), its digest checked and its scoped PDU decrypted as its flags say. A
+        /// message the security model refuses throws <see cref="UsmStatsException"/> (RFC 3414 3.2).
+        /// </summary>
+        public static SecureMessage DecodeSecureMessage(byte[] bytes, Func<OctetString, OctetString, UsmUser?> userOf)
+        {
+            var message = new Reader(bytes).Enter(0x30);
+            if (((Integer32)message.Data()).ToInt32() != (int)VersionCode.V3)
+            {
+                throw new FormatException("Not an SNMPv3 message.");
+            }
+
+            var header = message.Enter(0x30);
+            var messageId = ((Integer32)header.Data()).ToInt32();
+            header.Data();
+            var flags = ((OctetString)header.Data()).GetRaw();
+            if (flags.Length != 1 || ((Integer32)header.Data()).ToInt32() != UserSecurityModel)
+            {
+                throw new FormatException("Not a message of the user-based security model.");
+            }
+
+            var parameters = message.Enter(0x04).Enter(0x30);
+            var engine = new EngineParameters((OctetString)parameters.Data(),
+                ((Integer32)parameters.Data()).ToInt32(), ((Integer32)parameters.Data()).ToInt32());
+            var name = (OctetString)parameters.Data();
+            var (digestAt, digestLength) = parameters.Raw(0x04);
+            var salt = ((OctetString)parameters.Data()).GetRaw();
+            bool authenticated = (flags[0] & 1) != 0, encrypted = (flags[0] & 2) != 0;
+            var user = (userOf(engine.EngineId, name) ?? throw new UsmStatsException(UsmStatsException.UnknownUserNames, messageId, name))
+                .AtLevel(authenticated, encrypted);
+            if (authenticated)
+            {
+                var unsigned = (byte[])bytes.Clone();
+                Array.Clear(unsigned, digestAt, digestLength);
+                if (user.AuthenticationKey is null || digestLength != user.Authentication.DigestLength
+                    || !CryptographicOperations.FixedTimeEquals(user.Authentication.Sign(user.AuthenticationKey, unsigned), bytes.AsSpan(digestAt, digestLength)))
+                {
+                    throw new UsmStatsException(UsmStatsException.WrongDigests, messageId, name);
+                }
+            }
+
+            Reader scoped;
+            if (encrypted)
+            {
+                try
+                {
+                    var cipher = ((OctetString)message.Data()).GetRaw();
+                    scoped = new Reader(user.Privacy.Decrypt(user.PrivacyKey ?? [], engine.Boots, engine.Time, salt, cipher)).Enter(0x30);
+                }
+                catch (Exception exception) when (exception is CryptographicException or FormatException or InvalidCastException or ArgumentException)
+                {
+                    throw new UsmStatsException(UsmStatsException.DecryptionErrors, messageId, name);
+                }
+            }
+            else
+            {
+                scoped = message.Enter(0x30);
+            }
+
+            scoped.Data();
+            scoped.Data();
+            return new SecureMessage(messageId, user, engine, DecodePdu(scoped), (flags[0] & 4) != 0);
         }
 
         public static byte[] Encode(ISnmpData data) => data switch
@@ -178,6 +344,17 @@ namespace Lextm.SharpSnmpLib.Messaging
             var message = reader.Enter(0x30);
             var version = (VersionCode)((Integer32)message.Data()).ToInt32();
             var community = (OctetString)message.Data();
+            var pdu = DecodePdu(message);
+            if (version == VersionCode.V3)
+            {
+                throw new FormatException("An SNMPv3 message is not understood here.");
+            }
+
+            return new ResponseMessage(version, community, pdu);
+        }
+
+        private static SnmpPdu DecodePdu(Reader message)
+        {
             var pduType = message.PeekTag();
             var pdu = message.Enter(pduType);
             var requestId = ((Integer32)pdu.Data()).ToInt32();
@@ -191,12 +368,7 @@ namespace Lextm.SharpSnmpLib.Messaging
                 variables.Add(new Variable((ObjectIdentifier)binding.Data(), binding.Data()));
             }
 
-            if (version == VersionCode.V3)
-            {
-                throw new FormatException("An SNMPv3 message is not understood here.");
-            }
-
-            return new ResponseMessage(version, community, new SnmpPdu((SnmpType)pduType, requestId, errorStatus, errorIndex, variables));
+            return new SnmpPdu((SnmpType)pduType, requestId, errorStatus, errorIndex, variables);
         }
 
         private static byte[] Tlv(byte tag, byte[] content)
@@ -268,6 +440,14 @@ namespace Lextm.SharpSnmpLib.Messaging
                 var (content, length) = Header(tag);
                 _position = content + length;
                 return new Reader(bytes, content, content + length);
+            }
+
+            /// <summary>Where the content of the next value (of the given tag) stands in the message; skips it.</summary>
+            public (int Content, int Length) Raw(byte tag)
+            {
+                var (content, length) = Header(tag);
+                _position = content + length;
+                return (content, length);
             }
 
             public ISnmpData Data()
