@@ -6,11 +6,13 @@ public enum Status
 {
     Ok = 0,
     ErrorBadConnection = -3,
+    ErrorBadReply = -8,
     ErrorBadParam = -7,
     ErrorNotAllowed = -18,
     ErrorNotFound = -19,
     ErrorOutOfBounds = -27,
     ErrorRemoteErr = -29,
+    ErrorTimeout = -32,
     ErrorTooLarge = -33,
     ErrorTooSmall = -34,
     ErrorUnsupported = -35,
