@@ -1,3 +1,4 @@
+using EtherNetIpPlc;
 using FinsPlc;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
@@ -7,6 +8,7 @@ using Opc.Ua.Edge.Translator.ProtocolDrivers;
 
 namespace Lab.Tests.Drivers;
 
+[Collection(EtherNetIpPortCollection.Name)]
 public class OmronDriverTests
 {
     private const byte DataMemory = 0x82;
@@ -29,6 +31,23 @@ public class OmronDriverTests
         Assert.Equal((short)1234, await run.ReadAsync("Press:Count"));
         Assert.True(run.Runtime.WriteTag("Press:Target", (short)42));
         Assert.Equal(42, plc[DataMemory, 101]);
+    }
+
+    [Fact]
+    public async Task NjNxVariablesAreReadAndWrittenOverEtherNetIpThroughTheRuntime()
+    {
+        await using var plc = new EtherNetIpPlcStandIn();
+        plc.SetTag("Temperature", 0xCA, BitConverter.GetBytes(21.5f));
+        plc.SetTag("Setpoint", 0xC3, BitConverter.GetBytes((short)0));
+        var driver = new OmronProtocolDriver();
+        var td = driver.BrowseAndGenerateTD("Oven", OmronEndpoint.NjNx("127.0.0.1"))!;
+        td.Properties!["Temperature"] = RuntimeRun.Point(new JObject { ["href"] = "Temperature?0", ["type"] = "xsd:REAL" });
+        td.Properties["Setpoint"] = RuntimeRun.Point(new JObject { ["href"] = "Setpoint?0", ["type"] = "xsd:INT" });
+        using var run = await RuntimeRun.ImportAsync(driver, td);
+
+        Assert.Equal(21.5f, await run.ReadAsync("Oven:Temperature"));
+        Assert.True(run.Runtime.WriteTag("Oven:Setpoint", (short)180));
+        Assert.Equal(180, BitConverter.ToInt16(plc.Tag("Setpoint")));
     }
 
     [Fact]
