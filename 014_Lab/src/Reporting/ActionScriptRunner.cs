@@ -128,9 +128,8 @@ internal sealed partial class ActionScriptRunner
             var target = _addressSpace.Resolve(resolved)?.Target as VariableDefinition;
             if (target is null)
                 return _text["Script_NotFound", resolved.ToExpressionText()];
-            // Only Expression variables may be assigned; any other kind is refused even when the
-            // address exists.
-            if (target.Kind != VariableKind.Expression)
+            // Expression variables may not be assigned, even when the address exists.
+            if (target.Kind == VariableKind.Expression)
                 return _text["Script_ExpressionVariable", resolved.ToExpressionText()];
         }
 

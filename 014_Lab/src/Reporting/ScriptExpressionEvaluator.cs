@@ -72,7 +72,7 @@ internal sealed partial class ScriptExpressionEvaluator : IExpressionEvaluator
             return parsed.Error;
         }
 
-        // Every referenced chain must resolve, and a configuration variable cannot be read.
+        // Every referenced chain must resolve, and another computed variable cannot be read.
         IReadOnlyList<LogicAddress> referenced = Described(parsed);
         foreach (LogicAddress address in referenced)
         {
@@ -81,9 +81,9 @@ internal sealed partial class ScriptExpressionEvaluator : IExpressionEvaluator
             {
                 return m_text["Expression_NotFound", address.ToExpressionText()];
             }
-            // Configuration variables are never readable by a script, even when the chain
+            // Computed variables are never readable by an expression, even when the chain
             // resolves.
-            if (handle.Target is VariableDefinition { Kind: VariableKind.Memory })
+            if (handle.Target is VariableDefinition { Kind: VariableKind.Expression })
             {
                 return m_text["Expression_ChainRefused", address.ToExpressionText()];
             }

@@ -56,7 +56,7 @@ internal sealed class ScriptVariableDictionary : IDictionary<string, object?>
 
     /// <summary>
     /// A folder name returns that folder; otherwise the name binds to the
-    /// variable's value. Only expression variables can be assigned.
+    /// variable's value. Only memory variables can be assigned.
     /// </summary>
     public object? this[string name]
     {
