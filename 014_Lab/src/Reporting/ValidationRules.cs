@@ -34,7 +34,7 @@ internal static class ValidationRules {
         // length check runs on the trimmed text, so surrounding spaces never count toward the 128.
         var trimmed = name?.Trim();
         if (string.IsNullOrWhiteSpace(trimmed))
-            throw CreateException(ConfigurationNameRefusalReason.TargetGone, subject);
+            throw CreateException(ConfigurationNameRefusalReason.NameRequired, subject);
         if (trimmed.Length > 128)
             throw CreateException(ConfigurationNameRefusalReason.NameTooLong, subject, trimmed.Length, 128);
         return trimmed;
