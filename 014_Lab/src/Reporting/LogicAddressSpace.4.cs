@@ -51,9 +51,9 @@ namespace Reporting
             // case-sensitive; later duplicates are never read.
             var asset = this.GetAssetsOfKind(UserAssetKind.Image).FirstOrDefault(found =>
                 string.Equals(found.Name, key, StringComparison.Ordinal));
-            // The read delegate captures the asset, so each read returns the value as it was when
-            // resolved, not a later registration.
-            return asset == null ? null : CreatePointHandle(() => asset.Value, ApplicationDataType.String);
+            // The read delegate captures the asset, so each read returns the id of the asset
+            // resolved, not a later registration: an image is read by its id.
+            return asset == null ? null : CreatePointHandle(() => asset.Id.ToString(), ApplicationDataType.Image);
         }
 
         private static LogicPointHandle CreatePointHandle(Func<object?> read, ApplicationDataType picture)

@@ -40,6 +40,7 @@ internal sealed class LogicPath : System.IEquatable<LogicPath>
         {
             Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Connector => 3,
             Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Server => 2,
+            Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Assets => 2,
             Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Process when Segments.Count > 2
                 && string.Equals(
                     Segments[2],
