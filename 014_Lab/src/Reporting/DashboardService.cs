@@ -793,7 +793,7 @@ internal sealed class DashboardService(
                 DashboardRefusalReason.NodeTypeNotTheNetworkType, node.Id, network.ConnectionTypeKey));
         }
 
-        if (node.Kind == DashboardConnectionNodeKind.ConnectionPoint)
+        if (node.Kind == DashboardConnectionNodeKind.Terminal)
         {
             if (node.ComponentId is not Guid terminalComponentId || string.IsNullOrWhiteSpace(node.AnchorId) ||
                 node.AnchorId.Length > 128)
@@ -887,7 +887,7 @@ internal sealed class DashboardService(
                 case DashboardConnectionNodeKind.Junction when degree < 3:
                     throw new DashboardConfigurationException(DashboardRefusal.For(
                         DashboardRefusalReason.JunctionJoinsTooFewSegments, nodeId));
-                case DashboardConnectionNodeKind.ConnectionPoint when degree != 1:
+                case DashboardConnectionNodeKind.Terminal when degree != 1:
                     throw new DashboardConfigurationException(DashboardRefusal.For(
                         DashboardRefusalReason.TerminalDoesNotEndOneSegment, nodeId));
                 case DashboardConnectionNodeKind.OpenEnd when degree != 1:
