@@ -27,9 +27,9 @@ public sealed record DashboardDefinition
     public ICollection<Guid> VisibleRoleIds { get; set; } = new List<Guid>();
 
     /// <summary>
-    /// False for a dashboard that exists only in memory (not yet stored); not a column.
+    /// True for a unit's view materialized in memory from a process model's screen (never stored); not a column.
     /// </summary>
-    public bool IsMaterialized { get; set; } = true;
+    public bool IsMaterialized { get; set; }
 
     /// <summary>True when the dashboard is a process model's screen; not a column.</summary>
     public bool IsModelScreen => ModelId is not null;
