@@ -685,10 +685,10 @@ namespace Reporting
                 source.Type,
                 source.X - 2d,
                 source.Y);
-            // The free end is found by its node kind rather than by position. First() throws if
-            // the new connection has no external endpoint node.
+            // The free point is found by its node kind rather than by position. First() throws if
+            // the new connection has no connection point node.
             var others = network.Nodes.First(
-                node => node.Kind == DashboardConnectionNodeKind.OpenEnd);
+                node => node.Kind == DashboardConnectionNodeKind.ConnectionPoint);
             // Removing the free point returns a set of upserts, and only the first one is kept as
             // the resulting network. The loose end relies on that removal leaving a single
             // network, with the run still typed from the pump's terminal.
