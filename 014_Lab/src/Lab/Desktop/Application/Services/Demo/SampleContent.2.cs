@@ -181,7 +181,7 @@ public sealed partial class SampleContent
         device.Tags.Add(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(109), "RoomTemperature", OpcUaDataType.Double, SimulatedSignalKind.Sine, "°C", "/RoomTemperature?min=27&max=39&period=220&phase=0", TagAccessType.ReadOnly));
         // A write step that holds for 35 from a baseline of 0. The tutorial drives it to trip the
         // lead compressor.
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(110), "LeadTrip", OpcUaDataType.Double, SimulatedSignalKind.Pulse, string.Empty, "/LeadTrip?baseline=0&hold=35", TagAccessType.WriteOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.CompressedAirTags.ResolveItemId(110), "LeadTrip", OpcUaDataType.Double, SimulatedSignalKind.Pulse, string.Empty, "/LeadTrip?baseline=0&hold=35", TagAccessType.ReadAndWrite));
         return device;
     }
 
@@ -208,7 +208,7 @@ public sealed partial class SampleContent
         // This rig polls at 250 ms, faster than the 1000 ms of the other two devices.
         Device device = SampleContent.CreateDevice("TensileRig", SampleContent.ElementIds.ResolveItemId(1), 250, "Tensile");
         // The Boolean pull demand step is the command source that starts the automated pull.
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.ElementIds.ResolveItemId(101), "PullDemand", OpcUaDataType.Boolean, SimulatedSignalKind.Pulse, string.Empty, "/PullDemand?baseline=false&hold=26", TagAccessType.WriteOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.ElementIds.ResolveItemId(101), "PullDemand", OpcUaDataType.Boolean, SimulatedSignalKind.Pulse, string.Empty, "/PullDemand?baseline=false&hold=26", TagAccessType.ReadAndWrite));
         device.Tags.Add(SampleContent.CreateTag(SampleContent.ElementIds.ResolveItemId(102), "GripPressure", OpcUaDataType.Double, SimulatedSignalKind.Sine, "bar", "/GripPressure?min=9.4&max=10.6&period=37", TagAccessType.ReadOnly));
         device.Tags.Add(SampleContent.CreateTag(SampleContent.ElementIds.ResolveItemId(103), "FrameTemperature", OpcUaDataType.Double, SimulatedSignalKind.Sine, "°C", "/FrameTemperature?min=21.5&max=23.5&period=190", TagAccessType.ReadOnly));
         return device;
@@ -363,8 +363,8 @@ public sealed partial class SampleContent
     private static Device BuildSeedlingDevice()
     {
         Device device = SampleContent.CreateDevice("SeedlingBench", SampleContent.PointIds.ResolveItemId(1), 1000, "Nursery");
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(101), "Irradiance", OpcUaDataType.Double, SimulatedSignalKind.Pulse, "W/m²", "/Irradiance?baseline=120&hold=48", TagAccessType.WriteOnly));
-        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(102), "VentMotorRunning", OpcUaDataType.Boolean, SimulatedSignalKind.Pulse, string.Empty, "/VentMotorRunning?baseline=false&hold=12", TagAccessType.WriteOnly));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(101), "Irradiance", OpcUaDataType.Double, SimulatedSignalKind.Pulse, "W/m²", "/Irradiance?baseline=120&hold=48", TagAccessType.ReadAndWrite));
+        device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(102), "VentMotorRunning", OpcUaDataType.Boolean, SimulatedSignalKind.Pulse, string.Empty, "/VentMotorRunning?baseline=false&hold=12", TagAccessType.ReadAndWrite));
         device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(103), "AirProbe", OpcUaDataType.Double, SimulatedSignalKind.Sine, "°C", "/AirProbe?min=19.4&max=21.8&period=210", TagAccessType.ReadOnly));
         device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(104), "AirHumidity", OpcUaDataType.Double, SimulatedSignalKind.Sine, "%RH", "/AirHumidity?min=58&max=74&period=160", TagAccessType.ReadOnly));
         device.Tags.Add(SampleContent.CreateTag(SampleContent.PointIds.ResolveItemId(105), "Row1Probe", OpcUaDataType.Double, SimulatedSignalKind.Sine, "%", "/Row1Probe?min=34&max=42&period=300&phase=0", TagAccessType.ReadOnly));
