@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using McProtocolPlc;
 using Opc.Ua.Edge.Translator.Interfaces;
@@ -41,6 +42,22 @@ public class MitsubishiDriverTests
         Assert.Equal((ushort)0xFFFB, plc[D, 200]);
         Assert.True((await asset.WriteAsync(Tag(driver, td, "M51?1", "Boolean"), true, CancellationToken.None)).Accepted);
         Assert.True(plc.Bit(M, 51));
+    }
+
+    [Fact]
+    public async Task AStationTagIsReadAndWrittenAsTheTypeItDeclares()
+    {
+        await using var plc = new McProtocolPlcStandIn();
+        plc[D, 100] = 0xE240;
+        plc[D, 101] = 0x0001;
+        var device = new Device { Name = "Line", DriverKind = DriverKind.Mitsubishi, Host = "127.0.0.1", Port = plc.Port, Enabled = true };
+        device.Tags.Add(new Tag { Name = "Count", Address = "D100", OpcUaType = OpcUaDataType.Int32, Enabled = true });
+        device.Tags.Add(new Tag { Name = "Target", Address = "D200", OpcUaType = OpcUaDataType.Int32, AccessType = TagAccessType.ReadAndWrite, Enabled = true });
+        using var run = await RuntimeRun.ImportAsync(new MitsubishiProtocolDriver(), device);
+
+        Assert.Equal(123456, await run.ReadAsync(device.AssetName + ":Count"));
+        Assert.True(run.Runtime.WriteTag(device.AssetName + ":Target", 100000));
+        Assert.Equal((0x86A0, 0x0001), (plc[D, 200], plc[D, 201]));
     }
 
     [Fact]

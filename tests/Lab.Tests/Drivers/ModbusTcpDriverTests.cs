@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using Lab.Desktop.Domain.Components.Communication.Discovery;
+using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Application.EdgeRuntime.Diagnostics;
 using Lab.Desktop.Application.EdgeRuntime.Drivers;
@@ -44,6 +45,22 @@ public class ModbusTcpDriverTests
         Assert.Equal(true, await run.ReadAsync("Meter:Running"));
         Assert.True(run.Runtime.WriteTag("Meter:Setpoint", (ushort)7));
         Assert.Equal(7, device.Holding(20));
+    }
+
+    [Fact]
+    public async Task AStationDevicesRegistersAreReadAndWrittenWithTheTypesItsTagsDeclare()
+    {
+        await using var plc = new ModbusDeviceStandIn();
+        plc.SetHolding(10, 0x41C8, 0x0000);
+        plc.SetHolding(20, 0);
+        var device = new Device { Name = "Meter", DriverKind = DriverKind.ModbusTcp, Host = "127.0.0.1", Port = plc.Port, UnitId = 1, Enabled = true };
+        device.Tags.Add(new Tag { Name = "Flow", ModbusRegister = 10, OpcUaType = OpcUaDataType.Float, ModbusEntity = ModbusRegisterEntity.HoldingRegister, Enabled = true });
+        device.Tags.Add(new Tag { Name = "Setpoint", ModbusRegister = 20, OpcUaType = OpcUaDataType.UInt16, ModbusEntity = ModbusRegisterEntity.HoldingRegister, AccessType = TagAccessType.ReadAndWrite, Enabled = true });
+        using var run = await RuntimeRun.ImportAsync(new ModbusTcpProtocolDriver(), device);
+
+        Assert.Equal(25.0f, await run.ReadAsync(device.AssetName + ":Flow"));
+        Assert.True(run.Runtime.WriteTag(device.AssetName + ":Setpoint", (ushort)7));
+        Assert.Equal(7, plc.Holding(20));
     }
 
     [Fact]
@@ -111,6 +128,14 @@ internal sealed class RuntimeRun : IDisposable
     {
         var run = new RuntimeRun(driver);
         await run.Runtime.ImportThingDescriptionAsync(td.Name!, JsonConvert.SerializeObject(td), credentials);
+        return run;
+    }
+
+    /// <summary>A station device imported with the Thing Description the communication service hands the runtime.</summary>
+    public static async Task<RuntimeRun> ImportAsync(IProtocolDriver driver, Lab.Desktop.Domain.Components.Communication.Entities.Device device)
+    {
+        var run = new RuntimeRun(driver);
+        await run.Runtime.ImportThingDescriptionAsync(device.AssetName, Communication.CommunicationService.ToJsonLd(device));
         return run;
     }
 

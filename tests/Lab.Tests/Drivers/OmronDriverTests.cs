@@ -1,5 +1,6 @@
 using FinsPlc;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
+using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Newtonsoft.Json.Linq;
 using Opc.Ua.Edge.Translator.Interfaces;
@@ -29,6 +30,19 @@ public class OmronDriverTests
         Assert.Equal((short)1234, await run.ReadAsync("Press:Count"));
         Assert.True(run.Runtime.WriteTag("Press:Target", (short)42));
         Assert.Equal(42, plc[DataMemory, 101]);
+    }
+
+    [Fact]
+    public async Task AStationTagIsSavedAndReadWithItsEtherNetIpType()
+    {
+        await using var plc = new FinsPlcStandIn();
+        plc[DataMemory, 100] = 0xE240;
+        plc[DataMemory, 101] = 0x0001;
+        var device = new Device { Name = "Press", DriverKind = DriverKind.Omron, Host = "127.0.0.1", Port = plc.Port, FinsTransport = FinsTransport.Udp, Enabled = true };
+        device.Tags.Add(new Tag { Name = "Count", Address = "D100", OpcUaType = OpcUaDataType.Int32, Enabled = true });
+        using var run = await RuntimeRun.ImportAsync(new OmronProtocolDriver(), device);
+
+        Assert.Equal(123456, await run.ReadAsync(device.AssetName + ":Count"));
     }
 
     [Fact]
