@@ -34,11 +34,7 @@ internal static class ModbusThingBuilder
     }
 
     /// <summary>
-    /// UInt16 gets its own Modbus type string; every other type uses the shared XSD mapping.
+    /// The Modbus type name the register codec reads, as the served register map names it.
     /// </summary>
-    internal static string ToModbusType(OpcUaDataType value) => value switch
-    {
-        OpcUaDataType.UInt16 => "xsd:unsignedShort",
-        _ => WotTypeMap.XsdType(value),
-    };
+    internal static string ToModbusType(OpcUaDataType value) => App.Mqtt.RegisterPoint.DataTypeName(value);
 }
