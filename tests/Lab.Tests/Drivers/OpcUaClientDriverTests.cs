@@ -1,6 +1,8 @@
 using System.Net;
 using System.Net.Sockets;
 using Lab.Desktop.Application.EdgeRuntime.Hosting;
+using Lab.Desktop.Domain.Components.Communication.Entities;
+using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Opc.Ua;
 using Opc.Ua.Edge.Translator.ProtocolDrivers;
 
@@ -8,6 +10,17 @@ namespace Lab.Tests.Drivers;
 
 public class OpcUaClientDriverTests
 {
+    [Fact]
+    public async Task AStationDeviceWithIntegerTagsIsTakenByTheRuntime()
+    {
+        var device = new Device { Name = "Oven", DriverKind = DriverKind.OpcUa, Host = "127.0.0.1", Port = 4840, Enabled = false };
+        device.Tags.Add(new Tag { Name = "Count", Address = "ns=2;s=Count", OpcUaType = OpcUaDataType.Int32, Enabled = true });
+        device.Tags.Add(new Tag { Name = "Total", Address = "ns=2;s=Total", OpcUaType = OpcUaDataType.Int64, Enabled = true });
+
+        // Each tag's form is taken as the driver reads it: a type it does not hold would refuse the whole device.
+        using var run = await RuntimeRun.ImportAsync(new OpcUaClientProtocolDriver(), device);
+    }
+
     [Fact]
     public async Task AServerThatDoesNotAnswerIsRefusedAndAnEmptyTargetFindsNothing()
     {

@@ -97,6 +97,18 @@ public enum TypeString
 
     [EnumMember(Value = "xsd:string")]
     String,
+
+    [EnumMember(Value = "xsd:integer")]
+    Integer,
+
+    [EnumMember(Value = "xsd:long")]
+    Long,
+
+    [EnumMember(Value = "xsd:unsignedLong")]
+    UnsignedLong,
+
+    [EnumMember(Value = "xsd:dateTime")]
+    DateTime,
 }
 
 /// <summary>A WoT operation a form serves.</summary>
