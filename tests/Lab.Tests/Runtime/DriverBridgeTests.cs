@@ -1,5 +1,7 @@
 using Lab.Desktop.Application.EdgeRuntime.Bridge;
 using Lab.Desktop.Application.EdgeRuntime.Drivers;
+using Lab.Desktop.Domain.Components.Communication.Entities;
+using Lab.Desktop.Domain.Components.Communication.Primitives;
 
 namespace Lab.Tests.Runtime;
 
@@ -48,6 +50,43 @@ public class DriverBridgeTests
             var endpoints = driver.Discover(null).ToList();
 
             Assert.Contains(endpoints, endpoint => endpoint.StartsWith("simulated://universal-controller/", StringComparison.Ordinal));
+        }
+        finally
+        {
+            Directory.Delete(folder, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task A_station_device_on_a_bridged_driver_is_read_and_written_with_its_driver_own_fields()
+    {
+        var program = ProgramFolder();
+        var folder = Directory.CreateTempSubdirectory("bridged-driver-").FullName;
+        try
+        {
+            const string assembly = "Opc.Ua.Edge.Translator.ProtocolDriver.ModbusTcp.dll";
+            var driverFolder = Directory.CreateDirectory(Path.Combine(folder, "ModbusTcp")).FullName;
+            foreach (var file in new[] { assembly, "NModbus.dll" })
+                File.Copy(Path.Combine(program, file), Path.Combine(driverFolder, file));
+            File.WriteAllText(Path.Combine(driverFolder, BridgedDriverManifest.FileName),
+                $$"""{ "scheme": "modbus+tcp", "architecture": "x86", "assembly": "{{assembly}}" }""");
+            var registry = new ProtocolDriverRegistry();
+            DriverLoadContext.LoadProtocolDrivers(registry, folder);
+            Assert.True(registry.TryGetByScheme("modbus+tcp", out var registered, out _));
+            await using var driver = Assert.IsType<BridgedProtocolDriver>(registered);
+            await using var plc = new ModbusDevice.ModbusDeviceStandIn();
+            plc.SetHolding(10, 0x41C8, 0x0000);
+            plc.SetHolding(20, 0);
+            var device = new Device { Name = "Meter", DriverKind = DriverKind.ModbusTcp, Host = "127.0.0.1", Port = plc.Port, UnitId = 1, Enabled = true };
+            device.Tags.Add(new Tag { Name = "Flow", ModbusRegister = 10, OpcUaType = OpcUaDataType.Float, ModbusEntity = ModbusRegisterEntity.HoldingRegister, Enabled = true });
+            device.Tags.Add(new Tag { Name = "Setpoint", ModbusRegister = 20, OpcUaType = OpcUaDataType.UInt16, AccessType = TagAccessType.ReadAndWrite, Enabled = true });
+            using var run = await Lab.Tests.Drivers.RuntimeRun.ImportAsync(driver, device);
+
+            Assert.Equal(25.0f, await run.ReadAsync(device.AssetName + ":Flow"));
+            Assert.True(run.Runtime.WriteTag(device.AssetName + ":Setpoint", (ushort)7));
+            for (var attempt = 0; attempt < 50 && plc.Holding(20) != 7; attempt++)
+                await Task.Delay(100);
+            Assert.Equal(7, plc.Holding(20));
         }
         finally
         {

@@ -25,5 +25,8 @@ public class DriverLoadContextTests
         Assert.True(registry.TryGetByScheme("eip", out var eip, out _));
         Assert.Equal("Opc.Ua.Edge.Translator.ProtocolDriver.Rockwell",
             Path.GetFileName(Path.GetDirectoryName(eip.GetType().Assembly.Location)));
+        // NetDAQ's 32-bit library runs in the bridge: its folder declares bridge.json.
+        Assert.True(registry.TryGetByScheme("netdaq", out var netDaq, out _));
+        Assert.IsType<Lab.Desktop.Application.EdgeRuntime.Bridge.BridgedProtocolDriver>(netDaq);
     }
 }

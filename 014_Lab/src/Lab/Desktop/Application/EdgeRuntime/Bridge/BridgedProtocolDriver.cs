@@ -216,21 +216,21 @@ internal sealed class BridgedProtocolDriver : IProtocolDriver, IDeviceIdentityPr
   public Opc.Ua.Edge.Translator.Models.AssetTag CreateTag(ThingDescription td, object form, string assetId,
     byte unitId, string variableId, string mappedUAExpandedNodeId, string mappedUAFieldPath)
   {
-    // Takes a GenericForm as is, and otherwise reads the form's text as JSON.
-    var genericForm = form is GenericForm typed
-      ? typed
-      : JsonConvert.DeserializeObject<GenericForm>(form?.ToString() ?? string.Empty)
-        ?? throw new ArgumentException($"Invalid {this.Component} form definition.", nameof(form));
+    // Reads a GenericForm's JSON, and otherwise the form's text: the type stays the hosted driver's own
+    // name for it, which only that driver reads.
+    var binding = Newtonsoft.Json.Linq.JObject.Parse(form is GenericForm typed
+      ? JsonConvert.SerializeObject(typed)
+      : form?.ToString() is { Length: > 0 } text ? text : throw new ArgumentException($"Invalid {this.Component} form definition.", nameof(form)));
 
-    // The tag is built here from the form; the helper receives the form as
-    // part of its Thing Description.
+    // The tag the station keeps: the helper receives the form as part of its Thing Description, and its
+    // driver builds the full tag from it (DriverBridgeServer).
     return new Opc.Ua.Edge.Translator.Models.AssetTag
     {
       Name = variableId,
-      Address = genericForm.Href,
+      Address = (string?)binding["href"] ?? string.Empty,
       UnitID = unitId,
-      Type = genericForm.Type.ToString(),
-      PollingInterval = (int)genericForm.PollingTime,
+      Type = (string?)binding["type"] ?? string.Empty,
+      PollingInterval = (int?)binding["pollingTime"] ?? 0,
       MappedUAExpandedNodeID = mappedUAExpandedNodeId,
       MappedUAFieldPath = mappedUAFieldPath
     };

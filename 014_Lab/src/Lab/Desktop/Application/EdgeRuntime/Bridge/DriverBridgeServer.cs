@@ -31,10 +31,15 @@ internal sealed class DriverBridgeServer
         private readonly ConcurrentDictionary<string, (string Wire, AssetTag Tag)> _tags
             = new ConcurrentDictionary<string, (string Wire, AssetTag Tag)>(StringComparer.Ordinal);
 
-        public HostedAsset(IAsyncAsset asset, string name)
+        private readonly IProtocolDriver _driver;
+        private readonly ThingDescription _description;
+
+        public HostedAsset(IAsyncAsset asset, string name, IProtocolDriver driver, ThingDescription description)
         {
             Asset = asset;
             Name = name;
+            _driver = driver;
+            _description = description;
         }
 
         /// <summary>The connection the driver handed back.</summary>
@@ -61,11 +66,33 @@ internal sealed class DriverBridgeServer
                 return cached.Tag;
             }
 
-            AssetTag tag = DriverBridgeValues.DecodeTag(wire);
+            AssetTag tag = OwnTag(DriverBridgeValues.DecodeTag(wire));
             // Concurrent calls may both decode the same definition; the last write wins and either
             // result is equally valid.
             _tags[name] = (serialized, tag);
             return tag;
+        }
+
+        /// <summary>
+        /// The tag as the hosted driver builds it from its own form in the description the station connected with,
+        /// so the fields only that driver reads (a Modbus entity, byte order, bit mask) reach its asset; a tag the
+        /// description does not name stays as it crossed.
+        /// </summary>
+        private AssetTag OwnTag(AssetTag crossed)
+        {
+            string prefix = Name + ":";
+            if (!crossed.Name.StartsWith(prefix, StringComparison.Ordinal)
+                || _description.Properties?.GetValueOrDefault(crossed.Name[prefix.Length..])?.Forms is not { Length: > 0 } forms)
+            {
+                return crossed;
+            }
+
+            object form = forms.FirstOrDefault(candidate => (string?)(candidate as Newtonsoft.Json.Linq.JObject)?["href"] == crossed.Address)
+                ?? forms[0];
+            AssetTag own = _driver.CreateTag(_description, form, Name, crossed.UnitID, crossed.Name,
+                crossed.MappedUAExpandedNodeID, crossed.MappedUAFieldPath);
+            own.IsObservable = crossed.IsObservable;
+            return own;
         }
     }
 
@@ -327,7 +354,7 @@ internal sealed class DriverBridgeServer
                 // Handles start at 1, so 0, the value used when a call names no asset, never
                 // matches a connection.
                 int handle = Interlocked.Increment(ref _nextAsset);
-                HostedAsset hosted = new(asset, description.Name ?? string.Empty);
+                HostedAsset hosted = new(asset, description.Name ?? string.Empty, _driver, description);
                 _assets[handle] = hosted;
 
                 return WithIdentity(new JsonObject
