@@ -130,7 +130,8 @@ public sealed class DeviceConfiguration : IEntityTypeConfiguration<Device>
             .HasSentinel(3600);
         // For these enum properties, EF leaves a value equal to the property's sentinel (the CLR
         // default unless set otherwise) to the database default. The default is stored as the
-        // member name, because of the string conversion.
+        // member name, because of the string conversion. Where the database default is not the
+        // enum's first member, the sentinel is that default, so the first member is written as given.
         builder.Property(device => device.ControllerFamily)
             .HasDefaultValue(RockwellControllerFamily.ControlLogix)
             .HasConversion<string>()
@@ -177,6 +178,7 @@ public sealed class DeviceConfiguration : IEntityTypeConfiguration<Device>
             .IsRequired();
         builder.Property(device => device.FinsTransport)
             .HasDefaultValue(FinsTransport.Tcp)
+            .HasSentinel(FinsTransport.Tcp)
             .HasConversion<string>()
             .IsRequired();
         builder.Property(device => device.ScpiTransport)
@@ -203,6 +205,7 @@ public sealed class DeviceConfiguration : IEntityTypeConfiguration<Device>
             .IsRequired();
         builder.Property(device => device.SnmpSecurityLevel)
             .HasDefaultValue(SnmpSecurityLevel.NoAuthNoPriv)
+            .HasSentinel(SnmpSecurityLevel.NoAuthNoPriv)
             .HasConversion<string>()
             .IsRequired();
         builder.Property(device => device.SnmpAuthProtocol)
@@ -230,10 +233,12 @@ public sealed class DeviceConfiguration : IEntityTypeConfiguration<Device>
             .IsRequired();
         builder.Property(device => device.FileEncoding)
             .HasDefaultValue(FileTextEncoding.Utf8)
+            .HasSentinel(FileTextEncoding.Utf8)
             .HasConversion<string>()
             .IsRequired();
         builder.Property(device => device.FileSeparator)
             .HasDefaultValue(FileFieldSeparator.Comma)
+            .HasSentinel(FileFieldSeparator.Comma)
             .HasConversion<string>()
             .IsRequired();
         builder.Property(device => device.FileDecimal)
