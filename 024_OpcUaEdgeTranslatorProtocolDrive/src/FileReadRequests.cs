@@ -68,9 +68,9 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                                 changed |= _rowNumbers.Add(address.RowNumber);
                                 break;
                             case FileRowSelector.Matching:
-                                // Only plain text rows are picked by key column; any other line
-                                // format is matched by containing the text.
-                                if (address.Format == FileContentFormat.Text)
+                                // Only delimited rows are picked by key column; a text line is
+                                // matched by containing the text.
+                                if (address.Format != FileContentFormat.Text)
                                 {
                                     changed |= _keys.Add(new FileKeyRequest(address.KeyColumnName, address.KeyColumnNumber, address.MatchText));
                                 }

@@ -54,6 +54,24 @@ public class FileDriverTests
     }
 
     [Fact]
+    public async Task A_row_is_found_by_its_key_column_and_a_text_line_by_what_it_contains()
+    {
+        var (device, path) = CsvDevice(writes: false);
+        device.Tags.Add(new Tag { Name = "Morning", Address = "level", FileSource = FileTagSource.Value, FileRow = FileRowSelector.Matching,
+            FileKeyColumn = "time", FileMatchText = "08:00", OpcUaType = OpcUaDataType.Double, Enabled = true });
+        File.WriteAllText(Path.Combine(Path.GetDirectoryName(path)!, "log.txt"), "start\nTEMP=21.5\nend\n");
+        var log = new Device { Name = "Log", DriverKind = DriverKind.File };
+        FileEndpoint.Typed(Path.GetDirectoryName(path)!, "log.txt", FileDeviceMode.SingleFile, FileContentFormat.Text).ApplyTo(log);
+        log.Tags.Add(new Tag { Name = "Temp", FileSource = FileTagSource.Value, FileRow = FileRowSelector.Matching,
+            FileMatchText = "TEMP=", OpcUaType = OpcUaDataType.String, Enabled = true });
+        using var csv = await RuntimeRun.ImportAsync(new FileProtocolDriver(), device);
+        using var text = await RuntimeRun.ImportAsync(new FileProtocolDriver(), log);
+
+        Assert.Equal(1.5, await csv.ReadAsync(device.AssetName + ":Morning"));
+        Assert.Equal("TEMP=21.5", await text.ReadAsync(log.AssetName + ":Temp"));
+    }
+
+    [Fact]
     public async Task Discovery_offers_the_file_points_and_each_column_by_its_header()
     {
         var (device, path) = CsvDevice(writes: false);
