@@ -211,7 +211,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                     {
                         return null;
                     }
-                    return CoerceNumeric(Ramp(tag.Name, elapsedSeconds), type);
+                    return CoerceNumeric(Ramp(tag.Name, elapsedSeconds, args), type);
 
                 case SimulatedSignalKind.RandomWalk:
                     if (!AcceptsNumeric(tag, kind, type))
@@ -512,15 +512,17 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                 ? value
                 : null;
 
-        // A triangle wave between bounds fixed per point.
-        private static double Ramp(string tagName, double elapsedSeconds)
+        // A triangle wave between bounds fixed per point. Optional address
+        // arguments: 'period' (seconds), 'min' and 'max'.
+        private static double Ramp(string tagName, double elapsedSeconds, IReadOnlyDictionary<string, string> args)
         {
             int hash = StableHash(tagName);
 
-            // The period is 10..59 s and the span is 10..49 above a minimum of 20..49.
-            double period = 10.0 + hash % 50;
-            double minimum = 20 + hash % 30;
-            double maximum = minimum + (10.0 + hash % 40);
+            // Unless the address gives them, the period is 10..59 s and the span is 10..49 above a
+            // minimum of 20..49.
+            double period = NumberArg(args, "period") is { } declaredPeriod && declaredPeriod > 1e-3 ? declaredPeriod : 10.0 + hash % 50;
+            double minimum = NumberArg(args, "min") ?? 20 + hash % 30;
+            double maximum = NumberArg(args, "max") ?? minimum + (10.0 + hash % 40);
 
             // For example, with a period of 10 s at 12.5 s elapsed, the phase is 0.25 and the wave
             // is 0.5, so the value is halfway up. At 17.5 s it is halfway down again.

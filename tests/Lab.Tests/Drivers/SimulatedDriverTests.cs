@@ -1,3 +1,5 @@
+using Lab.Desktop.Domain.Components.Communication.Entities;
+using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Opc.Ua.Edge.Translator.Interfaces;
 using Opc.Ua.Edge.Translator.Models;
 using Opc.Ua.Edge.Translator.ProtocolDrivers;
@@ -37,6 +39,16 @@ public class SimulatedDriverTests
         AssetWriteAnswer refused = await asset.WriteAsync(tags["ProcessValue"], 1f, CancellationToken.None);
         Assert.False(refused.Accepted);
         Assert.Equal(Lab.Desktop.Domain.Components.Communication.Primitives.WriteRefusalReason.ReadOnlyPoint, refused.CodedRefusal!.Reason);
+    }
+
+    [Fact]
+    public async Task ARampStaysWithinTheBoundsItsAddressGives()
+    {
+        var device = new Device { Name = "Bench", DriverKind = DriverKind.Simulated, Enabled = true, PollingIntervalMs = 100 };
+        device.Tags.Add(new Tag { Name = "Pressure", Address = "?min=0&max=5&period=2", OpcUaType = OpcUaDataType.Float, SignalKind = SimulatedSignalKind.Ramp, Enabled = true });
+        using var run = await RuntimeRun.ImportAsync(new SimulatedProtocolDriver(), device);
+
+        Assert.InRange(Assert.IsType<float>(await run.ReadAsync(device.AssetName + ":Pressure")), 0f, 5f);
     }
 
     [Theory]
