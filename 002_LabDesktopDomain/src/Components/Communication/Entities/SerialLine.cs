@@ -86,11 +86,11 @@ public sealed class SerialLine
             : SerialLineFormat.All;
 
     /// <summary>
-    /// Whether a driver runs on a serial line at all — Modbus RTU and Omron
-    /// (over its host link).
+    /// Whether a driver runs on a serial line at all — Modbus RTU, Omron
+    /// (over its host link), SCPI and Generic serial devices.
     /// </summary>
     public static bool Serves(DriverKind driver) =>
-        driver is DriverKind.ModbusRtu or DriverKind.Omron;
+        driver is DriverKind.ModbusRtu or DriverKind.Omron or DriverKind.Scpi or DriverKind.GenericSerialTcp;
 
     /// <summary>
     /// A null port becomes empty, and surrounding whitespace is trimmed.
