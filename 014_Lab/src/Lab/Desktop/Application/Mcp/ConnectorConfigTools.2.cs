@@ -449,10 +449,10 @@ public sealed partial class ConnectorConfigTools
 		// uses it.
 		if (kind == DriverKind.Snmp)
 		{
-			// username and password are checked here as foreign. The V3 user and its password are
-			// passed to the create call below as their own snmp* values.
+			// username and password are left out of the check: they are the V3 user and its
+			// authentication password, passed to the create call below.
 			if (ModifyingBusAccess(host, port, rack, slot, s7Access, controllerFamily, amsNetId, plcAmsNetId, deviceId, matterNodeId,
-				identifier, username, password, bearerToken, framing: null, serialLineId: null, unitId: null,
+				identifier, null, null, bearerToken, framing: null, serialLineId: null, unitId: null,
 				mqttBrokerId, mqttMode, sparkplugGroupId, sparkplugEdgeNodeId, sparkplugDeviceId,
 				omronProtocol, finsTransport, finsNetwork, finsNode, finsUnit, finsSourceNode, finsResponseTimeoutMs,
 				transport, notation, messageEnd, startMarker, terminator, messageLength, silenceGapMs, responseTimeoutMs,
@@ -466,7 +466,7 @@ public sealed partial class ConnectorConfigTools
 				return busAccessError!;
 			// responseTimeoutMs is the wait per request before a resend, and snmpRetries is the
 			// number of resends, 0-5.
-			return await CreateSnmpDeviceAsync(displayName, enabled ?? true, host, port,
+			return await CreateSnmpDeviceAsync(displayName, enabled ?? true, host, port, username, password,
 				snmpVersion, snmpCommunity, snmpSecurityLevel, snmpAuthProtocol,
 				snmpPrivacyProtocol, snmpPrivacyPassword, responseTimeoutMs, snmpRetries,
 				cancellationToken).ConfigureAwait(false);
@@ -613,12 +613,12 @@ public sealed partial class ConnectorConfigTools
 			return await CreateOmronDeviceAsync(displayName, enabled ?? true, host, port, creatingFinsTransport, finsNetwork, finsNode, finsUnit, finsSourceNode, finsResponseTimeoutMs, cancellationToken).ConfigureAwait(false);
 		}
 
-		// Siemens leaves rack, s7Access and password out of the check. slot is still passed
-		// because the check applies to it for a device read by name.
+		// Siemens leaves rack, slot, s7Access and password out of the check: the create call
+		// refuses rack and slot for a device read by name.
 		if (kind == DriverKind.Siemens)
 		{
 			// s7Access is optional here: a Siemens device is created on ByName, the default.
-			if (ModifyingBusAccess(host, port, null, slot, null, controllerFamily, amsNetId, plcAmsNetId, deviceId, matterNodeId, identifier, username, null, bearerToken, framing,
+			if (ModifyingBusAccess(host, port, null, null, null, controllerFamily, amsNetId, plcAmsNetId, deviceId, matterNodeId, identifier, username, null, bearerToken, framing,
 				serialLineId, unitId, mqttBrokerId, mqttMode, sparkplugGroupId, sparkplugEdgeNodeId, sparkplugDeviceId,
 				transport, notation, messageEnd, startMarker, terminator, messageLength, silenceGapMs, responseTimeoutMs,
 				checksum, checksumFormat, checksumPlacement, checksumSkipFirst, checksumSkipLast,

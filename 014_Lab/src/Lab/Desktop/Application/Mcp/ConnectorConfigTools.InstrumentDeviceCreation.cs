@@ -19,16 +19,17 @@ public sealed partial class ConnectorConfigTools
         return await SaveUpsertedDeviceAsync(device, created: true, cancellationToken).ConfigureAwait(false);
     }
 
-    /// <summary>Creates an Snmp device at host and port (161 by default) with its version, community or SNMPv3 settings,
-    /// timeout and retries; a device without a host or a credential is saved and waits for it.</summary>
+    /// <summary>Creates an Snmp device at host and port (161 by default) with its version, community or SNMPv3 user and
+    /// settings, timeout and retries; a device without a host or a credential is saved and waits for it.</summary>
     private async Task<object> CreateSnmpDeviceAsync(string displayName, bool enabled, string? host, int? port,
-        string? snmpVersion, string? snmpCommunity, string? snmpSecurityLevel, string? snmpAuthProtocol,
+        string? username, string? password, string? snmpVersion, string? snmpCommunity, string? snmpSecurityLevel, string? snmpAuthProtocol,
         string? snmpPrivacyProtocol, string? snmpPrivacyPassword, int? responseTimeoutMs, int? snmpRetries,
         CancellationToken cancellationToken)
     {
         var device = NewDevice(displayName, enabled, DriverKind.Snmp);
         if (ApplyDeviceAddress(device, host, port, null, null) is { } badAddress)
             return badAddress;
+        ApplyCredentials(device, username, password, null);
         if (ApplySnmpDeviceFields(device, snmpVersion, snmpCommunity, snmpSecurityLevel, snmpAuthProtocol,
                 snmpPrivacyProtocol, snmpPrivacyPassword, responseTimeoutMs, snmpRetries) is { } refused)
             return refused;

@@ -654,16 +654,17 @@ public sealed partial class ConnectorConfigTools
 
         var netDaq = editable.DriverKind == DriverKind.FlukeNetDaq;
         var scpi = editable.DriverKind == DriverKind.Scpi;
+        var file = editable.DriverKind == DriverKind.File;
 
-        // SCPI shares the valueExtraction/valueStart/valueLength/valueSeparator/valuePattern
+        // File shares the valueExtraction/valueStart/valueLength/valueSeparator/valueField/valuePattern
         // parameters with GenericSerialTcp but routes them to ApplyFileTagFields instead, so they
-        // are nulled here for it. NetDaq withholds valueField and writeTemplate from the generic
+        // are nulled here for it. NetDaq and SCPI withhold valueField and writeTemplate from the generic
         // fields. A field must reach exactly one of these helpers, or it is applied twice.
         if (ApplyGenericTagFields(
-                editable, tag, tagMode, request, messageFilter, messageFilterText, scpi ? null : valueExtraction,
-                scpi ? null : valueStart, scpi ? null : valueLength, scpi ? null : valueSeparator,
-                netDaq || scpi ? null : valueField, scpi ? null : valuePattern, decimalComma,
-                netDaq ? null : writeTemplate, writeAcknowledgement) is { } genericRefusal)
+                editable, tag, tagMode, request, messageFilter, messageFilterText, file ? null : valueExtraction,
+                file ? null : valueStart, file ? null : valueLength, file ? null : valueSeparator,
+                netDaq || scpi || file ? null : valueField, file ? null : valuePattern, decimalComma,
+                netDaq || scpi ? null : writeTemplate, writeAcknowledgement) is { } genericRefusal)
             return genericRefusal;
 
         // The SCPI helper receives valueField and writeTemplate unmasked. For a non-SCPI device
@@ -684,12 +685,12 @@ public sealed partial class ConnectorConfigTools
         if (ApplyNetDaqTagFields(editable, tag, created, opcUaType is not null, accessType is not null) is { } netDaqRefusal)
             return netDaqRefusal;
 
-        // Only an SCPI device passes the value-extraction fields here; every other driver passes
+        // Only a File device passes the value-extraction fields here; every other driver passes
         // null, so a stray value cannot reach the file settings.
         if (ApplyFileTagFields(editable, tag, created, opcUaType is not null, accessType is not null,
                 fileSource, fileRow, fileRowNumber, fileKeyColumn, fileMatchText, fileWriteMode, fileLineTemplate,
-                scpi ? valueExtraction : null, scpi ? valueStart : null, scpi ? valueLength : null,
-                scpi ? valueSeparator : null, scpi ? valueField : null, scpi ? valuePattern : null) is { } fileRefusal)
+                file ? valueExtraction : null, file ? valueStart : null, file ? valueLength : null,
+                file ? valueSeparator : null, file ? valueField : null, file ? valuePattern : null) is { } fileRefusal)
             return fileRefusal;
 
         if (ApplyDatabaseTagFields(editable, tag, created, opcUaType is not null, accessType is not null,
