@@ -7,6 +7,7 @@ using Lab.Desktop.Application.Mcp;
 using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Database;
 using Lab.Desktop.Database.History;
+using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Account.Abstractions;
@@ -19,6 +20,9 @@ using Lab.Tests.Startup;
 using Microsoft.Extensions.DependencyInjection;
 using ModelContextProtocol.Client;
 using ModelContextProtocol.Protocol;
+using ModbusDevice;
+using Opc.Ua.Edge.Translator.Interfaces;
+using Opc.Ua.Edge.Translator.ProtocolDrivers;
 
 namespace Lab.Tests.Mcp;
 
@@ -45,6 +49,7 @@ public sealed class McpServerHostTests : IAsyncLifetime
         services.AddSingleton<IAccountTokenStore, DpapiAccountTokenStore>();
         services.AddSingleton<IStationIdentity, FileStationIdentity>();
         services.AddSingleton<IUiDispatcher, AvaloniaUiDispatcher>();
+        services.AddSingleton<IProtocolDriver, ModbusTcpProtocolDriver>();
         _services = services.BuildServiceProvider();
         await _services.MigrateConfigDatabaseAsync();
         await _services.MigrateHistoryIndexDatabaseAsync();
@@ -137,6 +142,63 @@ public sealed class McpServerHostTests : IAsyncLifetime
         var driverless = await CallAsync(client, "device_upsert", new() { ["name"] = "Press 2", ["host"] = "localhost" });
         Assert.Contains("'driver' is required", driverless.GetProperty("error").GetString());
         Assert.Single(await StoredDevicesAsync());
+    }
+
+    [Fact]
+    public async Task Each_driver_takes_its_own_fields_on_create_and_stores_the_values_asked()
+    {
+        await _host.StartAsync(new McpSettings { Enabled = true, Port = FreePort() });
+        await using var client = await McpClient.CreateAsync(
+            new HttpClientTransport(new HttpClientTransportOptions { Endpoint = new Uri(_host.Endpoint) }));
+        var folder = Directory.CreateTempSubdirectory("lab-mcp-file-").FullName;
+
+        var line = await CallAsync(client, "serial_line_upsert", new() { ["name"] = "Bench", ["serialPort"] = "COM7", ["driver"] = "Scpi" });
+        await CallAsync(client, "device_upsert", new() { ["name"] = "Agent", ["driver"] = "Snmp", ["host"] = "127.0.0.1", ["enabled"] = false,
+            ["snmpVersion"] = "V3", ["username"] = "labv3user", ["password"] = "authpass1", ["snmpSecurityLevel"] = "AuthPriv", ["snmpPrivacyPassword"] = "privpass1" });
+        await CallAsync(client, "device_upsert", new() { ["name"] = "Cpu", ["driver"] = "Siemens", ["host"] = "127.0.0.1", ["s7Access"] = "ByAddress", ["slot"] = 2, ["enabled"] = false });
+        await CallAsync(client, "device_upsert", new() { ["name"] = "Press", ["driver"] = "Omron", ["host"] = "127.0.0.1", ["finsTransport"] = "Udp", ["enabled"] = false });
+        await CallAsync(client, "device_upsert", new() { ["name"] = "Psu", ["driver"] = "Scpi", ["host"] = "127.0.0.1", ["enabled"] = false });
+        var written = await CallAsync(client, "tag_upsert", new() { ["device"] = "Psu", ["name"] = "Sp", ["address"] = "VOLT?", ["accessType"] = "ReadAndWrite", ["writeTemplate"] = "VOLT {value:0.000}" });
+        await CallAsync(client, "device_upsert", new() { ["name"] = "Log", ["driver"] = "File", ["fileFolder"] = folder, ["fileName"] = "log.txt", ["fileFormat"] = "Text", ["enabled"] = false });
+        var extracted = await CallAsync(client, "tag_upsert", new() { ["device"] = "Log", ["name"] = "Temp", ["valueExtraction"] = "Separator", ["valueSeparator"] = "=", ["valueField"] = 2 });
+
+        Assert.True(line.GetProperty("created").GetBoolean());
+        Assert.False(written.TryGetProperty("error", out _), written.ToString());
+        Assert.False(extracted.TryGetProperty("error", out _), extracted.ToString());
+        var devices = (await StoredDevicesAsync()).ToDictionary(device => device.Name);
+        Assert.Equal(("labv3user", SnmpSecurityLevel.AuthPriv), (devices["Agent"].Username, devices["Agent"].SnmpSecurityLevel));
+        Assert.Equal(2, devices["Cpu"].Slot);
+        Assert.Equal(FinsTransport.Udp, devices["Press"].FinsTransport);
+        Assert.Equal("VOLT {value:0.000}", Assert.Single(devices["Psu"].Tags).ScpiWriteCommand);
+        Assert.Equal((FileFieldSeparator.Automatic, FileTextEncoding.Automatic), (devices["Log"].FileSeparator, devices["Log"].FileEncoding));
+        Assert.Equal(2, Assert.Single(devices["Log"].Tags).GenericField);
+        Directory.Delete(folder, recursive: true);
+    }
+
+    [Fact]
+    public async Task Device_discover_probes_a_modbus_tcp_host_the_target_names()
+    {
+        await using var plc = new ModbusDeviceStandIn();
+        plc.SetHolding(0, 1);
+        await using (var scope = _services.CreateAsyncScope())
+            await scope.ServiceProvider.GetRequiredService<IConfigRepository>().SetServerEnabledAsync(false);
+        var lifecycle = _services.GetRequiredService<IRuntimeCommunicationLifecycle>();
+        await lifecycle.StartRuntimeAsync();
+        try
+        {
+            await _host.StartAsync(new McpSettings { Enabled = true, Port = FreePort(), ServerOperateEnabled = true });
+            await using var client = await McpClient.CreateAsync(
+                new HttpClientTransport(new HttpClientTransportOptions { Endpoint = new Uri(_host.Endpoint) }));
+
+            var found = await CallAsync(client, "device_discover", new() { ["driver"] = "ModbusTcp", ["target"] = $"127.0.0.1:{plc.Port}" });
+
+            Assert.Equal(1, found.GetProperty("count").GetInt32());
+            Assert.Equal(plc.Port, found.GetProperty("devices")[0].GetProperty("port").GetInt32());
+        }
+        finally
+        {
+            await lifecycle.StopRuntimeAsync();
+        }
     }
 
     private static async Task<JsonElement> CallAsync(McpClient client, string tool, Dictionary<string, object?> arguments)

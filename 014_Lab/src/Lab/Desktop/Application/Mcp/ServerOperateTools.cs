@@ -233,6 +233,29 @@ public sealed class ServerOperateTools
 
                 options = new SiemensDiscoveryOptions(target.Trim());
                 return null;
+
+            case DriverKind.ModbusTcp:
+                if (string.IsNullOrWhiteSpace(target))
+                {
+                    return McpToolSupport.Error(
+                        "A Modbus TCP discovery probes unit 1 of a host or of every address of a block: target is required.",
+                        "Pass target = the host, host:port or an IPv4 block such as 192.168.0.0/24.");
+                }
+
+                // Port 0 leaves the port to the one target names, else the standard one.
+                options = new ModbusTcpDiscoveryOptions(target.Trim(), 0, [1]);
+                return null;
+
+            case DriverKind.ModbusRtu:
+                if (!Guid.TryParse(target?.Trim(), out var lineId))
+                {
+                    return McpToolSupport.Error(
+                        "A Modbus RTU discovery sweeps the units of one serial line: target is the line's id.",
+                        "Call serial_line_list and pass one of its ids as target.");
+                }
+
+                options = new ModbusRtuDiscoveryOptions(lineId);
+                return null;
         }
 
         // Every other driver takes an optional target; without one it searches where it can.
