@@ -194,6 +194,8 @@ public sealed class McpServerHostTests : IAsyncLifetime
 
             Assert.Equal(1, found.GetProperty("count").GetInt32());
             Assert.Equal(plc.Port, found.GetProperty("devices")[0].GetProperty("port").GetInt32());
+            var tooWide = await CallAsync(client, "device_discover", new() { ["driver"] = "ModbusTcp", ["target"] = "10.0.0.0/8" });
+            Assert.True(tooWide.TryGetProperty("error", out _));
         }
         finally
         {

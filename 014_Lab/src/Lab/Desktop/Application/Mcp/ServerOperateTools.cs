@@ -243,7 +243,19 @@ public sealed class ServerOperateTools
                 }
 
                 // Port 0 leaves the port to the one target names, else the standard one.
-                options = new ModbusTcpDiscoveryOptions(target.Trim(), 0, [1]);
+                var modbusTcp = new ModbusTcpDiscoveryOptions(target.Trim(), 0, [1]);
+                try
+                {
+                    // Checked as the page checks its scope, so a block or host the plan refuses is not scanned as nothing.
+                    ModbusTcpDiscoveryPlan.Create(modbusTcp);
+                }
+                catch (ArgumentException refusal)
+                {
+                    return McpToolSupport.Error(refusal.Message,
+                        "Pass target = the host, host:port or an IPv4 block from /24 to /32.");
+                }
+
+                options = modbusTcp;
                 return null;
 
             case DriverKind.ModbusRtu:
