@@ -16,7 +16,8 @@ namespace Opc.Ua.Edge.Translator
     /// under the Objects folder, one variable per served point, kept current from the runtime's
     /// samples, and one method per served device command; a client's write to a writable point goes
     /// to the device through the runtime. The served Logic variables and alarms hang under the
-    /// Variables and Alarms folders at their folder addresses, read from the Logic every second.
+    /// Variables and Alarms folders at their folder addresses, read from the Logic every second; a
+    /// change of the served list rebuilds what it changed.
     /// </summary>
     public class UANodeManager : CustomNodeManager2, IConnectorPublisher
     {
@@ -29,6 +30,7 @@ namespace Opc.Ua.Edge.Translator
         private readonly IOpcUaServedSetSource? _served;
         private readonly Dictionary<string, FolderState> _devices = new(StringComparer.Ordinal);
         private readonly Dictionary<string, BaseDataVariableState> _points = new(StringComparer.Ordinal);
+        private readonly Dictionary<string, (ConnectorDevice Device, string Shape)> _deviceShapes = new(StringComparer.Ordinal);
         private readonly List<(BaseDataVariableState Node, Func<(object? Value, bool Good, DateTimeOffset? At)> Read)> _logicValues = [];
         private FolderState? _root;
         private FolderState? _variablesRoot;
@@ -179,6 +181,7 @@ namespace Opc.Ua.Edge.Translator
 
                 _root.AddChild(folder);
                 _devices[device.Name] = folder;
+                _deviceShapes[device.Name] = (device, ShapeOf(served, device));
                 AddPredefinedNode(SystemContext, folder);
             }
         }
@@ -211,6 +214,7 @@ namespace Opc.Ua.Edge.Translator
 
         private void RemoveDevice(string deviceName)
         {
+            _deviceShapes.Remove(deviceName);
             if (!_devices.Remove(deviceName, out var folder))
                 return;
 
@@ -236,6 +240,13 @@ namespace Opc.Ua.Edge.Translator
                     if (_variablesRoot is null || _alarmsRoot is null)
                         return;
 
+                    // A device whose served points or commands changed is published again.
+                    foreach (var (device, shape) in _deviceShapes.Values.ToArray())
+                    {
+                        if (!string.Equals(ShapeOf(served, device), shape, StringComparison.Ordinal))
+                            PublishDevice(device);
+                    }
+
                     if (!string.Equals(served.LogicShape, _logicShape, StringComparison.Ordinal))
                     {
                         BuildLogic(served, _variablesRoot, _alarmsRoot);
@@ -256,6 +267,9 @@ namespace Opc.Ua.Edge.Translator
                 AppLog.For(LogSource.Server, "OPC UA server").Warning(exception, "The served Logic variables and alarms could not be brought up to date.");
             }
         }
+
+        private static string ShapeOf(OpcUaServedSet served, ConnectorDevice device) =>
+            served.DeviceShape(device.Name, device.Points.Select(point => point.Tag.Name), device.Description.Actions?.Keys ?? Enumerable.Empty<string>());
 
         private void BuildLogic(OpcUaServedSet served, FolderState variablesRoot, FolderState alarmsRoot)
         {
