@@ -287,10 +287,10 @@ public sealed partial class SampleContent
             ModelId = modelId,
             Name = "Pull acceptance"
         };
-        // The window checks both bounds, so the final load must sit between 25 and 45 kN. The end
-        // of the load curve falls to 0 once the crosshead passes about 11.3 mm (57.86 / 14 + 7.2),
-        // so a pull that runs too long ends outside the band.
-        evaluationDefinition.Criteria.Add(CreateCriterion(7, 542, evaluationDefinition, "Load at the end of the pull", processChannel.Id, 0, 25, 45, CriterionMode.Window, CriterionSeverity.Minor, EvaluationAnchorKind.Run, 0, 0));
+        // The point at the run's end is checked against both bounds, so the final load must sit
+        // between 25 and 45 kN. The end of the load curve falls to 0 once the crosshead passes
+        // about 11.3 mm (57.86 / 14 + 7.2), so a pull that runs too long ends outside the band.
+        evaluationDefinition.Criteria.Add(CreateCriterion(7, 542, evaluationDefinition, "Load at the end of the pull", processChannel.Id, 0, 25, 45, CriterionMode.Point, CriterionSeverity.Minor, EvaluationAnchorKind.Run, 0, 0));
         // The failure limit of 8.5 mm lies on the falling branch of the load curve, past the 7.2
         // mm peak.
         evaluationDefinition.Criteria.Add(CreateCriterion(7, 543, evaluationDefinition, "Extensometer inside its travel", processChannel1.Id, 1, null, 8.5, CriterionMode.Window, CriterionSeverity.Critical, EvaluationAnchorKind.Run, 0, 0));
