@@ -42,6 +42,17 @@ public sealed class DemoSeedingTests
                 Assert.Equal("Bottling lot 350 ml | Charging session 22 kW | Temperature Test | Tensile pull on steel 1020", first.Models);
                 Assert.True(first.Dashboards > 30, $"{first.Dashboards} dashboards");
 
+                // The seeded logic runs: actions that assign memory variables and write the rig's pull demand.
+                foreach (var name in new[] { "Walk setpoint", "Start line", "Run a demonstration pull" })
+                {
+                    var run = await logic.RunActionAsync(logic.Actions.Single(action => action.Name == name), "Test");
+                    Assert.True(run.Success, $"{name}: {run.Error}");
+                }
+                // The connections screen is stated with its lines: the system symbols are in the catalogue.
+                var connections = (await provider.GetRequiredService<IDashboardService>().GetDashboardsAsync())
+                    .Single(dashboard => dashboard.Name == "Symbol · connections and routing");
+                Assert.Equal(10, connections.ConnectionNetworks.Count);
+
                 // Seeding again restates the same rows under their fixed ids.
                 await seeder.SeedAsync(DemoSeedMode.Blank);
                 Assert.Equal(first, await CountAsync(provider));
