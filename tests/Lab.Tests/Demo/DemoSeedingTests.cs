@@ -46,6 +46,17 @@ public sealed class DemoSeedingTests
                 Assert.Contains(await provider.GetRequiredService<IProcessService>().GetSessionsAsync(),
                     session => session.Name == "Soak test" && session.State == DaqSessionState.Completed);
 
+                // The seeded logic runs: actions that assign memory variables and write the rig's pull demand.
+                foreach (var name in new[] { "Walk setpoint", "Start line", "Run a demonstration pull" })
+                {
+                    var run = await logic.RunActionAsync(logic.Actions.Single(action => action.Name == name), "Test");
+                    Assert.True(run.Success, $"{name}: {run.Error}");
+                }
+                // The connections screen is stated with its lines: the system symbols are in the catalogue.
+                var connections = (await provider.GetRequiredService<IDashboardService>().GetDashboardsAsync())
+                    .Single(dashboard => dashboard.Name == "Symbol · connections and routing");
+                Assert.Equal(10, connections.ConnectionNetworks.Count);
+
                 // Seeding again restates the same rows under their fixed ids.
                 await seeder.SeedAsync(DemoSeedMode.Blank);
                 Assert.Equal(first, await CountAsync(provider));
