@@ -163,7 +163,7 @@ namespace Lextm.SharpSnmpLib.Messaging
                     SecureMessage answer;
                     try
                     {
-                        answer = Ber.DecodeSecureMessage(datagram.Buffer, (_, _) => secure.User);
+                        answer = Ber.DecodeSecureMessage(datagram.Buffer, null, _ => secure.User);
                     }
                     catch (FormatException)
                     {
@@ -260,11 +260,12 @@ namespace Lextm.SharpSnmpLib.Messaging
         }
 
         /// <summary>
-        /// Reads an SNMPv3 message: the user its security parameters name (looked up by engine id
-        /// and user name), its digest checked and its scoped PDU decrypted as its flags say. A
-        /// message the security model refuses throws <see cref="UsmStatsException"/> (RFC 3414 3.2).
+        /// Reads an SNMPv3 message: the user its security parameters name, its digest checked and
+        /// its scoped PDU decrypted as its flags say. An agent (the authoritative engine) passes its
+        /// own engine id, which the message must name. A message the security model refuses throws
+        /// <see cref="UsmStatsException"/> (RFC 3414 3.2).
         /// </summary>
-        public static SecureMessage DecodeSecureMessage(byte[] bytes, Func<OctetString, OctetString, UsmUser?> userOf)
+        public static SecureMessage DecodeSecureMessage(byte[] bytes, OctetString? localEngineId, Func<OctetString, UsmUser?> userOf)
         {
             var message = new Reader(bytes).Enter(0x30);
             if (((Integer32)message.Data()).ToInt32() != (int)VersionCode.V3)
@@ -288,7 +289,12 @@ namespace Lextm.SharpSnmpLib.Messaging
             var (digestAt, digestLength) = parameters.Raw(0x04);
             var salt = ((OctetString)parameters.Data()).GetRaw();
             bool authenticated = (flags[0] & 1) != 0, encrypted = (flags[0] & 2) != 0;
-            var user = (userOf(engine.EngineId, name) ?? throw new UsmStatsException(UsmStatsException.UnknownUserNames, messageId, name))
+            if (localEngineId is not null && !engine.EngineId.GetRaw().AsSpan().SequenceEqual(localEngineId.GetRaw()))
+            {
+                throw new UsmStatsException(UsmStatsException.UnknownEngineIds, messageId, name);
+            }
+
+            var user = (userOf(name) ?? throw new UsmStatsException(UsmStatsException.UnknownUserNames, messageId, name))
                 .AtLevel(authenticated, encrypted);
             if (authenticated)
             {

@@ -1,10 +1,13 @@
 // Stand-in for an SNMP agent (a UPS, a PDU, a switch): answers Get, GetNext, GetBulk and Set
 // requests of SNMP v1/v2c over UDP on 127.0.0.1, from a table of object instances held in memory.
-// A request with another community gets no answer, as a real agent does.
+// A request with another community gets no answer, as a real agent does. Given an engine id and a
+// user (its keys localized to that engine, as an agent holds them), it answers SNMPv3 too: engine
+// discovery, and the usmStats report for an unknown user, a wrong digest or a failed decryption.
 using System.Net;
 using System.Net.Sockets;
 using Lextm.SharpSnmpLib;
 using Lextm.SharpSnmpLib.Messaging;
+using Lextm.SharpSnmpLib.Security;
 
 namespace SnmpAgent;
 
@@ -19,10 +22,16 @@ public sealed class SnmpAgentStandIn : IAsyncDisposable
     private readonly HashSet<ObjectIdentifier> _writable = new();
     private readonly CancellationTokenSource _stop = new();
     private readonly Task _serving;
+    private readonly OctetString? _engineId;
+    private readonly UsmUser? _user;
+    private readonly System.Diagnostics.Stopwatch _engineTime = System.Diagnostics.Stopwatch.StartNew();
 
-    public SnmpAgentStandIn(string community, IReadOnlyDictionary<string, ISnmpData> objects, IEnumerable<string>? writable = null)
+    public SnmpAgentStandIn(string community, IReadOnlyDictionary<string, ISnmpData> objects, IEnumerable<string>? writable = null,
+        OctetString? engineId = null, UsmUser? user = null)
     {
         _community = community;
+        _engineId = engineId;
+        _user = user;
         foreach (var (oid, data) in objects)
         {
             _objects[new ObjectIdentifier(oid)] = data;
@@ -66,6 +75,11 @@ public sealed class SnmpAgentStandIn : IAsyncDisposable
             }
             catch (FormatException)
             {
+                var secure = _user is null ? null : AnswerSecure(datagram.Buffer);
+                if (secure is not null)
+                {
+                    await _socket.SendAsync(secure, datagram.RemoteEndPoint).ConfigureAwait(false);
+                }
                 continue;
             }
             if (request.Community.ToString() != _community)
@@ -82,6 +96,34 @@ public sealed class SnmpAgentStandIn : IAsyncDisposable
             var bytes = Ber.EncodeMessage(request.Version, request.Community, answer);
             await _socket.SendAsync(bytes, datagram.RemoteEndPoint).ConfigureAwait(false);
         }
+    }
+
+    /// <summary>An SNMPv3 request answered at its own security level, or refused with its usmStats report.</summary>
+    private byte[]? AnswerSecure(byte[] datagram)
+    {
+        var engine = new EngineParameters(_engineId!, 1, (int)_engineTime.Elapsed.TotalSeconds);
+        SecureMessage request;
+        try
+        {
+            request = Ber.DecodeSecureMessage(datagram, _engineId, name => name.ToString() == _user!.Name.ToString() ? _user : null);
+        }
+        catch (UsmStatsException refused)
+        {
+            var report = new SnmpPdu(SnmpType.ReportPdu, 0, 0, 0, [new Variable(refused.Counter, new Counter32(1))]);
+            var nobody = new UsmUser(refused.UserName, AuthenticationProvider.None, null, PrivacyProvider.None, null);
+            return new SecureMessage(refused.MessageId, nobody, engine, report, false).ToBytes();
+        }
+        catch (FormatException)
+        {
+            return null;
+        }
+
+        SnmpPdu answer;
+        lock (_objects)
+        {
+            answer = Answer(request.Pdu());
+        }
+        return new SecureMessage(request.MessageId, request.User, engine, answer, false).ToBytes();
     }
 
     private SnmpPdu Answer(ISnmpPdu pdu)

@@ -1,9 +1,12 @@
 using System.Net;
 using System.Net.Sockets;
+using Communication;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Discovery;
+using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lextm.SharpSnmpLib;
+using Lextm.SharpSnmpLib.Security;
 using Opc.Ua.Edge.Translator.Interfaces;
 using Opc.Ua.Edge.Translator.Models;
 using Opc.Ua.Edge.Translator.ProtocolDrivers;
@@ -101,5 +104,56 @@ public class SnmpDriverTests
         var td = driver.BrowseAndGenerateTD("ups", Endpoint(((IPEndPoint)quiet.Client.LocalEndPoint!).Port, 200))!;
 
         await Assert.ThrowsAsync<TimeoutException>(() => driver.CreateAndConnectAssetAsync(td, Community, CancellationToken.None));
+    }
+
+    // The agent holds its user's keys localized to its engine (RFC 3414 A.3.2's SHA-1 key of
+    // "maplesyrup" for engine 00..02, and the first 16 octets of "privpass-aes" localized alike):
+    // the driver must localize the passphrases to the same keys or be refused.
+    private static SnmpAgentStandIn V3Agent(Dictionary<string, ISnmpData> objects) => new("unused", objects, writable: [SysName],
+        engineId: new OctetString(Convert.FromHexString("000000000000000000000002")),
+        user: new UsmUser(new OctetString("lab"), AuthenticationProvider.Sha1, Convert.FromHexString("6695febc9288e36282235fc7151f128497b38f3f"),
+            PrivacyProvider.Aes128, Convert.FromHexString("91b3be4997ce10c4303b91686170c4ed")));
+
+    private static Device V3Device(int port, string authPassword) => new()
+    {
+        Name = "ups", DriverKind = DriverKind.Snmp, Host = "127.0.0.1", Port = port, SnmpVersion = SnmpVersion.V3,
+        SnmpSecurityLevel = SnmpSecurityLevel.AuthPriv, SnmpAuthProtocol = SnmpAuthProtocol.Sha1, SnmpPrivacyProtocol = SnmpPrivacyProtocol.Aes128,
+        Username = "lab", Password = authPassword, SnmpPrivacyPassword = "privpass-aes", SnmpTimeoutMs = 1000, SnmpRetries = 0,
+    };
+
+    private static Task<IAsyncAsset> ConnectAsync(SnmpProtocolDriver driver, ThingDescription td, Device device) =>
+        driver.CreateAndConnectAssetAsync(td, CommunicationService.BuildCredentials(device)!, CancellationToken.None);
+
+    [Fact]
+    public async Task V3UserReadsWalksAndWritesWithAuthenticationAndPrivacy()
+    {
+        await using var agent = V3Agent(new() { [SysUpTime] = new TimeTicks(9), [SysName] = new OctetString("ups-3") });
+        var device = V3Device(agent.Port, "maplesyrup");
+        var driver = new SnmpProtocolDriver();
+        var td = driver.BrowseAndGenerateTD("ups", SnmpEndpoint.Build("127.0.0.1", agent.Port, device))!;
+        var asset = await ConnectAsync(driver, td, device);
+
+        var name = Tag(driver, td, SysName, "String");
+        Assert.Equal("ups-3", (await asset.ReadAsync(name, CancellationToken.None)).Value);
+        Assert.True((await asset.WriteAsync(name, "ups-4", CancellationToken.None)).Accepted);
+        Assert.Equal("ups-4", agent.ValueAt(SysName)?.ToString());
+
+        var plan = SnmpDiscoveryPlan.ForDevice(device, new SnmpDiscoveryOptions(null, Subtrees: SnmpSubtrees.System));
+        var found = new List<ProtocolDiscoveryResult>();
+        await foreach (var result in driver.DiscoverAsync(new DeviceDiscoveryRequest(DriverKind.Snmp, plan), null, CancellationToken.None))
+            found.Add(result);
+        Assert.Equal(["sysName.0", "sysUpTime.0"], Assert.Single(found).Description!.Properties!.Keys.Order());
+    }
+
+    [Fact]
+    public async Task V3WrongPassphraseIsRefusedWithTheAgentsReport()
+    {
+        await using var agent = V3Agent(new() { [SysUpTime] = new TimeTicks(9) });
+        var device = V3Device(agent.Port, "maplesyrop");
+        var driver = new SnmpProtocolDriver();
+        var td = driver.BrowseAndGenerateTD("ups", SnmpEndpoint.Build("127.0.0.1", agent.Port, device))!;
+
+        var refusal = await Assert.ThrowsAsync<InvalidOperationException>(() => ConnectAsync(driver, td, device));
+        Assert.Contains("usmStatsWrongDigests", refusal.Message);
     }
 }
