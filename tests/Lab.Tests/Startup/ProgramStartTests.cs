@@ -1,5 +1,6 @@
 using System.Net;
 using System.Reflection;
+using System.Runtime.Loader;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
@@ -9,7 +10,11 @@ using Lab.Desktop.Application.Mcp;
 using Lab.Desktop.Application.Workers;
 using Lab.Desktop.Database;
 using Lab.Desktop.Application.EdgeRuntime.Drivers;
+using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Features.Settings.Abstractions;
+using Lab.Desktop.Domain.Repository;
+using ModelContextProtocol.Client;
+using ModelContextProtocol.Protocol;
 using LauncherApp = Lab.Desktop.Launcher.App;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -70,9 +75,38 @@ public class ProgramStartTests
             Assert.True(agent.IsRunning);
             Assert.Equal($"http://127.0.0.1:{ports["GANTERLAB_MCP_PORT"]}/mcp", agent.Endpoint);
 
+            // The agent is offered the station's own help.
+            await using (var client = await McpClient.CreateAsync(
+                new HttpClientTransport(new HttpClientTransportOptions { Endpoint = new Uri(agent.Endpoint) })))
+            {
+                var tools = (await client.ListToolsAsync()).Select(tool => tool.Name).ToList();
+                Assert.Contains("help_read", tools);
+                var found = await client.CallToolAsync("help_search", new Dictionary<string, object?> { ["query"] = "connector" });
+                Assert.Contains("\"slug\":\"connector\"", Assert.IsType<TextContentBlock>(found.Content[0]).Text);
+            }
+
+            // The declared ports are in force for this launch only: none of them is stored.
+            Assert.Equal(ports["GANTERLAB_OPCUA_PORT"], services.GetRequiredService<IServerConfiguration>().Port);
+            await using (var scope = services.CreateAsyncScope())
+            {
+                var stored = scope.ServiceProvider;
+                Assert.NotEqual(ports["GANTERLAB_WEB_PORT"], (await stored.GetRequiredService<IWebAccessSettingsRepository>().GetAsync()).WebPort);
+                Assert.NotEqual(ports["GANTERLAB_MCP_PORT"], (await stored.GetRequiredService<IMcpSettingsRepository>().GetAsync()).Port);
+                Assert.NotEqual(ports["GANTERLAB_OPCUA_PORT"], (await stored.GetRequiredService<IConfigRepository>().GetServerConfigurationAsync()).Port);
+                Assert.NotEqual(ports["GANTERLAB_MODBUS_PORT"], (await stored.GetRequiredService<IModbusServerRepository>().GetAsync()).Port);
+                Assert.NotEqual(ports["GANTERLAB_MQTT_PORT"], (await stored.GetRequiredService<IStationBrokerRepository>().GetAsync()).Port);
+            }
+
             var worker = services.GetRequiredService<ConnectorWorker>();
             Assert.Equal(DriverOrigin.BuiltIn, worker.FindProtocolDriver("simulated")?.Origin);
             Assert.All(BundledSchemes, scheme => Assert.Equal(DriverOrigin.Bundled, worker.FindProtocolDriver(scheme)?.Origin));
+            // Each driver's own package libraries resolve from its folder in drivers/.
+            foreach (var (scheme, library) in new[] { ("database", "Npgsql"), ("database", "MySqlConnector"),
+                         ("database", "Microsoft.Data.SqlClient"), ("mqtt", "Google.Protobuf"), ("matter", "Makaretu.Dns.Multicast") })
+            {
+                var driver = worker.FindProtocolDriver(scheme)!.Value.Item1;
+                Assert.NotNull(AssemblyLoadContext.GetLoadContext(driver.GetType().Assembly)!.LoadFromAssemblyName(new AssemblyName(library)));
+            }
 
             Assert.True(await Dispatcher.UIThread.InvokeAsync(() => desktop.TryShutdown()));
             Assert.True(ui.Join(TimeSpan.FromSeconds(60)), "the program did not stop");
