@@ -11,7 +11,9 @@ using Microsoft.Extensions.DependencyInjection;
 
 namespace Lab.Tests.Logic;
 
-/// <summary>The agent's Logic tools as the endpoint creates them, from the station's own container.</summary>
+/// <summary>The agent's Logic tools as the endpoint creates them, from the station's own container; alone, as the
+/// first script of the process meets the evaluator's time limit.</summary>
+[Collection(ProgramStartCollection.Name)]
 public sealed class LogicToolsTests
 {
     [Fact]
