@@ -66,6 +66,9 @@ internal sealed class ModbusServerService : IModbusServerService, IRuntimeModbus
 
     private volatile bool loaded;
 
+    /// <summary>The port declared for this launch (never stored), in force until a port is set.</summary>
+    private int? declaredPort;
+
     // Whether the listener should exist, separate from whether one does.
     private volatile bool runtimeWanted;
 
@@ -270,9 +273,10 @@ internal sealed class ModbusServerService : IModbusServerService, IRuntimeModbus
         try
         {
             ModbusServer server = await this.ReadServerAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-            // The port is declared for this launch only and never saved; the row read from the
-            // store is applied with it and the server marked loaded, so it also works as a reload.
-            server.Port = port;
+            // The port is declared for this launch only and never saved; each row read from the
+            // store is applied with it (until a port is set), and the server marked loaded, so it
+            // also works as a reload.
+            this.declaredPort = port;
 
             // The listener is not restarted here; a running listener keeps its old port until the
             // next start.
@@ -538,6 +542,7 @@ internal sealed class ModbusServerService : IModbusServerService, IRuntimeModbus
         // because the server's own listener holds it.
         if (server.Port == port)
         {
+            this.declaredPort = null;
             this.Apply(server);
             return;
         }
@@ -550,6 +555,7 @@ internal sealed class ModbusServerService : IModbusServerService, IRuntimeModbus
 
         server.Port = port;
         await this.SaveServerAsync(server, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+        this.declaredPort = null;
         this.Apply(server);
         this.diagnostics.LogConfigurationChange("moved to port " + port.ToString(CultureInfo.InvariantCulture));
         // StartAsync is handed the new port while the old one may still be bound, so the listener
@@ -614,6 +620,7 @@ internal sealed class ModbusServerService : IModbusServerService, IRuntimeModbus
     /// </summary>
     private void Apply(ModbusServer server)
     {
+        server.Port = this.declaredPort ?? server.Port;
         this.current = server;
         this.listener.Map = RegisterPointMap.FromEntries(server.Entries);
     }
