@@ -1,3 +1,6 @@
+using Communication;
+using Lab.Desktop.Application.Presentation.Connector;
+using Lab.Desktop.Application.Services.Communication;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
@@ -10,7 +13,7 @@ namespace Lab.Tests.Startup;
 public class CommunicationServiceTests
 {
     [Fact]
-    public async Task A_stored_simulated_device_is_onboarded_at_start_and_its_tag_carries_the_runtime_readings()
+    public async Task A_stored_simulated_device_is_onboarded_at_start_and_its_tag_carries_the_runtime_readings_and_it_is_rated_online()
     {
         await using var station = await StationHost.StartAsync(builtInSimulated: true);
         var device = new Device { Name = "Oven", DriverKind = DriverKind.Simulated, Enabled = true, PollingIntervalMs = 100 };
@@ -37,6 +40,9 @@ public class CommunicationServiceTests
             Assert.IsType<float>(tag.Value);
             Assert.True(tag.Good);
             Assert.True(communication.IsDeviceConnected(tag.Device));
+            var health = (ConnectionHealthMonitor)station.Services.GetRequiredService<IConnectionHealthService>();
+            health.RefreshHealth();
+            Assert.Equal(ConnectionHealth.Online, Assert.Single(health.Devices).Health);
         }
         finally
         {

@@ -1,7 +1,5 @@
 using System.Net;
 using System.Net.Sockets;
-using Communication;
-using Lab.Desktop.Application.Presentation.Connector;
 using Lab.Desktop.Application.Services.Communication;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Components.Communication.Entities;
@@ -18,47 +16,10 @@ using EdgeRuntime.Serving.OpcUaServedList;
 
 namespace Lab.Tests.Startup;
 
-/// <summary>The station's own OPC UA server and the connection health, as the program registers and starts them.</summary>
+/// <summary>The station's own OPC UA server, as the program registers and starts it.</summary>
 [Collection(ProgramStartCollection.Name)]
 public class StationServersTests
 {
-    [Fact]
-    public async Task A_device_whose_tags_deliver_is_online_and_a_partial_device_is_the_one_the_summary_names()
-    {
-        await using var station = await StationHost.StartAsync(builtInSimulated: true);
-        var device = new Device { Name = "Oven", DriverKind = DriverKind.Simulated, Enabled = true, PollingIntervalMs = 100 };
-        device.Tags.Add(new Tag { Name = "Temperature", OpcUaType = OpcUaDataType.Float, SignalKind = SimulatedSignalKind.Sine, Enabled = true });
-        using (var scope = station.Services.CreateScope())
-        {
-            var store = scope.ServiceProvider.GetRequiredService<IConfigRepository>();
-            await store.SetServerEnabledAsync(false);
-            await store.AddDeviceAsync(device);
-        }
-
-        var lifecycle = station.Services.GetRequiredService<IRuntimeCommunicationLifecycle>();
-        var health = (ConnectionHealthMonitor)station.Services.GetRequiredService<IConnectionHealthService>();
-        await lifecycle.StartRuntimeAsync();
-        try
-        {
-            for (var attempt = 0; attempt < 100 && health.Devices.FirstOrDefault()?.Health != ConnectionHealth.Online; attempt++)
-            {
-                await Task.Delay(100);
-                health.RefreshHealth();
-            }
-
-            Assert.Equal(ConnectionHealth.Online, Assert.Single(health.Devices).Health);
-            Assert.Equal(ConnectionHealth.Online, health.Connector.Health);
-        }
-        finally
-        {
-            await lifecycle.StopRuntimeAsync();
-        }
-
-        var partial = new DeviceHealth(Guid.NewGuid(), "Press", ConnectionHealth.Partial);
-        var summary = ConnectorHealthSummary.Of([new DeviceHealth(device.Id, "Oven", ConnectionHealth.Online), partial], true);
-        Assert.Equal((ConnectionHealth.Partial, partial), (summary.Health, summary.Worst));
-    }
-
     [Fact]
     public async Task Server_stop_and_start_stick_across_a_restart_and_the_certificate_is_kept()
     {

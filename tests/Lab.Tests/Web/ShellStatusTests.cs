@@ -41,7 +41,7 @@ public class ShellStatusTests
     [InlineData(true, ConnectionHealth.Partial, "Press 4 is unstable")]
     public void Health_line_names_a_stopped_connector_or_its_worst_device(bool running, ConnectionHealth health, string expected)
     {
-        var summary = new ConnectorHealthSummary(health, new DeviceHealth(Guid.NewGuid(), "Press 4", health), running);
+        var summary = ConnectorHealthSummary.Of([new DeviceHealth(Guid.NewGuid(), "Oven", ConnectionHealth.Online), new DeviceHealth(Guid.NewGuid(), "Press 4", health)], running);
 
         Assert.Equal(expected, ConnectorHealthLine.Text(summary, Text<ShellStrings>()));
     }
