@@ -192,6 +192,30 @@ public sealed class ProcessWorkspaceTests : IAsyncLifetime
         Assert.Equal(18, sample.Productivity.Summary.Outcomes.Ok);
     }
 
+    [Fact]
+    public async Task The_units_overview_draws_each_unit_card_as_a_button_that_opens_its_node()
+    {
+        var model = (await _workspace.CreateModelAsync(null, null))!.Model;
+        await _workspace.AddUnitAsync(model);
+        var operate = Assert.Single(Below(_workspace.FindModelNode(model.Id)!), node => node.Kind == ProcessNodeKind.OperateFolder);
+        await using var renderer = new Microsoft.AspNetCore.Components.Web.HtmlRenderer(
+            new PageServices(Services, _workspace), Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance);
+
+        var html = await renderer.Dispatcher.InvokeAsync(async () => (await renderer.RenderComponentAsync<Lab.Desktop.Web.Components.Process.UnitsOverviewPanel>(
+            Microsoft.AspNetCore.Components.ParameterView.FromDictionary(new Dictionary<string, object?> { ["Folder"] = operate }))).ToHtmlString());
+
+        // A click handler is wired, not written out as a plain "@onclick" attribute the browser ignores.
+        Assert.Contains("as-overview-open", html);
+        Assert.DoesNotContain("@onclick", html);
+    }
+
+    /// <summary>The page's services: the workspace the launcher registers, the rest from the station's container.</summary>
+    private sealed class PageServices(IServiceProvider station, ProcessWorkspaceState workspace) : IServiceProvider
+    {
+        public object? GetService(Type serviceType) =>
+            serviceType == typeof(ProcessWorkspaceState) ? workspace : station.GetService(serviceType);
+    }
+
     /// <summary>The action feed the launcher supplies, recording what is reported.</summary>
     internal sealed class RecordingFeed : IActionFeed
     {
