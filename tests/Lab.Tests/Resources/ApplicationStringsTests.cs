@@ -87,6 +87,27 @@ public sealed class ApplicationStringsTests
 
         Assert.Empty(missing.Distinct());
     }
+
+    /// <summary>
+    /// The dashboard components read their feedback and notices at run time through their own <c>Say</c>/<c>Text</c>
+    /// helpers over the dashboard words: every key such a call names, directly or as one of its choices, has an entry.
+    /// </summary>
+    [Fact]
+    public void Every_key_a_dashboard_component_says_at_run_time_has_an_entry()
+    {
+        var root = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(root, "Lab.sln"))) root = Path.GetDirectoryName(root)!;
+        var words = new ResourceManager(typeof(DashboardStrings));
+        var calls = Directory.EnumerateFiles(Path.Combine(root, "014_Lab", "src"), "*.cs", SearchOption.AllDirectories)
+            .Where(f => f.Contains("Dashboard", StringComparison.Ordinal))
+            .SelectMany(f => Regex.Matches(File.ReadAllText(f), @"(?<![\w.])(?:Say|Text)\((?>[^()]+|\((?<d>)|\)(?<-d>))*(?(d)(?!))\)"))
+            .ToList();
+        var keys = calls.SelectMany(call => Regex.Matches(call.Value, @"""([A-Z]\w*_\w+)""").Select(m => m.Groups[1].Value)).Distinct().ToList();
+
+        Assert.True(keys.Count > 150, $"only {keys.Count} keys found: the scan no longer finds the calls");
+        Assert.Empty(keys.Where(key => words.GetString(key, System.Globalization.CultureInfo.InvariantCulture) is null));
+    }
+
     [Theory]
     [InlineData(typeof(DashboardStrings), "Refusal_", typeof(Lab.Desktop.Application.Services.Dashboard.DashboardRefusalReason))]
     [InlineData(typeof(ProcessStrings), "Refusal_", typeof(Lab.Desktop.Domain.Features.Process.Primitives.ProcedureRefusalReason))]

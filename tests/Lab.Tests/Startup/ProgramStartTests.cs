@@ -9,6 +9,9 @@ using Lab.Desktop.Application.Mcp;
 using Lab.Desktop.Application.Workers;
 using Lab.Desktop.Database;
 using Lab.Desktop.Application.EdgeRuntime.Drivers;
+using Lab.Desktop.Domain.Features.Dashboard.Abstractions;
+using Lab.Desktop.Domain.Features.Dashboard.Definitions;
+using Lab.Desktop.Domain.Features.LocalUsers.Abstractions;
 using Lab.Desktop.Domain.Features.Settings.Abstractions;
 using LauncherApp = Lab.Desktop.Launcher.App;
 using Microsoft.Extensions.DependencyInjection;
@@ -38,7 +41,7 @@ public class ProgramStartTests
         var drivers = LayDrivers();
         try
         {
-            await RecordAnEarlierSessionAsync();
+            var screen = await RecordAnEarlierSessionAsync();
 
             // A test before this one may have touched Avalonia's UI dispatcher with no platform; the program's
             // own start needs a fresh one (Avalonia's hook for tests).
@@ -56,12 +59,16 @@ public class ProgramStartTests
             // The home page and the Connector page, the stylesheet they link and the chart script.
             foreach (var page in new[] { "/", "/connector" })
             {
-                using var response = await http.GetAsync(page);
-                var html = await response.Content.ReadAsStringAsync();
-                Assert.True(response.StatusCode == HttpStatusCode.OK, $"{page}: {(int)response.StatusCode} {html[..Math.Min(400, html.Length)]}");
+                var html = await PageAsync(http, page);
                 Assert.Contains("<h1", html);
                 Assert.Contains("/css/base.css", html);
             }
+            // Every @onclick is an event handler, not an attribute written into the page; the editor's link opens a screen.
+            foreach (var page in new[] { "/events", "/validation", $"/d/{screen:D}?edit=1" })
+                Assert.DoesNotContain("@onclick", await PageAsync(http, page));
+            // Once a user exists, a guarded page offers the sign-in roster with that user.
+            await services.GetRequiredService<ILocalUserService>().EnsureMasterAdminAsync("Administrator");
+            Assert.Contains("Administrator", await PageAsync(http, "/settings"));
             Assert.Contains("--", await http.GetStringAsync("css/base.css"));
             Assert.Contains("fentatiaChart", await http.GetStringAsync("js/fentatia-echarts.js"));
 
@@ -90,9 +97,9 @@ public class ProgramStartTests
 
     /// <summary>
     /// What an operator did in an earlier session, stored where the program stores it: the terms accepted in the
-    /// acceptance dialog, the welcome page closed, and agent access turned on.
+    /// acceptance dialog, the welcome page closed, agent access turned on and a screen saved; returns the screen's id.
     /// </summary>
-    private static async Task RecordAnEarlierSessionAsync()
+    private static async Task<Guid> RecordAnEarlierSessionAsync()
     {
         using var host = ProgramStartCollection.BuildAppHost();
         await host.Services.MigrateConfigDatabaseAsync();
@@ -106,6 +113,17 @@ public class ProgramStartTests
         var agentAccess = host.Services.GetRequiredService<IMcpSettingsService>();
         await agentAccess.InitializeAsync();
         await agentAccess.UpdateAsync(enabled: true);
+        var screen = new DashboardDefinition { Name = "Try A" };
+        await host.Services.GetRequiredService<IDashboardService>().SaveDashboardAsync(screen);
+        return screen.Id;
+    }
+
+    private static async Task<string> PageAsync(HttpClient http, string page)
+    {
+        using var response = await http.GetAsync(page);
+        var html = await response.Content.ReadAsStringAsync();
+        Assert.True(response.StatusCode == HttpStatusCode.OK, $"{page}: {(int)response.StatusCode} {html[..Math.Min(400, html.Length)]}");
+        return html;
     }
 
     /// <summary>Waits until the start-up has shown the main window.</summary>
