@@ -1,6 +1,7 @@
 using Lab.Desktop.Application.Services.Demo;
 using Lab.Desktop.Database;
 using Lab.Desktop.Database.History;
+using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Dashboard.Abstractions;
 using Lab.Desktop.Domain.Features.Process.Abstractions;
 using Lab.Desktop.Domain.Features.Process.Primitives;
@@ -42,6 +43,10 @@ public sealed class DemoSeedingTests
                 Assert.True(first.Variables > 80 && first.Alarms >= 10, $"{first.Variables} variables, {first.Alarms} alarms");
                 Assert.Equal("Bottling lot 350 ml | Charging session 22 kW | Temperature Test | Tensile pull on steel 1020", first.Models);
                 Assert.True(first.Dashboards > 30, $"{first.Dashboards} dashboards");
+                // Every simulated tag follows a signal its type takes, so the Simulated driver refuses none.
+                await using (var scope = provider.CreateAsyncScope())
+                    Assert.All((await scope.ServiceProvider.GetRequiredService<IConfigRepository>().GetDevicesAsync()).SelectMany(device => device.Tags),
+                        tag => Assert.True(tag.SignalKind is not { } kind || SimulatedSignalKindCompatibility.IsCompatible(kind, tag.OpcUaType), tag.Name));
                 // The soak test's sample run is recorded and ended.
                 Assert.Contains(await provider.GetRequiredService<IProcessService>().GetSessionsAsync(),
                     session => session.Name == "Soak test" && session.State == DaqSessionState.Completed);

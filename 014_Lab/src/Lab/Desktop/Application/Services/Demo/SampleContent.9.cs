@@ -42,7 +42,7 @@ public sealed partial class SampleContent
             109, "Mode", OpcUaDataType.Int32, SimulatedSignalKind.SetpointHold,
             address: "/Mode?default=1", access: TagAccessType.ReadAndWrite));
         controller.Tags.Add(CreateTag(
-            110, "Status", OpcUaDataType.String, SimulatedSignalKind.Counter));
+            110, "Status", OpcUaDataType.String, SimulatedSignalKind.EnumString));
 
         // BottlingLine and HeatTreat use the same 500 ms update rate as the controller; Utilities
         // uses 1000 ms.
