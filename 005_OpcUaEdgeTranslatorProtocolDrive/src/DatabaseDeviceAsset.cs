@@ -1071,6 +1071,6 @@ internal sealed class DatabaseDeviceAsset : IAsyncAsset, IAssetReadDiagnostics, 
     {
         DatabaseKind.Sqlite => _endpoint.File!,
         DatabaseKind.Odbc => _endpoint.Odbc!,
-        _ => $"{_endpoint.Server}{(_endpoint.Instance.Length > 0 ? "\\" + _endpoint.Instance : string.Empty)}:{_endpoint.EffectivePort}/{_endpoint.Database}",
+        _ => $"{_endpoint.Server}{(_endpoint.Instance is { Length: > 0 } ? "\\" + _endpoint.Instance : string.Empty)}:{_endpoint.EffectivePort}/{_endpoint.Database}",
     };
 }

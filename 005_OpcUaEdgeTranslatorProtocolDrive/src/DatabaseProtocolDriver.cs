@@ -228,7 +228,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
             // port 0 also yields null. Every other server is dialled on its EffectivePort.
             return endpoint is null || !DatabaseEndpoint.IsServer(endpoint.Kind) ||
                    // A named instance without a port has no fixed port to dial.
-                   (endpoint.Kind == DatabaseKind.SqlServer && endpoint.Port == 0 && endpoint.Instance.Length > 0)
+                   (endpoint.Kind == DatabaseKind.SqlServer && endpoint.Port == 0 && endpoint.Instance is { Length: > 0 })
                 ? null
                 : new DnsEndPoint(endpoint.Server, endpoint.EffectivePort);
         }

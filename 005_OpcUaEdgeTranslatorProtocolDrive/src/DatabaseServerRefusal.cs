@@ -95,14 +95,14 @@ internal sealed record DatabaseServerRefusal(EquipmentSettingFinding Finding, st
     {
         // The default instance's name is used only in the text and values; it does not make the
         // endpoint browsered.
-        string instance = endpoint.Instance.Length > 0
+        string instance = endpoint.Instance is { Length: > 0 }
             ? endpoint.Instance
             : DefaultInstance;
 
         // The browser is asked only when an instance is named and no port is given; with a port,
         // or the default instance, the client goes straight to TCP, so error 26 does not apply
         // there.
-        bool browsered = endpoint.Port == 0 && endpoint.Instance.Length > 0;
+        bool browsered = endpoint.Port == 0 && endpoint.Instance is { Length: > 0 };
 
         // Error 26 takes precedence: on a browsered endpoint a refused port is never reported as
         // TCP/IP, since the port knocked at is not the one the instance uses.
