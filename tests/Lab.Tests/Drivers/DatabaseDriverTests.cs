@@ -98,17 +98,21 @@ public class DatabaseDriverTests
         Assert.Equal(Level, JObject.FromObject(point.Value.Forms![0]).Value<string>("href"));
     }
 
-    [Fact]
-    public async Task UnreachableServerRefusesTheConnection()
+    [Theory]
+    [InlineData("postgresql")]
+    [InlineData("sqlserver")]
+    public async Task UnreachableServerRefusesTheConnection(string kind)
     {
         var closed = new TcpListener(IPAddress.Loopback, 0);
         closed.Start();
         var port = ((IPEndPoint)closed.LocalEndpoint).Port;
         closed.Stop();
         var driver = new DatabaseProtocolDriver();
-        var td = Describe(driver, $"database://postgresql?server=127.0.0.1&port={port}&database=plant", Level);
+        var td = Describe(driver, $"database://{kind}?server=127.0.0.1&port={port}&database=plant", Level);
 
-        await Assert.ThrowsAnyAsync<Exception>(() =>
+        Assert.Equal(port, driver.DialedTcpEndpoint(td)!.Port);
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
             driver.CreateAndConnectAssetAsync(td, new AssetCredentials("station", "secret", string.Empty), CancellationToken.None));
+        Assert.Single(driver.RefusedSettingsOf("plant")!);
     }
 }
