@@ -384,8 +384,9 @@ internal sealed class MqttBrokerSession : IAsyncDisposable
 		lock (_gate) running = _running;
 		if (running is not null)
 		{
+			// A connect cut short by the stop ends in whatever the client makes of it (a cancellation, a closed channel).
 			try { await running.ConfigureAwait(false); }
-			catch (OperationCanceledException) { }
+			catch (Exception) when (_stop.IsCancellationRequested) { }
 		}
 
 		await DisconnectCleanlyAsync().ConfigureAwait(false);
@@ -509,6 +510,10 @@ internal sealed class MqttBrokerSession : IAsyncDisposable
 
 		ready.TrySetResult();
 		AppLog.For(LogSource.Connector, "MQTT").Information("Connected to the broker at {Broker}", Settings.Authority);
+		// A will given while this connect was under way found no connection to make again: this one is.
+		bool withoutWill;
+		lock (_gate) withoutWill = _willSource is { } source && !ReferenceEquals(will?.Owner, source.Owner);
+		if (withoutWill) Reconnect();
 		return null;
 
 		MqttClientConnectResultCode Refuse(MqttClientConnectResultCode code)

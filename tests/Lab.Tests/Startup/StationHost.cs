@@ -37,8 +37,8 @@ internal sealed class StationHost : IAsyncDisposable
     public DatabaseHost.TestPaths Paths { get; }
     public IServiceProvider Services => Host.Services;
 
-    public static Task<StationHost> StartAsync(bool web = false, bool builtInSimulated = false) =>
-        StartAsync(new DatabaseHost.TestPaths(Path.Combine(Path.GetTempPath(), "lab-station-" + Guid.NewGuid().ToString("N"))), web, builtInSimulated);
+    public static Task<StationHost> StartAsync(bool web = false, bool builtInSimulated = false, IProtocolDriver? builtInDriver = null) =>
+        StartAsync(new DatabaseHost.TestPaths(Path.Combine(Path.GetTempPath(), "lab-station-" + Guid.NewGuid().ToString("N"))), web, builtInSimulated, builtInDriver);
 
     /// <summary>
     /// Shuts this station down but keeps its data root, and starts the station again over it, as the program's next
@@ -48,10 +48,10 @@ internal sealed class StationHost : IAsyncDisposable
     {
         _ownsDataRoot = false;
         await DisposeAsync();
-        return await StartAsync(Paths, web, builtInSimulated);
+        return await StartAsync(Paths, web, builtInSimulated, null);
     }
 
-    private static async Task<StationHost> StartAsync(DatabaseHost.TestPaths paths, bool web, bool builtInSimulated)
+    private static async Task<StationHost> StartAsync(DatabaseHost.TestPaths paths, bool web, bool builtInSimulated, IProtocolDriver? builtInDriver)
     {
         LeaveDataRoot();
         IServiceCollection? registered = null;
@@ -74,6 +74,8 @@ internal sealed class StationHost : IAsyncDisposable
                 services.AddSingleton<IShellNavigator, ShellNavigator>();
                 if (builtInSimulated)
                     services.AddSingleton<IProtocolDriver, SimulatedProtocolDriver>();
+                if (builtInDriver is not null)
+                    services.AddSingleton(builtInDriver);
                 registered = services;
             })
             .Build();

@@ -1,7 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
+using App.Mqtt;
 using Lab.Desktop.Application.Services.Communication;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
+using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
@@ -12,6 +14,7 @@ using Lab.Desktop.Domain.Repository;
 using Microsoft.Extensions.DependencyInjection;
 using Opc.Ua;
 using Opc.Ua.Client;
+using Opc.Ua.Edge.Translator.ProtocolDrivers;
 using EdgeRuntime.Serving.OpcUaServedList;
 
 namespace Lab.Tests.Startup;
@@ -113,12 +116,69 @@ public class StationServersTests
         }
     }
 
-    private static async Task<int> UseFreePortAsync(StationHost station)
+    [Fact]
+    public async Task A_broker_switched_to_sparkplug_b_gets_the_station_edge_node_birth()
+    {
+        await using var peer = new StationBrokerHost(new BrokerLog());
+        await peer.StartOnPortAsync(FreePort());
+        var driver = new MqttProtocolDriver();
+        await using var station = await StationHost.StartAsync(builtInSimulated: true, builtInDriver: driver);
+        var device = new Device { Name = "Oven", DriverKind = DriverKind.Simulated, Enabled = true, PollingIntervalMs = 100 };
+        var tag = new Tag { Name = "Temperature", OpcUaType = OpcUaDataType.Float, SignalKind = SimulatedSignalKind.Sine, Enabled = true };
+        device.Tags.Add(tag);
+        var broker = new MqttBroker { Name = "Peer", Host = "127.0.0.1", Port = peer.BoundPort!.Value };
+        using (var scope = station.Services.CreateScope())
+        {
+            var store = scope.ServiceProvider.GetRequiredService<IConfigRepository>();
+            await store.SetServerEnabledAsync(false);
+            await store.AddDeviceAsync(device);
+            await store.AddMqttBrokerAsync(broker);
+        }
+        var lifecycle = station.Services.GetRequiredService<IRuntimeCommunicationLifecycle>();
+        await lifecycle.StartRuntimeAsync();
+        var publication = station.Services.GetRequiredService<IMqttPublicationService>();
+        await publication.LoadAsync();
+        await publication.AddEntryAsync(new MqttPublishEntry { BrokerId = broker.Id, SourceTagId = tag.Id, Topic = "lab/oven/temperature" });
+        using var listener = driver.HoldForPublishing(
+            MqttEndpoint.Create(Guid.NewGuid(), "127.0.0.1", peer.BoundPort.Value, false, "lab-tests", 60, MqttDeviceMode.Plain).ToString(), null);
+        var plain = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var birth = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        await listener.ListenAsync(["lab/#", "spBv1.0/#"], message =>
+        {
+            if (message.Topic.StartsWith("lab/", StringComparison.Ordinal)) plain.TrySetResult();
+            else if (message.Topic.Contains("/NBIRTH/", StringComparison.Ordinal)) birth.TrySetResult(message.Topic);
+        }, CancellationToken.None);
+        var mqtt = station.Services.GetRequiredService<IRuntimeMqttPublicationLifecycle>();
+        await mqtt.StartRuntimeAsync();
+        try
+        {
+            await plain.Task.WaitAsync(TimeSpan.FromSeconds(15));
+            broker.PublishFormat = MqttPublishFormat.SparkplugB;
+            broker.SparkplugGroupId = "Lab";
+            using (var scope = station.Services.CreateScope())
+                await scope.ServiceProvider.GetRequiredService<IConfigRepository>().UpdateMqttBrokerAsync(broker);
+
+            Assert.StartsWith("spBv1.0/Lab/NBIRTH/", await birth.Task.WaitAsync(TimeSpan.FromSeconds(15)));
+        }
+        finally
+        {
+            await mqtt.StopRuntimeAsync();
+            await lifecycle.StopRuntimeAsync();
+        }
+    }
+
+    private static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
         var port = ((IPEndPoint)probe.LocalEndpoint).Port;
         probe.Stop();
+        return port;
+    }
+
+    private static async Task<int> UseFreePortAsync(StationHost station)
+    {
+        var port = FreePort();
         var server = station.Services.GetRequiredService<IServerConfiguration>();
         await server.LoadAsync();
         await server.UpdateAsync(port, server.ApplicationName, server.NetworkName, ServerAuthMode.Anonymous, string.Empty, string.Empty);
