@@ -209,17 +209,7 @@ public partial class Logic
         // The commit trims the name. The same trimmed text is sent, applied to State and kept as
         // the form baseline.
         string normalized = newName.Trim();
-        int updated;
-        try
-        {
-            updated = await ConfigurationRenames.RenameAsync(ConfigurationRenameKind.Variable, selected.Id, normalized);
-        }
-        catch (ConfigurationNameException caught)
-        {
-            // A refused name (blank, too long, taken) is said in the feed instead of failing the page.
-            Report(caught, isError: true);
-            return;
-        }
+        int updated = await ConfigurationRenames.RenameAsync(ConfigurationRenameKind.Variable, selected.Id, normalized);
         // Falls back to the pre-rename copy when the registry no longer lists the id, so State
         // always receives a definition.
         var refreshed = ((ILogicVariableRegistry)State.Runtime).Variables.FirstOrDefault(variable => variable.Id == selected.Id) ?? selected;
@@ -256,17 +246,7 @@ public partial class Logic
             throw new InvalidOperationException(reason);
         AlarmDefinition selected = _selectedAlarm ?? throw new InvalidOperationException(L["Rename_NothingSelected"]);
         string normalized = newName.Trim();
-        int updated;
-        try
-        {
-            updated = await ConfigurationRenames.RenameAsync(ConfigurationRenameKind.Alarm, selected.Id, normalized);
-        }
-        catch (ConfigurationNameException caught)
-        {
-            // A refused name (blank, too long, taken) is said in the feed instead of failing the page.
-            Report(caught, isError: true);
-            return;
-        }
+        int updated = await ConfigurationRenames.RenameAsync(ConfigurationRenameKind.Alarm, selected.Id, normalized);
         // Falls back to the pre-rename copy when the registry no longer lists the id.
         var refreshed = ((ILogicAlarmRegistry)State.Runtime).Alarms.FirstOrDefault(alarm => alarm.Id == selected.Id) ?? selected;
         State.ApplyRenamedAlarm(refreshed);
