@@ -28,6 +28,7 @@ public sealed class MatterNodeStandIn : IAsyncDisposable
     private readonly Task _serving;
     private readonly Peer _peer;
     private readonly UnsecureSession _unsecured;
+    private readonly HashSet<(ushort, uint)> _received = new();
     private SecureSession? _secure;
     private Handshake? _handshake;
 
@@ -106,6 +107,12 @@ public sealed class MatterNodeStandIn : IAsyncDisposable
 
         var message = session.Decode(datagram);
         var payload = message.MessagePayload;
+        // A retransmitted message (a counter its session already brought) is dropped, as a device drops duplicates.
+        if (!_received.Add((header.SessionID, message.MessageCounter)))
+        {
+            return;
+        }
+
         if (payload.ProtocolId == 0 && payload.OpCode == ProtocolOpCode.Acknowledgement)
         {
             return;

@@ -22,6 +22,7 @@ namespace Lab.Tests.Process;
 /// The run state machine of the process service as the program builds it, in the station's container over its SQLite
 /// databases, with the station's communication running a simulated rig.
 /// </summary>
+[Collection(StationRuntimeCollection.Name)]
 public sealed class ProcessRunTests
 {
     [Fact]

@@ -10,6 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace Lab.Tests.Startup;
 
 /// <summary>The station's communication host as the program registers and starts it.</summary>
+[Collection(StationRuntimeCollection.Name)]
 public class CommunicationServiceTests
 {
     [Fact]

@@ -74,3 +74,13 @@ public sealed class ProgramStartCollection
         return port;
     }
 }
+
+/// <summary>
+/// The tests that start a station runtime of their own run one after another: the connector host publishes its runtime
+/// process-wide (<c>InProcessGateway</c>) and clears it on stop, and the communication service reads device states there.
+/// </summary>
+[CollectionDefinition(Name)]
+public sealed class StationRuntimeCollection
+{
+    public const string Name = "Station runtime";
+}
