@@ -185,7 +185,7 @@ internal sealed class DashboardService(
         var presentIds = target.Components.Select(component => component.Id).ToHashSet();
         var attachedIds = stored.ConnectionNetworks
             .SelectMany(network => network.Nodes)
-            .Where(node => node.Kind == DashboardConnectionNodeKind.ConnectionPoint)
+            .Where(node => node.Kind == DashboardConnectionNodeKind.Terminal)
             .Select(node => node.ComponentId)
             .OfType<Guid>()
             .ToHashSet();
@@ -431,7 +431,7 @@ internal sealed class DashboardService(
         {
             bool detached = false;
             foreach (DashboardConnectionNode node in network.Nodes.Where(node =>
-                         node.Kind == DashboardConnectionNodeKind.ConnectionPoint && node.ComponentId == componentId))
+                         node.Kind == DashboardConnectionNodeKind.Terminal && node.ComponentId == componentId))
             {
                 // Turn the terminal into an open end in the same row, so the
                 // branch stays in the network without its component.
@@ -559,7 +559,7 @@ internal sealed class DashboardService(
             if (!restorable) continue;
             // The node keeps its own identity and position and only takes back its attachment
             // fields, so the segments that end at it stay valid.
-            existing!.Kind = DashboardConnectionNodeKind.ConnectionPoint;
+            existing!.Kind = DashboardConnectionNodeKind.Terminal;
             existing.ComponentId = componentId;
             existing.AnchorId = terminal.AnchorId;
             existing.Name = terminal.Name;
