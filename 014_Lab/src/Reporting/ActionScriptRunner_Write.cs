@@ -21,7 +21,16 @@ internal sealed partial class ActionScriptRunner
             // Every member access goes through this accessor; a null result falls back to Jint's
             // normal member lookup.
             options.SetMemberAccessor((engine, target, member) => CreateWriteSurface(engine, target, member, scope));
+            options.Interop.TypeResolver = VariableTreeResolver;
         });
+
+    // The Variables tree's own properties (Count, Keys, Values, IsReadOnly) are hidden from scripts, so
+    // variables of those names are read and assigned through its indexer like any other.
+    private static readonly Jint.Runtime.Interop.TypeResolver VariableTreeResolver = new()
+    {
+        MemberFilter = member => member is not System.Reflection.PropertyInfo { Name: not "Item" } property
+            || !property.DeclaringType!.IsAssignableFrom(typeof(ScriptVariableDictionary)),
+    };
 
     // A tag point offers its write verbs; a member outside a point's surface reads as undefined.
     private static JsValue CreateWriteSurface(Engine engine, object target, string member, ActionContext scope) => target switch
