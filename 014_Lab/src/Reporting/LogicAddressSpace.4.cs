@@ -32,7 +32,9 @@ namespace Reporting
         private LogicPointHandle? ResolvePoint(string folder, string key)
         {
             // Only these three folder names resolve, compared case-sensitively; any other folder
-            // yields null.
+            // yields null. Names are matched in their segment form, so the bracket-quoted name
+            // ("Tank warn") and the segment the pages show (Tank_warn) reach the same asset.
+            key = FormatSegment(key);
             switch (folder)
             {
                 case "Images":
@@ -47,10 +49,10 @@ namespace Reporting
 
         private LogicPointHandle? ResolveImagePoint(string key)
         {
-            // The first registration with an exactly matching name wins, ordinal and
+            // The first registration whose segment form matches wins, ordinal and
             // case-sensitive; later duplicates are never read.
             var asset = this.GetAssetsOfKind(UserAssetKind.Image).FirstOrDefault(found =>
-                string.Equals(found.Name, key, StringComparison.Ordinal));
+                string.Equals(FormatSegment(found.Name), key, StringComparison.Ordinal));
             // The read delegate captures the asset, so each read returns the id of the asset
             // resolved, not a later registration: an image is read by its id.
             return asset == null ? null : CreatePointHandle(() => asset.Id.ToString(), ApplicationDataType.Image);
@@ -72,7 +74,7 @@ namespace Reporting
         private LogicPointHandle? ResolveIconPoint(string segment)
         {
             var asset = this.GetAssetsOfKind(UserAssetKind.Icon).FirstOrDefault(found =>
-                string.Equals(found.Name, segment, StringComparison.Ordinal));
+                string.Equals(FormatSegment(found.Name), segment, StringComparison.Ordinal));
             // A registration whose value is null falls through to the bundled glyph, just as a
             // missing registration does.
             if (asset != null)
@@ -99,7 +101,7 @@ namespace Reporting
         private LogicPointHandle? ResolveColorPoint(string segment)
         {
             var asset = this.GetAssetsOfKind(UserAssetKind.Color).FirstOrDefault(found =>
-                string.Equals(found.Name, segment, StringComparison.Ordinal));
+                string.Equals(FormatSegment(found.Name), segment, StringComparison.Ordinal));
             // A colour registration with a null value falls back to the catalogue entry of the
             // same segment.
             if (asset != null)

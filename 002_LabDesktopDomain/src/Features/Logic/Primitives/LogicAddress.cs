@@ -75,9 +75,14 @@ public sealed class LogicAddress : IEquatable<LogicAddress>
         }
 
         // Empty and whitespace-only segments are dropped, so "Device..Tag" parses the same as
-        // "Device.Tag". A dot inside a bracket-quoted segment is split too, so text from
-        // ToExpressionText with such a segment does not parse back to the same address.
-        string[] parts = text.Split('.', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+        // "Device.Tag". A bracket-quoted segment (["a.b"], backslash-escaped as ToExpressionText
+        // writes it) is one segment, dots included, so that text parses back to the same address.
+        string[] parts = System.Text.RegularExpressions.Regex.Matches(text, @"\[""((?:[^""\\]|\\.)*)""\]|(?:[^.\[]|\[(?!""))+")
+            .Select(match => match.Groups[1].Success
+                ? System.Text.RegularExpressions.Regex.Replace(match.Groups[1].Value, @"\\(.)", "$1")
+                : match.Value.Trim())
+            .Where(part => part.Length > 0)
+            .ToArray();
         if (parts.Length == 0 || !RootsByName.TryGetValue(parts[0], out LogicRoot root))
         {
             return null;
