@@ -243,7 +243,7 @@ internal sealed partial class LogicAddressSpace
         internal LogicBrowseNode BuildExpressionNode(string name)
         {
             var child = address.Append(name);
-            return new LogicBrowseNode(name, LogicNodeKind.Point, child, child.ToExpressionText(), false, null, false);
+            return new LogicBrowseNode(name, LogicNodeKind.Member, child, child.ToExpressionText(), false, null, false);
         }
     }
 
