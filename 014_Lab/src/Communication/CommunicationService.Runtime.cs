@@ -14,6 +14,7 @@ using Lab.Desktop.Domain.Components.Diagnostics.Primitives;
 using Lab.Desktop.Domain.Repository;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
+using Opc.Ua.Edge.Translator.Models;
 
 namespace Communication;
 
@@ -36,9 +37,9 @@ public sealed partial class CommunicationService
     private readonly object _logGate = new();
     private readonly List<Log> _logs = [];
 
-    // The Thing Description each onboarded asset was imported with, so an apply re-imports only
-    // the devices whose description changed.
-    private readonly Dictionary<string, string> _imported = new(StringComparer.Ordinal);
+    // The Thing Description and credentials each onboarded asset was imported with, so an apply
+    // re-imports only the devices whose description or credentials changed.
+    private readonly Dictionary<string, (string JsonLd, AssetCredentials? Credentials)> _imported = new(StringComparer.Ordinal);
     // When each onboarded asset's current description was imported (guarded by _imported's lock).
     private readonly Dictionary<string, DateTimeOffset> _importedAt = new(StringComparer.Ordinal);
     private readonly Dictionary<Guid, DateTimeOffset> _lastSeen = [];
@@ -270,13 +271,13 @@ public sealed partial class CommunicationService
         if (!_worker.IsRunning)
             return;
 
-        var wanted = new Dictionary<string, (Device Device, string JsonLd)>(StringComparer.Ordinal);
+        var wanted = new Dictionary<string, (Device Device, string JsonLd, AssetCredentials? Credentials)>(StringComparer.Ordinal);
         foreach (var device in devices.Where(device => device.IsOperationallyEnabled))
-            wanted[device.AssetName] = (device, ToJsonLd(device));
+            wanted[device.AssetName] = (device, ToJsonLd(device), BuildCredentials(device));
 
         List<string> stale;
         lock (_imported)
-            stale = _imported.Where(pair => !wanted.TryGetValue(pair.Key, out var want) || want.JsonLd != pair.Value)
+            stale = _imported.Where(pair => !wanted.TryGetValue(pair.Key, out var want) || (want.JsonLd, want.Credentials) != pair.Value)
                 .Select(pair => pair.Key).ToList();
         foreach (var assetName in stale)
         {
@@ -291,8 +292,8 @@ public sealed partial class CommunicationService
                 if (_imported.ContainsKey(assetName)) continue;
             try
             {
-                await _worker.ImportThingDescriptionAsync(assetName, want.JsonLd, BuildCredentials(want.Device)).ConfigureAwait(false);
-                lock (_imported) { _imported[assetName] = want.JsonLd; _importedAt[assetName] = DateTimeOffset.Now; }
+                await _worker.ImportThingDescriptionAsync(assetName, want.JsonLd, want.Credentials).ConfigureAwait(false);
+                lock (_imported) { _imported[assetName] = (want.JsonLd, want.Credentials); _importedAt[assetName] = DateTimeOffset.Now; }
             }
             catch (Exception exception)
             {
