@@ -13,7 +13,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers;
 /// Modbus TCP southbound asset: one socket to one server and unit, its transactions paced by the
 /// coordinator every client of the same server shares.
 /// </summary>
-public class ModbusTcpAsset : IAsyncAsset, ISelfRecoveringAsset, IAssetReadDiagnostics
+public class ModbusTcpAsset : IAsyncAsset, IAssetReadDiagnostics
 {
     private readonly ModbusTcpEndpointCoordinatorRegistry _coordinators;
     private readonly object _gate = new();
