@@ -113,9 +113,7 @@ internal static class DiscoveredDeviceFactory
         switch (kind)
         {
             case DriverKind.OpcUa:
-                // This keeps everything after "://", including any path and query, exactly as
-                // written and not unescaped.
-                device.ResourcePath = Authority(value);
+                device.ResourcePath = Path(uri);
                 break;
             case DriverKind.ModbusTcp:
                 TcpOnly(uri);
@@ -386,9 +384,6 @@ internal static class DiscoveredDeviceFactory
         var value = uri.AbsolutePath.TrimStart('/');
         return value.Length == 0 ? null : value;
     }
-
-    static string Authority(string endpoint)
-        => endpoint[(endpoint.IndexOf("://", StringComparison.Ordinal) + 3)..];
 
     static string Remove(string value, string scheme)
     {
