@@ -11,16 +11,18 @@ namespace ModbusDevice;
 
 public sealed class ModbusDeviceStandIn : IAsyncDisposable
 {
-    private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+    private readonly TcpListener _listener;
     private readonly Dictionary<ushort, ushort> _holding = new();
     private readonly Dictionary<ushort, ushort> _input = new();
     private readonly Dictionary<ushort, bool> _coils = new();
     private readonly CancellationTokenSource _stop = new();
     private readonly Task _serving;
 
-    public ModbusDeviceStandIn(byte unitId = 1)
+    /// <param name="port">The port to listen on; 0 takes a free one (a device that comes back takes its old one).</param>
+    public ModbusDeviceStandIn(byte unitId = 1, int port = 0)
     {
         UnitId = unitId;
+        _listener = new(IPAddress.Loopback, port);
         _listener.Start();
         _serving = Task.Run(ServeAsync);
     }
