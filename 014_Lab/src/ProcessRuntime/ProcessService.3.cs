@@ -69,7 +69,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // model.
         if (persisted.StopInterlockEnabled && !candidate.StopInterlockEnabled)
             throw new ProcessConfigurationException(ProcedureRefusal.For(
-                ProcedureRefusalReason.InterlockSourceBecameUnavailable));
+                ProcedureRefusalReason.ProtectedInterlockDisableRefused));
         foreach (var oldUnit in oldUnits.Values)
         {
             var newUnit = candidate.FindUnit(oldUnit.Id)
@@ -80,7 +80,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             if (!persisted.StopInterlockSourceFor(oldUnit)
                 .SameObservation(candidate.StopInterlockSourceFor(newUnit)))
                 throw new ProcessConfigurationException(ProcedureRefusal.For(
-                    ProcedureRefusalReason.InterlockConfigurationChanged, oldUnit.Name));
+                    ProcedureRefusalReason.ProtectedUnitInterlockChangeRefused, oldUnit.Name));
         }
     }
 

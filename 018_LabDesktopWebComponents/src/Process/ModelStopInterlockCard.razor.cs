@@ -162,11 +162,11 @@ public class ModelStopInterlockCard : ComponentBase, IDisposable
     private bool CanChangeStopInterlock => CanManage && !StopInterlockConfigurationLocked;
 
     /// <summary>
-    /// A unit holds the switch while it is busy, or while its interlock is in the Normal or
-    /// Tripped state.
+    /// A unit holds the switch while it is busy, or while its interlock is latched (Tripped or
+    /// AwaitingReset), the units the save keeps their interlock for.
     /// </summary>
     internal static bool UnitHoldsTheSwitch(bool busy, StopInterlockState state)
-        => busy || state is StopInterlockState.Normal or StopInterlockState.Tripped;
+        => busy || state is StopInterlockState.Tripped or StopInterlockState.AwaitingReset;
 
     protected override void OnInitialized()
     {
