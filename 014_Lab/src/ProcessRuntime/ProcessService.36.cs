@@ -110,6 +110,9 @@ internal sealed partial class ProcessService
                     }
 
                     await ReleaseUnitsAsync(cancellationToken);
+                    // Each unit's productivity is read back before the pump refreshes it.
+                    foreach (Unit unit in models.SelectMany(static model => model.Units))
+                        await ReleaseUnitAsync(unit.Id);
                     StartPump();
                     await PollStopInterlockAsync(cancellationToken);
 

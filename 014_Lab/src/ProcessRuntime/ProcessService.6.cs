@@ -155,7 +155,8 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 
             var lifetime = new CancellationTokenSource();
             pumpCts = lifetime;
-            pumpTask = Task.Run(() => WaitForPumpAsync(lifetime.Token));
+            pumpTask = Task.WhenAll(Task.Run(() => WaitForPumpAsync(lifetime.Token)),
+                Task.Run(() => RunProductivityRefreshLoopAsync(lifetime.Token)));
         }
     }
 
