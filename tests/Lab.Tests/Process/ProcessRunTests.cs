@@ -22,6 +22,7 @@ namespace Lab.Tests.Process;
 /// The run state machine of the process service as the program builds it, in the station's container over its SQLite
 /// databases, with the station's communication running a simulated rig.
 /// </summary>
+[Collection(ProgramStartCollection.Name)]
 public sealed class ProcessRunTests
 {
     [Fact]
@@ -187,6 +188,51 @@ public sealed class ProcessRunTests
         model.StopInterlockTagId = devices.SelectMany(device => device.Tags).Single(tag => tag.Name == "Pressure").Id;
 
         await Assert.ThrowsAsync<ProcessConfigurationException>(() => ((IProcessService)station.Services.GetRequiredService<ProcessService>()).SaveModelAsync(model));
+    }
+
+    [Fact]
+    public async Task An_idle_units_stop_interlock_switches_off_and_a_latched_one_is_refused_for_its_latch()
+    {
+        await using var station = await StationHost.StartAsync(builtInSimulated: true);
+        var (model, unit, _) = await SaveRigAsync(station);
+        var plug = new Tag { Name = "Plugged", OpcUaType = OpcUaDataType.Boolean, AccessType = TagAccessType.ReadOnly, SignalKind = SimulatedSignalKind.SetpointHold, Address = "/Plugged?default=false" };
+        await using (var scope = station.Services.CreateAsyncScope())
+            await scope.ServiceProvider.GetRequiredService<IConfigRepository>().AddDeviceAsync(new Device { Name = "Yard", DriverKind = DriverKind.Simulated, Enabled = true, PollingIntervalMs = 100, Tags = { plug } });
+        var process = await StartAsync(station);
+        model.StopInterlockEnabled = true;
+        model.BindStopInterlockToTag(plug.Id);
+        await process.SaveModelAsync(model);
+        await process.ResumeRunningAsync();
+        await WaitUntilAsync(() => Task.FromResult(process.GetStopInterlockStatus(unit.Id).State == StopInterlockState.Normal));
+
+        // Armed and idle, the card lets the switch go and the save takes it; then on again, tripping on the false it reads.
+        Assert.False(Lab.Desktop.Web.Components.Process.ModelStopInterlockCard.UnitHoldsTheSwitch(
+            process.IsUnitBusy(unit.Id), process.GetStopInterlockStatus(unit.Id).State));
+        model.StopInterlockEnabled = false;
+        await process.SaveModelAsync(model);
+        model.StopInterlockEnabled = true;
+        model.StopInterlockTripWhenTrue = false;
+        await process.SaveModelAsync(model);
+        await WaitUntilAsync(() => Task.FromResult(process.GetStopInterlockStatus(unit.Id).State == StopInterlockState.Tripped));
+        model.StopInterlockEnabled = false;
+
+        Assert.True(Lab.Desktop.Web.Components.Process.ModelStopInterlockCard.UnitHoldsTheSwitch(
+            process.IsUnitBusy(unit.Id), process.GetStopInterlockStatus(unit.Id).State));
+        var refused = await Assert.ThrowsAsync<ProcessConfigurationException>(() => process.SaveModelAsync(model));
+        Assert.Equal(ProcedureRefusalReason.ProtectedInterlockDisableRefused, refused.Refusal.Reason);
+    }
+
+    [Fact]
+    public async Task A_units_productivity_is_ready_once_the_station_has_started()
+    {
+        await using var station = await StationHost.StartAsync(builtInSimulated: true);
+        var (_, unit, _) = await SaveRigAsync(station);
+        var process = await StartAsync(station);
+
+        await process.ResumeRunningAsync();
+
+        // The Unit productivity card shows figures, not "Preparing", from the start on.
+        Assert.True(process.GetProductivitySnapshot(unit.Id, ProductivityPeriod.Today).IsReady);
     }
 
     /// <summary>Starts the station's communication, so the rig's tag is read, and hands back its process service.</summary>
