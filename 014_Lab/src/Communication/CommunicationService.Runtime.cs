@@ -249,14 +249,19 @@ public sealed partial class CommunicationService
     private async Task ApplyCoreAsync(CancellationToken cancellationToken)
     {
         IReadOnlyList<Device> devices;
+        IStationBrokerService? stationBroker;
         using (var scope = _scopes.CreateScope())
         {
             devices = await scope.ServiceProvider.GetRequiredService<IConfigRepository>()
                 .GetDevicesAsync(cancellationToken).ConfigureAwait(false);
+            stationBroker = scope.ServiceProvider.GetService<IStationBrokerService>();
         }
 
         foreach (var device in devices)
         {
+            // This station's broker entry points at the port its broker uses in this launch, a declared one too.
+            if (device.MqttBroker?.Id == StationBroker.ThisStationEntryId && stationBroker is not null)
+                device.MqttBroker.Port = stationBroker.Configuration.Port;
             foreach (var tag in device.Tags)
             {
                 tag.Device = device;

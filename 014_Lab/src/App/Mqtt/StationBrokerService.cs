@@ -49,6 +49,9 @@ internal sealed class StationBrokerService : IStationBrokerService, IRuntimeStat
     /// </summary>
     private volatile StationBroker _current = new StationBroker();
 
+    /// <summary>The port declared for this launch (never stored), in force until a port is set.</summary>
+    private int? _declaredPort;
+
     /// <summary>
     /// Every dependency after journal is optional. Null means that collaborator is absent, and each
     /// use guards against it.
@@ -218,13 +221,13 @@ internal sealed class StationBrokerService : IStationBrokerService, IRuntimeStat
                 await SaveBrokerAsync(broker, cancellationToken).ConfigureAwait(false);
                 Apply(broker);
 
-                _log.ReportConfigurationChange(enabled ? "turned on, port " + broker.Port.ToString(CultureInfo.InvariantCulture)
+                _log.ReportConfigurationChange(enabled ? "turned on, port " + _current.Port.ToString(CultureInfo.InvariantCulture)
                                                        : "turned off");
                 // Before the runtime starts, only the setting is saved. StartRuntimeAsync starts
                 // the broker later if it is enabled.
                 if (_runtimeStarted)
                 {
-                    if (enabled) await _host.StartOnPortAsync(broker.Port, cancellationToken).ConfigureAwait(false);
+                    if (enabled) await _host.StartOnPortAsync(_current.Port, cancellationToken).ConfigureAwait(false);
                     else         await _host.StopAsync().ConfigureAwait(false);
                 }
             }
@@ -257,6 +260,7 @@ internal sealed class StationBrokerService : IStationBrokerService, IRuntimeStat
             // broker may hold that port, and the probe would report it in use.
             if (broker.Port == port)
             {
+                _declaredPort = null;
                 Apply(broker);
                 return;
             }
@@ -269,6 +273,7 @@ internal sealed class StationBrokerService : IStationBrokerService, IRuntimeStat
 
             broker.Port = port;
             await SaveBrokerAsync(broker, cancellationToken).ConfigureAwait(false);
+            _declaredPort = null;
             Apply(broker);
 
             _log.ReportConfigurationChange("moved to port " + port.ToString(CultureInfo.InvariantCulture));
@@ -300,7 +305,8 @@ internal sealed class StationBrokerService : IStationBrokerService, IRuntimeStat
         try
         {
             var broker = await LoadBrokerAsync(cancellationToken).ConfigureAwait(false);
-            broker.Port = port;
+            // Each row read from the store is applied with the declared port (until a port is set).
+            _declaredPort = port;
             Apply(broker);
             // Marks the configuration as loaded, so StartRuntimeAsync does not reload it and
             // override the declared port.
@@ -554,8 +560,11 @@ internal sealed class StationBrokerService : IStationBrokerService, IRuntimeStat
     // The caller holds the gate
     private void Apply(StationBroker broker)
     {
-        // _current holds the instance passed in. Readers get copies through Configuration.
-        _current = broker;
+        // _current holds a copy of the instance passed in, on the declared port when there is one,
+        // so a stored row never takes the declared port. Readers get copies through Configuration.
+        var current = broker.CreateDetachedCopy();
+        current.Port = _declaredPort ?? broker.Port;
+        _current = current;
         // The host gets its own copy, so later edits to the passed-in instance do not reach the
         // running broker.
         _host.SignIn = broker.CreateDetachedCopy();     // Hand the sign-in terms to the broker

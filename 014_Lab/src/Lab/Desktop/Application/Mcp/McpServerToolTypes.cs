@@ -319,7 +319,7 @@ internal static class StationBrokerMcp
 			clients = clients
 				.Select(client => new { clientId = client.ClientId, address = client.Address, connectedAt = client.ConnectedAt.ToString("O") })
 				.ToArray(),
-			thisStationEntry = await EntryAsync(scopes, cancellationToken).ConfigureAwait(false),
+			thisStationEntry = await EntryAsync(scopes, configuration.Port, cancellationToken).ConfigureAwait(false),
 		};
 	}
 
@@ -327,7 +327,7 @@ internal static class StationBrokerMcp
 	/// The driver's broker entry the station created for itself (<see cref="StationBroker"/>), or null
 	/// when there is none.
 	/// </summary>
-	private static async Task<object?> EntryAsync(IServiceScopeFactory scopes, CancellationToken cancellationToken)
+	private static async Task<object?> EntryAsync(IServiceScopeFactory scopes, int port, CancellationToken cancellationToken)
 	{
 		// Scoped per call.
 		await using var scope = scopes.CreateAsyncScope();
@@ -346,7 +346,8 @@ internal static class StationBrokerMcp
 			name = entry.Name,
 			enabled = entry.Enabled,
 			host = entry.Host,
-			port = entry.Port,
+			// The port the broker uses in this launch, a declared one too, which the runtime reads the entry's devices on.
+			port,
 			deviceCount = entry.Devices.Count,
 		};
 	}
