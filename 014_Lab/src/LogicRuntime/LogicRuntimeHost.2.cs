@@ -217,12 +217,14 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
         PublicVariableWriteRequest request, CancellationToken cancellationToken)
     {
         cancellationToken.ThrowIfCancellationRequested();
-        // The synchronous write path runs on the thread pool so the OPC UA caller is not blocked.
-        // The token only stops the work before it starts and cannot abort a write that is already
-        // running.
-        LogicWriteResult attempt = await Task.Run(
-            () => WriteValueToTag(request.VariableAddress, request.Value, false),
-            cancellationToken);
+        // The variable write runs on the thread pool so the OPC UA caller is not blocked, through
+        // the memory variable write as the Modbus server's. The token only stops the work before
+        // it starts and cannot abort a write that is already running.
+        VariableDefinition? variable = Variables.FirstOrDefault(candidate => candidate.Id == request.VariableId);
+        LogicWriteOutcome outcome = variable is null
+            ? new(LogicWriteStatus.UnknownTag, "the variable no longer exists")
+            : await Task.Run(() => WriteMemoryCore(variable, request.Value, DescribeClient(request.Client), null), cancellationToken);
+        LogicWriteResult attempt = new(outcome.Status, outcome.Reason);
         PublicTagWriteStatus status = ToPublicTagWriteStatus(attempt.Status);
         if (status == PublicTagWriteStatus.Success)
         {

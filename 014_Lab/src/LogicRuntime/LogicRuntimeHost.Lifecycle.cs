@@ -37,6 +37,8 @@ internal sealed partial class LogicRuntimeHost
             StartActionThread();
             Volatile.Write(ref pendingCount, 1);
             isRunning = true;
+            // The public equipment port (the OPC UA server's writes and command calls) is answered while the runtime runs.
+            publicEquipment.Bind(this);
             var token = loopCancellation.Token;
             pollLoop = Task.Run(() => RunLockedLoopAsync(token));
             AppLog.For(LabLogSource.Logic, "Logic runtime").Information(
@@ -61,6 +63,7 @@ internal sealed partial class LogicRuntimeHost
         {
             if (!isRunning) return;
             isRunning = false;
+            publicEquipment.Unbind(this);
             Volatile.Write(ref pendingCount, 0);
             loopCancellation?.Cancel();
             await IgnoreCancellation(pollLoop).ConfigureAwait(false);

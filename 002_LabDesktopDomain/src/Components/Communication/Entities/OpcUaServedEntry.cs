@@ -55,7 +55,7 @@ public sealed partial class OpcUaServedEntry
     /// Whether a remote write into this entry actuates its source. The same fact <see cref="CheckStorable"/>
     /// gates, so a stored entry and a served write can never disagree about it.
     /// </summary>
-    public bool KindTakesWrites => Kind is ServedSourceKind.Tag or ServedSourceKind.Alarm;
+    public bool KindTakesWrites => Kind is ServedSourceKind.Tag or ServedSourceKind.Variable or ServedSourceKind.Alarm;
 
     /// <summary>
     /// Points the entry at a source — its id in the column the kind names, and nulls in the other three.

@@ -47,9 +47,9 @@ public sealed class OpcUaServedRow : IAutosavedRow<OpcUaServedEntry>
     /// <summary>Whether the row writes.</summary>
     public bool Writable => Access != TagAccessType.ReadOnly;
 
-    /// <summary>Whether the picked kind offers <see cref="TagAccessType.WriteOnly"/> at all — a device tag alone does.</summary>
+    /// <summary>Whether the picked kind offers <see cref="TagAccessType.WriteOnly"/> at all — a device tag or a variable does.</summary>
     public bool KindTakesWrites
-        => SourceKind is ServedSourceKind.Tag or ServedSourceKind.Tag;
+        => SourceKind is ServedSourceKind.Tag or ServedSourceKind.Variable;
 
     /// <summary>
     /// The picked source as the browser names it. Picking a kind that takes no writes
@@ -62,7 +62,7 @@ public sealed class OpcUaServedRow : IAutosavedRow<OpcUaServedEntry>
         {
             (SourceKind, SourceId) = ServedSourceChoice.Parse(value);
 
-            // Setting a source that takes no writes, such as a variable or an alarm, drops Access
+            // Setting a source that takes no writes, such as an alarm, drops Access
             // to None, so the row never saves as writable on it.
             if (!KindTakesWrites)
                 Access = TagAccessType.ReadOnly;
