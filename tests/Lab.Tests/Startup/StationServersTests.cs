@@ -167,7 +167,7 @@ public class StationServersTests
         }
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -176,7 +176,7 @@ public class StationServersTests
         return port;
     }
 
-    private static async Task<int> UseFreePortAsync(StationHost station)
+    internal static async Task<int> UseFreePortAsync(StationHost station)
     {
         var port = FreePort();
         var server = station.Services.GetRequiredService<IServerConfiguration>();
