@@ -109,7 +109,7 @@ namespace Lab.Desktop.Web.Components.Connector
             __builder.AddComponentParameter(23, "AriaLabel", 
 #nullable restore
 #line 33 "SerialPortField.razor"
-               L["SerialPort_PickerLabel"]
+               L["SerialPort_PickerLabel"].Value
 
 #line default
 #line hidden
