@@ -434,7 +434,7 @@ public sealed partial class ConnectorConfigTools
         {
             fields = new
             {
-                databaseTagSource = nameof(DatabaseTagSource.Fields),
+                databaseSource = nameof(DatabaseTagSource.Fields),
                 fieldsRequiresTable = true,
                 fieldsBlurb = "databaseTable (a name, or schema.name; quotes or brackets for a name with spaces or capitals, e.g. dbo.[Order Lines]), address = the column of the value, and the row:",
                 rowSelection = new object[]
@@ -446,7 +446,7 @@ public sealed partial class ConnectorConfigTools
             },
             query = new
             {
-                databaseTagSource = nameof(DatabaseTagSource.Query),
+                databaseSource = nameof(DatabaseTagSource.Query),
                 isDefault = false,
                 fields = "databaseQuery: one SELECT or WITH that only reads; the value is the first column of the first row. Refused with the reason: another statement (INSERT, UPDATE, DELETE, EXEC, ...), SELECT INTO, FOR UPDATE, two statements, a quote or a comment not closed.",
             },
@@ -582,7 +582,7 @@ public sealed partial class ConnectorConfigTools
                         // function and is not station code.
                         name = "Shift target",
                         databaseQuery = "SELECT TargetQty FROM ShiftPlan WHERE ShiftDate = Date()",
-                        databaseTagSource = nameof(DatabaseTagSource.Query),
+                        databaseSource = nameof(DatabaseTagSource.Query),
                         opcUaType = nameof(OpcUaDataType.Int32),
                     },
                 },
