@@ -245,7 +245,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
 
     internal static bool ConcernsADevice(Lab.Desktop.Domain.Components.Communication.Entities.Log entry)
         => entry.Severity >= LogSeverity.Warning
-           && entry.Origin == LogSource.App
+           && entry.Origin == LogSource.Connector
            && entry.AssetName is { Length: > 0 };
 
     private bool AssociateWithNode(Lab.Desktop.Domain.Components.Communication.Entities.Log entry)
