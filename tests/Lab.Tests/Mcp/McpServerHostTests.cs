@@ -50,6 +50,7 @@ public sealed class McpServerHostTests : IAsyncLifetime
         services.AddSingleton<IStationIdentity, FileStationIdentity>();
         services.AddSingleton<IUiDispatcher, AvaloniaUiDispatcher>();
         services.AddSingleton<IProtocolDriver, ModbusTcpProtocolDriver>();
+        services.AddSingleton<IProtocolDriver, DatabaseProtocolDriver>();
         _services = services.BuildServiceProvider();
         await _services.MigrateConfigDatabaseAsync();
         await _services.MigrateHistoryIndexDatabaseAsync();
@@ -106,6 +107,26 @@ public sealed class McpServerHostTests : IAsyncLifetime
         var deleted = await CallAsync(client, "device_delete", new() { ["name"] = "Press 1" });
         Assert.True(deleted.GetProperty("deleted").GetBoolean());
         Assert.Empty(await StoredDevicesAsync());
+    }
+
+    [Fact]
+    public async Task A_database_query_tag_made_as_driver_capabilities_shows_it_is_stored_as_a_query()
+    {
+        await _host.StartAsync(new McpSettings { Enabled = true, Port = FreePort() });
+        await using var client = await McpClient.CreateAsync(
+            new HttpClientTransport(new HttpClientTransportOptions { Endpoint = new Uri(_host.Endpoint) }));
+        await CallAsync(client, "device_upsert", new() { ["name"] = "Plant book", ["driver"] = "Database", ["databaseKind"] = "Sqlite", ["databaseFile"] = Path.Combine(_paths.DataRoot, "plant.db"), ["enabled"] = false });
+        var database = (await CallAsync(client, "driver_capabilities", new()))
+            .GetProperty("drivers").EnumerateArray().Single(driver => driver.GetProperty("kind").GetString() == "Database").GetProperty("database");
+        var example = database.GetProperty("examples").EnumerateArray().SelectMany(e => e.GetProperty("tags").EnumerateArray())
+            .First(tag => tag.TryGetProperty("databaseQuery", out _));
+
+        var arguments = example.EnumerateObject().ToDictionary(field => field.Name, field => (object?)field.Value.GetString());
+        arguments["device"] = "Plant book";
+        var made = await CallAsync(client, "tag_upsert", arguments);
+
+        Assert.False(made.TryGetProperty("error", out var error), error.ToString());
+        Assert.Equal(DatabaseTagSource.Query, Assert.Single(Assert.Single(await StoredDevicesAsync()).Tags).DatabaseSource);
     }
 
     [Fact]
