@@ -48,7 +48,7 @@ public sealed class SerialLineNode
     public DriverKind DriverKind { get; }
 
     /// <summary>Whether MODBUS owns the line's protocol settings.</summary>
-    public bool IsModbus => DriverKind == DriverKind.ModbusTcp;
+    public bool IsModbus => DriverKind == DriverKind.ModbusRtu;
 
     /// <summary>Whether Omron FINS owns the line's protocol settings.</summary>
     public bool IsOmron => DriverKind == DriverKind.Omron;
