@@ -122,7 +122,16 @@ namespace NModbus
         public bool SlaveBusyUsesRetryCount { get; set; }
         public bool CheckFrame { get; set; } = true;
 
+        private readonly object _gate = new();
+
+        // One exchange at a time: callers sharing the transport (a poll and a write) would otherwise
+        // read each other's answers off the one stream.
         public byte[] Transact(byte slave, byte[] request)
+        {
+            lock (_gate) return TransactCore(slave, request);
+        }
+
+        private byte[] TransactCore(byte slave, byte[] request)
         {
             var attempt = 0;
             while (true)

@@ -92,6 +92,10 @@ public class StationServerLaunchTests
             using var session = await Session.CreateAsync(own, endpoint, false, "Lab tests", 60000, null, null);
             var ns = (ushort)session.NamespaceUris.GetIndex("http://opcfoundation.org/UA/EdgeTranslator/");
 
+            // The server builds its Logic nodes on its first refresh after the start.
+            ReadValueIdCollection read = [new ReadValueId { NodeId = new NodeId("Variables.Setpoint", ns), AttributeId = Attributes.Value }];
+            for (var attempt = 0; attempt < 50 && (await session.ReadAsync(null, 0, TimestampsToReturn.Both, read, CancellationToken.None)).Results[0].StatusCode == StatusCodes.BadNodeIdUnknown; attempt++)
+                await Task.Delay(100);
             var written = await session.WriteAsync(null, [new WriteValue { NodeId = new NodeId("Variables.Setpoint", ns), Value = new DataValue(new Variant(42.5)) }], CancellationToken.None);
 
             Assert.True(StatusCode.IsGood(Assert.Single(written.Results)));
