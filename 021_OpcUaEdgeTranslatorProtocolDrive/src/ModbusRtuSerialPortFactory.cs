@@ -10,6 +10,16 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
     internal static class ModbusRtuSerialPortFactory
     {
         /// <summary>
+        /// Any name not starting with /dev/ is prefixed on Unix, where serial devices may be
+        /// configured by their short name. For example, "ttyUSB0" becomes "/dev/ttyUSB0".
+        /// </summary>
+        public static string DevicePath(string portName) =>
+            Environment.OSVersion.Platform == PlatformID.Unix &&
+            !portName.StartsWith("/dev/", StringComparison.Ordinal)
+                ? "/dev/" + portName
+                : portName;
+
+        /// <summary>
         /// Only parity N, E or O and one or two stop bits are accepted. Anything else throws before
         /// a port object exists, so nothing needs disposal.
         /// </summary>

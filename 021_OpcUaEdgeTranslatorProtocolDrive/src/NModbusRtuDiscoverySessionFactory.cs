@@ -82,14 +82,9 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
 
             try
             {
-                // As the line transport opens the line: on Unix a name without a directory is
-                // resolved under /dev/, so "ttyUSB0" opens "/dev/ttyUSB0".
-                var portName = Environment.OSVersion.Platform == PlatformID.Unix &&
-                    !plan.SerialPort.StartsWith("/dev/", StringComparison.Ordinal)
-                        ? "/dev/" + plan.SerialPort
-                        : plan.SerialPort;
+                // The port name is resolved as the line transport resolves it.
                 port = ModbusRtuSerialPortFactory.Create(
-                    portName,
+                    ModbusRtuSerialPortFactory.DevicePath(plan.SerialPort),
                     plan.BaudRate,
                     plan.SerialFormat);
                 port.Open();

@@ -65,15 +65,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
         {
             ArgumentNullException.ThrowIfNull(settings);
 
-            var portName = settings.SerialPort;
-            // Any name not starting with /dev/ is prefixed. For example, "ttyUSB0" becomes
-            // "/dev/ttyUSB0".
-            if (Environment.OSVersion.Platform == PlatformID.Unix &&
-                !portName.StartsWith("/dev/", StringComparison.Ordinal))
-            {
-                // Unix serial devices may be configured by their short name.
-                portName = "/dev/" + portName;
-            }
+            var portName = ModbusRtuSerialPortFactory.DevicePath(settings.SerialPort);
 
             SerialPort? serialPort = null;
             IModbusMaster? master = null;
