@@ -97,7 +97,7 @@ public partial class Process : ObservingComponent, IAsyncDisposable
     internal static bool LocksDetail(ProcessNodeKind? selected, bool stationReadOnly, bool engineeringOperationLocked,
         bool canManage = true, bool canEditRecipes = true)
     {
-        if (selected is ProcessNodeKind.Runs)
+        if (selected is ProcessNodeKind.Histories)
             return false;
         // Unit surfaces stay usable under an engineering lock so running units can still be
         // operated. A station read-only state still locks them.
@@ -123,7 +123,7 @@ public partial class Process : ObservingComponent, IAsyncDisposable
 
     internal static bool CanMutateKind(ProcessNodeKind kind, bool canManage, bool canEditRecipes)
     {
-        if (kind == ProcessNodeKind.Runs || IsUnitSurface(kind) || kind == ProcessNodeKind.Observation)
+        if (kind == ProcessNodeKind.Histories || IsUnitSurface(kind) || kind == ProcessNodeKind.Observation)
             return true;
         return IsSetupKind(kind) ? canEditRecipes : canManage;
     }
@@ -236,7 +236,7 @@ public partial class Process : ObservingComponent, IAsyncDisposable
         string.Equals(AppShell.NormalizePath(path), RunBrowserRoute, StringComparison.OrdinalIgnoreCase);
 
     internal static ProcessNode? NavigatedSelection(IReadOnlyList<ProcessNode> roots, string path) =>
-        IsRunBrowserAddress(path) ? roots.FirstOrDefault(root => root.Kind == ProcessNodeKind.Runs) : null;
+        IsRunBrowserAddress(path) ? roots.FirstOrDefault(root => root.Kind == ProcessNodeKind.Histories) : null;
 
     void OnLocationChanged(object? sender, LocationChangedEventArgs e)
     {
@@ -254,7 +254,7 @@ public partial class Process : ObservingComponent, IAsyncDisposable
     }
 
     internal static ProcessNode? InitialSelection(IReadOnlyList<ProcessNode> roots, bool runBrowserRequested) =>
-        (runBrowserRequested ? roots.FirstOrDefault(root => root.Kind == ProcessNodeKind.Runs) : null)
+        (runBrowserRequested ? roots.FirstOrDefault(root => root.Kind == ProcessNodeKind.Histories) : null)
         ?? roots.FirstOrDefault();
 
     /// <summary>
