@@ -3,6 +3,7 @@ using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Configuration.Abstractions;
 using Lab.Desktop.Application.Presentation.Process;
+using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
 using Lab.Desktop.Domain.Features.Logic.Primitives;
 using Lab.Desktop.Domain.Features.Process;
@@ -59,6 +60,23 @@ public sealed class ProcessRunTests
         Assert.False(Lab.Desktop.Web.Components.Pages.Process.LocksDetail(ProcessNodeKind.UnitView, false, locked));
         Assert.False(Lab.Desktop.Web.Components.Pages.Process.LocksDetail(ProcessNodeKind.UnitGroup, false, locked));
         Assert.True(Lab.Desktop.Web.Components.Pages.Process.LocksDetail(ProcessNodeKind.Procedure, false, locked));
+    }
+
+    [Fact]
+    public async Task A_running_unit_leaves_the_histories_row_of_the_process_tree_open()
+    {
+        await using var station = await StationHost.StartAsync(builtInSimulated: true);
+        var (_, unit, procedure) = await SaveRigAsync(station);
+        await (await StartAsync(station)).StartRunAsync(procedure.Id, unit.Id);
+        using var workspace = ActivatorUtilities.CreateInstance<ProcessWorkspaceState>(station.Services, (IActionFeed)new ProcessWorkspaceTests.RecordingFeed());
+        await workspace.LoadAsync();
+
+        // The row the tree builds for Histories, reached at the run browser's address, is not locked by the run.
+        var histories = Lab.Desktop.Web.Components.Pages.Process.NavigatedSelection(workspace.Roots, "/histories");
+
+        Assert.NotNull(histories);
+        Assert.False(Lab.Desktop.Web.Components.Pages.Process.LocksDetail(histories.Kind, false,
+            station.Services.GetRequiredService<IEngineeringLockService>().IsEngineeringLocked));
     }
 
     [Fact]
