@@ -57,11 +57,8 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
     /// <summary>The runtime-state children under <c>Server</c>, in browse order.</summary>
     private static readonly (string Name, ApplicationDataType Type)[] RunningPointDefinitions =
     [
-        ("Started", ApplicationDataType.DateTime), ("Uptime", ApplicationDataType.Real), ("Source", ApplicationDataType.String),
-        ("Version", ApplicationDataType.String), ("Scans", ApplicationDataType.Real), ("ScanRate", ApplicationDataType.Real),
-        ("OverloadedScans", ApplicationDataType.Real), ("ClockMinutes", ApplicationDataType.Real),
-        ("ClockSeconds", ApplicationDataType.Real), ("ClockMilliseconds", ApplicationDataType.Real),
-        ("State", ApplicationDataType.String), ("Connections", ApplicationDataType.Real),
+        ("Running", ApplicationDataType.Bool), ("StartTime", ApplicationDataType.DateTime),
+        ("Uptime", ApplicationDataType.Real), ("SessionCount", ApplicationDataType.Integer),
     ];
 
     private static readonly (string Name, ApplicationDataType Type)[] StatusPointDefinitions;

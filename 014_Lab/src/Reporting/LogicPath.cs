@@ -39,7 +39,6 @@ internal sealed class LogicPath : System.IEquatable<LogicPath>
         Root switch
         {
             Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Connector => 3,
-            Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Server => 2,
             Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Assets => 2,
             Lab.Desktop.Domain.Features.Logic.Primitives.LogicRoot.Process when Segments.Count > 2
                 && string.Equals(
