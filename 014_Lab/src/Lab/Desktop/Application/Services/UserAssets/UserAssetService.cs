@@ -84,7 +84,7 @@ public sealed class UserAssetService : IUserAssetService
 			// never the stored text. Every read sanitizes again.
 			asset.Value = asset.Kind switch
 			{
-				UserAssetKind.Image => SvgSanitizer.SanitizeOrEmpty(asset.Value),
+				UserAssetKind.Icon => SvgSanitizer.SanitizeOrEmpty(asset.Value),
 				UserAssetKind.Symbol => ReadableSymbol(asset),
 				_ => asset.Value,
 			};
@@ -249,7 +249,7 @@ public sealed class UserAssetService : IUserAssetService
 				// For SVG and colour assets the trimmed name must match the stored name exactly,
 				// including case, so renaming them goes through another path. Symbols may be
 				// renamed here.
-				if ((kind is UserAssetKind.Image or UserAssetKind.Color) && !string.Equals(existing.Name, localId, StringComparison.Ordinal))
+				if ((kind is UserAssetKind.Icon or UserAssetKind.Color) && !string.Equals(existing.Name, localId, StringComparison.Ordinal))
 					throw ValidationRules.CreateException(ConfigurationNameRefusalReason.AssetNameIsAddress, kind.ToString());
 
 				existing.Name = localId;
@@ -259,7 +259,7 @@ public sealed class UserAssetService : IUserAssetService
 			// Kinds not listed are stored trimmed.
 			existing.Value = kind switch
 			{
-				UserAssetKind.Image => SvgSanitizer.SanitizeOrThrow(storedValue),
+				UserAssetKind.Icon => SvgSanitizer.SanitizeOrThrow(storedValue),
 				UserAssetKind.Symbol => SymbolAssetDefinition.SanitizeSerializedForStorage(storedValue),
 				UserAssetKind.Color => storedValue,
 				_ => storedValue.Trim(),
