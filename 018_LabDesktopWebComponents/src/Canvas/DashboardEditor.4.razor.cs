@@ -193,12 +193,12 @@ public partial class DashboardEditor : ComponentBase, IAsyncDisposable
                         node.Direction = ResolveDirection(symbol, definition);
                         if (moved)
                         {
-                            // Claim each ordinary route segment immediately. Routing awaits
+                            // Claim each manual route segment immediately. Routing awaits
                             // JS afterwards and can observe this canonical model revision
                             // before the global dirty pump reaches an off-screen section.
                             foreach (var segment in clone.Segments.Where(segment =>
                                 (segment.StartNodeId == node.Id || segment.EndNodeId == node.Id)
-                                && segment.RouteMode == DashboardConnectionRouteMode.Automatic))
+                                && segment.RouteMode == DashboardConnectionRouteMode.Manual))
                             {
                                 segment.NeedsAdjustment = true;
                                 // checked makes a revision overflow throw rather than wrap. The
