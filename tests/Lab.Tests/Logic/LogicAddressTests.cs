@@ -70,6 +70,47 @@ public sealed class LogicAddressTests
         }
     }
 
+    [Fact]
+    public async Task Every_point_browse_lists_under_Server_reads_and_an_expression_reads_it()
+    {
+        await using var station = await StationHost.StartAsync();
+        var logic = station.Services.GetRequiredService<LogicRuntimeHost>();
+        await logic.StartAsync();
+        try
+        {
+            var read = ActivatorUtilities.CreateInstance<LogicTools>(station.Services);
+            var config = ActivatorUtilities.CreateInstance<LogicConfigTools>(station.Services);
+            foreach (var child in Ok(read.LogicBrowse("Server")).GetProperty("children").EnumerateArray())
+            {
+                var address = child.GetProperty("address").GetString()!;
+                Ok(read.LogicRead(address));
+                Ok(await config.VariableUpsert(address.Replace('.', ' '), kind: "Expression", outputType: "String", expression: $"String({address})"));
+            }
+        }
+        finally
+        {
+            await logic.StopAsync();
+        }
+    }
+
+    [Fact]
+    public async Task An_icon_with_a_script_is_stored_and_listed_without_it()
+    {
+        await using var station = await StationHost.StartAsync();
+        var assets = station.Services.GetRequiredService<IUserAssetService>();
+
+        var saved = await assets.UpsertValueAssetAsync(UserAssetKind.Icon, "Gauge",
+            """<svg viewBox="0 0 24 24"><script>alert(1)</script><circle cx="12" cy="12" r="10" onclick="alert(2)"/></svg>""");
+
+        // The Icons page lists the saved icon and, after a reload, the stored list.
+        foreach (var icon in new[] { saved, Assert.Single(await assets.GetAllAsync(), asset => asset.Kind == UserAssetKind.Icon) })
+        {
+            Assert.Contains("<circle", icon.Value);
+            Assert.DoesNotContain("script", icon.Value);
+            Assert.DoesNotContain("onclick", icon.Value);
+        }
+    }
+
     private static JsonElement Ok(object result)
     {
         var json = JsonSerializer.SerializeToElement(result);
