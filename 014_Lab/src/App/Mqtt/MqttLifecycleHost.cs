@@ -149,8 +149,16 @@ internal sealed class MqttLifecycleHost : IRuntimeMqttPublicationLifecycle, IAsy
         if (transport is null) return;
 
         IReadOnlyList<MqttBroker> brokers;
+        IStationBrokerService? stationBroker;
         using (var scope = _scopes.CreateScope())
+        {
             brokers = await MqttBroker.LoadAllAsync(scope.ServiceProvider.GetRequiredService<IConfigRepository>(), token).ConfigureAwait(false);
+            stationBroker = scope.ServiceProvider.GetService<IStationBrokerService>();
+        }
+
+        // This station's broker entry points at the port its broker uses in this launch, a declared one too, as its devices do.
+        if (stationBroker is not null && brokers.FirstOrDefault(broker => broker.Id == StationBroker.ThisStationEntryId) is { } thisStation)
+            thisStation.Port = stationBroker.Configuration.Port;
 
         var rowsByBroker = _publication.Entries.Where(entry => entry.HasSource && entry.Topic.Length > 0)
             .GroupBy(entry => entry.BrokerId)
