@@ -12,6 +12,8 @@ using Lab.Desktop.Domain.Repository;
 using Microsoft.Extensions.DependencyInjection;
 using Opc.Ua;
 using Opc.Ua.Client;
+using Opc.Ua.Edge.Translator.Interfaces;
+using Opc.Ua.Edge.Translator.Models;
 using Opc.Ua.Edge.Translator.ProtocolDrivers;
 using EdgeRuntime.Serving.OpcUaServedList;
 
@@ -26,12 +28,80 @@ public class StationServerLaunchTests
     {
         var driver = new MqttProtocolDriver();
         await using var station = await StationHost.StartAsync(builtInDriver: driver);
+        var port = await StartProbeUnderThisStationAsync(station);
+        try
+        {
+            using var publisher = Publisher(driver, port);
+            Assert.Equal(22.5, await ProbeReadsAsync(station, publisher, "22.5"));
+        }
+        finally
+        {
+            await StopAsync(station);
+        }
+    }
+
+    [Fact]
+    public async Task A_publication_row_on_this_station_reaches_the_declared_port_and_its_devices_keep_reading()
+    {
+        var driver = new MqttProtocolDriver();
+        await using var station = await StationHost.StartAsync(builtInSimulated: true, builtInDriver: driver);
+        var oven = new Device { Name = "Oven", DriverKind = DriverKind.Simulated, Enabled = true, PollingIntervalMs = 100 };
+        var tag = new Tag { Name = "Temperature", OpcUaType = OpcUaDataType.Float, SignalKind = SimulatedSignalKind.Sine, Enabled = true };
+        oven.Tags.Add(tag);
+        using (var scope = station.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<IConfigRepository>().AddDeviceAsync(oven);
+        var port = await StartProbeUnderThisStationAsync(station);
+        var publication = station.Services.GetRequiredService<IMqttPublicationService>();
+        await publication.LoadAsync();
+        await publication.AddEntryAsync(new MqttPublishEntry { BrokerId = StationBroker.ThisStationEntryId, SourceTagId = tag.Id, Topic = "lab/oven/temperature" });
+        using var listener = Publisher(driver, port);
+        var published = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        await listener.ListenAsync(["lab/#"], _ => published.TrySetResult(), CancellationToken.None);
+        var mqtt = station.Services.GetRequiredService<IRuntimeMqttPublicationLifecycle>();
+        await mqtt.StartRuntimeAsync();
+        try
+        {
+            await published.Task.WaitAsync(TimeSpan.FromSeconds(15));
+            Assert.Equal(22.5, await ProbeReadsAsync(station, listener, "22.5"));
+        }
+        finally
+        {
+            await mqtt.StopRuntimeAsync();
+            await StopAsync(station);
+        }
+    }
+
+    [Fact]
+    public async Task A_device_under_a_broker_that_asks_for_sign_in_reads_there()
+    {
+        var driver = new MqttProtocolDriver();
+        await using var station = await StationHost.StartAsync(builtInDriver: driver);
+        var account = new AssetCredentials("dev1", "Broker-pw-7", string.Empty);
+        var port = await StartProbeUnderThisStationAsync(station, account);
+        try
+        {
+            using var publisher = Publisher(driver, port, account);
+            Assert.Equal(22.5, await ProbeReadsAsync(station, publisher, "22.5"));
+        }
+        finally
+        {
+            await StopAsync(station);
+        }
+    }
+
+    /// <summary>
+    /// Turns the station's broker on during the launch on a declared port (asking for <paramref name="signIn"/> when given)
+    /// and starts the runtime with the device Probe under 'This station', its tag T on bench/t. Returns the port.
+    /// </summary>
+    private static async Task<int> StartProbeUnderThisStationAsync(StationHost station, AssetCredentials? signIn = null)
+    {
         var port = StationServersTests.FreePort();
         var broker = station.Services.GetRequiredService<IStationBrokerService>();
         await broker.LoadAsync();
         await broker.DeclarePortAsync(port);
-        var brokerRuntime = station.Services.GetRequiredService<IRuntimeStationBrokerLifecycle>();
-        await brokerRuntime.StartRuntimeAsync();
+        if (signIn is not null)
+            await broker.SetSignInAsync(StationBrokerAuthMode.UsernamePassword, signIn.Username, signIn.Password);
+        await station.Services.GetRequiredService<IRuntimeStationBrokerLifecycle>().StartRuntimeAsync();
         await broker.SetEnabledAsync(true);
         var device = new Device { Name = "Probe", DriverKind = DriverKind.Mqtt, MqttBrokerId = StationBroker.ThisStationEntryId, Enabled = true };
         device.Tags.Add(new Tag { Name = "T", Address = "bench/t", OpcUaType = OpcUaDataType.Float, Enabled = true });
@@ -41,25 +111,28 @@ public class StationServerLaunchTests
             await store.SetServerEnabledAsync(false);
             await store.AddDeviceAsync(device);
         }
-        var lifecycle = station.Services.GetRequiredService<IRuntimeCommunicationLifecycle>();
-        await lifecycle.StartRuntimeAsync();
-        try
-        {
-            using var publisher = driver.HoldForPublishing(
-                MqttEndpoint.Create(Guid.NewGuid(), "127.0.0.1", port, false, "lab-tests", 60, MqttDeviceMode.Plain).ToString(), null);
-            for (var tries = 0; !publisher.IsConnected && tries < 100; tries++) await Task.Delay(100);
-            Assert.True((await publisher.PublishRetainedAsync("bench/t", Encoding.UTF8.GetBytes("22.5"), CancellationToken.None)).IsDelivered);
+        await station.Services.GetRequiredService<IRuntimeCommunicationLifecycle>().StartRuntimeAsync();
+        return port;
+    }
 
-            var tag = station.Services.GetRequiredService<ICommunicationService>().ResolveTagByKey("Mqtt.Probe:T");
-            for (var attempt = 0; attempt < 150 && tag?.Value is null; attempt++)
-                await Task.Delay(100);
-            Assert.Equal(22.5, Convert.ToDouble(tag?.Value));
-        }
-        finally
-        {
-            await lifecycle.StopRuntimeAsync();
-            await brokerRuntime.StopRuntimeAsync();
-        }
+    private static IMqttPublishLease Publisher(MqttProtocolDriver driver, int port, AssetCredentials? credentials = null) =>
+        driver.HoldForPublishing(MqttEndpoint.Create(Guid.NewGuid(), "127.0.0.1", port, false, "lab-tests", 60, MqttDeviceMode.Plain).ToString(), credentials);
+
+    /// <summary>Publishes <paramref name="value"/> on bench/t and gives what Probe's tag T then reads.</summary>
+    private static async Task<double?> ProbeReadsAsync(StationHost station, IMqttPublishLease publisher, string value)
+    {
+        for (var tries = 0; !publisher.IsConnected && tries < 100; tries++) await Task.Delay(100);
+        Assert.True((await publisher.PublishRetainedAsync("bench/t", Encoding.UTF8.GetBytes(value), CancellationToken.None)).IsDelivered);
+        var tag = station.Services.GetRequiredService<ICommunicationService>().ResolveTagByKey("Mqtt.Probe:T");
+        for (var attempt = 0; attempt < 150 && tag?.Value is null; attempt++)
+            await Task.Delay(100);
+        return tag?.Value is null ? null : Convert.ToDouble(tag.Value);
+    }
+
+    private static async Task StopAsync(StationHost station)
+    {
+        await station.Services.GetRequiredService<IRuntimeCommunicationLifecycle>().StopRuntimeAsync();
+        await station.Services.GetRequiredService<IRuntimeStationBrokerLifecycle>().StopRuntimeAsync();
     }
 
     [Fact]
