@@ -97,6 +97,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
                         .OrderBy(static line => line.SerialPort, StringComparer.OrdinalIgnoreCase)
                         .Select(line => new SerialLineNode(line))
                         .ToArray();
+                    foreach (var line in lineNodes) line.SetDevices(groupVm.Devices.Where(device => device.SerialLineId == line.Id));
                     groupVm.SetSerialLines(lineNodes);
                 }
                 if (driver.Kind == DriverKind.Mqtt)
@@ -105,6 +106,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
                             StringComparer.OrdinalIgnoreCase)
                         .Select(broker => new MqttBrokerNode(broker))
                         .ToArray();
+                    foreach (var broker in brokerNodes) broker.SetDevices(groupVm.Devices.Where(device => device.MqttBrokerId == broker.Id));
                     groupVm.SetMqttBrokers(brokerNodes);
                 }
                 if (driver.Kind == DriverKind.Matter)
