@@ -74,8 +74,11 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
             else
             {
                 // Only an existing node raises DeviceChannelsReplaced below; a new node has no
-                // page cards bound to it yet.
+                // page cards bound to it yet. Its channels are built anew, so the errors they carry
+                // are taken across as a reload takes them.
+                var carried = OwnErrorsOf([driver]);
                 node.ResetFrom(stored);
+                CarryOwnErrorsLocked(carried);
                 // The device keeps its row: cards on the page hold it, and a new object would divorce them.
                 driver.SetDevices(driver.Devices);
                 landed = node;

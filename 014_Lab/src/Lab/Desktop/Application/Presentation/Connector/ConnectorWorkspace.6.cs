@@ -279,7 +279,11 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
         // and without case.
         var channel = device.Channels.FirstOrDefault(c => string.Equals(RuntimeKey(device, c), tagName, StringComparison.OrdinalIgnoreCase));
         if (channel is null)
+        {
+            // A tag that has no node yet: its line is held for the rebuild too.
+            HoldUnplacedDeviceLine(entry);
             return false;
+        }
         channel.RecordError(entry.Message, entry.TimestampUtc, ReportsARead(entry));
         return true;
     }
@@ -408,16 +412,18 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
         }
     }
 
-    // A device-level line about an asset that has no node yet is held until a rebuild places it.
+    // A line about an asset or a tag that has no node yet is held until a rebuild places it.
     private void HoldUnplacedDeviceLine(Lab.Desktop.Domain.Components.Communication.Entities.Log entry)
     {
-        // Only device-level lines with an asset name are held; a line naming a tag is never held.
-        if (!string.IsNullOrEmpty(entry.TagName) || entry.AssetName is not { Length: > 0 } asset)
+        // Only lines with an asset name are held: a device-level line under its asset, a tag's line
+        // under its tag's gateway key.
+        if (entry.AssetName is not { Length: > 0 })
             return;
+        var asset = string.IsNullOrEmpty(entry.TagName) ? entry.AssetName : entry.TagName;
         var now = DateTimeOffset.UtcNow;
         // Aged lines are dropped first, so they do not count against the cap.
         DropAgedUnplacedLines(now);
-        // One slot per device; a newer line replaces an older one and the cap bounds the map
+        // One slot per device or tag; a newer line replaces an older one and the cap bounds the map
         // against a host that serves assets the database does not have.
         if (_unplacedDeviceLines.TryGetValue(asset, out var held)
             && held.Log.TimestampUtc > entry.TimestampUtc)
@@ -439,8 +445,18 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
         // A copy is iterated because placed entries are removed during the loop.
         foreach (var (asset, (entry, _)) in _unplacedDeviceLines.ToArray())
         {
-            if (!_devicesByAsset.TryGetValue(asset, out var device))
+            if (!_devicesByAsset.TryGetValue(entry.AssetName!, out var device))
                 continue;
+            if (!string.IsNullOrEmpty(entry.TagName))
+            {
+                // A tag's line waits on until its tag has a node, and is then placed as a live one.
+                if (device.Channels.FirstOrDefault(c => string.Equals(RuntimeKey(device, c), entry.TagName, StringComparison.OrdinalIgnoreCase)) is not { } channel)
+                    continue;
+                _unplacedDeviceLines.Remove(asset);
+                if (!device.IsDriverMissing)
+                    channel.RecordError(entry.Message, entry.TimestampUtc, ReportsARead(entry));
+                continue;
+            }
             _unplacedDeviceLines.Remove(asset);
             // When the service cannot tell when the configuration was served, the line is placed.
             if (!device.IsDriverMissing && WrittenAfterConfigurationApplied(device, entry.TimestampUtc)

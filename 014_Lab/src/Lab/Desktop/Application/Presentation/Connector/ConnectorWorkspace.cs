@@ -284,6 +284,8 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
         // The services hold these handlers. While they stay subscribed, this workspace receives
         // their events.
         _service.LogRecorded += OnLogRecorded;
+        // A workspace made after the runtime started takes the lines already logged as well.
+        foreach (var entry in _service.Logs) OnLogRecorded(this, entry);
         _health.Changed += OnHealthChanged;
         // The clock is optional and is found by a type test on the health service. Without it,
         // only the fixed poll interval applies.
