@@ -732,7 +732,7 @@ public sealed partial class ConnectorConfigTools
             tag.Name, editable.AssetName, created ? "created" : "updated", tag.OpcUaType, tag.AccessType);
 
         // The device is re-read after the save so that values the save itself assigns, such as the
-        // alias and gateway key, are reported. If the device cannot be found, the edited copy is
+        // gateway key, are reported. If the device cannot be found, the edited copy is
         // used instead.
         var refreshed = FindDeviceById(editable.Id) ?? editable;
         var stored = refreshed.Tags.FirstOrDefault(t => string.Equals(t.Name, tagName, StringComparison.OrdinalIgnoreCase)) ?? tag;
@@ -747,7 +747,7 @@ public sealed partial class ConnectorConfigTools
             tag = new
             {
                 name = stored.Name,
-                alias = stored.Alias,
+                alias = TagAddressing.Alias(refreshed, stored),
                 gatewayKey = stored.GatewayKey ?? TagAddressing.GatewayKey(refreshed, stored),
                 opcUaType = stored.OpcUaType.ToString(),
                 accessType = stored.AccessType.ToString(),

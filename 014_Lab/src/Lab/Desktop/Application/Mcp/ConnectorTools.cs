@@ -392,7 +392,7 @@ public sealed class ConnectorTools
             tags = device.Tags.Select(tag =>
             {
                 var tagName = tag.Name;
-                var tagAlias = tag.Alias;
+                var tagAlias = TagAddressing.Alias(device, tag);
                 var tagGatewayKey = tag.GatewayKey;
                 // The Matter reading point a Matter tag is defined at; null on every
                 // other driver's tag.
@@ -503,7 +503,7 @@ public sealed class ConnectorTools
         var snapshot = tag.Snapshot();
         return new
         {
-            alias = tag.Alias,
+            alias = tag.Device is { } owner ? TagAddressing.Alias(owner, tag) : null,
             gatewayKey = tag.GatewayKey,
             tag = tag.Name,
             device = tag.Device?.Name,

@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
+using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Domain.Features.Logic.Abstractions;
@@ -181,7 +182,7 @@ public sealed class LogicOperateTools
         return new
         {
             ok = true,
-            alias = tag.Alias,
+            alias = tag.Device is { } owner ? TagAddressing.Alias(owner, tag) : null,
             value = McpToolSupport.JsonSafeValue(snapshot.Value),
             opcUaType = tag.OpcUaType.ToString(),
             engineeringType = tag.EngineeringType.ToString(),
