@@ -61,4 +61,46 @@ public sealed class ConnectorReadFailureTests
             await log.StopAsync();
         }
     }
+
+    [Fact]
+    public async Task A_read_failure_logged_before_the_workspace_was_made_reaches_the_tag()
+    {
+        await using var station = await StationHost.StartAsync(builtInDriver: new DatabaseProtocolDriver());
+        var file = Path.Combine(station.Paths.DataRoot, "plant.db");
+        await File.WriteAllBytesAsync(file, []);
+        var device = new Device { Name = "Plant", DriverKind = DriverKind.Database, DatabaseKind = DatabaseKind.Sqlite, DatabaseFile = file, Enabled = true, PollingIntervalMs = 200 };
+        device.Tags.Add(new Tag { Name = "Level", OpcUaType = OpcUaDataType.Int32, Enabled = true,
+            DatabaseSource = DatabaseTagSource.Query, DatabaseQuery = "SELECT level FROM readings" });
+        using (var scope = station.Services.CreateScope())
+        {
+            var store = scope.ServiceProvider.GetRequiredService<IConfigRepository>();
+            await store.SetServerEnabledAsync(false);
+            await store.AddDeviceAsync(device);
+        }
+        var lifecycle = station.Services.GetRequiredService<IRuntimeCommunicationLifecycle>();
+        var communication = station.Services.GetRequiredService<ICommunicationService>();
+        var log = station.Services.GetRequiredService<DesktopLogRuntime>();
+        log.Start();
+
+        await lifecycle.StartRuntimeAsync();
+        try
+        {
+            // The runtime logs the failure once and then holds equal ones back for minutes.
+            for (var attempt = 0; attempt < 100 && !communication.Logs.Any(line => line.TagName == "Database.Plant:Level"); attempt++)
+                await Task.Delay(100);
+            // The workspace is made after the line, as after a station start, and takes it before its tree is loaded.
+            using var workspace = ActivatorUtilities.CreateInstance<ConnectorWorkspace>(station.Services, (IActionFeed)new ProcessWorkspaceTests.RecordingFeed());
+            for (var attempt = 0; attempt < 100 && !workspace.JournalDrained; attempt++)
+                await Task.Delay(50);
+            await workspace.LoadAsync();
+
+            var tag = communication.ResolveTagByKey("Database.Plant:Level")!;
+            Assert.Contains("no such table: readings", workspace.TagReadFailureText(tag.GatewayKey, tag.Snapshot()));
+        }
+        finally
+        {
+            await lifecycle.StopRuntimeAsync();
+            await log.StopAsync();
+        }
+    }
 }

@@ -1,9 +1,12 @@
 using System.Reflection;
+using Lab.Desktop.Application.Presentation.Connector;
+using Lab.Desktop.Application.Shell;
 using Lab.Desktop.Domain.Components.Communication.Abstractions;
 using Lab.Desktop.Domain.Components.Communication.Discovery;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
 using Lab.Desktop.Web.Components.Connector;
+using Lab.Tests.Process;
 using Lab.Tests.Startup;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
@@ -14,7 +17,7 @@ using Opc.Ua.Edge.Translator.ProtocolDrivers;
 
 namespace Lab.Tests.Connector;
 
-/// <summary>Serial lines as the station's container serves them: the line pane's port field and the Modbus RTU unit sweep.</summary>
+/// <summary>Serial lines as the station's container serves them: the line pane's port field, the Modbus RTU unit sweep and the Connector tree's lines.</summary>
 [Collection(ProgramStartCollection.Name)]
 public sealed class SerialLineTests
 {
@@ -45,6 +48,27 @@ public sealed class SerialLineTests
             found.Add(device);
 
         Assert.Empty(found);
+    }
+
+    [Fact]
+    public async Task A_reload_draws_each_device_under_its_serial_line_and_its_broker()
+    {
+        await using var station = await StationHost.StartAsync();
+        var provisioning = station.Services.GetRequiredService<IConnectorProvisioningService>();
+        var line = new SerialLine { Name = "Bench", SerialPort = "COM9", Enabled = false };
+        await provisioning.SaveSerialLineAsync(line);
+        await provisioning.SaveDeviceAsync(new Device { Name = "Pump", DriverKind = DriverKind.ModbusRtu, SerialLineId = line.Id, UnitId = 3, Enabled = false });
+        var broker = new MqttBroker { Name = "Plant broker", Enabled = false };
+        await provisioning.SaveMqttBrokerAsync(broker);
+        await provisioning.SaveDeviceAsync(new Device { Name = "Meter", DriverKind = DriverKind.Mqtt, MqttBrokerId = broker.Id, Enabled = false });
+        using var workspace = ActivatorUtilities.CreateInstance<ConnectorWorkspace>(station.Services, (IActionFeed)new ProcessWorkspaceTests.RecordingFeed());
+
+        await workspace.LoadAsync();
+
+        var lines = workspace.DriverGroups.Single(group => group.Kind == DriverKind.ModbusRtu).SerialLines;
+        var brokers = workspace.DriverGroups.Single(group => group.Kind == DriverKind.Mqtt).MqttBrokers;
+        Assert.Equal("Pump", Assert.Single(Assert.Single(lines).Devices).Name);
+        Assert.Equal("Meter", Assert.Single(Assert.Single(brokers).Devices).Name);
     }
 
     private sealed class PageServices(IServiceProvider station) : IServiceProvider

@@ -224,6 +224,34 @@ public sealed class McpServerHostTests : IAsyncLifetime
         }
     }
 
+    [Fact]
+    public async Task Connector_browse_gives_the_alias_of_a_tag_named_by_its_browse_path_and_tag_read_reads_by_it()
+    {
+        await using (var scope = _services.CreateAsyncScope())
+            await scope.ServiceProvider.GetRequiredService<IConfigRepository>().SetServerEnabledAsync(false);
+        var lifecycle = _services.GetRequiredService<IRuntimeCommunicationLifecycle>();
+        await lifecycle.StartRuntimeAsync();
+        try
+        {
+            await _host.StartAsync(new McpSettings { Enabled = true, Port = FreePort() });
+            await using var client = await McpClient.CreateAsync(
+                new HttpClientTransport(new HttpClientTransportOptions { Endpoint = new Uri(_host.Endpoint) }));
+            await CallAsync(client, "device_upsert", new() { ["name"] = "Plant book", ["driver"] = "Database", ["databaseKind"] = "Sqlite", ["databaseFile"] = Path.Combine(_paths.DataRoot, "plant.db"), ["enabled"] = false });
+            // A tag OPC UA Discover makes is named by its browse path.
+            await CallAsync(client, "tag_upsert", new() { ["device"] = "Plant book", ["name"] = "Devices/Pump.Flow", ["opcUaType"] = "Double", ["databaseSource"] = "Query", ["databaseQuery"] = "SELECT 1" });
+
+            var tag = (await CallAsync(client, "connector_browse", new())).GetProperty("devices").EnumerateArray()
+                .SelectMany(device => device.GetProperty("tags").EnumerateArray()).Single();
+            var read = await CallAsync(client, "tag_read", new() { ["address"] = tag.GetProperty("alias").GetString() });
+
+            Assert.Equal("Database.Plant_book.Devices_Pump_Flow", read.GetProperty("alias").GetString());
+        }
+        finally
+        {
+            await lifecycle.StopRuntimeAsync();
+        }
+    }
+
     private static async Task<JsonElement> CallAsync(McpClient client, string tool, Dictionary<string, object?> arguments)
     {
         var result = await client.CallToolAsync(tool, arguments);
