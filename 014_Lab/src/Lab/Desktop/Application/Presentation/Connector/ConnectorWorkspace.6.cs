@@ -275,9 +275,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
             device.RecordError(entry.Message, entry.TimestampUtc);
             return true;
         }
-        // The tag name on the line is the gateway key, so the channel is matched by the same key
-        // and without case.
-        var channel = device.Channels.FirstOrDefault(c => string.Equals(RuntimeKey(device, c), tagName, StringComparison.OrdinalIgnoreCase));
+        var channel = ChannelFor(device, tagName);
         if (channel is null)
         {
             // A tag that has no node yet: its line is held for the rebuild too.
@@ -292,6 +290,11 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
     // so the failed operation is the line's own field, not something quoted out of its text.
     private static bool ReportsARead(Lab.Desktop.Domain.Components.Communication.Entities.Log entry)
         => string.Equals(entry.Operation, "Read", StringComparison.Ordinal);
+
+    // The tag name on a line is the gateway key, so the channel is matched by the same key and
+    // without case.
+    private static ChannelNode? ChannelFor(DeviceNode device, string tagName)
+        => device.Channels.FirstOrDefault(c => string.Equals(RuntimeKey(device, c), tagName, StringComparison.OrdinalIgnoreCase));
 
     // What the process that binds this device's tags keys them by — see
     // TagAddressing.GatewayKey: a tag's Name alone is unique only within its asset.
@@ -450,7 +453,7 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
             if (!string.IsNullOrEmpty(entry.TagName))
             {
                 // A tag's line waits on until its tag has a node, and is then placed as a live one.
-                if (device.Channels.FirstOrDefault(c => string.Equals(RuntimeKey(device, c), entry.TagName, StringComparison.OrdinalIgnoreCase)) is not { } channel)
+                if (ChannelFor(device, entry.TagName) is not { } channel)
                     continue;
                 _unplacedDeviceLines.Remove(asset);
                 if (!device.IsDriverMissing)
