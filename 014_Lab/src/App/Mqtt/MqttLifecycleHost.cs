@@ -165,11 +165,12 @@ internal sealed class MqttLifecycleHost : IRuntimeMqttPublicationLifecycle, IAsy
             .ToDictionary(group => group.Key, group => (IReadOnlyList<MqttPublishEntry>)group.ToList());
 
         // Links whose broker left, was disabled, lost its rows or changed its address (publish format and Sparkplug group
-        // included) are let go.
+        // included) or its account are let go.
         foreach (var (brokerId, link) in _links.ToList())
         {
             var broker = brokers.FirstOrDefault(candidate => candidate.Id == brokerId);
-            if (broker is null || !broker.Enabled || !rowsByBroker.ContainsKey(brokerId) || link.Address != AddressOf(broker))
+            if (broker is null || !broker.Enabled || !rowsByBroker.ContainsKey(brokerId) || link.Address != AddressOf(broker)
+                || link.Credentials != CredentialsOf(broker))
             {
                 await link.DisposeAsync().ConfigureAwait(false);
                 _links.Remove(brokerId);
@@ -198,24 +199,27 @@ internal sealed class MqttLifecycleHost : IRuntimeMqttPublicationLifecycle, IAsy
     private BrokerLink OpenLink(IMqttPublishTransport transport, MqttBroker broker)
     {
         var address = AddressOf(broker);
-        var credentials = string.IsNullOrEmpty(broker.Username) && string.IsNullOrEmpty(broker.Password)
-            ? null
-            : new AssetCredentials(broker.Username ?? string.Empty, broker.Password ?? string.Empty, string.Empty, null);
+        var credentials = CredentialsOf(broker);
         if (broker.PublishFormat == MqttPublishFormat.SparkplugB)
         {
             var lease = transport.HoldAsSparkplugEdgeNode(address, credentials, broker.SparkplugGroupId, _publication.EdgeNodeId);
             var session = new SparkplugNodeSession(lease, broker.Id, broker.Name, _communication, _variables, _alarms, _folders,
                 _journal, _writer, _time, SparkplugRetryDelay);
-            return new BrokerLink(address, null, session);
+            return new BrokerLink(address, credentials, null, session);
         }
 
-        return new BrokerLink(address, transport.HoldForPublishing(address, credentials), null);
+        return new BrokerLink(address, credentials, transport.HoldForPublishing(address, credentials), null);
     }
 
     private string AddressOf(MqttBroker broker) =>
         MqttEndpoint.Create(broker.Id, broker.Host, broker.Port, broker.UseTls, broker.ClientId, broker.KeepAliveSeconds,
             broker.PublishFormat == MqttPublishFormat.SparkplugB ? MqttDeviceMode.SparkplugB : MqttDeviceMode.Plain,
             broker.SparkplugGroupId, _publication.EdgeNodeId).ToString();
+
+    private static AssetCredentials? CredentialsOf(MqttBroker broker) =>
+        string.IsNullOrEmpty(broker.Username) && string.IsNullOrEmpty(broker.Password)
+            ? null
+            : new AssetCredentials(broker.Username ?? string.Empty, broker.Password ?? string.Empty, string.Empty, null);
 
     /// <summary>Publishes each row whose message changed since it was last delivered, retained.</summary>
     private async Task PublishPlainAsync(MqttBroker broker, BrokerLink link, IReadOnlyList<MqttPublishEntry> rows, CancellationToken token)
@@ -270,9 +274,10 @@ internal sealed class MqttLifecycleHost : IRuntimeMqttPublicationLifecycle, IAsy
     }
 
     /// <summary>One broker's held session and what was last delivered there.</summary>
-    private sealed class BrokerLink(string address, IMqttPublishLease? plain, SparkplugNodeSession? sparkplug) : IAsyncDisposable
+    private sealed class BrokerLink(string address, AssetCredentials? credentials, IMqttPublishLease? plain, SparkplugNodeSession? sparkplug) : IAsyncDisposable
     {
         public string Address { get; } = address;
+        public AssetCredentials? Credentials { get; } = credentials;
         public IMqttPublishLease? Plain { get; } = plain;
         public SparkplugNodeSession? Sparkplug { get; } = sparkplug;
         public Dictionary<Guid, string> Sent { get; } = [];
