@@ -45,15 +45,7 @@ public class StationServerLaunchTests
     {
         var driver = new MqttProtocolDriver();
         await using var station = await StationHost.StartAsync(builtInSimulated: true, builtInDriver: driver);
-        var oven = new Device { Name = "Oven", DriverKind = DriverKind.Simulated, Enabled = true, PollingIntervalMs = 100 };
-        var tag = new Tag { Name = "Temperature", OpcUaType = OpcUaDataType.Float, SignalKind = SimulatedSignalKind.Sine, Enabled = true };
-        oven.Tags.Add(tag);
-        using (var scope = station.Services.CreateScope())
-            await scope.ServiceProvider.GetRequiredService<IConfigRepository>().AddDeviceAsync(oven);
-        var port = await StartProbeUnderThisStationAsync(station);
-        var publication = station.Services.GetRequiredService<IMqttPublicationService>();
-        await publication.LoadAsync();
-        await publication.AddEntryAsync(new MqttPublishEntry { BrokerId = StationBroker.ThisStationEntryId, SourceTagId = tag.Id, Topic = "lab/oven/temperature" });
+        var port = await StartOvenPublicationUnderThisStationAsync(station);
         using var listener = Publisher(driver, port);
         var published = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         await listener.ListenAsync(["lab/#"], _ => published.TrySetResult(), CancellationToken.None);
@@ -69,6 +61,58 @@ public class StationServerLaunchTests
             await mqtt.StopRuntimeAsync();
             await StopAsync(station);
         }
+    }
+
+    [Fact]
+    public async Task A_publication_row_on_this_station_keeps_publishing_once_its_broker_asks_for_sign_in()
+    {
+        var driver = new MqttProtocolDriver();
+        await using var station = await StationHost.StartAsync(builtInSimulated: true, builtInDriver: driver);
+        var port = await StartOvenPublicationUnderThisStationAsync(station);
+        var mqtt = station.Services.GetRequiredService<IRuntimeMqttPublicationLifecycle>();
+        await mqtt.StartRuntimeAsync();
+        try
+        {
+            // The row publishes without an account; the broker then asks for one, and the entry takes it.
+            var published = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            using (var anonymous = Publisher(driver, port))
+            {
+                await anonymous.ListenAsync(["lab/#"], _ => published.TrySetResult(), CancellationToken.None);
+                await published.Task.WaitAsync(TimeSpan.FromSeconds(15));
+            }
+            var account = new AssetCredentials("dev1", "Broker-pw-7", string.Empty);
+            await station.Services.GetRequiredService<IStationBrokerService>().SetSignInAsync(StationBrokerAuthMode.UsernamePassword, account.Username, account.Password);
+            using var listener = Publisher(driver, port, account);
+            var messages = 0;
+            var republished = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+            // The first message may be the one the broker retained from before; a second is published with the account.
+            await listener.ListenAsync(["lab/#"], _ => { if (Interlocked.Increment(ref messages) == 2) republished.TrySetResult(); }, CancellationToken.None);
+            await republished.Task.WaitAsync(TimeSpan.FromSeconds(15));
+            Assert.Equal(22.5, await ProbeReadsAsync(station, listener, "22.5"));
+        }
+        finally
+        {
+            await mqtt.StopRuntimeAsync();
+            await StopAsync(station);
+        }
+    }
+
+    /// <summary>
+    /// Adds the simulated Oven, starts Probe under 'This station' (see below) and lists Oven's Temperature for publishing
+    /// there on lab/oven/temperature. Returns the broker's port.
+    /// </summary>
+    private static async Task<int> StartOvenPublicationUnderThisStationAsync(StationHost station)
+    {
+        var oven = new Device { Name = "Oven", DriverKind = DriverKind.Simulated, Enabled = true, PollingIntervalMs = 100 };
+        var tag = new Tag { Name = "Temperature", OpcUaType = OpcUaDataType.Float, SignalKind = SimulatedSignalKind.Sine, Enabled = true };
+        oven.Tags.Add(tag);
+        using (var scope = station.Services.CreateScope())
+            await scope.ServiceProvider.GetRequiredService<IConfigRepository>().AddDeviceAsync(oven);
+        var port = await StartProbeUnderThisStationAsync(station);
+        var publication = station.Services.GetRequiredService<IMqttPublicationService>();
+        await publication.LoadAsync();
+        await publication.AddEntryAsync(new MqttPublishEntry { BrokerId = StationBroker.ThisStationEntryId, SourceTagId = tag.Id, Topic = "lab/oven/temperature" });
+        return port;
     }
 
     [Fact]
