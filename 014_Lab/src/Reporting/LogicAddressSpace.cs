@@ -276,7 +276,7 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
             return [.. device.Tags
                 .Where(tag => !string.IsNullOrEmpty(tag.GatewayKey))
                 .OrderBy(tag => tag.Name, StringComparer.Ordinal)
-                .Select(tag => CreateNode(tag.Name, address.Append(TagAddressing.Segment(tag.Name))))];
+                .Select(tag => { var child = address.Append(TagAddressing.Segment(tag.Name)); return new LogicBrowseNode(tag.Name, LogicNodeKind.Point, child, child.ToExpressionText(), true, ToApplicationDataType(tag.EngineeringType), false); })];
         }
 
         // With three or more segments the last may be a tag under a device, which then opens to
@@ -302,7 +302,7 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
             if (path.Count < depth || !PrefixMatches(path, address.Segments)) continue;
             // A device whose folder path ends at this depth appears as a device node, openable
             // only if it has tags.
-            if (path.Count == depth) { var child = address.Append(TagAddressing.Segment(candidate.Name)); deviceNodes.Add((candidate.Name, new LogicBrowseNode(candidate.Name, LogicNodeKind.Point, child, child.ToExpressionText(), candidate.Tags.Count > 0, null, true))); continue; }
+            if (path.Count == depth) { var child = address.Append(TagAddressing.Segment(candidate.Name)); deviceNodes.Add((candidate.Name, new LogicBrowseNode(candidate.Name, LogicNodeKind.Folder, child, child.ToExpressionText(), candidate.Tags.Count > 0, null, true))); continue; }
             var nested = path[depth];
             // The first device to reach a sub-folder sets its display name; later devices with the
             // same segment are ignored.
@@ -311,7 +311,7 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
 
         var points = new List<LogicBrowseNode>();
         // Sub-folders come first, sorted ignoring case, then the devices, sorted ordinally.
-        foreach (var child in children.Values.OrderBy(name => name, StringComparer.OrdinalIgnoreCase)) { var folderAddress = address.Append(TagAddressing.Segment(child)); points.Add(new LogicBrowseNode(child, LogicNodeKind.Point, folderAddress, folderAddress.ToExpressionText(), true, null, false)); }
+        foreach (var child in children.Values.OrderBy(name => name, StringComparer.OrdinalIgnoreCase)) { var folderAddress = address.Append(TagAddressing.Segment(child)); points.Add(new LogicBrowseNode(child, LogicNodeKind.Folder, folderAddress, folderAddress.ToExpressionText(), true, null, false)); }
         points.AddRange(deviceNodes.OrderBy(item => item.name, StringComparer.Ordinal).Select(item => item.point));
         return points;
     }
