@@ -61,6 +61,29 @@ public sealed class LogicToolsTests
         }
     }
 
+    [Fact]
+    public async Task A_point_read_without_its_value_is_refused_with_a_whole_sentence_by_an_expression_and_by_a_script()
+    {
+        await using var station = await StationHost.StartAsync();
+        var services = station.Services;
+        var logic = services.GetRequiredService<LogicRuntimeHost>();
+        await logic.StartAsync();
+        try
+        {
+            var config = ActivatorUtilities.CreateInstance<LogicConfigTools>(services);
+            Ok(await config.VariableUpsert("Setpoint", kind: "Memory", outputType: "Real", initialValue: "20"));
+            Assert.Equal("A point the expression reads has no value to read.",
+                Error(await config.VariableUpsert("Doubled", kind: "Expression", outputType: "Real", expression: "Variables.Setpoint * 2")));
+            Ok(await config.ActionUpsert("Double setpoint", script: "Variables.Setpoint = Variables.Setpoint * 2;"));
+            Assert.Equal("Action 'Double setpoint' failed: A point the script reads has no value to read.",
+                Error(await ActivatorUtilities.CreateInstance<LogicOperateTools>(services).ActionRun("Double setpoint")));
+        }
+        finally
+        {
+            await logic.StopAsync();
+        }
+    }
+
     private static JsonElement Json(object result) => JsonSerializer.SerializeToElement(result);
 
     private static void Ok(object result)
