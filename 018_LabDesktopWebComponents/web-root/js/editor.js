@@ -40,6 +40,7 @@
                 if (!grip) ref.invokeMethodAsync('Select', id, e.shiftKey || e.ctrlKey || e.metaKey);
                 drag = { id: id, cell: cell, grip: !!grip, x0: e.clientX, y0: e.clientY,
                          x: num(cell, 'data-x'), y: num(cell, 'data-y'), w: num(cell, 'data-w') || 1, h: num(cell, 'data-h') || 1, moved: false };
+                e.preventDefault();
                 grid.setPointerCapture(e.pointerId);
             };
             var onMove = function (e) {
@@ -62,7 +63,7 @@
                 d.cell.style.transform = '';
                 d.cell.style.opacity = '';
                 d.cell.style.outline = '';
-                if (!d.moved) return;
+                if (!d.moved || e.type === 'pointercancel') return;
                 var s = size(grid);
                 var cx = Math.round((e.clientX - d.x0) / s.cw), cy = Math.round((e.clientY - d.y0) / s.ch);
                 if (d.grip) {
