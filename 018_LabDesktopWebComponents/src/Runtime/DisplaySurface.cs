@@ -23,8 +23,8 @@ public static class DisplaySurface
     public static string UnsizedNumber(string part, bool overflows)
         => Join(part, "display-number", overflows ? "display-overflow" : null);
 
-    /// <summary>The width set aside for a text, in ems.</summary>
-    public static string Reserve(double reserve) => "min-width:" + Em(reserve);
+    /// <summary>The width set aside for a text, in ems, and its count, by which a fitted text scales to its component.</summary>
+    public static string Reserve(double reserve) => "--reserve:" + reserve.ToString("0.###", CultureInfo.InvariantCulture) + ";min-width:" + Em(reserve);
 
     /// <summary>A stated size in points.</summary>
     public static string StatedPoints(double points) => "font-size:" + points.ToString("0.##", CultureInfo.InvariantCulture) + "pt";
