@@ -261,7 +261,7 @@ namespace Lab.Desktop.Web.Components.Canvas
         #pragma warning restore 1998
 
         [global::Microsoft.AspNetCore.Components.InjectAttribute]
-        private IStringLocalizer<DashboardStrings> L { get; set; } = default!;
+        private IStringLocalizer<Lab.Desktop.Application.Resources.DashboardStrings> L { get; set; } = default!;
 
         [global::Microsoft.AspNetCore.Components.ParameterAttribute]
         [global::Microsoft.AspNetCore.Components.EditorRequiredAttribute]
