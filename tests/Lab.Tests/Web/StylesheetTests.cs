@@ -21,20 +21,26 @@ public class StylesheetTests
     public void Every_token_the_built_sources_read_is_defined_by_a_stylesheet()
     {
         var defined = Regex.Matches(Sheets, @"(?<![\w-])(--[\w-]+)\s*:").Select(match => match.Groups[1].Value).ToHashSet();
-        var read = new[] { Web, Path.Combine(Root, "014_Lab") }.SelectMany(project =>
-            {
-                // A file the project file leaves out of the build (a repeat) reads nothing.
-                var left = Regex.Matches(File.ReadAllText(Directory.GetFiles(project, "*.csproj").Single()), @"(?:Compile|Content) Remove=""([^""*]+)""")
-                    .Select(match => Path.GetFullPath(Path.Combine(project, match.Groups[1].Value))).ToHashSet();
-                return Directory.EnumerateFiles(Path.Combine(project, "src"), "*.*", SearchOption.AllDirectories)
-                    .Where(path => (path.EndsWith(".cs", StringComparison.Ordinal) || path.EndsWith(".razor", StringComparison.Ordinal)) && !left.Contains(path));
-            })
-            .SelectMany(path => Regex.Matches(File.ReadAllText(path), @"var\(\s*(--[\w-]+)\s*\)").Select(match => match.Groups[1].Value))
+        var read = BuiltSources().SelectMany(path => Regex.Matches(File.ReadAllText(path), @"var\(\s*(--[\w-]+)\s*\)").Select(match => match.Groups[1].Value))
             .ToHashSet();
         var missing = read.Where(token => !defined.Contains(token)).Order().ToList();
 
         Assert.Contains("--color-success", read);
         Assert.True(missing.Count == 0, "Tokens read but defined nowhere: " + string.Join(", ", missing));
+    }
+
+    /// <summary>Every custom property a built .cs/.razor file writes on an element is read by a stylesheet or a script.</summary>
+    [Fact]
+    public void Every_property_the_built_sources_write_is_read_by_a_stylesheet_or_a_script()
+    {
+        var scripts = string.Concat(Directory.EnumerateFiles(Path.Combine(Web, "web-root", "js"), "*.js").Select(File.ReadAllText));
+        var read = Regex.Matches(Sheets + scripts, @"var\(\s*(--[\w-]+)").Select(match => match.Groups[1].Value).ToHashSet();
+        var written = BuiltSources().SelectMany(path => Regex.Matches(File.ReadAllText(path), @"[""; {](--[a-z][\w-]*)\s*:").Select(match => match.Groups[1].Value))
+            .ToHashSet();
+        var unread = written.Where(property => !read.Contains(property)).Order().ToList();
+
+        Assert.Contains("--connection-color", written);
+        Assert.True(unread.Count == 0, "Properties written but read nowhere: " + string.Join(", ", unread));
     }
 
     /// <summary>A fitted reading declares each property the sheets' display-fitted rule sizes it by.</summary>
@@ -52,6 +58,15 @@ public class StylesheetTests
         Assert.NotEmpty(scales);
         Assert.All(scales, property => Assert.Matches(@"(^|;)\s*" + property + @"\s*:\s*[\d.]+", style));
     }
+
+    private static IEnumerable<string> BuiltSources() => new[] { Web, Path.Combine(Root, "014_Lab") }.SelectMany(project =>
+    {
+        // A file the project file leaves out of the build (a repeat) reads and writes nothing.
+        var left = Regex.Matches(File.ReadAllText(Directory.GetFiles(project, "*.csproj").Single()), @"(?:Compile|Content) Remove=""([^""*]+)""")
+            .Select(match => Path.GetFullPath(Path.Combine(project, match.Groups[1].Value))).ToHashSet();
+        return Directory.EnumerateFiles(Path.Combine(project, "src"), "*.*", SearchOption.AllDirectories)
+            .Where(path => (path.EndsWith(".cs", StringComparison.Ordinal) || path.EndsWith(".razor", StringComparison.Ordinal)) && !left.Contains(path));
+    });
 
     private static string FindRoot()
     {
