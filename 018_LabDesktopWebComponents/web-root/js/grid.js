@@ -2,7 +2,7 @@
 // virtualized body included) or, with -1, the item marked for attention into view.
 (function () {
     'use strict';
-    function marked(container) { return container.querySelector('[data-marked="true"], .ui-marked'); }
+    function marked(container) { return container.querySelector('[data-marked="true"], [data-grid-reveal="true"], .ui-marked'); }
     window.fentatiaGrid = {
         reveal: function (container, index) {
             if (!container) return;
