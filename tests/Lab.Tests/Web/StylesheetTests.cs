@@ -35,7 +35,10 @@ public class StylesheetTests
     {
         var scripts = string.Concat(Directory.EnumerateFiles(Path.Combine(Web, "web-root", "js"), "*.js").Select(File.ReadAllText));
         var read = Regex.Matches(Sheets + scripts, @"var\(\s*(--[\w-]+)").Select(match => match.Groups[1].Value).ToHashSet();
-        var written = BuiltSources().SelectMany(path => Regex.Matches(File.ReadAllText(path), @"[""; {](--[a-z][\w-]*)\s*:").Select(match => match.Groups[1].Value))
+        // Written as a literal, or through a constant ("--{FillLight}:" with FillLight = "dash-fill-light").
+        var written = BuiltSources().Select(File.ReadAllText).SelectMany(source => Regex.Matches(source, @"[""; {](--[a-z][\w-]*)\s*:").Select(match => match.Groups[1].Value)
+                .Concat(Regex.Matches(source, @"const string (\w+) = ""([\w-]+)""").Where(match => source.Contains("--{" + match.Groups[1].Value + "}:"))
+                    .Select(match => "--" + match.Groups[2].Value)))
             .ToHashSet();
         var unread = written.Where(property => !read.Contains(property)).Order().ToList();
 
