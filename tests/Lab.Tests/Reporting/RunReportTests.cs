@@ -1,3 +1,6 @@
+using System.IO.Compression;
+using System.Text;
+using System.Text.RegularExpressions;
 using Lab.Desktop.Application.Models.Charting;
 using Lab.Desktop.Application.Resources;
 using Lab.Desktop.Application.Services.Process;
@@ -35,6 +38,28 @@ public sealed class RunReportTests
         Assert.StartsWith(((IAppPaths)host.Paths).ReportsDirectory, path);
         var bytes = await File.ReadAllBytesAsync(path);
         Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(bytes, 0, 4));
+    }
+
+    [Fact]
+    public async Task A_run_report_heads_its_comment_table_and_phases_in_words()
+    {
+        await using var host = new DatabaseHost();
+        await host.MigrateAsync();
+        var (composer, session) = await RecordRunAsync(host);
+
+        var path = await composer.PublishAsync(session, new ReportTemplate { Name = "Run report" }, null, "Report", CancellationToken.None);
+
+        // The words the page draws, in order: each one a (text) Tj in a deflated content stream.
+        var bytes = await File.ReadAllBytesAsync(path);
+        var drawn = new StringBuilder();
+        foreach (Match stream in Regex.Matches(Encoding.Latin1.GetString(bytes), @"<</Length (\d+)/Filter/FlateDecode>>\s*stream\r?\n"))
+        {
+            using var content = new StreamReader(new ZLibStream(new MemoryStream(bytes, stream.Index + stream.Length, int.Parse(stream.Groups[1].Value)), CompressionMode.Decompress), Encoding.Latin1);
+            foreach (Match word in Regex.Matches(content.ReadToEnd(), @"\((.*?)\) Tj")) drawn.Append(word.Groups[1].Value);
+        }
+
+        Assert.Contains("TimePhaseComment", drawn.ToString());
+        Assert.Contains("During the run", drawn.ToString());
     }
 
     [Fact]
