@@ -32,7 +32,7 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
         // ComboBox through attribute splatting or a matching parameter without a compile-time
         // check.
         builder.AddAttribute(365, "OptionMark",
-            (RenderFragment<GaugePointer>)(context => mark => mark.AddContent(366, PointerName(context))));
+            (RenderFragment<GaugePointer>)(context => ChoiceMarkOf(context)));
         builder.CloseComponent();
         builder.CloseElement();
 
