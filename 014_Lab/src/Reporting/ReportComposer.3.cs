@@ -96,6 +96,7 @@ internal sealed partial class ReportComposer
             // The label and the verdict are spans of one text element, so they wrap and align
             // together at the bottom of the title row.
             text.Span(Composer.processTextLocalizer["Report_VerdictHeader"]).FontColor(Colors.Grey.Darken1);
+            text.Span(" ");
             // The verdict colour follows the verdict value, so the result reads at a glance on
             // every page.
             text.Span(VerdictText(History.Verdict, Composer.processTextLocalizer)).FontSize(12f).SemiBold()

@@ -47,9 +47,27 @@ public sealed class RunReportTests
         await host.MigrateAsync();
         var (composer, session) = await RecordRunAsync(host);
 
-        var path = await composer.PublishAsync(session, new ReportTemplate { Name = "Run report" }, null, "Report", CancellationToken.None);
+        var drawn = await DrawnAsync(await composer.PublishAsync(session, new ReportTemplate { Name = "Run report" }, null, "Report", CancellationToken.None));
 
-        // The words the page draws, in order: each one a (text) Tj in a deflated content stream.
+        Assert.Contains("TimePhaseComment", drawn);
+        Assert.Contains("During the run", drawn);
+    }
+
+    [Fact]
+    public async Task A_run_report_title_row_sets_the_verdict_apart_from_its_label()
+    {
+        await using var host = new DatabaseHost();
+        await host.MigrateAsync();
+        var (composer, session) = await RecordRunAsync(host);
+
+        var drawn = await DrawnAsync(await composer.PublishAsync(session, new ReportTemplate { Name = "Run report" }, null, "Report", CancellationToken.None));
+
+        Assert.Contains("Verdict OK", drawn);
+    }
+
+    /// <summary>The words the page draws, in order: each one a (text) Tj in a deflated content stream.</summary>
+    private static async Task<string> DrawnAsync(string path)
+    {
         var bytes = await File.ReadAllBytesAsync(path);
         var drawn = new StringBuilder();
         foreach (Match stream in Regex.Matches(Encoding.Latin1.GetString(bytes), @"<</Length (\d+)/Filter/FlateDecode>>\s*stream\r?\n"))
@@ -57,9 +75,7 @@ public sealed class RunReportTests
             using var content = new StreamReader(new ZLibStream(new MemoryStream(bytes, stream.Index + stream.Length, int.Parse(stream.Groups[1].Value)), CompressionMode.Decompress), Encoding.Latin1);
             foreach (Match word in Regex.Matches(content.ReadToEnd(), @"\((.*?)\) Tj")) drawn.Append(word.Groups[1].Value);
         }
-
-        Assert.Contains("TimePhaseComment", drawn.ToString());
-        Assert.Contains("During the run", drawn.ToString());
+        return drawn.ToString();
     }
 
     [Fact]
