@@ -43,6 +43,11 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
             // so a new mode will fall into the second group unless it is added here.
             __builder3.AddComponentParameter(4, "Option", mode == ChartWindowMode.Rolling ? ChoiceSwitchMark.ShowADrawnWindow : ChoiceSwitchMark.ShowTheLiveReadingsOnTheirOwn);
             __builder3.CloseComponent();
+            __builder3.AddMarkupContent(5, "\r\n                    ");
+            __builder3.OpenElement(6, "span");
+            // The option row shows the same WindowModeName text as the box.
+            __builder3.AddContent(7, WindowModeName(mode));
+            __builder3.CloseElement();
         }
         ));
         __builder.CloseComponent();
@@ -285,6 +290,11 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
                 // needs an arm in both to show correctly here.
                 __builder3.AddComponentParameter(3504, "Option", placement);
                 __builder3.CloseComponent();
+                __builder3.AddMarkupContent(3505, "\r\n                        ");
+                __builder3.OpenElement(3506, "span");
+                // LegendName reads the localized text, so what appears in the list is translated.
+                __builder3.AddContent(3507, LegendName(placement));
+                __builder3.CloseElement();
             }
             ));
             __builder.CloseComponent();

@@ -130,6 +130,9 @@ public partial class EditorPropertyPanel
                 __builder4.OpenElement(2182, "span");
                 __builder4.AddAttribute(2183, "class", "chart-stroke");
                 __builder4.AddAttribute(2184, "style", "--chart-swatch-color: currentColor");
+                // Every side other than Left shows the Right caption, so a new enum member would
+                // appear as Right until this check is widened.
+                __builder4.AddContent(2185, (object?)(v == ChartAxisSide.Left ? panel.L["Prop_Left"] : panel.L["Prop_Right"]));
                 __builder4.CloseElement();
             }));
             __builder3.CloseComponent();
@@ -211,7 +214,7 @@ public partial class EditorPropertyPanel
             __builder3.OpenComponent<Shared.Inputs.ComboBox<ChartAxisSide, ChartAxisSide>>(2248);
             __builder3.AddComponentParameter(2249, "Items", (object)LineChartComponentViewModel.AxisSides);
             // The display text comes from the same AxisSideName as the main axis picker, and the
-            // option marks below draw the same stroke.
+            // option marks below use the same Left/Right captions.
             __builder3.AddComponentParameter(2250, "DisplaySelector", (object)new System.Func<ChartAxisSide, string>(panel.AxisSideName));
             __builder3.AddComponentParameter(2251, "ValueSelector", (object)((System.Func<ChartAxisSide, ChartAxisSide>)(v => v)));
             __builder3.AddComponentParameter(2252, "Value", (object)chart.SecondaryYAxisSide);
@@ -222,6 +225,8 @@ public partial class EditorPropertyPanel
                 __builder4.OpenElement(2256, "span");
                 __builder4.AddAttribute(2257, "class", "chart-stroke");
                 __builder4.AddAttribute(2258, "style", "--chart-swatch-color: currentColor");
+                // As with the main axis, any value other than Left appears as Right.
+                __builder4.AddContent(2259, (object?)(v == ChartAxisSide.Left ? panel.L["Prop_Left"] : panel.L["Prop_Right"]));
                 __builder4.CloseElement();
             }));
             __builder3.CloseComponent();
