@@ -41,7 +41,7 @@ public sealed class RunReportTests
     }
 
     [Fact]
-    public async Task A_run_report_heads_its_comment_table_and_phases_in_words()
+    public async Task A_run_report_heads_its_comment_table_phases_and_verdict_in_words()
     {
         await using var host = new DatabaseHost();
         await host.MigrateAsync();
@@ -51,17 +51,7 @@ public sealed class RunReportTests
 
         Assert.Contains("TimePhaseComment", drawn);
         Assert.Contains("During the run", drawn);
-    }
-
-    [Fact]
-    public async Task A_run_report_title_row_sets_the_verdict_apart_from_its_label()
-    {
-        await using var host = new DatabaseHost();
-        await host.MigrateAsync();
-        var (composer, session) = await RecordRunAsync(host);
-
-        var drawn = await DrawnAsync(await composer.PublishAsync(session, new ReportTemplate { Name = "Run report" }, null, "Report", CancellationToken.None));
-
+        // The title row sets the verdict apart from its label.
         Assert.Contains("Verdict OK", drawn);
     }
 

@@ -18,9 +18,7 @@ public class LocalizedTextTests
     [Fact]
     public void Every_text_a_component_asks_its_localizer_for_is_in_that_resource()
     {
-        var web = Path.Combine(FindRoot(), "018_LabDesktopWebComponents", "src");
-        var sources = Directory.EnumerateFiles(web, "*.*", SearchOption.AllDirectories)
-            .Where(path => path.EndsWith(".cs", StringComparison.Ordinal) || path.EndsWith(".razor", StringComparison.Ordinal))
+        var sources = StylesheetTests.BuiltSources().Where(path => path.StartsWith(StylesheetTests.Web + Path.DirectorySeparatorChar, StringComparison.Ordinal))
             .ToDictionary(path => path, File.ReadAllText);
         var missing = new List<string>();
         foreach (var type in typeof(DisplaySurface).Assembly.GetTypes().Where(type => !type.IsNested))
@@ -60,13 +58,5 @@ public class LocalizedTextTests
         ]).ToList();
 
         Assert.All(shown, words => Assert.DoesNotContain("Episode_", words));
-    }
-
-    private static string FindRoot()
-    {
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (root is not null && !File.Exists(Path.Combine(root.FullName, "Lab.sln")))
-            root = root.Parent;
-        return root!.FullName;
     }
 }

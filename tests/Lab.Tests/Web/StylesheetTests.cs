@@ -13,7 +13,7 @@ namespace Lab.Tests.Web;
 public class StylesheetTests
 {
     private static readonly string Root = FindRoot();
-    private static readonly string Web = Path.Combine(Root, "018_LabDesktopWebComponents");
+    internal static readonly string Web = Path.Combine(Root, "018_LabDesktopWebComponents");
     private static readonly string Sheets = string.Concat(Directory.EnumerateFiles(Path.Combine(Web, "web-root", "css"), "*.css").Select(File.ReadAllText));
 
     /// <summary>Every token a built .cs/.razor file reads with no fallback (var(--name)) is defined by a stylesheet.</summary>
@@ -62,7 +62,7 @@ public class StylesheetTests
         Assert.All(scales, property => Assert.Matches(@"(^|;)\s*" + property + @"\s*:\s*[\d.]+", style));
     }
 
-    private static IEnumerable<string> BuiltSources() => new[] { Web, Path.Combine(Root, "014_Lab") }.SelectMany(project =>
+    internal static IEnumerable<string> BuiltSources() => new[] { Web, Path.Combine(Root, "014_Lab") }.SelectMany(project =>
     {
         // A file the project file leaves out of the build (a repeat) reads and writes nothing.
         var left = Regex.Matches(File.ReadAllText(Directory.GetFiles(project, "*.csproj").Single()), @"(?:Compile|Content) Remove=""([^""*]+)""")
