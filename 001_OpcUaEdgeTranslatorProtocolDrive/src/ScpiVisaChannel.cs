@@ -32,6 +32,10 @@ internal sealed class ScpiVisaChannel : IScpiChannel
     /// The timeout last set on the session, kept so SetTimeout skips calls that change nothing.
     /// </summary>
     private uint _timeoutMs;
+    /// <summary>
+    /// The timeout given at open, used for every write.
+    /// </summary>
+    private readonly uint _writeTimeoutMs;
     private int _disposed;
     private volatile bool _connected = true;
 
@@ -44,6 +48,7 @@ internal sealed class ScpiVisaChannel : IScpiChannel
         _buffer = new ScpiLineBuffer(terminator);
         _terminator = ScpiEndpoint.TextOf(terminator);
         _timeoutMs = timeoutMs;
+        _writeTimeoutMs = timeoutMs;
         _socket = IsSocket(resource);
     }
 
@@ -155,13 +160,15 @@ internal sealed class ScpiVisaChannel : IScpiChannel
             throw new IOException(Fault ?? "The VISA session to " + Resource + " is closed.");
         }
 
+        SetTimeout(_writeTimeoutMs);
+
         var status = _visa.Write(_session, Encoding.Latin1.GetBytes(message + _terminator), out _);
 
         // A write that hit the timeout is reported as a timeout; the session is not marked lost.
         if (status == VisaConstants.ErrorTimeout)
         {
             throw new TimeoutException(string.Create(CultureInfo.InvariantCulture,
-                $"The instrument did not take the message within {_timeoutMs} ms."));
+                $"The instrument did not take the message within {_writeTimeoutMs} ms."));
         }
 
         Check(status, "viWrite");
