@@ -443,11 +443,17 @@ public sealed class DatabaseTagAddress
             : null;
         // A query that reads as empty is stored as null rather than empty text.
         tag.DatabaseQuery = Source == DatabaseTagSource.Query && Query is { IsEmpty: false } read ? read.Text : null;
-        // Every write field is reset here even when the address carries one, so applying an
-        // address always leaves a read-only tag whose write settings are cleared.
-        tag.AccessType = TagAccessType.ReadOnly;
-        tag.DatabaseWriteMode = null;
-        tag.DatabaseCommand = null;
+        // The write fields follow the address: with no write part the tag is read-only and its
+        // write settings are cleared. A write on a head that reads nothing makes it write-only.
+        tag.AccessType = WriteMode is null
+            ? TagAccessType.ReadOnly
+            : Source is null || tag.AccessType == TagAccessType.WriteOnly
+                ? TagAccessType.WriteOnly
+                : TagAccessType.ReadAndWrite;
+        tag.DatabaseWriteMode = WriteMode;
+        tag.DatabaseCommand = WriteMode == DatabaseWriteMode.Command && Command is { IsEmpty: false } command
+            ? command.Text
+            : null;
     }
 
     /// <summary>
