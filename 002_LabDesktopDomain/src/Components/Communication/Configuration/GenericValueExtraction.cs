@@ -179,7 +179,7 @@ public sealed class GenericValueExtraction
         {
             case GenericExtraction.FixedPosition:
                 // Start 1 length 4 needs a message of at least 4 characters.
-                if (Start - 1 + Length > text.Length)
+                if (Start < 1 || Start - 1 + Length > text.Length)
                 {
                     reason = string.Create(System.Globalization.CultureInfo.InvariantCulture,
                         $"The {noun} '{Shown(text)}' has {text.Length} characters, and the value is read from character {Start} to {Start + Length - 1}.");
@@ -196,7 +196,7 @@ public sealed class GenericValueExtraction
                 // the separator count: "a,,c" split on "," has field 3 "c".
                 string[] fields = text.Split(Separator);
 
-                if (Field > fields.Length)
+                if (Field < 1 || Field > fields.Length)
                 {
                     reason = string.Create(System.Globalization.CultureInfo.InvariantCulture,
                         $"The {noun} '{Shown(text)}' has {fields.Length} field(s) separated by '{Shown(Separator)}', and the value is field {Field}.");
