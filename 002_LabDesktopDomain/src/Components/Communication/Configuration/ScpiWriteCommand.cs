@@ -258,13 +258,14 @@ public sealed class ScpiWriteCommand
 
         try
         {
-            // Both a double and a long are formatted, since the tag's value may go through either
+            // A Float or Double tag's value is formatted as a double and any other as a long, as
             // in TryNumber.
-            12.5.ToString(format, CultureInfo.InvariantCulture);
-            12L.ToString(format, CultureInfo.InvariantCulture);
+            var sample = type is OpcUaDataType.Float or OpcUaDataType.Double
+                ? 12.5.ToString(format, CultureInfo.InvariantCulture)
+                : 12L.ToString(format, CultureInfo.InvariantCulture);
             // A format whose literal text renders non-ASCII is refused like any other unreadable
             // command.
-            return ScpiText.IsInstrumentText(12.5.ToString(format, CultureInfo.InvariantCulture));
+            return ScpiText.IsInstrumentText(sample);
         }
         catch (FormatException)
         {
