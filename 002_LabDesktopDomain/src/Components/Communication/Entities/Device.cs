@@ -311,6 +311,7 @@ public sealed class Device
         PlcAmsNetId = source.PlcAmsNetId;
         DeviceId = source.DeviceId;
         ServerId = source.ServerId;
+        BrowsedNamespaceUris = source.BrowsedNamespaceUris;
         ResourcePath = source.ResourcePath;
         Identifier = source.Identifier;
         MatterNetworkName = source.MatterNetworkName;
