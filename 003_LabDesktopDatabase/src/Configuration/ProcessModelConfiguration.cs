@@ -34,7 +34,7 @@ public sealed class ProcessModelConfiguration : IEntityTypeConfiguration<Process
         builder.Property(m => m.StopInterlockTagId);
         builder.Property(m => m.StopInterlockVariableId);
         // Without an explicit value, an inserted row trips when the interlock reads true.
-        builder.Property(m => m.StopInterlockTripWhenTrue).HasDefaultValue(true);
+        builder.Property(m => m.StopInterlockTripWhenTrue).HasDefaultValue(true).HasSentinel(true);
 
         // Derived reads — never persisted.
         builder.Ignore(m => m.OrderedChannels);
