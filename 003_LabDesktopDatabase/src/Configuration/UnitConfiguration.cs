@@ -25,9 +25,9 @@ public sealed class UnitConfiguration : IEntityTypeConfiguration<Unit> {
 		builder.Property(b => b.ReportStartPrinterQueue);
 		builder.Property(b => b.ReportCompletionPrinterQueue);
 		builder.Property(b => b.StopInterlockFollowsModel).HasDefaultValue(false);
-		// A default of true with an unset sentinel means a false value is skipped on insert and
-		// the database writes true, so false cannot be saved on a new row.
-		builder.Property(b => b.ProductivityFollowsModel).HasDefaultValue(true);
+		// Sentinel true makes EF treat true as unset and let the database fill in true, so a value
+		// of false is written as given on a new row.
+		builder.Property(b => b.ProductivityFollowsModel).HasDefaultValue(true).HasSentinel(true);
 		// Sentinel 24 makes EF treat 24 as unset and let the database fill in 24, so a value of 0
 		// is written as given instead of being replaced.
 		builder.Property(b => b.ProductivityWindowLength).HasDefaultValue(24).HasSentinel(24);
