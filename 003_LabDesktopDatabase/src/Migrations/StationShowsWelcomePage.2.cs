@@ -8,8 +8,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace Lab.Desktop.Database.Migrations;
 
 /// <inheritdoc />
-[DbContext(typeof(ConfigDbContext))]
-[Migration("20260923203019_StationShowsWelcomePage")]
 public partial class StationShowsWelcomePage : Migration
 {
 }
