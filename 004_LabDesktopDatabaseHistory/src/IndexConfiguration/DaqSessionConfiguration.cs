@@ -28,7 +28,9 @@ public sealed class DaqSessionConfiguration : IEntityTypeConfiguration<DaqSessio
         builder.Property(s => s.LastCompletedCycleIndex)
             .HasDefaultValue(-1)
             .HasSentinel(-1);
-        builder.Property(s => s.IsProductivityProjectionCurrent).HasDefaultValue(true);
+        builder.Property(s => s.IsProductivityProjectionCurrent)
+            .HasDefaultValue(true)
+            .HasSentinel(true);
         // Stored as a 64-bit INTEGER so the offset survives and ordering by StartedAt compares
         // numbers, which the StartedAt, Id index relies on.
         builder.Property(s => s.StartedAt).HasConversion(new DateTimeOffsetToBinaryConverter());
