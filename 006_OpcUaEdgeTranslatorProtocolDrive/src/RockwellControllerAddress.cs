@@ -54,7 +54,7 @@ internal sealed class RockwellControllerAddress
         // A null address is taken as empty, which splits into one field and is refused; more than
         // one separator gives three or more fields and is refused too.
         string[] fields = (address ?? string.Empty).Split('?', '&', '=');
-        if (fields.Length != 2)
+        if (fields.Length > 2 || (fields.Length == 1 && fields[0].Length == 0))
         {
             // A refused address keeps its first field as the name so a refusal can still say which
             // tag was meant.
@@ -65,12 +65,13 @@ internal sealed class RockwellControllerAddress
 
         // NumberStyles.Integer admits surrounding spaces and a sign, but byte refuses anything
         // outside 0 to 255, so -1 or 256 fails.
-        bool parsed = byte.TryParse(fields[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out byte offset);
+        byte offset = 0;
+        bool parsed = fields.Length == 2 && byte.TryParse(fields[1], NumberStyles.Integer, CultureInfo.InvariantCulture, out offset);
         // The connection-listing refusal wins even when the offset parsed, so HasOffset can be
         // true on a refused address.
         string refusal = fields[0].StartsWith(ConnectionListingPrefix, StringComparison.Ordinal)
             ? "a Cxn:Standard: entry is a connection listing, not a controller tag, so there is no value behind it."
-            : parsed
+            : parsed || fields.Length == 1
                 ? null
                 : $"the offset {fields[1]} is not an offset inside a controller tag, which is 0 to 255.";
         return new(fields[0], offset, parsed, refusal);
