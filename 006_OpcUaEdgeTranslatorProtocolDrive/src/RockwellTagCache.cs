@@ -31,6 +31,9 @@ internal sealed class RockwellTagCache
     // Tags whose last user is still on the wire; closed by whoever brings the count to zero.
     private readonly List<IRockwellTag> _closeOnReturn = new();
 
+    // Holder count per tag object, so a tag is closed only once its own last holder returns.
+    private readonly Dictionary<IRockwellTag, int> _tagHolders = new(ReferenceEqualityComparer.Instance);
+
     public RockwellTagCache(Func<RockwellRoute, string, IRockwellTag> tagFactory) => _tagFactory = tagFactory;
 
     // Runs an operation on the tag, opening it first if nothing holds it, and leaves it open
@@ -115,6 +118,7 @@ internal sealed class RockwellTagCache
             // Counted under the same lock as the lookup, so a concurrent CloseAll cannot close the
             // tag between finding and counting it.
             _onTheWire[name] = _onTheWire.TryGetValue(name, out var holders) ? holders + 1 : 1;
+            _tagHolders[tag] = _tagHolders.TryGetValue(tag, out var tagHolders) ? tagHolders + 1 : 1;
             return tag;
         }
     }
@@ -138,16 +142,33 @@ internal sealed class RockwellTagCache
                 }
             }
 
-            // A tag parked by CloseAll is closed here by the returning operation, even while
-            // another operation still holds it.
-            closeNow = TakeFromCloseOnReturn(tag);
+            var lastOnTag = true;
+            if (_tagHolders.TryGetValue(tag, out var tagHolders) && tagHolders > 1)
+            {
+                _tagHolders[tag] = tagHolders - 1;
+                lastOnTag = false;
+            }
+            else
+            {
+                _tagHolders.Remove(tag);
+            }
+
+            // A tag parked by CloseAll is closed here by the last operation to return it.
+            closeNow = lastOnTag && TakeFromCloseOnReturn(tag);
 
             // A tag that faulted is not kept open for a later read to borrow: unless another
             // operation is still on the wire with it, this one closes it.
             if (!closeNow && faulted && _open.TryGetValue(name, out var held) && ReferenceEquals(held, tag))
             {
                 _open.Remove(name);
-                closeNow = true;
+                if (lastOnTag)
+                {
+                    closeNow = true;
+                }
+                else
+                {
+                    _closeOnReturn.Add(tag);
+                }
                 AppLog.For(LogSource.Connector).Debug(
                     "Released the controller tag {ControllerTag} after a failed operation; the next reading opens it again", name);
             }

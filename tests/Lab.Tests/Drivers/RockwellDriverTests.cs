@@ -82,6 +82,26 @@ public class RockwellDriverTests
     }
 
     [Fact]
+    public async Task AFailedOperationLeavesTheTagOpenForAnotherStillUsingIt()
+    {
+        await using var plc = new EtherNetIpPlcStandIn();
+        plc.SetTag("Count", 0xC4, BitConverter.GetBytes(7));
+        var tags = new RockwellTagCache((route, name) => new LibPlcRockwellTag(route, name));
+        var route = RockwellAsset.RouteOf(RockwellEndpoint.Build("127.0.0.1", 0, RockwellControllerFamily.ControlLogix));
+        var held = new TaskCompletionSource();
+        var reading = tags.UseAsync(route, "Count", async tag =>
+        {
+            await held.Task;
+            await tag.ReadAsync(CancellationToken.None);
+            return tag.GetInt32(0);
+        });
+
+        await Assert.ThrowsAsync<TimeoutException>(() => tags.UseAsync<int>(route, "Count", _ => throw new TimeoutException()));
+        held.SetResult();
+        Assert.Equal(7, await reading);
+    }
+
+    [Fact]
     public async Task ATagTheControllerDoesNotHoldIsRefusedAsNoTagByThatName()
     {
         await using var plc = new EtherNetIpPlcStandIn();
