@@ -35,7 +35,7 @@ internal static class SimulatedDeviceCatalog
         OpcUaDataType.Boolean => "xsd:boolean",
         OpcUaDataType.Float => "xsd:float",
         OpcUaDataType.Double => "xsd:double",
-        OpcUaDataType.String => "xsd:string",
+        OpcUaDataType.String or OpcUaDataType.Guid => "xsd:string",
         OpcUaDataType.DateTime => "xsd:dateTime",
         OpcUaDataType.ByteString => "xsd:base64Binary",
         _ => "xsd:int",
