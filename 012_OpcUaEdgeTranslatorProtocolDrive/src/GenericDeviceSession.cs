@@ -392,66 +392,71 @@ internal sealed class GenericDeviceSession
             return;
         }
 
-        foreach (GenericFrame frame in _frames)
+        try
         {
-            if (!TryOpen(_endpoint, frame, out byte[]? message))
+            foreach (GenericFrame frame in _frames)
             {
-                // The counter is raised before the callback runs, so the count also covers a frame
-                // whose rejection handler throws.
-                Interlocked.Increment(ref _checksumFailures);
-                _rejected?.Invoke(frame);
-                continue;
-            }
+                if (!TryOpen(_endpoint, frame, out byte[]? message))
+                {
+                    // The counter is raised before the callback runs, so the count also covers a frame
+                    // whose rejection handler throws.
+                    Interlocked.Increment(ref _checksumFailures);
+                    _rejected?.Invoke(frame);
+                    continue;
+                }
 
-            // An empty message counts neither as a message nor as a checksum failure.
-            if (message!.Length == 0)
-            {
-                continue;
-            }
-
-            GenericMessage received = new(message, _time.GetUtcNow());
-            _ = Interlocked.Increment(ref _messages);
-            _lastMessageAt = received.ReceivedAt;
-
-            bool heard = false;
-            // Every listener whose filter accepts the message has its newest message replaced. One
-            // message can feed several tags.
-            foreach ((string key, GenericTagAddress address) in _listeners)
-            {
-                if (!address.Accepts(received.Bytes, received.Text))
+                // An empty message counts neither as a message nor as a checksum failure.
+                if (message!.Length == 0)
                 {
                     continue;
                 }
 
-                _heard[key] = received;
-                heard = true;
-            }
+                GenericMessage received = new(message, _time.GetUtcNow());
+                _ = Interlocked.Increment(ref _messages);
+                _lastMessageAt = received.ReceivedAt;
 
-            // Only an unanswered wait is offered the message, so the first accepted answer is
-            // never overwritten by a later one.
-            if (_wait is { Answer: null } wait)
-            {
-                if (wait.Accept(received))
+                bool heard = false;
+                // Every listener whose filter accepts the message has its newest message replaced. One
+                // message can feed several tags.
+                foreach ((string key, GenericTagAddress address) in _listeners)
                 {
-                    wait.Answer = received;
-                }
-                else
-                {
-                    wait.Latest = received;
-                    if (!heard && _listeners.Count > 0)
+                    if (!address.Accepts(received.Bytes, received.Text))
                     {
-                        // Only the first message that neither the wait nor any listener wanted is
-                        // kept. It explains a failed exchange better than whatever arrived last.
-                        wait.Unlistened ??= received;
+                        continue;
+                    }
+
+                    _heard[key] = received;
+                    heard = true;
+                }
+
+                // Only an unanswered wait is offered the message, so the first accepted answer is
+                // never overwritten by a later one.
+                if (_wait is { Answer: null } wait)
+                {
+                    if (wait.Accept(received))
+                    {
+                        wait.Answer = received;
+                    }
+                    else
+                    {
+                        wait.Latest = received;
+                        if (!heard && _listeners.Count > 0)
+                        {
+                            // Only the first message that neither the wait nor any listener wanted is
+                            // kept. It explains a failed exchange better than whatever arrived last.
+                            wait.Unlistened ??= received;
+                        }
                     }
                 }
             }
         }
-
-        // The frames are cleared after delivery because the list is reused for the next Feed.
-        // PulseAll wakes any Await blocked on _gate.
-        _frames.Clear();
-        Monitor.PulseAll(_gate);
+        finally
+        {
+            // The frames are cleared after delivery because the list is reused for the next Feed.
+            // PulseAll wakes any Await blocked on _gate.
+            _frames.Clear();
+            Monitor.PulseAll(_gate);
+        }
     }
 
     /// <summary>
