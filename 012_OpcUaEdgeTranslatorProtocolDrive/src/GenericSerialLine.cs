@@ -320,7 +320,7 @@ internal sealed partial class GenericSerialLine
             // The exception this throws is also what takes the line to Faulted.
             _port = _factory.Open(Settings.SerialPort, Settings.BaudRate, Settings.SerialFormat);
         }
-        catch (IOException exception)
+        catch (Exception exception)
         {
             Fault(exception.Message);
             throw;
