@@ -435,9 +435,12 @@ internal sealed class ProcessRunConsole : IProcessRunConsole
 
     private void DrainDeferredWrites()
     {
-        while (_deferredWrites.TryDequeue(out Action? action))
+        // Every drain runs while holding _serialWrite, so the head stays put until it is applied
+        // and is removed only once it succeeds.
+        while (_deferredWrites.TryPeek(out Action? action))
         {
             action();
+            _deferredWrites.TryDequeue(out _);
         }
     }
 
