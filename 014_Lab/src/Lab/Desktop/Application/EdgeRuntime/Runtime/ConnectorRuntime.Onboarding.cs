@@ -70,24 +70,26 @@ public sealed partial class ConnectorRuntime
 
         // The duplicate check and the onboarding run under the device gate, so two imports of one
         // name cannot both pass.
-        lock (AssetLifecycleGate(assetName))
+        var onboardingStarted = false;
+        try
         {
-            if (_devices.ContainsKey(assetName))
+            lock (AssetLifecycleGate(assetName))
             {
-                throw new ServiceResultException(StatusCodes.BadBrowseNameDuplicated, "Asset already exists: " + assetName);
-            }
+                if (_devices.ContainsKey(assetName))
+                {
+                    throw new ServiceResultException(StatusCodes.BadBrowseNameDuplicated, "Asset already exists: " + assetName);
+                }
 
-            try
-            {
+                onboardingStarted = true;
                 OnboardDevice(thingDescription, credentials);
             }
-            catch
-            {
-                // Any partial state left by a failed onboarding is undone before the exception
-                // propagates.
-                RemoveAsset(assetName);
-                throw;
-            }
+        }
+        catch when (onboardingStarted)
+        {
+            // Any partial state left by a failed onboarding is undone before the exception
+            // propagates; the gate is released first so RemoveAsset can stop delivery.
+            RemoveAsset(assetName);
+            throw;
         }
 
         return Task.CompletedTask;
