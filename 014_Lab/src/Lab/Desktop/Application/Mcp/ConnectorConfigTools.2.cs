@@ -589,9 +589,12 @@ public sealed partial class ConnectorConfigTools
 				return await CreateOmronNjNxDeviceAsync(displayName, enabled ?? true, host, cancellationToken).ConfigureAwait(false);
 			}
 			// TryParseFinsTransport reports only an unparseable value as false. An omitted
-			// transport continues, with whatever default the parser produces.
+			// transport continues, as HostLink when a serial line is given and otherwise with
+			// whatever default the parser produces.
 			if (TryParseFinsTransport(finsTransport, out var creatingFinsTransport, out var badCreatingFinsTransport) == false)
 				return badCreatingFinsTransport!;
+			if (finsTransport is null && serialLineId is not null)
+				creatingFinsTransport = FinsTransport.HostLink;
 			// HostLink addresses the unit through the serial line, so every network field given is
 			// refused rather than stored alongside it.
 			if (creatingFinsTransport == FinsTransport.HostLink)
