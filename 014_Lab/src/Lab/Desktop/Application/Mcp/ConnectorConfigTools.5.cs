@@ -360,7 +360,7 @@ public sealed partial class ConnectorConfigTools
             databaseFile = kind == DatabaseKind.Sqlite ? device.DatabaseFile : null,
             databaseOdbc = kind == DatabaseKind.Odbc ? device.DatabaseOdbc : null,
             signsIn = Configuration.DatabaseEndpoint.SignsInWithUser(kind, device.DatabaseWindowsSignIn),
-            usesWindowsAuthentication = server && Configuration.DatabaseEndpoint.SignsInWithUser(kind, device.DatabaseWindowsSignIn)
+            usesWindowsAuthentication = server && !Configuration.DatabaseEndpoint.SignsInWithUser(kind, device.DatabaseWindowsSignIn)
                                         && string.IsNullOrWhiteSpace(device.Username),
             connection = Configuration.DatabaseEndpoint.For(device).ToString(),
         };
