@@ -41,7 +41,7 @@ public sealed partial class ChannelNode
         Enum.GetValues<TagAccessType>();
 
     private static readonly TagAccessType[] ReadOnlyAccess =
-        Enum.GetValues<TagAccessType>().Except([TagAccessType.WriteOnly]).ToArray();
+        [TagAccessType.ReadOnly];
 
     // ── what the wire can hold ────────────────────────────────────────
     // Public so the page puts the same limit on the width of the box as the form
