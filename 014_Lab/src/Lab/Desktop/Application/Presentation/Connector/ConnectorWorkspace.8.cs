@@ -104,8 +104,8 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
                         if (addressed is not null)
                         {
                             // After the save, only the addressed row in the tree is rewritten,
-                            // using the values read from the tree before normalization.
-                            WriteStage(addressed, stage, (enabled, factor, offset));
+                            // using the normalized values that were stored.
+                            WriteStage(addressed, stage, (candidateEnabled, candidateFactor, candidateOffset));
                         }
                     });
                 })
@@ -161,12 +161,22 @@ public sealed partial class ConnectorWorkspace : ObservableState, IDisposable
             return;
         }
 
-        // The reload only reports a tag that no longer exists in the store. It does not write
-        // store values back into the tree.
+        // The reload reports a tag that no longer exists in the store. Otherwise it writes the
+        // stored stage values back into the tree row.
         var tag = loaded.Tags.FirstOrDefault(candidate => candidate.Id == requestedTag.Id);
         if (tag is null)
         {
             _feed.Report(_text["Stage_CleanedUp"], true);
+            return;
+        }
+
+        using (_treeGate.EnterScope())
+        {
+            var row = FindTagById(requestedTag.Id).Tag;
+            if (row is not null)
+            {
+                WriteStage(row, stage, ReadStage(tag, stage));
+            }
         }
     }
 
