@@ -31,7 +31,8 @@ public sealed partial class ConnectorWorkspace
         }
         // The line or broker must belong to this driver. A node from another driver is refused,
         // just like no selection.
-        if (driver.IsModbusRtu && (serialLine is null || !driver.SerialLines.Contains(serialLine)))
+        if ((driver.IsModbusRtu && serialLine is null)
+            || (serialLine is not null && !driver.SerialLines.Contains(serialLine)))
         {
             _feed.Report(_text["Device_SelectRtuLine"], true);
             return null;
