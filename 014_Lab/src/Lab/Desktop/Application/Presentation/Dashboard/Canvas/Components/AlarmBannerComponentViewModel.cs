@@ -102,6 +102,7 @@ public sealed class AlarmBannerComponentViewModel : CommandComponentViewModel
             OnPropertyChanged(nameof(Presentation));
             OnPropertyChanged(nameof(ListsRows));
             OnPropertyChanged(nameof(SummarizesBySeverity));
+            OnPropertyChanged(nameof(WritesSeverityCounts));
             OnPropertyChanged(nameof(OffersAckAll));
             // Each setter persists the whole record, so every stored setting is written, not only
             // the one that changed.
