@@ -191,6 +191,8 @@ public sealed class ButtonComponentViewModel : CommandComponentViewModel
             }
 
             _actionId = id;
+            _action = null;
+            ResolveAction();
             _properties = _properties with { ActionId = id == Guid.Empty ? string.Empty : id.ToString() };
             OnPropertyChanged(nameof(SelectedActionId));
             OnPropertyChanged(nameof(ButtonText));
