@@ -467,6 +467,7 @@ public sealed class InputComponentViewModel : CommandComponentViewModel
         if (SetField(ref _entryKind, _entry.Kind, nameof(Entry)))
         {
             OnPropertyChanged(nameof(WritesFlag));
+            OnPropertyChanged(nameof(ReadsNumber));
             // The mode HINT is the keyboard the box asks for, and it must
             // follow the box when its kind changes.
             OnPropertyChanged(nameof(InputMode));
