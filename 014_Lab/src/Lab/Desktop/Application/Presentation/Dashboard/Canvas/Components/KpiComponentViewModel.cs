@@ -482,6 +482,7 @@ public sealed class KpiComponentViewModel : ComponentViewModel, IDisplaySizeEdit
             if (_properties.ShowMin == value) return;
             _properties = _properties with { ShowMin = value };
             OnPropertyChanged(nameof(ShowMin));
+            OnPropertyChanged(nameof(HasStats));
             PersistProperties(ComponentCatalog.Serialize(_properties));
         }
     }
@@ -495,6 +496,7 @@ public sealed class KpiComponentViewModel : ComponentViewModel, IDisplaySizeEdit
             if (_properties.ShowMax == value) return;
             _properties = _properties with { ShowMax = value };
             OnPropertyChanged(nameof(ShowMax));
+            OnPropertyChanged(nameof(HasStats));
             PersistProperties(ComponentCatalog.Serialize(_properties));
         }
     }
@@ -508,6 +510,7 @@ public sealed class KpiComponentViewModel : ComponentViewModel, IDisplaySizeEdit
             if (_properties.ShowAvg == value) return;
             _properties = _properties with { ShowAvg = value };
             OnPropertyChanged(nameof(ShowAvg));
+            OnPropertyChanged(nameof(HasStats));
             PersistProperties(ComponentCatalog.Serialize(_properties));
         }
     }
@@ -787,7 +790,7 @@ public sealed class KpiComponentViewModel : ComponentViewModel, IDisplaySizeEdit
     public bool IsGood { get => _isGood; private set => SetField(ref _isGood, value); }
 
     /// <summary>The newest good sample, or <see langword="null"/> when nothing placeable has been read.</summary>
-    public double? CurrentValue { get => _currentValue; private set => SetField(ref _currentValue, value); }
+    public double? CurrentValue { get => _currentValue; private set { if (SetField(ref _currentValue, value)) { OnPropertyChanged(nameof(Delta)); OnPropertyChanged(nameof(DeltaText)); } } }
 
     /// <summary>The newest sample written the way this box is set to write it, or an em dash when no
     /// placeable value has been read. A stored string, so a reader never re-formats it.</summary>
@@ -814,7 +817,7 @@ public sealed class KpiComponentViewModel : ComponentViewModel, IDisplaySizeEdit
     public bool NamesStates => ScaleBands.Names(_properties.Bands);
 
     /// <summary>The resolved target; <see langword="null"/> when the target is unbound or off-catalog.</summary>
-    public double? TargetValue { get => _targetValue; private set => SetField(ref _targetValue, value); }
+    public double? TargetValue { get => _targetValue; private set { if (SetField(ref _targetValue, value)) { OnPropertyChanged(nameof(TargetText)); OnPropertyChanged(nameof(Delta)); OnPropertyChanged(nameof(DeltaText)); } } }
 
     /// <summary>Whether the box writes the deviation — only when it is shown and a target is set.</summary>
     public bool WritesDelta => _properties.ShowDelta && _properties.Target.Source != ScaleTargetSource.None;
@@ -918,6 +921,14 @@ public sealed class KpiComponentViewModel : ComponentViewModel, IDisplaySizeEdit
 
         // Stats are window-wide, so they refresh on every read — even when the reading itself is bad.
         RecomputeStats();
+
+        OnPropertyChanged(nameof(WindowEndSeconds));
+        OnPropertyChanged(nameof(Window));
+        OnPropertyChanged(nameof(Histogram));
+        OnPropertyChanged(nameof(HistogramLabels));
+        OnPropertyChanged(nameof(HistogramCaption));
+        OnPropertyChanged(nameof(Revision));
+        NotifyStats();
     }
 
     /// <summary>Takes — or re-takes — the sample this box's interval and keep ask collection for, and
@@ -928,6 +939,7 @@ public sealed class KpiComponentViewModel : ComponentViewModel, IDisplaySizeEdit
         // point on each tick.
         if (_liveSeries == null) return;
 
+        var summary = RetentionSummary;
         string? notice = null;
 
         // A named address only: an empty line takes nothing, a well-formed name that resolves to
@@ -945,6 +957,7 @@ public sealed class KpiComponentViewModel : ComponentViewModel, IDisplaySizeEdit
         // The grant's notice is raised only when it changes, so repeated Attach calls on each live
         // tick send no property changes while nothing differs.
         if (notice != _retentionNotice) { _retentionNotice = notice; OnPropertyChanged(nameof(RetentionNotice)); OnPropertyChanged(nameof(HasRetentionNotice)); }
+        if (RetentionSummary != summary) OnPropertyChanged(nameof(RetentionSummary));
     }
 
     /// <summary>Whether collection should be taken on this series — before an address space is offered
