@@ -313,6 +313,7 @@ public sealed class LedComponentViewModel : ComponentViewModel, IStatedSizeEditi
       {
         this.OnPropertyChanged(nameof(StateText));
         this.OnPropertyChanged(nameof(StateTitle));
+        this.OnPropertyChanged(nameof(StateAloud));
       }
     }
   }
@@ -416,10 +417,17 @@ public sealed class LedComponentViewModel : ComponentViewModel, IStatedSizeEditi
   // notified together - colour and glyph together are the legibility claim (M3.6.17).
   private void ShowState(LedState? state)
   {
-    // Nothing is notified where the state is the same object as before; ReadSides builds new
-    // sides, so an edited colour or word still counts as a change on the next update.
+    // Only the words are notified where a good reading stays unclaimed, and nothing where the
+    // state is the same object as before; ReadSides builds new sides, so an edited colour or word
+    // still counts as a change on the next update.
     if (!this.SetField(ref this._state, state, nameof(HasState)))
     {
+      if (state == null && this.IsGood)
+      {
+        this.OnPropertyChanged(nameof(StateText));
+        this.OnPropertyChanged(nameof(StateTitle));
+        this.OnPropertyChanged(nameof(StateAloud));
+      }
       return;
     }
 
@@ -431,6 +439,7 @@ public sealed class LedComponentViewModel : ComponentViewModel, IStatedSizeEditi
     this.CurrentGlyph = FluentIconCatalog.FindGlyph(state?.Icon);
     this.OnPropertyChanged(nameof(StateText));
     this.OnPropertyChanged(nameof(StateTitle));
+    this.OnPropertyChanged(nameof(StateAloud));
   }
 
   /// <summary>Derive the two sides from the component’s own words and colours (M3.6.18).</summary>
