@@ -27,7 +27,7 @@ internal static class NumericField
         out bool atTheEdge)
     {
         // Invariant culture, so parsing behaves the same whatever the user's locale is.
-        if (!int.TryParse(text, NumberStyles.Integer, CultureInfo.InvariantCulture, out int number))
+        if (!int.TryParse(text, NumberStyles.Integer | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out int number))
         {
             // The out value is set even on failure, as C# requires; callers should ignore it when
             // the result is false.
