@@ -144,7 +144,15 @@ public sealed class DashboardReadingHealthState : ObservableState
             // Cleared before the rebuild, so a change arriving during the rebuild sets it again
             // and triggers another rebuild.
             _stale = false;
-            _index = await BuildIndexAsync(cancellationToken);
+            try
+            {
+                _index = await BuildIndexAsync(cancellationToken);
+            }
+            catch
+            {
+                _stale = true;
+                throw;
+            }
         }
 
         var swept = new HashSet<Guid>();
