@@ -181,6 +181,8 @@ public sealed partial class DataAcquisitionWorker
                 // committed and something later failed.
                 AppLog.For(LogSource.Process).Error(
                     ex, "Acquisition loop faulted for run {Run} ({Cause})", run.Session.Name, cause);
+                // The faulted pass ends the session, so the heartbeat sharing this token ends too.
+                await run.Cts.CancelAsync();
             }
 
             // Only a classified cause is reported; an operator stop leaves cause null and raises
