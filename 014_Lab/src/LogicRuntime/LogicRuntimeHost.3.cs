@@ -440,8 +440,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
     {
         try
         {
-            var result = await RunActionCore(action, "Trigger: " + trigger.Name).ConfigureAwait(continueOnCapturedContext: false);
-            if (!result.Success) ReportActionFailure(action, trigger.Name, result.Error ?? localizer["Run_FailedWithoutMessage"]);
+            await RunActionCore(action, "Trigger: " + trigger.Name).ConfigureAwait(continueOnCapturedContext: false);
         }
         catch (Exception exception)
         {
