@@ -451,8 +451,9 @@ namespace ProcessRuntime
                 if (isStopping)
                     throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.RuntimeStoppingAddressRename));
                 // Uses Guid.Empty as the "no match" sentinel, which works only because empty ids
-                // were filtered out above.
-                var busyUnitId = ids.FirstOrDefault(IsSessionIdle);
+                // were filtered out above. A unit without a lease is free, though IsSessionIdle
+                // reads it as not idle, so only a lease whose run is still active makes it busy.
+                var busyUnitId = ids.FirstOrDefault(unitId => renameLeases.ContainsKey(unitId) && !IsSessionIdle(unitId));
                 if (busyUnitId != Guid.Empty)
                     throw BuildUnitBusyError(busyUnitId);
                 var leasedUnitId = ids.FirstOrDefault(addressLeasedUnits.Contains);
