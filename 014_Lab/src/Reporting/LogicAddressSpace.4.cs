@@ -444,12 +444,12 @@ namespace Reporting
         private static IReadOnlyList<MetadataField> GetMetadataFields(ProcessModel model)
         {
             var metadata = new List<MetadataField>();
-            // Fields are sorted by Order, with ties broken by ordinal name; sorting happens before
-            // the null filter, so the key selectors see every entry.
+            // Fields are sorted by Order, with ties broken by ordinal name; null entries are
+            // filtered out before sorting, so the key selectors see only real entries.
             metadata.AddRange(model.MetadataFields
+                .Where(field => field != null)
                 .OrderBy(field => field.Order)
-                .ThenBy(field => field.Name, StringComparer.Ordinal)
-                .Where(field => field != null));
+                .ThenBy(field => field.Name, StringComparer.Ordinal));
             return new ListReadOnlyWrapper<MetadataField>(metadata);
         }
 
@@ -458,8 +458,8 @@ namespace Reporting
             var evaluations = new List<EvaluationDefinition>();
             // Evaluations are listed in ordinal name order, not in the model's own order.
             evaluations.AddRange(model.Evaluations
-                .OrderBy(evaluation => evaluation.Name, StringComparer.Ordinal)
-                .Where(evaluation => evaluation != null));
+                .Where(evaluation => evaluation != null)
+                .OrderBy(evaluation => evaluation.Name, StringComparer.Ordinal));
             return new ListReadOnlyWrapper<EvaluationDefinition>(evaluations);
         }
 
