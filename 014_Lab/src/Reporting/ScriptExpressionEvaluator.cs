@@ -319,10 +319,10 @@ internal sealed partial class ScriptExpressionEvaluator : IExpressionEvaluator
     {
         lock (parsed.EngineGate)
         {
-            // The engine is created on first use and then reused for every run of this cached
-            // expression, so its limits and member accessor apply to all later runs; the lock
-            // keeps two callers from installing roots into the same engine at once.
-            Engine engine = parsed.Engine ??= CreateEngine();
+            // A fresh engine is created for every run of this cached expression, so top-level
+            // declarations left by an earlier run never collide with the next one; the lock
+            // keeps two callers from replacing the expression's engine at once.
+            Engine engine = parsed.Engine = CreateEngine();
             // Roots are reinstalled on every run, so each evaluation sees the values refreshed
             // just before it rather than those left from an earlier run.
             Install(engine, parsed.Roots, handles, now);
@@ -441,7 +441,7 @@ internal sealed partial class ScriptExpressionEvaluator : IExpressionEvaluator
     private ParsedExpression Parsed(string expression)
     {
         // Parsing is cached by expression text, so validating and then evaluating the same text
-        // parses it once and shares one engine.
+        // parses it once.
         return m_cache.GetOrCreate(expression, Parse);
     }
 

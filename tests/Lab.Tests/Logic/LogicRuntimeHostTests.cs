@@ -123,6 +123,17 @@ public sealed class LogicRuntimeHostTests : IAsyncLifetime
         Assert.Equal(LogicWriteStatus.RuntimeUnavailable, refused.Status);
     }
 
+    [Fact]
+    public void An_expression_declaring_a_constant_still_computes_after_it_was_checked()
+    {
+        var computed = new VariableDefinition { Name = "Four", Kind = VariableKind.Expression, OutputType = ApplicationDataType.Real, Expression = "const two = 2; two * two" };
+        var evaluator = _services.GetRequiredService<IExpressionEvaluator>();
+
+        // The check runs the script once; the evaluation that follows runs it again.
+        Assert.Null(evaluator.Validate(computed));
+        Assert.Equal(4.0, Convert.ToDouble(evaluator.Evaluate(computed, DateTimeOffset.Now).Value));
+    }
+
     /// <summary>The equipment path: each write runs its guard, as the router does, and is delivered.</summary>
     [Fact]
     public void The_address_space_roots_are_folders_so_a_walk_reaches_the_points_beneath_them()
