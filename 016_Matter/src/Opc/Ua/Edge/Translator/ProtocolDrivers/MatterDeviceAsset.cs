@@ -208,7 +208,7 @@ internal sealed class MatterDeviceAsset : IAsyncAsset, ISelfRecoveringAsset, IAs
                 "Byte" => Convert.ToByte(value, CultureInfo.InvariantCulture),
                 "Short" => Convert.ToInt16(value, CultureInfo.InvariantCulture),
                 "Integer" => Convert.ToInt32(value, CultureInfo.InvariantCulture),
-                "Long" => Convert.ToUInt32(value, CultureInfo.InvariantCulture),
+                "Long" => Convert.ToInt64(value, CultureInfo.InvariantCulture),
                 "UnsignedLong" => Convert.ToUInt64(value, CultureInfo.InvariantCulture),
                 "Float" => Convert.ToSingle(value, CultureInfo.InvariantCulture),
                 "Double" => Convert.ToDouble(value, CultureInfo.InvariantCulture),
