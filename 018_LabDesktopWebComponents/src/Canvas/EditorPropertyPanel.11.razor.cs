@@ -180,8 +180,8 @@ namespace Lab.Desktop.Web.Components.Canvas
                         __builder3.AddAttribute(1033, "class", "edit-field");
                         __builder3.AddContent(1034, ((Microsoft.Extensions.Localization.IStringLocalizer)L)["Prop_Code"]);
                         __builder3.OpenComponent<global::Lab.Desktop.Web.Components.Shared.Inputs.TextField>(1035);
-                        __builder3.AddComponentParameter(1036, "Value", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.String>(row.Text));
-                        __builder3.AddComponentParameter(1037, "ValueChanged", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<global::System.String>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::System.String>(this, (v) => row.Text = v)));
+                        __builder3.AddComponentParameter(1036, "Value", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.String>(Shown(row.ValueText)));
+                        __builder3.AddComponentParameter(1037, "ValueChanged", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::Microsoft.AspNetCore.Components.EventCallback<global::System.String>>(global::Microsoft.AspNetCore.Components.EventCallback.Factory.Create<global::System.String>(this, (v) => row.ValueText = Taken(v))));
                         // UpArrow is turned on only for the code field.
                         __builder3.AddComponentParameter(1038, "UpArrow", global::Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<global::System.Boolean>(true));
                         __builder3.CloseComponent();
