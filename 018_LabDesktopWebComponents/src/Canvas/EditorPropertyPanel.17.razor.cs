@@ -166,6 +166,7 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
             b.AddMarkupContent(1991, "<svg class=\"fx\" viewBox=\"0 0 24 24\"><path d=\"M6.5 17.5 18 6M6 14c-1.7 0-2.5-.8-2.5-2.5S4.3 9 6 9c1.7 0 2.5.8 2.5 2.5S7.7 14 6 14Z\"></path><path d=\"M14 17.5c-1.2 0-2-.6-2-1.7 0-1 .8-1.7 2.3-1.9l2.9-.3c.8-.1 1.4-.4 1.5-1.1.1-.6-.3-1.1-1.2-1.1-.8 0-1.4.6-1.5 1.5\"></path></svg>");
             b.CloseElement();
             b.AddMarkupContent(1992, "\r\n                    ");
+            b.CloseElement();
             b.OpenElement(1993, "div");
             b.AddAttribute(1994, "class", "edit-field edit-continues");
             b.AddMarkupContent(1995, "\r\n                        ");
@@ -226,6 +227,7 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
                         : ((Microsoft.Extensions.Localization.IStringLocalizer)L)["Prop_CurrentComponentStatic2"]);
             b.CloseElement();
             b.AddMarkupContent(2022, "\r\n                ");
+            b.CloseElement();
         }
         ,
         _ when cv.IsConnector => RenderConnectorRouting((ConnectorViewModel)cv),
