@@ -20,7 +20,7 @@ namespace Lab.Desktop.Web.Components.Connector;
 public partial class EquipmentAccessCard
 {
     [Inject] private IStringLocalizer<OpcUaStrings> L { get; set; } = default!;
-    [Inject] private IStringLocalizer<ConnectorStrings> ConnectorText { get; set; } = default!;
+    [Inject] private IStringLocalizer<Lab.Desktop.Application.Resources.ConnectorStrings> ConnectorText { get; set; } = default!;
     [Inject] private IOpcUaServerTrustService EquipmentTrust { get; set; } = default!;
     [Inject] private ILocalizationService Localization { get; set; } = default!;
     [Inject] private Users.WebCommandGate Gate { get; set; } = default!;
