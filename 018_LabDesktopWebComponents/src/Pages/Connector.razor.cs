@@ -283,6 +283,11 @@ public partial class Connector : ObservingComponent
     private async Task DeleteSerialLineCoreAsync(SerialLineNode line, bool leaveSelection)
     {
         if (ConfigureRefused()) return;
+        if (_isDiscovering)
+        {
+            Report(L["Crud_CancelDiscoveryBeforeDeleteDevice"]);
+            return;
+        }
         // Counted before confirming, so the dialog and the final report use the same number even
         // after the line is gone.
         var childCount = line.Devices.Count;
