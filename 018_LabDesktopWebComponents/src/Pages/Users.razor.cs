@@ -441,6 +441,9 @@ public partial class Users : ObservingComponent
     /// <summary>Opens the context menu for a tree node at the pointer.</summary>
     private void OnTreeContextMenu((UsersNode Node, double X, double Y) e)
     {
+        // A person or role row is selected first, so its menu commands act on the clicked row.
+        if (e.Node.Kind is UsersNodeKind.User or UsersNodeKind.Role)
+            SelectNode(e.Node);
         var fragment = BuildContextMenu(e.Node);
         // Nodes with no menu, such as the sign-in node or any node for a non-manager, open
         // nothing.
