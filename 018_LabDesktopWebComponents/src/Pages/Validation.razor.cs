@@ -119,7 +119,14 @@ namespace Lab.Desktop.Web.Components.Pages
             // Subscribed before the first scan so a change raised while it runs still triggers a
             // reload; Dispose removes the handler so the validator does not keep this page alive.
             _validator.Changed += OnChanged;
-            await LoadIssuesAsync();
+            try
+            {
+                await LoadIssuesAsync();
+            }
+            catch (Exception)
+            {
+                // _scanned stays false, so the status panel keeps saying it is scanning.
+            }
         }
 
         private async Task LoadIssuesAsync()
