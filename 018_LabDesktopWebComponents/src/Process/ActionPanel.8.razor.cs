@@ -100,7 +100,8 @@ public partial class ActionPanel : ComponentBase, IDisposable
     {
         // The new draft goes into the shared format drafts with no template, and an "incomplete"
         // error is appended until a template and quantity are chosen.
-        _formatDrafts[command.Id] = new FormatDraft { TemplateId = PrintCommand.None };
+        var draft = new FormatDraft { TemplateId = PrintCommand.None };
+        _formatDrafts[draft.Id] = draft;
         AppendError(command, PrintCommand.FieldName, L["Action_AddFormat_Incomplete"]);
     }
 
@@ -451,7 +452,16 @@ public partial class ActionPanel : ComponentBase, IDisposable
         // state is only changed on the renderer's dispatcher.
         async Task Run()
         {
-            var result = await RuleChecker.ResolveAsync(request, _cts.Token);
+            DeviceRuleCheckerResult result;
+            try
+            {
+                result = await RuleChecker.ResolveAsync(request, _cts.Token);
+            }
+            catch (Exception exception)
+            {
+                _ = InvokeAsync(() => FailRecheck(lifecycleKey, operationKey, exception));
+                return;
+            }
             _ = InvokeAsync(() =>
             {
                 var form = ActionSettingsPanel.EnsureForm(lifecycleKey);
@@ -541,7 +551,16 @@ public partial class ActionPanel : ComponentBase, IDisposable
         // dispatcher only if the command's lifecycle version is unchanged.
         async Task Run()
         {
-            var result = await Classification.ResolveAsync(request, _cts.Token);
+            LabelClassificationResult result;
+            try
+            {
+                result = await Classification.ResolveAsync(request, _cts.Token);
+            }
+            catch (Exception exception)
+            {
+                _ = InvokeAsync(() => FailRecheck(lifecycleKey, operationKey, exception));
+                return;
+            }
             _ = InvokeAsync(() =>
             {
                 var form = ActionSettingsPanel.EnsureForm(lifecycleKey);
@@ -568,6 +587,16 @@ public partial class ActionPanel : ComponentBase, IDisposable
 
         // Fire and forget under the panel's cancellation token, like the device rule recheck.
         _ = Task.Run(Run, _cts.Token);
+    }
+
+    private async Task FailRecheck(string lifecycleKey, string operationKey, Exception exception)
+    {
+        ActionSettingsPanel.EnsureForm(lifecycleKey).Complete(operationKey);
+        if (exception is AppResultException appResult)
+            OnBusinessError(appResult.Result);
+        else if (exception is not OperationCanceledException)
+            await DispatchExceptionAsync(exception);
+        StateChanged();
     }
 
     private void StateChanged()
