@@ -519,6 +519,11 @@ public class ProductivityPanel : ComponentBase
             // The file did not take it - put the quantity back so what is on screen is what is on disk.
             Model.QuantityIndicators.Add(quantity);
         }
+
+        // Rebuilt from the model, with a waiting draft still appended last.
+        _quantities = _draftQuantity is null
+            ? [.. Model.QuantityIndicators.OrderBy(current => current.Order)]
+            : [.. Model.QuantityIndicators.OrderBy(current => current.Order), _draftQuantity];
     }
 
     private ConfirmDialog _confirm = default!;
