@@ -229,6 +229,11 @@ public partial class UnitViewPanel : ComponentBase, IAsyncDisposable
         {
             return;
         }
+        // Resolved screens are bound to the model and unit they were resolved for.
+        if (!ReferenceEquals(Model, _derivedFrom.Model) || !ReferenceEquals(Unit, _derivedFrom.Unit))
+        {
+            _screens.Clear();
+        }
         _derivedFrom = (Model, Unit, View, Screens);
         ReadModelLibraries();
         var enabled = View.EnabledCards(ScreenIds);
@@ -240,8 +245,9 @@ public partial class UnitViewPanel : ComponentBase, IAsyncDisposable
             return;
         }
         // The signature's first element holds the unit id, so "identity" here means a switch to
-        // another unit: only then are the refusal, the cached screens and the quick-action
-        // selections reset. A view or card change alone keeps them.
+        // another unit: only then are the refusal and the quick-action selections reset; the
+        // cached screens also drop on any new model or unit reference. A view or card change
+        // alone keeps them.
         var identityChanged = signature.ModelId != _built.ModelId;
         _built = signature;
         _enabled = enabled;
