@@ -469,11 +469,12 @@ public class DataGrid<TItem> : ComponentBase, IDataGridColumnSink<TItem>
                     // Focus selects a row as well as a click does, so keyboard users who tab into
                     // a row select it too.
                     __builder.AddAttribute(15, "onfocusin", callSelect);
+                    __builder.AddAttribute(16, "tabindex", "0");
             }
 
             // /[For highlighting after a new entity is notifed as inserted]\ >  >  >  >  >  > 
             if (IsRevealRow(row.Item!)) // JS reads this and opens created row for scrolling visibility
-                __builder.AddAttribute(16, "data-grid-reveal", "true");
+                __builder.AddAttribute(17, "data-grid-reveal", "true");
 
 
 
