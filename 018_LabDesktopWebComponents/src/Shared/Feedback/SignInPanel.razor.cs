@@ -412,6 +412,10 @@ public class SignInPanel : ComponentBase
 
 	private void Back()
 	{
+		if (_busy)
+		{
+			return;
+		}
 		_selected = null;
 		_pin = string.Empty;
 		_error = string.Empty;
