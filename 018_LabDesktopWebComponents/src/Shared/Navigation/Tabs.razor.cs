@@ -64,7 +64,7 @@ public class Tabs : ComponentBase
         {
             _active = tab;
         }
-        else if (_active is null && !tab.Disabled)
+        else if ((_active is null || _active.Disabled) && !tab.Disabled)
         {
             _active = tab;
         }
