@@ -112,8 +112,10 @@ internal sealed class ModbusRtuLineLease : IDisposable
                 return;
 
             _closing = true;
-            while (_activeRequests > 0)
+            while (_activeRequests > 0 || _releaseInProgress)
                 Monitor.Wait(_gate);
+            if (_released)
+                return;
             // The pool call runs outside _gate, so this flag keeps other Dispose calls out until
             // it returns.
             _releaseInProgress = true;
