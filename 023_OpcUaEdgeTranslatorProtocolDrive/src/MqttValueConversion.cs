@@ -61,7 +61,7 @@ internal static class MqttValueConversion
                 // reaches the date parser.
                 if (long.TryParse(trimmed, NumberStyles.Integer, CultureInfo.InvariantCulture, out var millis))
                 {
-                    return Accept(DateTime.UnixEpoch.AddMilliseconds(millis), out value, out refusal);
+                    return FromUnixMillis(millis, out value, out refusal);
                 }
                 // A text with no offset is taken as UTC, and one with an offset is moved to UTC,
                 // so the result never depends on the machine's time zone.
@@ -130,7 +130,7 @@ internal static class MqttValueConversion
                     {
                         return Refuse($"{element.GetRawText()} is not a date", out value, out refusal);
                     }
-                    return Accept(DateTime.UnixEpoch.AddMilliseconds(millis), out value, out refusal);
+                    return FromUnixMillis(millis, out value, out refusal);
                 }
 
                 // A whole JSON number goes straight to the width check. A fraction such as 2.7
@@ -250,7 +250,7 @@ internal static class MqttValueConversion
             // Milliseconds since the Unix epoch. Whole only.
             case "DateTime":
                 return whole is { } millis
-                    ? Accept(DateTime.UnixEpoch.AddMilliseconds(millis), out value, out refusal)
+                    ? FromUnixMillis(millis, out value, out refusal)
                     : Refuse("a fractional number is not a date", out value, out refusal);
 
             default:
@@ -320,6 +320,18 @@ internal static class MqttValueConversion
             default:
                 flag = false;
                 return false;
+        }
+    }
+
+    private static bool FromUnixMillis(long millis, out object? value, out string? refusal)
+    {
+        try
+        {
+            return Accept(DateTime.UnixEpoch.AddMilliseconds(millis), out value, out refusal);
+        }
+        catch (ArgumentOutOfRangeException)
+        {
+            return Refuse(millis.ToString(CultureInfo.InvariantCulture) + " is outside the range of a date", out value, out refusal);
         }
     }
 
