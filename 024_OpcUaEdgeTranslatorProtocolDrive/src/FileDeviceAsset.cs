@@ -574,6 +574,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                 if (!_single.TryNameInUse(_time.GetUtcNow(), out string expected, out string found))
                 {
                     refusal = $"The file name '{expected}' does not name a file inside the folder, so nothing is written.";
+                    coded = WriteRefusal.For(WriteRefusalReason.TargetMissing);
                     return false;
                 }
 
@@ -605,6 +606,7 @@ namespace Opc.Ua.Edge.Translator.ProtocolDrivers
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
                     refusal = FileOpening.Describe(ex, expected);
+                    coded = WriteRefusal.For(WriteRefusalReason.ValueNotAccepted);
 
                     // The device is marked disconnected only when the folder itself is gone, not
                     // when a subfolder of the file name is missing.
