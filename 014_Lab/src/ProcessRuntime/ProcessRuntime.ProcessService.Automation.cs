@@ -169,8 +169,8 @@ internal sealed partial class ProcessService
     command switch
     {
       ProcessRunCommand.Start => session is { IsRunning: true },
-      ProcessRunCommand.Hold => session is { State: DaqSessionState.Held },
-      ProcessRunCommand.Resume => session is { IsActive: true },
+      ProcessRunCommand.Hold => session is { IsRunning: true },
+      ProcessRunCommand.Resume => session is { State: DaqSessionState.Held },
       ProcessRunCommand.Stop => session is { IsActive: true },
       _ => false
     };

@@ -241,6 +241,46 @@ public sealed class ProcessRunTests
     }
 
     [Fact]
+    public async Task A_units_automation_holds_its_running_run_and_resumes_it_from_the_hold()
+    {
+        await using var station = await StationHost.StartAsync(builtInSimulated: true);
+        var (model, unit, procedure) = await SaveRigAsync(station);
+        procedure.Mode = ProcessMode.Temporal;
+        procedure.DurationMs = 60000;
+        procedure.CycleCount = 1;
+        Tag Signal(string name) => new() { Name = name, OpcUaType = OpcUaDataType.Boolean, AccessType = TagAccessType.ReadAndWrite, SignalKind = SimulatedSignalKind.SetpointHold, Address = $"/{name}?default=false" };
+        var signals = new Dictionary<ProcessRunCommand, Tag> { [ProcessRunCommand.Start] = Signal("Start"), [ProcessRunCommand.Hold] = Signal("Hold"), [ProcessRunCommand.Resume] = Signal("Resume") };
+        await using (var scope = station.Services.CreateAsyncScope())
+            await scope.ServiceProvider.GetRequiredService<IConfigRepository>().AddDeviceAsync(new Device { Name = "Plc", DriverKind = DriverKind.Simulated, Enabled = true, PollingIntervalMs = 100, Tags = signals.Values.ToList() });
+        var automation = unit.EnsureAutomation();
+        automation.Enabled = true;
+        automation.SelectionMode = UnitAutomationSelectionMode.Fixed;
+        automation.FixedProcedureId = procedure.Id;
+        foreach (var (command, tag) in signals)
+            automation.CommandSources.Add(new UnitAutomationCommandSource { AutomationId = automation.Id, Command = command, TagId = tag.Id });
+        var process = await StartAsync(station);
+        await process.SaveModelAsync(model);
+        await process.ResumeRunningAsync();
+        await process.StartRunAsync(procedure.Id, unit.Id);
+        var communication = station.Services.GetRequiredService<ICommunicationService>();
+
+        // The controller raises each command signal from false to true, as the monitor needs an edge to act.
+        async Task RaiseAsync(ProcessRunCommand command)
+        {
+            await WaitUntilAsync(() => Task.FromResult(process.GetUnitAutomationStatus(unit.Id).Signals.Any(signal => signal.Command == command && signal.Armed)));
+            Assert.True(communication.TryWriteValue(communication.ResolveTagById(signals[command].Id)!.GatewayKey!, true));
+            await WaitUntilAsync(() => Task.FromResult(process.GetUnitAutomationStatus(unit.Id).LastCommand == command));
+            Assert.Equal(UnitAutomationCommandResult.Accepted, process.GetUnitAutomationStatus(unit.Id).CommandResult);
+        }
+
+        await RaiseAsync(ProcessRunCommand.Hold);
+        Assert.Equal(DaqSessionState.Held, process.FindActiveSession(unit.Id)!.State);
+
+        await RaiseAsync(ProcessRunCommand.Resume);
+        Assert.Equal(DaqSessionState.Running, process.FindActiveSession(unit.Id)!.State);
+    }
+
+    [Fact]
     public async Task A_units_productivity_is_ready_once_the_station_has_started()
     {
         await using var station = await StationHost.StartAsync(builtInSimulated: true);
