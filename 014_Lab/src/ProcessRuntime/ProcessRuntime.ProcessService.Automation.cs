@@ -67,8 +67,8 @@ internal sealed partial class ProcessService
   private CancellationTokenSource? pumpCts;
   private Task? pumpTask;
   private EventHandler<Guid>? productivityObservers;
-  private CancellationTokenSource? cancellationSource;
-  private Task? monitorTask2;
+  private CancellationTokenSource? interlockMonitorCancellation;
+  private Task? interlockMonitorTask;
   private bool isResumePending;
   private volatile InterlockBlockInputs? monitorState;
   private EventHandler<Guid>? statusChanged;
@@ -108,7 +108,7 @@ internal sealed partial class ProcessService
       return;
 
     monitorCancellation = new CancellationTokenSource();
-    monitorTask = Task.Run(ShutdownAsync2);
+    monitorTask = Task.Run(RunAutomationMonitorAsync);
   }
 
   private Task NotifyMonitorWarningAsync(CancellationToken cancellationToken) =>

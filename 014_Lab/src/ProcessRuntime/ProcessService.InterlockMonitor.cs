@@ -100,17 +100,17 @@ namespace ProcessRuntime
             return changed;
         }
 
-        private void EnsureMonitorStarted2()
+        private void EnsureInterlockMonitorStarted()
         {
             // A second monitor is not started while one is still running or while the service is
             // stopping. A finished task is replaced.
-            if (isStopping || monitorTask2 is { IsCompleted: false })
+            if (isStopping || interlockMonitorTask is { IsCompleted: false })
             {
                 return;
             }
 
-            cancellationSource = new CancellationTokenSource();
-            monitorTask2 = Task.Run(ShutdownRecoveryAsync);
+            interlockMonitorCancellation = new CancellationTokenSource();
+            interlockMonitorTask = Task.Run(RunInterlockMonitorAsync);
         }
 
         private Task ReportMonitorFaultAsync(CancellationToken cancellationToken)

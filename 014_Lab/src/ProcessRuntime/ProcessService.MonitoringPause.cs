@@ -39,7 +39,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         await sessionGate.WaitAsync(cancellationToken);
         try
         {
-            await RunMonitorAsync2();
+            await StopInterlockMonitorAsync();
             // Units are collected under the lock and events are raised after it, so handlers never
             // run while sessionsSync is held.
             var stoppedUnits = new List<Guid>();
@@ -75,7 +75,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         await stopGate.WaitAsync(cancellationToken);
         try
         {
-            await RunMonitorAsync();
+            await StopAutomationMonitorAsync();
             await gate.WaitAsync(cancellationToken);
             try
             {

@@ -269,7 +269,7 @@ internal sealed partial class ProcessService : IProcessService,
             .FirstOrDefault() ?? unitId.ToString();
     }
 
-    private Task ShutdownAsync2() =>
+    private Task RunAutomationMonitorAsync() =>
         NotifyMonitorWarningAsync(monitorCancellation.Token);
 
     private Task RunPollLoopAsync(CancellationToken cancellationToken) =>
@@ -377,8 +377,8 @@ internal sealed partial class ProcessService : IProcessService,
     private bool CanRetireSession(DaqSession session) =>
         !dataAcquisitionWorker.IsRunning(session.Id) && !sessions.ContainsKey(session.Id);
 
-    private Task ShutdownRecoveryAsync() =>
-        ReportMonitorFaultAsync(cancellationSource.Token);
+    private Task RunInterlockMonitorAsync() =>
+        ReportMonitorFaultAsync(interlockMonitorCancellation.Token);
 
     private Task RunRecoveryLoopAsync(CancellationToken cancellationToken) =>
         ScanAsync(true, cancellationToken);

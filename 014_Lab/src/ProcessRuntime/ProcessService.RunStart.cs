@@ -430,7 +430,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     #endregion
 
     /// <summary>Stops the background monitor loop and waits for it to finish.</summary>
-    private async Task RunMonitorAsync()
+    private async Task StopAutomationMonitorAsync()
     {
         // Safe to call repeatedly: after the first stop the cancellation source is null and this
         // returns at once.

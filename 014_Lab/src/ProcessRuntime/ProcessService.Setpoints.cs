@@ -268,7 +268,7 @@ namespace ProcessRuntime
                 try
                 {
                     await ClearSessionStopInterlocksAsync(ids, cancellationToken);
-                    EnsureMonitorStarted2();
+                    EnsureInterlockMonitorStarted();
                 }
                 finally
                 {

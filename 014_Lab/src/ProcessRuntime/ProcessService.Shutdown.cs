@@ -21,8 +21,8 @@ namespace ProcessRuntime {
         /// </summary>
         private async Task RunShutdown()
         {
-            await RunMonitorAsync2().ConfigureAwait(false);
-            await RunMonitorAsync().ConfigureAwait(false);
+            await StopInterlockMonitorAsync().ConfigureAwait(false);
+            await StopAutomationMonitorAsync().ConfigureAwait(false);
             await ShutdownAsync().ConfigureAwait(false);
             if (pollCancellation != null)
             {
@@ -211,21 +211,21 @@ namespace ProcessRuntime {
             }
         }
 
-        private async Task RunMonitorAsync2()
+        private async Task StopInterlockMonitorAsync()
         {
-            if (cancellationSource == null) return;
+            if (interlockMonitorCancellation == null) return;
 
-            await cancellationSource.CancelAsync();
-            if (monitorTask2 != null)
+            await interlockMonitorCancellation.CancelAsync();
+            if (interlockMonitorTask != null)
             {
                 // Cancellation is the expected way this loop ends, so OperationCanceledException
                 // is swallowed; other exceptions still propagate.
-                try { await monitorTask2; }
+                try { await interlockMonitorTask; }
                 catch (OperationCanceledException) { }
             }
-            cancellationSource.Dispose();
-            cancellationSource = null;
-            monitorTask2 = null;
+            interlockMonitorCancellation.Dispose();
+            interlockMonitorCancellation = null;
+            interlockMonitorTask = null;
         }
 
         #endregion

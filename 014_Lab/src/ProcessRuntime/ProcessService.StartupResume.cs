@@ -353,7 +353,7 @@ internal sealed partial class ProcessService
                     }
 
                     StartPolling();
-                    EnsureMonitorStarted2();
+                    EnsureInterlockMonitorStarted();
                     await ApplyMonitorStateAsync(false, cancellationToken);
                     EnsureMonitorStarted();
                     ApplyStatusChanges(allSessions);
