@@ -86,8 +86,8 @@ internal sealed partial class ProcessService :
     private volatile bool acceptingWork = true;
     private readonly Dictionary<(Guid, Guid), OccurrenceJudge> actionGates = [];
     private readonly ConcurrentDictionary<(Guid, Guid), EvaluationFailure> occurrenceErrors = new();
-    private readonly HashSet<(Guid, Guid)> activeKeys = [];
-    private readonly HashSet<(Guid, Guid)> activeKeys2 = [];
+    private readonly HashSet<(Guid, Guid)> erroredOccurrenceKeys = [];
+    private readonly HashSet<(Guid, Guid)> trackedOccurrenceKeys = [];
     private readonly Dictionary<(Guid, Guid), OccurrenceObservationReason> observationReasons = [];
     private readonly Dictionary<(Guid, Guid), AlwaysObserverConfiguration> lastSettings = [];
     private readonly Dictionary<Guid, long> nextCounterValues = [];

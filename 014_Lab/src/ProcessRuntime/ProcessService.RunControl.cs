@@ -73,15 +73,15 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         lock (actionGates)
         {
             // Keys whose definition or unit no longer exists are dropped from every collection and
-            // their recorded error is cleared. ToList copies first because activeKeys2 is modified
+            // their recorded error is cleared. ToList copies first because trackedOccurrenceKeys is modified
             // inside the loop.
-            foreach (var key in activeKeys2.Where(key => !occurrencesByKey.ContainsKey(key)).ToList())
+            foreach (var key in trackedOccurrenceKeys.Where(key => !occurrencesByKey.ContainsKey(key)).ToList())
             {
-                activeKeys2.Remove(key);
+                trackedOccurrenceKeys.Remove(key);
                 observationReasons.Remove(key);
                 lastSettings.Remove(key);
                 actionGates.Remove(key);
-                activeKeys.Remove(key);
+                erroredOccurrenceKeys.Remove(key);
                 RemoveOccurrenceError(key.Item1, key.Item2);
             }
 
@@ -89,29 +89,29 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             foreach (var key in occurrencesByKey.Keys)
             {
                 var definition = occurrencesByKey[key].Definition;
-                // Here activeKeys marks keys that currently hold a recorded error; each branch
+                // Here erroredOccurrenceKeys marks keys that currently hold a recorded error; each branch
                 // either sets that mark or removes it and clears the error.
                 if (errorsByKey.TryGetValue(key, out var failure))
                 {
-                    activeKeys.Add(key);
+                    erroredOccurrenceKeys.Add(key);
                     RecordOccurrenceError(failure.Definition, failure.Unit, failure.Error);
                 }
                 else if (definition.ArmedMode != OccurrenceArmedMode.Always || !definition.Enabled)
                 {
-                    activeKeys.Remove(key);
+                    erroredOccurrenceKeys.Remove(key);
                     // While a session runs on the unit its errors are left in place, so only an
                     // idle unit has its error cleared.
                     if (FindActiveSession(key.Item2) is null)
                         RemoveOccurrenceError(key.Item1, key.Item2);
                 }
-                else if (activeKeys.Remove(key) && FindActiveSession(key.Item2) is null)
+                else if (erroredOccurrenceKeys.Remove(key) && FindActiveSession(key.Item2) is null)
                 {
                     RemoveOccurrenceError(key.Item1, key.Item2);
                 }
 
                 // addedKeys collects keys tracked for the first time, which later decides between
                 // DefinitionAdded and DefinitionChanged.
-                if (activeKeys2.Add(key))
+                if (trackedOccurrenceKeys.Add(key))
                     addedKeys.Add(key);
 
                 var settings = settingsByKey[key];

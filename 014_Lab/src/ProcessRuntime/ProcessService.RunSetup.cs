@@ -307,7 +307,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                 .Where(o => o.Enabled && o.ArmedMode == OccurrenceArmedMode.Always))
             {
                 var key = (occurrence.Id, unitId);
-                activeKeys2.Add(key);
+                trackedOccurrenceKeys.Add(key);
                 observationReasons[key] = OccurrenceObservationReason.RunStarted;
             }
         }

@@ -151,7 +151,7 @@ namespace ProcessRuntime {
             lock (actionGates)
             {
                 actionGates.Clear();
-                activeKeys2.Clear();
+                trackedOccurrenceKeys.Clear();
                 observationReasons.Clear();
                 lastSettings.Clear();
                 nextCounterValues.Clear();
