@@ -427,15 +427,15 @@ internal sealed partial class ProcessService :
     }
 
     /// <summary>
-    /// Despite the parameter name, the value is passed straight through as the next counter value,
+    /// The value is passed straight through as the next counter value,
     /// and the state is identified by the state id rather than a field and scope pair.
     /// </summary>
     public Task SetMetadataCounterNextValueAsync(
         Guid stateId, long nextValue, CancellationToken cancellationToken = default) =>
         configurationGate.RunOptimisticAsync(
-            new CounterIncrementRun
+            new CounterNextValueClosure
             {
-                Owner = this, UnitId29 = stateId, Version = nextValue, Token = cancellationToken
-            }.RunIncrementAsync,
+                Owner = this, StateId = stateId, NextValue = nextValue, Token = cancellationToken
+            }.SetNextValueAsync,
             cancellationToken);
 }

@@ -271,7 +271,7 @@ namespace ProcessRuntime
             metadataCounterStates = states.ToDictionary(state => (state.MetadataFieldId, state.ScopeKey));
         }
 
-        private async Task StartRunAsync2(Guid counterId, long nextValue, CancellationToken cancellationToken)
+        private async Task SetMetadataCounterNextValueCoreAsync(Guid counterId, long nextValue, CancellationToken cancellationToken)
         {
             // Checks run in a fixed order: unknown counter, unknown field, non-sequential field,
             // value out of range. Each failure throws before the repository is touched.

@@ -445,14 +445,14 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         internal bool MatchesFieldId(MetadataCounterState state) => state.MetadataFieldId == FieldId;
     }
 
-    private sealed class CounterIncrementRun
+    private sealed class CounterNextValueClosure
     {
         public ProcessService Owner;
-        public Guid UnitId29;
-        public long Version;
+        public Guid StateId;
+        public long NextValue;
         public CancellationToken Token;
 
-        internal Task RunIncrementAsync() => Owner.StartRunAsync2(UnitId29, Version, Token);
+        internal Task SetNextValueAsync() => Owner.SetMetadataCounterNextValueCoreAsync(StateId, NextValue, Token);
     }
 
     private sealed class CounterIdFilter
