@@ -26,12 +26,12 @@ internal sealed partial class LogicRuntimeHost
         signals.ready = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         var pending = new List<Task>(capacity: 2);
 
-        if (TryEnqueueToChannel(signals.StartAsync2))
+        if (TryEnqueueToChannel(signals.HoldCommandChannelAsync))
         {
             pending.Add(signals.started.Task);
         }
 
-        if (TryEnqueueToActionQueue(signals.StopAsync4))
+        if (TryEnqueueToActionQueue(signals.HoldActionThreadAsync))
         {
             pending.Add(signals.ready.Task);
         }

@@ -245,13 +245,13 @@ internal sealed partial class LogicRuntimeHost
         public TaskCompletionSource started = null!;
         public TaskCompletionSource ready = null!;
 
-        internal async ValueTask StartAsync2()
+        internal async ValueTask HoldCommandChannelAsync()
         {
             started.TrySetResult();
             await stopped.Task.ConfigureAwait(false);
         }
 
-        internal ValueTask StopAsync4()
+        internal ValueTask HoldActionThreadAsync()
         {
             ready.TrySetResult();
             return new ValueTask(stopped.Task);
@@ -263,8 +263,8 @@ internal sealed partial class LogicRuntimeHost
     {
         public static readonly Callbacks Instance = new();
 
-        internal void CancelFirstGate(object? state) => ((CompletionGate<CommandTicket>)state!).Cancel2();
+        internal void CancelFirstGate(object? state) => ((CompletionGate<CommandTicket>)state!).Cancel();
 
-        internal void CancelSecondGate(object? state) => ((CompletionGate<LogicWriteResult>)state!).Cancel2();
+        internal void CancelSecondGate(object? state) => ((CompletionGate<LogicWriteResult>)state!).Cancel();
     }
 }

@@ -49,7 +49,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
             cancelledValue = whenCancelled;
             unavailableValue = whenUnavailable;
             // Continuations run asynchronously so that awaiting code never runs inline inside
-            // Complete, Cancel2 or SetUnavailable on the caller's thread.
+            // Complete, Cancel or SetUnavailable on the caller's thread.
             completionSource = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
         }
 
@@ -87,7 +87,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
         /// Cancellation only settles a request that no work has claimed yet; once claimed, the
         /// work's own result is what completes the task.
         /// </summary>
-        public void Cancel2()
+        public void Cancel()
         {
             if (Interlocked.CompareExchange(ref state, Cancelled, Idle) == Idle)
                 completionSource.TrySetResult(cancelledValue);
