@@ -23,7 +23,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         public ProcessService Owner = null!;
         public CancellationTokenSource CancelSource = null!;
 
-        internal Task StopAsync3()
+        internal Task WaitForPumpAsync()
             => Owner.WaitForPumpAsync(CancelSource.Token);
     }
 
@@ -178,7 +178,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             await Owner.StopSessionAsync(Session, CancellationToken.None);
         }
 
-        internal async Task HoldRunAsync2(string reason)
+        internal async Task HoldRunAsync(string reason)
         {
             Session.Hold();
             await Owner.StopSessionAsync(Session, CancellationToken.None);
@@ -401,7 +401,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         public ProcessService Owner = null!;
         public CancellationTokenSource CancelSource = null!;
 
-        internal Task StopAsync2()
+        internal Task RunPollingAsync()
             => Owner.RunPollingAsync(CancelSource.Token);
     }
 

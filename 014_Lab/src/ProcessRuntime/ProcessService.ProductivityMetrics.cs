@@ -214,7 +214,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             context.Procedure.EffectiveCycleCount, context.Procedure.Duration, occurrenceStore,
             engine.WriteChannelAsync, ReadBoundValue,
             engine.RunCycleAsync, engine.RunSegmentAsync,
-            engine.HoldRunAsync2, engine.ScheduleRunAsync,
+            engine.HoldRunAsync, engine.ScheduleRunAsync,
             engine.OnFaultAsync, engine.ScheduleTeardownAsync,
             engine.RunCycleStepAsync, engine.SetPendingSetpointsAsync, null);
     }
