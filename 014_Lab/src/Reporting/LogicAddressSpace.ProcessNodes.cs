@@ -475,7 +475,7 @@ namespace Reporting
         /// Resolves a <c>LastRun…</c> point of the unit an address names, or
         /// <c>null</c> when there is no run or the address names no point.
         /// </summary>
-        private LogicPointHandle? ResolveProcessPoint(LogicAddress path)
+        private LogicPointHandle? ResolveLastRunPoint(LogicAddress path)
         {
             var service = this.ProcessOrNull;
             // No process service, or an address whose unit cannot be resolved, gives no point.

@@ -32,7 +32,7 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
     /// segment form of their names (as addresses are built), case-sensitively, and the first match
     /// wins when names repeat.
     /// </summary>
-    private LogicPointHandle? ResolveProcessPoint2(LogicAddress address)
+    private LogicPointHandle? ResolveUnitSectionPoint(LogicAddress address)
     {
         var processService = ProcessOrNull;
         if (processService == null) return null;
