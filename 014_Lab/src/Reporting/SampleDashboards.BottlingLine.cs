@@ -378,7 +378,7 @@ internal sealed partial class SampleDashboards
     /// The connections between the line's symbols: the tank to the fill valve, and the filler
     /// to the check-weigher.
     /// </summary>
-    private static IReadOnlyList<DashboardConnectionNetwork> BuildConnectionNetworks(DashboardDefinition dashboard)
+    private static IReadOnlyList<DashboardConnectionNetwork> BuildBottlingLineConnections(DashboardDefinition dashboard)
     {
         // The terminal names must match terminals on the named symbols; each connection is looked
         // up through the element ids given by WithCaptionAndName, so those ids must stay in step

@@ -78,11 +78,11 @@ namespace Reporting
             ArgumentNullException.ThrowIfNull(screen, "screen");
             if (screen.Id == ConnectionsDemoId)
             {
-                return BuildConnectionNetworks2(screen);
+                return BuildConnectionsDemoConnections(screen);
             }
             if (screen.Id == SampleContent.BottlingLine2Tags.LotDatalogId)
             {
-                return BuildConnectionNetworks(screen);
+                return BuildBottlingLineConnections(screen);
             }
             if (screen.Id == SampleContent.CompressedAirTags.SecondaryAirId)
             {

@@ -608,7 +608,7 @@ namespace Reporting
         ///     Builds the routes of the connections screen: terminal-to-terminal runs,
         ///     the branch and the loose end.
         /// </summary>
-        private static IReadOnlyList<DashboardConnectionNetwork> BuildConnectionNetworks2(
+        private static IReadOnlyList<DashboardConnectionNetwork> BuildConnectionsDemoConnections(
             DashboardDefinition definition)
         {
             // Every pair is looked up by component name and terminal id. The names here must match
