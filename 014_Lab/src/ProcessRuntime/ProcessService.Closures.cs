@@ -102,7 +102,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         }
     }
 
-    private sealed class ProcedureIdFilter2
+    private sealed class ProcedureIdFilter
     {
         public HashSet<Guid> ProcedureIds = null!;
 
