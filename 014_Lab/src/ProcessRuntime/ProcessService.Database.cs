@@ -19,7 +19,7 @@ internal sealed partial class ProcessService
     /// <summary>
     /// Columns lists the column bindings written as one row into Table for a single command.
     /// </summary>
-    sealed record ActionDefinition2(
+    sealed record DatabaseRowCommand(
         Guid CommandId,
         string GroupName,
         Guid? DeviceId,
@@ -31,12 +31,12 @@ internal sealed partial class ProcessService
         ProcessActionTrigger Trigger,
         string UnitName,
         string UnitCode,
-        IReadOnlyList<ActionDefinition2> Rows);
+        IReadOnlyList<DatabaseRowCommand> Rows);
 
     /// <summary>
     /// Values holds the row values waiting to be written for Command, one attempt per record.
     /// </summary>
-    sealed record AttemptRecord(ActionDefinition2 Command, IReadOnlyList<DatabaseRowValue> Values);
+    sealed record AttemptRecord(DatabaseRowCommand Command, IReadOnlyList<DatabaseRowValue> Values);
 
     sealed partial record RunSnapshot(
         string ProcedureName,

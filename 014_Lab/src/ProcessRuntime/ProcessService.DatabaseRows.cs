@@ -85,7 +85,7 @@ namespace ProcessRuntime
         {
             var rows = model.CommandsFor(procedure)
                 .Where(pair => pair.Command.Kind == ProcessActionKind.DatabaseRow && pair.Command.Trigger == trigger)
-                .Select(pair => new ActionDefinition2(
+                .Select(pair => new DatabaseRowCommand(
                     pair.Command.Id,
                     pair.Action.Name,
                     pair.Command.DatabaseDeviceId,
@@ -125,7 +125,7 @@ namespace ProcessRuntime
         }
 
         private async Task WriteDatabaseRowsAsync(
-            DaqSession session, ActionPlan plan, IReadOnlyList<ActionDefinition2> rows, RunVerdict? verdict, LastRunSnapshot? lastRun)
+            DaqSession session, ActionPlan plan, IReadOnlyList<DatabaseRowCommand> rows, RunVerdict? verdict, LastRunSnapshot? lastRun)
         {
             foreach (var definition in rows)
             {
