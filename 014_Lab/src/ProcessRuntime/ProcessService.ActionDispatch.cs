@@ -85,7 +85,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     /// </summary>
     private async Task CompleteRunAsync(
         DaqSession session,
-        ProcedureContext2 run,
+        ProcedureContext run,
         RunOutcome outcome,
         RunVerdict verdict,
         CancellationToken cancellationToken)

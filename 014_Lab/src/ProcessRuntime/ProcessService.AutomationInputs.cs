@@ -16,7 +16,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     /// SelectorQualityGood records whether the selector reading itself was usable.
     /// </summary>
     private readonly record struct ProcedureSelection(long? Code, Procedure? Procedure, bool SelectorQualityGood, string? Reason);
-    private sealed record ProcedureContext2(ProcessModel Model, Procedure Procedure, Unit Unit, Datalog Datalog);
+    private sealed record ProcedureContext(ProcessModel Model, Procedure Procedure, Unit Unit, Datalog Datalog);
     private sealed record AutomationMetadataSnapshot(IReadOnlyDictionary<string, string> Values, IReadOnlyCollection<Guid> AutomaticFieldIds, IReadOnlyList<UnitAutomationMetadataStatus> Statuses, bool Valid, string? Reason, string? Warning)
     {
         /// <summary>

@@ -141,7 +141,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     private sealed class RecipeRunEngine
     {
         public ProcessService Owner = null!;
-        public ProcedureContext2 Binding = null!;
+        public ProcedureContext Binding = null!;
         public string? SourceTag;
         public DaqSession Session = null!;
         public IDaqAcquisitionStore Store = null!;
@@ -247,7 +247,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     {
         public DaqSession Session = null!;
         public ProcessService Owner = null!;
-        public ProcedureContext2 Binding = null!;
+        public ProcedureContext Binding = null!;
         public IDaqAcquisitionStore Store = null!;
 
         /// <summary>
@@ -296,7 +296,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     private sealed class OccurrenceRecorder
     {
         public ProcessService Owner = null!;
-        public ProcedureContext2 RunContext = null!;
+        public ProcedureContext RunContext = null!;
         public DaqSession Session = null!;
 
         /// <summary>

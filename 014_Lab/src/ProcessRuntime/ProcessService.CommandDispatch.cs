@@ -17,7 +17,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 {
     private static async Task<RunProductivityRecord> CreateRunProductivityAsync(
         DaqSession session,
-        ProcedureContext2 context,
+        ProcedureContext context,
         IDaqAcquisitionStore store,
         string occurrenceKey,
         int? cycleIndex,

@@ -64,7 +64,7 @@ internal sealed partial class ProcessService :
     private readonly List<Task> pendingTasks = [];
     private readonly ConcurrentDictionary<Guid, IDaqAcquisitionStore> acquisitionStores =
         new();
-    private readonly ConcurrentDictionary<Guid, ProcedureContext2> activeRuns = new();
+    private readonly ConcurrentDictionary<Guid, ProcedureContext> activeRuns = new();
     private readonly ConcurrentDictionary<Guid, DaqSession> sessions = new();
     private readonly ConcurrentDictionary<Guid, ISeatHolder> pendingRuns = new();
     private readonly ConcurrentDictionary<Guid, CriterionEvaluator> evaluationEntries = new();

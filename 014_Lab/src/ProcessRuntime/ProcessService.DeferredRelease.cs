@@ -101,7 +101,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // the flag.
         if (!sessions.TryGetValue(sessionId, out DaqSession? session) ||
             session.UnitId is not Guid unitId ||
-            !activeRuns.TryGetValue(sessionId, out ProcedureContext2? context) ||
+            !activeRuns.TryGetValue(sessionId, out ProcedureContext? context) ||
             !acquisitionStores.TryGetValue(sessionId, out IDaqAcquisitionStore? store))
         {
             return;

@@ -249,7 +249,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 
         public static Func<IGrouping<string, (ProcessAction, ProcessActionCommand)>, string> ActionGroupName;
 
-        public static Func<(ProcedureContext2, MetadataField), SequentialMetadataCounterRequest> MetadataCounterRequestOf;
+        public static Func<(ProcedureContext, MetadataField), SequentialMetadataCounterRequest> MetadataCounterRequestOf;
 
         public static Comparison<RunMetadataValue> CompareRunMetadata;
 

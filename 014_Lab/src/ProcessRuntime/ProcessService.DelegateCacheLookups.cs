@@ -253,7 +253,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 
         internal string GetGroupName(IGrouping<string, (ProcessAction, ProcessActionCommand)> group) => group.Key;
 
-        internal SequentialMetadataCounterRequest AutomationId((ProcedureContext2, MetadataField) target) =>
+        internal SequentialMetadataCounterRequest AutomationId((ProcedureContext, MetadataField) target) =>
             new SequentialMetadataCounterRequest(
                 target.Item2.Id,
                 target.Item2.CounterScopeKey(target.Item1.Unit.Id, target.Item1.Procedure.Id),

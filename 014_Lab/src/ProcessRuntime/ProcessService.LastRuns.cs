@@ -60,7 +60,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     }
 
     private static DaqHistory BuildHistory(
-        DaqSession session, ProcedureContext2 run, DaqSessionState ending, RunActor? stoppedBy = null)
+        DaqSession session, ProcedureContext run, DaqSessionState ending, RunActor? stoppedBy = null)
     {
         var model = run.Model;
         var procedure = run.Procedure;
@@ -242,7 +242,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         => frozenMetadata[sessionId] = FrozenRunMetadata.From(values);
 
     private LastRunSnapshot? CaptureLastRun(
-        DaqSession session, ProcedureContext2? run, DaqSessionState ending, RunVerdict verdict, RunSnapshot? record)
+        DaqSession session, ProcedureContext? run, DaqSessionState ending, RunVerdict verdict, RunSnapshot? record)
     {
         // No last-run record is kept for a missing session, a session without a unit, or an
         // imported session.

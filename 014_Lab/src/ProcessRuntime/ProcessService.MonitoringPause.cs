@@ -18,7 +18,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 {
     private async Task RecordProductiveRunOutputAsync(
         DaqSession session,
-        ProcedureContext2 context,
+        ProcedureContext context,
         IDaqAcquisitionStore acquisitionStore,
         CancellationToken cancellationToken)
     {

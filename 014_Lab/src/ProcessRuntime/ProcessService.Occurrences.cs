@@ -18,7 +18,7 @@ namespace ProcessRuntime
         /// </summary>
         private async Task<ActiveRecorder?> ObserveOccurrenceAsync(
             DaqSession session,
-            ProcedureContext2 context,
+            ProcedureContext context,
             IDaqAcquisitionStore store,
             OccurrenceObservationReason reason,
             CancellationToken cancellationToken)

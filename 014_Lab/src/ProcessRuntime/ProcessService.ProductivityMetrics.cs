@@ -198,7 +198,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         _ => ProductivityOutcome.Unclassified,
     };
     private RecipeExecutor CreateUnitRunner(
-        DaqSession? session, ProcedureContext2 context, Recipe recipe,
+        DaqSession? session, ProcedureContext context, Recipe recipe,
         IDaqAcquisitionStore occurrenceStore)
     {
         var engine = new RecipeRunEngine
@@ -219,7 +219,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             engine.RunCycleStepAsync, engine.SetPendingSetpointsAsync, null);
     }
     private CycleRunner CreateCycleRunner(
-        DaqSession session, ProcedureContext2 context, IDaqAcquisitionStore occurrenceStore)
+        DaqSession session, ProcedureContext context, IDaqAcquisitionStore occurrenceStore)
     {
         var builder = new CycleRunBuilder
         {
@@ -231,7 +231,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         return new CycleRunner(context.Procedure.EffectiveCycleCount, context.Procedure.Duration,
             builder.RunCycleAsync, builder.ScheduleRunAsync, builder.RunSegmentAsync, builder.OnFaultAsync, null);
     }
-    private static string BuildRecipeLabel(Recipe recipe, ProcedureContext2 context) =>
+    private static string BuildRecipeLabel(Recipe recipe, ProcedureContext context) =>
         $"Recipe '{recipe.Name}' · {context.Unit.Name}";
     private void PostOccurrenceUpdate(
         OccurrenceDefinition definition, string processModelName)

@@ -85,7 +85,7 @@ internal sealed partial class ProcessService : IProcessService,
                 ? ((ILogicVariableRegistry)logicRuntime).ResolveVariableByKey(binding.VariableKey!)
                 : null;
 
-    private List<object> CollectRecipeChannelValues(ProcedureContext2 context, Recipe? recipe)
+    private List<object> CollectRecipeChannelValues(ProcedureContext context, Recipe? recipe)
     {
         var ios = new List<object>();
         // A session with no recipe writes no channels, so it gets an empty list.
@@ -107,7 +107,7 @@ internal sealed partial class ProcessService : IProcessService,
     /// session can register between the check and the entry being recorded. The locks themselves
     /// are acquired outside that section.
     /// </summary>
-    private void AcquireRecipeLocks(Guid sessionId, ProcedureContext2 context, Recipe? recipe)
+    private void AcquireRecipeLocks(Guid sessionId, ProcedureContext context, Recipe? recipe)
     {
         // Reference equality is used because two channels can resolve to the same transport
         // object. Collapsing them lets each handle be passed to Acquire only once, however many
@@ -196,7 +196,7 @@ internal sealed partial class ProcessService : IProcessService,
     /// unsealed materialization entry is recorded afterwards either way, replacing any earlier
     /// state for the session.
     /// </summary>
-    private void ReacquireRecipeLocks(DaqSession session, ProcedureContext2 context, Recipe? recipe)
+    private void ReacquireRecipeLocks(DaqSession session, ProcedureContext context, Recipe? recipe)
     {
         try
         {

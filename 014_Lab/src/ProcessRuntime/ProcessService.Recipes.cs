@@ -29,9 +29,9 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 	/// every sequential field; a non-null one limits it to the listed field ids, so an empty
 	/// collection reserves nothing.
 	/// </summary>
-	private async Task SaveRunMetadataAsync(ProcedureContext2 procedure, List<RunMetadataValue> values, IReadOnlyCollection<Guid>? requested, DateTimeOffset startedAt, CancellationToken ct)
+	private async Task SaveRunMetadataAsync(ProcedureContext procedure, List<RunMetadataValue> values, IReadOnlyCollection<Guid>? requested, DateTimeOffset startedAt, CancellationToken ct)
 	{
-		List<(ProcedureContext2 Context, MetadataField Field)> list = new List<(ProcedureContext2, MetadataField)>();
+		List<(ProcedureContext Context, MetadataField Field)> list = new List<(ProcedureContext, MetadataField)>();
 		foreach (MetadataField orderedMetadataField in procedure.Procedure.OrderedMetadataFields)
 		{
 			if (orderedMetadataField.Kind == MetadataFieldKind.Sequential && (requested == null || requested.Contains<Guid>(orderedMetadataField.Id)))
@@ -42,7 +42,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 		// Returning here skips the repository scope, the gate and the change notification when no
 		// field qualifies.
 		if (list.Count == 0) { return; }
-		List<SequentialMetadataCounterRequest> configurations = list.Select<(ProcedureContext2, MetadataField), SequentialMetadataCounterRequest>(((ProcedureContext2 Context, MetadataField Field) slot) => new SequentialMetadataCounterRequest(
+		List<SequentialMetadataCounterRequest> configurations = list.Select<(ProcedureContext, MetadataField), SequentialMetadataCounterRequest>(((ProcedureContext Context, MetadataField Field) slot) => new SequentialMetadataCounterRequest(
 			slot.Field.Id,
 			slot.Field.CounterScopeKey(slot.Context.Unit.Id, slot.Context.Procedure.Id),
 			slot.Field.InitialCounterValue,
@@ -72,7 +72,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 		}
 		for (int i = 0; i < list.Count; i++)
 		{
-			(ProcedureContext2, MetadataField) item = list[i];
+			(ProcedureContext, MetadataField) item = list[i];
 			string num = SequentialMetadataFormatter.Format(item.Item2, readOnlyList[i], startedAt, item.Item1.Unit.Code, item.Item1.Procedure.Code);
 			values.Add(new RunMetadataValue
 			{
@@ -94,7 +94,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 	/// an id the model cannot resolve, is skipped. A finalization failure is only logged, so the
 	/// run still ends.
 	/// </summary>
-	private async Task RunSetpointSetAsync(ProcedureContext2 procedure, IDaqAcquisitionStore store, Guid runId, string runName, CancellationToken ct)
+	private async Task RunSetpointSetAsync(ProcedureContext procedure, IDaqAcquisitionStore store, Guid runId, string runName, CancellationToken ct)
 	{
 		Recipe? recipeDefinition = ((procedure.Procedure.RecipeId is Guid recipeId) ? procedure.Model.FindRecipe(recipeId) : null);
 		if (recipeDefinition == null)
@@ -171,7 +171,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 				{
 					throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.StandaloneNeedsInstantRecipe));
 				}
-				ProcedureContext2 procedure = new ProcedureContext2(model, BuildRecipeProcedure(model, recipe), unit, null);
+				ProcedureContext procedure = new ProcedureContext(model, BuildRecipeProcedure(model, recipe), unit, null);
 				Guid runId = Guid.NewGuid();
 				// The affected channels stay locked under a fresh id for the duration of the
 				// writes and are released in the finally block even on failure or cancellation.
@@ -204,7 +204,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 	/// keep that order. Each write ends as failed, written, or superseded when the outcome reports
 	/// neither.
 	/// </summary>
-	private async Task WriteSetpointsAsync(ProcedureContext2 procedure, IEnumerable<RecipeSetpoint> setpoints, IDaqAcquisitionStore? store, string source, Guid runId, bool allowUnitOutputOverlap, CancellationToken ct)
+	private async Task WriteSetpointsAsync(ProcedureContext procedure, IEnumerable<RecipeSetpoint> setpoints, IDaqAcquisitionStore? store, string source, Guid runId, bool allowUnitOutputOverlap, CancellationToken ct)
 	{
 		List<(RunRecipeWrite, Task<LogicWriteOutcome>?)> list = new List<(RunRecipeWrite, Task<LogicWriteOutcome>?)>();
 		foreach (RecipeSetpoint item in setpoints)

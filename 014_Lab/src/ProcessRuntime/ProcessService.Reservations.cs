@@ -29,7 +29,7 @@ internal sealed partial class ProcessService : IProcessService,
     /// it throws without touching any map.
     /// </summary>
     private void BindRun(RenameTarget target,
-        DaqSession session, ProcedureContext2 context,
+        DaqSession session, ProcedureContext context,
         IDaqAcquisitionStore store, RunPreparationToken? preparationToken = null,
         bool ownershipPublished = false)
     {

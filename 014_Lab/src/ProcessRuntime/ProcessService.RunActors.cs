@@ -138,7 +138,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         };
     }
 
-    private void QueueStartActions(ProcedureContext2 context, ProcessSession session)
+    private void QueueStartActions(ProcedureContext context, ProcessSession session)
     {
         // The two queueing steps are guarded separately, so a failure in the actions does not stop
         // the database rows, and neither stops the run.

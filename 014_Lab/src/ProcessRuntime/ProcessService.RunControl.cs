@@ -181,7 +181,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 
     private CriterionEvaluator CreateRunContext(
         DaqSession session,
-        ProcedureContext2 context,
+        ProcedureContext context,
         EvaluationDefinition evaluation,
         IDaqAcquisitionStore store,
         IReadOnlyList<RunCriterionResult>? persistedResults = null,
@@ -252,7 +252,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     }
 
     private Task WriteRecipeSetpoints(
-        ProcedureContext2 context,
+        ProcedureContext context,
         Recipe recipe,
         IDaqAcquisitionStore store,
         Guid runId,
@@ -263,7 +263,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     }
 
     private Task RunFinalizationAsync(
-        ProcedureContext2 context,
+        ProcedureContext context,
         Recipe recipe,
         IDaqAcquisitionStore store,
         Guid runId,
@@ -275,7 +275,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     }
 
     private (RunRecipeWrite Write, Task<LogicWriteOutcome>? Outcome) BuildSetpointWrite(
-        ProcedureContext2 context,
+        ProcedureContext context,
         RecipeSetpoint setpoint,
         string label,
         Guid runId,
@@ -385,7 +385,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     private void StartAcquisition(
         DaqSession session,
         IDaqAcquisitionStore store,
-        ProcedureContext2 context)
+        ProcedureContext context)
     {
         // Procedures without a datalog start no acquisition.
         if (context.Datalog is null)

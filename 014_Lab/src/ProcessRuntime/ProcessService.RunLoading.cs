@@ -107,7 +107,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     /// <summary>
     /// Finds the model that holds both the procedure and the unit, with the procedure's datalog.
     /// </summary>
-    private async Task<ProcedureContext2?> LoadRunAsync(Guid procedureId, Guid unitId, CancellationToken cancellationToken)
+    private async Task<ProcedureContext?> LoadRunAsync(Guid procedureId, Guid unitId, CancellationToken cancellationToken)
     {
         IReadOnlyList<ProcessModel> models = await GetModelsAsync(cancellationToken);
         foreach (ProcessModel model in models)
@@ -119,7 +119,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                 // goes on.
                 Unit? unit = model.FindUnit(unitId);
                 if (unit is not null)
-                    return new ProcedureContext2(model, procedure, unit, model.FindDatalog(procedure.DatalogId));
+                    return new ProcedureContext(model, procedure, unit, model.FindDatalog(procedure.DatalogId));
             }
         }
         return null;

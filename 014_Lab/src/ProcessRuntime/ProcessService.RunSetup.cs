@@ -118,7 +118,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     /// The ordered metadata of a unit's loaded procedure, each matched to what the operator
     /// supplied by its exact name. A required field with no value is refused.
     /// </summary>
-    private static List<RunMetadataValue> BuildRunMetadata(ProcedureContext2 context,
+    private static List<RunMetadataValue> BuildRunMetadata(ProcedureContext context,
         IReadOnlyDictionary<string, string>? metadata, DecimalSeparatorStyle decimalRule, bool editable = false,
         IReadOnlyCollection<Guid>? includedSequentialFieldIds = null)
     {
@@ -179,7 +179,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         return values;
     }
 
-    private IReadOnlyList<DaqColumn> BuildDaqColumns(ProcedureContext2 context)
+    private IReadOnlyList<DaqColumn> BuildDaqColumns(ProcedureContext context)
     {
         var channels = context.Datalog?.OrderedChannels ?? Array.Empty<DatalogChannel>();
         var columns = new List<DaqColumn>(channels.Count);
@@ -214,7 +214,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         return columns;
     }
 
-    private void ExecuteRun(DaqSession session, ProcedureContext2 context, IDaqAcquisitionStore store,
+    private void ExecuteRun(DaqSession session, ProcedureContext context, IDaqAcquisitionStore store,
         RenameTarget target, RunPreparationToken? preparation = default, bool resume = false)
     {
         BindRun(target, session, context, store, preparation, resume);
@@ -288,7 +288,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     private List<(Guid, Guid)> EnumerateOccurrenceKeys(Guid unitId)
         => [.. lastSettings.Keys.Where(key => key.Item2 == unitId)];
 
-    private void ResetUnitOccurrences(ProcedureContext2 context)
+    private void ResetUnitOccurrences(ProcedureContext context)
     {
         lock (actionGates)
         {

@@ -60,7 +60,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         RenameTarget target = sessions.Single();
         try
         {
-            ProcedureContext2 context = await this.LoadRunAsync(procedureId, unitId, ct)
+            ProcedureContext context = await this.LoadRunAsync(procedureId, unitId, ct)
                 ?? throw new ProcessConfigurationException(ProcedureRefusal.For(ProcedureRefusalReason.NothingToRun));
             ProcedureRefusal? refusal = context.Model.ValidateProcedure(context.Procedure)
                 ?? ConditionEvaluator.CheckProcedure(context.Model, context.Procedure);
@@ -225,7 +225,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                         ProcedureRefusalReason.EvaluationNotOnModel));
                 }
 
-                ProcedureContext2 context = new(
+                ProcedureContext context = new(
                     model, BuildSnapshotProcedure(model, datalog, evaluation), selectedUnit, datalog);
 
                 ProcedureRefusal? refusal = ConditionEvaluator.CheckProcedure(model, context.Procedure);
@@ -405,7 +405,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     /// Dispatches the procedure's start actions for a freshly started run,
     /// when there are any and the run still has its acquisition store.
     /// </summary>
-    private async Task QueueStartReportsAsync(ProcedureContext2 context, DaqSession session)
+    private async Task QueueStartReportsAsync(ProcedureContext context, DaqSession session)
     {
         ProcessActionPlan actions = BuildStartActions(
             context.Model, context.Procedure, context.Unit, ProcessActionTrigger.Start);

@@ -284,7 +284,7 @@ internal sealed partial class ProcessService
     /// Label failures and report failures are caught separately, so one failing does not stop the
     /// other or the run.
     /// </summary>
-    private async Task CompleteStartAsync(ProcedureContext2 definition, DaqSession session, TaskCompletionSource<bool> actionsCompleted)
+    private async Task CompleteStartAsync(ProcedureContext definition, DaqSession session, TaskCompletionSource<bool> actionsCompleted)
     {
         try
         {

@@ -67,7 +67,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 
     private async Task PersistSessionRecordsAsync(
         DaqSession dueSession,
-        ProcedureContext2 context,
+        ProcedureContext context,
         IDaqAcquisitionStore dueRepository,
         CancellationToken cancellationToken)
     {
@@ -113,7 +113,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 
     private async Task FinalizeSessionAsync(
         DaqSession? session,
-        ProcedureContext2? context,
+        ProcedureContext? context,
         RunOutcome outcome,
         RunVerdict verdict,
         bool needsStoreReopen,

@@ -20,7 +20,7 @@ namespace ProcessRuntime
     internal sealed partial class ProcessService : IProcessService, IRuntimeProcessLifecycle, IOccurrenceEpisodeReader, IOccurrenceWatcher, IAsyncDisposable
     {
         private async Task ApplySetpointCoreAsync(
-            ProcedureContext2 context,
+            ProcedureContext context,
             RecipeSetpoint setpoint,
             string origin,
             Guid requestId,
@@ -71,7 +71,7 @@ namespace ProcessRuntime
 
         private async Task RunRecipeAsync(
             DaqSession session,
-            ProcedureContext2 context,
+            ProcedureContext context,
             IDaqAcquisitionStore store,
             CancellationToken cancellationToken)
         {
@@ -108,7 +108,7 @@ namespace ProcessRuntime
         /// </summary>
         private async Task LoadRunRecordsAsync(
             DaqSession session,
-            ProcedureContext2 context,
+            ProcedureContext context,
             IDaqAcquisitionStore store,
             int cycleIndex,
             CancellationToken cancellationToken)
@@ -122,7 +122,7 @@ namespace ProcessRuntime
 
         private async Task SaveRunRecordsAsync(
             DaqSession session,
-            ProcedureContext2 context,
+            ProcedureContext context,
             IDaqAcquisitionStore store,
             int cycleIndex,
             CancellationToken cancellationToken)
@@ -192,7 +192,7 @@ namespace ProcessRuntime
 
         private async Task<RunProductivityRecord> FinishRunProductivityAsync(
             DaqSession session,
-            ProcedureContext2 context,
+            ProcedureContext context,
             IDaqAcquisitionStore store,
             string key,
             int? cycleIndex,

@@ -126,7 +126,7 @@ internal sealed partial class ProcessService
                         // the runs list built above.
                         RenameTarget target = acquired[i];
                         IDaqAcquisitionStore? store = null;
-                        ProcedureContext2? context = null;
+                        ProcedureContext? context = null;
                         // This flips to true only once ExecuteRun has returned. The catch below
                         // uses it to pick between failing the run through FailRunAsync and tearing
                         // the run down here, including disposing the store.
