@@ -33,28 +33,28 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
     {
         add
         {
-            EventHandler? current = Changed3;
+            EventHandler? current = changedHandlers;
             EventHandler? observed;
             do
             {
                 observed = current;
-                // Lock-free add: the combined delegate is published only if Changed3 still holds
+                // Lock-free add: the combined delegate is published only if changedHandlers still holds
                 // the list this pass read, otherwise the loop retries against the newer list, so
                 // concurrent subscriptions are never lost.
-                current = Interlocked.CompareExchange(ref Changed3, (EventHandler?)Delegate.Combine(observed, value), observed);
+                current = Interlocked.CompareExchange(ref changedHandlers, (EventHandler?)Delegate.Combine(observed, value), observed);
             }
             while (!ReferenceEquals(current, observed));
         }
         remove
         {
-            EventHandler? current = Changed3;
+            EventHandler? current = changedHandlers;
             EventHandler? observed;
             do
             {
                 observed = current;
                 // Same retry loop as add; removing a handler that is not subscribed leaves the
                 // list as it was.
-                current = Interlocked.CompareExchange(ref Changed3, (EventHandler?)Delegate.Remove(observed, value), observed);
+                current = Interlocked.CompareExchange(ref changedHandlers, (EventHandler?)Delegate.Remove(observed, value), observed);
             }
             while (!ReferenceEquals(current, observed));
         }
@@ -64,7 +64,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
     {
         // The invocation list is read once, so handlers added or removed while raising take effect
         // on the next raise, not this one.
-        var handlers = Changed3;
+        var handlers = changedHandlers;
         if (handlers is null) return;
         foreach (EventHandler handler in handlers.GetInvocationList().Cast<EventHandler>())
         {

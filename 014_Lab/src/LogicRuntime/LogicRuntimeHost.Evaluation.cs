@@ -546,7 +546,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
     {
         add
         {
-            EventHandler<AlarmTransitionEvent>? current = AlarmTransitioned2;
+            EventHandler<AlarmTransitionEvent>? current = alarmTransitionedHandlers;
             EventHandler<AlarmTransitionEvent>? previous;
             do
             {
@@ -556,12 +556,12 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
                 // CompareExchange publishes it only if no other thread replaced the field since it
                 // was read. On a lost race the loop retries with the newer list, so concurrent
                 // subscriptions are never dropped.
-                current = Interlocked.CompareExchange(ref AlarmTransitioned2, combined, previous);
+                current = Interlocked.CompareExchange(ref alarmTransitionedHandlers, combined, previous);
             } while (!ReferenceEquals(current, previous));
         }
         remove
         {
-            EventHandler<AlarmTransitionEvent>? current = AlarmTransitioned2;
+            EventHandler<AlarmTransitionEvent>? current = alarmTransitionedHandlers;
             EventHandler<AlarmTransitionEvent>? previous;
             do
             {
@@ -570,7 +570,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
                 // subscribed returns the list unchanged, so the exchange succeeds and the loop
                 // ends.
                 var remaining = (EventHandler<AlarmTransitionEvent>?)Delegate.Remove(previous, value);
-                current = Interlocked.CompareExchange(ref AlarmTransitioned2, remaining, previous);
+                current = Interlocked.CompareExchange(ref alarmTransitionedHandlers, remaining, previous);
             } while (!ReferenceEquals(current, previous));
         }
     }
@@ -585,7 +585,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
             isAcknowledgement);
         // Reads the field once so that a concurrent add or remove cannot change the list between
         // the null check and the invocation.
-        var handler = AlarmTransitioned2;
+        var handler = alarmTransitionedHandlers;
         if (handler is null) return;
         var notification = new AlarmTransitionEvent(
             alarm, transition, transitionTime, acknowledgementSource);

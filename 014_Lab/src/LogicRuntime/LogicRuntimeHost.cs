@@ -67,8 +67,8 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
     private int pendingCount;
     private string? lastSource;
     private bool isRunning;
-    private EventHandler<AlarmTransitionEvent>? AlarmTransitioned2;
-    private EventHandler? Changed3;
+    private EventHandler<AlarmTransitionEvent>? alarmTransitionedHandlers;
+    private EventHandler? changedHandlers;
 
     public LogicRuntimeHost(IServiceScopeFactory scopeFactory, ICommunicationService communication, IRuntimeCommunicationWrite runtimeCommunicationWrite, ISourceLockRegistry sourceLocks, PublicEquipmentDispatcher publicEquipment, IStationMutationBoundary stationMutations, IStringLocalizer<LogicStrings> text)
     {
