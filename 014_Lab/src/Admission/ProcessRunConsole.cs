@@ -107,8 +107,8 @@ internal sealed class ProcessRunConsole : IProcessRunConsole
     /// The fields are copied, so a view never reflects later edits to the live dictionary.
     /// </summary>
     private static StagedView Snapshot(StagedUnitState staging) => new(
-        staging.ProcedureId4,
-        new Dictionary<string, string>(staging.Fields3, StringComparer.Ordinal)
+        staging.ProcedureId,
+        new Dictionary<string, string>(staging.Fields, StringComparer.Ordinal)
             .AsReadOnly());
 
     private void PublishSnapshot()
@@ -183,15 +183,15 @@ internal sealed class ProcessRunConsole : IProcessRunConsole
         lock (_stagingGate)
         {
             StagedUnitState staging = Staging(unitId);
-            changed = staging.ProcedureId4 != procedureId;
+            changed = staging.ProcedureId != procedureId;
 
             if (changed)
             {
-                staging.ProcedureId4 = procedureId;
+                staging.ProcedureId = procedureId;
                 // The revision is bumped on every real change, and checked arithmetic makes an
                 // overflow throw instead of wrapping. PrepareStart relies on this counter to
                 // detect staging that moved after Start captured it.
-                staging.StagingRevision2 = checked(staging.StagingRevision2 + 1);
+                staging.StagingRevision = checked(staging.StagingRevision + 1);
             }
         }
 
@@ -293,11 +293,11 @@ internal sealed class ProcessRunConsole : IProcessRunConsole
             {
                 StagedUnitState staging = Staging(unitId);
 
-                if (!staging.Fields3.TryGetValue(fieldName, out string? current)
+                if (!staging.Fields.TryGetValue(fieldName, out string? current)
                     || !string.Equals(current, value, StringComparison.Ordinal))
                 {
-                    staging.Fields3[fieldName] = value;
-                    staging.StagingRevision2 = checked(staging.StagingRevision2 + 1);
+                    staging.Fields[fieldName] = value;
+                    staging.StagingRevision = checked(staging.StagingRevision + 1);
                 }
             }
         }));
@@ -309,9 +309,9 @@ internal sealed class ProcessRunConsole : IProcessRunConsole
             lock (_stagingGate)
             {
                 if (_staged.TryGetValue(unitId, out StagedUnitState? staging)
-                    && staging.Fields3.Remove(fieldName))
+                    && staging.Fields.Remove(fieldName))
                 {
-                    staging.StagingRevision2 = checked(staging.StagingRevision2 + 1);
+                    staging.StagingRevision = checked(staging.StagingRevision + 1);
                 }
             }
         }));
@@ -856,16 +856,16 @@ internal sealed class ProcessRunConsole : IProcessRunConsole
             // Start needs a staged procedure. A unit that was never staged and a unit whose
             // staging was cleared are both refused with the same message.
             if (!_staged.TryGetValue(unitId, out StagedUnitState? staging)
-                || staging.ProcedureId4 is not { } stagedProcedureId)
+                || staging.ProcedureId is not { } stagedProcedureId)
             {
                 throw new InvalidOperationException(_text["Console_NoProcedureStaged"]);
             }
 
             procedureId = stagedProcedureId;
-            revision = staging.StagingRevision2;
+            revision = staging.StagingRevision;
             // The fields are copied so the captured image cannot change after the lock is
             // released.
-            fields = new Dictionary<string, string>(staging.Fields3, StringComparer.Ordinal);
+            fields = new Dictionary<string, string>(staging.Fields, StringComparer.Ordinal);
         }
 
         if (FindProcedure(procedureId) is null)
@@ -888,8 +888,8 @@ internal sealed class ProcessRunConsole : IProcessRunConsole
             // Any change to the procedure, or any field edit since the capture, changes the
             // revision. The start is then refused as superseded by newer staging.
             if (!_staged.TryGetValue(snapshot.UnitId, out StagedUnitState? staging)
-                || staging.ProcedureId4 != snapshot.ProcedureId
-                || staging.StagingRevision2 != snapshot.StagingRevision)
+                || staging.ProcedureId != snapshot.ProcedureId
+                || staging.StagingRevision != snapshot.StagingRevision)
             {
                 throw AbortedByNewerStaging(_text);
             }
@@ -1056,12 +1056,12 @@ internal sealed class ProcessRunConsole : IProcessRunConsole
 
     private sealed class StagedUnitState
     {
-        public Guid? ProcedureId4;
+        public Guid? ProcedureId;
 
-        public readonly Dictionary<string, string> Fields3 = new(StringComparer.Ordinal);
+        public readonly Dictionary<string, string> Fields = new(StringComparer.Ordinal);
 
         /// <summary>Bumps on every change so a captured snapshot can be validated before its run is written.</summary>
-        public long StagingRevision2;
+        public long StagingRevision;
     }
 
     /// <summary>A complete, revision-checked staging image captured for one authoritative start.</summary>
