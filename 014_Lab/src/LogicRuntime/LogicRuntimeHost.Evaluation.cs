@@ -31,9 +31,9 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
         var attempt = new TagWriteAttempt
         {
             Owner = this,
-            Tag2 = communicationService.ResolveTagByKey(tagKey),
+            Tag = communicationService.ResolveTagByKey(tagKey),
         };
-        Tag? tag = attempt.Tag2;
+        Tag? tag = attempt.Tag;
         if (tag is null)
             return new(LogicWriteStatus.UnknownTag, "the materialized Tag no longer exists",
                 null, null, null, null, null);
@@ -376,7 +376,7 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
 
     private bool TryEnqueueAction(Action action)
     {
-        var closure = new ActionClosure { action3 = action };
+        var closure = new ActionClosure { action = action };
         return TryEnqueueToChannel(closure.InvokeAction);
     }
 

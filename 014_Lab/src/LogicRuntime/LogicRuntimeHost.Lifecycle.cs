@@ -192,18 +192,18 @@ internal sealed partial class LogicRuntimeHost
     private sealed class TagWriteAttempt
     {
         public LogicRuntimeHost Owner = null!;
-        public Tag? Tag2;
+        public Tag? Tag;
 
-        internal string? TryWrite(Func<bool> commit) => Owner.TryWriteTag(Tag2!, null, commit);
+        internal string? TryWrite(Func<bool> commit) => Owner.TryWriteTag(Tag!, null, commit);
     }
 
     private sealed class ActionClosure
     {
-        public Action action3 = null!;
+        public Action action = null!;
 
         internal ValueTask InvokeAction()
         {
-            action3();
+            action();
             return ValueTask.CompletedTask;
         }
     }

@@ -132,10 +132,10 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 
     private sealed class CommandFilter
     {
-        public IReadOnlyList<ProcessRunCommand> Commands2 = null!;
+        public IReadOnlyList<ProcessRunCommand> Commands = null!;
 
         internal bool HasCommand((UnitAutomationCommandSource, CommandSourceItem) pair)
-            => Commands2.Contains(pair.Item1.Command);
+            => Commands.Contains(pair.Item1.Command);
     }
 
     private sealed class RecipeRunEngine
@@ -353,7 +353,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     {
         public ProcessService Owner = null!;
         public OccurrenceDefinition Definition = null!;
-        public string UnitName2 = null!;
+        public string UnitName = null!;
 
         internal void ShowNotification()
         {
@@ -365,7 +365,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                     OccurrenceSeverity.Critical => NotificationSeverity.Error,
                     _ => NotificationSeverity.Info,
                 },
-                Title = Owner.localizer["Occurrence_NotificationTitle", UnitName2],
+                Title = Owner.localizer["Occurrence_NotificationTitle", UnitName],
                 Message = string.IsNullOrWhiteSpace(Definition.Message)
                     ? Definition.Name
                     : Definition.Name + ": " + Definition.Message,
@@ -377,7 +377,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     private sealed class OccurrenceEventPoster
     {
         public ProcessService Owner = null!;
-        public OccurrenceEventKind Kind2;
+        public OccurrenceEventKind Kind;
         public string SignalName = null!;
         public OccurrenceDefinition Definition = null!;
         public string Detail = null!;
@@ -386,7 +386,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         {
             Owner.notificationService.Show(new Notification
             {
-                Severity = Kind2 == OccurrenceEventKind.Activated
+                Severity = Kind == OccurrenceEventKind.Activated
                     ? NotificationSeverity.Warning
                     : NotificationSeverity.Info,
                 Title = Owner.localizer["Occurrence_SignalNotificationTitle", SignalName],

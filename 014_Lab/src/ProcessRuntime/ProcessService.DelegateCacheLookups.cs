@@ -408,18 +408,18 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 
     private sealed class AliasApplier
     {
-        public Guid UnitId21;
+        public Guid UnitId;
         public AliasSet Aliases;
-        public ProcessModel Model6;
-        public Unit Unit6;
+        public ProcessModel Model;
+        public Unit Unit;
         public ProcessService Owner;
         public CancellationToken Token;
-        public Procedure Procedure3;
+        public Procedure Procedure;
 
         /// <summary>
         /// A model matches when it contains the unit being pinned.
         /// </summary>
-        internal bool HasUnit(ProcessModel model) => model.FindUnit(UnitId21) is not null;
+        internal bool HasUnit(ProcessModel model) => model.FindUnit(UnitId) is not null;
 
         /// <summary>
         /// The aliases are applied to the in-memory model before the copy is saved, so the save
@@ -428,13 +428,13 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         /// </summary>
         internal async Task ApplyAliasesAsync()
         {
-            Aliases.ApplyTo(Model6, Unit6);
-            await Owner.SaveCopiedModel(Model6, null, Token, null);
+            Aliases.ApplyTo(Model, Unit);
+            await Owner.SaveCopiedModel(Model, null, Token, null);
             AppLog.For(LogSource.Process).Information(
                 "Alias set pinned: '{Set}' applied to '{Unit}' by staging '{Procedure}'",
                 Aliases.Name,
-                $"{Model6.Name} · {Unit6.Name}",
-                Procedure3.Name);
+                $"{Model.Name} · {Unit.Name}",
+                Procedure.Name);
         }
     }
 

@@ -243,7 +243,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     /// that holds them. Runs on the UI dispatcher.
     /// </summary>
     private void NotifyOccurrenceSafetyFault(OccurrenceDefinition definition, string unitName) =>
-        new OccurrenceNotifier { Owner = this, Definition = definition, UnitName2 = unitName }.ShowNotification();
+        new OccurrenceNotifier { Owner = this, Definition = definition, UnitName = unitName }.ShowNotification();
 
     /// <summary>
     /// The standing occurrence watcher: once a second every always-armed judge of a unit without a
@@ -310,7 +310,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         var poster = new OccurrenceEventPoster
         {
             Owner = this,
-            Kind2 = kind,
+            Kind = kind,
             SignalName = signalName,
             Definition = occurrence,
             Detail = message,

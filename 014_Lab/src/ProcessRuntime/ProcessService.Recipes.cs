@@ -148,7 +148,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 		}
 		await this.configurationGate.RunAsync(new AliasApplier
 		{
-			UnitId21 = unitId, Aliases = aliases, Model6 = model, Unit6 = unit, Owner = this, Token = ct, Procedure3 = procedure
+			UnitId = unitId, Aliases = aliases, Model = model, Unit = unit, Owner = this, Token = ct, Procedure = procedure
 		}.ApplyAliasesAsync, ct);
 		return true;
 	}

@@ -50,7 +50,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
     {
         var idClosure = new DeviceIdClosure();
         idClosure.DeviceId = deviceId;
-        idClosure.NewName8 = requestedName;
+        idClosure.NewName = requestedName;
         idClosure.Owner = this;
 
         var closure = new DeviceTagRenameClosure();
@@ -108,7 +108,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
 
         // Validation checks the live entity with the new name applied against the whole inventory
         // and the folder paths.
-        ApplyName(idClosure.NewName8);
+        ApplyName(idClosure.NewName);
         try
         {
             ValidationRules.ValidateDevice(closure.Device, deviceInventory, folderPaths);
@@ -132,7 +132,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
         // The new name is applied only long enough to derive the new addresses, then reverted.
         // Each updated array therefore lines up with its former array, and the zip pairs old and
         // new addresses by tag.
-        ApplyName(idClosure.NewName8);
+        ApplyName(idClosure.NewName);
         string[] updatedGatewayKeys = closure.Tags.Select(closure.GatewayKeyFor).ToArray();
         string[] updatedConnectorAliases = closure.Tags.Select(closure.ConnectorAliasFor).ToArray();
         ApplyName(formerName);
@@ -144,7 +144,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
         // back can reuse them without recomputing.
         return new RenameOperation(
             formerName,
-            idClosure.NewName8,
+            idClosure.NewName,
             connectorReplacements,
             gatewayReplacements,
             formerGatewayKeys,
@@ -158,7 +158,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
     private sealed class DeviceIdClosure
     {
         public Guid DeviceId;
-        public string NewName8 = string.Empty;
+        public string NewName = string.Empty;
         public ConfigurationRenameService Owner = null!;
 
         internal bool MatchesDeviceId(Device device) => device.Id == DeviceId;
@@ -196,11 +196,11 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
         {
             if (Tag is null)
             {
-                Device.Name = IdClosure.NewName8;
+                Device.Name = IdClosure.NewName;
             }
             else
             {
-                Tag.Name = IdClosure.NewName8;
+                Tag.Name = IdClosure.NewName;
             }
 
             await IdClosure.Owner.connectorProvisioning.SaveDeviceAsync(Device, cancellationToken);
