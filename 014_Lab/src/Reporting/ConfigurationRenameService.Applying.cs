@@ -188,9 +188,9 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
         var oldName = userAsset.Name;
         // The name is checked on a detached copy, so a refused name never modifies the loaded
         // asset.
-        var userAsset2 = userAsset.CreateDetachedCopy();
-        userAsset2.Name = newName;
-        ValidationRules.ValidateUserAssetName(userAsset2,
+        var renamedCopy = userAsset.CreateDetachedCopy();
+        renamedCopy.Name = newName;
+        ValidationRules.ValidateUserAssetName(renamedCopy,
             assets);
         // Renaming the asset "Old" in a folder "F" maps the prefix "Assets.F." plus the segmented
         // old name to the same prefix plus the segmented new name.

@@ -211,22 +211,22 @@ internal sealed class DeclaredFolderService(
     {
         // The service is a singleton, so the scoped repository has to come from a scope that lives
         // only for this call.
-        await using var scope2 = scopeFactory.CreateAsyncScope();
-        var repository = scope2.ServiceProvider.GetRequiredService<IDeclaredFolderRepository>();
+        await using var serviceScope = scopeFactory.CreateAsyncScope();
+        var repository = serviceScope.ServiceProvider.GetRequiredService<IDeclaredFolderRepository>();
         return await repository.GetAsync(area, scope, cancellationToken).ConfigureAwait(false);
     }
 
     private async Task SaveAsync(DeclaredFolder entity, CancellationToken cancellationToken)
     {
-        await using var scope2 = scopeFactory.CreateAsyncScope();
-        var repository = scope2.ServiceProvider.GetRequiredService<IDeclaredFolderRepository>();
+        await using var serviceScope = scopeFactory.CreateAsyncScope();
+        var repository = serviceScope.ServiceProvider.GetRequiredService<IDeclaredFolderRepository>();
         await entity.SaveAsync(repository, cancellationToken).ConfigureAwait(false);
     }
 
     private async Task DeleteAsync(Guid id, CancellationToken cancellationToken)
     {
-        await using var scope2 = scopeFactory.CreateAsyncScope();
-        var repository = scope2.ServiceProvider.GetRequiredService<IDeclaredFolderRepository>();
+        await using var serviceScope = scopeFactory.CreateAsyncScope();
+        var repository = serviceScope.ServiceProvider.GetRequiredService<IDeclaredFolderRepository>();
         await DeclaredFolder.DeleteAsync(id, repository, cancellationToken).ConfigureAwait(false);
     }
 

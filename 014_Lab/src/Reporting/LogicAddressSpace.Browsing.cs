@@ -45,11 +45,11 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
 		}
 		foreach (TItem entry in items)
 		{
-			Guid? guid = folderSelector(entry);
-			Guid? guid2 = logicFolder?.Id;
+			Guid? itemFolderId = folderSelector(entry);
+			Guid? currentFolderId = logicFolder?.Id;
 			// Only items whose folder id equals the current folder's id are listed here; at the
 			// section root the current id is null, so only items with no folder appear there.
-			if (!(guid.HasValue != guid2.HasValue || (guid.HasValue && guid.GetValueOrDefault() != guid2.GetValueOrDefault())))
+			if (!(itemFolderId.HasValue != currentFolderId.HasValue || (itemFolderId.HasValue && itemFolderId.GetValueOrDefault() != currentFolderId.GetValueOrDefault())))
 			{
 				LogicAddress itemAddress = address.Append(TagAddressing.Segment(nameSelector(entry)));
 				list.Add(new LogicBrowseNode(nameSelector(entry), LogicNodeKind.Point, itemAddress, itemAddress.ToExpressionText(), true, typeSelector(entry), false));
