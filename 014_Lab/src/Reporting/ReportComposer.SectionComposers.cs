@@ -113,11 +113,11 @@ internal sealed partial class ReportComposer
         /// </summary>
         internal void ComposeHeaders(TableCellDescriptor header)
         {
-            ((IContainer)header.Cell()).Element(SectionHeaderStyle).Text(Owner.processTextLocalizer["Report_ColumnTime"]);
-            ((IContainer)header.Cell()).Element(SectionHeaderStyle).Text(Owner.processTextLocalizer["Report_ColumnChannel"]);
-            ((IContainer)header.Cell()).Element(SectionHeaderStyle).Text(Owner.processTextLocalizer["Report_ColumnValue"]);
-            ((IContainer)header.Cell()).Element(SectionHeaderStyle).Text(Owner.processTextLocalizer["Report_ColumnTarget"]);
-            ((IContainer)header.Cell()).Element(SectionHeaderStyle).Text(Owner.processTextLocalizer["Report_ColumnOutcome"]);
+            header.Cell().Element(SectionHeaderStyle).Text(Owner.processTextLocalizer["Report_ColumnTime"]);
+            header.Cell().Element(SectionHeaderStyle).Text(Owner.processTextLocalizer["Report_ColumnChannel"]);
+            header.Cell().Element(SectionHeaderStyle).Text(Owner.processTextLocalizer["Report_ColumnValue"]);
+            header.Cell().Element(SectionHeaderStyle).Text(Owner.processTextLocalizer["Report_ColumnTarget"]);
+            header.Cell().Element(SectionHeaderStyle).Text(Owner.processTextLocalizer["Report_ColumnOutcome"]);
         }
     }
 
@@ -136,15 +136,15 @@ internal sealed partial class ReportComposer
             table.Header(ComposeHeaderCells);
             foreach (var row in plannedRun.FinalizationRows)
             {
-                ((IContainer)table.Cell()).Element(SubtleRowStyle).Text(row.Channel);
-                ((IContainer)table.Cell()).Element(SubtleRowStyle).Text(row.Value);
+                table.Cell().Element(SubtleRowStyle).Text(row.Channel);
+                table.Cell().Element(SubtleRowStyle).Text(row.Value);
             }
         }
 
         internal void ComposeHeaderCells(TableCellDescriptor header)
         {
-            ((IContainer)header.Cell()).Element(SectionHeaderStyle).Text(composer.processTextLocalizer["Report_ColumnChannel"]);
-            ((IContainer)header.Cell()).Element(SectionHeaderStyle).Text(composer.processTextLocalizer["Report_ColumnFinalValue"]);
+            header.Cell().Element(SectionHeaderStyle).Text(composer.processTextLocalizer["Report_ColumnChannel"]);
+            header.Cell().Element(SectionHeaderStyle).Text(composer.processTextLocalizer["Report_ColumnFinalValue"]);
         }
     }
 
@@ -165,13 +165,13 @@ internal sealed partial class ReportComposer
             {
                 if (showStageAndDuration)
                 {
-                    ((IContainer)table.Cell()).Element(SubtleRowStyle).Text(row.Stage);
+                    table.Cell().Element(SubtleRowStyle).Text(row.Stage);
                 }
-                ((IContainer)table.Cell()).Element(SubtleRowStyle).Text(row.Channel);
-                ((IContainer)table.Cell()).Element(SubtleRowStyle).Text(row.Value);
+                table.Cell().Element(SubtleRowStyle).Text(row.Channel);
+                table.Cell().Element(SubtleRowStyle).Text(row.Value);
                 if (showStageAndDuration)
                 {
-                    ((IContainer)table.Cell()).Element(SubtleRowStyle).Text(row.Duration);
+                    table.Cell().Element(SubtleRowStyle).Text(row.Duration);
                 }
             }
         }
@@ -200,13 +200,13 @@ internal sealed partial class ReportComposer
             var localizer = finalization.composer.processTextLocalizer;
             if (showStageAndDuration)
             {
-                ((IContainer)header.Cell()).Element(SectionHeaderStyle).Text(localizer["Report_ColumnSegment"]);
+                header.Cell().Element(SectionHeaderStyle).Text(localizer["Report_ColumnSegment"]);
             }
-            ((IContainer)header.Cell()).Element(SectionHeaderStyle).Text(localizer["Report_ColumnChannel"]);
-            ((IContainer)header.Cell()).Element(SectionHeaderStyle).Text(localizer["Report_ColumnPlannedValue"]);
+            header.Cell().Element(SectionHeaderStyle).Text(localizer["Report_ColumnChannel"]);
+            header.Cell().Element(SectionHeaderStyle).Text(localizer["Report_ColumnPlannedValue"]);
             if (showStageAndDuration)
             {
-                ((IContainer)header.Cell()).Element(SectionHeaderStyle).Text(localizer["Report_ColumnDuration"]);
+                header.Cell().Element(SectionHeaderStyle).Text(localizer["Report_ColumnDuration"]);
             }
         }
     }
@@ -225,11 +225,11 @@ internal sealed partial class ReportComposer
             table.Header(ComposeHeaderCells);
             foreach (var comment in comments)
             {
-                ((IContainer)table.Cell()).Element(SubtleRowStyle).Text(composer.FormatTimestamp(comment.At));
-                ((IContainer)table.Cell()).Element(SubtleRowStyle)
+                table.Cell().Element(SubtleRowStyle).Text(composer.FormatTimestamp(comment.At));
+                table.Cell().Element(SubtleRowStyle)
                     .Text(composer.processTextLocalizer[comment.IsPostRun ? "RunComment_PhasePostRun" : "RunComment_PhaseRun"])
                     .FontColor(Colors.Grey.Darken1);
-                var cell = ((IContainer)table.Cell()).Element(SubtleRowStyle);
+                var cell = table.Cell().Element(SubtleRowStyle);
                 // An edited comment shows its text together with the edit time through the
                 // localized format; an unedited one shows the text as it stands.
                 var text = comment.EditedAt is { } editedAt
@@ -241,9 +241,9 @@ internal sealed partial class ReportComposer
 
         internal void ComposeHeaderCells(TableCellDescriptor header)
         {
-            ((IContainer)header.Cell()).Element(SectionHeaderStyle).Text(composer.processTextLocalizer["Report_ColumnTime"]);
-            ((IContainer)header.Cell()).Element(SectionHeaderStyle).Text(composer.processTextLocalizer["Report_ColumnPhase"]);
-            ((IContainer)header.Cell()).Element(SectionHeaderStyle).Text(composer.processTextLocalizer["Report_ColumnComment"]);
+            header.Cell().Element(SectionHeaderStyle).Text(composer.processTextLocalizer["Report_ColumnTime"]);
+            header.Cell().Element(SectionHeaderStyle).Text(composer.processTextLocalizer["Report_ColumnPhase"]);
+            header.Cell().Element(SectionHeaderStyle).Text(composer.processTextLocalizer["Report_ColumnComment"]);
         }
     }
 
