@@ -58,7 +58,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         public DateTimeOffset WindowStart;
         public DateTimeOffset WindowEnd;
         public Dictionary<(Guid, string), List<ProductivityProjectionRow>> RowsByKey = null!;
-        public ProcessModel Model7 = null!;
+        public ProcessModel Model = null!;
 
         /// <summary>
         /// Both window bounds are inclusive, and rows that are not completed or have no completion
@@ -79,7 +79,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
             // Rows are ordered by completion time so the last one supplies the fallback name and
             // unit. With no rows, latest is null and the key itself supplies both.
             var latest = rows.OrderBy(row => row.CompletedAt).LastOrDefault();
-            var procedure = Model7.FindProcedure(key.Item1);
+            var procedure = Model.FindProcedure(key.Item1);
             var productiveUnit = procedure?.ProductiveOutputUnit;
             // Use the procedure's own productive output unit only when it is set and normalizes to
             // this key's unit; otherwise fall back to the latest row's unit, then to the key text.

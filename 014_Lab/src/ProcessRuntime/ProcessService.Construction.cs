@@ -371,7 +371,7 @@ internal sealed partial class ProcessService :
     public Task SaveModelAsync(
         ProcessModel model, CancellationToken cancellationToken = default) =>
         configurationGate.RunOptimisticAsync(
-            new ModelRunContext { Owner = this, Model4 = model, Token = cancellationToken }.Execute,
+            new ModelRunContext { Owner = this, Model = model, Token = cancellationToken }.Execute,
             cancellationToken);
 
     public Task SaveModelCopyAsync(
@@ -387,7 +387,7 @@ internal sealed partial class ProcessService :
         configurationGate.RunOptimisticAsync(
             new OverrideRunContext
             {
-                Owner = this, Model5 = model, Overrides = channelIdentifierReplacements, Token = cancellationToken
+                Owner = this, Model = model, Overrides = channelIdentifierReplacements, Token = cancellationToken
             }.ExecuteWithOverrides,
             cancellationToken);
 

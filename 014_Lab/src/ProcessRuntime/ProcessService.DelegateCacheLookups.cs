@@ -366,14 +366,14 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     private sealed class ModelRunContext
     {
         public ProcessService Owner;
-        public ProcessModel Model4;
+        public ProcessModel Model;
         public CancellationToken Token;
 
         /// <summary>
         /// Saves a copy with no overrides and no target model. The sibling contexts differ only in
         /// which of these two arguments they supply.
         /// </summary>
-        internal Task Execute() => Owner.SaveCopiedModel(Model4, null, Token, null);
+        internal Task Execute() => Owner.SaveCopiedModel(Model, null, Token, null);
     }
 
     private sealed class AliasRunContext
@@ -389,11 +389,11 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     private sealed class OverrideRunContext
     {
         public ProcessService Owner;
-        public ProcessModel Model5;
+        public ProcessModel Model;
         public IReadOnlyDictionary<string, string> Overrides;
         public CancellationToken Token;
 
-        internal Task ExecuteWithOverrides() => Owner.SaveCopiedModel(Model5, Overrides, Token, null);
+        internal Task ExecuteWithOverrides() => Owner.SaveCopiedModel(Model, Overrides, Token, null);
     }
 
     private sealed class ApplyAliasClosure

@@ -299,7 +299,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     {
         // The period closure keeps completed rows inside the window and builds one snapshot per
         // procedure and normalized output unit.
-        var window = new PeriodClosure { WindowStart = windowStart, WindowEnd = generatedAt, Model7 = definition };
+        var window = new PeriodClosure { WindowStart = windowStart, WindowEnd = generatedAt, Model = definition };
         var scopedRows = rows.Where(window.IsInWindow).ToList();
         window.RowsByKey = scopedRows
             .GroupBy(DelegateCache.Instance.ToOutputKey)

@@ -118,7 +118,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
             ApplyName(formerName);
         }
 
-        closure.NewName9 = closure.Device.Name;
+        closure.FormerDeviceName = closure.Device.Name;
         // Renaming a device changes the address of every one of its tags. A tag rename affects
         // only that tag.
         closure.Tags = closure.Tag is null ? closure.Device.Tags.ToArray() : new[] { closure.Tag };
@@ -177,7 +177,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
         public Guid TagId;
         public Tag? Tag;
         /// <summary>The device name the rollback writes back.</summary>
-        public string NewName9 = string.Empty;
+        public string FormerDeviceName = string.Empty;
         public Tag[] Tags = [];
         public Dictionary<Guid, string> NameById = new();
 
@@ -209,7 +209,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
         /// <summary>Restores the device name and the former names of the affected tags, and saves the device.</summary>
         internal async Task SaveDeviceTagsAsync(CancellationToken cancellationToken)
         {
-            Device.Name = NewName9;
+            Device.Name = FormerDeviceName;
             foreach (var tag in Tags)
             {
                 tag.Name = NameById[tag.Id];

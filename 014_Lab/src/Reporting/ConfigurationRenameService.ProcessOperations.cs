@@ -203,7 +203,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
         var context = new UnitRenameClosure
         {
             UnitId = unitId,
-            NewName3 = newName,
+            NewName = newName,
             Owner = this
         };
 
@@ -214,7 +214,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
         context.ModelToSave = await this.LoadProcessModelAsync(context.Model.Id, cancellationToken);
 
         string oldName = context.Unit.Name;
-        ValidationRules.ValidateUnitName(context.Model, context.UnitId, context.NewName3);
+        ValidationRules.ValidateUnitName(context.Model, context.UnitId, context.NewName);
         ValidationRules.ValidateSiblingName(
             context.UnitId,
             oldName,
@@ -224,11 +224,11 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
         string processSegment = TagAddressing.Segment(context.Model.Name);
         IReadOnlyList<TagRenameRule> replacements = ZipAddressReplacements(
             [$"Process.{processSegment}.{TagAddressing.Segment(oldName)}"],
-            [$"Process.{processSegment}.{TagAddressing.Segment(context.NewName3)}"]);
+            [$"Process.{processSegment}.{TagAddressing.Segment(context.NewName)}"]);
 
         return CreateOperation(
             oldName,
-            context.NewName3,
+            context.NewName,
             replacements,
             [context.UnitId],
             context.SaveUnitNameAsync,
@@ -263,7 +263,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
     private sealed class UnitRenameClosure
     {
         public Guid UnitId;
-        public string NewName3 = string.Empty;
+        public string NewName = string.Empty;
         public ConfigurationRenameService Owner = null!;
         public ProcessModel Model = null!;
         public Unit Unit = null!;
@@ -273,7 +273,7 @@ internal sealed partial class ConfigurationRenameService : IConfigurationRenameS
 
         internal async Task SaveUnitNameAsync(CancellationToken cancellationToken)
         {
-            Unit.Name = NewName3;
+            Unit.Name = NewName;
             await Owner.processService.SaveModelAsync(Model, cancellationToken);
         }
 
