@@ -74,7 +74,7 @@ public sealed partial class DemoSeeder
     /// <summary>
     /// The well-known ids a demo seed places: variables, models, screens and the report/label templates.
     /// </summary>
-    private sealed record LotSeedRecord(
+    private sealed record DemoSeedIds(
         IReadOnlyCollection<Guid> VariableIds,
         IReadOnlyCollection<Guid> ModelIds,
         IReadOnlyCollection<Guid> ScreenIds,
@@ -86,5 +86,5 @@ public sealed partial class DemoSeeder
         IReadOnlyCollection<Guid> FilingIds, IReadOnlyCollection<string> FolderPaths);
 
     /// <summary>A captured sample session together with the report layout it belongs to.</summary>
-    private sealed record CardSeedRecord(DaqSession Session, ReportTemplate Layout);
+    private sealed record SampleRunReport(DaqSession Session, ReportTemplate Layout);
 }

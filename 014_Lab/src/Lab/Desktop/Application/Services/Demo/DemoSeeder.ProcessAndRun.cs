@@ -18,7 +18,7 @@ public sealed partial class DemoSeeder
     /// Draws the report of a seeded run again once the chart renderer is ready, so a report
     /// drawn while no drawing surface was up does not keep its missing-chart line.
     /// </summary>
-    private async Task SeedAsync2(CardSeedRecord sample)
+    private async Task DrawSampleReportAsync(SampleRunReport sample)
     {
         using var cancel = new CancellationTokenSource(DefaultWait);
         try

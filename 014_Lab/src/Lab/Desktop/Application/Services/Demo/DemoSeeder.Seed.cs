@@ -20,7 +20,7 @@ public sealed partial class DemoSeeder
         var memberIds = await FilterExistingIdsAsync(modeIds, cancellationToken);
         await SeedBaseContentAsync(cancellationToken);
         // The label and report templates are saved with the sample model they serve.
-        var (selection, drawing) = await DemoAsync(cancellationToken);
+        var (selection, drawing) = await SeedSoakShowcaseAsync(cancellationToken);
         await SeedSampleContentAsync(statedContent, memberIds, selection, cancellationToken);
         await SeedDashboardsAsync(cancellationToken);
         // The sample report is drawn off the calling thread, so SeedAsync returns before it
@@ -28,7 +28,7 @@ public sealed partial class DemoSeeder
         // completed task, never null.
         SampleReportDrawn = drawing is null
             ? Task.CompletedTask
-            : Task.Run(() => SeedAsync2(drawing));
+            : Task.Run(() => DrawSampleReportAsync(drawing));
     }
 
     /// <summary>
@@ -48,7 +48,7 @@ public sealed partial class DemoSeeder
     private async Task SeedSampleContentAsync(
         SampleContentStated baseContent,
         IReadOnlyCollection<Guid> ids,
-        LotSeedRecord scope,
+        DemoSeedIds scope,
         CancellationToken cancellationToken)
     {
         // The variables and models chosen for this seed count as declared, so they survive the

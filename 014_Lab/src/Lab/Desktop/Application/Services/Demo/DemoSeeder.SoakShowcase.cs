@@ -15,7 +15,7 @@ public sealed partial class DemoSeeder
 	/// occurrence, metadata fields, both label templates, the report template, a procedure wiring them
 	/// together and the dashboard that watches it — saves it, and records a short sample run against it.
 	/// </summary>
-	private async Task<(LotSeedRecord, CardSeedRecord?)> DemoAsync(CancellationToken cancellationToken)
+	private async Task<(DemoSeedIds, SampleRunReport?)> SeedSoakShowcaseAsync(CancellationToken cancellationToken)
 	{
 		// Both variables use fixed Ids. The unit bindings below refer to them by Id string, and
 		// the runtime lookup further down uses the same string.
@@ -273,7 +273,7 @@ public sealed partial class DemoSeeder
 		await labelService.SaveTemplateAsync(confirmationLabel, cancellationToken);
 		await processService.SaveModelAsync(model, cancellationToken);
 		await dashboardService.SaveDashboardAsync(dashboard, cancellationToken);
-		CardSeedRecord? artifacts = null;
+		SampleRunReport? artifacts = null;
 
 		// Everything from here on only produces sample history. A failure is logged and swallowed,
 		// so the saved model and dashboard are still returned, with artifacts left null.
@@ -324,7 +324,7 @@ public sealed partial class DemoSeeder
 			// duration is rewritten and more comments are added, so later edits don't race that
 			// report.
 			await processService.WaitForAutoReportAsync(run.Id, cancellationToken);
-			artifacts = new CardSeedRecord(run, report);
+			artifacts = new SampleRunReport(run, report);
 
 			// The recorded duration is set to 64 s however long the sample run actually took. The
 			// confirmation label's DURATION mapping and the report then show a full-length soak
@@ -358,6 +358,6 @@ public sealed partial class DemoSeeder
 			AppLog.For(LogSource.App).Warning(exception, "Demo sample run could not record");
 		}
 
-		return (BuildActionSets(model, dashboard.Id), artifacts);
+		return (BuildSeedIds(model, dashboard.Id), artifacts);
 	}
 }

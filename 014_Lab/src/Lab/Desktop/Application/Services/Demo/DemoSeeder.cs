@@ -150,9 +150,9 @@ public sealed partial class DemoSeeder
         return path;
     }
 
-    private static LotSeedRecord BuildActionSets(ProcessModel model, Guid screenId)
+    private static DemoSeedIds BuildSeedIds(ProcessModel model, Guid screenId)
     {
-        return new LotSeedRecord(
+        return new DemoSeedIds(
             [FirstFixedId, SecondFixedId],
             [model.Id],
             [screenId],
