@@ -6,7 +6,7 @@ namespace Lab.Desktop.Application.Services.Demo;
 
 public sealed partial class SampleContent
 {
-    private partial async Task SeedModelAsync(Guid defId, CancellationToken ct)
+    private partial async Task RunBottlingLineLogic(Guid defId, CancellationToken ct)
     {
         await SaveConstantVariableAsync(
           BottlingLine2Tags.UnitIdFor(301), "Co2Floor", defId, ApplicationDataType.Real, "3.2", "bar",
@@ -104,7 +104,7 @@ public sealed partial class SampleContent
           AlarmPriority.Medium, "Line 2 is rejecting more of the fill than the shift runs it at.", true, 0, ct);
     }
 
-    private partial async Task SeedTutorialAsync(CancellationToken ct)
+    private partial async Task RunBottlingLineTutorial(CancellationToken ct)
     {
         // Writing 1 sets the jam to full strength, which drives the Co2Header, RejectShare,
         // LineRate and FillerRunning formulas at once.
@@ -124,14 +124,14 @@ public sealed partial class SampleContent
     /// </summary>
     private async Task RunPlantAsync(CancellationToken ct)
     {
-        AlarmRule sections = await BuildModelAsync(ct);
+        DemoFolders sections = await CreateDemoFoldersAsync(ct);
         await ApplySeedPlanAsync(sections, ct);
         await SeedRuntimeAsync(sections, ct);
         await SeedFollowUpAsync(ct);
         await CreateLineActionsAsync(ct);
     }
 
-    private partial async Task<AlarmRule> BuildModelAsync(CancellationToken ct)
+    private partial async Task<DemoFolders> CreateDemoFoldersAsync(CancellationToken ct)
     {
         Guid loopId = await CreateSectionAsync(LogicSection.Variables, "Loop", null, ct);
         Guid lineId = await CreateSectionAsync(LogicSection.Variables, "Line", null, ct);
@@ -141,6 +141,6 @@ public sealed partial class SampleContent
         // them.
         Guid commandsId = await CreateSectionAsync(LogicSection.Variables, "Commands", lineId, ct);
         Guid effectivenessId = await CreateSectionAsync(LogicSection.Variables, "Effectiveness", lineId, ct);
-        return new AlarmRule(loopId, lineId, commandsId, effectivenessId, furnaceId, energyId);
+        return new DemoFolders(loopId, lineId, commandsId, effectivenessId, furnaceId, energyId);
     }
 }

@@ -29,8 +29,8 @@ public sealed partial class SampleContent
             Name = "EV charging yard (4 bays)",
             LogicFolder = "ChargeYard",
             Devices = [CreateChargeYardDevice()],
-            Logic = RunLogicAsync,
-            Tutorial = RunTutorialAsync,
+            Logic = RunChargeYardLogic,
+            Tutorial = RunChargeYardTutorial,
             Model = CreateChargingSessionModelAsync,
             Screens = dashboards => [dashboards.BuildChargeYardDashboard(), dashboards.BuildSessionDashboard()],
         };
@@ -221,7 +221,7 @@ public sealed partial class SampleContent
         return Task.FromResult(model);
     }
 
-    private IReadOnlyList<SampleDefinition> GetSampleYards()
+    private IReadOnlyList<SampleDefinition> GetSamples()
     {
         return [CreateBottlingLineSeed(), CreateCompressedAirSimulation(), CreateTensileSimulation(), CreateSeedlingSimulation(), CreateChargeYardModel()];
     }
@@ -247,12 +247,12 @@ public sealed partial class SampleContent
     {
         // Samples without screens are skipped. The null-forgiving call depends on the Where filter
         // before it.
-        return GetSampleYards()
+        return GetSamples()
             .Where(sample => sample.Screens is not null)
             .SelectMany(sample => sample.Screens!(dashboards));
     }
 
-    private sealed record AlarmRule(Guid Loop, Guid Line, Guid LineCommands, Guid LineEffectiveness, Guid Furnace, Guid Energy)
+    private sealed record DemoFolders(Guid Loop, Guid Line, Guid LineCommands, Guid LineEffectiveness, Guid Furnace, Guid Energy)
     {
         public override string ToString()
         {

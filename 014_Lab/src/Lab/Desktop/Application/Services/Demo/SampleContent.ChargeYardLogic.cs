@@ -6,7 +6,7 @@ namespace Lab.Desktop.Application.Services.Demo;
 
 public sealed partial class SampleContent
 {
-    private async Task RunLogicAsync(Guid assetId, CancellationToken cancellationToken)
+    private async Task RunChargeYardLogic(Guid assetId, CancellationToken cancellationToken)
     {
         // The prefix for the simulated connector tags that the bay expressions and the scenario
         // script read and write.
@@ -53,7 +53,7 @@ public sealed partial class SampleContent
             $"{ToIntegerExpression(App + ".FaultedBay")} > 0", AlarmPriority.High, "A bay has dropped out of its session and is delivering nothing.", false, 0, cancellationToken);
     }
 
-    private async Task RunTutorialAsync(CancellationToken cancellationToken)
+    private async Task RunChargeYardTutorial(CancellationToken cancellationToken)
     {
         // Writing 4 to FaultedBay makes it greater than zero, so this scenario also raises the
         // "Bay in fault" alarm alongside the arrivals in bays 2 and 3.

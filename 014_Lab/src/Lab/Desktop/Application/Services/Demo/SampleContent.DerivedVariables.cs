@@ -6,9 +6,9 @@ public sealed partial class SampleContent
 {
     /// <summary>
     /// Ids 221 to 236 are fixed and consecutive; each variable is bound to its group by the
-    /// AlarmRule member passed alongside it.
+    /// DemoFolders member passed alongside it.
     /// </summary>
-    private partial async Task SeedRuntimeAsync(AlarmRule group, CancellationToken cancellation)
+    private partial async Task SeedRuntimeAsync(DemoFolders group, CancellationToken cancellation)
     {
         await this.SaveExpressionVariableAsync(221, "Deviation", group.Loop, ApplicationDataType.Real, "Connector.Simulated.DemoController.ProcessValue.ValueToReal() - Variables.Loop.Setpoint.ValueToReal()", "°C", "Process value minus setpoint.", cancellation);
         await this.SaveExpressionVariableAsync(222, "HighFlow", group.Loop, ApplicationDataType.Bool, "Connector.Simulated.DemoController.Flow.ValueToReal() > 60", null, "True while the flow exceeds 60 L/min.", cancellation);

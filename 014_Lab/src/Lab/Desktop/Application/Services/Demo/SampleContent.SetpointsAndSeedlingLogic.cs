@@ -14,7 +14,7 @@ public sealed partial class SampleContent
     /// <summary>
     /// The operator setpoints for the loop, the bottling line's commands and the furnace.
     /// </summary>
-    private partial async Task ApplySeedPlanAsync(AlarmRule plan, CancellationToken token)
+    private partial async Task ApplySeedPlanAsync(DemoFolders plan, CancellationToken token)
     {
         // The ids 201 to 210 are used as given, while the nursery ids go through
         // PointIds.ResolveItemId.
@@ -107,7 +107,7 @@ public sealed partial class SampleContent
     private partial async Task SeedSupportAsync(CancellationToken token)
     {
         // Every sample's devices are seeded here regardless of whether it has logic or a tutorial.
-        foreach (var sample in this.GetSampleYards())
+        foreach (var sample in this.GetSamples())
         {
             foreach (var device in sample.Devices)
             {
@@ -121,7 +121,7 @@ public sealed partial class SampleContent
     /// </summary>
     private partial async Task SeedFollowUpAsync(CancellationToken token)
     {
-        foreach (var sample in this.GetSampleYards())
+        foreach (var sample in this.GetSamples())
         {
             var logic = sample.Logic;
             if (logic != null)

@@ -15,7 +15,7 @@ public sealed partial class SampleContent
     /// </summary>
     private partial async Task SeedAllAsync(System.Threading.CancellationToken token)
     {
-        foreach (global::Reporting.SampleDefinition definition in GetSampleYards())
+        foreach (global::Reporting.SampleDefinition definition in GetSamples())
         {
             System.Func<System.Threading.CancellationToken, System.Threading.Tasks.Task<Lab.Desktop.Domain.Features.Process.Definitions.ProcessModel>>? model = definition.Model;
             // Definitions that have no model factory are skipped instead of treated as an error.

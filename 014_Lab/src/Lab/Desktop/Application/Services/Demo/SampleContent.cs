@@ -126,13 +126,13 @@ public sealed partial class SampleContent
 
     private partial Task SeedSupportAsync(CancellationToken cancellationToken);
 
-    private partial Task<AlarmRule> BuildModelAsync(CancellationToken cancellationToken);
+    private partial Task<DemoFolders> CreateDemoFoldersAsync(CancellationToken cancellationToken);
 
     private partial Task<Guid> CreateSectionAsync(LogicSection section, string folderName, Guid? parentId, CancellationToken cancellationToken);
 
-    private partial Task ApplySeedPlanAsync(AlarmRule plan, CancellationToken cancellationToken);
+    private partial Task ApplySeedPlanAsync(DemoFolders plan, CancellationToken cancellationToken);
 
-    private partial Task SeedRuntimeAsync(AlarmRule plan, CancellationToken cancellationToken);
+    private partial Task SeedRuntimeAsync(DemoFolders plan, CancellationToken cancellationToken);
 
     private partial Task SeedFollowUpAsync(CancellationToken cancellationToken);
 
@@ -360,8 +360,8 @@ public sealed partial class SampleContent
             Name = "Bottling line 2 (350 ml)",
             LogicFolder = "Filling",
             Devices = new SingleItemList<Device>(CreateBottlingDevice()),
-            Logic = SeedModelAsync,
-            Tutorial = SeedTutorialAsync,
+            Logic = RunBottlingLineLogic,
+            Tutorial = RunBottlingLineTutorial,
             Model = BuildBottlingProcessModel,
             Screens = dashboards => [dashboards.BuildBottlingLineDashboard(), dashboards.BuildLotChartDashboard()]
         };
@@ -385,7 +385,7 @@ public sealed partial class SampleContent
         return device;
     }
 
-    private partial Task SeedModelAsync(Guid modelId, CancellationToken cancellationToken);
+    private partial Task RunBottlingLineLogic(Guid modelId, CancellationToken cancellationToken);
 
-    private partial Task SeedTutorialAsync(CancellationToken cancellationToken);
+    private partial Task RunBottlingLineTutorial(CancellationToken cancellationToken);
 }
