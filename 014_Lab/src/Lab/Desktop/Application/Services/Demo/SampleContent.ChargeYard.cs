@@ -1,4 +1,3 @@
-using System.Text;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
@@ -252,26 +251,7 @@ public sealed partial class SampleContent
             .SelectMany(sample => sample.Screens!(dashboards));
     }
 
-    private sealed record DemoFolders(Guid Loop, Guid Line, Guid LineCommands, Guid LineEffectiveness, Guid Furnace, Guid Energy)
-    {
-        public override string ToString()
-        {
-            // This overrides the record's generated ToString so that it prints under the name
-            // DemoFolders, keeping the usual "Name { members }" layout.
-            var builder = new StringBuilder();
-            builder.Append("DemoFolders");
-            builder.Append(" { ");
-            // PrintMembers returns true only when it wrote at least one member. The extra space
-            // keeps the "{ a = 1 }" spacing without leaving a double space when there are no
-            // members.
-            if (PrintMembers(builder))
-            {
-                builder.Append(' ');
-            }
-            builder.Append('}');
-            return builder.ToString();
-        }
-    }
+    private sealed record DemoFolders(Guid Loop, Guid Line, Guid LineCommands, Guid LineEffectiveness, Guid Furnace, Guid Energy);
 
     internal static class BottlingLine2Tags
     {
