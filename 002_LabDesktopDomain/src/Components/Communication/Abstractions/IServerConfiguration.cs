@@ -9,7 +9,7 @@ namespace Lab.Desktop.Domain.Components.Communication.Abstractions;
 ///     serves it (<c>02 §2</c>). Persisted, independent of the running server (<c>02 §2</c> Server.Configuration).
 ///     <para>
 ///         The connector serves the port from this single persisted row, but the served namespace is the composed
-///         `<see cref="IComponent.Id" />:name` form (<c>07</c> §B.1, decision #3) — the service computes
+///         `<see cref="IComponent.Id" />:name` form (<c>07</c> §B.1) — the service computes
 ///         <see cref="ApplicationName" /> from the persisted left/right fragments and serves that composite. <see cref="NetworkName" />
 ///         is the persisted right fragment (not served on its own). Until a component has been given an identity,
 ///         <see cref="ApplicationName" /> equals <see cref="NetworkName" /> — the pre-§B behaviour — so upgrading a
@@ -28,7 +28,7 @@ public interface IServerConfiguration
     /// </summary>
     bool Enabled => true;
 
-    /// <summary>The served OPC UA application name — the composite <c>{component.DisplayId}:{name}</c> form (<c>07</c> §B.1, #3).</summary>
+    /// <summary>The served OPC UA application name — the composite <c>{component.DisplayId}:{name}</c> form (<c>07</c> §B.1).</summary>
     string ApplicationName { get; }
 
     /// <summary>The right configurable fragment of <see cref="ApplicationName" /> (the 1..1024 value the user edits). Empty until the server has loaded.</summary>

@@ -4,10 +4,10 @@ using System.Diagnostics.CodeAnalysis;
 using Primitives;
 
 /// <summary>
-/// One column of a process's database action (design doc D1).
+/// One column of a process's database action.
 ///
 /// Unlike a label marker there is no lexical discovery step: the authored column is
-/// already a stored entity (G2/ISS-002). Template reconcile is keyed on
+/// already a stored entity. Template reconcile is keyed on
 /// (SourceKind, SourceId, Column).
 /// </summary>
 public sealed class DatabaseColumnMapping

@@ -4,15 +4,15 @@ using System.Globalization;
 using Primitives;
 
 /// <summary>
-/// One pass/fail rule in a finite-sample evaluation (issue #14 spec G2/D9).
+/// One pass/fail rule in a finite-sample evaluation.
 ///
 /// One code path: every criterion checks <i>a sample of a finite series</i>.
-/// <see cref="EvaluationAnchorKind"/> picks which one (spec D8), and
-/// <see cref="CriterionLimitKind"/> picks where its limits come from (D9).
+/// <see cref="EvaluationAnchorKind"/> picks which one, and
+/// <see cref="CriterionLimitKind"/> picks where its limits come from.
 /// </summary>
 /// <remarks>
 /// <see cref="ProcessProcedure.Identity"/>, not this, is what a startup action's
-/// criteria are joined to (#19 ISS-012/D18) — see that member's remarks.
+/// criteria are joined to — see that member's remarks.
 /// </remarks>
 public sealed class EvaluationCriterion
 {
@@ -49,7 +49,7 @@ public sealed class EvaluationCriterion
     public EvaluationDefinition? Evaluation { get; set; }
 
     /// <summary>
-    /// Display-only label (#59). Identity — the sample value the operator sees, a
+    /// Display-only label. Identity — the sample value the operator sees, a
     /// segment graph, the saved grid — keys on
     /// <see cref="EvaluationDefinition.Identity"/> plus the criterion's own array
     /// position. Renaming a criterion never orphans a segment's saved limits.
@@ -100,7 +100,7 @@ public sealed class EvaluationCriterion
     public int Order { get; set; }
 
     /// <summary>True when the fields this <see cref="Mode"/>/<see cref="LimitKind"/>
-    /// needs are all present/valid — mirrors the schema's D9 CHECKs.</summary>
+    /// needs are all present/valid — mirrors the schema's CHECKs.</summary>
     public bool IsWellFormed {
         get {
             if (LimitKind == CriterionLimitKind.RelativeToSetpoint && ReferenceChannelId is null) { return false; }

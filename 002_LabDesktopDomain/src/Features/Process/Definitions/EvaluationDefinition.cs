@@ -3,7 +3,7 @@ namespace Lab.Desktop.Domain.Features.Process.Definitions;
 using System.Diagnostics.CodeAnalysis;
 
 /// <summary>
-/// A model's finite-sample evaluations (issue #14 spec G1/D2). One criterion
+/// A model's finite-sample evaluations. One criterion
 /// evaluates one channel over one series.
 /// </summary>
 /// <remarks>

@@ -4,11 +4,11 @@ using System.Diagnostics.CodeAnalysis;
 using Primitives;
 
 /// <summary>
-/// One resolution request attached to a label action command (design doc D3/D12).
+/// One resolution request attached to a label action command.
 ///
 /// Keyed on the marker name so the label body's lexical markers are independent of
 /// storage Ids: renaming a channel or procedure never rewrites the body, it only
-/// re-points the ref (G10/ISS-010).
+/// re-points the ref.
 /// </summary>
 public sealed class LabelFieldMapping
 {
@@ -21,8 +21,8 @@ public sealed class LabelFieldMapping
     public required string Marker { get; set; }
 
     /// <summary>
-    /// Kept as an enum on the definition entity — the yaml round trip requires it
-    /// (issue #8). Not converted to text on this shape (#21 ISS-016: text discipline
+    /// Kept as an enum on the definition entity — the yaml round trip requires it.
+    /// Not converted to text on this shape (text discipline
     /// is v4's move, at persistence only).
     /// </summary>
     public LabelFieldSourceKind SourceKind { get; set; }
@@ -31,11 +31,10 @@ public sealed class LabelFieldMapping
     /// The channel/procedure/server Guid for those kinds; null for <see cref="LabelFieldSourceKind.Now"/>.
     ///
     /// <para>
-    /// <i>Granularity note (#21 ISS-019).</i> #20 revalidates the host-shape side of a label's references behind the
+    /// <i>Granularity note.</i> The host-shape side of a label's references is revalidated behind the
     /// §3 apply gate: the label's host is a command inside a <b>declared</b> Command
     /// or Startup action (HD-3). A label stranded under Production without that host
-    /// is still an <b>open</b> shape observation, filed with the #21 vocabulary gap
-    /// under ISS-S003/ISS-013.
+    /// is still an <b>open</b> shape observation.
     /// </para>
     /// </summary>
     public Guid? SourceId { get; set; }

@@ -8,7 +8,7 @@ using Primitives;
 /// The value is stored as its neutral serialized form — text plus a
 /// <see cref="DatabaseValueKind"/> — so the Run layer never references a database
 /// provider type and never stores a <c>DbParameter</c>. The driver adapter
-/// re-hydrates the typed value at persistence time (design doc for #84 ISS-005).
+/// re-hydrates the typed value at persistence time.
 /// </remarks>
 public sealed class RunDatabaseRowValue
 {

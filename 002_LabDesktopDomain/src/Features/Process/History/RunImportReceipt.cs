@@ -5,7 +5,7 @@ namespace Lab.Desktop.Domain.Features.Process.History;
 ///
 /// Carries no recipe contents (file or away-filter lines). The run summary points at
 /// this receipt through <c>RunSnapshot.ImportReceiptId</c> instead of inlining those
-/// lines (ISS-007) — they stay only on the live <c>Session</c> copy handed to the
+/// lines — they stay only on the live <c>Session</c> copy handed to the
 /// driver. A run without an import references none.
 /// </summary>
 public sealed class RunImportReceipt

@@ -3,11 +3,11 @@ namespace Lab.Desktop.Domain.Features.Process.History;
 using Primitives;
 
 /// <summary>
-/// The printable label frozen on a run (design doc D5 / spec G4).
+/// The printable label frozen on a run.
 ///
 /// Owns its values and bytes outright — no reference to the model it was made from,
 /// so a deleted <see cref="LabelTemplate"/> never breaks an old run and imported runs
-/// can carry labels (#87 ISS-009).
+/// can carry labels.
 ///
 /// Originals are intrinsically non-regenerable: some markers capture at <c>EndOfRun</c>
 /// and no value survives for re-resolution. A print-time reprint of the same bytes is

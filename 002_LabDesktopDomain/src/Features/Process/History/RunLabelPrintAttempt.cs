@@ -7,7 +7,7 @@ using Primitives;
 /// original attempt and any re-sent copy are both kept and both shown (there is no
 /// silent re-resolution from a changed source and no silent overwrite).
 ///
-/// No archiving bit — a printed label is never archived (spec G8/ISS-009).
+/// No archiving bit — a printed label is never archived.
 /// </summary>
 public sealed class RunLabelPrintAttempt
 {

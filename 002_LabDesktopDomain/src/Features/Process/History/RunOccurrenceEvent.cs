@@ -3,10 +3,10 @@ namespace Lab.Desktop.Domain.Features.Process.History;
 using Primitives;
 
 /// <summary>
-/// One frozen Occurrence note (spec G5/ISS-013). A value, never live configuration.
+/// One frozen Occurrence note. A value, never live configuration.
 ///
 /// Occurrences are high-traffic; notes are the bounded exception (no finite-sample
-/// equivalent) and are the only thing an Occurrence contributes to a run (design D3).
+/// equivalent) and are the only thing an Occurrence contributes to a run.
 ///
 /// Cancelled pending delays are recorded too — a note announces a deadline, and a
 /// cancelled delay closes it.
@@ -20,7 +20,7 @@ public sealed class RunOccurrenceEvent
     public Guid OccurrenceId { get; set; }
 
     /// <summary>
-    /// Observation identity for this note (#93). Lets a note written under one
+    /// Observation identity for this note. Lets a note written under one
     /// monitoring session be told apart from a later session's note for the same
     /// deleted-and-recreated Occurrence.
     /// </summary>
@@ -31,7 +31,7 @@ public sealed class RunOccurrenceEvent
 
     public DateTimeOffset ObservationStartedAt { get; set; }
 
-    /// <summary>How the observation ended (#93) — a resumption after a pause is distinguishable.</summary>
+    /// <summary>How the observation ended — a resumption after a pause is distinguishable.</summary>
     public OccurrenceObservationReason ObservationReason { get; set; }
 
     public required string OccurrenceName { get; set; }

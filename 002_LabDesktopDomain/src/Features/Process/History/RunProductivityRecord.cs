@@ -3,14 +3,14 @@ namespace Lab.Desktop.Domain.Features.Process.History;
 using Primitives;
 
 /// <summary>
-/// One unit-cycle's productivity attribution on a run (spec D13/G6, #84 ISS-010).
+/// One unit-cycle's productivity attribution on a run.
 ///
 /// A value, not a view: identities and display names are frozen alongside the Ids so
 /// the record renders without the model and survives model edits or deletion (FR-6).
 /// </summary>
 /// <remarks>
 /// The live reports key cycles by <c>(Cycle.OccurrenceKey, Cycle.Ordinal)</c>; the
-/// frozen <see cref="CycleIndex"/> is that ordinal (renumbered on #92 import).
+/// frozen <see cref="CycleIndex"/> is that ordinal (renumbered on import).
 ///
 /// Duration is deliberately not a stored field — it is the endpoint subtraction,
 /// computed from <see cref="StartedAt"/>/<see cref="CompletedAt"/>, so the p3 import

@@ -1,7 +1,7 @@
 namespace Lab.Desktop.Domain.Features.Process.History;
 
 /// <summary>
-/// One writer-range recipe write attempt recorded on a run (ISS-024 / D17b / LB-GAPLOG-8.md).
+/// One writer-range recipe write attempt recorded on a run.
 ///
 /// Every SP/HT write the operator attempted in a writer-range window, success or failure,
 /// plus the write that ended a window. <see cref="ChannelName"/> is frozen so the row

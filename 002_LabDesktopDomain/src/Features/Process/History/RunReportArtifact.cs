@@ -3,7 +3,7 @@ namespace Lab.Desktop.Domain.Features.Process.History;
 using Primitives;
 
 /// <summary>
-/// The export/print action's frozen report rendition (ISS-008 / D17a).
+/// The export/print action's frozen report rendition.
 ///
 /// Every side-effecting action freezes a copy on the run so print/export re-renders the
 /// run's copy, never a live recompose. <see cref="TemplateName"/> is frozen as text so

@@ -4,7 +4,7 @@ using Primitives;
 
 /// <summary>
 /// A delivery attempt on a <see cref="RunReportArtifact"/> — reuses the label outcome
-/// vocabulary rather than restating it (ISS-008 / D17a). Several per artifact: the
+/// vocabulary rather than restating it. Several per artifact: the
 /// original attempt and any retry are both kept and both shown.
 /// </summary>
 public sealed class RunReportPrintAttempt

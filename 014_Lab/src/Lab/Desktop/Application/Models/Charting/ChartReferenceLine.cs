@@ -2,7 +2,7 @@ namespace Lab.Desktop.Application.Models.Charting;
 
 /// <summary>
 /// A value or time drawn across a chart as an overlay. Never a series and
-/// never a saved mark (issue #60) - it is held only while the view is open.
+/// never a saved mark - it is held only while the view is open.
 /// <para>
 /// It is an amber line labelled with its own value, on its own overlay layer
 /// drawn after the plot. It lands between charts as a single legible drawing

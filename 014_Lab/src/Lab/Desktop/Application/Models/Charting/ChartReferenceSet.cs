@@ -48,7 +48,7 @@ public sealed record ChartReferenceSet
 
     /// <summary>
     /// The chart to hand the engine: the drawn one with these lines added.
-    /// Added as markers (issue #60), so the engine's own marker layer draws
+    /// Added as markers, so the engine's own marker layer draws
     /// them - labelled, over the plot - and the two axes stay free to rescale
     /// over the plotted data alone.
     /// <para>

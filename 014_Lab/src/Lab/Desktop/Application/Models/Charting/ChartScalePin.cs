@@ -1,7 +1,7 @@
 namespace Lab.Desktop.Application.Models.Charting;
 
 /// <summary>
-/// Where a chart's axes hold while the view refreshes (issue #60).
+/// Where a chart's axes hold while the view refreshes.
 /// <para>
 /// Left unset, both axes follow the data: a time chart's right edge is always
 /// "now" and a value axis fits the visible window, so every refresh that brings
