@@ -33,7 +33,7 @@ public sealed partial class ConnectorConfigTools
     /// Null for every driver but FlukeNetDaq, so other devices carry no NetDAQ part. The port is
     /// always reported as 4369, whatever the device holds.
     /// </summary>
-    private static object? NetDaqDeviceSummary(Domain.Components.Communication.Entities.Device device) => device.DriverKind != Domain.Components.Communication.Primitives.DriverKind.FlukeNetDaq ? null : new { baseChannel = (int?)device.NetDaqBaseChannel, scanSpeed = device.NetDaqScanSpeed.ToString(), port = 4369 };
+    private static object? NetDaqDeviceSummary(Domain.Components.Communication.Entities.Device device) => device.DriverKind != Domain.Components.Communication.Primitives.DriverKind.FlukeNetDaq ? null : new { baseChannel = device.NetDaqBaseChannel, scanSpeed = device.NetDaqScanSpeed.ToString(), port = NetDaqEndpoint.TcpPort };
 
     /// <summary>A Fluke NetDAQ tag's point part, when its device is a scanner and the address reads.</summary>
     private static object? NetDaqTagSummary(Domain.Components.Communication.Entities.Device device, Domain.Components.Communication.Entities.Tag tag)
