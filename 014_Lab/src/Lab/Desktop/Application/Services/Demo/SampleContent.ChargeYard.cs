@@ -1,4 +1,3 @@
-using System.Text;
 using Lab.Desktop.Domain.Components.Communication.Configuration;
 using Lab.Desktop.Domain.Components.Communication.Entities;
 using Lab.Desktop.Domain.Components.Communication.Primitives;
@@ -29,8 +28,8 @@ public sealed partial class SampleContent
             Name = "EV charging yard (4 bays)",
             LogicFolder = "ChargeYard",
             Devices = [CreateChargeYardDevice()],
-            Logic = RunLogicAsync,
-            Tutorial = RunTutorialAsync,
+            Logic = RunChargeYardLogic,
+            Tutorial = RunChargeYardTutorial,
             Model = CreateChargingSessionModelAsync,
             Screens = dashboards => [dashboards.BuildChargeYardDashboard(), dashboards.BuildSessionDashboard()],
         };
@@ -221,7 +220,7 @@ public sealed partial class SampleContent
         return Task.FromResult(model);
     }
 
-    private IReadOnlyList<SampleDefinition> GetSampleYards()
+    private IReadOnlyList<SampleDefinition> GetSamples()
     {
         return [CreateBottlingLineSeed(), CreateCompressedAirSimulation(), CreateTensileSimulation(), CreateSeedlingSimulation(), CreateChargeYardModel()];
     }
@@ -247,31 +246,12 @@ public sealed partial class SampleContent
     {
         // Samples without screens are skipped. The null-forgiving call depends on the Where filter
         // before it.
-        return GetSampleYards()
+        return GetSamples()
             .Where(sample => sample.Screens is not null)
             .SelectMany(sample => sample.Screens!(dashboards));
     }
 
-    private sealed record AlarmRule(Guid Loop, Guid Line, Guid LineCommands, Guid LineEffectiveness, Guid Furnace, Guid Energy)
-    {
-        public override string ToString()
-        {
-            // This overrides the record's generated ToString so that it prints under the name
-            // DemoFolders, keeping the usual "Name { members }" layout.
-            var builder = new StringBuilder();
-            builder.Append("DemoFolders");
-            builder.Append(" { ");
-            // PrintMembers returns true only when it wrote at least one member. The extra space
-            // keeps the "{ a = 1 }" spacing without leaving a double space when there are no
-            // members.
-            if (PrintMembers(builder))
-            {
-                builder.Append(' ');
-            }
-            builder.Append('}');
-            return builder.ToString();
-        }
-    }
+    private sealed record DemoFolders(Guid Loop, Guid Line, Guid LineCommands, Guid LineEffectiveness, Guid Furnace, Guid Energy);
 
     internal static class BottlingLine2Tags
     {
