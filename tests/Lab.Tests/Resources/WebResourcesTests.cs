@@ -59,7 +59,7 @@ public class WebResourcesTests
         var missing = new SortedSet<string>(StringComparer.Ordinal);
         var read = 0;
 
-        // The parts of one component (Foo.razor, Foo.razor.cs, Foo.2.razor.cs) share its localizer properties.
+        // The parts of one component (Foo.razor, Foo.razor.cs, Foo.Menus.razor.cs) share its localizer properties.
         var files = Directory.EnumerateFiles(Path.Combine(root.FullName, "018_LabDesktopWebComponents", "src"), "*.*", SearchOption.AllDirectories)
             .Where(path => path.EndsWith(".cs", StringComparison.Ordinal) || path.EndsWith(".razor", StringComparison.Ordinal))
             .Select(path => (Part: Path.GetFileName(path).Split('.')[0], Source: Regex.Replace(File.ReadAllText(path), @"^\s*//.*$|@\*[\s\S]*?\*@", string.Empty, RegexOptions.Multiline)))
