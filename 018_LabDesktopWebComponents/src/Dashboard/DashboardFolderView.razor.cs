@@ -13,7 +13,7 @@ namespace Lab.Desktop.Web.Components.Dashboard;
 
 /// <summary>
 /// /dashboard as a folder: a folder of the navigation tree has no fields or grid of its own to show
-/// (BUILDER-UX-ADDENDUM #10 — a folder is browsable, not an item); what it DOES have is its sub-folders
+/// (a folder is browsable, not an item); what it DOES have is its sub-folders
 /// and the screens filed under it. A marked screen is revealed with the shared <see cref="MarkReveal"/>.
 /// Clicking a screen or a sub-folder emits it; this component knows nothing of the host's navigation
 /// policy. The app-root label for a top-level folder is <see cref="TopLevelName"/>.
@@ -50,7 +50,7 @@ public partial class DashboardFolderView
     public static string TopLevelName(IStringLocalizer<DashboardStrings> text)
         => text["FolderView_TopLevel"];
 
-    // ── #339 mark reveal — tracks the marked screen only when it is filed in this folder.
+    // ── mark reveal — tracks the marked screen only when it is filed in this folder.
 
     protected override void OnParametersSet()
     {
@@ -64,7 +64,7 @@ public partial class DashboardFolderView
     protected override async Task OnAfterRenderAsync(bool firstRender)
         => await _reveal.SpendAsync(JS, _wall);
 
-    /// <summary>A card's glyph IS the screen's own mark (BUILDER-UX-ADDENDUM #11) — found in the same
+    /// <summary>A card's glyph IS the screen's own mark — found in the same
     /// catalog the designer picks from. A screen whose mark isn't a catalog member (old data) falls back
     /// to the screen glyph.</summary>
     private static string Marking(DashboardDefinition screen)
@@ -72,7 +72,7 @@ public partial class DashboardFolderView
             ? glyph
             : NodeGlyphs.Screen;
 
-    /// <summary>This folder's opening row (#347) — what is filed under it.</summary>
+    /// <summary>This folder's opening row — what is filed under it.</summary>
     private string WhatThisShows
     {
         get
@@ -87,7 +87,7 @@ public partial class DashboardFolderView
         }
     }
 
-    /// <summary>A sub-folder's count line (#344): an empty one says so in words, never a bare "0".</summary>
+    /// <summary>A sub-folder's count line: an empty one says so in words, never a bare "0".</summary>
     private string Holding(DashboardFolderNode child)
     {
         // TotalCount is the child's own count, not the number of cards shown here; it decides

@@ -31,7 +31,7 @@ public class BrandMark : ComponentBase, IDisposable
 
     /// <summary>
     /// The configured brand name: the product name until the wizard
-    /// saves one (#509).
+    /// saves one.
     /// </summary>
     private string Name => ShellBrand.NameOf(Branding.Branding);
 
@@ -46,7 +46,7 @@ public class BrandMark : ComponentBase, IDisposable
 
     /// <summary>
     /// The dark logo, null unless one is configured. It renders only beside
-    /// a light logo, the two then shown as a for-light and for-dark pair (#512).
+    /// a light logo, the two then shown as a for-light and for-dark pair.
     /// </summary>
     private string? DarkLogoUrl
         => ShellBrand.LogoFor(Branding.Branding, dark: true) is BrandingImage.DarkLogo

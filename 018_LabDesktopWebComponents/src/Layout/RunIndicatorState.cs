@@ -7,7 +7,7 @@ namespace Lab.Desktop.Web.Components.Layout;
 /// <summary>
 /// What the title bar's run indicator shows, decided from the process
 /// layer's sessions: actively recording sessions, then held
-/// sessions (#392).
+/// sessions.
 /// </summary>
 internal readonly record struct RunIndicatorState(int RecordingCount, int HeldCount)
 {

@@ -7,7 +7,7 @@ namespace Lab.Desktop.Web.Components.Layout;
 /// <summary>
 /// How a <see cref="RuntimeStopFailure"/> reads in words a viewer can act
 /// on, shared by the stopped band and the paused screen so both name the
-/// same blocked step the same way (#467).
+/// same blocked step the same way.
 /// </summary>
 internal static class RuntimeStopFailureText
 {

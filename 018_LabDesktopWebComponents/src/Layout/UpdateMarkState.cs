@@ -6,9 +6,9 @@ namespace Lab.Desktop.Web.Components.Layout;
 
 /// <summary>
 /// The title bar's update indicator, decided from the update service's own
-/// state (#493).
+/// state.
 ///
-/// Distinct from the run indicator (#392): that one counts sessions,
+/// Distinct from the run indicator: that one counts sessions,
 /// while this one says what the update pipeline can do next.
 /// </summary>
 internal readonly record struct UpdateMarkState(
@@ -43,7 +43,7 @@ internal readonly record struct UpdateMarkState(
 
     /// <summary>
     /// Available uses the accent text colour, Important the caution colour
-    /// already used for held sessions (#489, #493).
+    /// already used for held sessions.
     /// </summary>
     public string Color => IsImportant ? "var(--color-caution)" : "var(--color-accent-text)";
 

@@ -381,7 +381,7 @@ public partial class Connector : ObservingComponent
         return visible;
     }
 
-    // Returns whether the device itself stayed visible - there is no separate HasChildren probe, because the same Read that decides whether channels stay also says whether they are all filtered out (a device with none at all hides under its state like any other, #1967).
+    // Returns whether the device itself stayed visible - there is no separate HasChildren probe, because the same Read that decides whether channels stay also says whether they are all filtered out (a device with none at all hides under its state like any other).
     private bool ApplyDeviceFilter(DeviceNode device, bool driverHit, Func<string, bool> nameMatch, bool expandMatches, bool searching)
     {
         var anyChannelVisible = false;
@@ -465,7 +465,7 @@ public partial class Connector : ObservingComponent
     // Whether the driver's own read loop runs over a device's tags at all: it is on, and it has an address to read at.
     internal static bool ReadsTagsOf(DeviceNode device) => device.IsOperationallyEnabled && !device.IsAwaitingAddress;
 
-    // What the station's read loop makes of one tag - the device's not reading, or the tag being switched off (#1166).
+    // What the station's read loop makes of one tag - the device's not reading, or the tag being switched off.
     internal static bool ReadsTag(DeviceNode? device, ChannelNode tag) => tag.Enabled && (device is null || ReadsTagsOf(device));
 
     private DeviceNode? DeviceOfRow(ChannelNode tag)

@@ -29,7 +29,7 @@ using Microsoft.AspNetCore.Hosting;
 namespace Lab.Desktop.Web.Components.Process;
 
 /// <summary>
-/// The Histories view (Phase 217): the run ledger of every <see cref="DaqSession"/>. The
+/// The Histories view: the run ledger of every <see cref="DaqSession"/>. The
 /// <b>left</b> pane is the list — a strip carrying the text search, the paging indicator and
 /// the verdict &amp; state filters, then one row per run. The <b>right</b> pane opens on demand:
 /// selecting a run splits the layout in two and shows the run's analysis beside the list, and
@@ -42,16 +42,16 @@ namespace Lab.Desktop.Web.Components.Process;
 public partial class HistoriesPanel : ComponentBase, IDisposable
 {
     private ConfirmDialog? _confirm;
-    // The pulse driver for the open run's current production occurrence's live tail
-    // (Phase 267). Null except while a run is open.
+    // The pulse driver for the open run's current production occurrence's live tail.
+    // Null except while a run is open.
     private CancellationTokenSource? _liveOccurrenceTickCts;
 
     /// <summary>
-    /// The largest uploaded package a histories import will read (Phase 269): 1 GiB.
+    /// The largest uploaded package a histories import will read: 1 GiB.
     /// </summary>
     private const long MaxImportBytes = 1L << 30;
 
-    // ---- run-on-demand from the open histories (Phase 267) ----
+    // ---- run-on-demand from the open histories ----
     /// <summary>
     /// Run alone, requested — the split is shown only while a run is open
     /// (<see cref="ShowsRunAlone"/>).
@@ -70,7 +70,7 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
     private bool _refitChart;
 
     /// <summary>
-    /// The chosen report template; null is the procedure report (Phase 294).
+    /// The chosen report template; null is the procedure report.
     /// </summary>
     private Guid? _reportTemplateId;
 
@@ -80,40 +80,40 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
     private Guid? _labelCommandId;
 
     /// <summary>
-    /// The table page size (Phase 287) — small enough to read at a glance, large enough that
+    /// The table page size — small enough to read at a glance, large enough that
     /// the count line means something of the ledger's length.
     /// </summary>
     private const int PageSize = 50;
 
-    /// <summary>Zero-based current page (Phase 287).</summary>
+    /// <summary>Zero-based current page.</summary>
     private int _page;
 
-    /// <summary>Total matches for the live filter (Phase 287), for prev/next and the indicator.</summary>
+    /// <summary>Total matches for the live filter, for prev/next and the indicator.</summary>
     private int _matchCount;
 
     /// <summary>
-    /// Bumped per page/filter load (Phase 288 D3) so a response the operator's next page click
+    /// Bumped per page/filter load so a response the operator's next page click
     /// has made stale is discarded on arrival — a SLOW first fetch must not draw its page over
     /// the fresh one (both query the same ledger) or flash the indicator back.
     /// </summary>
     private int _loadGeneration;
 
     /// <summary>
-    /// The unit filter — unit-scoped now, since each unit's ledger stands alone (Phase 288).
+    /// The unit filter — unit-scoped now, since each unit's ledger stands alone.
     /// </summary>
     private Guid? _filterUnitId;
 
-    /// <summary>A reload is pending (filter/page change) — flips the control to pending (Phase 288 A3).</summary>
+    /// <summary>A reload is pending (filter/page change) — flips the control to pending.</summary>
     private bool _metadataPending;
 
-    /// <summary>Delete in flight — keeps the confirm open against a double submit (Phase 288 D3).</summary>
+    /// <summary>Delete in flight — keeps the confirm open against a double submit.</summary>
     private bool _deleteBusy;
 
-    /// <summary>The export data action (Phase 287).</summary>
+    /// <summary>The export data action.</summary>
     private bool CanExportData => Gate.Can(LocalPermission.HistoriesExport);
 
     /// <summary>
-    /// Delete / purge / recalc (Phase 288) — permission-only gating, never a role name.
+    /// Delete / purge / recalc — permission-only gating, never a role name.
     /// </summary>
     private bool CanManageHistories => Gate.Can(LocalPermission.HistoriesManage);
 
@@ -139,7 +139,7 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
         }
     }
 
-    // The label commands (Phase 295): emitting a label needs both the procedure report and the
+    // The label commands: emitting a label needs both the procedure report and the
     // tubular label permissions.
     private const LocalPermission EmitLabelPermissions = LocalPermission.HistoriesExport | LocalPermission.HistoriesExport;
     private long _labelArtifactsRevision;
@@ -153,18 +153,18 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
     [Inject] private ILocalizationService Localization { get; set; } = null!;
     [Inject] private IStringLocalizer<ProcessStrings> L { get; set; } = null!;
     [Inject] private IStringLocalizer<SharedStrings> SharedText { get; set; } = null!;
-    // The Application layer's shared vocabulary (Phase 341): the lifecycle strings this surface
+    // The Application layer's shared vocabulary: the lifecycle strings this surface
     // renders come from the one Application catalogue.
     [Inject] private IStringLocalizer<Lab.Desktop.Application.Resources.ProcessStrings> LayerText { get; set; } = null!;
     [Inject] private IStringLocalizer<Lab.Desktop.Application.Resources.SharedStrings> Vocabulary { get; set; } = null!;
     [Inject] private IActionFeed Feed { get; set; } = null!;
     [Inject] private WebCommandGate Gate { get; set; } = null!;
     [Inject] private Lab.Desktop.Domain.Features.LocalUsers.Abstractions.ILocalUserService Users { get; set; } = null!;
-    // The station's write posture (Phase 320): while it is read-only, this page's mutating
+    // The station's write posture: while it is read-only, this page's mutating
     // commands are refused with its reason.
     [Inject] private Lab.Desktop.Domain.Features.Configuration.Abstractions.IStationMutationBoundary StationMutations { get; set; } = null!;
 
-    // The page's remaining imports (Phase 287): script interop, the generated file opener
+    // The page's remaining imports: script interop, the generated file opener
     // and the circuit origin.
     [Inject] private IJSRuntime JS { get; set; } = null!;
     [Inject] private IGeneratedFileOpener FileOpener { get; set; } = null!;
@@ -223,7 +223,7 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// Whether the open run takes the whole histories split to itself (Phase 277): PURE state
+    /// Whether the open run takes the whole histories split to itself: PURE state
     /// testable without a browser — requested, and a run is open.
     /// </summary>
     internal static bool ShowsRunAlone(bool requested, DaqSession? selected) =>
@@ -245,8 +245,8 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
     private string RunAloneToggleTooltip => L[RunAlone ? "Histories_ShowListAgain" : "Histories_ReadRunAlone"];
 
     /// <summary>
-    /// Toggles the run-alone view (Phase 277) and asks for the chart to be refit
-    /// (Phase 278, <c>fentatiaChartFit.fit</c>) once the toggle has repainted, in both directions.
+    /// Toggles the run-alone view and asks for the chart to be refit
+    /// (<c>fentatiaChartFit.fit</c>) once the toggle has repainted, in both directions.
     /// </summary>
     private void ToggleRunAlone()
     {
@@ -254,13 +254,13 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
         // operator last chose.
         _runAloneRequested = !_runAloneRequested;
         // Toggling alone does NOT repaint the plot: its viewBox is measured against the column it
-        // was drawn in — so the flag (Phase 278) orders one `fentatiaChartFit.fit` after this
+        // was drawn in — so the flag orders one `fentatiaChartFit.fit` after this
         // toggle's own repaint.
         _refitChart = true;
     }
 
     /// <summary>Report-template dropdown options: the procedure report, then each CACHED
-    /// template (Phase 282).</summary>
+    /// template.</summary>
     private IReadOnlyList<IdOption> ReportTemplateOptions
     {
         get
@@ -292,7 +292,7 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
 
 
     /// <summary>
-    /// Whether the session's recorded grant set may emit a label (Phase 294).
+    /// Whether the session's recorded grant set may emit a label.
     /// </summary>
     internal static bool MayEmitLabels(LocalPermission permitted)
         => (permitted & EmitLabelPermissions) == EmitLabelPermissions;
@@ -323,7 +323,7 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
                 : StationRefusal
                     ?? L[SelectedLabelChoice?.Available == false ? "Histories_LabelTemplateGone" : "Histories_NewLabelPurpose"];
 
-    /// <summary>The currently chosen label choice (Phase 295 review C1).</summary>
+    /// <summary>The currently chosen label choice.</summary>
     private LabelChoice? SelectedLabelChoice
         => _labelChoices.FirstOrDefault(choice => choice.Id == _labelCommandId);
 
@@ -349,7 +349,7 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// The strip's label choices (Phase 294): the procedure label, then each label command of
+    /// The strip's label choices: the procedure label, then each label command of
     /// the run's procedure, completion-triggered commands first. A choice is available only when
     /// its template exists and carries printer commands. A run whose procedure no model knows
     /// yields no choice.
@@ -431,7 +431,7 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
     private DateTimeOffset? _runStart;
     private DaqHistory? _runHistory;
     // How many quoted characters a row's comment glyph's hover tooltip shows before its
-    // ellipsis (Phase 277).
+    // ellipsis.
     private const int CommentQuoteLength = 60;
 
     /// <summary>Runs shown on the current page (<see cref="PageSize"/>-bounded).</summary>
@@ -502,7 +502,7 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
     private void OnFilterChanged()
     {
         _page = 0;
-        // Fire-and-forget off the raced native change; StateHasChanged after (Phase 288 D8).
+        // Fire-and-forget off the raced native change; StateHasChanged after.
         _ = ReloadAsync();
     }
 
@@ -517,7 +517,7 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
         await InvokeAsync(StateHasChanged);
     }
 
-    /// <summary>Builds the query from the live filter controls (Phase 287).</summary>
+    /// <summary>Builds the query from the live filter controls.</summary>
     private DaqSessionQuery BuildQuery() => new()
     {
         TextSearch = _filterText,
@@ -532,7 +532,7 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
     };
 
     /// <summary>
-    /// The verdict filter's RESOLVED value (Phase 295 review): each filter key maps to its own
+    /// The verdict filter's RESOLVED value: each filter key maps to its own
     /// stored verdict, <see cref="RunVerdict.None"/> included as a first-class value; any other
     /// key means unfiltered. A pure function so tests can pin it.
     /// </summary>
@@ -546,7 +546,7 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
     };
 
     /// <summary>
-    /// The state filter's RESOLVED values (Phase 288 review): running is two states the database
+    /// The state filter's RESOLVED values: running is two states the database
     /// holds apart (running + resumed), so choosing "Running" resolves to BOTH; any other key
     /// means unfiltered.
     /// </summary>
