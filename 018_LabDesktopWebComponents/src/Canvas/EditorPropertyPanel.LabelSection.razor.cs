@@ -15,7 +15,7 @@ public partial class EditorPropertyPanel
     /// fixed literals so Blazor's diff can match frames across renders; keep them constant and
     /// unique.
     /// </summary>
-    private RenderFragment _labelSection(LabelComponentViewModel v) => __builder =>
+    private RenderFragment LabelSection(LabelComponentViewModel v) => __builder =>
     {
         __builder.OpenElement(0, "label");
         __builder.AddAttribute(1, "class", "edit-field");

@@ -26,7 +26,7 @@ public partial class EditorPropertyPanel : ComponentBase, IAsyncDisposable, IDis
             case LabelComponentViewModel label:
                 Section(builder, 0, "Prop_Content", content =>
                 {
-                    content.AddContent(0, _labelSection(label));
+                    content.AddContent(0, LabelSection(label));
                     RenderLabelEditor(content, label);
                 });
                 break;

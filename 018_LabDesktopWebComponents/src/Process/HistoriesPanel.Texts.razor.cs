@@ -113,14 +113,14 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
         }];
     }
 
-    private string LocalG(DateTimeOffset at) => Localization.FormatDateTime(at);
+    private string DateTimeText(DateTimeOffset at) => Localization.FormatDateTime(at);
 
     internal static string WorstText(RunCriterionResult result, ILocalizationService localization) =>
         CriterionEvidenceFormatter.Worst(result, localization);
 
     private string EpisodeStartText(OccurrenceEpisode episode) =>
         episode.StartedAt is { } startedAt
-            ? LocalG(startedAt)
+            ? DateTimeText(startedAt)
             : L["Histories_UnknownInstant"];
 
     /// <summary>
@@ -168,7 +168,7 @@ public partial class HistoriesPanel : ComponentBase, IDisposable
             return status;
         }
 
-        return L["Histories_EpisodeEnded", LocalG(endedAt), status];
+        return L["Histories_EpisodeEnded", DateTimeText(endedAt), status];
     }
 
     private string EpisodeActiveTimeText(OccurrenceEpisode episode) =>
