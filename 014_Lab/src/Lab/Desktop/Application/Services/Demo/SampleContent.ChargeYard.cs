@@ -129,8 +129,8 @@ public sealed partial class SampleContent
                 Code = $"B{bay}",
                 Order = bay - 1,
             };
-            // Power and state bind to per-bay scenario items (313 + bay and 319 + bay), so the
-            // bays use items 314 to 317 and 320 to 323.
+            // Power and state bind to per-bay scenario items (312 + bay and 318 + bay), so the
+            // bays use items 313 to 316 and 319 to 322.
             unit.Bindings.Add(CreateChannelBinding(10, ComputeSlotId(bay, 1), power.Id, unit.Id, SimulatedTags.ScenarioGuid(ChargeYardTags.ResolveItemId(312 + bay)), null));
             // The session meter reads the device tag directly through the gateway key, not through
             // a scenario item.
