@@ -21,7 +21,7 @@ internal interface IUpdateInstaller {
     Task<AppUpdateCandidate?> CheckForUpdateAsync();
 
     /// <summary>Downloads the release the last check resolved.</summary>
-    Task DownloadAsync2(CancellationToken cancellationToken);
+    Task DownloadAsync(CancellationToken cancellationToken);
 
     /// <summary>Applies the downloaded release once the program exits, restarting it when asked.</summary>
     void SetAutoUpdate(bool restart);

@@ -210,7 +210,7 @@ public sealed class VelopackAppUpdateService: IAppUpdateService {
             // Offered is announced before the download so listeners see the release while it
             // downloads; Ready follows only after the download completes.
             SetAvailability(UpdateAvailability.Available, version: version, notes: body, mandatory: mandatory);
-            await manager.DownloadAsync2(cancellationToken).ConfigureAwait(false);
+            await manager.DownloadAsync(cancellationToken).ConfigureAwait(false);
             SetAvailability(UpdateAvailability.Downloaded, version: version, notes: body, mandatory: mandatory);
             AppLog.For(LogSource.App).Information("Update {Version} (channel {Channel}) downloaded; it will be applied on the next restart.", version, channel);
         } catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested) {
@@ -236,7 +236,7 @@ public sealed class VelopackAppUpdateService: IAppUpdateService {
                 if (LeavesLicense(LatestVersion)) {
                     AppLog.For(LogSource.App).Information("Update {Version} is not downloaded: the perpetual license of this station does not cover it and the operator has not confirmed leaving it.", LatestVersion);
                 } else {
-                    await _manager.DownloadAsync2(cancellationToken).ConfigureAwait(false);
+                    await _manager.DownloadAsync(cancellationToken).ConfigureAwait(false);
                     SetAvailability(UpdateAvailability.Downloaded, version: LatestVersion, notes: LatestNotesMarkdown, mandatory: LatestIsMandatory);
                     AppLog.For(LogSource.App).Information("Update {Version} downloaded on demand; it will be applied on the next restart.", LatestVersion);
                 }
@@ -458,7 +458,7 @@ public sealed class VelopackAppUpdateService: IAppUpdateService {
             return resolved is null ? null : new AppUpdateCandidate(resolved.TargetFullRelease.Version.ToString(), resolved.TargetFullRelease.NotesMarkdown);
         }
 
-        public Task DownloadAsync2(CancellationToken cancellationToken) {
+        public Task DownloadAsync(CancellationToken cancellationToken) {
             // Downloads the release the last check resolved, not a newly resolved one.
             return _manager.DownloadUpdatesAsync(_resolved!, cancelToken: cancellationToken);
         }
