@@ -310,25 +310,22 @@ internal sealed partial class ScriptExpressionEvaluator : IExpressionEvaluator
     }
 
     /// <summary>
-    /// Installs the resolved chains into the expression's own engine and runs the compiled program.
+    /// Installs the resolved chains into a fresh engine and runs the compiled program.
     /// </summary>
     private static object? Installed(
         ParsedExpression parsed,
         List<(LogicAddress, LogicPointHandle)> handles,
         DateTimeOffset now)
     {
-        lock (parsed.EngineGate)
-        {
-            // A fresh engine is created for every run of this cached expression, so top-level
-            // declarations left by an earlier run never collide with the next one; the lock
-            // keeps two callers from replacing the expression's engine at once.
-            Engine engine = parsed.Engine = CreateEngine();
-            // Roots are reinstalled on every run, so each evaluation sees the values refreshed
-            // just before it rather than those left from an earlier run.
-            Install(engine, parsed.Roots, handles, now);
-            Prepared<Script> program = parsed.Program!.Value;
-            return engine.Evaluate(program).ToObject();
-        }
+        // A fresh engine is created for every run of this cached expression, so top-level
+        // declarations left by an earlier run never collide with the next one, and runs of one
+        // expression share nothing but its prepared program.
+        Engine engine = CreateEngine();
+        // Roots are reinstalled on every run, so each evaluation sees the values refreshed
+        // just before it rather than those left from an earlier run.
+        Install(engine, parsed.Roots, handles, now);
+        Prepared<Script> program = parsed.Program!.Value;
+        return engine.Evaluate(program).ToObject();
     }
 
     private static Engine CreateEngine()
@@ -605,13 +602,5 @@ internal sealed partial class ScriptExpressionEvaluator : IExpressionEvaluator
         {
             return new ParsedExpression(null, Array.Empty<LogicPath>(), Array.Empty<LogicRoot>(), error);
         }
-
-        /// <summary>
-        /// A separate gate per parsed expression means unrelated expressions can run at the same
-        /// time.
-        /// </summary>
-        public object EngineGate { get; } = new();
-
-        public Engine? Engine { get; set; }
     }
 }
