@@ -385,11 +385,7 @@ public class ProductivityPanel : ComponentBase
             _draftQuantity = null;
         }
 
-        // The draft is always appended after the ordered model indicators. Example: three
-        // indicators plus a draft give four rows with the draft last.
-        _quantities = _draftQuantity is null
-            ? Model.QuantityIndicators.OrderBy(quantity => quantity.Order).ToList()
-            : [.. Model.QuantityIndicators.OrderBy(quantity => quantity.Order), _draftQuantity];
+        _quantities = ListQuantities();
 
         // A picked unit owns the settings pane, and a quantity that left the collection leaves nothing
         // to select - one module, one selection.
@@ -520,11 +516,16 @@ public class ProductivityPanel : ComponentBase
             Model.QuantityIndicators.Add(quantity);
         }
 
-        // Rebuilt from the model, with a waiting draft still appended last.
-        _quantities = _draftQuantity is null
-            ? [.. Model.QuantityIndicators.OrderBy(current => current.Order)]
-            : [.. Model.QuantityIndicators.OrderBy(current => current.Order), _draftQuantity];
+        _quantities = ListQuantities();
     }
+
+    /// <summary>
+    /// The draft is always appended after the ordered model indicators. Example: three
+    /// indicators plus a draft give four rows with the draft last.
+    /// </summary>
+    private List<QuantityIndicator> ListQuantities() => _draftQuantity is null
+        ? Model.QuantityIndicators.OrderBy(quantity => quantity.Order).ToList()
+        : [.. Model.QuantityIndicators.OrderBy(quantity => quantity.Order), _draftQuantity];
 
     private ConfirmDialog _confirm = default!;
 
