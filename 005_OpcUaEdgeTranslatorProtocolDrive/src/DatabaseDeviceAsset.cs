@@ -606,9 +606,10 @@ internal sealed class DatabaseDeviceAsset : IAsyncAsset, IAssetReadDiagnostics, 
             }
 
             command.CommandTimeout = 10;
-            command.CommandText = $"UPDATE {_dialect.Quote(table, connection)} SET {_dialect.Quote(column, connection)} = @value "
+            // Positional dialects take "?" in the order the parameters are added: the value, then the key.
+            command.CommandText = $"UPDATE {_dialect.Quote(table, connection)} SET {_dialect.Quote(column, connection)} = {(_dialect.NamesParameters ? "@value" : "?")} "
                 + "WHERE " + (address.Row == DatabaseRowSelector.Key
-                    ? $"{_dialect.Quote(rowColumn, connection)} = @key"
+                    ? $"{_dialect.Quote(rowColumn, connection)} = {(_dialect.NamesParameters ? "@key" : "?")}"
                     : $"{_dialect.Quote(rowColumn, connection)} = (SELECT MAX({_dialect.Quote(rowColumn, connection)}) FROM {_dialect.Quote(table, connection)})");
 
             // This is the only statement here that puts a client's value on a text: a parameter, so no

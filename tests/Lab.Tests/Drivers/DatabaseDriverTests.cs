@@ -50,12 +50,17 @@ public class DatabaseDriverTests
         return Convert.ToDouble(command.ExecuteScalar());
     }
 
-    [Fact]
-    public async Task TheNewestRowIsReadAndACellIsWrittenThroughTheRuntime()
+    [Theory]
+    [InlineData("sqlite")]
+    [InlineData("odbc")]
+    public async Task TheNewestRowIsReadAndACellIsWrittenThroughTheRuntime(string kind)
     {
         var file = SqliteFile();
         var driver = new DatabaseProtocolDriver();
-        var td = driver.BrowseAndGenerateTD("Plant", $"database://sqlite?file={Uri.EscapeDataString(file)}");
+        // ODBC reaches the same file through unixODBC's SQLite driver, which binds its parameters by position.
+        var td = driver.BrowseAndGenerateTD("Plant", kind == "sqlite"
+            ? $"database://sqlite?file={Uri.EscapeDataString(file)}"
+            : $"database://odbc?odbc={Uri.EscapeDataString("Driver=SQLite3;Database=" + file)}");
         td.Properties!["Level"] = RuntimeRun.Point(new JObject { ["href"] = Level, ["type"] = "Double" });
         td.Properties["Setpoint"] = RuntimeRun.Point(new JObject { ["href"] = Setpoint, ["type"] = "Double" });
         using var run = await RuntimeRun.ImportAsync(driver, td);
