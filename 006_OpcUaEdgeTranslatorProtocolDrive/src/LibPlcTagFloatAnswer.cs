@@ -13,8 +13,9 @@ using System;
 /// </summary>
 internal static class LibPlcTagFloatAnswer
 {
-    internal static readonly float NativeFloat32Sentinel;
-    internal static readonly double NativeFloat64Sentinel;
+    // C's FLT_MIN and DBL_MIN, what the native getters answer when they have no value.
+    internal static readonly float NativeFloat32Sentinel = 1.17549435E-38f;
+    internal static readonly double NativeFloat64Sentinel = 2.2250738585072014E-308;
 
     /// <summary>
     /// Equals is used rather than ==, so a NaN sentinel would still match.

@@ -112,4 +112,13 @@ public class RockwellDriverTests
         var refused = await Assert.ThrowsAsync<NotSupportedException>(async () => await asset.ReadAsync(missing, CancellationToken.None));
         Assert.Contains("no tag by that name", refused.Message);
     }
+
+    [Fact]
+    public void AFloatEqualToTheNativeFailureMarkerOfAFailedTagIsRaised()
+    {
+        // The native library answers a failed float read with C's FLT_MIN or DBL_MIN.
+        Assert.Throws<libplctag.LibPlcTagException>(() => LibPlcTagFloatAnswer.Checked(1.17549435E-38f, () => libplctag.Status.ErrorTimeout));
+        Assert.Throws<libplctag.LibPlcTagException>(() => LibPlcTagFloatAnswer.Checked(2.2250738585072014E-308, () => libplctag.Status.ErrorTimeout));
+        Assert.Equal(1.17549435E-38f, LibPlcTagFloatAnswer.Checked(1.17549435E-38f, () => libplctag.Status.Ok));
+    }
 }
