@@ -179,6 +179,8 @@ public sealed class McpServerHostTests : IAsyncLifetime
         await CallAsync(client, "device_upsert", new() { ["name"] = "Cpu", ["driver"] = "Siemens", ["host"] = "127.0.0.1", ["s7Access"] = "ByAddress", ["slot"] = 2, ["enabled"] = false });
         await CallAsync(client, "device_upsert", new() { ["name"] = "Press", ["driver"] = "Omron", ["host"] = "127.0.0.1", ["finsTransport"] = "Udp", ["enabled"] = false });
         await CallAsync(client, "device_upsert", new() { ["name"] = "Psu", ["driver"] = "Scpi", ["host"] = "127.0.0.1", ["enabled"] = false });
+        await CallAsync(client, "device_upsert", new() { ["name"] = "Scale", ["driver"] = "GenericSerialTcp", ["host"] = "127.0.0.1", ["port"] = 4001, ["enabled"] = false,
+            ["messageEnd"] = "FixedLength", ["messageLength"] = 12, ["startMarker"] = "\\x02", ["checksum"] = "Xor" });
         var written = await CallAsync(client, "tag_upsert", new() { ["device"] = "Psu", ["name"] = "Sp", ["address"] = "VOLT?", ["accessType"] = "ReadAndWrite", ["writeTemplate"] = "VOLT {value:0.000}" });
         await CallAsync(client, "device_upsert", new() { ["name"] = "Log", ["driver"] = "File", ["fileFolder"] = folder, ["fileName"] = "log.txt", ["fileFormat"] = "Text", ["enabled"] = false });
         var extracted = await CallAsync(client, "tag_upsert", new() { ["device"] = "Log", ["name"] = "Temp", ["valueExtraction"] = "Separator", ["valueSeparator"] = "=", ["valueField"] = 2 });
@@ -190,6 +192,8 @@ public sealed class McpServerHostTests : IAsyncLifetime
         Assert.Equal(("labv3user", SnmpSecurityLevel.AuthPriv), (devices["Agent"].Username, devices["Agent"].SnmpSecurityLevel));
         Assert.Equal(2, devices["Cpu"].Slot);
         Assert.Equal(FinsTransport.Udp, devices["Press"].FinsTransport);
+        Assert.Equal((GenericMessageEnd.FixedLength, 12, "\\x02", GenericChecksumKind.Xor),
+            (devices["Scale"].GenericMessageEnd, devices["Scale"].GenericMessageLength, devices["Scale"].GenericStartMarker, devices["Scale"].GenericChecksum));
         Assert.Equal("VOLT {value:0.000}", Assert.Single(devices["Psu"].Tags).ScpiWriteCommand);
         Assert.Equal((FileFieldSeparator.Automatic, FileTextEncoding.Automatic), (devices["Log"].FileSeparator, devices["Log"].FileEncoding));
         Assert.Equal(2, Assert.Single(devices["Log"].Tags).GenericField);

@@ -384,11 +384,11 @@ public sealed partial class ConnectorConfigTools
 				databaseEncryption, databaseFile, databaseOdbc, netDaqBaseChannel, netDaqScanSpeed,
 				minimumTransactionIntervalMs, out var busAccessError))
 				return busAccessError!;
-			// Only terminator, responseTimeoutMs and silenceTimeoutSeconds of the framing fields
-			// reach the create call. The other framing fields are accepted by the check above but
-			// are not part of creation.
-			return await CreateGenericSerialDeviceAsync(displayName, enabled ?? true, host, port, transport, terminator,
-				responseTimeoutMs, silenceTimeoutSeconds, serialLineId, cancellationToken).ConfigureAwait(false);
+			// Every framing and checksum field the check above accepts reaches the create call.
+			return await CreateGenericSerialDeviceAsync(displayName, enabled ?? true, host, port, transport, notation,
+				messageEnd, startMarker, terminator, messageLength, silenceGapMs, responseTimeoutMs, checksum,
+				checksumFormat, checksumPlacement, checksumSkipFirst, checksumSkipLast, silenceTimeoutSeconds,
+				serialLineId, cancellationToken).ConfigureAwait(false);
 		}
 
 		// Scpi owns host, port, transport, terminator, responseTimeoutMs, visaResource,

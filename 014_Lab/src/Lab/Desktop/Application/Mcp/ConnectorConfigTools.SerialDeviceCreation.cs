@@ -59,7 +59,9 @@ public sealed partial class ConnectorConfigTools
     /// serialLineId is given (no host or port then), else over TcpClient (the default) or UdpListen at host and port.
     /// </summary>
     private async Task<object> CreateGenericSerialDeviceAsync(string displayName, bool enabled, string? host, int? port,
-        string? transport, string? terminator, int? responseTimeoutMs, int? silenceTimeoutSeconds, string? serialLineId,
+        string? transport, string? notation, string? messageEnd, string? startMarker, string? terminator, int? messageLength,
+        int? silenceGapMs, int? responseTimeoutMs, string? checksum, string? checksumFormat, string? checksumPlacement,
+        int? checksumSkipFirst, int? checksumSkipLast, int? silenceTimeoutSeconds, string? serialLineId,
         CancellationToken cancellationToken)
     {
         if (!TryParseOptional(transport, out GenericTransport? chosen, out var badTransport))
@@ -89,9 +91,9 @@ public sealed partial class ConnectorConfigTools
 
         if (ApplyGenericDeviceFields(device, created: true,
                 transport: (onLine ? GenericTransport.SerialLine : chosen ?? GenericTransport.TcpClient).ToString(),
-                notation: null, messageEnd: null, startMarker: null, terminator: terminator, messageLength: null,
-                silenceGapMs: null, responseTimeoutMs: responseTimeoutMs, checksum: null, checksumFormat: null,
-                checksumPlacement: null, checksumSkipFirst: null, checksumSkipLast: null,
+                notation: notation, messageEnd: messageEnd, startMarker: startMarker, terminator: terminator, messageLength: messageLength,
+                silenceGapMs: silenceGapMs, responseTimeoutMs: responseTimeoutMs, checksum: checksum, checksumFormat: checksumFormat,
+                checksumPlacement: checksumPlacement, checksumSkipFirst: checksumSkipFirst, checksumSkipLast: checksumSkipLast,
                 silenceTimeoutSeconds: silenceTimeoutSeconds) is { } badFields)
             return badFields;
         if (line is not null)
