@@ -76,7 +76,8 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
             QuantityNames.Contains(breakdown, StringComparer.Ordinal) &&
             HasQuantityMatch(processService, model, unit, period, axis))
             return CreateProductivityPoint(processService, unit.Id, period, snapshot =>
-                snapshot.Quantities.FirstOrDefault(row => string.Equals(row.Key, axis, StringComparison.Ordinal)) is { } row
+                snapshot.Quantities.FirstOrDefault(row => string.Equals(row.Key, axis, StringComparison.Ordinal) ||
+                    string.Equals(row.Name, axis, StringComparison.Ordinal)) is { } row
                     ? ReadQuantityValue(row, breakdown)
                     : null);
 
@@ -84,7 +85,8 @@ internal sealed partial class LogicAddressSpace : ILogicAddressSpace, IDisposabl
             AllMetricNames.Contains(breakdown, StringComparer.Ordinal) &&
             HasProcedureMatch(processService, model, unit, period, axis))
             return CreateProductivityPoint(processService, unit.Id, period, snapshot =>
-                snapshot.Procedures.FirstOrDefault(row => string.Equals(row.Key, axis, StringComparison.Ordinal)) is { } row
+                snapshot.Procedures.FirstOrDefault(row => string.Equals(row.Key, axis, StringComparison.Ordinal) ||
+                    string.Equals(row.Name, axis, StringComparison.Ordinal)) is { } row
                     ? ReadMetricValue(row.Metrics, breakdown)
                     : null);
 

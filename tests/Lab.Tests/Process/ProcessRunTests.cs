@@ -177,6 +177,29 @@ public sealed class ProcessRunTests
     }
 
     [Fact]
+    public async Task A_productivity_point_addressed_by_its_procedures_name_reads_once_the_period_has_data()
+    {
+        await using var station = await StationHost.StartAsync(builtInSimulated: true);
+        var (model, _, procedure) = await SaveRigAsync(station);
+        procedure.ProductiveOutputMode = ProductiveOutputMode.PerCompletedRun;
+        procedure.ProductiveOutputUnit = "pcs";
+        var process = await StartAsync(station);
+        await ((IProcessService)process).SaveModelAsync(model);
+        await process.ResumeRunningAsync();
+        var space = station.Services.GetRequiredService<ILogicAddressSpace>();
+
+        // Until the unit's figures are ready the Procedures and Outputs branches list the procedure by its name; ready
+        // figures key it by identity, and an address taken by name still reads.
+        foreach (var (family, field) in new[] { ("Procedures", "Finalized"), ("Outputs", "Quantity") })
+        {
+            var point = space.Resolve(new LogicAddress(LogicRoot.Process, "Rig", "Bench_1", "Productivity", "Today", family, procedure.Name, field));
+            Assert.NotNull(point);
+            Assert.Equal(0.0, point.ReadValue());
+            Assert.True(point.Good());
+        }
+    }
+
+    [Fact]
     public async Task An_instant_recipe_writes_its_setpoints_as_its_run_starts()
     {
         await using var station = await StationHost.StartAsync(builtInSimulated: true);
