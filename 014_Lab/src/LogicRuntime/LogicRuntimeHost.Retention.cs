@@ -32,7 +32,7 @@ internal sealed partial class LogicRuntimeHost :
 		try { await Task.Delay(delay, ct); }
 		catch (OperationCanceledException) { return; }
 
-		// Recovery is logged only when the shutdown completes without throwing.
+		// Recovery is logged only when the flush completes without throwing.
 		try { await PersistRetainedVariablesAsync(CancellationToken.None); }
 		catch (Exception ex) { LogRetentionFailure(ex); return; }
 

@@ -124,6 +124,26 @@ public sealed class LogicRuntimeHostTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_retained_memory_write_is_saved_after_its_delay_and_the_runtime_keeps_running()
+    {
+        var setpoint = new VariableDefinition { Name = "Setpoint", Kind = VariableKind.Memory, OutputType = ApplicationDataType.Integer, InitialValue = "1", Retentive = true };
+        await SaveAsync<IVariableRepository>(repository => repository.SaveAsync(setpoint));
+        await _host.StartAsync();
+        Assert.True((await _host.WriteMemoryAsync(_host.ResolveVariableByPath("Setpoint")!, 5)).Written);
+
+        // The flush is due about a second after the write.
+        IReadOnlyDictionary<Guid, string> retained = new Dictionary<Guid, string>();
+        for (var tries = 0; tries < 50 && !retained.ContainsKey(setpoint.Id); tries++)
+        {
+            await Task.Delay(100);
+            await SaveAsync<IVariableRepository>(async repository => retained = await repository.GetRetainedAsync());
+        }
+
+        Assert.True(retained.ContainsKey(setpoint.Id));
+        Assert.Equal(LogicWriteStatus.Written, (await _host.WriteTagDeviceValueAsync(_level.GatewayKey!, 7)).Status);
+    }
+
+    [Fact]
     public void An_expression_declaring_a_constant_still_computes_after_it_was_checked()
     {
         var computed = new VariableDefinition { Name = "Four", Kind = VariableKind.Expression, OutputType = ApplicationDataType.Real, Expression = "const two = 2; two * two" };
