@@ -240,9 +240,9 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
         // flaggedUnits and frozenMetadata are cleared for every session, whichever branch follows.
         flaggedUnits.TryRemove(sessionId, out _);
         frozenMetadata.TryRemove(sessionId, out _);
-        // A session still tied to a unit goes through RefreshOccurrenceState and returns early.
-        // Its store, run context and session entries are then left in place, and only sessions
-        // without a unit are removed here.
+        // A session still tied to a unit goes through RefreshOccurrenceState and returns early:
+        // DetachUnit removes its store, run context and session entries there, with the unit's
+        // lease. Only sessions without a unit are removed here.
         if (sessions.TryGetValue(sessionId, out var session) && session.UnitId is { } unitId)
         {
             RefreshOccurrenceState(unitId, sessionId);
