@@ -81,7 +81,7 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                     if (releaseRun)
                     {
                         if (session is not null
-                            && session.State is DaqSessionState.Completed or DaqSessionState.Completed or DaqSessionState.Failed)
+                            && session.State is DaqSessionState.Completed or DaqSessionState.Aborted or DaqSessionState.Failed)
                         {
                             // The last run is captured only for sessions that reached a terminal
                             // state; any other state is released without a record.
