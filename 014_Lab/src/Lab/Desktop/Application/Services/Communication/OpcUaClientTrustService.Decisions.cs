@@ -302,15 +302,15 @@ public sealed partial class OpcUaClientTrustService : IOpcUaClientTrustService, 
     }
 
     /// <summary>Enumerates the closed store vocabulary without constructing intermediate storage.</summary>
-    /// <returns>The pending, rejected, and blocked store paths, in that order.</returns>
+    /// <returns>The pending, trusted, and blocked store paths, in that order.</returns>
     private IEnumerable<string> AllStorePaths
     {
         get
         {
-            // The order here matches the order of the documented return value; the trusted store
-            // is deliberately absent, because callers filter out the target store themselves.
+            // The order here matches the order of the documented return value; the SDK's rejected
+            // store is not among them, and callers filter out the target store themselves.
             yield return pendingDirectory;
-            yield return rejectedStorePath;
+            yield return trustedDirectory;
             yield return blockedDirectory;
         }
     }

@@ -144,7 +144,7 @@ public sealed partial class OpcUaClientTrustService : IOpcUaClientTrustService, 
 
             // The trust write happens before any state change. If it throws, the in-memory records
             // are left untouched.
-            await TrustCertificateAsync(rejectedStorePath, certificate, cancellation).ConfigureAwait(false);
+            await TrustCertificateAsync(trustedDirectory, certificate, cancellation).ConfigureAwait(false);
             // Remove from every other store so the import converges as
             // trusted AND clears any prior rejection / pending copy.
             if (previous?.Info.State == OpcUaClientTrustState.Blocked)

@@ -51,7 +51,7 @@ public sealed partial class OpcUaClientTrustService : IOpcUaClientTrustService, 
     // rejected store what the SDK refused, and the station keeps its own pending and blocked stores.
     private readonly string clientAccessFile;
     private readonly string ownDirectory;
-    private readonly string rejectedStorePath;
+    private readonly string trustedDirectory;
     private readonly string rejectedDirectory;
     private readonly string pendingDirectory;
     private readonly string blockedDirectory;
@@ -74,7 +74,7 @@ public sealed partial class OpcUaClientTrustService : IOpcUaClientTrustService, 
         string pki = Path.Combine(paths.DataRoot, "ua", "pki");
         clientAccessFile = Path.Combine(paths.DataRoot, "trust", "opcua-clients.json");
         ownDirectory = Path.Combine(pki, "own");
-        rejectedStorePath = Path.Combine(pki, "trusted");
+        trustedDirectory = Path.Combine(pki, "trusted");
         rejectedDirectory = Path.Combine(pki, "rejected");
         pendingDirectory = Path.Combine(pki, "pending");
         blockedDirectory = Path.Combine(pki, "blocked");
@@ -546,7 +546,7 @@ public sealed partial class OpcUaClientTrustService : IOpcUaClientTrustService, 
         state switch
         {
             OpcUaClientTrustState.Pending => pendingDirectory,
-            OpcUaClientTrustState.Trusted => rejectedStorePath,
+            OpcUaClientTrustState.Trusted => trustedDirectory,
             OpcUaClientTrustState.Blocked => blockedDirectory,
             _ => throw new ArgumentOutOfRangeException(
                 nameof(state),
