@@ -139,7 +139,7 @@ public partial class Logic : ObservingComponent
         if (iconIndex < 0)
         {
             _iconFilter = string.Empty;
-            _iconOrigin = AssetOrigin.System;
+            _iconOrigin = AssetOrigin.All;
             RebuildIconRows();
             iconIndex = _iconRows.FindIndex(candidate => SameIcon(candidate, row));
         }
