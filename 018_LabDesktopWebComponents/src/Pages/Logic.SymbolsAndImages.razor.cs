@@ -161,9 +161,9 @@ public partial class Logic : ObservingComponent
             // library alone would have created — and leave the pin alone.
             else if (IsDetachedSymbolAutosave(session, id))
             {
-                // The default id is passed rather than the captured one, so the store decides
-                // where the picked definition lands. The inspector's pin is not touched.
-                await State.SaveSymbolAsync(name, definition, default);
+                // The captured id is passed, so the picked definition lands on the symbol it was
+                // edited from rather than as a new one. The inspector's pin is not touched.
+                await State.SaveSymbolAsync(name, definition, id);
                 PublishSetting();
             }
         }
