@@ -152,6 +152,29 @@ public sealed class ConnectorWorkspaceTests : IAsyncLifetime
         Assert.Equal(_text["TwoPoint_ReadValuesIndistinguishable"], session.Evaluate(new ChannelNode(device, tag), _text).Error);
     }
 
+    [Fact]
+    public async Task The_signal_picker_draws_a_toggle_as_held_levels_and_a_ramp_as_slopes()
+    {
+        // The simulated driver holds a toggle true or false for a second at a time, and moves a ramp up and down linearly.
+        var toggle = await SignalMarkAsync(SimulatedSignalKind.ToggleBool);
+        var ramp = await SignalMarkAsync(SimulatedSignalKind.Ramp);
+
+        Assert.Contains(toggle.Zip(toggle.Skip(1)), step => step.First.X == step.Second.X);
+        Assert.Equal(2, toggle.Select(point => point.Y).Distinct().Count());
+        Assert.All(ramp.Zip(ramp.Skip(1)), step => Assert.NotEqual(step.First.X, step.Second.X));
+    }
+
+    private static async Task<List<(string X, string Y)>> SignalMarkAsync(SimulatedSignalKind kind)
+    {
+        await using var renderer = new Microsoft.AspNetCore.Components.Web.HtmlRenderer(
+            new ServiceCollection().AddLogging().AddLocalization().BuildServiceProvider(),
+            Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance);
+        var html = await renderer.Dispatcher.InvokeAsync(async () => (await renderer.RenderComponentAsync<Lab.Desktop.Web.Components.Shared.DataDisplay.ChoiceMark>(
+            Microsoft.AspNetCore.Components.ParameterView.FromDictionary(new Dictionary<string, object?> { ["Option"] = kind }))).ToHtmlString());
+        var points = System.Text.RegularExpressions.Regex.Match(html, "points=\"([^\"]*)\"").Groups[1].Value;
+        return [.. points.Split(' ').Select(point => point.Split(',')).Select(xy => (xy[0], xy[1]))];
+    }
+
     private static T Unused<T>() where T : class => DispatchProxy.Create<T, UnusedProxy>();
 
     /// <summary>A dependency these jobs never reach: any call fails the test.</summary>
