@@ -325,11 +325,11 @@ public class ModelUnitsSection : ComponentBase
     }
 
     /// <summary>
-    /// The warning class goes on whenever the unit has any channels in total, covered or not; a
-    /// unit with zero channels gets no class.
+    /// The warning class goes on while some of the unit's channels are not covered; a fully
+    /// covered unit, or one with zero channels, gets no class.
     /// </summary>
     private string? CoverageClass(Unit unit) =>
-        Workspace.Coverage(Model, unit).Item2 > 0 ? "as-units-missing" : null;
+        Workspace.Coverage(Model, unit) is var (covered, total) && covered < total ? "as-units-missing" : null;
 
     /// <summary>
     /// Picking the unit first means that editing a code in the grid also opens that unit in the
