@@ -200,8 +200,8 @@ public partial class ChannelsPanel
     /// </summary>
     private string CoverageOf(Unit unit)
     {
-        var (bound, missing) = Workspace.Coverage(Model, unit);
-        return CoverageLabel(bound, missing, L);
+        var (bound, total) = Workspace.Coverage(Model, unit);
+        return CoverageLabel(bound, total - bound, L);
     }
 
     /// <summary>
@@ -217,7 +217,7 @@ public partial class ChannelsPanel
     internal static string CoverageLabel(int bound, int missing, IStringLocalizer text) =>
         bound == 0 && missing == 0 ? text["Channels_CoverageNone"] :
         missing == 0 ? text["Channels_CoverageAllBound", bound] :
-        text["Channels_CoverageMissing", bound, missing];
+        text["Channels_CoverageMissing", missing, bound + missing];
 
     private static string SourceTooltip(BindingSourceChoice choice)
         => choice.UnavailableReason;

@@ -209,6 +209,16 @@ public sealed class ProcessWorkspaceTests : IAsyncLifetime
         Assert.DoesNotContain("@onclick", html);
     }
 
+    [Fact]
+    public void A_units_coverage_reads_how_many_channels_are_bound_and_how_many_are_not()
+    {
+        Assert.Equal("All 2 units are bound.", Lab.Desktop.Web.Components.Process.ChannelsPanel.CoverageLabel(2, 0, WebText));
+        Assert.Equal("1 of 2 units are not bound.", Lab.Desktop.Web.Components.Process.ChannelsPanel.CoverageLabel(1, 1, WebText));
+    }
+
+    private IStringLocalizer<Lab.Desktop.Web.Resources.ProcessStrings> WebText =>
+        Services.GetRequiredService<IStringLocalizer<Lab.Desktop.Web.Resources.ProcessStrings>>();
+
     /// <summary>The page's services: the workspace the launcher registers, the rest from the station's container.</summary>
     private sealed class PageServices(IServiceProvider station, ProcessWorkspaceState workspace) : IServiceProvider
     {
