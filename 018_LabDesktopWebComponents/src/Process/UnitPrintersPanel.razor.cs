@@ -224,8 +224,8 @@ public class UnitPrintersPanel : ComponentBase
     /// </summary>
     private static readonly (ProcessActionKind Kind, ProcessActionTrigger Trigger)[] Combinations =
     [
-        (ProcessActionKind.Report, ProcessActionTrigger.Start),
-        (ProcessActionKind.Report, ProcessActionTrigger.Completion),
+        (ProcessActionKind.Label, ProcessActionTrigger.Start),
+        (ProcessActionKind.Label, ProcessActionTrigger.Completion),
         (ProcessActionKind.Report, ProcessActionTrigger.Start),
         (ProcessActionKind.Report, ProcessActionTrigger.Completion),
     ];

@@ -210,6 +210,20 @@ public sealed class ProcessWorkspaceTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_units_printer_grid_offers_the_two_label_slots_beside_the_two_report_slots()
+    {
+        var model = new ProcessModel { Name = "Mix", LabelStartPrinterQueue = "Labels" };
+        await using var renderer = new Microsoft.AspNetCore.Components.Web.HtmlRenderer(
+            new PageServices(Services, _workspace), Microsoft.Extensions.Logging.Abstractions.NullLoggerFactory.Instance);
+
+        var html = await renderer.Dispatcher.InvokeAsync(async () => (await renderer.RenderComponentAsync<Lab.Desktop.Web.Components.Process.UnitPrintersPanel>(
+            Microsoft.AspNetCore.Components.ParameterView.FromDictionary(new Dictionary<string, object?> { ["Model"] = model }))).ToHtmlString());
+
+        Assert.Equal(2, html.Split(WebText["UnitPrinters_LabelTooltip"].Value).Length - 1);
+        Assert.Equal(2, html.Split(WebText["UnitPrinters_ReportTooltip"].Value).Length - 1);
+    }
+
+    [Fact]
     public void A_units_coverage_reads_how_many_channels_are_bound_and_how_many_are_not()
     {
         Assert.Equal("All 2 units are bound.", Lab.Desktop.Web.Components.Process.ChannelsPanel.CoverageLabel(2, 0, WebText));
@@ -219,11 +233,20 @@ public sealed class ProcessWorkspaceTests : IAsyncLifetime
     private IStringLocalizer<Lab.Desktop.Web.Resources.ProcessStrings> WebText =>
         Services.GetRequiredService<IStringLocalizer<Lab.Desktop.Web.Resources.ProcessStrings>>();
 
-    /// <summary>The page's services: the workspace the launcher registers, the rest from the station's container.</summary>
+    /// <summary>The page's services: the workspace the launcher registers, a circuit's command gate (a browser off the
+    /// station's own window) and JS runtime (which a render never calls), the rest from the station's container.</summary>
     private sealed class PageServices(IServiceProvider station, ProcessWorkspaceState workspace) : IServiceProvider
     {
         public object? GetService(Type serviceType) =>
-            serviceType == typeof(ProcessWorkspaceState) ? workspace : station.GetService(serviceType);
+            serviceType == typeof(ProcessWorkspaceState) ? workspace
+            : serviceType == typeof(Lab.Desktop.Web.Components.Users.WebCommandGate)
+                ? ActivatorUtilities.CreateInstance<Lab.Desktop.Web.Components.Users.WebCommandGate>(station,
+                    new Lab.Desktop.Web.Components.Users.CircuitOrigin(new Lab.Desktop.Web.Components.Users.HostCircuitKey("key"),
+                        new Microsoft.AspNetCore.Http.HttpContextAccessor()),
+                    new Lab.Desktop.Web.Hosting.WebHostOptions(), new Lab.Desktop.Application.Services.LocalUsers.LocalSignInThrottle())
+            : serviceType == typeof(Microsoft.JSInterop.IJSRuntime)
+                ? System.Reflection.DispatchProxy.Create<Microsoft.JSInterop.IJSRuntime, Lab.Tests.Connector.ConnectorWorkspaceTests.UnusedProxy>()
+            : station.GetService(serviceType);
     }
 
     /// <summary>The action feed the launcher supplies, recording what is reported.</summary>
