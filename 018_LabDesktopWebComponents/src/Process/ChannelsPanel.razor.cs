@@ -201,7 +201,7 @@ public partial class ChannelsPanel
     private string CoverageOf(Unit unit)
     {
         var (bound, total) = Workspace.Coverage(Model, unit);
-        return CoverageLabel(bound, total - bound, L);
+        return CoverageLabel(bound, total, L);
     }
 
     /// <summary>
@@ -214,10 +214,10 @@ public partial class ChannelsPanel
     /// The wording, on its own — localized through the page's own
     /// singular/plural lines.
     /// </summary>
-    internal static string CoverageLabel(int bound, int missing, IStringLocalizer text) =>
-        bound == 0 && missing == 0 ? text["Channels_CoverageNone"] :
-        missing == 0 ? text["Channels_CoverageAllBound", bound] :
-        text["Channels_CoverageMissing", missing, bound + missing];
+    internal static string CoverageLabel(int bound, int total, IStringLocalizer text) =>
+        total == 0 ? text["Channels_CoverageNone"] :
+        bound == total ? text["Channels_CoverageAllBound", bound] :
+        text["Channels_CoverageMissing", total - bound, total];
 
     private static string SourceTooltip(BindingSourceChoice choice)
         => choice.UnavailableReason;

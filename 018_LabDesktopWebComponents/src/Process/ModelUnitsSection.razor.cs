@@ -321,7 +321,7 @@ public class ModelUnitsSection : ComponentBase
     private string CoverageOf(Unit unit)
     {
         (int covered, int total) = Workspace.Coverage(Model, unit);
-        return ChannelsPanel.CoverageLabel(covered, total - covered, L);
+        return ChannelsPanel.CoverageLabel(covered, total, L);
     }
 
     /// <summary>

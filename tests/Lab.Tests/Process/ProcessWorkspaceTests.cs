@@ -226,8 +226,8 @@ public sealed class ProcessWorkspaceTests : IAsyncLifetime
     [Fact]
     public void A_units_coverage_reads_how_many_channels_are_bound_and_how_many_are_not()
     {
-        Assert.Equal("All 2 units are bound.", Lab.Desktop.Web.Components.Process.ChannelsPanel.CoverageLabel(2, 0, WebText));
-        Assert.Equal("1 of 2 units are not bound.", Lab.Desktop.Web.Components.Process.ChannelsPanel.CoverageLabel(1, 1, WebText));
+        Assert.Equal("All 2 units are bound.", Lab.Desktop.Web.Components.Process.ChannelsPanel.CoverageLabel(2, 2, WebText));
+        Assert.Equal("1 of 2 units are not bound.", Lab.Desktop.Web.Components.Process.ChannelsPanel.CoverageLabel(1, 2, WebText));
     }
 
     private IStringLocalizer<Lab.Desktop.Web.Resources.ProcessStrings> WebText =>

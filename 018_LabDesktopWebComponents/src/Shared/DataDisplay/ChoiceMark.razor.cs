@@ -1170,12 +1170,11 @@ public partial class ChoiceMark : ComponentBase
         {
             SimulatedSignalKind.Sine =>
                 Sampled(t => SignalMid + SignalSwing * Math.Sin(2 * Math.PI * SignalCycles * t)),
-            SimulatedSignalKind.ToggleBool => Staircase([SignalHigh, SignalLow, SignalHigh, SignalLow]),
             SimulatedSignalKind.RandomWalk =>
                 Sampled(t => SignalMid + SignalSwing * (0.3 * Math.Sin(9.7 * t + 0.6)
                     + 0.24 * Math.Sin(21.3 * t + 2.1) + 0.16 * Math.Sin(29.3 * t))),
             SimulatedSignalKind.Counter => Staircase(Climb(SignalHolds)),
-            SimulatedSignalKind.EnumString => Staircase([SignalHigh, SignalLow, SignalHigh, SignalLow]),
+            SimulatedSignalKind.ToggleBool or SimulatedSignalKind.EnumString => Staircase([SignalHigh, SignalLow, SignalHigh, SignalLow]),
             SimulatedSignalKind.Ramp =>
                 [(0d, SignalLow), (1d / 3, SignalHigh), (2d / 3, SignalLow), (1d, SignalHigh)],
             SimulatedSignalKind.SetpointHold =>
