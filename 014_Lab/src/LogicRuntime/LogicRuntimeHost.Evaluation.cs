@@ -295,6 +295,10 @@ internal sealed partial class LogicRuntimeHost : ILogicRuntime, ILogicLifecycle,
         LogicWriteResult attempt = await Task.Run(
             () => WriteValueToTag(request.TagKey, request.Value, false),
             cancellationToken);
+        // A write handed to the equipment is reported by the equipment's answer; the token no longer
+        // ends this wait.
+        if (attempt.Delivery is not null)
+            attempt = MapEquipmentWriteResult(await attempt.Delivery, attempt.Tag);
         return ReportTagWriteResult(request, attempt);
     }
 

@@ -107,6 +107,16 @@ public sealed class LogicRuntimeHostTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task A_public_tag_write_the_equipment_path_refuses_is_not_reported_as_written()
+    {
+        _locks.Acquire(Guid.NewGuid(), "Run 1", [_level]);
+        var result = await ((IPublicEquipmentPort)_host).WriteAsync(
+            new PublicTagWriteRequest(_level.GatewayKey!, 7, new PublicEquipmentClient("1", "Session", "Client", null, "1")));
+
+        Assert.Equal(PublicTagWriteStatus.CommunicationUnavailable, result.Status);
+    }
+
+    [Fact]
     public async Task A_computed_variable_is_not_writable_and_a_stopped_runtime_accepts_no_tag_writes()
     {
         var computed = new VariableDefinition { Name = "Twice", Kind = VariableKind.Expression, OutputType = ApplicationDataType.Real, Expression = "2 * 2" };
