@@ -6,10 +6,15 @@ using Lab.Desktop.Domain.Features.LocalUsers.Primitives;
 using Lab.Desktop.Domain.Features.Process.Primitives;
 using Lab.Desktop.Domain.Features.Process.Sessions;
 using Lab.Desktop.Web.Components.Layout;
+using Lab.Desktop.Web.Components.Shared.Navigation;
 using Lab.Desktop.Web.Components.Users;
 using Lab.Desktop.Web.Resources;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
+using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Localization;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Lab.Tests.Web;
 
@@ -74,5 +79,47 @@ public class ShellStatusTests
         Assert.DoesNotContain(rows, row => row.Id == FactoryRoles.AnonymousRoleId);
         Assert.Equal(FactoryRoles.AdminRoleId, rows[0].Id);
         Assert.Equal(FactoryRoles.OperatorRoleId, AssignableRoles.DefaultFor(roles));
+    }
+
+    [Fact]
+    public async Task A_tab_taken_out_leaves_the_strip_and_the_tab_left_shows_its_content()
+    {
+        await using var renderer = new HtmlRenderer(new ServiceCollection().BuildServiceProvider(), NullLoggerFactory.Instance);
+        Action hide = null!;
+        var page = await renderer.Dispatcher.InvokeAsync(() => renderer.RenderComponentAsync<TabsHost>(ParameterView.FromDictionary(
+            new Dictionary<string, object?> { ["Captured"] = (Action<Action>)(captured => hide = captured) })));
+
+        var html = await renderer.Dispatcher.InvokeAsync(() => { hide(); return page.ToHtmlString(); });
+
+        Assert.DoesNotContain("Shown first", html);
+        Assert.Contains("Second content", html);
+    }
+
+    /// <summary>A page whose first tab is shown until it is hidden.</summary>
+    private sealed class TabsHost : ComponentBase
+    {
+        [Parameter] public Action<Action> Captured { get; set; } = null!;
+        private bool _first = true;
+
+        protected override void OnInitialized() => Captured(() => { _first = false; StateHasChanged(); });
+
+        protected override void BuildRenderTree(RenderTreeBuilder builder)
+        {
+            builder.OpenComponent<Tabs>(0);
+            builder.AddComponentParameter(1, nameof(Tabs.ChildContent), (RenderFragment)(tabs =>
+            {
+                if (_first)
+                {
+                    tabs.OpenComponent<Tab>(2);
+                    tabs.AddComponentParameter(3, nameof(Tab.Header), "Shown first");
+                    tabs.CloseComponent();
+                }
+                tabs.OpenComponent<Tab>(4);
+                tabs.AddComponentParameter(5, nameof(Tab.Header), "Second");
+                tabs.AddComponentParameter(6, nameof(Tab.ChildContent), (RenderFragment)(content => content.AddContent(7, "Second content")));
+                tabs.CloseComponent();
+            }));
+            builder.CloseComponent();
+        }
     }
 }

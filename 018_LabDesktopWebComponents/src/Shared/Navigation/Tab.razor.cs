@@ -2,7 +2,7 @@ using Microsoft.AspNetCore.Components;
 
 namespace Lab.Desktop.Web.Components.Shared.Navigation;
 
-public class Tab : ComponentBase
+public class Tab : ComponentBase, IDisposable
 {
     [CascadingParameter]
     public Tabs? Parent { get; set; }
@@ -21,6 +21,12 @@ public class Tab : ComponentBase
         // Registration happens once, when the tab is first initialised; renaming or disabling it
         // afterwards does not alter the choice already made.
         Parent?.Register(this);
+    }
+
+    public void Dispose()
+    {
+        // A tab taken out of the markup leaves the strip with it.
+        Parent?.Unregister(this);
     }
 
     protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)

@@ -81,6 +81,18 @@ public class Tabs : ComponentBase
         InvokeAsync(StateHasChanged);
     }
 
+    public void Unregister(Tab tab)
+    {
+        _tabs.Remove(tab);
+        // A removed active tab hands over to the first enabled tab left, else to the first.
+        if (ReferenceEquals(tab, _active))
+        {
+            _active = _tabs.FirstOrDefault(t => !t.Disabled) ?? _tabs.FirstOrDefault();
+        }
+
+        InvokeAsync(StateHasChanged);
+    }
+
     public bool IsActive(Tab tab) => ReferenceEquals(tab, _active);
 
     void Select(Tab tab)
