@@ -647,6 +647,12 @@ internal sealed class DatabaseDeviceAsset : IAsyncAsset, IAssetReadDiagnostics, 
 
             return AssetWriteAnswer.Refused(cause, WriteCode(failure, lost));
         }
+        finally
+        {
+            // Disposing a transaction that was not committed rolls it back, so a write that was
+            // cancelled or failed otherwise leaves none open on the shared connection.
+            transaction?.Dispose();
+        }
     }
 
     /// <summary>Run the command, with the parameter and the time now.</summary>

@@ -71,6 +71,29 @@ public class DatabaseDriverTests
     }
 
     [Fact]
+    public async Task ACellWriteCancelledWhileTheFileIsLockedLeavesNoTransactionOpen()
+    {
+        var file = SqliteFile();
+        var driver = new DatabaseProtocolDriver();
+        var td = Describe(driver, $"database://sqlite?file={Uri.EscapeDataString(file)}", Setpoint);
+        var asset = await driver.CreateAndConnectAssetAsync(td, null, CancellationToken.None);
+        var holder = new SqliteConnection($"Data Source={file};Pooling=False");
+        holder.Open();
+        using (var begin = holder.CreateCommand()) { begin.CommandText = "BEGIN IMMEDIATE"; begin.ExecuteNonQuery(); }
+
+        using var cancel = new CancellationTokenSource();
+        var waiting = Task.Run(() => asset.WriteAsync(Tag(driver, td, Setpoint), 1.5, cancel.Token));
+        await Task.Delay(500);
+        cancel.Cancel();
+        holder.Dispose();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => waiting);
+
+        Assert.True((await asset.WriteAsync(Tag(driver, td, Setpoint), 3.5, CancellationToken.None)).Accepted);
+        await asset.DisconnectAsync(CancellationToken.None);
+        Assert.Equal(3.5, StoredSetpoint(file));
+    }
+
+    [Fact]
     public async Task BadAddressesAndReadOnlyTagsAreRefused()
     {
         var driver = new DatabaseProtocolDriver();
