@@ -181,7 +181,7 @@ public sealed class McpServerHostTests : IAsyncLifetime
         await CallAsync(client, "device_upsert", new() { ["name"] = "Psu", ["driver"] = "Scpi", ["host"] = "127.0.0.1", ["enabled"] = false });
         await CallAsync(client, "device_upsert", new() { ["name"] = "Scale", ["driver"] = "GenericSerialTcp", ["host"] = "127.0.0.1", ["port"] = 4001, ["enabled"] = false,
             ["messageEnd"] = "FixedLength", ["messageLength"] = 12, ["startMarker"] = "\\x02", ["checksum"] = "Xor" });
-        await CallAsync(client, "device_upsert", new() { ["name"] = "Ua", ["driver"] = "OpcUa", ["host"] = "127.0.0.1", ["port"] = 4841, ["enabled"] = false });
+        await CallAsync(client, "device_upsert", new() { ["name"] = "Ua", ["driver"] = "OpcUa", ["host"] = "127.0.0.1", ["port"] = 4841, ["resourcePath"] = "UA/Lab", ["enabled"] = false });
         var written = await CallAsync(client, "tag_upsert", new() { ["device"] = "Psu", ["name"] = "Sp", ["address"] = "VOLT?", ["accessType"] = "ReadAndWrite", ["writeTemplate"] = "VOLT {value:0.000}" });
         await CallAsync(client, "device_upsert", new() { ["name"] = "Log", ["driver"] = "File", ["fileFolder"] = folder, ["fileName"] = "log.txt", ["fileFormat"] = "Text", ["enabled"] = false });
         var extracted = await CallAsync(client, "tag_upsert", new() { ["device"] = "Log", ["name"] = "Temp", ["valueExtraction"] = "Separator", ["valueSeparator"] = "=", ["valueField"] = 2 });
@@ -192,7 +192,7 @@ public sealed class McpServerHostTests : IAsyncLifetime
         var devices = (await StoredDevicesAsync()).ToDictionary(device => device.Name);
         Assert.Equal(("labv3user", SnmpSecurityLevel.AuthPriv), (devices["Agent"].Username, devices["Agent"].SnmpSecurityLevel));
         Assert.Equal(2, devices["Cpu"].Slot);
-        Assert.Equal(4841, devices["Ua"].Port);
+        Assert.Equal((4841, "UA/Lab"), (devices["Ua"].Port, devices["Ua"].ResourcePath));
         Assert.Equal(FinsTransport.Udp, devices["Press"].FinsTransport);
         Assert.Equal((GenericMessageEnd.FixedLength, 12, "\\x02", GenericChecksumKind.Xor),
             (devices["Scale"].GenericMessageEnd, devices["Scale"].GenericMessageLength, devices["Scale"].GenericStartMarker, devices["Scale"].GenericChecksum));

@@ -845,9 +845,9 @@ public sealed partial class ConnectorConfigTools
 				databaseEncryption, databaseFile, databaseOdbc, netDaqBaseChannel, netDaqScanSpeed,
 				minimumTransactionIntervalMs, out var busAccessError))
 				return busAccessError!;
-			// allowUnsecuredSession defaults to false. A port given here, or in the address pasted in
-			// host, is the server's; the driver's default port otherwise.
-			return await CreateOpcUaDeviceAsync(displayName, enabled ?? true, host, port, username, password,
+			// allowUnsecuredSession defaults to false. A port and resource path given here, or in the
+			// address pasted in host, are the server's; the driver's default port otherwise.
+			return await CreateOpcUaDeviceAsync(displayName, enabled ?? true, host, port, resourcePath, username, password,
 				allowUnsecuredSession ?? false, cancellationToken).ConfigureAwait(false);
 		}
 

@@ -122,11 +122,12 @@ public sealed partial class ConnectorConfigTools
         }, cancellationToken).ConfigureAwait(false);
     }
 
-    /// <summary>Creates an OPC UA device; its port comes from port or the address pasted in host, the driver's default
-    /// port otherwise, and its resource path from that address.</summary>
+    /// <summary>Creates an OPC UA device; its port and resource path come from port and resourcePath or the address
+    /// pasted in host, the driver's default port otherwise.</summary>
     private async Task<object> CreateOpcUaDeviceAsync(string displayName, bool enabled, string? host, int? port,
-        string? username, string? password, bool allowUnsecuredSession, CancellationToken cancellationToken) =>
-        await CreateNetworkDeviceAsync(displayName, enabled, DriverKind.OpcUa, host, port, null, false, device =>
+        string? resourcePath, string? username, string? password, bool allowUnsecuredSession,
+        CancellationToken cancellationToken) =>
+        await CreateNetworkDeviceAsync(displayName, enabled, DriverKind.OpcUa, host, port, resourcePath, false, device =>
         {
             device.AllowUnsecuredSession = allowUnsecuredSession;
             ApplyCredentials(device, username, password, null);
