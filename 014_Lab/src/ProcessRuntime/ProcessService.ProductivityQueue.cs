@@ -77,8 +77,8 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
     }
 
     /// <summary>
-    /// Retries every pending record until none remain. After each pass it waits for the unit
-    /// workers touched in that pass, since they may remove or re-add records.
+    /// Retries every pending record until none remain or a pass saves none. After each pass it
+    /// waits for the unit workers touched in that pass, since they may remove or re-add records.
     /// </summary>
     private async Task RunPumpAsync()
     {
@@ -90,17 +90,20 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
                 pending = productivityRecords.ToArray();
             }
 
-            // This loop exits only when every pending record has been saved or removed. A record
-            // that keeps failing to save keeps the loop going.
+            // This loop exits when every pending record has been saved or removed, or after a pass
+            // that saved none of them, so a store that refuses every save cannot hold it; records
+            // still pending then stay unsaved here.
             if (pending.Length == 0)
             {
                 return;
             }
 
+            var saved = false;
             foreach (var entry in pending)
             {
                 if (await SaveUnitRecordsAsync(entry.Value.UnitId, new[] { entry.Value }))
                 {
+                    saved = true;
                     lock (snapshotLock)
                     {
                         productivityRecords.Remove(entry.Key);
@@ -110,6 +113,10 @@ internal sealed partial class ProcessService : IProcessService, IRuntimeProcessL
 
             var unitsWithPendingWork = pending.Select(entry => entry.Value.UnitId).Distinct();
             await Task.WhenAll(unitsWithPendingWork.Select(GetUnitDrainTask));
+            if (!saved)
+            {
+                return;
+            }
         }
     }
 

@@ -14,6 +14,8 @@ using Lab.Desktop.Domain.Features.Process.Sessions;
 using Lab.Desktop.Domain.Repository;
 using Admission;
 using Lab.Tests.Startup;
+using Lab.Desktop.Database.History;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using ProcessRuntime;
 
@@ -314,6 +316,27 @@ public sealed class ProcessRunTests
 
         // The Unit productivity card shows figures, not "Preparing", from the start on.
         Assert.True(process.GetProductivitySnapshot(unit.Id, ProductivityPeriod.Today).IsReady);
+    }
+
+    [Fact]
+    public async Task A_stop_completes_while_storage_keeps_refusing_a_runs_productivity()
+    {
+        // Not disposed on failure, as disposing awaits the same stop.
+        var station = await StationHost.StartAsync(builtInSimulated: true);
+        var (model, unit, procedure) = await SaveRigAsync(station);
+        procedure.ProductiveOutputMode = ProductiveOutputMode.PerCompletedRun;
+        procedure.ProductiveOutputUnit = "pcs";
+        var process = await StartAsync(station);
+        await process.SaveModelAsync(model);
+        await process.ResumeRunningAsync();
+        await using (var scope = station.Services.CreateAsyncScope())
+            await scope.ServiceProvider.GetRequiredService<HistoryIndexDbContext>().Database.ExecuteSqlRawAsync(
+                "CREATE TRIGGER Refuse BEFORE INSERT ON ProductivityProjectionRows BEGIN SELECT RAISE(ABORT, 'full'); END");
+        var session = await process.StartRunAsync(procedure.Id, unit.Id);
+        await process.StopRunAsync(session.Id);
+
+        await Task.Run(() => ((IRuntimeProcessLifecycle)process).StopRuntimeAsync()).WaitAsync(TimeSpan.FromSeconds(10));
+        await station.DisposeAsync();
     }
 
     /// <summary>Starts the station's communication, so the rig's tag is read, and hands back its process service.</summary>
