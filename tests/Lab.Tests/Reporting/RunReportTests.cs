@@ -50,8 +50,8 @@ public sealed class RunReportTests
         var drawn = await DrawnAsync(await composer.PublishAsync(session, new ReportTemplate { Name = "Run report" }, null, "Report", CancellationToken.None));
 
         Assert.Contains("TimePhaseComment", drawn);
-        // With a wider font (DejaVu Sans) the phase cell wraps its words onto a second line.
-        Assert.Matches("During ?the run", drawn);
+        // The narrow phase cell may wrap its words onto further lines, where depends on the font found.
+        Assert.Matches("During ?the ?run", drawn);
         // The title row sets the verdict apart from its label.
         Assert.Contains("Verdict OK", drawn);
     }
